@@ -1,0 +1,22 @@
+using UnityEngine;
+using TenjinSDK;
+using UnityEngine.SceneManagement;
+using Kraken.Utility;
+using UnityEngine.UI;
+using Facebook.Unity;
+using Facebook.Unity.MiniJSON;
+using JALMELIO.Foundation.Data.Backing;
+using JALMELIO.Foundation.Data.Backing.BackingTypes;
+using Newtonsoft.Json;
+
+
+/// <summary>
+/// Awake is empty, so this component does nothing at runtime.
+/// </summary>
+public class AttributionManager : MonoBehaviour
+{
+	public void Awake()
+	{
+		
+	}
+}

@@ -1,0 +1,6 @@
+using System;
+
+[Serializable]
+public class AvatarCounterUnit : CounterUnit {
+    public bool free;
+}

@@ -1,0 +1,4 @@
+public enum AvatarType
+{
+    ITEM = 1
+}

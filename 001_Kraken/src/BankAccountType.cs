@@ -1,0 +1,5 @@
+public enum BankAccountType
+{
+    BALANCE = 1,
+    POINTS = 2
+}

@@ -1,0 +1,11 @@
+using Valteren.Game;
+using Valteren.Main;
+using Valteren.Util;
+using UnityEngine;
+
+public enum CharacterBehavior
+{
+    IDLE = 0,
+    MOVE = 1,
+    WORK = 2,
+}

@@ -1,0 +1,386 @@
+using System.Collections;
+using System.Collections.Generic;
+using UnityEngine;
+using UnityEngine.EventSystems;
+using UnityEngine.UI;
+
+/// <summary>
+/// Chest dialog: a grid of collectable or buyable chests and a fixed row of unlock slots, with a
+/// tray for the selected chest.
+/// </summary>
+public class ChestSelectionDialogController : KrakenDialogController, JALMELIO.UI.ICollectionViewDataSource
+{
+	private List<UserRewardContainer> displayedContainers;
+
+	private UserRewardContainer selectedContainer;
+
+	/// <summary>
+	/// Index into unlockItems and into the grid, or -1 when nothing is raised above the rest.
+	/// </summary>
+	private int lockedHighlightIndex = -1;
+
+	private int normalHighlightIndex = -1;
+
+	private bool selectionUnlocking;
+
+	/// <summary>
+	/// Set on each selection; while false, updates to the unlock slots skip re-selecting.
+	/// </summary>
+	private bool selectionIsUnlockable;
+
+	[Header("Grid View")]
+	public JALMELIO.UI.CollectionView itemGridView;
+
+	public string reuseIdentifier;
+
+	public JALMELIO.UI.ExtendedScrollRect scrollRect;
+
+	[Header("Components")]
+	public DialogTrayStateController trayController;
+
+	public ChestSelectionContextTray contextTray;
+
+	public ChestUnlockItem[] unlockItems;
+
+	public RectTransform highlightParent;
+
+	protected override void Awake()
+	{
+		base.Awake();
+		selectedContainer = null;
+		itemGridView.SetDataSource(this);
+	}
+
+	public override void Setup(params object[] args)
+	{
+		displayedContainers = new List<UserRewardContainer>();
+		contextTray.Clean();
+	}
+
+	public override void OnShow()
+	{
+		// Locked chests and active unlockings share one handler since both change what the unlock
+		// slots show.
+		Singleton<ChestStore>.Instance.chests.Observe(OnChestUpdate);
+		Singleton<ChestStore>.Instance.lockedChests.Observe(OnUnlockableChestUpdate);
+		Singleton<ChestStore>.Instance.unlockings.Observe(OnUnlockableChestUpdate);
+		// Unlock-complete toasts stay off while this dialog is open and come back in OnHide.
+		KrakenScreenController.Instance.toastOverlay.DisableCategory(ToastType.UnlockingComplete);
+		OnChestUpdate();
+		OnUnlockableChestUpdate();
+		base.OnShow();
+	}
+
+	public override void OnHide()
+	{
+		Singleton<ChestStore>.Instance.chests.RemoveObservation(OnChestUpdate);
+		Singleton<ChestStore>.Instance.lockedChests.RemoveObservation(OnUnlockableChestUpdate);
+		Singleton<ChestStore>.Instance.unlockings.RemoveObservation(OnUnlockableChestUpdate);
+		KrakenScreenController.Instance.toastOverlay.EnableCategory(ToastType.UnlockingComplete);
+		itemGridView.Clean();
+		base.OnHide();
+	}
+
+	public void OnUnlockableChestUpdate()
+	{
+		// instanceId -1 stands for no selection; placeholder buyable chests also use -1, but they
+		// never reach the unlockable match below.
+		int instanceIdSelected = ((selectedContainer == null) ? (-1) : selectedContainer.instanceId);
+		UserRewardContainer userRewardContainer = null;
+		List<UserRewardContainer> list = new List<UserRewardContainer>(Singleton<ChestStore>.Instance.lockedChests.Values);
+		// Slots fill oldest first, ties broken by instanceId so the order stays fixed;
+		// OnUnlockableChestSelected must sort the same way for indexes to match.
+		list.Sort(delegate(UserRewardContainer u1, UserRewardContainer u2)
+		{
+			int num = u1.receive_date.CompareTo(u2.receive_date);
+			if (num == 0)
+			{
+				num = u1.instanceId.CompareTo(u2.instanceId);
+			}
+			return num;
+		});
+		for (int i = 0; i < unlockItems.Length; i++)
+		{
+			// Slots past the number of locked chests are shown empty.
+			UserRewardContainer userRewardContainer2 = ((list.Count > i) ? list[i] : null);
+			unlockItems[i].UpdateData(userRewardContainer2);
+		}
+		if (!selectionIsUnlockable)
+		{
+			return;
+		}
+		int num2 = -1;
+		for (int j = 0; j < list.Count; j++)
+		{
+			UserRewardContainer userRewardContainer3 = list[j];
+			if (userRewardContainer3.instanceId == instanceIdSelected)
+			{
+				userRewardContainer = userRewardContainer3;
+				num2 = j;
+				break;
+			}
+		}
+		// When the selected chest is gone, a null selection here hides the tray.
+		UpdateUnitSelection(userRewardContainer, num2);
+	}
+
+	public void OnUnlockableChestSelected(int index)
+	{
+		List<UserRewardContainer> list = new List<UserRewardContainer>(Singleton<ChestStore>.Instance.lockedChests.Values);
+		list.Sort(delegate(UserRewardContainer u1, UserRewardContainer u2)
+		{
+			int num = u1.receive_date.CompareTo(u2.receive_date);
+			if (num == 0)
+			{
+				num = u1.instanceId.CompareTo(u2.instanceId);
+			}
+			return num;
+		});
+		UserRewardContainer userRewardContainer = ((list.Count > index && index >= 0) ? list[index] : null);
+		// Tapping a collectable slot collects it right away and clears the selection instead of
+		// opening the tray.
+		if (userRewardContainer != null && userRewardContainer.state == UserRewardContainer.State.COLLECTABLE)
+		{
+			ChestService.CollectChest(base.gameObject, userRewardContainer.instanceId);
+			userRewardContainer = null;
+		}
+		UpdateUnitSelection(userRewardContainer, ((userRewardContainer == null) ? (-1) : index));
+		if (userRewardContainer != null)
+		{
+			scrollRect.ScrollTo(unlockItems[index].transform as RectTransform);
+		}
+	}
+
+	public void UpdateLockedHighlight(int highlightIndex)
+	{
+		if (lockedHighlightIndex != highlightIndex)
+		{
+			if (lockedHighlightIndex != -1)
+			{
+				unlockItems[lockedHighlightIndex].Highlight(null);
+			}
+			if (highlightIndex != -1)
+			{
+				StartCoroutine(HighlightLockedCoroutine(highlightIndex));
+			}
+		}
+		lockedHighlightIndex = highlightIndex;
+	}
+
+	private IEnumerator HighlightLockedCoroutine(int highlightIndex)
+	{
+		// Waits for layout to finish this frame before moving the slot's graphics under the
+		// highlight parent.
+		yield return new WaitForEndOfFrame();
+		unlockItems[highlightIndex].Highlight(highlightParent);
+	}
+
+	public void UpdateUnitSelection(UserRewardContainer selectedContainer, int index)
+	{
+		if (selectedContainer == null)
+		{
+			if (this.selectedContainer != null)
+			{
+				trayController.BeginTransition(DialogTrayStateController.State.HIDDEN, delegate
+				{
+					contextTray.Clean();
+					UpdateLockedHighlight(-1);
+					UpdateNormalHighlight(-1);
+					scrollRect.UpdateScrollability();
+				});
+			}
+			else
+			{
+				scrollRect.UpdateScrollability();
+			}
+			this.selectedContainer = selectedContainer;
+			selectionUnlocking = false;
+			return;
+		}
+		// Only chests with a state come from the unlock slots; grid entries, including
+		// placeholders with state null, go to the grid branch.
+		selectionIsUnlockable = selectedContainer.state.HasValue;
+		if (selectionIsUnlockable)
+		{
+			bool flag = Singleton<ChestStore>.Instance.unlockings.ContainsKey(selectedContainer.instanceId);
+			if (selectedContainer.state.Value == UserRewardContainer.State.COLLECTABLE)
+			{
+				if (this.selectedContainer != null)
+				{
+					trayController.BeginTransition(DialogTrayStateController.State.HIDDEN, delegate
+					{
+						contextTray.Clean();
+						UpdateLockedHighlight(-1);
+						scrollRect.UpdateScrollability();
+					});
+				}
+			}
+			else if (this.selectedContainer == null || this.selectedContainer.instanceId != selectedContainer.instanceId || selectionUnlocking != flag)
+			{
+				trayController.BeginTransition(DialogTrayStateController.State.HIGHLIGHT, delegate
+				{
+					contextTray.Setup(selectedContainer);
+					UpdateLockedHighlight(index);
+					scrollRect.UpdateScrollability();
+				});
+			}
+			else
+			{
+				contextTray.Setup(selectedContainer);
+				UpdateLockedHighlight(index);
+				scrollRect.UpdateScrollability();
+			}
+			this.selectedContainer = selectedContainer;
+			selectionUnlocking = flag;
+			return;
+		}
+		// Grid entries are compared by rewardContainerId, as placeholders share instanceId -1.
+		if (this.selectedContainer == null || this.selectedContainer.rewardContainerId != selectedContainer.rewardContainerId)
+		{
+			trayController.BeginTransition(DialogTrayStateController.State.HIGHLIGHT, delegate
+			{
+				contextTray.Setup(selectedContainer);
+				UpdateNormalHighlight(index);
+				scrollRect.UpdateScrollability();
+			});
+		}
+		else
+		{
+			contextTray.Setup(selectedContainer);
+			UpdateNormalHighlight(index);
+			scrollRect.UpdateScrollability();
+		}
+		this.selectedContainer = selectedContainer;
+		selectionUnlocking = false;
+	}
+
+	public void OnChestUpdate()
+	{
+		displayedContainers.Clear();
+		// One entry per container id; when several owned chests share an id, the last one read
+		// wins.
+		Dictionary<int, UserRewardContainer> dictionary = new Dictionary<int, UserRewardContainer>();
+		foreach (UserRewardContainer value in Singleton<ChestStore>.Instance.chests.Values)
+		{
+			dictionary[value.rewardContainerId] = value;
+		}
+		foreach (RewardContainer value2 in Singleton<TechTreeStore>.Instance.techTree.rewardContainers.Values)
+		{
+			// Only containers without an unlock time go in the grid; timed ones appear in the
+			// unlock slots.
+			if (value2.unlockTime <= 0)
+			{
+				if (dictionary.TryGetValue(value2.id, out UserRewardContainer value3))
+				{
+					displayedContainers.Add(value3);
+					continue;
+				}
+				// Unowned containers show only when they can be bought, as a placeholder with
+				// count 0 and no state.
+				if (value2.costPoints > 0)
+				{
+					value3 = new UserRewardContainer();
+					value3.instanceId = -1;
+					value3.rewardContainerId = value2.id;
+					value3.state = null;
+					value3.count = 0;
+					displayedContainers.Add(value3);
+				}
+			}
+		}
+		displayedContainers.Sort(delegate(UserRewardContainer u1, UserRewardContainer u2)
+		{
+			int num = u1.RewardContainer.sortingOrder.CompareTo(u2.RewardContainer.sortingOrder);
+			if (num == 0)
+			{
+				num = u1.RewardContainer.id.CompareTo(u2.RewardContainer.id);
+			}
+			return num;
+		});
+		itemGridView.OnDataSetChanged();
+		// Rebuilding the grid puts its items back in place, so the highlighted item is lifted
+		// under the highlight parent again.
+		if (normalHighlightIndex >= 0)
+		{
+			itemGridView.DetachItem(normalHighlightIndex, highlightParent);
+		}
+	}
+
+	public int GetItemCount()
+	{
+		return displayedContainers.Count;
+	}
+
+	public string GetReuseIdentifier(int index)
+	{
+		return reuseIdentifier;
+	}
+
+	public BasePoolableObject GetItemAt(int index)
+	{
+		ChestSelectionItem component = itemGridView.GetItemInstance(index, reuseIdentifier).GetComponent<ChestSelectionItem>();
+		if (component != null)
+		{
+			component.Setup(displayedContainers[index]);
+		}
+		else
+		{
+			JALMELIO.Utility.Logging.LogError("ChestSelectionDialogController: Gridview returned null item for reuseIdentifier {0}", reuseIdentifier);
+		}
+		return component;
+	}
+
+	public void OnItemSelected(int chestIndex)
+	{
+		UserRewardContainer userRewardContainer = displayedContainers[chestIndex];
+		// Owned chests are collected on tap; unowned buyable ones open the buy tray.
+		if (userRewardContainer.count > 0)
+		{
+			ChestService.CollectChest(base.gameObject, userRewardContainer.instanceId);
+		}
+		else if (userRewardContainer.RewardContainer.costPoints > 0)
+		{
+			UpdateUnitSelection(userRewardContainer, chestIndex);
+			scrollRect.ScrollTo(itemGridView.GetItemRect(chestIndex));
+		}
+	}
+
+	public void UpdateNormalHighlight(int highlightIndex)
+	{
+		if (normalHighlightIndex != highlightIndex)
+		{
+			if (normalHighlightIndex != -1)
+			{
+				itemGridView.DetachItem(normalHighlightIndex, null);
+			}
+			if (highlightIndex != -1)
+			{
+				itemGridView.DetachItem(highlightIndex, highlightParent);
+			}
+		}
+		normalHighlightIndex = highlightIndex;
+	}
+
+	/// <summary>
+	/// Needs a selection; the tray's unlock button only shows for a locked selected chest.
+	/// </summary>
+	public void OnUnlockPressed()
+	{
+		ChestService.UnlockingStart(base.gameObject, selectedContainer.instanceId);
+	}
+
+	public void OnBuyPressed()
+	{
+		ChestService.BuyChest(base.gameObject, selectedContainer.rewardContainerId);
+	}
+
+	public void OnCloseButtonPress()
+	{
+		KrakenScreenController.Instance.HideDialogs();
+	}
+
+	public void OnBackButtonPress()
+	{
+		KrakenScreenController.Instance.HideDialog();
+	}
+}

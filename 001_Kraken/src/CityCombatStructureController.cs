@@ -1,0 +1,15 @@
+using UnityEngine;
+using System.Collections.Generic;
+using ATMaskedSprite;
+
+public class CityCombatStructureController : CityStructureController
+{
+	[Header("Combat")]
+	public List<Transform> defenderLocations;
+	/// <summary>
+	/// Transforms where attackers stand; defenders use their own list.
+	/// </summary>
+	public List<Transform> attackerLocations;
+	[Header("Dragons")]
+	public Transform dragonCageLocation;
+}

@@ -1,0 +1,6 @@
+public enum CombatSide
+{
+    NONE = 0,
+    ATTACKER = 1,
+    DEFENDER = 2
+}

@@ -1,0 +1,15 @@
+using UnityEngine;
+using UnityEngine.UI;
+using JALMELIO;
+using UnityEngine.Assertions;
+
+/// <summary>
+/// Info modal that only closes itself.
+/// </summary>
+public class DragonInfoModalController : KrakenModalController
+{
+    public void OnContinueButtonClicked()
+    {
+        KrakenScreenController.Instance.HideModal<DragonInfoModalController>();
+    }
+}

@@ -1,0 +1,5 @@
+public enum EnergyType
+{
+    PVE = 1,
+    TROOP_HEAL = 2
+}

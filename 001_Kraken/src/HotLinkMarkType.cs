@@ -1,0 +1,6 @@
+public enum HotLinkMarkType
+{
+    COORDINATE = 0,
+    SCOUT_RESULT = 1,
+    COMBAT = 2
+}

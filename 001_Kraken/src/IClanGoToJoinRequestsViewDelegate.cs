@@ -1,0 +1,6 @@
+using BootController.Bootstrap;
+
+public interface IClanGoToJoinRequestsViewDelegate
+{
+    void GoToJoinRequests();
+}

@@ -1,0 +1,6 @@
+using Valteren.Game;
+
+public interface IClanMemberViewDelegate
+{
+    void ViewGroupMember(GroupMember group);
+}

@@ -1,0 +1,8 @@
+using Valteren.Game;
+
+public interface IClanSummaryViewDelegate
+{
+    void ViewGroup(Group group);
+
+    void RequestJoinGroup(Group group);
+}

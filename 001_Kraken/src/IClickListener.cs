@@ -1,0 +1,7 @@
+using UnityEngine;
+using UnityEngine.EventSystems;
+
+internal interface IClickListener
+{
+    bool OnClick();
+}

@@ -1,0 +1,14 @@
+using BootController.Mood;
+using Valteren.UI.View;
+using UnityEngine;
+
+public interface IFollowingHUDClient
+{
+    bool ScalesWithDepth { get; }
+
+    float MinimumScale { get; }
+
+    RectTransform FollowTransform { get; }
+
+    void ForceStopFollowing();
+}

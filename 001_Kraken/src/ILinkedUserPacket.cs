@@ -1,0 +1,4 @@
+public interface ILinkedUserPacket
+{
+    GameUser GetLinkedUser();
+}

@@ -1,0 +1,4 @@
+public interface ILoadMoreItemDelegate
+{
+    void OnLoadMore();
+}

@@ -1,0 +1,8 @@
+using BootController.Mood;
+
+public interface IPaginationDelegate
+{
+    int GetPageCount(PaginationController pagination);
+
+    float GetPageWidth(PaginationController pagination);
+}

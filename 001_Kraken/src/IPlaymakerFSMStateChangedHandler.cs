@@ -1,0 +1,7 @@
+using HutongGames.PlayMaker;
+using UnityEngine;
+
+public interface IPlaymakerFSMStateChangedHandler
+{
+    void OnFsmStateChanged(GameObject owner, Fsm fsm, FsmState newState);
+}

@@ -1,0 +1,19 @@
+using BootController.Bootstrap;
+using BootController.Mood;
+using Feedbee.GridsMX;
+using Valteren.Main;
+using Valteren.Util;
+using TMPro;
+using UnityEngine;
+using UnityEngine.UI;
+
+public interface ITaskListItem
+{
+    void SetupWithData(ITaskViewAdapter model);
+
+    void Clean();
+
+    void SetDialog(TaskListDialogController dialog);
+
+    GameObject GetGameObject();
+}

@@ -1,0 +1,7 @@
+using BootController.Bootstrap;
+using UnityEngine;
+using UnityEngine.UI;
+
+public delegate void PurchaseButtonCallback();
+
+public delegate void EquipmentDisplayWidgetClickDelegate();

@@ -1,0 +1,8 @@
+using JALMELIO;
+
+/// <summary>
+/// Uses only the base screen behaviour.
+/// </summary>
+public class KrakenSplashScreenController : BaseKrakenScreenController
+{
+}

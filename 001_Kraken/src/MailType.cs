@@ -1,0 +1,4 @@
+public enum MailType
+{
+    GENERIC_MAIL = 1
+}

@@ -1,0 +1,17 @@
+/// <summary>
+/// User march types start at 200, with 204 not used. NONE = 999999999 still fits in an int.
+/// </summary>
+public enum MarchType
+{
+    ALL = 0,
+    USER_OFFENSIVE_STATIC = 200,
+    USER_SCOUTING = 201,
+    USER_CASTING = 202,
+    USER_DEFENSIVE = 203,
+    USER_RESOURCE = 205,
+    USER_GATHERING = 206,
+    USER_RALLY_JOIN = 207,
+    USER_OFFENSIVE_DYNAMIC = 208,
+    USER_STATIONING_RALLY_JOIN = 209,
+    NONE = 999999999
+}

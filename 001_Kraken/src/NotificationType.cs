@@ -1,0 +1,5 @@
+public enum NotificationType
+{
+    EMERGENCY = 1,
+    GENERAL = 2
+}

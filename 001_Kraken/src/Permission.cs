@@ -1,0 +1,13 @@
+public enum Permission
+{
+    DISBAND = 1,
+    CHANGE_NAME = 2,
+    CHANGE_ROLE = 3,
+    KICK = 4,
+    ACCEPT_JOIN = 6,
+    EDIT_TOPIC = 10,
+    DIPLOMACY_SET_MESSAGE = 11,
+    DIPLOMACY_DELETE_MESSAGE = 12,
+    DIPLOMACY_BLOCK_USER = 13,
+    PLACE_HOLDER = 14
+}

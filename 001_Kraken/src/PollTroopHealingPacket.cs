@@ -1,0 +1,7 @@
+/// <summary>
+/// Polled state of the troop healing queue.
+/// </summary>
+public class PollTroopHealingPacket
+{
+    public TroopHealing troopHealing;
+}

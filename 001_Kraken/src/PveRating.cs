@@ -1,0 +1,7 @@
+public enum PveRating {
+
+    EASY = 1,
+    MEDIUM = 2,
+    HARD = 3,
+    IMPOSSIBLE = 4
+}

@@ -1,0 +1,6 @@
+public enum QuestStatus
+{
+    IDLE = 0,
+    IN_PROGRESS = 1,
+    FINISHED = 2
+}

@@ -1,0 +1,6 @@
+public enum ResearchCategories
+{
+	COMBAT = 1,
+	RESOURCES = 2,
+	BUILDINGS = 3
+}

@@ -1,0 +1,6 @@
+public enum StoreProductType
+{
+	BASIC = 0,
+	PROMO = 1,
+	PROMO_GIFT	= 2
+}
