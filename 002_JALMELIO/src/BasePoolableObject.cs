@@ -1,0 +1,50 @@
+using UnityEngine;
+
+/// <summary>
+/// A component of an object that comes from a pool. Destroy gives the object back to its pool
+/// (or destroys it when it has none); Setup runs each time the pool hands it out.
+/// </summary>
+public class BasePoolableObject : MonoBehaviour
+{
+	/// <summary>
+	/// When on, a returned object moves back under its pool; off leaves it where it is.
+	/// </summary>
+	public bool reparentOnReturn = true;
+
+	protected BaseObjectPool parentPool;
+
+	internal void AttachToPool(BaseObjectPool pool)
+	{
+		Init(pool);
+	}
+
+	/// <summary>
+	/// Runs once, when the pool makes the object.
+	/// </summary>
+	protected virtual void Init(BaseObjectPool parent)
+	{
+		parentPool = parent;
+	}
+
+	public virtual void Setup()
+	{
+	}
+
+	/// <summary>
+	/// Returns true when the object went back to its pool, false when it was destroyed.
+	/// </summary>
+	public virtual bool Destroy()
+	{
+		if (ReturnToPool())
+		{
+			return true;
+		}
+		Destroy(gameObject);
+		return false;
+	}
+
+	protected virtual bool ReturnToPool()
+	{
+		return parentPool != null && parentPool.ReturnObject(gameObject);
+	}
+}
