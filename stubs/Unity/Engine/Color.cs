@@ -1,0 +1,306 @@
+// Stand-in for the Unity engine: UnityEngine.Color, Color32 and ColorUtility.
+using System;
+using System.Globalization;
+
+namespace UnityEngine
+{
+    [Serializable]
+    public struct Color : IEquatable<Color>
+    {
+        public float r;
+        public float g;
+        public float b;
+        public float a;
+
+        public Color(float r, float g, float b, float a)
+        {
+            this.r = r;
+            this.g = g;
+            this.b = b;
+            this.a = a;
+        }
+
+        public Color(float r, float g, float b)
+        {
+            this.r = r;
+            this.g = g;
+            this.b = b;
+            a = 1f;
+        }
+
+        public static Color red { get { return new Color(1f, 0f, 0f, 1f); } }
+        public static Color green { get { return new Color(0f, 1f, 0f, 1f); } }
+        public static Color blue { get { return new Color(0f, 0f, 1f, 1f); } }
+        public static Color white { get { return new Color(1f, 1f, 1f, 1f); } }
+        public static Color black { get { return new Color(0f, 0f, 0f, 1f); } }
+        public static Color yellow { get { return new Color(1f, 0.921568632f, 0.0156862754f, 1f); } }
+        public static Color cyan { get { return new Color(0f, 1f, 1f, 1f); } }
+        public static Color magenta { get { return new Color(1f, 0f, 1f, 1f); } }
+        public static Color gray { get { return new Color(0.5f, 0.5f, 0.5f, 1f); } }
+        public static Color grey { get { return new Color(0.5f, 0.5f, 0.5f, 1f); } }
+        public static Color clear { get { return new Color(0f, 0f, 0f, 0f); } }
+
+        public float grayscale { get { return 0.299f * r + 0.587f * g + 0.114f * b; } }
+
+        public float maxColorComponent { get { return Mathf.Max(Mathf.Max(r, g), b); } }
+
+        public float this[int index]
+        {
+            get
+            {
+                switch (index)
+                {
+                    case 0: return r;
+                    case 1: return g;
+                    case 2: return b;
+                    case 3: return a;
+                    default: throw new IndexOutOfRangeException("Invalid Color index(" + index + ")!");
+                }
+            }
+            set
+            {
+                switch (index)
+                {
+                    case 0: r = value; break;
+                    case 1: g = value; break;
+                    case 2: b = value; break;
+                    case 3: a = value; break;
+                    default: throw new IndexOutOfRangeException("Invalid Color index(" + index + ")!");
+                }
+            }
+        }
+
+        public static Color Lerp(Color a, Color b, float t)
+        {
+            return LerpUnclamped(a, b, Mathf.Clamp01(t));
+        }
+
+        public static Color LerpUnclamped(Color a, Color b, float t)
+        {
+            return new Color(a.r + (b.r - a.r) * t, a.g + (b.g - a.g) * t, a.b + (b.b - a.b) * t, a.a + (b.a - a.a) * t);
+        }
+
+        public static void RGBToHSV(Color rgbColor, out float H, out float S, out float V)
+        {
+            float max = Mathf.Max(rgbColor.r, Mathf.Max(rgbColor.g, rgbColor.b));
+            float min = Mathf.Min(rgbColor.r, Mathf.Min(rgbColor.g, rgbColor.b));
+            float delta = max - min;
+            V = max;
+            S = max > 0f ? delta / max : 0f;
+            if (delta <= 0f)
+            {
+                H = 0f;
+                return;
+            }
+            float h;
+            if (max == rgbColor.r)
+            {
+                h = (rgbColor.g - rgbColor.b) / delta;
+            }
+            else if (max == rgbColor.g)
+            {
+                h = 2f + (rgbColor.b - rgbColor.r) / delta;
+            }
+            else
+            {
+                h = 4f + (rgbColor.r - rgbColor.g) / delta;
+            }
+            h /= 6f;
+            if (h < 0f)
+            {
+                h += 1f;
+            }
+            H = h;
+        }
+
+        public static Color HSVToRGB(float H, float S, float V)
+        {
+            return HSVToRGB(H, S, V, true);
+        }
+
+        public static Color HSVToRGB(float H, float S, float V, bool hdr)
+        {
+            if (S == 0f)
+            {
+                return new Color(V, V, V, 1f);
+            }
+            float h = (H - Mathf.Floor(H)) * 6f;
+            int sector = (int)Mathf.Floor(h);
+            float f = h - sector;
+            float p = V * (1f - S);
+            float q = V * (1f - S * f);
+            float t = V * (1f - S * (1f - f));
+            Color c;
+            switch (sector)
+            {
+                case 0: c = new Color(V, t, p); break;
+                case 1: c = new Color(q, V, p); break;
+                case 2: c = new Color(p, V, t); break;
+                case 3: c = new Color(p, q, V); break;
+                case 4: c = new Color(t, p, V); break;
+                default: c = new Color(V, p, q); break;
+            }
+            if (!hdr)
+            {
+                c.r = Mathf.Clamp01(c.r);
+                c.g = Mathf.Clamp01(c.g);
+                c.b = Mathf.Clamp01(c.b);
+            }
+            return c;
+        }
+
+        public static Color operator +(Color a, Color b) { return new Color(a.r + b.r, a.g + b.g, a.b + b.b, a.a + b.a); }
+        public static Color operator -(Color a, Color b) { return new Color(a.r - b.r, a.g - b.g, a.b - b.b, a.a - b.a); }
+        public static Color operator *(Color a, Color b) { return new Color(a.r * b.r, a.g * b.g, a.b * b.b, a.a * b.a); }
+        public static Color operator *(Color a, float b) { return new Color(a.r * b, a.g * b, a.b * b, a.a * b); }
+        public static Color operator *(float b, Color a) { return new Color(a.r * b, a.g * b, a.b * b, a.a * b); }
+        public static Color operator /(Color a, float b) { return new Color(a.r / b, a.g / b, a.b / b, a.a / b); }
+
+        public static bool operator ==(Color lhs, Color rhs) { return (Vector4)lhs == (Vector4)rhs; }
+        public static bool operator !=(Color lhs, Color rhs) { return !(lhs == rhs); }
+
+        public static implicit operator Vector4(Color c) { return new Vector4(c.r, c.g, c.b, c.a); }
+        public static implicit operator Color(Vector4 v) { return new Color(v.x, v.y, v.z, v.w); }
+
+        public bool Equals(Color other) { return r.Equals(other.r) && g.Equals(other.g) && b.Equals(other.b) && a.Equals(other.a); }
+        public override bool Equals(object other) { return other is Color && Equals((Color)other); }
+        public override int GetHashCode() { return ((Vector4)this).GetHashCode(); }
+
+        public override string ToString()
+        {
+            return string.Format(CultureInfo.InvariantCulture, "RGBA({0:F3}, {1:F3}, {2:F3}, {3:F3})", r, g, b, a);
+        }
+    }
+
+    [Serializable]
+    public struct Color32
+    {
+        public byte r;
+        public byte g;
+        public byte b;
+        public byte a;
+
+        public Color32(byte r, byte g, byte b, byte a)
+        {
+            this.r = r;
+            this.g = g;
+            this.b = b;
+            this.a = a;
+        }
+
+        public static implicit operator Color32(Color c)
+        {
+            return new Color32(ToByte(c.r), ToByte(c.g), ToByte(c.b), ToByte(c.a));
+        }
+
+        public static implicit operator Color(Color32 c)
+        {
+            return new Color(c.r / 255f, c.g / 255f, c.b / 255f, c.a / 255f);
+        }
+
+        private static byte ToByte(float f)
+        {
+            return (byte)Mathf.RoundToInt(Mathf.Clamp01(f) * 255f);
+        }
+
+        public static Color32 Lerp(Color32 a, Color32 b, float t)
+        {
+            t = Mathf.Clamp01(t);
+            return LerpUnclamped(a, b, t);
+        }
+
+        public static Color32 LerpUnclamped(Color32 a, Color32 b, float t)
+        {
+            return new Color32((byte)(a.r + (b.r - a.r) * t), (byte)(a.g + (b.g - a.g) * t), (byte)(a.b + (b.b - a.b) * t), (byte)(a.a + (b.a - a.a) * t));
+        }
+
+        public override string ToString()
+        {
+            return string.Format("RGBA({0}, {1}, {2}, {3})", r, g, b, a);
+        }
+    }
+
+    public static class ColorUtility
+    {
+        public static bool TryParseHtmlString(string htmlString, out Color color)
+        {
+            color = new Color(1f, 1f, 1f, 1f);
+            if (string.IsNullOrEmpty(htmlString))
+            {
+                return false;
+            }
+            string s = htmlString.Trim();
+            if (!s.StartsWith("#"))
+            {
+                return TryNamed(s.ToLowerInvariant(), out color);
+            }
+            s = s.Substring(1);
+            if (s.Length == 3 || s.Length == 4)
+            {
+                string expanded = string.Empty;
+                foreach (char c in s)
+                {
+                    expanded += new string(c, 2);
+                }
+                s = expanded;
+            }
+            if (s.Length != 6 && s.Length != 8)
+            {
+                return false;
+            }
+            uint value;
+            if (!uint.TryParse(s, NumberStyles.HexNumber, CultureInfo.InvariantCulture, out value))
+            {
+                return false;
+            }
+            if (s.Length == 6)
+            {
+                value = (value << 8) | 0xFF;
+            }
+            color = new Color32((byte)(value >> 24), (byte)(value >> 16), (byte)(value >> 8), (byte)value);
+            return true;
+        }
+
+        private static bool TryNamed(string name, out Color color)
+        {
+            switch (name)
+            {
+                case "red": color = Color.red; return true;
+                case "cyan": color = Color.cyan; return true;
+                case "blue": color = Color.blue; return true;
+                case "darkblue": color = new Color32(0, 0, 160, 255); return true;
+                case "lightblue": color = new Color32(173, 216, 230, 255); return true;
+                case "purple": color = new Color32(128, 0, 128, 255); return true;
+                case "yellow": color = new Color32(255, 255, 0, 255); return true;
+                case "lime": color = new Color32(0, 255, 0, 255); return true;
+                case "fuchsia": color = new Color32(255, 0, 255, 255); return true;
+                case "white": color = Color.white; return true;
+                case "silver": color = new Color32(192, 192, 192, 255); return true;
+                case "grey": case "gray": color = new Color32(128, 128, 128, 255); return true;
+                case "black": color = Color.black; return true;
+                case "orange": color = new Color32(255, 165, 0, 255); return true;
+                case "brown": color = new Color32(165, 42, 42, 255); return true;
+                case "maroon": color = new Color32(128, 0, 0, 255); return true;
+                case "green": color = new Color32(0, 128, 0, 255); return true;
+                case "olive": color = new Color32(128, 128, 0, 255); return true;
+                case "navy": color = new Color32(0, 0, 128, 255); return true;
+                case "teal": color = new Color32(0, 128, 128, 255); return true;
+                case "aqua": color = new Color32(0, 255, 255, 255); return true;
+                case "magenta": color = Color.magenta; return true;
+                default: color = new Color(1f, 1f, 1f, 1f); return false;
+            }
+        }
+
+        public static string ToHtmlStringRGB(Color color)
+        {
+            Color32 c = color;
+            return string.Format("{0:X2}{1:X2}{2:X2}", c.r, c.g, c.b);
+        }
+
+        public static string ToHtmlStringRGBA(Color color)
+        {
+            Color32 c = color;
+            return string.Format("{0:X2}{1:X2}{2:X2}{3:X2}", c.r, c.g, c.b, c.a);
+        }
+    }
+}

@@ -1,0 +1,328 @@
+// Stand-in for the Unity engine: UnityEngine.Quaternion (Unity's Euler order Z, X, Y).
+using System;
+
+namespace UnityEngine
+{
+    [Serializable]
+    public struct Quaternion : IEquatable<Quaternion>
+    {
+        public const float kEpsilon = 1E-06f;
+
+        public float x;
+        public float y;
+        public float z;
+        public float w;
+
+        public Quaternion(float x, float y, float z, float w)
+        {
+            this.x = x;
+            this.y = y;
+            this.z = z;
+            this.w = w;
+        }
+
+        public static Quaternion identity { get { return new Quaternion(0f, 0f, 0f, 1f); } }
+
+        public float this[int index]
+        {
+            get
+            {
+                switch (index)
+                {
+                    case 0: return x;
+                    case 1: return y;
+                    case 2: return z;
+                    case 3: return w;
+                    default: throw new IndexOutOfRangeException("Invalid Quaternion index!");
+                }
+            }
+            set
+            {
+                switch (index)
+                {
+                    case 0: x = value; break;
+                    case 1: y = value; break;
+                    case 2: z = value; break;
+                    case 3: w = value; break;
+                    default: throw new IndexOutOfRangeException("Invalid Quaternion index!");
+                }
+            }
+        }
+
+        public void Set(float newX, float newY, float newZ, float newW)
+        {
+            x = newX;
+            y = newY;
+            z = newZ;
+            w = newW;
+        }
+
+        public Quaternion normalized { get { return Normalize(this); } }
+
+        public static Quaternion Normalize(Quaternion q)
+        {
+            float m = (float)Math.Sqrt(Dot(q, q));
+            return m < Mathf.Epsilon ? identity : new Quaternion(q.x / m, q.y / m, q.z / m, q.w / m);
+        }
+
+        public Vector3 eulerAngles
+        {
+            get
+            {
+                float m02 = 2f * (x * z + w * y);
+                float m12 = 2f * (y * z - w * x);
+                float m22 = 1f - 2f * (x * x + y * y);
+                float m10 = 2f * (x * y + w * z);
+                float m11 = 1f - 2f * (x * x + z * z);
+                float ex;
+                float ey;
+                float ez;
+                if (m12 < 0.999999f && m12 > -0.999999f)
+                {
+                    ex = (float)Math.Asin(-m12);
+                    ey = (float)Math.Atan2(m02, m22);
+                    ez = (float)Math.Atan2(m10, m11);
+                }
+                else
+                {
+                    float m20 = 2f * (x * z - w * y);
+                    float m00 = 1f - 2f * (y * y + z * z);
+                    ex = m12 <= -0.999999f ? Mathf.PI * 0.5f : -Mathf.PI * 0.5f;
+                    ey = (float)Math.Atan2(-m20, m00);
+                    ez = 0f;
+                }
+                return new Vector3(MakePositive(ex * Mathf.Rad2Deg), MakePositive(ey * Mathf.Rad2Deg), MakePositive(ez * Mathf.Rad2Deg));
+            }
+            set { this = Euler(value); }
+        }
+
+        private static float MakePositive(float degrees)
+        {
+            float result = degrees % 360f;
+            if (result < 0f)
+            {
+                result += 360f;
+            }
+            if (result >= 359.9999f)
+            {
+                result = 0f;
+            }
+            return result;
+        }
+
+        public static Quaternion Euler(float x, float y, float z)
+        {
+            return AngleAxis(y, Vector3.up) * AngleAxis(x, Vector3.right) * AngleAxis(z, Vector3.forward);
+        }
+
+        public static Quaternion Euler(Vector3 euler)
+        {
+            return Euler(euler.x, euler.y, euler.z);
+        }
+
+        public static Quaternion AngleAxis(float angle, Vector3 axis)
+        {
+            Vector3 n = axis.normalized;
+            if (n.sqrMagnitude == 0f)
+            {
+                return identity;
+            }
+            float half = angle * Mathf.Deg2Rad * 0.5f;
+            float s = (float)Math.Sin(half);
+            return new Quaternion(n.x * s, n.y * s, n.z * s, (float)Math.Cos(half));
+        }
+
+        public void ToAngleAxis(out float angle, out Vector3 axis)
+        {
+            Quaternion q = Normalize(this);
+            angle = 2f * (float)Math.Acos(Mathf.Clamp(q.w, -1f, 1f)) * Mathf.Rad2Deg;
+            float s = (float)Math.Sqrt(1f - q.w * q.w);
+            axis = s < 0.0001f ? Vector3.right : new Vector3(q.x / s, q.y / s, q.z / s);
+        }
+
+        public static Quaternion Inverse(Quaternion rotation)
+        {
+            float n = Dot(rotation, rotation);
+            if (n == 0f)
+            {
+                return identity;
+            }
+            return new Quaternion(-rotation.x / n, -rotation.y / n, -rotation.z / n, rotation.w / n);
+        }
+
+        public static float Dot(Quaternion a, Quaternion b)
+        {
+            return a.x * b.x + a.y * b.y + a.z * b.z + a.w * b.w;
+        }
+
+        public static float Angle(Quaternion a, Quaternion b)
+        {
+            float dot = Math.Min(Math.Abs(Dot(a, b)), 1f);
+            return dot > 1f - kEpsilon ? 0f : (float)Math.Acos(dot) * 2f * Mathf.Rad2Deg;
+        }
+
+        public static Quaternion LookRotation(Vector3 forward)
+        {
+            return LookRotation(forward, Vector3.up);
+        }
+
+        public static Quaternion LookRotation(Vector3 forward, Vector3 upwards)
+        {
+            Vector3 f = forward.normalized;
+            if (f.sqrMagnitude == 0f)
+            {
+                return identity;
+            }
+            Vector3 r = Vector3.Cross(upwards, f).normalized;
+            if (r.sqrMagnitude == 0f)
+            {
+                return FromToRotation(Vector3.forward, f);
+            }
+            Vector3 u = Vector3.Cross(f, r);
+            return FromMatrix(r.x, u.x, f.x, r.y, u.y, f.y, r.z, u.z, f.z);
+        }
+
+        private static Quaternion FromMatrix(float m00, float m01, float m02, float m10, float m11, float m12, float m20, float m21, float m22)
+        {
+            float trace = m00 + m11 + m22;
+            Quaternion q;
+            if (trace > 0f)
+            {
+                float s = (float)Math.Sqrt(trace + 1f) * 2f;
+                q = new Quaternion((m21 - m12) / s, (m02 - m20) / s, (m10 - m01) / s, 0.25f * s);
+            }
+            else if (m00 > m11 && m00 > m22)
+            {
+                float s = (float)Math.Sqrt(1f + m00 - m11 - m22) * 2f;
+                q = new Quaternion(0.25f * s, (m01 + m10) / s, (m02 + m20) / s, (m21 - m12) / s);
+            }
+            else if (m11 > m22)
+            {
+                float s = (float)Math.Sqrt(1f + m11 - m00 - m22) * 2f;
+                q = new Quaternion((m01 + m10) / s, 0.25f * s, (m12 + m21) / s, (m02 - m20) / s);
+            }
+            else
+            {
+                float s = (float)Math.Sqrt(1f + m22 - m00 - m11) * 2f;
+                q = new Quaternion((m02 + m20) / s, (m12 + m21) / s, 0.25f * s, (m10 - m01) / s);
+            }
+            return Normalize(q);
+        }
+
+        public static Quaternion FromToRotation(Vector3 fromDirection, Vector3 toDirection)
+        {
+            Vector3 from = fromDirection.normalized;
+            Vector3 to = toDirection.normalized;
+            float dot = Vector3.Dot(from, to);
+            if (dot > 0.999999f)
+            {
+                return identity;
+            }
+            if (dot < -0.999999f)
+            {
+                Vector3 axis = Vector3.Cross(Vector3.right, from);
+                if (axis.sqrMagnitude < 1E-06f)
+                {
+                    axis = Vector3.Cross(Vector3.up, from);
+                }
+                return AngleAxis(180f, axis);
+            }
+            Vector3 c = Vector3.Cross(from, to);
+            return Normalize(new Quaternion(c.x, c.y, c.z, 1f + dot));
+        }
+
+        public void SetFromToRotation(Vector3 fromDirection, Vector3 toDirection)
+        {
+            this = FromToRotation(fromDirection, toDirection);
+        }
+
+        public static Quaternion Slerp(Quaternion a, Quaternion b, float t)
+        {
+            return SlerpUnclamped(a, b, Mathf.Clamp01(t));
+        }
+
+        public static Quaternion SlerpUnclamped(Quaternion a, Quaternion b, float t)
+        {
+            float dot = Dot(a, b);
+            if (dot < 0f)
+            {
+                b = new Quaternion(-b.x, -b.y, -b.z, -b.w);
+                dot = -dot;
+            }
+            if (dot > 0.9995f)
+            {
+                return LerpUnclamped(a, b, t);
+            }
+            float theta = (float)Math.Acos(dot);
+            float sinTheta = (float)Math.Sin(theta);
+            float wa = (float)Math.Sin((1f - t) * theta) / sinTheta;
+            float wb = (float)Math.Sin(t * theta) / sinTheta;
+            return new Quaternion(a.x * wa + b.x * wb, a.y * wa + b.y * wb, a.z * wa + b.z * wb, a.w * wa + b.w * wb);
+        }
+
+        public static Quaternion Lerp(Quaternion a, Quaternion b, float t)
+        {
+            return LerpUnclamped(a, b, Mathf.Clamp01(t));
+        }
+
+        public static Quaternion LerpUnclamped(Quaternion a, Quaternion b, float t)
+        {
+            if (Dot(a, b) < 0f)
+            {
+                b = new Quaternion(-b.x, -b.y, -b.z, -b.w);
+            }
+            return Normalize(new Quaternion(a.x + (b.x - a.x) * t, a.y + (b.y - a.y) * t, a.z + (b.z - a.z) * t, a.w + (b.w - a.w) * t));
+        }
+
+        public static Quaternion RotateTowards(Quaternion from, Quaternion to, float maxDegreesDelta)
+        {
+            float angle = Angle(from, to);
+            if (angle == 0f)
+            {
+                return to;
+            }
+            return SlerpUnclamped(from, to, Math.Min(1f, maxDegreesDelta / angle));
+        }
+
+        public static Quaternion operator *(Quaternion lhs, Quaternion rhs)
+        {
+            return new Quaternion(
+                lhs.w * rhs.x + lhs.x * rhs.w + lhs.y * rhs.z - lhs.z * rhs.y,
+                lhs.w * rhs.y + lhs.y * rhs.w + lhs.z * rhs.x - lhs.x * rhs.z,
+                lhs.w * rhs.z + lhs.z * rhs.w + lhs.x * rhs.y - lhs.y * rhs.x,
+                lhs.w * rhs.w - lhs.x * rhs.x - lhs.y * rhs.y - lhs.z * rhs.z);
+        }
+
+        public static Vector3 operator *(Quaternion rotation, Vector3 point)
+        {
+            float x2 = rotation.x * 2f;
+            float y2 = rotation.y * 2f;
+            float z2 = rotation.z * 2f;
+            float xx = rotation.x * x2;
+            float yy = rotation.y * y2;
+            float zz = rotation.z * z2;
+            float xy = rotation.x * y2;
+            float xz = rotation.x * z2;
+            float yz = rotation.y * z2;
+            float wx = rotation.w * x2;
+            float wy = rotation.w * y2;
+            float wz = rotation.w * z2;
+            return new Vector3(
+                (1f - (yy + zz)) * point.x + (xy - wz) * point.y + (xz + wy) * point.z,
+                (xy + wz) * point.x + (1f - (xx + zz)) * point.y + (yz - wx) * point.z,
+                (xz - wy) * point.x + (yz + wx) * point.y + (1f - (xx + yy)) * point.z);
+        }
+
+        public static bool operator ==(Quaternion lhs, Quaternion rhs) { return Dot(lhs, rhs) > 1f - kEpsilon; }
+        public static bool operator !=(Quaternion lhs, Quaternion rhs) { return !(lhs == rhs); }
+
+        public bool Equals(Quaternion other) { return x.Equals(other.x) && y.Equals(other.y) && z.Equals(other.z) && w.Equals(other.w); }
+        public override bool Equals(object other) { return other is Quaternion && Equals((Quaternion)other); }
+        public override int GetHashCode() { return x.GetHashCode() ^ (y.GetHashCode() << 2) ^ (z.GetHashCode() >> 2) ^ (w.GetHashCode() >> 1); }
+
+        public override string ToString()
+        {
+            return string.Format(System.Globalization.CultureInfo.InvariantCulture, "({0:F1}, {1:F1}, {2:F1}, {3:F1})", x, y, z, w);
+        }
+    }
+}
