@@ -1,4 +1,3 @@
-using Kraken.Json;
 using System;
 using System.Collections.Generic;
 

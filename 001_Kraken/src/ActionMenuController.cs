@@ -1,8 +1,6 @@
 using UnityEngine;
 using UnityEngine.UI;
 
-using JALMELIO.Foundation.Concurrent;
-using JALMELIO.Service;
 using JALMELIO.UI;
 using JALMELIO.Utility;
 

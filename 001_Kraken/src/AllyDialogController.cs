@@ -5,7 +5,6 @@
 #pragma warning disable 0414
 #pragma warning disable 0162
 
-using JALMELIO.Validation;
 using Newtonsoft.Json.Linq;
 using System;
 using System.Collections.Generic;
@@ -14,8 +13,6 @@ using Tacticsoft;
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
-using Reward = CompactOwnedItemsPacket.Reward;
-using Resource = CombatWinPacket.Resource;
 
 /// <summary>
 /// Serves as table data source for all three tabs, telling them apart by comparing the TableView

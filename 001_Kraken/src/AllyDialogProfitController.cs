@@ -1,10 +1,8 @@
 using JALMELIO;
-using JALMELIO.Validation;
 using Newtonsoft.Json.Linq;
 using System.Collections.Generic;
 using TMPro;
 using UnityEngine;
-using Reward = CompactOwnedItemsPacket.Reward;
 
 /// <summary>
 /// Footer on the notice tab that shows uncollected profit from being hired and collects it.

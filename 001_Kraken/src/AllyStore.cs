@@ -1,6 +1,5 @@
 using JALMELIO.Observation;
 using JALMELIO.UI;
-using Dungeons;
 using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;

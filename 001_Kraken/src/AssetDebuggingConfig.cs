@@ -1,6 +1,5 @@
 using JALMELIO;
 using UnityEngine;
-using Debug = JALMELIO.SystemDebug;
 
 /// <summary>
 /// The three editor download options are always off. The remaining flags come from KrakenConfig at

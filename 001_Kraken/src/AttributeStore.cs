@@ -7,9 +7,7 @@ using System.Collections.Generic;
 using JALMELIO;
 using JALMELIO.Observation;
 using JALMELIO.Extension;
-using JALMELIO.Validation;
 using JALMELIO.Utility;
-using JALMELIO.Split;
 using Kraken;
 
 public class AttributeStore : KrakenBaseStore<AttributeStore>

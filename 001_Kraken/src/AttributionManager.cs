@@ -5,8 +5,6 @@ using Kraken.Utility;
 using UnityEngine.UI;
 using Facebook.Unity;
 using Facebook.Unity.MiniJSON;
-using JALMELIO.Foundation.Data.Backing;
-using JALMELIO.Foundation.Data.Backing.BackingTypes;
 using Newtonsoft.Json;
 
 

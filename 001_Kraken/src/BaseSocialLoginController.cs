@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using JALMELIO;
 using JALMELIO.SharedAuthManager;
-using LinkManager;
+using static LinkManager;
 using Newtonsoft.Json.Linq;
 using TMPro;
 using UnityEngine;

@@ -1,12 +1,8 @@
 using System.Collections.Generic;   
 using JALMELIO;
-using PlayerMail;
 using UnityEngine;
 using UnityEngine.UI;
 using System;
-using JALMELIO.Creatures;
-using GridsMX;
-using UIParameters;
 
 /// <summary>
 /// Full-screen modal that reveals the rewards of one collected packet one at a time, in sorted

@@ -4,9 +4,6 @@ using System;
 using System.Collections.Generic;
 using JALMELIO;
 using JALMELIO.UI;
-using KrakenNetLibrary;
-using Reward = KrakenNetLibrary.Reward;
-using JALMELIO.Extensions;
 
 /// <summary>
 /// Drives the details panel shown while a chest reward is revealed: header (rarity, name, amount),

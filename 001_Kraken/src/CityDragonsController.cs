@@ -1,6 +1,5 @@
 using UnityEngine;
 using System.Collections.Generic;
-using AssetChannel = KrakenAsset.AssetChannel;
 using JALMELIO.Extension;
 using JALMELIO.Utility;
 

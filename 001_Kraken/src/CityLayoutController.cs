@@ -3,7 +3,6 @@ using UnityEngine;
 using System.Linq;
 using JALMELIO.Utility;
 using System.Collections.Generic;
-using Ent;
 using System;
 using DG.Tweening;
 

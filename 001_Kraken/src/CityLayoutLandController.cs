@@ -7,11 +7,8 @@ using JALMELIO;
 using JALMELIO.Extension;
 using JALMELIO.Observation;
 using JALMELIO.Utility;
-using GameParameters;
-using GameStrings;
 using RSG;
-using UnfoldingStepEnum = GameParameters.UnfoldingStep;
-using BuildingConstructions;
+using UnfoldingStepEnum = UnfoldingStep;
 
 [RequireComponent(typeof(Collider2D))]
 [RequireComponent(typeof(CityLandResourceTracker))]

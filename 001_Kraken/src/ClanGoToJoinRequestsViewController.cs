@@ -1,5 +1,3 @@
-using JALMELIO.ColorUtils;
-using JALMELIO.DateTimeUtils;
 using UnityEngine;
 using UnityEngine.UI;
 using TMPro;

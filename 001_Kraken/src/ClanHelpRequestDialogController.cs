@@ -1,4 +1,3 @@
-using JALMELIO.Gui;
 using JALMELIO.Observation;
 using JALMELIO.Utility;
 using Newtonsoft.Json.Linq;

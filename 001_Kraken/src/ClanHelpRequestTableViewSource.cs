@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using JALMELIO;
-using JALMELIO.DateTimeUtils;
 using JALMELIO.Extension;
 using DG.Tweening;
 using Newtonsoft.Json.Linq;

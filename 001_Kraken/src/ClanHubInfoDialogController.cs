@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using JALMELIO.Social;
 using JALMELIO.Utility;
 using Newtonsoft.Json.Linq;
 using TMPro;

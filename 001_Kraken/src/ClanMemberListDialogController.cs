@@ -1,5 +1,4 @@
 using JALMELIO;
-using JALMELIO.UI.Notices;
 using JALMELIO.Utility;
 using System.Collections.Generic;
 using Tacticsoft;

@@ -1,7 +1,6 @@
 using JALMELIO;
 using JALMELIO.UI;
 using JALMELIO.Utility;
-using KrakenNetLibrary;
 using System.Collections.Generic;
 using TMPro;
 using UnityEngine;

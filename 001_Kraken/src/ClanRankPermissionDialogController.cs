@@ -1,4 +1,3 @@
-using Kraken.FsmStateSystem;
 using System;
 using System.Collections.Generic;
 using Tacticsoft;

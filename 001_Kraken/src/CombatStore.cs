@@ -1,9 +1,7 @@
 using UnityEngine;
 using System.Collections.Generic;
 using JALMELIO;
-using JALMELIO.Net;
 using JALMELIO.Observation;
-using JALMELIO.Util;
 
 /// <summary>
 /// Holds combat, scouting and gathering results keyed by instance id, fed by server response hooks

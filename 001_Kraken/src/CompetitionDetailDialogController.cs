@@ -2,7 +2,6 @@ using System.Linq;
 using System.Collections;
 using System.Collections.Generic;
 using JALMELIO;
-using JALMELIO.Json.Camel;
 using JALMELIO.Observation;
 using JALMELIO.Utility;
 

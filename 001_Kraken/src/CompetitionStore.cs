@@ -1,9 +1,7 @@
 using System.Collections.Generic;
 using JALMELIO;
 using JALMELIO.Extension;
-using JALMELIO.Net;
 using JALMELIO.Observation;
-using JALMELIO.Util;
 
 
 /// <summary>

@@ -1,8 +1,6 @@
 using System;
 using System.Collections.Generic;
 using JALMELIO.Extension;
-using JALMELIO.Services;
-using JALMELIO.Tracking;
 using Newtonsoft.Json.Linq;
 using UnityEngine;
 

@@ -1,7 +1,5 @@
 using System.Collections.Generic;
-using JALMELIO.Net;
 using JALMELIO.Observation;
-using JALMELIO.Util;
 using UnityEngine;
 
 

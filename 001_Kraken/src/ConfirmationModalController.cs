@@ -1,6 +1,5 @@
 using JALMELIO;
 using JALMELIO.UI;
-using KrakenNetLibrary;
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;

@@ -1,7 +1,5 @@
 using JALMELIO.Observation;
-using JALMELIO.Util;
 using System.Collections.Generic;
-using JALMELIO.Net;
 using UnityEngine;
 
 /// <summary>

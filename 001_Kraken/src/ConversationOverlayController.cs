@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using UnityEngine;
 using JALMELIO.Observation;
-using JALMELIO.Lazarus;
 using DG.Tweening;
 using UnityEngine.UI;
 

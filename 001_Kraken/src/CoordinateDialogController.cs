@@ -2,9 +2,7 @@ using UnityEngine;
 using UnityEngine.Events;
 using UnityEngine.UI;
 
-using JALMELIO.Services.Kraken;
 using JALMELIO.UI;
-using JALMELIO.UI.Window;
 using JALMELIO.Utility;
 
 /// <summary>

@@ -3,7 +3,6 @@ using TMPro;
 using UnityEngine.UI;
 using JALMELIO.UI;
 using JALMELIO.Utility;
-using KrakenNetLibrary;
 
 /// <summary>
 /// Modal with a single cost or action button that runs the callback once.

@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using JALMELIO;
 using JALMELIO.UI;
-using JALMELIO.UI.ExtensionMethods;
 using JALMELIO.Utility;
 using UnityEngine;
 using UnityEngine.UI;

@@ -4,7 +4,6 @@ using UnityEngine;
 using UnityEngine.UI;
 
 using JALMELIO.UI;
-using JALMELIO.UI.Window;
 using JALMELIO.Utility;
 
 

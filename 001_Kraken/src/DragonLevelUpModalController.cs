@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using JALMELIO.Mobile;
 using UnityEngine;
 using UnityEngine.UI;
 

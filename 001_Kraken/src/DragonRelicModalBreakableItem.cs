@@ -1,6 +1,5 @@
 using System;
 using JALMELIO.Extension;
-using JALMELIO.Service;
 using UnityEngine;
 using UnityEngine.UI;
 

@@ -1,5 +1,4 @@
 using System;
-using JALMELIO.Service;
 using UnityEngine;
 using UnityEngine.UI;
 

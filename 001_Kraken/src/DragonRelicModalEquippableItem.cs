@@ -1,7 +1,6 @@
 using System;
 using JALMELIO;
 using JALMELIO.Extension;
-using JALMELIO.Service;
 using JALMELIO.UI;
 using JALMELIO.Utility;
 using UnityEngine;

@@ -7,7 +7,6 @@ using JALMELIO;
 using JALMELIO.Extension;
 using JALMELIO.Observation;
 using System;
-using Logging = JALMELIO.Utility.Logging;
 
 /// <summary>
 /// Synchronizes the client with the current data for the player's equipment

@@ -2,7 +2,7 @@ using System.Collections.Generic;
 using JALMELIO;
 using JALMELIO.SharedAuthManager;
 using Facebook.Unity;
-using LinkManager;
+using static LinkManager;
 using Newtonsoft.Json.Linq;
 using Kraken.Utility;
 

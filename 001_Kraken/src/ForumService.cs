@@ -1,7 +1,6 @@
 using UnityEngine;
 
 using System;
-using KrakenNortaTecClasses;
 
 public class ForumService : AbstractPointsService
 {

@@ -1,6 +1,5 @@
 using UnityEngine;
 
-using KrakenNortaTecClasses;
 using Newtonsoft.Json.Linq;
 using com.kongregate.mobile.kredits.scripts;
 

@@ -2,8 +2,6 @@ using System;
 using System.Collections.Generic;
 using JALMELIO.Observation;
 using JALMELIO.Utility;
-using JALMELIO.Utility.Extensions;
-using Kraken.Tasks;
 using Newtonsoft.Json.Linq;
 using UnityEngine;
 

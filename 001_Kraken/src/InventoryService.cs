@@ -1,8 +1,6 @@
 using UnityEngine;
 using JALMELIO;
 using JALMELIO.Utility;
-using JALMELIO.KrakenTools;
-using JALMELIO.Coroutines;
 
 public class InventoryService : AbstractPointsService
 {

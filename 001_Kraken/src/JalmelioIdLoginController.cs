@@ -1,7 +1,7 @@
 using System;
 using JALMELIO;
 using JALMELIO.SharedAuthManager;
-using LinkManager;
+using static LinkManager;
 using Newtonsoft.Json.Linq;
 using UnityEngine;
 using UnityEngine.UI;

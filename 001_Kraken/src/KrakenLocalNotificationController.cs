@@ -6,7 +6,6 @@ using UnityEngine;
 using UnityEngine.Assertions;
 using JALMELIO;
 using JALMELIO.Observation;
-using JALMELIO.Debugger;
 using JALMELIO.Extension;
 using JALMELIO.Utility;
 using Random = UnityEngine.Random;

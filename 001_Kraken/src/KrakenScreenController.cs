@@ -4,7 +4,6 @@ using System.Linq;
 using System;
 using JALMELIO;
 using JALMELIO.UI;
-using JALMELIO.Combat;
 using JALMELIO.Extension;
 using JALMELIO.Observation;
 using JALMELIO.Utility;

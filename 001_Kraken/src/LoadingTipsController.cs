@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using JALMELIO.Extension;
 
-using JALMELIO.Statistics;
 using JALMELIO.Utility;
 using UnityEngine;
 using UnityEngine.EventSystems;

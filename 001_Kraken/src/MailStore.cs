@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using JALMELIO.Observation;
 using Newtonsoft.Json.Linq;
-using StaticData;
 using JALMELIO.Extension;
 
 /// <summary>

@@ -2,8 +2,6 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using JALMELIO.Extension;
-using JALMELIO.Kraken;
-using JALMELIO.Numerics;
 using JALMELIO.Observation;
 using UnityEngine;
 using UnityEngine.UI;

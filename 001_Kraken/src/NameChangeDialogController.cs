@@ -1,7 +1,6 @@
 using JALMELIO;
 using JALMELIO.Extension;
 using JALMELIO.UI;
-using JALMELIO.UI.ExtensionMethods;
 using JALMELIO.Utility;
 using Newtonsoft.Json.Linq;
 using UnityEngine;

@@ -1,4 +1,3 @@
-using JALMELIO.UI.ExtensionMethods;
 using JALMELIO.Utility;
 using JALMELIO.Extension;
 using Tacticsoft;

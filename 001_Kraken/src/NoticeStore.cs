@@ -2,9 +2,7 @@ using System;
 using System.Collections.Generic;
 using JALMELIO.Observation;
 using JALMELIO.IAP;
-using Gods.Notification.ID;
 using Newtonsoft.Json.Linq;
-using StaticData;
 using JALMELIO.Extension;
 using UnityEngine;
 

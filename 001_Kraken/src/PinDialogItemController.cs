@@ -1,6 +1,5 @@
 using JALMELIO;
 using JALMELIO.UI;
-using JALMELIO.UI.ExtensionMethods;
 using JALMELIO.Utility;
 using Newtonsoft.Json.Linq;
 using Tacticsoft;

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using JALMELIO.Extension;
 using JALMELIO.Observation;
 using JALMELIO.Utility;
-using Kraken.Service;
 using Newtonsoft.Json.Linq;
 using UnityEngine;
 

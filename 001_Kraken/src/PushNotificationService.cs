@@ -7,7 +7,6 @@ using Frankfort.Threading;
 
 using JALMELIO;
 using JALMELIO.Utility;
-using JALMELIO.Utility.Extensions;
 
 using VoxelBusters.NativePlugins;
 

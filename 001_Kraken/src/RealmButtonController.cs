@@ -1,9 +1,7 @@
 using UnityEngine;
 using UnityEngine.UI;
 
-using JALMELIO.Foundation.Concurrent;
 using JALMELIO.Observation;
-using JALMELIO.Service;
 using JALMELIO.UI;
 /// <summary>
 /// The controller for the Realm/City swapping button.

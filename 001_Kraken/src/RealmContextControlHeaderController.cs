@@ -1,13 +1,3 @@
-using KRPC.Assets;
-using KRPC.Common;
-using KRPC.Common.Clan;
-using KRPC.Common.Configuration;
-using KRPC.Common.Message;
-using KRPC.Common.Unfolding;
-using KRPC.Common.User;
-using KRPC.Common.World;
-using KRPC.Core;
-using KRPC.Kraken;
 using LitJson;
 using System;
 using UnityEngine;

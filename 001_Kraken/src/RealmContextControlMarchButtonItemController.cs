@@ -1,6 +1,3 @@
-using KRPC.Common.User;
-using KRPC.Core;
-using KRPC.Kraken;
 using LitJson;
 using UnityEngine;
 using UnityEngine.Events;

@@ -1,4 +1,3 @@
-using KRPC.Core;
 using UnityEngine;
 using UnityEngine.UI;
 using TMPro;

@@ -3,13 +3,6 @@ using UnityEngine;
 using UnityEngine.Events;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;
-using KRPC.Common;
-using KRPC.Common.Configuration;
-using KRPC.Common.Unfolding;
-using KRPC.Common.Message;
-using KRPC.Common.World;
-using KRPC.Core;
-using KRPC.Kraken;
 using TMPro;
 
 /// <summary>

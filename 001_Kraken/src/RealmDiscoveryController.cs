@@ -9,7 +9,6 @@ using JALMELIO;
 using JALMELIO.UI;
 using JALMELIO.Extension;
 using Observation = JALMELIO.Observation;
-using GameEvent = JALMELIO.GameEvent;
 
 /// <summary>
 /// Keeps one pooled edge marker per visible bookmark, per non-stationing user march and per ongoing

@@ -5,7 +5,6 @@ using TMPro;
 
 using JALMELIO;
 using JALMELIO.UI;
-using GameEvent = JALMELIO.GameEvent;
 
 /// <summary>
 /// Edge marker for one realm position: it clamps to the padded screen border along the line from

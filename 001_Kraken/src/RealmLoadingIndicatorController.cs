@@ -1,9 +1,7 @@
 using UnityEngine;
 using JALMELIO.UI;
-using JALMELIO.Foundation.Async;
 
 using JALMELIO;
-using AsyncOperation = JALMELIO.Foundation.Async.AsyncOperation;
 
 public class RealmLoadingIndicatorController : AbstractViewController {
 

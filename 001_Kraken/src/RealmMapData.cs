@@ -8,8 +8,6 @@
 
 using System;
 using System.Collections.Generic;
-using JALMELIO.Utility.Collections;
-using DataModel;
 using UnityEngine;
 
 [Serializable]

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using JALMELIO.Extension;
-using Kraken.Localization;
 using UnityEngine;
 
 /// <summary>

@@ -6,7 +6,6 @@ using System.Collections.Generic;
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
-using ExtensionMethods;
 
 /// <summary>
 /// A Controller that handles the (leaving overworld view) collectebles and resources bursting and collecting animation.

@@ -7,15 +7,10 @@ using Tacticsoft;
 using UnityEngine;
 using UnityEngine.UI;
 using JALMELIO;
-using JALMELIO.Activities;
-using JALMELIO.Combat;
 using JALMELIO.Extension;
-using JALMELIO.Locales;
 using JALMELIO.Observation;
 using JALMELIO.UI;
 using JALMELIO.Utility;
-using JALMELIO.Reward;
-using EnumTypes;
 
 public class SetupMarchDialogController : DragonDioramaDialogController, ITableViewDataSource
 {

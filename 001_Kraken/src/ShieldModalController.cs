@@ -3,7 +3,6 @@ using UnityEngine.UI;
 using TMPro;
 
 using System;
-using GameDataConstants;
 
 /// <summary>
 /// Shows a message with the player's shield expiry countdown; the countdown is replaced by a label

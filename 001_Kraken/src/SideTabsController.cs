@@ -5,7 +5,6 @@ using JALMELIO.Foundation;
 using JALMELIO.UI;
 using Observation = JALMELIO.Observation;
 
-using LoadingOverlay = LoadingOverlayManager;
 
 public class SideTabsController : AbstractViewController {
 	

@@ -1,6 +1,5 @@
 using UnityEngine;
 using System.Collections.Generic;
-using Coroutine = JALMELIO.Coroutines.Coroutine;
 using JALMELIO.Extension;
 using UnityEngine.UI;
 using TMPro;

@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using UnityEngine;
-using JALMELIO.EventTiming;
 using JALMELIO.Audio;
 using JALMELIO.Utility;
 

@@ -5,7 +5,6 @@ using Kraken.Utility;
 using System;
 using UnityEngine;
 using UnityEngine.UI;
-using KrakenInternal;
 
 /// <summary>
 /// Modal shown when jewels or resources run short: the jewel variant links to the store, the

@@ -1,4 +1,3 @@
-using JALMELIO.Network;
 using JALMELIO.Observation;
 using JALMELIO.UI;
 using JALMELIO.Utility;

@@ -1,5 +1,4 @@
 using UnityEngine;
-using Kraken.Pooling;
 using JALMELIO;
 
 /// <summary>

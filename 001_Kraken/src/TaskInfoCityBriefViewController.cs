@@ -1,5 +1,4 @@
 using JALMELIO;
-using GameModel;
 using Newtonsoft.Json.Linq;
 using UnityEngine;
 using UnityEngine.UI;

@@ -1,7 +1,6 @@
 using JALMELIO;
 using JALMELIO.Observation;
 using JALMELIO.UI;
-using GameModel;
 using Newtonsoft.Json.Linq;
 using System;
 using System.Collections.Generic;

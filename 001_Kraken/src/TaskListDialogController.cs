@@ -4,7 +4,6 @@ using System.Linq;
 using UnityEngine;
 using UnityEngine.UI;
 using DG.Tweening;
-using JALMELIO.Events;
 using JALMELIO.Extension;
 using JALMELIO.UI;
 using Newtonsoft.Json.Linq;

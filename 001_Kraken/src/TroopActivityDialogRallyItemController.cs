@@ -1,5 +1,4 @@
 using JALMELIO;
-using JALMELIO.Tactics;
 using System.Collections.Generic;
 using TMPro;
 using UnityEngine;

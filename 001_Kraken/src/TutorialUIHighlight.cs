@@ -5,9 +5,7 @@ using JALMELIO;
 using JALMELIO.Extension;
 using JALMELIO.Observation;
 using DG.Tweening;
-using GameDataEditor;
 using TMPro;
-using UI;
 using UnityEngine;
 using UnityEngine.UI;
 

@@ -1,4 +1,3 @@
-using Kraken.Json;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System;

@@ -1,7 +1,4 @@
 using JALMELIO;
-using ATO;
-using Kraken.Json;
-using Kraken.Misc;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System;

@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using JALMELIO;
-using JALMELIO.Platform;
 using Newtonsoft.Json.Linq;
 
 /// <summary>

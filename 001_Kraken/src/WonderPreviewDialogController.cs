@@ -3,17 +3,10 @@ using TMPro;
 using UnityEngine;
 
 using Kraken.AnimationExtentions;
-using Kraken.Load;
 
-using JALMELIO.Foundation.Command;
-using JALMELIO.Foundation.Concurrent;
-using JALMELIO.Foundation.Graph;
 using JALMELIO.Observation;
-using JALMELIO.Service;
 using JALMELIO.UI;
 using JALMELIO.Utility;
-using JALMELIO.GameData.Invariant;
-using JALMELIO.GameData.Interpretive;
 
 
 

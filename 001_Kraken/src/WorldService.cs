@@ -1,7 +1,6 @@
 using JALMELIO;
 using JALMELIO.Extension;
 using JALMELIO.UI;
-using Dungeons;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System;

@@ -2,16 +2,13 @@ using Newtonsoft.Json.Linq;
 using System.Collections.Generic;
 using System;
 
-using JALMELIO.Asset;
 using JALMELIO.Extension;
 using JALMELIO.Utility;
 using JALMELIO;
 
 using UnityEngine;
 
-using NullableExtension = JALMELIO.Extension.NullableExtension;
 using ActionMap = System.Collections.Generic.Dictionary<string, System.Delegate>;
-using RewardsByInventoryType = System.Collections.Generic.List<JALMELIO.Metadata.Rewards.RewardsByInventoryUpdate.RewardsByInventoryType>;
 
 using Kraken.Timer;
 

@@ -1,5 +1,4 @@
 using System;
-using Kraken.Extensions;
 
 namespace Kraken.Timer
 {

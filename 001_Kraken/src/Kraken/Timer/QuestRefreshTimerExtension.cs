@@ -1,9 +1,5 @@
-using JALMELIO.Pagoda;
-using Kraken.Extensions;
-using Kraken.Structures;
 using UnityEngine;
 
-using QuestConfig = MobstersConfig.QuestsConfig.Config;
 
 namespace Kraken.Timer
 {

@@ -1,4 +1,3 @@
-using Kraken.Extensions;
 
 namespace Kraken.Timer
 {

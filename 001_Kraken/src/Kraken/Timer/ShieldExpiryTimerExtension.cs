@@ -1,5 +1,3 @@
-using Kraken.Extensions;
-using JALMELIO.Pagoda;
 
 namespace Kraken.Timer
 {

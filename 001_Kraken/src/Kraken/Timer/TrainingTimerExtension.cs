@@ -1,5 +1,3 @@
-using JALMELIO.Pagoda;
-using Kraken.Extensions;
 
 namespace Kraken.Timer
 {

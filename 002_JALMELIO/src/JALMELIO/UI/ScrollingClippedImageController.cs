@@ -3,10 +3,8 @@ using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.UI;
 using JALMELIO;
-using JALMELIO.WebSerialization;
 using JALMELIO.Utility;
 using JALMELIO.UI;
-using JALMELIO.UserData;
 
 namespace JALMELIO.UI
 {

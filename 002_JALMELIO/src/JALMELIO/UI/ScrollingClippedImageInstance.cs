@@ -1,10 +1,8 @@
 using UnityEngine;
 using UnityEngine.UI;
 using JALMELIO;
-using JALMELIO.WebSerialization;
 using JALMELIO.Utility;
 using JALMELIO.UI;
-using JALMELIO.UserData;
 
 namespace JALMELIO.UI
 {

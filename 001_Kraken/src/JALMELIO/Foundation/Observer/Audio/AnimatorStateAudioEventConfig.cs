@@ -2,7 +2,6 @@ namespace JALMELIO.Foundation.Observer.Audio
 {
 	using UnityEngine;
 	using JALMELIO.Audio;
-	using Generic;
 	
 	/// <summary>
 	/// Subclasses fix the concrete state type.
