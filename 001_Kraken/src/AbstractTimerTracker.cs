@@ -7,7 +7,6 @@ using JALMELIO.Extension;
 using JALMELIO.Utility;
 
 using UnityEngine;
-using UnityEngine.Assertions;
 
 // Interface for all timer trackers to implement.
 public abstract class AbstractTimerTracker {

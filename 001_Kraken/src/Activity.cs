@@ -1,8 +1,6 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
-using SimpleJson;
-using CalveTor.Common;
 using DataLookups;
 using UnityEngine;
 

@@ -1,7 +1,5 @@
 using System;
 using System.Collections.Generic;
-using SimpleJson;
-using CalveTor.Common;
 
 public abstract class ActivityModel
 {

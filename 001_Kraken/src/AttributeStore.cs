@@ -1,8 +1,6 @@
-using TsiU;
 using System;
 using System.Linq;
 using UnityEngine;
-using TsiU.Unity;
 using System.Collections.Generic;
 using JALMELIO;
 using JALMELIO.Observation;

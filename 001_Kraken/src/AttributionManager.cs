@@ -1,10 +1,8 @@
 using UnityEngine;
-using TenjinSDK;
 using UnityEngine.SceneManagement;
 using Kraken.Utility;
 using UnityEngine.UI;
 using Facebook.Unity;
-using Facebook.Unity.MiniJSON;
 using JALMELIO.Foundation.Data.Backing;
 using JALMELIO.Foundation.Data.Backing.BackingTypes;
 using Newtonsoft.Json;

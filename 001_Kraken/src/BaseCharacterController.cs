@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using JALMELIO;
 using JALMELIO.Extension;
-using SmartLocalization;
 using UnityEngine;
 using Random = UnityEngine.Random;
 public class BaseCharacterController : MonoBehaviour {

@@ -3,7 +3,6 @@ using I2.Loc;
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
-using tzstd;
 
 /// <summary>
 /// Shows a count, or "!" when numbers are off. It is visible only when enabled, unlocked and the

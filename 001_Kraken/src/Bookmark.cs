@@ -1,6 +1,4 @@
 using System.Collections.Generic;
-using CalveTor.Common;
-using SimpleJson;
 using UnityEngine;
 
 public class Bookmark

@@ -1,4 +1,3 @@
-using GridsMX;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;

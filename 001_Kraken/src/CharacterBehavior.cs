@@ -1,6 +1,3 @@
-using Valteren.Game;
-using Valteren.Main;
-using Valteren.Util;
 using UnityEngine;
 
 public enum CharacterBehavior

@@ -1,7 +1,5 @@
 using JALMELIO;
 using JALMELIO.Extension;
-using GridsMX.Core.Services;
-using GridsMX.Scripts.Mendertwo.Store;
 using System.Collections.Generic;
 using TMPro;
 using UnityEngine;

@@ -1,6 +1,5 @@
 using JALMELIO;
 using JALMELIO.Extension;
-using GridsMX.Core.Services;
 using TMPro;
 using UnityEngine;
 

@@ -5,7 +5,6 @@ using UnityEngine;
 using UnityEngine.UI;
 using System;
 using JALMELIO.Creatures;
-using GridsMX;
 using UIParameters;
 
 /// <summary>

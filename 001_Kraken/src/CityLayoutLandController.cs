@@ -9,7 +9,6 @@ using JALMELIO.Observation;
 using JALMELIO.Utility;
 using GameParameters;
 using GameStrings;
-using RSG;
 using UnfoldingStepEnum = GameParameters.UnfoldingStep;
 using BuildingConstructions;
 

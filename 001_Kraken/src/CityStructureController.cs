@@ -1,4 +1,3 @@
-using ATMaskedSprite;
 using UnityEngine;
 
 public class CityStructureController : MonoBehaviour

@@ -1,7 +1,6 @@
 using UnityEngine;
 using UnityEngine.UI;
 using JALMELIO;
-using UnityEngine.Assertions;
 using KrakenNetLibrary;
 using KrakenNetLibrary.Communication;
 using JALMELIO.UI;

@@ -1,6 +1,5 @@
 using UnityEngine;
 using UnityEngine.UI;
-using UnityEngine.Assertions;
 using Newtonsoft.Json.Linq;
 using JALMELIO;
 using JALMELIO.Observation;

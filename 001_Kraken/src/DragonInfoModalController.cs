@@ -1,7 +1,6 @@
 using UnityEngine;
 using UnityEngine.UI;
 using JALMELIO;
-using UnityEngine.Assertions;
 
 /// <summary>
 /// Info modal that only closes itself.

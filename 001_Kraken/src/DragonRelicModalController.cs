@@ -5,7 +5,6 @@ using JALMELIO.Extension;
 using JALMELIO.UI;
 using JALMELIO.Utility;
 using UnityEngine;
-using UnityEngine.Assertions;
 using UnityEngine.Events;
 
 /// <summary>

@@ -1,5 +1,4 @@
 using System;
-using BootController.Bootstrap;
 using UnityEngine;
 
 /// <summary>

@@ -1,10 +1,4 @@
 using System;
-using BootController.Bootstrap;
-using BootController.Mood;
-using ConversionFramework;
-using Valteren.Main;
-using Valteren.UI.View;
-using PlayMaker;
 using UnityEngine;
 
 [Serializable]

@@ -1,5 +1,4 @@
 using DG.Tweening;
-using Mobile.Coop;
 using System;
 using Tacticsoft;
 using UnityEngine;

@@ -1,7 +1,5 @@
 using GooglePlayGames;
 using GooglePlayGames.BasicApi;
-using GooglePlayGames.BasicApi.Achievements;
-using GooglePlayGames.BasicApi.Leaderboards;
 
 public static class GPGSIds
 {

@@ -2,7 +2,6 @@ using JALMELIO;
 using JALMELIO.Extension;
 using System;
 using System.Collections.Generic;
-using UnityEngine.SocialPlatforms.Impl;
 using UnityEngine;
 
 [RequireComponent(typeof(AudioEmitter))]

@@ -4,7 +4,6 @@ using Newtonsoft.Json.Linq;
 using UnityEngine;
 using UnityEngine.UI;
 using GooglePlayGames;
-using UnityEngine.SocialPlatforms;
 using GooglePlayGames.BasicApi;
 using Kraken.Utility;
 

@@ -2,7 +2,6 @@ using UnityEngine;
 
 using KrakenNortaTecClasses;
 using Newtonsoft.Json.Linq;
-using com.kongregate.mobile.kredits.scripts;
 
 public class GroupService : AbstractPointsService
 {

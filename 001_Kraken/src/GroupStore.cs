@@ -4,7 +4,6 @@ using JALMELIO.Collections;
 using JALMELIO.Utility;
 using JALMELIO.Observation;
 using UnityEngine;
-using UnityEngine.Assertions;
 
 public class GroupStore : KrakenBaseStore<GroupStore>
 {

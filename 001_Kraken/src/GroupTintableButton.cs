@@ -1,5 +1,4 @@
 using UnityEngine;
-using GridsMX;
 using UnityEngine.UI;
 using UnityEngine.EventSystems;
 

@@ -4,7 +4,6 @@ using JALMELIO.Extension;
 using JALMELIO.Utility;
 using JALMELIO.Observation;
 using UnityEngine;
-using UnityEngine.Assertions;
 using Newtonsoft.Json;
 using System.IO;
 

@@ -1,8 +1,3 @@
-using BootController.Bootstrap;
-using Feedbee.GridsMX;
-using Feedbee.GridsMX.StateMachinesMX.Transitions.Tweens;
-using Valteren.Main;
-using Valteren.Util;
 using UnityEngine;
 
 public interface IClanChestViewDelegate

@@ -1,4 +1,3 @@
-using Valteren.Game;
 using UnityEngine;
 
 public interface IClanJoinRequestUserViewDelegate

@@ -1,4 +1,3 @@
-using Valteren.Game;
 
 public interface IClanMemberViewDelegate
 {

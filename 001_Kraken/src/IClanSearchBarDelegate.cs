@@ -1,5 +1,3 @@
-using BootController.Mood;
-using Valteren.UI.View;
 
 public interface IClanSearchBarDelegate
 {

@@ -1,5 +1,3 @@
-using BootController.Mood;
-using Valteren.UI.View;
 using UnityEngine;
 
 public interface IFollowingHUDClient

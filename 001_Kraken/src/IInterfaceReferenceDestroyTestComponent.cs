@@ -1,6 +1,4 @@
 using UnityEngine;
-using BootController.Bootstrap;
-using Valteren.UI.View;
 
 interface IInterfaceReferenceDestroyTestComponent
 {

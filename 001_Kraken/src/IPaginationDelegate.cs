@@ -1,4 +1,3 @@
-using BootController.Mood;
 
 public interface IPaginationDelegate
 {

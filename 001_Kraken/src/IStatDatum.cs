@@ -1,6 +1,4 @@
-using Valteren.Game;
 using Newtonsoft.Json;
-using BootController.Bootstrap;
 using UnityEngine;
 
 /// <summary>

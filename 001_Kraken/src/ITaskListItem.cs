@@ -1,8 +1,3 @@
-using BootController.Bootstrap;
-using BootController.Mood;
-using Feedbee.GridsMX;
-using Valteren.Main;
-using Valteren.Util;
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;

@@ -1,8 +1,6 @@
 using System;
 using System.Collections.Generic;
-using BootController.Bootstrap;
 using HutongGames.PlayMaker;
-using Valteren.Util;
 
 /// <summary>
 /// ProgressUpdated is raised when progress changes, so views subscribe to it rather than polling.

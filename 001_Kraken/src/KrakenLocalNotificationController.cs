@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Utilities;
 using UnityEngine;
-using UnityEngine.Assertions;
 using JALMELIO;
 using JALMELIO.Observation;
 using JALMELIO.Debugger;

@@ -5,7 +5,6 @@ using JALMELIO;
 using JALMELIO.Statistics;
 using JALMELIO.UI;
 using JALMELIO.Utility;
-using DarkTonic.MasterAudio;
 using Kraken;
 using Kraken.Modals;
 using Kraken.Utility;

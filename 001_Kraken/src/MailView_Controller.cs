@@ -1,5 +1,4 @@
 using UnityEngine;
-using BootController.Bootstrap;
 
 /// <summary>
 /// A callback with no arguments, so receivers learn that something was viewed but not which item.

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using SimpleJson;
 
 /// <summary>
 /// Explicit comparer for the enum key, so dictionaries keyed by MarchType do not rely on the

@@ -3,7 +3,6 @@ using UnityEngine;
 using UnityEngine.UI;
 using TMPro;
 
-using UnityLib;
 using JALMELIO;
 
 using Newtonsoft.Json.Linq;

@@ -1,8 +1,6 @@
 using UnityEngine;
 using System;
 using System.Collections.Generic;
-using SimpleJson;
-using CalveTor.Common;
 
 /// <summary>
 /// Quest state for one player; nullable fields mean "not sent", so Update only overwrites what a

@@ -1,4 +1,3 @@
-using BootController.Bootstrap;
 
 public enum RealmCharacterType
 {

@@ -8,7 +8,6 @@ using KRPC.Common.User;
 using KRPC.Common.World;
 using KRPC.Core;
 using KRPC.Kraken;
-using LitJson;
 using System;
 using UnityEngine;
 using UnityEngine.Events;

@@ -1,7 +1,6 @@
 using KRPC.Common.User;
 using KRPC.Core;
 using KRPC.Kraken;
-using LitJson;
 using UnityEngine;
 using UnityEngine.Events;
 using UnityEngine.EventSystems;

@@ -1,4 +1,3 @@
-using BootController.Bootstrap;
 using UnityEngine;
 
 /// <summary>

@@ -4,7 +4,6 @@ using Tacticsoft;
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
-using UnityEngine.UI.Extensions;
 
 /// <summary>
 /// Battle report for a reinforcement, with an overview tab and a participants table. Setup takes a

@@ -2,7 +2,6 @@ using UnityEngine;
 using UnityEngine.UI;
 using System.Collections.Generic;
 using TMPro;
-using Unibill;
 using JALMELIO.Asset;
 using Newtonsoft.Json.Linq;
 using JALMELIO.InAppPurchase;

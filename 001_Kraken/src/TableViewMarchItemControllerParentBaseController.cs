@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using tzstd;
 
 /// <summary>
 /// Base for dialogs that list marches. Subclasses fill marches and key row controllers by march

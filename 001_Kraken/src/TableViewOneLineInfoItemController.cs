@@ -3,7 +3,6 @@ using TMPro;
 using Tacticsoft;
 using UnityEngine;
 using UnityEngine.UI;
-using tzstd;
 
 /// <summary>
 /// Table row that shows a label and a "size / capacity" value on either a blue or a red background.

@@ -7,7 +7,6 @@ using UnityEngine.UI;
 using JALMELIO.Extension;
 using System;
 using TMPro;
-using DoozyUI;
 
 /// <summary>
 /// Card view for one task-list entry; it is rebound through SetupWithData and unbinds its timer,

@@ -7,7 +7,6 @@ using System.Reflection;
 using System.Runtime.Serialization;
 using System.Runtime.Serialization.Formatters.Binary;
 using System.Security.AccessControl;
-using FacebookMiniJSON;
 using JALMELIO.Extension;
 
 using Frankfort.Threading;

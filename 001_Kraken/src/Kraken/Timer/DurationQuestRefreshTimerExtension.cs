@@ -2,7 +2,6 @@ using JALMELIO.Pagoda;
 using Kraken.Extensions;
 using UnityEngine;
 
-using Juicebox;
 
 namespace Kraken.Timer
 {

@@ -2,7 +2,6 @@ using JALMELIO.Pagoda;
 using JALMELIO.Utility;
 using Kraken.Extensions;
 using Kraken.Structures;
-using Juicebox;
 
 using QuestConfig = MobstersConfig.QuestsConfig.Config;
 

@@ -1,6 +1,5 @@
 using UnityEngine.Sprites;
 using UnityEngine;
-using UnityEngine.Serialization;
 
 namespace UnityEngine.UI
 {

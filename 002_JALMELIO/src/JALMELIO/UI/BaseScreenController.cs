@@ -10,8 +10,6 @@ namespace JALMELIO.UI {
     using JALMELIO.UI;
     using UnityEngine;
     using UnityEngine.Events;
-    using UnityEngine.Internal;
-    using UnityEngine.UI.Extensions;
     using Object = UnityEngine.Object;
 
     public class BaseScreenController : SingletonBehaviour<BaseScreenController> {
