@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using SimpleJson;
 using UnityEngine;
 
 public class Bookmark

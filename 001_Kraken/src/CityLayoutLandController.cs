@@ -7,7 +7,6 @@ using JALMELIO;
 using JALMELIO.Extension;
 using JALMELIO.Observation;
 using JALMELIO.Utility;
-using RSG;
 using UnfoldingStepEnum = UnfoldingStep;
 
 [RequireComponent(typeof(Collider2D))]

@@ -1,5 +1,4 @@
 using System;
-using PlayMaker;
 using UnityEngine;
 
 [Serializable]

@@ -1,7 +1,6 @@
 using UnityEngine;
 
 using Newtonsoft.Json.Linq;
-using com.kongregate.mobile.kredits.scripts;
 
 public class GroupService : AbstractPointsService
 {

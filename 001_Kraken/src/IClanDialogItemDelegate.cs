@@ -1,6 +1,5 @@
 using UnityEngine;
 using Tacticsoft;
-using strange.extensions.context.impl;
 
 public interface IClanDialogItemDelegate
 {

@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using JALMELIO;
 using JALMELIO.UI;
 using JALMELIO.Utility;
-using DarkTonic.MasterAudio;
 using Kraken;
 using Kraken.Utility;
 using Newtonsoft.Json.Linq;

@@ -2,7 +2,6 @@ using UnityEngine;
 using UnityEngine.UI;
 using System.Collections.Generic;
 using TMPro;
-using Unibill;
 using Newtonsoft.Json.Linq;
 using System;
 using JALMELIO;

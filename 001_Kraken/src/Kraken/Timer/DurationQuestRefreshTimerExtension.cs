@@ -1,6 +1,5 @@
 using UnityEngine;
 
-using Juicebox;
 
 namespace Kraken.Timer
 {

@@ -1,5 +1,4 @@
 using JALMELIO.Utility;
-using Juicebox;
 
 
 namespace Kraken.Timer
