@@ -177,7 +177,10 @@ namespace BestHTTP
 
             using (CancellationTokenSource timeout = CancellationTokenSource.CreateLinkedTokenSource(source.Token))
             {
-                timeout.CancelAfter(Timeout);
+                if (Timeout > TimeSpan.Zero && Timeout.TotalMilliseconds < int.MaxValue)
+                {
+                    timeout.CancelAfter(Timeout);
+                }
                 while (true)
                 {
                     try
@@ -186,12 +189,12 @@ namespace BestHTTP
                         endState = HTTPRequestStates.Finished;
                         break;
                     }
-                    catch (Exception e) when (source.IsCancellationRequested)
+                    catch (Exception) when (source.IsCancellationRequested)
                     {
                         endState = HTTPRequestStates.Aborted;
                         break;
                     }
-                    catch (Exception e) when (timeout.IsCancellationRequested)
+                    catch (Exception) when (timeout.IsCancellationRequested)
                     {
                         endState = HTTPRequestStates.TimedOut;
                         break;
