@@ -1,15 +1,11 @@
-using TsiU;
 using System;
 using System.Linq;
 using UnityEngine;
-using TsiU.Unity;
 using System.Collections.Generic;
 using JALMELIO;
 using JALMELIO.Observation;
 using JALMELIO.Extension;
-using JALMELIO.Validation;
 using JALMELIO.Utility;
-using JALMELIO.Split;
 using Kraken;
 
 public class AttributeStore : KrakenBaseStore<AttributeStore>
