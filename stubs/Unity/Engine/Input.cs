@@ -1,0 +1,309 @@
+// Stand-in for the Unity engine: Input, Touch, KeyCode, Screen, SleepTimeout, SystemInfo, Event, LayerMask (a headless device:
+// no touches, keys or buttons down, a fixed-size screen).
+using System;
+using System.Runtime.InteropServices;
+
+namespace UnityEngine
+{
+    public enum TouchPhase
+    {
+        Began = 0,
+        Moved = 1,
+        Stationary = 2,
+        Ended = 3,
+        Canceled = 4
+    }
+
+    public struct Touch
+    {
+        public int fingerId { get; set; }
+
+        public Vector2 position { get; set; }
+
+        public Vector2 rawPosition { get; set; }
+
+        public Vector2 deltaPosition { get; set; }
+
+        public float deltaTime { get; set; }
+
+        public int tapCount { get; set; }
+
+        public TouchPhase phase { get; set; }
+    }
+
+    public enum KeyCode
+    {
+        None = 0,
+        Backspace = 8,
+        Tab = 9,
+        Return = 13,
+        Escape = 27,
+        Space = 32,
+        A = 97,
+        B = 98,
+        C = 99,
+        D = 100,
+        E = 101,
+        F = 102,
+        Q = 113,
+        R = 114,
+        S = 115,
+        W = 119,
+        Delete = 127,
+        UpArrow = 273,
+        DownArrow = 274,
+        RightArrow = 275,
+        LeftArrow = 276,
+        LeftShift = 304,
+        RightShift = 303,
+        LeftControl = 306,
+        RightControl = 305,
+        LeftAlt = 308,
+        RightAlt = 307,
+        Mouse0 = 323,
+        Mouse1 = 324,
+        Mouse2 = 325
+    }
+
+    public static class Input
+    {
+        private static readonly Touch[] s_NoTouches = new Touch[0];
+
+        public static Vector3 mousePosition
+        {
+            get { return Vector3.zero; }
+        }
+
+        public static Vector2 mouseScrollDelta
+        {
+            get { return Vector2.zero; }
+        }
+
+        public static bool mousePresent
+        {
+            get { return false; }
+        }
+
+        public static bool touchSupported
+        {
+            get { return false; }
+        }
+
+        public static bool multiTouchEnabled { get; set; } = true;
+
+        public static int touchCount
+        {
+            get { return s_NoTouches.Length; }
+        }
+
+        public static Touch[] touches
+        {
+            get { return (Touch[])s_NoTouches.Clone(); }
+        }
+
+        public static Touch GetTouch(int index)
+        {
+            throw new ArgumentException("Index out of bounds.");
+        }
+
+        public static bool anyKey
+        {
+            get { return false; }
+        }
+
+        public static bool anyKeyDown
+        {
+            get { return false; }
+        }
+
+        public static bool GetKey(KeyCode key) { return false; }
+        public static bool GetKeyDown(KeyCode key) { return false; }
+        public static bool GetKeyUp(KeyCode key) { return false; }
+        public static bool GetMouseButton(int button) { return false; }
+        public static bool GetMouseButtonDown(int button) { return false; }
+        public static bool GetMouseButtonUp(int button) { return false; }
+        public static float GetAxis(string axisName) { return 0f; }
+        public static float GetAxisRaw(string axisName) { return 0f; }
+        public static bool GetButton(string buttonName) { return false; }
+        public static bool GetButtonDown(string buttonName) { return false; }
+        public static bool GetButtonUp(string buttonName) { return false; }
+    }
+
+    public static class SleepTimeout
+    {
+        public const int NeverSleep = -1;
+        public const int SystemSetting = -2;
+    }
+
+    public enum ScreenOrientation
+    {
+        Unknown = 0,
+        Portrait = 1,
+        PortraitUpsideDown = 2,
+        LandscapeLeft = 3,
+        LandscapeRight = 4,
+        AutoRotation = 5
+    }
+
+    public static class Screen
+    {
+        private static int s_Width = 1920;
+        private static int s_Height = 1080;
+
+        public static int width
+        {
+            get { return s_Width; }
+        }
+
+        public static int height
+        {
+            get { return s_Height; }
+        }
+
+        public static float dpi
+        {
+            get { return 160f; }
+        }
+
+        public static bool fullScreen { get; set; } = true;
+
+        public static int sleepTimeout { get; set; } = SleepTimeout.SystemSetting;
+
+        public static ScreenOrientation orientation { get; set; } = ScreenOrientation.LandscapeLeft;
+
+        public static Rect safeArea
+        {
+            get { return new Rect(0f, 0f, s_Width, s_Height); }
+        }
+
+        public static void SetResolution(int width, int height, bool fullscreen)
+        {
+            s_Width = Math.Max(1, width);
+            s_Height = Math.Max(1, height);
+            fullScreen = fullscreen;
+        }
+    }
+
+    public enum DeviceType
+    {
+        Unknown = 0,
+        Handheld = 1,
+        Console = 2,
+        Desktop = 3
+    }
+
+    public static class SystemInfo
+    {
+        public const string unsupportedIdentifier = "n/a";
+
+        public static string deviceModel
+        {
+            get { return RuntimeInformation.OSArchitecture + " " + Environment.MachineName; }
+        }
+
+        public static string deviceName
+        {
+            get { return Environment.MachineName; }
+        }
+
+        public static string operatingSystem
+        {
+            get { return RuntimeInformation.OSDescription; }
+        }
+
+        public static DeviceType deviceType
+        {
+            get { return DeviceType.Desktop; }
+        }
+    }
+
+    public enum EventType
+    {
+        MouseDown = 0,
+        MouseUp = 1,
+        MouseMove = 2,
+        MouseDrag = 3,
+        KeyDown = 4,
+        KeyUp = 5,
+        ScrollWheel = 6,
+        Repaint = 7,
+        Layout = 8
+    }
+
+    /// <summary>The GUI event being handled (there is no GUI pass here, so no current event unless one is set).</summary>
+    public sealed class Event
+    {
+        public static Event current { get; set; }
+
+        public EventType type { get; set; }
+
+        public KeyCode keyCode { get; set; }
+
+        public Vector2 mousePosition { get; set; }
+
+        public bool isKey
+        {
+            get { return type == EventType.KeyDown || type == EventType.KeyUp; }
+        }
+
+        public bool isMouse
+        {
+            get { return type == EventType.MouseDown || type == EventType.MouseUp || type == EventType.MouseMove || type == EventType.MouseDrag; }
+        }
+
+        public void Use()
+        {
+            type = EventType.Layout;
+        }
+    }
+
+    [Serializable]
+    public struct LayerMask
+    {
+        private static readonly string[] s_Names = { "Default", "TransparentFX", "Ignore Raycast", null, "Water", "UI" };
+
+        [SerializeField] private int m_Mask;
+
+        public int value
+        {
+            get { return m_Mask; }
+            set { m_Mask = value; }
+        }
+
+        public static implicit operator int(LayerMask mask)
+        {
+            return mask.m_Mask;
+        }
+
+        public static implicit operator LayerMask(int intVal)
+        {
+            LayerMask mask;
+            mask.m_Mask = intVal;
+            return mask;
+        }
+
+        public static int NameToLayer(string layerName)
+        {
+            return Array.IndexOf(s_Names, layerName);
+        }
+
+        public static string LayerToName(int layer)
+        {
+            return layer >= 0 && layer < s_Names.Length ? s_Names[layer] ?? string.Empty : string.Empty;
+        }
+
+        public static int GetMask(params string[] layerNames)
+        {
+            int mask = 0;
+            foreach (string name in layerNames)
+            {
+                int layer = NameToLayer(name);
+                if (layer >= 0)
+                {
+                    mask |= 1 << layer;
+                }
+            }
+            return mask;
+        }
+    }
+}
