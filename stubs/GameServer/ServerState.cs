@@ -34,6 +34,8 @@ namespace GameServerStandIn
         private readonly Dictionary<int, Account> accounts = new Dictionary<int, Account>();
         private int nextUserId = 1;
         private bool changed;
+        /// <summary>Its own serializer: a game running in the same process changes JsonConvert's defaults.</summary>
+        private static readonly JsonSerializer serializer = JsonSerializer.Create(new JsonSerializerSettings());
 
         public static int Now { get { return (int)DateTimeOffset.UtcNow.ToUnixTimeSeconds(); } }
 
@@ -45,7 +47,7 @@ namespace GameServerStandIn
             {
                 var saved = JObject.Parse(File.ReadAllText(statePath));
                 nextUserId = saved.Value<int>("next_user_id");
-                foreach (var account in saved["accounts"].ToObject<List<Account>>())
+                foreach (var account in saved["accounts"].ToObject<List<Account>>(serializer))
                 {
                     accounts[account.UserId] = account;
                 }
@@ -122,7 +124,7 @@ namespace GameServerStandIn
             var saved = new JObject
             {
                 ["next_user_id"] = nextUserId,
-                ["accounts"] = JArray.FromObject(accounts.Values),
+                ["accounts"] = JArray.FromObject(accounts.Values, serializer),
             };
             Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(statePath)));
             File.WriteAllText(statePath, saved.ToString(Formatting.Indented));

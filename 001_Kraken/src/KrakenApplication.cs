@@ -1,0 +1,241 @@
+using System.Collections;
+using JALMELIO.Observation;
+using JALMELIO.Utility;
+using Metrics;
+using UnityEngine;
+using UnityEngine.SceneManagement;
+
+/// <summary>
+/// The game's application object. It comes with the Splash scene and stays for the whole session:
+/// it installs the game's settings, builds the remote client on them, makes the stores (each one
+/// registers its response hooks as it is built, so they must all exist before the first answer
+/// arrives), and runs the subscription WebSocket, scene loads and restarts.
+/// </summary>
+public class KrakenApplication : BaseApplication
+{
+	/// <summary>
+	/// Seconds between attempts to open the subscription again after it dropped.
+	/// </summary>
+	private static readonly float RECONNECT_DELAY_INITIAL = 1f;
+	private static readonly float RECONNECT_DELAY_FACTOR = 2f;
+	private static readonly float RECONNECT_DELAY_MAX = 30f;
+
+	[Header("Settings")]
+	public KrakenConfig config;
+
+	public FeedbackManager feedbackManager;
+	public KrakenClientMetrics clientMetrics;
+	public ClientLoadTimeMetricsController loadTimeMetrics;
+
+	private readonly ObserverController observerController = new ObserverController();
+	private readonly ExponentialBackoff reconnectBackoff = new ExponentialBackoff(RECONNECT_DELAY_INITIAL, RECONNECT_DELAY_FACTOR, RECONNECT_DELAY_MAX);
+	private Coroutine reconnectCoroutine;
+
+	public new static KrakenApplication Instance
+	{
+		get { return BaseApplication.Instance as KrakenApplication; }
+	}
+
+	public override RemoteClientConfiguration serverConfiguration
+	{
+		get { return KrakenConfig.Instance.serverConfiguration; }
+	}
+
+	protected override void Awake()
+	{
+		base.Awake();
+		if (Instance != this)
+		{
+			return;
+		}
+
+		KrakenConfig.Instance = config;
+		JsonSerializationUtility.UseServerNamingByDefault();
+
+		// A configuration without a secure port talks plain HTTP on the insecure one.
+		remoteClient = new KrakenRemoteClient(serverConfiguration, serverConfiguration.appServerSecurePort > 0);
+		feedbackManager = new FeedbackManager(remoteClient);
+		clientMetrics = new KrakenClientMetrics();
+		loadTimeMetrics = new ClientLoadTimeMetricsController();
+
+		AuthManager.Initialize();
+		InitializeStores();
+
+		observerController.AddObserver(new GameStateObserver());
+		observerController.StartObservation();
+	}
+
+	/// <summary>
+	/// Builds every store now, so that each has registered its response hooks before the sign-in
+	/// answer (which carries all of them) arrives, and loads the tech tree the device has.
+	/// </summary>
+	private void InitializeStores()
+	{
+		_ = Singleton<BaseAuthStore>.Instance;
+		_ = PreferenceStore.Instance;
+		_ = Singleton<ConfigStore>.Instance;
+		_ = Singleton<TimeSyncStore>.Instance;
+		_ = Singleton<ConnectivityStore>.Instance;
+		_ = Singleton<UserStore>.Instance;
+		Singleton<TechTreeStore>.Instance.Initialize();
+		_ = AssetStore.Instance;
+
+		_ = Singleton<BankStore>.Instance;
+		_ = Singleton<LandStore>.Instance;
+		_ = Singleton<NoticeStore>.Instance;
+		_ = Singleton<ResourceStore>.Instance;
+		_ = Singleton<TroopStore>.Instance;
+		_ = Singleton<GroupStore>.Instance;
+		_ = Singleton<ChatStore>.Instance;
+		_ = Singleton<QuestStore>.Instance;
+		_ = Singleton<DurationQuestStore>.Instance;
+		_ = Singleton<RequirementStore>.Instance;
+		_ = Singleton<RealmStore>.Instance;
+		_ = Singleton<ItemStore>.Instance;
+		_ = Singleton<AttributeStore>.Instance;
+		_ = Singleton<CombatStore>.Instance;
+		_ = Singleton<HeroStore>.Instance;
+		_ = Singleton<EquipmentStore>.Instance;
+		_ = Singleton<ChestStore>.Instance;
+		_ = Singleton<ClanRewardStore>.Instance;
+		_ = Singleton<CompetitionStore>.Instance;
+		_ = Singleton<ConversationStore>.Instance;
+		_ = AllyStore.Instance;
+		_ = Singleton<MailStore>.Instance;
+		_ = Singleton<TutorialStore>.Instance;
+		_ = Singleton<TimerStore>.Instance;
+		_ = Singleton<StoreStore>.Instance;
+		_ = Singleton<UnfoldingStore>.Instance;
+	}
+
+	/// <summary>
+	/// Called once the sign-in answer has been handed to the stores.
+	/// </summary>
+	public void OnLogin()
+	{
+		observerController.StartLateObservation();
+		clientMetrics.StartFlushRoutine();
+	}
+
+	/// <summary>
+	/// Loads a scene from the application object, which outlives the scene that asks, and reports
+	/// how long the load took.
+	/// </summary>
+	public void ApplicationLoadScene(string sceneName, LoadSceneMode mode)
+	{
+		StartCoroutine(LoadSceneCoroutine(sceneName, mode));
+	}
+
+	private IEnumerator LoadSceneCoroutine(string sceneName, LoadSceneMode mode)
+	{
+		TimingMetricContext context = new TimingMetricContext();
+		context.name = "transition_times.load_" + sceneName.ToLowerInvariant();
+		loadTimeMetrics.StartContext(ref context);
+
+		yield return SceneManager.LoadSceneAsync(sceneName, mode);
+
+		loadTimeMetrics.EndContext(ref context);
+	}
+
+	#region Subscription
+
+	/// <summary>
+	/// Opens the subscription WebSocket with the signed-in user's token.
+	/// </summary>
+	public void StartSubscription()
+	{
+		StopReconnecting();
+		remoteClient.Connect(OnSubscriptionConnected, OnSubscriptionDisconnected);
+	}
+
+	/// <summary>
+	/// Closes the subscription WebSocket; with reconnect it is opened again after a delay.
+	/// </summary>
+	public void StopSubscription(bool reconnect)
+	{
+		if (!reconnect)
+		{
+			StopReconnecting();
+		}
+		remoteClient.Disconnect(reconnect);
+		Singleton<ConnectivityStore>.Instance.UpdateSubscriptionConnectivity(false);
+		if (reconnect)
+		{
+			ScheduleReconnect();
+		}
+	}
+
+	public void RestartSubscription(bool reconnect)
+	{
+		remoteClient.Disconnect(reconnect);
+		StartSubscription();
+	}
+
+	private void OnSubscriptionConnected()
+	{
+		reconnectBackoff.Reset();
+		Singleton<ConnectivityStore>.Instance.UpdateSubscriptionConnectivity(true);
+	}
+
+	/// <summary>
+	/// A drop that nobody asked for (the client still wants to be connected) is retried with a
+	/// growing delay.
+	/// </summary>
+	private void OnSubscriptionDisconnected()
+	{
+		Singleton<ConnectivityStore>.Instance.UpdateSubscriptionConnectivity(false);
+		if (remoteClient.Reconnecting)
+		{
+			ScheduleReconnect();
+		}
+	}
+
+	private void ScheduleReconnect()
+	{
+		if (reconnectCoroutine == null)
+		{
+			reconnectCoroutine = StartCoroutine(ReconnectCoroutine());
+		}
+	}
+
+	private IEnumerator ReconnectCoroutine()
+	{
+		float delay = reconnectBackoff.Current;
+		reconnectBackoff.MoveNext();
+		Logging.Log("{0}: Opening the subscription again in {1} s", Logging.GetLogPrefix(this), delay);
+		yield return new WaitForSecondsRealtime(delay);
+		reconnectCoroutine = null;
+		if (Singleton<BaseAuthStore>.Instance.isLoggedIn)
+		{
+			StartSubscription();
+		}
+	}
+
+	private void StopReconnecting()
+	{
+		if (reconnectCoroutine != null)
+		{
+			StopCoroutine(reconnectCoroutine);
+			reconnectCoroutine = null;
+		}
+	}
+
+	#endregion
+
+	/// <summary>
+	/// Starts the game over: closes the subscription, drops the response hooks' owners (every
+	/// store and manager singleton) and this object, and loads the first scene, whose Splash scene
+	/// brings a fresh application object.
+	/// </summary>
+	public void Restart()
+	{
+		Logging.Log("{0}: Restarting", Logging.GetLogPrefix(this));
+		StopReconnecting();
+		remoteClient.Disconnect(false);
+		observerController.StopObservation();
+		SingletonUtility.ClearSingletons();
+		BaseApplication.Instance = null;
+		Destroy(gameObject);
+		SceneManager.LoadScene(0);
+	}
+}
