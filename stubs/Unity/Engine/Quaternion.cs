@@ -103,7 +103,7 @@ namespace UnityEngine
             {
                 result += 360f;
             }
-            if (result >= 359.9999f)
+            if (result >= 359.9999f || result == 0f)
             {
                 result = 0f;
             }

@@ -15,11 +15,6 @@ namespace UnityEngine
             set { m_Enabled = value; }
         }
 
-        public bool isVisible
-        {
-            get { return m_Enabled && gameObject.activeInHierarchy; }
-        }
-
         public int sortingOrder { get; set; }
 
         public int sortingLayerID { get; set; }

@@ -243,7 +243,7 @@ namespace UnityEngine.StandIn
             {
                 return false;
             }
-            if (type.IsGenericType && type.Assembly != s_EngineAssembly && !type.IsSerializable)
+            if (type.IsGenericType || type.Assembly == typeof(object).Assembly)
             {
                 return false;
             }

@@ -77,6 +77,7 @@ namespace UnityEngine.StandIn
             Invokes.Run();
             Coroutines.Run(false);
             RunUpdates(true);
+            RunGui();
             Coroutines.Run(true);
             ProcessDestroyQueue(false);
             Time.EndFrame();
@@ -242,6 +243,23 @@ namespace UnityEngine.StandIn
                     Messages.Call(behaviour, message);
                 }
             }
+        }
+
+        /// <summary>The GUI pass: OnGUI for its layout and repaint events (no input events come from a headless device).</summary>
+        private static void RunGui()
+        {
+            foreach (EventType type in new[] { EventType.Layout, EventType.Repaint })
+            {
+                foreach (MonoBehaviour behaviour in s_Behaviours.ToArray())
+                {
+                    if (behaviour.m_Started && !behaviour.m_Destroyed && behaviour.isActiveAndEnabled && Messages.FindMethod(behaviour.GetType(), "OnGUI") != null)
+                    {
+                        Event.current = new Event { type = type };
+                        Messages.Call(behaviour, "OnGUI");
+                    }
+                }
+            }
+            Event.current = null;
         }
 
         internal static void RegisterGameObject(GameObject go)
