@@ -299,6 +299,16 @@ namespace UnityEngine.StandIn
                 }
                 return list;
             }
+            IDictionary dictionary = value as IDictionary;
+            if (dictionary != null && type.IsGenericType && type.GetGenericTypeDefinition() == typeof(Dictionary<,>))
+            {
+                IDictionary copy = (IDictionary)Activator.CreateInstance(type);
+                foreach (DictionaryEntry entry in dictionary)
+                {
+                    copy[entry.Key] = CopyValue(entry.Value, map, depth + 1);
+                }
+                return copy;
+            }
             if (type.IsValueType)
             {
                 return value;
