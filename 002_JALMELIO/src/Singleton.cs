@@ -15,6 +15,34 @@ public class Singleton<T> : IClearableSingleton where T : class
 	private static bool creating = false;
 
 	/// <summary>
+	/// Clears this type's slot on a restart, also when the object kept there is cleared through
+	/// another slot (Singleton&lt;UserStore&gt; and Singleton&lt;BaseUserStore&gt; hold the same store).
+	/// </summary>
+	private class Slot : IClearableSingleton
+	{
+		public void ClearSingletonInstance()
+		{
+			instance = null;
+		}
+	}
+
+	private static readonly Slot slot = new Slot();
+
+	/// <summary>
+	/// The first object built fills the slot of the type it derives from, so a subclass built
+	/// through its own Singleton is also the base type's instance.
+	/// </summary>
+	protected Singleton()
+	{
+		if (instance == null && this is T)
+		{
+			instance = this as T;
+			SingletonUtility.RegisterSingleton(slot);
+			SingletonUtility.RegisterSingleton(this);
+		}
+	}
+
+	/// <summary>
 	/// While the instance is being built a read answers the raw (null) field, so a constructor that
 	/// checks or replaces _instance itself does not build a second one.
 	/// </summary>
@@ -51,6 +79,7 @@ public class Singleton<T> : IClearableSingleton where T : class
 			{
 				instance = created;
 			}
+			SingletonUtility.RegisterSingleton(slot);
 			SingletonUtility.RegisterSingleton(instance);
 		}
 		finally
