@@ -7,9 +7,4 @@ using UnityEngine;
 public class UnregisteredSingletonBehaviour<T> : MonoBehaviour where T : MonoBehaviour
 {
 	protected static T _instance;
-
-	public static T Instance
-	{
-		get { return _instance; }
-	}
 }
