@@ -45,13 +45,4 @@ public class BaseAuthStore : BaseStore<BaseAuthStore>
 		accessToken = string.IsNullOrEmpty(packet.accessToken) ? null : packet.accessToken;
 		return isLoggedIn;
 	}
-
-	/// <summary>
-	/// Forgets the session and the stored refresh token, so the next login starts a new user.
-	/// </summary>
-	public void Logout()
-	{
-		accessToken = null;
-		refreshToken = null;
-	}
 }

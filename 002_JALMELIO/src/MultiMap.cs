@@ -22,38 +22,6 @@ public class MultiMap<TKey, TValue>
 		return values;
 	}
 
-	public void Add(TKey key, TValue value)
-	{
-		GetValues(key).Add(value);
-	}
-
-	/// <summary>
-	/// The key goes when its last value does.
-	/// </summary>
-	public bool Remove(TKey key, TValue value)
-	{
-		HashSet<TValue> values;
-		if (!dictionary.TryGetValue(key, out values) || !values.Remove(value))
-		{
-			return false;
-		}
-		if (values.Count == 0)
-		{
-			dictionary.Remove(key);
-		}
-		return true;
-	}
-
-	public bool Remove(TKey key)
-	{
-		return dictionary.Remove(key);
-	}
-
-	public void Clear()
-	{
-		dictionary.Clear();
-	}
-
 	public Dictionary<TKey, HashSet<TValue>>.Enumerator GetEnumerator()
 	{
 		return dictionary.GetEnumerator();

@@ -18,19 +18,9 @@ namespace JALMELIO.Utility
 			Write(LogLevel.DEBUG, Format(format, args));
 		}
 
-		public static void Log(object message)
-		{
-			Write(LogLevel.DEBUG, message == null ? "null" : message.ToString());
-		}
-
 		public static void LogWarning(string format, params object[] args)
 		{
 			Write(LogLevel.WARNING, Format(format, args));
-		}
-
-		public static void LogWarning(object message)
-		{
-			Write(LogLevel.WARNING, message == null ? "null" : message.ToString());
 		}
 
 		public static void LogError(string format, params object[] args)
