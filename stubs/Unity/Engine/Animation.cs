@@ -22,11 +22,6 @@ namespace UnityEngine
             get { return m_Name; }
         }
 
-        public int nameHash
-        {
-            get { return Animator.StringToHash(m_Name); }
-        }
-
         public AnimatorControllerParameterType type { get; set; }
 
         public float defaultFloat { get; set; }
@@ -39,30 +34,6 @@ namespace UnityEngine
     public class RuntimeAnimatorController : Object
     {
         internal readonly List<AnimatorControllerParameter> m_Parameters = new List<AnimatorControllerParameter>();
-
-        public AnimationClip[] animationClips
-        {
-            get { return new AnimationClip[0]; }
-        }
-    }
-
-    public sealed class AnimationClip : Object
-    {
-        public float length { get; set; }
-
-        public bool legacy { get; set; }
-
-        public WrapMode wrapMode { get; set; }
-    }
-
-    public enum WrapMode
-    {
-        Once = 1,
-        Loop = 2,
-        PingPong = 4,
-        Default = 0,
-        ClampForever = 8,
-        Clamp = 1
     }
 
     public struct AnimatorStateInfo
@@ -73,7 +44,6 @@ namespace UnityEngine
         internal float m_NormalizedTime;
         internal float m_Length;
         internal float m_Speed;
-        internal bool m_Loop;
 
         public bool IsName(string name)
         {
@@ -84,21 +54,6 @@ namespace UnityEngine
         public bool IsTag(string tag)
         {
             return Animator.StringToHash(tag) == m_Tag;
-        }
-
-        public int fullPathHash
-        {
-            get { return m_FullPath; }
-        }
-
-        public int shortNameHash
-        {
-            get { return m_Name; }
-        }
-
-        public int tagHash
-        {
-            get { return m_Tag; }
         }
 
         public float normalizedTime
@@ -114,16 +69,6 @@ namespace UnityEngine
         public float speed
         {
             get { return m_Speed; }
-        }
-
-        public float speedMultiplier
-        {
-            get { return 1f; }
-        }
-
-        public bool loop
-        {
-            get { return m_Loop; }
         }
     }
 
@@ -158,17 +103,6 @@ namespace UnityEngine
 
         public RuntimeAnimatorController runtimeAnimatorController { get; set; }
 
-        public bool applyRootMotion { get; set; }
-
-        public AnimatorCullingMode cullingMode { get; set; }
-
-        public AnimatorUpdateMode updateMode { get; set; }
-
-        public bool isInitialized
-        {
-            get { return runtimeAnimatorController != null; }
-        }
-
         public float speed
         {
             get { return m_Speed; }
@@ -196,11 +130,6 @@ namespace UnityEngine
             }
         }
 
-        public int parameterCount
-        {
-            get { return parameters.Length; }
-        }
-
         private void Set(string name, AnimatorControllerParameterType type, object value)
         {
             if (name == null)
@@ -223,10 +152,8 @@ namespace UnityEngine
         public void SetBool(string name, bool value) { Set(name, AnimatorControllerParameterType.Bool, value); }
         public bool GetBool(string name) { return Get(name, false); }
         public void SetFloat(string name, float value) { Set(name, AnimatorControllerParameterType.Float, value); }
-        public void SetFloat(string name, float value, float dampTime, float deltaTime) { Set(name, AnimatorControllerParameterType.Float, value); }
         public float GetFloat(string name) { return Get(name, 0f); }
         public void SetInteger(string name, int value) { Set(name, AnimatorControllerParameterType.Int, value); }
-        public int GetInteger(string name) { return Get(name, 0); }
         public void SetTrigger(string name) { Set(name, AnimatorControllerParameterType.Trigger, true); }
         public void ResetTrigger(string name) { Set(name, AnimatorControllerParameterType.Trigger, false); }
 
@@ -251,17 +178,6 @@ namespace UnityEngine
             };
         }
 
-        public void CrossFade(string stateName, float normalizedTransitionDuration)
-        {
-            Play(stateName, -1, 0f);
-        }
-
-        public void Rebind()
-        {
-            m_Values.Clear();
-            m_States.Clear();
-        }
-
         public AnimatorStateInfo GetCurrentAnimatorStateInfo(int layerIndex)
         {
             State state;
@@ -274,20 +190,6 @@ namespace UnityEngine
             }
             return info;
         }
-    }
-
-    public enum AnimatorCullingMode
-    {
-        AlwaysAnimate = 0,
-        CullUpdateTransforms = 1,
-        CullCompletely = 2
-    }
-
-    public enum AnimatorUpdateMode
-    {
-        Normal = 0,
-        AnimatePhysics = 1,
-        UnscaledTime = 2
     }
 
     public abstract class StateMachineBehaviour : ScriptableObject
@@ -315,28 +217,14 @@ namespace UnityEngine
 
     public sealed class AnimationEvent
     {
-        public string functionName { get; set; }
-
         public string stringParameter { get; set; }
 
         public int intParameter { get; set; }
-
-        public float floatParameter { get; set; }
-
-        public Object objectReferenceParameter { get; set; }
-
-        public float time { get; set; }
     }
 
     public sealed class Animation : Behaviour
     {
         private bool m_Playing;
-
-        public AnimationClip clip { get; set; }
-
-        public bool playAutomatically { get; set; } = true;
-
-        public WrapMode wrapMode { get; set; }
 
         public bool isPlaying
         {
@@ -349,25 +237,9 @@ namespace UnityEngine
             return true;
         }
 
-        public bool Play(string animation)
-        {
-            m_Playing = true;
-            return true;
-        }
-
         public void Stop()
         {
             m_Playing = false;
-        }
-
-        public void Stop(string name)
-        {
-            m_Playing = false;
-        }
-
-        public bool IsPlaying(string name)
-        {
-            return m_Playing;
         }
     }
 
@@ -418,52 +290,6 @@ namespace UnityEngine
             Array.Sort(m_Keys, (a, b) => a.time.CompareTo(b.time));
         }
 
-        public Keyframe[] keys
-        {
-            get { return (Keyframe[])m_Keys.Clone(); }
-            set
-            {
-                m_Keys = value != null ? (Keyframe[])value.Clone() : new Keyframe[0];
-                Array.Sort(m_Keys, (a, b) => a.time.CompareTo(b.time));
-            }
-        }
-
-        public int length
-        {
-            get { return m_Keys.Length; }
-        }
-
-        public Keyframe this[int index]
-        {
-            get { return m_Keys[index]; }
-        }
-
-        public WrapMode preWrapMode { get; set; }
-
-        public WrapMode postWrapMode { get; set; }
-
-        public int AddKey(float time, float value)
-        {
-            return AddKey(new Keyframe(time, value));
-        }
-
-        public int AddKey(Keyframe key)
-        {
-            List<Keyframe> list = new List<Keyframe>(m_Keys);
-            int index = list.FindIndex(k => k.time >= key.time);
-            if (index >= 0 && list[index].time == key.time)
-            {
-                return -1;
-            }
-            if (index < 0)
-            {
-                index = list.Count;
-            }
-            list.Insert(index, key);
-            m_Keys = list.ToArray();
-            return index;
-        }
-
         public static AnimationCurve Linear(float timeStart, float valueStart, float timeEnd, float valueEnd)
         {
             if (timeStart == timeEnd)
@@ -481,11 +307,6 @@ namespace UnityEngine
                 return new AnimationCurve(new Keyframe(timeStart, valueStart));
             }
             return new AnimationCurve(new Keyframe(timeStart, valueStart, 0f, 0f), new Keyframe(timeEnd, valueEnd, 0f, 0f));
-        }
-
-        public static AnimationCurve Constant(float timeStart, float timeEnd, float value)
-        {
-            return Linear(timeStart, value, timeEnd, value);
         }
 
         public float Evaluate(float time)

@@ -7,46 +7,14 @@ using System.Text;
 
 namespace UnityEngine
 {
-    public class AssetBundleCreateRequest : AsyncOperation
-    {
-        internal AssetBundle m_AssetBundle;
-
-        public AssetBundle assetBundle
-        {
-            get { return m_AssetBundle; }
-        }
-    }
-
-    public class AssetBundleRequest : AsyncOperation
-    {
-        internal Object m_Asset;
-        internal Object[] m_AllAssets = new Object[0];
-
-        public Object asset
-        {
-            get { return m_Asset; }
-        }
-
-        public Object[] allAssets
-        {
-            get { return m_AllAssets; }
-        }
-    }
-
     public sealed class AssetBundle : Object
     {
-        private static readonly List<AssetBundle> s_Loaded = new List<AssetBundle>();
         private readonly byte[] m_Bytes;
         private readonly Dictionary<string, Object> m_Assets = new Dictionary<string, Object>(StringComparer.OrdinalIgnoreCase);
 
         private AssetBundle(byte[] bytes)
         {
             m_Bytes = bytes ?? new byte[0];
-        }
-
-        public bool isStreamedSceneAssetBundle
-        {
-            get { return false; }
         }
 
         public static AssetBundle LoadFromMemory(byte[] binary)
@@ -56,15 +24,7 @@ namespace UnityEngine
                 return null;
             }
             AssetBundle bundle = new AssetBundle((byte[])binary.Clone());
-            s_Loaded.Add(bundle);
             return bundle;
-        }
-
-        public static AssetBundleCreateRequest LoadFromMemoryAsync(byte[] binary)
-        {
-            AssetBundleCreateRequest request = new AssetBundleCreateRequest();
-            request.CompleteNextFrame(() => request.m_AssetBundle = LoadFromMemory(binary));
-            return request;
         }
 
         public static AssetBundle LoadFromFile(string path)
@@ -77,19 +37,6 @@ namespace UnityEngine
             AssetBundle bundle = LoadFromMemory(File.ReadAllBytes(path));
             bundle.name = Path.GetFileName(path);
             return bundle;
-        }
-
-        public static AssetBundleCreateRequest LoadFromFileAsync(string path)
-        {
-            AssetBundleCreateRequest request = new AssetBundleCreateRequest();
-            request.CompleteNextFrame(() => request.m_AssetBundle = LoadFromFile(path));
-            return request;
-        }
-
-        public static AssetBundle[] GetAllLoadedAssetBundles()
-        {
-            s_Loaded.RemoveAll(b => b == null);
-            return s_Loaded.ToArray();
         }
 
         /// <summary>The asset names the bundle lists: a bundle here is a JSON object whose "assets" array names them.</summary>
@@ -113,11 +60,6 @@ namespace UnityEngine
                 Debug.LogWarning("AssetBundle " + name + " lists no assets: " + e.Message);
             }
             return names.ToArray();
-        }
-
-        public bool Contains(string name)
-        {
-            return Array.IndexOf(GetAllAssetNames(), (name ?? string.Empty).ToLowerInvariant()) >= 0;
         }
 
         public Object LoadAsset(string name)
@@ -154,35 +96,9 @@ namespace UnityEngine
             return asset;
         }
 
-        public AssetBundleRequest LoadAssetAsync<T>(string name) where T : Object
-        {
-            return LoadAssetAsync(name, typeof(T));
-        }
-
-        public AssetBundleRequest LoadAssetAsync(string name, Type type)
-        {
-            AssetBundleRequest request = new AssetBundleRequest();
-            request.CompleteNextFrame(() =>
-            {
-                request.m_Asset = LoadAsset(name, type);
-                request.m_AllAssets = request.m_Asset != null ? new[] { request.m_Asset } : new Object[0];
-            });
-            return request;
-        }
-
         public Object[] LoadAllAssets()
         {
             return LoadAllAssets(typeof(Object));
-        }
-
-        public T[] LoadAllAssets<T>() where T : Object
-        {
-            List<T> result = new List<T>();
-            foreach (Object asset in LoadAllAssets(typeof(T)))
-            {
-                result.Add((T)asset);
-            }
-            return result.ToArray();
         }
 
         public Object[] LoadAllAssets(Type type)
@@ -212,7 +128,6 @@ namespace UnityEngine
                 }
             }
             m_Assets.Clear();
-            s_Loaded.Remove(this);
             m_Destroyed = true;
         }
     }

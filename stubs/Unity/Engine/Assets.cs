@@ -6,19 +6,6 @@ using System.Text;
 
 namespace UnityEngine
 {
-    public enum FilterMode
-    {
-        Point = 0,
-        Bilinear = 1,
-        Trilinear = 2
-    }
-
-    public enum TextureWrapMode
-    {
-        Repeat = 0,
-        Clamp = 1
-    }
-
     public enum TextureFormat
     {
         Alpha8 = 1,
@@ -57,12 +44,6 @@ namespace UnityEngine
             set { m_Height = value; }
         }
 
-        public FilterMode filterMode { get; set; }
-
-        public TextureWrapMode wrapMode { get; set; }
-
-        public int anisoLevel { get; set; }
-
         /// <summary>A blank texture standing for art that is not here.</summary>
         internal static Texture2D Placeholder(string name)
         {
@@ -95,27 +76,6 @@ namespace UnityEngine
             x = Mathf.Clamp(x, 0, m_Width - 1);
             y = Mathf.Clamp(y, 0, m_Height - 1);
             return m_Pixels[y * m_Width + x];
-        }
-
-        public void SetPixel(int x, int y, Color color)
-        {
-            if (x >= 0 && x < m_Width && y >= 0 && y < m_Height)
-            {
-                m_Pixels[y * m_Width + x] = color;
-            }
-        }
-
-        public Color[] GetPixels()
-        {
-            return (Color[])m_Pixels.Clone();
-        }
-
-        public void SetPixels(Color[] colors)
-        {
-            if (colors != null && colors.Length == m_Pixels.Length)
-            {
-                Array.Copy(colors, m_Pixels, colors.Length);
-            }
         }
 
         public void Apply()
@@ -159,24 +119,6 @@ namespace UnityEngine
         public int depth { get; set; }
 
         public RenderTextureFormat format { get; set; }
-
-        public bool IsCreated()
-        {
-            return m_Created;
-        }
-
-        private bool m_Created;
-
-        public bool Create()
-        {
-            m_Created = true;
-            return true;
-        }
-
-        public void Release()
-        {
-            m_Created = false;
-        }
 
         public static RenderTexture GetTemporary(int width, int height, int depthBuffer, RenderTextureFormat format)
         {
@@ -282,11 +224,6 @@ namespace UnityEngine
             get { return m_Border; }
         }
 
-        public bool packed
-        {
-            get { return false; }
-        }
-
         public Bounds bounds
         {
             get
@@ -313,11 +250,6 @@ namespace UnityEngine
             return shader;
         }
 
-        public static int PropertyToID(string name)
-        {
-            return name == null ? 0 : name.GetHashCode();
-        }
-
         public static void SetGlobalFloat(string name, float value)
         {
             s_Globals[name] = value;
@@ -331,24 +263,6 @@ namespace UnityEngine
         public static void SetGlobalColor(string name, Color value)
         {
             s_Globals[name] = value;
-        }
-
-        public static float GetGlobalFloat(string name)
-        {
-            object value;
-            return s_Globals.TryGetValue(name, out value) && value is float ? (float)value : 0f;
-        }
-
-        public static Vector4 GetGlobalVector(string name)
-        {
-            object value;
-            return s_Globals.TryGetValue(name, out value) && value is Vector4 ? (Vector4)value : Vector4.zero;
-        }
-
-        public static Color GetGlobalColor(string name)
-        {
-            object value;
-            return s_Globals.TryGetValue(name, out value) && value is Color ? (Color)value : Color.clear;
         }
     }
 
@@ -371,12 +285,9 @@ namespace UnityEngine
             m_Properties = new Dictionary<string, object>(source.m_Properties);
             m_Offsets = new Dictionary<string, Vector2>(source.m_Offsets);
             m_Scales = new Dictionary<string, Vector2>(source.m_Scales);
-            renderQueue = source.renderQueue;
         }
 
         public Shader shader { get; set; }
-
-        public int renderQueue { get; set; }
 
         internal override void OnShallowCloned()
         {
@@ -424,12 +335,8 @@ namespace UnityEngine
         public Color GetColor(string name) { return GetValue(name, Color.white); }
         public void SetFloat(string name, float value) { m_Properties[name] = value; }
         public float GetFloat(string name) { return GetValue(name, 0f); }
-        public void SetInt(string name, int value) { m_Properties[name] = (float)value; }
-        public int GetInt(string name) { return (int)GetValue(name, 0f); }
         public void SetVector(string name, Vector4 value) { m_Properties[name] = value; }
-        public Vector4 GetVector(string name) { return GetValue(name, Vector4.zero); }
         public void SetMatrix(string name, Matrix4x4 value) { m_Properties[name] = value; }
-        public Matrix4x4 GetMatrix(string name) { return GetValue(name, Matrix4x4.identity); }
         public void SetTexture(string name, Texture value) { m_Properties[name] = value; }
         public Texture GetTexture(string name) { return GetValue<Texture>(name, null); }
         public void SetTextureOffset(string name, Vector2 value) { m_Offsets[name] = value; }
@@ -447,17 +354,6 @@ namespace UnityEngine
             Vector2 value;
             return m_Scales.TryGetValue(name, out value) ? value : Vector2.one;
         }
-
-        public void EnableKeyword(string keyword) { m_Properties["keyword:" + keyword] = true; }
-        public void DisableKeyword(string keyword) { m_Properties.Remove("keyword:" + keyword); }
-        public bool IsKeywordEnabled(string keyword) { return m_Properties.ContainsKey("keyword:" + keyword); }
-
-        public void CopyPropertiesFromMaterial(Material mat)
-        {
-            m_Properties = new Dictionary<string, object>(mat.m_Properties);
-            m_Offsets = new Dictionary<string, Vector2>(mat.m_Offsets);
-            m_Scales = new Dictionary<string, Vector2>(mat.m_Scales);
-        }
     }
 
     public sealed class Font : Object
@@ -470,15 +366,6 @@ namespace UnityEngine
         {
             this.name = name;
         }
-
-        public Material material { get; set; }
-
-        public bool dynamic
-        {
-            get { return true; }
-        }
-
-        public int fontSize { get; set; }
     }
 
     public class TextAsset : Object
@@ -521,51 +408,12 @@ namespace UnityEngine
 
     public sealed class Mesh : Object
     {
-        public Mesh()
-        {
-            vertices = new Vector3[0];
-            triangles = new int[0];
-            uv = new Vector2[0];
-            colors = new Color[0];
-        }
-
-        public Vector3[] vertices { get; set; }
-
-        public int[] triangles { get; set; }
-
-        public Vector2[] uv { get; set; }
-
-        public Color[] colors { get; set; }
-
         public Bounds bounds { get; set; }
 
-        public int vertexCount
-        {
-            get { return vertices.Length; }
-        }
-
+        /// <summary>Empties the mesh (its geometry is missing art here, so only its bounds are kept).</summary>
         public void Clear()
         {
-            vertices = new Vector3[0];
-            triangles = new int[0];
-            uv = new Vector2[0];
-            colors = new Color[0];
             bounds = new Bounds();
-        }
-
-        public void RecalculateBounds()
-        {
-            if (vertices.Length == 0)
-            {
-                bounds = new Bounds();
-                return;
-            }
-            Bounds b = new Bounds(vertices[0], Vector3.zero);
-            foreach (Vector3 v in vertices)
-            {
-                b.Encapsulate(v);
-            }
-            bounds = b;
         }
     }
 
@@ -575,21 +423,11 @@ namespace UnityEngine
         {
         }
 
-        public float length { get; private set; }
-
-        public int samples { get; private set; }
-
-        public int channels { get; private set; }
-
-        public int frequency { get; private set; }
-
         /// <summary>A silent clip standing for audio that is not here.</summary>
         internal static AudioClip Placeholder(string name)
         {
             AudioClip clip = new AudioClip();
             clip.name = name;
-            clip.channels = 1;
-            clip.frequency = 44100;
             return clip;
         }
     }

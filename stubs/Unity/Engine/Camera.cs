@@ -12,15 +12,6 @@ namespace UnityEngine
         CustomAxis = 3
     }
 
-    public enum CameraClearFlags
-    {
-        Skybox = 1,
-        Color = 2,
-        SolidColor = 2,
-        Depth = 3,
-        Nothing = 4
-    }
-
     public sealed class Camera : Behaviour
     {
         private Rect m_Rect = new Rect(0f, 0f, 1f, 1f);
@@ -33,10 +24,6 @@ namespace UnityEngine
             nearClipPlane = 0.3f;
             farClipPlane = 1000f;
             orthographicSize = 5f;
-            depth = -1f;
-            cullingMask = -1;
-            backgroundColor = new Color(0.19f, 0.3f, 0.47f, 0f);
-            clearFlags = CameraClearFlags.Skybox;
         }
 
         /// <summary>The first enabled camera tagged "MainCamera".</summary>
@@ -56,22 +43,6 @@ namespace UnityEngine
             }
         }
 
-        public static Camera[] allCameras
-        {
-            get
-            {
-                List<Camera> cameras = new List<Camera>();
-                foreach (Object obj in Engine.FindLiveObjects(typeof(Camera)))
-                {
-                    if (((Camera)obj).enabled)
-                    {
-                        cameras.Add((Camera)obj);
-                    }
-                }
-                return cameras.ToArray();
-            }
-        }
-
         public float fieldOfView { get; set; }
 
         public float nearClipPlane { get; set; }
@@ -81,14 +52,6 @@ namespace UnityEngine
         public bool orthographic { get; set; }
 
         public float orthographicSize { get; set; }
-
-        public float depth { get; set; }
-
-        public int cullingMask { get; set; }
-
-        public Color backgroundColor { get; set; }
-
-        public CameraClearFlags clearFlags { get; set; }
 
         public RenderTexture targetTexture { get; set; }
 
@@ -160,11 +123,6 @@ namespace UnityEngine
             set { projectionMatrix = value; }
         }
 
-        public void ResetProjectionMatrix()
-        {
-            m_ProjectionMatrix = null;
-        }
-
         public Matrix4x4 worldToCameraMatrix
         {
             get
@@ -181,11 +139,6 @@ namespace UnityEngine
         public Matrix4x4 cameraToWorldMatrix
         {
             get { return worldToCameraMatrix.inverse; }
-        }
-
-        public void ResetWorldToCameraMatrix()
-        {
-            m_WorldToCameraMatrix = null;
         }
 
         /// <summary>Draws nothing: the stand-in has no renderer.</summary>
@@ -230,12 +183,6 @@ namespace UnityEngine
         {
             Rect r = pixelRect;
             return new Vector3((position.x - r.x) / r.width, (position.y - r.y) / r.height, position.z);
-        }
-
-        public Vector3 ViewportToScreenPoint(Vector3 position)
-        {
-            Rect r = pixelRect;
-            return new Vector3(r.x + position.x * r.width, r.y + position.y * r.height, position.z);
         }
 
         public Vector3 ScreenToWorldPoint(Vector3 position)

@@ -76,8 +76,6 @@ namespace UnityEngine
             get { return SceneManager.GetSceneByHandle(transform.root.gameObject.m_SceneHandle); }
         }
 
-        public bool isStatic { get; set; }
-
         // ---- activation ----
 
         public bool activeSelf
@@ -161,18 +159,6 @@ namespace UnityEngine
                 }
             }
             return default(T);
-        }
-
-        public Component GetComponent(string type)
-        {
-            foreach (Component c in m_Components)
-            {
-                if (!c.m_Destroyed && (c.GetType().Name == type || c.GetType().FullName == type))
-                {
-                    return c;
-                }
-            }
-            return null;
         }
 
         public T[] GetComponents<T>()
@@ -354,21 +340,6 @@ namespace UnityEngine
         public void SendMessage(string methodName, object value, SendMessageOptions options)
         {
             bool received = Messages.SendToObject(this, methodName, value);
-            if (!received && options == SendMessageOptions.RequireReceiver)
-            {
-                Debug.LogError("SendMessage " + methodName + " has no receiver!");
-            }
-        }
-
-        public void SendMessageUpwards(string methodName, object value = null, SendMessageOptions options = SendMessageOptions.RequireReceiver)
-        {
-            bool received = false;
-            Transform t = m_Transform;
-            while (t != null)
-            {
-                received |= Messages.SendToObject(t.m_GameObject, methodName, value);
-                t = t.m_Parent;
-            }
             if (!received && options == SendMessageOptions.RequireReceiver)
             {
                 Debug.LogError("SendMessage " + methodName + " has no receiver!");

@@ -20,8 +20,6 @@ namespace UnityEngine
 
         public Vector2 position { get; set; }
 
-        public Vector2 rawPosition { get; set; }
-
         public Vector2 deltaPosition { get; set; }
 
         public float deltaTime { get; set; }
@@ -74,23 +72,6 @@ namespace UnityEngine
             get { return Vector3.zero; }
         }
 
-        public static Vector2 mouseScrollDelta
-        {
-            get { return Vector2.zero; }
-        }
-
-        public static bool mousePresent
-        {
-            get { return false; }
-        }
-
-        public static bool touchSupported
-        {
-            get { return false; }
-        }
-
-        public static bool multiTouchEnabled { get; set; } = true;
-
         public static int touchCount
         {
             get { return s_NoTouches.Length; }
@@ -106,43 +87,19 @@ namespace UnityEngine
             throw new ArgumentException("Index out of bounds.");
         }
 
-        public static bool anyKey
-        {
-            get { return false; }
-        }
-
-        public static bool anyKeyDown
-        {
-            get { return false; }
-        }
-
         public static bool GetKey(KeyCode key) { return false; }
         public static bool GetKeyDown(KeyCode key) { return false; }
-        public static bool GetKeyUp(KeyCode key) { return false; }
         public static bool GetMouseButton(int button) { return false; }
         public static bool GetMouseButtonDown(int button) { return false; }
         public static bool GetMouseButtonUp(int button) { return false; }
         public static float GetAxis(string axisName) { return 0f; }
-        public static float GetAxisRaw(string axisName) { return 0f; }
         public static bool GetButton(string buttonName) { return false; }
-        public static bool GetButtonDown(string buttonName) { return false; }
-        public static bool GetButtonUp(string buttonName) { return false; }
     }
 
     public static class SleepTimeout
     {
         public const int NeverSleep = -1;
         public const int SystemSetting = -2;
-    }
-
-    public enum ScreenOrientation
-    {
-        Unknown = 0,
-        Portrait = 1,
-        PortraitUpsideDown = 2,
-        LandscapeLeft = 3,
-        LandscapeRight = 4,
-        AutoRotation = 5
     }
 
     public static class Screen
@@ -160,60 +117,19 @@ namespace UnityEngine
             get { return s_Height; }
         }
 
-        public static float dpi
-        {
-            get { return 160f; }
-        }
-
-        public static bool fullScreen { get; set; } = true;
-
         public static int sleepTimeout { get; set; } = SleepTimeout.SystemSetting;
-
-        public static ScreenOrientation orientation { get; set; } = ScreenOrientation.LandscapeLeft;
-
-        public static Rect safeArea
-        {
-            get { return new Rect(0f, 0f, s_Width, s_Height); }
-        }
-
-        public static void SetResolution(int width, int height, bool fullscreen)
-        {
-            s_Width = Math.Max(1, width);
-            s_Height = Math.Max(1, height);
-            fullScreen = fullscreen;
-        }
-    }
-
-    public enum DeviceType
-    {
-        Unknown = 0,
-        Handheld = 1,
-        Console = 2,
-        Desktop = 3
     }
 
     public static class SystemInfo
     {
-        public const string unsupportedIdentifier = "n/a";
-
         public static string deviceModel
         {
             get { return RuntimeInformation.OSArchitecture + " " + Environment.MachineName; }
         }
 
-        public static string deviceName
-        {
-            get { return Environment.MachineName; }
-        }
-
         public static string operatingSystem
         {
             get { return RuntimeInformation.OSDescription; }
-        }
-
-        public static DeviceType deviceType
-        {
-            get { return DeviceType.Desktop; }
         }
     }
 
@@ -239,21 +155,9 @@ namespace UnityEngine
 
         public KeyCode keyCode { get; set; }
 
-        public Vector2 mousePosition { get; set; }
-
         public bool isKey
         {
             get { return type == EventType.KeyDown || type == EventType.KeyUp; }
-        }
-
-        public bool isMouse
-        {
-            get { return type == EventType.MouseDown || type == EventType.MouseUp || type == EventType.MouseMove || type == EventType.MouseDrag; }
-        }
-
-        public void Use()
-        {
-            type = EventType.Layout;
         }
     }
 
@@ -285,25 +189,6 @@ namespace UnityEngine
         public static int NameToLayer(string layerName)
         {
             return Array.IndexOf(s_Names, layerName);
-        }
-
-        public static string LayerToName(int layer)
-        {
-            return layer >= 0 && layer < s_Names.Length ? s_Names[layer] ?? string.Empty : string.Empty;
-        }
-
-        public static int GetMask(params string[] layerNames)
-        {
-            int mask = 0;
-            foreach (string name in layerNames)
-            {
-                int layer = NameToLayer(name);
-                if (layer >= 0)
-                {
-                    mask |= 1 << layer;
-                }
-            }
-            return mask;
         }
     }
 }

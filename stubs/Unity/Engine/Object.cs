@@ -24,8 +24,6 @@ namespace UnityEngine
             set { m_Name = value; }
         }
 
-        public HideFlags hideFlags { get; set; }
-
         public int GetInstanceID()
         {
             return m_InstanceId;
@@ -128,11 +126,6 @@ namespace UnityEngine
                 return;
             }
             Engine.DestroyNow(obj);
-        }
-
-        public static void DestroyObject(Object obj)
-        {
-            Destroy(obj);
         }
 
         public static void DontDestroyOnLoad(Object target)
@@ -250,19 +243,5 @@ namespace UnityEngine
         {
             return new List<Object>(Engine.FindLiveObjects(type)).ToArray();
         }
-    }
-
-    [Flags]
-    public enum HideFlags
-    {
-        None = 0,
-        HideInHierarchy = 1,
-        HideInInspector = 2,
-        DontSaveInEditor = 4,
-        NotEditable = 8,
-        DontSaveInBuild = 16,
-        DontUnloadUnusedAsset = 32,
-        DontSave = 52,
-        HideAndDontSave = 61
     }
 }

@@ -25,20 +25,6 @@ namespace UnityEngine
         Distance = 1
     }
 
-    public enum ParticleSystemCurveMode
-    {
-        Constant = 0,
-        Curve = 1,
-        TwoCurves = 2,
-        TwoConstants = 3
-    }
-
-    public enum ParticleSystemStopBehavior
-    {
-        StopEmittingAndClear = 0,
-        StopEmitting = 1
-    }
-
     public sealed class ParticleSystem : Component
     {
         private bool m_Playing;
@@ -54,7 +40,6 @@ namespace UnityEngine
         internal bool m_EmissionEnabled = true;
         internal ParticleSystemEmissionType m_EmissionType;
         internal MinMaxCurve m_Rate = 10f;
-        internal bool m_ShapeEnabled = true;
         internal ParticleSystemShapeType m_ShapeType = ParticleSystemShapeType.Cone;
         internal MeshRenderer m_ShapeMeshRenderer;
         internal SkinnedMeshRenderer m_ShapeSkinnedMeshRenderer;
@@ -64,45 +49,14 @@ namespace UnityEngine
         [Serializable]
         public struct MinMaxCurve
         {
-            private ParticleSystemCurveMode m_Mode;
-            private float m_ConstantMin;
             private float m_ConstantMax;
-            private AnimationCurve m_CurveMax;
 
             public MinMaxCurve(float constant)
             {
-                m_Mode = ParticleSystemCurveMode.Constant;
-                m_ConstantMin = 0f;
                 m_ConstantMax = constant;
-                m_CurveMax = null;
             }
 
-            public MinMaxCurve(float min, float max)
-            {
-                m_Mode = ParticleSystemCurveMode.TwoConstants;
-                m_ConstantMin = min;
-                m_ConstantMax = max;
-                m_CurveMax = null;
-            }
-
-            public ParticleSystemCurveMode mode { get { return m_Mode; } set { m_Mode = value; } }
             public float constant { get { return m_ConstantMax; } set { m_ConstantMax = value; } }
-            public float constantMin { get { return m_ConstantMin; } set { m_ConstantMin = value; } }
-            public float constantMax { get { return m_ConstantMax; } set { m_ConstantMax = value; } }
-            public AnimationCurve curve { get { return m_CurveMax; } set { m_CurveMax = value; } }
-
-            public float Evaluate(float time)
-            {
-                switch (m_Mode)
-                {
-                    case ParticleSystemCurveMode.Curve:
-                        return m_CurveMax != null ? m_CurveMax.Evaluate(time) * m_ConstantMax : m_ConstantMax;
-                    case ParticleSystemCurveMode.TwoConstants:
-                        return Mathf.Lerp(m_ConstantMin, m_ConstantMax, 0.5f);
-                    default:
-                        return m_ConstantMax;
-                }
-            }
 
             public static implicit operator MinMaxCurve(float constant)
             {
@@ -122,7 +76,6 @@ namespace UnityEngine
             public bool enabled { get { return m_System.m_EmissionEnabled; } set { m_System.m_EmissionEnabled = value; } }
             public ParticleSystemEmissionType type { get { return m_System.m_EmissionType; } set { m_System.m_EmissionType = value; } }
             public MinMaxCurve rate { get { return m_System.m_Rate; } set { m_System.m_Rate = value; } }
-            public MinMaxCurve rateOverTime { get { return m_System.m_Rate; } set { m_System.m_Rate = value; } }
         }
 
         public struct ShapeModule
@@ -134,7 +87,6 @@ namespace UnityEngine
                 m_System = system;
             }
 
-            public bool enabled { get { return m_System.m_ShapeEnabled; } set { m_System.m_ShapeEnabled = value; } }
             public ParticleSystemShapeType shapeType { get { return m_System.m_ShapeType; } set { m_System.m_ShapeType = value; } }
             public MeshRenderer meshRenderer { get { return m_System.m_ShapeMeshRenderer; } set { m_System.m_ShapeMeshRenderer = value; } }
             public SkinnedMeshRenderer skinnedMeshRenderer { get { return m_System.m_ShapeSkinnedMeshRenderer; } set { m_System.m_ShapeSkinnedMeshRenderer = value; } }
@@ -153,22 +105,6 @@ namespace UnityEngine
             public bool sendCollisionMessages { get { return m_System.m_SendCollisionMessages; } set { m_System.m_SendCollisionMessages = value; } }
         }
 
-        public struct MainModule
-        {
-            private readonly ParticleSystem m_System;
-
-            internal MainModule(ParticleSystem system)
-            {
-                m_System = system;
-            }
-
-            public float duration { get { return m_System.m_Duration; } set { m_System.m_Duration = value; } }
-            public bool loop { get { return m_System.m_Loop; } set { m_System.m_Loop = value; } }
-            public bool playOnAwake { get { return m_System.m_PlayOnAwake; } set { m_System.m_PlayOnAwake = value; } }
-            public MinMaxCurve startDelay { get { return m_System.m_StartDelay; } set { m_System.m_StartDelay = value.constant; } }
-            public MinMaxCurve startLifetime { get { return m_System.m_StartLifetime; } set { m_System.m_StartLifetime = value.constant; } }
-        }
-
         public EmissionModule emission
         {
             get { return new EmissionModule(this); }
@@ -182,11 +118,6 @@ namespace UnityEngine
         public CollisionModule collision
         {
             get { return new CollisionModule(this); }
-        }
-
-        public MainModule main
-        {
-            get { return new MainModule(this); }
         }
 
         public float duration
@@ -235,16 +166,6 @@ namespace UnityEngine
                 }
                 return m_PlayOnAwake && gameObject != null && gameObject.activeInHierarchy;
             }
-        }
-
-        public bool isPaused
-        {
-            get { return m_Paused; }
-        }
-
-        public bool isStopped
-        {
-            get { return !isPlaying && !m_Paused; }
         }
 
         /// <summary>The emitted particles still within their lifetime.</summary>
@@ -312,21 +233,12 @@ namespace UnityEngine
 
         public void Stop(bool withChildren)
         {
-            Stop(withChildren, ParticleSystemStopBehavior.StopEmitting);
-        }
-
-        public void Stop(bool withChildren, ParticleSystemStopBehavior stopBehavior)
-        {
             foreach (ParticleSystem system in Systems(withChildren))
             {
                 system.m_PlayStateSet = true;
                 system.m_Playing = false;
                 system.m_Paused = false;
                 system.m_Time = 0f;
-                if (stopBehavior == ParticleSystemStopBehavior.StopEmittingAndClear)
-                {
-                    system.m_Particles.Clear();
-                }
             }
         }
 

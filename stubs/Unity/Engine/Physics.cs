@@ -10,8 +10,6 @@ namespace UnityEngine
     {
         public Vector2 offset { get; set; }
 
-        public bool isTrigger { get; set; }
-
         /// <summary>The collider's outline in its local space (before the transform).</summary>
         internal virtual Vector2[] LocalOutline()
         {
@@ -135,23 +133,6 @@ namespace UnityEngine
         }
     }
 
-    public class CircleCollider2D : Collider2D
-    {
-        public float radius { get; set; } = 0.5f;
-
-        internal override Vector2[] LocalOutline()
-        {
-            const int segments = 32;
-            Vector2[] outline = new Vector2[segments];
-            for (int i = 0; i < segments; i++)
-            {
-                float angle = i * Mathf.PI * 2f / segments;
-                outline[i] = new Vector2(Mathf.Cos(angle) * radius, Mathf.Sin(angle) * radius);
-            }
-            return outline;
-        }
-    }
-
     public struct RaycastHit2D
     {
         internal Collider2D m_Collider;
@@ -232,56 +213,16 @@ namespace UnityEngine
             }
             return best;
         }
-
-        public static Collider2D OverlapPoint(Vector2 point)
-        {
-            foreach (Object obj in Engine.FindLiveObjects(typeof(Collider2D)))
-            {
-                Collider2D collider = (Collider2D)obj;
-                if (collider.enabled && collider.OverlapPoint(point))
-                {
-                    return collider;
-                }
-            }
-            return null;
-        }
     }
 
-    public enum RigidbodyType2D
-    {
-        Dynamic = 0,
-        Kinematic = 1,
-        Static = 2
-    }
-
+    /// <summary>Nothing simulates here: a rigidbody only marks its object as a physics body.</summary>
     public sealed class Rigidbody2D : Component
     {
-        public Vector2 velocity { get; set; }
-
-        public float angularVelocity { get; set; }
-
-        public float gravityScale { get; set; } = 1f;
-
-        public float mass { get; set; } = 1f;
-
-        public bool isKinematic { get; set; }
-
-        public bool simulated { get; set; } = true;
-
-        public RigidbodyType2D bodyType { get; set; }
     }
 
+    /// <summary>Nothing simulates here: a rigidbody only marks its object as a physics body.</summary>
     public sealed class Rigidbody : Component
     {
-        public Vector3 velocity { get; set; }
-
-        public Vector3 angularVelocity { get; set; }
-
-        public float mass { get; set; } = 1f;
-
-        public bool useGravity { get; set; } = true;
-
-        public bool isKinematic { get; set; }
     }
 
     public static class Gizmos

@@ -8,13 +8,6 @@ using UnityEngine.StandIn;
 
 namespace UnityEngine
 {
-    public class PlayerPrefsException : Exception
-    {
-        public PlayerPrefsException(string error) : base(error)
-        {
-        }
-    }
-
     public static class PlayerPrefs
     {
         private const string FileName = "playerprefs.json";
@@ -110,11 +103,6 @@ namespace UnityEngine
             return entry != null ? int.Parse(entry.Value, CultureInfo.InvariantCulture) : defaultValue;
         }
 
-        public static int GetInt(string key)
-        {
-            return GetInt(key, 0);
-        }
-
         public static void SetFloat(string key, float value)
         {
             Set(key, "float", value.ToString("R", CultureInfo.InvariantCulture));
@@ -124,11 +112,6 @@ namespace UnityEngine
         {
             Entry entry = Get(key, "float");
             return entry != null ? float.Parse(entry.Value, CultureInfo.InvariantCulture) : defaultValue;
-        }
-
-        public static float GetFloat(string key)
-        {
-            return GetFloat(key, 0f);
         }
 
         public static void SetString(string key, string value)
@@ -142,19 +125,6 @@ namespace UnityEngine
             return entry != null ? entry.Value : defaultValue;
         }
 
-        public static string GetString(string key)
-        {
-            return GetString(key, string.Empty);
-        }
-
-        public static bool HasKey(string key)
-        {
-            lock (s_Lock)
-            {
-                return key != null && Values.ContainsKey(key);
-            }
-        }
-
         public static void DeleteKey(string key)
         {
             lock (s_Lock)
@@ -163,15 +133,6 @@ namespace UnityEngine
                 {
                     Write();
                 }
-            }
-        }
-
-        public static void DeleteAll()
-        {
-            lock (s_Lock)
-            {
-                Values.Clear();
-                Write();
             }
         }
 

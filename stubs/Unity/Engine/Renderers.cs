@@ -111,10 +111,6 @@ namespace UnityEngine
 
         public bool flipX { get; set; }
 
-        public bool flipY { get; set; }
-
-        public Vector2 size { get; set; }
-
         internal override Vector3 LocalSize()
         {
             if (sprite == null)
@@ -127,21 +123,15 @@ namespace UnityEngine
 
     public class MeshRenderer : Renderer
     {
+        /// <summary>Meshes are missing art here: a mesh renderer covers no area.</summary>
         internal override Vector3 LocalSize()
         {
-            MeshFilter filter = GetComponent<MeshFilter>();
-            if (filter != null && filter.sharedMesh != null)
-            {
-                return Vector3.Scale(filter.sharedMesh.bounds.size, transform.lossyScale);
-            }
             return Vector3.zero;
         }
     }
 
     public class SkinnedMeshRenderer : Renderer
     {
-        public Mesh sharedMesh { get; set; }
-
         public Bounds localBounds { get; set; }
 
         internal override Vector3 LocalSize()
@@ -152,31 +142,10 @@ namespace UnityEngine
 
     public class ParticleSystemRenderer : Renderer
     {
-        public Mesh mesh { get; set; }
     }
 
     public sealed class MeshFilter : Component
     {
-        private Mesh m_Mesh;
-
-        public Mesh sharedMesh
-        {
-            get { return m_Mesh; }
-            set { m_Mesh = value; }
-        }
-
-        public Mesh mesh
-        {
-            get
-            {
-                if (m_Mesh == null)
-                {
-                    m_Mesh = new Mesh();
-                }
-                return m_Mesh;
-            }
-            set { m_Mesh = value; }
-        }
     }
 
     public struct SortingLayer

@@ -278,33 +278,5 @@ namespace UnityEngine
             }
             return result.ToArray();
         }
-
-        public static void UnloadAsset(Object assetToUnload)
-        {
-            List<string> keys = new List<string>();
-            foreach (KeyValuePair<string, Object> pair in s_Loaded)
-            {
-                if (ReferenceEquals(pair.Value, assetToUnload))
-                {
-                    keys.Add(pair.Key);
-                }
-            }
-            foreach (string key in keys)
-            {
-                s_Loaded.Remove(key);
-            }
-        }
-
-        public static AsyncOperation UnloadUnusedAssets()
-        {
-            AsyncOperation operation = new AsyncOperation();
-            operation.CompleteNextFrame(null);
-            return operation;
-        }
-
-        public static T GetBuiltinResource<T>(string path) where T : Object
-        {
-            return (T)Placeholder(typeof(T), path);
-        }
     }
 }

@@ -15,20 +15,6 @@ namespace UnityEngine
 
         public static float realtimeSinceStartup { get; private set; }
 
-        public static float timeSinceLevelLoad
-        {
-            get { return time - s_LevelLoadTime; }
-        }
-
-        public static float fixedDeltaTime { get; set; } = 0.02f;
-
-        public static float maximumDeltaTime { get; set; } = 1f / 3f;
-
-        public static float smoothDeltaTime
-        {
-            get { return deltaTime; }
-        }
-
         public static int frameCount { get; private set; }
 
         public static float timeScale
@@ -36,8 +22,6 @@ namespace UnityEngine
             get { return s_TimeScale; }
             set { s_TimeScale = value < 0f ? 0f : value; }
         }
-
-        private static float s_LevelLoadTime;
 
         internal static void BeginFrame(float delta)
         {
@@ -53,11 +37,6 @@ namespace UnityEngine
             frameCount++;
         }
 
-        internal static void MarkLevelLoaded()
-        {
-            s_LevelLoadTime = time;
-        }
-
         internal static void ResetAll()
         {
             s_TimeScale = 1f;
@@ -67,7 +46,6 @@ namespace UnityEngine
             frameCount = 0;
             deltaTime = 1f / 30f;
             unscaledDeltaTime = 1f / 30f;
-            s_LevelLoadTime = 0f;
         }
     }
 }

@@ -11,11 +11,6 @@ namespace UnityEngine
         {
             return s == null ? null : WebUtility.UrlEncode(s);
         }
-
-        public static string UnEscapeURL(string s)
-        {
-            return s == null ? null : WebUtility.UrlDecode(s);
-        }
     }
 
     public class WWWForm

@@ -43,10 +43,6 @@ namespace UnityEngine
     {
     }
 
-    public sealed class WaitForFixedUpdate : YieldInstruction
-    {
-    }
-
     public abstract class CustomYieldInstruction : IEnumerator
     {
         public abstract bool keepWaiting { get; }
@@ -140,8 +136,6 @@ namespace UnityEngine
         {
             get { return m_IsDone ? 1f : m_Progress; }
         }
-
-        public int priority { get; set; }
 
         public bool allowSceneActivation
         {

@@ -56,26 +56,6 @@ namespace UnityEngine.Events
                 m_Listeners.Clear();
             }
         }
-
-        public int GetPersistentEventCount()
-        {
-            return 0;
-        }
-
-        public string GetPersistentMethodName(int index)
-        {
-            return string.Empty;
-        }
-
-        public Object GetPersistentTarget(int index)
-        {
-            return null;
-        }
-
-        public override string ToString()
-        {
-            return base.ToString() + " " + GetType().FullName;
-        }
     }
 
     [Serializable]

@@ -37,11 +37,6 @@ namespace UnityEngine.SceneManagement
             get { return Data != null ? Data.Name : null; }
         }
 
-        public string path
-        {
-            get { return Data != null ? "Assets/Scenes/" + Data.Name + ".unity" : null; }
-        }
-
         public int buildIndex
         {
             get { return Data != null ? Data.BuildIndex : -1; }
@@ -50,11 +45,6 @@ namespace UnityEngine.SceneManagement
         public bool isLoaded
         {
             get { return Data != null && Data.IsLoaded; }
-        }
-
-        public int rootCount
-        {
-            get { return Engine.RootsOfScene(m_Handle).Count; }
         }
 
         public bool IsValid()
@@ -69,12 +59,6 @@ namespace UnityEngine.SceneManagement
                 throw new ArgumentException("The scene is not loaded.");
             }
             return Engine.RootsOfScene(m_Handle).ToArray();
-        }
-
-        public void GetRootGameObjects(List<GameObject> rootGameObjects)
-        {
-            rootGameObjects.Clear();
-            rootGameObjects.AddRange(GetRootGameObjects());
         }
 
         public static bool operator ==(Scene lhs, Scene rhs) { return lhs.m_Handle == rhs.m_Handle; }
@@ -116,11 +100,6 @@ namespace UnityEngine.SceneManagement
         public static int sceneCount
         {
             get { return s_Loaded.Count; }
-        }
-
-        public static int sceneCountInBuildSettings
-        {
-            get { return s_BuildOrder.Count; }
         }
 
         internal static void Register(string sceneName, Action build)
@@ -218,26 +197,6 @@ namespace UnityEngine.SceneManagement
             return new Scene(0);
         }
 
-        public static Scene GetSceneByBuildIndex(int buildIndex)
-        {
-            foreach (SceneData data in s_Loaded)
-            {
-                if (data.BuildIndex == buildIndex)
-                {
-                    return new Scene(data.Handle);
-                }
-            }
-            return new Scene(0);
-        }
-
-        public static void MoveGameObjectToScene(GameObject go, Scene scene)
-        {
-            if (go != null && go.transform.parent == null && GetData(scene.handle) != null)
-            {
-                go.m_SceneHandle = scene.handle;
-            }
-        }
-
         // ---- loading ----
 
         public static void LoadScene(string sceneName)
@@ -250,34 +209,9 @@ namespace UnityEngine.SceneManagement
             LoadSceneAsync(sceneName, mode);
         }
 
-        public static void LoadScene(int sceneBuildIndex)
-        {
-            LoadScene(sceneBuildIndex, LoadSceneMode.Single);
-        }
-
-        public static void LoadScene(int sceneBuildIndex, LoadSceneMode mode)
-        {
-            LoadSceneAsync(sceneBuildIndex, mode);
-        }
-
         public static AsyncOperation LoadSceneAsync(string sceneName)
         {
             return LoadSceneAsync(sceneName, LoadSceneMode.Single);
-        }
-
-        public static AsyncOperation LoadSceneAsync(int sceneBuildIndex)
-        {
-            return LoadSceneAsync(sceneBuildIndex, LoadSceneMode.Single);
-        }
-
-        public static AsyncOperation LoadSceneAsync(int sceneBuildIndex, LoadSceneMode mode)
-        {
-            if (sceneBuildIndex < 0 || sceneBuildIndex >= s_BuildOrder.Count)
-            {
-                Debug.LogError("Scene with build index " + sceneBuildIndex + " couldn't be loaded because it has not been added to the build settings");
-                return null;
-            }
-            return LoadSceneAsync(s_BuildOrder[sceneBuildIndex], mode);
         }
 
         public static AsyncOperation LoadSceneAsync(string sceneName, LoadSceneMode mode)
@@ -324,10 +258,6 @@ namespace UnityEngine.SceneManagement
             }
             data.IsLoaded = true;
             Scene scene = new Scene(data.Handle);
-            if (mode == LoadSceneMode.Single)
-            {
-                Time.MarkLevelLoaded();
-            }
             if (sceneLoaded != null)
             {
                 sceneLoaded(scene, mode);
@@ -359,11 +289,6 @@ namespace UnityEngine.SceneManagement
         public static AsyncOperation UnloadSceneAsync(string sceneName)
         {
             return UnloadSceneAsync(GetSceneByName(sceneName));
-        }
-
-        public static AsyncOperation UnloadSceneAsync(int sceneBuildIndex)
-        {
-            return UnloadSceneAsync(GetSceneByBuildIndex(sceneBuildIndex));
         }
 
         public static AsyncOperation UnloadSceneAsync(Scene scene)

@@ -35,11 +35,5 @@ namespace UnityEngine.Sprites
             Rect used = sprite.textureRect;
             return new Vector4(used.xMin - full.xMin, used.yMin - full.yMin, full.xMax - used.xMax, full.yMax - used.yMax);
         }
-
-        public static Vector2 GetMinSize(Sprite sprite)
-        {
-            Vector4 border = sprite.border;
-            return new Vector2(border.x + border.z, border.y + border.w);
-        }
     }
 }

@@ -98,8 +98,6 @@ namespace UnityEngine.StandIn
             clone.m_ActiveSelf = source.m_ActiveSelf;
             clone.tag = source.tag;
             clone.layer = source.layer;
-            clone.isStatic = source.isStatic;
-            clone.hideFlags = source.hideFlags;
             map[source] = clone;
             Transform sourceTransform = source.transform;
             Transform cloneTransform = clone.transform;

@@ -64,11 +64,6 @@ namespace UnityEngine.StandIn
                 coroutine.m_Wait = Wait.EndOfFrame;
                 coroutine.m_ResumeFrame = s_InEndOfFrame ? Time.frameCount + 1 : Time.frameCount;
             }
-            else if (yielded is WaitForFixedUpdate)
-            {
-                coroutine.m_Wait = Wait.Frame;
-                coroutine.m_ResumeFrame = Time.frameCount + 1;
-            }
             else if (yielded is Coroutine)
             {
                 coroutine.m_Wait = Wait.Other;
@@ -273,18 +268,6 @@ namespace UnityEngine.StandIn
                 }
             }
             s_Entries.RemoveAll(e => e.Cancelled);
-        }
-
-        internal static bool IsInvoking(MonoBehaviour owner, string methodName)
-        {
-            foreach (Entry entry in s_Entries)
-            {
-                if (!entry.Cancelled && ReferenceEquals(entry.Owner, owner) && (methodName == null || entry.MethodName == methodName))
-                {
-                    return true;
-                }
-            }
-            return false;
         }
 
         internal static void Run()
