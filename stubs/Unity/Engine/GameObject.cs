@@ -161,6 +161,19 @@ namespace UnityEngine
             return default(T);
         }
 
+        /// <summary>The first component whose class has this name (or full name).</summary>
+        public Component GetComponent(string type)
+        {
+            foreach (Component c in m_Components)
+            {
+                if (!c.m_Destroyed && (c.GetType().Name == type || c.GetType().FullName == type))
+                {
+                    return c;
+                }
+            }
+            return null;
+        }
+
         public T[] GetComponents<T>()
         {
             List<T> result = new List<T>();
