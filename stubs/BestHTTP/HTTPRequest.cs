@@ -12,6 +12,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using Org.BouncyCastle.Asn1.X509;
 using Org.BouncyCastle.Crypto.Tls;
+using UnityEngine.StandIn;
 
 namespace BestHTTP
 {
@@ -230,7 +231,7 @@ namespace BestHTTP
                 State = endState;
             }
 
-            MainThread.Post(() =>
+            Engine.Post(() =>
             {
                 if (callback != null)
                 {

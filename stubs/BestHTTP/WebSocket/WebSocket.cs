@@ -8,6 +8,7 @@ using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using BestHTTP.WebSocket.Frames;
+using UnityEngine.StandIn;
 
 namespace BestHTTP.WebSocket
 {
@@ -188,7 +189,7 @@ namespace BestHTTP.WebSocket
             }
 
             open = true;
-            MainThread.Post(() =>
+            Engine.Post(() =>
             {
                 OnWebSocketOpenDelegate onOpen = OnOpen;
                 if (onOpen != null)
@@ -223,7 +224,7 @@ namespace BestHTTP.WebSocket
                         Buffer.BlockCopy(buffer, 0, part, 0, result.Count);
                         WebSocketFrameReader frame = new WebSocketFrameReader(fragmented ? WebSocketFrameTypes.Continuation : type, false, part);
                         fragmented = true;
-                        MainThread.Post(() =>
+                        Engine.Post(() =>
                         {
                             OnWebSocketIncompleteFrameDelegate onIncompleteFrame = OnIncompleteFrame;
                             if (onIncompleteFrame != null)
@@ -246,7 +247,7 @@ namespace BestHTTP.WebSocket
                     if (type == WebSocketFrameTypes.Text)
                     {
                         string text = Encoding.UTF8.GetString(data, 0, data.Length);
-                        MainThread.Post(() =>
+                        Engine.Post(() =>
                         {
                             OnWebSocketMessageDelegate onMessage = OnMessage;
                             if (onMessage != null)
@@ -257,7 +258,7 @@ namespace BestHTTP.WebSocket
                     }
                     else
                     {
-                        MainThread.Post(() =>
+                        Engine.Post(() =>
                         {
                             OnWebSocketBinaryDelegate onBinary = OnBinary;
                             if (onBinary != null)
@@ -290,7 +291,7 @@ namespace BestHTTP.WebSocket
             {
                 return;
             }
-            MainThread.Post(() =>
+            Engine.Post(() =>
             {
                 OnWebSocketClosedDelegate onClosed = OnClosed;
                 if (onClosed != null)
@@ -308,7 +309,7 @@ namespace BestHTTP.WebSocket
             {
                 return;
             }
-            MainThread.Post(() =>
+            Engine.Post(() =>
             {
                 OnWebSocketErrorDelegate onError = OnError;
                 if (onError != null)
