@@ -292,6 +292,11 @@ namespace GameServerStandIn
                 string channel = Channel(uri, query);
                 if (method == "SUBSCRIBE")
                 {
+                    // The replace form swaps the whole set of the path's channels (the segments in view).
+                    if (query.Value<bool?>("replace") == true)
+                    {
+                        subscriber.Channels.RemoveWhere(c => c == uri || c.StartsWith(uri + " ", StringComparison.Ordinal));
+                    }
                     subscriber.Channels.Add(channel);
                 }
                 else

@@ -228,7 +228,11 @@ namespace GameServerStandIn
             return gameState;
         }
 
-        /// <summary>asset_bundle_config: the bundle version (the folder on the asset server) and its bundles.</summary>
+        /// <summary>
+        /// asset_bundle_config: the bundle set's version (the folder on the asset server), each
+        /// bundle with the asset names it holds (a trailing '*' is a prefix), and the bundles
+        /// fetched only when first needed.
+        /// </summary>
         public JObject AssetBundleConfig()
         {
             return new JObject
@@ -236,17 +240,18 @@ namespace GameServerStandIn
                 ["version"] = AssetBundleVersion,
                 ["skip_cdn"] = false,
                 ["bundles"] = Seed["asset_bundles"].DeepClone(),
+                ["delayed_bundles"] = Seed["delayed_bundles"].DeepClone(),
             };
         }
 
-        /// <summary>A blank bundle for each name asset_bundle_config lists under its version; null for any other.</summary>
+        /// <summary>A blank bundle for each bundle asset_bundle_config lists under its version; null for any other.</summary>
         public byte[] AssetBundle(string version, string name)
         {
-            if (version != AssetBundleVersion || !Seed["asset_bundles"].Values<string>().Contains(name))
+            if (version != AssetBundleVersion || Seed["asset_bundles"][name] == null)
             {
                 return null;
             }
-            return Encoding.UTF8.GetBytes(new JObject { ["bundle"] = name, ["version"] = version, ["assets"] = new JArray() }.ToString(Formatting.None));
+            return Encoding.UTF8.GetBytes(new JObject { ["bundle"] = name, ["version"] = version, ["assets"] = Seed["asset_bundles"][name].DeepClone() }.ToString(Formatting.None));
         }
 
         #endregion
