@@ -84,9 +84,10 @@ namespace UnityEngine
             if (!m_Assets.TryGetValue(key, out asset) || asset == null)
             {
                 asset = Resources.Placeholder(kind, Path.GetFileNameWithoutExtension(name));
-                if (asset == null && typeof(GameObject) == kind)
+                if (asset == null && (kind == typeof(GameObject) || typeof(Component).IsAssignableFrom(kind)))
                 {
-                    asset = StandIn.Engine.CreateAsset(() => new GameObject(Path.GetFileNameWithoutExtension(name)));
+                    GameObject prefab = StandIn.Engine.CreateAsset(() => new GameObject(Path.GetFileNameWithoutExtension(name)));
+                    asset = kind == typeof(GameObject) ? prefab : (prefab.GetComponent(kind) ?? prefab.AddComponent(kind));
                 }
                 if (asset != null)
                 {
