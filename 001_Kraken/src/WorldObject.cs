@@ -226,7 +226,7 @@ public class RealmObject
 [Serializable]
 public class RealmComponent
 {
-	public RealmComponentModelType modelType;
+	public WorldModelType modelType;
 	
 	public RealmComponentType componentType;
 	public int componentId;

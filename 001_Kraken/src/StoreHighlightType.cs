@@ -1,6 +1,6 @@
 using UnityEngine;
 
-public enum PromoProductHighlightType
+public enum StoreHighlightType
 {
     NONE = 0,
     HIGHLIGHT_ONLY = 1,

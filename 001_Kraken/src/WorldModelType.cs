@@ -1,4 +1,4 @@
-public enum RealmComponentModelType
+public enum WorldModelType
 {
     SITE = 1,
     MARCH = 2,

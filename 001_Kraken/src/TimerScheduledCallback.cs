@@ -1,0 +1,4 @@
+/// <summary>
+/// Work that TimerTrackingController runs once its scheduled time is reached.
+/// </summary>
+public delegate void TimerScheduledCallback();

@@ -1,0 +1,4 @@
+public enum ToastStyle
+{
+    Default = 0
+}
