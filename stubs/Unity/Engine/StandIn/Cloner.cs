@@ -243,7 +243,7 @@ namespace UnityEngine.StandIn
             {
                 return false;
             }
-            if (type.IsGenericType && type.Assembly != s_EngineAssembly && !type.IsSerializable)
+            if (type.IsGenericType || type.Assembly == typeof(object).Assembly)
             {
                 return false;
             }
@@ -298,6 +298,16 @@ namespace UnityEngine.StandIn
                     list.Add(CopyValue(item, map, depth + 1));
                 }
                 return list;
+            }
+            IDictionary dictionary = value as IDictionary;
+            if (dictionary != null && type.IsGenericType && type.GetGenericTypeDefinition() == typeof(Dictionary<,>))
+            {
+                IDictionary copy = (IDictionary)Activator.CreateInstance(type);
+                foreach (DictionaryEntry entry in dictionary)
+                {
+                    copy[entry.Key] = CopyValue(entry.Value, map, depth + 1);
+                }
+                return copy;
             }
             if (type.IsValueType)
             {
