@@ -71,6 +71,7 @@ namespace UnityEngine
             bool wasActive = m_GameObject.activeInHierarchy;
             if (m_Parent != null)
             {
+                m_GameObject.m_SceneHandle = root.m_GameObject.m_SceneHandle;
                 m_Parent.m_Children.Remove(this);
             }
             else

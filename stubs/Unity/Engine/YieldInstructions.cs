@@ -16,6 +16,7 @@ namespace UnityEngine
         internal readonly IEnumerator m_Routine;
         internal bool m_Done;
         internal bool m_Implicit;
+        internal bool m_Stepping;
         internal string m_MethodName;
         internal Coroutines.Wait m_Wait;
         internal int m_ResumeFrame;

@@ -27,6 +27,19 @@ namespace UnityEngine.StandIn
             }
             coroutine.m_Wait = Wait.None;
             coroutine.m_WaitFor = null;
+            coroutine.m_Stepping = true;
+            try
+            {
+                StepOnce(coroutine);
+            }
+            finally
+            {
+                coroutine.m_Stepping = false;
+            }
+        }
+
+        private static void StepOnce(Coroutine coroutine)
+        {
             bool moved;
             try
             {
@@ -96,7 +109,7 @@ namespace UnityEngine.StandIn
             coroutine.m_Wait = Wait.None;
             foreach (Coroutine waiter in s_Active.ToArray())
             {
-                if (!waiter.m_Done && ReferenceEquals(waiter.m_WaitFor, coroutine) && CanRun(waiter))
+                if (!waiter.m_Done && !waiter.m_Stepping && ReferenceEquals(waiter.m_WaitFor, coroutine) && CanRun(waiter))
                 {
                     Step(waiter);
                 }
@@ -156,7 +169,8 @@ namespace UnityEngine.StandIn
                         }
                         continue;
                     }
-                    if (Ready(coroutine, endOfFrame))
+                    // A nested routine that ends at once lets its parent go on in the same frame.
+                    for (int guard = 0; guard < 10000 && !coroutine.m_Done && CanRun(coroutine) && Ready(coroutine, endOfFrame); guard++)
                     {
                         Step(coroutine);
                     }
