@@ -1,0 +1,293 @@
+// Stand-in for TMPro.TMP_InputField (TextMeshPro): keeps the text (limited as configured), shows it in its TMP_Text, invokes onValueChanged on each change and onEndEdit when editing ends.
+using System;
+using UnityEngine;
+using UnityEngine.Events;
+using UnityEngine.EventSystems;
+using UnityEngine.UI;
+
+namespace TMPro
+{
+    public class TMP_InputField : Selectable, IPointerClickHandler, ISubmitHandler
+    {
+        public enum ContentType
+        {
+            Standard = 0,
+            Autocorrected = 1,
+            IntegerNumber = 2,
+            DecimalNumber = 3,
+            Alphanumeric = 4,
+            Name = 5,
+            EmailAddress = 6,
+            Password = 7,
+            Pin = 8,
+            Custom = 9
+        }
+
+        public enum LineType
+        {
+            SingleLine = 0,
+            MultiLineSubmit = 1,
+            MultiLineNewline = 2
+        }
+
+        [Serializable]
+        public class SubmitEvent : UnityEvent<string>
+        {
+        }
+
+        [Serializable]
+        public class OnChangeEvent : UnityEvent<string>
+        {
+        }
+
+        [Serializable]
+        public class SelectionEvent : UnityEvent<string>
+        {
+        }
+
+        [SerializeField] protected TMP_Text m_TextComponent;
+        [SerializeField] protected Graphic m_Placeholder;
+        [SerializeField] private ContentType m_ContentType = ContentType.Standard;
+        [SerializeField] private LineType m_LineType = LineType.SingleLine;
+        [SerializeField] private int m_CharacterLimit;
+        [SerializeField] private bool m_ReadOnly;
+        [SerializeField] private char m_AsteriskChar = '*';
+        [SerializeField] private SubmitEvent m_OnEndEdit = new SubmitEvent();
+        [SerializeField] private SubmitEvent m_OnSubmit = new SubmitEvent();
+        [SerializeField] private SelectionEvent m_OnSelect = new SelectionEvent();
+        [SerializeField] private SelectionEvent m_OnDeselect = new SelectionEvent();
+        [SerializeField] private OnChangeEvent m_OnValueChanged = new OnChangeEvent();
+        [SerializeField] protected string m_Text = string.Empty;
+
+        private bool m_AllowInput;
+
+        public string text
+        {
+            get { return m_Text; }
+            set { SetText(value, true); }
+        }
+
+        public void SetTextWithoutNotify(string input)
+        {
+            SetText(input, false);
+        }
+
+        public bool isFocused
+        {
+            get { return m_AllowInput; }
+        }
+
+        public TMP_Text textComponent
+        {
+            get { return m_TextComponent; }
+            set
+            {
+                m_TextComponent = value;
+                UpdateLabel();
+            }
+        }
+
+        public Graphic placeholder
+        {
+            get { return m_Placeholder; }
+            set
+            {
+                m_Placeholder = value;
+                UpdateLabel();
+            }
+        }
+
+        public ContentType contentType
+        {
+            get { return m_ContentType; }
+            set
+            {
+                m_ContentType = value;
+                UpdateLabel();
+            }
+        }
+
+        public LineType lineType
+        {
+            get { return m_LineType; }
+            set { m_LineType = value; }
+        }
+
+        public bool multiLine
+        {
+            get { return m_LineType != LineType.SingleLine; }
+        }
+
+        public int characterLimit
+        {
+            get { return m_CharacterLimit; }
+            set
+            {
+                m_CharacterLimit = Math.Max(0, value);
+                SetText(m_Text, true);
+            }
+        }
+
+        public bool readOnly
+        {
+            get { return m_ReadOnly; }
+            set { m_ReadOnly = value; }
+        }
+
+        public char asteriskChar
+        {
+            get { return m_AsteriskChar; }
+            set { m_AsteriskChar = value; UpdateLabel(); }
+        }
+
+        public SubmitEvent onEndEdit
+        {
+            get { return m_OnEndEdit; }
+            set { m_OnEndEdit = value; }
+        }
+
+        public SubmitEvent onSubmit
+        {
+            get { return m_OnSubmit; }
+            set { m_OnSubmit = value; }
+        }
+
+        public SelectionEvent onSelect
+        {
+            get { return m_OnSelect; }
+            set { m_OnSelect = value; }
+        }
+
+        public SelectionEvent onDeselect
+        {
+            get { return m_OnDeselect; }
+            set { m_OnDeselect = value; }
+        }
+
+        public OnChangeEvent onValueChanged
+        {
+            get { return m_OnValueChanged; }
+            set { m_OnValueChanged = value; }
+        }
+
+        private void SetText(string value, bool sendCallback)
+        {
+            string val = (value ?? string.Empty).Replace("\0", string.Empty);
+            if (m_LineType == LineType.SingleLine)
+            {
+                val = val.Replace("\n", string.Empty).Replace("\t", string.Empty);
+            }
+            if (m_CharacterLimit > 0 && val.Length > m_CharacterLimit)
+            {
+                val = val.Substring(0, m_CharacterLimit);
+            }
+            if (m_Text == val)
+            {
+                return;
+            }
+            m_Text = val;
+            UpdateLabel();
+            if (sendCallback)
+            {
+                m_OnValueChanged.Invoke(m_Text);
+            }
+        }
+
+        /// <summary>
+        /// Shows the text (masked for a password or pin) in the text component, and the placeholder only while empty.
+        /// </summary>
+        protected void UpdateLabel()
+        {
+            if (m_Placeholder != null)
+            {
+                m_Placeholder.enabled = string.IsNullOrEmpty(m_Text);
+            }
+            if (m_TextComponent != null)
+            {
+                bool masked = m_ContentType == ContentType.Password || m_ContentType == ContentType.Pin;
+                m_TextComponent.text = masked ? new string(m_AsteriskChar, m_Text.Length) : m_Text;
+            }
+        }
+
+        protected override void OnEnable()
+        {
+            base.OnEnable();
+            UpdateLabel();
+        }
+
+        protected override void OnDisable()
+        {
+            DeactivateInputField();
+            base.OnDisable();
+        }
+
+        /// <summary>
+        /// Starts editing; the on-screen keyboard and caret of the engine have no stand-in.
+        /// </summary>
+        public void ActivateInputField()
+        {
+            if (m_TextComponent == null || !IsActive() || !IsInteractable())
+            {
+                return;
+            }
+            m_AllowInput = true;
+        }
+
+        /// <summary>
+        /// Ends editing and reports the text through onEndEdit.
+        /// </summary>
+        public void DeactivateInputField(bool clearSelection = false)
+        {
+            if (!m_AllowInput)
+            {
+                return;
+            }
+            m_AllowInput = false;
+            UpdateLabel();
+            if (IsInteractable())
+            {
+                m_OnEndEdit.Invoke(m_Text);
+            }
+        }
+
+        public override void OnSelect(BaseEventData eventData)
+        {
+            base.OnSelect(eventData);
+            m_OnSelect.Invoke(m_Text);
+            ActivateInputField();
+        }
+
+        public override void OnDeselect(BaseEventData eventData)
+        {
+            DeactivateInputField();
+            m_OnDeselect.Invoke(m_Text);
+            base.OnDeselect(eventData);
+        }
+
+        public virtual void OnPointerClick(PointerEventData eventData)
+        {
+            if (eventData.button != PointerEventData.InputButton.Left)
+            {
+                return;
+            }
+            ActivateInputField();
+        }
+
+        public virtual void OnSubmit(BaseEventData eventData)
+        {
+            if (!IsActive() || !IsInteractable())
+            {
+                return;
+            }
+            if (isFocused)
+            {
+                m_OnSubmit.Invoke(m_Text);
+                DeactivateInputField();
+            }
+            else
+            {
+                ActivateInputField();
+            }
+        }
+    }
+}
