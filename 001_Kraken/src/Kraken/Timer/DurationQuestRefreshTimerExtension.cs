@@ -1,8 +1,5 @@
-using JALMELIO.Pagoda;
-using Kraken.Extensions;
 using UnityEngine;
 
-using Juicebox;
 
 namespace Kraken.Timer
 {
