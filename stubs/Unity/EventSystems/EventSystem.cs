@@ -5,8 +5,8 @@ namespace UnityEngine.EventSystems
     {
         private static EventSystem s_Current;
 
-        private GameObject m_CurrentSelected;
-        private bool m_SelectionGuard;
+        [System.NonSerialized] private GameObject m_CurrentSelected;
+        [System.NonSerialized] private bool m_SelectionGuard;
 
         public static EventSystem current
         {

@@ -59,7 +59,7 @@ namespace TMPro
         [SerializeField] private OnChangeEvent m_OnValueChanged = new OnChangeEvent();
         [SerializeField] protected string m_Text = string.Empty;
 
-        private bool m_AllowInput;
+        [System.NonSerialized] private bool m_AllowInput;
 
         public string text
         {

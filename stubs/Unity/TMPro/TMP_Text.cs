@@ -27,8 +27,8 @@ namespace TMPro
         [SerializeField] protected float m_outlineWidth;
         [SerializeField] protected int m_maxVisibleCharacters = 99999;
 
-        private TMP_TextInfo m_textInfo;
-        private bool m_textInfoDirty = true;
+        [System.NonSerialized] private TMP_TextInfo m_textInfo;
+        [System.NonSerialized] private bool m_textInfoDirty = true;
 
         public virtual string text
         {

@@ -13,11 +13,11 @@ namespace UnityEngine.UI
         [SerializeField] private Color m_Color = Color.white;
         [SerializeField] private bool m_RaycastTarget = true;
 
-        private CanvasRenderer m_CanvasRenderer;
+        [System.NonSerialized] private CanvasRenderer m_CanvasRenderer;
         // Rebuild requests; the stand-in draws nothing, so they are only recorded.
-        private bool m_VertsDirty;
-        private bool m_MaterialDirty;
-        private bool m_LayoutDirty;
+        [System.NonSerialized] private bool m_VertsDirty;
+        [System.NonSerialized] private bool m_MaterialDirty;
+        [System.NonSerialized] private bool m_LayoutDirty;
 
         public static Material defaultGraphicMaterial
         {

@@ -49,7 +49,7 @@ namespace UnityEngine.UI
         [SerializeField] private OnChangeEvent m_OnValueChanged = new OnChangeEvent();
         [SerializeField] protected string m_Text = string.Empty;
 
-        private bool m_AllowInput;
+        [System.NonSerialized] private bool m_AllowInput;
 
         public string text
         {

@@ -11,11 +11,11 @@ namespace UnityEngine.UI
         [SerializeField] protected RectOffset m_Padding = new RectOffset();
         [SerializeField] protected TextAnchor m_ChildAlignment = TextAnchor.UpperLeft;
 
-        private Vector2 m_TotalMinSize = Vector2.zero;
-        private Vector2 m_TotalPreferredSize = Vector2.zero;
-        private Vector2 m_TotalFlexibleSize = Vector2.zero;
+        [System.NonSerialized] private Vector2 m_TotalMinSize = Vector2.zero;
+        [System.NonSerialized] private Vector2 m_TotalPreferredSize = Vector2.zero;
+        [System.NonSerialized] private Vector2 m_TotalFlexibleSize = Vector2.zero;
 
-        private readonly List<RectTransform> m_RectChildren = new List<RectTransform>();
+        [System.NonSerialized] private readonly List<RectTransform> m_RectChildren = new List<RectTransform>();
 
         public RectOffset padding
         {

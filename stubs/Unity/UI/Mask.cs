@@ -45,7 +45,7 @@ namespace UnityEngine.UI
     [RequireComponent(typeof(RectTransform))]
     public class RectMask2D : UIBehaviour
     {
-        private readonly HashSet<IClippable> m_ClipTargets = new HashSet<IClippable>();
+        [System.NonSerialized] private readonly HashSet<IClippable> m_ClipTargets = new HashSet<IClippable>();
 
         public RectTransform rectTransform
         {

@@ -7,7 +7,7 @@ namespace UnityEngine.UI
     [ExecuteInEditMode]
     public abstract class BaseMeshEffect : UIBehaviour, IMeshModifier
     {
-        private Graphic m_Graphic;
+        [System.NonSerialized] private Graphic m_Graphic;
 
         protected Graphic graphic
         {

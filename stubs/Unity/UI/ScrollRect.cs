@@ -34,17 +34,17 @@ namespace UnityEngine.UI
         [SerializeField] private Scrollbar m_VerticalScrollbar;
         [SerializeField] private ScrollRectEvent m_OnValueChanged = new ScrollRectEvent();
 
-        private Vector2 m_Velocity;
-        private bool m_Dragging;
+        [System.NonSerialized] private Vector2 m_Velocity;
+        [System.NonSerialized] private bool m_Dragging;
 
         // The position last asked for on an axis along which the content does not overflow the view (nothing can
         // move there, but the value is kept as set).
         private Vector2 m_NormalizedPosition = new Vector2(0f, 1f);
 
-        private Vector2 m_PrevPosition;
-        private Vector2 m_PrevNormalizedPosition;
-        private bool m_HasPrevData;
-        private bool m_UpdatingScrollbars;
+        [System.NonSerialized] private Vector2 m_PrevPosition;
+        [System.NonSerialized] private Vector2 m_PrevNormalizedPosition;
+        [System.NonSerialized] private bool m_HasPrevData;
+        [System.NonSerialized] private bool m_UpdatingScrollbars;
 
         public RectTransform content
         {

@@ -80,10 +80,10 @@ namespace UnityEngine.UI
         [SerializeField] private bool m_Interactable = true;
         [SerializeField] private Graphic m_TargetGraphic;
 
-        private bool m_GroupsAllowInteraction = true;
-        private bool isPointerInside;
-        private bool isPointerDown;
-        private bool hasSelection;
+        [System.NonSerialized] private bool m_GroupsAllowInteraction = true;
+        [System.NonSerialized] private bool isPointerInside;
+        [System.NonSerialized] private bool isPointerDown;
+        [System.NonSerialized] private bool hasSelection;
 
         public Transition transition
         {

@@ -16,8 +16,8 @@ namespace UnityEngine.UI
         [SerializeField] private VerticalWrapMode m_VerticalOverflow = VerticalWrapMode.Truncate;
         [SerializeField] protected string m_Text = string.Empty;
 
-        private TextGenerator m_TextCache;
-        private TextGenerator m_TextCacheForLayout;
+        [System.NonSerialized] private TextGenerator m_TextCache;
+        [System.NonSerialized] private TextGenerator m_TextCacheForLayout;
 
         public virtual string text
         {

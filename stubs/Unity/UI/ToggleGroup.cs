@@ -9,7 +9,7 @@ namespace UnityEngine.UI
     {
         [SerializeField] private bool m_AllowSwitchOff;
 
-        private readonly List<Toggle> m_Toggles = new List<Toggle>();
+        [System.NonSerialized] private readonly List<Toggle> m_Toggles = new List<Toggle>();
 
         public bool allowSwitchOff
         {

@@ -153,6 +153,20 @@ namespace UnityEngine.UI
             }
         }
 
+        public void FillMesh(Mesh mesh)
+        {
+            mesh.Clear();
+            mesh.vertices = m_Positions.ToArray();
+            var colors = new Color[m_Colors.Count];
+            for (int i = 0; i < colors.Length; i++)
+            {
+                colors[i] = m_Colors[i];
+            }
+            mesh.colors = colors;
+            mesh.uv = m_Uv0S.ToArray();
+            mesh.triangles = m_Indices.ToArray();
+        }
+
         public void Dispose()
         {
             Clear();
