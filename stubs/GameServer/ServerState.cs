@@ -34,6 +34,8 @@ namespace GameServerStandIn
         private readonly Dictionary<int, Account> accounts = new Dictionary<int, Account>();
         private int nextUserId = 1;
         private bool changed;
+        /// <summary>Its own serializer: a game running in the same process changes JsonConvert's defaults.</summary>
+        private static readonly JsonSerializer serializer = JsonSerializer.Create(new JsonSerializerSettings());
 
         public static int Now { get { return (int)DateTimeOffset.UtcNow.ToUnixTimeSeconds(); } }
 
@@ -45,7 +47,7 @@ namespace GameServerStandIn
             {
                 var saved = JObject.Parse(File.ReadAllText(statePath));
                 nextUserId = saved.Value<int>("next_user_id");
-                foreach (var account in saved["accounts"].ToObject<List<Account>>())
+                foreach (var account in saved["accounts"].ToObject<List<Account>>(serializer))
                 {
                     accounts[account.UserId] = account;
                 }
@@ -122,7 +124,7 @@ namespace GameServerStandIn
             var saved = new JObject
             {
                 ["next_user_id"] = nextUserId,
-                ["accounts"] = JArray.FromObject(accounts.Values),
+                ["accounts"] = JArray.FromObject(accounts.Values, serializer),
             };
             Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(statePath)));
             File.WriteAllText(statePath, saved.ToString(Formatting.Indented));
@@ -226,7 +228,11 @@ namespace GameServerStandIn
             return gameState;
         }
 
-        /// <summary>asset_bundle_config: the bundle version (the folder on the asset server) and its bundles.</summary>
+        /// <summary>
+        /// asset_bundle_config: the bundle set's version (the folder on the asset server), each
+        /// bundle with the asset names it holds (a trailing '*' is a prefix), and the bundles
+        /// fetched only when first needed.
+        /// </summary>
         public JObject AssetBundleConfig()
         {
             return new JObject
@@ -234,17 +240,18 @@ namespace GameServerStandIn
                 ["version"] = AssetBundleVersion,
                 ["skip_cdn"] = false,
                 ["bundles"] = Seed["asset_bundles"].DeepClone(),
+                ["delayed_bundles"] = Seed["delayed_bundles"].DeepClone(),
             };
         }
 
-        /// <summary>A blank bundle for each name asset_bundle_config lists under its version; null for any other.</summary>
+        /// <summary>A blank bundle for each bundle asset_bundle_config lists under its version; null for any other.</summary>
         public byte[] AssetBundle(string version, string name)
         {
-            if (version != AssetBundleVersion || !Seed["asset_bundles"].Values<string>().Contains(name))
+            if (version != AssetBundleVersion || Seed["asset_bundles"][name] == null)
             {
                 return null;
             }
-            return Encoding.UTF8.GetBytes(new JObject { ["bundle"] = name, ["version"] = version, ["assets"] = new JArray() }.ToString(Formatting.None));
+            return Encoding.UTF8.GetBytes(new JObject { ["bundle"] = name, ["version"] = version, ["assets"] = Seed["asset_bundles"][name].DeepClone() }.ToString(Formatting.None));
         }
 
         #endregion

@@ -98,8 +98,6 @@ namespace UnityEngine.StandIn
             clone.m_ActiveSelf = source.m_ActiveSelf;
             clone.tag = source.tag;
             clone.layer = source.layer;
-            clone.isStatic = source.isStatic;
-            clone.hideFlags = source.hideFlags;
             map[source] = clone;
             Transform sourceTransform = source.transform;
             Transform cloneTransform = clone.transform;
@@ -298,6 +296,16 @@ namespace UnityEngine.StandIn
                     list.Add(CopyValue(item, map, depth + 1));
                 }
                 return list;
+            }
+            IDictionary dictionary = value as IDictionary;
+            if (dictionary != null && type.IsGenericType && type.GetGenericTypeDefinition() == typeof(Dictionary<,>))
+            {
+                IDictionary copy = (IDictionary)Activator.CreateInstance(type);
+                foreach (DictionaryEntry entry in dictionary)
+                {
+                    copy[entry.Key] = CopyValue(entry.Value, map, depth + 1);
+                }
+                return copy;
             }
             if (type.IsValueType)
             {
