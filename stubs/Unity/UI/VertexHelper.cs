@@ -153,18 +153,24 @@ namespace UnityEngine.UI
             }
         }
 
+        /// <summary>
+        /// The engine's Mesh keeps only its bounds here: those of the vertices.
+        /// </summary>
         public void FillMesh(Mesh mesh)
         {
             mesh.Clear();
-            mesh.vertices = m_Positions.ToArray();
-            var colors = new Color[m_Colors.Count];
-            for (int i = 0; i < colors.Length; i++)
+            if (m_Positions.Count == 0)
             {
-                colors[i] = m_Colors[i];
+                return;
             }
-            mesh.colors = colors;
-            mesh.uv = m_Uv0S.ToArray();
-            mesh.triangles = m_Indices.ToArray();
+            Vector3 min = m_Positions[0];
+            Vector3 max = m_Positions[0];
+            for (int i = 1; i < m_Positions.Count; i++)
+            {
+                min = Vector3.Min(min, m_Positions[i]);
+                max = Vector3.Max(max, m_Positions[i]);
+            }
+            mesh.bounds = new Bounds((min + max) * 0.5f, max - min);
         }
 
         public void Dispose()
