@@ -16,6 +16,7 @@ namespace UnityEngine
         internal readonly IEnumerator m_Routine;
         internal bool m_Done;
         internal bool m_Implicit;
+        internal bool m_Stepping;
         internal string m_MethodName;
         internal Coroutines.Wait m_Wait;
         internal int m_ResumeFrame;
@@ -40,10 +41,6 @@ namespace UnityEngine
     }
 
     public sealed class WaitForEndOfFrame : YieldInstruction
-    {
-    }
-
-    public sealed class WaitForFixedUpdate : YieldInstruction
     {
     }
 
@@ -140,8 +137,6 @@ namespace UnityEngine
         {
             get { return m_IsDone ? 1f : m_Progress; }
         }
-
-        public int priority { get; set; }
 
         public bool allowSceneActivation
         {

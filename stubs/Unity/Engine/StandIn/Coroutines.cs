@@ -27,6 +27,19 @@ namespace UnityEngine.StandIn
             }
             coroutine.m_Wait = Wait.None;
             coroutine.m_WaitFor = null;
+            coroutine.m_Stepping = true;
+            try
+            {
+                StepOnce(coroutine);
+            }
+            finally
+            {
+                coroutine.m_Stepping = false;
+            }
+        }
+
+        private static void StepOnce(Coroutine coroutine)
+        {
             bool moved;
             try
             {
@@ -64,11 +77,6 @@ namespace UnityEngine.StandIn
                 coroutine.m_Wait = Wait.EndOfFrame;
                 coroutine.m_ResumeFrame = s_InEndOfFrame ? Time.frameCount + 1 : Time.frameCount;
             }
-            else if (yielded is WaitForFixedUpdate)
-            {
-                coroutine.m_Wait = Wait.Frame;
-                coroutine.m_ResumeFrame = Time.frameCount + 1;
-            }
             else if (yielded is Coroutine)
             {
                 coroutine.m_Wait = Wait.Other;
@@ -101,7 +109,7 @@ namespace UnityEngine.StandIn
             coroutine.m_Wait = Wait.None;
             foreach (Coroutine waiter in s_Active.ToArray())
             {
-                if (!waiter.m_Done && ReferenceEquals(waiter.m_WaitFor, coroutine) && CanRun(waiter))
+                if (!waiter.m_Done && !waiter.m_Stepping && ReferenceEquals(waiter.m_WaitFor, coroutine) && CanRun(waiter))
                 {
                     Step(waiter);
                 }
@@ -161,7 +169,8 @@ namespace UnityEngine.StandIn
                         }
                         continue;
                     }
-                    if (Ready(coroutine, endOfFrame))
+                    // A nested routine that ends at once lets its parent go on in the same frame.
+                    for (int guard = 0; guard < 10000 && !coroutine.m_Done && CanRun(coroutine) && Ready(coroutine, endOfFrame); guard++)
                     {
                         Step(coroutine);
                     }
@@ -273,18 +282,6 @@ namespace UnityEngine.StandIn
                 }
             }
             s_Entries.RemoveAll(e => e.Cancelled);
-        }
-
-        internal static bool IsInvoking(MonoBehaviour owner, string methodName)
-        {
-            foreach (Entry entry in s_Entries)
-            {
-                if (!entry.Cancelled && ReferenceEquals(entry.Owner, owner) && (methodName == null || entry.MethodName == methodName))
-                {
-                    return true;
-                }
-            }
-            return false;
         }
 
         internal static void Run()
