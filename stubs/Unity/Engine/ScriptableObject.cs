@@ -58,8 +58,8 @@ namespace UnityEngine
                 return;
             }
             m_Live = true;
-            Messages.CallOn(this, "Awake", null);
-            Messages.CallOn(this, "OnEnable", null);
+            Messages.Call(this, "Awake");
+            Messages.Call(this, "OnEnable");
         }
 
         public void SetDirty()

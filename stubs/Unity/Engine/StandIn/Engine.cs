@@ -186,7 +186,14 @@ namespace UnityEngine.StandIn
             {
                 if (!behaviour.m_Destroyed && behaviour.m_GameObject.activeInHierarchy)
                 {
-                    Messages.SendTo(behaviour, message, value);
+                    if (value == null)
+                    {
+                        Messages.Call(behaviour, message);
+                    }
+                    else
+                    {
+                        Messages.SendTo(behaviour, message, value);
+                    }
                 }
             }
         }

@@ -216,8 +216,8 @@ namespace UnityEngine.StandIn
         {
             if (scriptable.m_Live)
             {
-                Messages.CallOn(scriptable, "OnDisable", null);
-                Messages.CallOn(scriptable, "OnDestroy", null);
+                Messages.Call(scriptable, "OnDisable");
+                Messages.Call(scriptable, "OnDestroy");
             }
             scriptable.m_Destroyed = true;
         }
@@ -298,21 +298,25 @@ namespace UnityEngine.StandIn
             return zero;
         }
 
-        /// <summary>Calls an engine message without argument on a behaviour.</summary>
-        internal static void Call(MonoBehaviour behaviour, string name)
+        /// <summary>Calls an engine message that takes no argument (Awake, Update, ...): only a method without parameters answers.</summary>
+        internal static void Call(Object target, string name)
         {
-            CallOn(behaviour, name, null);
+            CallOn(target, name, null, true);
         }
 
-        /// <summary>Calls a message on a behaviour (disabled ones too); true when it has one.</summary>
+        /// <summary>Calls a message on a behaviour (disabled ones too), with the value when the method takes one; true when it has one.</summary>
         internal static bool SendTo(MonoBehaviour behaviour, string name, object value)
         {
-            return CallOn(behaviour, name, value);
+            return CallOn(behaviour, name, value, false);
         }
 
-        internal static bool CallOn(Object target, string name, object value)
+        private static bool CallOn(Object target, string name, object value, bool withoutArgument)
         {
             MethodInfo[] methods = FindMethods(target.GetType(), name);
+            if (withoutArgument)
+            {
+                methods = Array.FindAll(methods, m => m.GetParameters().Length == 0);
+            }
             if (methods.Length == 0)
             {
                 return false;
@@ -351,7 +355,7 @@ namespace UnityEngine.StandIn
                 MonoBehaviour behaviour = component as MonoBehaviour;
                 if (behaviour != null && !behaviour.m_Destroyed)
                 {
-                    received |= CallOn(behaviour, name, value);
+                    received |= CallOn(behaviour, name, value, false);
                 }
             }
             return received;
