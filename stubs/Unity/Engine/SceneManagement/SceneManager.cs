@@ -209,6 +209,17 @@ namespace UnityEngine.SceneManagement
             LoadSceneAsync(sceneName, mode);
         }
 
+        /// <summary>Loads the scene registered at this index (scenes are numbered in the order the host registers them).</summary>
+        public static void LoadScene(int sceneBuildIndex)
+        {
+            if (sceneBuildIndex < 0 || sceneBuildIndex >= s_BuildOrder.Count)
+            {
+                Debug.LogError("Scene with build index " + sceneBuildIndex + " couldn't be loaded because it has not been added to the build settings");
+                return;
+            }
+            LoadScene(s_BuildOrder[sceneBuildIndex], LoadSceneMode.Single);
+        }
+
         public static AsyncOperation LoadSceneAsync(string sceneName)
         {
             return LoadSceneAsync(sceneName, LoadSceneMode.Single);
