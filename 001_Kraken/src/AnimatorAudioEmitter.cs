@@ -1,6 +1,7 @@
 using System;
 using UnityEngine;
 using System.Linq.Expressions;
+using JALMELIO.Foundation.Observer.Audio;
 
 public abstract class AnimatorAudioEmitter<TObjectType, TStateTypeEnum, TStateEventConfig, TConfig> : StateMachineAudioEmitter<TObjectType, TStateTypeEnum, TStateEventConfig, TConfig>, IAnimatorAudioEmitter<TStateTypeEnum>
 	where TStateTypeEnum : struct, IConvertible

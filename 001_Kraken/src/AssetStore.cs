@@ -128,7 +128,7 @@ public class AssetStore : BaseAssetStore
                 break;
             case AssetChannel.CityBuilding:
             {
-                BuildingType buildingType = (BuildingType)type;
+                Building.BuildingType buildingType = (Building.BuildingType)type;
                 int mstate = majorState.HasValue ? majorState.Value : 1;
 
                 BuildingStats buildingStats = BuildingStats.Get(type, mstate);

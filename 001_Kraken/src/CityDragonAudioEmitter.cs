@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using UnityEngine;
+using JALMELIO.Foundation.Observer.Audio;
 
 /// <summary>
 /// Chooses looping animator-state sounds by the dragon's displayed asset name.

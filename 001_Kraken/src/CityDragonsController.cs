@@ -21,7 +21,7 @@ public class CityDragonsController : MonoBehaviour {
 	/// The max number of dragons simultaneously wandering the island.
 	public int maxWanderCount = 3;
 
-	/// key = JALMELIO.DBBundle.Management.Database.Hero.DB_HeroType.heroType
+	/// key = UserHero.heroType
 	private readonly Dictionary<int, CityDragonController> cityDragonControllers = new Dictionary<int, CityDragonController> ();
 
 	/// Used to track dragons flying directly to a target; the player is maybe attacking.
@@ -51,7 +51,7 @@ public class CityDragonsController : MonoBehaviour {
 	}
 
 	void OnUserHeroesUpdated () {
-		foreach (KeyValuePair<int, JALMELIO.DBBundle.Management.Database.Hero.UserHero> kv in Singleton<HeroStore>.Instance.userHeroes) {
+		foreach (KeyValuePair<int, UserHero> kv in Singleton<HeroStore>.Instance.userHeroes) {
 			var heroType = kv.Key;
 			var userHero = kv.Value;
 			if (userHero != null && userHero.HeroRank != null) {
@@ -85,7 +85,7 @@ public class CityDragonsController : MonoBehaviour {
 		// Destroy any controllers that correspond to heroes we no longer have.
 		foreach (KeyValuePair<int, CityDragonController> kv in cityDragonControllers) {
 			int userHeroId = kv.Key;
-			JALMELIO.DBBundle.Management.Database.Hero.UserHero hero = null;
+			UserHero hero = null;
 			if (!Singleton<HeroStore>.Instance.userHeroes.TryGetValue (userHeroId, out hero)
 				|| hero == null || !hero.active) {
 				Singleton<HeroStore>.Instance.userHeroes.RemoveObservationOnKey (userHeroId, OnUserHeroUpdate);
@@ -99,7 +99,7 @@ public class CityDragonsController : MonoBehaviour {
 		}
 	}
 
-	void OnUserHeroUpdate (JALMELIO.DBBundle.Management.Database.Hero.UserHero oldUserHero, JALMELIO.DBBundle.Management.Database.Hero.UserHero newUserHero) {
+	void OnUserHeroUpdate (UserHero oldUserHero, UserHero newUserHero) {
 		CityDragonController dragonController = null;
 		// newUserHero is dereferenced here, before the null check below, so a null new value
 		// throws at this line.

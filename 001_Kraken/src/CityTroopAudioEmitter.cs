@@ -1,4 +1,5 @@
 using UnityEngine;
+using JALMELIO.Foundation.Observer.Audio;
 
 /// <summary>
 /// Chooses looping animator-state sounds by the troop actor's displayed asset.

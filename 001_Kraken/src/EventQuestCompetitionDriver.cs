@@ -5,7 +5,7 @@ using UnityEngine;
 
 /// <summary>
 /// Drives the announcements for one competition instance: started, ending soon, and one
-/// reward-pending entry per uncollected level, queued through aqy.
+/// reward-pending entry per uncollected level, queued through controller.
 /// </summary>
 public class EventQuestCompetitionDriver : BaseQuestDriver
 {
@@ -75,7 +75,7 @@ public class EventQuestCompetitionDriver : BaseQuestDriver
                     string startedMessage = competitionInstance.competition.properties.startedMessage != null ? competitionInstance.competition.properties.startedMessage : string.Format(new LocalizedString("{0} has started!"), competitionInstance.competition.title);
                     string audioAsset = competitionInstance.competition.properties.startedMessageAudioAsset != null ? competitionInstance.competition.properties.startedMessageAudioAsset : competitionInstance.competition.properties.defaultAudioAsset;
 
-                    aqy.EnqueueQuestInfo(new QuestInfoData(QuestInfoData.Type.STARTED, startedMessage, this, audioAsset, false));
+                    controller.EnqueueQuestInfo(new QuestInfoData(QuestInfoData.Type.STARTED, startedMessage, this, audioAsset, false));
                 }
             }
             beginningSent = beginning;
@@ -86,8 +86,8 @@ public class EventQuestCompetitionDriver : BaseQuestDriver
                 string audioAsset = competitionInstance.competition.properties.endingMessageAudioAsset != null ? competitionInstance.competition.properties.endingMessageAudioAsset : competitionInstance.competition.properties.defaultAudioAsset;
 
                 // Ending replaces any queued start message.
-                aqy.RemoveQuestInfoFromQueue(this, QuestInfoData.Type.STARTED);
-                aqy.EnqueueQuestInfo(new QuestInfoData(QuestInfoData.Type.ENDING, endingMessage, this, audioAsset, false));
+                controller.RemoveQuestInfoFromQueue(this, QuestInfoData.Type.STARTED);
+                controller.EnqueueQuestInfo(new QuestInfoData(QuestInfoData.Type.ENDING, endingMessage, this, audioAsset, false));
             }
             endingSent = ending;
 
@@ -106,13 +106,13 @@ public class EventQuestCompetitionDriver : BaseQuestDriver
                     string message = string.Format(rewardMessage, competitionReward.properties.rankName);
 
 
-                    aqy.EnqueueQuestInfo(new QuestInfoData(QuestInfoData.Type.REWARD_PENDING, message, this, audioAsset, true, level));
+                    controller.EnqueueQuestInfo(new QuestInfoData(QuestInfoData.Type.REWARD_PENDING, message, this, audioAsset, true, level));
                 }
 
             }
             else if (userCompetition != null && userCompetition.HasRewardsPending() && currentUserCompetition != null && (!currentUserCompetition.HasRewardsPending() || userCompetition.uncollectedLevels.Count > currentUserCompetition.uncollectedLevels.Count))
             {
-                aqy.RemoveQuestInfoFromQueue(this, QuestInfoData.Type.STARTED); // If we are getting a new reward and a started message was set - just get rid of it.
+                controller.RemoveQuestInfoFromQueue(this, QuestInfoData.Type.STARTED); // If we are getting a new reward and a started message was set - just get rid of it.
                 for (int i = 0; i < userCompetition.uncollectedLevels.Count; i++)
                 {
                     int level = userCompetition.uncollectedLevels[i];
@@ -137,30 +137,30 @@ public class EventQuestCompetitionDriver : BaseQuestDriver
                     string audioAsset = competitionInstance.competition.properties.rewardMessageAudioAsset != null ? competitionInstance.competition.properties.rewardMessageAudioAsset : competitionInstance.competition.properties.defaultAudioAsset;
 
 
-                    aqy.EnqueueQuestInfo(new QuestInfoData(QuestInfoData.Type.REWARD_PENDING, message, this, audioAsset, true, level));
+                    controller.EnqueueQuestInfo(new QuestInfoData(QuestInfoData.Type.REWARD_PENDING, message, this, audioAsset, true, level));
                 }
             }
             else if (currentUserCompetition != null && currentUserCompetition.uncollectedLevels.Count > userCompetition.uncollectedLevels.Count)
             {
-                aqy.RemoveQuestInfoFromQueue(this, QuestInfoData.Type.REWARD_PENDING, currentUserCompetition.uncollectedLevels[0]);
+                controller.RemoveQuestInfoFromQueue(this, QuestInfoData.Type.REWARD_PENDING, currentUserCompetition.uncollectedLevels[0]);
             }
 
 
             if (competitionInstance.ended)
             {
-                aqy.RemoveQuestInfoFromQueue(this, QuestInfoData.Type.STARTED);
-                aqy.RemoveQuestInfoFromQueue(this, QuestInfoData.Type.ENDING);
+                controller.RemoveQuestInfoFromQueue(this, QuestInfoData.Type.STARTED);
+                controller.RemoveQuestInfoFromQueue(this, QuestInfoData.Type.ENDING);
             }
             // The start and ending messages go once the competition ends, but reward messages stay
             // until it expires.
             if (competitionInstance.expired)
             {
-                aqy.RemoveQuestInfoFromQueue(this, QuestInfoData.Type.REWARD_PENDING);
+                controller.RemoveQuestInfoFromQueue(this, QuestInfoData.Type.REWARD_PENDING);
             }
         }
         else
         {
-            aqy.RemoveQuestInfoFromQueue(this, QuestInfoData.Type.ALL);
+            controller.RemoveQuestInfoFromQueue(this, QuestInfoData.Type.ALL);
         }
 
         currentCompetitionInstance = competitionInstance;
@@ -171,7 +171,7 @@ public class EventQuestCompetitionDriver : BaseQuestDriver
         StartObserving();
         if (isObserving && IsDisplaying())
         {
-            aqy.RefreshQuestInfo();
+            controller.RefreshQuestInfo();
         }
     }
 
@@ -249,19 +249,19 @@ public class EventQuestCompetitionDriver : BaseQuestDriver
             }), KrakenUtility.GetDefaultFailureCallback(caller, delegate (JObject data, string message)
             {
                 // Not a valid reward id so remove it from the queue just in case.
-                aqy.RemoveQuestInfoFromQueue(this, QuestInfoData.Type.REWARD_PENDING, infoId);
+                controller.RemoveQuestInfoFromQueue(this, QuestInfoData.Type.REWARD_PENDING, infoId);
             }, null, false), true);
         }
         else
         {
             Debug.LogError("EventQuestCompetitionDriver - OnCollect - Collect button is clicked but currentUserCompetition: " + currentUserCompetition.competitionInstanceId + " has no uncollectedLevels. Should not happen");
-            aqy.RemoveQuestInfoFromQueue(this, QuestInfoData.Type.REWARD_PENDING);
+            controller.RemoveQuestInfoFromQueue(this, QuestInfoData.Type.REWARD_PENDING);
         }
     }
 
     public override void Clean()
     {
-        aqy.RemoveQuestInfoFromQueue(this, QuestInfoData.Type.ALL);
+        controller.RemoveQuestInfoFromQueue(this, QuestInfoData.Type.ALL);
         base.Clean();
     }
 }

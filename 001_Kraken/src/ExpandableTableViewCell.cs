@@ -14,7 +14,7 @@ public class ExpandableTableViewCell : TableViewCell
     protected TableViewCellExpansionController expansionControl;
 
     protected int row = -1;
-    protected ITableViewExpansionStateDelegate aws;
+    protected ITableViewExpansionStateDelegate expansionDelegate;
 
     protected virtual void Awake()
     {
@@ -25,14 +25,14 @@ public class ExpandableTableViewCell : TableViewCell
     {
         // Cells are recycled, so a disabled cell drops its row and delegate; ToggleExpansion then
         // does nothing until Setup runs again.
-        aws = null;
+        expansionDelegate = null;
         row = -1;
         base.OnDisable();
     }
 
     public virtual void Setup(ITableViewExpansionStateDelegate parent, int row)
     {
-        aws = parent;
+        expansionDelegate = parent;
         this.row = row;
         if (expansionControl != null)
         {
@@ -47,17 +47,17 @@ public class ExpandableTableViewCell : TableViewCell
         // Local copy so the row used for this call stays fixed.
         int row = this.row;
 
-        if (aws != null && row >= 0)
+        if (expansionDelegate != null && row >= 0)
         {
             if (expansionControl != null)
             {
-                if (aws.IsExpanded(row))
+                if (expansionDelegate.IsExpanded(row))
                 {
-                    expansionControl.Collapse(row, aws, start, complete);
+                    expansionControl.Collapse(row, expansionDelegate, start, complete);
                 }
                 else
                 {
-                    expansionControl.Expand(row, aws, start, complete);
+                    expansionControl.Expand(row, expansionDelegate, start, complete);
                 }
             }
             else
@@ -67,15 +67,15 @@ public class ExpandableTableViewCell : TableViewCell
                     start();
                 }
 
-                if (aws.IsExpanded(row))
+                if (expansionDelegate.IsExpanded(row))
                 {
-                    aws.SetExpanded(row, false);
+                    expansionDelegate.SetExpanded(row, false);
                     // expandableRect must be assigned when there is no expansion controller.
                     expandableRect.gameObject.SetActive(false);
                 }
                 else
                 {
-                    aws.SetExpanded(row, true);
+                    expansionDelegate.SetExpanded(row, true);
                     expandableRect.gameObject.SetActive(true);
                 }
 

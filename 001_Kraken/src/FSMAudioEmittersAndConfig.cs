@@ -4,6 +4,7 @@ using JALMELIO.Extension;
 using JALMELIO.Utility;
 using System;
 using UnityEngine;
+using JALMELIO.Foundation.Observer.Audio;
 
 public class ParticleSystemAudioEmitter : BaseParticleSystemAudioEmitter {}
 

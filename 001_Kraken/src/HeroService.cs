@@ -24,13 +24,13 @@ public class HeroService : AbstractPointsService
 	{
 		string unfoldingStep = UnfoldingStep.HERO;
 
-		if (!UnfoldingService.IsUnfolded(unfoldingStep, BuildingType.DRAGON_STATUE, true))
+		if (!UnfoldingService.IsUnfolded(unfoldingStep, 1, true))
 		{
 			string narrator = unfoldingStep;
 			string title = new LocalizedString("Dragons Locked!");
 			string message = new LocalizedString("You'll need to rebuild the Dragon Spire to access your dragons");
 			string debugMessage = new LocalizedString("Dragon system is temporarily unavailable. Please visit the forum for updates.");
-			UnfoldingService.ShowMissingUnfoldingModal(narrator, BuildingType.DRAGON_STATUE, title, message, null, debugMessage);
+			UnfoldingService.ShowMissingUnfoldingModal(narrator, 1, title, message, null, debugMessage);
 			return true;
 		}
 		return false;
@@ -39,7 +39,7 @@ public class HeroService : AbstractPointsService
 	public static bool HeroUnfolded(bool respectOverrides = true)
 	{
 		string unfoldingStep = UnfoldingStep.HERO;
-		return UnfoldingService.IsUnfolded(unfoldingStep, BuildingType.DRAGON_STATUE, respectOverrides);
+		return UnfoldingService.IsUnfolded(unfoldingStep, 1, respectOverrides);
 	}
 
 	/// <summary>
@@ -59,7 +59,7 @@ public class HeroService : AbstractPointsService
 			{
 				// The indexer throws if a building id is missing from the tech tree.
 				Building building = techTree.buildings[land.userBuilding.levelRegenUnitId];
-				if (building.type == BuildingType.DRAGON_STATUE)
+				if (building.type == (int)Building.BuildingType.HERO)
 				{
 					landId = kvp.Key;
 				}

@@ -229,7 +229,7 @@ public class LandContextBubble : MonoBehaviour
             {
                 switch (building.type)
                 {
-                    case (int)BuildingType.QUEST:
+                    case (int)Building.BuildingType.TOWNHALL:
                         // The quest bubble shows until quest info has loaded, and after that only
                         // while a clan or city quest badge is pending.
                         if (Singleton<DurationQuestStore>.Instance.QuestInfo.lastUpdated == null || Singleton<DurationQuestStore>.Instance.ClanQuestBadgeCount + Singleton<DurationQuestStore>.Instance.CityQuestBadgeCount > 0)
@@ -238,23 +238,23 @@ public class LandContextBubble : MonoBehaviour
                             ShowBubble();
                         }
                         break;
-                    case (int)BuildingType.HERO:
+                    case (int)Building.BuildingType.HERO:
                         image.sprite = SingletonBehaviour<AssetContainerController>.Instance.uiAsset.activity.dragon;
                         ShowBubble();
                         break;
-                    case (int)BuildingType.RESEARCH:
+                    case (int)Building.BuildingType.RESEARCH:
                         image.sprite = SingletonBehaviour<AssetContainerController>.Instance.uiAsset.activity.research;
                         ShowBubble();
                         break;
-                    case (int)BuildingType.ULTIMATE:
+                    case (int)Building.BuildingType.RESOURCE:
                         // No sprite or text is set here, so ShowBubble keeps the bubble hidden.
                         ShowBubble();
                         break;
-                    case (int)BuildingType.TRAINING:
+                    case (int)Building.BuildingType.TRAIN:
                         image.sprite = SingletonBehaviour<AssetContainerController>.Instance.uiAsset.activity.train;
                         ShowBubble();
                         break;
-                    case (int)BuildingType.HOSPITAL:
+                    case (int)Building.BuildingType.HEAL:
                         image.sprite = SingletonBehaviour<AssetContainerController>.Instance.uiAsset.activity.heal;
                         if (TroopService.EnergyHealingAvailable())
                         {
@@ -263,18 +263,18 @@ public class LandContextBubble : MonoBehaviour
                         }
                         ShowBubble();
                         break;
-                    case (int)BuildingType.CLANREWARD:
+                    case (int)Building.BuildingType.CLAN:
                         image.sprite = SingletonBehaviour<AssetContainerController>.Instance.uiAsset.activity.chest;
                         if (Singleton<ClanRewardStore>.Instance.ClanRewardBadgeCount > 0)
                         {
                             ShowBubble();
                         }
                         break;
-                    case (int)BuildingType.ALLY:
+                    case (int)Building.BuildingType.ALLY:
                         image.sprite = SingletonBehaviour<AssetContainerController>.Instance.uiAsset.activity.allyReduced;
                         ShowBubble();
                         break;
-                    case (int)BuildingType.DEFENCE:
+                    case (int)Building.BuildingType.DEFENCE:
                         image.sprite = SingletonBehaviour<AssetContainerController>.Instance.uiAsset.activity.defend;
                         ShowBubble();
                         break;
@@ -324,30 +324,30 @@ public class LandContextBubble : MonoBehaviour
             var building = Singleton<TechTreeStore>.Instance.techTree.buildings[(int)land.userBuilding.levelRegenUnitId];
             switch (building.type)
             {
-                case (int)BuildingType.QUEST:
+                case (int)Building.BuildingType.TOWNHALL:
                     QuestService.TimerQuestLink();
                     break;
-                case (int)BuildingType.HERO:
+                case (int)Building.BuildingType.HERO:
                     HeroService.HeroDialogLink();
                     break;
-                case (int)BuildingType.RESEARCH:
+                case (int)Building.BuildingType.RESEARCH:
                     ResearchService.ResearchLink();
                     break;
-                case (int)BuildingType.ULTIMATE:
+                case (int)Building.BuildingType.RESOURCE:
                     break;
-                case (int)BuildingType.TRAINING:
+                case (int)Building.BuildingType.TRAIN:
                     TroopService.TrainingLink();
                     break;
-                case (int)BuildingType.HOSPITAL:
+                case (int)Building.BuildingType.HEAL:
                     TroopService.HealingLink();
                     break;
-                case (int)BuildingType.CLANREWARD:
+                case (int)Building.BuildingType.CLAN:
                     ClanRewardService.ClanChestLink();
                     break;
-                case (int)BuildingType.ALLY:
+                case (int)Building.BuildingType.ALLY:
                     AllyService.AllyLink();
                     break;
-                case (int)BuildingType.DEFENCE:
+                case (int)Building.BuildingType.DEFENCE:
                     CityManager.DefenceLink();
                     break;
             }

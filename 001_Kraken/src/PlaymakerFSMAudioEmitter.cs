@@ -1,6 +1,7 @@
 using System;
 using UnityEngine;
 using HutongGames.PlayMaker;
+using JALMELIO.Foundation.Observer.Audio;
 
 /// <summary>
 /// Drives the state audio from PlayMaker FSM state changes instead of an Animator.

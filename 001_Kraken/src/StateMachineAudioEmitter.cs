@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using UnityEngine;
 using JALMELIO.Audio;
 using JALMELIO.Utility;
+using JALMELIO.Foundation.Observer.Audio;
 
 // Controls audio events bassed on object states (like: Medium_Conveyor, Open, Closed)
 public abstract class StateMachineAudioEmitter<TObjectType, TStateTypeEnum, TStateEventConfig, TConfig> : AudioEmitter

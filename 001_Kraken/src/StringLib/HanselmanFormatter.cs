@@ -18,7 +18,7 @@ namespace StringLib {
 			int prevMatchIndex = 0;
             foreach (Match m in matches)
             {
-                Group mGroup = m.Groups[2];
+                System.Text.RegularExpressions.Group mGroup = m.Groups[2];
                 // Length of literal text before the '{', since the key group starts one past the
                 // brace.
                 int pos = mGroup.Index - prevMatchIndex - 1;
