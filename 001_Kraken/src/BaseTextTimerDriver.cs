@@ -197,9 +197,9 @@ public abstract class BaseTextTimerDriver : MonoBehaviour
 		}
 		else
 		{
-			// A style other than NONE takes its look from the progress bar asset; map font, TMP
+			// A style other than CUSTOM takes its look from the progress bar asset; map font, TMP
 			// font and material, when set, win over it.
-			if(map.style != ProgressBarStyleEnum.NONE)
+			if(map.style != ProgressBarStyleEnum.PROGRESS_BAR_STYLE_CUSTOM)
 			{
 				var asset = SingletonBehaviour<AssetContainerController>.Instance.uiAsset.GetProgressBarAsset(ProgressBarSizeEnum.PROGRESS_BAR_SIZE_NORMAL, map.style);
 				font = (map.font == null) ? asset.externalFont : map.font;

@@ -388,11 +388,11 @@ public class ButtonStyleController : UIBehaviour {
     }
 
     /// <summary>
-    /// Standard leaves the Button's own look untouched and only records the style. Other styles
+    /// BUTTON_STYLE_CUSTOM leaves the Button's own look untouched and only records the style. Other styles
     /// need an asset to exist.
     /// </summary>
     public void SetStyle(ButtonStyleEnum style) {
-        if (style != ButtonStyleEnum.Standard) {
+        if (style != ButtonStyleEnum.BUTTON_STYLE_CUSTOM) {
             UIAssetContainer.ButtonAsset buttonAsset = assets.GetButtonAsset(style);
 
             SpriteState spriteState;

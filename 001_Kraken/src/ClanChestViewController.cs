@@ -440,7 +440,7 @@ public class ClanChestViewController : TableViewCell {
             }
 
             if (chestButton != null) {
-                chestButton.SetStyle(chestIsExpired ? ButtonStyleEnum.YELLOW_SECONDARY_LARGE : ButtonStyleEnum.YELLOW_PRIMARY_LARGE);
+                chestButton.SetStyle(chestIsExpired ? ButtonStyleEnum.BUTTON_STYLE_SQUARE_YELLOW : ButtonStyleEnum.BUTTON_STYLE_ROUND_YELLOW);
                 chestButtonText.text = chestIsExpired ? new LocalizedString("Clear") : new LocalizedString("Open!");
             }
         } else {

@@ -32,9 +32,9 @@ public class ClanHelpRequestListItemViewController : Tacticsoft.TableViewCell
         container.alpha = 1;
         container.transform.localScale = Vector3.one;
 
-        // Only user avatars use their own id; any other avatar type asks for id 0 and falls back
+        // Only item avatars use their own id; any other avatar type asks for id 0 and falls back
         // to the default sprite.
-        var avatarId = request.avatarType == TimerHelpRequest.AvatarType.User ? request.avatarId : 0;
+        var avatarId = request.avatarType == (int)AvatarType.ITEM ? request.avatarId : 0;
         AssetStore.Instance.GetItemAssetAsync(viewDelegate, avatarId, delegate(Sprite sprite)
         {
             memberAvatar.sprite = sprite;

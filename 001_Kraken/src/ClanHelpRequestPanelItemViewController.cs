@@ -25,8 +25,8 @@ public class ClanHelpRequestPanelItemViewController : PoolableObject
 
     public void Load()
     {
-        // Non-user avatar types fall back to id 0 and the default sprite.
-        var avatarId = request.avatarType == TimerHelpRequest.AvatarType.User ? request.avatarId : 0;
+        // Non-item avatar types fall back to id 0 and the default sprite.
+        var avatarId = request.avatarType == (int)AvatarType.ITEM ? request.avatarId : 0;
         AssetStore.Instance.GetItemAssetAsync(this, avatarId, delegate(Sprite sprite)
         {
             memberAvatar.sprite = sprite;

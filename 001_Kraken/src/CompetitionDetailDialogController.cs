@@ -195,7 +195,7 @@ public class CompetitionDetailDialogController : KrakenDialogController, ITableV
         {
             foreach (Competition.LeaderboardTypeInfo leaderboardInfo in competitionInstance.competition.properties.leaderboards)
             {
-                if (leaderboardInfo.type == Competition.LeaderboardType.STANDARD)
+                if (leaderboardInfo.type == Competition.LeaderboardType.TOP)
                 {
                     leaderboardTab.gameObject.SetActive(true);
                     // The rank is only shown in the tab label once the player is eligible for the
@@ -256,7 +256,7 @@ public class CompetitionDetailDialogController : KrakenDialogController, ITableV
         nonParticipantView.SetActive(false);
         // Reward tiers are only shown while progressing. Otherwise the dialog prompts the player
         // to join a group or shows the non-participant view.
-        if (competitionProgress != null && competitionProgress.state == UserCompetition.State.PROGRESSING)
+        if (competitionProgress != null && competitionProgress.state == UserCompetition.State.UNLOCKED)
         {
             rewardsTableView.gameObject.SetActive(true);
             rewardsTableView.ReloadData();

@@ -105,8 +105,8 @@ public class ConversationOverlayController : JALMELIO.UI.AbstractViewController 
                     continue;
                 }
 
-                // A conversation with no ConcreteConversation is treated like an immediate one.
-                if (conversation.ConcreteConversation != null && conversation.ConcreteConversation.triggerMode != Conversation.TriggerMode.IMMEDIATE) {
+                // A conversation with no ConcreteConversation is treated like an automatic one.
+                if (conversation.ConcreteConversation != null && conversation.ConcreteConversation.triggerMode != Conversation.TriggerMode.AUTOMATIC) {
                     if (conversation.ConcreteConversation.triggerCategory == null ||
                         !activeTriggerCategories.Contains(conversation.ConcreteConversation.triggerCategory.Value)) {
                         continue;

@@ -141,9 +141,9 @@ public class ConversationStore : KrakenBaseStore<ConversationStore> {
         // Reads the singleton instead of this instance, so the result depends on the registered
         // store.
         foreach(var userConversation in Singleton<ConversationStore>.Instance.userConversations) {
-            // Only ON_HOME conversations count; user conversations with other trigger modes never
+            // Only AUTOMATIC conversations count; user conversations with other trigger modes never
             // make this true.
-            if(userConversation.ConcreteConversation.triggerMode == ConversationTriggerMode.ON_HOME) {
+            if(userConversation.ConcreteConversation.triggerMode == Conversation.TriggerMode.AUTOMATIC) {
                 return true;
             }
         }

@@ -69,7 +69,7 @@ public class CounterUnitConversion {
 
     public CounterUnitConversionType Type {
         get {
-            return successRate > 0 ? CounterUnitConversionType.ROLL : CounterUnitConversionType.CRAFT;
+            return successRate > 0 ? CounterUnitConversionType.EXCHANGE : CounterUnitConversionType.CRAFT;
         }
         // Empty setter; Type is always derived from successRate.
         private set {}

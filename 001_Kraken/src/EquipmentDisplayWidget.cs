@@ -286,7 +286,7 @@ public class EquipmentDisplayWidget : MonoBehaviour
 				AbstractTimerTracker timer = null;
 				// Crafting has priority over "NEW!" and over experience. The crafts count check
 				// avoids the timer lookup when nothing is being crafted at all.
-				if (Singleton<EquipmentStore>.Instance.crafts.Count > 0 && SingletonBehaviour<TimerTrackingController>.Instance.timers[TimerType.CRAFTING].TryGetValue(currentState.userExperienceUnit.id, out timer) && timer.State != AbstractTimerTracker.TimerState.INACTIVE)
+				if (Singleton<EquipmentStore>.Instance.crafts.Count > 0 && SingletonBehaviour<TimerTrackingController>.Instance.timers[TimerType.CRAFTING].TryGetValue(currentState.userExperienceUnit.id, out timer) && timer.State != TimerState.STATE_CLEANED)
 				{
 					if (progressBarStyleController != null)
 					{

@@ -28,7 +28,7 @@ public class EventOverlayCombatItemController : EventOverlayItemController{
     private void FormatMessage(Color color) {
         // Only arrive and withdraw events set the text; any other type keeps the message text it
         // already had.
-        if (combatEvent.type == CombatTimelineEvent.Type.ARRIVE) {
+        if (combatEvent.type == CombatTimelineEvent.Type.ENGAGE) {
             string format = (string)(combatEvent.participant.side == CombatSide.ATTACKER ?
                 new LocalizedString("<color=#{0}>{1}</color> attacked with {2} troops") : 
                 new LocalizedString("<color=#{0}>{1}</color> defended with {2} troops"));

@@ -186,7 +186,7 @@ public class KrakenToastOverlayController : ToastOverlayController<ToastType>
         {
             toastIcon.sprite = toasts[0].iconOverride;
         }
-        else if (definition.icon == null && definition.assetChannel == AssetChannel.Wailord)
+        else if (definition.icon == null && definition.assetChannel == AssetChannel.Null)
         {
             toastIcon.sprite = defaultIcon;
         }

@@ -324,9 +324,9 @@ public class LeaderboardDialogController : KrakenDialogController, Tacticsoft.IT
         viewItem.rank = leaderboardItem.rank;
         viewItem.title = BaseLeaderboardItemController.FormatUserName(leaderboardItem.username, leaderboardItem.groupId, leaderboardItem.groupTag);
         viewItem.subtitle = string.Format(new LocalizedString("{0}: {1}"), subtitle, leaderboardItem.score.FormatDecimal());
-        // Only KING avatars show their own avatarId. All others request id 0 with the
+        // Only ITEM avatars show their own avatarId. All others request id 0 with the
         // "Default_Avatar" fallback.
-        int avatarId = (leaderboardItem.avatarType == AvatarType.KING) ? leaderboardItem.avatarId : 0; 
+        int avatarId = (leaderboardItem.avatarType == (int)AvatarType.ITEM) ? leaderboardItem.avatarId : 0; 
         
         // leftIcon is set by the callback, which may run after this method has returned the view
         // item.
@@ -374,8 +374,8 @@ public class LeaderboardDialogController : KrakenDialogController, Tacticsoft.IT
             }
         }
 
-        // A null groupId maps to GROUP with detailId 0. Any other value maps to MECHANOM_GROUP.
-        viewItem.detailType = leaderboardItem.groupId == null ? BaseLeaderboardItemController.DetailType.GROUP : BaseLeaderboardItemController.DetailType.MECHANOM_GROUP;
+        // A null groupId maps to NONE with detailId 0, so the row has no detail. Any other value maps to GROUP.
+        viewItem.detailType = leaderboardItem.groupId == null ? BaseLeaderboardItemController.DetailType.NONE : BaseLeaderboardItemController.DetailType.GROUP;
         viewItem.detailId = leaderboardItem.groupId ?? 0;
 
         return viewItem;

@@ -4,6 +4,12 @@
 public enum MarchType
 {
     ALL = 0,
+    /// <summary>
+    /// A hero's location outside a march carries the site type: its own city (id = user id) or a
+    /// land camp it attacks (id = land pve id), as SiteType.USER_CITY and SiteType.LAND_PVE.
+    /// </summary>
+    CITY = 100,
+    LIVE_WORLD = 10001,
     USER_OFFENSIVE_STATIC = 200,
     USER_SCOUTING = 201,
     USER_CASTING = 202,

@@ -563,7 +563,7 @@ public class NavigationController : SingletonBehaviour<NavigationController>
                 for (int i = 0; i < loadOps.Count; i++)
                 {
                     // Error counts as finished, so a failed operation does not stall the loop.
-                    loadingSceneContents |= loadOps[i].state != LoadingState.Success && loadOps[i].state != LoadingState.Error;
+                    loadingSceneContents |= loadOps[i].state != LoadingState.Done && loadOps[i].state != LoadingState.Error;
                     assetLoadingProgress += loadOps[i].GetNormalizedProgress();
                 }
 

@@ -46,13 +46,13 @@ public class NotificationTrackingController : UnregisteredSingletonBehaviour<Not
     void OnLaunchedWithRemoteNotification(CrossPlatformNotification notification)
     {
         Debug.LogError("Launched with notification: "+BaseUtility.DictToString(notification.UserInfo));
-        SendNotificationAcknowledgement(notification, NotificationAcknowledgementType.LaunchedTypeId);
+        SendNotificationAcknowledgement(notification, NotificationAcknowledgementType.USER);
     }
 
     void OnReceivedRemoteNotification(CrossPlatformNotification notification)
     {
         Debug.LogError("Received notification: " + BaseUtility.DictToString(notification.UserInfo));
-        SendNotificationAcknowledgement(notification, NotificationAcknowledgementType.ReceivedTypeId);
+        SendNotificationAcknowledgement(notification, NotificationAcknowledgementType.BACKGROUND);
     }
 
     void SendNotificationAcknowledgement(CrossPlatformNotification notification, NotificationAcknowledgementType ackType)

@@ -80,15 +80,15 @@ public class PrerequisiteDisplayRoot : MonoBehaviour
 
         //-- build content
         switch (basePrereq.type) {
-            case PrerequisiteType.AND:
-            case PrerequisiteType.OR:
+            case PrerequisiteType.ALL:
+            case PrerequisiteType.ANY:
                 SetPrerequisite setPrereq = basePrereq as SetPrerequisite;
                 // Only an OR top set gets a header; an AND top set lists its children with no "All
                 // of the following" line, so the AND branch of the next ternary is never taken
                 // here.
-                if (setPrereq.type == PrerequisiteType.OR) {
+                if (setPrereq.type == PrerequisiteType.ANY) {
                     var display = SingletonBehaviour<SharedUIPoolSingleton>.Instance.prerequisiteTextDisplayPool.GetObject<PrerequisiteTextDisplay>();
-                    display.Setup(setPrereq.type == PrerequisiteType.AND ? new LocalizedString("All of the following") : new LocalizedString("Any ONE of the following"));
+                    display.Setup(setPrereq.type == PrerequisiteType.ALL ? new LocalizedString("All of the following") : new LocalizedString("Any ONE of the following"));
                     display.transform.SetParent(this.transform, false);
                 }
                 // Sorts the model's list in place, so the order persists in the prerequisite data
@@ -96,16 +96,16 @@ public class PrerequisiteDisplayRoot : MonoBehaviour
                 setPrereq.prerequisites.Sort();
                 foreach (BasePrerequisite next in setPrereq.prerequisites) {
                     switch (next.type) {
-                        case PrerequisiteType.AND:
-                        case PrerequisiteType.OR:
+                        case PrerequisiteType.ALL:
+                        case PrerequisiteType.ANY:
                             var subtitleDisplay = SingletonBehaviour<SharedUIPoolSingleton>.Instance.prerequisiteTextDisplayPool.GetObject<PrerequisiteTextDisplay>();
                             // Header wording joins the parent's operator with the child's, e.g. an
                             // OR parent with an AND child shows "Or all of the following".
-                            if (setPrereq.type == PrerequisiteType.AND) {
-                                subtitleDisplay.Setup(next.type == PrerequisiteType.AND ? new LocalizedString("And all of the following") : new LocalizedString("And any ONE of the following"));
+                            if (setPrereq.type == PrerequisiteType.ALL) {
+                                subtitleDisplay.Setup(next.type == PrerequisiteType.ALL ? new LocalizedString("And all of the following") : new LocalizedString("And any ONE of the following"));
                             }
                             else {
-                                subtitleDisplay.Setup(next.type == PrerequisiteType.AND ? new LocalizedString("Or all of the following") : new LocalizedString("Or any ONE of the following"));
+                                subtitleDisplay.Setup(next.type == PrerequisiteType.ALL ? new LocalizedString("Or all of the following") : new LocalizedString("Or any ONE of the following"));
                             }
                             subtitleDisplay.transform.SetParent(this.transform, false);
 
@@ -114,8 +114,8 @@ public class PrerequisiteDisplayRoot : MonoBehaviour
                             nextSetPrereq.prerequisites.Sort();
                             foreach (BasePrerequisite nextNext in nextSetPrereq.prerequisites) {
                                 switch (nextNext.type) {
-                                    case PrerequisiteType.AND:
-                                    case PrerequisiteType.OR:
+                                    case PrerequisiteType.ALL:
+                                    case PrerequisiteType.ANY:
                                         // Third-level sets get their own pooled display, which
                                         // builds its rows under itself rather than under this
                                         // root.
@@ -124,17 +124,17 @@ public class PrerequisiteDisplayRoot : MonoBehaviour
                                             nextNext as SetPrerequisite, 
                                             nameDelegate, valueDelegate,  
                                             hotlinkDelegate,
-                                            nextNext.type == PrerequisiteType.AND ? new LocalizedString("And") : new LocalizedString("Or"),
+                                            nextNext.type == PrerequisiteType.ALL ? new LocalizedString("And") : new LocalizedString("Or"),
                                             overallMet);
                                         nextDisplay.transform.SetParent(this.transform, false);
                                         break;
 
-                                    case PrerequisiteType.ITEM:
-                                    case PrerequisiteType.FACILITY:
-                                    case PrerequisiteType.UPGRADE:
-                                    case PrerequisiteType.ENHANCEMENT:
-                                    case PrerequisiteType.PLAYER_LEVEL:
-                                    case PrerequisiteType.REQUIREMENT:
+                                    case PrerequisiteType.EQUAL:
+                                    case PrerequisiteType.GREATER:
+                                    case PrerequisiteType.GREATER_EQUAL:
+                                    case PrerequisiteType.LESS:
+                                    case PrerequisiteType.LESS_EQUAL:
+                                    case PrerequisiteType.NOT_EQUAL:
                                         var nextBasicDisplay = SingletonBehaviour<SharedUIPoolSingleton>.Instance.prerequisiteBasicDisplayPool.GetObject<PrerequisiteBasicDisplay>();
                                         nextBasicDisplay.Setup(nextNext as BasicPrerequisite, nameDelegate, valueDelegate, hotlinkDelegate, overallMet);
                                         nextBasicDisplay.transform.SetParent(this.transform, false);
@@ -143,12 +143,12 @@ public class PrerequisiteDisplayRoot : MonoBehaviour
                             }
                             break;
 
-                        case PrerequisiteType.ITEM:
-                        case PrerequisiteType.FACILITY:
-                        case PrerequisiteType.UPGRADE:
-                        case PrerequisiteType.ENHANCEMENT:
-                        case PrerequisiteType.PLAYER_LEVEL:
-                        case PrerequisiteType.REQUIREMENT:
+                        case PrerequisiteType.EQUAL:
+                        case PrerequisiteType.GREATER:
+                        case PrerequisiteType.GREATER_EQUAL:
+                        case PrerequisiteType.LESS:
+                        case PrerequisiteType.LESS_EQUAL:
+                        case PrerequisiteType.NOT_EQUAL:
                             var basicDisplay = SingletonBehaviour<SharedUIPoolSingleton>.Instance.prerequisiteBasicDisplayPool.GetObject<PrerequisiteBasicDisplay>();
                             basicDisplay.Setup(next as BasicPrerequisite, nameDelegate, valueDelegate, hotlinkDelegate, overallMet);
                             basicDisplay.transform.SetParent(this.transform, false);
@@ -159,12 +159,12 @@ public class PrerequisiteDisplayRoot : MonoBehaviour
 
             // A lone basic prerequisite is always drawn with overallMet false, so its icon always
             // shows regardless of the overall state.
-            case PrerequisiteType.ITEM:
-            case PrerequisiteType.FACILITY:
-            case PrerequisiteType.UPGRADE:
-            case PrerequisiteType.ENHANCEMENT:
-            case PrerequisiteType.PLAYER_LEVEL:
-            case PrerequisiteType.REQUIREMENT:
+            case PrerequisiteType.EQUAL:
+            case PrerequisiteType.GREATER:
+            case PrerequisiteType.GREATER_EQUAL:
+            case PrerequisiteType.LESS:
+            case PrerequisiteType.LESS_EQUAL:
+            case PrerequisiteType.NOT_EQUAL:
                 var onlyBasicDisplay = SingletonBehaviour<SharedUIPoolSingleton>.Instance.prerequisiteBasicDisplayPool.GetObject<PrerequisiteBasicDisplay>();
                 onlyBasicDisplay.Setup(basePrereq as BasicPrerequisite, nameDelegate, valueDelegate, hotlinkDelegate, false);
                 onlyBasicDisplay.transform.SetParent(this.transform, false);

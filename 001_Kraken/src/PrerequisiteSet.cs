@@ -745,7 +745,7 @@ public class PrerequisiteSet
 			int num = -1;
 			if (Singleton<GroupStore>.Instance.groupInfo.val != null)
 			{
-				num = (int)((Singleton<GroupStore>.Instance.groupInfo.val.role != Role.PENDING) ? Singleton<GroupStore>.Instance.groupInfo.val.role : Role.MEMBER);
+				num = (int)((Singleton<GroupStore>.Instance.groupInfo.val.role != Role.PENDING) ? Singleton<GroupStore>.Instance.groupInfo.val.role : Role.JUNIORY_ASSOCIATE_PEON);
 			}
 			PrerequisiteSet.clanRankMetValues.Clear();
 			// Only key 0 carries the real rank. Every other listed key is set to 0.
@@ -851,7 +851,7 @@ public class PrerequisiteSet
 	{
 		return new JALMELIO.Prerequisite.SetPrerequisite
 		{
-			type = JALMELIO.Prerequisite.PrerequisiteType.AND,
+			type = JALMELIO.Prerequisite.PrerequisiteType.ALL,
 			prerequisites = new List<JALMELIO.Prerequisite.BasePrerequisite>
 			{
 				leftItem,

@@ -13,7 +13,7 @@ public class PrerequisiteSetDisplay : MonoBehaviour
         }
         var prefix = SingletonBehaviour<SharedUIPoolSingleton>.Instance.prerequisiteTextDisplayPool.GetObject<PrerequisiteTextDisplay>();
         // baseOperand fills the format, e.g. "Or" with an AND set gives "Or all of the following".
-        string subtitleFormat = (prereq.type == PrerequisiteType.AND) ? new LocalizedString("{0} all of the following") : new LocalizedString("{0} any ONE of the following");
+        string subtitleFormat = (prereq.type == PrerequisiteType.ALL) ? new LocalizedString("{0} all of the following") : new LocalizedString("{0} any ONE of the following");
         prefix.Setup(string.Format(subtitleFormat, baseOperand));
         prefix.transform.SetParent(this.transform, false);
 
@@ -21,15 +21,15 @@ public class PrerequisiteSetDisplay : MonoBehaviour
         prereq.prerequisites.Sort();
         foreach (BasePrerequisite nextReq in prereq.prerequisites) {
             switch (nextReq.type) {
-                case PrerequisiteType.AND:
-                case PrerequisiteType.OR:
+                case PrerequisiteType.ALL:
+                case PrerequisiteType.ANY:
                     var nextTitleDisplay = SingletonBehaviour<SharedUIPoolSingleton>.Instance.prerequisiteTextDisplayPool.GetObject<PrerequisiteTextDisplay>();
                     // Header word comes from this set's operator, not from baseOperand.
-                    if (prereq.type == PrerequisiteType.AND) {
-                        nextTitleDisplay.Setup(nextReq.type == PrerequisiteType.AND ? new LocalizedString("And all of the following") : new LocalizedString("And any ONE of the following"));
+                    if (prereq.type == PrerequisiteType.ALL) {
+                        nextTitleDisplay.Setup(nextReq.type == PrerequisiteType.ALL ? new LocalizedString("And all of the following") : new LocalizedString("And any ONE of the following"));
                     }
                     else {
-                        nextTitleDisplay.Setup(nextReq.type == PrerequisiteType.AND ? new LocalizedString("Or all of the following") : new LocalizedString("Or any ONE of the following"));
+                        nextTitleDisplay.Setup(nextReq.type == PrerequisiteType.ALL ? new LocalizedString("Or all of the following") : new LocalizedString("Or any ONE of the following"));
                     }
                     nextTitleDisplay.transform.SetParent(this.transform, false);
 
@@ -38,24 +38,24 @@ public class PrerequisiteSetDisplay : MonoBehaviour
                     nextSetPrereq.prerequisites.Sort();
                     foreach (BasePrerequisite nextNextReq in nextSetPrereq.prerequisites) {
                         switch (nextNextReq.type) {
-                            case PrerequisiteType.AND:
-                            case PrerequisiteType.OR:
+                            case PrerequisiteType.ALL:
+                            case PrerequisiteType.ANY:
                                 var nextSetDisplay = SingletonBehaviour<SharedUIPoolSingleton>.Instance.prerequisiteSetDisplayPool.GetObject<PrerequisiteSetDisplay>();
                                 nextSetDisplay.Setup(
                                 nextNextReq as SetPrerequisite, 
                                 nameDelegate, valueDelegate,  
                                 hotlinkDelegate, 
-                                nextNextReq.type == PrerequisiteType.AND ? new LocalizedString("And") : new LocalizedString("Or"),
+                                nextNextReq.type == PrerequisiteType.ALL ? new LocalizedString("And") : new LocalizedString("Or"),
                                 overallMet);
                                 nextSetDisplay.transform.SetParent(this.transform, false);
                                 break;
 
-                            case PrerequisiteType.ITEM:
-                            case PrerequisiteType.FACILITY:
-                            case PrerequisiteType.UPGRADE:
-                            case PrerequisiteType.ENHANCEMENT:
-                            case PrerequisiteType.PLAYER_LEVEL:
-                            case PrerequisiteType.REQUIREMENT:
+                            case PrerequisiteType.EQUAL:
+                            case PrerequisiteType.GREATER:
+                            case PrerequisiteType.GREATER_EQUAL:
+                            case PrerequisiteType.LESS:
+                            case PrerequisiteType.LESS_EQUAL:
+                            case PrerequisiteType.NOT_EQUAL:
                                 var nextBasicDisplay = SingletonBehaviour<SharedUIPoolSingleton>.Instance.prerequisiteBasicDisplayPool.GetObject<PrerequisiteBasicDisplay>();
                                 nextBasicDisplay.Setup(nextNextReq as BasicPrerequisite, nameDelegate, valueDelegate, hotlinkDelegate, overallMet);
                                 nextBasicDisplay.transform.SetParent(this.transform, false);
@@ -64,12 +64,12 @@ public class PrerequisiteSetDisplay : MonoBehaviour
                     }
                     break;
 
-                case PrerequisiteType.ITEM:
-                case PrerequisiteType.FACILITY:
-                case PrerequisiteType.UPGRADE:
-                case PrerequisiteType.ENHANCEMENT:
-                case PrerequisiteType.PLAYER_LEVEL:
-                case PrerequisiteType.REQUIREMENT:
+                case PrerequisiteType.EQUAL:
+                case PrerequisiteType.GREATER:
+                case PrerequisiteType.GREATER_EQUAL:
+                case PrerequisiteType.LESS:
+                case PrerequisiteType.LESS_EQUAL:
+                case PrerequisiteType.NOT_EQUAL:
                     var basicDisplay = SingletonBehaviour<SharedUIPoolSingleton>.Instance.prerequisiteBasicDisplayPool.GetObject<PrerequisiteBasicDisplay>();
                     basicDisplay.Setup(nextReq as BasicPrerequisite, nameDelegate, valueDelegate, hotlinkDelegate, overallMet);
                     basicDisplay.transform.SetParent(this.transform, false);

@@ -309,9 +309,9 @@ public class ProgressBarStyleController : UIBehaviour
 
 	public void SetStyle(ProgressBarStyleEnum style, ProgressBarBackgroundEnum background)
 	{
-		// The NULL style keeps the current fill sprite and text styling; the NULL background
+		// The CUSTOM style keeps the current fill sprite and text styling; the CUSTOM background
 		// likewise keeps the background.
-		if (style != ProgressBarStyleEnum.PROGRESS_BAR_STYLE_NULL) {
+		if (style != ProgressBarStyleEnum.PROGRESS_BAR_STYLE_CUSTOM) {
 			UIAssetContainer.ProgressBarAsset asset = assets.GetProgressBarAsset (size, style);
 			foregroundImage.sprite = asset.progressBarSprite;
 			foregroundImage.type = Image.Type.Sliced;
@@ -347,7 +347,7 @@ public class ProgressBarStyleController : UIBehaviour
 				}
 			}
 		}
-		if (background != ProgressBarBackgroundEnum.PROGRESS_BAR_BACKGROUND_NULL)
+		if (background != ProgressBarBackgroundEnum.PROGRESS_BAR_BACKGROUND_CUSTOM)
 		{
 			UIAssetContainer.ProgressBarBackgroundAsset asset = assets.GetProgressBarBackgroundAsset(size, background);
 			backgroundImage.sprite = asset.progressBarBackgroundSprite;

@@ -107,7 +107,7 @@ public class PushNotificationService
         NotificationService.DidReceiveRemoteNotificationEvent += OnReceivedRemoteNotification;
 
         // Alert, sound and badge types are requested before remote registration starts.
-        NPBinding.NotificationService.RegisterNotificationTypes(NotificationType.Alert | NotificationType.Sound | NotificationType.Badge);
+        NPBinding.NotificationService.RegisterNotificationTypes(VoxelBusters.NativePlugins.NotificationType.Alert | VoxelBusters.NativePlugins.NotificationType.Sound | VoxelBusters.NativePlugins.NotificationType.Badge);
         NPBinding.NotificationService.RegisterForRemoteNotifications();
 
         TriggerRegistrationUpdatedEvent();

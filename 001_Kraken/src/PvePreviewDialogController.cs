@@ -280,7 +280,7 @@ public class PvePreviewDialogController : KrakenDialogController
                     minorBuildingLimitsMet = false;
 
                     AttributeStringContainer asc = AssetStore.Instance.GetAttributeStrings(this);
-                    AttributeKey attributeKey = site.pve.isElite ? AttributeKey.TEAM_ATTACK_ELITE : AttributeKey.TEAM_ATTACK;
+                    AttributeKey attributeKey = site.pve.isElite ? AttributeKey.PVE_ELITE_OFFENSIVE_LEVEL_ADDITION : AttributeKey.PVE_OFFENSIVE_LEVEL_ADDITION;
                     AttributeRenderOptions options = asc.GetAttributeRenderOptions(attributeKey);
 
                     minorBuildingLimitsText = string.Format(

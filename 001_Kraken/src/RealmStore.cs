@@ -983,7 +983,7 @@ public class RealmStore : KrakenBaseStore<RealmStore> {
 
                 if (activity.IsRallyCombatActivity && activity.OwnedByMyClan) {
                     userAndClanActivityKeys.Add(activityKey);
-                    RealmKey rallyObjectKey = RealmObject.GetObjectKey((int)ActivityType.OFFENSIVE_ACTIVITY_OBJECT, activity.objectId);
+                    RealmKey rallyObjectKey = RealmObject.GetObjectKey((int)ActivityType.OFFENSIVE_REINFORCE, activity.objectId);
                     userAndClanActivityKeys.Add(rallyObjectKey);
                 }
             }

@@ -90,7 +90,7 @@ public class ResearchTreeDialogTrayController : MonoBehaviour
         // Null here means the requirement is at its maximum level.
         nextRequirementLevel = displayRequirement.levels.GetValueOrDefault(nextLevel);
 
-        attributeDisplay.SetStyle(nextRequirementLevel != null ? AttributeDisplay.DisplayStyle.CYCLING_PREVIEW : AttributeDisplay.DisplayStyle.NORMAL);
+        attributeDisplay.SetStyle(nextRequirementLevel != null ? AttributeDisplay.DisplayStyle.UPGRADE : AttributeDisplay.DisplayStyle.MAXED);
         attributeDisplay.DisplayAttributes(currentRequirementLevel != null ? currentRequirementLevel.attributes : null, nextRequirementLevel != null ? nextRequirementLevel.attributes : null);
 
         if (TutorialController.RunningInstance != null)

@@ -162,14 +162,14 @@ public class ResourceNodeInstancePacket
 	public WorldStatePacket worldState;
 };
 
-public class GatheringUtility
+public static class GatheringUtility
 {
 	/// <summary>
 	/// Linear estimate from the starting amount down to the activity's size over its start to end
 	/// span. For example, 1000 start, size 400 and 600 s span at 300 s in gives 1000 - 600/600*300
 	/// = 700. Clamped to at least 0. With no times or a zero span, the starting amount is returned.
 	/// </summary>
-	public static float GetCurrentNodeAmount(Activity gatheringActivity, float startingAmountOfGatheringActivity)
+	public static float GetCurrentNodeAmount(this Activity gatheringActivity, float startingAmountOfGatheringActivity)
 	{
 		Debug.Assert(gatheringActivity != null, "Gathering is dead but activity is still being rendered!");
 		float amountLeft = startingAmountOfGatheringActivity;

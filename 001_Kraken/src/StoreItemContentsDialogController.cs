@@ -236,7 +236,7 @@ public class StoreItemContentsDialogController : KrakenDialogController, Tactics
     {
         // Only the diamond balance is watched; changes to other currencies wait for the one-second
         // refresh.
-        Singleton<BankStore>.Instance.bankAccountAmounts.ObserveKey(BankAccount.Id.DIAMOND, OnBankAccountUpdated);
+        Singleton<BankStore>.Instance.bankAccountAmounts.ObserveKey((int)BankAccountType.POINTS, OnBankAccountUpdated);
     }
 
     private void StartProductObservation()
@@ -256,7 +256,7 @@ public class StoreItemContentsDialogController : KrakenDialogController, Tactics
 
     private void StopBankObservation()
     {
-        Singleton<BankStore>.Instance.bankAccountAmounts.RemoveObservationOnKey(BankAccount.Id.DIAMOND, OnBankAccountUpdated);
+        Singleton<BankStore>.Instance.bankAccountAmounts.RemoveObservationOnKey((int)BankAccountType.POINTS, OnBankAccountUpdated);
     }
 
     private void StopProductObservation()

@@ -260,7 +260,7 @@ public class StoreMenuController : KrakenMenuController
             // Send to the tabs
             switch (product.productType)
             {
-                case StoreProductType.JEWEL:
+                case StoreProductType.BASIC:
                     jewelTab.AddProduct(product);
                     break;
 

@@ -46,7 +46,7 @@ public class TopHudController : ResourceTopHudController
         // before the pause.
         KrakenApplication.Instance.OnApplicationResumed += () =>
         {
-            OnEnergyUpdated(null, ResourceStore.Instance.userEnergy.GetValueOrNull((int)ResourceType.ENERGY));
+            OnEnergyUpdated(null, ResourceStore.Instance.userEnergy.GetValueOrNull((int)EnergyType.PVE));
         };
     }
 
@@ -75,8 +75,8 @@ public class TopHudController : ResourceTopHudController
         // Draws power, energy and user once now, since observers fire only on later changes.
         OnPowerUpdated(null, null);
 
-        ResourceStore.Instance.userEnergy.ObserveKey((int)ResourceType.ENERGY, OnEnergyUpdated);
-        OnEnergyUpdated(null, ResourceStore.Instance.userEnergy.GetValueOrNull((int)ResourceType.ENERGY));
+        ResourceStore.Instance.userEnergy.ObserveKey((int)EnergyType.PVE, OnEnergyUpdated);
+        OnEnergyUpdated(null, ResourceStore.Instance.userEnergy.GetValueOrNull((int)EnergyType.PVE));
 
         UserStore.Instance.observableGameUser.Observe(OnUserUpdate);
         OnUserUpdate();
@@ -91,7 +91,7 @@ public class TopHudController : ResourceTopHudController
         AttributeStore.Instance.attributes.RemoveObservationOnKey(AttributeKey.EQUIPMENT_POWER_ADDITION, OnPowerUpdated);
         AttributeStore.Instance.attributes.RemoveObservationOnKey(AttributeKey.DRAGON_POWER_ADDITION, OnPowerUpdated);
 
-        ResourceStore.Instance.userEnergy.RemoveObservationOnKey((int)ResourceType.ENERGY, OnEnergyUpdated);
+        ResourceStore.Instance.userEnergy.RemoveObservationOnKey((int)EnergyType.PVE, OnEnergyUpdated);
         CancelInvoke("RefreshEnergy");
 
         UserStore.Instance.observableGameUser.RemoveObservation(OnUserUpdate);

@@ -141,14 +141,14 @@ public class TroopActivityDialogRallyItemController : Tacticsoft.TableViewCell {
         rallyActivity = null;
         defendingSite = null;
         if (combatActivity.OwnedByMeOrMyClan) {
-            siteKey = RealmObject.GetObjectKey( RealmObject.Type.RALLY, combatActivity.objectId );
+            siteKey = RealmObject.GetObjectKey( (int)ActivityType.OFFENSIVE_REINFORCE, combatActivity.objectId );
             Singleton<RealmStore>.Instance.activities.TryGetValue( siteKey, out rallyActivity );
         }
         else {
             // The target id is tried first, then the march destination. When neither is present
             // the lookup falls back to site id 0.
             int siteId = combatActivity.targetId.HasValue ? combatActivity.targetId.Value : ( initiatorMarch.destinationSiteObjectId.HasValue ? initiatorMarch.destinationSiteObjectId.Value : 0 );
-            siteKey = RealmObject.GetObjectKey( RealmObject.Type.SITE, siteId );
+            siteKey = RealmObject.GetObjectKey( (int)SiteType.USER_CITY, siteId );
             Singleton<RealmStore>.Instance.sites.TryGetValue( siteKey, out defendingSite );
             if (defendingSite == null) {
                 Debug.LogError( "TroopActivityDialogRallyItemController - defensive site is null. Should not happen - combatActivityKey: " + combatActivity.key + " siteKey: " + siteKey );

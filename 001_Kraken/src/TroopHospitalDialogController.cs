@@ -207,7 +207,7 @@ public class TroopHospitalDialogController : KrakenDialogController, ISliderMenu
 		AttributeStore.Instance.attributes.ObserveKey(AttributeKey.HEALING_CAP_BONUS, OnHealingCapAttributeChanged);
 		AttributeStore.Instance.attributes.ObserveKey(AttributeKey.HEALING_COST_BOOST, OnHealingBoostAttributeChanged);
 		AttributeStore.Instance.attributes.ObserveKey(AttributeKey.HEALING_TIMER_BOOST, OnHealingBoostAttributeChanged);
-		ResourceStore.Instance.userEnergy.ObserveKey((int)ResourceType.PLAYER_ENERGY, OnEnergyUpdate);
+		ResourceStore.Instance.userEnergy.ObserveKey((int)EnergyType.TROOP_HEAL, OnEnergyUpdate);
 	}
 
 	private void OnHealableTroopsUpdated()
@@ -247,7 +247,7 @@ public class TroopHospitalDialogController : KrakenDialogController, ISliderMenu
 		AttributeStore.Instance.attributes.RemoveObservationOnKey(AttributeKey.HEALING_CAP_BONUS, OnHealingCapAttributeChanged);
 		AttributeStore.Instance.attributes.RemoveObservationOnKey(AttributeKey.HEALING_COST_BOOST, OnHealingBoostAttributeChanged);
 		AttributeStore.Instance.attributes.RemoveObservationOnKey(AttributeKey.HEALING_TIMER_BOOST, OnHealingBoostAttributeChanged);
-		ResourceStore.Instance.userEnergy.RemoveObservationOnKey((int)ResourceType.PLAYER_ENERGY, OnEnergyUpdate);
+		ResourceStore.Instance.userEnergy.RemoveObservationOnKey((int)EnergyType.TROOP_HEAL, OnEnergyUpdate);
 	}
 	
 	private Troop GetSelectedTroop()
@@ -523,7 +523,7 @@ public class TroopHospitalDialogController : KrakenDialogController, ISliderMenu
 			selectedInjuredAmount = totalInjured;
 		}
 
-		Energy energy = ResourceStore.Instance.userEnergy.GetValueOrNull((int)ResourceType.PLAYER_ENERGY);
+		Energy energy = ResourceStore.Instance.userEnergy.GetValueOrNull((int)EnergyType.TROOP_HEAL);
 		int energyCount = energy != null ? energy.DisplayedAmount : 0;
 
 		// cancel out triggers
@@ -567,8 +567,8 @@ public class TroopHospitalDialogController : KrakenDialogController, ISliderMenu
             {
                 var resourcesDictionary = ResourceStore.Instance.displayedResources;
 
-                var energyAmount = resourcesDictionary[(int)ResourceType.PLAYER_CASH].amount;
-                var foodAmount = resourcesDictionary[(int)ResourceType.PLAYER_FOOD].amount;
+                var energyAmount = resourcesDictionary[(int)ResourceType.GOLD].amount;
+                var foodAmount = resourcesDictionary[(int)ResourceType.FOOD].amount;
 
                 if (selectedTroop != null)
                 {
@@ -666,8 +666,8 @@ public class TroopHospitalDialogController : KrakenDialogController, ISliderMenu
 		healTextLayout.SetActive(false);
 		
 		ObservableDictionary<int, Resource> resources = ResourceStore.Instance.displayedResources;
-		Color goldCostColor = resources[(int)ResourceType.PLAYER_CASH].amount >= goldCost ? Color.white : colorAsset.textWarning;
-		Color foodCostColor = resources[(int)ResourceType.PLAYER_FOOD].amount >= foodCost ? Color.white : colorAsset.textWarning;
+		Color goldCostColor = resources[(int)ResourceType.GOLD].amount >= goldCost ? Color.white : colorAsset.textWarning;
+		Color foodCostColor = resources[(int)ResourceType.FOOD].amount >= foodCost ? Color.white : colorAsset.textWarning;
 		healCostLayout.Setup(goldCost, foodCost, goldCostColor, foodCostColor);
 	}
 	

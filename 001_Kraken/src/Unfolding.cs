@@ -31,7 +31,7 @@ public class Unfolding
 				{
 					prerequisites.requirements = new BasicPrerequisite ()
 					{
-						type = PrerequisiteType.REQUIREMENT_LEVEL,
+						type = PrerequisiteType.GREATER_EQUAL,
 						prerequisiteId = requirementId,
 						operand = requirementLevel
 					};

@@ -16,8 +16,8 @@ public class WorldPve : AbstractPve {
 	/// </summary>
 	public AttributeType EnergyEfficiencyAttributeType {
 		get {
-			return isElite ? AttributeType.WORLD_PVE_ELITE_ENERGY_EFFICIENCY :
-				AttributeType.WORLD_PVE_INSTANCE_ENERGY_EFFICIENCY;
+			return isElite ? AttributeType.PVE_ELITE_ENERGY_EFFICIENCY :
+				AttributeType.PVE_ENERGY_EFFICIENCY;
 		}
 	}
 	

@@ -256,9 +256,9 @@ public abstract class RemoteClient {
         }
 
         // The integer type field maps directly onto SubscriptionDataType; any value that is not
-        // UPDATE or RESPONSE falls through to the warning branch below.
+        // PUSHED or RESPONSE falls through to the warning branch below.
         SubscriptionDataType messageType = (SubscriptionDataType)(int)type;
-        if (messageType == SubscriptionDataType.UPDATE) {
+        if (messageType == SubscriptionDataType.PUSHED) {
             JToken callbacksToken = payload.GetValueOrDefault("callbacks");
             if (callbacksToken != null) {
                 // The callbacks list is removed before the hooks run, so hooks only ever see the

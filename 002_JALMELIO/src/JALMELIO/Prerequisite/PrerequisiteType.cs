@@ -2,6 +2,10 @@ namespace JALMELIO.Prerequisite
 {
 	public enum PrerequisiteType
 	{
+		/// <summary>
+		/// No comparison given: the default of a display override that names none.
+		/// </summary>
+		ANY_OPERATOR = 0,
 		EQUAL = 1,
 		GREATER,
 		GREATER_EQUAL,

@@ -11,7 +11,22 @@ namespace JALMELIO.UI
     public abstract class AbstractModalController : AbstractViewController
     {
         #region vars and properties
+        /// <summary>
+        /// True for a modal that takes every touch on the screen while it is shown; off by default.
+        /// </summary>
+        public virtual bool isBlockingAllScreenTouches
+        {
+            get { return false; }
+        }
 
+        /// <summary>
+        /// False for a modal whose show and hide transitions must play out; by default they may be
+        /// skipped.
+        /// </summary>
+        public virtual bool allowSkipTransitions
+        {
+            get { return true; }
+        }
         #endregion
 
         #region lifecycle methods
