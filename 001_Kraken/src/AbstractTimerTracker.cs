@@ -81,6 +81,16 @@ public abstract class AbstractTimerTracker {
         CheckState();
     }
 
+    /// <summary>
+    /// The named form. A tracker that can notify has a free stage and tells the player when it
+    /// turns free; a countdown timer has a finished state. Whether help can be requested is each
+    /// tracker's CanBeHelped. Left out, a tracker can notify and be sped up, as research does.
+    /// The nullable parameters keep positional calls on the constructor above.
+    /// </summary>
+    protected AbstractTimerTracker(int id, TimerType timerType, bool? canNotify = null, bool? canSpeedup = null, bool? isCountdownTimer = null, bool? canRequestHelp = null)
+        : this(id, timerType, canNotify ?? true, canSpeedup ?? true, isCountdownTimer ?? false) {
+    }
+
     // Private setters for pseudo protected
     public TimerState State {
         get { return state; }

@@ -175,8 +175,8 @@ public class CityManager : BaseManager
       {"land_id", landId},
       {"notices_last_id", noticesLastId},
     };
-    // showLoader is false because this is a background poll and should not block the screen with a
+    // No loader is shown because this is a background poll and should not block the screen with a
     // loader.
-    KrakenApplication.Instance.remoteClient.PerformRemoteCall("game/city/poll_land/", param, success, failure: failure, retry: retry, showLoader: false);
+    KrakenApplication.Instance.remoteClient.PerformRemoteCall("game/city/poll_land/", param, success, failure: failure, retry: retry);
   }
 }

@@ -981,18 +981,18 @@ public class KrakenScreenController : BaseKrakenScreenController
     }
 
     //------------alert modal
-    public void ShowAlertModal(string title, string description, Sprite icon, Action continueCallback, string continueText = null)
+    public void ShowAlertModal(string title, string description, Sprite icon = null, Action continueCallback = null, string continueText = null)
     {
         // When no continue text is given it falls back to a localized "GOT IT!".
         ShowModal<AlertModalController>(title, description, icon, continueText ?? new LocalizedString("GOT IT!") , continueCallback);
     }
 
-    public void ShowAlertModalAsync(string title, string description, Action<object, Action<Sprite>> getIcon, Action continueCallback, string continueText = null)
+    public void ShowAlertModalAsync(string title, string description, Action<object, Action<Sprite>> getIcon = null, Action continueCallback = null, string continueText = null)
     {
         ShowAlertModalAsync<Sprite>(title, description, getIcon, continueCallback, continueText);
     }
 
-    public void ShowAlertModalAsyncWithPrefab(string title, string description, Action<object, Action<GameObject>> getPrefab, Action continueCallback, string continueText = null)
+    public void ShowAlertModalAsyncWithPrefab(string title, string description, Action<object, Action<GameObject>> getPrefab, Action continueCallback = null, string continueText = null)
     {
         ShowAlertModalAsync<GameObject>(title, description, getPrefab, continueCallback, continueText);
     }

@@ -199,7 +199,7 @@ public class NavigationController : SingletonBehaviour<NavigationController>
         if (!UnfoldingService.IsUnfolded(UnfoldingStep.REALM)){
             UnfoldingService.ShowMissingUnfoldingModal(
                 UnfoldingStep.REALM,
-                dialogTitle: REALM_LOCK_TITLE
+                title: REALM_LOCK_TITLE
             );
         }
         else if (Singleton<LandStore>.Instance.townHallLevel < minTHLockRealm)

@@ -51,7 +51,7 @@ public class PushNotificationManager : BaseManager
         }
         // The 15-second timeout is set only on the APNS track call. The GCM track call uses the
         // client's default.
-        KrakenApplication.Instance.remoteClient.PerformRemoteCall("game/push_notification/apns/track/", _args, success, failure, retry, needsUserId: true, timeout: 15);
+        KrakenApplication.Instance.remoteClient.PerformRemoteCall("game/push_notification/apns/track/", _args, success, failure, retry, needsUserId: true, overwriteTimeout: 15);
     }
 
     // 开启Google Cloud Messaging。如果是新的token，会开启一个新的推送项。

@@ -411,9 +411,10 @@ public class RealmCameraController : MonoBehaviour
         }
     }
 
-    public void CenterAt(int x, int y, bool animated = false, System.Action onAnimationStart = null, System.Action onAnimationComplete = null)
+    public void CenterAt(int x, int y, bool animated = false, System.Action onAnimationStart = null, System.Action onAnimationComplete = null, bool centerY = false)
     {
-        CenterAt(x, y, RealmHelper.OBJECT_ONSCREEN_OFFSET, animated, onAnimationStart, onAnimationComplete);
+        // centerY puts the object at the screen's centre; otherwise it sits off centre by the usual on-screen offset.
+        CenterAt(x, y, centerY ? Vector2.zero : RealmHelper.OBJECT_ONSCREEN_OFFSET, animated, onAnimationStart, onAnimationComplete);
     }
 
     public void CenterAt(int x, int y, Vector2 onScreenOffset, bool animated = false, System.Action onAnimationStart = null, System.Action onAnimationComplete = null)

@@ -124,7 +124,7 @@ public class RealmLayoutTileController : MonoBehaviour, IClickListener
                 }
                 // The menu opens when the look-at finishes, not on the move callback, so it
                 // appears once the camera has reached the tile or its parent site.
-                SingletonBehaviour<NavigationController>.Instance.realmCameraController.CenterAt(parentX, parentY, RealmHelper.OBJECT_ONSCREEN_OFFSET, true, onComplete: null, onLookAtComplete: onComplete );
+                SingletonBehaviour<NavigationController>.Instance.realmCameraController.CenterAt(parentX, parentY, RealmHelper.OBJECT_ONSCREEN_OFFSET, true, onAnimationStart: null, onAnimationComplete: onComplete );
             });
             return true;
         } else {

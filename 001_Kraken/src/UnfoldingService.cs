@@ -175,7 +175,7 @@ public class UnfoldingService
 	/// <summary>
 	/// If used in a march context, will show a locked modal if not unfolded.
 	/// </summary>
-	public static bool ShowMissingMarchUnfoldingModal(MarchType? marchType, SiteType? siteType, ActivityType? activityType)
+	public static bool ShowMissingMarchUnfoldingModal(MarchType? marchType, SiteType? siteType, ActivityType? activityType = null)
 	{
 		string key = GetMissingMarchUnfoldingStep(marchType, siteType, activityType);
 		if (!string.IsNullOrEmpty(key)) {

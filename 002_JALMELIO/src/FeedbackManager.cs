@@ -23,7 +23,7 @@ public class FeedbackManager : JALMELIO.BaseManager {
 	/// Flattens the dictionary into a single line, e.g. "k data = { a: 1 b: null }", with null
 	/// values written as null.
 	/// </summary>
-	public void SendDebugData(string key, Dictionary<string, object> data, RemoteSuccessCallback<JObject> success, RemoteFailureCallback<JObject> failure = null, bool retry = true) {
+	public void SendDebugData(string key, Dictionary<string, object> data, RemoteSuccessCallback<JObject> success = null, RemoteFailureCallback<JObject> failure = null, bool retry = true) {
 		var messageBuilder = new StringBuilder();
 		messageBuilder.Append(key);
 		messageBuilder.Append(" data = {");
@@ -36,7 +36,7 @@ public class FeedbackManager : JALMELIO.BaseManager {
 		SendDebugInfo(messageBuilder.ToString(), success, failure, retry);
 	}
 
-	public void SendDebugInfo(string debugInfo, RemoteSuccessCallback<JObject> success, RemoteFailureCallback<JObject> failure = null, bool retry = true) {
+	public void SendDebugInfo(string debugInfo, RemoteSuccessCallback<JObject> success = null, RemoteFailureCallback<JObject> failure = null, bool retry = true) {
 		var parameters = new Dictionary<string, object>();
 		parameters["debug_info"] = debugInfo;
 

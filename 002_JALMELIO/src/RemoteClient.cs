@@ -419,11 +419,20 @@ public abstract class RemoteClient {
 
     #region Remote Request Methods
 
-    public void PerformRemoteCall(string path, RemoteSuccessCallback<JObject> success, RemoteFailureCallback<JObject> failure, bool retry = false, bool useExistingConnection = false, int overwriteTimeout = 0) {
-        PerformRemoteCall(path, null, success, failure, retry, useExistingConnection, overwriteTimeout);
+    public void PerformRemoteCall(string path, RemoteSuccessCallback<JObject> success, RemoteFailureCallback<JObject> failure, bool retry = false, bool useExistingConnection = false, int overwriteTimeout = 0, bool needsUserId = false) {
+        PerformRemoteCall(path, null, success, failure, retry, useExistingConnection, overwriteTimeout, needsUserId);
     }
 
-    public virtual void PerformRemoteCall(string path, Dictionary<string, object> data, RemoteSuccessCallback<JObject> success, RemoteFailureCallback<JObject> failure, bool retry = false, bool useExistingConnection = false, int overwriteTimeout = 0) {
+    public virtual void PerformRemoteCall(string path, Dictionary<string, object> data, RemoteSuccessCallback<JObject> success, RemoteFailureCallback<JObject> failure, bool retry = false, bool useExistingConnection = false, int overwriteTimeout = 0, bool needsUserId = false) {
+        // A call bound to the current user carries the signed-in user's id, unless the caller has
+        // set a user_id of its own.
+        if (needsUserId && (data == null || !data.ContainsKey("user_id"))) {
+            BaseUserStore userStore = Singleton<BaseUserStore>.Instance;
+            if (userStore != null && userStore.gameUser != null) {
+                data = data != null ? new Dictionary<string, object>(data) : new Dictionary<string, object>();
+                data["user_id"] = userStore.gameUser.userId;
+            }
+        }
         // The websocket is used only when the client allows it, the caller asks for it, and a
         // subscription is active. Otherwise the call goes over HTTP.
         if (AllowUseExistingConnection && useExistingConnection && IsSubscribing) {

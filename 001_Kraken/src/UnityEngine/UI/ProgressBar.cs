@@ -52,7 +52,7 @@ namespace UnityEngine.UI
 
 		}
 
-		public void SetProgress(float progress, bool animated = false, float timingValue = 2f , bool isSpeedBased = true) {
+		public void SetProgress(float progress, bool animate = false, float animateSpeed = 2f , bool isSpeedBased = true) {
 
 			// progress holds the target at once, while fillRatio may still be tweening toward it.
 			this.progress = progress;
@@ -63,11 +63,11 @@ namespace UnityEngine.UI
 				progressTween = null;
 			}
 
-			if (animated) 
+			if (animate) 
 			{
-				// By default timingValue is a speed in fill units per second; with isSpeedBased
+				// By default animateSpeed is a speed in fill units per second; with isSpeedBased
 				// false it is a duration in seconds.
-				progressTween = DOTween.To (GetFillRatio , SetFillRatio , progress , timingValue).SetSpeedBased(isSpeedBased).Play();
+				progressTween = DOTween.To (GetFillRatio , SetFillRatio , progress , animateSpeed).SetSpeedBased(isSpeedBased).Play();
 			} else {
 				SetFillRatio (progress);
 			}
