@@ -1,3 +1,5 @@
+using System.Collections.Generic;
+
 /// <summary>
 /// Values run from 0 to 35 without gaps. Add new channels at the end instead of renumbering,
 /// because renumbering would change what any stored numbers mean.
@@ -57,4 +59,32 @@ public enum AssetChannel
     Font = 33,
     Shared = 34,
     WorldMap = 35,
+}
+
+public static class AssetChannelExtensions
+{
+    private static Dictionary<AssetChannel, string> channelToStringMap = null;
+
+    /// <summary>
+    /// The channel's name from a map built once on first use, so asset names are not rebuilt from
+    /// the enum on every lookup.
+    /// </summary>
+    public static string ToStringCached(this AssetChannel channel)
+    {
+        EnumUtils.InitEnumStringCache(ref channelToStringMap, () => new EqualityComparer());
+        return channelToStringMap[channel];
+    }
+
+    private class EqualityComparer : IEqualityComparer<AssetChannel>
+    {
+        public bool Equals(AssetChannel x, AssetChannel y)
+        {
+            return x == y;
+        }
+
+        public int GetHashCode(AssetChannel obj)
+        {
+            return (int)obj;
+        }
+    }
 }

@@ -421,7 +421,7 @@ public class AssetStore : BaseAssetStore
         return GetRewardAsset(caller, rewardType, rewardId, RewardAsset.VariantType.ICON, sizeVariant);
     }
 
-    public Sprite GetRewardBtnAsset(object caller, Reward.Type rewardType, int rewardId, SizeVarientSprite.Size sizeVariant = SizeVarientSprite.Size.NONE)
+    public Sprite GetRewardBtnAsset(object caller, Reward.Type rewardType, int rewardId = 0, SizeVarientSprite.Size sizeVariant = SizeVarientSprite.Size.NONE)
     {
         return GetRewardAsset(caller, rewardType, rewardId, RewardAsset.VariantType.BTN, sizeVariant);
     }
@@ -662,7 +662,7 @@ public class AssetStore : BaseAssetStore
         }
     }
 
-    public void GetHeroRankAssetAsync(object caller, int heroType, System.Action<Sprite> callback, bool asReward, bool withDefault)
+    public void GetHeroRankAssetAsync(object caller, int heroType, System.Action<Sprite> callback, bool asReward, bool withDefault = true)
     {
         // Reward use falls back to the generic item icon; otherwise the dragon rank default is
         // used.

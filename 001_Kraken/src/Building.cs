@@ -13,7 +13,7 @@ public class Building
     public bool active;
     public Dictionary<int, BuildingStats> stats;
 
-    public BuildingConstructability GetConstructability(int landId, int level, bool ignoreCounts = false)
+    public BuildingConstructability GetConstructability(int landId, int level = 1, bool ignoreCounts = false)
     {
         return BuildingConstructability.Get(landId, id, level, ignoreCounts);
     }

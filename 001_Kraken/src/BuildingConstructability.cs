@@ -36,7 +36,7 @@ public class BuildingConstructability {
     /// ignoreCounts default here is true, while Building.GetConstructability passes false by
     /// default.
     /// </summary>
-    public static BuildingConstructability Get(int landId, int buildingId, int level, bool ignoreCounts = true, bool showFailure = true) {
+    public static BuildingConstructability Get(int landId, int buildingId, int level = 1, bool ignoreCounts = true, bool showFailure = true) {
 
         var constructability = new BuildingConstructability();
         Land land;

@@ -252,7 +252,7 @@ public class BuildingController : CityStructureController
 			levelSign.SetLevel(level);
 	}
 
-	public void SetUpgradable(bool upgradable, bool canAfford)
+	public void SetUpgradable(bool upgradable, bool canAfford = false)
 	{
 		if(levelSign != null)
 		{

@@ -202,7 +202,7 @@ public class ButtonStyleTimerDriver : MonoBehaviour
 	#endregion
 
 	#region Setup
-	public void Setup(AbstractTimerTracker tracker, ObserverCallback onStartClick=null, ObserverCallback onHelpClick=null, ObserverCallback onSpeedupClick=null, ObserverCallback onFreeClick=null, ObserverCallback onCompleteClick=null, ObserverCallback onTimerComplete=null, bool linkSpeedupToInventory = false)
+	public void Setup(AbstractTimerTracker tracker = null, ObserverCallback onStartClick=null, ObserverCallback onHelpClick=null, ObserverCallback onSpeedupClick=null, ObserverCallback onFreeClick=null, ObserverCallback onCompleteClick=null, ObserverCallback onTimerComplete=null, bool linkSpeedupToInventory = false)
 	{
 		this.onStartClick = onStartClick;
 		this.onHelpClick = onHelpClick;

@@ -52,9 +52,9 @@ public class ChestService : AbstractPointsService {
       if (instanceId > 0) {
         var tracker = (ChestUnlockingTimerTracker)SingletonBehaviour<TimerTrackingController>.Instance.GetTracker(TimerType.CHEST_UNLOCKING, instanceId);
         StoreService.SpeedupStoreLink(tracker, false, null,
-          onSuccess: () => { UnlockingSpeedup(requestingController, tracker, startUnlocking); },
-          onFail: () => { UnlockingSpeedup(requestingController, tracker, startUnlocking); },
-          onClose: () => { if (failureCallback != null) { failureCallback(); } });
+          speedupCallback: () => { UnlockingSpeedup(requestingController, tracker, startUnlocking); },
+          purchaseCallback: () => { UnlockingSpeedup(requestingController, tracker, startUnlocking); },
+          cancelCallback: () => { if (failureCallback != null) { failureCallback(); } });
       } else {
         KrakenScreenController.Instance.ShowAlertModal("Cannot Unlock", "Another chest is currently being unlocked.", null, () => { if (failureCallback != null) { failureCallback(); } });
       }

@@ -121,7 +121,7 @@ public class CitySelectionMenuButton : MonoBehaviour {
 		
 		buttonStyleTimerDriver.Setup(
 			tracker,  
-			onHelp: onHelp, onSpeedup: onSpeedup, onComplete: onFree, onClaim: onFree
+			onHelpClick: onHelp, onSpeedupClick: onSpeedup, onCompleteClick: onFree, onFreeClick: onFree
 		);
 	}
 	

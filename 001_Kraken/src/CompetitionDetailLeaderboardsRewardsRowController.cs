@@ -98,13 +98,8 @@ public class CompetitionDetailLeaderboardsRewardsRowController : TableViewCell
         {
             RewardItemController controller = rewardObjectPool.GetObject<RewardItemController>();
             controller.SetSize(REWARD_ITEM_HEIGHT);
-            controller.Setup(qReward, new RewardItemController.RewardDisplayStyle(showProgressCheckmark: false, 
-                                                                                  showReceived: false, 
-                                                                                  showAmounts: false, 
-                                                                                  addBackground: true,
-                                                                                  forceFullSize: true,
-                                                                                  showItemRarity: false,
-                                                                                  playOnSelectAudio: false));
+            controller.Setup(qReward, new RewardItemController.RewardDisplayStyle(owned: false, 
+                                                                                  showAmount: false));
             controller.transform.SetParent(rewardGrid.transform,false);
             
             rewardObjectsUsed.Add(controller);

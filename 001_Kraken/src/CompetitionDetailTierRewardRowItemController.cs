@@ -61,13 +61,8 @@ public class CompetitionDetailTierRewardRowItemController : MonoBehaviour
         {
             RewardItemController controller = rewardObjectPool.GetObject<RewardItemController>();
             controller.SetSize(REWARD_ITEM_HEIGHT);
-            controller.Setup(qReward, new RewardItemController.RewardDisplayStyle(showProgressCheckmark: false, 
-                                                                                  showReceived: collected, 
-                                                                                  showAmounts: false, 
-                                                                                  addBackground: true,
-                                                                                  forceFullSize: true,
-                                                                                  showItemRarity: false,
-                                                                                  playOnSelectAudio: false));
+            controller.Setup(qReward, new RewardItemController.RewardDisplayStyle(owned: collected, 
+                                                                                  showAmount: false));
             controller.transform.SetParent(rewardList.transform, false);
         }
 

@@ -75,7 +75,7 @@ public class HeroRank {
     /// Builds lower-case keys as context + target + modifier string + "_" + index and checks
     /// whether any ability attribute key matches one.
     /// </summary>
-    public bool HasMatchingAbility(AttributeType attribute, AttributeContext context = AttributeContext.NONE, AttributeModifier modifiers = AttributeModifier.ALL, AttributeTarget target = AttributeTarget.GENERAL, IndexedAttributeTarget[] indexedTargets = null) {
+    public bool HasMatchingAbility(AttributeType attribute, AttributeContext context = AttributeContext.NONE, AttributeModifier modifiers = AttributeModifier.ALL, AttributeTarget target = AttributeTarget.GENERAL, params IndexedAttributeTarget[] indexedTargets) {
         InitMatchingAbilityDataStructure();
 
         var contexts = context.GetConnectedValues();

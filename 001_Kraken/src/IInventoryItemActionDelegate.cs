@@ -11,7 +11,7 @@ public interface IInventoryItemActionDelegate
 
     void Use(InventoryCounterUnit inventoryCounterUnit, int amount);
 
-    void Buy(InventoryCounterUnit inventoryCounterUnit, int amount, Action successCallback);
+    void Buy(InventoryCounterUnit inventoryCounterUnit, int amount, Action successCallback = null);
 
     void NoneOwned(InventoryCounterUnit inventoryCounterUnit);
 }

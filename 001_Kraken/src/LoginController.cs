@@ -354,7 +354,7 @@ public class LoginController : MonoBehaviour {
         downloadContainer.SetActive(true);
 
         // Reports the download step as not done yet; Update reports success when it finishes.
-        TutorialManager.ReportDownloadStep(success: false);
+        TutorialManager.ReportDownloadStep(downloadFinished: false);
 
         assetDownloadContext.name = "login_times.download_assets";
         KrakenApplication.Instance.loadTimeMetrics.StartContext(ref assetDownloadContext);

@@ -37,8 +37,8 @@ public class MailStore : KrakenBaseStore<MailStore>
 
         unreadCount.val = 0;
 
-        KrakenApplication.Instance.remoteClient.AddResponseHook("mails", this, OnMailsUpdate);
-        KrakenApplication.Instance.remoteClient.AddResponseHook("blocked_user_id_list", this, OnBlockedUserIdListUpdate);
+        KrakenApplication.Instance.remoteClient.AddResponseHook<List<Mail>>("mails", this, OnMailsUpdate);
+        KrakenApplication.Instance.remoteClient.AddResponseHook<List<int>>("blocked_user_id_list", this, OnBlockedUserIdListUpdate);
     }
 
     #endregion

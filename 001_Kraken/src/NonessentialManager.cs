@@ -7,7 +7,7 @@ public class NonessentialManager : BaseManager
     /// <summary>
     /// Timestamps are in seconds and sent as whole milliseconds; for example, 1.5 becomes 1500.
     /// </summary>
-    public static void Ping(double? serverTimestamp, double? clientTimestamp, RemoteSuccessCallback<JObject> success, RemoteFailureCallback<JObject> failure = null)
+    public static void Ping(double? serverTimestamp = null, double? clientTimestamp = null, RemoteSuccessCallback<JObject> success = null, RemoteFailureCallback<JObject> failure = null)
     {
         // Parameters stay null when neither timestamp is given, and a dictionary is created only
         // when a key will be added.
@@ -139,7 +139,7 @@ public class NonessentialManager : BaseManager
             retry);
     }
 
-    public static void GetWorldPveInstance(int pveInstanceId, RemoteSuccessCallback<SmallPvePacket> success, RemoteFailureCallback<JObject> failure = null, bool retry = true)
+    public static void GetWorldPveInstance(int pveInstanceId, RemoteSuccessCallback<SmallPvePacket> success = null, RemoteFailureCallback<JObject> failure = null, bool retry = true)
     {
         var remoteCallParams = new Dictionary<string, object>
         {
@@ -153,7 +153,7 @@ public class NonessentialManager : BaseManager
             retry);
     }
 
-    public static void GetResourceNodeInstance(int resourceNodeInstanceId, RemoteSuccessCallback<ResourceNodeInstancePacket> success, RemoteFailureCallback<JObject> failure = null, bool retry = true)
+    public static void GetResourceNodeInstance(int resourceNodeInstanceId, RemoteSuccessCallback<ResourceNodeInstancePacket> success = null, RemoteFailureCallback<JObject> failure = null, bool retry = true)
     {
         var remoteCallParams = new Dictionary<string, object>
         {

@@ -41,9 +41,9 @@ public class NoticeStore : KrakenBaseStore<NoticeStore>
         storeTrx.Add(notices = new ObservableDictionary<int, Notice>());
         storeTrx.Add(transientNotices = new ObservableDictionary<int, Notice>());
 
-        KrakenApplication.Instance.remoteClient.AddResponseHook("notices", this, OnNoticesUpdate);
-        KrakenApplication.Instance.remoteClient.AddResponseHook("transient_notices", this, OnTransientNoticesUpdate);
-        KrakenApplication.Instance.remoteClient.AddResponseHook("combat_last_update_time", this, OnCombatTimestampUpdate);
+        KrakenApplication.Instance.remoteClient.AddResponseHook<List<Notice>>("notices", this, OnNoticesUpdate);
+        KrakenApplication.Instance.remoteClient.AddResponseHook<List<TransientNotice>>("transient_notices", this, OnTransientNoticesUpdate);
+        KrakenApplication.Instance.remoteClient.AddResponseHook<int>("combat_last_update_time", this, OnCombatTimestampUpdate);
     }
 
     /// <summary>

@@ -416,6 +416,13 @@ public class PollController : SingletonBehaviour<PollController> {
 		return InternalPollWorld(worldId, segmentIds, bypassPolledSegments, allowConcurrentPolls);
 	}
 
+	/// <summary>
+	/// A forced update polls every segment of the range again, even while another poll runs.
+	/// </summary>
+	public bool PerformWorldPoll(RealmRange range, bool forceUpdate) {
+		return PerformWorldPoll(range, !forceUpdate, forceUpdate);
+	}
+
 	public bool PerformWorldPoll(RealmRange range, bool bypassPolledSegments, bool allowConcurrentPolls) {
 		if (!range.IsValid)
 			return false;

@@ -343,7 +343,7 @@ public class RealmHelper {
         NONE
     }
 
-    public static OwnerColorType GetOwnerColorType(int? ownerUserId, int? ownerGroupId, bool isPve) {
+    public static OwnerColorType GetOwnerColorType(int? ownerUserId, int? ownerGroupId, bool isPve = false) {
         OwnerColorType type = OwnerColorType.NONE;
 
         int? groupId = Singleton<GroupStore>.Instance.groupId;

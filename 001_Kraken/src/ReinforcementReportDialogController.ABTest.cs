@@ -195,8 +195,8 @@ public class ReinforcementReportDialogController : CombatReportDialogController,
 
         if (combat != null)
         {
-            userSide.Setup(combat, combat.processedData, combat.processedData.userSide, isStats: combat.IsPvp, isAnimated: true);
-            enemySide.Setup(combat, combat.processedData, IsAttacker ? CombatSide.DEFENDER : CombatSide.ATTACKER, isStats: combat.IsPvp, isAnimated: true);
+            userSide.Setup(combat, combat.processedData, combat.processedData.userSide, showStats: combat.IsPvp);
+            enemySide.Setup(combat, combat.processedData, IsAttacker ? CombatSide.DEFENDER : CombatSide.ATTACKER, showStats: combat.IsPvp);
             
             initiatorsContainer.gameObject.SetActive(true);
         }

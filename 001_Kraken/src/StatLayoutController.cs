@@ -80,12 +80,12 @@ public class StatLayoutController : MonoBehaviour
 		AssetStore.Instance.ClearQueriedAssets(this);
 	}
 
-	public void SetBiome(int biomeId, bool shorten)
+	public void SetBiome(int biomeId, bool shorten = true)
 	{
 		SetBiome(WorldService.GetBiomeName(biomeId), shorten);
 	}
 
-	public void SetBiome(string biomeName, bool shorten)
+	public void SetBiome(string biomeName, bool shorten = true)
 	{
 		// Releases the previously requested icon before a new one is loaded.
 		Clean();

@@ -105,7 +105,7 @@ public class StoreMenuSpecialBundleItemController : StoreMenuRowController {
     private void SetupRewards() {
         List<RewardDescription> rewardDescs = product.AsRewardDescriptionList();
         // Sorted first, so the first previewable reward is the one shown large.
-        rewardDescs.Sort(new RewardDescriptionComparer(includeClanSharedRewards: true));
+        rewardDescs.Sort(new RewardDescriptionComparer(reverseSortOrder: true));
 
         bool hasClanReward = false;
         foreach (RewardDescription reward in rewardDescs) {
@@ -131,13 +131,8 @@ public class StoreMenuSpecialBundleItemController : StoreMenuRowController {
             // shown large.
             if (i == 0 && !hasClanReward) {
                 item.Setup(reward, new RewardItemController.RewardDisplayStyle(
-                    showItemName: false,
-                    showCount: false,
-                    showMastery: false,
-                    showIcon: true,
-                    showBackground: true,
-                    tooltipsActivatable: true,
-                    showImportantEffect: false
+                    showDetail: false,
+                    showAmount: false
                 ));
                 item.SetSize(largeRewardItemHeight);
                 item.transform.SetParent(rewardLayoutGroup.transform, false);

@@ -364,7 +364,7 @@ public class SubscriptionController : SingletonBehaviour<SubscriptionController>
 	void OnReceiveSubscriptions(List<Subscription> subscriptions)
 	{
 		foreach (Subscription subscription in subscriptions) {
-			KrakenApplication.Instance.remoteClient.Subscribe(subscription.channel, subscription.parameters, isSilent: true);
+			KrakenApplication.Instance.remoteClient.Subscribe(subscription.channel, subscription.parameters);
 
 			if (subscription.channel == SubscriptionManager.CHANNEL_GROUP_CHAT) {
 				object groupIdObj = subscription.parameters.GetValueOrNull("group_id");

@@ -642,7 +642,7 @@ public class TechTreeStore : KrakenBaseStore<TechTreeStore>
 	}
 
 	Dictionary< int, Dictionary<int, LandPve>> landPveByLandId;
-	public LandPve GetLandPveByLandId(int landId, int landPveIndex) {
+	public LandPve GetLandPveByLandId(int landId, int landPveIndex = 0) {
 		if(landPveByLandId == null) {
 			landPveByLandId = new Dictionary<int, Dictionary<int, LandPve>>();
 			var enumerator = techTree.landPves.GetEnumerator();

@@ -256,7 +256,7 @@ public class TimerQuestViewController : MonoBehaviour
 		foreach (Reward reward in rewards)
 		{
 			ItemCountController rewardController = Instantiate(rewardPrefab, rewardsMount, false);
-			rewardController.SetupForReward(reward, isForQuest: true);
+			rewardController.SetupForReward(reward, positiveZero: true);
 		}
 	}
 

@@ -6,7 +6,7 @@ using JALMELIO;
 public class TutorialManager : BaseManager
 {
     // 记录下载步骤是否已完成
-    public static void ReportDownloadStep(bool downloadFinished, RemoteSuccessCallback<JObject> success, RemoteFailureCallback<JObject> failure = null, bool retry = true)
+    public static void ReportDownloadStep(bool downloadFinished, RemoteSuccessCallback<JObject> success = null, RemoteFailureCallback<JObject> failure = null, bool retry = true)
     {
         // finished=false is sent too, so the server records an unfinished download as well as a
         // finished one.

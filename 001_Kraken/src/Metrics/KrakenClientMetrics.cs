@@ -61,8 +61,8 @@ namespace Metrics
 		/// </summary>
 		public string FormatMetricName(
 			string name,
-			bool includeBuildNumber,
-			bool includeDeviceModel)
+			bool includeBuildNumber = false,
+			bool includeDeviceModel = false)
 		{
 			metricNameBuilder.Clear();
 			if (includeBuildNumber)

@@ -236,7 +236,7 @@ namespace JALMELIO.Audio
             return new FMODAudioEventInstance(name, inst);
         }
 
-        public void PlayEvent(string name, bool looping, Dictionary<string, float> initialParameters = null)
+        public void PlayEvent(string name, bool looping = true, Dictionary<string, float> initialParameters = null)
         {
             if(!isAppActive)
             {
