@@ -1,4 +1,4 @@
-// Stand-in for the Unity engine: UnityEngine.Events (UnityAction, UnityEvent with 0-4 arguments); runtime listeners only.
+// Stand-in for the Unity engine: UnityEngine.Events (UnityAction, UnityEvent with 0-3 arguments); runtime listeners only.
 using System;
 using System.Collections.Generic;
 
@@ -142,28 +142,6 @@ namespace UnityEngine.Events
             foreach (Delegate call in Listeners())
             {
                 ((UnityAction<T0, T1, T2>)call)(arg0, arg1, arg2);
-            }
-        }
-    }
-
-    [Serializable]
-    public abstract class UnityEvent<T0, T1, T2, T3> : UnityEventBase
-    {
-        public void AddListener(UnityAction<T0, T1, T2, T3> call)
-        {
-            AddDelegate(call);
-        }
-
-        public void RemoveListener(UnityAction<T0, T1, T2, T3> call)
-        {
-            RemoveDelegate(call);
-        }
-
-        public void Invoke(T0 arg0, T1 arg1, T2 arg2, T3 arg3)
-        {
-            foreach (Delegate call in Listeners())
-            {
-                ((UnityAction<T0, T1, T2, T3>)call)(arg0, arg1, arg2, arg3);
             }
         }
     }
