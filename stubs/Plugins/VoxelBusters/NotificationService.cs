@@ -1,0 +1,200 @@
+// Stand-in for Voxel Busters' Cross Platform Native Plugins (notifications, utility, settings): local notifications
+// are kept in a list that can be read back; this platform has no push service, so remote registration ends in an error.
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using Newtonsoft.Json;
+using UnityEngine;
+using UnityEngine.StandIn;
+
+namespace VoxelBusters.NativePlugins
+{
+    public static class NPBinding
+    {
+        private static readonly NotificationService notificationService = new NotificationService();
+        private static readonly Utility utility = new Utility();
+
+        public static NotificationService NotificationService
+        {
+            get { return notificationService; }
+        }
+
+        public static Utility Utility
+        {
+            get { return utility; }
+        }
+    }
+
+    public class NotificationService
+    {
+        public delegate void RegisterForRemoteNotificationCompletion(string deviceToken, string error);
+
+        public delegate void ReceivedNotificationResponse(CrossPlatformNotification notification);
+
+        public static event RegisterForRemoteNotificationCompletion DidFinishRegisterForRemoteNotificationEvent;
+        public static event ReceivedNotificationResponse DidLaunchWithLocalNotificationEvent;
+        public static event ReceivedNotificationResponse DidLaunchWithRemoteNotificationEvent;
+        public static event ReceivedNotificationResponse DidReceiveLocalNotificationEvent;
+        public static event ReceivedNotificationResponse DidReceiveRemoteNotificationEvent;
+
+        private readonly List<CrossPlatformNotification> scheduled = new List<CrossPlatformNotification>();
+        private int enabledTypes;
+        private int nextId = 1;
+        private bool remoteRegistrationPending;
+
+        /// <summary>The local notifications scheduled and not cancelled, in the order they were scheduled.</summary>
+        public IList<CrossPlatformNotification> ScheduledNotifications
+        {
+            get { return scheduled.AsReadOnly(); }
+        }
+
+        /// <summary>The kinds of notification (alert, sound, badge, as flags) the app asks for; here they are granted.</summary>
+        public void RegisterNotificationTypes(Enum notificationTypes)
+        {
+            enabledTypes = Convert.ToInt32(notificationTypes);
+        }
+
+        public int EnabledNotificationTypes()
+        {
+            return enabledTypes;
+        }
+
+        /// <summary>The answer comes on the next frame, unless the app unregisters first.</summary>
+        public void RegisterForRemoteNotifications()
+        {
+            remoteRegistrationPending = true;
+            Engine.Post(() =>
+            {
+                if (!remoteRegistrationPending)
+                {
+                    return;
+                }
+                remoteRegistrationPending = false;
+                if (DidFinishRegisterForRemoteNotificationEvent != null)
+                {
+                    DidFinishRegisterForRemoteNotificationEvent(null, "Remote notifications are not supported on this platform.");
+                }
+            });
+        }
+
+        public void UnregisterForRemoteNotifications()
+        {
+            remoteRegistrationPending = false;
+        }
+
+        /// <summary>Schedules the notification and gives it its id.</summary>
+        public string ScheduleLocalNotification(CrossPlatformNotification notification)
+        {
+            notification.id = "local-" + nextId++;
+            scheduled.Add(notification);
+            return notification.id;
+        }
+
+        public void CancelLocalNotification(string notificationID)
+        {
+            scheduled.RemoveAll(n => n.id == notificationID);
+        }
+
+        public void CancelAllLocalNotification()
+        {
+            scheduled.Clear();
+        }
+
+        /// <summary>Removes the delivered notifications from the notification tray; scheduled ones stay.</summary>
+        public void ClearNotifications()
+        {
+            scheduled.RemoveAll(n => n.FireDate <= DateTime.Now);
+        }
+    }
+
+    public class CrossPlatformNotification
+    {
+        internal string id;
+
+        public string AlertBody { get; set; }
+
+        public DateTime FireDate { get; set; }
+
+        public IDictionary UserInfo { get; set; }
+
+        public iOSSpecificProperties iOSProperties { get; set; }
+
+        public AndroidSpecificProperties AndroidProperties { get; set; }
+
+        /// <summary>The notification as JSON: its text, fire date and user info.</summary>
+        public string Json
+        {
+            get
+            {
+                Dictionary<string, object> data = new Dictionary<string, object>
+                {
+                    { "alert-body", AlertBody },
+                    { "fire-date", FireDate },
+                    { "user-info", UserInfo }
+                };
+                return JsonConvert.SerializeObject(data);
+            }
+        }
+
+        /// <summary>The id given when it was scheduled; null before.</summary>
+        public string GetNotificationID()
+        {
+            return id;
+        }
+
+        public class iOSSpecificProperties
+        {
+            public int BadgeCount { get; set; }
+        }
+
+        public class AndroidSpecificProperties
+        {
+            public string ContentTitle { get; set; }
+
+            public string TickerText { get; set; }
+
+            public string LargeIcon { get; set; }
+
+            public string Tag { get; set; }
+
+            public int BadgeCount { get; set; }
+        }
+    }
+
+    public class Utility
+    {
+        public int ApplicationIconBadgeNumber { get; private set; }
+
+        public void SetApplicationIconBadgeNumber(int badgeNumber)
+        {
+            ApplicationIconBadgeNumber = badgeNumber;
+        }
+
+        /// <summary>Opens the app's page in the store.</summary>
+        public void OpenStoreLink(string applicationID)
+        {
+            if (string.IsNullOrEmpty(applicationID))
+            {
+                Debug.LogError("OpenStoreLink: no store identifier is set.");
+                return;
+            }
+            Application.OpenURL("https://play.google.com/store/apps/details?id=" + Uri.EscapeDataString(applicationID));
+        }
+    }
+
+    public static class NPSettings
+    {
+        private static readonly ApplicationSettings application = new ApplicationSettings();
+
+        public static ApplicationSettings Application
+        {
+            get { return application; }
+        }
+    }
+
+    /// <summary>The plug-in's application settings; the store identifier is unset unless a build sets it.</summary>
+    public class ApplicationSettings
+    {
+        public string StoreIdentifier { get; set; }
+    }
+}
