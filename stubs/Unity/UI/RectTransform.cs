@@ -71,12 +71,37 @@ namespace UnityEngine
             }
         }
 
+        /// <summary>
+        /// The engine sizes a root screen-space canvas to the screen (in canvas units).
+        /// </summary>
+        private bool IsScreenCanvasRoot(out Vector2 size)
+        {
+            size = Vector2.zero;
+            if (parent is RectTransform)
+            {
+                return false;
+            }
+            var canvas = GetComponent<Canvas>();
+            if (canvas == null || !canvas.enabled || canvas.renderMode == RenderMode.WorldSpace)
+            {
+                return false;
+            }
+            float scale = canvas.scaleFactor > 0f ? canvas.scaleFactor : 1f;
+            size = new Vector2(Screen.width / scale, Screen.height / scale);
+            return true;
+        }
+
         public Rect rect
         {
             get
             {
+                Vector2 size;
+                if (IsScreenCanvasRoot(out size))
+                {
+                    return new Rect(-m_Pivot.x * size.x, -m_Pivot.y * size.y, size.x, size.y);
+                }
                 Rect p = ParentRect;
-                Vector2 size = Mul(new Vector2(p.width, p.height), m_AnchorMax - m_AnchorMin) + m_SizeDelta;
+                size = Mul(new Vector2(p.width, p.height), m_AnchorMax - m_AnchorMin) + m_SizeDelta;
                 Vector2 position = -Mul(m_Pivot, size);
                 return new Rect(position.x, position.y, size.x, size.y);
             }
