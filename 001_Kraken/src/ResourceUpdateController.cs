@@ -23,7 +23,7 @@ public class ResourceUpdateController : SingletonBehaviour<ResourceUpdateControl
     /// Holds the callbacks of sync requests that came in while one was already in flight; they are
     /// replayed one by one after it finishes.
     /// </summary>
-    Queue<Tuple<RemoteSuccessCallback<JObject>,RemoteFailureCallback<JObject>>> syncCreatedResourcesQueue = new Queue<Tuple<RemoteSuccessCallback<JObject>, RemoteFailureCallback<JObject>>>();
+    Queue<JALMELIO.Tuple<RemoteSuccessCallback<JObject>,RemoteFailureCallback<JObject>>> syncCreatedResourcesQueue = new Queue<JALMELIO.Tuple<RemoteSuccessCallback<JObject>, RemoteFailureCallback<JObject>>>();
     bool isSyncingResources;
 
     Dictionary<ResourceType, HashSet<PassiveResourceCallback>> passiveResourceListeners;
@@ -403,7 +403,7 @@ public class ResourceUpdateController : SingletonBehaviour<ResourceUpdateControl
         {
             if (isSyncingResources)
             {
-                syncCreatedResourcesQueue.Enqueue(new Tuple<RemoteSuccessCallback<JObject>, RemoteFailureCallback<JObject>>(success, failure));
+                syncCreatedResourcesQueue.Enqueue(new JALMELIO.Tuple<RemoteSuccessCallback<JObject>, RemoteFailureCallback<JObject>>(success, failure));
                 return;
             }
 
