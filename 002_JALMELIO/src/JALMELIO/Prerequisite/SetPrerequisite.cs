@@ -5,7 +5,7 @@ using Newtonsoft.Json;
 namespace JALMELIO.Prerequisite
 {
 	/// <summary>
-	/// Conditions joined by type: AND needs all of them, OR any one. Empty entries are skipped, and
+	/// Conditions joined by type: ALL needs all of them, ANY any one. Empty entries are skipped, and
 	/// a set with none is met.
 	/// </summary>
 	[Serializable]
@@ -16,7 +16,7 @@ namespace JALMELIO.Prerequisite
 
 		private bool IsAny
 		{
-			get { return type == PrerequisiteType.OR || type == PrerequisiteType.ANY; }
+			get { return type == PrerequisiteType.ANY; }
 		}
 
 		public override void Parse(ref HashSet<int> keys)
@@ -35,7 +35,7 @@ namespace JALMELIO.Prerequisite
 		}
 
 		/// <summary>
-		/// An OR that fails reports the first of its conditions.
+		/// An ANY set that fails reports the first of its conditions.
 		/// </summary>
 		public override bool Eval(Dictionary<int, int> values, ref int key, ref int value)
 		{
