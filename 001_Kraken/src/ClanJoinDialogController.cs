@@ -54,7 +54,7 @@ public class ClanJoinDialogController : KrakenDialogController, ITableViewDataSo
 
     private void LoadRecommendedGroups()
     {
-        ActivityIndicatorController.StartActivityIndicator(gameObject);
+        ActivityIndicatorController.StartActivityIndicator(gameObject, true);
         GroupManager.GetRecommendedGroups(OnGroupsLoaded, KrakenUtility.GetDefaultFailureCallback(gameObject), true);
     }
 
@@ -69,7 +69,7 @@ public class ClanJoinDialogController : KrakenDialogController, ITableViewDataSo
             LoadRecommendedGroups();
             return;
         }
-        ActivityIndicatorController.StartActivityIndicator(gameObject);
+        ActivityIndicatorController.StartActivityIndicator(gameObject, true);
         GroupManager.SearchGroups(name, OnGroupsLoaded, KrakenUtility.GetDefaultFailureCallback(gameObject), true);
     }
 
@@ -109,7 +109,7 @@ public class ClanJoinDialogController : KrakenDialogController, ITableViewDataSo
     {
         System.Action join = () =>
         {
-            ActivityIndicatorController.StartActivityIndicator(gameObject);
+            ActivityIndicatorController.StartActivityIndicator(gameObject, true);
             GroupManager.RequestJoin(group.id, data => OnRequestJoinSuccess(group), KrakenUtility.GetDefaultFailureCallback(gameObject), true);
         };
 

@@ -23,12 +23,12 @@ public class ColorAssetContainer : ScriptableObject
     public Color textWarning = Color.red;
     public Color textBenefit = Color.green;
     public Color textClan = Color.cyan;
+    public Color textPublicClan = Color.green;
     public Color textOther = Color.white;
     public Color textCurrentRank = Color.yellow;
     public Color resourceNotMet = Color.red;
     public Color usernameOther = Color.white;
     public Color leaderboardUsername = Color.white;
-    public Color rewardOwned = Color.white;
 
     [Header("Titles")]
     public Color titleNormal = Color.white;
@@ -57,6 +57,27 @@ public class ColorAssetContainer : ScriptableObject
     public TMP_ColorGradient goldGradient;
     public TMP_ColorGradient blueGradient;
     public TMP_ColorGradient redGradient;
+    [Tooltip("Amounts the player already owns.")]
+    public TMP_ColorGradient rewardOwned;
 
     public ChatColors chat = new ChatColors();
+
+    [Header("Rarity")]
+    [Tooltip("Rarity 1 first.")]
+    public Color[] rarityColors = new Color[0];
+    [Tooltip("Lighter rarity colours for text on dark backgrounds, rarity 1 first.")]
+    public Color[] rarityColorsLight = new Color[0];
+
+    /// <summary>
+    /// The colour of a rarity (1-based); an unknown rarity gives the normal text colour.
+    /// </summary>
+    public Color GetRarityColor(int rarity, bool light = false)
+    {
+        Color[] colors = light ? rarityColorsLight : rarityColors;
+        if (colors == null || rarity < 1 || rarity > colors.Length)
+        {
+            return textNormal;
+        }
+        return colors[rarity - 1];
+    }
 }

@@ -131,6 +131,11 @@ public static class KrakenUtility
 		return negative && value != 0 ? "-" + text : text;
 	}
 
+	public static string FormatDecimal(this double value, NameOfNumber shortenFrom, bool hideTrailingDecimalZero = true, bool negative = false)
+	{
+		return FormatDecimal((long)Math.Round(value), shortenFrom, hideTrailingDecimalZero, negative);
+	}
+
 	/// <summary>
 	/// Like FormatDecimal, but a shortened number is cut, never rounded up, so an amount shown is
 	/// never more than the amount held: 1999 gives "1.9k".
@@ -368,7 +373,7 @@ public static class KrakenUtility
 	/// <summary>
 	/// A message in the notice text colour, or the minor colour for notices already dealt with.
 	/// </summary>
-	public static string FormatColor(this string message, bool minor)
+	public static string FormatColor(this string message, bool minor = false)
 	{
 		ColorAssetContainer colors = SingletonBehaviour<AssetContainerController>.Instance.colorAsset;
 		return Colorize(message, minor ? colors.textMinor : colors.textNormal);
@@ -391,7 +396,7 @@ public static class KrakenUtility
 	/// <summary>
 	/// "[TAG] name", or just the name without a clan.
 	/// </summary>
-	public static string FormatUserName(string username, int? groupId, string groupTag)
+	public static string FormatUserName(this string username, int? groupId, string groupTag)
 	{
 		if (string.IsNullOrEmpty(groupTag))
 		{
@@ -414,12 +419,12 @@ public static class KrakenUtility
 	}
 
 	/// <summary>
-	/// The coloured tag followed by the name in usernameColor.
+	/// The coloured tag followed by the name in usernameColor; without includeTag the name alone.
 	/// </summary>
-	public static string FormatUsernameWithColor(string username, int? groupId, string groupTag, Color usernameColor, Color clanColor, Color otherColor)
+	public static string FormatUsernameWithColor(string username, int? groupId, string groupTag, Color usernameColor, Color clanColor, Color otherColor, bool includeTag = true)
 	{
 		string name = Colorize(username, usernameColor);
-		if (string.IsNullOrEmpty(groupTag))
+		if (!includeTag || string.IsNullOrEmpty(groupTag))
 		{
 			return name;
 		}
@@ -760,23 +765,23 @@ public static class KrakenUtility
 	/// Stops the caller's activity indicator, lets the toasts blocked for the call through again,
 	/// then hands the data to onSuccess.
 	/// </summary>
-	public static RemoteSuccessCallback<JObject> GetDefaultSuccessCallback(this GameObject caller, Action<JObject> onSuccess = null, ToastType[] blockedToasts = null)
+	public static RemoteSuccessCallback<JObject> GetDefaultSuccessCallback(this GameObject feedbackObject, Action<JObject> callback = null, ToastType[] blockedToasts = null)
 	{
-		return GetDefaultSuccessCallback<JObject>(caller, onSuccess, blockedToasts);
+		return GetDefaultSuccessCallback<JObject>(feedbackObject, callback, blockedToasts);
 	}
 
-	public static RemoteSuccessCallback<T> GetDefaultSuccessCallback<T>(this GameObject caller, Action<T> onSuccess, ToastType[] blockedToasts = null)
+	public static RemoteSuccessCallback<T> GetDefaultSuccessCallback<T>(this GameObject feedbackObject, Action<T> callback, ToastType[] blockedToasts = null)
 	{
 		return (data) =>
 		{
-			if (caller != null)
+			if (feedbackObject != null)
 			{
-				ActivityIndicatorController.StopActivityIndicator(caller);
+				ActivityIndicatorController.StopActivityIndicator(feedbackObject);
 			}
 			EndToastBlocks(blockedToasts);
-			if (onSuccess != null)
+			if (callback != null)
 			{
-				onSuccess(data);
+				callback(data);
 			}
 		};
 	}
@@ -787,30 +792,40 @@ public static class KrakenUtility
 	}
 
 	/// <summary>
-	/// Stops the caller's activity indicator and logs the failure; then onFailure handles it, or
-	/// without one the server's message is shown in an alert titled errorTitle. Unless ignoreCache,
-	/// an error already on screen is not shown again.
+	/// Logs the failure and stops the feedback object's activity indicator (unless not
+	/// isCancellable: then the callback ends it). Then callback handles the failure; without one
+	/// the server's message is shown, in a toast when toastPreset gives the toast's text, else in
+	/// an alert, unless skipAlert. Unless ignoreCache, an error already on screen is not shown
+	/// again.
 	/// </summary>
-	public static RemoteFailureCallback<JObject> GetDefaultFailureCallback(this GameObject caller, Action<JObject, string> onFailure = null, string errorTitle = null, bool ignoreCache = true)
+	public static RemoteFailureCallback<JObject> GetDefaultFailureCallback(this GameObject feedbackObject, Action<JObject, string> callback = null, string toastPreset = null, bool skipAlert = false, bool isCancellable = true, bool ignoreCache = true)
 	{
 		return (data, message) =>
 		{
-			if (caller != null)
+			if (feedbackObject != null && isCancellable)
 			{
-				ActivityIndicatorController.StopActivityIndicator(caller);
+				ActivityIndicatorController.StopActivityIndicator(feedbackObject);
 			}
 			string error = LogFailure(data, message);
-			if (onFailure != null)
+			if (callback != null)
 			{
-				onFailure(data, message);
+				callback(data, message);
 				return;
 			}
-			if (!ignoreCache && !shownErrors.Add(error))
+			if (skipAlert || (!ignoreCache && !shownErrors.Add(error)))
 			{
+				return;
+			}
+			if (toastPreset != null)
+			{
+				var toast = new ToastOverlayController<ToastType>.ToastNotification(ToastType.Generic, null);
+				toast.arguments = new object[] { toastPreset };
+				KrakenScreenController.Instance.toastOverlay.EnqueueToast(toast);
+				shownErrors.Remove(error);
 				return;
 			}
 			KrakenScreenController.Instance.ShowAlertModal(
-				errorTitle ?? new LocalizedString("Oops!"), error, null,
+				new LocalizedString("Oops!"), error, null,
 				() => shownErrors.Remove(error));
 		};
 	}
@@ -818,9 +833,9 @@ public static class KrakenUtility
 	/// <summary>
 	/// The default failure handling that also lets the toasts blocked for the call through again.
 	/// </summary>
-	public static RemoteFailureCallback<JObject> GetDefaultFailureCallback(this GameObject caller, Action<JObject, string> onFailure, ToastType[] blockedToasts)
+	public static RemoteFailureCallback<JObject> GetDefaultFailureCallback(this GameObject feedbackObject, Action<JObject, string> callback, ToastType[] blockedToasts)
 	{
-		RemoteFailureCallback<JObject> failure = GetDefaultFailureCallback(caller, onFailure, (string)null, true);
+		RemoteFailureCallback<JObject> failure = GetDefaultFailureCallback(feedbackObject, callback, (string)null);
 		return (data, message) =>
 		{
 			EndToastBlocks(blockedToasts);

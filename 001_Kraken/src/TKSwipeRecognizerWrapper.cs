@@ -11,15 +11,13 @@ public class TKSwipeRecognizerWrapper : MonoBehaviour
     [Serializable]
     public class SwipeEvent : UnityEvent<TKSwipeRecognizer> { }
 
-    [Tooltip("Shortest swipe recognized, in centimetres.")]
-    public float minimumDistanceCm = 2f;
     public SwipeEvent onSwipe = new SwipeEvent();
 
     private TKSwipeRecognizer recognizer;
 
     void OnEnable()
     {
-        recognizer = new TKSwipeRecognizer(minimumDistanceCm);
+        recognizer = new TKSwipeRecognizer();
         recognizer.gestureRecognizedEvent += OnSwipeRecognized;
         TouchKit.addGestureRecognizer(recognizer);
     }
