@@ -1,0 +1,31 @@
+// Stand-in for Tacticsoft's uGUI TableView (the game's customised copy): the base of a row's view.
+using UnityEngine;
+
+namespace Tacticsoft
+{
+    public class TableViewCell : MonoBehaviour
+    {
+        /// <summary>Set on cells made in code; prefab cells go by their type's name.</summary>
+        public string cellReuseIdentifier;
+
+        /// <summary>Cells with the same identifier are interchangeable and reused for one another.</summary>
+        public string reuseIdentifier
+        {
+            get { return string.IsNullOrEmpty(cellReuseIdentifier) ? GetType().Name : cellReuseIdentifier; }
+        }
+
+        /// <summary>Called when the table drops its cells; a cell lets go of what it holds.</summary>
+        public virtual void Clean()
+        {
+        }
+
+        /// <summary>Called when the cell scrolls out of view and waits in the table's pool for reuse.</summary>
+        public virtual void StoreForReuse()
+        {
+        }
+
+        public virtual void OnDisable()
+        {
+        }
+    }
+}
