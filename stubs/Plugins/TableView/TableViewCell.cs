@@ -24,7 +24,8 @@ namespace Tacticsoft
         {
         }
 
-        public virtual void OnDisable()
+        /// <summary>Called when the cell goes out of view into the pool (which is inactive).</summary>
+        protected virtual void OnDisable()
         {
         }
     }

@@ -219,14 +219,23 @@ public enum TKSwipeDirection
 /// <summary>A quick stroke of a touch; recognized with the direction it went.</summary>
 public class TKSwipeRecognizer : TKAbstractGestureRecognizer
 {
-    private const float MinDistance = 50f;
     private const float MaxDuration = 0.5f;
+    // The engine reports no screen density here; screens are taken as 160 dots an inch.
+    private const float Dpi = 160f;
+
+    private readonly float minimumDistance;
 
     private int fingerId = -1;
     private float startTime;
     private Vector2 startPosition;
 
     public event Action<TKSwipeRecognizer> gestureRecognizedEvent;
+
+    /// <summary>A swipe must cover at least minimumDistanceCm centimetres of the screen.</summary>
+    public TKSwipeRecognizer(float minimumDistanceCm = 2f)
+    {
+        minimumDistance = minimumDistanceCm / 2.54f * Dpi;
+    }
 
     public TKSwipeDirection completedSwipeDirection { get; private set; }
 
@@ -256,8 +265,8 @@ public class TKSwipeRecognizer : TKAbstractGestureRecognizer
             return;
         }
         fingerId = -1;
-        Vector2 stroke = TouchKit.Scaled(touch.position) - TouchKit.Scaled(startPosition);
-        if (touch.phase != TouchPhase.Ended || Time.time - startTime > MaxDuration || stroke.magnitude < MinDistance)
+        Vector2 stroke = touch.position - startPosition;
+        if (touch.phase != TouchPhase.Ended || Time.time - startTime > MaxDuration || stroke.magnitude < minimumDistance)
         {
             return;
         }

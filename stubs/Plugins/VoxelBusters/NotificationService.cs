@@ -9,6 +9,16 @@ using UnityEngine.StandIn;
 
 namespace VoxelBusters.NativePlugins
 {
+    /// <summary>The kinds of notification an app may show.</summary>
+    [Flags]
+    public enum NotificationType
+    {
+        None = 0,
+        Badge = 1 << 0,
+        Sound = 1 << 1,
+        Alert = 1 << 2
+    }
+
     public static class NPBinding
     {
         private static readonly NotificationService notificationService = new NotificationService();
@@ -38,7 +48,7 @@ namespace VoxelBusters.NativePlugins
         public static event ReceivedNotificationResponse DidReceiveRemoteNotificationEvent;
 
         private readonly List<CrossPlatformNotification> scheduled = new List<CrossPlatformNotification>();
-        private int enabledTypes;
+        private NotificationType enabledTypes;
         private int nextId = 1;
         private bool remoteRegistrationPending;
 
@@ -48,13 +58,13 @@ namespace VoxelBusters.NativePlugins
             get { return scheduled.AsReadOnly(); }
         }
 
-        /// <summary>The kinds of notification (alert, sound, badge, as flags) the app asks for; here they are granted.</summary>
-        public void RegisterNotificationTypes(Enum notificationTypes)
+        /// <summary>The kinds of notification the app asks for; here they are granted.</summary>
+        public void RegisterNotificationTypes(NotificationType notificationTypes)
         {
-            enabledTypes = Convert.ToInt32(notificationTypes);
+            enabledTypes = notificationTypes;
         }
 
-        public int EnabledNotificationTypes()
+        public NotificationType EnabledNotificationTypes()
         {
             return enabledTypes;
         }
