@@ -184,6 +184,7 @@ namespace BestHTTP.WebSocket
                         Exception cause = HTTPRequest.FindCause(e);
                         ReportError(cause, "Request Finished with Error! Exception: " + cause.Message);
                     }
+                    client.Dispose();
                     return;
                 }
             }
@@ -281,6 +282,10 @@ namespace BestHTTP.WebSocket
                     Exception cause = HTTPRequest.FindCause(e);
                     ReportError(cause, "Connection lost! Exception: " + cause.Message);
                 }
+            }
+            finally
+            {
+                client.Dispose();
             }
         }
 
