@@ -2,6 +2,7 @@ using UnityEngine;
 using System.Collections.Generic;
 
 using JALMELIO.Utility;
+using Prime31;
 
 
 namespace JALMELIO.IAP
