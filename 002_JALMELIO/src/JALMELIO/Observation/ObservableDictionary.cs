@@ -13,6 +13,7 @@ namespace JALMELIO.Observation
 		readonly Dictionary<TKey, TValue> backingDictionary;
 		readonly Dictionary<TKey, SimpleObservable<TValue, TValue>> keyObservables;
 		readonly SimpleObservable observable = new SimpleObservable();
+		readonly SimpleObservable<Dictionary<TKey, TValue>> diffObservable = new SimpleObservable<Dictionary<TKey, TValue>>();
 
 		private bool isInTransaction = false;
 		private int updatedItems = 0;
@@ -52,6 +53,7 @@ namespace JALMELIO.Observation
 		public void ClearObservation()
 		{
 			observable.ClearObservation();
+			diffObservable.ClearObservation();
 			keyObservables.Clear();
 		}
 
@@ -67,6 +69,32 @@ namespace JALMELIO.Observation
 			else
 			{
 				updatedItems++;
+			}
+		}
+
+		/// <summary>
+		/// Diff observers hear each change right away (even inside a transaction) and before it is
+		/// made, so the dictionary still holds the old value: the diff maps the changed key to its
+		/// new value, or to null (default) when the entry goes.
+		/// </summary>
+		public void ObserveDiff(ObserverCallback<Dictionary<TKey, TValue>> callback)
+		{
+			diffObservable.Observe(callback);
+		}
+
+		public void RemoveDiffObservation(ObserverCallback<Dictionary<TKey, TValue>> callback)
+		{
+			diffObservable.RemoveObservation(callback);
+		}
+
+		private void NotifyDiffObservers(TKey key, TValue newValue)
+		{
+			// Skipped when no one listens, so no diff is built.
+			if (diffObservable.Count > 0)
+			{
+				Dictionary<TKey, TValue> diff = new Dictionary<TKey, TValue>(backingDictionary.Comparer);
+				diff[key] = newValue;
+				diffObservable.NotifyObserversSafe(diff);
 			}
 		}
 
@@ -160,6 +188,7 @@ namespace JALMELIO.Observation
 			{
 				TValue oldValue;
 				backingDictionary.TryGetValue(key, out oldValue);
+				NotifyDiffObservers(key, value);
 				backingDictionary[key] = value;
 				NotifyKeyObservers(key, oldValue, value);
 				NotifyObservers();
@@ -188,6 +217,12 @@ namespace JALMELIO.Observation
 
 		public void Add(TKey key, TValue value)
 		{
+			if (backingDictionary.ContainsKey(key))
+			{
+				// Throws as Dictionary.Add does, before any observer hears of it.
+				backingDictionary.Add(key, value);
+			}
+			NotifyDiffObservers(key, value);
 			backingDictionary.Add(key, value);
 			NotifyKeyObservers(key, default(TValue), value);
 			NotifyObservers();
@@ -208,6 +243,7 @@ namespace JALMELIO.Observation
 			{
 				return false;
 			}
+			NotifyDiffObservers(key, default(TValue));
 			backingDictionary.Remove(key);
 			NotifyKeyObservers(key, oldValue, default(TValue));
 			NotifyObservers();
@@ -235,6 +271,15 @@ namespace JALMELIO.Observation
 				return;
 			}
 			List<KeyValuePair<TKey, TValue>> removed = new List<KeyValuePair<TKey, TValue>>(backingDictionary);
+			if (diffObservable.Count > 0)
+			{
+				Dictionary<TKey, TValue> diff = new Dictionary<TKey, TValue>(backingDictionary.Comparer);
+				foreach (KeyValuePair<TKey, TValue> pair in removed)
+				{
+					diff[pair.Key] = default(TValue);
+				}
+				diffObservable.NotifyObserversSafe(diff);
+			}
 			backingDictionary.Clear();
 			foreach (KeyValuePair<TKey, TValue> pair in removed)
 			{
@@ -256,6 +301,25 @@ namespace JALMELIO.Observation
 		public bool TryGetValue(TKey key, out TValue value)
 		{
 			return backingDictionary.TryGetValue(key, out value);
+		}
+
+		public TValue GetValueOrDefault(TKey key)
+		{
+			return GetValueOrDefault(key, default(TValue));
+		}
+
+		public TValue GetValueOrDefault(TKey key, TValue defaultValue)
+		{
+			TValue value;
+			return backingDictionary.TryGetValue(key, out value) ? value : defaultValue;
+		}
+
+		/// <summary>
+		/// The value, or null (default) when the key is not there.
+		/// </summary>
+		public TValue GetValueOrNull(TKey key)
+		{
+			return GetValueOrDefault(key, default(TValue));
 		}
 
 		public void CopyTo(KeyValuePair<TKey, TValue>[] array, int arrayIndex)
