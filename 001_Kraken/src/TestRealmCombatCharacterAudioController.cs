@@ -1,4 +1,3 @@
-using System.Runtime.Remoting.Contexts;
 using JALMELIO.Extension;
 using UnityEngine;
 
