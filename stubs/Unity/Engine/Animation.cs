@@ -178,6 +178,12 @@ namespace UnityEngine
             };
         }
 
+        /// <summary>States change at once here (no cross-fades), so a layer is never between two states.</summary>
+        public bool IsInTransition(int layerIndex)
+        {
+            return false;
+        }
+
         public AnimatorStateInfo GetCurrentAnimatorStateInfo(int layerIndex)
         {
             State state;

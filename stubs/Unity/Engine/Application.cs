@@ -94,6 +94,23 @@ namespace UnityEngine
             }
         }
 
+        /// <summary>The running program's version (major.minor.build), as a player reports its build's version.</summary>
+        public static string version
+        {
+            get
+            {
+                System.Reflection.Assembly entry = System.Reflection.Assembly.GetEntryAssembly();
+                Version v = entry != null ? entry.GetName().Version : null;
+                return v != null ? v.Major + "." + v.Minor + "." + Math.Max(0, v.Build) : string.Empty;
+            }
+        }
+
+        /// <summary>The running program's name, standing for the build's bundle identifier.</summary>
+        public static string identifier
+        {
+            get { return productName; }
+        }
+
         public static string persistentDataPath
         {
             get { return EnsureFolder("persistent"); }

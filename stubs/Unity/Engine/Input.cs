@@ -118,6 +118,12 @@ namespace UnityEngine
         }
 
         public static int sleepTimeout { get; set; } = SleepTimeout.SystemSetting;
+
+        /// <summary>The whole screen: a desktop window has no notch.</summary>
+        public static Rect safeArea
+        {
+            get { return new Rect(0f, 0f, s_Width, s_Height); }
+        }
     }
 
     public static class SystemInfo
