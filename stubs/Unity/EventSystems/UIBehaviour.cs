@@ -28,16 +28,7 @@ namespace UnityEngine.EventSystems
             return isActiveAndEnabled;
         }
 
-        public bool IsDestroyed()
-        {
-            return this == null;
-        }
-
         protected virtual void OnRectTransformDimensionsChange()
-        {
-        }
-
-        protected virtual void OnBeforeTransformParentChanged()
         {
         }
 
@@ -45,15 +36,7 @@ namespace UnityEngine.EventSystems
         {
         }
 
-        protected virtual void OnDidApplyAnimationProperties()
-        {
-        }
-
         protected virtual void OnCanvasGroupChanged()
-        {
-        }
-
-        protected virtual void OnCanvasHierarchyChanged()
         {
         }
 

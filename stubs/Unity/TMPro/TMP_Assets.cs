@@ -3,14 +3,6 @@ using UnityEngine;
 
 namespace TMPro
 {
-    public enum ColorMode
-    {
-        Single = 0,
-        HorizontalGradient = 1,
-        VerticalGradient = 2,
-        FourCornersGradient = 3
-    }
-
     [System.Serializable]
     public struct VertexGradient
     {
@@ -51,7 +43,6 @@ namespace TMPro
 
     public class TMP_ColorGradient : ScriptableObject
     {
-        public ColorMode colorMode = ColorMode.FourCornersGradient;
         public Color topLeft = Color.white;
         public Color topRight = Color.white;
         public Color bottomLeft = Color.white;

@@ -1,4 +1,4 @@
-// Stand-in for the TextMeshPro enums TextAlignmentOptions, FontStyles, TextOverflowModes.
+// Stand-in for the TextMeshPro enums TextAlignmentOptions and FontStyles.
 namespace TMPro
 {
     public enum TextAlignmentOptions
@@ -42,14 +42,4 @@ namespace TMPro
         Highlight = 512
     }
 
-    public enum TextOverflowModes
-    {
-        Overflow = 0,
-        Ellipsis = 1,
-        Masking = 2,
-        Truncate = 3,
-        ScrollRect = 4,
-        Page = 5,
-        Linked = 6
-    }
 }

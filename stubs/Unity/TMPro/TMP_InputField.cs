@@ -40,11 +40,6 @@ namespace TMPro
         {
         }
 
-        [Serializable]
-        public class SelectionEvent : UnityEvent<string>
-        {
-        }
-
         [SerializeField] protected TMP_Text m_TextComponent;
         [SerializeField] protected Graphic m_Placeholder;
         [SerializeField] private ContentType m_ContentType = ContentType.Standard;
@@ -53,9 +48,6 @@ namespace TMPro
         [SerializeField] private bool m_ReadOnly;
         [SerializeField] private char m_AsteriskChar = '*';
         [SerializeField] private SubmitEvent m_OnEndEdit = new SubmitEvent();
-        [SerializeField] private SubmitEvent m_OnSubmit = new SubmitEvent();
-        [SerializeField] private SelectionEvent m_OnSelect = new SelectionEvent();
-        [SerializeField] private SelectionEvent m_OnDeselect = new SelectionEvent();
         [SerializeField] private OnChangeEvent m_OnValueChanged = new OnChangeEvent();
         [SerializeField] protected string m_Text = string.Empty;
 
@@ -65,11 +57,6 @@ namespace TMPro
         {
             get { return m_Text; }
             set { SetText(value, true); }
-        }
-
-        public void SetTextWithoutNotify(string input)
-        {
-            SetText(input, false);
         }
 
         public bool isFocused
@@ -113,11 +100,6 @@ namespace TMPro
             set { m_LineType = value; }
         }
 
-        public bool multiLine
-        {
-            get { return m_LineType != LineType.SingleLine; }
-        }
-
         public int characterLimit
         {
             get { return m_CharacterLimit; }
@@ -134,34 +116,10 @@ namespace TMPro
             set { m_ReadOnly = value; }
         }
 
-        public char asteriskChar
-        {
-            get { return m_AsteriskChar; }
-            set { m_AsteriskChar = value; UpdateLabel(); }
-        }
-
         public SubmitEvent onEndEdit
         {
             get { return m_OnEndEdit; }
             set { m_OnEndEdit = value; }
-        }
-
-        public SubmitEvent onSubmit
-        {
-            get { return m_OnSubmit; }
-            set { m_OnSubmit = value; }
-        }
-
-        public SelectionEvent onSelect
-        {
-            get { return m_OnSelect; }
-            set { m_OnSelect = value; }
-        }
-
-        public SelectionEvent onDeselect
-        {
-            get { return m_OnDeselect; }
-            set { m_OnDeselect = value; }
         }
 
         public OnChangeEvent onValueChanged
@@ -253,14 +211,12 @@ namespace TMPro
         public override void OnSelect(BaseEventData eventData)
         {
             base.OnSelect(eventData);
-            m_OnSelect.Invoke(m_Text);
             ActivateInputField();
         }
 
         public override void OnDeselect(BaseEventData eventData)
         {
             DeactivateInputField();
-            m_OnDeselect.Invoke(m_Text);
             base.OnDeselect(eventData);
         }
 
@@ -281,7 +237,6 @@ namespace TMPro
             }
             if (isFocused)
             {
-                m_OnSubmit.Invoke(m_Text);
                 DeactivateInputField();
             }
             else

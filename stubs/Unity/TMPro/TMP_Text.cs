@@ -15,7 +15,6 @@ namespace TMPro
         [SerializeField] protected FontStyles m_fontStyle = FontStyles.Normal;
         [SerializeField] protected TextAlignmentOptions m_textAlignment = TextAlignmentOptions.TopLeft;
         [SerializeField] protected bool m_enableWordWrapping = true;
-        [SerializeField] protected TextOverflowModes m_overflowMode = TextOverflowModes.Overflow;
         [SerializeField] protected bool m_isRichText = true;
         [SerializeField] protected float m_lineSpacing;
         [SerializeField] protected Vector4 m_margin = Vector4.zero;
@@ -24,8 +23,6 @@ namespace TMPro
         [SerializeField] protected TMP_ColorGradient m_fontColorGradientPreset;
         [SerializeField] protected TMP_SpriteAsset m_spriteAsset;
         [SerializeField] protected Color32 m_outlineColor = new Color32(0, 0, 0, 255);
-        [SerializeField] protected float m_outlineWidth;
-        [SerializeField] protected int m_maxVisibleCharacters = 99999;
 
         [System.NonSerialized] private TMP_TextInfo m_textInfo;
         [System.NonSerialized] private bool m_textInfoDirty = true;
@@ -152,12 +149,6 @@ namespace TMPro
             set { m_outlineColor = value; SetVerticesDirty(); }
         }
 
-        public float outlineWidth
-        {
-            get { return m_outlineWidth; }
-            set { m_outlineWidth = value; SetVerticesDirty(); }
-        }
-
         public float fontSize
         {
             get { return m_fontSize; }
@@ -181,36 +172,6 @@ namespace TMPro
         {
             get { return m_textAlignment; }
             set { m_textAlignment = value; SetTextChanged(); }
-        }
-
-        public bool enableWordWrapping
-        {
-            get { return m_enableWordWrapping; }
-            set { m_enableWordWrapping = value; SetTextChanged(); }
-        }
-
-        public TextOverflowModes overflowMode
-        {
-            get { return m_overflowMode; }
-            set { m_overflowMode = value; SetTextChanged(); }
-        }
-
-        public bool richText
-        {
-            get { return m_isRichText; }
-            set { m_isRichText = value; SetTextChanged(); }
-        }
-
-        public float lineSpacing
-        {
-            get { return m_lineSpacing; }
-            set { m_lineSpacing = value; SetTextChanged(); }
-        }
-
-        public int maxVisibleCharacters
-        {
-            get { return m_maxVisibleCharacters; }
-            set { m_maxVisibleCharacters = value; SetVerticesDirty(); }
         }
 
         /// <summary>
@@ -271,17 +232,12 @@ namespace TMPro
             float left = r.xMin + m_margin.x;
             float top = r.yMax - m_margin.y;
             float lineHeight = m_fontSize * PlainTextLayout.LineHeightPerSize * LineSpacingFactor;
-            int spaces = 0;
             int words = 0;
             bool inWord = false;
             for (int i = 0; i < glyphs.Count; i++)
             {
                 PlainTextLayout.Glyph g = glyphs[i];
                 bool whiteSpace = char.IsWhiteSpace(g.character);
-                if (g.character == ' ')
-                {
-                    spaces++;
-                }
                 if (!whiteSpace && !inWord)
                 {
                     words++;
@@ -292,7 +248,6 @@ namespace TMPro
                 ci.index = i;
                 ci.lineNumber = g.line;
                 ci.isVisible = !whiteSpace;
-                ci.pointSize = m_fontSize;
                 ci.topLeft = new Vector3(left + g.x, top + g.y, 0f);
                 ci.topRight = new Vector3(left + g.x + g.width, top + g.y, 0f);
                 ci.bottomLeft = new Vector3(left + g.x, top + g.y - lineHeight, 0f);
@@ -300,7 +255,6 @@ namespace TMPro
                 info.characterInfo[i] = ci;
             }
             info.characterCount = glyphs.Count;
-            info.spaceCount = spaces;
             info.wordCount = words;
             info.lineCount = string.IsNullOrEmpty(m_text) ? 0 : lineCount;
             m_textInfoDirty = false;

@@ -9,7 +9,6 @@ namespace TMPro
         public int index;
         public int lineNumber;
         public bool isVisible;
-        public float pointSize;
         public Vector3 topLeft;
         public Vector3 bottomLeft;
         public Vector3 topRight;
@@ -20,8 +19,6 @@ namespace TMPro
     {
         public TMP_Text textComponent;
         public int characterCount;
-        public int spriteCount;
-        public int spaceCount;
         public int wordCount;
         public int lineCount;
         public TMP_CharacterInfo[] characterInfo;

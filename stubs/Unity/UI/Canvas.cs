@@ -15,9 +15,7 @@ namespace UnityEngine
         [SerializeField] private Camera m_Camera;
         [SerializeField] private int m_SortingOrder;
         [SerializeField] private string m_SortingLayerName = "Default";
-        [SerializeField] private bool m_OverrideSorting;
         [SerializeField] private float m_ScaleFactor = 1f;
-        [SerializeField] private float m_PlaneDistance = 100f;
 
         public RenderMode renderMode
         {
@@ -43,22 +41,10 @@ namespace UnityEngine
             set { m_SortingLayerName = value; }
         }
 
-        public bool overrideSorting
-        {
-            get { return m_OverrideSorting; }
-            set { m_OverrideSorting = value; }
-        }
-
         public float scaleFactor
         {
             get { return m_ScaleFactor; }
             set { m_ScaleFactor = value; }
-        }
-
-        public float planeDistance
-        {
-            get { return m_PlaneDistance; }
-            set { m_PlaneDistance = value; }
         }
 
         /// <summary>
@@ -80,11 +66,6 @@ namespace UnityEngine
                 }
                 return null;
             }
-        }
-
-        public bool isRootCanvas
-        {
-            get { return ParentCanvas == null; }
         }
 
         public Canvas rootCanvas

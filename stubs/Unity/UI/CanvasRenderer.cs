@@ -4,13 +4,6 @@ namespace UnityEngine
     public sealed class CanvasRenderer : Component
     {
         private Color m_Color = Color.white;
-        private bool m_Cull;
-
-        public bool cull
-        {
-            get { return m_Cull; }
-            set { m_Cull = value; }
-        }
 
         public void SetColor(Color color)
         {
@@ -27,9 +20,5 @@ namespace UnityEngine
             m_Color.a = alpha;
         }
 
-        public float GetAlpha()
-        {
-            return m_Color.a;
-        }
     }
 }

@@ -23,11 +23,8 @@ namespace UnityEngine.UI
         [SerializeField] private Sprite m_Sprite;
         [System.NonSerialized] private Sprite m_OverrideSprite;
         [SerializeField] private Type m_Type = Type.Simple;
-        [SerializeField] private bool m_PreserveAspect;
-        [SerializeField] private bool m_FillCenter = true;
         [SerializeField] private FillMethod m_FillMethod = FillMethod.Radial360;
         [Range(0, 1)] [SerializeField] private float m_FillAmount = 1f;
-        [SerializeField] private bool m_FillClockwise = true;
         [SerializeField] private int m_FillOrigin;
 
         // The engine's reference pixels per unit for a canvas without a CanvasScaler saying otherwise.
@@ -75,18 +72,6 @@ namespace UnityEngine.UI
             }
         }
 
-        public bool preserveAspect
-        {
-            get { return m_PreserveAspect; }
-            set { m_PreserveAspect = value; SetVerticesDirty(); }
-        }
-
-        public bool fillCenter
-        {
-            get { return m_FillCenter; }
-            set { m_FillCenter = value; SetVerticesDirty(); }
-        }
-
         public FillMethod fillMethod
         {
             get { return m_FillMethod; }
@@ -105,12 +90,6 @@ namespace UnityEngine.UI
                     SetVerticesDirty();
                 }
             }
-        }
-
-        public bool fillClockwise
-        {
-            get { return m_FillClockwise; }
-            set { m_FillClockwise = value; SetVerticesDirty(); }
         }
 
         public int fillOrigin
@@ -145,20 +124,6 @@ namespace UnityEngine.UI
                 Sprite active = overrideSprite;
                 return active != null ? active.texture : null;
             }
-        }
-
-        public void SetNativeSize()
-        {
-            Sprite active = overrideSprite;
-            if (active == null)
-            {
-                return;
-            }
-            Rect spriteRect = active.rect;
-            float ppu = pixelsPerUnit;
-            rectTransform.anchorMax = rectTransform.anchorMin;
-            rectTransform.sizeDelta = new Vector2(spriteRect.width / ppu, spriteRect.height / ppu);
-            SetAllDirty();
         }
 
         /// <summary>

@@ -57,11 +57,6 @@ namespace UnityEngine.UI
             set { SetText(value, true); }
         }
 
-        public void SetTextWithoutNotify(string input)
-        {
-            SetText(input, false);
-        }
-
         public bool isFocused
         {
             get { return m_AllowInput; }
@@ -103,11 +98,6 @@ namespace UnityEngine.UI
             set { m_LineType = value; }
         }
 
-        public bool multiLine
-        {
-            get { return m_LineType != LineType.SingleLine; }
-        }
-
         public int characterLimit
         {
             get { return m_CharacterLimit; }
@@ -122,12 +112,6 @@ namespace UnityEngine.UI
         {
             get { return m_ReadOnly; }
             set { m_ReadOnly = value; }
-        }
-
-        public char asteriskChar
-        {
-            get { return m_AsteriskChar; }
-            set { m_AsteriskChar = value; UpdateLabel(); }
         }
 
         public SubmitEvent onEndEdit

@@ -35,10 +35,6 @@ namespace UnityEngine.UI
             get { return GetComponent<Graphic>(); }
         }
 
-        public virtual bool MaskEnabled()
-        {
-            return IsActive() && graphic != null;
-        }
     }
 
     [DisallowMultipleComponent]
@@ -50,11 +46,6 @@ namespace UnityEngine.UI
         public RectTransform rectTransform
         {
             get { return transform as RectTransform; }
-        }
-
-        public Rect canvasRect
-        {
-            get { return rectTransform.rect; }
         }
 
         public void AddClippable(IClippable clippable)

@@ -4,7 +4,6 @@ namespace UnityEngine.UI
     public class RawImage : MaskableGraphic
     {
         [SerializeField] private Texture m_Texture;
-        [SerializeField] private Rect m_UVRect = new Rect(0f, 0f, 1f, 1f);
 
         public Texture texture
         {
@@ -17,16 +16,6 @@ namespace UnityEngine.UI
                     SetVerticesDirty();
                     SetMaterialDirty();
                 }
-            }
-        }
-
-        public Rect uvRect
-        {
-            get { return m_UVRect; }
-            set
-            {
-                m_UVRect = value;
-                SetVerticesDirty();
             }
         }
 

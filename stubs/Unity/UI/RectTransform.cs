@@ -113,9 +113,11 @@ namespace UnityEngine
             set
             {
                 // The engine keeps anchoredPosition and sizeDelta when anchors change.
+                Vector2 size = rect.size;
                 Vector2 position = anchoredPosition;
                 m_AnchorMin = value;
                 anchoredPosition = position;
+                SendDimensionsChange(size);
             }
         }
 
@@ -124,9 +126,11 @@ namespace UnityEngine
             get { return m_AnchorMax; }
             set
             {
+                Vector2 size = rect.size;
                 Vector2 position = anchoredPosition;
                 m_AnchorMax = value;
                 anchoredPosition = position;
+                SendDimensionsChange(size);
             }
         }
 
@@ -144,7 +148,12 @@ namespace UnityEngine
         public Vector2 sizeDelta
         {
             get { return m_SizeDelta; }
-            set { m_SizeDelta = value; }
+            set
+            {
+                Vector2 size = rect.size;
+                m_SizeDelta = value;
+                SendDimensionsChange(size);
+            }
         }
 
         public Vector2 anchoredPosition
@@ -182,9 +191,11 @@ namespace UnityEngine
             set
             {
                 Vector2 offset = value - offsetMin;
+                Vector2 size = rect.size;
                 Vector2 position = anchoredPosition;
                 m_SizeDelta -= offset;
                 anchoredPosition = position + Mul(offset, Vector2.one - m_Pivot);
+                SendDimensionsChange(size);
             }
         }
 
@@ -194,9 +205,11 @@ namespace UnityEngine
             set
             {
                 Vector2 offset = value - offsetMax;
+                Vector2 size = rect.size;
                 Vector2 position = anchoredPosition;
                 m_SizeDelta += offset;
                 anchoredPosition = position + Mul(offset, m_Pivot);
+                SendDimensionsChange(size);
             }
         }
 
@@ -233,7 +246,9 @@ namespace UnityEngine
             int i = (int)axis;
             Rect p = ParentRect;
             float parentSize = i == 0 ? p.width : p.height;
+            Vector2 oldSize = rect.size;
             m_SizeDelta = With(m_SizeDelta, i, size - parentSize * (Get(m_AnchorMax, i) - Get(m_AnchorMin, i)));
+            SendDimensionsChange(oldSize);
         }
 
         public void SetInsetAndSizeFromParentEdge(Edge edge, float inset, float size)
@@ -242,6 +257,7 @@ namespace UnityEngine
             bool end = edge == Edge.Top || edge == Edge.Right;
             float anchorValue = end ? 1f : 0f;
 
+            Vector2 oldSize = rect.size;
             Vector2 position = anchoredPosition;
             m_AnchorMin = With(m_AnchorMin, axis, anchorValue);
             m_AnchorMax = With(m_AnchorMax, axis, anchorValue);
@@ -249,6 +265,45 @@ namespace UnityEngine
             float pivotValue = Get(m_Pivot, axis);
             position = With(position, axis, end ? -inset - size * (1f - pivotValue) : inset + size * pivotValue);
             anchoredPosition = position;
+            SendDimensionsChange(oldSize);
+        }
+
+        /// <summary>
+        /// As the engine, a rect whose size changed tells its behaviours (OnRectTransformDimensionsChange), and so do
+        /// the children stretched with it.
+        /// </summary>
+        private void SendDimensionsChange(Vector2 oldSize)
+        {
+            if (rect.size == oldSize || !gameObject.activeInHierarchy)
+            {
+                return;
+            }
+            SendDimensionsChange();
+        }
+
+        private void SendDimensionsChange()
+        {
+            gameObject.SendMessage("OnRectTransformDimensionsChange", SendMessageOptions.DontRequireReceiver);
+            for (int i = 0; i < childCount; i++)
+            {
+                var child = GetChild(i) as RectTransform;
+                if (child != null && child.gameObject.activeInHierarchy && child.m_AnchorMin != child.m_AnchorMax)
+                {
+                    child.SendDimensionsChange();
+                }
+            }
+        }
+
+        /// <summary>
+        /// As the engine, the behaviours of the moved subtree hear of the new parent (OnTransformParentChanged).
+        /// </summary>
+        protected override void OnTransformParentChanged()
+        {
+            base.OnTransformParentChanged();
+            if (gameObject.activeInHierarchy)
+            {
+                gameObject.BroadcastMessage("OnTransformParentChanged", SendMessageOptions.DontRequireReceiver);
+            }
         }
     }
 }

@@ -53,11 +53,6 @@ namespace UnityEngine.UI
             set { Set(value); }
         }
 
-        public virtual void SetValueWithoutNotify(float input)
-        {
-            Set(input, false);
-        }
-
         public float size
         {
             get { return m_Size; }

@@ -67,52 +67,10 @@ namespace UnityEngine.UI
             set { m_FontStyle = value; SetVerticesDirty(); SetLayoutDirty(); }
         }
 
-        public float lineSpacing
-        {
-            get { return m_LineSpacing; }
-            set { m_LineSpacing = value; SetVerticesDirty(); SetLayoutDirty(); }
-        }
-
-        public bool supportRichText
-        {
-            get { return m_RichText; }
-            set { m_RichText = value; SetVerticesDirty(); SetLayoutDirty(); }
-        }
-
         public TextAnchor alignment
         {
             get { return m_Alignment; }
             set { m_Alignment = value; SetVerticesDirty(); SetLayoutDirty(); }
-        }
-
-        public bool resizeTextForBestFit
-        {
-            get { return m_BestFit; }
-            set { m_BestFit = value; SetVerticesDirty(); SetLayoutDirty(); }
-        }
-
-        public int resizeTextMinSize
-        {
-            get { return m_MinSize; }
-            set { m_MinSize = value; SetVerticesDirty(); SetLayoutDirty(); }
-        }
-
-        public int resizeTextMaxSize
-        {
-            get { return m_MaxSize; }
-            set { m_MaxSize = value; SetVerticesDirty(); SetLayoutDirty(); }
-        }
-
-        public HorizontalWrapMode horizontalOverflow
-        {
-            get { return m_HorizontalOverflow; }
-            set { m_HorizontalOverflow = value; SetVerticesDirty(); SetLayoutDirty(); }
-        }
-
-        public VerticalWrapMode verticalOverflow
-        {
-            get { return m_VerticalOverflow; }
-            set { m_VerticalOverflow = value; SetVerticesDirty(); SetLayoutDirty(); }
         }
 
         public TextGenerator cachedTextGenerator

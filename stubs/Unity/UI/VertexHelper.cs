@@ -37,11 +37,6 @@ namespace UnityEngine.UI
             get { return m_Positions.Count; }
         }
 
-        public int currentIndexCount
-        {
-            get { return m_Indices.Count; }
-        }
-
         public void PopulateUIVertex(ref UIVertex vertex, int i)
         {
             vertex.position = m_Positions[i];
@@ -50,16 +45,6 @@ namespace UnityEngine.UI
             vertex.uv1 = m_Uv1S[i];
             vertex.normal = m_Normals[i];
             vertex.tangent = m_Tangents[i];
-        }
-
-        public void SetUIVertex(UIVertex vertex, int i)
-        {
-            m_Positions[i] = vertex.position;
-            m_Colors[i] = vertex.color;
-            m_Uv0S[i] = vertex.uv0;
-            m_Uv1S[i] = vertex.uv1;
-            m_Normals[i] = vertex.normal;
-            m_Tangents[i] = vertex.tangent;
         }
 
         public void AddVert(Vector3 position, Color32 color, Vector2 uv0, Vector2 uv1, Vector3 normal, Vector4 tangent)
@@ -87,32 +72,6 @@ namespace UnityEngine.UI
             m_Indices.Add(idx0);
             m_Indices.Add(idx1);
             m_Indices.Add(idx2);
-        }
-
-        public void AddUIVertexQuad(UIVertex[] verts)
-        {
-            int startIndex = currentVertCount;
-            for (int i = 0; i < 4; i++)
-            {
-                AddVert(verts[i]);
-            }
-            AddTriangle(startIndex, startIndex + 1, startIndex + 2);
-            AddTriangle(startIndex + 2, startIndex + 3, startIndex);
-        }
-
-        public void AddUIVertexStream(List<UIVertex> verts, List<int> indices)
-        {
-            if (verts != null)
-            {
-                for (int i = 0; i < verts.Count; i++)
-                {
-                    AddVert(verts[i]);
-                }
-            }
-            if (indices != null)
-            {
-                m_Indices.AddRange(indices);
-            }
         }
 
         /// <summary>
