@@ -45,6 +45,13 @@ namespace UnityEngine
             remove { s_LogHandlerThreaded -= value; }
         }
 
+        /// <summary>Drops the log handlers of the objects of a previous run (Engine.Reset).</summary>
+        internal static void ResetAll()
+        {
+            s_LogHandler = null;
+            s_LogHandlerThreaded = null;
+        }
+
         internal static void RaiseLog(string condition, string stackTrace, LogType type)
         {
             LogCallback threaded = s_LogHandlerThreaded;

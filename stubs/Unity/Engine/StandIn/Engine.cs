@@ -157,6 +157,7 @@ namespace UnityEngine.StandIn
             SceneManager.ResetAll();
             Resources.ResetAll();
             Time.ResetAll();
+            Application.ResetAll();
             HasQuit = false;
         }
 
