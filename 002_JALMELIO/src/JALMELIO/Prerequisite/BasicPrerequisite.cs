@@ -6,8 +6,8 @@ namespace JALMELIO.Prerequisite
 {
 	/// <summary>
 	/// A condition on the player's value for one id (a research level, an item count...). type is
-	/// either a comparison (EQUAL ... NOT_EQUAL) of the value with operand, ANY_OPERATOR (any value
-	/// does), or the kind of thing the id names, which asks for a value of at least operand.
+	/// the comparison (EQUAL ... NOT_EQUAL) of the value with operand; ANY_OPERATOR lets any value
+	/// do, and any other type asks for a value of at least operand.
 	/// </summary>
 	[Serializable]
 	public class BasicPrerequisite : BasePrerequisite
