@@ -45,6 +45,13 @@ namespace UnityEngine
             remove { s_LogHandlerThreaded -= value; }
         }
 
+        /// <summary>Drops the log handlers of the objects of a previous run (Engine.Reset).</summary>
+        internal static void ResetAll()
+        {
+            s_LogHandler = null;
+            s_LogHandlerThreaded = null;
+        }
+
         internal static void RaiseLog(string condition, string stackTrace, LogType type)
         {
             LogCallback threaded = s_LogHandlerThreaded;
@@ -92,6 +99,23 @@ namespace UnityEngine
                 System.Reflection.Assembly entry = System.Reflection.Assembly.GetEntryAssembly();
                 return entry != null ? entry.GetName().Name : string.Empty;
             }
+        }
+
+        /// <summary>The running program's version (major.minor.build), as a player reports its build's version.</summary>
+        public static string version
+        {
+            get
+            {
+                System.Reflection.Assembly entry = System.Reflection.Assembly.GetEntryAssembly();
+                Version v = entry != null ? entry.GetName().Version : null;
+                return v != null ? v.Major + "." + v.Minor + "." + Math.Max(0, v.Build) : string.Empty;
+            }
+        }
+
+        /// <summary>The running program's name, standing for the build's bundle identifier.</summary>
+        public static string identifier
+        {
+            get { return productName; }
         }
 
         public static string persistentDataPath
