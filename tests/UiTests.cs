@@ -1,0 +1,110 @@
+using System;
+using UnityEngine;
+using UnityEngine.EventSystems;
+using UnityEngine.StandIn;
+using UnityEngine.UI;
+using Xunit;
+
+[Collection("Engine")]
+public class UiTests : IDisposable
+{
+    public UiTests()
+    {
+        Engine.Reset();
+    }
+
+    public void Dispose()
+    {
+        Engine.Reset();
+    }
+
+    private static void Click(Component target)
+    {
+        var pointer = new PointerEventData(EventSystem.current);
+        ExecuteEvents.Execute(target.gameObject, pointer, ExecuteEvents.pointerDownHandler);
+        ExecuteEvents.Execute(target.gameObject, pointer, ExecuteEvents.pointerUpHandler);
+        ExecuteEvents.Execute(target.gameObject, pointer, ExecuteEvents.pointerClickHandler);
+    }
+
+    private static void RunFrames(int count)
+    {
+        for (int i = 0; i < count; i++)
+        {
+            Engine.Tick(0.05f);
+        }
+    }
+
+    private static RectTransform NewRect(string name, Transform parent)
+    {
+        var rect = (RectTransform)new GameObject(name, typeof(RectTransform)).transform;
+        if (parent != null)
+        {
+            rect.SetParent(parent, false);
+        }
+        return rect;
+    }
+
+    /// <summary>
+    /// A paged view of three pages, 100 wide, in a 100 x 100 view, with its previous / next buttons; the controller
+    /// adds its button listeners in Awake.
+    /// </summary>
+    private static ScrollViewController NewPagedView(out Button previous, out Button next, out RectTransform content)
+    {
+        RectTransform view = NewRect("Pages", null);
+        view.gameObject.SetActive(false);
+        view.sizeDelta = new Vector2(100f, 100f);
+        content = NewRect("Content", view);
+        content.anchorMin = content.anchorMax = new Vector2(0f, 0.5f);
+        content.pivot = new Vector2(0f, 0.5f);
+        content.sizeDelta = new Vector2(300f, 100f);
+        content.anchoredPosition = Vector2.zero;
+        for (int i = 0; i < 3; i++)
+        {
+            NewRect("Page" + i, content);
+        }
+        var pages = view.gameObject.AddComponent<ScrollViewController>();
+        ScrollRect scrollRect = view.GetComponent<ScrollRect>();
+        scrollRect.content = content;
+        scrollRect.vertical = false;
+        pages.contentView = content.gameObject;
+        previous = NewRect("Previous", view).gameObject.AddComponent<Button>();
+        next = NewRect("Next", view).gameObject.AddComponent<Button>();
+        pages.previousButton = previous;
+        pages.nextButton = next;
+        view.gameObject.SetActive(true);
+        return pages;
+    }
+
+    [Fact]
+    public void NextPageButtonScrollsThePagedViewOnePageOn()
+    {
+        Button previous;
+        Button next;
+        RectTransform content;
+        ScrollViewController pages = NewPagedView(out previous, out next, out content);
+
+        Click(next);
+        RunFrames(10);
+
+        Assert.Equal(1, pages.currentPage);
+        Assert.Equal(0.5f, pages.GetComponent<ScrollRect>().horizontalNormalizedPosition, 3);
+        Assert.Equal(-100f, content.anchoredPosition.x, 1);
+        Assert.True(previous.interactable);
+    }
+
+    [Fact]
+    public void PagedViewUnderANonInteractableCanvasGroupIgnoresClicks()
+    {
+        Button previous;
+        Button next;
+        RectTransform content;
+        ScrollViewController pages = NewPagedView(out previous, out next, out content);
+        pages.gameObject.AddComponent<CanvasGroup>().interactable = false;
+
+        Click(next);
+        RunFrames(10);
+
+        Assert.Equal(0, pages.currentPage);
+        Assert.Equal(0f, content.anchoredPosition.x, 1);
+    }
+}
