@@ -5,12 +5,10 @@ using System.Collections.Generic;
 /// </summary>
 public abstract class BaseAssetConfig
 {
+	/// <summary>
+	/// How the game's bundles are built (their source folders and the meta bundle's files).
+	/// </summary>
 	protected abstract BaseAssetBuildConfig GetAssetBuildConfig();
-
-	public BaseAssetBuildConfig AssetBuildConfig
-	{
-		get { return GetAssetBuildConfig(); }
-	}
 
 	/// <summary>
 	/// Base URL of the bundle set; a bundle is fetched from ASSET_SERVER_URL/bundleName.
