@@ -57,7 +57,7 @@ public abstract class AbstractPointsService
 		return KrakenUtility.GetDefaultSuccessCallback<JObject>(requestingController, null, blockedToasts);
 	}
 
-	protected static RemoteFailureCallback<JObject> OperationFailureRemoteCallback(GameObject requestingController, OperationContinueCallback continueCallback, ToastType[] blockedToasts = null)
+	protected static RemoteFailureCallback<JObject> OperationFailureRemoteCallback(GameObject requestingController, OperationContinueCallback continueCallback = null, ToastType[] blockedToasts = null)
 	{
 		if(continueCallback != null)
 		{

@@ -116,7 +116,7 @@ public class ActivityIndicatorController : AbstractViewController, IClearableSin
     #region Static Function Wrappers
 
     public static void StartActivityIndicator(GameObject caller,
-                                              bool blocking) {
+                                              bool blocking = true) {
         if (caller != null && instance != null) {
             instance.callers.Add(caller);
             instance.StartActivityIndicator(blocking);

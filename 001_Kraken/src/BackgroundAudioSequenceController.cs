@@ -2,6 +2,7 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using UnityEngine;
+using JALMELIO.Extension;
 
 /// <summary>
 /// Plays the music and ambience sequence configured for each BackgroundState and keeps volume and

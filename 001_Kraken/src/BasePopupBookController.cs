@@ -8,7 +8,7 @@ public abstract class BasePopupBookController : MonoBehaviour
 
 	private Quaternion[] originalOrientations;
 
-	public virtual void PerformPopup(Transform[] transforms)
+	public virtual void PerformPopup(params Transform[] transforms)
 	{
 		if (transforms != null)
 		{

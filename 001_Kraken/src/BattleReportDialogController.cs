@@ -816,7 +816,7 @@ public class BattleReportDialogController : CombatReportDialogController, ITable
 
 	void SetupPveTroops(CombatParticipantCollection collection)
 	{
-		pveTroopLayout.Setup(collection.troopSurvivedList, troopItemPool, true, false, initCount: collection.troopTotalCount);
+		pveTroopLayout.Setup(collection.troopSurvivedList, troopItemPool, true, false, totalTroopCount: collection.troopTotalCount);
 		pveTroopRow.minHeight = pveTroopLayout.GetMinHeight();
 		pveTroopRow.gameObject.SetActive(true);
 	}

@@ -79,6 +79,14 @@ public class BuildingController : CityStructureController
 	}
 
 	/// <summary>
+	/// Shown in plain white light, as the other previews are.
+	/// </summary>
+	public Bounds? SetupForUI(Vector3 projectionTarget)
+	{
+		return SetupForUI(projectionTarget, Color.white);
+	}
+
+	/// <summary>
 	/// Moves renderers to the UI layer and disables colliders so the preview cannot be clicked. It
 	/// returns the combined mesh bounds, or null when there are no mesh renderers.
 	/// </summary>

@@ -11,7 +11,7 @@ public class CombatAllyLayoutController : MonoBehaviour
     /// When showStats is false, the ally count and the bonus are masked with "???" but the biome is
     /// still shown.
     /// </summary>
-    public void Setup(CombatParticipantCollection collection, string biome, bool showStats, bool shorten)
+    public void Setup(CombatParticipantCollection collection, string biome, bool showStats, bool shorten = true)
     {
         if (showStats)
         {

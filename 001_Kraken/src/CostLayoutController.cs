@@ -101,7 +101,7 @@ public class CostLayoutController : MonoBehaviour
         SetColor(ResourceType.FOOD, foodCostColor);
     }
 
-    public void Setup(Dictionary<ResourceType, int> resources, Color color, bool shorten, bool isBonus)
+    public void Setup(Dictionary<ResourceType, int> resources, Color color, bool shorten = true, bool isBonus = false)
     {
         // Only these four resource types are read; any other keys in the dictionary are ignored.
         Setup(resources.GetValueOrDefault(ResourceType.GOLD, 0), resources.GetValueOrDefault(ResourceType.FOOD, 0), resources.GetValueOrDefault(ResourceType.STONE, 0), resources.GetValueOrDefault(ResourceType.EVENT, 0), shorten, isBonus);

@@ -33,7 +33,7 @@ public class CounterUnitConversion {
      * checkIngredientCraftability - whether or not the ingredients should be checked for craftability or just an amount check
      * itemsInEvaluation - used to avoid circular recursion; a set of counter unit ids currently being evaluated
      */
-    public bool IsSatisfied(Dictionary<int, UserCounterUnit> userItems, Dictionary<int, int> equippedCounts, int recipeCount, bool checkIngredientCraftability = false, HashSet<int> itemsInEvaluation = null) {
+    public bool IsSatisfied(Dictionary<int, UserCounterUnit> userItems, Dictionary<int, int> equippedCounts = null, int recipeCount = 1, bool checkIngredientCraftability = false, HashSet<int> itemsInEvaluation = null) {
         // Every input must be covered; the first shortfall that cannot be made up ends the check
         // with false.
         foreach (CounterUnitConversionItem item in inputCounterUnits) {

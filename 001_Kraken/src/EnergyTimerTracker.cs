@@ -50,11 +50,11 @@ public class EnergyTimerTracker : AbstractTimerTracker
     {
         // The finish time is rebuilt from server time on every call, so it moves as TimeToFull
         // changes.
-        return (this.model == null) ? 0 : Mathf.CeilToInt(TimeSyncStore.Instance.CurrentServerTimestamp + this.model.TimeToFull);
+        return (this.model == null) ? 0 : (int)System.Math.Ceiling(TimeSyncStore.Instance.CurrentServerTimestamp + this.model.TimeToFull);
     }
 
     public override int FinishTime()
     {
-        return (this.model == null) ? 0 : Mathf.CeilToInt(TimeSyncStore.Instance.CurrentServerTimestamp + this.model.TimeToFull);
+        return (this.model == null) ? 0 : (int)System.Math.Ceiling(TimeSyncStore.Instance.CurrentServerTimestamp + this.model.TimeToFull);
     }
 }

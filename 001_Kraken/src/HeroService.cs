@@ -749,7 +749,7 @@ public class HeroService : AbstractPointsService
 				BeginToastBlocks(toastTypes);
 				HeroManager.BuyTierSpeedup(tierTimer.heroType, tierTimer.expectedValue,
 				                           PointsOperationSuccessRemoteCallback(requestingController, continueCallback, "hero_tier", toastTypes),
-				                           OperationFailureRemoteCallback(requestingController, toastTypes: toastTypes));
+				                           OperationFailureRemoteCallback(requestingController, blockedToasts: toastTypes));
 			};
 			ConfirmPoints(requestingController, tracker.GetSpeedupCost(), new LocalizedString("Speed Up"), description, buyCallback);
 		}
@@ -771,7 +771,7 @@ public class HeroService : AbstractPointsService
 			HeroManager.SpeedupTierUpWithTokens(tracker.Model.heroType, tracker.Model.expectedValue,
 			                                    itemId, amount, tracker.FinishTime(),
 			                                    PointsOperationSuccessRemoteCallback(requestingController, continueCallback, "hero_tier", toastTypes),
-			                                    OperationFailureRemoteCallback(requestingController, toastTypes: toastTypes));
+			                                    OperationFailureRemoteCallback(requestingController, blockedToasts: toastTypes));
 		}
 	}
 

@@ -975,7 +975,7 @@ public class KrakenScreenController : BaseKrakenScreenController
     #endregion
 
     #region Static Handing
-    public void ShowConfirmationModal(string title, string description, Sprite icon, Action continueCallback, Action cancelCallback, string continueText = null, string cancelText = null, ExtendedResourceType? costType = null, int? cost = null)
+    public void ShowConfirmationModal(string title, string description, Sprite icon = null, Action continueCallback = null, Action cancelCallback = null, string continueText = null, string cancelText = null, ExtendedResourceType? costType = null, int? cost = null)
     {
         ShowModal<ConfirmationModalController>(title, description, icon, continueCallback, cancelCallback, continueText, cancelText, costType, cost);
     }

@@ -689,7 +689,7 @@ public class ProfileDialogController : KrakenDialogController
 		KrakenScreenController.Instance.ShowConfirmationModal(
 			new LocalizedString("Hire Ally"),
 			string.Format(new LocalizedString("Hire {0} for {1}?"), ally.username, allyCost),
-			confirmCallback: () => { AllyService.BuyAlly(gameObject, ally, (Ally updatedAlly) => {
+			continueCallback: () => { AllyService.BuyAlly(gameObject, ally, (Ally updatedAlly) => {
 				otherUser.ally = updatedAlly;
 				SetupAllyInfo(otherUser.ally);
 				hireButton.gameObject.SetActive(!updatedAlly.OwnedByMe);
@@ -719,7 +719,7 @@ public class ProfileDialogController : KrakenDialogController
 		KrakenScreenController.Instance.ShowConfirmationModal(
 			new LocalizedString("Kick Member"),
 			string.Format(new LocalizedString("Really kick clan member {0}?"), otherUser.user.username),
-			confirmCallback: () =>
+			continueCallback: () =>
 			{
 				ActivityIndicatorController.StartActivityIndicator(gameObject, true);
 				GroupManager.DropMember(

@@ -80,7 +80,7 @@ public class PushNotificationManager : BaseManager
 
     // 跟踪Google Cloud Messaging
     // type: 0代表程序运行中；1代表程序从点击推送启动
-    public static void TrackGCM(int gcmId, int actionId, int type, int? userId, RemoteSuccessCallback<JObject> success, RemoteFailureCallback<JObject> failure = null, bool retry = true)
+    public static void TrackGCM(int gcmId, int actionId, int type, int? userId, RemoteSuccessCallback<JObject> success = null, RemoteFailureCallback<JObject> failure = null, bool retry = true)
     {
         var _args = new Dictionary<string, object>
         {

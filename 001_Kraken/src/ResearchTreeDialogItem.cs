@@ -1,4 +1,5 @@
 using UnityEngine;
+using JALMELIO.Extension;
 
 /// <summary>
 /// Pooled tree entry; Setup fills it for one requirement and OnReturnToPool clears it so a reused

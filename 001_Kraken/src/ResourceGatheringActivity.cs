@@ -191,7 +191,7 @@ public static class GatheringUtility
 		return Mathf.Max(amountLeft, 0f);
 	}
 
-	public static AttributeContext GetAttributeContext(Reward.Type rewardType, int rewardId)
+	public static AttributeContext GetAttributeContext(this Reward.Type rewardType, int rewardId)
 	{
 		AttributeContext context = AttributeContext.NONE;
 		if(rewardType == Reward.Type.RESOURCE)

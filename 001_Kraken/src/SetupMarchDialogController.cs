@@ -1318,7 +1318,7 @@ public class SetupMarchDialogController : DragonDioramaDialogController, ITableV
 			{
 				KrakenScreenController.Instance.ShowConfirmationModal(message,
 					new LocalizedString("Would you like to add energy?"),
-					onPositiveAction: () => InventoryService.PveEnergyLink());
+					continueCallback: () => InventoryService.PveEnergyLink());
 			}
 			else
 			{
@@ -1386,30 +1386,30 @@ public class SetupMarchDialogController : DragonDioramaDialogController, ITableV
 				KrakenScreenController.Instance.ShowAlertModal(
 					new LocalizedString("Not Enough Power!"),
 					new LocalizedString("Your march isn't strong enough to defeat this!\n\nTry adding more troops to the march to outmatch them."),
-					confirmButtonText: new LocalizedString("Got it"));
+					continueText: new LocalizedString("Got it"));
 			}
 			else if (selectedHeros.Count < Singleton<AttributeStore>.Instance.GetValueForAttributeKey(AttributeKey.MARCH_HERO_SLOTS_ADDITION))
 			{
 				KrakenScreenController.Instance.ShowAlertModal(
 					new LocalizedString("Not Enough Power!"),
 					new LocalizedString("Your march isn't strong enough to defeat this!\n\nTry adding more dragons to the march to outmatch them."),
-					confirmButtonText: new LocalizedString("Got it"));
+					continueText: new LocalizedString("Got it"));
 			}
 			else if (troopCount < marchCap)
 			{
 				KrakenScreenController.Instance.ShowConfirmationModal(
 					new LocalizedString("Not Enough Power!"),
 					new LocalizedString("Your march isn't strong enough to defeat this!\n\nTrain more troops to fill your march!"),
-					confirmButtonText: new LocalizedString("Train"),
-					onPositiveAction: () => TroopService.TrainingPitLink());
+					continueText: new LocalizedString("Train"),
+					continueCallback: () => TroopService.TrainingPitLink());
 			}
 			else
 			{
 				KrakenScreenController.Instance.ShowConfirmationModal(
 					new LocalizedString("Not Enough Power!"),
 					new LocalizedString("Your march isn't strong enough to defeat this!\n\nResearch dragon march cap, unlock better troops, upgrade your dragon, or buy allies for more power."),
-					confirmButtonText: new LocalizedString("Research"),
-					onPositiveAction: () => ResearchService.ResearchLink());
+					continueText: new LocalizedString("Research"),
+					continueCallback: () => ResearchService.ResearchLink());
 			}
 		}
 	}

@@ -27,7 +27,7 @@ public class TableViewOneLineInfoItemController : TableViewCell
         }
     }
 
-    public void Setup(string label, ulong size, ulong capacity, bool isBlueBackground)
+    public void Setup(string label, ulong size, ulong capacity, bool isBlueBackground = true)
     {
         // Exactly one background is active, so reused cells never show both.
         blueBackground.gameObject.SetActive(isBlueBackground);

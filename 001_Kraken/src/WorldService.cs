@@ -232,7 +232,7 @@ public class WorldService : AbstractPointsService
         return flag;
     }
 
-    public static void SendUserScoutingMarchCall(GameObject requestingController, Site site, bool confirmCost)
+    public static void SendUserScoutingMarchCall(GameObject requestingController, Site site, bool confirmCost = false)
     {
         // The request stops silently on a null site, when an unfolding modal for the missing
         // feature is shown, or when the scout-level or pre-march checks fail.
@@ -361,12 +361,12 @@ public class WorldService : AbstractPointsService
                 }), failure, false);
             });
             if (WorldService.IsUserShielded)
-                KrakenScreenController.Instance.ShowConfirmationModal((string) new LocalizedString("Existing Shield"), (string) WorldService.SHIELD_CONFIRMATION_REPLACE, (string) null, doAction, (Action) null, (string) null, (string) null, new ExtendedResourceType?(), new int?());
+                KrakenScreenController.Instance.ShowConfirmationModal((string) new LocalizedString("Existing Shield"), (string) WorldService.SHIELD_CONFIRMATION_REPLACE, (Sprite) null, doAction, (Action) null, (string) null, (string) null, new ExtendedResourceType?(), new int?());
             else
                 doAction();
         }
         else
-            KrakenScreenController.Instance.ShowAlertModal((string) new LocalizedString("Cannot Shield"), (string) new LocalizedString("Shields do not work on this island!"), (string) null, (string) null, (Action) null);
+            KrakenScreenController.Instance.ShowAlertModal((string) new LocalizedString("Cannot Shield"), (string) new LocalizedString("Shields do not work on this island!"), (Sprite) null, (Action) null, (string) null);
     }
 
     public static void ApplyShieldCall(GameObject requestingController, int counterUnitId)
@@ -389,7 +389,7 @@ public class WorldService : AbstractPointsService
             if (requestMarch == null)
                 return;
             WorldService.FollowUserMarchConditionally(requestMarch);
-        }), KrakenUtility.GetDefaultFailureCallback(requestingController, (Action<JObject, string>) ((data, message) => KrakenScreenController.Instance.ShowAlertModal((string) new LocalizedString("Ooops"), string.Format((string) new LocalizedString("Error when initiating teleport. {0}"), (object) message), (string) null, (string) null, (Action) null)), (string) null, true), false);
+        }), KrakenUtility.GetDefaultFailureCallback(requestingController, (Action<JObject, string>) ((data, message) => KrakenScreenController.Instance.ShowAlertModal((string) new LocalizedString("Ooops"), string.Format((string) new LocalizedString("Error when initiating teleport. {0}"), (object) message), (Sprite) null, (Action) null, (string) null)), (string) null, true), false);
     }
 
     /// <summary>
@@ -401,10 +401,10 @@ public class WorldService : AbstractPointsService
     {
         World currentWorld = Singleton<RealmStore>.Instance.CurrentWorld;
         if (x < 0 || x >= currentWorld.width || (y < 0 || y >= currentWorld.height))
-            KrakenScreenController.Instance.ShowAlertModal((string) new LocalizedString("Invalid Coordinate"), string.Format((string) new LocalizedString("Cannot teleport to {0}"), (object) RealmCoordinate.ToString(x, y)), (string) null, (string) null, (Action) null);
+            KrakenScreenController.Instance.ShowAlertModal((string) new LocalizedString("Invalid Coordinate"), string.Format((string) new LocalizedString("Cannot teleport to {0}"), (object) RealmCoordinate.ToString(x, y)), (Sprite) null, (Action) null, (string) null);
         else if (Singleton<RealmStore>.Instance.userMarches.Count > 0)
         {
-            KrakenScreenController.Instance.ShowAlertModal((string) new LocalizedString("Cannot Teleport"), (string) WorldService.TELEPORT_ERROR_ACTIVE_MARCH, (string) null, (string) null, (Action) null);
+            KrakenScreenController.Instance.ShowAlertModal((string) new LocalizedString("Cannot Teleport"), (string) WorldService.TELEPORT_ERROR_ACTIVE_MARCH, (Sprite) null, (Action) null, (string) null);
         }
         else
         {
@@ -431,12 +431,12 @@ public class WorldService : AbstractPointsService
                 if (string.IsNullOrEmpty(msg))
                     teleport();
                 else
-                    KrakenScreenController.Instance.ShowConfirmationModal((string) new LocalizedString("Warning"), msg, (string) null, teleport, (Action) null, (string) null, (string) null, new ExtendedResourceType?(), new int?());
+                    KrakenScreenController.Instance.ShowConfirmationModal((string) new LocalizedString("Warning"), msg, (Sprite) null, teleport, (Action) null, (string) null, (string) null, new ExtendedResourceType?(), new int?());
             });
             // The reinforcement confirmation comes first, then a single shield warning; the
             // combined message replaces the two separate shield messages when both apply.
             if (reinforcementWarning)
-                KrakenScreenController.Instance.ShowConfirmationModal((string) new LocalizedString("Reinforcers..."), (string) new LocalizedString("All your reinforcements currently at your city will be returned. Continue?"), (string) null, actionIfOk, (Action) null, (string) null, (string) null, new ExtendedResourceType?(), new int?());
+                KrakenScreenController.Instance.ShowConfirmationModal((string) new LocalizedString("Reinforcers..."), (string) new LocalizedString("All your reinforcements currently at your city will be returned. Continue?"), (Sprite) null, actionIfOk, (Action) null, (string) null, (string) null, new ExtendedResourceType?(), new int?());
             else
                 actionIfOk();
         }

@@ -4,18 +4,18 @@ using UnityEngine;
 /// Places rects by anchors only, in fractions of the parent with y measured down from the top;
 /// offsets are reset so anchors alone set the rect.
 /// </summary>
-public class RectTransformUtils{
-	public static float Top(RectTransform rtf) {
+public static class RectTransformUtils{
+	public static float Top(this RectTransform rtf) {
 		// Distance from the parent's top edge to this rect's top, clamped to 0 when the anchor
 		// lies below the parent.
 		return (rtf.anchorMax.y < 0 ? 0 : 1 - rtf.anchorMax.y);
 	}
 	
-	public static float Bottom(RectTransform rtf) {
+	public static float Bottom(this RectTransform rtf) {
 		return (rtf.anchorMin.y < 0 ? 0 : 1 - rtf.anchorMin.y);
 	}
 
-	public static void X(RectTransform rtf, float x) {
+	public static void X(this RectTransform rtf, float x) {
 		float width = Mathf.Abs(rtf.anchorMax.x - rtf.anchorMin.x);
 		rtf.anchorMin = new Vector2(x, rtf.anchorMin.y);
 		rtf.anchorMax = new Vector2(x + width, rtf.anchorMax.y);
@@ -26,7 +26,7 @@ public class RectTransformUtils{
 		rtf.offsetMax = new Vector2(0, rtf.offsetMin.y);
 	}
 
-	public static void Y(RectTransform rtf, float y) {
+	public static void Y(this RectTransform rtf, float y) {
 		float height = Mathf.Abs(rtf.anchorMax.y - rtf.anchorMin.y);
 		// Converts a top-down y to bottom-up anchors: y 0.2 with height 0.1 gives anchors 0.7 to
 		// 0.8.
@@ -52,14 +52,14 @@ public class RectTransformUtils{
 	/// Pins the left edge to 0 and sets the right edge to w, so w is the width as a fraction of the
 	/// parent.
 	/// </summary>
-	public static void W(RectTransform rtf, float w) {
+	public static void W(this RectTransform rtf, float w) {
 		rtf.anchorMax = new Vector2(w, rtf.anchorMax.y);
 		rtf.anchorMin = new Vector2(0, rtf.anchorMin.y);
 		rtf.offsetMax = Vector2.zero;
 		rtf.offsetMin = Vector2.zero;
 	}
 
-	public static void H(RectTransform rtf, float h) {
+	public static void H(this RectTransform rtf, float h) {
 		// Pins the top edge to 1, so h is the height measured down from the top.
 		rtf.anchorMax = new Vector2(rtf.anchorMax.x, 1);
 		rtf.anchorMin = new Vector2(rtf.anchorMin.x, 1 - h);
@@ -74,7 +74,7 @@ public class RectTransformUtils{
 		rtf.offsetMin = Vector2.zero;
 	}
 	
-	public static void PlaceBlock(RectTransform rtf, float x, float y, float w, float h) {
+	public static void PlaceBlock(this RectTransform rtf, float x, float y, float w, float h) {
 		// With x 0.1, y 0.2, w 0.5, h 0.3 the anchors run from (0.1, 0.5) to (0.6, 0.8).
 		rtf.anchorMin = new Vector2(x,1-y-h);
 		rtf.anchorMax = new Vector2(x+w,1-y);

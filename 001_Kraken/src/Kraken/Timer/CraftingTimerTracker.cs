@@ -3,6 +3,7 @@ using UnityEngine;
 
 using JALMELIO;
 using Kraken.Timer;
+using JALMELIO.Extension;
 
 public class CraftingTimerTracker : AbstractTimerTracker {
 

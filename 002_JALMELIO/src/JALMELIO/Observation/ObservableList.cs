@@ -137,12 +137,12 @@ namespace JALMELIO.Observation
 			backingList.CopyTo(array, index);
 		}
 
-		IEnumerator<TValue> IEnumerable<TValue>.GetEnumerator()
+		public IEnumerator<TValue> GetEnumerator()
 		{
 			return backingList.GetEnumerator();
 		}
 
-		public System.Collections.IEnumerator GetEnumerator()
+		System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator()
 		{
 			return backingList.GetEnumerator();
 		}

@@ -497,14 +497,14 @@ namespace JALMELIO.UI {
         /// </summary>
         protected IEnumerator UnloadInactiveDynamicUIGroup<TBaseController>(Dictionary<Type, List<TBaseController>> group, bool alwaysClear) where TBaseController : AbstractViewController {
             List<Type> keysToRemove = new List<Type>();
-            List<Tuple<Type, TBaseController>> controllersToRemove = new List<Tuple<Type, TBaseController>>();
+            List<JALMELIO.Tuple<Type, TBaseController>> controllersToRemove = new List<JALMELIO.Tuple<Type, TBaseController>>();
             foreach (KeyValuePair<Type, List<TBaseController>> pair in group) {
                 bool fullList = true;
                 foreach (TBaseController controller in pair.Value) {
                     // Static types are never marked, so the instance built in InitializeDialogs
                     // survives every sweep.
                     if (!staticPrefabTypes.Contains(pair.Key) && (alwaysClear || !controller.gameObject.activeSelf)) {
-                        controllersToRemove.Add(new Tuple<Type, TBaseController>(pair.Key, controller));
+                        controllersToRemove.Add(new JALMELIO.Tuple<Type, TBaseController>(pair.Key, controller));
                     } else {
                         fullList = false;
                     }
