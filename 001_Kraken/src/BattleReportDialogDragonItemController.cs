@@ -136,7 +136,7 @@ public class BattleReportDialogDragonItemController : PoolableObject
     {
         HeroLevelCurve heroLevelCurve = null;
 
-        TechTree techTree = Singleton<TechTreeStore>.Instance.techTree;
+        AccessibleTechTree techTree = Singleton<TechTreeStore>.Instance.techTree;
 
         // A missing or null curve gives an empty range, whose null lowerLevel the caller checks.
         if (!techTree.heroLevelCurves.TryGetValue(heroTier.levelCurveId, out heroLevelCurve) || heroLevelCurve == null)

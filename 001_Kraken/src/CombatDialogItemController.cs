@@ -376,9 +376,9 @@ public class CombatDialogItemController : TableViewCell {
 
 			if (gathering != null && gathering.completed) {
 
-				TechTree tt = Singleton<TechTreeStore>.Instance.techTree;
+				AccessibleTechTree tt = Singleton<TechTreeStore>.Instance.techTree;
 
-				ResourceNodeDefinition nodedef = tt.resourceNodes[gathering.resNodeId];
+				ResourceNode nodedef = tt.resourceNodes[gathering.resNodeId];
 
 				var username = "";
 				if (!gathering.viewed) {
@@ -649,15 +649,15 @@ public class CombatDialogItemController : TableViewCell {
 			switch (notice.type) {
 			case NoticeType.COMBAT:
 				CombatManager.RemoveResultNotice((long)notice.deletionHandle, combatInstanceId: notice.combatInstanceId,
-					onFailure: KrakenUtility.GetDefaultFailureCallback());
+					failure: KrakenUtility.GetDefaultFailureCallback());
 				break;
 			case NoticeType.SCOUT:
 				CombatManager.RemoveResultNotice((long)notice.deletionHandle, scoutInstanceId: notice.scoutInstanceId,
-					onFailure: KrakenUtility.GetDefaultFailureCallback());
+					failure: KrakenUtility.GetDefaultFailureCallback());
 				break;
 			case NoticeType.GATHERING:
 				CombatManager.RemoveResultNotice((long)notice.deletionHandle, gatheringInstanceId: notice.gatheringInstanceId,
-					onFailure: KrakenUtility.GetDefaultFailureCallback());
+					failure: KrakenUtility.GetDefaultFailureCallback());
 
 				// Remove the gathering result from the store. The result will be fetched again when needed
 				if (Singleton<CombatStore>.Instance.gatheringResults.ContainsKey(notice.gatheringInstanceId)) {
@@ -665,7 +665,7 @@ public class CombatDialogItemController : TableViewCell {
 				}
 				break;
 			default:
-				CombatManager.RemoveResultNotice((long)notice.deletionHandle, onFailure: KrakenUtility.GetDefaultFailureCallback());
+				CombatManager.RemoveResultNotice((long)notice.deletionHandle, failure: KrakenUtility.GetDefaultFailureCallback());
 				break;
 			}
 		}

@@ -233,7 +233,7 @@ public class CompetitionTaskViewAdapter : ITaskViewAdapter {
 				callback: delegate(JObject data, string message) {
                     // On failure competitions are polled again so the shown state can catch up
                     // with the server.
-                    PollManager.PollCompetitions(onFailure: KrakenUtility.GetDefaultFailureCallback());
+                    PollManager.PollCompetitions(failure: KrakenUtility.GetDefaultFailureCallback());
                     cleanupCallback();
 				},
 				toastPreset: null,

@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using UnityEngine;
+using JALMELIO.Extension;
 
 /// <summary>
 /// Links one HUD client to the world transform it follows, and stores the depth from the last

@@ -522,8 +522,7 @@ public class HeroService : AbstractPointsService
 				onComplete();
 			}
 		},
-		KrakenUtility.GetDefaultFailureCallback(requestingController),
-		useIndicatorSmall : true);
+		KrakenUtility.GetDefaultFailureCallback(requestingController));
 	}
 
 	public static void CraftRelic(GameObject requestingController, int relicId, CounterUnitConversion recipe, int recipeCount = 1, ObserverCallback onComplete = null)
@@ -723,10 +722,9 @@ public class HeroService : AbstractPointsService
 					onSuccess();
 				}
 			},
-			KrakenUtility.GetDefaultFailureCallback(requestingController),
-			useIndicatorSmall : true);
+			KrakenUtility.GetDefaultFailureCallback(requestingController));
 		},
-		KrakenUtility.GetDefaultFailureCallback(requestingController), useIndicatorSmall : true);
+		KrakenUtility.GetDefaultFailureCallback(requestingController));
 	}
 
 	/// <summary>
@@ -987,9 +985,8 @@ public class HeroService : AbstractPointsService
 				{
 					ActivityIndicatorController.StopActivityIndicator(requestingController);
 				},
-				                     KrakenUtility.GetDefaultFailureCallback(requestingController),
-				                     useIndicatorSmall : true);
-		}, KrakenUtility.GetDefaultFailureCallback(requestingController), useIndicatorSmall : true);
+				                     KrakenUtility.GetDefaultFailureCallback(requestingController));
+		}, KrakenUtility.GetDefaultFailureCallback(requestingController));
 	}
 
 	/// <summary>

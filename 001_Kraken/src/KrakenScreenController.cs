@@ -971,6 +971,41 @@ public class KrakenScreenController : BaseKrakenScreenController
         hudConfigurationChanged.NotifyObservers();
     }
 
+    /// <summary>
+    /// The part of the screen between the shown top and bottom HUD bars, as the camera's viewport
+    /// rect (0 to 1, from the bottom). False when neither bar is shown, so the camera keeps its own
+    /// rect.
+    /// </summary>
+    public bool GetHudViewRect(Camera camera, out Rect viewRect)
+    {
+        float top = 1f;
+        float bottom = 0f;
+        bool found = false;
+        if (topHud != null && topHud.gameObject.activeInHierarchy)
+        {
+            Canvas canvas = topHud.GetComponentInParent<Canvas>();
+            if (canvas != null)
+            {
+                // The screen rect runs from the top, so its yMax is the bar's lower edge.
+                top = 1f - ((RectTransform)topHud.transform).GetScreenRect(canvas).yMax / Screen.height;
+                found = true;
+            }
+        }
+        if (bottomHud != null && bottomHud.gameObject.activeInHierarchy)
+        {
+            Canvas canvas = bottomHud.GetComponentInParent<Canvas>();
+            if (canvas != null)
+            {
+                bottom = 1f - ((RectTransform)bottomHud.transform).GetScreenRect(canvas).yMin / Screen.height;
+                found = true;
+            }
+        }
+        top = Mathf.Clamp01(top);
+        bottom = Mathf.Clamp01(bottom);
+        viewRect = new Rect(camera.rect.x, bottom, camera.rect.width, top - bottom);
+        return found && viewRect.height > 0f;
+    }
+
 
     #endregion
 

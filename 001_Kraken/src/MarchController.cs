@@ -115,7 +115,7 @@ public class MarchController : PoolableObject, IClickListener
 			// A defeated march is rebuilt so its figures match the new components, for example the
 			// medic shown for an empty return. Dragons are kept, because only troops are cleared
 			// here.
-			if (prevMarch == null || this.march.state == MarchState.LOSS)
+			if (prevMarch == null || this.march.state == (int)MarchState.LOSS)
 			{
 				this.ClearCharacters(true, false);
 				this.CreateCharacters();
@@ -255,7 +255,7 @@ public class MarchController : PoolableObject, IClickListener
 		{
 			// After a victory the figures restart from the upper tile centre instead of their
 			// previous offsets.
-			if (this.march.state == MarchState.WIN)
+			if (this.march.state == (int)MarchState.WIN)
 			{
 				valuePair.Key.transform.localPosition = RealmLayoutTileController.TILE_UPPER_CENTER;
 			}
@@ -298,7 +298,7 @@ public class MarchController : PoolableObject, IClickListener
 		{
 			// A returning defeated march at level 1 carries no troops, so a single hidden medic
 			// stands in for it.
-			if (this.march.returning && this.march.state == MarchState.LOSS
+			if (this.march.returning && this.march.state == (int)MarchState.LOSS
 				&& this.march.level.HasValue && this.march.level.Value == 1) //empty return
 			{
 				RealmCharacterController medic = SingletonBehaviour<RealmController>.Instance.InstantiateRealmCharacter();

@@ -8,7 +8,7 @@ using JALMELIO;
 public class PollManager : BaseManager
 {
     // 轮询聊天频道
-    public static void PollChat(int globalMessagesLastId, int groupChatLastId, int groupCommentLastModifyTime, RemoteSuccessCallback<JObject> success, RemoteFailureCallback<JObject> failure = null, bool retry = true)
+    public static void PollChat(int globalMessagesLastId, int groupChatLastId, int groupCommentLastModifyTime, RemoteSuccessCallback<JObject> success = null, RemoteFailureCallback<JObject> failure = null, bool retry = true)
     {
         // Each last-id or last-modify-time marks what the client already holds. They are sent
         // together so one request covers the global, group and comment streams.
@@ -92,6 +92,15 @@ public class PollManager : BaseManager
             };
         }
         KrakenApplication.Instance.remoteClient.PerformRemoteCall("game/poll/quests/", _args, success, failure, retry);
+    }
+
+    /// <summary>
+    /// Polls for the competitions the store holds, with the store's last update date.
+    /// </summary>
+    public static void PollCompetitions(RemoteSuccessCallback<JObject> success = null, RemoteFailureCallback<JObject> failure = null, bool retry = true)
+    {
+        CompetitionStore store = CompetitionStore.Instance;
+        PollCompetitions(store.competitionInstances.Keys, store.lastInstanceUpdatedDate, success, failure, retry);
     }
 
     // 轮询竞赛

@@ -816,8 +816,7 @@ public class SetupMarchDialogController : DragonDioramaDialogController, ITableV
 						ActivityIndicatorController.StopActivityIndicator(gameObject);
 						OnAllyStatsUpdate();
 					},
-					KrakenUtility.GetDefaultFailureCallback(gameObject),
-					ignoreErrorCache: true
+					KrakenUtility.GetDefaultFailureCallback(gameObject)
 				);
 			}
 			else

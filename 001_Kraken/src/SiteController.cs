@@ -638,7 +638,7 @@ public class SiteController : PoolableObject, IClickListener
             troopId = pve.displayedTroopId,
             level = level,
             stats = Singleton<TechTreeStore>.Instance.techTree.troops[pve.displayedTroopId].stats[level],
-            amount = (int)site.size
+            amount = (ulong)site.size
         };
         // Only the gap is filled. Each new troop takes the next angle in the ring, derived from
         // the current troop count.

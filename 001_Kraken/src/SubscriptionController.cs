@@ -141,8 +141,7 @@ public class SubscriptionController : SingletonBehaviour<SubscriptionController>
 				PollManager.PollChat(Singleton<ChatStore>.Instance.globalMessagesLastId,
 									 Singleton<ChatStore>.Instance.groupChatLastId,
 									 Singleton<ChatStore>.Instance.groupCommentLastModifyTime,
-									 onFailure: KrakenUtility.GetDefaultFailureCallback(null, null, null, true),
-									 isSilentFailure: true);
+									 failure: KrakenUtility.GetDefaultFailureCallback(null, null, null, true));
 				TimerManager.GetTimerHelpRequests(null, KrakenUtility.GetDefaultFailureCallback(null, null, null, true), true);
 				SubscriptionManager.SubscribeGroupChat(newGroupId.Value);
 			}

@@ -342,7 +342,7 @@ public class TimerTrackingController : SingletonBehaviour<TimerTrackingControlle
 		enabled = false;
 	}
 
-	public AbstractTimerTracker GetTracker(TimerType timerType, int timerId)
+	public AbstractTimerTracker GetTracker(TimerType timerType, int timerId = 0)
 	{
 		AbstractTimerTracker result = null;
 		// A missing tracker is created without a model (null) and cached, so repeated lookups

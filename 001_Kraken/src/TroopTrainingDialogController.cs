@@ -143,7 +143,7 @@ public class TroopTrainingDialogController : KrakenDialogController, ISliderMenu
         // unchanged.
         if (args.Length > 1)
         {
-            Utility.Logging.LogError("{0}: 1 or less parameter expected [(bool) scrollToTrainingTroop], got {1}", Utility.Logging.GetLogPrefix(this), args.Length);
+            JALMELIO.Utility.Logging.LogError("{0}: 1 or less parameter expected [(bool) scrollToTrainingTroop], got {1}", JALMELIO.Utility.Logging.GetLogPrefix(this), args.Length);
             return;
         }
         else if (args.Length > 0)
@@ -700,8 +700,8 @@ public class TroopTrainingDialogController : KrakenDialogController, ISliderMenu
 
         // Resource indices 1 and 2 are food and wood as used for res1 and res2; a cost above the
         // banked amount is shown in the warning colour.
-        long foodInBank = Singleton<ResourceStore>.Instance.displayedResources[1].amount;
-        long woodInBank = Singleton<ResourceStore>.Instance.displayedResources[2].amount;
+        long foodInBank = (long)Singleton<ResourceStore>.Instance.displayedResources[1].amount;
+        long woodInBank = (long)Singleton<ResourceStore>.Instance.displayedResources[2].amount;
         
         UnityEngine.Color foodColor = foodInBank >= trainingFoodCost ? Color.white : colorAsset.textWarning;
         UnityEngine.Color woodColor = woodInBank >= trainingWoodCost ? Color.white : colorAsset.textWarning;

@@ -168,7 +168,7 @@ public class WorldService : AbstractPointsService
                 }
                 else
                 {
-                    ObjectType type = ObjectType.SITE;
+                    int type = ObjectType.SITE;
                     int objectId = userCity.siteObjectId;
                     RealmKey objectKey = RealmObject.GetObjectKey(type, objectId);
                     Site valueOrNull = Singleton<RealmStore>.Instance.sites.GetValueOrNull<RealmKey, Site>(objectKey);
@@ -243,7 +243,7 @@ public class WorldService : AbstractPointsService
         // separate shield prompt follows. Without it, a shielded user still gets a shield
         // confirmation.
         if (confirmCost)
-            KrakenScreenController.Instance.ShowCostConfirmationModal((string) new LocalizedString("Scout Enemy?"), (string) (!WorldService.IsUserShielded ? WorldService.SCOUT_CONFIRMATION_NORMAL : WorldService.SCOUT_CONFIRMATION_SHIELD), ExtendedResourceType.GOLD, Singleton<ConfigStore>.Instance.GetScoutCost(site), ActionCostButtonController.Action.SCOUT, actionIfOk, (string) null);
+            KrakenScreenController.Instance.ShowCostConfirmationModal((string) new LocalizedString("Scout Enemy?"), (string) (!WorldService.IsUserShielded ? WorldService.SCOUT_CONFIRMATION_NORMAL : WorldService.SCOUT_CONFIRMATION_SHIELD), ExtendedResourceType.GOLD, Singleton<ConfigStore>.Instance.GetScoutCost(site), ActionCostButtonController.Action.SCOUT, actionIfOk);
         else if (WorldService.IsUserShielded)
             KrakenUtility.ConfirmIfShielded((string) new LocalizedString("Scout"), actionIfOk);
         else
@@ -286,7 +286,7 @@ public class WorldService : AbstractPointsService
         else if (Singleton<BankStore>.Instance.bankAccountAmounts[2] < recallPointCost)
             StoreService.JewelStoreLink(recallPointCost);
         else
-            KrakenScreenController.Instance.ShowCostConfirmationModal((string) new LocalizedString("Recall March?"), (string) WorldService.RECALL_CONFIRMATION_NORMAL, ExtendedResourceType.JEWEL, recallPointCost, ActionCostButtonController.Action.RECALL, doAction, (string) null);
+            KrakenScreenController.Instance.ShowCostConfirmationModal((string) new LocalizedString("Recall March?"), (string) WorldService.RECALL_CONFIRMATION_NORMAL, ExtendedResourceType.JEWEL, recallPointCost, ActionCostButtonController.Action.RECALL, doAction);
     }
 
     public static void RecallUserMarchCall(GameObject requestingController, March march)
@@ -315,7 +315,7 @@ public class WorldService : AbstractPointsService
            {
                ActivityIndicatorController.StartActivityIndicator(requestingController, true);
                PointsManager.BuyMarchSpeedup(march.objectType, march.objectId, success, failure, true);
-           }), (string) null);
+           }));
     }
 
     public static void SpeedupUserMarchCall(GameObject requestingController, March march)

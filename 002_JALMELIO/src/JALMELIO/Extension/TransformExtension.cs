@@ -50,5 +50,25 @@ namespace JALMELIO.Extension
             transform.localRotation = destTransform.localRotation;
             transform.localScale = destTransform.localScale;
         }
+
+        /// <summary>
+        /// Where this transform shows on a canvas the camera draws: its screen point within the
+        /// canvas's pixel rect, the pixels one world unit covers there (in canvas units), and its
+        /// distance from the camera.
+        /// </summary>
+        public static void CalculateScreenSpaceCameraCanvasValues(this Transform transform, Camera camera, Canvas canvas, out Vector3 screenPosition, out Vector2 localScale, out float depth)
+        {
+            Vector3 screenPoint = camera.WorldToScreenPoint(transform.position);
+            Rect pixelRect = canvas.pixelRect;
+            screenPosition = new Vector3(screenPoint.x - pixelRect.x, screenPoint.y - pixelRect.y, 0f);
+            depth = screenPoint.z;
+
+            float worldUnitsOnScreen = camera.orthographic
+                ? 2f * camera.orthographicSize
+                : 2f * Mathf.Max(depth, 0.0001f) * Mathf.Tan(camera.fieldOfView * 0.5f * Mathf.Deg2Rad);
+            float pixelsPerWorldUnit = camera.pixelHeight / worldUnitsOnScreen;
+            float scale = pixelsPerWorldUnit / (canvas.scaleFactor > 0f ? canvas.scaleFactor : 1f);
+            localScale = new Vector2(scale, scale);
+        }
     }
 }
