@@ -204,10 +204,10 @@ public class CompetitionTaskViewAdapter : ITaskViewAdapter {
 		ActivityIndicatorController.StartActivityIndicator(animationElement, true);
 
 		CompetitionManager.CollectRewards(
-			eventId: this.instance.instanceId,
-            playerOrGroup: progress.participantId.Value,
-			competitionLevelId: this.GetCollectableLevel().id,
-			onSuccess: KrakenUtility.GetDefaultSuccessCallback(
+			competitionInstanceId: this.instance.instanceId,
+            participantId: progress.participantId.Value,
+			level: this.GetCollectableLevel().id,
+			success: KrakenUtility.GetDefaultSuccessCallback(
 				feedbackObject: animationElement,
 				callback: delegate(RewardCollectingPacket data){
 					AudioController.Instance.PlayInterfaceCityCollect();
@@ -228,7 +228,7 @@ public class CompetitionTaskViewAdapter : ITaskViewAdapter {
 					}
 				}
 			),
-			onFailure: KrakenUtility.GetDefaultFailureCallback(
+			failure: KrakenUtility.GetDefaultFailureCallback(
 				feedbackObject: animationElement,
 				callback: delegate(JObject data, string message) {
                     // On failure competitions are polled again so the shown state can catch up
@@ -238,8 +238,7 @@ public class CompetitionTaskViewAdapter : ITaskViewAdapter {
 				},
 				toastPreset: null,
 				isCancellable: false
-			),
-			isSilentConnection: true
+			)
 		);
 	}
 

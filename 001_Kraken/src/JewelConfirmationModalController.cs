@@ -45,9 +45,9 @@ public class JewelConfirmationModalController : KrakenModalController {
 
         var formattedPrice = KrakenUtility.FormatDecimal(actionPrice, true, true);
         // Picks the singular wording only when the price is 1 or less.
-        var messageFormat = (actionPrice > 1) ? new LocalizedString("{0}\nfor {1} jewels") as string : new LocalizedString("{0}\nfor {1} jewel") as string;
+        var messageFormat = (actionPrice > 1) ? (string)new LocalizedString("{0}\nfor {1} jewels") : (string)new LocalizedString("{0}\nfor {1} jewel");
         
-        title.text = string.Format(new LocalizedString("{0}?") as string, action);
+        title.text = string.Format((string)new LocalizedString("{0}?"), action);
         message.text = string.Format(messageFormat, task, formattedPrice);
 
         buttonTitle.text = action;

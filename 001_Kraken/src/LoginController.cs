@@ -213,7 +213,7 @@ public class LoginController : MonoBehaviour {
         notificationModal.gameObject.SetActive(false);
 
         errorContainer.SetActive(false);
-        downloadText.text = (loginStrings.serverLoginMessage as string);
+        downloadText.text = ((string)loginStrings.serverLoginMessage);
         shouldUpdate = false;
 
         LoginWithRetry();
@@ -230,7 +230,7 @@ public class LoginController : MonoBehaviour {
         notificationModal.gameObject.SetActive(false);
 
         errorContainer.SetActive(false);
-        downloadText.text = (loginStrings.serverAccountCreationMessage as string);
+        downloadText.text = ((string)loginStrings.serverAccountCreationMessage);
         shouldUpdate = false;
 
         StartCoroutine(AttemptAccountCreate());
@@ -306,7 +306,7 @@ public class LoginController : MonoBehaviour {
         clearCacheButton.gameObject.SetActive(KrakenConfig.Instance.serverConfiguration.enableDebugButtons);
         notificationModal.gameObject.SetActive(false);
 
-        downloadText.text = (loginStrings.defaultAssetBundleMessage as string);
+        downloadText.text = ((string)loginStrings.defaultAssetBundleMessage);
 
         progressSpinnerContainer.SetActive(false);
         progressBarContainer.SetActive(true);
@@ -372,7 +372,7 @@ public class LoginController : MonoBehaviour {
         clearCacheButton.gameObject.SetActive(false);
         notificationModal.gameObject.SetActive(false);
 
-        downloadText.text = (loginStrings.restartMessage as string);
+        downloadText.text = ((string)loginStrings.restartMessage);
         shouldUpdate = false;
     }
 
@@ -387,7 +387,7 @@ public class LoginController : MonoBehaviour {
         // Keeps the last tip showing while the scene loads.
         loadingTipsController.Finish(keepActive: true);
 
-        downloadText.text = (loginStrings.gameLoadingMessage as string);
+        downloadText.text = ((string)loginStrings.gameLoadingMessage);
         downloadProgressBar.SetProgress(0, animate: false);
         downloadProgressText.text = KrakenUtility.FormatPercentage(0);
 

@@ -44,15 +44,15 @@ public class NewUserDialogController : KrakenDialogController {
             actionable = false;
         }
         else if (username.Length > 16) {
-            error.text = new LocalizedString("Username too long!") as string;
+            error.text = (string)new LocalizedString("Username too long!");
             actionable = false;
         }
         else if (username.Length < 4) {
-            error.text = new LocalizedString("Username too short!") as string;
+            error.text = (string)new LocalizedString("Username too short!");
             actionable = false;
         }
         else if (username.Contains(" ")) {
-            error.text = new LocalizedString("Invalid character") as string;
+            error.text = (string)new LocalizedString("Invalid character");
             actionable = false;
         }
         else {
@@ -71,7 +71,7 @@ public class NewUserDialogController : KrakenDialogController {
         usernameField.interactable = false;
         button.interactable = false;
 
-        buttonText.text = new LocalizedString("Loading...") as string;
+        buttonText.text = (string)new LocalizedString("Loading...");
         error.text = string.Empty;
 
         // start the activity indicator
@@ -110,7 +110,7 @@ public class NewUserDialogController : KrakenDialogController {
 
                 button.interactable = true;
                 usernameField.interactable = true;
-                buttonText.text = new LocalizedString("Continue") as string;
+                buttonText.text = (string)new LocalizedString("Continue");
             }, true);
     }
 

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using JALMELIO;
 using JALMELIO.Utility;
+using JALMELIO.Observation;
 using DG.Tweening;
 using Newtonsoft.Json.Linq;
 using Tacticsoft;

@@ -88,7 +88,7 @@ public class StoreItemModalController : KrakenModalController, Tacticsoft.ITable
         base.OnShow();
 
         
-        headerText.text = productDetails.IsHighlightOnly ? new LocalizedString("Limited Time Offer!") as string : new LocalizedString("Heck Of A Deal!") as string;
+        headerText.text = productDetails.IsHighlightOnly ? (string)new LocalizedString("Limited Time Offer!") : (string)new LocalizedString("Heck Of A Deal!");
 
         // attempt to load the background asset
         if (!string.IsNullOrEmpty(productDetails.backgroundAsset)) {
@@ -123,7 +123,7 @@ public class StoreItemModalController : KrakenModalController, Tacticsoft.ITable
         }
 
         if (productDetails.valueBadge != null) {
-            buyButtonText.text = string.Format(new LocalizedString("Now {0}!") as string, KrakenUtility.FormatCurrency(productListing.price));
+            buyButtonText.text = string.Format((string)new LocalizedString("Now {0}!"), KrakenUtility.FormatCurrency(productListing.price));
 
             // The struck-through price is the listing price scaled by the badge value through
             // StoreService.

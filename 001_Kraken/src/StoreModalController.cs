@@ -229,7 +229,7 @@ public class StoreModalController : KrakenModalController {
                                                        goldAmountNeeded, foodAmountNeeded,
                                                        stoneAmountNeeded, eventAmountNeeded);
 
-            purchaseText.text = string.Format(new LocalizedString("Purchase for {0}") as string, 
+            purchaseText.text = string.Format((string)new LocalizedString("Purchase for {0}"), 
                                                       KrakenUtility.FormatDecimal(purchasePrice, KrakenUtility.NameOfNumber.NONE, false)
                                                      );
         }

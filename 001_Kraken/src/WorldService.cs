@@ -220,7 +220,7 @@ public class WorldService : AbstractPointsService
     public static bool FollowUserMarchConditionally(March march)
     {
         bool flag = false;
-        if ((int) Singleton<AttributeStore>.Instance.Query(AttributeType.MARCH_SLOTS, 0.0f, AttributeContext.NONE, AttributeTarget.GENERAL, AttributeModifier.ALL, (UserMarch) null, (GameUser) null, true, true, true) <= 1)
+        if ((int) Singleton<AttributeStore>.Instance.Query(AttributeType.MARCH_SLOTS, 0.0f, AttributeContext.NONE, AttributeTarget.GENERAL, AttributeModifier.ALL, (List<int>) null, (IndexedAttributeTarget[]) null, true, true, true) <= 1)
         {
             RealmCameraController realmCameraController = SingletonBehaviour<NavigationController>.Instance.realmCameraController;
             if (realmCameraController != null)
