@@ -168,7 +168,7 @@ public class WorldService : AbstractPointsService
                 }
                 else
                 {
-                    ObjectType type = ObjectType.SITE;
+                    int type = ObjectType.SITE;
                     int objectId = userCity.siteObjectId;
                     RealmKey objectKey = RealmObject.GetObjectKey(type, objectId);
                     Site valueOrNull = Singleton<RealmStore>.Instance.sites.GetValueOrNull<RealmKey, Site>(objectKey);
@@ -220,7 +220,7 @@ public class WorldService : AbstractPointsService
     public static bool FollowUserMarchConditionally(March march)
     {
         bool flag = false;
-        if ((int) Singleton<AttributeStore>.Instance.Query(AttributeType.MARCH_SLOTS, 0.0f, AttributeContext.NONE, AttributeTarget.GENERAL, AttributeModifier.ALL, (UserMarch) null, (GameUser) null, true, true, true) <= 1)
+        if ((int) Singleton<AttributeStore>.Instance.Query(AttributeType.MARCH_SLOTS, 0.0f, AttributeContext.NONE, AttributeTarget.GENERAL, AttributeModifier.ALL, (List<int>) null, (IndexedAttributeTarget[]) null, true, true, true) <= 1)
         {
             RealmCameraController realmCameraController = SingletonBehaviour<NavigationController>.Instance.realmCameraController;
             if (realmCameraController != null)
@@ -232,7 +232,7 @@ public class WorldService : AbstractPointsService
         return flag;
     }
 
-    public static void SendUserScoutingMarchCall(GameObject requestingController, Site site, bool confirmCost)
+    public static void SendUserScoutingMarchCall(GameObject requestingController, Site site, bool confirmCost = false)
     {
         // The request stops silently on a null site, when an unfolding modal for the missing
         // feature is shown, or when the scout-level or pre-march checks fail.
@@ -243,7 +243,7 @@ public class WorldService : AbstractPointsService
         // separate shield prompt follows. Without it, a shielded user still gets a shield
         // confirmation.
         if (confirmCost)
-            KrakenScreenController.Instance.ShowCostConfirmationModal((string) new LocalizedString("Scout Enemy?"), (string) (!WorldService.IsUserShielded ? WorldService.SCOUT_CONFIRMATION_NORMAL : WorldService.SCOUT_CONFIRMATION_SHIELD), ExtendedResourceType.GOLD, Singleton<ConfigStore>.Instance.GetScoutCost(site), ActionCostButtonController.Action.SCOUT, actionIfOk, (string) null);
+            KrakenScreenController.Instance.ShowCostConfirmationModal((string) new LocalizedString("Scout Enemy?"), (string) (!WorldService.IsUserShielded ? WorldService.SCOUT_CONFIRMATION_NORMAL : WorldService.SCOUT_CONFIRMATION_SHIELD), ExtendedResourceType.GOLD, Singleton<ConfigStore>.Instance.GetScoutCost(site), ActionCostButtonController.Action.SCOUT, actionIfOk);
         else if (WorldService.IsUserShielded)
             KrakenUtility.ConfirmIfShielded((string) new LocalizedString("Scout"), actionIfOk);
         else
@@ -286,7 +286,7 @@ public class WorldService : AbstractPointsService
         else if (Singleton<BankStore>.Instance.bankAccountAmounts[2] < recallPointCost)
             StoreService.JewelStoreLink(recallPointCost);
         else
-            KrakenScreenController.Instance.ShowCostConfirmationModal((string) new LocalizedString("Recall March?"), (string) WorldService.RECALL_CONFIRMATION_NORMAL, ExtendedResourceType.JEWEL, recallPointCost, ActionCostButtonController.Action.RECALL, doAction, (string) null);
+            KrakenScreenController.Instance.ShowCostConfirmationModal((string) new LocalizedString("Recall March?"), (string) WorldService.RECALL_CONFIRMATION_NORMAL, ExtendedResourceType.JEWEL, recallPointCost, ActionCostButtonController.Action.RECALL, doAction);
     }
 
     public static void RecallUserMarchCall(GameObject requestingController, March march)
@@ -315,7 +315,7 @@ public class WorldService : AbstractPointsService
            {
                ActivityIndicatorController.StartActivityIndicator(requestingController, true);
                PointsManager.BuyMarchSpeedup(march.objectType, march.objectId, success, failure, true);
-           }), (string) null);
+           }));
     }
 
     public static void SpeedupUserMarchCall(GameObject requestingController, March march)
@@ -361,12 +361,12 @@ public class WorldService : AbstractPointsService
                 }), failure, false);
             });
             if (WorldService.IsUserShielded)
-                KrakenScreenController.Instance.ShowConfirmationModal((string) new LocalizedString("Existing Shield"), (string) WorldService.SHIELD_CONFIRMATION_REPLACE, (string) null, doAction, (Action) null, (string) null, (string) null, new ExtendedResourceType?(), new int?());
+                KrakenScreenController.Instance.ShowConfirmationModal((string) new LocalizedString("Existing Shield"), (string) WorldService.SHIELD_CONFIRMATION_REPLACE, (Sprite) null, doAction, (Action) null, (string) null, (string) null, new ExtendedResourceType?(), new int?());
             else
                 doAction();
         }
         else
-            KrakenScreenController.Instance.ShowAlertModal((string) new LocalizedString("Cannot Shield"), (string) new LocalizedString("Shields do not work on this island!"), (string) null, (string) null, (Action) null);
+            KrakenScreenController.Instance.ShowAlertModal((string) new LocalizedString("Cannot Shield"), (string) new LocalizedString("Shields do not work on this island!"), (Sprite) null, (Action) null, (string) null);
     }
 
     public static void ApplyShieldCall(GameObject requestingController, int counterUnitId)
@@ -389,7 +389,7 @@ public class WorldService : AbstractPointsService
             if (requestMarch == null)
                 return;
             WorldService.FollowUserMarchConditionally(requestMarch);
-        }), KrakenUtility.GetDefaultFailureCallback(requestingController, (Action<JObject, string>) ((data, message) => KrakenScreenController.Instance.ShowAlertModal((string) new LocalizedString("Ooops"), string.Format((string) new LocalizedString("Error when initiating teleport. {0}"), (object) message), (string) null, (string) null, (Action) null)), (string) null, true), false);
+        }), KrakenUtility.GetDefaultFailureCallback(requestingController, (Action<JObject, string>) ((data, message) => KrakenScreenController.Instance.ShowAlertModal((string) new LocalizedString("Ooops"), string.Format((string) new LocalizedString("Error when initiating teleport. {0}"), (object) message), (Sprite) null, (Action) null, (string) null)), (string) null, true), false);
     }
 
     /// <summary>
@@ -401,10 +401,10 @@ public class WorldService : AbstractPointsService
     {
         World currentWorld = Singleton<RealmStore>.Instance.CurrentWorld;
         if (x < 0 || x >= currentWorld.width || (y < 0 || y >= currentWorld.height))
-            KrakenScreenController.Instance.ShowAlertModal((string) new LocalizedString("Invalid Coordinate"), string.Format((string) new LocalizedString("Cannot teleport to {0}"), (object) RealmCoordinate.ToString(x, y)), (string) null, (string) null, (Action) null);
+            KrakenScreenController.Instance.ShowAlertModal((string) new LocalizedString("Invalid Coordinate"), string.Format((string) new LocalizedString("Cannot teleport to {0}"), (object) RealmCoordinate.ToString(x, y)), (Sprite) null, (Action) null, (string) null);
         else if (Singleton<RealmStore>.Instance.userMarches.Count > 0)
         {
-            KrakenScreenController.Instance.ShowAlertModal((string) new LocalizedString("Cannot Teleport"), (string) WorldService.TELEPORT_ERROR_ACTIVE_MARCH, (string) null, (string) null, (Action) null);
+            KrakenScreenController.Instance.ShowAlertModal((string) new LocalizedString("Cannot Teleport"), (string) WorldService.TELEPORT_ERROR_ACTIVE_MARCH, (Sprite) null, (Action) null, (string) null);
         }
         else
         {
@@ -431,12 +431,12 @@ public class WorldService : AbstractPointsService
                 if (string.IsNullOrEmpty(msg))
                     teleport();
                 else
-                    KrakenScreenController.Instance.ShowConfirmationModal((string) new LocalizedString("Warning"), msg, (string) null, teleport, (Action) null, (string) null, (string) null, new ExtendedResourceType?(), new int?());
+                    KrakenScreenController.Instance.ShowConfirmationModal((string) new LocalizedString("Warning"), msg, (Sprite) null, teleport, (Action) null, (string) null, (string) null, new ExtendedResourceType?(), new int?());
             });
             // The reinforcement confirmation comes first, then a single shield warning; the
             // combined message replaces the two separate shield messages when both apply.
             if (reinforcementWarning)
-                KrakenScreenController.Instance.ShowConfirmationModal((string) new LocalizedString("Reinforcers..."), (string) new LocalizedString("All your reinforcements currently at your city will be returned. Continue?"), (string) null, actionIfOk, (Action) null, (string) null, (string) null, new ExtendedResourceType?(), new int?());
+                KrakenScreenController.Instance.ShowConfirmationModal((string) new LocalizedString("Reinforcers..."), (string) new LocalizedString("All your reinforcements currently at your city will be returned. Continue?"), (Sprite) null, actionIfOk, (Action) null, (string) null, (string) null, new ExtendedResourceType?(), new int?());
             else
                 actionIfOk();
         }
