@@ -4,8 +4,8 @@ using UnityEngine;
 
 /// <summary>
 /// Runs coroutines for objects that cannot run their own (stores, plain classes) or that want one
-/// per owner: StartCoroutine(function, owner) keeps at most one run of the function per owner,
-/// restarting it when asked again, and ends it when the owner is destroyed.
+/// per owner: StartCoroutine(function, owner) keeps at most one run of the function per owner (asked
+/// again while it runs, the running one goes on), and ends it when the owner is destroyed.
 /// </summary>
 public class CoroutineRunner : SingletonBehaviour<CoroutineRunner>
 {
@@ -39,9 +39,13 @@ public class CoroutineRunner : SingletonBehaviour<CoroutineRunner>
 
 	public Coroutine StartCoroutine(CoroutineFunction function, object owner = null)
 	{
-		StopCoroutine(function, owner);
 		JALMELIO.Tuple<CoroutineFunction, object> key = new JALMELIO.Tuple<CoroutineFunction, object>(function, owner);
-		Run run = new Run();
+		Run run;
+		if (running.TryGetValue(key, out run) && !run.done)
+		{
+			return run.coroutine;
+		}
+		run = new Run();
 		run.coroutine = StartCoroutine(RunRoutine(run, function(), owner));
 		// A routine that ended on its first step is not kept.
 		if (!run.done)
