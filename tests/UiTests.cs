@@ -1,4 +1,6 @@
 using System;
+using System.Collections.Generic;
+using JALMELIO.UI;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.StandIn;
@@ -106,5 +108,55 @@ public class UiTests : IDisposable
 
         Assert.Equal(0, pages.currentPage);
         Assert.Equal(0f, content.anchoredPosition.x, 1);
+    }
+
+    private sealed class RecordingSliderSource : ISliderMenuActionSource
+    {
+        public readonly List<float> values = new List<float>();
+
+        public void OnSliderValueChanged(float value)
+        {
+            values.Add(value);
+        }
+    }
+
+    [Fact]
+    public void HoldingTheIncreaseButtonStepsTheAmountSliderUpToItsMaximum()
+    {
+        RectTransform root = NewRect("AmountSlider", null);
+        root.gameObject.SetActive(false);
+        Slider slider = NewRect("Slider", root).gameObject.AddComponent<Slider>();
+        slider.wholeNumbers = true;
+        slider.minValue = 0f;
+        slider.maxValue = 10f;
+        var increase = NewRect("Increase", root).gameObject.AddComponent<CustomSliderButton>();
+        var decrease = NewRect("Decrease", root).gameObject.AddComponent<CustomSliderButton>();
+        var view = root.gameObject.AddComponent<CustomSliderView>();
+        view.slider = slider;
+        view.increaseSliderButton = increase;
+        view.decreaseSliderButton = decrease;
+        view.holdThresholdTime = 0.5f;
+        view.initialScaling = 1f;
+        view.currentScaling = 1f;
+        view.scalingFactor = 2f;
+        view.timeScaleThreshold = 1f;
+        view.timeUntilNextScale = 1f;
+        root.gameObject.SetActive(true);
+        var source = new RecordingSliderSource();
+        view.SetActionSource(source);
+
+        var pointer = new PointerEventData(EventSystem.current);
+        ExecuteEvents.Execute(increase.gameObject, pointer, ExecuteEvents.pointerDownHandler);
+        RunFrames(6);
+        float whileHeldBeforeThreshold = slider.value;
+        RunFrames(34);
+        ExecuteEvents.Execute(increase.gameObject, pointer, ExecuteEvents.pointerUpHandler);
+        RunFrames(5);
+
+        Assert.Equal(0f, whileHeldBeforeThreshold);
+        Assert.Equal(10f, slider.value);
+        Assert.Equal(10f, source.values[source.values.Count - 1]);
+        Assert.False(increase.interactable);
+        Assert.True(decrease.interactable);
     }
 }
