@@ -522,8 +522,7 @@ public class HeroService : AbstractPointsService
 				onComplete();
 			}
 		},
-		KrakenUtility.GetDefaultFailureCallback(requestingController),
-		useIndicatorSmall : true);
+		KrakenUtility.GetDefaultFailureCallback(requestingController));
 	}
 
 	public static void CraftRelic(GameObject requestingController, int relicId, CounterUnitConversion recipe, int recipeCount = 1, ObserverCallback onComplete = null)
@@ -723,10 +722,9 @@ public class HeroService : AbstractPointsService
 					onSuccess();
 				}
 			},
-			KrakenUtility.GetDefaultFailureCallback(requestingController),
-			useIndicatorSmall : true);
+			KrakenUtility.GetDefaultFailureCallback(requestingController));
 		},
-		KrakenUtility.GetDefaultFailureCallback(requestingController), useIndicatorSmall : true);
+		KrakenUtility.GetDefaultFailureCallback(requestingController));
 	}
 
 	/// <summary>
@@ -749,7 +747,7 @@ public class HeroService : AbstractPointsService
 				BeginToastBlocks(toastTypes);
 				HeroManager.BuyTierSpeedup(tierTimer.heroType, tierTimer.expectedValue,
 				                           PointsOperationSuccessRemoteCallback(requestingController, continueCallback, "hero_tier", toastTypes),
-				                           OperationFailureRemoteCallback(requestingController, toastTypes: toastTypes));
+				                           OperationFailureRemoteCallback(requestingController, blockedToasts: toastTypes));
 			};
 			ConfirmPoints(requestingController, tracker.GetSpeedupCost(), new LocalizedString("Speed Up"), description, buyCallback);
 		}
@@ -771,7 +769,7 @@ public class HeroService : AbstractPointsService
 			HeroManager.SpeedupTierUpWithTokens(tracker.Model.heroType, tracker.Model.expectedValue,
 			                                    itemId, amount, tracker.FinishTime(),
 			                                    PointsOperationSuccessRemoteCallback(requestingController, continueCallback, "hero_tier", toastTypes),
-			                                    OperationFailureRemoteCallback(requestingController, toastTypes: toastTypes));
+			                                    OperationFailureRemoteCallback(requestingController, blockedToasts: toastTypes));
 		}
 	}
 
@@ -987,9 +985,8 @@ public class HeroService : AbstractPointsService
 				{
 					ActivityIndicatorController.StopActivityIndicator(requestingController);
 				},
-				                     KrakenUtility.GetDefaultFailureCallback(requestingController),
-				                     useIndicatorSmall : true);
-		}, KrakenUtility.GetDefaultFailureCallback(requestingController), useIndicatorSmall : true);
+				                     KrakenUtility.GetDefaultFailureCallback(requestingController));
+		}, KrakenUtility.GetDefaultFailureCallback(requestingController));
 	}
 
 	/// <summary>
