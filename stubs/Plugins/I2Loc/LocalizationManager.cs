@@ -1,6 +1,7 @@
 // Stand-in for I2 Localization (I2.Loc): the current language and the names of languages by code. Language
 // names come from the system's culture data; the chosen language is kept in the player prefs like the library does.
 using System;
+using System.Collections.Generic;
 using System.Globalization;
 using UnityEngine;
 
@@ -12,6 +13,28 @@ namespace I2.Loc
         private const string DefaultLanguageCode = "en";
 
         private static string currentLanguageCode;
+        private static HashSet<string> knownCultures;
+
+        // The cultures the system knows (ICU would make up one for any code, so unknown codes are told apart here).
+        private static HashSet<string> KnownCultures
+        {
+            get
+            {
+                if (knownCultures == null)
+                {
+                    HashSet<string> names = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+                    foreach (CultureInfo culture in CultureInfo.GetCultures(CultureTypes.AllCultures))
+                    {
+                        if (!string.IsNullOrEmpty(culture.Name))
+                        {
+                            names.Add(culture.Name);
+                        }
+                    }
+                    knownCultures = names;
+                }
+                return knownCultures;
+            }
+        }
 
         /// <summary>The language in use: the one chosen last, or English at first.</summary>
         public static string CurrentLanguageCode
@@ -42,23 +65,11 @@ namespace I2.Loc
         /// </summary>
         public static string GetLanguageFromCode(string code, bool exactMatch = true)
         {
-            if (string.IsNullOrEmpty(code))
+            if (string.IsNullOrEmpty(code) || !KnownCultures.Contains(code))
             {
                 return null;
             }
-            CultureInfo culture;
-            try
-            {
-                culture = CultureInfo.GetCultureInfo(code);
-            }
-            catch (CultureNotFoundException)
-            {
-                return null;
-            }
-            if (culture.Equals(CultureInfo.InvariantCulture) || culture.ThreeLetterISOLanguageName == "ivl")
-            {
-                return null;
-            }
+            CultureInfo culture = CultureInfo.GetCultureInfo(code);
             if (!exactMatch && !culture.IsNeutralCulture && culture.Parent != null && !culture.Parent.Equals(CultureInfo.InvariantCulture))
             {
                 culture = culture.Parent;
