@@ -141,6 +141,10 @@ namespace UnityEngine.UI
             {
                 m_VerticalScrollbar.onValueChanged.AddListener(SetVerticalNormalizedPosition);
             }
+            // Only a move after this point is reported.
+            m_PrevPosition = m_Content != null ? m_Content.anchoredPosition : Vector2.zero;
+            m_PrevNormalizedPosition = normalizedPosition;
+            m_HasPrevData = true;
         }
 
         protected override void OnDisable()
@@ -155,6 +159,7 @@ namespace UnityEngine.UI
             }
             m_Dragging = false;
             m_Velocity = Vector2.zero;
+            m_HasPrevData = false;
             base.OnDisable();
         }
 
@@ -301,7 +306,8 @@ namespace UnityEngine.UI
         {
             Vector2 position = m_Content != null ? m_Content.anchoredPosition : Vector2.zero;
             Vector2 normalized = normalizedPosition;
-            if (m_HasPrevData && position == m_PrevPosition && normalized == m_PrevNormalizedPosition)
+            bool moved = !m_HasPrevData || position != m_PrevPosition || normalized != m_PrevNormalizedPosition;
+            if (!moved)
             {
                 return;
             }
@@ -318,7 +324,11 @@ namespace UnityEngine.UI
                 m_VerticalScrollbar.value = normalized.y;
             }
             m_UpdatingScrollbars = false;
-            m_OnValueChanged.Invoke(normalized);
+            // An inactive scroll rect has no frame update in which the engine would report the move.
+            if (IsActive())
+            {
+                m_OnValueChanged.Invoke(normalized);
+            }
         }
 
         protected virtual void LateUpdate()
