@@ -20,12 +20,17 @@ public class PlayMakerFSM : MonoBehaviour, ISerializationCallbackReceiver
             if (fsm == null)
             {
                 fsm = new Fsm();
+                fsm.Init(this);
             }
             return fsm;
         }
         set
         {
             fsm = value;
+            if (fsm != null)
+            {
+                fsm.Init(this);
+            }
         }
     }
 
