@@ -43,8 +43,8 @@ public class PushNotificationManager : BaseManager
             { "action_id", actionId },
             { "type", type },
         };
-        // user_id is added only when the caller supplies one. When absent, the server uses the
-        // session user implied by needsUserId.
+        // The caller's user_id is sent when it supplies one. When absent, needsUserId sends the
+        // signed-in user's id.
         if (userId != default(int?))
         {
             _args["user_id"] = userId.Value;
