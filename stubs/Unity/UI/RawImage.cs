@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine.UI.RawImage (uGUI): keeps the texture and uv rect it shows; draws nothing.
+// Stand-in for UnityEngine.UI.RawImage (uGUI): keeps the texture it shows; draws nothing.
 namespace UnityEngine.UI
 {
     public class RawImage : MaskableGraphic
