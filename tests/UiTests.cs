@@ -159,4 +159,45 @@ public class UiTests : IDisposable
         Assert.False(increase.interactable);
         Assert.True(decrease.interactable);
     }
+
+    private static TabController NewTab(string name, Transform parent, ToggleGroup group, GameObject view, bool on)
+    {
+        RectTransform rect = NewRect(name, parent);
+        Toggle toggle = rect.gameObject.AddComponent<Toggle>();
+        toggle.isOn = on;
+        toggle.group = group;
+        TabController tab = rect.gameObject.AddComponent<TabController>();
+        tab.tab = toggle;
+        tab.views = new[] { view };
+        tab.inactiveViews = new GameObject[0];
+        tab.tmpLabels = new TMPro.TextMeshProUGUI[0];
+        tab.refreshTabWhenToggle = true;
+        return tab;
+    }
+
+    [Fact]
+    public void ChoosingATabSwitchesTheOtherTabOffAndShowsOnlyItsViews()
+    {
+        RectTransform tabs = NewRect("Tabs", null);
+        tabs.gameObject.SetActive(false);
+        ToggleGroup group = tabs.gameObject.AddComponent<ToggleGroup>();
+        GameObject firstView = NewRect("FirstView", tabs).gameObject;
+        GameObject secondView = NewRect("SecondView", tabs).gameObject;
+        TabController first = NewTab("First", tabs, group, firstView, true);
+        TabController second = NewTab("Second", tabs, group, secondView, false);
+        tabs.gameObject.SetActive(true);
+        RunFrames(1);
+
+        Click(second.tab);
+
+        Assert.True(second.isOn);
+        Assert.False(first.isOn);
+        Assert.True(secondView.activeSelf);
+        Assert.False(firstView.activeSelf);
+
+        Click(second.tab);
+
+        Assert.True(second.isOn);
+        Assert.True(secondView.activeSelf);
+    }
 }
