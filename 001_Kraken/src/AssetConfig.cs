@@ -17,7 +17,7 @@ public class AssetConfig : BaseAssetConfig
     
     protected override BaseAssetBuildConfig GetAssetBuildConfig()
     {
-        return global::AssetBuildConfig.instance;
+        return AssetBuildConfig.instance;
     }
 
     public string ASSET_BUNDLE_VERSION
