@@ -13,7 +13,6 @@ using Tacticsoft;
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
-using JALMELIO.Extension;
 
 /// <summary>
 /// Serves as table data source for all three tabs, telling them apart by comparing the TableView

@@ -3,7 +3,6 @@ using Newtonsoft.Json.Linq;
 using System.Collections.Generic;
 using TMPro;
 using UnityEngine;
-using JALMELIO.Extension;
 
 /// <summary>
 /// Footer on the notice tab that shows uncollected profit from being hired and collects it.

@@ -1,5 +1,4 @@
 using UnityEngine;
-using JALMELIO.Extension;
 
 /// <summary>
 /// Pooled tree entry; Setup fills it for one requirement and OnReturnToPool clears it so a reused

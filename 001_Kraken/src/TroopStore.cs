@@ -165,12 +165,12 @@ public class TroopStore : KrakenBaseStore<TroopStore>
                 {
                     // GetValueOrDefault is needed because each troop id starts out absent after
                     // Clear.
-                    allTroops[pair.Key] = allTroops.GetValueOrDefault(pair.Key, 0UL) + pair.Value;
+                    allTroops[pair.Key] = allTroops.GetValueOrDefault(pair.Key, 0) + pair.Value;
                 }
 
                 foreach (KeyValuePair<int, ulong> pair in troops.injuredAmount)
                 {
-                    allInjuredTroops[pair.Key] = allInjuredTroops.GetValueOrDefault(pair.Key, 0UL) + pair.Value;
+                    allInjuredTroops[pair.Key] = allInjuredTroops.GetValueOrDefault(pair.Key, 0) + pair.Value;
                 }
             }
         }

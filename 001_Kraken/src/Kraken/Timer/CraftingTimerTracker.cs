@@ -3,7 +3,6 @@ using UnityEngine;
 
 using JALMELIO;
 using Kraken.Timer;
-using JALMELIO.Extension;
 
 public class CraftingTimerTracker : AbstractTimerTracker {
 
