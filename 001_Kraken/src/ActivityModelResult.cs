@@ -1,5 +1,6 @@
 /// <summary>
-/// Outcome of a march at its target when it did not fight through to a result.
+/// Why a march failed at its target, as the server reports the activity's result; 0 (and any
+/// value not named here) is a success.
 /// </summary>
 public enum ActivityModelResult
 {

@@ -3,17 +3,17 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Text;
 
+using Newtonsoft.Json.Linq;
 using UnityEngine;
 
+using JALMELIO.Extension;
 using JALMELIO.Utility;
 
 /// <summary>
-/// The game's shared helpers: number, time, name and cost formatting (here), coloured names and
-/// screen helpers (KrakenUtility.Display.cs), the checks run before a march is set up
-/// (KrakenUtility.Realm.cs), and the default handling of server responses
-/// (KrakenUtility.Remote.cs).
+/// The game's shared helpers: number, time, name and cost formatting, the default handling of
+/// server responses, and the checks run before a march is set up.
 /// </summary>
-public static partial class KrakenUtility
+public static class KrakenUtility
 {
 	#region Number formatting
 	/// <summary>
@@ -174,9 +174,9 @@ public static partial class KrakenUtility
 	/// A fractional value with up to one decimal, "12.5" ("12" when whole with
 	/// hideTrailingDecimalZero); shortenNumbers shortens thousands and more as FormatDecimal does.
 	/// </summary>
-	public static string FormatDouble(this float value, bool hideTrailingDecimalZero = true, bool shortenNumbers = false)
+	public static string FormatDouble(double value, bool hideTrailingDecimalZero = true, bool shortenNumbers = false)
 	{
-		double magnitude = Math.Abs((double)value);
+		double magnitude = Math.Abs(value);
 		string sign = value < 0 ? "-" : string.Empty;
 		if (shortenNumbers && magnitude >= 1000)
 		{
@@ -414,4 +414,458 @@ public static partial class KrakenUtility
 	#endregion
 
 	public static readonly HashSet<SiteType> wonderSiteTypes = new HashSet<SiteType> { SiteType.WONDER_MAJOR, SiteType.WONDER_SUB };
+
+	#region Coloured names, screen and icons
+	private static string Colorize(string text, Color color)
+	{
+		return string.Format("<color=#{0}>{1}</color>", color.ToHex(), text);
+	}
+
+	/// <summary>
+	/// A message in the notice text colour, or the minor colour for notices already dealt with.
+	/// </summary>
+	public static string FormatColor(this string message, bool minor = false)
+	{
+		ColorAssetContainer colors = SingletonBehaviour<AssetContainerController>.Instance.colorAsset;
+		return Colorize(message, minor ? colors.textMinor : colors.textNormal);
+	}
+
+	private static bool IsOwnClan(int? groupId, string groupTag)
+	{
+		GroupStore groupStore = Singleton<GroupStore>.Instance;
+		if (groupStore.groupId == null)
+		{
+			return false;
+		}
+		if (groupId.HasValue)
+		{
+			return groupId.Value == groupStore.groupId.Value;
+		}
+		return !string.IsNullOrEmpty(groupTag) && groupTag == groupStore.groupTag;
+	}
+
+	/// <summary>
+	/// "[TAG]" in the clan colour when it is the player's own clan (by id, or by tag when the id is
+	/// unknown), otherwise in the other colour; empty without a tag.
+	/// </summary>
+	public static string FormatTagWithColor(int? groupId, string groupTag, Color clanColor, Color otherColor)
+	{
+		if (string.IsNullOrEmpty(groupTag))
+		{
+			return string.Empty;
+		}
+		return Colorize(string.Format("[{0}]", groupTag), IsOwnClan(groupId, groupTag) ? clanColor : otherColor);
+	}
+
+	/// <summary>
+	/// The coloured tag followed by the name in usernameColor; without includeTag the name alone.
+	/// </summary>
+	public static string FormatUsernameWithColor(string username, int? groupId, string groupTag, Color usernameColor, Color clanColor, Color otherColor, bool includeTag = true)
+	{
+		string name = Colorize(username, usernameColor);
+		if (!includeTag || string.IsNullOrEmpty(groupTag))
+		{
+			return name;
+		}
+		return FormatTagWithColor(groupId, groupTag, clanColor, otherColor) + " " + name;
+	}
+
+	public static string FormatTagAndUsernameWithColor(string tagAndUsername, Color clanColor, Color otherColor)
+	{
+		string tag;
+		string username;
+		return FormatTagAndUsernameWithColor(tagAndUsername, clanColor, otherColor, out tag, out username);
+	}
+
+	/// <summary>
+	/// Only the tag is coloured, by whether it is the player's own clan.
+	/// </summary>
+	public static string FormatTagAndUsernameWithColor(string tagAndUsername, Color clanColor, Color otherColor, out string tag, out string username)
+	{
+		SplitTagAndUsername(tagAndUsername, out tag, out username);
+		if (string.IsNullOrEmpty(tag))
+		{
+			return username;
+		}
+		return FormatTagWithColor(null, tag, clanColor, otherColor) + " " + username;
+	}
+
+	/// <summary>
+	/// Height in pixels of the screen strip above the safe area (a notch).
+	/// </summary>
+	public static float GetSafeAreaTop()
+	{
+		return Mathf.Max(0f, Screen.height - Screen.safeArea.yMax);
+	}
+
+	/// <summary>
+	/// Height in pixels of the screen strip below the safe area.
+	/// </summary>
+	public static float GetSafeAreaBottom()
+	{
+		return Mathf.Max(0f, Screen.safeArea.yMin);
+	}
+
+	private static Reward.Type ToRewardType(ExtendedResourceType resourceType, out int rewardId)
+	{
+		if (resourceType == ExtendedResourceType.JEWEL)
+		{
+			rewardId = 0;
+			return Reward.Type.JEWEL;
+		}
+		rewardId = (int)resourceType;
+		return Reward.Type.RESOURCE;
+	}
+
+	public static Sprite GetIconFromExtendedResourceType(object caller, ExtendedResourceType resourceType, SizeVarientSprite.Size size)
+	{
+		int rewardId;
+		Reward.Type rewardType = ToRewardType(resourceType, out rewardId);
+		return AssetStore.Instance.GetRewardIconAsset(caller, rewardType, rewardId, size);
+	}
+
+	public static Sprite GetButtonIconFromExtendedResourceType(object caller, ExtendedResourceType resourceType)
+	{
+		int rewardId;
+		Reward.Type rewardType = ToRewardType(resourceType, out rewardId);
+		return AssetStore.Instance.GetRewardBtnAsset(caller, rewardType, rewardId);
+	}
+
+	/// <summary>
+	/// How long ago a server timestamp was: "Just now" under a minute, else e.g. "5m ago",
+	/// "2h ago", "3d ago" in its largest unit.
+	/// </summary>
+	public static string TimestampToTimeSince(long timestamp)
+	{
+		TimeSpan since = Singleton<TimeSyncStore>.Instance.CurrentServerTime - BaseUtility.TimestampToDateTime((double)timestamp);
+		if (since.TotalSeconds < 60)
+		{
+			return new LocalizedString("Just now");
+		}
+		return string.Format(new LocalizedString("{0} ago"), FormatAbbreviatedTimeSpan(TimeSpan.FromSeconds(Math.Floor(since.TotalSeconds)), true, 1));
+	}
+	#endregion
+
+	#region Realm
+	/// <summary>
+	/// Site state of a site that has appeared on the map but cannot be marched on yet.
+	/// </summary>
+	private const int SITE_STATE_SPAWNING = 2;
+
+	/// <summary>
+	/// How long a march from the player's city takes to (x, y), at speed tiles per second; without
+	/// a speed, at the speed of all the city's troops without dragons.
+	/// </summary>
+	public static string GetMarchTimeToSite(int x, int y, float speed = 0f)
+	{
+		Site citySite = Singleton<RealmStore>.Instance.UserCitySite;
+		if (citySite == null)
+		{
+			return DEFAULT_TIME_STRING;
+		}
+		if (speed <= 0f)
+		{
+			var cityTroops = new Dictionary<int, ulong>();
+			foreach (var kvp in Singleton<TroopStore>.Instance.cityTroops)
+			{
+				cityTroops[kvp.Key] = kvp.Value;
+			}
+			speed = CombatMath.CalculateMarchSpeed(cityTroops, new List<int>(), AttributeContext.NONE);
+		}
+		if (speed <= 0f)
+		{
+			return DEFAULT_TIME_STRING;
+		}
+
+		float distance = Vector2.Distance(new Vector2(citySite.x, citySite.y), new Vector2(x, y));
+		return FormatAbbreviatedTimeSpan(TimeSpan.FromSeconds(Math.Ceiling(distance / speed)), true, 0);
+	}
+
+	/// <summary>
+	/// A new march needs a free march slot: fewer marches out than the MARCH_SLOTS attribute
+	/// allows. Otherwise the player is told so and false is returned.
+	/// </summary>
+	public static bool PreMarchCheck()
+	{
+		int marchSlots = (int)Singleton<AttributeStore>.Instance.Query(AttributeType.MARCH_SLOTS);
+		if (Singleton<RealmStore>.Instance.userMarches.Count >= marchSlots)
+		{
+			KrakenScreenController.Instance.ShowAlertModal(
+				new LocalizedString("No March Slots"),
+				string.Format(new LocalizedString("All {0} of your march slots are in use. Wait for a march to return, or research more march slots."), marchSlots),
+				null, null);
+			return false;
+		}
+		return true;
+	}
+
+	/// <summary>
+	/// A player who owns dragons needs one of them at home to lead a march; the player is told so
+	/// when all are away. A player without dragons marches with troops alone.
+	/// </summary>
+	public static bool CheckMarchHero()
+	{
+		bool ownsHero = false;
+		foreach (var userHero in Singleton<HeroStore>.Instance.userHeroes.Values)
+		{
+			if (UserHero.CanSendHero(userHero))
+			{
+				return true;
+			}
+			ownsHero |= UserHero.IsOwned(userHero);
+		}
+		if (!ownsHero)
+		{
+			return true;
+		}
+		KrakenScreenController.Instance.ShowAlertModal(
+			new LocalizedString("No Dragons Home"),
+			new LocalizedString("All of your dragons are away. Wait for one to return home before sending a march."),
+			null, null);
+		return false;
+	}
+
+	/// <summary>
+	/// Scouting needs a scout level (SCOUT_LEVEL attribute) of at least one.
+	/// </summary>
+	public static bool CheckScoutLevel()
+	{
+		if (Singleton<AttributeStore>.Instance.Query(AttributeType.SCOUT_LEVEL) < 1f)
+		{
+			KrakenScreenController.Instance.ShowAlertModal(
+				new LocalizedString("Cannot Scout"),
+				new LocalizedString("Research scouting before sending scouts."),
+				null, null);
+			return false;
+		}
+		return true;
+	}
+
+	/// <summary>
+	/// A site that is still appearing on the map cannot be marched on yet.
+	/// </summary>
+	public static bool CheckSpawningState(Site site)
+	{
+		if (site != null && site.ActiveState == SITE_STATE_SPAWNING)
+		{
+			KrakenScreenController.Instance.ShowAlertModal(
+				new LocalizedString("Not Yet"),
+				string.Format(new LocalizedString("{0} is still appearing. Try again in a moment."), site.displayName),
+				null, null);
+			return false;
+		}
+		return true;
+	}
+
+	private static bool CheckEnergy(int energyRequired)
+	{
+		Energy energy;
+		int available = Singleton<ResourceStore>.Instance.userEnergy.TryGetValue((int)EnergyType.PVE, out energy) ? energy.DisplayedAmount : 0;
+		if (available < energyRequired)
+		{
+			InventoryService.PveEnergyLink(energyRequired - available);
+			return false;
+		}
+		return true;
+	}
+
+	/// <summary>
+	/// Attacking a monster of this level costs the energy of its definition, lowered by the
+	/// player's energy efficiency for that level; without enough, the energy items open instead.
+	/// </summary>
+	public static bool CheckPveEnergy(int level)
+	{
+		foreach (var pve in Singleton<TechTreeStore>.Instance.techTree.pves.Values)
+		{
+			if (pve.level == level)
+			{
+				int energyRequired = (int)Singleton<AttributeStore>.Instance.QuerySingleIndexed(
+					pve.EnergyEfficiencyAttributeType, pve.energyCost,
+					AttributeContext.NONE, AttributeTarget.GENERAL, AttributeModifier.ALL,
+					AttributeTarget.PER_PVE_LEVEL, level);
+				return CheckEnergy(energyRequired);
+			}
+		}
+		return true;
+	}
+
+	public static bool CheckLandPveEnergy(LandPve landPve)
+	{
+		return landPve == null || CheckEnergy(landPve.energyCost);
+	}
+
+	/// <summary>
+	/// Acting against another player drops the player's own shield, so a shielded player confirms
+	/// first; unshielded, the action runs at once.
+	/// </summary>
+	public static void ConfirmIfShielded(string actionName, Action action)
+	{
+		if (!WorldService.IsUserShielded)
+		{
+			action();
+			return;
+		}
+		KrakenScreenController.Instance.ShowConfirmationModal(
+			string.Format(new LocalizedString("{0}?"), actionName),
+			string.Format(new LocalizedString("Your city is shielded. If you {0}, your shield will be removed. Continue?"), actionName.ToLower()),
+			null, action, null);
+	}
+	#endregion
+
+	#region Remote callbacks
+	/// <summary>
+	/// Error messages now shown by a default failure callback, so that callbacks that do not ignore
+	/// this cache show the same error once while it is open.
+	/// </summary>
+	private static readonly HashSet<string> shownErrors = new HashSet<string>();
+
+	/// <summary>
+	/// Restart prompts already reported, so each error id is reported once per run.
+	/// </summary>
+	private static readonly HashSet<string> reportedRestartErrors = new HashSet<string>();
+
+	/// <summary>
+	/// The server's message for a failed call (the "exception" of its body), else the transport's.
+	/// </summary>
+	public static string GetErrorMessage(JObject data, string message)
+	{
+		if (data != null)
+		{
+			JToken exception = data["exception"];
+			if (exception != null && exception.Type == JTokenType.String && !string.IsNullOrEmpty((string)exception))
+			{
+				return (string)exception;
+			}
+		}
+		return string.IsNullOrEmpty(message) ? (string)new LocalizedString("Something went wrong. Please try again.") : message;
+	}
+
+	/// <summary>
+	/// Logs a failed call with its body and returns the message to show.
+	/// </summary>
+	public static string LogFailure(JObject data, string message)
+	{
+		string error = GetErrorMessage(data, message);
+		Logging.LogWarning("Remote call failed: {0} ({1})", error, data != null ? data.ToString(Newtonsoft.Json.Formatting.None) : "no body");
+		return error;
+	}
+
+	private static void EndToastBlocks(ToastType[] blockedToasts)
+	{
+		if (blockedToasts == null || KrakenScreenController.Instance == null)
+		{
+			return;
+		}
+		foreach (ToastType toastType in blockedToasts)
+		{
+			KrakenScreenController.Instance.toastOverlay.EnableCategory(toastType);
+		}
+	}
+
+	/// <summary>
+	/// Stops the caller's activity indicator, lets the toasts blocked for the call through again,
+	/// then hands the data to onSuccess.
+	/// </summary>
+	public static RemoteSuccessCallback<JObject> GetDefaultSuccessCallback(this GameObject feedbackObject, Action<JObject> callback = null, ToastType[] blockedToasts = null)
+	{
+		return GetDefaultSuccessCallback<JObject>(feedbackObject, callback, blockedToasts);
+	}
+
+	public static RemoteSuccessCallback<T> GetDefaultSuccessCallback<T>(this GameObject feedbackObject, Action<T> callback, ToastType[] blockedToasts = null)
+	{
+		return (data) =>
+		{
+			if (feedbackObject != null)
+			{
+				ActivityIndicatorController.StopActivityIndicator(feedbackObject);
+			}
+			EndToastBlocks(blockedToasts);
+			if (callback != null)
+			{
+				callback(data);
+			}
+		};
+	}
+
+	public static RemoteFailureCallback<JObject> GetDefaultFailureCallback()
+	{
+		return GetDefaultFailureCallback(null);
+	}
+
+	/// <summary>
+	/// Logs the failure and stops the feedback object's activity indicator (unless not
+	/// isCancellable: then the callback ends it). Then callback handles the failure; without one
+	/// the server's message is shown, in a toast when toastPreset gives the toast's text, else in
+	/// an alert, unless skipAlert. Unless ignoreCache, an error already on screen is not shown
+	/// again.
+	/// </summary>
+	public static RemoteFailureCallback<JObject> GetDefaultFailureCallback(this GameObject feedbackObject, Action<JObject, string> callback = null, string toastPreset = null, bool skipAlert = false, bool isCancellable = true, bool ignoreCache = true)
+	{
+		return (data, message) =>
+		{
+			if (feedbackObject != null && isCancellable)
+			{
+				ActivityIndicatorController.StopActivityIndicator(feedbackObject);
+			}
+			string error = LogFailure(data, message);
+			if (callback != null)
+			{
+				callback(data, message);
+				return;
+			}
+			if (skipAlert || (!ignoreCache && !shownErrors.Add(error)))
+			{
+				return;
+			}
+			if (toastPreset != null)
+			{
+				var toast = new ToastOverlayController<ToastType>.ToastNotification(ToastType.Generic, null);
+				toast.arguments = new object[] { toastPreset };
+				KrakenScreenController.Instance.toastOverlay.EnqueueToast(toast);
+				shownErrors.Remove(error);
+				return;
+			}
+			KrakenScreenController.Instance.ShowAlertModal(
+				new LocalizedString("Oops!"), error, null,
+				() => shownErrors.Remove(error));
+		};
+	}
+
+	/// <summary>
+	/// The default failure handling that also lets the toasts blocked for the call through again.
+	/// </summary>
+	public static RemoteFailureCallback<JObject> GetDefaultFailureCallback(this GameObject feedbackObject, Action<JObject, string> callback, ToastType[] blockedToasts)
+	{
+		RemoteFailureCallback<JObject> failure = GetDefaultFailureCallback(feedbackObject, callback, (string)null);
+		return (data, message) =>
+		{
+			EndToastBlocks(blockedToasts);
+			failure(data, message);
+		};
+	}
+
+	/// <summary>
+	/// For data the client should have but lacks: reports errorId to the server once per run and
+	/// asks the player to restart; dismissing runs onDismiss, then restarts the game.
+	/// </summary>
+	public static void PromptToRestartGame(string errorId, string message, string title = null, Action onDismiss = null)
+	{
+		Logging.LogError("Restart prompted: {0}: {1}", errorId, message);
+		if (reportedRestartErrors.Add(errorId) && KrakenApplication.Instance != null)
+		{
+			KrakenApplication.Instance.feedbackManager.SendDebugInfo("restart prompt - " + errorId + " - " + message, null, null, true);
+		}
+		KrakenScreenController.Instance.ShowAlertModal(
+			title ?? new LocalizedString("Something Went Wrong"), message, null,
+			() =>
+			{
+				if (onDismiss != null)
+				{
+					onDismiss();
+				}
+				KrakenApplication.Instance.Restart();
+			},
+			new LocalizedString("RESTART"));
+	}
+	#endregion
 }
