@@ -1,5 +1,5 @@
-// Stand-in for the Unity engine: Input, Touch, KeyCode, Screen, SleepTimeout, SystemInfo, Event, LayerMask (a headless device:
-// no touches, keys or buttons down, a fixed-size screen).
+// Stand-in for the Unity engine: Input, Touch, KeyCode, TouchScreenKeyboard, Screen, SleepTimeout, SystemInfo, Event, LayerMask
+// (a headless device: no touches, keys or buttons down, no on-screen keyboard, a fixed-size screen).
 using System;
 using System.Runtime.InteropServices;
 
@@ -96,6 +96,20 @@ namespace UnityEngine
         public static bool GetButton(string buttonName) { return false; }
     }
 
+    /// <summary>The on-screen keyboard: a desktop shows none.</summary>
+    public static class TouchScreenKeyboard
+    {
+        public static bool visible
+        {
+            get { return false; }
+        }
+
+        public static Rect area
+        {
+            get { return new Rect(0f, 0f, 0f, 0f); }
+        }
+    }
+
     public static class SleepTimeout
     {
         public const int NeverSleep = -1;
@@ -128,6 +142,32 @@ namespace UnityEngine
 
     public static class SystemInfo
     {
+        private static readonly object s_Lock = new object();
+
+        /// <summary>This installation's id: made once and kept in a file under Engine.DataPath (the device's storage).</summary>
+        public static string deviceUniqueIdentifier
+        {
+            get
+            {
+                lock (s_Lock)
+                {
+                    string path = System.IO.Path.Combine(StandIn.Engine.DataPath, "device-id");
+                    if (System.IO.File.Exists(path))
+                    {
+                        string id = System.IO.File.ReadAllText(path).Trim();
+                        if (id.Length > 0)
+                        {
+                            return id;
+                        }
+                    }
+                    string created = Guid.NewGuid().ToString("N");
+                    System.IO.Directory.CreateDirectory(StandIn.Engine.DataPath);
+                    System.IO.File.WriteAllText(path, created);
+                    return created;
+                }
+            }
+        }
+
         public static string deviceModel
         {
             get { return RuntimeInformation.OSArchitecture + " " + Environment.MachineName; }
