@@ -33,6 +33,7 @@ namespace UnityEngine
         private static LogCallback s_LogHandler;
         private static LogCallback s_LogHandlerThreaded;
 
+        /// <summary>Raised for the logs of the main thread; logMessageReceivedThreaded gets every thread's.</summary>
         public static event LogCallback logMessageReceived
         {
             add { s_LogHandler += value; }
@@ -60,7 +61,7 @@ namespace UnityEngine
                 threaded(condition, stackTrace, type);
             }
             LogCallback handler = s_LogHandler;
-            if (handler != null)
+            if (handler != null && Engine.OnMainThread)
             {
                 handler(condition, stackTrace, type);
             }

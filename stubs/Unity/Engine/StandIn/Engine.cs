@@ -21,6 +21,7 @@ namespace UnityEngine.StandIn
         private static readonly List<PendingDestroy> s_DestroyQueue = new List<PendingDestroy>();
         private static int s_CreatingAssets;
         private static string s_DataPath;
+        private static int s_MainThread;
         private static string s_ResourcesPath;
 
         private struct PendingDestroy
@@ -69,6 +70,7 @@ namespace UnityEngine.StandIn
         /// <summary>Runs one frame.</summary>
         public static void Tick(float deltaTime = 1f / 30f)
         {
+            s_MainThread = System.Threading.Thread.CurrentThread.ManagedThreadId;
             Time.BeginFrame(deltaTime);
             RunPosted();
             AsyncOperation.CompletePending();
@@ -162,6 +164,12 @@ namespace UnityEngine.StandIn
         }
 
         // ---- internals ----
+
+        /// <summary>True on the thread that runs the frames (and anywhere before the first frame).</summary>
+        internal static bool OnMainThread
+        {
+            get { return s_MainThread == 0 || s_MainThread == System.Threading.Thread.CurrentThread.ManagedThreadId; }
+        }
 
         internal static bool CreatingAssets
         {
