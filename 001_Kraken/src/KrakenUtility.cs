@@ -174,9 +174,9 @@ public static class KrakenUtility
 	/// A fractional value with up to one decimal, "12.5" ("12" when whole with
 	/// hideTrailingDecimalZero); shortenNumbers shortens thousands and more as FormatDecimal does.
 	/// </summary>
-	public static string FormatDouble(this float value, bool hideTrailingDecimalZero = true, bool shortenNumbers = false)
+	public static string FormatDouble(double value, bool hideTrailingDecimalZero = true, bool shortenNumbers = false)
 	{
-		double magnitude = Math.Abs((double)value);
+		double magnitude = Math.Abs(value);
 		string sign = value < 0 ? "-" : string.Empty;
 		if (shortenNumbers && magnitude >= 1000)
 		{
@@ -324,20 +324,6 @@ public static class KrakenUtility
 	}
 
 	/// <summary>
-	/// How long ago a server timestamp was: "Just now" under a minute, else e.g. "5m ago",
-	/// "2h ago", "3d ago" in its largest unit.
-	/// </summary>
-	public static string TimestampToTimeSince(long timestamp)
-	{
-		TimeSpan since = Singleton<TimeSyncStore>.Instance.CurrentServerTime - BaseUtility.TimestampToDateTime((double)timestamp);
-		if (since.TotalSeconds < 60)
-		{
-			return new LocalizedString("Just now");
-		}
-		return string.Format(new LocalizedString("{0} ago"), FormatAbbreviatedTimeSpan(TimeSpan.FromSeconds(Math.Floor(since.TotalSeconds)), true, 1));
-	}
-
-	/// <summary>
 	/// A server timestamp as the device's local date and time, e.g. "2026-12-14 09:30".
 	/// </summary>
 	public static string TimestampToLocalTime(long timestamp)
@@ -365,34 +351,6 @@ public static class KrakenUtility
 		return RealmCoordinate.ToString(x, y);
 	}
 
-	private static string Colorize(string text, Color color)
-	{
-		return string.Format("<color=#{0}>{1}</color>", color.ToHex(), text);
-	}
-
-	/// <summary>
-	/// A message in the notice text colour, or the minor colour for notices already dealt with.
-	/// </summary>
-	public static string FormatColor(this string message, bool minor = false)
-	{
-		ColorAssetContainer colors = SingletonBehaviour<AssetContainerController>.Instance.colorAsset;
-		return Colorize(message, minor ? colors.textMinor : colors.textNormal);
-	}
-
-	private static bool IsOwnClan(int? groupId, string groupTag)
-	{
-		GroupStore groupStore = Singleton<GroupStore>.Instance;
-		if (groupStore.groupId == null)
-		{
-			return false;
-		}
-		if (groupId.HasValue)
-		{
-			return groupId.Value == groupStore.groupId.Value;
-		}
-		return !string.IsNullOrEmpty(groupTag) && groupTag == groupStore.groupTag;
-	}
-
 	/// <summary>
 	/// "[TAG] name", or just the name without a clan.
 	/// </summary>
@@ -403,32 +361,6 @@ public static class KrakenUtility
 			return username;
 		}
 		return string.Format("[{0}] {1}", groupTag, username);
-	}
-
-	/// <summary>
-	/// "[TAG]" in the clan colour when it is the player's own clan (by id, or by tag when the id is
-	/// unknown), otherwise in the other colour; empty without a tag.
-	/// </summary>
-	public static string FormatTagWithColor(int? groupId, string groupTag, Color clanColor, Color otherColor)
-	{
-		if (string.IsNullOrEmpty(groupTag))
-		{
-			return string.Empty;
-		}
-		return Colorize(string.Format("[{0}]", groupTag), IsOwnClan(groupId, groupTag) ? clanColor : otherColor);
-	}
-
-	/// <summary>
-	/// The coloured tag followed by the name in usernameColor; without includeTag the name alone.
-	/// </summary>
-	public static string FormatUsernameWithColor(string username, int? groupId, string groupTag, Color usernameColor, Color clanColor, Color otherColor, bool includeTag = true)
-	{
-		string name = Colorize(username, usernameColor);
-		if (!includeTag || string.IsNullOrEmpty(groupTag))
-		{
-			return name;
-		}
-		return FormatTagWithColor(groupId, groupTag, clanColor, otherColor) + " " + name;
 	}
 
 	/// <summary>
@@ -448,26 +380,6 @@ public static class KrakenUtility
 				username = username.Substring(close + 1).TrimStart();
 			}
 		}
-	}
-
-	public static string FormatTagAndUsernameWithColor(string tagAndUsername, Color clanColor, Color otherColor)
-	{
-		string tag;
-		string username;
-		return FormatTagAndUsernameWithColor(tagAndUsername, clanColor, otherColor, out tag, out username);
-	}
-
-	/// <summary>
-	/// Only the tag is coloured, by whether it is the player's own clan.
-	/// </summary>
-	public static string FormatTagAndUsernameWithColor(string tagAndUsername, Color clanColor, Color otherColor, out string tag, out string username)
-	{
-		SplitTagAndUsername(tagAndUsername, out tag, out username);
-		if (string.IsNullOrEmpty(tag))
-		{
-			return username;
-		}
-		return FormatTagWithColor(null, tag, clanColor, otherColor) + " " + username;
 	}
 	#endregion
 
@@ -499,6 +411,84 @@ public static class KrakenUtility
 	{
 		return CITY_OVERLAY_SORTING_OFFSET + BuildingTransformToSortingOrder(transform);
 	}
+	#endregion
+
+	public static readonly HashSet<SiteType> wonderSiteTypes = new HashSet<SiteType> { SiteType.WONDER_MAJOR, SiteType.WONDER_SUB };
+
+	#region Coloured names, screen and icons
+	private static string Colorize(string text, Color color)
+	{
+		return string.Format("<color=#{0}>{1}</color>", color.ToHex(), text);
+	}
+
+	/// <summary>
+	/// A message in the notice text colour, or the minor colour for notices already dealt with.
+	/// </summary>
+	public static string FormatColor(this string message, bool minor = false)
+	{
+		ColorAssetContainer colors = SingletonBehaviour<AssetContainerController>.Instance.colorAsset;
+		return Colorize(message, minor ? colors.textMinor : colors.textNormal);
+	}
+
+	private static bool IsOwnClan(int? groupId, string groupTag)
+	{
+		GroupStore groupStore = Singleton<GroupStore>.Instance;
+		if (groupStore.groupId == null)
+		{
+			return false;
+		}
+		if (groupId.HasValue)
+		{
+			return groupId.Value == groupStore.groupId.Value;
+		}
+		return !string.IsNullOrEmpty(groupTag) && groupTag == groupStore.groupTag;
+	}
+
+	/// <summary>
+	/// "[TAG]" in the clan colour when it is the player's own clan (by id, or by tag when the id is
+	/// unknown), otherwise in the other colour; empty without a tag.
+	/// </summary>
+	public static string FormatTagWithColor(int? groupId, string groupTag, Color clanColor, Color otherColor)
+	{
+		if (string.IsNullOrEmpty(groupTag))
+		{
+			return string.Empty;
+		}
+		return Colorize(string.Format("[{0}]", groupTag), IsOwnClan(groupId, groupTag) ? clanColor : otherColor);
+	}
+
+	/// <summary>
+	/// The coloured tag followed by the name in usernameColor; without includeTag the name alone.
+	/// </summary>
+	public static string FormatUsernameWithColor(string username, int? groupId, string groupTag, Color usernameColor, Color clanColor, Color otherColor, bool includeTag = true)
+	{
+		string name = Colorize(username, usernameColor);
+		if (!includeTag || string.IsNullOrEmpty(groupTag))
+		{
+			return name;
+		}
+		return FormatTagWithColor(groupId, groupTag, clanColor, otherColor) + " " + name;
+	}
+
+	public static string FormatTagAndUsernameWithColor(string tagAndUsername, Color clanColor, Color otherColor)
+	{
+		string tag;
+		string username;
+		return FormatTagAndUsernameWithColor(tagAndUsername, clanColor, otherColor, out tag, out username);
+	}
+
+	/// <summary>
+	/// Only the tag is coloured, by whether it is the player's own clan.
+	/// </summary>
+	public static string FormatTagAndUsernameWithColor(string tagAndUsername, Color clanColor, Color otherColor, out string tag, out string username)
+	{
+		SplitTagAndUsername(tagAndUsername, out tag, out username);
+		if (string.IsNullOrEmpty(tag))
+		{
+			return username;
+		}
+		return FormatTagWithColor(null, tag, clanColor, otherColor) + " " + username;
+	}
 
 	/// <summary>
 	/// Height in pixels of the screen strip above the safe area (a notch).
@@ -515,9 +505,7 @@ public static class KrakenUtility
 	{
 		return Mathf.Max(0f, Screen.safeArea.yMin);
 	}
-	#endregion
 
-	#region Resource icons
 	private static Reward.Type ToRewardType(ExtendedResourceType resourceType, out int rewardId)
 	{
 		if (resourceType == ExtendedResourceType.JEWEL)
@@ -542,11 +530,23 @@ public static class KrakenUtility
 		Reward.Type rewardType = ToRewardType(resourceType, out rewardId);
 		return AssetStore.Instance.GetRewardBtnAsset(caller, rewardType, rewardId);
 	}
+
+	/// <summary>
+	/// How long ago a server timestamp was: "Just now" under a minute, else e.g. "5m ago",
+	/// "2h ago", "3d ago" in its largest unit.
+	/// </summary>
+	public static string TimestampToTimeSince(long timestamp)
+	{
+		TimeSpan since = Singleton<TimeSyncStore>.Instance.CurrentServerTime - BaseUtility.TimestampToDateTime((double)timestamp);
+		if (since.TotalSeconds < 60)
+		{
+			return new LocalizedString("Just now");
+		}
+		return string.Format(new LocalizedString("{0} ago"), FormatAbbreviatedTimeSpan(TimeSpan.FromSeconds(Math.Floor(since.TotalSeconds)), true, 1));
+	}
 	#endregion
 
 	#region Realm
-	public static readonly HashSet<SiteType> wonderSiteTypes = new HashSet<SiteType> { SiteType.WONDER_MAJOR, SiteType.WONDER_SUB };
-
 	/// <summary>
 	/// Site state of a site that has appeared on the map but cannot be marched on yet.
 	/// </summary>
@@ -718,6 +718,7 @@ public static class KrakenUtility
 	/// this cache show the same error once while it is open.
 	/// </summary>
 	private static readonly HashSet<string> shownErrors = new HashSet<string>();
+
 	/// <summary>
 	/// Restart prompts already reported, so each error id is reported once per run.
 	/// </summary>
