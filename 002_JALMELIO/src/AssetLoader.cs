@@ -125,15 +125,16 @@ public class AssetLoader
 	}
 
 	/// <summary>
-	/// Names of the assets a loaded bundle holds together with those its list entry names.
+	/// Names of the assets a bundle's list entry names, then those the loaded bundle holds (the
+	/// engine gives those in lower case, so a name is kept once whatever its case).
 	/// </summary>
 	public HashSet<string> GetAssetNames(string bundleName)
 	{
-		HashSet<string> names = new HashSet<string>(GetListedAssetNames(bundleName));
+		HashSet<string> names = new HashSet<string>(GetListedAssetNames(bundleName), StringComparer.OrdinalIgnoreCase);
 		AssetBundle bundle = LoadBundle(bundleName);
 		if (bundle != null)
 		{
-			names.UnionWith(bundle.GetAllAssetNames());
+			names.UnionWith(bundle.GetAllAssetNames().Where(name => !AssetBundleUtility.IsPrefix(name)));
 		}
 		return names;
 	}

@@ -631,11 +631,12 @@ public abstract class BaseAssetStore : BaseStore<BaseAssetStore>
 	}
 
 	/// <summary>
-	/// Names listed for the set's bundles, and held by the loaded ones, that start with the prefix.
+	/// Names listed for the set's bundles, and held by those on the device, that start with the
+	/// prefix (in any case, as the engine gives bundle contents in lower case).
 	/// </summary>
 	private IEnumerable<string> FindAssetNamesWithPrefix(string prefix)
 	{
-		HashSet<string> names = new HashSet<string>();
+		HashSet<string> names = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
 		if (prefix == null)
 		{
 			return names;
@@ -644,15 +645,15 @@ public abstract class BaseAssetStore : BaseStore<BaseAssetStore>
 		{
 			bool mayHold = AssetBundleUtility.GetExactMatchingIndex(bundle.Value, prefix, null) >= 0
 				|| bundle.Value.Any(entry => AssetBundleUtility.IsPrefix(entry)
-					&& (AssetBundleUtility.GetPrefix(entry).StartsWith(prefix, StringComparison.Ordinal) || prefix.StartsWith(AssetBundleUtility.GetPrefix(entry), StringComparison.Ordinal)))
-				|| bundle.Value.Any(entry => entry.StartsWith(prefix, StringComparison.Ordinal));
+					&& (AssetBundleUtility.GetPrefix(entry).StartsWith(prefix, StringComparison.OrdinalIgnoreCase) || prefix.StartsWith(AssetBundleUtility.GetPrefix(entry), StringComparison.OrdinalIgnoreCase)))
+				|| bundle.Value.Any(entry => entry.StartsWith(prefix, StringComparison.OrdinalIgnoreCase));
 			if (!mayHold || !assetLoader.IsBundleOnDisk(bundle.Key))
 			{
 				continue;
 			}
 			foreach (string assetName in assetLoader.GetAssetNames(bundle.Key))
 			{
-				if (assetName.StartsWith(prefix, StringComparison.Ordinal))
+				if (assetName.StartsWith(prefix, StringComparison.OrdinalIgnoreCase))
 				{
 					names.Add(assetName);
 				}
