@@ -340,10 +340,10 @@ public class ChestRevealModalController : KrakenModalController
         {
             oldRewardItem = newRewardItem;
             newRewardItem = null;
-            oldRewardItem.SnapPosition(transform.InverseTransformPoint(itemEndPosition.TransformPoint(itemEndPosition.anchoredPosition3D + itemEndPosition.offsetMin + itemEndPosition.offsetMax)), itemEndPosition.localScale);
+            oldRewardItem.SnapPosition(transform.InverseTransformPoint(itemEndPosition.TransformPoint(itemEndPosition.anchoredPosition3D + (Vector3)itemEndPosition.offsetMin + (Vector3)itemEndPosition.offsetMax)), itemEndPosition.localScale);
             oldRewardItem.AddTimedCallback(() => rewardDetailsReveal.HideReward(oldRewardItem.Reward), nameHideTime);
             oldRewardItem.Animate(
-                transform.InverseTransformPoint(itemEndPosition.TransformPoint(itemEndPosition.anchoredPosition3D + itemEndPosition.offsetMin + itemEndPosition.offsetMax)),
+                transform.InverseTransformPoint(itemEndPosition.TransformPoint(itemEndPosition.anchoredPosition3D + (Vector3)itemEndPosition.offsetMin + (Vector3)itemEndPosition.offsetMax)),
                 Vector3.zero,
                 hideDuration,
                 tweenCurveScale: hideAnimationCurveScale

@@ -77,6 +77,7 @@ public class CityDragonWanderBehaviour : CityDragonBehaviour {
 		prevZ = 0f;
 		int k = 0; // COUNT OF TOTAL POSITIONS IN PATH
 		int waypointCount = waypoints.Length;
+		Vector3 vector;
 		for (int i = 0; i < waypointCount - 1; i++) {
 			Vector3 p1 = waypoints[i];
 			// Each waypoint gets the flight altitude with ±0.25 of jitter, so successive segments
@@ -84,7 +85,7 @@ public class CityDragonWanderBehaviour : CityDragonBehaviour {
 			p1.z = -Controller.flightAltitude + UnityEngine.Random.Range(-0.25f, 0.25f);
             
 			// ANGLE 1 FROM prev TO p1
-			Vector3 vector = p1 - currPos;
+			vector = p1 - currPos;
 			// The -90 turns the heading into the angle on a unit circle around p1 where the arc
 			// starts.
 			float angle1 = Mathf.Atan2(vector.y, vector.x) * Mathf.Rad2Deg - 90;
@@ -142,7 +143,7 @@ public class CityDragonWanderBehaviour : CityDragonBehaviour {
 	    Vector3 endpoint = waypoints[waypointIndex];
 		endpoint.z = -Controller.flightAltitude + UnityEngine.Random.Range(-0.25f, 0.25f);
 	    endpoint.x = endpoint.x < 0 ? -10f : 10f; // to make sure dragon leaves map
-        Vector3 vector = endpoint - currPos;
+        vector = endpoint - currPos;
 		// Adding 180 points back toward currPos, so startPos1a lies one unit short of the exit
 		// point.
 		float angle1a = Mathf.Atan2(vector.y, vector.x) * Mathf.Rad2Deg + 180;

@@ -337,7 +337,7 @@ public class TechTreeStore : KrakenBaseStore<TechTreeStore>
 						formatter.Binder = new AllowAllAssemblyVersionsDeserializationBinder();
 						using (Stream stream = new FileStream(GetPatchedTechTreePartPath(info.Name), FileMode.Open,
 																FileAccess.Read, FileShare.Read)) {
-							info.SetValue(techTreeData, formatter.UnsafeDeserialize(stream, null));
+							info.SetValue(techTreeData, formatter.Deserialize(stream));
 						}
 					}catch (Exception ex) {
 						deserializeError = ex;
@@ -395,10 +395,9 @@ public class TechTreeStore : KrakenBaseStore<TechTreeStore>
 				try {
 					var formatter = new BinaryFormatter();
 					formatter.Binder = new AllowAllAssemblyVersionsDeserializationBinder();
-                    // Replaced Deserialize with UnsafeDeserialize for Windows SecurityAction.LinkDemand error.  See:
-                    // http://stackoverflow.com/questions/21882646/exception-security-linkdemand-cannot-be-used-in-an-assessibility-test
-                    // http://stackoverflow.com/questions/12553712/binaryformatter-gives-security-error-in-android-mono-application
-					info.SetValue(techTreeData, formatter.UnsafeDeserialize(bundleStreams[index], null));
+                    // Plain Deserialize: this runtime has no UnsafeDeserialize, nor the LinkDemand check it
+                    // once avoided.
+					info.SetValue(techTreeData, formatter.Deserialize(bundleStreams[index]));
 				}catch (Exception ex) {
 					deserializeError = ex;
 				}

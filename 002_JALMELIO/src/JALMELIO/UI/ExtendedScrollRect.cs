@@ -57,7 +57,7 @@ namespace JALMELIO.UI
 
             // Converts the focus point into content space, measured from the content's top-left
             // corner.
-            Vector2 targetPosition = content.InverseTransformPoint(target.transform.TransformPoint(targetCenter)) + new Vector2(content.rect.width * content.pivot.x, content.rect.height * (1 - content.pivot.y));
+            Vector2 targetPosition = (Vector2)content.InverseTransformPoint(target.transform.TransformPoint(targetCenter)) + new Vector2(content.rect.width * content.pivot.x, content.rect.height * (1 - content.pivot.y));
             Vector2 contentPosition = targetPosition - new Vector2(viewport.rect.size.x * focus.x, -viewport.rect.size.y * (1 - focus.y));
 
             Vector2 viewportDifference = content.rect.size - viewport.rect.size;
