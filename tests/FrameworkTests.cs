@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using JALMELIO.Observation;
 using JALMELIO.Prerequisite;
 using JALMELIO.UI;
 using Newtonsoft.Json;
@@ -9,7 +10,7 @@ using Xunit;
 
 namespace Tests
 {
-    /// <summary>The framework's rules as the game uses them: pooled items reused, prerequisites evaluated.</summary>
+    /// <summary>The framework's rules as the game uses them: store batches and key observers, prerequisites evaluated, pooled items reused.</summary>
     [Collection("Engine")]
     public class FrameworkTests : IDisposable
     {
@@ -20,7 +21,78 @@ namespace Tests
 
         public void Dispose()
         {
+            SingletonUtility.ClearSingletons();
+            BaseApplication.Instance = null;
             Engine.Reset();
+        }
+
+        /// <summary>The application object as the Splash scene brings it, with the settings that ship with the game.</summary>
+        private static KrakenApplication StartApplication()
+        {
+            KrakenConfig config = Resources.Load<KrakenConfig>("Config/KrakenConfig");
+            config.serverConfiguration = Resources.Load<RemoteClientConfiguration>("Config/RemoteClientConfiguration");
+            GameObject appObject = new GameObject("KrakenApplication");
+            appObject.SetActive(false);
+            KrakenApplication application = appObject.AddComponent<KrakenApplication>();
+            application.config = config;
+            appObject.SetActive(true);
+            return application;
+        }
+
+        [Fact]
+        public void LandStateBatchNotifiesOnceAndKeyObserversSeeEachChange()
+        {
+            StartApplication();
+            LandStore land = Singleton<LandStore>.Instance;
+            int notifications = 0;
+            List<string> changes = new List<string>();
+            land.userLandStates.Observe(() => notifications++);
+            land.userLandStates.ObserveKey(3, (oldState, newState) =>
+                changes.Add((oldState == null ? "none" : oldState.buildingLevel.ToString()) + ">" + (newState == null ? "none" : newState.buildingLevel.ToString())));
+
+            // One server delta with two lands: the store's transaction sends one notification.
+            land.ProcessLandStateUpdates(new Dictionary<int, UserLandState>
+            {
+                { 3, new UserLandState { landId = 3, buildingLevel = 1 } },
+                { 4, new UserLandState { landId = 4, buildingLevel = 2 } },
+            });
+            Assert.Equal(1, notifications);
+            Assert.Equal(new List<string> { "none>1" }, changes);
+
+            // A null in the delta removes the land.
+            land.ProcessLandStateUpdates(new Dictionary<int, UserLandState> { { 3, null } });
+            Assert.Equal(2, notifications);
+            Assert.Equal(new List<string> { "none>1", "1>none" }, changes);
+            Assert.False(land.userLandStates.ContainsKey(3));
+            Assert.True(land.userLandStates.ContainsKey(4));
+
+            // A delta that changes nothing notifies nobody.
+            land.ProcessLandStateUpdates(new Dictionary<int, UserLandState>());
+            Assert.Equal(2, notifications);
+        }
+
+        [Fact]
+        public void ResearchPrerequisitesFromTheTechTreeAreMetOnlyWhenTheirSetsAre()
+        {
+            StartApplication();
+            // All of: research 5 at level 2, and any one of research 6 or 7 at level 1.
+            string json = "{\"requirements\": {\"type\": 100, \"prerequisites\": [" +
+                "{\"type\": 3, \"prerequisite_id\": 5, \"operand\": 2}, " +
+                "{\"type\": 101, \"prerequisites\": [{\"type\": 3, \"prerequisite_id\": 6, \"operand\": 1}, {\"type\": 3, \"prerequisite_id\": 7, \"operand\": 1}]}]}}";
+            PrerequisiteSet prerequisites = JsonConvert.DeserializeObject<PrerequisiteSet>(json, JsonSerializationUtility.SerializerSettings);
+            ObservableDictionary<int, UserRequirement> researched = Singleton<RequirementStore>.Instance.userRequirements;
+
+            Assert.False(prerequisites.AreMet(false));
+            researched[5] = new UserRequirement { requirementId = 5, level = 2 };
+            Assert.False(prerequisites.AreMet(false));
+            researched[7] = new UserRequirement { requirementId = 7, level = 1 };
+            Assert.True(prerequisites.AreMet(false));
+            researched[5] = new UserRequirement { requirementId = 5, level = 1 };
+            Assert.False(prerequisites.AreMet(false));
+
+            // A set with a condition this client does not know is never met.
+            PrerequisiteSet unknown = JsonConvert.DeserializeObject<PrerequisiteSet>("{\"weather\": {\"type\": 3, \"prerequisite_id\": 1, \"operand\": 1}}", JsonSerializationUtility.SerializerSettings);
+            Assert.False(unknown.AreMet(false));
         }
 
         /// <summary>The collection view's item pool, set up as CollectionView sets it up.</summary>
