@@ -21,9 +21,10 @@ namespace Tests
 
         public void Dispose()
         {
+            // The scene goes first, while the stores its objects reach on the way out still exist.
+            Engine.Reset();
             SingletonUtility.ClearSingletons();
             BaseApplication.Instance = null;
-            Engine.Reset();
         }
 
         /// <summary>The application object as the Splash scene brings it, with the settings that ship with the game.</summary>
@@ -37,6 +38,95 @@ namespace Tests
             application.config = config;
             appObject.SetActive(true);
             return application;
+        }
+
+        /// <summary>A port on this machine that nothing listens on.</summary>
+        private static int ClosedPort()
+        {
+            System.Net.Sockets.TcpListener listener = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+            listener.Start();
+            int port = ((System.Net.IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            return port;
+        }
+
+        /// <summary>The Splash scene's login screen: the login controller with the views it drives.</summary>
+        private static LoginController NewLoginScreen()
+        {
+            GameObject strings = new GameObject("StringContainerController");
+            strings.AddComponent<StringContainerController>().loginStringContainer = ScriptableObject.CreateInstance<LoginStringContainer>();
+
+            GameObject screen = new GameObject("LoginController");
+            screen.SetActive(false);
+            LoginController login = screen.AddComponent<LoginController>();
+            login.downloadContainer = new GameObject("Download");
+            login.downloadText = new GameObject("DownloadText").AddComponent<TMPro.TextMeshProUGUI>();
+            login.downloadProgressText = new GameObject("DownloadProgressText").AddComponent<TMPro.TextMeshProUGUI>();
+            login.downloadProgressBar = new GameObject("DownloadProgressBar").AddComponent<UnityEngine.UI.ProgressBar>();
+            login.progressBarContainer = new GameObject("ProgressBar");
+            login.progressSpinnerContainer = new GameObject("Spinner");
+            login.errorContainer = new GameObject("Error");
+            login.downloadError = new GameObject("DownloadError").AddComponent<TMPro.TextMeshProUGUI>();
+            login.clearCacheButton = new GameObject("ClearCache").AddComponent<ButtonStyleController>();
+            login.notificationModal = new GameObject("Notice").AddComponent<NotificationModalController>();
+            GameObject tips = new GameObject("Tips");
+            tips.SetActive(false);
+            login.loadingTipsController = tips.AddComponent<LoadingTipsController>();
+            login.loadingTipsController.tipsContainer = new GameObject("TipsContainer");
+            tips.SetActive(true);
+            login.downloadQuitMetricsController = new GameObject("DownloadQuitMetrics").AddComponent<Metrics.DownloadQuitMetricsController>();
+            return login;
+        }
+
+        [Fact]
+        public void FailedLoginsAreRetriedWithGrowingDelaysUpToTheCap()
+        {
+            KrakenConfig config = Resources.Load<KrakenConfig>("Config/KrakenConfig");
+            RemoteClientConfiguration server = Resources.Load<RemoteClientConfiguration>("Config/RemoteClientConfiguration");
+            server.appServerInsecurePort = ClosedPort();
+            config.serverConfiguration = server;
+            StartApplication();
+
+            List<float> attempts = new List<float>();
+            int failures = 0;
+            Application.LogCallback onLog = (message, stackTrace, type) =>
+            {
+                if (message.Contains("Logging in..."))
+                {
+                    attempts.Add(Time.time);
+                }
+                else if (message.StartsWith("Error when logging in"))
+                {
+                    failures++;
+                }
+            };
+            Application.logMessageReceived += onLog;
+            try
+            {
+                NewLoginScreen().gameObject.SetActive(true);
+                DateTime end = DateTime.UtcNow.AddSeconds(30);
+                while (attempts.Count < 8 && DateTime.UtcNow < end)
+                {
+                    // Game time stands still while an attempt waits for its (real) answer.
+                    bool waiting = attempts.Count > failures;
+                    Engine.Tick(waiting ? 0f : 0.25f);
+                    if (waiting)
+                    {
+                        System.Threading.Thread.Sleep(1);
+                    }
+                }
+            }
+            finally
+            {
+                Application.logMessageReceived -= onLog;
+            }
+
+            Assert.Equal(8, attempts.Count);
+            float[] expected = { 2f, 4f, 8f, 16f, 32f, 60f, 60f };
+            for (int i = 0; i < expected.Length; i++)
+            {
+                Assert.InRange(attempts[i + 1] - attempts[i], expected[i] - 0.01f, expected[i] + 0.3f);
+            }
         }
 
         [Fact]
