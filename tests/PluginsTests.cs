@@ -64,49 +64,46 @@ namespace Tests
         }
 
         [Fact]
-        public void FsmRunsTheGamesAnimatorActionsAndReportsEachStateEntered()
+        public void VillagersMoveOrderTakesItsFsmThroughTheMoveActionAndBackToIdle()
         {
             GameObject go = new GameObject("Villager");
             go.SetActive(false);
-            Animator animator = go.AddComponent<Animator>();
+            VillagerController villager = go.AddComponent<VillagerController>();
+            villager.animator = go.AddComponent<Animator>();
+            villager.myRenderers = new Renderer[0];
             PlayMakerFSMStateNotifier notifier = go.AddComponent<PlayMakerFSMStateNotifier>();
-            PlayMakerFSM playMaker = go.AddComponent<PlayMakerFSM>();
-            Fsm fsm = playMaker.Fsm;
+            villager.fsm = go.AddComponent<PlayMakerFSM>();
+            Fsm fsm = villager.fsm.Fsm;
             fsm.States = new[]
             {
-                State(fsm, "Idle", false, "startMove", "Move"),
-                State(fsm, "Move", true, "setIdle", "Idle")
+                State(fsm, "Idle", new CityCharacter.PlayIdleAction()),
+                State(fsm, "Move", new CityCharacter.PlayMoveAction())
             };
+            fsm.GlobalTransitions = new[] { Transition("startMove", "Move"), Transition("setIdle", "Idle") };
             List<string> entered = new List<string>();
             notifier.StateChanged += (owner, machine, state) => entered.Add(state.Name);
-            go.SetActive(true);
-            Assert.Empty(entered);
 
+            go.SetActive(true);
             Engine.Tick();
             Assert.Equal(new[] { "Idle" }, entered);
-            Assert.False(animator.GetBool("moving"));
 
-            playMaker.SendEvent("startMove");
-            Assert.Equal("Move", fsm.ActiveState.Name);
-            Assert.True(animator.GetBool("moving"));
-
-            // An event with no transition from the active state leaves it where it is.
-            playMaker.SendEvent("startMove");
-            playMaker.SendEvent("setIdle");
-            Engine.Tick();
+            villager.SetMoveTowards(new Vector3(3f, 0f, 0f), 1f);
             Assert.Equal(new[] { "Idle", "Move", "Idle" }, entered);
-            Assert.False(animator.GetBool("moving"));
+            Assert.Equal(new Vector3(3f, 0f, 0f), go.transform.position);
+            Assert.False(villager.animator.GetBool("moving"));
+
+            Engine.Tick();
+            Assert.Equal("Idle", fsm.ActiveState.Name);
         }
 
-        private static FsmState State(Fsm fsm, string name, bool moving, string eventName, string toState)
+        private static FsmState State(Fsm fsm, string name, FsmStateAction action)
         {
-            SetBool setMoving = new SetBool { gameObject = new FsmOwnerDefault(), name = "moving", value = moving };
-            return new FsmState(fsm)
-            {
-                Name = name,
-                Actions = new FsmStateAction[] { setMoving, new GenericStateChangeAction() },
-                Transitions = new[] { new FsmTransition { FsmEvent = new FsmEvent(eventName), ToState = toState } }
-            };
+            return new FsmState(fsm) { Name = name, Actions = new[] { action, new GenericStateChangeAction() } };
+        }
+
+        private static FsmTransition Transition(string eventName, string toState)
+        {
+            return new FsmTransition { FsmEvent = new FsmEvent(eventName), ToState = toState };
         }
 
         [Fact]
