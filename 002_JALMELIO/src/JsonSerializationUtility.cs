@@ -1,5 +1,8 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
+using System.Linq;
+using System.Reflection;
 using JALMELIO.Utility;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Serialization;
@@ -11,12 +14,59 @@ using Newtonsoft.Json.Serialization;
 /// </summary>
 public static class JsonSerializationUtility
 {
+	/// <summary>
+	/// Snake_case names for the model classes. A model often pairs a field with a property of the
+	/// same name in another case (wsDisconnectTolerance and WsDisconnectTolerance, heroTier and
+	/// HeroTier), which come to one JSON name; the field holds the data, so it wins.
+	/// </summary>
+	private class ServerContractResolver : DefaultContractResolver
+	{
+		public ServerContractResolver()
+		{
+			NamingStrategy = new SnakeCaseNamingStrategy();
+		}
+
+		protected override IList<JsonProperty> CreateProperties(Type type, MemberSerialization memberSerialization)
+		{
+			List<JsonProperty> properties = new List<JsonProperty>();
+			foreach (MemberInfo member in GetSerializableMembers(type))
+			{
+				JsonProperty property = CreateProperty(member, memberSerialization);
+				int existing = properties.FindIndex(other => other.PropertyName == property.PropertyName);
+				if (existing < 0)
+				{
+					properties.Add(property);
+				}
+				else if (Rank(property, member) > Rank(properties[existing], null))
+				{
+					properties[existing] = property;
+				}
+			}
+			return properties.OrderBy(property => property.Order ?? -1).ToList();
+		}
+
+		/// <summary>
+		/// A member that is read and written beats an ignored one; a field beats a property; a
+		/// writable property beats a read-only one.
+		/// </summary>
+		private static int Rank(JsonProperty property, MemberInfo member)
+		{
+			int rank = property.Ignored ? 0 : 4;
+			if (member is FieldInfo || (member == null && property.DeclaringType != null && property.DeclaringType.GetField(property.UnderlyingName, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic) != null))
+			{
+				rank += 2;
+			}
+			if (property.Writable)
+			{
+				rank += 1;
+			}
+			return rank;
+		}
+	}
+
 	public static readonly JsonSerializerSettings SerializerSettings = new JsonSerializerSettings
 	{
-		ContractResolver = new DefaultContractResolver
-		{
-			NamingStrategy = new SnakeCaseNamingStrategy(),
-		},
+		ContractResolver = new ServerContractResolver(),
 	};
 
 	/// <summary>
