@@ -54,7 +54,9 @@ namespace Tests
         private static LoginController NewLoginScreen()
         {
             GameObject strings = new GameObject("StringContainerController");
-            strings.AddComponent<StringContainerController>().loginStringContainer = ScriptableObject.CreateInstance<LoginStringContainer>();
+            LoginStringContainer loginStrings = ScriptableObject.CreateInstance<LoginStringContainer>();
+            loginStrings.assetBundleDownloadMessages = new LoginStringContainer.AssetBundleDownloadMessage[0];
+            strings.AddComponent<StringContainerController>().loginStringContainer = loginStrings;
 
             GameObject screen = new GameObject("LoginController");
             screen.SetActive(false);

@@ -340,8 +340,12 @@ public abstract class BaseAssetStore : BaseStore<BaseAssetStore>
 		return assetConfig.ASSET_SERVER_URL.TrimEnd('/') + "/" + Uri.EscapeDataString(bundleName);
 	}
 
+	/// <summary>
+	/// The record of the bundles on the device; its folder is made when missing, so it can be saved.
+	/// </summary>
 	private LocalAssetBundleData LoadLocalBundleData()
 	{
+		Directory.CreateDirectory(assetLoader.BundleDirectory);
 		string path = Path.Combine(assetLoader.BundleDirectory, LOCAL_BUNDLE_DATA_FILE);
 		return LocalAssetBundleData.Load(path) ?? new LocalAssetBundleData(path);
 	}
