@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using JALMELIO.UI;
 using UnityEngine;
+using UnityEngine.Events;
 using UnityEngine.EventSystems;
 using UnityEngine.StandIn;
 using UnityEngine.UI;
@@ -199,5 +200,42 @@ public class UiTests : IDisposable
 
         Assert.True(second.isOn);
         Assert.True(secondView.activeSelf);
+    }
+
+    private static NotificationModalController NewNotificationModal()
+    {
+        RectTransform modal = NewRect("NotificationModal", null);
+        modal.gameObject.SetActive(false);
+        var controller = modal.gameObject.AddComponent<NotificationModalController>();
+        controller.messageText = NewRect("Message", modal).gameObject.AddComponent<TMPro.TextMeshProUGUI>();
+        controller.okButton = NewRect("Ok", modal).gameObject.AddComponent<Button>();
+        controller.gotoButton = NewRect("Goto", modal).gameObject.AddComponent<Button>();
+        controller.gotoButtonText = NewRect("GotoText", controller.gotoButton.transform).gameObject.AddComponent<TMPro.TextMeshProUGUI>();
+        modal.gameObject.SetActive(true);
+        return controller;
+    }
+
+    [Fact]
+    public void NoticeOkButtonRunsTheActionTheNoticeWasShownWith()
+    {
+        NotificationModalController modal = NewNotificationModal();
+        int acknowledged = 0;
+
+        modal.Setup(new StartupNotice { type = 0, text = "Maintenance at noon" }, (UnityAction)(() => acknowledged++));
+        Click(modal.okButton);
+
+        Assert.Equal(1, acknowledged);
+        Assert.Equal("Maintenance at noon", modal.messageText.text);
+        Assert.False(modal.gotoButton.gameObject.activeSelf);
+    }
+
+    [Fact]
+    public void BlockingNoticeShowsNoOkButtonEvenWhenGivenAnAction()
+    {
+        NotificationModalController modal = NewNotificationModal();
+
+        modal.Setup(new StartupNotice { type = 1, text = "Update required" }, (UnityAction)(() => { }));
+
+        Assert.False(modal.okButton.gameObject.activeSelf);
     }
 }
