@@ -71,7 +71,7 @@ namespace Host
                 R("StoreReview", "StoreReviewController"),
                 R("InternetConnection", "InternetConnectionController", "NoInternetConnectionOverlayController"),
                 R("IAP", "IAPController"),
-                R("Music", "MusicController"),
+                R("Audio", "AudioController", "MusicController"),
                 R("Strings", "StringContainerController"),
                 R("AssetContainer", "AssetContainerController"),
                 R("SharedUIPool", "SharedUIPoolSingleton"),
