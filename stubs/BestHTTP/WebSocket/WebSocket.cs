@@ -8,6 +8,7 @@ using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using BestHTTP.WebSocket.Frames;
+using UnityEngine.StandIn;
 
 namespace BestHTTP.WebSocket
 {
@@ -183,12 +184,13 @@ namespace BestHTTP.WebSocket
                         Exception cause = HTTPRequest.FindCause(e);
                         ReportError(cause, "Request Finished with Error! Exception: " + cause.Message);
                     }
+                    client.Dispose();
                     return;
                 }
             }
 
             open = true;
-            MainThread.Post(() =>
+            Engine.Post(() =>
             {
                 OnWebSocketOpenDelegate onOpen = OnOpen;
                 if (onOpen != null)
@@ -223,7 +225,7 @@ namespace BestHTTP.WebSocket
                         Buffer.BlockCopy(buffer, 0, part, 0, result.Count);
                         WebSocketFrameReader frame = new WebSocketFrameReader(fragmented ? WebSocketFrameTypes.Continuation : type, false, part);
                         fragmented = true;
-                        MainThread.Post(() =>
+                        Engine.Post(() =>
                         {
                             OnWebSocketIncompleteFrameDelegate onIncompleteFrame = OnIncompleteFrame;
                             if (onIncompleteFrame != null)
@@ -246,7 +248,7 @@ namespace BestHTTP.WebSocket
                     if (type == WebSocketFrameTypes.Text)
                     {
                         string text = Encoding.UTF8.GetString(data, 0, data.Length);
-                        MainThread.Post(() =>
+                        Engine.Post(() =>
                         {
                             OnWebSocketMessageDelegate onMessage = OnMessage;
                             if (onMessage != null)
@@ -257,7 +259,7 @@ namespace BestHTTP.WebSocket
                     }
                     else
                     {
-                        MainThread.Post(() =>
+                        Engine.Post(() =>
                         {
                             OnWebSocketBinaryDelegate onBinary = OnBinary;
                             if (onBinary != null)
@@ -281,6 +283,10 @@ namespace BestHTTP.WebSocket
                     ReportError(cause, "Connection lost! Exception: " + cause.Message);
                 }
             }
+            finally
+            {
+                client.Dispose();
+            }
         }
 
         private void ReportClosed(ushort code, string reason)
@@ -290,7 +296,7 @@ namespace BestHTTP.WebSocket
             {
                 return;
             }
-            MainThread.Post(() =>
+            Engine.Post(() =>
             {
                 OnWebSocketClosedDelegate onClosed = OnClosed;
                 if (onClosed != null)
@@ -308,7 +314,7 @@ namespace BestHTTP.WebSocket
             {
                 return;
             }
-            MainThread.Post(() =>
+            Engine.Post(() =>
             {
                 OnWebSocketErrorDelegate onError = OnError;
                 if (onError != null)

@@ -157,6 +157,7 @@ namespace UnityEngine.StandIn
             SceneManager.ResetAll();
             Resources.ResetAll();
             Time.ResetAll();
+            Application.ResetAll();
             HasQuit = false;
         }
 
@@ -186,7 +187,14 @@ namespace UnityEngine.StandIn
             {
                 if (!behaviour.m_Destroyed && behaviour.m_GameObject.activeInHierarchy)
                 {
-                    Messages.SendTo(behaviour, message, value);
+                    if (value == null)
+                    {
+                        Messages.Call(behaviour, message);
+                    }
+                    else
+                    {
+                        Messages.SendTo(behaviour, message, value);
+                    }
                 }
             }
         }

@@ -1,0 +1,27 @@
+// Stand-in for UnityEngine.UI.RawImage (uGUI): keeps the texture and uv rect it shows; draws nothing.
+namespace UnityEngine.UI
+{
+    public class RawImage : MaskableGraphic
+    {
+        [SerializeField] private Texture m_Texture;
+
+        public Texture texture
+        {
+            get { return m_Texture; }
+            set
+            {
+                if (m_Texture != value)
+                {
+                    m_Texture = value;
+                    SetVerticesDirty();
+                    SetMaterialDirty();
+                }
+            }
+        }
+
+        public override Texture mainTexture
+        {
+            get { return m_Texture; }
+        }
+    }
+}
