@@ -43,8 +43,8 @@ public class PushNotificationManager : BaseManager
             { "action_id", actionId },
             { "type", type },
         };
-        // user_id is added only when the caller supplies one. When absent, the server uses the
-        // session user implied by needsUserId.
+        // The caller's user_id is sent when it supplies one. When absent, needsUserId sends the
+        // signed-in user's id.
         if (userId != default(int?))
         {
             _args["user_id"] = userId.Value;
@@ -80,7 +80,7 @@ public class PushNotificationManager : BaseManager
 
     // 跟踪Google Cloud Messaging
     // type: 0代表程序运行中；1代表程序从点击推送启动
-    public static void TrackGCM(int gcmId, int actionId, int type, int? userId, RemoteSuccessCallback<JObject> success, RemoteFailureCallback<JObject> failure = null, bool retry = true)
+    public static void TrackGCM(int gcmId, int actionId, int type, int? userId, RemoteSuccessCallback<JObject> success = null, RemoteFailureCallback<JObject> failure = null, bool retry = true)
     {
         var _args = new Dictionary<string, object>
         {
