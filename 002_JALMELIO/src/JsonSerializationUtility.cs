@@ -1,5 +1,8 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
+using System.Linq;
+using System.Reflection;
 using JALMELIO.Utility;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Serialization;
@@ -13,11 +16,27 @@ public static class JsonSerializationUtility
 {
 	public static readonly JsonSerializerSettings SerializerSettings = new JsonSerializerSettings
 	{
-		ContractResolver = new DefaultContractResolver
+		ContractResolver = new ServerContractResolver
 		{
 			NamingStrategy = new SnakeCaseNamingStrategy(),
 		},
 	};
+
+	/// <summary>
+	/// The models keep a field and a property over it whose names differ only in case
+	/// (isLowMemoryDevice and IsLowMemoryDevice); in snake_case both are one key, and the key is
+	/// the field's.
+	/// </summary>
+	private class ServerContractResolver : DefaultContractResolver
+	{
+		protected override List<MemberInfo> GetSerializableMembers(Type objectType)
+		{
+			List<MemberInfo> members = base.GetSerializableMembers(objectType);
+			HashSet<string> fieldNames = new HashSet<string>(members.OfType<FieldInfo>().Select(field => NamingStrategy.GetPropertyName(field.Name, false)));
+			members.RemoveAll(member => member is PropertyInfo && fieldNames.Contains(NamingStrategy.GetPropertyName(member.Name, false)));
+			return members;
+		}
+	}
 
 	/// <summary>
 	/// Makes the snake_case naming the default of every JsonConvert call and of JToken.ToObject,
