@@ -118,10 +118,22 @@ public class AssetLoader
 		return bundle;
 	}
 
+	/// <summary>
+	/// A JsonTextAsset is a bundle's text asset wrapped for deserializing.
+	/// </summary>
 	public T LoadAsset<T>(string bundleName, string assetName) where T : Object
 	{
 		AssetBundle bundle = LoadBundle(bundleName);
-		return bundle != null ? bundle.LoadAsset<T>(assetName) : null;
+		if (bundle == null)
+		{
+			return null;
+		}
+		if (typeof(T) == typeof(JsonTextAsset))
+		{
+			TextAsset text = bundle.LoadAsset<TextAsset>(assetName);
+			return text != null ? JsonTextAsset.CreateInstance(text) as T : null;
+		}
+		return bundle.LoadAsset<T>(assetName);
 	}
 
 	/// <summary>

@@ -340,8 +340,13 @@ public abstract class BaseAssetStore : BaseStore<BaseAssetStore>
 		return assetConfig.ASSET_SERVER_URL.TrimEnd('/') + "/" + Uri.EscapeDataString(bundleName);
 	}
 
+	/// <summary>
+	/// The record of the bundles on the device, kept in the bundle folder (made here, as the record
+	/// is saved before the first bundle arrives).
+	/// </summary>
 	private LocalAssetBundleData LoadLocalBundleData()
 	{
+		Directory.CreateDirectory(assetLoader.BundleDirectory);
 		string path = Path.Combine(assetLoader.BundleDirectory, LOCAL_BUNDLE_DATA_FILE);
 		return LocalAssetBundleData.Load(path) ?? new LocalAssetBundleData(path);
 	}
@@ -419,7 +424,7 @@ public abstract class BaseAssetStore : BaseStore<BaseAssetStore>
 		}
 		TrackCaller(caller, bundleName);
 		OnBeforeAssetLoaded(name);
-		T asset = bundle.LoadAsset<T>(name);
+		T asset = assetLoader.LoadAsset<T>(bundleName, name);
 		OnAssetLoaded(name, asset);
 		return asset;
 	}
@@ -534,7 +539,7 @@ public abstract class BaseAssetStore : BaseStore<BaseAssetStore>
 				foreach (string assetName in assetLoader.GetAssetNames(bundleName))
 				{
 					OnBeforeAssetLoaded(assetName);
-					T asset = bundle.LoadAsset<T>(assetName);
+					T asset = assetLoader.LoadAsset<T>(bundleName, assetName);
 					OnAssetLoaded(assetName, asset);
 					if (asset != null)
 					{

@@ -62,6 +62,22 @@ namespace UnityEngine
             return names.ToArray();
         }
 
+        /// <summary>A text asset's content: the bundle's JSON object holds them in "texts" by asset name (art is not here, data is).</summary>
+        private string Text(string assetName)
+        {
+            try
+            {
+                Newtonsoft.Json.Linq.JObject content = Newtonsoft.Json.Linq.JObject.Parse(new UTF8Encoding(false, true).GetString(m_Bytes));
+                Newtonsoft.Json.Linq.JObject texts = content["texts"] as Newtonsoft.Json.Linq.JObject;
+                Newtonsoft.Json.Linq.JProperty text = texts == null ? null : texts.Property(assetName, StringComparison.OrdinalIgnoreCase);
+                return text == null ? null : (string)text.Value;
+            }
+            catch (Exception e) when (e is ArgumentException || e is Newtonsoft.Json.JsonException)
+            {
+                return null;
+            }
+        }
+
         public Object LoadAsset(string name)
         {
             return LoadAsset(name, typeof(Object));
@@ -83,7 +99,8 @@ namespace UnityEngine
             Object asset;
             if (!m_Assets.TryGetValue(key, out asset) || asset == null)
             {
-                asset = Resources.Placeholder(kind, Path.GetFileNameWithoutExtension(name));
+                string text = typeof(TextAsset).IsAssignableFrom(kind) ? Text(name) : null;
+                asset = text != null ? new TextAsset(text) { name = Path.GetFileNameWithoutExtension(name) } : Resources.Placeholder(kind, Path.GetFileNameWithoutExtension(name));
                 if (asset == null && (kind == typeof(GameObject) || typeof(Component).IsAssignableFrom(kind)))
                 {
                     GameObject prefab = StandIn.Engine.CreateAsset(() => new GameObject(Path.GetFileNameWithoutExtension(name)));
