@@ -10,11 +10,20 @@ using UnityEngine.StandIn;
 
 public static class Loom
 {
-    /// <summary>Runs the call on the main thread at the start of the next frame.</summary>
+    /// <summary>
+    /// Runs the call on the main thread: at once when already there (so a remote call's response
+    /// hooks, dispatched from the main thread, run before its success callback), otherwise at the
+    /// start of the next frame.
+    /// </summary>
     public static void DispatchToMainThread(ThreadDispatchDelegate dispatchCall)
     {
         if (dispatchCall == null)
         {
+            return;
+        }
+        if (Engine.OnMainThread)
+        {
+            dispatchCall();
             return;
         }
         Engine.Post(() => dispatchCall());

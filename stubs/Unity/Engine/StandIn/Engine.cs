@@ -166,7 +166,7 @@ namespace UnityEngine.StandIn
         // ---- internals ----
 
         /// <summary>True on the thread that runs the frames (and anywhere before the first frame).</summary>
-        internal static bool OnMainThread
+        public static bool OnMainThread
         {
             get { return s_MainThread == 0 || s_MainThread == System.Threading.Thread.CurrentThread.ManagedThreadId; }
         }
