@@ -39,6 +39,23 @@ namespace GameServerStandIn
                 server.Log("debug info from user " + (r.Account == null ? 0 : r.Account.UserId) + ": " + r.Text("debug_info"));
                 return Answer();
             });
+            server.Route("game/metrics/login/track_download_progress/", r =>
+            {
+                server.Log("download progress of user " + r.User.UserId + ": status " + r.Text("status") + ", " + JArray.Parse(r.Text("bundle_updates", "[]")).Count + " bundles");
+                return Answer(("received", r.Text("status")));
+            });
+            server.Route("game/message/set_notices_last_viewed_id/", r =>
+            {
+                // The mark only moves forward, to a notice the player has.
+                int lastViewedId = System.Math.Min(r.Int("last_viewed_id"), state.NoticesAfter(r.User, 0).Select(n => n.Value<int>("id")).DefaultIfEmpty(0).Max());
+                int current = r.User.City.Value<int?>("notices_last_viewed_id") ?? 0;
+                if (lastViewedId > current)
+                {
+                    r.User.City["notices_last_viewed_id"] = lastViewedId;
+                    state.MarkChanged();
+                }
+                return Answer(("notices_last_viewed_id", r.User.City["notices_last_viewed_id"]));
+            });
             server.Route("game/metrics/send_client_metrics/", r => Answer(("received", JArray.Parse(r.Text("client_metrics_list", "[]")).Count)));
             server.Route("game/metrics/android/event/", r => Answer(("received", r.Text("key"))));
             server.Route("game/metrics/web/event", r => Answer(("received", r.Text("key"))));

@@ -244,14 +244,24 @@ namespace GameServerStandIn
             };
         }
 
-        /// <summary>A blank bundle for each bundle asset_bundle_config lists under its version; null for any other.</summary>
+        /// <summary>
+        /// The file of each bundle asset_bundle_config lists under its version (null for any other):
+        /// its art is blank; its text assets (data such as the audio event map) are in "texts" by
+        /// asset name.
+        /// </summary>
         public byte[] AssetBundle(string version, string name)
         {
             if (version != AssetBundleVersion || Seed["asset_bundles"][name] == null)
             {
                 return null;
             }
-            return Encoding.UTF8.GetBytes(new JObject { ["bundle"] = name, ["version"] = version, ["assets"] = Seed["asset_bundles"][name].DeepClone() }.ToString(Formatting.None));
+            return Encoding.UTF8.GetBytes(new JObject
+            {
+                ["bundle"] = name,
+                ["version"] = version,
+                ["assets"] = Seed["asset_bundles"][name].DeepClone(),
+                ["texts"] = Seed["bundle_texts"]?[name]?.DeepClone() ?? new JObject(),
+            }.ToString(Formatting.None));
         }
 
         #endregion
