@@ -12,11 +12,14 @@ namespace Host
     /// <summary>
     /// The scene files are not here, so each scene is written down as its root objects and the
     /// game's components on them (gaps/own-missing.md section 2 and jobs-and-server-paths.md 2.2).
-    /// Loading one does what the engine does with a scene file: it makes every object (inactive),
-    /// fills the serialized fields, then activates the roots in order (Awake, OnEnable). A field
-    /// that references another root's component gets that component; any other reference gets a
-    /// blank placeholder child carrying the field's type (art and prefab content are not here);
-    /// strings, lists, arrays and serializable classes are never null, as after deserialization.
+    /// Loading one does what the engine does with a scene file: it makes every object (inactive,
+    /// on a canvas, so with a RectTransform), fills the serialized fields, then activates the roots
+    /// in order (Awake, OnEnable). A field that references another root's component gets that
+    /// component. Any other reference gets a blank placeholder child carrying the field's type (art
+    /// and prefab content are not here), the game's own parts two levels down from a root, engine
+    /// and UI parts three; the few references a scene sets otherwise are in the wiring table. Strings, lists,
+    /// arrays and serializable classes are never null, as after deserialization; settings assets
+    /// (ScriptableObjects) are blank ones, filled so before they wake.
     /// </summary>
     public static class Scenes
     {
@@ -58,39 +61,57 @@ namespace Host
                 R("Strings", "StringContainerController"),
                 R("SplashScreen", "KrakenSplashScreenController"),
                 R("Login", "LoginController", "LoadingTipsController", "DownloadQuitMetricsController")),
+            // Roots whose Awake others rely on come first: the engine wakes a scene's objects in
+            // no fixed order, but each finds the others already there (FindObjectOfType); here the
+            // roots wake one after the other.
             Scene(MAIN,
-                R("Navigation", "NavigationController"),
-                R("Screen", "KrakenScreenController"),
-                R("Poll", "PollController"),
-                R("Subscription", "SubscriptionController"),
-                R("ResourceUpdate", "ResourceUpdateController"),
-                R("TimerTracking", "TimerTrackingController"),
-                R("Tutorial", "TutorialController"),
-                R("MainPostLoad", "MainPostLoadController"),
-                R("LocalNotification", "KrakenLocalNotificationController"),
-                R("StoreReview", "StoreReviewController"),
-                R("InternetConnection", "InternetConnectionController", "NoInternetConnectionOverlayController"),
-                R("IAP", "IAPController"),
-                R("Audio", "AudioController", "MusicController"),
                 R("Strings", "StringContainerController"),
                 R("AssetContainer", "AssetContainerController"),
                 R("SharedUIPool", "SharedUIPoolSingleton"),
-                R("RenderCamera", "RenderCameraController"),
-                R("UIProjectionCamera", "UIProjectionCameraController"),
+                R("Tutorial", "TutorialController"),
+                R("TimerTracking", "TimerTrackingController"),
+                R("RenderCamera", "Camera", "RenderCameraController"),
+                R("UIProjectionCamera", "Camera", "UIProjectionCameraController"),
+                R("Audio", "AudioController", "MusicController"),
+                R("InternetConnection", "InternetConnectionController", "NoInternetConnectionOverlayController"),
+                R("LocalNotification", "KrakenLocalNotificationController"),
+                R("StoreReview", "StoreReviewController"),
+                R("IAP", "IAPController"),
                 R("NativeEdit", "NativeEditController"),
+                R("Navigation", "NavigationController"),
+                R("Screen", "KrakenScreenController"),
                 R("Metrics", "SessionMetricsController", "FPSMetricsController", "MemoryMetricsController", "ActivityIndicatorMetricsController"),
-                R("StoreDataPreload", "StoreDataPreloadController")),
+                R("Poll", "PollController"),
+                R("Subscription", "SubscriptionController"),
+                R("ResourceUpdate", "ResourceUpdateController"),
+                R("StoreDataPreload", "StoreDataPreloadController"),
+                R("MainPostLoad", "MainPostLoadController")),
             Scene(CITY,
                 Loading("CityLoading", "CityLoadingController"),
-                R("CityCamera", "CityCameraController")),
+                R("CityCamera", "Camera", "CityCameraController")),
             Scene(REALM,
                 Loading("RealmLayout", "RealmLayoutController"),
                 Loading("RealmRange", "RealmRangeController"),
                 Loading("RealmLayoutProps", "RealmLayoutPropController"),
                 R("Realm", "RealmController"),
-                R("RealmCamera", "RealmCameraController"),
+                R("RealmCamera", "Camera", "RealmCameraController"),
                 R("RealmInput", "RealmInputController"),
                 R("RealmIndicators", "RealmIndicatorsController")),
+        };
+
+        /// <summary>
+        /// References the scene sets otherwise than a blank placeholder (declaring type.field): the
+        /// components the placeholder object carries, or none for a reference the scene leaves unset.
+        /// </summary>
+        private static readonly Dictionary<string, string[]> wiring = new Dictionary<string, string[]>
+        {
+            // The dialogs' dimmed background fades in and out.
+            { "KrakenScreenController.dialogBackgroundButton", new[] { "Button", "FadeController" } },
+            // The cameras of the City and Realm scenes, known once those scenes load.
+            { "NavigationController.cityCameraController", null },
+            { "NavigationController.realmCameraController", null },
+            // Outside the game screen (the loading tips' bubble in Splash) no reward animation plays.
+            { "BaseSpeechBubbleController.rewardBurstingDriver", null },
         };
 
         /// <summary>Prefabs the code loads from Resources: blank, as their content is not here.</summary>
@@ -134,7 +155,7 @@ namespace Host
             var components = new List<Component>();
             foreach (Root root in roots)
             {
-                var go = new GameObject(root.Name);
+                var go = new GameObject(root.Name, typeof(RectTransform));
                 go.SetActive(false);
                 if (root.Tag != null)
                 {
@@ -167,9 +188,12 @@ namespace Host
             }
         }
 
+        /// <summary>A component of the game's, or of the engine's (a Camera beside a camera controller).</summary>
         private static Type GameType(string name)
         {
-            return typeof(KrakenApplication).Assembly.GetTypes().FirstOrDefault(t => t.Name == name && typeof(Component).IsAssignableFrom(t));
+            return new[] { typeof(KrakenApplication).Assembly, typeof(Camera).Assembly }
+                .SelectMany(assembly => assembly.GetTypes())
+                .FirstOrDefault(t => t.Name == name && typeof(Component).IsAssignableFrom(t) && !t.IsAbstract);
         }
 
         /// <summary>Fills the component's serialized fields that the scene file would have set.</summary>
@@ -183,13 +207,34 @@ namespace Host
                     {
                         continue;
                     }
-                    object value = Value(field.FieldType, field.Name, target as Component, sceneComponents, depth);
+                    string key = field.DeclaringType.Name.Split('`')[0] + "." + field.Name;
+                    string[] carried;
+                    object value;
+                    if (wiring.TryGetValue(key, out carried))
+                    {
+                        value = carried == null ? null : Wired(field.FieldType, field.Name, (Component)target, carried, sceneComponents, depth);
+                    }
+                    else
+                    {
+                        value = Value(field.FieldType, field.Name, target as Component, sceneComponents, depth);
+                    }
                     if (value != null)
                     {
                         field.SetValue(target, value);
                     }
                 }
             }
+        }
+
+        /// <summary>A placeholder object carrying the given components, for a field the wiring table names.</summary>
+        private static object Wired(Type type, string name, Component owner, string[] components, List<Component> sceneComponents, int depth)
+        {
+            Transform child = Child(owner, name);
+            foreach (string typeName in components)
+            {
+                Fill(child.gameObject.AddComponent(GameType(typeName)), sceneComponents, depth + 1);
+            }
+            return type == typeof(GameObject) ? (object)child.gameObject : child.GetComponent(type);
         }
 
         private static bool IsSerialized(FieldInfo field)
@@ -219,12 +264,22 @@ namespace Host
                 {
                     return inScene;
                 }
-                if (owner == null || depth >= PLACEHOLDER_DEPTH || type.IsAbstract || type.IsInterface)
+                bool gamePart = type.Assembly == typeof(KrakenApplication).Assembly;
+                if (owner == null || depth >= PLACEHOLDER_DEPTH || (gamePart && depth > 1) || type.IsAbstract || type.IsInterface)
                 {
                     return null;
                 }
                 Transform child = Child(owner, name);
-                Component placeholder = type == typeof(Transform) ? child : child.gameObject.AddComponent(type);
+                Component placeholder = typeof(Transform).IsAssignableFrom(type) ? child : child.gameObject.AddComponent(type);
+                foreach (var selectable in child.GetComponents<UnityEngine.UI.Selectable>())
+                {
+                    // A button or toggle (also one a component requires) as the editor makes one:
+                    // drawn by an image of its own.
+                    if (selectable.targetGraphic == null)
+                    {
+                        selectable.targetGraphic = child.GetComponent<UnityEngine.UI.Image>() ?? child.gameObject.AddComponent<UnityEngine.UI.Image>();
+                    }
+                }
                 if (placeholder != null)
                 {
                     Fill(placeholder, sceneComponents, depth + 1);
@@ -233,7 +288,7 @@ namespace Host
             }
             if (typeof(ScriptableObject).IsAssignableFrom(type))
             {
-                return type.IsAbstract ? null : ScriptableObject.CreateInstance(type);
+                return type.IsAbstract ? null : BlankAsset(type, sceneComponents, depth);
             }
             if (typeof(UnityEngine.Object).IsAssignableFrom(type))
             {
@@ -258,9 +313,25 @@ namespace Host
             return null;
         }
 
+        private static readonly MethodInfo createUninitialised = typeof(ScriptableObject).GetMethod("CreateUninitialised", BindingFlags.Static | BindingFlags.NonPublic);
+        private static readonly MethodInfo activate = typeof(ScriptableObject).GetMethod("Activate", BindingFlags.Instance | BindingFlags.NonPublic);
+
+        /// <summary>
+        /// A blank settings asset: made, its serialized fields set as a loaded asset's are, and only
+        /// then woken (Awake, OnEnable), as the engine does when it loads an asset.
+        /// </summary>
+        private static ScriptableObject BlankAsset(Type type, List<Component> sceneComponents, int depth)
+        {
+            var asset = (ScriptableObject)createUninitialised.Invoke(null, new object[] { type });
+            asset.name = type.Name;
+            Fill(asset, sceneComponents, depth + 1);
+            activate.Invoke(asset, null);
+            return asset;
+        }
+
         private static Transform Child(Component owner, string name)
         {
-            var child = new GameObject(name);
+            var child = new GameObject(name, typeof(RectTransform));
             child.transform.SetParent(owner.transform, false);
             return child.transform;
         }
