@@ -1,4 +1,8 @@
+using System;
 using System.Collections.Generic;
+using TMPro;
+using UnityEngine;
+using UnityEngine.StandIn;
 using Xunit;
 
 namespace Tests
@@ -47,6 +51,80 @@ namespace Tests
             Assert.Equal(new RealmCoordinate(2, 3), min);
             Assert.Equal(new RealmCoordinate(8, 12), max);
             Assert.Equal("X: 2 Y: 3", min.ToString());
+        }
+
+        [Fact]
+        public void AttributeValuesShowShortenedNumbersPercentagesAndTimes()
+        {
+            // Whole numbers keep their digits below a thousand and shorten from there, rounding to
+            // one decimal and carrying into the next suffix.
+            Assert.Equal("999", AttributeDisplayRule.DisplayInt.ApplyRule(999f));
+            Assert.Equal("1.2k", AttributeDisplayRule.DisplayInt.ApplyRule(1234.9f));
+            Assert.Equal("12.5k", AttributeDisplayRule.DisplayInt.ApplyRule(12500f));
+            Assert.Equal("1M", AttributeDisplayRule.DisplayInt.ApplyRule(999950f));
+            Assert.Equal("-3.4k", AttributeDisplayRule.DisplayInt.ApplyRule(-3400f));
+
+            // Stored percentages are in hundredths of the whole.
+            Assert.Equal("25%", AttributeDisplayRule.DisplayPercent.ApplyRule(25f));
+            Assert.Equal("12.5%", AttributeDisplayRule.DisplayPercent.ApplyRule(12.5f));
+            Assert.Equal("1.5", AttributeDisplayRule.DisplayDecimal.ApplyRule(150f));
+            Assert.Equal("1.8k", AttributeDisplayRule.DisplayRateHours.ApplyRule(0.5f));
+
+            // Durations in their two largest units; a part second still counts.
+            Assert.Equal("1h 2m", AttributeDisplayRule.DisplayTime.ApplyRule(3725f));
+            Assert.Equal("1d 1h", AttributeDisplayRule.DisplayTime.ApplyRule(90061f));
+            Assert.Equal("45s", AttributeDisplayRule.DisplayTime.ApplyRule(44.2f));
+            Assert.Equal("0s", AttributeDisplayRule.DisplayTime.ApplyRule(0f));
+        }
+
+        [Fact]
+        public void AttributeScaleFromItsMetadataIsRemovedBeforeDisplay()
+        {
+            // pve_energy_cap_addition is stored scaled by 10000.
+            var options = new AttributeRenderOptions(AttributeKey.PVE_ENERGY_CAP_ADDITION);
+            Assert.Equal("25", options.ApplyDisplayRule(250000f));
+        }
+    }
+
+    /// <summary>Countdowns on the engine stand-in, against the server clock of a started application.</summary>
+    [Collection("Engine")]
+    public class GameClassesTimerTests : IDisposable
+    {
+        public GameClassesTimerTests()
+        {
+            Engine.Reset();
+            GameObject app = new GameObject("KrakenApplication");
+            app.SetActive(false);
+            KrakenConfig config = Resources.Load<KrakenConfig>("Config/KrakenConfig");
+            config.serverConfiguration = Resources.Load<RemoteClientConfiguration>("Config/RemoteClientConfiguration");
+            app.AddComponent<KrakenApplication>().config = config;
+            app.SetActive(true);
+        }
+
+        public void Dispose()
+        {
+            Engine.Reset();
+        }
+
+        [Fact]
+        public void CountdownShowsTheTimeLeftThenItsFinishedTextOnce()
+        {
+            GameObject go = new GameObject("Timer");
+            TimerTMPController timer = go.AddComponent<TimerTMPController>();
+            timer.textView = go.AddComponent<TextMeshProUGUI>();
+            int finished = 0;
+            timer.OnTimerFinishedAction += () => finished++;
+
+            DateTime now = Singleton<TimeSyncStore>.Instance.CurrentServerTime;
+            timer.StartTicking(now.AddSeconds(3905.5), new LocalizedString("Now"));
+            Assert.Equal("1h 5m", timer.textView.text);
+            Assert.Equal(0, finished);
+
+            timer.StartTicking(now.AddSeconds(-1), new LocalizedString("Now"));
+            Engine.Tick();
+            Engine.Tick();
+            Assert.Equal("Now", timer.textView.text);
+            Assert.Equal(1, finished);
         }
     }
 }
