@@ -11,7 +11,6 @@ namespace UnityEngine.UI
 
         [SerializeField] protected Material m_Material;
         [SerializeField] private Color m_Color = Color.white;
-        [SerializeField] private bool m_RaycastTarget = true;
 
         [System.NonSerialized] private CanvasRenderer m_CanvasRenderer;
         // Rebuild requests; the stand-in draws nothing, so they are only recorded.
@@ -43,12 +42,6 @@ namespace UnityEngine.UI
                     SetVerticesDirty();
                 }
             }
-        }
-
-        public virtual bool raycastTarget
-        {
-            get { return m_RaycastTarget; }
-            set { m_RaycastTarget = value; }
         }
 
         public RectTransform rectTransform
@@ -111,11 +104,6 @@ namespace UnityEngine.UI
         public virtual Material materialForRendering
         {
             get { return material; }
-        }
-
-        public virtual Texture mainTexture
-        {
-            get { return null; }
         }
 
         public virtual void SetAllDirty()
@@ -242,15 +230,11 @@ namespace UnityEngine.UI
         }
     }
 
+    /// <summary>
+    /// A Graphic that masks can clip; nothing is drawn, so nothing is clipped.
+    /// </summary>
     public abstract class MaskableGraphic : Graphic
     {
-        [SerializeField] private bool m_Maskable = true;
-
-        public bool maskable
-        {
-            get { return m_Maskable; }
-            set { m_Maskable = value; }
-        }
     }
 
     public interface IMeshModifier

@@ -117,15 +117,6 @@ namespace UnityEngine.UI
             }
         }
 
-        public override Texture mainTexture
-        {
-            get
-            {
-                Sprite active = overrideSprite;
-                return active != null ? active.texture : null;
-            }
-        }
-
         /// <summary>
         /// A quad over the rect, shortened along the fill direction for a horizontal or vertical fill.
         /// </summary>

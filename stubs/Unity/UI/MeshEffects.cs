@@ -74,12 +74,6 @@ namespace UnityEngine.UI
             }
         }
 
-        public bool useGraphicAlpha
-        {
-            get { return m_UseGraphicAlpha; }
-            set { m_UseGraphicAlpha = value; }
-        }
-
         /// <summary>
         /// Puts a copy of the vertices from start to end, moved by (x, y) and in the effect colour, in front of them.
         /// </summary>

@@ -19,9 +19,5 @@ namespace UnityEngine.UI
             }
         }
 
-        public override Texture mainTexture
-        {
-            get { return m_Texture; }
-        }
     }
 }
