@@ -813,7 +813,8 @@ public static class KrakenUtility
 				callback(data, message);
 				return;
 			}
-			if (skipAlert || (!ignoreCache && !shownErrors.Add(error)))
+			// Before the game's screen exists (signing in) there is nowhere to show it; it is logged.
+			if (skipAlert || KrakenScreenController.Instance == null || (!ignoreCache && !shownErrors.Add(error)))
 			{
 				return;
 			}
@@ -854,6 +855,16 @@ public static class KrakenUtility
 		if (reportedRestartErrors.Add(errorId) && KrakenApplication.Instance != null)
 		{
 			KrakenApplication.Instance.feedbackManager.SendDebugInfo("restart prompt - " + errorId + " - " + message, null, null, true);
+		}
+		// Before the game's screen exists the player cannot be asked; the error stays logged and
+		// reported, and the caller goes on as after a dismissal, without a restart.
+		if (KrakenScreenController.Instance == null)
+		{
+			if (onDismiss != null)
+			{
+				onDismiss();
+			}
+			return;
 		}
 		KrakenScreenController.Instance.ShowAlertModal(
 			title ?? new LocalizedString("Something Went Wrong"), message, null,
