@@ -103,7 +103,10 @@ namespace Tests
 
         public void Dispose()
         {
+            // The scene goes first, while the stores its objects reach on the way out still exist.
             Engine.Reset();
+            SingletonUtility.ClearSingletons();
+            BaseApplication.Instance = null;
         }
 
         [Fact]
