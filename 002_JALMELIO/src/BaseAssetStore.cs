@@ -341,7 +341,8 @@ public abstract class BaseAssetStore : BaseStore<BaseAssetStore>
 	}
 
 	/// <summary>
-	/// The record of the bundles on the device; its folder is made when missing, so it can be saved.
+	/// The record of the bundles on the device, kept in the bundle folder (made here, as the record
+	/// is saved before the first bundle arrives).
 	/// </summary>
 	private LocalAssetBundleData LoadLocalBundleData()
 	{
@@ -423,7 +424,7 @@ public abstract class BaseAssetStore : BaseStore<BaseAssetStore>
 		}
 		TrackCaller(caller, bundleName);
 		OnBeforeAssetLoaded(name);
-		T asset = bundle.LoadAsset<T>(name);
+		T asset = assetLoader.LoadAsset<T>(bundleName, name);
 		OnAssetLoaded(name, asset);
 		return asset;
 	}
@@ -538,7 +539,7 @@ public abstract class BaseAssetStore : BaseStore<BaseAssetStore>
 				foreach (string assetName in assetLoader.GetAssetNames(bundleName))
 				{
 					OnBeforeAssetLoaded(assetName);
-					T asset = bundle.LoadAsset<T>(assetName);
+					T asset = assetLoader.LoadAsset<T>(bundleName, assetName);
 					OnAssetLoaded(assetName, asset);
 					if (asset != null)
 					{

@@ -14,60 +14,29 @@ using Newtonsoft.Json.Serialization;
 /// </summary>
 public static class JsonSerializationUtility
 {
+	public static readonly JsonSerializerSettings SerializerSettings = new JsonSerializerSettings
+	{
+		ContractResolver = new ServerContractResolver
+		{
+			NamingStrategy = new SnakeCaseNamingStrategy(),
+		},
+	};
+
 	/// <summary>
-	/// Snake_case names for the model classes. A model often pairs a field with a property of the
-	/// same name in another case (wsDisconnectTolerance and WsDisconnectTolerance, heroTier and
-	/// HeroTier), which come to one JSON name; the field holds the data, so it wins.
+	/// The models keep a field and a property over it whose names differ only in case
+	/// (isLowMemoryDevice and IsLowMemoryDevice); in snake_case both are one key, and the key is
+	/// the field's.
 	/// </summary>
 	private class ServerContractResolver : DefaultContractResolver
 	{
-		public ServerContractResolver()
+		protected override List<MemberInfo> GetSerializableMembers(Type objectType)
 		{
-			NamingStrategy = new SnakeCaseNamingStrategy();
-		}
-
-		protected override IList<JsonProperty> CreateProperties(Type type, MemberSerialization memberSerialization)
-		{
-			List<JsonProperty> properties = new List<JsonProperty>();
-			foreach (MemberInfo member in GetSerializableMembers(type))
-			{
-				JsonProperty property = CreateProperty(member, memberSerialization);
-				int existing = properties.FindIndex(other => other.PropertyName == property.PropertyName);
-				if (existing < 0)
-				{
-					properties.Add(property);
-				}
-				else if (Rank(property, member) > Rank(properties[existing], null))
-				{
-					properties[existing] = property;
-				}
-			}
-			return properties.OrderBy(property => property.Order ?? -1).ToList();
-		}
-
-		/// <summary>
-		/// A member that is read and written beats an ignored one; a field beats a property; a
-		/// writable property beats a read-only one.
-		/// </summary>
-		private static int Rank(JsonProperty property, MemberInfo member)
-		{
-			int rank = property.Ignored ? 0 : 4;
-			if (member is FieldInfo || (member == null && property.DeclaringType != null && property.DeclaringType.GetField(property.UnderlyingName, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic) != null))
-			{
-				rank += 2;
-			}
-			if (property.Writable)
-			{
-				rank += 1;
-			}
-			return rank;
+			List<MemberInfo> members = base.GetSerializableMembers(objectType);
+			HashSet<string> fieldNames = new HashSet<string>(members.OfType<FieldInfo>().Select(field => NamingStrategy.GetPropertyName(field.Name, false)));
+			members.RemoveAll(member => member is PropertyInfo && fieldNames.Contains(NamingStrategy.GetPropertyName(member.Name, false)));
+			return members;
 		}
 	}
-
-	public static readonly JsonSerializerSettings SerializerSettings = new JsonSerializerSettings
-	{
-		ContractResolver = new ServerContractResolver(),
-	};
 
 	/// <summary>
 	/// Makes the snake_case naming the default of every JsonConvert call and of JToken.ToObject,
