@@ -103,8 +103,22 @@ namespace UnityEngine
                 asset = text != null ? new TextAsset(text) { name = Path.GetFileNameWithoutExtension(name) } : Resources.Placeholder(kind, Path.GetFileNameWithoutExtension(name));
                 if (asset == null && (kind == typeof(GameObject) || typeof(Component).IsAssignableFrom(kind)))
                 {
-                    GameObject prefab = StandIn.Engine.CreateAsset(() => new GameObject(Path.GetFileNameWithoutExtension(name)));
-                    asset = kind == typeof(GameObject) ? prefab : (prefab.GetComponent(kind) ?? prefab.AddComponent(kind));
+                    // A component's blank prefab holds it with its serialized references blank too.
+                    GameObject prefab = StandIn.Engine.CreateAsset(() =>
+                    {
+                        if (kind == typeof(GameObject))
+                        {
+                            return new GameObject(Path.GetFileNameWithoutExtension(name));
+                        }
+                        GameObject blank = new GameObject(Path.GetFileNameWithoutExtension(name), typeof(RectTransform));
+                        Component component = blank.GetComponent(kind) ?? blank.AddComponent(kind);
+                        if (component != null)
+                        {
+                            StandIn.Blanks.Fill(component);
+                        }
+                        return blank;
+                    });
+                    asset = kind == typeof(GameObject) ? prefab : prefab.GetComponent(kind);
                 }
                 if (asset != null)
                 {

@@ -177,7 +177,7 @@ namespace UnityEngine
             }
             if (typeof(ScriptableObject).IsAssignableFrom(kind) && !kind.IsAbstract)
             {
-                ScriptableObject asset = ScriptableObject.CreateInstance(kind);
+                ScriptableObject asset = Blanks.Asset(kind);
                 asset.name = name;
                 return asset;
             }

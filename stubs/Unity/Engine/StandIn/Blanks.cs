@@ -1,0 +1,160 @@
+// Stand-in for the Unity engine: the serialized state of blank content (a scene object, prefab or asset whose content is not here).
+using System;
+using System.Collections.Generic;
+using System.Reflection;
+
+namespace UnityEngine.StandIn
+{
+    /// <summary>
+    /// What a scene, prefab or asset would hold, for one whose content is not here: its serialized
+    /// fields as the engine's deserialization leaves them (lists, arrays and serializable classes
+    /// never null, strings empty), a reference to an object or component a blank child carrying it
+    /// (a button drawn by an image of its own), a reference to a settings asset a blank asset. Art
+    /// (sprites, materials, clips) stays unset. The game's own components are made two levels down
+    /// from the blank object, the engine's three.
+    /// </summary>
+    public static class Blanks
+    {
+        private const int DEPTH = 3;
+        private const int GAME_DEPTH = 2;
+
+        /// <summary>
+        /// What a field holds when the caller knows (a reference a scene sets to one of its objects),
+        /// or NotDecided to let the blank rules decide.
+        /// </summary>
+        public delegate object Resolve(FieldInfo field, Component owner, int depth);
+
+        public static readonly object NotDecided = new object();
+
+        /// <summary>The part the editor puts where a field names an abstract kind of UI part.</summary>
+        private static readonly Dictionary<Type, Type> usualParts = new Dictionary<Type, Type>
+        {
+            { typeof(TMPro.TMP_Text), typeof(TMPro.TextMeshProUGUI) },
+            { typeof(UI.Graphic), typeof(UI.Image) },
+            { typeof(UI.MaskableGraphic), typeof(UI.Image) },
+        };
+
+        /// <summary>Fills the unset serialized fields of a new object (component, asset or serializable class).</summary>
+        public static void Fill(object target, Resolve resolve = null, int depth = 0)
+        {
+            for (Type type = target.GetType(); type != null && !IsEngineType(type); type = type.BaseType)
+            {
+                foreach (FieldInfo field in type.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
+                {
+                    if (field.IsInitOnly || field.IsNotSerialized || !(field.IsPublic || field.IsDefined(typeof(SerializeField), true)) || field.GetValue(target) != null)
+                    {
+                        continue;
+                    }
+                    object value = resolve != null ? resolve(field, target as Component, depth) : NotDecided;
+                    if (value == NotDecided)
+                    {
+                        value = Value(field.FieldType, field.Name, target as Component, resolve, depth);
+                    }
+                    if (value != null)
+                    {
+                        field.SetValue(target, value);
+                    }
+                }
+            }
+        }
+
+        /// <summary>A blank settings asset: made, filled as a loaded asset is, and only then woken (Awake, OnEnable).</summary>
+        public static ScriptableObject Asset(Type type, Resolve resolve = null, int depth = 0)
+        {
+            ScriptableObject asset = ScriptableObject.CreateUninitialised(type);
+            asset.name = type.Name;
+            Fill(asset, resolve, depth + 1);
+            asset.Activate();
+            return asset;
+        }
+
+        /// <summary>A blank child of the owner carrying the given components (filled in turn).</summary>
+        public static GameObject Child(Component owner, string name, IEnumerable<Type> components, Resolve resolve = null, int depth = 0)
+        {
+            GameObject child = new GameObject(name, typeof(RectTransform));
+            child.transform.SetParent(owner.transform, false);
+            foreach (Type type in components)
+            {
+                Carry(child, type, resolve, depth);
+            }
+            return child;
+        }
+
+        private static Component Carry(GameObject go, Type type, Resolve resolve, int depth)
+        {
+            Component component = typeof(Transform).IsAssignableFrom(type) ? go.transform : go.GetComponent(type) ?? go.AddComponent(type);
+            if (component == null)
+            {
+                return null;
+            }
+            Fill(component, resolve, depth + 1);
+            foreach (UI.Selectable selectable in go.GetComponents<UI.Selectable>())
+            {
+                if (selectable.targetGraphic == null)
+                {
+                    selectable.targetGraphic = go.GetComponent<UI.Image>() ?? go.AddComponent<UI.Image>();
+                }
+            }
+            return component;
+        }
+
+        private static bool IsEngineType(Type type)
+        {
+            return type.Assembly == typeof(Object).Assembly || type == typeof(object);
+        }
+
+        private static object Value(Type type, string name, Component owner, Resolve resolve, int depth)
+        {
+            if (type == typeof(string))
+            {
+                return string.Empty;
+            }
+            if (type == typeof(GameObject))
+            {
+                return owner != null && depth < DEPTH ? Child(owner, name, new Type[0], resolve, depth) : null;
+            }
+            if (typeof(Component).IsAssignableFrom(type))
+            {
+                Type usual;
+                if (usualParts.TryGetValue(type, out usual))
+                {
+                    type = usual;
+                }
+                // A reference to "some component" names nothing that can be made.
+                if (type == typeof(Component) || type == typeof(Behaviour) || type == typeof(MonoBehaviour) || type.IsAbstract || type.IsInterface)
+                {
+                    return null;
+                }
+                if (owner == null || depth >= DEPTH || (!IsEngineType(type) && depth >= GAME_DEPTH))
+                {
+                    return null;
+                }
+                return Child(owner, name, new[] { type }, resolve, depth).GetComponent(type);
+            }
+            if (typeof(ScriptableObject).IsAssignableFrom(type))
+            {
+                return type.IsAbstract ? null : Asset(type, resolve, depth);
+            }
+            if (typeof(Object).IsAssignableFrom(type))
+            {
+                return null;
+            }
+            if (type.IsArray)
+            {
+                return Array.CreateInstance(type.GetElementType(), 0);
+            }
+            if (type.IsGenericType && type.GetGenericTypeDefinition() == typeof(List<>))
+            {
+                return Activator.CreateInstance(type);
+            }
+            if (type.IsClass && !type.IsAbstract && type.IsDefined(typeof(SerializableAttribute), false) && !typeof(Delegate).IsAssignableFrom(type)
+                && type.GetConstructor(Type.EmptyTypes) != null && depth < DEPTH)
+            {
+                object value = Activator.CreateInstance(type);
+                Fill(value, resolve, depth + 1);
+                return value;
+            }
+            return null;
+        }
+    }
+}
