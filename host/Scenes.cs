@@ -1,9 +1,7 @@
 // The start: the scenes the game loads (PreSplash, Splash, Main, City, Realm), built as the engine loads a scene file.
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
-using System.Reflection;
 using UnityEngine;
 using UnityEngine.StandIn;
 
@@ -13,13 +11,10 @@ namespace Host
     /// The scene files are not here, so each scene is written down as its root objects and the
     /// game's components on them (gaps/own-missing.md section 2 and jobs-and-server-paths.md 2.2).
     /// Loading one does what the engine does with a scene file: it makes every object (inactive,
-    /// on a canvas, so with a RectTransform), fills the serialized fields, then activates the roots
+    /// on a canvas, so with a RectTransform), sets the serialized fields, then activates the roots
     /// in order (Awake, OnEnable). A field that references another root's component gets that
-    /// component. Any other reference gets a blank placeholder child carrying the field's type (art
-    /// and prefab content are not here), the game's own parts two levels down from a root, engine
-    /// and UI parts three; the few references a scene sets otherwise are in the wiring table. Strings, lists,
-    /// arrays and serializable classes are never null, as after deserialization; settings assets
-    /// (ScriptableObjects) are blank ones, filled so before they wake.
+    /// component; the few references a scene sets otherwise are in the wiring table; everything
+    /// else is blank content (the engine stand-in's Blanks), as art and prefabs are not here.
     /// </summary>
     public static class Scenes
     {
@@ -31,7 +26,6 @@ namespace Host
 
         /// <summary>The tag NavigationController looks for on a loaded scene's roots.</summary>
         private const string SCENE_LOADING_TAG = "SceneLoadingController";
-        private const int PLACEHOLDER_DEPTH = 3;
 
         private class Root
         {
@@ -173,6 +167,7 @@ namespace Host
                 }
                 objects.Add(go);
             }
+            Blanks.Resolve sceneReferences = SceneReferences(components);
             foreach (Component component in components)
             {
                 Action<Component> set;
@@ -180,7 +175,7 @@ namespace Host
                 {
                     set(component);
                 }
-                Fill(component, components, 0);
+                Blanks.Fill(component, sceneReferences);
             }
             foreach (GameObject go in objects)
             {
@@ -196,144 +191,35 @@ namespace Host
                 .FirstOrDefault(t => t.Name == name && typeof(Component).IsAssignableFrom(t) && !t.IsAbstract);
         }
 
-        /// <summary>Fills the component's serialized fields that the scene file would have set.</summary>
-        private static void Fill(object target, List<Component> sceneComponents, int depth)
-        {
-            for (Type type = target.GetType(); type != null && type.Assembly == typeof(KrakenApplication).Assembly; type = type.BaseType)
-            {
-                foreach (FieldInfo field in type.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
-                {
-                    if (!IsSerialized(field) || field.GetValue(target) != null)
-                    {
-                        continue;
-                    }
-                    string key = field.DeclaringType.Name.Split('`')[0] + "." + field.Name;
-                    string[] carried;
-                    object value;
-                    if (wiring.TryGetValue(key, out carried))
-                    {
-                        value = carried == null ? null : Wired(field.FieldType, field.Name, (Component)target, carried, sceneComponents, depth);
-                    }
-                    else
-                    {
-                        value = Value(field.FieldType, field.Name, target as Component, sceneComponents, depth);
-                    }
-                    if (value != null)
-                    {
-                        field.SetValue(target, value);
-                    }
-                }
-            }
-        }
-
-        /// <summary>A placeholder object carrying the given components, for a field the wiring table names.</summary>
-        private static object Wired(Type type, string name, Component owner, string[] components, List<Component> sceneComponents, int depth)
-        {
-            Transform child = Child(owner, name);
-            foreach (string typeName in components)
-            {
-                Fill(child.gameObject.AddComponent(GameType(typeName)), sceneComponents, depth + 1);
-            }
-            return type == typeof(GameObject) ? (object)child.gameObject : child.GetComponent(type);
-        }
-
-        private static bool IsSerialized(FieldInfo field)
-        {
-            return !field.IsInitOnly && !field.IsNotSerialized && (field.IsPublic || field.IsDefined(typeof(SerializeField), true));
-        }
-
-        private static object Value(Type type, string name, Component owner, List<Component> sceneComponents, int depth)
-        {
-            if (type == typeof(string))
-            {
-                return string.Empty;
-            }
-            if (type == typeof(GameObject))
-            {
-                return owner != null ? Child(owner, name).gameObject : null;
-            }
-            if (type == typeof(Component) || type == typeof(Behaviour) || type == typeof(MonoBehaviour))
-            {
-                // A reference to "some component" names nothing the host can know.
-                return null;
-            }
-            if (typeof(Component).IsAssignableFrom(type))
-            {
-                Component inScene = sceneComponents.FirstOrDefault(c => type.IsInstanceOfType(c));
-                if (inScene != null)
-                {
-                    return inScene;
-                }
-                bool gamePart = type.Assembly == typeof(KrakenApplication).Assembly;
-                if (owner == null || depth >= PLACEHOLDER_DEPTH || (gamePart && depth > 1) || type.IsAbstract || type.IsInterface)
-                {
-                    return null;
-                }
-                Transform child = Child(owner, name);
-                Component placeholder = typeof(Transform).IsAssignableFrom(type) ? child : child.gameObject.AddComponent(type);
-                foreach (var selectable in child.GetComponents<UnityEngine.UI.Selectable>())
-                {
-                    // A button or toggle (also one a component requires) as the editor makes one:
-                    // drawn by an image of its own.
-                    if (selectable.targetGraphic == null)
-                    {
-                        selectable.targetGraphic = child.GetComponent<UnityEngine.UI.Image>() ?? child.gameObject.AddComponent<UnityEngine.UI.Image>();
-                    }
-                }
-                if (placeholder != null)
-                {
-                    Fill(placeholder, sceneComponents, depth + 1);
-                }
-                return placeholder;
-            }
-            if (typeof(ScriptableObject).IsAssignableFrom(type))
-            {
-                return type.IsAbstract ? null : BlankAsset(type, sceneComponents, depth);
-            }
-            if (typeof(UnityEngine.Object).IsAssignableFrom(type))
-            {
-                // Art and audio (sprites, materials, clips...): not here.
-                return null;
-            }
-            if (type.IsArray)
-            {
-                return Array.CreateInstance(type.GetElementType(), 0);
-            }
-            if (type.IsGenericType && type.GetGenericTypeDefinition() == typeof(List<>))
-            {
-                return Activator.CreateInstance(type);
-            }
-            if (type.IsClass && !type.IsAbstract && type.IsDefined(typeof(SerializableAttribute), false) && !typeof(Delegate).IsAssignableFrom(type)
-                && type.GetConstructor(Type.EmptyTypes) != null && depth < PLACEHOLDER_DEPTH)
-            {
-                object value = Activator.CreateInstance(type);
-                Fill(value, sceneComponents, depth + 1);
-                return value;
-            }
-            return null;
-        }
-
-        private static readonly MethodInfo createUninitialised = typeof(ScriptableObject).GetMethod("CreateUninitialised", BindingFlags.Static | BindingFlags.NonPublic);
-        private static readonly MethodInfo activate = typeof(ScriptableObject).GetMethod("Activate", BindingFlags.Instance | BindingFlags.NonPublic);
-
         /// <summary>
-        /// A blank settings asset: made, its serialized fields set as a loaded asset's are, and only
-        /// then woken (Awake, OnEnable), as the engine does when it loads an asset.
+        /// What a scene file sets that blank content would not: the wiring table's references, and
+        /// references to the scene's own roots' components.
         /// </summary>
-        private static ScriptableObject BlankAsset(Type type, List<Component> sceneComponents, int depth)
+        private static Blanks.Resolve SceneReferences(List<Component> sceneComponents)
         {
-            var asset = (ScriptableObject)createUninitialised.Invoke(null, new object[] { type });
-            asset.name = type.Name;
-            Fill(asset, sceneComponents, depth + 1);
-            activate.Invoke(asset, null);
-            return asset;
-        }
-
-        private static Transform Child(Component owner, string name)
-        {
-            var child = new GameObject(name, typeof(RectTransform));
-            child.transform.SetParent(owner.transform, false);
-            return child.transform;
+            return (field, owner, depth) =>
+            {
+                string[] carried;
+                if (owner != null && wiring.TryGetValue(field.DeclaringType.Name.Split('`')[0] + "." + field.Name, out carried))
+                {
+                    if (carried == null)
+                    {
+                        return null;
+                    }
+                    GameObject child = Blanks.Child(owner, field.Name, carried.Select(GameType), SceneReferences(sceneComponents), depth);
+                    return field.FieldType == typeof(GameObject) ? (object)child : child.GetComponent(field.FieldType);
+                }
+                if (typeof(Component).IsAssignableFrom(field.FieldType) && field.FieldType != typeof(Component) && field.FieldType != typeof(Behaviour)
+                    && field.FieldType != typeof(MonoBehaviour))
+                {
+                    Component inScene = sceneComponents.FirstOrDefault(c => field.FieldType.IsInstanceOfType(c));
+                    if (inScene != null)
+                    {
+                        return inScene;
+                    }
+                }
+                return Blanks.NotDecided;
+            };
         }
     }
 }
