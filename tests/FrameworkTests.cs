@@ -131,6 +131,99 @@ namespace Tests
             }
         }
 
+        /// <summary>The Splash scene's screen controller, with no prefabs of its own.</summary>
+        private static void NewSplashScreen()
+        {
+            GameObject screenObject = new GameObject("KrakenSplashScreenController");
+            screenObject.SetActive(false);
+            KrakenSplashScreenController screen = screenObject.AddComponent<KrakenSplashScreenController>();
+            screen.controlPrefabs = new AbstractViewController[0];
+            screen.menuPrefabs = new AbstractMenuController[0];
+            screen.hudPrefabs = new AbstractViewController[0];
+            screen.dialogPrefabs = new AbstractDialogController[0];
+            screen.modalPrefabs = new AbstractModalController[0];
+            screen.overlayPrefabs = new AbstractViewController[0];
+            screen.popupPrefabs = new AbstractPopupController[0];
+            screenObject.SetActive(true);
+        }
+
+        /// <summary>Runs frames until the condition holds (answers come from other threads), at most the given real seconds.</summary>
+        private static bool RunUntil(Func<bool> condition, double seconds = 10)
+        {
+            DateTime end = DateTime.UtcNow.AddSeconds(seconds);
+            while (!condition() && DateTime.UtcNow < end)
+            {
+                Engine.Tick();
+                System.Threading.Thread.Sleep(2);
+            }
+            return condition();
+        }
+
+        [Fact]
+        public void NewDeviceGetsAnAccountKeepsItsTokenAndDownloadsTheListedBundles()
+        {
+            GameServerStandIn.GameServer server = new GameServerStandIn.GameServer();
+            server.Log = line => { };
+            server.Start(0);
+            try
+            {
+                PlayerPrefs.DeleteKey("standin_refresh_token");
+                KrakenConfig config = Resources.Load<KrakenConfig>("Config/KrakenConfig");
+                RemoteClientConfiguration settings = Resources.Load<RemoteClientConfiguration>("Config/RemoteClientConfiguration");
+                settings.appServerInsecurePort = server.Port;
+                settings.subscriptionServerPort = server.Port;
+                settings.assetServerFormat = "http://{0}:" + server.Port + "/{1}";
+                config.serverConfiguration = settings;
+                StartApplication();
+                AssetStore.Instance.ClearCache();
+                NewSplashScreen();
+                NewLoginScreen().gameObject.SetActive(true);
+
+                Assert.True(RunUntil(() => AssetStore.Instance.done, 20));
+                Assert.Equal(AssetDownloadStatus.Status.Done, AssetStore.Instance.status.status);
+                Assert.True(Singleton<BaseAuthStore>.Instance.isLoggedIn);
+                // The refresh token is kept under the server configuration's prefix.
+                string refreshToken = PlayerPrefs.GetString("standin_refresh_token", null);
+                Assert.False(string.IsNullOrEmpty(refreshToken));
+                int userId = UserStore.Instance.gameUser.userId;
+                // The bundles the server lists (but the delayed one) are on the device.
+                Assert.NotNull(AssetStore.Instance.GetAsset<Sprite>(this, "[Troop]_Archer_Icon"));
+                Assert.True(AssetStore.Instance.ShouldAssetExist("[MapTerrain]_Grass"));
+                Assert.False(AssetStore.Instance.delayedDone);
+
+                // The next login of the device signs the same user in with the kept token.
+                LoginPacket again = null;
+                SharedAuthManager.Login<LoginPacket>(packet => again = packet, (data, message) => { });
+                Assert.True(RunUntil(() => again != null));
+                Assert.Equal(userId, again.user.userId);
+                Assert.Equal(refreshToken, PlayerPrefs.GetString("standin_refresh_token", null));
+            }
+            finally
+            {
+                server.Stop();
+            }
+        }
+
+        [Fact]
+        public void BankUpdateReachesObserversOncePerServerMessage()
+        {
+            KrakenApplication application = StartApplication();
+            BankStore bank = Singleton<BankStore>.Instance;
+            int notifications = 0;
+            List<int> points = new List<int>();
+            bank.bankAccountAmounts.Observe(() => notifications++);
+            bank.bankAccountAmounts.ObserveKey((int)BankAccountType.POINTS, (oldValue, newValue) => points.Add(newValue));
+
+            // One pushed message changes both accounts; the store hears all its hooks in one transaction.
+            application.remoteClient.ParseSubscriptionResponse("{\"type\": 0, \"payload\": {\"bank_account\": {\"balance\": 120, \"points\": 35}}}");
+            Assert.True(RunUntil(() => notifications > 0));
+            Engine.Tick();
+
+            Assert.Equal(1, notifications);
+            Assert.Equal(new List<int> { 35 }, points);
+            Assert.Equal(120, bank.bankAccountAmounts[(int)BankAccountType.BALANCE]);
+        }
+
         [Fact]
         public void LandStateBatchNotifiesOnceAndKeyObserversSeeEachChange()
         {
