@@ -1,14 +1,14 @@
 using System.Collections.Generic;
-using Newtonsoft.Json.Linq;
 using Tacticsoft;
 using TMPro;
 using UnityEngine;
 
 /// <summary>
-/// Dialog for a player without a clan to find one: it lists the server's recommended clans, or the
-/// clans whose name matches the search field, one ClanSummaryViewController row each. A row opens
-/// the clan's info or asks to join it; a public clan takes the player in at once and the clan hub
-/// opens.
+/// Dialog for a player without a clan to find one or found one. It lists the clans the server
+/// recommends (GroupStore.recommendedGroups, refreshed with the player's clan status), or the clans
+/// whose name matches the search field, one ClanSummaryViewController row each. A row opens the
+/// clan's info or asks to join it; a public clan takes the player in at once and the clan hub
+/// opens. The create form founds a clan for its price in resources or in jewels.
 /// </summary>
 public class ClanJoinDialogController : KrakenDialogController, ITableViewDataSource, IClanSummaryViewDelegate
 {
@@ -20,11 +20,20 @@ public class ClanJoinDialogController : KrakenDialogController, ITableViewDataSo
     [Tooltip("Shown when no clan matches.")]
     public GameObject emptyView;
 
+    [Header("Create Clan")]
+    public TMP_InputField nameInput;
+    public TMP_InputField tagInput;
+    public TMP_InputField descriptionInput;
+    [Tooltip("On: anyone may join at once. Off: join requests wait for an admin.")]
+    public ToggleController publicToggle;
+    public TMP_Text jewelCostText;
+
     [Header("Join Confirmation")]
     public LocalizedString joinConfirmationTitle = "Join Clan?";
     public LocalizedString joinConfirmationDescription = "Joining this clan cancels your request to join another clan.";
 
     private readonly List<Group> groups = new List<Group>();
+    private bool showingSearch;
     private float itemPrefabPreferredHeight;
 
     protected override void Awake()
@@ -38,24 +47,38 @@ public class ClanJoinDialogController : KrakenDialogController, ITableViewDataSo
     public override void OnShow()
     {
         base.OnShow();
-        Singleton<GroupStore>.Instance.groupInfo.Observe(OnGroupStatusUpdate);
+        GroupStore groupStore = Singleton<GroupStore>.Instance;
+        groupStore.groupInfo.Observe(OnGroupStatusUpdate);
+        groupStore.recommendedGroups.Observe(OnRecommendedGroupsUpdate);
+
         if (searchInput != null)
         {
             searchInput.text = string.Empty;
         }
-        LoadRecommendedGroups();
+        if (jewelCostText != null)
+        {
+            jewelCostText.text = KrakenUtility.FormatDecimal(Singleton<ConfigStore>.Instance.createGroupPoint, true, true);
+        }
+        showingSearch = false;
+        OnRecommendedGroupsUpdate();
+        // The recommendations come with the player's clan status.
+        GroupService.RefreshUserGroupStatus();
     }
 
     public override void OnHide()
     {
-        Singleton<GroupStore>.Instance.groupInfo.RemoveObservation(OnGroupStatusUpdate);
+        GroupStore groupStore = Singleton<GroupStore>.Instance;
+        groupStore.groupInfo.RemoveObservation(OnGroupStatusUpdate);
+        groupStore.recommendedGroups.RemoveObservation(OnRecommendedGroupsUpdate);
         base.OnHide();
     }
 
-    private void LoadRecommendedGroups()
+    private void OnRecommendedGroupsUpdate()
     {
-        ActivityIndicatorController.StartActivityIndicator(gameObject, true);
-        GroupManager.GetRecommendedGroups(OnGroupsLoaded, KrakenUtility.GetDefaultFailureCallback(gameObject), true);
+        if (!showingSearch)
+        {
+            ShowGroups(Singleton<GroupStore>.Instance.recommendedGroups);
+        }
     }
 
     /// <summary>
@@ -66,20 +89,25 @@ public class ClanJoinDialogController : KrakenDialogController, ITableViewDataSo
         string name = searchInput != null ? searchInput.text.Trim() : string.Empty;
         if (string.IsNullOrEmpty(name))
         {
-            LoadRecommendedGroups();
+            showingSearch = false;
+            OnRecommendedGroupsUpdate();
             return;
         }
+        showingSearch = true;
         ActivityIndicatorController.StartActivityIndicator(gameObject, true);
-        GroupManager.SearchGroups(name, OnGroupsLoaded, KrakenUtility.GetDefaultFailureCallback(gameObject), true);
+        GroupManager.SearchGroups(name, (GroupsPacket packet) =>
+        {
+            ActivityIndicatorController.StopActivityIndicator(gameObject);
+            ShowGroups(packet != null ? packet.groups : null);
+        }, KrakenUtility.GetDefaultFailureCallback(gameObject), true);
     }
 
-    private void OnGroupsLoaded(GroupsPacket packet)
+    private void ShowGroups(IEnumerable<Group> shown)
     {
-        ActivityIndicatorController.StopActivityIndicator(gameObject);
         groups.Clear();
-        if (packet != null && packet.groups != null)
+        if (shown != null)
         {
-            groups.AddRange(packet.groups);
+            groups.AddRange(shown);
         }
         if (emptyView != null)
         {
@@ -110,7 +138,7 @@ public class ClanJoinDialogController : KrakenDialogController, ITableViewDataSo
         System.Action join = () =>
         {
             ActivityIndicatorController.StartActivityIndicator(gameObject, true);
-            GroupManager.RequestJoin(group.id, data => OnRequestJoinSuccess(group), KrakenUtility.GetDefaultFailureCallback(gameObject), true);
+            GroupManager.RequestJoin(group.id, data => OnJoined(group.autoAcceptJoin), KrakenUtility.GetDefaultFailureCallback(gameObject), true);
         };
 
         int? requestedGroupId = Singleton<GroupStore>.Instance.requestedGroupId;
@@ -125,12 +153,49 @@ public class ClanJoinDialogController : KrakenDialogController, ITableViewDataSo
     }
     #endregion
 
-    private void OnRequestJoinSuccess(Group group)
+    #region Create Clan
+    public void OnCreateWithResourcesClicked()
+    {
+        CreateGroup(false);
+    }
+
+    public void OnCreateWithJewelsClicked()
+    {
+        CreateGroup(true);
+    }
+
+    /// <summary>
+    /// A clan needs a name and a tag; the server checks both and the price.
+    /// </summary>
+    private void CreateGroup(bool usePoints)
+    {
+        string name = nameInput.text.Trim();
+        string tag = tagInput.text.Trim();
+        string description = descriptionInput != null ? descriptionInput.text.Trim() : string.Empty;
+        if (string.IsNullOrEmpty(name) || string.IsNullOrEmpty(tag))
+        {
+            KrakenScreenController.Instance.ShowAlertModal(new LocalizedString("Name Your Clan"),
+                new LocalizedString("A clan needs a name and a tag."), null, null);
+            return;
+        }
+
+        bool isPublic = publicToggle == null || publicToggle.isOn;
+        ActivityIndicatorController.StartActivityIndicator(gameObject, true);
+        GroupManager.CreateGroup(name, tag, description, isPublic, true, usePoints,
+            data => OnJoined(true), KrakenUtility.GetDefaultFailureCallback(gameObject), true);
+    }
+    #endregion
+
+    /// <summary>
+    /// In a clan (founded, or joined at once) the player goes to the clan hub; a request that waits
+    /// for an admin shows as requested in the list.
+    /// </summary>
+    private void OnJoined(bool member)
     {
         ActivityIndicatorController.StopActivityIndicator(gameObject);
         AudioController.Instance.PlayInterfaceGroupJoinFinished();
         GroupService.RefreshUserGroupStatus();
-        if (group.autoAcceptJoin)
+        if (member)
         {
             KrakenScreenController.Instance.HideDialogs();
             KrakenScreenController.Instance.ShowDialog<ClanHubDialogController>();
