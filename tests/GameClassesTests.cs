@@ -1,7 +1,12 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Threading;
+using GameServerStandIn;
 using TMPro;
 using UnityEngine;
+using UnityEngine.SceneManagement;
 using UnityEngine.StandIn;
 using Xunit;
 
@@ -128,6 +133,65 @@ namespace Tests
             Engine.Tick();
             Assert.Equal("Now", timer.textView.text);
             Assert.Equal(1, finished);
+        }
+    }
+
+    /// <summary>The game started against the server stand-in, with its realm store.</summary>
+    [Collection("Engine")]
+    public class GameClassesRealmTests : IDisposable
+    {
+        private readonly string data = Path.Combine(Path.GetTempPath(), "game-classes-" + Guid.NewGuid().ToString("N"));
+        private readonly GameServer server;
+
+        public GameClassesRealmTests()
+        {
+            server = new GameServer(null, Path.Combine(data, "server-state.json"));
+            server.Start(0);
+            Engine.Reset();
+            Engine.DataPath = data;
+            Host.Program.Boot(Host.Settings.Load(), server.Port);
+            var clock = Stopwatch.StartNew();
+            while (!SceneManager.GetSceneByName("City").isLoaded && clock.Elapsed.TotalSeconds < 60)
+            {
+                Engine.Tick(1f / 30f);
+                Thread.Sleep(5);
+            }
+        }
+
+        public void Dispose()
+        {
+            Engine.Reset();
+            SingletonUtility.ClearSingletons();
+            server.Stop();
+            Directory.Delete(data, true);
+        }
+
+        [Fact]
+        public void HostileMarchOnTheCityRaisesTheAttackWarningUntilItIsGone()
+        {
+            Assert.True(SceneManager.GetSceneByName("City").isLoaded);
+            int userId = UserStore.Instance.gameUser.userId;
+            AttackIndicatorController indicator = new GameObject("AttackIndicator").AddComponent<AttackIndicatorController>();
+            indicator.indicator = new GameObject("Warning");
+            Engine.Tick();
+            int changes = 0;
+            indicator.Observe(() => changes++);
+
+            // Marches to a player's city carry the player's user id as the site's object id.
+            var marches = Singleton<RealmStore>.Instance.marches;
+            var own = new March { objectType = (int)MarchType.USER_OFFENSIVE_STATIC, objectId = 1, ownerUserId = userId, destinationSiteObjectType = (int)SiteType.USER_CITY, destinationSiteObjectId = userId };
+            marches[own.key] = own;
+            Assert.False(indicator.hasIncomingAttack);
+
+            var hostile = new March { objectType = (int)MarchType.USER_OFFENSIVE_STATIC, objectId = 2, ownerUserId = userId + 1, destinationSiteObjectType = (int)SiteType.USER_CITY, destinationSiteObjectId = userId };
+            marches[hostile.key] = hostile;
+            Assert.True(indicator.hasIncomingAttack);
+            Assert.True(indicator.indicator.activeSelf);
+
+            marches.Remove(hostile.key);
+            Assert.False(indicator.hasIncomingAttack);
+            Assert.False(indicator.indicator.activeSelf);
+            Assert.Equal(2, changes);
         }
     }
 }
