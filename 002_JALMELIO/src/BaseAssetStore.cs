@@ -14,7 +14,7 @@ using Object = UnityEngine.Object;
 /// how it goes), the delayed ones follow with ProcessDelayedAssets (delayedDone). Assets are asked
 /// for by name with an owner (caller): the owner's loads are kept until ClearQueriedAssets(owner),
 /// which also drops its pending asynchronous requests, and bundles no owner uses any more are
-/// unloaded by TrimAssetBundlesImmediate.
+/// unloaded once they have stayed unused a while (or at once by TrimAssetBundlesImmediate).
 /// </summary>
 public abstract class BaseAssetStore : BaseStore<BaseAssetStore>
 {
@@ -39,6 +39,9 @@ public abstract class BaseAssetStore : BaseStore<BaseAssetStore>
 	private readonly Dictionary<object, int> requestGenerationByCaller = new Dictionary<object, int>();
 	private readonly HashSet<string> dynamicDownloads = new HashSet<string>();
 	private bool delayedStarted = false;
+	private readonly Dictionary<string, float> unusedSince = new Dictionary<string, float>();
+	private bool trimStarted = false;
+	private bool cleared = false;
 
 	protected BaseAssetStore()
 	{
@@ -151,6 +154,11 @@ public abstract class BaseAssetStore : BaseStore<BaseAssetStore>
 		delayedDone = false;
 		delayedStarted = false;
 		CoroutineRunner.Instance.StartCoroutine(DownloadRoutine(status, false));
+		if (!trimStarted)
+		{
+			trimStarted = true;
+			CoroutineRunner.Instance.StartCoroutine(TrimRoutine());
+		}
 	}
 
 	/// <summary>
@@ -575,6 +583,30 @@ public abstract class BaseAssetStore : BaseStore<BaseAssetStore>
 	/// </summary>
 	public void TrimAssetBundlesImmediate()
 	{
+		TrimAssetBundles(0f);
+	}
+
+	/// <summary>
+	/// Every CALLER_TRIM_TIME_INTERVAL seconds, unloads the bundles no caller has used for
+	/// BUNDLE_STALE_TIME_LIMIT seconds, or at once all unused ones while the memory in use is above
+	/// MEMORY_PRESSURE_LIMIT (MB). Ends when the store is cleared.
+	/// </summary>
+	private IEnumerator TrimRoutine()
+	{
+		while (!cleared)
+		{
+			yield return new WaitForSecondsRealtime(Mathf.Max(0.1f, assetConfig.CALLER_TRIM_TIME_INTERVAL));
+			if (cleared)
+			{
+				yield break;
+			}
+			bool memoryPressure = GC.GetTotalMemory(false) / (1024f * 1024f) > assetConfig.MEMORY_PRESSURE_LIMIT;
+			TrimAssetBundles(memoryPressure ? 0f : assetConfig.BUNDLE_STALE_TIME_LIMIT);
+		}
+	}
+
+	private void TrimAssetBundles(float staleSeconds)
+	{
 		if (assetDebuggingConfig != null && assetDebuggingConfig.DONT_UNLOAD_BUNDLE)
 		{
 			return;
@@ -589,13 +621,35 @@ public abstract class BaseAssetStore : BaseStore<BaseAssetStore>
 			}
 		}
 		HashSet<string> inUse = new HashSet<string>(bundlesByCaller.Values.SelectMany(bundles => bundles));
+		float now = Time.realtimeSinceStartup;
 		foreach (string bundleName in assetLoader.LoadedBundleNames)
 		{
-			if (!inUse.Contains(bundleName))
+			if (inUse.Contains(bundleName))
 			{
+				unusedSince.Remove(bundleName);
+				continue;
+			}
+			float since;
+			if (!unusedSince.TryGetValue(bundleName, out since))
+			{
+				since = now;
+				unusedSince[bundleName] = now;
+			}
+			if (now - since >= staleSeconds)
+			{
+				unusedSince.Remove(bundleName);
 				assetLoader.UnloadBundle(bundleName);
 			}
 		}
+	}
+
+	/// <summary>
+	/// A cleared store stops trimming.
+	/// </summary>
+	public override void ClearSingletonInstance()
+	{
+		cleared = true;
+		base.ClearSingletonInstance();
 	}
 
 	private void TrackCaller(object caller, string bundleName)
