@@ -100,7 +100,10 @@ namespace UnityEngine
             if (!m_Assets.TryGetValue(key, out asset) || asset == null)
             {
                 string text = typeof(TextAsset).IsAssignableFrom(kind) ? Text(name) : null;
-                asset = text != null ? new TextAsset(text) { name = Path.GetFileNameWithoutExtension(name) } : Resources.Placeholder(kind, Path.GetFileNameWithoutExtension(name));
+                bool registered = (kind == typeof(GameObject) || typeof(Component).IsAssignableFrom(kind)) && Resources.HasPrefab(name);
+                asset = text != null ? new TextAsset(text) { name = Path.GetFileNameWithoutExtension(name) }
+                    : registered ? Resources.Load(name, kind)
+                    : Resources.Placeholder(kind, Path.GetFileNameWithoutExtension(name));
                 if (asset == null && (kind == typeof(GameObject) || typeof(Component).IsAssignableFrom(kind)))
                 {
                     // A component's blank prefab holds it with its serialized references blank too.

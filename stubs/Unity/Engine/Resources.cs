@@ -20,6 +20,11 @@ namespace UnityEngine
             s_Loaded.Remove(CacheKey(path, typeof(GameObject)));
         }
 
+        internal static bool HasPrefab(string path)
+        {
+            return s_PrefabFactories.ContainsKey(Normalise(path));
+        }
+
         internal static void ResetAll()
         {
             s_PrefabFactories.Clear();

@@ -34,9 +34,13 @@ namespace UnityEngine.StandIn
             { typeof(UI.MaskableGraphic), typeof(UI.Image) },
         };
 
-        /// <summary>Fills the unset serialized fields of a new object (component, asset or serializable class).</summary>
-        public static void Fill(object target, Resolve resolve = null, int depth = 0)
+        /// <summary>
+        /// Fills the unset serialized fields of a new object (component, asset or serializable class;
+        /// for a class held by a component, owner is that component, under which blank parts go).
+        /// </summary>
+        public static void Fill(object target, Resolve resolve = null, int depth = 0, Component owner = null)
         {
+            owner = target as Component ?? owner;
             for (Type type = target.GetType(); type != null && !IsEngineType(type); type = type.BaseType)
             {
                 foreach (FieldInfo field in type.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
@@ -45,10 +49,10 @@ namespace UnityEngine.StandIn
                     {
                         continue;
                     }
-                    object value = resolve != null ? resolve(field, target as Component, depth) : NotDecided;
+                    object value = resolve != null ? resolve(field, owner, depth) : NotDecided;
                     if (value == NotDecided)
                     {
-                        value = Value(field.FieldType, field.Name, target as Component, resolve, depth);
+                        value = Value(field.FieldType, field.Name, owner, resolve, depth);
                     }
                     if (value != null)
                     {
@@ -151,7 +155,7 @@ namespace UnityEngine.StandIn
                 && type.GetConstructor(Type.EmptyTypes) != null && depth < DEPTH)
             {
                 object value = Activator.CreateInstance(type);
-                Fill(value, resolve, depth + 1);
+                Fill(value, resolve, depth + 1, owner);
                 return value;
             }
             return null;

@@ -105,7 +105,11 @@ namespace UnityEngine.StandIn
             SceneManager.Register(sceneName, build);
         }
 
-        /// <summary>Registers a prefab for Resources.Load: the factory builds the prefab asset once, on its first load.</summary>
+        /// <summary>
+        /// Registers a prefab for Resources.Load, and for an asset bundle's asset of that name (prefab
+        /// content the blank bundle files do not carry): the factory builds the prefab asset once, on
+        /// its first load.
+        /// </summary>
         public static void RegisterPrefab(string path, Func<GameObject> factory)
         {
             Resources.RegisterPrefab(path, factory);
