@@ -108,15 +108,28 @@ namespace Host
             { "BaseSpeechBubbleController.rewardBurstingDriver", null },
         };
 
-        /// <summary>Prefabs the code loads from Resources: blank, as their content is not here.</summary>
-        private static readonly string[] prefabs = { "Prefabs/Utility/MainPostLoadServices" };
+        /// <summary>
+        /// Prefabs the code loads (from Resources, or by asset name from a bundle) with the game's
+        /// components that their callers rely on; the rest of their content is not here.
+        /// </summary>
+        private static readonly Dictionary<string, string[]> prefabs = new Dictionary<string, string[]>
+        {
+            { "Prefabs/Utility/MainPostLoadServices", new string[0] },
+            // The city's layout: it hands the city camera its vignette and constraints, and links
+            // the village and the dragons.
+            { "[City]_CityLayout", new[] { "CityLayoutController", "VillageController", "CityDragonsController" } },
+            // The village's builder, one for each construction slot.
+            { "[CityCharacter]_" + BUILDER, new[] { "BuilderController" } },
+        };
 
         private static KeyValuePair<string, Root[]> Scene(string name, params Root[] roots)
         {
             return new KeyValuePair<string, Root[]>(name, roots);
         }
 
-        /// <summary>Components whose serialized settings the host fills itself (the settings assets).</summary>
+        private const string BUILDER = "Builder";
+
+        /// <summary>Components whose serialized settings the host fills itself (the settings assets, prefab names).</summary>
         private static readonly Dictionary<string, Action<Component>> settings = new Dictionary<string, Action<Component>>();
 
         /// <summary>
@@ -126,15 +139,31 @@ namespace Host
         public static void Register(KrakenConfig config)
         {
             settings["KrakenApplication"] = component => ((KrakenApplication)component).config = config;
+            settings["VillageController"] = component => ((VillageController)component).builderPrefabName = BUILDER;
             foreach (var scene in scenes)
             {
                 Root[] roots = scene.Value;
                 Engine.RegisterScene(scene.Key, () => Build(roots));
             }
-            foreach (string prefab in prefabs)
+            foreach (var prefab in prefabs)
             {
-                string name = prefab.Substring(prefab.LastIndexOf('/') + 1);
-                Engine.RegisterPrefab(prefab, () => new GameObject(name));
+                string name = prefab.Key.Substring(prefab.Key.LastIndexOf('/') + 1);
+                string[] components = prefab.Value;
+                Engine.RegisterPrefab(prefab.Key, () =>
+                {
+                    var go = new GameObject(name, typeof(RectTransform));
+                    foreach (string typeName in components)
+                    {
+                        Component component = go.AddComponent(GameType(typeName));
+                        Action<Component> set;
+                        if (settings.TryGetValue(typeName, out set))
+                        {
+                            set(component);
+                        }
+                        Blanks.Fill(component);
+                    }
+                    return go;
+                });
             }
         }
 
