@@ -124,6 +124,25 @@ public class RemoteClientTests : IDisposable
     }
 
     [Fact]
+    public void PerformRemoteCall_ServerTooSlow_GoesToFailureAsATimeOut()
+    {
+        handle = async context =>
+        {
+            await Task.Delay(3000);
+            await Answer(context, 200, "{}");
+        };
+        KrakenRemoteClient client = CreateClient(port);
+
+        bool succeeded = false;
+        string failed = null;
+        client.PerformRemoteCall("game/ping/", null, data => succeeded = true, (data, message) => failed = message, false, false, 1);
+        TickUntil(() => succeeded || failed != null);
+
+        Assert.False(succeeded);
+        Assert.Equal("Processing the request timed out", failed);
+    }
+
+    [Fact]
     public void Subscription_ReceivesWhatTheServerPushes()
     {
         string gameId = null;
@@ -152,6 +171,40 @@ public class RemoteClientTests : IDisposable
         Assert.True(client.IsSubscribing);
         Assert.Equal("19", gameId);
         Assert.Equal(12, (int)pushed["id"]);
+        client.Disconnect(false);
+    }
+
+    [Fact]
+    public void Subscribe_SendsTheChannelOverTheSocket_AndGetsTheServersAnswer()
+    {
+        JObject sent = null;
+        handle = async context =>
+        {
+            WebSocket socket = (await context.AcceptWebSocketAsync(null)).WebSocket;
+            byte[] buffer = new byte[4096];
+            WebSocketReceiveResult result = await socket.ReceiveAsync(new ArraySegment<byte>(buffer), CancellationToken.None);
+            sent = JObject.Parse(Encoding.UTF8.GetString(buffer, 0, result.Count));
+            JObject answer = new JObject
+            {
+                { "type", (int)SubscriptionDataType.RESPONSE },
+                { "payload", new JObject { { "id", sent["id"] }, { "status_code", 200 }, { "response", new JObject { { "success", true } } } } }
+            };
+            byte[] bytes = Encoding.UTF8.GetBytes(answer.ToString());
+            await socket.SendAsync(new ArraySegment<byte>(bytes), WebSocketMessageType.Text, true, CancellationToken.None);
+            await socket.ReceiveAsync(new ArraySegment<byte>(buffer), CancellationToken.None);
+        };
+        KrakenRemoteClient client = CreateClient(port);
+
+        SubscriptionResponse subscribed = null;
+        client.Connect(null, null);
+        TickUntil(() => client.IsSubscribing);
+        client.Subscribe(SubscriptionManager.CHANNEL_GLOBAL_MESSAGE, new Dictionary<string, object> { { "world_id", 3 } }, response => subscribed = response);
+        TickUntil(() => subscribed != null);
+
+        Assert.Equal("SUBSCRIBE", (string)sent["method"]);
+        Assert.Equal(SubscriptionManager.CHANNEL_GLOBAL_MESSAGE, (string)sent["uri"]);
+        Assert.Equal(3, (int)sent["query"]["world_id"]);
+        Assert.True(subscribed.success);
         client.Disconnect(false);
     }
 
