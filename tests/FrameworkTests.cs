@@ -75,6 +75,7 @@ namespace Tests
             tips.SetActive(false);
             login.loadingTipsController = tips.AddComponent<LoadingTipsController>();
             login.loadingTipsController.tipsContainer = new GameObject("TipsContainer");
+            login.loadingTipsController.speechBubbleController = new GameObject("TipBubble").AddComponent<SpeechBubbleController>();
             tips.SetActive(true);
             login.downloadQuitMetricsController = new GameObject("DownloadQuitMetrics").AddComponent<Metrics.DownloadQuitMetricsController>();
             return login;
@@ -197,6 +198,40 @@ namespace Tests
                 Assert.True(RunUntil(() => again != null));
                 Assert.Equal(userId, again.user.userId);
                 Assert.Equal(refreshToken, PlayerPrefs.GetString("standin_refresh_token", null));
+            }
+            finally
+            {
+                server.Stop();
+            }
+        }
+
+        [Fact]
+        public void BundleDownloadThatFailsEndsOnTheLoginErrorScreen()
+        {
+            GameServerStandIn.GameServer server = new GameServerStandIn.GameServer();
+            server.Log = line => { };
+            server.Start(0);
+            try
+            {
+                KrakenConfig config = Resources.Load<KrakenConfig>("Config/KrakenConfig");
+                RemoteClientConfiguration settings = Resources.Load<RemoteClientConfiguration>("Config/RemoteClientConfiguration");
+                settings.appServerInsecurePort = server.Port;
+                settings.subscriptionServerPort = server.Port;
+                // The asset server does not answer.
+                settings.assetServerFormat = "http://{0}:" + ClosedPort() + "/{1}";
+                config.serverConfiguration = settings;
+                StartApplication();
+                AssetStore.Instance.ClearCache();
+                NewSplashScreen();
+                LoginController login = NewLoginScreen();
+                login.gameObject.SetActive(true);
+
+                Assert.True(RunUntil(() => AssetStore.Instance.done, 20));
+                Engine.Tick();
+                Assert.True(login.errorContainer.activeSelf);
+                Assert.Equal(AssetDownloadStatus.Status.DOWNLOAD_ERROR, AssetStore.Instance.status.status);
+                Assert.Contains("Download of", login.downloadError.text);
+                Assert.False(login.downloadContainer.activeSelf);
             }
             finally
             {
