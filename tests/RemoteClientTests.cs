@@ -89,6 +89,21 @@ public class RemoteClientTests : IDisposable
     }
 
     [Fact]
+    public void PerformRemoteCall_RefusedConnectionWithRetry_GivesUpAfterThreeRetries()
+    {
+        KrakenRemoteClient client = CreateClient(FreePort());
+
+        string failed = null;
+        DateTime start = DateTime.UtcNow;
+        client.PerformRemoteCall("game/ping/", null, data => { }, (data, message) => failed = message, retry: true);
+        TickUntil(() => failed != null, 30);
+
+        // Attempts 1, 2 and 3 wait 2, 4 and 8 seconds before the failure is given up.
+        Assert.NotNull(failed);
+        Assert.InRange((DateTime.UtcNow - start).TotalSeconds, 13, 30);
+    }
+
+    [Fact]
     public void PerformRemoteCall_RefusedConnection_GoesToFailure()
     {
         KrakenRemoteClient client = CreateClient(FreePort());
@@ -225,9 +240,9 @@ public class RemoteClientTests : IDisposable
         return new KrakenRemoteClient(configuration, false);
     }
 
-    private static void TickUntil(Func<bool> done)
+    private static void TickUntil(Func<bool> done, int seconds = 10)
     {
-        DateTime end = DateTime.UtcNow.AddSeconds(10);
+        DateTime end = DateTime.UtcNow.AddSeconds(seconds);
         while (!done() && DateTime.UtcNow < end)
         {
             Engine.Tick();

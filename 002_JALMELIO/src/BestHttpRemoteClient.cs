@@ -143,7 +143,9 @@ public class BestHttpRemoteClient : RemoteClient
 
 	private void ExecuteRemoteTask(HTTPRequest request, HTTPResponse response, RemoteSuccessCallback<JObject> success, RemoteFailureCallback<JObject> failure, bool retry)
 	{
-		HttpRequestParams t = new HttpRequestParams();
+		// A retry sends the same request again: its attempts so far travel with it.
+		HttpRequestParams t = request.Tag as HttpRequestParams ?? new HttpRequestParams();
+		request.Tag = t;
 		t.request = request;
 		t.response = response;
 		t.success = success;

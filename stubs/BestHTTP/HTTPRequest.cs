@@ -68,6 +68,9 @@ namespace BestHTTP
 
         public bool DisableRetry { get; set; }
 
+        /// <summary>Whatever the caller keeps with the request.</summary>
+        public object Tag { get; set; }
+
         // System.Net.Http's sockets already send without delay (Nagle off).
         public bool TryToMinimizeTCPLatency { get; set; }
 
