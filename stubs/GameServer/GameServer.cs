@@ -37,6 +37,7 @@ namespace GameServerStandIn
         {
             state = new ServerState(seedPath ?? Path.Combine(AppContext.BaseDirectory, "seed.json"), statePath);
             Handlers.Register(this);
+            Jobs.Register(this);
         }
 
         public void Route(string path, Func<Request, JObject> handler)

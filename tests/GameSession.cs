@@ -1,0 +1,92 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using GameServerStandIn;
+using UnityEngine.SceneManagement;
+using UnityEngine.StandIn;
+
+/// <summary>
+/// One run of the game against the server stand-in (in-process on a free port), on a device whose data
+/// is in a folder of its own: boots from the first scene as the host does, runs frames, and drops
+/// everything when disposed. The tests of the jobs start from it.
+/// </summary>
+public sealed class GameSession : IDisposable
+{
+    public readonly string Data = Path.Combine(Path.GetTempPath(), "game-session-" + Guid.NewGuid().ToString("N"));
+    public readonly GameServer Server;
+    private readonly List<string> serverLog = new List<string>();
+
+    public GameSession()
+    {
+        Server = new GameServer(null, Path.Combine(Data, "server-state.json"));
+        Server.Log = line => { lock (serverLog) serverLog.Add(line); };
+        Server.Start(0);
+    }
+
+    /// <summary>Starts the game from its first scene, as the host does.</summary>
+    public void Boot()
+    {
+        Engine.Reset();
+        Engine.DataPath = Data;
+        Host.Program.Boot(Host.Settings.Load(), Server.Port);
+    }
+
+    /// <summary>Boots and runs until the City scene is loaded and its first polls are answered.</summary>
+    public void BootToCity()
+    {
+        Boot();
+        if (!RunUntil(() => SceneManager.GetSceneByName("City").isLoaded && Answered("game/poll/notices/")))
+        {
+            throw new InvalidOperationException("the City scene did not load:\n" + string.Join("\n", ServerLog));
+        }
+    }
+
+    /// <summary>Ends a run as quitting the app does: every object gone, every store and manager dropped.</summary>
+    public void Stop()
+    {
+        Engine.Reset();
+        SingletonUtility.ClearSingletons();
+    }
+
+    /// <summary>Runs frames (real time for the network, game time a frame at a time) until the condition holds.</summary>
+    public static bool RunUntil(Func<bool> condition, double seconds = 60)
+    {
+        var clock = Stopwatch.StartNew();
+        while (clock.Elapsed.TotalSeconds < seconds)
+        {
+            Engine.Tick(1f / 30f);
+            if (condition())
+            {
+                return true;
+            }
+            Thread.Sleep(5);
+        }
+        return false;
+    }
+
+    public string[] ServerLog
+    {
+        get { lock (serverLog) return serverLog.ToArray(); }
+    }
+
+    public void ClearServerLog()
+    {
+        lock (serverLog) serverLog.Clear();
+    }
+
+    /// <summary>Whether the server answered the path with 200.</summary>
+    public bool Answered(string path)
+    {
+        return ServerLog.Any(line => line.StartsWith(path + " ", StringComparison.Ordinal) && line.Contains("-> 200"));
+    }
+
+    public void Dispose()
+    {
+        Stop();
+        Server.Stop();
+        Directory.Delete(Data, true);
+    }
+}
