@@ -1,0 +1,595 @@
+// Stands in for the game server's endpoints of the player's meta jobs: quests, inventory, chests, store, tutorial, settings, feedback, links.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using Newtonsoft.Json.Linq;
+
+namespace GameServerStandIn
+{
+    public static partial class Jobs
+    {
+        // Reward.Type values the stand-in grants.
+        private const int REWARD_JEWEL = 1;
+        private const int REWARD_RESOURCE = 2;
+        private const int REWARD_ITEM = 3;
+        private const int REWARD_CHEST = 5;
+        private const int REWARD_USER_ENERGY = 14;
+
+        // UserRewardContainer.State
+        private const int CHEST_LOCKED = 1;
+        private const int CHEST_COLLECTABLE = 2;
+
+        // CounterUnitType values of the usable items.
+        private const int ITEM_PVE_ENERGY = 102;
+        private const int ITEM_RESOURCE_TOKEN = 104;
+
+        private static readonly Random random = new Random();
+
+        static partial void RegisterMeta(GameServer server)
+        {
+            ServerState state = server.State;
+            RegisterQuests(server, state);
+            RegisterInventory(server, state);
+            RegisterChests(server, state);
+        }
+
+        #region Rewards and costs
+
+        /// <summary>
+        /// Adds each reward to the account and puts the changed state under its hook key in the answer;
+        /// a reward of a kind the stand-in does not hold is refused before anything is granted.
+        /// </summary>
+        private static JArray Grant(ServerState state, Account account, JArray rewards, JObject answer)
+        {
+            foreach (JToken reward in rewards)
+            {
+                int type = reward.Value<int>("reward_type");
+                if (type != REWARD_JEWEL && type != REWARD_RESOURCE && type != REWARD_ITEM && type != REWARD_CHEST && type != REWARD_USER_ENERGY)
+                {
+                    throw new GameError("This reward cannot be granted. Please try again.", "unknown_reward_type");
+                }
+            }
+            JObject city = account.City;
+            foreach (JToken reward in rewards)
+            {
+                int type = reward.Value<int>("reward_type");
+                string id = reward.Value<int>("reward_id").ToString();
+                int amount = reward.Value<int>("amount");
+                switch (type)
+                {
+                    case REWARD_JEWEL:
+                        city["bank_account"]["points"] = city["bank_account"].Value<int>("points") + amount;
+                        answer["bank_account"] = city["bank_account"].DeepClone();
+                        break;
+                    case REWARD_RESOURCE:
+                        var resource = (JObject)city["resources"][id];
+                        resource["amount"] = resource.Value<double>("amount") + amount;
+                        Delta(answer, "resources")[id] = resource.DeepClone();
+                        break;
+                    case REWARD_ITEM:
+                        AddItems(account, int.Parse(id), amount, answer);
+                        break;
+                    case REWARD_CHEST:
+                        for (int i = 0; i < amount; i++)
+                        {
+                            AddChest(account, int.Parse(id), answer);
+                        }
+                        break;
+                    case REWARD_USER_ENERGY:
+                        var energy = city["user_energy"]?[id] as JObject;
+                        if (energy == null)
+                        {
+                            throw new GameError("You have no energy of that kind.", "unknown_energy");
+                        }
+                        energy["last_update_amount"] = CurrentEnergy(energy) + amount;
+                        energy["last_update_time"] = ServerState.Now;
+                        Delta(answer, "user_energy")[id] = energy.DeepClone();
+                        break;
+                }
+            }
+            state.MarkChanged();
+            return new JArray(rewards.Select(r => r.DeepClone()));
+        }
+
+        /// <summary>Takes jewels (bank points); refused when the account has fewer.</summary>
+        private static void SpendPoints(Account account, int cost, JObject answer)
+        {
+            JToken bank = account.City["bank_account"];
+            if (bank.Value<int>("points") < cost)
+            {
+                throw new GameError("You don't have enough jewels.", "not_enough_points");
+            }
+            bank["points"] = bank.Value<int>("points") - cost;
+            answer["bank_account"] = bank.DeepClone();
+        }
+
+        /// <summary>The answer's dictionary under key, made on first use: dictionary hooks are deltas.</summary>
+        private static JObject Delta(JObject answer, string key)
+        {
+            if (!(answer[key] is JObject delta))
+            {
+                answer[key] = delta = new JObject();
+            }
+            return delta;
+        }
+
+        private static void AddItems(Account account, int itemId, int amount, JObject answer)
+        {
+            var items = (JObject)account.City["user_items"];
+            string key = itemId.ToString();
+            var item = items[key] as JObject;
+            if (item == null)
+            {
+                items[key] = item = new JObject { ["count"] = 0, ["counter_unit_id"] = itemId };
+            }
+            item["count"] = item.Value<int>("count") + amount;
+            item["last_modified"] = ServerState.Now;
+            Delta(answer, "user_items")[key] = item.DeepClone();
+        }
+
+        /// <summary>Takes items; refused when the account has fewer.</summary>
+        private static void TakeItems(Account account, int itemId, int amount, JObject answer)
+        {
+            var item = account.City["user_items"][itemId.ToString()] as JObject;
+            if (amount <= 0 || item == null || item.Value<int>("count") < amount)
+            {
+                throw new GameError("You don't have enough of that item.", "not_enough_items");
+            }
+            AddItems(account, itemId, -amount, answer);
+        }
+
+        /// <summary>Energy grows by rate per rate_interval since its last update, up to its cap.</summary>
+        private static double CurrentEnergy(JObject energy)
+        {
+            double amount = energy.Value<double>("last_update_amount");
+            double cap = energy.Value<double>("cap");
+            double rate = energy.Value<double>("rate");
+            int interval = Math.Max(1, energy.Value<int?>("rate_interval") ?? 1);
+            if (amount >= cap || rate <= 0)
+            {
+                return amount;
+            }
+            int elapsed = ServerState.Now - energy.Value<int>("last_update_time");
+            return Math.Min(cap, amount + rate * (elapsed / interval));
+        }
+
+        /// <summary>The jewel price of finishing a timer now: the config's time price points, interpolated, rounded up.</summary>
+        private static int TimePrice(ServerState state, int seconds)
+        {
+            var points = state.Config["pricing"]["time_point_prices"].OrderBy(p => p.Value<int>("seconds")).ToList();
+            if (seconds <= 0 || points.Count == 0)
+            {
+                return 0;
+            }
+            int previousSeconds = 0;
+            int previousPoints = 0;
+            foreach (JToken point in points)
+            {
+                int pointSeconds = point.Value<int>("seconds");
+                int pointPoints = point.Value<int>("points");
+                if (pointSeconds > seconds)
+                {
+                    return (int)Math.Ceiling(previousPoints + (pointPoints - previousPoints) * (double)(seconds - previousSeconds) / (pointSeconds - previousSeconds));
+                }
+                previousSeconds = pointSeconds;
+                previousPoints = pointPoints;
+            }
+            return previousPoints;
+        }
+
+        #endregion
+
+        #region Quests (J28)
+
+        /// <summary>The quest path's kind (start_city_timer_quest, ...) and the list of quests it works on.</summary>
+        private static readonly Dictionary<string, string> questLists = new Dictionary<string, string>
+        {
+            { "city_quest", "city_quests" },
+            { "city_timer_quest", "city_timer_quests" },
+            { "clan_timer_quest", "clan_timer_quests" },
+            { "realm_quest", "realm_quests" },
+            { "story_quest", "story_quests" },
+        };
+
+        /// <summary>Seconds between refreshes of the timer quests' offer.</summary>
+        private const int QUEST_REFRESH_PERIOD = 6 * 3600;
+
+        private static void RegisterQuests(GameServer server, ServerState state)
+        {
+            server.Route("game/quests/get_quests/", r => Handlers.Answer(("quests", Quests(state, r.User))));
+            foreach (var kind in questLists)
+            {
+                string list = kind.Value;
+                server.Route("game/quests/get_" + list + "/", r => Handlers.Answer(("quests", QuestsOf(state, r.User, list))));
+                server.Route("game/quests/collect_" + kind.Key + "_rewards/", r => CollectQuest(state, r.User, list, r.Int("quest_instance_id")));
+                if (kind.Key != "city_quest")
+                {
+                    server.Route("game/quests/start_" + kind.Key + "/", r => StartQuest(state, r.User, list, r.Int("quest_instance_id")));
+                    server.Route("game/quests/cancel_" + kind.Key + "/", r => CancelQuest(state, r.User, list, r.Int("quest_instance_id")));
+                }
+            }
+        }
+
+        /// <summary>
+        /// The account's quests brought up to date: a feat that follows a requirement (a building's
+        /// level) scores that requirement's level; the timer quests' refresh times roll on.
+        /// </summary>
+        private static JObject Quests(ServerState state, Account account)
+        {
+            var quests = (JObject)account.City["quests"];
+            foreach (JObject quest in quests["city_quests"].Cast<JObject>())
+            {
+                string requirementId = quest.Value<string>("requirement_id");
+                if (requirementId == null)
+                {
+                    continue;
+                }
+                int level = account.City["user_requirements"][requirementId]?.Value<int>("level") ?? 0;
+                if (quest.Value<int>("score") != level)
+                {
+                    quest["score"] = quest["visible_score"] = level;
+                    quest["last_updated"] = ServerState.Now;
+                    state.MarkChanged();
+                }
+            }
+            foreach (string key in new[] { "city_timer_quest_refresh_time", "clan_timer_quest_refresh_time", "realm_quest_refresh_time" })
+            {
+                int refresh = quests.Value<int?>(key) ?? 0;
+                if (refresh <= ServerState.Now)
+                {
+                    quests[key] = ServerState.Now + QUEST_REFRESH_PERIOD - (ServerState.Now - refresh) % QUEST_REFRESH_PERIOD;
+                    state.MarkChanged();
+                }
+            }
+            quests["last_updated"] = quests.Properties().Where(p => p.Value is JArray).SelectMany(p => p.Value).Select(q => q.Value<int?>("last_updated") ?? 0).DefaultIfEmpty(0).Max();
+            return quests;
+        }
+
+        /// <summary>The quests with only one list (get_city_quests/ and the like).</summary>
+        private static JObject QuestsOf(ServerState state, Account account, string list)
+        {
+            JObject quests = Quests(state, account);
+            var answer = new JObject(quests.Properties().Where(p => !(p.Value is JArray)).Select(p => new JProperty(p.Name, p.Value)));
+            answer[list] = quests[list].DeepClone();
+            return answer;
+        }
+
+        private static JObject FindQuest(Account account, string list, int instanceId)
+        {
+            var quest = account.City["quests"][list].FirstOrDefault(q => q.Value<int>("quest_instance_id") == instanceId) as JObject;
+            if (quest == null)
+            {
+                throw new GameError("That quest is no longer available.", "unknown_quest");
+            }
+            return quest;
+        }
+
+        /// <summary>The timer quests' lists count their slots and running quests; the others have none.</summary>
+        private static string SlotPrefix(string list)
+        {
+            return list == "city_timer_quests" ? "city_timer_quest" : list == "clan_timer_quests" ? "clan_timer_quest" : null;
+        }
+
+        private static JObject StartQuest(ServerState state, Account account, string list, int instanceId)
+        {
+            JObject quests = Quests(state, account);
+            JObject quest = FindQuest(account, list, instanceId);
+            if (quest.Value<int?>("start_date") != null)
+            {
+                throw new GameError("That quest has already started.", "quest_already_started");
+            }
+            int? expired = quest.Value<int?>("expired_date");
+            if (expired != null && expired.Value <= ServerState.Now)
+            {
+                throw new GameError("That quest has expired.", "quest_expired");
+            }
+            string slots = SlotPrefix(list);
+            if (slots != null && (quests.Value<int?>(slots + "_slots_remaining") ?? 0) <= 0)
+            {
+                throw new GameError("No free slot for another quest.", "no_quest_slot");
+            }
+            quest["start_date"] = ServerState.Now;
+            int? duration = quest.Value<int?>("duration");
+            quest["completion_date"] = duration == null ? null : (JToken)(ServerState.Now + duration.Value);
+            quest["last_updated"] = ServerState.Now;
+            if (slots != null)
+            {
+                quests[slots + "_slots_remaining"] = quests.Value<int>(slots + "_slots_remaining") - 1;
+                quests[slots + "_ongoing"] = (quests.Value<int?>(slots + "_ongoing") ?? 0) + 1;
+            }
+            state.MarkChanged();
+            return Handlers.Answer(("quests", Quests(state, account)));
+        }
+
+        private static JObject CancelQuest(ServerState state, Account account, string list, int instanceId)
+        {
+            JObject quests = Quests(state, account);
+            JObject quest = FindQuest(account, list, instanceId);
+            if (quest.Value<int?>("start_date") == null || QuestCompleted(quest))
+            {
+                throw new GameError("That quest cannot be cancelled.", "quest_not_cancellable");
+            }
+            quest["start_date"] = null;
+            quest["completion_date"] = null;
+            quest["last_updated"] = ServerState.Now;
+            FreeSlot(quests, list);
+            state.MarkChanged();
+            return Handlers.Answer(("quests", Quests(state, account)));
+        }
+
+        private static void FreeSlot(JObject quests, string list)
+        {
+            string slots = SlotPrefix(list);
+            if (slots != null)
+            {
+                quests[slots + "_slots_remaining"] = (quests.Value<int?>(slots + "_slots_remaining") ?? 0) + 1;
+                quests[slots + "_ongoing"] = Math.Max(0, (quests.Value<int?>(slots + "_ongoing") ?? 0) - 1);
+            }
+        }
+
+        /// <summary>Done when the score reaches the required score and a timed quest's completion date has passed.</summary>
+        private static bool QuestCompleted(JObject quest)
+        {
+            long? required = quest.Value<long?>("visible_required_score");
+            if (required != null && quest.Value<long>("visible_score") < required.Value)
+            {
+                return false;
+            }
+            int? completion = quest.Value<int?>("completion_date");
+            if (completion != null)
+            {
+                return completion.Value <= ServerState.Now;
+            }
+            return quest.Value<int?>("duration") == null;
+        }
+
+        /// <summary>
+        /// Grants a completed quest's rewards. A feat with further levels moves on to its next level
+        /// (required_levels: the score each level asks for); any other quest leaves the list.
+        /// </summary>
+        private static JObject CollectQuest(ServerState state, Account account, string list, int instanceId)
+        {
+            JObject quests = Quests(state, account);
+            JObject quest = FindQuest(account, list, instanceId);
+            if (!QuestCompleted(quest))
+            {
+                throw new GameError("That quest is not complete yet.", "quest_not_complete");
+            }
+            var answer = Handlers.Answer();
+            answer["collected_rewards"] = Grant(state, account, (JArray)quest["rewards"], answer);
+            int level = quest.Value<int>("level");
+            var requiredLevels = quest["required_levels"] as JArray;
+            if (list == "city_quests" && requiredLevels != null && level < quest.Value<int>("max_level"))
+            {
+                quest["completed_level"] = level;
+                quest["level"] = quest["visible_level"] = level + 1;
+                quest["required_score"] = quest["visible_required_score"] = requiredLevels[level];
+            }
+            else
+            {
+                quest.Remove();
+                FreeSlot(quests, list);
+            }
+            quest["last_updated"] = ServerState.Now;
+            state.MarkChanged();
+            answer["quests"] = Quests(state, account).DeepClone();
+            return answer;
+        }
+
+        #endregion
+
+        #region Inventory (J35)
+
+        private static void RegisterInventory(GameServer server, ServerState state)
+        {
+            var items = (JObject)state.Seed["tech_tree"]["items"];
+            server.Route("game/item/purchase_items_with_points/", r =>
+            {
+                JToken item = items[r.Text("item_id", "")];
+                int amount = r.Int("amount");
+                if (item == null || item.Value<int>("points_cost") <= 0 || amount <= 0)
+                {
+                    throw new GameError("That item cannot be bought.", "item_not_for_sale");
+                }
+                var answer = Handlers.Answer();
+                SpendPoints(r.User, item.Value<int>("points_cost") * amount, answer);
+                AddItems(r.User, item.Value<int>("id"), amount, answer);
+                state.MarkChanged();
+                return answer;
+            });
+            server.Route("game/resource/use_resource_tokens/", r =>
+            {
+                JToken item = items[r.Text("resource_token_id", "")];
+                if (item == null || item.Value<int>("type") != ITEM_RESOURCE_TOKEN)
+                {
+                    throw new GameError("That item is not a resource token.", "not_a_resource_token");
+                }
+                int amount = r.Int("amount");
+                var answer = Handlers.Answer();
+                TakeItems(r.User, item.Value<int>("id"), amount, answer);
+                var rewards = new JArray(new JObject { ["reward_type"] = REWARD_RESOURCE, ["reward_id"] = item.Value<int>("resource_type"), ["amount"] = (int)(item.Value<double>("value") * amount) });
+                Grant(state, r.User, rewards, answer);
+                return answer;
+            });
+            server.Route("game/resource/use_pve_energy_items/", r =>
+            {
+                JToken item = items[r.Text("energy_item_id", "")];
+                if (item == null || item.Value<int>("type") != ITEM_PVE_ENERGY)
+                {
+                    throw new GameError("That item is not an energy item.", "not_an_energy_item");
+                }
+                int amount = r.Int("amount");
+                var answer = Handlers.Answer();
+                TakeItems(r.User, item.Value<int>("id"), amount, answer);
+                // EnergyType 1: PVE.
+                var rewards = new JArray(new JObject { ["reward_type"] = REWARD_USER_ENERGY, ["reward_id"] = 1, ["amount"] = (int)(item.Value<double>("value") * amount) });
+                Grant(state, r.User, rewards, answer);
+                return answer;
+            });
+        }
+
+        #endregion
+
+        #region Chests (J27)
+
+        private static void RegisterChests(GameServer server, ServerState state)
+        {
+            var containers = (JObject)state.Seed["tech_tree"]["reward_containers"];
+            server.Route("game/poll/unlocking/", r =>
+            {
+                var answer = Handlers.Answer();
+                SettleUnlocking(state, r.User, answer);
+                answer["unlocking"] = r.User.City["unlocking"]?.DeepClone() ?? JValue.CreateNull();
+                return answer;
+            });
+            server.Route("game/reward/unlock_user_reward_container/", r =>
+            {
+                var answer = Handlers.Answer();
+                SettleUnlocking(state, r.User, answer);
+                JObject chest = FindChest(r.User, r.Int("instance_id"));
+                if (chest.Value<int?>("state") != CHEST_LOCKED)
+                {
+                    throw new GameError("That chest cannot be unlocked.", "chest_not_locked");
+                }
+                if (r.User.City["unlocking"] is JObject)
+                {
+                    throw new GameError("Another chest is currently being unlocked.", "unlocking_busy");
+                }
+                int unlockTime = containers[chest.Value<string>("reward_container_id")].Value<int>("unlock_time");
+                r.User.City["unlocking"] = new JObject
+                {
+                    ["reward_container_instance_id"] = chest.Value<int>("instance_id"),
+                    ["start_date"] = ServerState.Now,
+                    ["completion_date"] = ServerState.Now + unlockTime,
+                };
+                state.MarkChanged();
+                SettleUnlocking(state, r.User, answer);
+                answer["unlocking"] = r.User.City["unlocking"]?.DeepClone() ?? JValue.CreateNull();
+                Delta(answer, "user_reward_containers")[chest.Value<string>("instance_id")] = chest.DeepClone();
+                return answer;
+            });
+            server.Route("game/points/buy_unlocking_speedup/", r =>
+            {
+                var answer = Handlers.Answer();
+                SettleUnlocking(state, r.User, answer);
+                var unlocking = r.User.City["unlocking"] as JObject;
+                if (unlocking == null || unlocking.Value<int>("reward_container_instance_id") != r.Int("instance_id"))
+                {
+                    throw new GameError("That chest is not being unlocked.", "not_unlocking");
+                }
+                SpendPoints(r.User, TimePrice(state, unlocking.Value<int>("completion_date") - ServerState.Now), answer);
+                unlocking["completion_date"] = ServerState.Now;
+                state.MarkChanged();
+                SettleUnlocking(state, r.User, answer);
+                return answer;
+            });
+            server.Route("game/reward/collect_user_reward_container/", r =>
+            {
+                var answer = Handlers.Answer();
+                SettleUnlocking(state, r.User, answer);
+                JObject chest = FindChest(r.User, r.Int("instance_id"));
+                int? chestState = chest.Value<int?>("state");
+                if (chestState != null && chestState != CHEST_COLLECTABLE)
+                {
+                    throw new GameError("That chest cannot be collected yet.", "chest_not_collectable");
+                }
+                answer["collected_rewards"] = Grant(state, r.User, Roll(containers, chest.Value<int>("reward_container_id")), answer);
+                string key = chest.Value<string>("instance_id");
+                int count = chest.Value<int?>("count") ?? 1;
+                if (count > 1)
+                {
+                    chest["count"] = count - 1;
+                    Delta(answer, "user_reward_containers")[key] = chest.DeepClone();
+                }
+                else
+                {
+                    ((JObject)r.User.City["user_reward_containers"]).Remove(key);
+                    Delta(answer, "user_reward_containers")[key] = JValue.CreateNull();
+                }
+                state.MarkChanged();
+                return answer;
+            });
+            server.Route("game/points/buy_reward_container/", r =>
+            {
+                JToken container = containers[r.Text("reward_container_id", "")];
+                if (container == null || container.Value<int>("cost_points") <= 0)
+                {
+                    throw new GameError("That chest cannot be purchased.", "chest_not_for_sale");
+                }
+                var answer = Handlers.Answer();
+                SpendPoints(r.User, container.Value<int>("cost_points"), answer);
+                answer["collected_rewards"] = Grant(state, r.User, Roll(containers, container.Value<int>("id")), answer);
+                return answer;
+            });
+        }
+
+        private static JObject FindChest(Account account, int instanceId)
+        {
+            var chest = account.City["user_reward_containers"][instanceId.ToString()] as JObject;
+            if (chest == null)
+            {
+                throw new GameError("That chest is no longer available.", "unknown_chest");
+            }
+            return chest;
+        }
+
+        /// <summary>A new locked chest of the container; instance ids count up per account.</summary>
+        private static void AddChest(Account account, int containerId, JObject answer)
+        {
+            var chests = (JObject)account.City["user_reward_containers"];
+            int instanceId = chests.Properties().Select(p => int.Parse(p.Name)).DefaultIfEmpty(0).Max() + 1;
+            int lastId = account.City.Value<int?>("last_reward_container_instance_id") ?? 0;
+            instanceId = Math.Max(instanceId, lastId + 1);
+            account.City["last_reward_container_instance_id"] = instanceId;
+            var chest = new JObject
+            {
+                ["instance_id"] = instanceId,
+                ["reward_container_id"] = containerId,
+                ["state"] = CHEST_LOCKED,
+                ["count"] = 1,
+                ["receive_date"] = ServerState.Now,
+            };
+            chests[instanceId.ToString()] = chest;
+            Delta(answer, "user_reward_containers")[instanceId.ToString()] = chest.DeepClone();
+        }
+
+        /// <summary>An unlocking whose time is up makes its chest collectable and ends.</summary>
+        private static void SettleUnlocking(ServerState state, Account account, JObject answer)
+        {
+            var unlocking = account.City["unlocking"] as JObject;
+            if (unlocking == null || unlocking.Value<int>("completion_date") > ServerState.Now)
+            {
+                return;
+            }
+            string key = unlocking.Value<string>("reward_container_instance_id");
+            if (account.City["user_reward_containers"][key] is JObject chest)
+            {
+                chest["state"] = CHEST_COLLECTABLE;
+                Delta(answer, "user_reward_containers")[key] = chest.DeepClone();
+            }
+            account.City["unlocking"] = null;
+            answer["unlocking"] = JValue.CreateNull();
+            state.MarkChanged();
+        }
+
+        /// <summary>The chest's contents: each reward description gives an amount between its min and max count.</summary>
+        private static JArray Roll(JObject containers, int containerId)
+        {
+            var rewards = new JArray();
+            foreach (JToken description in containers[containerId.ToString()]["reward_descriptions"])
+            {
+                long min = description.Value<long?>("min_count") ?? 1;
+                long max = description.Value<long?>("max_count") ?? min;
+                rewards.Add(new JObject
+                {
+                    ["reward_type"] = description["reward_type"],
+                    ["reward_id"] = description["reward_asset_id"],
+                    ["amount"] = (int)(min + (long)(random.NextDouble() * (max - min + 1))),
+                });
+            }
+            return rewards;
+        }
+
+        #endregion
+    }
+}
