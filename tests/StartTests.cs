@@ -109,4 +109,43 @@ public class StartTests : IDisposable
         Assert.False(Logged("game/auth/create_user/"));
         Assert.Equal(userId, UserStore.Instance.gameUser.userId);
     }
+
+    [Fact]
+    public void ResumingFromAPausePollsTheServerAgain()
+    {
+        Boot();
+        Assert.True(RunUntil(() => SceneManager.GetSceneByName("City").isLoaded && Logged("game/poll/chat/")), "the City scene did not load");
+        lock (serverLog)
+        {
+            serverLog.Clear();
+        }
+
+        Engine.SendApplicationPause(true);
+        Assert.True(KrakenApplication.Instance.Pausing);
+        Engine.SendApplicationPause(false);
+
+        Assert.False(KrakenApplication.Instance.Pausing);
+        Assert.True(RunUntil(() => Logged("game/poll/chat/") && Logged("game/poll/mail/"), 10), "no polls after the resume");
+    }
+
+    [Fact]
+    public void RestartGoesBackToTheFirstSceneAndSignsInAgainWithFreshStores()
+    {
+        Boot();
+        Assert.True(RunUntil(() => SceneManager.GetSceneByName("Main").isLoaded), "the first start did not reach Main");
+        RemoteClient clientBefore = KrakenApplication.Instance.remoteClient;
+        LandStore storeBefore = LandStore.Instance;
+        lock (serverLog)
+        {
+            serverLog.Clear();
+        }
+
+        KrakenApplication.Instance.Restart();
+
+        Assert.True(RunUntil(() => Logged("game/auth/login/") && SceneManager.GetSceneByName("Main").isLoaded), "the restart did not reach Main again");
+        Assert.NotSame(clientBefore, KrakenApplication.Instance.remoteClient);
+        Assert.NotSame(storeBefore, LandStore.Instance);
+        Assert.Equal(2, LandStore.Instance.townHallLevel);
+        Assert.False(Logged("game/auth/create_user/"));
+    }
 }

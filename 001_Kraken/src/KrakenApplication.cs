@@ -27,7 +27,7 @@ public class KrakenApplication : BaseApplication
 	public KrakenClientMetrics clientMetrics;
 	public ClientLoadTimeMetricsController loadTimeMetrics;
 
-	private readonly ObserverController observerController = new ObserverController();
+	private ObserverController observerController;
 	private readonly ExponentialBackoff reconnectBackoff = new ExponentialBackoff(RECONNECT_DELAY_INITIAL, RECONNECT_DELAY_FACTOR, RECONNECT_DELAY_MAX);
 	private Coroutine reconnectCoroutine;
 
@@ -48,7 +48,14 @@ public class KrakenApplication : BaseApplication
 		{
 			return;
 		}
+		Initialize();
+	}
 
+	/// <summary>
+	/// The session's parts, built at start and again on a restart.
+	/// </summary>
+	private void Initialize()
+	{
 		KrakenConfig.Instance = config;
 		JsonSerializationUtility.UseServerNamingByDefault();
 
@@ -61,6 +68,7 @@ public class KrakenApplication : BaseApplication
 		AuthManager.Initialize();
 		InitializeStores();
 
+		observerController = new ObserverController();
 		observerController.AddObserver(new GameStateObserver());
 		observerController.StartObservation();
 	}
@@ -223,9 +231,10 @@ public class KrakenApplication : BaseApplication
 	#endregion
 
 	/// <summary>
-	/// Starts the game over: closes the subscription, drops the response hooks' owners (every
-	/// store and manager singleton) and this object, and loads the first scene, whose Splash scene
-	/// brings a fresh application object.
+	/// Starts the game over: closes the subscription, drops every store and manager singleton (the
+	/// answers still on their way reach only the old ones, through the old remote client), builds
+	/// the session's parts anew and loads the first scene. This object stays; the one the Splash
+	/// scene brings removes itself.
 	/// </summary>
 	public void Restart()
 	{
@@ -234,8 +243,7 @@ public class KrakenApplication : BaseApplication
 		remoteClient.Disconnect(false);
 		observerController.StopObservation();
 		SingletonUtility.ClearSingletons();
-		BaseApplication.Instance = null;
-		Destroy(gameObject);
+		Initialize();
 		SceneManager.LoadScene(0);
 	}
 }
