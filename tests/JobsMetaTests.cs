@@ -60,4 +60,68 @@ public class JobsMetaTests
         Assert.Equal(jewels, Singleton<BankStore>.Instance.bankAccountAmounts[2]);
         Assert.Equal(1, City(session)["quests"]["city_timer_quests"].Count());
     }
+
+    private static bool Refused(GameSession session, string path)
+    {
+        return session.ServerLog.Any(line => line.StartsWith(path + " ", StringComparison.Ordinal) && line.Contains("-> 400"));
+    }
+
+    /// <summary>The inventory tab of a resource, as the inventory dialog holds it (its table is not shown here).</summary>
+    private static ResourceInventoryController GoldTab()
+    {
+        var tab = new GameObject("ResourceInventory");
+        tab.SetActive(false);
+        var controller = tab.AddComponent<ResourceInventoryController>();
+        controller.Setup((int)ResourceType.GOLD);
+        return controller;
+    }
+
+    private static int OwnedPouches()
+    {
+        return Singleton<ItemStore>.Instance.GetOwnedCount(5001);
+    }
+
+    [Fact]
+    public void UsingAResourceTokenFromTheInventoryAddsItsResourceAndTakesTheToken()
+    {
+        using var session = new GameSession();
+        session.BootToCity();
+        var pouch = (InventoryCounterUnit)Singleton<TechTreeStore>.Instance.techTree.items[5001];
+        float gold = Gold();
+        Assert.Equal(2, OwnedPouches());
+
+        GoldTab().Use(pouch, 2);
+
+        Assert.True(GameSession.RunUntil(() => OwnedPouches() == 0, 20));
+        Assert.Equal(gold + 2000, Gold());
+        Assert.Equal(0, City(session)["user_items"]["5001"].Value<int>("count"));
+    }
+
+    [Fact]
+    public void BuyingItemsWithJewelsTakesTheirPriceAndUsingMoreTokensThanOwnedIsRefused()
+    {
+        using var session = new GameSession();
+        session.BootToCity();
+        var pouch = (InventoryCounterUnit)Singleton<TechTreeStore>.Instance.techTree.items[5001];
+        BankStore bank = Singleton<BankStore>.Instance;
+        bool bought = false;
+
+        GoldTab().Buy(pouch, 3, () => bought = true);
+
+        Assert.True(GameSession.RunUntil(() => bought && OwnedPouches() == 5, 20));
+        Assert.Equal(100 - 3 * 10, bank.bankAccountAmounts[2]);
+
+        float gold = Gold();
+        GoldTab().Use(pouch, 6);
+
+        Assert.True(GameSession.RunUntil(() => Refused(session, "game/resource/use_resource_tokens/"), 20));
+        GameSession.RunUntil(() => false, 0.3);
+        Assert.Equal(5, OwnedPouches());
+        Assert.Equal(gold, Gold());
+
+        GoldTab().Buy(pouch, 8, null);
+
+        Assert.True(GameSession.RunUntil(() => Refused(session, "game/item/purchase_items_with_points/"), 20));
+        Assert.Equal(70, bank.bankAccountAmounts[2]);
+    }
 }

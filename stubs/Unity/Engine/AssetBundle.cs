@@ -101,6 +101,17 @@ namespace UnityEngine
             {
                 string text = typeof(TextAsset).IsAssignableFrom(kind) ? Text(name) : null;
                 bool registered = (kind == typeof(GameObject) || typeof(Component).IsAssignableFrom(kind)) && Resources.HasPrefab(name);
+                if (text == null && typeof(ScriptableObject).IsAssignableFrom(kind) && !kind.IsAbstract && (text = Text(name)) != null)
+                {
+                    // A data asset whose serialized fields the bundle carries: read, filled, then woken.
+                    ScriptableObject data = ScriptableObject.CreateUninitialised(kind);
+                    data.name = Path.GetFileNameWithoutExtension(name);
+                    JsonUtility.FromJsonOverwrite(text, data);
+                    StandIn.Blanks.Fill(data);
+                    data.Activate();
+                    m_Assets[key] = data;
+                    return data;
+                }
                 asset = text != null ? new TextAsset(text) { name = Path.GetFileNameWithoutExtension(name) }
                     : registered ? Resources.Load(name, kind)
                     : Resources.Placeholder(kind, Path.GetFileNameWithoutExtension(name));
