@@ -2,6 +2,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Net.WebSockets;
@@ -336,6 +337,24 @@ namespace GameServerStandIn
             lock (subscribers)
             {
                 open = new List<Subscriber>(subscribers);
+            }
+            foreach (var subscriber in open)
+            {
+                _ = Send(subscriber, new JObject { ["type"] = 0, ["payload"] = payload });
+            }
+        }
+
+        /// <summary>
+        /// Pushes an UPDATE frame to the subscribers of a channel: its path with the given parameter
+        /// (e.g. "group_id=5"; null for any), only to one account's when userId is not 0.
+        /// </summary>
+        public void PushToChannel(string path, string parameter, JObject payload, int userId = 0)
+        {
+            List<Subscriber> open;
+            lock (subscribers)
+            {
+                open = subscribers.FindAll(s => (userId == 0 || s.Account.UserId == userId)
+                    && s.Channels.Any(c => c.StartsWith(path, StringComparison.Ordinal) && (parameter == null || (c + " ").Contains(" " + parameter + " "))));
             }
             foreach (var subscriber in open)
             {

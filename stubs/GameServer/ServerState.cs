@@ -14,6 +14,7 @@ namespace GameServerStandIn
         public int UserId;
         public string Username;
         public int AvatarId;
+        public int AvatarType;
         public string RefreshToken;
         public string AccessToken;
         /// <summary>The player's part of game_state (map_state, resources, user_troops, ...), as the client reads it.</summary>
@@ -33,6 +34,8 @@ namespace GameServerStandIn
         private readonly string statePath;
         private readonly Dictionary<int, Account> accounts = new Dictionary<int, Account>();
         private int nextUserId = 1;
+        /// <summary>What the accounts share (clans, chat, id counters): kept with them.</summary>
+        public JObject Shared = new JObject();
         private bool changed;
         /// <summary>Its own serializer: a game running in the same process changes JsonConvert's defaults.</summary>
         private static readonly JsonSerializer serializer = JsonSerializer.Create(new JsonSerializerSettings());
@@ -47,6 +50,7 @@ namespace GameServerStandIn
             {
                 var saved = JObject.Parse(File.ReadAllText(statePath));
                 nextUserId = saved.Value<int>("next_user_id");
+                Shared = saved["shared"] as JObject ?? new JObject();
                 foreach (var account in saved["accounts"].ToObject<List<Account>>(serializer))
                 {
                     accounts[account.UserId] = account;
@@ -125,6 +129,7 @@ namespace GameServerStandIn
             {
                 ["next_user_id"] = nextUserId,
                 ["accounts"] = JArray.FromObject(accounts.Values, serializer),
+                ["shared"] = Shared,
             };
             Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(statePath)));
             File.WriteAllText(statePath, saved.ToString(Formatting.Indented));
@@ -137,18 +142,21 @@ namespace GameServerStandIn
 
         #region What the client reads
 
-        /// <summary>The user hook's object: GameUser's fields plus User's power, kills and clan.</summary>
+        /// <summary>The user hook's object: GameUser's fields plus User's power, kills and clan (none while a join request is pending).</summary>
         public JObject User(Account account)
         {
+            var groupInfo = account.City["group_info"] as JObject;
+            bool inGroup = groupInfo != null && groupInfo.Value<int>("role") != 4;
             return new JObject
             {
                 ["user_id"] = account.UserId,
                 ["username"] = account.Username,
                 ["avatar_id"] = account.AvatarId,
+                ["avatar_type"] = account.AvatarType,
                 ["power"] = Power(account),
-                ["troop_kills"] = 0,
-                ["group_id"] = null,
-                ["group_tag"] = null,
+                ["troop_kills"] = account.City.Value<long?>("troop_kills") ?? 0,
+                ["group_id"] = inGroup ? groupInfo["group_id"] : null,
+                ["group_tag"] = inGroup ? groupInfo["group_tag"] : null,
             };
         }
 

@@ -1,0 +1,1179 @@
+// Stands in for the game server's social endpoints: chat, mail, clans, profiles, leaderboards, reports and notices.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using Newtonsoft.Json.Linq;
+
+namespace GameServerStandIn
+{
+    /// <summary>
+    /// The social jobs (J22 reports and notices, J23 chat, J24 mail, J25 clans, J31 leaderboards,
+    /// J32 profiles). What players share (clans with their members, chat, wall and topic; the global
+    /// chat; id counters) is kept in ServerState.Shared; what is one player's (mails, blocked
+    /// players, clan membership as group_info) in the account's city.
+    /// </summary>
+    public static partial class Jobs
+    {
+        const string CHANNEL_GLOBAL_MESSAGE = "/game/subscribe/global_message/";
+        const string CHANNEL_GROUP_CHAT = "/game/subscribe/group_chat/";
+        const string CHANNEL_MAILS = "/game/subscribe/mails/";
+        const string CHANNEL_NOTICES = "/game/subscribe/notices/";
+
+        /// <summary>Chat keeps as many messages as the client shows (ChatStore.MAX_MESSAGE_COUNT).</summary>
+        const int MAX_CHAT_MESSAGES = 100;
+        const int LEADERBOARD_SIZE = 50;
+        const int RECOMMENDED_GROUP_COUNT = 10;
+
+        // Role and Permission values on the wire.
+        const int ROLE_OWNER = 1;
+        const int ROLE_VP_OF_CONQUEST = 110;
+        const int ROLE_LOWEST = 140;
+        const int ROLE_PENDING = 4;
+        const int PERMISSION_DISBAND = 1;
+        const int PERMISSION_CHANGE_ROLE = 3;
+        const int PERMISSION_KICK = 4;
+        const int PERMISSION_ACCEPT_JOIN = 6;
+        const int PERMISSION_EDIT_TOPIC = 10;
+        const int PERMISSION_DIPLOMACY_DELETE_MESSAGE = 12;
+
+        // NoticeType values the social paths send.
+        const int NOTICE_GROUP_ALERT = 10;
+
+        static partial void RegisterSocial(GameServer server)
+        {
+            ServerState state = server.State;
+            RegisterChat(server, state);
+            RegisterMail(server, state);
+            RegisterClans(server, state);
+            RegisterProfile(server, state);
+            RegisterLeaderboards(server, state);
+            RegisterReports(server, state);
+        }
+
+        #region J23 Chat
+
+        static void RegisterChat(GameServer server, ServerState state)
+        {
+            server.Route("game/message/send_global_message/", r =>
+            {
+                string text = ChatText(r.Text("message"));
+                var message = ChatMessage(state, "global_message", r.User, text);
+                message["type"] = 0;
+                message["region"] = 0;
+                Append(SharedArray(state, "global_messages"), message);
+                server.PushToChannel(CHANNEL_GLOBAL_MESSAGE, null, Handlers.Answer(("global_messages", new JArray(message))));
+                return Merge(message, Handlers.Answer());
+            });
+            server.Route("game/message/send_group_chat/", r =>
+            {
+                JObject group = MemberGroup(state, r.User, r.Int("group_id"));
+                var message = ChatMessage(state, "group_chat", r.User, ChatText(r.Text("message")));
+                message["share_coordinate"] = r.Bool("share_coordinate");
+                return PostGroupChat(server, group, message);
+            });
+            server.Route("game/message/send_group_scout_result/", r =>
+            {
+                JObject group = MemberGroup(state, r.User, r.Int("group_id"));
+                JObject scout = Report(r.User, "scout_results", r.Int("scout_instance_id"));
+                var shallow = new JObject
+                {
+                    ["id"] = scout["id"],
+                    ["scouter_id"] = r.User.UserId,
+                    ["target_name"] = scout["target_name"],
+                };
+                return PostGroupChat(server, group, ChatMessage(state, "group_chat", r.User, "view://ScoutResultShallow#" + shallow.ToString(Newtonsoft.Json.Formatting.None)));
+            });
+            server.Route("game/message/send_group_combat_result/", r =>
+            {
+                JObject group = MemberGroup(state, r.User, r.Int("group_id"));
+                JObject combat = Report(r.User, "combats", r.Int("combat_instance_id"));
+                var shallow = new JObject { ["id"] = combat["id"], ["participant_id"] = r.User.UserId };
+                return PostGroupChat(server, group, ChatMessage(state, "group_chat", r.User, "view://CombatShallow#" + shallow.ToString(Newtonsoft.Json.Formatting.None)));
+            });
+            server.Route("game/message/update_group_topic/", r =>
+            {
+                JObject group = MemberGroup(state, r.User, r.Int("group_id"));
+                Require(state, r.User, PERMISSION_EDIT_TOPIC);
+                var topic = new JObject { ["id"] = NextId(state, "group_topic"), ["topic"] = r.Text("topic") ?? string.Empty };
+                group["topic"] = topic;
+                state.MarkChanged();
+                server.PushToChannel(CHANNEL_GROUP_CHAT, "group_id=" + group["id"], Handlers.Answer(("group_topic", topic)));
+                return Merge(topic, Handlers.Answer(("group_topic", topic)));
+            });
+            server.Route("game/group_wall/post_comment/", r =>
+            {
+                JObject group = GroupById(state, r.Int("group_id"));
+                string text = ChatText(r.Text("comment"));
+                JObject resources = TakeGold(state, r.User, (JArray)state.Config["pricing"]["post_group_comment_resources_cost"]);
+                var comment = ChatMessage(state, "group_comment", r.User, text);
+                comment["active"] = true;
+                comment["last_modify_time"] = ServerState.Now;
+                Append(GroupArray(group, "comments"), comment);
+                server.PushToChannel(CHANNEL_GROUP_CHAT, "group_id=" + group["id"], Handlers.Answer(("group_comments", new JArray(comment))));
+                return Handlers.Answer(("group_comment", comment), ("resources", resources));
+            });
+            server.Route("game/group_wall/get_comments/", r =>
+            {
+                JObject group = GroupById(state, r.Int("group_id"));
+                IEnumerable<JToken> comments = GroupArray(group, "comments")
+                    .Where(c => c.Value<int>("last_modify_time") > r.Int("last_modify_time"))
+                    .OrderByDescending(c => c.Value<int>("id"))
+                    .Skip(r.Int("offset"));
+                if (r.Has("limit"))
+                {
+                    comments = comments.Take(r.Int("limit"));
+                }
+                return Handlers.Answer(("response", new JArray(comments)));
+            });
+            server.Route("game/group_wall/delete_comment/", r =>
+            {
+                JObject group = GroupById(state, r.Int("group_id"));
+                var comment = GroupArray(group, "comments").FirstOrDefault(c => c.Value<int>("id") == r.Int("comment_id")) as JObject;
+                if (comment == null)
+                {
+                    throw new GameError("That comment is gone.", "comment_not_found", 404);
+                }
+                // Its author may take it down; otherwise a member of the board's clan whose role may.
+                if (comment.Value<int>("user_id") != r.User.UserId)
+                {
+                    MemberGroup(state, r.User, group.Value<int>("id"));
+                    Require(state, r.User, PERMISSION_DIPLOMACY_DELETE_MESSAGE);
+                }
+                comment["active"] = false;
+                comment["last_modify_time"] = ServerState.Now;
+                state.MarkChanged();
+                server.PushToChannel(CHANNEL_GROUP_CHAT, "group_id=" + group["id"], Handlers.Answer(("group_comments", new JArray(comment))));
+                return Handlers.Answer(("group_comments", new JArray(comment)));
+            });
+            // Replaces the start's empty chat poll: what is newer than the client's last ids.
+            server.Route("game/poll/chat/", r =>
+            {
+                JObject answer = Handlers.Answer(
+                    ("global_messages", new JArray(SharedArray(state, "global_messages").Where(m => m.Value<int>("id") > r.Int("global_messages_last_id")))),
+                    ("group_chat", new JArray()),
+                    ("group_comments", new JArray()));
+                JObject group = OwnGroup(state, r.User);
+                if (group != null)
+                {
+                    answer["group_chat"] = new JArray(GroupArray(group, "chat").Where(m => m.Value<int>("id") > r.Int("group_chat_last_id")));
+                    answer["group_comments"] = new JArray(GroupArray(group, "comments").Where(c => c.Value<int>("last_modify_time") > r.Int("group_comment_last_modify_time")));
+                    if (group["topic"] != null)
+                    {
+                        answer["group_topic"] = group["topic"].DeepClone();
+                    }
+                }
+                return answer;
+            });
+            server.Route("game/message/is_blocked_user/", r =>
+            {
+                Account receiver = AccountById(state, r.Int("receiver_user_id"));
+                return Handlers.Answer(("blocked", BlockedList(receiver).Any(id => id.Value<int>() == r.Int("blocked_user_id"))));
+            });
+            server.Route("game/message/set_blocked_user/", r =>
+            {
+                int other = r.Int("from_user_id");
+                AccountById(state, other);
+                if (other == r.User.UserId)
+                {
+                    throw new GameError("You cannot block yourself.", "invalid_user");
+                }
+                JArray blocked = BlockedList(r.User);
+                blocked.Where(id => id.Value<int>() == other).ToList().ForEach(id => id.Remove());
+                if (r.Bool("blocked"))
+                {
+                    blocked.Add(other);
+                }
+                state.MarkChanged();
+                return Handlers.Answer(("blocked_user_id_list", blocked));
+            });
+            server.Route("game/message/get_blocked_users/", r => Handlers.Answer(("blocked_user_id_list", BlockedList(AccountById(state, r.Int("user_id"))))));
+        }
+
+        /// <summary>A chat line must say something; markup tags are the client's own and are dropped.</summary>
+        static string ChatText(string text)
+        {
+            text = (text ?? string.Empty).Trim();
+            if (text.Length == 0)
+            {
+                throw new GameError("Please enter a message.", "empty_message");
+            }
+            return text;
+        }
+
+        static JObject ChatMessage(ServerState state, string kind, Account author, string text)
+        {
+            return new JObject
+            {
+                ["id"] = NextId(state, kind),
+                ["user_id"] = author.UserId,
+                ["username"] = author.Username,
+                ["message"] = text,
+                ["timestamp"] = ServerState.Now,
+            };
+        }
+
+        static JObject PostGroupChat(GameServer server, JObject group, JObject message)
+        {
+            Append(GroupArray(group, "chat"), message);
+            server.State.MarkChanged();
+            server.PushToChannel(CHANNEL_GROUP_CHAT, "group_id=" + group["id"], Handlers.Answer(("group_chat", new JArray(message))));
+            return Merge(message, Handlers.Answer());
+        }
+
+        /// <summary>A report of the player's own (combats, scout_results, resource_gatherings) by instance id.</summary>
+        static JObject Report(Account account, string kind, int instanceId)
+        {
+            var report = account.City[kind]?[instanceId.ToString()] as JObject;
+            if (report == null)
+            {
+                throw new GameError("That report is gone.", "report_not_found", 404);
+            }
+            return report;
+        }
+
+        static JArray BlockedList(Account account)
+        {
+            if (!(account.City["blocked_user_id_list"] is JArray blocked))
+            {
+                account.City["blocked_user_id_list"] = blocked = new JArray();
+            }
+            return blocked;
+        }
+
+        static bool Blocks(Account account, int userId)
+        {
+            return BlockedList(account).Any(id => id.Value<int>() == userId);
+        }
+
+        /// <summary>Takes the price in resources ([gold, food, stone, event]) from the city; answers the changed resources.</summary>
+        static JObject TakeGold(ServerState state, Account account, JArray price)
+        {
+            var changed = new JObject();
+            var resources = (JObject)account.City["resources"];
+            for (int type = 1; type <= price.Count; type++)
+            {
+                long cost = price[type - 1].Value<long>();
+                if (cost == 0)
+                {
+                    continue;
+                }
+                var resource = (JObject)resources[type.ToString()];
+                if (resource == null || resource.Value<long>("amount") < cost)
+                {
+                    throw new GameError("Not enough resources.", "insufficient_resources");
+                }
+                changed[type.ToString()] = resource;
+            }
+            for (int type = 1; type <= price.Count; type++)
+            {
+                var resource = (JObject)changed[type.ToString()];
+                if (resource != null)
+                {
+                    resource["amount"] = resource.Value<long>("amount") - price[type - 1].Value<long>();
+                }
+            }
+            state.MarkChanged();
+            return (JObject)changed.DeepClone();
+        }
+
+        #endregion
+
+        #region J24 Mail
+
+        static void RegisterMail(GameServer server, ServerState state)
+        {
+            server.Route("game/message/send_mail/", r =>
+            {
+                Account sender = r.User;
+                string name = r.Text("recipient_username") ?? string.Empty;
+                Account recipient = state.Accounts.FirstOrDefault(a => string.Equals(a.Username, name.Trim(), StringComparison.OrdinalIgnoreCase));
+                if (recipient == null)
+                {
+                    throw new GameError("There is no player named " + name + ".", "user_not_found", 404);
+                }
+                if (Blocks(recipient, sender.UserId))
+                {
+                    throw new GameError(recipient.Username + " does not accept your mail.", "blocked");
+                }
+                string message = (r.Text("message") ?? string.Empty).Trim();
+                if (message.Length == 0)
+                {
+                    throw new GameError("Please enter a message.", "empty_message");
+                }
+                var answer = Handlers.Answer();
+                JObject parent = null;
+                if (r.Has("parent_mail_id"))
+                {
+                    // A reply: the mail answered is one the sender received; it is marked replied.
+                    var original = Mails(sender).FirstOrDefault(m => m.Value<int>("id") == r.Int("parent_mail_id")) as JObject;
+                    if (original == null)
+                    {
+                        throw new GameError("That mail is gone.", "mail_not_found", 404);
+                    }
+                    original["data"]["replied"] = true;
+                    parent = (JObject)original["data"].DeepClone();
+                    parent.Remove("parent_message");
+                    answer["mails"] = new JArray(original);
+                }
+                int now = ServerState.Now;
+                var mail = new JObject
+                {
+                    ["id"] = NextId(state, "mail"),
+                    ["type"] = 1,
+                    ["data"] = new JObject
+                    {
+                        ["sender_user_id"] = sender.UserId,
+                        ["sender_username"] = sender.Username,
+                        ["subject"] = r.Text("subject") ?? string.Empty,
+                        ["message"] = message,
+                        ["read"] = false,
+                        ["replied"] = false,
+                        ["timestamp"] = now,
+                        ["parent_message"] = parent,
+                    },
+                    ["timestamp"] = now,
+                };
+                Mails(recipient).Add(mail);
+                state.MarkChanged();
+                server.PushToChannel(CHANNEL_MAILS, null, Handlers.Answer(("mails", new JArray(mail))), recipient.UserId);
+                return answer;
+            });
+            server.Route("game/message/mark_mail_read/", r =>
+            {
+                JObject mail = OwnMail(r.User, r.Int("mail_id"));
+                mail["data"]["read"] = true;
+                state.MarkChanged();
+                return Handlers.Answer(("mails", new JArray(mail)));
+            });
+            server.Route("game/message/remove_mail/", r =>
+            {
+                OwnMail(r.User, r.Int("mail_id")).Remove();
+                state.MarkChanged();
+                return Handlers.Answer(("removed_mail_id", r.Int("mail_id")));
+            });
+        }
+
+        static JArray Mails(Account account)
+        {
+            if (!(account.City["mails"] is JArray mails))
+            {
+                account.City["mails"] = mails = new JArray();
+            }
+            return mails;
+        }
+
+        static JObject OwnMail(Account account, int mailId)
+        {
+            var mail = Mails(account).FirstOrDefault(m => m.Value<int>("id") == mailId) as JObject;
+            if (mail == null)
+            {
+                throw new GameError("That mail is gone.", "mail_not_found", 404);
+            }
+            return mail;
+        }
+
+        #endregion
+
+        #region J25 Clans
+
+        static void RegisterClans(GameServer server, ServerState state)
+        {
+            server.Route("game/group/get_user_group_status/", r => UserGroupStatus(state, r.User));
+            server.Route("game/group/get_group/", r => Merge(GroupPacket(state, GroupById(state, r.Int("group_id"))), Handlers.Answer()));
+            server.Route("game/group/get_group_for_user/", r =>
+            {
+                JObject group = OwnGroup(state, r.User);
+                if (group == null)
+                {
+                    throw new GameError("You are not in a clan.", "not_in_group", 404);
+                }
+                return Merge(GroupPacket(state, group), Handlers.Answer());
+            });
+            server.Route("game/group/get_group_by_name/", r =>
+            {
+                JObject group = Groups(state).Properties().Select(p => (JObject)p.Value)
+                    .FirstOrDefault(g => string.Equals(g.Value<string>("name"), r.Text("name"), StringComparison.OrdinalIgnoreCase));
+                if (group == null)
+                {
+                    throw new GameError("There is no clan named " + r.Text("name") + ".", "group_not_found", 404);
+                }
+                return Merge(GroupPacket(state, group), Handlers.Answer());
+            });
+            server.Route("game/group/search_groups/", r =>
+            {
+                string name = r.Text("name") ?? string.Empty;
+                var found = Groups(state).Properties().Select(p => (JObject)p.Value)
+                    .Where(g => g.Value<string>("name").IndexOf(name, StringComparison.OrdinalIgnoreCase) >= 0 || g.Value<string>("tag").IndexOf(name, StringComparison.OrdinalIgnoreCase) >= 0);
+                return Handlers.Answer(("groups", new JArray(found.Select(g => GroupPacket(state, g)))));
+            });
+            server.Route("game/group/get_recommended_groups/", r => Handlers.Answer(("groups", RecommendedGroups(state))));
+            server.Route("game/group/get_members/", r => Handlers.Answer(("group_members", Members(state, GroupById(state, r.Int("group_id"))))));
+            server.Route("game/group/create_group/", r => CreateGroup(server, r));
+            server.Route("game/group/request_join/", r => RequestJoin(server, r));
+            server.Route("game/group/leave_group/", r =>
+            {
+                JObject group = MemberGroup(state, r.User, r.Int("group_id"));
+                if (OwnerId(group) == r.User.UserId && Roster(group).Count > 1)
+                {
+                    throw new GameError("Hand the clan to another member before you leave.", "owner_cannot_leave");
+                }
+                RemoveMember(server, group, r.User, false);
+                if (Roster(group).Count == 0)
+                {
+                    DeleteGroup(server, group);
+                }
+                return Handlers.Answer(("group_info", null), ("user", state.User(r.User)));
+            });
+            server.Route("game/group/delete_group/", r =>
+            {
+                JObject group = MemberGroup(state, r.User, r.Int("group_id"));
+                Require(state, r.User, PERMISSION_DISBAND);
+                DeleteGroup(server, group);
+                return Handlers.Answer(("group_info", null), ("user", state.User(r.User)));
+            });
+            server.Route("game/group/change_group_owner/", r =>
+            {
+                JObject group = MemberGroup(state, r.User, r.Int("group_id"));
+                if (OwnerId(group) != r.User.UserId)
+                {
+                    throw new GameError("Only the clan's leader can hand it over.", "permission_denied", 403);
+                }
+                Account heir = MemberOf(state, group, r.Int("new_owner_id"));
+                SetRole(server, group, r.User, ROLE_VP_OF_CONQUEST);
+                SetRole(server, group, heir, ROLE_OWNER);
+                group["owner_id"] = heir.UserId;
+                return Merge(GroupPacket(state, group), Handlers.Answer(("group_info", r.User.City["group_info"])));
+            });
+            server.Route("game/group/set_member_role/", r =>
+            {
+                JObject group = MemberGroup(state, r.User, r.Int("group_id"));
+                Require(state, r.User, PERMISSION_CHANGE_ROLE);
+                Account member = MemberOf(state, group, r.Int("member_id"));
+                int role = r.Int("role");
+                if (member.UserId == r.User.UserId || member.UserId == OwnerId(group) || role == ROLE_OWNER || role == ROLE_PENDING || !Permissions(state).ContainsKey(role.ToString()))
+                {
+                    throw new GameError("That role cannot be given.", "invalid_role");
+                }
+                SetRole(server, group, member, role);
+                return Merge(MemberPacket(state, member), Handlers.Answer());
+            });
+            server.Route("game/group/drop_member/", r =>
+            {
+                JObject group = MemberGroup(state, r.User, r.Int("group_id"));
+                Require(state, r.User, PERMISSION_KICK);
+                Account member = MemberOf(state, group, r.Int("member_id"));
+                if (member.UserId == OwnerId(group) || member.UserId == r.User.UserId)
+                {
+                    throw new GameError("That member cannot be removed.", "permission_denied", 403);
+                }
+                RemoveMember(server, group, member, true);
+                return Handlers.Answer(("dropped_member_id", member.UserId));
+            });
+            server.Route("game/group/get_join_requests/", r =>
+            {
+                JObject group = MemberGroup(state, r.User, r.Int("group_id"));
+                return Handlers.Answer(("users", new JArray(JoinRequests(group).Select(id => state.User(AccountById(state, id.Value<int>()))))));
+            });
+            server.Route("game/group/accept_join/", r =>
+            {
+                JObject group = MemberGroup(state, r.User, r.Int("group_id"));
+                Require(state, r.User, PERMISSION_ACCEPT_JOIN);
+                Account applicant = Applicant(state, group, r.Int("member_id"));
+                CheckRoom(group);
+                AddMember(server, group, applicant, ROLE_LOWEST);
+                return Merge(MemberPacket(state, applicant), Handlers.Answer());
+            });
+            server.Route("game/group/reject_join/", r =>
+            {
+                JObject group = MemberGroup(state, r.User, r.Int("group_id"));
+                Require(state, r.User, PERMISSION_ACCEPT_JOIN);
+                Account applicant = Applicant(state, group, r.Int("member_id"));
+                WithdrawRequest(server, group, applicant);
+                return Handlers.Answer(("rejected_member_id", applicant.UserId));
+            });
+            server.Route("game/group/set_description/", r => ChangeSetting(state, r, "description", r.Text("description") ?? string.Empty));
+            server.Route("game/group/set_auto_accept_join/", r => ChangeSetting(state, r, "auto_accept_join", r.Bool("auto_accept_join")));
+            server.Route("game/group/set_allow_join/", r => ChangeSetting(state, r, "allow_join", r.Bool("allow_join")));
+        }
+
+        /// <summary>UserGroupStatus: the clan, the player's place in it, its roster and join requests; the clans open to join.</summary>
+        static JObject UserGroupStatus(ServerState state, Account account)
+        {
+            JObject group = OwnGroup(state, account);
+            return Handlers.Answer(
+                ("group", group == null ? null : GroupPacket(state, group)),
+                ("group_info", account.City["group_info"]),
+                ("group_members", group == null ? null : Members(state, group)),
+                ("join_request_count", group == null ? 0 : JoinRequests(group).Count),
+                ("recommended_groups", RecommendedGroups(state)));
+        }
+
+        /// <summary>A new clan, its founder its owner; it costs create_group_point jewels or create_group_resources.</summary>
+        static JObject CreateGroup(GameServer server, Request r)
+        {
+            ServerState state = server.State;
+            Account founder = r.User;
+            if (OwnGroup(state, founder) != null)
+            {
+                throw new GameError("Leave your clan before you found one.", "already_in_group");
+            }
+            string name = (r.Text("name") ?? string.Empty).Trim();
+            string tag = (r.Text("tag") ?? string.Empty).Trim();
+            if (name.Length == 0 || tag.Length == 0)
+            {
+                throw new GameError("A clan needs a name and a tag.", "invalid_name");
+            }
+            if (Groups(state).Properties().Any(p => string.Equals(p.Value.Value<string>("name"), name, StringComparison.OrdinalIgnoreCase) || string.Equals(p.Value.Value<string>("tag"), tag, StringComparison.OrdinalIgnoreCase)))
+            {
+                throw new GameError("That clan name or tag is taken.", "name_taken");
+            }
+            var answer = Handlers.Answer();
+            var pricing = state.Config["pricing"];
+            if (r.Bool("use_points"))
+            {
+                answer["bank_account"] = TakePoints(state, founder, pricing.Value<int>("create_group_point"));
+            }
+            else
+            {
+                answer["resources"] = TakeGold(state, founder, (JArray)pricing["create_group_resources"]);
+            }
+            var group = new JObject
+            {
+                ["id"] = NextId(state, "group"),
+                ["name"] = name,
+                ["tag"] = tag,
+                ["owner_id"] = founder.UserId,
+                ["description"] = r.Text("description") ?? string.Empty,
+                ["auto_accept_join"] = r.Bool("auto_accept_join"),
+                ["allow_join"] = r.Bool("allow_join", true),
+                ["member_limit"] = state.Config.Value<int?>("group_member_limit") ?? 50,
+                ["group_avatar_id"] = 1,
+                ["members"] = new JObject(),
+            };
+            Groups(state)[group.Value<string>("id")] = group;
+            WithdrawPendingRequest(server, founder);
+            AddMember(server, group, founder, ROLE_OWNER);
+            answer["group_info"] = founder.City["group_info"].DeepClone();
+            answer["user"] = state.User(founder);
+            return answer;
+        }
+
+        /// <summary>
+        /// Joins at once where the clan accepts everyone; otherwise the request waits (role
+        /// PENDING) and the clan's leaders get a GROUP_ALERT notice. A pending request elsewhere is
+        /// withdrawn.
+        /// </summary>
+        static JObject RequestJoin(GameServer server, Request r)
+        {
+            ServerState state = server.State;
+            Account account = r.User;
+            JObject group = GroupById(state, r.Int("group_id"));
+            if (OwnGroup(state, account) != null)
+            {
+                throw new GameError("Leave your clan before you join another.", "already_in_group");
+            }
+            if (!group.Value<bool>("allow_join"))
+            {
+                throw new GameError("This clan takes no new members.", "join_not_allowed");
+            }
+            CheckRoom(group);
+            WithdrawPendingRequest(server, account);
+            if (group.Value<bool>("auto_accept_join"))
+            {
+                AddMember(server, group, account, ROLE_LOWEST);
+            }
+            else
+            {
+                JoinRequests(group).Add(account.UserId);
+                account.City["group_info"] = GroupInfo(group, ROLE_PENDING);
+                foreach (Account leader in Roster(group).Properties().Where(p => IsAdmin(p.Value.Value<int>("role"))).Select(p => AccountById(state, int.Parse(p.Name))))
+                {
+                    state.AddNotice(leader, NOTICE_GROUP_ALERT, account.Username + " asks to join " + group.Value<string>("name") + ".");
+                    PushNotices(server, leader);
+                }
+                state.MarkChanged();
+            }
+            return Handlers.Answer(("group_info", account.City["group_info"]), ("user", state.User(account)));
+        }
+
+        static JObject ChangeSetting(ServerState state, Request r, string key, JToken value)
+        {
+            JObject group = MemberGroup(state, r.User, r.Int("group_id"));
+            if (!IsAdmin(Roster(group)[r.User.UserId.ToString()].Value<int>("role")))
+            {
+                throw new GameError("Only the clan's leaders can change its settings.", "permission_denied", 403);
+            }
+            group[key] = value;
+            state.MarkChanged();
+            return Merge(GroupPacket(state, group), Handlers.Answer());
+        }
+
+        static JObject Groups(ServerState state)
+        {
+            if (!(state.Shared["groups"] is JObject groups))
+            {
+                state.Shared["groups"] = groups = new JObject();
+            }
+            return groups;
+        }
+
+        static JObject GroupById(ServerState state, int groupId)
+        {
+            var group = Groups(state)[groupId.ToString()] as JObject;
+            if (group == null)
+            {
+                throw new GameError("That clan does not exist.", "group_not_found", 404);
+            }
+            return group;
+        }
+
+        /// <summary>The clan the player is a member of (not one they only asked to join), or null.</summary>
+        static JObject OwnGroup(ServerState state, Account account)
+        {
+            var info = account.City["group_info"] as JObject;
+            if (info == null || info.Value<int>("role") == ROLE_PENDING)
+            {
+                return null;
+            }
+            return Groups(state)[info.Value<string>("group_id")] as JObject;
+        }
+
+        /// <summary>The clan of the request, which the player must be a member of.</summary>
+        static JObject MemberGroup(ServerState state, Account account, int groupId)
+        {
+            JObject group = OwnGroup(state, account);
+            if (group == null || group.Value<int>("id") != groupId)
+            {
+                throw new GameError("You are not a member of this clan.", "not_in_group", 403);
+            }
+            return group;
+        }
+
+        static JObject Roster(JObject group)
+        {
+            return (JObject)group["members"];
+        }
+
+        static JArray JoinRequests(JObject group)
+        {
+            return GroupArray(group, "join_requests");
+        }
+
+        static int OwnerId(JObject group)
+        {
+            return group.Value<int>("owner_id");
+        }
+
+        static bool IsAdmin(int role)
+        {
+            return role == ROLE_OWNER || role == ROLE_VP_OF_CONQUEST;
+        }
+
+        static Account MemberOf(ServerState state, JObject group, int userId)
+        {
+            if (Roster(group)[userId.ToString()] == null)
+            {
+                throw new GameError("That player is not in the clan.", "not_a_member", 404);
+            }
+            return AccountById(state, userId);
+        }
+
+        static Account Applicant(ServerState state, JObject group, int userId)
+        {
+            if (!JoinRequests(group).Any(id => id.Value<int>() == userId))
+            {
+                throw new GameError("That player has not asked to join.", "no_join_request", 404);
+            }
+            return AccountById(state, userId);
+        }
+
+        static void CheckRoom(JObject group)
+        {
+            if (Roster(group).Count >= group.Value<int>("member_limit"))
+            {
+                throw new GameError("This clan is full.", "group_full");
+            }
+        }
+
+        /// <summary>roles_and_permissions of the tech tree: role -> permissions.</summary>
+        static JObject Permissions(ServerState state)
+        {
+            return state.Seed["tech_tree"]["roles_and_permissions"] as JObject ?? new JObject();
+        }
+
+        /// <summary>The player's role in their clan must carry the permission.</summary>
+        static void Require(ServerState state, Account account, int permission)
+        {
+            string role = account.City["group_info"].Value<string>("role");
+            if (!((Permissions(state)[role] as JArray) ?? new JArray()).Any(p => p.Value<int>() == permission))
+            {
+                throw new GameError("Your clan role does not allow this.", "permission_denied", 403);
+            }
+        }
+
+        static JObject GroupInfo(JObject group, int role)
+        {
+            return new JObject
+            {
+                ["group_id"] = group["id"],
+                ["role"] = role,
+                ["group_name"] = group["name"],
+                ["group_tag"] = group["tag"],
+                ["group_avatar_id"] = group["group_avatar_id"],
+                ["title"] = null,
+            };
+        }
+
+        /// <summary>Group as the client reads it: the settings and the head count, without roster or chat.</summary>
+        static JObject GroupPacket(ServerState state, JObject group)
+        {
+            return new JObject
+            {
+                ["id"] = group["id"],
+                ["name"] = group["name"],
+                ["tag"] = group["tag"],
+                ["owner_id"] = group["owner_id"],
+                ["description"] = group["description"],
+                ["auto_accept_join"] = group["auto_accept_join"],
+                ["allow_join"] = group["allow_join"],
+                ["member_count"] = Roster(group).Count,
+                ["member_limit"] = group["member_limit"],
+                ["group_avatar_id"] = group["group_avatar_id"],
+            };
+        }
+
+        static JObject MemberPacket(ServerState state, Account account)
+        {
+            var info = (JObject)account.City["group_info"];
+            return new JObject
+            {
+                ["user_id"] = account.UserId,
+                ["username"] = account.Username,
+                ["role"] = info["role"],
+                ["group_name"] = info["group_name"],
+                ["group_id"] = info["group_id"],
+                ["power"] = state.Power(account),
+                ["world_id"] = state.World["world_id"],
+                ["title"] = info["title"],
+                ["avatar_id"] = account.AvatarId,
+                ["avatar_type"] = account.AvatarType,
+            };
+        }
+
+        static JArray Members(ServerState state, JObject group)
+        {
+            return new JArray(Roster(group).Properties()
+                .Select(p => AccountById(state, int.Parse(p.Name)))
+                .OrderBy(a => Roster(group)[a.UserId.ToString()].Value<int>("role"))
+                .Select(a => MemberPacket(state, a)));
+        }
+
+        static JArray RecommendedGroups(ServerState state)
+        {
+            return new JArray(Groups(state).Properties().Select(p => (JObject)p.Value)
+                .Where(g => g.Value<bool>("allow_join") && Roster(g).Count < g.Value<int>("member_limit"))
+                .OrderByDescending(g => Roster(g).Count)
+                .Take(RECOMMENDED_GROUP_COUNT)
+                .Select(g => GroupPacket(state, g)));
+        }
+
+        /// <summary>A member: in the roster, group_info in their city (pushed to them), a join line in the clan chat.</summary>
+        static void AddMember(GameServer server, JObject group, Account account, int role)
+        {
+            JoinRequests(group).Where(id => id.Value<int>() == account.UserId).ToList().ForEach(id => id.Remove());
+            Roster(group)[account.UserId.ToString()] = new JObject { ["role"] = role, ["joined"] = ServerState.Now };
+            account.City["group_info"] = GroupInfo(group, role);
+            server.State.MarkChanged();
+            PushToPlayer(server, account, Handlers.Answer(("group_info", account.City["group_info"]), ("user", server.State.User(account))));
+            PostMemberChange(server, group, account, true, false);
+        }
+
+        static void RemoveMember(GameServer server, JObject group, Account account, bool kicked)
+        {
+            Roster(group).Remove(account.UserId.ToString());
+            account.City["group_info"] = null;
+            server.State.MarkChanged();
+            PushToPlayer(server, account, Handlers.Answer(("group_info", null), ("user", server.State.User(account))));
+            PostMemberChange(server, group, account, false, kicked);
+        }
+
+        static void SetRole(GameServer server, JObject group, Account account, int role)
+        {
+            Roster(group)[account.UserId.ToString()]["role"] = role;
+            account.City["group_info"]["role"] = role;
+            server.State.MarkChanged();
+            PushToPlayer(server, account, Handlers.Answer(("group_info", account.City["group_info"])));
+        }
+
+        /// <summary>A clan disbanded: every member and applicant is out of it.</summary>
+        static void DeleteGroup(GameServer server, JObject group)
+        {
+            ServerState state = server.State;
+            foreach (var member in Roster(group).Properties().ToList())
+            {
+                Account account = AccountById(state, int.Parse(member.Name));
+                Roster(group).Remove(member.Name);
+                account.City["group_info"] = null;
+                PushToPlayer(server, account, Handlers.Answer(("group_info", null), ("user", state.User(account))));
+            }
+            foreach (var id in JoinRequests(group).ToList())
+            {
+                WithdrawRequest(server, group, AccountById(state, id.Value<int>()));
+            }
+            Groups(state).Remove(group.Value<string>("id"));
+            state.MarkChanged();
+        }
+
+        static void WithdrawPendingRequest(GameServer server, Account account)
+        {
+            var info = account.City["group_info"] as JObject;
+            if (info != null && info.Value<int>("role") == ROLE_PENDING && Groups(server.State)[info.Value<string>("group_id")] is JObject group)
+            {
+                WithdrawRequest(server, group, account);
+            }
+        }
+
+        static void WithdrawRequest(GameServer server, JObject group, Account account)
+        {
+            JoinRequests(group).Where(id => id.Value<int>() == account.UserId).ToList().ForEach(id => id.Remove());
+            var info = account.City["group_info"] as JObject;
+            if (info != null && info.Value<int>("role") == ROLE_PENDING && info.Value<int>("group_id") == group.Value<int>("id"))
+            {
+                account.City["group_info"] = null;
+                PushToPlayer(server, account, Handlers.Answer(("group_info", null)));
+            }
+            server.State.MarkChanged();
+        }
+
+        /// <summary>"X has joined / left / been kicked from the clan" as a clan chat line (GroupMemberChange).</summary>
+        static void PostMemberChange(GameServer server, JObject group, Account account, bool joined, bool kicked)
+        {
+            var change = new JObject
+            {
+                ["user_id"] = account.UserId,
+                ["avatar_id"] = account.AvatarId,
+                ["username"] = account.Username,
+                ["joined"] = joined,
+                ["kicked"] = kicked,
+            };
+            var message = ChatMessage(server.State, "group_chat", account, "view://GroupMemberChange#" + change.ToString(Newtonsoft.Json.Formatting.None));
+            PostGroupChat(server, group, message);
+        }
+
+        #endregion
+
+        #region J32 Profiles
+
+        static void RegisterProfile(GameServer server, ServerState state)
+        {
+            server.Route("game/user/get_other_user_packet/", r =>
+            {
+                Account other = AccountById(state, r.Int("other_user_id"));
+                var info = other.City["group_info"] as JObject;
+                var otherUser = new JObject
+                {
+                    ["user"] = state.User(other),
+                    ["group_info"] = info != null && info.Value<int>("role") != ROLE_PENDING ? info.DeepClone() : null,
+                    ["ally"] = null,
+                    ["ally_stats_info"] = other.City["ally_stats_info"]?.DeepClone(),
+                };
+                return Handlers.Answer(("other_user", otherUser));
+            });
+            server.Route("game/user/select_avatar/", r =>
+            {
+                // An avatar is an item of the tech tree's avatar kind that is free or owned.
+                int avatarId = r.Int("avatar_id");
+                var item = state.Seed["tech_tree"]["items"]?[avatarId.ToString()] as JObject;
+                if (item == null || item["free"] == null || (!item.Value<bool>("free") && ItemCount(r.User, avatarId) <= 0))
+                {
+                    throw new GameError("You do not own that avatar.", "avatar_not_owned");
+                }
+                r.User.AvatarId = avatarId;
+                r.User.AvatarType = r.Int("avatar_type");
+                state.MarkChanged();
+                return Handlers.Answer(("user", state.User(r.User)));
+            });
+            server.Route("game/user/consume_rename_token/", r =>
+            {
+                int itemId = r.Int("item_id");
+                if (ItemCount(r.User, itemId) <= 0)
+                {
+                    throw new GameError("You have no rename token.", "item_not_owned");
+                }
+                Rename(state, r.User, r.Text("new_name"));
+                var userItem = (JObject)r.User.City["user_items"][itemId.ToString()];
+                userItem["count"] = userItem.Value<int>("count") - 1;
+                userItem["last_modified"] = ServerState.Now;
+                return Handlers.Answer(("user", state.User(r.User)), ("user_items", new JObject { [itemId.ToString()] = userItem }));
+            });
+            server.Route("game/user/buy_username_change/", r =>
+            {
+                int cost = state.Config["pricing"].Value<int>("username_change_point_cost");
+                if (r.Int("expected_cost", -1) != cost)
+                {
+                    throw new GameError("The price has changed. Please try again.", "price_changed");
+                }
+                CheckName(state, r.User, r.Text("new_name"));
+                JObject bank = TakePoints(state, r.User, cost);
+                Rename(state, r.User, r.Text("new_name"));
+                return Handlers.Answer(("user", state.User(r.User)), ("bank_account", bank));
+            });
+        }
+
+        static int ItemCount(Account account, int itemId)
+        {
+            return account.City["user_items"]?[itemId.ToString()]?.Value<int>("count") ?? 0;
+        }
+
+        static void CheckName(ServerState state, Account account, string name)
+        {
+            name = (name ?? string.Empty).Trim();
+            int min = state.Config.Value<int>("username_min_length");
+            int max = state.Config.Value<int>("username_max_length");
+            if (name.Length < min || name.Length > max)
+            {
+                throw new GameError("A name has " + min + " to " + max + " letters.", "invalid_username");
+            }
+            if (state.Accounts.Any(a => a != account && string.Equals(a.Username, name, StringComparison.OrdinalIgnoreCase)))
+            {
+                throw new GameError("That name is taken. Please try again.", "username_taken");
+            }
+        }
+
+        static void Rename(ServerState state, Account account, string name)
+        {
+            CheckName(state, account, name);
+            account.Username = name.Trim();
+            state.MarkChanged();
+        }
+
+        /// <summary>Takes jewels (bank_account points); answers the changed account.</summary>
+        static JObject TakePoints(ServerState state, Account account, int points)
+        {
+            var bank = (JObject)account.City["bank_account"];
+            if (bank.Value<int>("points") < points)
+            {
+                throw new GameError("Not enough jewels.", "insufficient_points");
+            }
+            bank["points"] = bank.Value<int>("points") - points;
+            state.MarkChanged();
+            return (JObject)bank.DeepClone();
+        }
+
+        #endregion
+
+        #region J31 Leaderboards
+
+        static void RegisterLeaderboards(GameServer server, ServerState state)
+        {
+            server.Route("game/leaderboard/get_user_power_leaderboard/", r => UserLeaderboard(state, r.User, "user_power_leaderboard", a => state.Power(a)));
+            server.Route("game/leaderboard/get_user_troopkill_leaderboard/", r => UserLeaderboard(state, r.User, "user_troopkill_leaderboard", a => a.City.Value<long?>("troop_kills") ?? 0));
+            server.Route("game/leaderboard/get_group_power_leaderboard/", r =>
+            {
+                // A clan's power is its members' power.
+                var ranked = Groups(state).Properties().Select(p => (JObject)p.Value)
+                    .Select(g => new { Group = g, Score = Roster(g).Properties().Sum(m => state.Power(AccountById(state, int.Parse(m.Name)))) })
+                    .OrderByDescending(e => e.Score).ThenBy(e => e.Group.Value<int>("id"))
+                    .Select((e, i) => new JObject
+                    {
+                        ["group_id"] = e.Group["id"],
+                        ["group_avatar_id"] = e.Group["group_avatar_id"],
+                        ["group_name"] = e.Group["name"],
+                        ["group_tag"] = e.Group["tag"],
+                        ["score"] = e.Score,
+                        ["rank"] = i + 1,
+                    }).ToList();
+                JObject own = OwnGroup(state, r.User);
+                return Handlers.Answer(
+                    ("group_power_leaderboard_leaders", new JArray(ranked.Take(LEADERBOARD_SIZE))),
+                    ("group_power_leaderboard_user_info", own == null ? null : ranked.First(e => e.Value<int>("group_id") == own.Value<int>("id"))));
+            });
+        }
+
+        static JObject UserLeaderboard(ServerState state, Account account, string name, Func<Account, long> score)
+        {
+            var ranked = state.Accounts
+                .Select(a => new { Account = a, Score = score(a) })
+                .OrderByDescending(e => e.Score).ThenBy(e => e.Account.UserId)
+                .Select((e, i) =>
+                {
+                    JObject user = state.User(e.Account);
+                    return new JObject
+                    {
+                        ["user_id"] = e.Account.UserId,
+                        ["username"] = e.Account.Username,
+                        ["score"] = e.Score,
+                        ["group_id"] = user["group_id"],
+                        ["group_tag"] = user["group_tag"],
+                        ["rank"] = i + 1,
+                        ["avatar_id"] = e.Account.AvatarId,
+                        ["avatar_type"] = e.Account.AvatarType,
+                    };
+                }).ToList();
+            return Handlers.Answer(
+                (name + "_leaders", new JArray(ranked.Take(LEADERBOARD_SIZE))),
+                (name + "_user_info", ranked.First(e => e.Value<int>("user_id") == account.UserId)));
+        }
+
+        #endregion
+
+        #region J22 Reports and notices
+
+        static void RegisterReports(GameServer server, ServerState state)
+        {
+            server.Route("game/combat/update_combat_timestamp", r =>
+            {
+                // Only moves forward.
+                if (r.Int("timestamp") > (r.User.City.Value<int?>("combat_last_update_time") ?? 0))
+                {
+                    r.User.City["combat_last_update_time"] = r.Int("timestamp");
+                    state.MarkChanged();
+                }
+                return Handlers.Answer(("combat_last_update_time", r.User.City["combat_last_update_time"]));
+            });
+            foreach (var (path, kind) in new[] { ("combat", "combats"), ("scout", "scout_results"), ("gathering", "resource_gatherings") })
+            {
+                server.Route("game/combat/get_" + path, r =>
+                {
+                    JObject report = Report(r.User, kind, r.Int("instance_id"));
+                    return Handlers.Answer((kind, new JObject { [r.Int("instance_id").ToString()] = report }));
+                });
+                server.Route("game/combat/view_" + path + "_result", r =>
+                {
+                    JObject report = Report(r.User, kind, r.Int("instance_id"));
+                    report["viewed"] = true;
+                    state.MarkChanged();
+                    return Handlers.Answer(("viewed", r.Int("instance_id")));
+                });
+            }
+            server.Route("game/combat/remove_result_notice", r => RemoveResultNotices(state, r.User, new[] { r.Text("deletion_handle") }));
+            server.Route("game/combat/remove_result_notices", r => RemoveResultNotices(state, r.User, r.Form.TryGetValue("deletion_handles", out var handles) ? handles : new List<string>()));
+            server.Route("game/combat/get_shared_combat", r =>
+            {
+                // A report shared in the clan chat: the sharer must be a clan mate.
+                Account sharer = SharedReportOwner(state, r.User, r.Int("participant_id"));
+                return Merge(Report(sharer, "combats", r.Int("instance_id")), Handlers.Answer());
+            });
+            server.Route("game/combat/get_shared_scout_result", r =>
+            {
+                Account sharer = SharedReportOwner(state, r.User, r.Int("scouter_id"));
+                return Merge(Report(sharer, "scout_results", r.Int("instance_id")), Handlers.Answer());
+            });
+        }
+
+        /// <summary>Removes the notices the deletion handles name, and the reports they stand for.</summary>
+        static JObject RemoveResultNotices(ServerState state, Account account, IEnumerable<string> handles)
+        {
+            var removed = new List<JToken>();
+            foreach (string handle in handles.Where(h => !string.IsNullOrEmpty(h)))
+            {
+                var notice = account.Notices.FirstOrDefault(n => n["data"]?.Value<string>("deletion_handle") == handle);
+                if (notice == null)
+                {
+                    throw new GameError("That report is gone.", "report_not_found", 404);
+                }
+                foreach (var (key, kind) in new[] { ("combat_instance_id", "combats"), ("scout_instance_id", "scout_results"), ("gathering_instance_id", "resource_gatherings") })
+                {
+                    string id = notice["data"].Value<string>(key);
+                    if (id != null)
+                    {
+                        (account.City[kind] as JObject)?.Remove(id);
+                    }
+                }
+                notice.Remove();
+                removed.Add(notice);
+            }
+            state.MarkChanged();
+            return Handlers.Answer(("removed_notices", new JArray(removed)));
+        }
+
+        static Account SharedReportOwner(ServerState state, Account reader, int ownerId)
+        {
+            Account owner = AccountById(state, ownerId);
+            JObject group = OwnGroup(state, reader);
+            if (owner != reader && (group == null || Roster(group)[owner.UserId.ToString()] == null))
+            {
+                throw new GameError("That report was not shared with you.", "permission_denied", 403);
+            }
+            return owner;
+        }
+
+        static void PushNotices(GameServer server, Account account)
+        {
+            server.PushToChannel(CHANNEL_NOTICES, null, Handlers.Answer(("notices", new JArray(account.Notices.Last))), account.UserId);
+        }
+
+        #endregion
+
+        #region Helpers of the social jobs
+
+        static Account AccountById(ServerState state, int userId)
+        {
+            Account account = state.Accounts.FirstOrDefault(a => a.UserId == userId);
+            if (account == null)
+            {
+                throw new GameError("That player does not exist.", "user_not_found", 404);
+            }
+            return account;
+        }
+
+        /// <summary>Pushes to every channel of the player's subscription (a change of their own state).</summary>
+        static void PushToPlayer(GameServer server, Account account, JObject payload)
+        {
+            server.PushToChannel(CHANNEL_NOTICES, null, payload, account.UserId);
+        }
+
+        static int NextId(ServerState state, string kind)
+        {
+            if (!(state.Shared["next_ids"] is JObject ids))
+            {
+                state.Shared["next_ids"] = ids = new JObject();
+            }
+            int id = (ids.Value<int?>(kind) ?? 0) + 1;
+            ids[kind] = id;
+            state.MarkChanged();
+            return id;
+        }
+
+        static JArray SharedArray(ServerState state, string key)
+        {
+            if (!(state.Shared[key] is JArray array))
+            {
+                state.Shared[key] = array = new JArray();
+            }
+            return array;
+        }
+
+        static JArray GroupArray(JObject group, string key)
+        {
+            if (!(group[key] is JArray array))
+            {
+                group[key] = array = new JArray();
+            }
+            return array;
+        }
+
+        /// <summary>Adds a chat line, keeping the newest MAX_CHAT_MESSAGES.</summary>
+        static void Append(JArray lines, JObject line)
+        {
+            lines.Add(line);
+            while (lines.Count > MAX_CHAT_MESSAGES)
+            {
+                lines.RemoveAt(0);
+            }
+        }
+
+        /// <summary>An object answered at top level (the typed callback's fields) with the answer's keys added.</summary>
+        static JObject Merge(JObject body, JObject answer)
+        {
+            var merged = (JObject)body.DeepClone();
+            foreach (var property in answer.Properties())
+            {
+                merged[property.Name] = property.Value.DeepClone();
+            }
+            return merged;
+        }
+
+        #endregion
+    }
+}

@@ -1,0 +1,137 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using GameServerStandIn;
+using Newtonsoft.Json.Linq;
+using Xunit;
+
+/// <summary>
+/// The social jobs through the game's own services, stores and managers against the server stand-in:
+/// chat, mail, clans, profile, reports and notices, leaderboards. Other players act through the
+/// server's paths as their own clients would.
+/// </summary>
+[Collection("Engine")]
+public class JobsSocialTests
+{
+    /// <summary>Another player's call, as their client makes it; it must succeed.</summary>
+    private static JObject As(GameSession session, Account player, string path, params (string key, object value)[] fields)
+    {
+        Reply reply = Call(session, player, path, fields);
+        Assert.True(reply.Status == 200, path + " -> " + reply.Status + " " + reply.Body);
+        return reply.Body;
+    }
+
+    private static Reply Call(GameSession session, Account player, string path, params (string key, object value)[] fields)
+    {
+        var form = fields.ToDictionary(f => f.key, f => new List<string> { Convert.ToString(f.value, System.Globalization.CultureInfo.InvariantCulture) });
+        return session.Server.Dispatch(new Request(path, form, player));
+    }
+
+    private static Account Me(GameSession session)
+    {
+        return session.Server.State.Accounts.First(a => a.UserId == UserStore.Instance.gameUser.userId);
+    }
+
+    /// <summary>A rival player with a clan of their own, open to join, accepting requests by hand unless autoAccept.</summary>
+    private static (Account owner, int groupId) RivalClan(GameSession session, bool autoAccept)
+    {
+        Account owner = session.Server.State.CreateAccount("Rival" + session.Server.State.Accounts.Count());
+        JObject answer = As(session, owner, "game/group/create_group/", ("name", "Krakens " + owner.UserId), ("tag", "K" + owner.UserId),
+            ("description", "we sail"), ("auto_accept_join", autoAccept), ("allow_join", true), ("use_points", true));
+        return (owner, answer["group_info"].Value<int>("group_id"));
+    }
+
+    [Fact]
+    public void GlobalChatMessageReachesTheServerAndTheChatStore()
+    {
+        using var session = new GameSession();
+        session.BootToCity();
+
+        ChatService.SendGlobalMessage("hello realm");
+
+        Assert.True(GameSession.RunUntil(() => ChatStore.Instance.globalMessages.Values.Any(m => m.message == "hello realm"), 20), string.Join("\n", session.ServerLog));
+        JToken stored = Assert.Single((JArray)session.Server.State.Shared["global_messages"]);
+        Assert.Equal(UserStore.Instance.gameUser.userId, stored.Value<int>("user_id"));
+    }
+
+    [Fact]
+    public void ClanChatAndWallGoThroughTheClanTheClientJoined()
+    {
+        using var session = new GameSession();
+        session.BootToCity();
+        var (owner, groupId) = RivalClan(session, true);
+
+        GroupManager.RequestJoin(groupId, null, null);
+        Assert.True(GameSession.RunUntil(() => GroupStore.Instance.isInGroup, 20), string.Join("\n", session.ServerLog));
+        Assert.Equal(groupId, GroupStore.Instance.groupId);
+        Assert.Equal(groupId, UserStore.Instance.gameUser.groupId);
+
+        // Our line reaches the clan; the owner's line is pushed to us on the clan's channel.
+        ChatService.SendGroupChat("hi clan");
+        Assert.True(GameSession.RunUntil(() => session.Answered("game/message/send_group_chat/"), 20));
+        Assert.True(GameSession.RunUntil(() => session.ServerLog.Any(l => l.Contains("SUBSCRIBE /game/subscribe/group_chat/ group_id=" + groupId)), 20));
+        As(session, owner, "game/message/send_group_chat/", ("group_id", groupId), ("message", "welcome aboard"), ("share_coordinate", false));
+        Assert.True(GameSession.RunUntil(() => ChatStore.Instance.groupChats.Values.Any(m => m.message == "welcome aboard"), 20));
+        Assert.Contains(ChatStore.Instance.groupChats.Values, m => m.message == "hi clan");
+        Assert.Contains(ChatStore.Instance.groupChats.Values, m => m.IsGroupMemberChange);
+
+        // A wall comment costs gold; without enough the server refuses and the city keeps its gold.
+        float gold = ResourceStore.Instance.serverResources[(int)ResourceType.GOLD].amount;
+        ChatService.PostGroupComment(groupId, "hello wall");
+        Assert.True(GameSession.RunUntil(() => ChatStore.Instance.groupComments.Values.Any(c => c.message == "hello wall"), 20));
+        Assert.True(GameSession.RunUntil(() => ResourceStore.Instance.serverResources[(int)ResourceType.GOLD].amount == gold - 10, 20));
+        Me(session).City["resources"]["1"]["amount"] = 5;
+        string failure = null;
+        ChatService.PostGroupComment(groupId, "too poor", null, (data, message) => failure = message);
+        Assert.True(GameSession.RunUntil(() => failure != null, 20));
+        Assert.DoesNotContain(ChatStore.Instance.groupComments.Values, c => c.message == "too poor");
+        Assert.Single((JArray)session.Server.State.Shared["groups"][groupId.ToString()]["comments"]);
+    }
+
+    [Fact]
+    public void MailIsPushedReadRepliedAndRemoved()
+    {
+        using var session = new GameSession();
+        session.BootToCity();
+        Account rival = session.Server.State.CreateAccount("Rival");
+        string me = UserStore.Instance.gameUser.username;
+
+        As(session, rival, "game/message/send_mail/", ("recipient_username", me), ("subject", "truce?"), ("message", "let us talk"));
+        Assert.True(GameSession.RunUntil(() => MailStore.Instance.mails.Count == 1, 20), string.Join("\n", session.ServerLog));
+        Mail mail = MailStore.Instance.mails.Values.Single();
+        Assert.Equal("truce?", mail.data.subject);
+        Assert.Equal(1, MailStore.Instance.unreadCount.val);
+
+        MailStore.Instance.MarkMailRead(mail, null);
+        Assert.True(GameSession.RunUntil(() => session.Answered("game/message/mark_mail_read/"), 20));
+        Assert.True(((JArray)Me(session).City["mails"]).Single()["data"].Value<bool>("read"));
+        Assert.Equal(0, MailStore.Instance.unreadCount.val);
+
+        MessageManager.SendMail("Rival", "re: truce?", "agreed", mail.id, null);
+        Assert.True(GameSession.RunUntil(() => ((JArray)rival.City["mails"])?.Count == 1, 20));
+        JToken reply = ((JArray)rival.City["mails"]).Single();
+        Assert.Equal("let us talk", reply["data"]["parent_message"].Value<string>("message"));
+        Assert.True(GameSession.RunUntil(() => MailStore.Instance.mails[mail.id].data.replied, 20));
+
+        MailStore.Instance.RemoveMail(MailStore.Instance.mails[mail.id], null);
+        Assert.True(GameSession.RunUntil(() => MailStore.Instance.mails.Count == 0, 20));
+        Assert.Empty((JArray)Me(session).City["mails"]);
+    }
+
+    [Fact]
+    public void MailToAnUnknownOrBlockingPlayerIsRefused()
+    {
+        using var session = new GameSession();
+        session.BootToCity();
+        Account rival = session.Server.State.CreateAccount("Rival");
+        As(session, rival, "game/message/set_blocked_user/", ("from_user_id", UserStore.Instance.gameUser.userId), ("blocked", true));
+
+        var failures = new List<string>();
+        MessageManager.SendMail("Nobody", "hi", "hello", -1, null, (data, message) => failures.Add(data.Value<string>("code")));
+        MessageManager.SendMail("Rival", "hi", "hello", -1, null, (data, message) => failures.Add(data.Value<string>("code")));
+
+        Assert.True(GameSession.RunUntil(() => failures.Count == 2, 20), string.Join("\n", session.ServerLog));
+        Assert.Equal(new[] { "blocked", "user_not_found" }, failures.OrderBy(f => f));
+        Assert.Empty((JArray)rival.City["mails"]);
+    }
+}
