@@ -20,6 +20,8 @@ namespace GameServerStandIn
         public JObject City;
         public JArray Notices = new JArray();
         public int FirstDownloadFinished;
+        /// <summary>The player's part of the realm: the city's place, its shield, the marches (Jobs/Realm.cs).</summary>
+        public JObject Realm;
     }
 
     /// <summary>
@@ -178,9 +180,9 @@ namespace GameServerStandIn
             return new JObject
             {
                 ["site_object_id"] = CitySiteId(account),
-                ["shield_expiry_time"] = 0,
+                ["shield_expiry_time"] = Jobs.RealmOf(account).Value<int?>("shield_expiry_time") ?? 0,
                 ["shield_prevention_expiry_time"] = null,
-                ["last_casting_time"] = 0,
+                ["last_casting_time"] = Jobs.RealmOf(account).Value<int?>("last_casting_time") ?? 0,
             };
         }
 
@@ -189,7 +191,7 @@ namespace GameServerStandIn
             return Seed.Value<int>("city_site_id_base") + account.UserId;
         }
 
-        /// <summary>The segments asked for, with what stands in them (nothing but cities here: no marches or activities).</summary>
+        /// <summary>The segments asked for, with what stands in them: the cities and the marches (Jobs/Realm.cs); no activities.</summary>
         public JObject WorldState(IEnumerable<int> segmentIds)
         {
             var segments = new JObject();
@@ -197,13 +199,15 @@ namespace GameServerStandIn
             {
                 segments[segmentId.ToString()] = Now;
             }
-            return new JObject
+            var worldState = new JObject
             {
                 ["marches"] = new JObject(),
                 ["sites"] = new JObject(),
                 ["activities"] = new JObject(),
                 ["segments"] = segments,
             };
+            Jobs.FillWorldState(this, new HashSet<int>(segmentIds), worldState);
+            return worldState;
         }
 
         public int CitySegmentId(Account account)
@@ -211,8 +215,8 @@ namespace GameServerStandIn
             var world = World;
             int width = world.Value<int>("width");
             int segmentSize = world.Value<int>("segment_size");
-            int x = (account.UserId * 37) % width;
-            int y = (account.UserId * 53) % world.Value<int>("height");
+            int x, y;
+            Jobs.CityPosition(this, account, out x, out y);
             return (y / segmentSize) * (width / segmentSize) + x / segmentSize;
         }
 

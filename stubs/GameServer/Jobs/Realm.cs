@@ -1,0 +1,1084 @@
+// Stands in for the game server's realm endpoints: the world map's sites and marches, sending and managing marches, teleport, shields, bookmarks.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using Newtonsoft.Json.Linq;
+
+namespace GameServerStandIn
+{
+    /// <summary>
+    /// The realm (jobs J16-J21): each player's city stands on the world map; marches go from it and
+    /// come back, each one's troops held in the march pool of user_troops while out. A march is
+    /// settled when the clock reaches its arrival: an attack fights the city's defenders and brings
+    /// back loot, a scout turns back, a reinforcement stays at the clan mate's city, resources are
+    /// handed over, a teleport moves the city. Ended marches are answered as null (a removal) for a
+    /// while so every client drops them.
+    /// </summary>
+    public static partial class Jobs
+    {
+        private const int SITE_USER_CITY = 100;
+        private const int MARCH_OFFENSIVE = 200;
+        private const int MARCH_SCOUTING = 201;
+        private const int MARCH_CASTING = 202;
+        private const int MARCH_DEFENSIVE = 203;
+        private const int MARCH_RESOURCE = 205;
+        private const int MARCH_GATHERING = 206;
+        private const int MARCH_RALLY_JOIN = 207;
+        private const int MODEL_SITE = 1;
+        private const int MODEL_MARCH = 2;
+        private const int COMPONENT_TROOP = 1;
+        private const int COMPONENT_DRAGON = 2;
+        private const int COMPONENT_SPELL = 3;
+        private const int COMPONENT_RESOURCE = 4;
+        private const int COMPONENT_REINFORCEMENT_SIZE = 11;
+        private const int POOL_CITY = 0;
+        private const int POOL_MARCH = 1;
+        private const int TELEPORT_SPELL_ID = 1901000001;
+        private const int NOTICE_CASTING_RESULT = 48;
+        private const int NOTICE_RESOURCES_RECEIVED = 13;
+        /// <summary>Tiles per second of a march at speed 1 (the client draws marches at this pace too).</summary>
+        private const double BASE_TILES_PER_SECOND = 0.2;
+        private const int CASTING_SECONDS = 5;
+        /// <summary>How long an ended march is still answered as a removal.</summary>
+        private const int ENDED_KEEP_SECONDS = 600;
+
+        static partial void RegisterRealm(GameServer server)
+        {
+            ServerState state = server.State;
+
+            // J16: the city (settled first: a teleport that landed has moved it), what stands around a
+            // place, one march, the world seen from one object.
+            server.Route("game/world/get_user_city", r =>
+            {
+                Settle(state);
+                return Handlers.Answer(
+                    ("user_city", state.UserCity(r.User)),
+                    ("world_state", state.WorldState(new[] { state.CitySegmentId(r.User) })));
+            });
+            server.Route("game/world/get_world_state_by_coordinates", r =>
+            {
+                _ = r.User;
+                return Handlers.Answer(("world_state", state.WorldState(new[] { SegmentOf(state, r.Int("x"), r.Int("y")) })));
+            });
+            server.Route("game/nonessential/get_user_march", r =>
+            {
+                // A march that ended has brought its troops and load home: those stores come along.
+                JObject march = FindMarch(state, r.Int("march_type"), r.Int("march_id"));
+                return Handlers.Answer(
+                    ("world_state", MarchState(state, march, Key(r.Int("march_type"), r.Int("march_id")))),
+                    ("user_troops", r.User.City["user_troops"]),
+                    ("resources", r.User.City["resources"]));
+            });
+            server.Route("game/nonessential/world_user_state/", r =>
+            {
+                Account user = r.User;
+                JObject worldState = r.Int("object_type") >= MARCH_OFFENSIVE && r.Int("object_type") < 300
+                    ? MarchState(state, FindMarch(state, r.Int("object_type"), r.Int("object_id")), Key(r.Int("object_type"), r.Int("object_id")))
+                    : state.WorldState(new[] { state.CitySegmentId(user) });
+                return Handlers.Answer(
+                    ("world_state", worldState),
+                    ("user_troops", user.City["user_troops"]),
+                    ("resources", user.City["resources"]),
+                    ("notices", state.NoticesAfter(user, r.Int("notices_last_id"))));
+            });
+
+            // J17, J18, J20: sending a march.
+            server.Route("game/world/send_user_offensive_march", r => SendMarch(state, r, MARCH_OFFENSIVE));
+            server.Route("game/world/send_user_offensive_dynamic_march", r => SendMarch(state, r, MARCH_OFFENSIVE));
+            server.Route("game/world/send_user_defensive_march", r => SendMarch(state, r, MARCH_DEFENSIVE));
+            server.Route("game/world/send_user_rally_join_march", r => SendMarch(state, r, MARCH_RALLY_JOIN));
+            server.Route("game/world/send_user_gathering_march", r => SendMarch(state, r, MARCH_GATHERING));
+            server.Route("game/world/send_user_scouting_march", r => SendMarch(state, r, MARCH_SCOUTING));
+            server.Route("game/world/send_user_resource_march", r => SendMarch(state, r, MARCH_RESOURCE));
+            server.Route("game/world/send_user_casting_march", r => SendMarch(state, r, MARCH_CASTING));
+
+            // J19: managing marches.
+            server.Route("game/world/recall_user_march", r => Recall(state, r));
+            server.Route("game/points/buy_march_speedup/", r => Speedup(state, r));
+            server.Route("game/world/return_other_user_march", r => SendBack(state, r));
+
+            // J20: shields.
+            server.Route("game/world/apply_instant_spell", r => ApplyShield(state, r));
+
+            // J21: bookmarks, kept in the city's "bookmarks" (which game_state carries).
+            server.Route("game/world/get_bookmarks", r => Handlers.Answer(("bookmarks", Bookmarks(r.User))));
+            server.Route("game/world/create_bookmark", r => CreateBookmark(state, r));
+            server.Route("game/world/rename_bookmark", r =>
+            {
+                JObject bookmark = Bookmarks(r.User)[r.Int("bookmark_id").ToString()] as JObject;
+                if (bookmark == null)
+                {
+                    throw new GameError("That pin is gone.", "bookmark_not_found");
+                }
+                bookmark["name"] = BookmarkName(r.Text("name"));
+                state.MarkChanged();
+                return Handlers.Answer(("bookmarks", new JObject { [r.Int("bookmark_id").ToString()] = bookmark }));
+            });
+            server.Route("game/world/delete_bookmark", r =>
+            {
+                string id = r.Int("bookmark_id").ToString();
+                if (Bookmarks(r.User)[id] == null)
+                {
+                    throw new GameError("That pin is gone.", "bookmark_not_found");
+                }
+                Bookmarks(r.User).Remove(id);
+                state.MarkChanged();
+                return Handlers.Answer(("bookmarks", new JObject { [id] = null }));
+            });
+        }
+
+        #region The realm state of a player
+
+        /// <summary>The account's realm part, made on first use.</summary>
+        public static JObject RealmOf(Account account)
+        {
+            if (account.Realm == null)
+            {
+                account.Realm = new JObject { ["next_march_id"] = 1, ["marches"] = new JObject(), ["ended"] = new JObject() };
+            }
+            return account.Realm;
+        }
+
+        /// <summary>Where the city stands: where it teleported to, else a place spread over the world by user id.</summary>
+        public static void CityPosition(ServerState state, Account account, out int x, out int y)
+        {
+            JObject realm = RealmOf(account);
+            x = realm.Value<int?>("x") ?? (account.UserId * 37) % state.World.Value<int>("width");
+            y = realm.Value<int?>("y") ?? (account.UserId * 53) % state.World.Value<int>("height");
+        }
+
+        private static int SegmentOf(ServerState state, int x, int y)
+        {
+            JObject world = state.World;
+            int width = world.Value<int>("width");
+            int segmentSize = world.Value<int>("segment_size");
+            x = Math.Min(width - 1, Math.Max(0, x));
+            y = Math.Min(world.Value<int>("height") - 1, Math.Max(0, y));
+            return (y / segmentSize) * (width / segmentSize) + x / segmentSize;
+        }
+
+        private static string Key(int objectType, int objectId)
+        {
+            return objectType + "," + objectId;
+        }
+
+        private static JObject Marches(Account account)
+        {
+            return (JObject)RealmOf(account)["marches"];
+        }
+
+        private static int? GroupId(Account account)
+        {
+            return account.City["group_info"]?.Type == JTokenType.Object ? account.City["group_info"].Value<int?>("group_id") : null;
+        }
+
+        private static string GroupTag(Account account)
+        {
+            return account.City["group_info"]?.Type == JTokenType.Object ? account.City["group_info"].Value<string>("group_tag") : null;
+        }
+
+        private static Account AccountOf(ServerState state, int userId)
+        {
+            return state.Accounts.FirstOrDefault(a => a.UserId == userId);
+        }
+
+        private static Account CityAt(ServerState state, int x, int y)
+        {
+            foreach (Account account in state.Accounts)
+            {
+                int cx, cy;
+                CityPosition(state, account, out cx, out cy);
+                if (cx == x && cy == y)
+                {
+                    return account;
+                }
+            }
+            return null;
+        }
+
+        private static bool Shielded(Account account)
+        {
+            return (RealmOf(account).Value<int?>("shield_expiry_time") ?? 0) > ServerState.Now;
+        }
+
+        /// <summary>The city's site as the realm map shows it; reinforcements stationed there add to its reinforcement size.</summary>
+        private static JObject CitySite(ServerState state, Account account)
+        {
+            int x, y;
+            CityPosition(state, account, out x, out y);
+            ulong reinforcements = 0;
+            foreach (Account other in state.Accounts)
+            {
+                foreach (JObject march in Marches(other).Properties().Select(p => (JObject)p.Value))
+                {
+                    if (march.Value<int>("object_type") == MARCH_DEFENSIVE && march.Value<int?>("stationing_object_id") == account.UserId && march.Value<int?>("stationing_model_type") == MODEL_SITE)
+                    {
+                        reinforcements += march.Value<ulong>("size");
+                    }
+                }
+            }
+            int shieldExpiry = RealmOf(account).Value<int?>("shield_expiry_time") ?? 0;
+            return new JObject
+            {
+                ["world_id"] = state.World.Value<int>("world_id"),
+                ["object_type"] = SITE_USER_CITY,
+                ["object_id"] = state.CitySiteId(account),
+                ["owner_user_id"] = account.UserId,
+                ["owner_username"] = account.Username,
+                ["owner_group_id"] = GroupId(account),
+                ["owner_group_name"] = GroupTag(account),
+                ["name"] = account.Username,
+                ["description"] = string.Empty,
+                ["timestamp"] = RealmOf(account).Value<int?>("site_timestamp") ?? 0,
+                ["level"] = 1,
+                ["size"] = state.Power(account),
+                ["state"] = shieldExpiry > ServerState.Now ? 1 : 0,
+                ["state_expiry_time"] = shieldExpiry > ServerState.Now ? (JToken)shieldExpiry : JValue.CreateNull(),
+                ["components"] = new JArray(new JObject { ["model_type"] = MODEL_SITE, ["component_type"] = COMPONENT_REINFORCEMENT_SIZE, ["component_id"] = 0, ["level"] = 0, ["size"] = reinforcements }),
+                ["x"] = x,
+                ["y"] = y,
+            };
+        }
+
+        /// <summary>
+        /// The world state's sites and marches of the given segments: every city standing in one, every
+        /// march starting or ending in one, and as null every march ended lately there. Marches due are
+        /// settled first.
+        /// </summary>
+        public static void FillWorldState(ServerState state, HashSet<int> segmentIds, JObject worldState)
+        {
+            Settle(state);
+            var sites = (JObject)worldState["sites"];
+            var marches = (JObject)worldState["marches"];
+            foreach (Account account in state.Accounts.ToList())
+            {
+                if (segmentIds.Contains(state.CitySegmentId(account)))
+                {
+                    sites[Key(SITE_USER_CITY, state.CitySiteId(account))] = CitySite(state, account);
+                }
+                foreach (JProperty march in Marches(account).Properties())
+                {
+                    JObject m = (JObject)march.Value;
+                    if (segmentIds.Contains(SegmentOf(state, m.Value<int>("source_x"), m.Value<int>("source_y"))) || segmentIds.Contains(SegmentOf(state, m.Value<int>("destination_x"), m.Value<int>("destination_y"))))
+                    {
+                        marches[march.Name] = m.DeepClone();
+                    }
+                }
+                foreach (JProperty ended in ((JObject)RealmOf(account)["ended"]).Properties())
+                {
+                    if (segmentIds.Contains(ended.Value.Value<int>("segment_id")))
+                    {
+                        marches[ended.Name] = null;
+                    }
+                }
+            }
+        }
+
+        /// <summary>A world state holding one march (or its removal) and the cities at its two ends.</summary>
+        private static JObject MarchState(ServerState state, JObject march, string key)
+        {
+            if (march == null)
+            {
+                return new JObject { ["marches"] = new JObject { [key] = null }, ["sites"] = new JObject(), ["activities"] = new JObject(), ["segments"] = new JObject() };
+            }
+            var segments = new[]
+            {
+                SegmentOf(state, march.Value<int>("source_x"), march.Value<int>("source_y")),
+                SegmentOf(state, march.Value<int>("destination_x"), march.Value<int>("destination_y")),
+            };
+            return state.WorldState(segments.Distinct());
+        }
+
+        private static JObject FindMarch(ServerState state, int marchType, int marchId)
+        {
+            Settle(state);
+            string key = Key(marchType, marchId);
+            return state.Accounts.Select(a => Marches(a)[key] as JObject).FirstOrDefault(m => m != null);
+        }
+
+        #endregion
+
+        #region Troops and resources
+
+        private static JObject TroopPool(Account account, int poolType, int poolId, bool create)
+        {
+            var troops = (JObject)account.City["user_troops"];
+            var pools = troops[poolType.ToString()] as JObject;
+            if (pools == null)
+            {
+                if (!create)
+                {
+                    return null;
+                }
+                troops[poolType.ToString()] = pools = new JObject();
+            }
+            var pool = pools[poolId.ToString()] as JObject;
+            if (pool == null && create)
+            {
+                pools[poolId.ToString()] = pool = new JObject { ["amount"] = new JObject(), ["injured_amount"] = new JObject(), ["version"] = 0 };
+            }
+            return pool;
+        }
+
+        /// <summary>Every pool carries the same, raised version, so the client takes the whole snapshot.</summary>
+        private static void TroopsChanged(ServerState state, Account account)
+        {
+            var pools = ((JObject)account.City["user_troops"]).Properties().SelectMany(p => ((JObject)p.Value).Properties()).Select(p => (JObject)p.Value).ToList();
+            ulong version = pools.Select(p => p.Value<ulong?>("version") ?? 0).DefaultIfEmpty(0UL).Max() + 1;
+            foreach (JObject pool in pools)
+            {
+                pool["version"] = version;
+            }
+            state.MarkChanged();
+        }
+
+        private static void AddTroops(JObject amounts, IEnumerable<KeyValuePair<string, ulong>> troops, bool add)
+        {
+            foreach (var troop in troops)
+            {
+                ulong current = amounts.Value<ulong?>(troop.Key) ?? 0;
+                ulong next = add ? current + troop.Value : current - Math.Min(current, troop.Value);
+                if (next == 0)
+                {
+                    amounts.Remove(troop.Key);
+                }
+                else
+                {
+                    amounts[troop.Key] = next;
+                }
+            }
+        }
+
+        private static JObject TroopStats(ServerState state, string troopId)
+        {
+            return state.Seed["tech_tree"]["troops"][troopId]?["stats"]?["1"] as JObject;
+        }
+
+        private static double Sum(ServerState state, IEnumerable<KeyValuePair<string, ulong>> troops, string stat)
+        {
+            return troops.Sum(t => (TroopStats(state, t.Key)?.Value<double?>(stat) ?? 0) * t.Value);
+        }
+
+        private static JObject Resources(Account account)
+        {
+            return (JObject)account.City["resources"];
+        }
+
+        private static long ResourceAmount(Account account, int resourceId)
+        {
+            return Resources(account)[resourceId.ToString()]?.Value<long?>("amount") ?? 0;
+        }
+
+        private static void AddResource(Account account, int resourceId, long amount)
+        {
+            var resource = Resources(account)[resourceId.ToString()] as JObject;
+            if (resource == null)
+            {
+                Resources(account)[resourceId.ToString()] = resource = new JObject { ["amount"] = 0, ["rate"] = 0, ["cap"] = null, ["production_cap"] = null };
+            }
+            resource["amount"] = Math.Max(0, resource.Value<long>("amount") + amount);
+        }
+
+        private static int Points(Account account)
+        {
+            return account.City["bank_account"].Value<int>("points");
+        }
+
+        private static void TakePoints(ServerState state, Account account, int cost)
+        {
+            if (Points(account) < cost)
+            {
+                throw new GameError("Not enough jewels.", "not_enough_points");
+            }
+            account.City["bank_account"]["points"] = Points(account) - cost;
+            state.MarkChanged();
+        }
+
+        private static JObject Items(Account account)
+        {
+            if (!(account.City["user_items"] is JObject))
+            {
+                account.City["user_items"] = new JObject();
+            }
+            return (JObject)account.City["user_items"];
+        }
+
+        private static void UseItem(ServerState state, Account account, int itemId, string missing)
+        {
+            var item = Items(account)[itemId.ToString()] as JObject;
+            if (item == null || item.Value<int>("count") <= 0)
+            {
+                throw new GameError(missing, "item_not_owned");
+            }
+            item["count"] = item.Value<int>("count") - 1;
+            item["last_modified"] = ServerState.Now;
+            state.MarkChanged();
+        }
+
+        #endregion
+
+        #region Sending and settling marches
+
+        /// <summary>
+        /// A new march from the player's city: the target must be on the map and fit the march type,
+        /// the troops (and dragons) must be in the city, and what the march needs (a scout's gold, the
+        /// resources sent, a teleport item) is taken. Answers UserMarchPacket and the changed stores.
+        /// </summary>
+        private static JObject SendMarch(ServerState state, Request r, int marchType)
+        {
+            Account user = r.User;
+            Settle(state);
+            JObject world = state.World;
+            int targetX = r.Int("target_x", -1);
+            int targetY = r.Int("target_y", -1);
+            if (targetX < 0 || targetY < 0 || targetX >= world.Value<int>("width") || targetY >= world.Value<int>("height"))
+            {
+                throw new GameError("That place is not on the map.", "invalid_coordinate");
+            }
+            int cityX, cityY;
+            CityPosition(state, user, out cityX, out cityY);
+            Account target = CityAt(state, targetX, targetY);
+            int targetType = marchType == MARCH_CASTING ? 0 : marchType == MARCH_RESOURCE ? SITE_USER_CITY : r.Int("target_type");
+            var troops = new List<KeyValuePair<string, ulong>>();
+            foreach (var troop in JObject.Parse(string.IsNullOrEmpty(r.Text("troops")) || r.Text("troops") == "null" ? "{}" : r.Text("troops")).Properties())
+            {
+                if (troop.Value.Value<ulong>() > 0)
+                {
+                    troops.Add(new KeyValuePair<string, ulong>(troop.Name, troop.Value.Value<ulong>()));
+                }
+            }
+            List<int> heroes = string.IsNullOrEmpty(r.Text("heroes")) || r.Text("heroes") == "null" ? new List<int>() : JArray.Parse(r.Text("heroes")).Select(h => h.Value<int>()).ToList();
+            var resources = new List<KeyValuePair<int, long>>();
+
+            switch (marchType)
+            {
+                case MARCH_CASTING:
+                    if (r.Int("spell_id") != TELEPORT_SPELL_ID)
+                    {
+                        throw new GameError("That spell cannot be cast on the map.", "invalid_spell");
+                    }
+                    if (Marches(user).Count > 0)
+                    {
+                        throw new GameError("Cannot teleport while having active marches outside of your city. Recall first.", "active_marches");
+                    }
+                    if (target != null)
+                    {
+                        throw new GameError("Another city stands there.", "tile_occupied");
+                    }
+                    break;
+                case MARCH_GATHERING:
+                case MARCH_RALLY_JOIN:
+                    // The realm has no resource nodes and no rallies to join.
+                    throw new GameError("There is nothing to join there.", "invalid_target");
+                default:
+                    if (targetType != SITE_USER_CITY || target == null || r.Int("target_id") != state.CitySiteId(target))
+                    {
+                        throw new GameError("There is no such target there.", "invalid_target");
+                    }
+                    if (target == user)
+                    {
+                        throw new GameError("That is your own city.", "invalid_target");
+                    }
+                    break;
+            }
+            bool clanMate = target != null && GroupId(user) != null && GroupId(user) == GroupId(target);
+            if ((marchType == MARCH_OFFENSIVE || marchType == MARCH_SCOUTING) && clanMate)
+            {
+                throw new GameError("You cannot attack a clan mate.", "clan_mate");
+            }
+            if ((marchType == MARCH_OFFENSIVE || marchType == MARCH_SCOUTING) && Shielded(target))
+            {
+                throw new GameError("That city is protected by a shield.", "target_shielded");
+            }
+            if ((marchType == MARCH_DEFENSIVE || marchType == MARCH_RESOURCE) && !clanMate)
+            {
+                throw new GameError("Only clan mates can be reinforced or sent resources.", "not_clan_mate");
+            }
+            if (marchType == MARCH_OFFENSIVE || marchType == MARCH_DEFENSIVE)
+            {
+                if (troops.Count == 0)
+                {
+                    throw new GameError("Pick some troops first!", "no_troops");
+                }
+                JObject city = (JObject)TroopPool(user, POOL_CITY, 1, true)["amount"];
+                foreach (var troop in troops)
+                {
+                    if ((city.Value<ulong?>(troop.Key) ?? 0) < troop.Value)
+                    {
+                        throw new GameError("Not enough troops in the city.", "not_enough_troops");
+                    }
+                }
+                var userHeroes = user.City["user_heroes"] as JObject ?? new JObject();
+                foreach (int hero in heroes)
+                {
+                    if (userHeroes[hero.ToString()] == null)
+                    {
+                        throw new GameError("You have no such dragon.", "hero_not_owned");
+                    }
+                }
+            }
+            if (marchType == MARCH_SCOUTING)
+            {
+                var costs = (JArray)state.Config["pricing"]["scout_res1_costs"];
+                long cost = costs[0].Value<long>();
+                if (ResourceAmount(user, 1) < cost)
+                {
+                    throw new GameError("Not enough gold to scout.", "not_enough_resources");
+                }
+                AddResource(user, 1, -cost);
+            }
+            if (marchType == MARCH_RESOURCE)
+            {
+                for (int id = 1; id <= 4; id++)
+                {
+                    long amount = r.Has("res" + id) ? long.Parse(r.Text("res" + id)) : 0;
+                    if (amount < 0 || amount > ResourceAmount(user, id))
+                    {
+                        throw new GameError("Not enough resources to send.", "not_enough_resources");
+                    }
+                    if (amount > 0)
+                    {
+                        resources.Add(new KeyValuePair<int, long>(id, amount));
+                    }
+                }
+                if (resources.Count == 0)
+                {
+                    throw new GameError("Pick some resources first!", "no_resources");
+                }
+                foreach (var resource in resources)
+                {
+                    AddResource(user, resource.Key, -resource.Value);
+                }
+            }
+            if (marchType == MARCH_CASTING)
+            {
+                UseItem(state, user, TELEPORT_SPELL_ID, "You have no teleport.");
+            }
+            if (marchType == MARCH_OFFENSIVE || marchType == MARCH_SCOUTING)
+            {
+                // Attacking or scouting breaks one's own shield.
+                RealmOf(user)["shield_expiry_time"] = 0;
+            }
+
+            JObject realm = RealmOf(user);
+            int marchId = user.UserId * 100000 + realm.Value<int>("next_march_id");
+            realm["next_march_id"] = realm.Value<int>("next_march_id") + 1;
+            int now = ServerState.Now;
+            int delay = 0;
+            int level = 1;
+            if (marchType == MARCH_OFFENSIVE && r.Has("rally_duration"))
+            {
+                if (!((JArray)state.Config["rally_durations"]).Any(d => d.Value<int>() == r.Int("rally_duration")))
+                {
+                    throw new GameError("That rally duration is not offered.", "invalid_rally_duration");
+                }
+                delay = r.Int("rally_duration");
+                level = 2;
+            }
+            delay += Math.Max(0, r.Int("departure_delay"));
+
+            var components = new JArray();
+            foreach (var troop in troops)
+            {
+                components.Add(new JObject { ["model_type"] = MODEL_MARCH, ["component_type"] = COMPONENT_TROOP, ["component_id"] = int.Parse(troop.Key), ["level"] = 1, ["size"] = troop.Value });
+            }
+            foreach (int hero in heroes)
+            {
+                components.Add(new JObject { ["model_type"] = MODEL_MARCH, ["component_type"] = COMPONENT_DRAGON, ["component_id"] = hero, ["level"] = user.City["user_heroes"][hero.ToString()].Value<int?>("level") ?? 1, ["size"] = 1 });
+            }
+            foreach (var resource in resources)
+            {
+                components.Add(new JObject { ["model_type"] = MODEL_MARCH, ["component_type"] = COMPONENT_RESOURCE, ["component_id"] = resource.Key, ["level"] = 0, ["size"] = resource.Value });
+            }
+            if (marchType == MARCH_CASTING)
+            {
+                components.Add(new JObject { ["model_type"] = MODEL_MARCH, ["component_type"] = COMPONENT_SPELL, ["component_id"] = TELEPORT_SPELL_ID, ["level"] = r.Int("spell_level", 1), ["size"] = 1 });
+            }
+
+            var march = new JObject
+            {
+                ["world_id"] = world.Value<int>("world_id"),
+                ["object_type"] = marchType,
+                ["object_id"] = marchId,
+                ["owner_user_id"] = user.UserId,
+                ["owner_username"] = user.Username,
+                ["owner_group_id"] = GroupId(user),
+                ["owner_group_name"] = GroupTag(user),
+                ["name"] = user.Username,
+                ["description"] = Description(target, targetX, targetY),
+                ["level"] = level,
+                ["size"] = (ulong)troops.Sum(t => (decimal)t.Value),
+                ["state"] = 0,
+                ["state_expiry_time"] = null,
+                ["components"] = components,
+                ["source_site_object_type"] = SITE_USER_CITY,
+                ["source_site_object_id"] = state.CitySiteId(user),
+                ["destination_site_object_type"] = target == null ? null : (JToken)SITE_USER_CITY,
+                ["destination_site_object_id"] = target == null ? null : (JToken)state.CitySiteId(target),
+                ["stationing_model_type"] = null,
+                ["stationing_object_type"] = null,
+                ["stationing_object_id"] = null,
+                ["departure_time"] = now,
+            };
+            double tilesPerSecond = marchType == MARCH_CASTING ? 0 : Speed(state, troops);
+            Move(march, cityX, cityY, targetX, targetY, now + delay, tilesPerSecond, marchType == MARCH_CASTING ? CASTING_SECONDS : (int?)null);
+            march["departure_time"] = now;
+            Marches(user)[Key(marchType, marchId)] = march;
+
+            if (troops.Count > 0)
+            {
+                AddTroops((JObject)TroopPool(user, POOL_CITY, 1, true)["amount"], troops, false);
+                AddTroops((JObject)TroopPool(user, POOL_MARCH, marchId, true)["amount"], troops, true);
+                TroopsChanged(state, user);
+            }
+            state.MarkChanged();
+            return MarchPacket(state, user, march);
+        }
+
+        /// <summary>The target's name, clan id, clan tag, activity id and initiator id, as the client splits them.</summary>
+        private static string Description(Account target, int x, int y)
+        {
+            string name = target == null ? "(" + x + "," + y + ")" : target.Username;
+            return string.Join(",", name, GroupId(target ?? new Account { City = new JObject() })?.ToString() ?? string.Empty, target == null ? string.Empty : GroupTag(target) ?? string.Empty, string.Empty, string.Empty);
+        }
+
+        /// <summary>The slowest troop sets the pace; a march without troops goes at the base pace.</summary>
+        private static double Speed(ServerState state, IEnumerable<KeyValuePair<string, ulong>> troops)
+        {
+            double slowest = troops.Select(t => TroopStats(state, t.Key)?.Value<double?>("march_speed") ?? 1.0).DefaultIfEmpty(1.0).Min();
+            return BASE_TILES_PER_SECOND * (state.Config.Value<double?>("march_speed_base") ?? 1.0) * slowest;
+        }
+
+        /// <summary>Sets the march on its way from (x0,y0) at the start time to (x1,y1); seconds, if given, fixes the travel time.</summary>
+        private static void Move(JObject march, int x0, int y0, int x1, int y1, int start, double tilesPerSecond, int? seconds = null)
+        {
+            double distance = Math.Sqrt((x1 - x0) * (x1 - x0) + (y1 - y0) * (y1 - y0));
+            int travel = seconds ?? Math.Max(1, (int)Math.Ceiling(distance / tilesPerSecond));
+            march["source_x"] = x0;
+            march["source_y"] = y0;
+            march["destination_x"] = x1;
+            march["destination_y"] = y1;
+            march["source_time"] = start;
+            march["destination_time"] = start + travel;
+            march["arrival_time"] = start + travel;
+            march["speed"] = distance / travel;
+            march["timestamp"] = ServerState.Now;
+        }
+
+        /// <summary>UserMarchPacket: the march's world state with the key of the march asked for, and the stores it changed.</summary>
+        private static JObject MarchPacket(ServerState state, Account user, JObject march)
+        {
+            JObject worldState = MarchState(state, march, Key(march.Value<int>("object_type"), march.Value<int>("object_id")));
+            return Handlers.Answer(
+                ("world_state", worldState),
+                ("request_march_type", march.Value<int>("object_type")),
+                ("request_march_id", march.Value<int>("object_id")),
+                ("user_troops", user.City["user_troops"]),
+                ("resources", user.City["resources"]),
+                ("user_items", user.City["user_items"]),
+                ("user_city", state.UserCity(user)),
+                ("bank_account", user.City["bank_account"]));
+        }
+
+        /// <summary>Turns the march back home from where it is now.</summary>
+        private static void Return(ServerState state, Account owner, JObject march, int now)
+        {
+            int x, y;
+            Position(march, now, out x, out y);
+            int cityX, cityY;
+            CityPosition(state, owner, out cityX, out cityY);
+            var troops = TroopsOf(march);
+            march["destination_site_object_type"] = SITE_USER_CITY;
+            march["destination_site_object_id"] = state.CitySiteId(owner);
+            march["source_site_object_type"] = null;
+            march["source_site_object_id"] = null;
+            march["stationing_model_type"] = null;
+            march["stationing_object_type"] = null;
+            march["stationing_object_id"] = null;
+            Move(march, x, y, cityX, cityY, now, Speed(state, troops) * (march.Value<int?>("state") == 1 ? SpeedupFactor(state) : 1.0));
+            state.MarkChanged();
+        }
+
+        private static void Position(JObject march, int now, out int x, out int y)
+        {
+            int start = march.Value<int>("source_time");
+            int end = march.Value<int>("destination_time");
+            double progress = end <= start ? 1 : Math.Min(1, Math.Max(0, (now - start) / (double)(end - start)));
+            x = (int)Math.Round(march.Value<int>("source_x") + (march.Value<int>("destination_x") - march.Value<int>("source_x")) * progress);
+            y = (int)Math.Round(march.Value<int>("source_y") + (march.Value<int>("destination_y") - march.Value<int>("source_y")) * progress);
+        }
+
+        private static List<KeyValuePair<string, ulong>> TroopsOf(JObject march)
+        {
+            return march["components"].Where(c => c.Value<int>("component_type") == COMPONENT_TROOP && c.Value<ulong>("size") > 0)
+                .Select(c => new KeyValuePair<string, ulong>(c.Value<int>("component_id").ToString(), c.Value<ulong>("size"))).ToList();
+        }
+
+        private static bool IsReturning(JObject march)
+        {
+            return march.Value<int?>("destination_site_object_type") == SITE_USER_CITY && march.Value<int?>("destination_site_object_id") == march.Value<int>("owner_user_id");
+        }
+
+        /// <summary>Settles every march whose arrival has come (a return trip starts now, so it is due later).</summary>
+        public static void Settle(ServerState state)
+        {
+            int now = ServerState.Now;
+            foreach (Account account in state.Accounts.ToList())
+            {
+                JObject ended = (JObject)RealmOf(account)["ended"];
+                foreach (JProperty old in ended.Properties().Where(p => p.Value.Value<int>("time") + ENDED_KEEP_SECONDS < now).ToList())
+                {
+                    old.Remove();
+                    state.MarkChanged();
+                }
+                foreach (JProperty property in Marches(account).Properties().ToList())
+                {
+                    var march = (JObject)property.Value;
+                    if (march.Value<int>("destination_time") > now || march.Value<int?>("stationing_model_type") != null)
+                    {
+                        continue;
+                    }
+                    if (IsReturning(march))
+                    {
+                        Home(state, account, property.Name, march, now);
+                    }
+                    else
+                    {
+                        Arrive(state, account, march, now);
+                    }
+                }
+            }
+        }
+
+        /// <summary>A march back home: its troops rejoin the city, what it carries goes to the city's stores.</summary>
+        private static void Home(ServerState state, Account owner, string key, JObject march, int now)
+        {
+            int marchId = march.Value<int>("object_id");
+            JObject pool = TroopPool(owner, POOL_MARCH, marchId, false);
+            if (pool != null)
+            {
+                AddTroops((JObject)TroopPool(owner, POOL_CITY, 1, true)["amount"], ((JObject)pool["amount"]).Properties().Select(p => new KeyValuePair<string, ulong>(p.Name, p.Value.Value<ulong>())), true);
+                ((JObject)owner.City["user_troops"][POOL_MARCH.ToString()]).Remove(marchId.ToString());
+                TroopsChanged(state, owner);
+            }
+            foreach (JToken resource in march["components"].Where(c => c.Value<int>("component_type") == COMPONENT_RESOURCE))
+            {
+                AddResource(owner, resource.Value<int>("component_id"), resource.Value<long>("size"));
+            }
+            foreach (JToken spell in march["components"].Where(c => c.Value<int>("component_type") == COMPONENT_SPELL))
+            {
+                // An unfinished teleport gives its item back.
+                var item = Items(owner)[spell.Value<int>("component_id").ToString()] as JObject;
+                Items(owner)[spell.Value<int>("component_id").ToString()] = new JObject { ["count"] = (item?.Value<int>("count") ?? 0) + 1, ["counter_unit_id"] = spell.Value<int>("component_id"), ["last_modified"] = now };
+            }
+            End(state, owner, key, march, now);
+        }
+
+        private static void End(ServerState state, Account owner, string key, JObject march, int now)
+        {
+            Marches(owner).Remove(key);
+            ((JObject)RealmOf(owner)["ended"])[key] = new JObject
+            {
+                ["time"] = now,
+                ["segment_id"] = SegmentOf(state, march.Value<int>("source_x"), march.Value<int>("source_y")),
+            };
+            var again = new JObject { ["time"] = now, ["segment_id"] = SegmentOf(state, march.Value<int>("destination_x"), march.Value<int>("destination_y")) };
+            if (again.Value<int>("segment_id") != ((JObject)RealmOf(owner)["ended"])[key].Value<int>("segment_id"))
+            {
+                ((JObject)RealmOf(owner)["ended"])[key + ",1"] = again;
+            }
+            state.MarkChanged();
+        }
+
+        /// <summary>A march reaching its target.</summary>
+        private static void Arrive(ServerState state, Account owner, JObject march, int now)
+        {
+            int marchType = march.Value<int>("object_type");
+            string key = Key(marchType, march.Value<int>("object_id"));
+            int? targetId = march.Value<int?>("destination_site_object_id");
+            Account target = targetId == null ? null : state.Accounts.FirstOrDefault(a => state.CitySiteId(a) == targetId);
+            switch (marchType)
+            {
+                case MARCH_CASTING:
+                    bool free = CityAt(state, march.Value<int>("destination_x"), march.Value<int>("destination_y")) == null;
+                    if (free)
+                    {
+                        // The city moves; its shield does not go with it.
+                        RealmOf(owner)["x"] = march.Value<int>("destination_x");
+                        RealmOf(owner)["y"] = march.Value<int>("destination_y");
+                        RealmOf(owner)["shield_expiry_time"] = 0;
+                        RealmOf(owner)["last_casting_time"] = now;
+                        RealmOf(owner)["site_timestamp"] = now;
+                        End(state, owner, key, march, now);
+                    }
+                    else
+                    {
+                        Return(state, owner, march, now);
+                    }
+                    state.AddNotice(owner, NOTICE_CASTING_RESULT, free ? "Teleport done." : "Another city stands there.");
+                    var notice = (JObject)owner.Notices.Last;
+                    notice["data"]["success"] = free;
+                    notice["data"]["spell_id"] = TELEPORT_SPELL_ID;
+                    return;
+                case MARCH_DEFENSIVE:
+                    if (target != null)
+                    {
+                        march["stationing_model_type"] = MODEL_SITE;
+                        march["stationing_object_type"] = SITE_USER_CITY;
+                        march["stationing_object_id"] = state.CitySiteId(target);
+                        march["timestamp"] = now;
+                        state.MarkChanged();
+                        return;
+                    }
+                    break;
+                case MARCH_RESOURCE:
+                    if (target != null)
+                    {
+                        foreach (JToken resource in march["components"].Where(c => c.Value<int>("component_type") == COMPONENT_RESOURCE).ToList())
+                        {
+                            AddResource(target, resource.Value<int>("component_id"), resource.Value<long>("size"));
+                            resource.Remove();
+                        }
+                        state.AddNotice(target, NOTICE_RESOURCES_RECEIVED, owner.Username + " sent you resources.");
+                    }
+                    break;
+                case MARCH_OFFENSIVE:
+                    if (target != null)
+                    {
+                        Fight(state, owner, target, march);
+                    }
+                    break;
+            }
+            Return(state, owner, march, now);
+            if (TroopsOf(march).Count == 0 && marchType == MARCH_OFFENSIVE)
+            {
+                // Nobody is left to come back.
+                Home(state, owner, key, march, now);
+            }
+        }
+
+        /// <summary>
+        /// The attack's total against the city's total defence: each side loses the share of its
+        /// troops that the other side's strength has of both; a winning attacker loads what its
+        /// survivors can carry, up to half of each of the city's resources.
+        /// </summary>
+        private static void Fight(ServerState state, Account attacker, Account defender, JObject march)
+        {
+            var attacking = TroopsOf(march);
+            JObject defending = (JObject)TroopPool(defender, POOL_CITY, 1, true)["amount"];
+            var defenders = defending.Properties().Select(p => new KeyValuePair<string, ulong>(p.Name, p.Value.Value<ulong>())).ToList();
+            double attack = Sum(state, attacking, "attack");
+            double defence = Sum(state, defenders, "defence");
+            if (attack + defence <= 0)
+            {
+                return;
+            }
+            double attackerLoss = defence / (attack + defence);
+            double defenderLoss = attack / (attack + defence);
+            AddTroops(defending, defenders.Select(t => new KeyValuePair<string, ulong>(t.Key, (ulong)Math.Floor(t.Value * defenderLoss))), false);
+            JObject pool = (JObject)TroopPool(attacker, POOL_MARCH, march.Value<int>("object_id"), true)["amount"];
+            var lost = attacking.Select(t => new KeyValuePair<string, ulong>(t.Key, (ulong)Math.Floor(t.Value * attackerLoss))).ToList();
+            AddTroops(pool, lost, false);
+            foreach (JToken component in march["components"].Where(c => c.Value<int>("component_type") == COMPONENT_TROOP))
+            {
+                component["size"] = pool.Value<ulong?>(component.Value<int>("component_id").ToString()) ?? 0;
+            }
+            march["size"] = TroopsOf(march).Sum(t => (long)t.Value);
+            if (attack > defence)
+            {
+                double carry = Sum(state, TroopsOf(march), "load");
+                for (int id = 1; id <= 3 && carry > 0; id++)
+                {
+                    long loot = (long)Math.Min(carry, ResourceAmount(defender, id) / 2);
+                    if (loot > 0)
+                    {
+                        AddResource(defender, id, -loot);
+                        ((JArray)march["components"]).Add(new JObject { ["model_type"] = MODEL_MARCH, ["component_type"] = COMPONENT_RESOURCE, ["component_id"] = id, ["level"] = 0, ["size"] = loot });
+                        carry -= loot;
+                    }
+                }
+            }
+            TroopsChanged(state, defender);
+            TroopsChanged(state, attacker);
+        }
+
+        #endregion
+
+        #region Managing marches
+
+        private static JObject OwnMarch(ServerState state, Request r)
+        {
+            Settle(state);
+            JObject march = Marches(r.User)[Key(r.Int("march_type"), r.Int("march_id"))] as JObject;
+            if (march == null)
+            {
+                throw new GameError("That march is over.", "march_not_found");
+            }
+            return march;
+        }
+
+        /// <summary>
+        /// Recalling turns a march back from where it is; it is free for the march types the pricing
+        /// names once they have arrived, else it costs the recall price in jewels.
+        /// </summary>
+        private static JObject Recall(ServerState state, Request r)
+        {
+            Account user = r.User;
+            JObject march = OwnMarch(state, r);
+            int now = ServerState.Now;
+            if (IsReturning(march) || march.Value<int>("object_type") == MARCH_RALLY_JOIN)
+            {
+                throw new GameError("That march cannot be recalled.", "not_recallable");
+            }
+            JObject pricing = (JObject)state.Config["pricing"];
+            bool free = pricing["free_destination_recalls"].Any(t => t.Value<int>() == march.Value<int>("object_type")) && now >= march.Value<int>("arrival_time");
+            if (!free)
+            {
+                TakePoints(state, user, pricing.Value<int>("recall_point_cost"));
+            }
+            if (march.Value<int>("source_time") > now)
+            {
+                // It never left: it is back at once.
+                Home(state, user, Key(march.Value<int>("object_type"), march.Value<int>("object_id")), march, now);
+                return Handlers.Answer(("world_state", MarchState(state, null, Key(march.Value<int>("object_type"), march.Value<int>("object_id")))), ("user_troops", user.City["user_troops"]), ("bank_account", user.City["bank_account"]));
+            }
+            Return(state, user, march, now);
+            return MarchPacket(state, user, march);
+        }
+
+        private static double SpeedupFactor(ServerState state)
+        {
+            return 1.0 + state.Config["pricing"].Value<int>("march_speedup_speed_bonus") / 100.0;
+        }
+
+        /// <summary>A speed-up makes the rest of the way faster by the configured bonus, for jewels (more for a rally's leader).</summary>
+        private static JObject Speedup(ServerState state, Request r)
+        {
+            Account user = r.User;
+            JObject march = OwnMarch(state, r);
+            int now = ServerState.Now;
+            if (march.Value<int?>("state") == 1 || march.Value<int>("destination_time") <= now || march.Value<int?>("stationing_model_type") != null)
+            {
+                throw new GameError("That march cannot be sped up.", "not_speedable");
+            }
+            JObject pricing = (JObject)state.Config["pricing"];
+            TakePoints(state, user, march.Value<int>("level") == 2 && march.Value<int>("object_type") == MARCH_OFFENSIVE ? pricing.Value<int>("rally_march_speedup_point_cost") : pricing.Value<int>("march_speedup_point_cost"));
+            int x, y;
+            Position(march, now, out x, out y);
+            int start = Math.Max(now, march.Value<int>("source_time"));
+            int left = march.Value<int>("destination_time") - start;
+            int sourceTime = march.Value<int>("source_time");
+            Move(march, x, y, march.Value<int>("destination_x"), march.Value<int>("destination_y"), start, 1, Math.Max(1, (int)Math.Ceiling(left / SpeedupFactor(state))));
+            if (sourceTime > now)
+            {
+                march["source_time"] = sourceTime;
+            }
+            march["state"] = 1;
+            march["state_expiry_time"] = march["destination_time"];
+            state.MarkChanged();
+            return MarchPacket(state, user, march);
+        }
+
+        /// <summary>Sends a clan mate's reinforcement at the player's city back home.</summary>
+        private static JObject SendBack(ServerState state, Request r)
+        {
+            Account user = r.User;
+            Settle(state);
+            string key = Key(r.Int("march_type"), r.Int("march_id"));
+            Account owner = state.Accounts.FirstOrDefault(a => Marches(a)[key] != null);
+            JObject march = owner == null ? null : (JObject)Marches(owner)[key];
+            if (march == null || march.Value<int>("object_type") != MARCH_DEFENSIVE || march.Value<int?>("destination_site_object_id") != state.CitySiteId(user) || IsReturning(march))
+            {
+                throw new GameError("There is no such reinforcement at your city.", "march_not_found");
+            }
+            Return(state, owner, march, ServerState.Now);
+            return Handlers.Answer(("world_state", MarchState(state, march, key)));
+        }
+
+        #endregion
+
+        #region Shields
+
+        /// <summary>A shield item protects the own city for the item's lifetime from now, replacing the shield it had.</summary>
+        private static JObject ApplyShield(ServerState state, Request r)
+        {
+            Account user = r.User;
+            int x, y;
+            CityPosition(state, user, out x, out y);
+            if (r.Int("target_x", -1) != x || r.Int("target_y", -1) != y)
+            {
+                throw new GameError("A shield can only be put on your own city.", "invalid_target");
+            }
+            int spellId = r.Int("spell_id");
+            JObject item = state.Seed["tech_tree"]["items"][spellId.ToString()] as JObject;
+            if (item == null || item.Value<int?>("lifetime") == null)
+            {
+                throw new GameError("That item is no shield.", "invalid_spell");
+            }
+            UseItem(state, user, spellId, "You have no such shield.");
+            RealmOf(user)["shield_expiry_time"] = ServerState.Now + item.Value<int>("lifetime");
+            RealmOf(user)["site_timestamp"] = ServerState.Now;
+            state.MarkChanged();
+            return Handlers.Answer(
+                ("user_city", state.UserCity(user)),
+                ("user_items", Items(user)),
+                ("world_state", state.WorldState(new[] { state.CitySegmentId(user) })));
+        }
+
+        #endregion
+
+        #region Bookmarks
+
+        private static JObject Bookmarks(Account account)
+        {
+            if (!(account.City["bookmarks"] is JObject))
+            {
+                account.City["bookmarks"] = new JObject();
+            }
+            return (JObject)account.City["bookmarks"];
+        }
+
+        private static string BookmarkName(string name)
+        {
+            name = (name ?? string.Empty).Trim();
+            if (name.Length == 0)
+            {
+                throw new GameError("Give the pin a name.", "invalid_name");
+            }
+            return name;
+        }
+
+        /// <summary>A pin on the map, up to the configured number of slots.</summary>
+        private static JObject CreateBookmark(ServerState state, Request r)
+        {
+            Account user = r.User;
+            JObject bookmarks = Bookmarks(user);
+            JObject world = state.World;
+            if (bookmarks.Count >= state.Config.Value<int>("max_bookmark_slots"))
+            {
+                throw new GameError("All pin slots are in use.", "bookmark_limit");
+            }
+            int x = r.Int("x", -1);
+            int y = r.Int("y", -1);
+            if (x < 0 || y < 0 || x >= world.Value<int>("width") || y >= world.Value<int>("height"))
+            {
+                throw new GameError("That place is not on the map.", "invalid_coordinate");
+            }
+            int id = bookmarks.Properties().Select(p => int.Parse(p.Name)).DefaultIfEmpty(0).Max() + 1;
+            var bookmark = new JObject
+            {
+                ["bookmark_id"] = id,
+                ["world_id"] = world.Value<int>("world_id"),
+                ["x"] = x,
+                ["y"] = y,
+                ["name"] = BookmarkName(r.Text("name")),
+                ["bookmark_type"] = r.Int("bookmark_type"),
+            };
+            bookmarks[id.ToString()] = bookmark;
+            state.MarkChanged();
+            return Handlers.Answer(("bookmarks", new JObject { [id.ToString()] = bookmark }));
+        }
+
+        #endregion
+    }
+}

@@ -1,0 +1,296 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using GameServerStandIn;
+using JALMELIO;
+using Newtonsoft.Json.Linq;
+using UnityEngine;
+using Xunit;
+
+/// <summary>
+/// The realm jobs (J16-J21) through the game's own stores, services and managers against the
+/// server stand-in: browsing the map, sending and managing marches, shields and teleports, pins.
+/// </summary>
+[Collection("Engine")]
+public class JobsRealmTests
+{
+    private const int SPEARMAN = 5001;
+
+    /// <summary>Another player, whose city stands at (x, y).</summary>
+    private static Account Rival(GameSession session, int x, int y)
+    {
+        Account rival;
+        lock (session.Server.State)
+        {
+            rival = session.Server.State.CreateAccount("Rival");
+            Jobs.RealmOf(rival)["x"] = x;
+            Jobs.RealmOf(rival)["y"] = y;
+        }
+        return rival;
+    }
+
+    private static Site CitySite(int userId)
+    {
+        return RealmStore.Instance.sites.GetValueOrDefault(RealmObject.GetObjectKey((int)SiteType.USER_CITY, userId));
+    }
+
+    /// <summary>The realm poll of the map around (x, y), as the realm view asks when the camera moves there.</summary>
+    private static void Browse(int x, int y)
+    {
+        var range = new RealmRange { Left = x - 3, Right = x + 3, Bottom = y - 3, Top = y + 3 };
+        int polls = 0;
+        Assert.True(SingletonBehaviour<PollController>.Instance.PerformWorldPoll(range, true));
+        polls++;
+        Assert.True(GameSession.RunUntil(() => !RealmStore.Instance.Paused && polls > 0, 10));
+    }
+
+    /// <summary>Runs a remote call of the game and waits for its answer; the failure's message, or null on success.</summary>
+    private static string Call(Action<Action, Action<string>> call)
+    {
+        bool done = false;
+        string failure = null;
+        call(() => done = true, message => { failure = message ?? string.Empty; done = true; });
+        Assert.True(GameSession.RunUntil(() => done, 20), "no answer");
+        return failure;
+    }
+
+    private static RemoteFailureCallback<JObject> Failed(Action<string> failed)
+    {
+        return (data, message) => failed(message);
+    }
+
+    /// <summary>The server's clock moves on: the march arrives (or gets home) now.</summary>
+    private static void Arrive(GameSession session, Account owner, March march)
+    {
+        lock (session.Server.State)
+        {
+            JObject m = (JObject)((JObject)owner.Realm["marches"])[march.objectType + "," + march.objectId];
+            int shift = m.Value<int>("destination_time") - ServerState.Now;
+            foreach (string field in new[] { "source_time", "destination_time", "arrival_time", "departure_time" })
+            {
+                m[field] = m.Value<int>(field) - shift;
+            }
+        }
+    }
+
+    private static Account Me(GameSession session)
+    {
+        return session.Server.State.Accounts.First(a => a.UserId == UserStore.Instance.gameUser.userId);
+    }
+
+    private static ulong CityTroops(int troopId)
+    {
+        return Singleton<TroopStore>.Instance.cityTroops.GetValueOrDefault(troopId);
+    }
+
+    [Fact]
+    public void BrowsingTheRealmShowsTheCitiesAroundWithTheirOwners()
+    {
+        using var session = new GameSession();
+        session.BootToCity();
+        Site own = RealmStore.Instance.UserCitySite;
+        Assert.NotNull(own);
+        Assert.True(own.OwnedByMe);
+        Account rival = Rival(session, 200, 200);
+        Assert.Null(CitySite(rival.UserId));
+
+        Browse(200, 200);
+        Assert.True(GameSession.RunUntil(() => CitySite(rival.UserId) != null, 10));
+        Site site = CitySite(rival.UserId);
+        Assert.Equal("Rival", site.displayName);
+        Assert.Equal(new RealmCoordinate(200, 200), site.Coordinate);
+        Assert.False(site.OwnedByMe);
+        Assert.Same(site, RealmStore.Instance.GetSiteAt(200, 200));
+    }
+
+    [Fact]
+    public void AnAttackMarchTakesTroopsOutFightsAtTheCityAndBringsTheSurvivorsAndLootHome()
+    {
+        using var session = new GameSession();
+        session.BootToCity();
+        Site own = RealmStore.Instance.UserCitySite;
+        Account rival = Rival(session, own.x + 2, own.y);
+        Browse(own.x + 2, own.y);
+        Assert.True(GameSession.RunUntil(() => CitySite(rival.UserId) != null, 10));
+        Site target = CitySite(rival.UserId);
+        ulong before = CityTroops(SPEARMAN);
+        lock (session.Server.State)
+        {
+            // A weakly held city: the attack wins.
+            rival.City["user_troops"]["0"]["1"]["amount"] = new JObject { [SPEARMAN.ToString()] = 20 };
+        }
+        long rivalGold = rival.City["resources"]["1"].Value<long>("amount");
+
+        // As the march dialog's attack button sends it.
+        UserMarchPacket packet = null;
+        Assert.Null(Call((ok, failed) => WorldManager.SendUserOffensiveMarch(target.objectType, target.objectId, target.x, target.y, new List<int>(),
+            new Dictionary<int, ulong> { { SPEARMAN, 100 }, { 5002, 0 } }, 0, null, p => { packet = p; ok(); }, Failed(failed))));
+        March march = packet.RequestMarch;
+        Assert.NotNull(march);
+        Assert.Equal(MarchType.USER_OFFENSIVE_STATIC, march.marchType);
+        Assert.True(GameSession.RunUntil(() => RealmStore.Instance.userMarches.ContainsKey(march.key), 5));
+        Assert.Equal(before - 100, CityTroops(SPEARMAN));
+        Assert.Equal("Rival", march.targetName);
+        Assert.True(march.recallable);
+
+        // At the city: the defenders fall, the march turns home with loot.
+        Arrive(session, Me(session), march);
+        Browse(own.x, own.y);
+        Assert.True(GameSession.RunUntil(() => RealmStore.Instance.userMarches.GetValueOrDefault(march.key)?.returning == true, 10));
+        Assert.True(rival.City["user_troops"]["0"]["1"]["amount"].Value<ulong?>(SPEARMAN.ToString()).GetValueOrDefault() < 20);
+        Assert.True(rival.City["resources"]["1"].Value<long>("amount") < rivalGold);
+        March back = RealmStore.Instance.userMarches[march.key];
+        Assert.Contains(back.components, c => c.componentType == RealmComponentType.RESOURCE);
+
+        // Home: the survivors rejoin the city, the march is gone.
+        float gold = Singleton<ResourceStore>.Instance.serverResources[1].amount;
+        Arrive(session, Me(session), back);
+        Browse(own.x, own.y);
+        Assert.True(GameSession.RunUntil(() => !RealmStore.Instance.userMarches.ContainsKey(march.key), 10));
+        Assert.Null(Call((ok, failed) => NonessentialManager.PollWorldUserState((int)march.marchType, march.objectId, 0, data => ok(), Failed(failed))));
+        Assert.InRange(CityTroops(SPEARMAN), before - 100 + 1, before);
+        Assert.True(Singleton<ResourceStore>.Instance.serverResources[1].amount > gold);
+    }
+
+    [Fact]
+    public void AMarchTheServerRefusesLeavesTheCityAsItWas()
+    {
+        using var session = new GameSession();
+        session.BootToCity();
+        Site own = RealmStore.Instance.UserCitySite;
+        Account rival = Rival(session, own.x + 1, own.y + 1);
+        Browse(own.x, own.y);
+        Assert.True(GameSession.RunUntil(() => CitySite(rival.UserId) != null, 10));
+        Site target = CitySite(rival.UserId);
+        ulong before = CityTroops(SPEARMAN);
+
+        // More troops than the city has.
+        string refused = Call((ok, failed) => WorldManager.SendUserOffensiveMarch(target.objectType, target.objectId, target.x, target.y, new List<int>(),
+            new Dictionary<int, ulong> { { SPEARMAN, before + 1 } }, 0, null, p => ok(), Failed(failed)));
+        Assert.Contains("Not enough troops", refused);
+
+        // A shielded city cannot be attacked.
+        lock (session.Server.State)
+        {
+            Jobs.RealmOf(rival)["shield_expiry_time"] = ServerState.Now + 3600;
+        }
+        refused = Call((ok, failed) => WorldManager.SendUserOffensiveMarch(target.objectType, target.objectId, target.x, target.y, new List<int>(),
+            new Dictionary<int, ulong> { { SPEARMAN, 10 } }, 0, null, p => ok(), Failed(failed)));
+        Assert.Contains("shield", refused);
+
+        // Reinforcing is for clan mates only.
+        refused = Call((ok, failed) => WorldManager.SendUserDefensiveMarch(target.objectType, target.objectId, target.x, target.y,
+            new Dictionary<int, ulong> { { SPEARMAN, 10 } }, p => ok(), Failed(failed)));
+        Assert.Contains("clan mates", refused);
+
+        Assert.Equal(before, CityTroops(SPEARMAN));
+        Assert.Empty(RealmStore.Instance.userMarches);
+        Assert.Empty((JObject)Me(session).Realm["marches"]);
+    }
+
+    [Fact]
+    public void MarchesAreRecalledAndSpedUpForJewels()
+    {
+        using var session = new GameSession();
+        session.BootToCity();
+        Site own = RealmStore.Instance.UserCitySite;
+        Account rival = Rival(session, own.x + 20, own.y);
+        Browse(own.x + 20, own.y);
+        Assert.True(GameSession.RunUntil(() => CitySite(rival.UserId) != null, 10));
+        Site target = CitySite(rival.UserId);
+        ulong before = CityTroops(SPEARMAN);
+        int jewels = Singleton<BankStore>.Instance.bankAccountAmounts[2];
+        JObject pricing = (JObject)session.Server.State.Config["pricing"];
+
+        UserMarchPacket packet = null;
+        Assert.Null(Call((ok, failed) => WorldManager.SendUserOffensiveMarch(target.objectType, target.objectId, target.x, target.y, new List<int>(),
+            new Dictionary<int, ulong> { { SPEARMAN, 30 } }, 0, null, p => { packet = p; ok(); }, Failed(failed))));
+        March march = packet.RequestMarch;
+        Assert.True(march.speedable);
+
+        // Speeding up: the rest of the way goes faster, the march is marked, the jewels are taken.
+        Assert.Null(Call((ok, failed) => PointsManager.BuyMarchSpeedup(march.objectType, march.objectId, p => ok(), Failed(failed), true)));
+        March fast = RealmStore.Instance.userMarches[march.key];
+        Assert.True(fast.isSpeededUp);
+        Assert.True(fast.destinationTime < march.destinationTime);
+        Assert.Equal(jewels - pricing.Value<int>("march_speedup_point_cost"), Singleton<BankStore>.Instance.bankAccountAmounts[2]);
+        Assert.NotNull(Call((ok, failed) => PointsManager.BuyMarchSpeedup(march.objectType, march.objectId, p => ok(), Failed(failed), true)));
+
+        // Recalling turns it home from where it is, for the recall price.
+        Assert.Null(Call((ok, failed) => WorldManager.RecallUserMarch((int)march.marchType, march.objectId, data => ok(), Failed(failed))));
+        Assert.True(RealmStore.Instance.userMarches[march.key].returning);
+        Assert.False(RealmStore.Instance.userMarches[march.key].recallable);
+        Assert.Equal(jewels - pricing.Value<int>("march_speedup_point_cost") - pricing.Value<int>("recall_point_cost"), Singleton<BankStore>.Instance.bankAccountAmounts[2]);
+        Assert.NotNull(Call((ok, failed) => WorldManager.RecallUserMarch((int)march.marchType, march.objectId, data => ok(), Failed(failed))));
+
+        Arrive(session, Me(session), RealmStore.Instance.userMarches[march.key]);
+        Assert.Null(Call((ok, failed) => NonessentialManager.GetUserMarch((int)march.marchType, march.objectId, data => ok(), Failed(failed))));
+        Assert.False(RealmStore.Instance.userMarches.ContainsKey(march.key));
+        Assert.Equal(before, CityTroops(SPEARMAN));
+    }
+
+    [Fact]
+    public void PinsAreCreatedUpToTheSlotsAndDeleted()
+    {
+        using var session = new GameSession();
+        session.BootToCity();
+        Assert.Empty(RealmStore.Instance.bookmarks);
+
+        BookmarksPacket packet = null;
+        Assert.Null(Call((ok, failed) => WorldManager.CreateBookmark(12, 34, "Gold mine", Bookmark.Type.DEFAULT, p => { packet = p; ok(); }, Failed(failed))));
+        Bookmark pin = RealmStore.Instance.bookmarks.Values.Single();
+        Assert.Equal(packet.bookmarks.Keys.Single(), pin.bookmarkId);
+        Assert.Equal("Gold mine", pin.name);
+        Assert.Equal(new[] { 12, 34 }, new[] { pin.x, pin.y });
+        Assert.Same(pin, RealmStore.Instance.GetBookmarkAt(12, 34));
+
+        Assert.Null(Call((ok, failed) => WorldManager.DeleteBookmark(pin.bookmarkId, data => ok(), Failed(failed))));
+        Assert.Empty(RealmStore.Instance.bookmarks);
+        Assert.Empty((JObject)Me(session).City["bookmarks"]);
+
+        int slots = session.Server.State.Config.Value<int>("max_bookmark_slots");
+        for (int i = 0; i < slots; i++)
+        {
+            Assert.Null(Call((ok, failed) => WorldManager.CreateBookmark(i, 1, "Pin " + i, Bookmark.Type.PVE, p => ok(), Failed(failed))));
+        }
+        Assert.Contains("slots", Call((ok, failed) => WorldManager.CreateBookmark(100, 1, "One more", Bookmark.Type.PVE, p => ok(), Failed(failed))));
+        Assert.Equal(slots, RealmStore.Instance.bookmarks.Count);
+    }
+
+    [Fact]
+    public void AShieldProtectsTheCityAndATeleportMovesIt()
+    {
+        using var session = new GameSession();
+        session.BootToCity();
+        Site own = RealmStore.Instance.UserCitySite;
+        Account me = Me(session);
+        lock (session.Server.State)
+        {
+            me.City["user_items"]["1906000001"] = new JObject { ["count"] = 1, ["counter_unit_id"] = 1906000001, ["last_modified"] = 0 };
+        }
+
+        // Without a teleport item the teleport is refused.
+        Assert.Contains("no teleport", Call((ok, failed) => WorldManager.SendUserCastingMarch(own.x + 5, own.y, 1901000001, 1, p => ok(), Failed(failed))));
+
+        // The shield, as the shield dialog applies it on the own city.
+        Assert.False(WorldService.IsUserShielded);
+        Assert.Null(Call((ok, failed) => WorldManager.ApplyInstantSpell(1906000001, own.x, own.y, new Dictionary<string, object> { { "shield_expiry_time", 0 } }, data => ok(), Failed(failed))));
+        Assert.True(WorldService.IsUserShielded);
+        Assert.Equal(0, Singleton<ItemStore>.Instance.userItems[1906000001].count);
+        Assert.NotNull(Call((ok, failed) => WorldManager.ApplyInstantSpell(1906000001, own.x, own.y, null, data => ok(), Failed(failed))));
+
+        // The teleport: a casting march; when it lands the city stands at the new place, unshielded.
+        lock (session.Server.State)
+        {
+            me.City["user_items"]["1901000001"] = new JObject { ["count"] = 1, ["counter_unit_id"] = 1901000001, ["last_modified"] = 0 };
+        }
+        UserMarchPacket packet = null;
+        Assert.Null(Call((ok, failed) => WorldManager.SendUserCastingMarch(own.x + 5, own.y, 1901000001, 1, p => { packet = p; ok(); }, Failed(failed))));
+        Assert.True(GameSession.RunUntil(() => WorldService.IsUserTeleporting, 5));
+        Arrive(session, me, packet.RequestMarch);
+        Assert.Null(Call((ok, failed) => WorldManager.GetUserCity(p => ok(), Failed(failed))));
+        Assert.True(GameSession.RunUntil(() => RealmStore.Instance.UserCitySite.x == own.x + 5, 10));
+        Assert.False(WorldService.IsUserShielded);
+        Assert.False(WorldService.IsUserTeleporting);
+    }
+}
