@@ -66,7 +66,7 @@ namespace Host
                 R("TimerTracking", "TimerTrackingController"),
                 R("RenderCamera", "Camera", "RenderCameraController"),
                 R("UIProjectionCamera", "Camera", "UIProjectionCameraController"),
-                R("Audio", "AudioController", "MusicController"),
+                R("Audio", "AudioController", "MusicController", "BackgroundAudioSequenceController"),
                 R("InternetConnection", "InternetConnectionController", "NoInternetConnectionOverlayController"),
                 R("LocalNotification", "KrakenLocalNotificationController"),
                 R("StoreReview", "StoreReviewController"),

@@ -124,4 +124,55 @@ public class JobsMetaTests
         Assert.True(GameSession.RunUntil(() => Refused(session, "game/item/purchase_items_with_points/"), 20));
         Assert.Equal(70, bank.bankAccountAmounts[2]);
     }
+
+    [Fact]
+    public void AChestIsUnlockedSpedUpAndCollectedThroughTheChestService()
+    {
+        using var session = new GameSession();
+        session.BootToCity();
+        ChestStore chests = Singleton<ChestStore>.Instance;
+        BankStore bank = Singleton<BankStore>.Instance;
+        var dialog = new GameObject("ChestSelection");
+        Assert.Equal(UserRewardContainer.State.LOCKED, chests.lockedChests[1].state);
+
+        ChestService.UnlockingStart(dialog, 1);
+
+        Assert.True(GameSession.RunUntil(() => chests.unlockings.ContainsKey(1), 20));
+        Assert.False(chests.CanStartUnlocking());
+        Assert.Equal(UserRewardContainer.State.LOCKED, chests.lockedChests[1].state);
+
+        var tracker = (ChestUnlockingTimerTracker)SingletonBehaviour<TimerTrackingController>.Instance.GetTracker(TimerType.CHEST_UNLOCKING, 1);
+        int cost = tracker.GetSpeedupCost();
+        Assert.True(cost > 0);
+        ChestService.UnlockingSpeedup(dialog, tracker);
+
+        Assert.True(GameSession.RunUntil(() => chests.lockedChests[1].state == UserRewardContainer.State.COLLECTABLE, 20));
+        Assert.Empty(chests.unlockings);
+        Assert.Equal(100 - cost, bank.bankAccountAmounts[2]);
+
+        float gold = Gold();
+        bool collected = false;
+        ChestService.CollectChest(dialog, 1, () => collected = true);
+
+        Assert.True(GameSession.RunUntil(() => collected && !chests.lockedChests.ContainsKey(1), 20));
+        Assert.InRange(Gold(), gold + 100, gold + 300);
+        Assert.Equal(3, OwnedPouches());
+        Assert.Null(City(session)["user_reward_containers"]["1"]);
+    }
+
+    [Fact]
+    public void BuyingAChestTakesItsJewelPriceAndGrantsItsContents()
+    {
+        using var session = new GameSession();
+        session.BootToCity();
+        BankStore bank = Singleton<BankStore>.Instance;
+        float gold = Gold();
+        bool bought = false;
+
+        ChestService.BuyChest(new GameObject("Store"), 7001, () => bought = true);
+
+        Assert.True(GameSession.RunUntil(() => bought && OwnedPouches() == 3, 20));
+        Assert.Equal(50, bank.bankAccountAmounts[2]);
+        Assert.InRange(Gold(), gold + 100, gold + 300);
+    }
 }

@@ -809,6 +809,11 @@ public class TimerTrackingController : SingletonBehaviour<TimerTrackingControlle
 				return ChestStore.Instance.unlockings.ContainsKey(trackerId) && chest != null && chest.state != UserRewardContainer.State.LOCKED;
 			},
 			((UserRewardContainer chest) => chest.GetID()), (trackerId, model) => ChestUnlockingTimerExtension.CreateTracker(model, trackerId));
+		// The unlocking arrives apart from the chest: each chest's tracker gets its own (or none).
+		foreach (var tracker in timers[TimerType.CHEST_UNLOCKING].Values)
+		{
+			((ChestUnlockingTimerTracker)tracker).UpdateUnlocking(ChestStore.Instance.unlockings.GetValueOrNull(tracker.ID));
+		}
 	}
 
 	public void OnEnergyUpdate()
