@@ -209,7 +209,10 @@ public class JobsRealmTests
         Assert.True(march.speedable);
 
         // Speeding up: the rest of the way goes faster, the march is marked, the jewels are taken.
-        Assert.Null(Call((ok, failed) => PointsManager.BuyMarchSpeedup(march.objectType, march.objectId, p => ok(), Failed(failed), true)));
+        var button = new GameObject("MarchButton");
+        WorldService.SpeedupUserMarchCall(button, march);
+        Confirm();
+        Assert.True(GameSession.RunUntil(() => RealmStore.Instance.userMarches[march.key].isSpeededUp, 10));
         March fast = RealmStore.Instance.userMarches[march.key];
         Assert.True(fast.isSpeededUp);
         Assert.True(fast.destinationTime < march.destinationTime);
@@ -217,8 +220,9 @@ public class JobsRealmTests
         Assert.NotNull(Call((ok, failed) => PointsManager.BuyMarchSpeedup(march.objectType, march.objectId, p => ok(), Failed(failed), true)));
 
         // Recalling turns it home from where it is, for the recall price.
-        Assert.Null(Call((ok, failed) => WorldManager.RecallUserMarch((int)march.marchType, march.objectId, data => ok(), Failed(failed))));
-        Assert.True(RealmStore.Instance.userMarches[march.key].returning);
+        WorldService.RecallUserMarchCall(button, fast);
+        Confirm();
+        Assert.True(GameSession.RunUntil(() => RealmStore.Instance.userMarches[march.key].returning, 10));
         Assert.False(RealmStore.Instance.userMarches[march.key].recallable);
         Assert.Equal(jewels - pricing.Value<int>("march_speedup_point_cost") - pricing.Value<int>("recall_point_cost"), Singleton<BankStore>.Instance.bankAccountAmounts[2]);
         Assert.NotNull(Call((ok, failed) => WorldManager.RecallUserMarch((int)march.marchType, march.objectId, data => ok(), Failed(failed))));
@@ -227,6 +231,39 @@ public class JobsRealmTests
         Assert.Null(Call((ok, failed) => NonessentialManager.GetUserMarch((int)march.marchType, march.objectId, data => ok(), Failed(failed))));
         Assert.False(RealmStore.Instance.userMarches.ContainsKey(march.key));
         Assert.Equal(before, CityTroops(SPEARMAN));
+    }
+
+    /// <summary>Presses the button of the cost confirmation the game shows, as the player does.</summary>
+    private static void Confirm()
+    {
+        CostConfirmationModalController modal = null;
+        Assert.True(GameSession.RunUntil(() => (modal = UnityEngine.Object.FindObjectOfType<CostConfirmationModalController>()) != null && modal.gameObject.activeInHierarchy, 5), "no confirmation shown");
+        modal.OnButtonClicked();
+    }
+
+    [Fact]
+    public void AScoutCostsGoldGoesToTheCityAndTurnsBack()
+    {
+        using var session = new GameSession();
+        session.BootToCity();
+        Site own = RealmStore.Instance.UserCitySite;
+        Account rival = Rival(session, own.x + 2, own.y);
+        Browse(own.x + 2, own.y);
+        Assert.True(GameSession.RunUntil(() => CitySite(rival.UserId) != null, 10));
+        Site target = CitySite(rival.UserId);
+        long gold = Me(session).City["resources"]["1"].Value<long>("amount");
+
+        // As the site's scout button asks: the cost is confirmed, then the scouts go.
+        WorldService.SendUserScoutingMarchCall(new GameObject("ScoutButton"), target, true);
+        Confirm();
+        Assert.True(GameSession.RunUntil(() => RealmStore.Instance.userMarches.Values.Any(m => m.marchType == MarchType.USER_SCOUTING), 10));
+        March scout = RealmStore.Instance.userMarches.Values.Single();
+        Assert.Equal(target.objectId, scout.destinationSiteObjectId);
+        Assert.Equal(gold - Singleton<ConfigStore>.Instance.GetScoutCost(target), Me(session).City["resources"]["1"].Value<long>("amount"));
+
+        Arrive(session, Me(session), scout);
+        Browse(own.x, own.y);
+        Assert.True(GameSession.RunUntil(() => RealmStore.Instance.userMarches.GetValueOrDefault(scout.key)?.returning == true, 10));
     }
 
     [Fact]
