@@ -1,12 +1,7 @@
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
-using System.IO;
-using System.Threading;
-using GameServerStandIn;
 using TMPro;
 using UnityEngine;
-using UnityEngine.SceneManagement;
 using UnityEngine.StandIn;
 using Xunit;
 
@@ -140,36 +135,21 @@ namespace Tests
     [Collection("Engine")]
     public class GameClassesRealmTests : IDisposable
     {
-        private readonly string data = Path.Combine(Path.GetTempPath(), "game-classes-" + Guid.NewGuid().ToString("N"));
-        private readonly GameServer server;
+        private readonly GameSession session = new GameSession();
 
         public GameClassesRealmTests()
         {
-            server = new GameServer(null, Path.Combine(data, "server-state.json"));
-            server.Start(0);
-            Engine.Reset();
-            Engine.DataPath = data;
-            Host.Program.Boot(Host.Settings.Load(), server.Port);
-            var clock = Stopwatch.StartNew();
-            while (!SceneManager.GetSceneByName("City").isLoaded && clock.Elapsed.TotalSeconds < 60)
-            {
-                Engine.Tick(1f / 30f);
-                Thread.Sleep(5);
-            }
+            session.BootToCity();
         }
 
         public void Dispose()
         {
-            Engine.Reset();
-            SingletonUtility.ClearSingletons();
-            server.Stop();
-            Directory.Delete(data, true);
+            session.Dispose();
         }
 
         [Fact]
         public void HostileMarchOnTheCityRaisesTheAttackWarningUntilItIsGone()
         {
-            Assert.True(SceneManager.GetSceneByName("City").isLoaded);
             int userId = UserStore.Instance.gameUser.userId;
             AttackIndicatorController indicator = new GameObject("AttackIndicator").AddComponent<AttackIndicatorController>();
             indicator.indicator = new GameObject("Warning");
@@ -192,6 +172,30 @@ namespace Tests
             Assert.False(indicator.hasIncomingAttack);
             Assert.False(indicator.indicator.activeSelf);
             Assert.Equal(2, changes);
+        }
+
+        [Fact]
+        public void TimerDriverShowsTheTrackersTimeLeftThenTheFinishedText()
+        {
+            int now = (int)Singleton<TimeSyncStore>.Instance.CurrentServerTimestamp;
+            var research = new Research { researchId = 1, level = 1, startDate = now - 100, completionDate = now + 3725 };
+            var tracker = new ResearchTimerTracker(7, research);
+
+            GameObject go = new GameObject("ResearchTimer");
+            go.SetActive(false);
+            TMPTimerDriver driver = go.AddComponent<TMPTimerDriver>();
+            driver.textView = go.AddComponent<TextMeshProUGUI>();
+            // A custom style keeps the text's own look; a finished timer shows its text instead of the countdown.
+            driver.timerStyleMap = new[] { BaseTextTimerDriver.TimerStyleMap.CreateMap(TimerState.STATE_FINISHED, ProgressBarStyleEnum.PROGRESS_BAR_STYLE_CUSTOM, "DONE") };
+            go.SetActive(true);
+            driver.Setup(tracker);
+
+            // The padded clock of the time left: 1 h 2 min 5 s, less what passed since.
+            Assert.StartsWith("01:02:0", driver.text);
+
+            tracker.UpdateModel(new Research { researchId = 1, level = 1, startDate = now - 100, completionDate = now - 1 });
+            Assert.Equal(TimerState.STATE_FINISHED, tracker.State);
+            Assert.Equal("DONE", driver.text);
         }
     }
 }
