@@ -8,12 +8,6 @@ public class EliasPlayer : MonoBehaviour
 
     public bool IsRunning { get; private set; }
 
-    /// <summary>The action presets run since the player started, oldest first.</summary>
-    public IList<string> PresetsRun
-    {
-        get { return presetsRun.AsReadOnly(); }
-    }
-
     public bool StartElias()
     {
         if (IsRunning)

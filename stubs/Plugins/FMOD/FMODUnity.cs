@@ -24,10 +24,6 @@ namespace FMODUnity
 
     public class SystemNotInitializedException : Exception
     {
-        public SystemNotInitializedException(Exception inner)
-            : base("FMOD Studio initialization failed", inner)
-        {
-        }
     }
 
     public static class RuntimeManager
@@ -96,12 +92,6 @@ namespace FMODUnity
         {
             listenerAttributes[listenerIndex] = RuntimeUtils.To3DAttributes(transform.gameObject);
         }
-
-        /// <summary>Where each listener was last placed.</summary>
-        public static ATTRIBUTES_3D GetListenerLocation(int listenerIndex)
-        {
-            return listenerAttributes[listenerIndex];
-        }
     }
 
     public static class RuntimeUtils
@@ -112,15 +102,6 @@ namespace FMODUnity
         /// </summary>
         public static void EnforceLibraryOrder()
         {
-        }
-
-        public static ATTRIBUTES_3D To3DAttributes(Vector3 position)
-        {
-            ATTRIBUTES_3D attributes = new ATTRIBUTES_3D();
-            attributes.position = ToFMODVector(position);
-            attributes.forward = ToFMODVector(Vector3.forward);
-            attributes.up = ToFMODVector(Vector3.up);
-            return attributes;
         }
 
         public static ATTRIBUTES_3D To3DAttributes(GameObject go)

@@ -25,12 +25,6 @@ namespace FMOD.Studio
         private readonly Dictionary<string, Bus> buses = new Dictionary<string, Bus>();
         private readonly List<EventInstance> instances = new List<EventInstance>();
 
-        /// <summary>Every instance created and not released yet.</summary>
-        public IList<EventInstance> Instances
-        {
-            get { return instances.AsReadOnly(); }
-        }
-
         internal EventDescription GetEvent(string path)
         {
             EventDescription description;
@@ -114,11 +108,6 @@ namespace FMOD.Studio
         public int CuesTriggered { get; private set; }
 
         public ATTRIBUTES_3D Attributes { get; private set; }
-
-        public IDictionary<string, float> Parameters
-        {
-            get { return parameters; }
-        }
 
         public RESULT start()
         {

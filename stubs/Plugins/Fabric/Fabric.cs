@@ -15,11 +15,6 @@ namespace Fabric.Crashlytics
             Write("log: " + message);
         }
 
-        public static void RecordCustomException(string name, string reason, StackTrace stackTrace)
-        {
-            RecordCustomException(name, reason, stackTrace != null ? stackTrace.ToString() : string.Empty);
-        }
-
         public static void RecordCustomException(string name, string reason, string stackTraceString)
         {
             Write("exception " + name + ": " + reason + Environment.NewLine + stackTraceString);

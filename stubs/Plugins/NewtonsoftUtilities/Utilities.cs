@@ -100,31 +100,11 @@ namespace Newtonsoft.Json.Utilities
     public class DictionaryWrapper<TKey, TValue>
     {
         private readonly IDictionary<TKey, TValue> dictionary;
-
-        public DictionaryWrapper(IDictionary<TKey, TValue> dictionary)
-        {
-            this.dictionary = dictionary;
-        }
-
-        public object UnderlyingDictionary
-        {
-            get { return dictionary; }
-        }
     }
 
     /// <summary>Wraps a collection for the serializer.</summary>
     public class CollectionWrapper<T>
     {
         private readonly ICollection<T> collection;
-
-        public CollectionWrapper(ICollection<T> collection)
-        {
-            this.collection = collection;
-        }
-
-        public object UnderlyingCollection
-        {
-            get { return collection; }
-        }
     }
 }

@@ -36,11 +36,6 @@ namespace HutongGames.PlayMaker
     {
         public int Value;
 
-        public static implicit operator FsmInt(int value)
-        {
-            return new FsmInt { Value = value };
-        }
-
         internal override NamedVariable Copy()
         {
             return new FsmInt { Name = Name, IsNone = IsNone, Value = Value };
@@ -51,11 +46,6 @@ namespace HutongGames.PlayMaker
     public class FsmBool : NamedVariable
     {
         public bool Value;
-
-        public static implicit operator FsmBool(bool value)
-        {
-            return new FsmBool { Value = value };
-        }
 
         internal override NamedVariable Copy()
         {

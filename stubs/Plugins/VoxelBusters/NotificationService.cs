@@ -52,12 +52,6 @@ namespace VoxelBusters.NativePlugins
         private int nextId = 1;
         private bool remoteRegistrationPending;
 
-        /// <summary>The local notifications scheduled and not cancelled, in the order they were scheduled.</summary>
-        public IList<CrossPlatformNotification> ScheduledNotifications
-        {
-            get { return scheduled.AsReadOnly(); }
-        }
-
         /// <summary>The kinds of notification the app asks for; here they are granted.</summary>
         public void RegisterNotificationTypes(NotificationType notificationTypes)
         {

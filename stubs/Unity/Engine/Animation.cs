@@ -45,12 +45,6 @@ namespace UnityEngine
         internal float m_Length;
         internal float m_Speed;
 
-        public bool IsName(string name)
-        {
-            int hash = Animator.StringToHash(name);
-            return hash == m_FullPath || hash == m_Name;
-        }
-
         public bool IsTag(string tag)
         {
             return Animator.StringToHash(tag) == m_Tag;
@@ -59,11 +53,6 @@ namespace UnityEngine
         public float normalizedTime
         {
             get { return m_NormalizedTime; }
-        }
-
-        public float length
-        {
-            get { return m_Length; }
         }
 
         public float speed
@@ -152,20 +141,9 @@ namespace UnityEngine
         public void SetBool(string name, bool value) { Set(name, AnimatorControllerParameterType.Bool, value); }
         public bool GetBool(string name) { return Get(name, false); }
         public void SetFloat(string name, float value) { Set(name, AnimatorControllerParameterType.Float, value); }
-        public float GetFloat(string name) { return Get(name, 0f); }
         public void SetInteger(string name, int value) { Set(name, AnimatorControllerParameterType.Int, value); }
         public void SetTrigger(string name) { Set(name, AnimatorControllerParameterType.Trigger, true); }
         public void ResetTrigger(string name) { Set(name, AnimatorControllerParameterType.Trigger, false); }
-
-        public void Play(string stateName)
-        {
-            Play(stateName, -1, float.NegativeInfinity);
-        }
-
-        public void Play(string stateName, int layer)
-        {
-            Play(stateName, layer, float.NegativeInfinity);
-        }
 
         public void Play(string stateName, int layer, float normalizedTime)
         {
@@ -201,10 +179,6 @@ namespace UnityEngine
     public abstract class StateMachineBehaviour : ScriptableObject
     {
         public virtual void OnStateEnter(Animator animator, AnimatorStateInfo stateInfo, int layerIndex)
-        {
-        }
-
-        public virtual void OnStateUpdate(Animator animator, AnimatorStateInfo stateInfo, int layerIndex)
         {
         }
 

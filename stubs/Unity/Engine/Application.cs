@@ -124,11 +124,6 @@ namespace UnityEngine
             get { return EnsureFolder("persistent"); }
         }
 
-        public static string temporaryCachePath
-        {
-            get { return EnsureFolder("cache"); }
-        }
-
         public static string dataPath
         {
             get { return EnsureFolder("data"); }
@@ -150,8 +145,6 @@ namespace UnityEngine
         {
             get { return NetworkReachability.ReachableViaLocalAreaNetwork; }
         }
-
-        public static int targetFrameRate { get; set; } = -1;
 
         public static void Quit()
         {

@@ -78,11 +78,6 @@ namespace UnityEngine
             }
         }
 
-        public Object LoadAsset(string name)
-        {
-            return LoadAsset(name, typeof(Object));
-        }
-
         public T LoadAsset<T>(string name) where T : Object
         {
             return (T)LoadAsset(name, typeof(T));
@@ -129,25 +124,6 @@ namespace UnityEngine
                 }
             }
             return asset;
-        }
-
-        public Object[] LoadAllAssets()
-        {
-            return LoadAllAssets(typeof(Object));
-        }
-
-        public Object[] LoadAllAssets(Type type)
-        {
-            List<Object> result = new List<Object>();
-            foreach (string name in GetAllAssetNames())
-            {
-                Object asset = LoadAsset(name, type);
-                if (asset != null)
-                {
-                    result.Add(asset);
-                }
-            }
-            return result.ToArray();
         }
 
         public void Unload(bool unloadAllLoadedObjects)

@@ -78,10 +78,6 @@ namespace UnityEngine
             return m_Pixels[y * m_Width + x];
         }
 
-        public void Apply()
-        {
-        }
-
         internal override void OnShallowCloned()
         {
             m_Pixels = (Color[])m_Pixels.Clone();
@@ -165,11 +161,6 @@ namespace UnityEngine
             return Create(texture, rect, pivot, 100f, 0, SpriteMeshType.Tight, Vector4.zero);
         }
 
-        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit)
-        {
-            return Create(texture, rect, pivot, pixelsPerUnit, 0, SpriteMeshType.Tight, Vector4.zero);
-        }
-
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit, uint extrude, SpriteMeshType meshType, Vector4 border)
         {
             if (texture == null)
@@ -207,11 +198,6 @@ namespace UnityEngine
         public Rect textureRect
         {
             get { return m_Rect; }
-        }
-
-        public Vector2 pivot
-        {
-            get { return m_Pivot; }
         }
 
         public float pixelsPerUnit
@@ -334,7 +320,6 @@ namespace UnityEngine
         public void SetColor(string name, Color value) { m_Properties[name] = value; }
         public Color GetColor(string name) { return GetValue(name, Color.white); }
         public void SetFloat(string name, float value) { m_Properties[name] = value; }
-        public float GetFloat(string name) { return GetValue(name, 0f); }
         public void SetVector(string name, Vector4 value) { m_Properties[name] = value; }
         public void SetMatrix(string name, Matrix4x4 value) { m_Properties[name] = value; }
         public void SetTexture(string name, Texture value) { m_Properties[name] = value; }

@@ -6,7 +6,6 @@ namespace UnityEngine
     [AttributeUsage(AttributeTargets.Field, Inherited = true, AllowMultiple = false)]
     public abstract class PropertyAttribute : Attribute
     {
-        public int order { get; set; }
     }
 
     [AttributeUsage(AttributeTargets.Field, Inherited = true, AllowMultiple = true)]
@@ -40,11 +39,6 @@ namespace UnityEngine
         {
             height = 8f;
         }
-
-        public SpaceAttribute(float height)
-        {
-            this.height = height;
-        }
     }
 
     [AttributeUsage(AttributeTargets.Field, Inherited = true, AllowMultiple = false)]
@@ -71,12 +65,6 @@ namespace UnityEngine
             minLines = 3;
             maxLines = 3;
         }
-
-        public TextAreaAttribute(int minLines, int maxLines)
-        {
-            this.minLines = minLines;
-            this.maxLines = maxLines;
-        }
     }
 
     [AttributeUsage(AttributeTargets.Field, Inherited = true, AllowMultiple = false)]
@@ -87,11 +75,6 @@ namespace UnityEngine
         public MultilineAttribute()
         {
             lines = 3;
-        }
-
-        public MultilineAttribute(int lines)
-        {
-            this.lines = lines;
         }
     }
 
@@ -120,13 +103,6 @@ namespace UnityEngine
             m_Type0 = requiredComponent;
             m_Type1 = requiredComponent2;
         }
-
-        public RequireComponent(Type requiredComponent, Type requiredComponent2, Type requiredComponent3)
-        {
-            m_Type0 = requiredComponent;
-            m_Type1 = requiredComponent2;
-            m_Type2 = requiredComponent3;
-        }
     }
 
     [AttributeUsage(AttributeTargets.Class, Inherited = false)]
@@ -149,32 +125,12 @@ namespace UnityEngine
         {
             m_AddComponentMenu = menuName;
         }
-
-        public AddComponentMenu(string menuName, int order)
-        {
-            m_AddComponentMenu = menuName;
-            m_Ordering = order;
-        }
-
-        public string componentMenu
-        {
-            get { return m_AddComponentMenu; }
-        }
-
-        public int componentOrder
-        {
-            get { return m_Ordering; }
-        }
     }
 
     [AttributeUsage(AttributeTargets.Class, Inherited = false)]
     public sealed class CreateAssetMenuAttribute : Attribute
     {
         public string menuName { get; set; }
-
-        public string fileName { get; set; }
-
-        public int order { get; set; }
     }
 
     [AttributeUsage(AttributeTargets.Method, AllowMultiple = true)]
@@ -205,27 +161,5 @@ namespace UnityEngine
         void OnBeforeSerialize();
 
         void OnAfterDeserialize();
-    }
-}
-
-namespace UnityEngine.Serialization
-{
-    [AttributeUsage(AttributeTargets.Field, Inherited = true, AllowMultiple = true)]
-    public class FormerlySerializedAsAttribute : System.Attribute
-    {
-        public FormerlySerializedAsAttribute(string oldName)
-        {
-            this.oldName = oldName;
-        }
-
-        public string oldName { get; private set; }
-    }
-}
-
-namespace UnityEngine.Scripting
-{
-    [System.AttributeUsage(System.AttributeTargets.Assembly | System.AttributeTargets.Class | System.AttributeTargets.Struct | System.AttributeTargets.Enum | System.AttributeTargets.Constructor | System.AttributeTargets.Method | System.AttributeTargets.Property | System.AttributeTargets.Field | System.AttributeTargets.Event | System.AttributeTargets.Interface | System.AttributeTargets.Delegate, Inherited = false)]
-    public class PreserveAttribute : System.Attribute
-    {
     }
 }

@@ -26,11 +26,6 @@ namespace UnityEngine
             Write(LogType.Log, message, null);
         }
 
-        public static void Log(object message, Object context)
-        {
-            Write(LogType.Log, message, context);
-        }
-
         public static void LogFormat(string format, params object[] args)
         {
             Write(LogType.Log, string.Format(format, args), null);
@@ -39,11 +34,6 @@ namespace UnityEngine
         public static void LogWarning(object message)
         {
             Write(LogType.Warning, message, null);
-        }
-
-        public static void LogWarning(object message, Object context)
-        {
-            Write(LogType.Warning, message, context);
         }
 
         public static void LogError(object message)
@@ -75,35 +65,11 @@ namespace UnityEngine
             Emit(LogType.Exception, exception.GetType().Name + ": " + exception.Message, exception.ToString());
         }
 
-        public static void Assert(bool condition)
-        {
-            if (!condition)
-            {
-                Write(LogType.Assert, "Assertion failed", null);
-            }
-        }
-
-        public static void Assert(bool condition, object message)
-        {
-            if (!condition)
-            {
-                Write(LogType.Assert, message, null);
-            }
-        }
-
         public static void Assert(bool condition, string message)
         {
             if (!condition)
             {
                 Write(LogType.Assert, message, null);
-            }
-        }
-
-        public static void Assert(bool condition, object message, Object context)
-        {
-            if (!condition)
-            {
-                Write(LogType.Assert, message, context);
             }
         }
 

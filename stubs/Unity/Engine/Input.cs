@@ -22,10 +22,6 @@ namespace UnityEngine
 
         public Vector2 deltaPosition { get; set; }
 
-        public float deltaTime { get; set; }
-
-        public int tapCount { get; set; }
-
         public TouchPhase phase { get; set; }
     }
 
@@ -213,24 +209,6 @@ namespace UnityEngine
         private static readonly string[] s_Names = { "Default", "TransparentFX", "Ignore Raycast", null, "Water", "UI" };
 
         [SerializeField] private int m_Mask;
-
-        public int value
-        {
-            get { return m_Mask; }
-            set { m_Mask = value; }
-        }
-
-        public static implicit operator int(LayerMask mask)
-        {
-            return mask.m_Mask;
-        }
-
-        public static implicit operator LayerMask(int intVal)
-        {
-            LayerMask mask;
-            mask.m_Mask = intVal;
-            return mask;
-        }
 
         public static int NameToLayer(string layerName)
         {

@@ -12,11 +12,6 @@ namespace UnityEngine
         internal bool m_Started;
         internal bool m_OnEnableCalled;
 
-        public static void print(object message)
-        {
-            Debug.Log(message);
-        }
-
         // ---- coroutines ----
 
         public Coroutine StartCoroutine(IEnumerator routine)
@@ -70,11 +65,6 @@ namespace UnityEngine
             {
                 Coroutines.Stop(this, routine);
             }
-        }
-
-        public void StopCoroutine(string methodName)
-        {
-            Coroutines.Stop(this, methodName);
         }
 
         public void StopAllCoroutines()

@@ -24,11 +24,6 @@ namespace UnityEngine
             set { m_Name = value; }
         }
 
-        public int GetInstanceID()
-        {
-            return m_InstanceId;
-        }
-
         public override int GetHashCode()
         {
             return m_InstanceId;
@@ -61,11 +56,6 @@ namespace UnityEngine
         /// <summary>Lets a cloned asset copy the collections it must not share with its original.</summary>
         internal virtual void OnShallowCloned()
         {
-        }
-
-        internal bool IsAlive
-        {
-            get { return !m_Destroyed; }
         }
 
         private static bool CompareBaseObjects(Object lhs, Object rhs)
@@ -157,11 +147,6 @@ namespace UnityEngine
             return Cloner.Clone(original, null, false, null, null);
         }
 
-        public static Object Instantiate(Object original, Transform parent)
-        {
-            return Instantiate(original, parent, false);
-        }
-
         public static Object Instantiate(Object original, Transform parent, bool instantiateInWorldSpace)
         {
             CheckNullArgument(original);
@@ -172,12 +157,6 @@ namespace UnityEngine
         {
             CheckNullArgument(original);
             return Cloner.Clone(original, null, true, position, rotation);
-        }
-
-        public static Object Instantiate(Object original, Vector3 position, Quaternion rotation, Transform parent)
-        {
-            CheckNullArgument(original);
-            return Cloner.Clone(original, parent, true, position, rotation);
         }
 
         public static T Instantiate<T>(T original) where T : Object
@@ -198,11 +177,6 @@ namespace UnityEngine
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object
         {
             return (T)Instantiate((Object)original, position, rotation);
-        }
-
-        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object
-        {
-            return (T)Instantiate((Object)original, position, rotation, parent);
         }
 
         private static void CheckNullArgument(Object original)
@@ -227,21 +201,6 @@ namespace UnityEngine
                 return obj;
             }
             return null;
-        }
-
-        public static T[] FindObjectsOfType<T>() where T : Object
-        {
-            List<T> result = new List<T>();
-            foreach (Object obj in Engine.FindLiveObjects(typeof(T)))
-            {
-                result.Add((T)obj);
-            }
-            return result.ToArray();
-        }
-
-        public static Object[] FindObjectsOfType(Type type)
-        {
-            return new List<Object>(Engine.FindLiveObjects(type)).ToArray();
         }
     }
 }

@@ -263,11 +263,6 @@ namespace UnityEngine
             }
         }
 
-        public bool IsAlive()
-        {
-            return IsAlive(true);
-        }
-
         public bool IsAlive(bool withChildren)
         {
             foreach (ParticleSystem system in Systems(withChildren))
@@ -278,11 +273,6 @@ namespace UnityEngine
                 }
             }
             return false;
-        }
-
-        public void Simulate(float t)
-        {
-            Simulate(t, true, true, true);
         }
 
         public void Simulate(float t, bool withChildren, bool restart, bool fixedTimeStep)

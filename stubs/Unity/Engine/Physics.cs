@@ -144,31 +144,6 @@ namespace UnityEngine
         {
             get { return m_Collider; }
         }
-
-        public Transform transform
-        {
-            get { return m_Collider != null ? m_Collider.transform : null; }
-        }
-
-        public Vector2 point
-        {
-            get { return m_Point; }
-        }
-
-        public Vector2 normal
-        {
-            get { return m_Normal; }
-        }
-
-        public float distance
-        {
-            get { return m_Distance; }
-        }
-
-        public static implicit operator bool(RaycastHit2D hit)
-        {
-            return hit.m_Collider != null;
-        }
     }
 
     public static class Physics2D
@@ -178,11 +153,6 @@ namespace UnityEngine
         public static RaycastHit2D Raycast(Vector2 origin, Vector2 direction)
         {
             return Raycast(origin, direction, float.PositiveInfinity, DefaultRaycastLayers);
-        }
-
-        public static RaycastHit2D Raycast(Vector2 origin, Vector2 direction, float distance)
-        {
-            return Raycast(origin, direction, distance, DefaultRaycastLayers);
         }
 
         /// <summary>The nearest enabled collider on an active object in the layers that the ray meets within the distance.</summary>
@@ -227,8 +197,6 @@ namespace UnityEngine
 
     public static class Gizmos
     {
-        public static Color color { get; set; } = Color.white;
-
         /// <summary>Gizmos are drawn in the editor only; a player draws none.</summary>
         public static void DrawLine(Vector3 from, Vector3 to)
         {
@@ -245,28 +213,13 @@ namespace UnityEngine
         private bool m_Playing;
         private float m_Volume = 1f;
 
-        public AudioClip clip { get; set; }
-
         public float volume
         {
             get { return m_Volume; }
             set { m_Volume = Mathf.Clamp01(value); }
         }
 
-        public float pitch { get; set; } = 1f;
-
-        public bool loop { get; set; }
-
-        public bool mute { get; set; }
-
-        public bool playOnAwake { get; set; } = true;
-
         public float time { get; set; }
-
-        public bool isPlaying
-        {
-            get { return m_Playing && isActiveAndEnabled; }
-        }
 
         public void Play()
         {
@@ -277,16 +230,6 @@ namespace UnityEngine
         public void Stop()
         {
             m_Playing = false;
-        }
-
-        public void Pause()
-        {
-            m_Playing = false;
-        }
-
-        public void UnPause()
-        {
-            m_Playing = true;
         }
     }
 }

@@ -109,8 +109,6 @@ namespace UnityEngine
 
         public Color color { get; set; } = Color.white;
 
-        public bool flipX { get; set; }
-
         internal override Vector3 LocalSize()
         {
             if (sprite == null)

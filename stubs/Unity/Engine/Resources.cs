@@ -207,11 +207,6 @@ namespace UnityEngine
             return null;
         }
 
-        public static ResourceRequest LoadAsync(string path)
-        {
-            return LoadAsync(path, typeof(Object));
-        }
-
         public static ResourceRequest LoadAsync<T>(string path) where T : Object
         {
             return LoadAsync(path, typeof(T));
@@ -222,66 +217,6 @@ namespace UnityEngine
             ResourceRequest request = new ResourceRequest();
             request.CompleteNextFrame(() => request.m_Asset = Load(path, type));
             return request;
-        }
-
-        public static T[] LoadAll<T>(string path) where T : Object
-        {
-            List<T> result = new List<T>();
-            foreach (Object obj in LoadAll(path, typeof(T)))
-            {
-                result.Add((T)obj);
-            }
-            return result.ToArray();
-        }
-
-        public static Object[] LoadAll(string path)
-        {
-            return LoadAll(path, typeof(Object));
-        }
-
-        /// <summary>Every asset of the type in the folder (and its subfolders) or at the path itself.</summary>
-        public static Object[] LoadAll(string path, Type systemTypeInstance)
-        {
-            path = Normalise(path);
-            List<Object> result = new List<Object>();
-            HashSet<string> names = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-            string folder = FullPath(path);
-            if (Directory.Exists(folder))
-            {
-                foreach (string file in Directory.GetFiles(folder, "*", SearchOption.AllDirectories))
-                {
-                    string relative = file.Substring(Engine.ResourcesPath.Length).Replace('\\', '/').Trim('/');
-                    string withoutExtension = relative.Substring(0, relative.Length - Path.GetExtension(relative).Length);
-                    names.Add(withoutExtension);
-                }
-            }
-            foreach (string prefabPath in s_PrefabFactories.Keys)
-            {
-                if (path.Length == 0 || prefabPath.Equals(path, StringComparison.OrdinalIgnoreCase) || prefabPath.StartsWith(path + "/", StringComparison.OrdinalIgnoreCase))
-                {
-                    names.Add(prefabPath);
-                }
-            }
-            if (names.Count == 0)
-            {
-                names.Add(path);
-            }
-            List<string> sorted = new List<string>(names);
-            sorted.Sort(StringComparer.OrdinalIgnoreCase);
-            foreach (string name in sorted)
-            {
-                Type kind = KindOf(name, systemTypeInstance ?? typeof(Object));
-                if (kind == null || (kind != typeof(GameObject) && kind != typeof(TextAsset) && !typeof(ScriptableObject).IsAssignableFrom(kind) && !names.Contains(name)))
-                {
-                    continue;
-                }
-                Object loaded = Load(name, systemTypeInstance ?? typeof(Object));
-                if (loaded != null)
-                {
-                    result.Add(loaded);
-                }
-            }
-            return result.ToArray();
         }
     }
 }

@@ -12,20 +12,6 @@ namespace UnityEngine
         {
         }
 
-        public static ScriptableObject CreateInstance(string className)
-        {
-            foreach (System.Reflection.Assembly assembly in AppDomain.CurrentDomain.GetAssemblies())
-            {
-                Type type = assembly.GetType(className, false);
-                if (type != null && typeof(ScriptableObject).IsAssignableFrom(type))
-                {
-                    return CreateInstance(type);
-                }
-            }
-            Debug.LogError("Instance of " + className + " couldn't be created because there is no script with that name.");
-            return null;
-        }
-
         public static ScriptableObject CreateInstance(Type type)
         {
             ScriptableObject instance = CreateUninitialised(type);
@@ -60,10 +46,6 @@ namespace UnityEngine
             m_Live = true;
             Messages.Call(this, "Awake");
             Messages.Call(this, "OnEnable");
-        }
-
-        public void SetDirty()
-        {
         }
     }
 }

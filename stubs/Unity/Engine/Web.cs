@@ -31,11 +31,6 @@ namespace UnityEngine
             AddField(fieldName, i.ToString(System.Globalization.CultureInfo.InvariantCulture));
         }
 
-        public Dictionary<string, string> headers
-        {
-            get { return new Dictionary<string, string> { { "Content-Type", "application/x-www-form-urlencoded" } }; }
-        }
-
         /// <summary>The form as an application/x-www-form-urlencoded body.</summary>
         public byte[] data
         {

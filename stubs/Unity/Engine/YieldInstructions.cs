@@ -85,11 +85,6 @@ namespace UnityEngine
     {
         private readonly Func<bool> m_Predicate;
 
-        public WaitUntil(Func<bool> predicate)
-        {
-            m_Predicate = predicate;
-        }
-
         public override bool keepWaiting
         {
             get { return !m_Predicate(); }
@@ -99,11 +94,6 @@ namespace UnityEngine
     public sealed class WaitWhile : CustomYieldInstruction
     {
         private readonly Func<bool> m_Predicate;
-
-        public WaitWhile(Func<bool> predicate)
-        {
-            m_Predicate = predicate;
-        }
 
         public override bool keepWaiting
         {
@@ -136,28 +126,6 @@ namespace UnityEngine
         public float progress
         {
             get { return m_IsDone ? 1f : m_Progress; }
-        }
-
-        public bool allowSceneActivation
-        {
-            get { return m_AllowSceneActivation; }
-            set { m_AllowSceneActivation = value; }
-        }
-
-        public event Action<AsyncOperation> completed
-        {
-            add
-            {
-                if (m_IsDone)
-                {
-                    value(this);
-                }
-                else
-                {
-                    m_Completed += value;
-                }
-            }
-            remove { m_Completed -= value; }
         }
 
         /// <summary>Completes on the next frame (after allowSceneActivation turns true), running the work first.</summary>

@@ -51,21 +51,5 @@ namespace TMPro
         public TMP_ColorGradient()
         {
         }
-
-        public TMP_ColorGradient(Color color)
-        {
-            topLeft = color;
-            topRight = color;
-            bottomLeft = color;
-            bottomRight = color;
-        }
-
-        public TMP_ColorGradient(Color color0, Color color1, Color color2, Color color3)
-        {
-            topLeft = color0;
-            topRight = color1;
-            bottomLeft = color2;
-            bottomRight = color3;
-        }
     }
 }

@@ -100,22 +100,6 @@ namespace TMPro
             set { m_LineType = value; }
         }
 
-        public int characterLimit
-        {
-            get { return m_CharacterLimit; }
-            set
-            {
-                m_CharacterLimit = Math.Max(0, value);
-                SetText(m_Text, true);
-            }
-        }
-
-        public bool readOnly
-        {
-            get { return m_ReadOnly; }
-            set { m_ReadOnly = value; }
-        }
-
         public SubmitEvent onEndEdit
         {
             get { return m_OnEndEdit; }

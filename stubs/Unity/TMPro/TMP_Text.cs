@@ -46,11 +46,6 @@ namespace TMPro
             this.text = text;
         }
 
-        public void SetText(string text, bool syncTextInputBox)
-        {
-            this.text = text;
-        }
-
         private void SetTextChanged()
         {
             m_textInfoDirty = true;
@@ -135,12 +130,6 @@ namespace TMPro
         {
             get { return m_fontColorGradientPreset; }
             set { m_fontColorGradientPreset = value; SetVerticesDirty(); }
-        }
-
-        public TMP_SpriteAsset spriteAsset
-        {
-            get { return m_spriteAsset; }
-            set { m_spriteAsset = value; SetTextChanged(); }
         }
 
         public Color32 outlineColor
@@ -282,11 +271,6 @@ namespace TMPro
             return PreferredSize(m_text, width - m_margin.x - m_margin.z);
         }
 
-        public Vector2 GetPreferredValues(string text)
-        {
-            return PreferredSize(text, 0f);
-        }
-
         public Vector2 GetPreferredValues(string text, float width, float height)
         {
             return PreferredSize(text, width - m_margin.x - m_margin.z);
@@ -296,16 +280,6 @@ namespace TMPro
         {
             Vector2 size = PlainTextLayout.PreferredSize(VisibleText(source), m_fontSize, LineSpacingFactor, m_enableWordWrapping ? wrapWidth : 0f);
             return new Vector2(size.x + m_margin.x + m_margin.z, size.y + m_margin.y + m_margin.w);
-        }
-
-        public virtual float preferredWidth
-        {
-            get { return GetPreferredValues().x; }
-        }
-
-        public virtual float preferredHeight
-        {
-            get { return GetPreferredValues().y; }
         }
     }
 }

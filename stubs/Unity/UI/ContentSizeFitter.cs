@@ -16,18 +16,6 @@ namespace UnityEngine.UI
         [SerializeField] protected FitMode m_HorizontalFit = FitMode.Unconstrained;
         [SerializeField] protected FitMode m_VerticalFit = FitMode.Unconstrained;
 
-        public FitMode horizontalFit
-        {
-            get { return m_HorizontalFit; }
-            set { m_HorizontalFit = value; }
-        }
-
-        public FitMode verticalFit
-        {
-            get { return m_VerticalFit; }
-            set { m_VerticalFit = value; }
-        }
-
         private void HandleSelfFittingAlongAxis(int axis)
         {
             FitMode fitting = axis == 0 ? m_HorizontalFit : m_VerticalFit;

@@ -49,24 +49,6 @@ namespace UnityEngine.UI
             get { return transform as RectTransform; }
         }
 
-        public Canvas canvas
-        {
-            get
-            {
-                Transform t = transform;
-                while (t != null)
-                {
-                    var found = t.GetComponent<Canvas>();
-                    if (found != null && found.isActiveAndEnabled)
-                    {
-                        return found;
-                    }
-                    t = t.parent;
-                }
-                return null;
-            }
-        }
-
         public CanvasRenderer canvasRenderer
         {
             get
@@ -239,6 +221,5 @@ namespace UnityEngine.UI
 
     public interface IMeshModifier
     {
-        void ModifyMesh(VertexHelper verts);
     }
 }

@@ -72,12 +72,6 @@ namespace UnityEngine.UI
             }
         }
 
-        public FillMethod fillMethod
-        {
-            get { return m_FillMethod; }
-            set { m_FillMethod = value; SetVerticesDirty(); }
-        }
-
         public float fillAmount
         {
             get { return m_FillAmount; }
@@ -90,12 +84,6 @@ namespace UnityEngine.UI
                     SetVerticesDirty();
                 }
             }
-        }
-
-        public int fillOrigin
-        {
-            get { return m_FillOrigin; }
-            set { m_FillOrigin = value; SetVerticesDirty(); }
         }
 
         public bool hasBorder

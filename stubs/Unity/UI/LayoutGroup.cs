@@ -151,23 +151,5 @@ namespace UnityEngine.UI
             }
             rect.SetInsetAndSizeFromParentEdge(axis == 0 ? RectTransform.Edge.Left : RectTransform.Edge.Top, pos, size);
         }
-
-        protected void SetChildAlongAxis(RectTransform rect, int axis, float pos)
-        {
-            if (rect == null)
-            {
-                return;
-            }
-            Rect r = rect.rect;
-            rect.SetInsetAndSizeFromParentEdge(axis == 0 ? RectTransform.Edge.Left : RectTransform.Edge.Top, pos, axis == 0 ? r.width : r.height);
-        }
-
-        protected void SetDirty()
-        {
-            if (IsActive())
-            {
-                LayoutRebuilder.MarkLayoutForRebuild(rectTransform);
-            }
-        }
     }
 }

@@ -24,17 +24,6 @@ namespace UnityEngine.UI
             get { return m_ShowMaskGraphic; }
             set { m_ShowMaskGraphic = value; }
         }
-
-        public RectTransform rectTransform
-        {
-            get { return transform as RectTransform; }
-        }
-
-        public Graphic graphic
-        {
-            get { return GetComponent<Graphic>(); }
-        }
-
     }
 
     [DisallowMultipleComponent]
@@ -42,11 +31,6 @@ namespace UnityEngine.UI
     public class RectMask2D : UIBehaviour
     {
         [System.NonSerialized] private readonly HashSet<IClippable> m_ClipTargets = new HashSet<IClippable>();
-
-        public RectTransform rectTransform
-        {
-            get { return transform as RectTransform; }
-        }
 
         public void AddClippable(IClippable clippable)
         {

@@ -61,18 +61,6 @@ namespace UnityEngine.UI
             set { m_Vertical = value; }
         }
 
-        public MovementType movementType
-        {
-            get { return m_MovementType; }
-            set { m_MovementType = value; }
-        }
-
-        public float scrollSensitivity
-        {
-            get { return m_ScrollSensitivity; }
-            set { m_ScrollSensitivity = value; }
-        }
-
         public RectTransform viewport
         {
             get { return m_Viewport; }
@@ -338,11 +326,6 @@ namespace UnityEngine.UI
                 return;
             }
             NotifyIfMoved();
-        }
-
-        public virtual void StopMovement()
-        {
-            m_Velocity = Vector2.zero;
         }
 
         /// <summary>

@@ -33,12 +33,6 @@ namespace UnityEngine.UI
             set { m_HandleRect = value; UpdateVisuals(); }
         }
 
-        public Direction direction
-        {
-            get { return m_Direction; }
-            set { m_Direction = value; UpdateVisuals(); }
-        }
-
         public float value
         {
             get
@@ -59,17 +53,6 @@ namespace UnityEngine.UI
             set
             {
                 m_Size = Mathf.Clamp01(value);
-                UpdateVisuals();
-            }
-        }
-
-        public int numberOfSteps
-        {
-            get { return m_NumberOfSteps; }
-            set
-            {
-                m_NumberOfSteps = value;
-                Set(m_Value);
                 UpdateVisuals();
             }
         }

@@ -29,24 +29,6 @@ namespace UnityEngine.UI
         [SerializeField] protected float m_Value;
         [SerializeField] private SliderEvent m_OnValueChanged = new SliderEvent();
 
-        public RectTransform fillRect
-        {
-            get { return m_FillRect; }
-            set { m_FillRect = value; UpdateVisuals(); }
-        }
-
-        public RectTransform handleRect
-        {
-            get { return m_HandleRect; }
-            set { m_HandleRect = value; UpdateVisuals(); }
-        }
-
-        public Direction direction
-        {
-            get { return m_Direction; }
-            set { m_Direction = value; UpdateVisuals(); }
-        }
-
         public float minValue
         {
             get { return m_MinValue; }

@@ -61,12 +61,6 @@ namespace UnityEngine.UI
             set { m_FontSize = value; SetVerticesDirty(); SetLayoutDirty(); }
         }
 
-        public FontStyle fontStyle
-        {
-            get { return m_FontStyle; }
-            set { m_FontStyle = value; SetVerticesDirty(); SetLayoutDirty(); }
-        }
-
         public TextAnchor alignment
         {
             get { return m_Alignment; }
@@ -82,18 +76,6 @@ namespace UnityEngine.UI
                     m_TextCache = m_Text.Length != 0 ? new TextGenerator(m_Text.Length) : new TextGenerator();
                 }
                 return m_TextCache;
-            }
-        }
-
-        public TextGenerator cachedTextGeneratorForLayout
-        {
-            get
-            {
-                if (m_TextCacheForLayout == null)
-                {
-                    m_TextCacheForLayout = new TextGenerator();
-                }
-                return m_TextCacheForLayout;
             }
         }
 
@@ -117,24 +99,6 @@ namespace UnityEngine.UI
             settings.horizontalOverflow = m_HorizontalOverflow;
             settings.verticalOverflow = m_VerticalOverflow;
             return settings;
-        }
-
-        public virtual float preferredWidth
-        {
-            get
-            {
-                TextGenerationSettings settings = GetGenerationSettings(Vector2.zero);
-                return cachedTextGeneratorForLayout.GetPreferredWidth(m_Text, settings);
-            }
-        }
-
-        public virtual float preferredHeight
-        {
-            get
-            {
-                TextGenerationSettings settings = GetGenerationSettings(new Vector2(GetPixelAdjustedRect().size.x, 0f));
-                return cachedTextGeneratorForLayout.GetPreferredHeight(m_Text, settings);
-            }
         }
     }
 }

@@ -52,19 +52,9 @@ namespace UnityEngine
             get { return m_Characters; }
         }
 
-        public int characterCount
-        {
-            get { return m_Characters.Count; }
-        }
-
         public int characterCountVisible
         {
             get { return m_CharacterCountVisible; }
-        }
-
-        public int lineCount
-        {
-            get { return m_LineCount; }
         }
 
         private static float FontSize(TextGenerationSettings settings)

@@ -110,11 +110,6 @@ namespace UnityEngine.Events
             AddDelegate(call);
         }
 
-        public void RemoveListener(UnityAction<T0, T1> call)
-        {
-            RemoveDelegate(call);
-        }
-
         public void Invoke(T0 arg0, T1 arg1)
         {
             foreach (Delegate call in Listeners())
@@ -127,16 +122,6 @@ namespace UnityEngine.Events
     [Serializable]
     public abstract class UnityEvent<T0, T1, T2> : UnityEventBase
     {
-        public void AddListener(UnityAction<T0, T1, T2> call)
-        {
-            AddDelegate(call);
-        }
-
-        public void RemoveListener(UnityAction<T0, T1, T2> call)
-        {
-            RemoveDelegate(call);
-        }
-
         public void Invoke(T0 arg0, T1 arg1, T2 arg2)
         {
             foreach (Delegate call in Listeners())

@@ -37,19 +37,9 @@ namespace UnityEngine.SceneManagement
             get { return Data != null ? Data.Name : null; }
         }
 
-        public int buildIndex
-        {
-            get { return Data != null ? Data.BuildIndex : -1; }
-        }
-
         public bool isLoaded
         {
             get { return Data != null && Data.IsLoaded; }
-        }
-
-        public bool IsValid()
-        {
-            return Data != null;
         }
 
         public GameObject[] GetRootGameObjects()
@@ -60,9 +50,6 @@ namespace UnityEngine.SceneManagement
             }
             return Engine.RootsOfScene(m_Handle).ToArray();
         }
-
-        public static bool operator ==(Scene lhs, Scene rhs) { return lhs.m_Handle == rhs.m_Handle; }
-        public static bool operator !=(Scene lhs, Scene rhs) { return lhs.m_Handle != rhs.m_Handle; }
         public bool Equals(Scene other) { return m_Handle == other.m_Handle; }
         public override bool Equals(object other) { return other is Scene && Equals((Scene)other); }
         public override int GetHashCode() { return m_Handle; }
@@ -97,11 +84,6 @@ namespace UnityEngine.SceneManagement
             ResetAll();
         }
 
-        public static int sceneCount
-        {
-            get { return s_Loaded.Count; }
-        }
-
         internal static void Register(string sceneName, Action build)
         {
             if (!s_Builders.ContainsKey(sceneName))
@@ -115,11 +97,6 @@ namespace UnityEngine.SceneManagement
         {
             SceneData data;
             return s_Scenes.TryGetValue(handle, out data) ? data : null;
-        }
-
-        internal static Scene GetSceneByHandle(int handle)
-        {
-            return new Scene(handle);
         }
 
         /// <summary>The scene new objects belong to: the scene being built, else the active scene.</summary>
@@ -162,27 +139,6 @@ namespace UnityEngine.SceneManagement
         public static Scene GetActiveScene()
         {
             return new Scene(s_ActiveHandle);
-        }
-
-        public static bool SetActiveScene(Scene scene)
-        {
-            SceneData data = GetData(scene.handle);
-            if (data == null || !data.IsLoaded || data.Handle == DontDestroyOnLoadHandle)
-            {
-                return false;
-            }
-            Scene previous = GetActiveScene();
-            s_ActiveHandle = data.Handle;
-            if (previous != scene && activeSceneChanged != null)
-            {
-                activeSceneChanged(previous, scene);
-            }
-            return true;
-        }
-
-        public static Scene GetSceneAt(int index)
-        {
-            return new Scene(s_Loaded[index].Handle);
         }
 
         public static Scene GetSceneByName(string name)

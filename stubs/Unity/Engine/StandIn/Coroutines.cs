@@ -202,17 +202,6 @@ namespace UnityEngine.StandIn
             }
         }
 
-        internal static void Stop(MonoBehaviour owner, string methodName)
-        {
-            foreach (Coroutine coroutine in s_Active)
-            {
-                if (ReferenceEquals(coroutine.m_Owner, owner) && coroutine.m_MethodName == methodName)
-                {
-                    StopOne(coroutine);
-                }
-            }
-        }
-
         private static void StopOne(Coroutine coroutine)
         {
             coroutine.m_Done = true;
