@@ -115,6 +115,21 @@ namespace UnityEngine.StandIn
             Resources.RegisterPrefab(path, factory);
         }
 
+        /// <summary>Sends OnApplicationFocus and OnApplicationPause to every active behaviour.</summary>
+        public static void SendApplicationPause(bool paused)
+        {
+            if (paused)
+            {
+                Broadcast("OnApplicationFocus", false);
+                Broadcast("OnApplicationPause", true);
+            }
+            else
+            {
+                Broadcast("OnApplicationPause", false);
+                Broadcast("OnApplicationFocus", true);
+            }
+        }
+
         /// <summary>Ends the application: sends OnApplicationQuit to every active behaviour.</summary>
         public static void Quit()
         {
