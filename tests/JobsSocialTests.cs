@@ -134,4 +134,91 @@ public class JobsSocialTests
         Assert.Equal(new[] { "blocked", "user_not_found" }, failures.OrderBy(f => f));
         Assert.Empty((JArray)rival.City["mails"]);
     }
+
+    [Fact]
+    public void JoinRequestWaitsForTheOwnerAndAClosedClanRefuses()
+    {
+        using var session = new GameSession();
+        session.BootToCity();
+        var (owner, groupId) = RivalClan(session, false);
+
+        GroupManager.RequestJoin(groupId, null, null);
+        Assert.True(GameSession.RunUntil(() => GroupStore.Instance.requestedGroupId == groupId, 20), string.Join("\n", session.ServerLog));
+        Assert.False(GroupStore.Instance.isInGroup);
+        Assert.Contains(owner.Notices, n => n.Value<int>("type") == 10);
+
+        // The owner accepts: our client hears of it on its subscription.
+        As(session, owner, "game/group/accept_join/", ("group_id", groupId), ("member_id", Me(session).UserId));
+        Assert.True(GameSession.RunUntil(() => GroupStore.Instance.isInGroup, 20));
+
+        // The owner may not leave a clan with members in it; a clan closed to joining refuses requests.
+        Assert.Equal("owner_cannot_leave", Call(session, owner, "game/group/leave_group/", ("group_id", groupId)).Body.Value<string>("code"));
+        As(session, owner, "game/group/set_allow_join/", ("group_id", groupId), ("allow_join", false));
+        Account late = session.Server.State.CreateAccount("Latecomer");
+        Assert.Equal("join_not_allowed", Call(session, late, "game/group/request_join/", ("group_id", groupId)).Body.Value<string>("code"));
+    }
+
+    [Fact]
+    public void ProfileShowsAnotherPlayerAndOwnNameAndAvatarChange()
+    {
+        using var session = new GameSession();
+        session.BootToCity();
+        var (rival, groupId) = RivalClan(session, true);
+
+        OtherUserPacket packet = null;
+        UserManager.GetOtherUserPacket(rival.UserId, p => packet = p);
+        Assert.True(GameSession.RunUntil(() => packet != null, 20), string.Join("\n", session.ServerLog));
+        Assert.Equal(rival.Username, packet.otherUser.user.username);
+        Assert.Equal(groupId, packet.otherUser.groupInfo.groupId);
+
+        // A paid rename takes the jewels and renames everywhere; a free avatar is chosen as the avatar modal does.
+        UserManager.BuyUsernameChange(100, "Seafarer");
+        UserManager.SelectAvatar((int)DataConstants.AvatarClass.NONE, 2001);
+        Assert.True(GameSession.RunUntil(() => UserStore.Instance.gameUser.username == "Seafarer" && UserStore.Instance.gameUser.avatarId == 2001, 20));
+        Assert.Equal(0, BankStore.Instance.bankAccountAmounts[2]);
+        Assert.Equal("Seafarer", Me(session).Username);
+    }
+
+    [Fact]
+    public void RenameAndAvatarRulesRefuseAndKeepTheProfile()
+    {
+        using var session = new GameSession();
+        session.BootToCity();
+        session.Server.State.CreateAccount("Rival");
+        string name = UserStore.Instance.gameUser.username;
+
+        var codes = new List<string>();
+        UserManager.BuyUsernameChange(100, "Rival", null, (data, message) => codes.Add(data.code));
+        UserManager.BuyUsernameChange(100, "ab", null, (data, message) => codes.Add(data.code));
+        UserManager.BuyUsernameChange(1, "Cheapskate", null, (data, message) => codes.Add(data.code));
+        UserManager.ConsumeRenameToken(ConfigStore.Instance.GameConfig.val.tutorialRenameTokenId, "Tokenless", null, (data, message) => codes.Add(data.code));
+        UserManager.SelectAvatar((int)DataConstants.AvatarClass.NONE, 2002, null, (data, message) => codes.Add(data.Value<string>("code")));
+
+        Assert.True(GameSession.RunUntil(() => codes.Count == 5, 20), string.Join("\n", session.ServerLog));
+        Assert.Equal(new[] { "avatar_not_owned", "invalid_username", "item_not_owned", "price_changed", "username_taken" }, codes.OrderBy(c => c));
+        Assert.Equal(name, UserStore.Instance.gameUser.username);
+        Assert.Equal(100, BankStore.Instance.bankAccountAmounts[2]);
+    }
+
+    [Fact]
+    public void LeaderboardsRankPlayersAndClansByPower()
+    {
+        using var session = new GameSession();
+        session.BootToCity();
+        var (rival, groupId) = RivalClan(session, true);
+        // The rival's city holds more troops than ours.
+        var pool = (JObject)((JObject)rival.City["user_troops"]).Properties().First().Value;
+        var amounts = (JObject)((JObject)pool.Properties().First().Value)["amount"];
+        amounts[amounts.Properties().First().Name] = amounts.Properties().First().Value.Value<long>() + 1000;
+
+        LeaderboardPacket users = null, clans = null;
+        LeaderboardManager.GetUserPowerLeaderboard(p => users = p);
+        LeaderboardManager.GetGroupPowerLeaderboard(p => clans = p);
+        Assert.True(GameSession.RunUntil(() => users != null && clans != null, 20), string.Join("\n", session.ServerLog));
+
+        Assert.Equal(new[] { rival.UserId, UserStore.Instance.gameUser.userId }, users.userPowerLeaderboardLeaders.Select(u => u.userId));
+        Assert.Equal(2, users.userPowerLeaderboardUserInfo.rank);
+        Assert.Equal(groupId, clans.groupPowerLeaderboardLeaders.Single().groupId);
+        Assert.Null(clans.groupPowerLeaderboardUserInfo);
+    }
 }
