@@ -78,11 +78,6 @@ namespace UnityEngine
             }
         }
 
-        public Object LoadAsset(string name)
-        {
-            return LoadAsset(name, typeof(Object));
-        }
-
         public T LoadAsset<T>(string name) where T : Object
         {
             return (T)LoadAsset(name, typeof(T));
@@ -101,6 +96,17 @@ namespace UnityEngine
             {
                 string text = typeof(TextAsset).IsAssignableFrom(kind) ? Text(name) : null;
                 bool registered = (kind == typeof(GameObject) || typeof(Component).IsAssignableFrom(kind)) && Resources.HasPrefab(name);
+                if (text == null && typeof(ScriptableObject).IsAssignableFrom(kind) && !kind.IsAbstract && (text = Text(name)) != null)
+                {
+                    // A data asset whose serialized fields the bundle carries: read, filled, then woken.
+                    ScriptableObject data = ScriptableObject.CreateUninitialised(kind);
+                    data.name = Path.GetFileNameWithoutExtension(name);
+                    JsonUtility.FromJsonOverwrite(text, data);
+                    StandIn.Blanks.Fill(data);
+                    data.Activate();
+                    m_Assets[key] = data;
+                    return data;
+                }
                 asset = text != null ? new TextAsset(text) { name = Path.GetFileNameWithoutExtension(name) }
                     : registered ? Resources.Load(name, kind)
                     : Resources.Placeholder(kind, Path.GetFileNameWithoutExtension(name));
@@ -129,25 +135,6 @@ namespace UnityEngine
                 }
             }
             return asset;
-        }
-
-        public Object[] LoadAllAssets()
-        {
-            return LoadAllAssets(typeof(Object));
-        }
-
-        public Object[] LoadAllAssets(Type type)
-        {
-            List<Object> result = new List<Object>();
-            foreach (string name in GetAllAssetNames())
-            {
-                Object asset = LoadAsset(name, type);
-                if (asset != null)
-                {
-                    result.Add(asset);
-                }
-            }
-            return result.ToArray();
         }
 
         public void Unload(bool unloadAllLoadedObjects)
