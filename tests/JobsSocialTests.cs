@@ -136,6 +136,43 @@ public class JobsSocialTests
     }
 
     [Fact]
+    public void ClanFoundedByTheClientTakesAJoinRequestPromotesAndKicks()
+    {
+        using var session = new GameSession();
+        session.BootToCity();
+
+        GroupManager.CreateGroup("Deep Ones", "DEEP", "from below", false, true, true, data => GroupService.RefreshUserGroupStatus(), null);
+        Assert.True(GameSession.RunUntil(() => GroupStore.Instance.group.val != null, 20), string.Join("\n", session.ServerLog));
+        Assert.Equal(Role.OWNER, GroupStore.Instance.groupInfo.val.role);
+        Assert.Equal(50, BankStore.Instance.bankAccountAmounts[2]);
+        int groupId = GroupStore.Instance.groupId.Value;
+
+        // A request waits; the owner hears of it by a GROUP_ALERT notice and loads the requests.
+        Account rival = session.Server.State.CreateAccount("Rival");
+        As(session, rival, "game/group/request_join/", ("group_id", groupId));
+        Assert.True(GameSession.RunUntil(() => GroupStore.Instance.joinRequests.ContainsKey(rival.UserId), 20), string.Join("\n", session.ServerLog));
+
+        GroupManager.AcceptJoin(groupId, rival.UserId, member => GroupStore.Instance.HandleUpdateMember(member), null);
+        Assert.True(GameSession.RunUntil(() => GroupStore.Instance.members.ContainsKey(rival.UserId), 20));
+        Assert.Empty(GroupStore.Instance.joinRequests);
+        Assert.Equal(groupId, rival.City["group_info"].Value<int>("group_id"));
+
+        // A member of the lowest rank may not kick; the owner may promote and kick.
+        Reply refused = Call(session, rival, "game/group/drop_member/", ("group_id", groupId), ("member_id", Me(session).UserId));
+        Assert.Equal("permission_denied", refused.Body.Value<string>("code"));
+        GroupManager.SetMemberRole(groupId, rival.UserId, (int)Role.SIEGE_SUPERVISOR, member => GroupStore.Instance.HandleUpdateMember(member), null);
+        Assert.True(GameSession.RunUntil(() => GroupStore.Instance.members[rival.UserId].role == Role.SIEGE_SUPERVISOR, 20));
+        GroupManager.DropMember(groupId, rival.UserId, data => GroupStore.Instance.HandleKickMember(rival.UserId), null);
+        Assert.True(GameSession.RunUntil(() => !GroupStore.Instance.members.ContainsKey(rival.UserId), 20));
+        Assert.Equal(JTokenType.Null, rival.City["group_info"].Type);
+
+        // The last member leaving ends the clan.
+        GroupManager.LeaveGroup(groupId, null, null);
+        Assert.True(GameSession.RunUntil(() => GroupStore.Instance.groupInfo.val == null, 20));
+        Assert.Empty((JObject)session.Server.State.Shared["groups"]);
+    }
+
+    [Fact]
     public void JoinRequestWaitsForTheOwnerAndAClosedClanRefuses()
     {
         using var session = new GameSession();
