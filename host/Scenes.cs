@@ -120,6 +120,8 @@ namespace Host
             { "[City]_CityLayout", new[] { "CityLayoutController", "VillageController", "CityDragonsController" } },
             // The village's builder, one for each construction slot.
             { "[CityCharacter]_" + BUILDER, new[] { "BuilderController" } },
+            // The toasts (a construction finished, ...) that the screen loads onto its overlay layer.
+            { "[UI]_" + TOAST_OVERLAY, new[] { "KrakenToastOverlayController" } },
         };
 
         private static KeyValuePair<string, Root[]> Scene(string name, params Root[] roots)
@@ -128,6 +130,7 @@ namespace Host
         }
 
         private const string BUILDER = "Builder";
+        private const string TOAST_OVERLAY = "ToastOverlay";
 
         /// <summary>Components whose serialized settings the host fills itself (the settings assets, prefab names).</summary>
         private static readonly Dictionary<string, Action<Component>> settings = new Dictionary<string, Action<Component>>();
@@ -140,6 +143,7 @@ namespace Host
         {
             settings["KrakenApplication"] = component => ((KrakenApplication)component).config = config;
             settings["VillageController"] = component => ((VillageController)component).builderPrefabName = BUILDER;
+            settings["KrakenScreenController"] = component => ((KrakenScreenController)component).overlayPrefabAssetNames = new[] { TOAST_OVERLAY };
             foreach (var scene in scenes)
             {
                 Root[] roots = scene.Value;

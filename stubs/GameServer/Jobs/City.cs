@@ -1,0 +1,961 @@
+// Stands in for the game server's city endpoints: buildings, land clearing, resources, troops, research and timer speedups.
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.Linq;
+using Newtonsoft.Json.Linq;
+
+namespace GameServerStandIn
+{
+    public static partial class Jobs
+    {
+        static partial void RegisterCity(GameServer server)
+        {
+            ServerState state = server.State;
+
+            // J04 construct, upgrade (level + 1) or demolish (level 0) a building.
+            server.Route("game/city/start_building_construction/", r => City.StartConstruction(state, r));
+            server.Route("game/city/poll_land/", r =>
+            {
+                var changes = City.Settle(state, r.User);
+                changes.Lands.Add(r.Int("land_id"));
+                JObject answer = City.Answer(state, r.User, changes);
+                answer["notices"] = state.NoticesAfter(r.User, r.Int("notices_last_id"));
+                return answer;
+            });
+
+            // J05 clear a plot and collect what it drops.
+            server.Route("game/city/start_land_exploration/", r => City.StartExploration(state, r));
+            server.Route("game/city/collect_land_drops/", r => City.CollectDrops(state, r));
+
+            // J07 resources: taps, unlootable resources.
+            server.Route("game/resource/create_resources/", r => City.CreateResources(state, r));
+            server.Route("game/resource/collect_unlootable_resources/", r => City.CollectUnlootable(state, r));
+
+            // J08 training, J09 healing.
+            server.Route("game/purchase/buy_troops/", r => City.BuyTroops(state, r));
+            server.Route("game/poll/troop_training/", r => City.Answer(state, r.User, City.Settle(state, r.User).With(training: true)));
+            server.Route("game/purchase/heal_troops/", r => City.HealTroops(state, r));
+            server.Route("game/poll/troop_healing/", r => City.Answer(state, r.User, City.Settle(state, r.User).With(healing: true)));
+
+            // J10 research.
+            server.Route("game/purchase/buy_research/", r => City.BuyResearch(state, r));
+            server.Route("game/poll/research/", r => City.Answer(state, r.User, City.Settle(state, r.User).With(research: true)));
+
+            // J11 finish a running timer with points (jewels).
+            server.Route("game/city/speedup_building_construction/", r => City.Speedup(state, r, "construction", r.Int("land_id")));
+            server.Route("game/city/speedup_land_exploration/", r => City.Speedup(state, r, "exploration", r.Int("land_id")));
+            server.Route("game/points/buy_troop_training_speedup/", r => City.Speedup(state, r, "training", 0));
+            server.Route("game/points/buy_troop_healing_speedup/", r => City.Speedup(state, r, "healing", 0));
+            server.Route("game/points/buy_research_speedup/", r => City.Speedup(state, r, "research", r.Int("research_id")));
+        }
+    }
+
+    /// <summary>
+    /// The city's rules on the account's city JSON (the game_state keys): timers that end when their
+    /// completion date has passed, costs taken from the resources, production at each resource's
+    /// rate, and the attributes that buildings and researches grant.
+    /// </summary>
+    internal static class City
+    {
+        public const int LOCKED = 100, UNEXPLORED = 300, COLLECTABLE = 400, UNBUILT = 500, BUILT = 600;
+        private const int RESEARCH_TYPE = 2;
+        private const string CITY_POOL_TYPE = "0", CITY_POOL_ID = "1";
+
+        /// <summary>What a call changed, so its answer carries those entries under the hook keys.</summary>
+        public class Changes
+        {
+            public readonly HashSet<int> Lands = new HashSet<int>();
+            public bool Requirements, Research, Training, Healing, Troops, Bank, Items;
+
+            public Changes With(bool training = false, bool healing = false, bool research = false)
+            {
+                Training |= training;
+                Healing |= healing;
+                Research |= research;
+                Requirements |= research;
+                Troops |= training || healing;
+                return this;
+            }
+        }
+
+        private static JObject Tree(ServerState state)
+        {
+            return (JObject)state.Seed["tech_tree"];
+        }
+
+        private static JObject Obj(JObject parent, string key)
+        {
+            var value = parent[key] as JObject;
+            if (value == null)
+            {
+                parent[key] = value = new JObject();
+            }
+            return value;
+        }
+
+        private static string Key(int id)
+        {
+            return id.ToString(CultureInfo.InvariantCulture);
+        }
+
+        #region Attributes
+
+        /// <summary>
+        /// The sum of one attribute (e.g. "construction_timer_boost") over the buildings that stand
+        /// and the researches done, read from their stats as the tech tree gives them.
+        /// </summary>
+        public static double Attribute(ServerState state, Account account, string name)
+        {
+            JObject tree = Tree(state);
+            double sum = 0;
+            foreach (var land in Obj(account.City, "user_lands").Properties().Select(p => p.Value as JObject))
+            {
+                int? buildingId = land?.Value<int?>("building_id");
+                int level = land?.Value<int?>("building_level") ?? 0;
+                if (buildingId != null && level > 0)
+                {
+                    sum += tree["buildings"]?[Key(buildingId.Value)]?["stats"]?[Key(level)]?["attributes"]?.Value<double?>(name) ?? 0;
+                }
+            }
+            foreach (var owned in Obj(account.City, "user_requirements").Properties().Select(p => p.Value as JObject))
+            {
+                JToken requirement = owned == null ? null : tree["requirements"]?[Key(owned.Value<int>("requirement_id"))];
+                if (requirement != null && requirement.Value<int>("type") == RESEARCH_TYPE)
+                {
+                    sum += requirement["levels"]?[Key(owned.Value<int>("level"))]?["attributes"]?.Value<double?>(name) ?? 0;
+                }
+            }
+            return sum;
+        }
+
+        /// <summary>
+        /// A value after its attribute's modifiers as the client's AttributeStore applies them:
+        /// (value + _addition) raised by _bonus percent, then divided by 1 + _boost percent.
+        /// </summary>
+        public static double Query(ServerState state, Account account, string attribute, double baseValue)
+        {
+            double value = (baseValue + Attribute(state, account, attribute + "_addition")) * Math.Max(0, 1 + Attribute(state, account, attribute + "_bonus") / 100);
+            double divisor = 1 + Attribute(state, account, attribute + "_boost") / 100;
+            return divisor > 0 ? value / divisor : value;
+        }
+
+        /// <summary>A cost (e.g. "construction_cost"), whole units as the client counts them.</summary>
+        public static long Cost(ServerState state, Account account, string attribute, double baseValue)
+        {
+            return (long)Math.Floor(Query(state, account, attribute, baseValue));
+        }
+
+        /// <summary>A duration in seconds (e.g. "construction_timer"); a 100% boost halves it.</summary>
+        public static int Duration(ServerState state, Account account, string attribute, double seconds)
+        {
+            return (int)Math.Ceiling(Query(state, account, attribute, seconds));
+        }
+
+        #endregion
+
+        #region Resources and points
+
+        /// <summary>
+        /// Brings every resource up to now at its rate (per second), up to its production cap and
+        /// cap, unless production is interrupted.
+        /// </summary>
+        public static void Produce(Account account, int now)
+        {
+            JObject city = account.City;
+            int last = city.Value<int?>("resources_updated_at") ?? now;
+            city["resources_updated_at"] = now;
+            if (now <= last || (city.Value<int?>("production_interrupted") ?? 0) != 0)
+            {
+                return;
+            }
+            foreach (var resource in Obj(city, "resources").Properties().Select(p => (JObject)p.Value))
+            {
+                double amount = resource.Value<double>("amount");
+                double grown = amount + resource.Value<double>("rate") * (now - last);
+                foreach (string limit in new[] { "production_cap", "cap" })
+                {
+                    double? cap = resource.Value<double?>(limit);
+                    if (cap != null)
+                    {
+                        grown = Math.Min(grown, Math.Max(amount, cap.Value));
+                    }
+                }
+                resource["amount"] = Math.Floor(grown);
+            }
+        }
+
+        /// <summary>Each resource's rate from the res{n}_production attributes of what stands and what is researched.</summary>
+        private static void UpdateRates(ServerState state, Account account)
+        {
+            foreach (var pair in Obj(account.City, "resources").Properties())
+            {
+                string n = pair.Name;
+                pair.Value["rate"] = Query(state, account, "res" + n + "_production", 0);
+            }
+        }
+
+        /// <summary>Takes res1..res4 (refusing when one is short), and points from the bank when asked.</summary>
+        public static void Pay(Account account, long[] costs, long points = 0)
+        {
+            JObject resources = Obj(account.City, "resources");
+            for (int n = 1; n <= costs.Length; n++)
+            {
+                if (costs[n - 1] > 0 && (resources[Key(n)]?.Value<double>("amount") ?? 0) < costs[n - 1])
+                {
+                    throw new GameError("Not enough resources.", "not_enough_resources");
+                }
+            }
+            if (points > 0)
+            {
+                PayPoints(account, points);
+            }
+            for (int n = 1; n <= costs.Length; n++)
+            {
+                if (costs[n - 1] > 0)
+                {
+                    resources[Key(n)]["amount"] = resources[Key(n)].Value<double>("amount") - costs[n - 1];
+                }
+            }
+        }
+
+        public static void PayPoints(Account account, long points)
+        {
+            JObject bank = Obj(account.City, "bank_account");
+            long have = bank.Value<long?>("points") ?? 0;
+            if (have < points)
+            {
+                throw new GameError("Not enough jewels.", "not_enough_points");
+            }
+            bank["points"] = have - points;
+        }
+
+        /// <summary>Adds to a resource up to its cap (a cap never takes away what is already there).</summary>
+        private static void Gain(Account account, int type, double amount)
+        {
+            var resource = Obj(account.City, "resources")[Key(type)] as JObject;
+            if (resource == null || amount <= 0)
+            {
+                return;
+            }
+            double have = resource.Value<double>("amount");
+            double? cap = resource.Value<double?>("cap");
+            double total = have + amount;
+            if (cap != null)
+            {
+                total = Math.Min(total, Math.Max(have, cap.Value));
+            }
+            resource["amount"] = Math.Floor(total);
+        }
+
+        /// <summary>
+        /// The price in points of the seconds left, as the client's ConfigStore reckons it: the free
+        /// period off, then linear between the configured price points, rounded up, the last
+        /// point's price past its end.
+        /// </summary>
+        public static int SpeedupPrice(ServerState state, Account account, long seconds)
+        {
+            seconds = Math.Max(0, seconds - (long)Attribute(state, account, "free_speedup_period"));
+            var points = ((JArray)state.Config["pricing"]["time_point_prices"]).OrderBy(p => p.Value<long>("seconds")).ToList();
+            if (seconds == 0 || points.Count == 0)
+            {
+                return 0;
+            }
+            int index = points.FindIndex(p => p.Value<long>("seconds") > seconds);
+            if (index < 0)
+            {
+                return points[points.Count - 1].Value<int>("points");
+            }
+            if (index == 0)
+            {
+                return points[0].Value<int>("points");
+            }
+            JToken start = points[index - 1], end = points[index];
+            double price = start.Value<int>("points") + (end.Value<int>("points") - start.Value<int>("points")) * 1.0
+                / (end.Value<long>("seconds") - start.Value<long>("seconds")) * (seconds - start.Value<long>("seconds"));
+            return (int)Math.Ceiling(price);
+        }
+
+        #endregion
+
+        #region Timers
+
+        /// <summary>Ends every timer whose completion date has passed and brings resources up to now.</summary>
+        public static Changes Settle(ServerState state, Account account)
+        {
+            int now = ServerState.Now;
+            var changes = new Changes();
+            Produce(account, now);
+            JObject city = account.City;
+            foreach (var pair in Obj(city, "constructions").Properties().ToList())
+            {
+                if (pair.Value is JObject construction && construction.Value<int>("completion_date") <= now)
+                {
+                    FinishConstruction(state, account, int.Parse(pair.Name, CultureInfo.InvariantCulture), changes);
+                }
+            }
+            foreach (var pair in Obj(city, "explorations").Properties().ToList())
+            {
+                if (pair.Value is JObject exploration && exploration.Value<int>("completion_date") <= now)
+                {
+                    FinishExploration(state, account, int.Parse(pair.Name, CultureInfo.InvariantCulture), changes);
+                }
+            }
+            if (city["research"] is JObject research && research.Value<int>("completion_date") <= now)
+            {
+                FinishResearch(state, account, changes);
+            }
+            if (city["troop_training"] is JObject training && training.Value<int>("completion_date") <= now)
+            {
+                FinishTraining(account, changes);
+            }
+            if (city["troop_healing"] is JObject healing && healing.Value<int>("completion_date") <= now)
+            {
+                FinishHealing(account, changes);
+            }
+            state.MarkChanged();
+            return changes;
+        }
+
+        private static JObject Plot(Account account, int landId)
+        {
+            JObject update = Obj(Obj(Obj(account.City, "map_state"), "land_updates"), Key(landId));
+            if (!(update["plot"] is JObject))
+            {
+                update["plot"] = new JObject { ["user_building"] = null, ["construction"] = null, ["exploration"] = null, ["drops"] = null };
+                update["land_pve"] = update["land_pve"] ?? JValue.CreateNull();
+                update["land_combat"] = update["land_combat"] ?? JValue.CreateNull();
+            }
+            return (JObject)update["plot"];
+        }
+
+        private static JObject LandState(Account account, int landId)
+        {
+            var land = Obj(account.City, "user_lands")[Key(landId)] as JObject;
+            if (land == null)
+            {
+                throw new GameError("No such land.", "unknown_land");
+            }
+            return land;
+        }
+
+        private static void SetLandState(JObject land, int state, int? buildingId, int? level)
+        {
+            land["state"] = state;
+            land["building_id"] = buildingId;
+            land["building_level"] = level;
+            land["row_version"] = land.Value<long>("row_version") + 1;
+        }
+
+        private static void FinishConstruction(ServerState state, Account account, int landId, Changes changes)
+        {
+            var construction = (JObject)Obj(account.City, "constructions")[Key(landId)];
+            Obj(account.City, "constructions").Remove(Key(landId));
+            int buildingId = construction.Value<int>("level_regen_unit_id");
+            int level = construction.Value<int>("level");
+            JObject plot = Plot(account, landId);
+            plot["construction"] = null;
+            JObject land = LandState(account, landId);
+            if (level > 0)
+            {
+                plot["user_building"] = new JObject { ["level_regen_unit_id"] = buildingId, ["level"] = level };
+                SetLandState(land, BUILT, buildingId, level);
+            }
+            else
+            {
+                plot["user_building"] = null;
+                SetLandState(land, UNBUILT, null, null);
+            }
+            UpdateBuildingRequirements(state, account, buildingId);
+            UpdateRates(state, account);
+            changes.Lands.Add(landId);
+            changes.Requirements = true;
+        }
+
+        /// <summary>A building's level requirement follows its highest standing level, its count requirement how many stand.</summary>
+        private static void UpdateBuildingRequirements(ServerState state, Account account, int buildingId)
+        {
+            JToken stats = Tree(state)["buildings"][Key(buildingId)]["stats"];
+            var levels = Obj(account.City, "user_lands").Properties()
+                .Select(p => (JObject)p.Value)
+                .Where(l => l.Value<int?>("building_id") == buildingId && (l.Value<int?>("building_level") ?? 0) > 0)
+                .Select(l => l.Value<int>("building_level")).ToList();
+            JToken first = stats.First is JProperty property ? property.Value : null;
+            if (first == null)
+            {
+                return;
+            }
+            SetRequirement(account, first.Value<int?>("level_requirement_id"), levels.DefaultIfEmpty(0).Max());
+            SetRequirement(account, first.Value<int?>("count_requirement_id"), levels.Count);
+        }
+
+        private static void SetRequirement(Account account, int? requirementId, int level)
+        {
+            if (requirementId == null)
+            {
+                return;
+            }
+            JObject owned = Obj(account.City, "user_requirements");
+            if (level <= 0)
+            {
+                owned.Remove(Key(requirementId.Value));
+                return;
+            }
+            owned[Key(requirementId.Value)] = new JObject { ["requirement_id"] = requirementId.Value, ["level"] = level, ["last_updated"] = ServerState.Now };
+        }
+
+        private static void FinishExploration(ServerState state, Account account, int landId, Changes changes)
+        {
+            Obj(account.City, "explorations").Remove(Key(landId));
+            JObject plot = Plot(account, landId);
+            plot["exploration"] = null;
+            plot["drops"] = Tree(state)["land_details"]?[Key(landId)]?["drops"]?.DeepClone() ?? new JArray();
+            SetLandState(LandState(account, landId), COLLECTABLE, null, null);
+            changes.Lands.Add(landId);
+            // The next locked plot opens for clearing.
+            var next = Obj(account.City, "user_lands").Properties().Select(p => (JObject)p.Value)
+                .Where(l => l.Value<int>("state") == LOCKED).OrderBy(l => l.Value<int>("land_id")).FirstOrDefault();
+            if (next != null)
+            {
+                SetLandState(next, UNEXPLORED, null, null);
+                changes.Lands.Add(next.Value<int>("land_id"));
+                JToken details = Tree(state)["land_details"]?[Key(next.Value<int>("land_id"))];
+                JObject mapState = Obj(account.City, "map_state");
+                mapState["next_land_cost"] = details?.Value<long?>("cost_points") ?? 0;
+                mapState["next_land_time_cost"] = details?.Value<long?>("cost_time") ?? 0;
+            }
+        }
+
+        private static void FinishResearch(ServerState state, Account account, Changes changes)
+        {
+            var research = (JObject)account.City["research"];
+            account.City["research"] = null;
+            SetRequirement(account, research.Value<int>("research_id"), research.Value<int>("level"));
+            UpdateRates(state, account);
+            changes.Research = changes.Requirements = true;
+        }
+
+        private static JObject CityTroops(Account account)
+        {
+            JObject pool = Obj(Obj(Obj(account.City, "user_troops"), CITY_POOL_TYPE), CITY_POOL_ID);
+            Obj(pool, "amount");
+            Obj(pool, "injured_amount");
+            return pool;
+        }
+
+        private static void AddTroops(JObject amounts, int troopId, long amount)
+        {
+            long total = (amounts.Value<long?>(Key(troopId)) ?? 0) + amount;
+            if (total > 0)
+            {
+                amounts[Key(troopId)] = total;
+            }
+            else
+            {
+                amounts.Remove(Key(troopId));
+            }
+        }
+
+        /// <summary>Every pool's version moves on, so the client takes the new troops over the old.</summary>
+        private static void BumpTroopsVersion(Account account)
+        {
+            long version = 0;
+            foreach (var poolType in Obj(account.City, "user_troops").Properties())
+            {
+                foreach (var pool in ((JObject)poolType.Value).Properties())
+                {
+                    version = Math.Max(version, pool.Value.Value<long>("version"));
+                }
+            }
+            foreach (var poolType in Obj(account.City, "user_troops").Properties())
+            {
+                foreach (var pool in ((JObject)poolType.Value).Properties())
+                {
+                    pool.Value["version"] = version + 1;
+                }
+            }
+        }
+
+        private static void FinishTraining(Account account, Changes changes)
+        {
+            var training = (JObject)account.City["troop_training"];
+            account.City["troop_training"] = null;
+            AddTroops((JObject)CityTroops(account)["amount"], training.Value<int>("troop_id"), training.Value<long>("amount"));
+            BumpTroopsVersion(account);
+            changes.Training = changes.Troops = true;
+        }
+
+        private static void FinishHealing(Account account, Changes changes)
+        {
+            var healing = (JObject)account.City["troop_healing"];
+            account.City["troop_healing"] = null;
+            JObject pool = CityTroops(account);
+            foreach (var healed in ((JObject)healing["troops"] ?? new JObject()).Properties())
+            {
+                int troopId = int.Parse(healed.Name, CultureInfo.InvariantCulture);
+                AddTroops((JObject)pool["injured_amount"], troopId, -healed.Value.Value<long>());
+                AddTroops((JObject)pool["amount"], troopId, healed.Value.Value<long>());
+            }
+            BumpTroopsVersion(account);
+            changes.Healing = changes.Troops = true;
+        }
+
+        /// <summary>A timer that ends at once (no duration) is finished in the same call.</summary>
+        private static JObject Timer(int duration)
+        {
+            int now = ServerState.Now;
+            return new JObject { ["start_date"] = now, ["completion_date"] = now + Math.Max(0, duration) };
+        }
+
+        #endregion
+
+        #region Jobs
+
+        /// <summary>
+        /// building_level 1 builds on an empty plot, current + 1 upgrades, 0 demolishes; one
+        /// construction at a time; costs and duration from the building's stats at that level
+        /// (demolition: the current level's destroy costs and time).
+        /// </summary>
+        public static JObject StartConstruction(ServerState state, Request r)
+        {
+            Account account = r.User;
+            Changes changes = Settle(state, account);
+            int landId = r.Int("land_id");
+            int buildingId = r.Int("building_id");
+            int level = r.Int("building_level", -1);
+            JObject land = LandState(account, landId);
+            JToken building = Tree(state)["buildings"]?[Key(buildingId)];
+            if (building == null)
+            {
+                throw new GameError("No such building.", "unknown_building");
+            }
+            if (Obj(account.City, "constructions").Properties().Any(p => p.Value is JObject))
+            {
+                throw new GameError("Another construction is in progress.", "construction_in_progress");
+            }
+            int? standingId = land.Value<int?>("building_id");
+            int standingLevel = land.Value<int?>("building_level") ?? 0;
+            JToken stats;
+            long[] costs;
+            int duration;
+            if (level == 0)
+            {
+                stats = building["stats"][Key(standingLevel)];
+                if (standingId != buildingId || stats == null || !stats.Value<bool>("can_destroy"))
+                {
+                    throw new GameError("This building cannot be destroyed.", "cannot_destroy");
+                }
+                costs = Enumerable.Range(1, 4).Select(n => Cost(state, account, "construction_cost", stats.Value<double>("destroy_cost_res" + n))).ToArray();
+                duration = Duration(state, account, "construction_timer", stats.Value<double>("destroy_time"));
+            }
+            else
+            {
+                stats = building["stats"][Key(level)];
+                bool build = level == 1 && standingId == null && land.Value<int>("state") == UNBUILT;
+                bool upgrade = standingId == buildingId && level == standingLevel + 1;
+                if (stats == null || !(build || upgrade))
+                {
+                    throw new GameError("This building cannot be built here at that level.", "cannot_construct");
+                }
+                costs = Enumerable.Range(1, 4).Select(n => Cost(state, account, "construction_cost", stats.Value<double>("cost_res" + n))).ToArray();
+                duration = Duration(state, account, "construction_timer", stats.Value<double>("build_time"));
+            }
+            Pay(account, costs);
+            JObject construction = Timer(duration);
+            construction["help_requested"] = false;
+            construction["land_id"] = landId;
+            construction["level_regen_unit_id"] = buildingId;
+            construction["level"] = level;
+            Obj(account.City, "constructions")[Key(landId)] = construction;
+            Plot(account, landId)["construction"] = construction.DeepClone();
+            changes.Lands.Add(landId);
+            if (duration <= 0)
+            {
+                FinishConstruction(state, account, landId, changes);
+            }
+            return Answer(state, account, changes);
+        }
+
+        /// <summary>Clears an unexplored plot: the plot's land_details costs (resources and points) and time; one at a time.</summary>
+        public static JObject StartExploration(ServerState state, Request r)
+        {
+            Account account = r.User;
+            Changes changes = Settle(state, account);
+            int landId = r.Int("land_id");
+            JObject land = LandState(account, landId);
+            JToken details = Tree(state)["land_details"]?[Key(landId)];
+            if (details == null || land.Value<int>("state") != UNEXPLORED)
+            {
+                throw new GameError("This land cannot be cleared.", "cannot_explore");
+            }
+            if (Obj(account.City, "explorations").Properties().Any(p => p.Value is JObject))
+            {
+                throw new GameError("You are already clearing a piece of land.", "exploration_in_progress");
+            }
+            long[] costs = Enumerable.Range(1, 4).Select(n => Cost(state, account, "exploring_cost", details.Value<double>("cost_res" + n))).ToArray();
+            long points = r.Bool("use_points") ? Cost(state, account, "exploring_cost", details.Value<double>("cost_points")) : 0;
+            Pay(account, costs, points);
+            JObject exploration = Timer(Duration(state, account, "exploring_timer", details.Value<double>("cost_time")));
+            exploration["help_requested"] = false;
+            exploration["land_id"] = landId;
+            Obj(account.City, "explorations")[Key(landId)] = exploration;
+            Plot(account, landId)["exploration"] = exploration.DeepClone();
+            changes.Lands.Add(landId);
+            changes.Bank = points > 0;
+            if (exploration.Value<int>("completion_date") <= ServerState.Now)
+            {
+                FinishExploration(state, account, landId, changes);
+            }
+            return Answer(state, account, changes);
+        }
+
+        /// <summary>A cleared plot's drops: resources, jewels and items are added; the plot becomes buildable.</summary>
+        public static JObject CollectDrops(ServerState state, Request r)
+        {
+            Account account = r.User;
+            Changes changes = Settle(state, account);
+            int landId = r.Int("land_id");
+            JObject land = LandState(account, landId);
+            if (land.Value<int>("state") != COLLECTABLE)
+            {
+                throw new GameError("Nothing to collect here.", "nothing_to_collect");
+            }
+            JObject plot = Plot(account, landId);
+            foreach (var drop in (plot["drops"] as JArray ?? new JArray()).OfType<JObject>())
+            {
+                Grant(account, drop, changes);
+            }
+            plot["drops"] = null;
+            SetLandState(land, UNBUILT, null, null);
+            changes.Lands.Add(landId);
+            return Answer(state, account, changes);
+        }
+
+        /// <summary>A reward {reward_type, reward_id, amount}: 1 jewels, 2 resource, 3 item.</summary>
+        private static void Grant(Account account, JObject reward, Changes changes)
+        {
+            int amount = reward.Value<int>("amount");
+            switch (reward.Value<int>("reward_type"))
+            {
+                case 1:
+                    JObject bank = Obj(account.City, "bank_account");
+                    bank["points"] = (bank.Value<long?>("points") ?? 0) + amount;
+                    changes.Bank = true;
+                    break;
+                case 2:
+                    Gain(account, reward.Value<int>("reward_id"), amount);
+                    break;
+                case 3:
+                    JObject item = Obj(Obj(account.City, "user_items"), Key(reward.Value<int>("reward_id")));
+                    item["count"] = (item.Value<int?>("count") ?? 0) + amount;
+                    item["counter_unit_id"] = reward.Value<int>("reward_id");
+                    item["last_modified"] = ServerState.Now;
+                    changes.Items = true;
+                    break;
+            }
+        }
+
+        /// <summary>
+        /// Taps since the last sync: at most max_creations_per_sync of them, each worth the
+        /// res{n}_per_tap attribute (hundredths), so a resource gains no more than its taps can make.
+        /// </summary>
+        public static JObject CreateResources(ServerState state, Request r)
+        {
+            Account account = r.User;
+            Changes changes = Settle(state, account);
+            int taps = r.Int("total_taps");
+            int max = account.City.Value<int?>("max_creations_per_sync") ?? 0;
+            if (taps <= 0 || taps > max + 1)
+            {
+                throw new GameError("Too many taps.", "invalid_taps");
+            }
+            JObject creations = JObject.Parse(r.Text("creations_by_type", "{}"));
+            foreach (var created in creations.Properties())
+            {
+                int type = int.Parse(created.Name, CultureInfo.InvariantCulture);
+                double perTap = Query(state, account, "res" + type + "_per_tap", 0) / 100;
+                Gain(account, type, Math.Min(created.Value.Value<double>(), perTap * taps));
+            }
+            return Answer(state, account, changes);
+        }
+
+        /// <summary>Resources kept out of reach of looters come back into the city's stock.</summary>
+        public static JObject CollectUnlootable(ServerState state, Request r)
+        {
+            Account account = r.User;
+            Changes changes = Settle(state, account);
+            JObject unlootable = Obj(account.City, "unlootable_resources");
+            if (!unlootable.Properties().Any(p => p.Value.Value<double>() > 0))
+            {
+                throw new GameError("Nothing to collect.", "nothing_to_collect");
+            }
+            var answerUnlootable = new JObject();
+            foreach (var pair in unlootable.Properties().ToList())
+            {
+                Gain(account, int.Parse(pair.Name, CultureInfo.InvariantCulture), pair.Value.Value<double>());
+                answerUnlootable[pair.Name] = 0;
+            }
+            account.City["unlootable_resources"] = answerUnlootable;
+            JObject answer = Answer(state, account, changes);
+            answer["unlootable_resources"] = answerUnlootable.DeepClone();
+            return answer;
+        }
+
+        private static JToken Troop(ServerState state, int troopId)
+        {
+            JToken troop = Tree(state)["troops"]?[Key(troopId)];
+            if (troop == null)
+            {
+                throw new GameError("No such troop.", "unknown_troop");
+            }
+            return troop;
+        }
+
+        /// <summary>
+        /// Trains amount troops: allowed for trainable troops, one batch at a time, no more than the
+        /// training cap, the troops then no more than the troop cap; per-troop costs and time.
+        /// </summary>
+        public static JObject BuyTroops(ServerState state, Request r)
+        {
+            Account account = r.User;
+            Changes changes = Settle(state, account);
+            int troopId = r.Int("troop_id");
+            int amount = r.Int("amount");
+            JToken troop = Troop(state, troopId);
+            if (!troop.Value<bool>("allow_training") || amount <= 0)
+            {
+                throw new GameError("These troops cannot be trained.", "cannot_train");
+            }
+            if (account.City["troop_training"] is JObject)
+            {
+                throw new GameError("Troops are already in training.", "training_in_progress");
+            }
+            double trainingCap = Query(state, account, "training_cap", 0);
+            double troopCap = Query(state, account, "troop_cap", 0);
+            long troops = 0;
+            foreach (var poolType in Obj(account.City, "user_troops").Properties())
+            {
+                foreach (var pool in ((JObject)poolType.Value).Properties())
+                {
+                    troops += ((JObject)pool.Value["amount"] ?? new JObject()).Properties().Sum(p => p.Value.Value<long>());
+                }
+            }
+            if (amount > trainingCap)
+            {
+                throw new GameError("You can't train that many troops at once.", "training_cap");
+            }
+            if (troops + amount > troopCap)
+            {
+                throw new GameError("Your army is at its limit.", "troop_cap");
+            }
+            Pay(account, Enumerable.Range(1, 4).Select(n => Cost(state, account, "training_cost", troop.Value<double>("res" + n) * amount)).ToArray());
+            JObject training = Timer(Duration(state, account, "training_timer", troop.Value<double>("training_time") * amount));
+            training["troop_id"] = troopId;
+            training["amount"] = amount;
+            account.City["troop_training"] = training;
+            changes.With(training: true);
+            if (training.Value<int>("completion_date") <= ServerState.Now)
+            {
+                FinishTraining(account, changes);
+            }
+            return Answer(state, account, changes);
+        }
+
+        /// <summary>Heals the given injured troops (all of them when none are named) for their healing costs and time.</summary>
+        public static JObject HealTroops(ServerState state, Request r)
+        {
+            Account account = r.User;
+            Changes changes = Settle(state, account);
+            if (account.City["troop_healing"] is JObject)
+            {
+                throw new GameError("Troops are already being healed.", "healing_in_progress");
+            }
+            var injured = (JObject)CityTroops(account)["injured_amount"];
+            JObject asked = JObject.Parse(string.IsNullOrEmpty(r.Text("troops")) ? "{}" : r.Text("troops"));
+            JObject healed = asked.HasValues ? asked : (JObject)injured.DeepClone();
+            long[] costs = new long[4];
+            double seconds = 0;
+            long total = 0;
+            foreach (var pair in healed.Properties())
+            {
+                long amount = pair.Value.Value<long>();
+                JToken troop = Troop(state, int.Parse(pair.Name, CultureInfo.InvariantCulture));
+                if (amount <= 0 || amount > (injured.Value<long?>(pair.Name) ?? 0))
+                {
+                    throw new GameError("Those troops are not injured.", "not_injured");
+                }
+                for (int n = 1; n <= 4; n++)
+                {
+                    costs[n - 1] += Cost(state, account, "healing_cost", troop.Value<double>("healing_res" + n) * amount);
+                }
+                seconds += troop.Value<double>("healing_time") * amount;
+                total += amount;
+            }
+            if (total == 0)
+            {
+                throw new GameError("No troops to heal.", "not_injured");
+            }
+            Pay(account, costs);
+            JObject healing = Timer(Duration(state, account, "healing_timer", seconds));
+            healing["troop_id"] = healed.Count == 1 ? int.Parse(healed.Properties().First().Name, CultureInfo.InvariantCulture) : (int?)null;
+            healing["amount"] = total;
+            healing["troops"] = healed;
+            account.City["troop_healing"] = healing;
+            changes.With(healing: true);
+            if (healing.Value<int>("completion_date") <= ServerState.Now)
+            {
+                FinishHealing(account, changes);
+            }
+            return Answer(state, account, changes);
+        }
+
+        /// <summary>Researches the next level of a research requirement: one at a time, the level's costs and time.</summary>
+        public static JObject BuyResearch(ServerState state, Request r)
+        {
+            Account account = r.User;
+            Changes changes = Settle(state, account);
+            int researchId = r.Int("research_id");
+            int level = r.Int("level");
+            JToken requirement = Tree(state)["requirements"]?[Key(researchId)];
+            JToken levelData = requirement?["levels"]?[Key(level)];
+            int current = Obj(account.City, "user_requirements")[Key(researchId)]?.Value<int>("level") ?? 0;
+            if (requirement == null || requirement.Value<int>("type") != RESEARCH_TYPE || levelData == null || level != current + 1)
+            {
+                throw new GameError("This research is not available.", "cannot_research");
+            }
+            if (account.City["research"] is JObject)
+            {
+                throw new GameError("Another research is already in progress.", "research_in_progress");
+            }
+            Pay(account, Enumerable.Range(1, 4).Select(n => Cost(state, account, "research_cost", levelData.Value<double>("cost_res" + n))).ToArray());
+            JObject research = Timer(Duration(state, account, "research_timer", levelData.Value<double>("research_time")));
+            research["research_id"] = researchId;
+            research["level"] = level;
+            research["help_requested"] = false;
+            account.City["research"] = research;
+            changes.With(research: true);
+            if (research.Value<int>("completion_date") <= ServerState.Now)
+            {
+                FinishResearch(state, account, changes);
+            }
+            return Answer(state, account, changes);
+        }
+
+        /// <summary>Finishes a running timer now for the points its remaining time costs.</summary>
+        public static JObject Speedup(ServerState state, Request r, string timer, int id)
+        {
+            Account account = r.User;
+            Changes changes = Settle(state, account);
+            JObject running;
+            switch (timer)
+            {
+                case "construction":
+                    running = Obj(account.City, "constructions")[Key(id)] as JObject;
+                    break;
+                case "exploration":
+                    running = Obj(account.City, "explorations")[Key(id)] as JObject;
+                    break;
+                case "research":
+                    running = account.City["research"] as JObject;
+                    running = running != null && running.Value<int>("research_id") == id ? running : null;
+                    break;
+                default:
+                    running = account.City["troop_" + timer] as JObject;
+                    break;
+            }
+            if (running == null)
+            {
+                throw new GameError("Nothing to speed up.", "no_timer");
+            }
+            PayPoints(account, SpeedupPrice(state, account, running.Value<int>("completion_date") - ServerState.Now));
+            changes.Bank = true;
+            switch (timer)
+            {
+                case "construction":
+                    FinishConstruction(state, account, id, changes);
+                    break;
+                case "exploration":
+                    FinishExploration(state, account, id, changes);
+                    break;
+                case "research":
+                    FinishResearch(state, account, changes);
+                    break;
+                case "training":
+                    FinishTraining(account, changes);
+                    break;
+                default:
+                    FinishHealing(account, changes);
+                    break;
+            }
+            return Answer(state, account, changes);
+        }
+
+        #endregion
+
+        /// <summary>
+        /// The changed state under the hook keys: resources always; each changed plot's land update,
+        /// land state, construction and exploration (null when none: the client drops it); the
+        /// timers and stores the call touched.
+        /// </summary>
+        public static JObject Answer(ServerState state, Account account, Changes changes)
+        {
+            JObject city = account.City;
+            var answer = Handlers.Answer(("resources", city["resources"]));
+            if (changes.Lands.Count > 0)
+            {
+                JObject mapState = Obj(city, "map_state");
+                var updates = new JObject();
+                var lands = new JObject();
+                var constructions = new JObject();
+                var explorations = new JObject();
+                foreach (int landId in changes.Lands)
+                {
+                    string key = Key(landId);
+                    updates[key] = Obj(mapState, "land_updates")[key]?.DeepClone() ?? JValue.CreateNull();
+                    lands[key] = Obj(city, "user_lands")[key]?.DeepClone() ?? JValue.CreateNull();
+                    constructions[key] = Obj(city, "constructions")[key]?.DeepClone() ?? JValue.CreateNull();
+                    explorations[key] = Obj(city, "explorations")[key]?.DeepClone() ?? JValue.CreateNull();
+                }
+                answer["map_state"] = new JObject
+                {
+                    ["land_updates"] = updates,
+                    ["next_land_cost"] = mapState["next_land_cost"]?.DeepClone(),
+                    ["next_land_time_cost"] = mapState["next_land_time_cost"]?.DeepClone(),
+                };
+                answer["user_lands"] = lands;
+                answer["constructions"] = constructions;
+                answer["explorations"] = explorations;
+            }
+            if (changes.Requirements)
+            {
+                answer["user_requirements"] = Obj(city, "user_requirements").DeepClone();
+            }
+            if (changes.Research)
+            {
+                answer["research"] = city["research"]?.DeepClone() ?? JValue.CreateNull();
+            }
+            if (changes.Training)
+            {
+                answer["troop_training"] = city["troop_training"]?.DeepClone() ?? JValue.CreateNull();
+            }
+            if (changes.Healing)
+            {
+                answer["troop_healing"] = city["troop_healing"]?.DeepClone() ?? JValue.CreateNull();
+            }
+            if (changes.Troops)
+            {
+                answer["user_troops"] = Obj(city, "user_troops").DeepClone();
+                answer["user"] = state.User(account);
+            }
+            if (changes.Bank)
+            {
+                answer["bank_account"] = Obj(city, "bank_account").DeepClone();
+            }
+            if (changes.Items)
+            {
+                answer["user_items"] = Obj(city, "user_items").DeepClone();
+            }
+            return answer;
+        }
+    }
+}
