@@ -120,7 +120,7 @@ namespace Host
             { "[City]_CityLayout", new[] { "CityLayoutController", "VillageController", "CityDragonsController" } },
             // The village's builder, one for each construction slot.
             { "[CityCharacter]_" + BUILDER, new[] { "BuilderController" } },
-            // The toasts (a construction finished, ...) that the screen loads onto its overlay layer.
+            // The game screen's toasts (rewards, chests, notices).
             { "[UI]_" + TOAST_OVERLAY, new[] { "KrakenToastOverlayController" } },
         };
 

@@ -1,0 +1,127 @@
+using System;
+using System.Linq;
+using Newtonsoft.Json.Linq;
+using UnityEngine;
+using Xunit;
+
+/// <summary>
+/// The meta jobs (quests, inventory, chests, store, settings, tutorial, feedback, account links)
+/// through the game's own services and controllers against the server stand-in, from the start.
+/// </summary>
+[Collection("Engine")]
+public class JobsMetaTests
+{
+    private static JObject City(GameSession session)
+    {
+        return session.Server.State.Accounts.Single().City;
+    }
+
+    private static float Gold()
+    {
+        return Singleton<ResourceStore>.Instance.serverResources[1].amount;
+    }
+
+    [Fact]
+    public void CollectingACompletedFeatGrantsItsRewardAndMovesTheFeatToItsNextLevel()
+    {
+        using var session = new GameSession();
+        session.BootToCity();
+        QuestStore quests = Singleton<QuestStore>.Instance;
+        CityQuest feat = quests.FindQuest<CityQuest>(1);
+        Assert.True(feat.rewardsPending);
+        float gold = Gold();
+
+        QuestService.CollectQuest(new GameObject("TaskInfo"), feat, null);
+
+        Assert.True(GameSession.RunUntil(() => quests.FindQuest<CityQuest>(1).visibleLevel == 2, 20));
+        Assert.Equal(gold + 500, Gold());
+        Assert.False(quests.FindQuest<CityQuest>(1).rewardsPending);
+        Assert.Equal(2, City(session)["quests"]["city_quests"][0].Value<int>("level"));
+    }
+
+    [Fact]
+    public void AStartedTimerQuestTakesASlotAndCannotBeCollectedBeforeItsTimeIsUp()
+    {
+        using var session = new GameSession();
+        session.BootToCity();
+        QuestStore quests = Singleton<QuestStore>.Instance;
+        int jewels = Singleton<BankStore>.Instance.bankAccountAmounts[2];
+
+        QuestService.StartQuest(new GameObject("TaskInfo"), quests.FindQuest<CityTimerQuest>(2));
+        Assert.True(GameSession.RunUntil(() => quests.FindQuest<CityTimerQuest>(2).started, 20));
+        Assert.Equal(0, quests.cityTimerQuestSlotsRemaining);
+        Assert.False(quests.FindQuest<CityTimerQuest>(2).completed);
+
+        bool refused = false;
+        QuestService.CollectQuest(new GameObject("TaskInfo"), quests.FindQuest<CityTimerQuest>(2), null, null, (data, error) => refused = true);
+
+        Assert.True(GameSession.RunUntil(() => refused, 20));
+        Assert.NotNull(quests.FindQuest<CityTimerQuest>(2));
+        Assert.Equal(jewels, Singleton<BankStore>.Instance.bankAccountAmounts[2]);
+        Assert.Equal(1, City(session)["quests"]["city_timer_quests"].Count());
+    }
+
+    private static bool Refused(GameSession session, string path)
+    {
+        return session.ServerLog.Any(line => line.StartsWith(path + " ", StringComparison.Ordinal) && line.Contains("-> 400"));
+    }
+
+    /// <summary>The inventory tab of a resource, as the inventory dialog holds it (its table is not shown here).</summary>
+    private static ResourceInventoryController GoldTab()
+    {
+        var tab = new GameObject("ResourceInventory");
+        tab.SetActive(false);
+        var controller = tab.AddComponent<ResourceInventoryController>();
+        controller.Setup((int)ResourceType.GOLD);
+        return controller;
+    }
+
+    private static int OwnedPouches()
+    {
+        return Singleton<ItemStore>.Instance.GetOwnedCount(5001);
+    }
+
+    [Fact]
+    public void UsingAResourceTokenFromTheInventoryAddsItsResourceAndTakesTheToken()
+    {
+        using var session = new GameSession();
+        session.BootToCity();
+        var pouch = (InventoryCounterUnit)Singleton<TechTreeStore>.Instance.techTree.items[5001];
+        float gold = Gold();
+        Assert.Equal(2, OwnedPouches());
+
+        GoldTab().Use(pouch, 2);
+
+        Assert.True(GameSession.RunUntil(() => OwnedPouches() == 0, 20));
+        Assert.Equal(gold + 2000, Gold());
+        Assert.Equal(0, City(session)["user_items"]["5001"].Value<int>("count"));
+    }
+
+    [Fact]
+    public void BuyingItemsWithJewelsTakesTheirPriceAndUsingMoreTokensThanOwnedIsRefused()
+    {
+        using var session = new GameSession();
+        session.BootToCity();
+        var pouch = (InventoryCounterUnit)Singleton<TechTreeStore>.Instance.techTree.items[5001];
+        BankStore bank = Singleton<BankStore>.Instance;
+        bool bought = false;
+
+        GoldTab().Buy(pouch, 3, () => bought = true);
+
+        Assert.True(GameSession.RunUntil(() => bought && OwnedPouches() == 5, 20));
+        Assert.Equal(100 - 3 * 10, bank.bankAccountAmounts[2]);
+
+        float gold = Gold();
+        GoldTab().Use(pouch, 6);
+
+        Assert.True(GameSession.RunUntil(() => Refused(session, "game/resource/use_resource_tokens/"), 20));
+        GameSession.RunUntil(() => false, 0.3);
+        Assert.Equal(5, OwnedPouches());
+        Assert.Equal(gold, Gold());
+
+        GoldTab().Buy(pouch, 8, null);
+
+        Assert.True(GameSession.RunUntil(() => Refused(session, "game/item/purchase_items_with_points/"), 20));
+        Assert.Equal(70, bank.bankAccountAmounts[2]);
+    }
+}
