@@ -175,4 +175,48 @@ public class JobsMetaTests
         Assert.Equal(50, bank.bankAccountAmounts[2]);
         Assert.InRange(Gold(), gold + 100, gold + 300);
     }
+
+    [Fact]
+    public void ALocalStoreBundleIsBoughtWithJewelsOnceAndItsPromotionLimitHolds()
+    {
+        using var session = new GameSession();
+        session.BootToCity();
+        StoreStore store = Singleton<StoreStore>.Instance;
+        BankStore bank = Singleton<BankStore>.Instance;
+        Assert.True(GameSession.RunUntil(() => store.localStoreProductDetails.ContainsKey("bundle.pouches"), 20));
+        float gold = Gold();
+        RewardCollectingPacket packet = null;
+
+        StoreService.BuyProduct(new GameObject("StoreMenu"), store.localStoreProductDetails["bundle.pouches"], data => packet = data, null);
+
+        Assert.True(GameSession.RunUntil(() => packet != null && store.localStoreProductDetails["bundle.pouches"].promoPurchaseCount == 1, 20));
+        Assert.Equal(2, packet.collectedRewards.Count);
+        Assert.Equal(80, bank.bankAccountAmounts[2]);
+        Assert.Equal(5, OwnedPouches());
+        Assert.Equal(gold + 500, Gold());
+
+        session.ClearServerLog();
+        StoreService.BuyProduct(new GameObject("StoreMenu"), store.localStoreProductDetails["bundle.pouches"], data => packet = null, null);
+        GameSession.RunUntil(() => false, 0.3);
+
+        Assert.NotNull(packet);
+        Assert.False(session.Answered("game/purchase/buy_local_store_product/"));
+        Assert.Equal(80, City(session)["bank_account"].Value<int>("points"));
+    }
+
+    [Fact]
+    public void AJewelPackBoughtThroughBillingEndsCancelledAndGrantsNothing()
+    {
+        using var session = new GameSession();
+        session.BootToCity();
+        bool? successful = null;
+
+        SingletonBehaviour<JALMELIO.IAP.BaseIAPController>.Instance.PurchaseConsumableProduct(new GameObject("StoreMenu"), "jewels.pile",
+            (done, code, error) => successful = done);
+
+        Assert.True(GameSession.RunUntil(() => successful != null, 20));
+        Assert.False(successful.Value);
+        Assert.Equal(100, Singleton<BankStore>.Instance.bankAccountAmounts[2]);
+        Assert.False(session.Answered("game/android/purchase_product/"));
+    }
 }

@@ -31,6 +31,7 @@ namespace GameServerStandIn
             RegisterQuests(server, state);
             RegisterInventory(server, state);
             RegisterChests(server, state);
+            RegisterStore(server, state);
         }
 
         #region Rewards and costs
@@ -588,6 +589,102 @@ namespace GameServerStandIn
                 });
             }
             return rewards;
+        }
+
+        #endregion
+
+        #region Store (J34)
+
+        /// <summary>
+        /// The store's products with the account's own promotion purchase counts; a local product is
+        /// bought with the game's currencies, an app-store product only through the platform's billing
+        /// (which the stand-in's devices never complete).
+        /// </summary>
+        private static void RegisterStore(GameServer server, ServerState state)
+        {
+            server.Route("game/android/get_products/", r => Handlers.Answer(
+                ("iap_products", Products(state, r.User, "iap_products")),
+                ("local_products", Products(state, r.User, "local_products")),
+                ("sorting_categories", state.Seed["sorting_categories"])));
+            server.Route("game/purchase/buy_local_store_product/", r => BuyLocalProduct(state, r.User, r.Text("product_id")));
+        }
+
+        private static JArray Products(ServerState state, Account account, string key)
+        {
+            var products = (JArray)state.Seed[key].DeepClone();
+            foreach (JObject product in products.Cast<JObject>())
+            {
+                if (product["promo_max_purchase_count"] != null && product["promo_max_purchase_count"].Type != JTokenType.Null)
+                {
+                    product["promo_purchase_count"] = account.City["store_purchases"]?[product.Value<string>("product_id")]?.Value<int>() ?? 0;
+                }
+            }
+            return products;
+        }
+
+        private static JObject BuyLocalProduct(ServerState state, Account account, string productId)
+        {
+            var product = Products(state, account, "local_products").FirstOrDefault(p => p.Value<string>("product_id") == productId) as JObject;
+            if (product == null)
+            {
+                throw new GameError("This product is not available right now.", "unknown_product");
+            }
+            int? maxCount = product.Value<int?>("promo_max_purchase_count");
+            if (maxCount != null && product.Value<int>("promo_purchase_count") >= maxCount.Value)
+            {
+                throw new GameError("You have already purchased this promotion!", "promo_limit_reached");
+            }
+            int? start = product.Value<int?>("promo_start_date");
+            int? end = product.Value<int?>("promo_end_date");
+            if ((start != null && ServerState.Now < start.Value) || (end != null && ServerState.Now > end.Value))
+            {
+                throw new GameError("Sorry, time ran out on this promotion.", "promo_expired");
+            }
+            var answer = Handlers.Answer();
+            foreach (JToken cost in product["costs"] ?? new JArray())
+            {
+                int amount = cost.Value<int>("amount");
+                switch (cost.Value<int>("cost_type"))
+                {
+                    case REWARD_JEWEL:
+                        SpendPoints(account, amount, answer);
+                        break;
+                    case REWARD_RESOURCE:
+                        string id = cost.Value<string>("cost_id");
+                        var resource = (JObject)account.City["resources"][id];
+                        if (resource.Value<double>("amount") < amount)
+                        {
+                            throw new GameError("You don't have enough resources.", "not_enough_resources");
+                        }
+                        resource["amount"] = resource.Value<double>("amount") - amount;
+                        Delta(answer, "resources")[id] = resource.DeepClone();
+                        break;
+                    case REWARD_ITEM:
+                        TakeItems(account, cost.Value<int>("cost_id"), amount, answer);
+                        break;
+                    default:
+                        throw new GameError("This product is not available right now.", "unknown_cost");
+                }
+            }
+            // A product's contents are fixed: each description's count.
+            var rewards = new JArray(product["reward_descriptions"].Select(d => new JObject
+            {
+                ["reward_type"] = d["reward_type"],
+                ["reward_id"] = d["reward_asset_id"],
+                ["amount"] = d.Value<long?>("min_count") ?? 1,
+            }));
+            answer["collected_rewards"] = Grant(state, account, rewards, answer);
+            if (maxCount != null)
+            {
+                if (!(account.City["store_purchases"] is JObject purchases))
+                {
+                    account.City["store_purchases"] = purchases = new JObject();
+                }
+                purchases[productId] = (purchases.Value<int?>(productId) ?? 0) + 1;
+            }
+            answer["local_products"] = Products(state, account, "local_products");
+            state.MarkChanged();
+            return answer;
         }
 
         #endregion

@@ -62,6 +62,9 @@ namespace JALMELIO.IAP
 #elif UNITY_IOS
 			config = iOSConfig;
 #endif
+			// A controller that always bills through Google Play (the game's) takes its config on any platform.
+			if (this.currentPlatformDelegate is AndroidIAPDelegate)
+				config = androidConfig;
 
 			this.currentPlatformDelegate.Initialize(config, this.uiController);
 
