@@ -267,6 +267,49 @@ public class JobsRealmTests
     }
 
     [Fact]
+    public void ResourcesSentToAClanMateArriveThereAndTheCartsComeBackEmpty()
+    {
+        using var session = new GameSession();
+        session.BootToCity();
+        Site own = RealmStore.Instance.UserCitySite;
+        Account mate = Rival(session, own.x + 3, own.y);
+        Browse(own.x + 3, own.y);
+        Assert.True(GameSession.RunUntil(() => CitySite(mate.UserId) != null, 10));
+        Site target = CitySite(mate.UserId);
+        Account me = Me(session);
+        long food = me.City["resources"]["2"].Value<long>("amount");
+        long mateFood = mate.City["resources"]["2"].Value<long>("amount");
+
+        // Not in one clan: refused, nothing taken.
+        Assert.Contains("clan mates", Call((ok, failed) => WorldManager.SendUserResourceMarch(target.objectId, target.x, target.y, 0, 500, 0, 0, p => ok(), Failed(failed))));
+        Assert.Equal(food, me.City["resources"]["2"].Value<long>("amount"));
+
+        lock (session.Server.State)
+        {
+            foreach (Account member in new[] { me, mate })
+            {
+                member.City["group_info"] = new JObject { ["group_id"] = 7, ["role"] = 140, ["group_name"] = "Seven", ["group_tag"] = "SVN" };
+            }
+        }
+        // More than the city holds: refused.
+        Assert.Contains("Not enough", Call((ok, failed) => WorldManager.SendUserResourceMarch(target.objectId, target.x, target.y, 0, food + 1, 0, 0, p => ok(), Failed(failed))));
+
+        // As the send resources dialog sends them.
+        UserMarchPacket packet = null;
+        Assert.Null(Call((ok, failed) => WorldManager.SendUserResourceMarch(target.objectId, target.x, target.y, 0, 500, 0, 0, p => { packet = p; ok(); }, Failed(failed))));
+        March carts = packet.RequestMarch;
+        Assert.Equal(MarchType.USER_RESOURCE, carts.marchType);
+        Assert.Equal(500UL, carts.GetAccumulatedComponentSize(RealmComponentType.RESOURCE));
+        Assert.Equal(food - 500, me.City["resources"]["2"].Value<long>("amount"));
+
+        Arrive(session, me, carts);
+        Browse(own.x, own.y);
+        Assert.True(GameSession.RunUntil(() => RealmStore.Instance.userMarches.GetValueOrDefault(carts.key)?.returning == true, 10));
+        Assert.Equal(mateFood + 500, mate.City["resources"]["2"].Value<long>("amount"));
+        Assert.Equal(0UL, RealmStore.Instance.userMarches[carts.key].GetAccumulatedComponentSize(RealmComponentType.RESOURCE));
+    }
+
+    [Fact]
     public void PinsAreCreatedUpToTheSlotsAndDeleted()
     {
         using var session = new GameSession();

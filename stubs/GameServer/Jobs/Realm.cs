@@ -58,6 +58,7 @@ namespace GameServerStandIn
             private const int POOL_CITY = 0;
             private const int POOL_MARCH = 1;
             private const int TELEPORT_SPELL_ID = 1901000001;
+            private const int ROLE_PENDING = 4;
             private const int NOTICE_CASTING_RESULT = 48;
             private const int NOTICE_RESOURCES_RECEIVED = 13;
             /// <summary>Tiles per second of a march at speed 1 (the client draws marches at this pace too).</summary>
@@ -191,14 +192,16 @@ namespace GameServerStandIn
                 return (JObject)Of(account)["marches"];
             }
 
+            /// <summary>The clan the player is in; a pending join request is no membership.</summary>
             private static int? GroupId(Account account)
             {
-                return account.City["group_info"]?.Type == JTokenType.Object ? account.City["group_info"].Value<int?>("group_id") : null;
+                var info = account.City["group_info"] as JObject;
+                return info == null || info.Value<int?>("role") == ROLE_PENDING ? null : info.Value<int?>("group_id");
             }
 
             private static string GroupTag(Account account)
             {
-                return account.City["group_info"]?.Type == JTokenType.Object ? account.City["group_info"].Value<string>("group_tag") : null;
+                return GroupId(account) == null ? null : account.City["group_info"].Value<string>("group_tag");
             }
 
             private static Account AccountOf(ServerState state, int userId)
