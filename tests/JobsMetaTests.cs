@@ -219,4 +219,57 @@ public class JobsMetaTests
         Assert.Equal(100, Singleton<BankStore>.Instance.bankAccountAmounts[2]);
         Assert.False(session.Answered("game/android/purchase_product/"));
     }
+
+    private static SettingsDialogController SettingsDialog()
+    {
+        var dialog = new GameObject("SettingsDialog");
+        dialog.SetActive(false);
+        return dialog.AddComponent<SettingsDialogController>();
+    }
+
+    private static void Confirm()
+    {
+        ConfirmationModalController modal = null;
+        Assert.True(GameSession.RunUntil(() => (modal = UnityEngine.Object.FindObjectOfType<ConfirmationModalController>()) != null && modal.gameObject.activeInHierarchy, 10));
+        modal.OnContinueButtonClicked();
+    }
+
+    [Fact]
+    public void SettingsChangedInTheDialogAreKeptForTheNextRun()
+    {
+        using var session = new GameSession();
+        session.BootToCity();
+        SettingsDialogController settings = SettingsDialog();
+
+        settings.OnMasterVolumeAmountChanged(0.25f);
+        settings.OnMusicVolumeAmountChanged(0.5f);
+        settings.OnScreenTimeoutToggled(false);
+        session.Stop();
+        session.ClearServerLog();
+        session.BootToCity();
+
+        Assert.Equal(0.25f, PreferenceStore.Instance.masterVolumeAmount);
+        Assert.Equal(0.5f, PreferenceStore.Instance.musicVolumeAmount);
+        Assert.False(PreferenceStore.Instance.screenTimeout);
+    }
+
+    [Fact]
+    public void ResettingTheAccountAfterTwoConfirmationsStartsItOverFromTheStartingCity()
+    {
+        using var session = new GameSession();
+        session.BootToCity();
+        GoldTab().Use((InventoryCounterUnit)Singleton<TechTreeStore>.Instance.techTree.items[5001], 2);
+        Assert.True(GameSession.RunUntil(() => OwnedPouches() == 0, 20));
+        session.ClearServerLog();
+
+        SettingsDialog().ResetUser();
+        Confirm();
+        Assert.False(session.Answered("game/admin/reset_user/"));
+        Confirm();
+
+        Assert.True(GameSession.RunUntil(() => session.Answered("game/admin/reset_user/") && session.Answered("game/poll/notices/")
+            && UnityEngine.SceneManagement.SceneManager.GetSceneByName("City").isLoaded && OwnedPouches() == 2, 30));
+        Assert.Equal(2, City(session)["user_items"]["5001"].Value<int>("count"));
+        Assert.Equal(1, session.Server.State.Accounts.Count());
+    }
 }

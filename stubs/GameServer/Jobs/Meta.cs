@@ -32,6 +32,7 @@ namespace GameServerStandIn
             RegisterInventory(server, state);
             RegisterChests(server, state);
             RegisterStore(server, state);
+            RegisterSettings(server, state);
         }
 
         #region Rewards and costs
@@ -685,6 +686,21 @@ namespace GameServerStandIn
             answer["local_products"] = Products(state, account, "local_products");
             state.MarkChanged();
             return answer;
+        }
+
+        #endregion
+
+        #region Settings (J36)
+
+        private static void RegisterSettings(GameServer server, ServerState state)
+        {
+            // The debug reset: the account starts over from the seed's city (its sign-in and name stay).
+            server.Route("game/admin/reset_user/", r =>
+            {
+                r.User.City = (JObject)state.Seed["city"].DeepClone();
+                state.MarkChanged();
+                return Handlers.Answer();
+            });
         }
 
         #endregion
