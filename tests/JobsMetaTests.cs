@@ -272,4 +272,24 @@ public class JobsMetaTests
         Assert.Equal(2, City(session)["user_items"]["5001"].Value<int>("count"));
         Assert.Equal(1, session.Server.State.Accounts.Count());
     }
+
+    [Fact]
+    public void DataTheClientLacksIsReportedToSupportOncePerRunAndThePlayerIsAskedToRestart()
+    {
+        using var session = new GameSession();
+        session.BootToCity();
+        int failures = 0;
+
+        ChestService.BuyChest(new GameObject("Store"), 9999, null, () => failures++);
+        ChestService.BuyChest(new GameObject("Store"), 9999, null, () => failures++);
+
+        Assert.True(GameSession.RunUntil(() => session.Answered("game/feedback/debug_info/"), 20));
+        GameSession.RunUntil(() => false, 0.3);
+        var reports = session.Server.State.Accounts.Single().Reports.Where(r => r.Value<string>("text").Contains("reward_container_missing_9999")).ToList();
+        Assert.Single(reports);
+        Assert.Equal("debug_info", reports[0].Value<string>("kind"));
+        Assert.NotNull(UnityEngine.Object.FindObjectOfType<AlertModalController>());
+        Assert.Equal(0, failures);
+        Assert.Equal(100, Singleton<BankStore>.Instance.bankAccountAmounts[2]);
+    }
 }

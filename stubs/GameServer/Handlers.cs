@@ -32,11 +32,15 @@ namespace GameServerStandIn
             server.Route("game/feedback/", r =>
             {
                 server.Log("feedback from user " + r.User.UserId + ": " + r.Text("message"));
+                r.User.Reports.Add(new JObject { ["kind"] = "feedback", ["text"] = r.Text("message"), ["time"] = ServerState.Now });
+                state.MarkChanged();
                 return Answer();
             });
             server.Route("game/feedback/debug_info/", r =>
             {
                 server.Log("debug info from user " + (r.Account == null ? 0 : r.Account.UserId) + ": " + r.Text("debug_info"));
+                r.Account?.Reports.Add(new JObject { ["kind"] = "debug_info", ["text"] = r.Text("debug_info"), ["time"] = ServerState.Now });
+                state.MarkChanged();
                 return Answer();
             });
             server.Route("game/metrics/login/track_download_progress/", r =>

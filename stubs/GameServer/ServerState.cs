@@ -21,6 +21,8 @@ namespace GameServerStandIn
         public JObject City;
         public JArray Notices = new JArray();
         public int FirstDownloadFinished;
+        /// <summary>What the player's client sent to support: feedback messages and error reports, oldest first.</summary>
+        public JArray Reports = new JArray();
         /// <summary>The player's part of the realm: the city's place, its shield, the marches (Jobs/Realm.cs).</summary>
         public JObject Realm;
     }
