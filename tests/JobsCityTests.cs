@@ -94,4 +94,110 @@ public class JobsCityTests : IDisposable
         Assert.Equal(2, RequirementStore.Instance.userRequirements[2002].level);
         Assert.True(BankStore.Instance.bankAccountAmounts[(int)BankAccountType.POINTS] < 100);
     }
+
+    [Fact]
+    public void TapsOnTheCityAddTheirResourcesWhenTheySync()
+    {
+        double gold = ServerAmount(1);
+
+        // Each tap makes the town hall's res1_per_tap (2.5 gold); the sync sends what the taps made.
+        for (int tap = 0; tap < 4; tap++)
+        {
+            ResourceUpdateController.Instance.CreateResource(ResourceType.GOLD);
+        }
+        Assert.Equal(10f, ResourceStore.Instance.modifiedResourceAmounts[1]);
+        ResourceUpdateController.Instance.SyncCreatedResources();
+
+        Assert.True(GameSession.RunUntil(() => ResourceStore.Instance.modifiedResourceAmounts[1] == 0f, 20), Trace);
+        Assert.Equal(gold + 10, ServerAmount(1), 0);
+        Assert.True(GameSession.RunUntil(() => ResourceStore.Instance.serverResources[1].amount >= gold + 10, 5), Trace);
+    }
+
+    [Fact]
+    public void TheServerCreditsNoMoreThanTheTapsCanMake()
+    {
+        double gold = ServerAmount(1);
+        bool answered = false;
+
+        ResourceManager.CreateResource(2, new Dictionary<int, float> { { 1, 1000f } }, data => answered = true);
+
+        Assert.True(GameSession.RunUntil(() => answered, 20), Trace);
+        Assert.Equal(gold + 5, ServerAmount(1), 0);
+    }
+
+    [Fact]
+    public void TrainingTroopsTakesTheirCostAndTheSpeedupAddsThemToTheCity()
+    {
+        Troop spearman = TechTreeStore.Instance.techTree.troops[5001];
+        double gold = ServerAmount(1);
+
+        TroopService.TrainTroops(Caller(), spearman, 5);
+
+        Assert.True(GameSession.RunUntil(() => TroopStore.Instance.troopTrainings.ContainsKey(5001), 20), Trace);
+        Assert.Equal(5, TroopStore.Instance.troopTrainings[5001].amount);
+        Assert.Equal(gold - 50, ServerAmount(1), 0);
+
+        var tracker = (TrainingTimerTracker)TimerTrackingController.Instance.GetTracker(TimerType.TRAINING, 5001);
+        TroopService.TrainingSpeedup(Caller(), tracker);
+
+        Assert.True(GameSession.RunUntil(() => TroopStore.Instance.troopTrainings.Count == 0, 20), Trace);
+        Assert.True(GameSession.RunUntil(() => TroopStore.Instance.cityTroops[5001] == 125UL, 5), Trace);
+    }
+
+    [Fact]
+    public void TrainingMoreThanTheTrainingCapIsRefusedAndNothingTrains()
+    {
+        Troop spearman = TechTreeStore.Instance.techTree.troops[5001];
+        double gold = ServerAmount(1);
+        string failure = null;
+
+        TroopService.TrainTroops(Caller(), spearman, 50, null, (data, message) => failure = message);
+
+        Assert.True(GameSession.RunUntil(() => failure != null, 20), Trace);
+        Assert.Empty(TroopStore.Instance.troopTrainings);
+        Assert.Equal(gold, ServerAmount(1), 0);
+        Assert.Equal(120UL, TroopStore.Instance.cityTroops[5001]);
+    }
+
+    [Fact]
+    public void ResearchStartsForItsCostAndTheSpeedupRaisesItsLevelAndItsBonus()
+    {
+        double gold = ServerAmount(1);
+
+        ResearchService.ResearchStart(Caller(), 3002, 1);
+
+        Assert.True(GameSession.RunUntil(() => RequirementStore.Instance.researches.ContainsKey(3002), 20), Trace);
+        Assert.Equal(gold - 150, ServerAmount(1), 0);
+
+        var tracker = (ResearchTimerTracker)TimerTrackingController.Instance.GetTracker(TimerType.RESEARCH, 3002);
+        ResearchService.ResearchSpeedup(Caller(), tracker);
+
+        Assert.True(GameSession.RunUntil(() => RequirementStore.Instance.userRequirements.ContainsKey(3002), 20), Trace);
+        Assert.Equal(1, RequirementStore.Instance.userRequirements[3002].level);
+        Assert.Empty(RequirementStore.Instance.researches);
+        // Agriculture's 5% food bonus on the farm's 600 a second.
+        Assert.Equal(630f, ResourceStore.Instance.serverResources[2].rate);
+    }
+
+    [Fact]
+    public void ClearingLandThenCollectingItsDropsMakesItBuildable()
+    {
+        LandService.ExplorationStart(Caller(), 6);
+
+        Assert.True(GameSession.RunUntil(() => LandStore.Instance.userExplorations.ContainsKey(6), 20), Trace);
+        Assert.Equal(70L, BankStore.Instance.bankAccountAmounts[(int)BankAccountType.POINTS]);
+
+        var tracker = (ExplorationTimerTracker)TimerTrackingController.Instance.GetTracker(TimerType.EXPLORATION, 6);
+        LandService.ExplorationSpeedup(Caller(), tracker);
+
+        Assert.True(GameSession.RunUntil(() => LandStore.Instance.userLandStates[6].state == LandState.COLLECTABLE, 20), Trace);
+        Assert.Equal(LandState.UNEXPLORED, LandStore.Instance.userLandStates[7].state);
+        double gold = ServerAmount(1);
+
+        LandService.ExplorationRewardCollect(Caller(), 6);
+
+        Assert.True(GameSession.RunUntil(() => LandStore.Instance.userLandStates[6].state == LandState.UNBUILT, 20), Trace);
+        Assert.Equal(gold + 300, ServerAmount(1), 0);
+        Assert.True(LandService.ConstructionAvailableByLand(6));
+    }
 }
