@@ -292,4 +292,19 @@ public class JobsMetaTests
         Assert.Equal(0, failures);
         Assert.Equal(100, Singleton<BankStore>.Instance.bankAccountAmounts[2]);
     }
+
+    [Fact]
+    public void AConversationTheAdvisorHadWithThePlayerIsCompletedAndLeavesThePendingOnes()
+    {
+        using var session = new GameSession();
+        session.BootToCity();
+        ConversationStore conversations = Singleton<ConversationStore>.Instance;
+        Assert.True(conversations.HasPendingConversation());
+
+        conversations.userConversations[0].conversation.Complete(new GameObject("ConversationOverlay"));
+
+        Assert.True(GameSession.RunUntil(() => conversations.userConversations.Count == 0, 20));
+        Assert.False(conversations.HasPendingConversation());
+        Assert.Empty(City(session)["conversations"]);
+    }
 }

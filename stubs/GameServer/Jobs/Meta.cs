@@ -33,6 +33,7 @@ namespace GameServerStandIn
             RegisterChests(server, state);
             RegisterStore(server, state);
             RegisterSettings(server, state);
+            RegisterTutorial(server, state);
         }
 
         #region Rewards and costs
@@ -700,6 +701,50 @@ namespace GameServerStandIn
                 r.User.City = (JObject)state.Seed["city"].DeepClone();
                 state.MarkChanged();
                 return Handlers.Answer();
+            });
+        }
+
+        #endregion
+
+        #region Tutorial and conversations (J38)
+
+        private static void RegisterTutorial(GameServer server, ServerState state)
+        {
+            // A track's stage is done once (its first completion date stays); the analytics form
+            // without a track only marks the player's progress in the log.
+            server.Route("game/tutorial/set_tutorial_stage/", r =>
+            {
+                if (!r.Has("tutorial_track"))
+                {
+                    server.Log("tutorial analytics of user " + r.User.UserId + ": stage " + r.Int("tutorial_stage"));
+                    return Handlers.Answer();
+                }
+                string track = r.Int("tutorial_track").ToString();
+                string stage = r.Int("tutorial_stage").ToString();
+                var tutorial = (JObject)r.User.City["tutorial"];
+                if (!(tutorial[track] is JObject stages))
+                {
+                    tutorial[track] = stages = new JObject();
+                }
+                if (stages[stage] == null)
+                {
+                    stages[stage] = new JObject { ["tutorial_track"] = r.Int("tutorial_track"), ["tutorial_stage"] = r.Int("tutorial_stage"), ["completion_date"] = ServerState.Now };
+                    state.MarkChanged();
+                }
+                return Handlers.Answer(("tutorial", new JObject { [track] = new JObject { [stage] = stages[stage] } }));
+            });
+            // A completed conversation leaves the player's list of conversations to have.
+            server.Route("game/conversation/complete_conversation/", r =>
+            {
+                var conversations = (JArray)r.User.City["conversations"];
+                JToken conversation = conversations.FirstOrDefault(c => c.Value<int>("id") == r.Int("conversation_id"));
+                if (conversation == null)
+                {
+                    throw new GameError("That conversation is already over.", "unknown_conversation");
+                }
+                conversation.Remove();
+                state.MarkChanged();
+                return Handlers.Answer(("conversations", conversations));
             });
         }
 
