@@ -309,6 +309,111 @@ public class JobsRealmTests
         Assert.Equal(0UL, RealmStore.Instance.userMarches[carts.key].GetAccumulatedComponentSize(RealmComponentType.RESOURCE));
     }
 
+    private const int EMBERWING = 1;
+    private const int ROAST_BOAR = 1010000001;
+
+    /// <summary>A session whose new player starts with a dragon egg of the given shards and some dragon food.</summary>
+    private static GameSession WithEgg(int shards)
+    {
+        var session = new GameSession();
+        var city = (JObject)session.Server.State.Seed["city"];
+        city["user_heroes"] = new JObject
+        {
+            [EMBERWING.ToString()] = new JObject
+            {
+                ["hero_type"] = EMBERWING, ["active"] = false, ["unlocked"] = true, ["hero_tier"] = 0, ["hero_rank"] = 0, ["level"] = 0,
+                ["experience"] = 0, ["level_experience_start"] = 0, ["level_experience_end"] = null, ["shards"] = shards,
+                ["rank_shards_start"] = 0, ["rank_shards_end"] = 10, ["relics_filled"] = 0, ["location_type"] = null, ["location_id"] = null,
+                ["defending"] = false, ["row_version"] = 1,
+            },
+        };
+        city["user_items"] = new JObject { [ROAST_BOAR.ToString()] = new JObject { ["count"] = 5, ["counter_unit_id"] = ROAST_BOAR, ["last_modified"] = 0 } };
+        return session;
+    }
+
+    private static UserHero Dragon()
+    {
+        return Singleton<HeroStore>.Instance.userHeroes.GetValueOrDefault(EMBERWING);
+    }
+
+    [Fact]
+    public void ADragonIsHatchedFedToHigherLevelsAndRankedUp()
+    {
+        using var session = WithEgg(30);
+        session.BootToCity();
+        Assert.False(Dragon().active);
+        var spire = new GameObject("DragonSpire");
+
+        // As the dragon spire's hatch button does.
+        bool hatched = false;
+        HeroService.HeroHireStart(spire, EMBERWING, () => hatched = true);
+        Assert.True(GameSession.RunUntil(() => hatched && Dragon().active, 10));
+        Assert.Equal(new[] { 1, 1, 1 }, new[] { Dragon().heroRank, Dragon().heroTier, Dragon().level });
+        Assert.Contains(EMBERWING, Singleton<HeroStore>.Instance.ownedHeroTypes);
+
+        // Feeding three boars (150 experience) takes it past level 2 (100).
+        var boar = (DragonFoodCounterUnit)Singleton<TechTreeStore>.Instance.techTree.items[ROAST_BOAR];
+        bool fed = false;
+        HeroService.FeedHero(spire, EMBERWING, new Dictionary<DragonFoodCounterUnit, int> { { boar, 3 } }, () => fed = true);
+        Assert.True(GameSession.RunUntil(() => fed && Dragon().level == 2, 10));
+        Assert.Equal(150, Dragon().experience);
+        Assert.Equal(2, Singleton<ItemStore>.Instance.userItems[ROAST_BOAR].count);
+
+        // More food than is held is refused by the server too; the dragon stays as it was.
+        Assert.NotNull(Call((ok, failed) => HeroManager.FeedHero(EMBERWING, new Dictionary<int, int> { { ROAST_BOAR, 3 } }, data => ok(), Failed(failed))));
+        Assert.Equal(150, Dragon().experience);
+
+        // Ranking up: the timer runs, then the dragon is rank 2.
+        Assert.True(Dragon().CanRankUp());
+        Assert.Null(Call((ok, failed) => HeroManager.RankHero(EMBERWING, 2, true, data => ok(), Failed(failed))));
+        Assert.True(Singleton<HeroStore>.Instance.IsProgressTimerRunning());
+        Assert.Contains("already powering up", Call((ok, failed) => HeroManager.TierHero(EMBERWING, 2, true, data => ok(), Failed(failed))));
+        lock (session.Server.State)
+        {
+            Me(session).City["hero_rank_timer"]["completion_date"] = ServerState.Now;
+        }
+        Assert.Null(Call((ok, failed) => HeroManager.GetHeroGamestate(EMBERWING, data => ok(), Failed(failed))));
+        Assert.Equal(2, Dragon().heroRank);
+        Assert.False(Singleton<HeroStore>.Instance.IsProgressTimerRunning());
+    }
+
+    [Fact]
+    public void AnEggWithTooFewShardsIsNotHatched()
+    {
+        using var session = WithEgg(3);
+        session.BootToCity();
+        string failure = null;
+        HeroService.HeroHireStart(new GameObject("DragonSpire"), EMBERWING, null, (data, message) => failure = message);
+        Assert.Contains("shards", failure);
+        Assert.NotNull(Call((ok, failed) => HeroManager.HireHero(EMBERWING, data => ok(), Failed(failed))));
+        Assert.False(Dragon().active);
+        Assert.False(Me(session).City["user_heroes"][EMBERWING.ToString()].Value<bool>("active"));
+    }
+
+    [Fact]
+    public void TheCityIsDefendedByTheChosenDragonsAndItsStrengthCounted()
+    {
+        using var session = WithEgg(10);
+        session.BootToCity();
+        Assert.Null(Call((ok, failed) => HeroManager.HireHero(EMBERWING, data => ok(), Failed(failed))));
+        Assert.True(GameSession.RunUntil(() => Dragon().active, 5));
+
+        // As the city defence dialog saves its choice and shows the strength.
+        Assert.Null(Call((ok, failed) => CityManager.AssignDefence(new List<int> { EMBERWING }, data => ok(), Failed(failed))));
+        Assert.True(Dragon().defending);
+        int me = UserStore.Instance.gameUser.userId;
+        var troops = new Dictionary<int, Dictionary<int, ulong>> { { me, Singleton<TroopStore>.Instance.cityTroops.BackingDictionary() } };
+        CombatStats without = null, with = null;
+        Assert.Null(Call((ok, failed) => CombatManager.GetTotalAttack(troops, new Dictionary<int, List<int>> { { me, new List<int>() } }, 100, 2, 1, stats => { without = stats; ok(); }, Failed(failed))));
+        Assert.Null(Call((ok, failed) => CombatManager.GetTotalAttack(troops, new Dictionary<int, List<int>> { { me, new List<int> { EMBERWING } } }, 100, 2, 1, stats => { with = stats; ok(); }, Failed(failed))));
+        Assert.True(without.totalAttack > 0);
+        Assert.True(with.totalAttack > without.totalAttack);
+
+        Assert.Null(Call((ok, failed) => CityManager.AssignDefence(new List<int>(), data => ok(), Failed(failed))));
+        Assert.False(Dragon().defending);
+        Assert.Contains("do not own", Call((ok, failed) => CityManager.AssignDefence(new List<int> { 99 }, data => ok(), Failed(failed))));
+    }
+
     [Fact]
     public void PinsAreCreatedUpToTheSlotsAndDeleted()
     {

@@ -150,6 +150,16 @@ namespace GameServerStandIn
                     state.MarkChanged();
                     return Handlers.Answer(("bookmarks", new JObject { [id] = null }));
                 });
+
+                // J13, J14: dragons.
+                server.Route("game/hero/hire/", r => Hatch(state, r));
+                server.Route("game/hero/feed_v2/", r => Feed(state, r, JObject.Parse(r.Text("counter_unit_amount_map", "{}"))));
+                server.Route("game/hero/feed/", r => Feed(state, r, new JObject { [r.Int("counter_unit_id").ToString()] = r.Int("amount") }));
+                server.Route("game/hero/tier_up/", r => PowerUp(state, r, "hero_tier", "hero_tier_timer", "expected_tier"));
+                server.Route("game/hero/rank_up/", r => PowerUp(state, r, "hero_rank", "hero_rank_timer", "expected_rank"));
+                server.Route("game/hero/gamestate/", r => HeroAnswer(state, r.User));
+                server.Route("game/city/assign_defence", r => AssignDefence(state, r));
+                server.Route("game/combat/get_total_attack", r => TotalAttack(state, r));
             }
 
             #region The realm state of a player
@@ -1050,6 +1060,278 @@ namespace GameServerStandIn
                     ("user_city", state.UserCity(user)),
                     ("user_items", Items(user)),
                     ("world_state", state.WorldState(new[] { state.CitySegmentId(user) })));
+            }
+
+            #endregion
+
+            #region Dragons
+
+            private static JObject Heroes(Account account)
+            {
+                if (!(account.City["user_heroes"] is JObject))
+                {
+                    account.City["user_heroes"] = new JObject();
+                }
+                return (JObject)account.City["user_heroes"];
+            }
+
+            private static JObject TechTree(ServerState state, string table)
+            {
+                return (JObject)state.Seed["tech_tree"][table];
+            }
+
+            private static JObject OwnHero(Account user, int heroType, bool hatched)
+            {
+                var hero = Heroes(user)[heroType.ToString()] as JObject;
+                if (hero == null || (hatched && !hero.Value<bool>("active")))
+                {
+                    throw new GameError("You do not own this dragon (" + heroType + ").", "hero_not_owned");
+                }
+                return hero;
+            }
+
+            /// <summary>
+            /// The level the experience reaches on the tier's level curve (no higher than the tier's
+            /// cap), with the experience where that level starts and where the next one does.
+            /// </summary>
+            private static void Level(ServerState state, JObject hero)
+            {
+                JObject tier = (JObject)TechTree(state, "hero_tiers")[hero.Value<string>("hero_type")][hero.Value<string>("hero_tier")];
+                JObject levels = (JObject)TechTree(state, "hero_level_curves")[tier.Value<string>("level_curve_id")]["levels"];
+                long experience = hero.Value<long>("experience");
+                int level = 1;
+                while (level < tier.Value<int>("max_level") && levels[(level + 1).ToString()] != null && experience >= levels[(level + 1).ToString()].Value<long>("experience_required"))
+                {
+                    level++;
+                }
+                hero["level"] = level;
+                hero["level_experience_start"] = levels[level.ToString()].Value<long>("experience_required");
+                hero["level_experience_end"] = levels[(level + 1).ToString()]?.Value<long>("experience_required");
+            }
+
+            private static void Ranked(ServerState state, JObject hero)
+            {
+                JObject ranks = (JObject)TechTree(state, "hero_ranks")[hero.Value<string>("hero_type")];
+                hero["rank_shards_start"] = ranks[hero.Value<string>("hero_rank")]?.Value<int>("shards_required") ?? 0;
+                hero["rank_shards_end"] = ranks[(hero.Value<int>("hero_rank") + 1).ToString()]?.Value<int?>("shards_required");
+            }
+
+            private static void HeroChanged(ServerState state, JObject hero)
+            {
+                hero["row_version"] = (hero.Value<ulong?>("row_version") ?? 0) + 1;
+                state.MarkChanged();
+            }
+
+            /// <summary>Hatching an egg: enough shards for the first rank make it a rank 1, tier 1 dragon at level 1.</summary>
+            private static JObject Hatch(ServerState state, Request r)
+            {
+                Account user = r.User;
+                int heroType = r.Int("hero_type");
+                JObject hero = OwnHero(user, heroType, false);
+                if (hero.Value<bool>("active") || hero.Value<int>("hero_rank") != 0 || hero.Value<int>("hero_tier") != 0 || hero.Value<int>("level") != 0)
+                {
+                    throw new GameError("This dragon has already been hatched!", "hero_hatched");
+                }
+                JObject firstRank = TechTree(state, "hero_ranks")[heroType.ToString()]?["1"] as JObject;
+                if (firstRank == null || hero.Value<int>("shards") < firstRank.Value<int>("shards_required"))
+                {
+                    throw new GameError("Not enough shards to hatch this dragon.", "not_enough_shards");
+                }
+                hero["active"] = true;
+                hero["hero_rank"] = 1;
+                hero["hero_tier"] = 1;
+                hero["experience"] = 0;
+                Level(state, hero);
+                Ranked(state, hero);
+                HeroChanged(state, hero);
+                return Handlers.Answer(("user_heroes", new JObject { [heroType.ToString()] = hero }));
+            }
+
+            /// <summary>Feeding: each food must be held and fit the dragon; its value is experience.</summary>
+            private static JObject Feed(ServerState state, Request r, JObject amounts)
+            {
+                Account user = r.User;
+                int heroType = r.Int("hero_type");
+                JObject hero = OwnHero(user, heroType, true);
+                long experience = 0;
+                foreach (JProperty food in amounts.Properties())
+                {
+                    int amount = food.Value.Value<int>();
+                    JObject unit = TechTree(state, "items")[food.Name] as JObject;
+                    var held = Items(user)[food.Name] as JObject;
+                    if (unit == null || unit.Value<int>("type") != 101 || (unit["valid_hero_types"] is JArray valid && !valid.Any(t => t.Value<int>() == heroType)))
+                    {
+                        throw new GameError("That is no food for this dragon.", "invalid_food");
+                    }
+                    if (amount <= 0 || held == null || held.Value<int>("count") < amount)
+                    {
+                        throw new GameError("You do not have that much food.", "not_enough_items");
+                    }
+                    experience += (long)unit.Value<double>("value") * amount;
+                }
+                foreach (JProperty food in amounts.Properties())
+                {
+                    var held = (JObject)Items(user)[food.Name];
+                    held["count"] = held.Value<int>("count") - food.Value.Value<int>();
+                    held["last_modified"] = ServerState.Now;
+                }
+                hero["experience"] = hero.Value<long>("experience") + experience;
+                Level(state, hero);
+                HeroChanged(state, hero);
+                return Handlers.Answer(("user_heroes", new JObject { [heroType.ToString()] = hero }), ("user_items", Items(user)));
+            }
+
+            /// <summary>
+            /// A tier-up or rank-up: one step at a time, one at a time over all dragons, a rank-up only
+            /// with the shards it needs; the resources (and the jewels, when asked to pay them) are taken
+            /// and the timer runs the step's time.
+            /// </summary>
+            private static JObject PowerUp(ServerState state, Request r, string field, string timerKey, string expectedKey)
+            {
+                Account user = r.User;
+                SettleHeroTimers(state, user);
+                int heroType = r.Int("hero_type");
+                JObject hero = OwnHero(user, heroType, true);
+                int expected = r.Int(expectedKey);
+                bool tier = field == "hero_tier";
+                if (expected != hero.Value<int>(field) + 1)
+                {
+                    throw new GameError("This step is too advanced.", "invalid_expected_value");
+                }
+                JObject next = TechTree(state, tier ? "hero_tiers" : "hero_ranks")[heroType.ToString()]?[expected.ToString()] as JObject;
+                if (next == null)
+                {
+                    throw new GameError("This dragon cannot go higher.", "max_reached");
+                }
+                if (user.City["hero_tier_timer"]?.Type == JTokenType.Object || user.City["hero_rank_timer"]?.Type == JTokenType.Object)
+                {
+                    throw new GameError("Another dragon is already powering up!", "timer_running");
+                }
+                if (!tier && hero.Value<int>("shards") < next.Value<int>("shards_required"))
+                {
+                    throw new GameError("This dragon needs more shards.", "not_enough_shards");
+                }
+                if (tier && hero.Value<int>("relics_filled") < ((next["relic_slots"] as JObject)?.Count ?? 0))
+                {
+                    throw new GameError("This dragon needs more relics to tier up.", "relics_missing");
+                }
+                for (int id = 1; id <= 4; id++)
+                {
+                    if (ResourceAmount(user, id) < next.Value<long>("cost_res" + id))
+                    {
+                        throw new GameError("Not enough resources.", "not_enough_resources");
+                    }
+                }
+                if (r.Bool("use_points"))
+                {
+                    TakePoints(state, user, next.Value<int>("cost_points"));
+                }
+                for (int id = 1; id <= 4; id++)
+                {
+                    AddResource(user, id, -next.Value<long>("cost_res" + id));
+                }
+                int now = ServerState.Now;
+                user.City[timerKey] = new JObject
+                {
+                    ["start_date"] = now,
+                    ["completion_date"] = now + next.Value<int>("cost_time"),
+                    ["help_requested"] = false,
+                    ["hero_type"] = heroType,
+                    ["expected_value"] = expected,
+                };
+                state.MarkChanged();
+                SettleHeroTimers(state, user);
+                JObject answer = HeroAnswer(state, user);
+                answer["resources"] = user.City["resources"].DeepClone();
+                answer["bank_account"] = user.City["bank_account"].DeepClone();
+                return answer;
+            }
+
+            /// <summary>A tier or rank timer that has run out raises the dragon a step and is gone.</summary>
+            private static void SettleHeroTimers(ServerState state, Account user)
+            {
+                foreach (string field in new[] { "hero_tier", "hero_rank" })
+                {
+                    var timer = user.City[field + "_timer"] as JObject;
+                    if (timer == null || timer.Value<int>("completion_date") > ServerState.Now)
+                    {
+                        continue;
+                    }
+                    JObject hero = OwnHero(user, timer.Value<int>("hero_type"), true);
+                    hero[field] = timer.Value<int>("expected_value");
+                    if (field == "hero_tier")
+                    {
+                        hero["relics_filled"] = 0;
+                        Level(state, hero);
+                    }
+                    else
+                    {
+                        Ranked(state, hero);
+                    }
+                    HeroChanged(state, hero);
+                    user.City[field + "_timer"] = null;
+                }
+            }
+
+            private static JObject HeroAnswer(ServerState state, Account user)
+            {
+                SettleHeroTimers(state, user);
+                return Handlers.Answer(
+                    ("user_heroes", Heroes(user)),
+                    ("hero_tier_timer", user.City["hero_tier_timer"]),
+                    ("hero_rank_timer", user.City["hero_rank_timer"]));
+            }
+
+            /// <summary>The dragons that defend the city: hatched ones at home; every other dragon stops defending.</summary>
+            private static JObject AssignDefence(ServerState state, Request r)
+            {
+                Account user = r.User;
+                List<int> defenders = JArray.Parse(r.Text("heroes", "[]")).Select(h => h.Value<int>()).ToList();
+                foreach (int heroType in defenders)
+                {
+                    OwnHero(user, heroType, true);
+                    bool marching = Marches(user).Properties().Any(m => m.Value["components"].Any(c => c.Value<int>("component_type") == COMPONENT_DRAGON && c.Value<int>("component_id") == heroType));
+                    if (marching)
+                    {
+                        throw new GameError("That dragon is away on a march.", "hero_marching");
+                    }
+                }
+                foreach (JProperty hero in Heroes(user).Properties())
+                {
+                    bool defending = defenders.Contains(int.Parse(hero.Name));
+                    if (hero.Value.Value<bool>("defending") != defending)
+                    {
+                        hero.Value["defending"] = defending;
+                        HeroChanged(state, (JObject)hero.Value);
+                    }
+                }
+                return Handlers.Answer(("user_heroes", Heroes(user)));
+            }
+
+            /// <summary>
+            /// The strength of a force: each troop's attack (defence, for the defending side) times its
+            /// count, plus each dragon's level times the base dragon strength of its tier.
+            /// </summary>
+            private static JObject TotalAttack(ServerState state, Request r)
+            {
+                _ = r.User;
+                string stat = r.Int("side") == 2 ? "defence" : "attack";
+                double total = 0;
+                foreach (JProperty user in JObject.Parse(r.Text("troops_by_user_id", "{}")).Properties())
+                {
+                    total += Sum(state, ((JObject)user.Value).Properties().Select(t => new KeyValuePair<string, ulong>(t.Name, t.Value.Value<ulong>())), stat);
+                }
+                foreach (JProperty user in JObject.Parse(r.Text("heroes_by_user_id", "{}")).Properties())
+                {
+                    Account owner = AccountOf(state, int.Parse(user.Name));
+                    foreach (JToken heroType in (JArray)user.Value)
+                    {
+                        JObject hero = owner == null ? null : Heroes(owner)[heroType.ToString()] as JObject;
+                        JObject tier = hero == null ? null : TechTree(state, "hero_tiers")[heroType.ToString()]?[hero.Value<string>("hero_tier")] as JObject;
+                        total += (tier?.Value<double?>("strength") ?? 0) * (hero?.Value<int>("level") ?? 0);
+                    }
+                }
+                return Handlers.Answer(("total_attack", (ulong)total));
             }
 
             #endregion

@@ -25,6 +25,8 @@ namespace UnityEngine
         Distance = 1
     }
 
+    // As in the engine, a particle system always comes with its renderer.
+    [RequireComponent(typeof(ParticleSystemRenderer))]
     public sealed class ParticleSystem : Component
     {
         private bool m_Playing;
