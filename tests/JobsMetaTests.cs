@@ -175,4 +175,121 @@ public class JobsMetaTests
         Assert.Equal(50, bank.bankAccountAmounts[2]);
         Assert.InRange(Gold(), gold + 100, gold + 300);
     }
+
+    [Fact]
+    public void ALocalStoreBundleIsBoughtWithJewelsOnceAndItsPromotionLimitHolds()
+    {
+        using var session = new GameSession();
+        session.BootToCity();
+        StoreStore store = Singleton<StoreStore>.Instance;
+        BankStore bank = Singleton<BankStore>.Instance;
+        Assert.True(GameSession.RunUntil(() => store.localStoreProductDetails.ContainsKey("bundle.pouches"), 20));
+        float gold = Gold();
+        RewardCollectingPacket packet = null;
+
+        StoreService.BuyProduct(new GameObject("StoreMenu"), store.localStoreProductDetails["bundle.pouches"], data => packet = data, null);
+
+        Assert.True(GameSession.RunUntil(() => packet != null && store.localStoreProductDetails["bundle.pouches"].promoPurchaseCount == 1, 20));
+        Assert.Equal(2, packet.collectedRewards.Count);
+        Assert.Equal(80, bank.bankAccountAmounts[2]);
+        Assert.Equal(5, OwnedPouches());
+        Assert.Equal(gold + 500, Gold());
+
+        session.ClearServerLog();
+        StoreService.BuyProduct(new GameObject("StoreMenu"), store.localStoreProductDetails["bundle.pouches"], data => packet = null, null);
+        GameSession.RunUntil(() => false, 0.3);
+
+        Assert.NotNull(packet);
+        Assert.False(session.Answered("game/purchase/buy_local_store_product/"));
+        Assert.Equal(80, City(session)["bank_account"].Value<int>("points"));
+    }
+
+    [Fact]
+    public void AJewelPackBoughtThroughBillingEndsCancelledAndGrantsNothing()
+    {
+        using var session = new GameSession();
+        session.BootToCity();
+        bool? successful = null;
+
+        SingletonBehaviour<JALMELIO.IAP.BaseIAPController>.Instance.PurchaseConsumableProduct(new GameObject("StoreMenu"), "jewels.pile",
+            (done, code, error) => successful = done);
+
+        Assert.True(GameSession.RunUntil(() => successful != null, 20));
+        Assert.False(successful.Value);
+        Assert.Equal(100, Singleton<BankStore>.Instance.bankAccountAmounts[2]);
+        Assert.False(session.Answered("game/android/purchase_product/"));
+    }
+
+    private static SettingsDialogController SettingsDialog()
+    {
+        var dialog = new GameObject("SettingsDialog");
+        dialog.SetActive(false);
+        return dialog.AddComponent<SettingsDialogController>();
+    }
+
+    private static void Confirm()
+    {
+        ConfirmationModalController modal = null;
+        Assert.True(GameSession.RunUntil(() => (modal = UnityEngine.Object.FindObjectOfType<ConfirmationModalController>()) != null && modal.gameObject.activeInHierarchy, 10));
+        modal.OnContinueButtonClicked();
+    }
+
+    [Fact]
+    public void SettingsChangedInTheDialogAreKeptForTheNextRun()
+    {
+        using var session = new GameSession();
+        session.BootToCity();
+        SettingsDialogController settings = SettingsDialog();
+
+        settings.OnMasterVolumeAmountChanged(0.25f);
+        settings.OnMusicVolumeAmountChanged(0.5f);
+        settings.OnScreenTimeoutToggled(false);
+        session.Stop();
+        session.ClearServerLog();
+        session.BootToCity();
+
+        Assert.Equal(0.25f, PreferenceStore.Instance.masterVolumeAmount);
+        Assert.Equal(0.5f, PreferenceStore.Instance.musicVolumeAmount);
+        Assert.False(PreferenceStore.Instance.screenTimeout);
+    }
+
+    [Fact]
+    public void ResettingTheAccountAfterTwoConfirmationsStartsItOverFromTheStartingCity()
+    {
+        using var session = new GameSession();
+        session.BootToCity();
+        GoldTab().Use((InventoryCounterUnit)Singleton<TechTreeStore>.Instance.techTree.items[5001], 2);
+        Assert.True(GameSession.RunUntil(() => OwnedPouches() == 0, 20));
+        session.ClearServerLog();
+
+        SettingsDialog().ResetUser();
+        Confirm();
+        Assert.False(session.Answered("game/admin/reset_user/"));
+        Confirm();
+
+        Assert.True(GameSession.RunUntil(() => session.Answered("game/admin/reset_user/") && session.Answered("game/poll/notices/")
+            && UnityEngine.SceneManagement.SceneManager.GetSceneByName("City").isLoaded && OwnedPouches() == 2, 30));
+        Assert.Equal(2, City(session)["user_items"]["5001"].Value<int>("count"));
+        Assert.Equal(1, session.Server.State.Accounts.Count());
+    }
+
+    [Fact]
+    public void DataTheClientLacksIsReportedToSupportOncePerRunAndThePlayerIsAskedToRestart()
+    {
+        using var session = new GameSession();
+        session.BootToCity();
+        int failures = 0;
+
+        ChestService.BuyChest(new GameObject("Store"), 9999, null, () => failures++);
+        ChestService.BuyChest(new GameObject("Store"), 9999, null, () => failures++);
+
+        Assert.True(GameSession.RunUntil(() => session.Answered("game/feedback/debug_info/"), 20));
+        GameSession.RunUntil(() => false, 0.3);
+        var reports = session.Server.State.Accounts.Single().Reports.Where(r => r.Value<string>("text").Contains("reward_container_missing_9999")).ToList();
+        Assert.Single(reports);
+        Assert.Equal("debug_info", reports[0].Value<string>("kind"));
+        Assert.NotNull(UnityEngine.Object.FindObjectOfType<AlertModalController>());
+        Assert.Equal(0, failures);
+        Assert.Equal(100, Singleton<BankStore>.Instance.bankAccountAmounts[2]);
+    }
 }
