@@ -307,4 +307,35 @@ public class JobsMetaTests
         Assert.False(conversations.HasPendingConversation());
         Assert.Empty(City(session)["conversations"]);
     }
+
+    [Fact]
+    public void ACityAdventureTakesTheFreeSlotAndIsCollectedOnceItsTimeIsUp()
+    {
+        using var session = new GameSession();
+        session.BootToCity();
+        DurationQuestStore adventures = Singleton<DurationQuestStore>.Instance;
+        Assert.True(GameSession.RunUntil(() => adventures.QuestInfo.cityQuests != null && adventures.QuestInfo.cityQuests.Count == 2, 20));
+        DurationQuest errand = adventures.QuestInfo.cityQuests.Single(q => q.questId == 301);
+        DurationQuest road = adventures.QuestInfo.cityQuests.Single(q => q.questId == 302);
+        var dialog = new GameObject("TimerQuestDialog");
+
+        DurationQuestService.StartQuest(dialog, errand);
+
+        Assert.True(GameSession.RunUntil(() => adventures.FindQuest(QuestType.CITY_TIMER_QUEST, errand.id).Started, 20));
+        Assert.Equal(0, adventures.QuestInfo.CityQuestSlotsRemaining);
+
+        session.ClearServerLog();
+        DurationQuestService.StartQuest(dialog, road);
+        Assert.True(GameSession.RunUntil(() => Refused(session, "game/duration_quests/start_city_quest/"), 20));
+        Assert.False(adventures.FindQuest(QuestType.CITY_TIMER_QUEST, road.id).Started);
+
+        Assert.True(GameSession.RunUntil(() => adventures.FindQuest(QuestType.CITY_TIMER_QUEST, errand.id).Collectable, 10));
+        float gold = Gold();
+        bool collected = false;
+        DurationQuestService.CollectQuest(dialog, adventures.FindQuest(QuestType.CITY_TIMER_QUEST, errand.id), null, () => collected = true);
+
+        Assert.True(GameSession.RunUntil(() => collected && adventures.QuestInfo.CityQuestSlotsRemaining == 1, 20));
+        Assert.Equal(gold + 300, Gold());
+        Assert.False(adventures.FindQuest(QuestType.CITY_TIMER_QUEST, errand.id).Displayable);
+    }
 }

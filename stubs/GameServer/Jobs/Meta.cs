@@ -34,6 +34,7 @@ namespace GameServerStandIn
             RegisterStore(server, state);
             RegisterSettings(server, state);
             RegisterTutorial(server, state);
+            RegisterDurationQuests(server, state);
         }
 
         #region Rewards and costs
@@ -746,6 +747,126 @@ namespace GameServerStandIn
                 state.MarkChanged();
                 return Handlers.Answer(("conversations", conversations));
             });
+        }
+
+        #endregion
+
+        #region Duration quests (J29)
+
+        /// <summary>The quest_type of each kind of duration quest and its list.</summary>
+        private static readonly Dictionary<string, string> durationQuestLists = new Dictionary<string, string>
+        {
+            { "6", "city" },
+            { "7", "clan" },
+        };
+
+        private static void RegisterDurationQuests(GameServer server, ServerState state)
+        {
+            server.Route("game/duration_quests/get_quests/", r => Handlers.Answer(("duration_quests", DurationQuests(state, r.User, null))));
+            foreach (var kind in durationQuestLists)
+            {
+                string type = kind.Key;
+                string name = kind.Value;
+                server.Route("game/duration_quests/get_" + name + "_quests/", r => Handlers.Answer(("duration_quests", DurationQuests(state, r.User, name))));
+                server.Route("game/duration_quests/start_" + name + "_quest/", r => StartDurationQuest(state, r.User, name, r.Int("quest_instance_id")));
+                server.Route("game/duration_quests/collect_" + name + "_quest/", r => CollectDurationQuest(state, r.User, name, r.Int("quest_instance_id")));
+            }
+        }
+
+        /// <summary>
+        /// The account's duration quests brought up to date: a kind whose refresh time has come drops
+        /// its unstarted and collected quests for a fresh offer and sets its next refresh. The answer
+        /// holds one kind's list (or both) and what the client reads of the rest.
+        /// </summary>
+        private static JObject DurationQuests(ServerState state, Account account, string only)
+        {
+            var quests = (JObject)account.City["duration_quests"];
+            foreach (var kind in durationQuestLists)
+            {
+                var update = (JObject)quests[kind.Value + "_quest_update"];
+                if (update.Value<int>("next_refresh") > ServerState.Now)
+                {
+                    continue;
+                }
+                var list = (JArray)quests[kind.Value + "_quests"];
+                foreach (JToken quest in list.Where(q => q.Value<int?>("start_date") == null || q.Value<int?>("collection_date") != null).ToList())
+                {
+                    quest.Remove();
+                }
+                foreach (JToken offer in quests["offers"][kind.Key])
+                {
+                    var quest = (JObject)offer.DeepClone();
+                    int id = quests.Value<int>("next_id");
+                    quests["next_id"] = id + 1;
+                    quest["id"] = id;
+                    quest["quest_type"] = int.Parse(kind.Key);
+                    quest["last_update"] = ServerState.Now;
+                    list.Add(quest);
+                }
+                update["next_refresh"] = ServerState.Now + update.Value<int>("duration");
+                quests["last_updated"] = ServerState.Now;
+                state.MarkChanged();
+            }
+            var answer = new JObject();
+            foreach (var property in quests.Properties().Where(p => p.Name != "offers" && p.Name != "next_id"))
+            {
+                if (only == null || !property.Name.EndsWith("_quests", StringComparison.Ordinal) || property.Name == only + "_quests")
+                {
+                    answer[property.Name] = property.Value.DeepClone();
+                }
+            }
+            return answer;
+        }
+
+        private static JObject FindDurationQuest(Account account, string name, int instanceId)
+        {
+            var quest = account.City["duration_quests"][name + "_quests"].FirstOrDefault(q => q.Value<int>("id") == instanceId) as JObject;
+            if (quest == null)
+            {
+                throw new GameError("That quest is no longer available.", "unknown_quest");
+            }
+            return quest;
+        }
+
+        /// <summary>A quest starts when it has not yet and a slot is free: the kind's slots less its quests under way.</summary>
+        private static JObject StartDurationQuest(ServerState state, Account account, string name, int instanceId)
+        {
+            DurationQuests(state, account, name);
+            var quests = (JObject)account.City["duration_quests"];
+            JObject quest = FindDurationQuest(account, name, instanceId);
+            if (quest.Value<int?>("start_date") != null)
+            {
+                throw new GameError("That quest has already started.", "quest_already_started");
+            }
+            int ongoing = quests[name + "_quests"].Count(q => q.Value<int?>("start_date") != null && q.Value<int?>("collection_date") == null);
+            if (ongoing >= (quests.Value<int?>(name + "_quest_total_slots") ?? 0))
+            {
+                throw new GameError("No free slot for another quest.", "no_quest_slot");
+            }
+            quest["start_date"] = ServerState.Now;
+            quest["completion_date"] = ServerState.Now + (quest.Value<int?>("duration") ?? 0);
+            quest["last_update"] = quests["last_updated"] = ServerState.Now;
+            state.MarkChanged();
+            return Handlers.Answer(("duration_quests", DurationQuests(state, account, name)));
+        }
+
+        private static JObject CollectDurationQuest(ServerState state, Account account, string name, int instanceId)
+        {
+            DurationQuests(state, account, name);
+            var quests = (JObject)account.City["duration_quests"];
+            JObject quest = FindDurationQuest(account, name, instanceId);
+            int? completion = quest.Value<int?>("completion_date");
+            if (completion == null || completion.Value > ServerState.Now || quest.Value<int?>("collection_date") != null)
+            {
+                throw new GameError("That quest is not complete yet.", "quest_not_complete");
+            }
+            var answer = Handlers.Answer();
+            answer["collected_rewards"] = Grant(state, account, (JArray)quest["rewards"], answer);
+            quest["collection_date"] = ServerState.Now;
+            quest["last_update"] = quests["last_updated"] = ServerState.Now;
+            state.MarkChanged();
+            answer["duration_quests"] = DurationQuests(state, account, name);
+            return answer;
         }
 
         #endregion
