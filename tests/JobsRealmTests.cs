@@ -415,6 +415,44 @@ public class JobsRealmTests
     }
 
     [Fact]
+    public void DragonstonesAreSetIntoSlotsCraftedToTheNextLevelAndDispelled()
+    {
+        using var session = new GameSession();
+        ((JObject)session.Server.State.Seed["city"])["user_equipment"] = new JObject
+        {
+            ["1"] = new JObject { ["id"] = 1, ["experience_unit_id"] = 3001, ["experience"] = 120, ["experience_required"] = 100, ["level"] = 1, ["location"] = null },
+            ["2"] = new JObject { ["id"] = 2, ["experience_unit_id"] = 3002, ["experience"] = 0, ["experience_required"] = 100, ["level"] = 1, ["location"] = null },
+        };
+        session.BootToCity();
+        var equipment = Singleton<EquipmentStore>.Instance;
+        var spire = new GameObject("DragonSpire");
+
+        // As the equipment selection dialog sets a stone into the research slot, and takes it out.
+        EquipmentService.EquipmentEquip(spire, 1, ExperienceUnitType.DRAGONSTONE, ExperienceUnitSlot.RESEARCH);
+        Assert.True(GameSession.RunUntil(() => equipment.equippedEquipment.GetValueOrDefault(ExperienceUnitSlot.RESEARCH)?.id == 1, 10));
+        Assert.Contains("does not fit", Call((ok, failed) => EquipmentManager.EquipEquipment(2, ExperienceUnitType.DRAGONSTONE, ExperienceUnitSlot.RESEARCH, null, data => ok(), Failed(failed))));
+        EquipmentService.EquipmentUnequip(spire, 1, ExperienceUnitType.DRAGONSTONE, ExperienceUnitSlot.RESEARCH);
+        Assert.True(GameSession.RunUntil(() => equipment.equippedEquipment.GetValueOrDefault(ExperienceUnitSlot.RESEARCH) == null, 10));
+
+        // Crafting to level 2: the level's resources are taken, the craft runs, then the stone is level 2.
+        long gold = Me(session).City["resources"]["1"].Value<long>("amount");
+        Assert.Contains("more experience", Call((ok, failed) => EquipmentManager.CraftEquipment(2, 2, false, data => ok(), Failed(failed))));
+        EquipmentService.CraftingStart(spire, 1, 2);
+        Assert.True(GameSession.RunUntil(() => equipment.crafts.Count == 1, 10));
+        Assert.Equal(gold - 500, Me(session).City["resources"]["1"].Value<long>("amount"));
+        Assert.Contains("currently being crafted", Call((ok, failed) => EquipmentManager.CraftEquipment(2, 2, false, data => ok(), Failed(failed))));
+        Assert.Null(Call((ok, failed) => PointsManager.BuyCraftingSpeedup(1, data => ok(), Failed(failed))));
+        Assert.True(GameSession.RunUntil(() => equipment.crafts.Count == 0 && equipment.userEquipment[1].level == 2, 10));
+        Assert.Equal(20, equipment.userEquipment[1].experience);
+
+        // Dispelling the other stone gives back what it is worth.
+        bool dispelled = false;
+        EquipmentService.EquipmentDispel(spire, 2, ExperienceUnitType.DRAGONSTONE, ExperienceUnitSlot.BUILDING, () => dispelled = true);
+        Assert.True(GameSession.RunUntil(() => dispelled && !equipment.userEquipment.ContainsKey(2), 10));
+        Assert.Equal(gold - 500 + 200, Me(session).City["resources"]["1"].Value<long>("amount"));
+    }
+
+    [Fact]
     public void PinsAreCreatedUpToTheSlotsAndDeleted()
     {
         using var session = new GameSession();

@@ -160,6 +160,16 @@ namespace GameServerStandIn
                 server.Route("game/hero/gamestate/", r => HeroAnswer(state, r.User));
                 server.Route("game/city/assign_defence", r => AssignDefence(state, r));
                 server.Route("game/combat/get_total_attack", r => TotalAttack(state, r));
+
+                // J15: dragon equipment.
+                server.Route("game/equipment/equip/", r => Equip(state, r, true));
+                server.Route("game/equipment/clear/", r => Equip(state, r, false));
+                server.Route("game/equipment/dispel/", r => Dispel(state, r));
+                server.Route("game/equipment/craft/", r => Craft(state, r));
+                server.Route("game/points/buy_crafting_speedup/", r => CraftingSpeedup(state, r));
+                server.Route("game/poll/equipment/", r => EquipmentAnswer(state, r.User));
+                server.Route("game/hero/speedup_tier_up/", r => HeroSpeedup(state, r, "hero_tier_timer", "expected_tier"));
+                server.Route("game/hero/speedup_rank_up/", r => HeroSpeedup(state, r, "hero_rank_timer", "expected_rank"));
             }
 
             #region The realm state of a player
@@ -1332,6 +1342,212 @@ namespace GameServerStandIn
                     }
                 }
                 return Handlers.Answer(("total_attack", (ulong)total));
+            }
+
+            #endregion
+
+            #region Dragon equipment
+
+            private static JObject Equipment(Account account)
+            {
+                if (!(account.City["user_equipment"] is JObject))
+                {
+                    account.City["user_equipment"] = new JObject();
+                }
+                return (JObject)account.City["user_equipment"];
+            }
+
+            private static JObject OwnEquipment(Account user, int id)
+            {
+                var unit = Equipment(user)[id.ToString()] as JObject;
+                if (unit == null)
+                {
+                    throw new GameError("You do not own that piece.", "equipment_not_owned");
+                }
+                return unit;
+            }
+
+            /// <summary>
+            /// Equipping puts a piece the unit's tech tree allows there into a slot (the piece that was in
+            /// it goes back to the inventory); clearing empties the slot. Equipment on a dragon's body is
+            /// changed only when the dragon is at home, dragonstones any time.
+            /// </summary>
+            private static JObject Equip(ServerState state, Request r, bool equip)
+            {
+                Account user = r.User;
+                int slotType = r.Int("slot_type");
+                int slot = r.Int("slot");
+                int? heroType = r.Has("hero_type") ? r.Int("hero_type") : (int?)null;
+                if (heroType != null)
+                {
+                    OwnHero(user, heroType.Value, true);
+                }
+                var changed = new JObject();
+                JObject unit = null;
+                if (equip)
+                {
+                    unit = OwnEquipment(user, r.Int("user_equipment_id"));
+                    JObject definition = TechTree(state, "equipment")[unit.Value<string>("experience_unit_id")] as JObject;
+                    bool fits = definition != null && definition.Value<int>("type") == slotType
+                        && ((JArray)definition["valid_slots"]).Any(v => v.Value<int>("type") == slotType && v.Value<int>("slot") == slot);
+                    if (!fits)
+                    {
+                        throw new GameError("That piece does not fit there.", "invalid_slot");
+                    }
+                }
+                foreach (JProperty other in Equipment(user).Properties())
+                {
+                    var location = other.Value["location"] as JObject;
+                    if (location != null && location.Value<int>("type") == slotType && location.Value<int>("slot") == slot && (location.Value<int?>("hero_type") ?? 0) == (heroType ?? 0))
+                    {
+                        other.Value["location"] = null;
+                        changed[other.Name] = other.Value;
+                    }
+                }
+                if (unit != null)
+                {
+                    unit["location"] = new JObject { ["type"] = slotType, ["slot"] = slot, ["hero_type"] = heroType ?? 0 };
+                    changed[unit.Value<string>("id")] = unit;
+                }
+                state.MarkChanged();
+                return Handlers.Answer(("user_equipment", changed));
+            }
+
+            /// <summary>Dispelling breaks a piece up into what its tech tree says it is worth.</summary>
+            private static JObject Dispel(ServerState state, Request r)
+            {
+                Account user = r.User;
+                JObject unit = OwnEquipment(user, r.Int("user_equipment_id"));
+                JObject definition = (JObject)TechTree(state, "equipment")[unit.Value<string>("experience_unit_id")];
+                if (user.City["crafting"] is JObject crafting && crafting.Value<int>("equipment_id") == unit.Value<int>("id"))
+                {
+                    throw new GameError("That piece is being crafted.", "equipment_crafting");
+                }
+                for (int id = 1; id <= 4; id++)
+                {
+                    AddResource(user, id, definition.Value<int?>("value_res" + id) ?? 0);
+                }
+                user.City["bank_account"]["points"] = Points(user) + (definition.Value<int?>("value_points") ?? 0);
+                Equipment(user).Remove(unit.Value<string>("id"));
+                state.MarkChanged();
+                return Handlers.Answer(
+                    ("user_equipment", new JObject { [unit.Value<string>("id")] = null }),
+                    ("resources", user.City["resources"]),
+                    ("bank_account", user.City["bank_account"]),
+                    ("user_items", Items(user)));
+            }
+
+            /// <summary>
+            /// Crafting raises a piece one level once it has the experience the level costs: the level's
+            /// resources are taken and the craft runs the level's time; one craft at a time.
+            /// </summary>
+            private static JObject Craft(ServerState state, Request r)
+            {
+                Account user = r.User;
+                SettleCrafting(state, user);
+                JObject unit = OwnEquipment(user, r.Int("user_equipment_id"));
+                JObject definition = (JObject)TechTree(state, "equipment")[unit.Value<string>("experience_unit_id")];
+                JObject level = TechTree(state, "equipment_curves")[definition.Value<string>("level_curve_id")]?["levels"]?[r.Int("expected_level").ToString()] as JObject;
+                if (r.Int("expected_level") != unit.Value<int>("level") + 1 || level == null || (definition.Value<int?>("max_level") != null && r.Int("expected_level") > definition.Value<int>("max_level")))
+                {
+                    throw new GameError("That level cannot be reached.", "invalid_expected_level");
+                }
+                if (user.City["crafting"] is JObject)
+                {
+                    throw new GameError("Another piece of equipment is currently being crafted.", "crafting_running");
+                }
+                if (unit.Value<int>("experience") < level.Value<int>("experience_cost"))
+                {
+                    throw new GameError("That piece needs more experience.", "not_enough_experience");
+                }
+                for (int id = 1; id <= 4; id++)
+                {
+                    if (ResourceAmount(user, id) < (level.Value<int?>("cost_res" + id) ?? 0))
+                    {
+                        throw new GameError("Not enough resources.", "not_enough_resources");
+                    }
+                }
+                if (r.Bool("use_points") && (level.Value<int?>("cost_points") ?? 0) > 0)
+                {
+                    TakePoints(state, user, level.Value<int>("cost_points"));
+                }
+                for (int id = 1; id <= 4; id++)
+                {
+                    AddResource(user, id, -(level.Value<int?>("cost_res" + id) ?? 0));
+                }
+                int now = ServerState.Now;
+                user.City["crafting"] = new JObject
+                {
+                    ["equipment_id"] = unit.Value<int>("id"),
+                    ["equipment_level"] = r.Int("expected_level"),
+                    ["start_date"] = now,
+                    ["completion_date"] = now + (level.Value<int?>("cost_time") ?? 0),
+                };
+                state.MarkChanged();
+                JObject answer = EquipmentAnswer(state, user);
+                answer["resources"] = user.City["resources"].DeepClone();
+                answer["bank_account"] = user.City["bank_account"].DeepClone();
+                return answer;
+            }
+
+            private static void SettleCrafting(ServerState state, Account user)
+            {
+                var crafting = user.City["crafting"] as JObject;
+                if (crafting == null || crafting.Value<int>("completion_date") > ServerState.Now)
+                {
+                    return;
+                }
+                var unit = Equipment(user)[crafting.Value<string>("equipment_id")] as JObject;
+                if (unit != null)
+                {
+                    JObject definition = (JObject)TechTree(state, "equipment")[unit.Value<string>("experience_unit_id")];
+                    JObject levels = (JObject)TechTree(state, "equipment_curves")[definition.Value<string>("level_curve_id")]["levels"];
+                    unit["experience"] = unit.Value<int>("experience") - levels[crafting.Value<string>("equipment_level")].Value<int>("experience_cost");
+                    unit["level"] = crafting.Value<int>("equipment_level");
+                    unit["experience_required"] = levels[(unit.Value<int>("level") + 1).ToString()]?.Value<int?>("experience_cost");
+                }
+                user.City["crafting"] = null;
+                state.MarkChanged();
+            }
+
+            private static JObject EquipmentAnswer(ServerState state, Account user)
+            {
+                SettleCrafting(state, user);
+                return Handlers.Answer(("user_equipment", Equipment(user)), ("crafting", user.City["crafting"]));
+            }
+
+            /// <summary>Finishing the running craft now, for the jewel price of the time left.</summary>
+            private static JObject CraftingSpeedup(ServerState state, Request r)
+            {
+                Account user = r.User;
+                SettleCrafting(state, user);
+                var crafting = user.City["crafting"] as JObject;
+                if (crafting == null || crafting.Value<int>("equipment_id") != r.Int("equipment_id"))
+                {
+                    throw new GameError("That craft is done.", "crafting_not_found");
+                }
+                TakePoints(state, user, City.SpeedupPrice(state, user, crafting.Value<int>("completion_date") - ServerState.Now));
+                crafting["completion_date"] = ServerState.Now;
+                JObject answer = EquipmentAnswer(state, user);
+                answer["bank_account"] = user.City["bank_account"].DeepClone();
+                return answer;
+            }
+
+            /// <summary>Finishing a dragon's running tier-up or rank-up now, for the jewel price of the time left.</summary>
+            private static JObject HeroSpeedup(ServerState state, Request r, string timerKey, string expectedKey)
+            {
+                Account user = r.User;
+                SettleHeroTimers(state, user);
+                var timer = user.City[timerKey] as JObject;
+                if (timer == null || timer.Value<int>("hero_type") != r.Int("hero_type") || timer.Value<int>("expected_value") != r.Int(expectedKey))
+                {
+                    throw new GameError("That power-up is done.", "timer_not_found");
+                }
+                TakePoints(state, user, City.SpeedupPrice(state, user, timer.Value<int>("completion_date") - ServerState.Now));
+                timer["completion_date"] = ServerState.Now;
+                JObject answer = HeroAnswer(state, user);
+                answer["bank_account"] = user.City["bank_account"].DeepClone();
+                return answer;
             }
 
             #endregion
