@@ -258,4 +258,57 @@ public class JobsSocialTests
         Assert.Equal(groupId, clans.groupPowerLeaderboardLeaders.Single().groupId);
         Assert.Null(clans.groupPowerLeaderboardUserInfo);
     }
+
+    /// <summary>A battle report the realm gives the player: the combat and its COMBAT notice, pushed on the notices channel.</summary>
+    private static int DeliverCombatReport(GameSession session, Account player, int combatId, long deletionHandle)
+    {
+        player.City["combats"][combatId.ToString()] = new JObject
+        {
+            ["combat_instance_id"] = combatId, ["attacker_id"] = player.UserId, ["attacker_name"] = player.Username,
+            ["defender_name"] = "Bandits", ["x"] = 12, ["y"] = 34, ["attacker_success"] = true, ["start_time"] = 0, ["end_time"] = 0,
+        };
+        session.Server.State.AddNotice(player, 2, "Battle at 12, 34");
+        JToken notice = player.Notices.Last;
+        notice["data"]["deletion_handle"] = deletionHandle;
+        notice["data"]["combat_instance_id"] = combatId;
+        session.Server.PushToChannel("/game/subscribe/notices/", null, new JObject { ["notices"] = new JArray(notice) }, player.UserId);
+        return notice.Value<int>("id");
+    }
+
+    [Fact]
+    public void BattleReportIsReadSharedWithTheClanAndDeleted()
+    {
+        using var session = new GameSession();
+        session.BootToCity();
+        var (owner, groupId) = RivalClan(session, true);
+        GroupManager.RequestJoin(groupId, null, null);
+        Assert.True(GameSession.RunUntil(() => GroupStore.Instance.isInGroup, 20), string.Join("\n", session.ServerLog));
+
+        int noticeId = DeliverCombatReport(session, Me(session), 7, 90001);
+        Assert.True(GameSession.RunUntil(() => NoticeStore.Instance.notices.ContainsKey(noticeId), 20), string.Join("\n", session.ServerLog));
+        Assert.Equal(7, NoticeStore.Instance.notices[noticeId].combatInstanceId);
+
+        // Read, then shared in the clan chat, where a clan mate may open it and an outsider may not.
+        CombatStore.Instance.combatResults.Clear();
+        CombatManager.GetCombat(7, null);
+        Assert.True(GameSession.RunUntil(() => CombatStore.Instance.combatResults.ContainsKey(7), 20));
+        Assert.Equal("Bandits", CombatStore.Instance.combatResults[7].defenderName);
+        ChatService.ShareCombatReport(7);
+        Assert.True(GameSession.RunUntil(() => ChatStore.Instance.groupChats.Values.Any(m => m.IsCombat), 20));
+        Assert.Equal(7, ((CombatShallow)ChatStore.Instance.groupChats.Values.First(m => m.IsCombat).objectData).combatInstanceId);
+        As(session, owner, "game/combat/get_shared_combat", ("instance_id", 7), ("participant_id", Me(session).UserId));
+        Account outsider = session.Server.State.CreateAccount("Outsider");
+        Assert.Equal(403, Call(session, outsider, "game/combat/get_shared_combat", ("instance_id", 7), ("participant_id", Me(session).UserId)).Status);
+
+        // Deleted as the report inbox does: the notice and its report leave the server; a second delete finds nothing.
+        NoticeStore.Instance.notices.Remove(noticeId);
+        CombatManager.RemoveResultNotice(90001, combatInstanceId: 7);
+        Assert.True(GameSession.RunUntil(() => session.Answered("game/combat/remove_result_notice"), 20));
+        Assert.DoesNotContain(Me(session).Notices, n => n.Value<int>("id") == noticeId);
+        Assert.Null(Me(session).City["combats"]["7"]);
+        string code = null;
+        CombatManager.RemoveResultNotice(90001, combatInstanceId: 7, failure: (data, message) => code = data.Value<string>("code"), retry: false);
+        Assert.True(GameSession.RunUntil(() => code != null, 20));
+        Assert.Equal("report_not_found", code);
+    }
 }

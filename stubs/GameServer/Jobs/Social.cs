@@ -75,19 +75,19 @@ namespace GameServerStandIn
             {
                 JObject group = MemberGroup(state, r.User, r.Int("group_id"));
                 JObject scout = Report(r.User, "scout_results", r.Int("scout_instance_id"));
-                var shallow = new JObject
+                // ScoutResultShallow: the report's target and place.
+                var shallow = new JObject { ["scout_instance_id"] = r.Int("scout_instance_id") };
+                foreach (string key in new[] { "target_type", "target_id", "target_name", "target_group_id", "target_group_name", "x", "y" })
                 {
-                    ["id"] = scout["id"],
-                    ["scouter_id"] = r.User.UserId,
-                    ["target_name"] = scout["target_name"],
-                };
+                    shallow[key] = scout[key]?.DeepClone();
+                }
                 return PostGroupChat(server, group, ChatMessage(state, "group_chat", r.User, "view://ScoutResultShallow#" + shallow.ToString(Newtonsoft.Json.Formatting.None)));
             });
             server.Route("game/message/send_group_combat_result/", r =>
             {
                 JObject group = MemberGroup(state, r.User, r.Int("group_id"));
                 JObject combat = Report(r.User, "combats", r.Int("combat_instance_id"));
-                var shallow = new JObject { ["id"] = combat["id"], ["participant_id"] = r.User.UserId };
+                var shallow = new JObject { ["combat_instance_id"] = r.Int("combat_instance_id"), ["x"] = combat["x"]?.DeepClone(), ["y"] = combat["y"]?.DeepClone() };
                 return PostGroupChat(server, group, ChatMessage(state, "group_chat", r.User, "view://CombatShallow#" + shallow.ToString(Newtonsoft.Json.Formatting.None)));
             });
             server.Route("game/message/update_group_topic/", r =>
@@ -478,6 +478,11 @@ namespace GameServerStandIn
             {
                 JObject group = MemberGroup(state, r.User, r.Int("group_id"));
                 Require(state, r.User, PERMISSION_ACCEPT_JOIN);
+                if (Roster(group)[r.Int("member_id").ToString()] != null)
+                {
+                    // A retried call whose first answer was lost: already a member.
+                    return Merge(MemberPacket(state, AccountById(state, r.Int("member_id"))), Handlers.Answer());
+                }
                 Account applicant = Applicant(state, group, r.Int("member_id"));
                 CheckRoom(group);
                 AddMember(server, group, applicant, ROLE_LOWEST);
@@ -513,7 +518,13 @@ namespace GameServerStandIn
         {
             ServerState state = server.State;
             Account founder = r.User;
-            if (OwnGroup(state, founder) != null)
+            JObject own = OwnGroup(state, founder);
+            if (own != null && OwnerId(own) == founder.UserId && own.Value<string>("name") == (r.Text("name") ?? string.Empty).Trim())
+            {
+                // A retried call whose first answer was lost: the clan it founded.
+                return Handlers.Answer(("group_info", founder.City["group_info"]), ("user", state.User(founder)));
+            }
+            if (own != null)
             {
                 throw new GameError("Leave your clan before you found one.", "already_in_group");
             }
@@ -568,7 +579,13 @@ namespace GameServerStandIn
             ServerState state = server.State;
             Account account = r.User;
             JObject group = GroupById(state, r.Int("group_id"));
-            if (OwnGroup(state, account) != null)
+            JObject own = OwnGroup(state, account);
+            if (own == group)
+            {
+                // A retried call whose first answer was lost: already in.
+                return Handlers.Answer(("group_info", account.City["group_info"]), ("user", state.User(account)));
+            }
+            if (own != null)
             {
                 throw new GameError("Leave your clan before you join another.", "already_in_group");
             }
@@ -912,6 +929,11 @@ namespace GameServerStandIn
                 if (r.Int("expected_cost", -1) != cost)
                 {
                     throw new GameError("The price has changed. Please try again.", "price_changed");
+                }
+                if (r.User.Username == (r.Text("new_name") ?? string.Empty).Trim())
+                {
+                    // A retried call whose first answer was lost: the name is already theirs, paid once.
+                    return Handlers.Answer(("user", state.User(r.User)), ("bank_account", r.User.City["bank_account"]));
                 }
                 CheckName(state, r.User, r.Text("new_name"));
                 JObject bank = TakePoints(state, r.User, cost);
