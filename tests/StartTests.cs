@@ -103,9 +103,10 @@ public class StartTests : IDisposable
         }
 
         Boot();
-        Assert.True(RunUntil(() => SceneManager.GetSceneByName("Main").isLoaded), "the second run did not reach Main");
+        Assert.True(RunUntil(() => SceneManager.GetSceneByName("Main").isLoaded && UserStore.Instance.gameUser != null), "the second run did not reach Main");
 
         Assert.Single(server.State.Accounts);
+        Assert.True(Logged("game/auth/login/"));
         Assert.False(Logged("game/auth/create_user/"));
         Assert.Equal(userId, UserStore.Instance.gameUser.userId);
     }

@@ -84,7 +84,7 @@ public class KrakenApplication : BaseApplication
 		_ = Singleton<ConfigStore>.Instance;
 		_ = Singleton<TimeSyncStore>.Instance;
 		_ = Singleton<ConnectivityStore>.Instance;
-		_ = Singleton<UserStore>.Instance;
+		_ = UserStore.Instance;
 		Singleton<TechTreeStore>.Instance.Initialize();
 		_ = AssetStore.Instance;
 
