@@ -14,12 +14,17 @@ namespace GameServerStandIn
         public int UserId;
         public string Username;
         public int AvatarId;
+        public int AvatarType;
         public string RefreshToken;
         public string AccessToken;
         /// <summary>The player's part of game_state (map_state, resources, user_troops, ...), as the client reads it.</summary>
         public JObject City;
         public JArray Notices = new JArray();
         public int FirstDownloadFinished;
+        /// <summary>What the player's client sent to support: feedback messages and error reports, oldest first.</summary>
+        public JArray Reports = new JArray();
+        /// <summary>The player's part of the realm: the city's place, its shield, the marches (Jobs/Realm.cs).</summary>
+        public JObject Realm;
     }
 
     /// <summary>
@@ -33,6 +38,8 @@ namespace GameServerStandIn
         private readonly string statePath;
         private readonly Dictionary<int, Account> accounts = new Dictionary<int, Account>();
         private int nextUserId = 1;
+        /// <summary>What the accounts share (clans, chat, id counters): kept with them.</summary>
+        public JObject Shared = new JObject();
         private bool changed;
         /// <summary>Its own serializer: a game running in the same process changes JsonConvert's defaults.</summary>
         private static readonly JsonSerializer serializer = JsonSerializer.Create(new JsonSerializerSettings());
@@ -47,6 +54,7 @@ namespace GameServerStandIn
             {
                 var saved = JObject.Parse(File.ReadAllText(statePath));
                 nextUserId = saved.Value<int>("next_user_id");
+                Shared = saved["shared"] as JObject ?? new JObject();
                 foreach (var account in saved["accounts"].ToObject<List<Account>>(serializer))
                 {
                     accounts[account.UserId] = account;
@@ -125,6 +133,7 @@ namespace GameServerStandIn
             {
                 ["next_user_id"] = nextUserId,
                 ["accounts"] = JArray.FromObject(accounts.Values, serializer),
+                ["shared"] = Shared,
             };
             Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(statePath)));
             File.WriteAllText(statePath, saved.ToString(Formatting.Indented));
@@ -137,18 +146,21 @@ namespace GameServerStandIn
 
         #region What the client reads
 
-        /// <summary>The user hook's object: GameUser's fields plus User's power, kills and clan.</summary>
+        /// <summary>The user hook's object: GameUser's fields plus User's power, kills and clan (none while a join request is pending).</summary>
         public JObject User(Account account)
         {
+            var groupInfo = account.City["group_info"] as JObject;
+            bool inGroup = groupInfo != null && groupInfo.Value<int>("role") != 4;
             return new JObject
             {
                 ["user_id"] = account.UserId,
                 ["username"] = account.Username,
                 ["avatar_id"] = account.AvatarId,
+                ["avatar_type"] = account.AvatarType,
                 ["power"] = Power(account),
-                ["troop_kills"] = 0,
-                ["group_id"] = null,
-                ["group_tag"] = null,
+                ["troop_kills"] = account.City.Value<long?>("troop_kills") ?? 0,
+                ["group_id"] = inGroup ? groupInfo["group_id"] : null,
+                ["group_tag"] = inGroup ? groupInfo["group_tag"] : null,
             };
         }
 
@@ -178,9 +190,9 @@ namespace GameServerStandIn
             return new JObject
             {
                 ["site_object_id"] = CitySiteId(account),
-                ["shield_expiry_time"] = 0,
+                ["shield_expiry_time"] = Jobs.RealmOf(account).Value<int?>("shield_expiry_time") ?? 0,
                 ["shield_prevention_expiry_time"] = null,
-                ["last_casting_time"] = 0,
+                ["last_casting_time"] = Jobs.RealmOf(account).Value<int?>("last_casting_time") ?? 0,
             };
         }
 
@@ -189,7 +201,7 @@ namespace GameServerStandIn
             return Seed.Value<int>("city_site_id_base") + account.UserId;
         }
 
-        /// <summary>The segments asked for, with what stands in them (nothing but cities here: no marches or activities).</summary>
+        /// <summary>The segments asked for, with what stands in them: the cities and the marches (Jobs/Realm.cs); no activities.</summary>
         public JObject WorldState(IEnumerable<int> segmentIds)
         {
             var segments = new JObject();
@@ -197,13 +209,15 @@ namespace GameServerStandIn
             {
                 segments[segmentId.ToString()] = Now;
             }
-            return new JObject
+            var worldState = new JObject
             {
                 ["marches"] = new JObject(),
                 ["sites"] = new JObject(),
                 ["activities"] = new JObject(),
                 ["segments"] = segments,
             };
+            Jobs.FillWorldState(this, new HashSet<int>(segmentIds), worldState);
+            return worldState;
         }
 
         public int CitySegmentId(Account account)
@@ -211,8 +225,8 @@ namespace GameServerStandIn
             var world = World;
             int width = world.Value<int>("width");
             int segmentSize = world.Value<int>("segment_size");
-            int x = (account.UserId * 37) % width;
-            int y = (account.UserId * 53) % world.Value<int>("height");
+            int x, y;
+            Jobs.CityPosition(this, account, out x, out y);
             return (y / segmentSize) * (width / segmentSize) + x / segmentSize;
         }
 

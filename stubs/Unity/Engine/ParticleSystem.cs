@@ -25,6 +25,8 @@ namespace UnityEngine
         Distance = 1
     }
 
+    // As in the engine, a particle system always comes with its renderer.
+    [RequireComponent(typeof(ParticleSystemRenderer))]
     public sealed class ParticleSystem : Component
     {
         private bool m_Playing;
@@ -263,11 +265,6 @@ namespace UnityEngine
             }
         }
 
-        public bool IsAlive()
-        {
-            return IsAlive(true);
-        }
-
         public bool IsAlive(bool withChildren)
         {
             foreach (ParticleSystem system in Systems(withChildren))
@@ -278,11 +275,6 @@ namespace UnityEngine
                 }
             }
             return false;
-        }
-
-        public void Simulate(float t)
-        {
-            Simulate(t, true, true, true);
         }
 
         public void Simulate(float t, bool withChildren, bool restart, bool fixedTimeStep)

@@ -1,0 +1,261 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using GameServerStandIn;
+using Newtonsoft.Json.Linq;
+using Xunit;
+
+/// <summary>
+/// The social jobs through the game's own services, stores and managers against the server stand-in:
+/// chat, mail, clans, profile, reports and notices, leaderboards. Other players act through the
+/// server's paths as their own clients would.
+/// </summary>
+[Collection("Engine")]
+public class JobsSocialTests
+{
+    /// <summary>Another player's call, as their client makes it; it must succeed.</summary>
+    private static JObject As(GameSession session, Account player, string path, params (string key, object value)[] fields)
+    {
+        Reply reply = Call(session, player, path, fields);
+        Assert.True(reply.Status == 200, path + " -> " + reply.Status + " " + reply.Body);
+        return reply.Body;
+    }
+
+    private static Reply Call(GameSession session, Account player, string path, params (string key, object value)[] fields)
+    {
+        var form = fields.ToDictionary(f => f.key, f => new List<string> { Convert.ToString(f.value, System.Globalization.CultureInfo.InvariantCulture) });
+        return session.Server.Dispatch(new Request(path, form, player));
+    }
+
+    private static Account Me(GameSession session)
+    {
+        return session.Server.State.Accounts.First(a => a.UserId == UserStore.Instance.gameUser.userId);
+    }
+
+    /// <summary>A rival player with a clan of their own, open to join, accepting requests by hand unless autoAccept.</summary>
+    private static (Account owner, int groupId) RivalClan(GameSession session, bool autoAccept)
+    {
+        Account owner = session.Server.State.CreateAccount("Rival" + session.Server.State.Accounts.Count());
+        JObject answer = As(session, owner, "game/group/create_group/", ("name", "Krakens " + owner.UserId), ("tag", "K" + owner.UserId),
+            ("description", "we sail"), ("auto_accept_join", autoAccept), ("allow_join", true), ("use_points", true));
+        return (owner, answer["group_info"].Value<int>("group_id"));
+    }
+
+    [Fact]
+    public void GlobalChatMessageReachesTheServerAndTheChatStore()
+    {
+        using var session = new GameSession();
+        session.BootToCity();
+
+        ChatService.SendGlobalMessage("hello realm");
+
+        Assert.True(GameSession.RunUntil(() => ChatStore.Instance.globalMessages.Values.Any(m => m.message == "hello realm"), 20), string.Join("\n", session.ServerLog));
+        JToken stored = Assert.Single((JArray)session.Server.State.Shared["global_messages"]);
+        Assert.Equal(UserStore.Instance.gameUser.userId, stored.Value<int>("user_id"));
+    }
+
+    [Fact]
+    public void ClanChatAndWallGoThroughTheClanTheClientJoined()
+    {
+        using var session = new GameSession();
+        session.BootToCity();
+        var (owner, groupId) = RivalClan(session, true);
+
+        GroupManager.RequestJoin(groupId, null, null);
+        Assert.True(GameSession.RunUntil(() => GroupStore.Instance.isInGroup, 20), string.Join("\n", session.ServerLog));
+        Assert.Equal(groupId, GroupStore.Instance.groupId);
+        Assert.Equal(groupId, UserStore.Instance.gameUser.groupId);
+
+        // Our line reaches the clan; the owner's line is pushed to us on the clan's channel.
+        ChatService.SendGroupChat("hi clan");
+        Assert.True(GameSession.RunUntil(() => session.Answered("game/message/send_group_chat/"), 20));
+        Assert.True(GameSession.RunUntil(() => session.ServerLog.Any(l => l.Contains("SUBSCRIBE /game/subscribe/group_chat/ group_id=" + groupId)), 20));
+        As(session, owner, "game/message/send_group_chat/", ("group_id", groupId), ("message", "welcome aboard"), ("share_coordinate", false));
+        Assert.True(GameSession.RunUntil(() => ChatStore.Instance.groupChats.Values.Any(m => m.message == "welcome aboard"), 20));
+        Assert.Contains(ChatStore.Instance.groupChats.Values, m => m.message == "hi clan");
+        Assert.Contains(ChatStore.Instance.groupChats.Values, m => m.IsGroupMemberChange);
+
+        // A wall comment costs gold; without enough the server refuses and the city keeps its gold.
+        float gold = ResourceStore.Instance.serverResources[(int)ResourceType.GOLD].amount;
+        ChatService.PostGroupComment(groupId, "hello wall");
+        Assert.True(GameSession.RunUntil(() => ChatStore.Instance.groupComments.Values.Any(c => c.message == "hello wall"), 20));
+        Assert.True(GameSession.RunUntil(() => ResourceStore.Instance.serverResources[(int)ResourceType.GOLD].amount == gold - 10, 20));
+        Me(session).City["resources"]["1"]["amount"] = 5;
+        string failure = null;
+        ChatService.PostGroupComment(groupId, "too poor", null, (data, message) => failure = message);
+        Assert.True(GameSession.RunUntil(() => failure != null, 20));
+        Assert.DoesNotContain(ChatStore.Instance.groupComments.Values, c => c.message == "too poor");
+        Assert.Single((JArray)session.Server.State.Shared["groups"][groupId.ToString()]["comments"]);
+    }
+
+    [Fact]
+    public void MailIsPushedReadRepliedAndRemoved()
+    {
+        using var session = new GameSession();
+        session.BootToCity();
+        Account rival = session.Server.State.CreateAccount("Rival");
+        string me = UserStore.Instance.gameUser.username;
+
+        As(session, rival, "game/message/send_mail/", ("recipient_username", me), ("subject", "truce?"), ("message", "let us talk"));
+        Assert.True(GameSession.RunUntil(() => MailStore.Instance.mails.Count == 1, 20), string.Join("\n", session.ServerLog));
+        Mail mail = MailStore.Instance.mails.Values.Single();
+        Assert.Equal("truce?", mail.data.subject);
+        Assert.Equal(1, MailStore.Instance.unreadCount.val);
+
+        MailStore.Instance.MarkMailRead(mail, null);
+        Assert.True(GameSession.RunUntil(() => session.Answered("game/message/mark_mail_read/"), 20));
+        Assert.True(((JArray)Me(session).City["mails"]).Single()["data"].Value<bool>("read"));
+        Assert.Equal(0, MailStore.Instance.unreadCount.val);
+
+        MessageManager.SendMail("Rival", "re: truce?", "agreed", mail.id, null);
+        Assert.True(GameSession.RunUntil(() => ((JArray)rival.City["mails"])?.Count == 1, 20));
+        JToken reply = ((JArray)rival.City["mails"]).Single();
+        Assert.Equal("let us talk", reply["data"]["parent_message"].Value<string>("message"));
+        Assert.True(GameSession.RunUntil(() => MailStore.Instance.mails[mail.id].data.replied, 20));
+
+        MailStore.Instance.RemoveMail(MailStore.Instance.mails[mail.id], null);
+        Assert.True(GameSession.RunUntil(() => MailStore.Instance.mails.Count == 0, 20));
+        Assert.Empty((JArray)Me(session).City["mails"]);
+    }
+
+    [Fact]
+    public void MailToAnUnknownOrBlockingPlayerIsRefused()
+    {
+        using var session = new GameSession();
+        session.BootToCity();
+        Account rival = session.Server.State.CreateAccount("Rival");
+        As(session, rival, "game/message/set_blocked_user/", ("from_user_id", UserStore.Instance.gameUser.userId), ("blocked", true));
+
+        var failures = new List<string>();
+        MessageManager.SendMail("Nobody", "hi", "hello", -1, null, (data, message) => failures.Add(data.Value<string>("code")));
+        MessageManager.SendMail("Rival", "hi", "hello", -1, null, (data, message) => failures.Add(data.Value<string>("code")));
+
+        Assert.True(GameSession.RunUntil(() => failures.Count == 2, 20), string.Join("\n", session.ServerLog));
+        Assert.Equal(new[] { "blocked", "user_not_found" }, failures.OrderBy(f => f));
+        Assert.Empty((JArray)rival.City["mails"]);
+    }
+
+    [Fact]
+    public void ClanFoundedByTheClientTakesAJoinRequestPromotesAndKicks()
+    {
+        using var session = new GameSession();
+        session.BootToCity();
+
+        GroupManager.CreateGroup("Deep Ones", "DEEP", "from below", false, true, true, data => GroupService.RefreshUserGroupStatus(), null);
+        Assert.True(GameSession.RunUntil(() => GroupStore.Instance.group.val != null, 20), string.Join("\n", session.ServerLog));
+        Assert.Equal(Role.OWNER, GroupStore.Instance.groupInfo.val.role);
+        Assert.Equal(50, BankStore.Instance.bankAccountAmounts[2]);
+        int groupId = GroupStore.Instance.groupId.Value;
+
+        // A request waits; the owner hears of it by a GROUP_ALERT notice and loads the requests.
+        Account rival = session.Server.State.CreateAccount("Rival");
+        As(session, rival, "game/group/request_join/", ("group_id", groupId));
+        Assert.True(GameSession.RunUntil(() => GroupStore.Instance.joinRequests.ContainsKey(rival.UserId), 20), string.Join("\n", session.ServerLog));
+
+        GroupManager.AcceptJoin(groupId, rival.UserId, member => GroupStore.Instance.HandleUpdateMember(member), null);
+        Assert.True(GameSession.RunUntil(() => GroupStore.Instance.members.ContainsKey(rival.UserId), 20));
+        Assert.Empty(GroupStore.Instance.joinRequests);
+        Assert.Equal(groupId, rival.City["group_info"].Value<int>("group_id"));
+
+        // A member of the lowest rank may not kick; the owner may promote and kick.
+        Reply refused = Call(session, rival, "game/group/drop_member/", ("group_id", groupId), ("member_id", Me(session).UserId));
+        Assert.Equal("permission_denied", refused.Body.Value<string>("code"));
+        GroupManager.SetMemberRole(groupId, rival.UserId, (int)Role.SIEGE_SUPERVISOR, member => GroupStore.Instance.HandleUpdateMember(member), null);
+        Assert.True(GameSession.RunUntil(() => GroupStore.Instance.members[rival.UserId].role == Role.SIEGE_SUPERVISOR, 20));
+        GroupManager.DropMember(groupId, rival.UserId, data => GroupStore.Instance.HandleKickMember(rival.UserId), null);
+        Assert.True(GameSession.RunUntil(() => !GroupStore.Instance.members.ContainsKey(rival.UserId), 20));
+        Assert.Equal(JTokenType.Null, rival.City["group_info"].Type);
+
+        // The last member leaving ends the clan.
+        GroupManager.LeaveGroup(groupId, null, null);
+        Assert.True(GameSession.RunUntil(() => GroupStore.Instance.groupInfo.val == null, 20));
+        Assert.Empty((JObject)session.Server.State.Shared["groups"]);
+    }
+
+    [Fact]
+    public void JoinRequestWaitsForTheOwnerAndAClosedClanRefuses()
+    {
+        using var session = new GameSession();
+        session.BootToCity();
+        var (owner, groupId) = RivalClan(session, false);
+
+        GroupManager.RequestJoin(groupId, null, null);
+        Assert.True(GameSession.RunUntil(() => GroupStore.Instance.requestedGroupId == groupId, 20), string.Join("\n", session.ServerLog));
+        Assert.False(GroupStore.Instance.isInGroup);
+        Assert.Contains(owner.Notices, n => n.Value<int>("type") == 10);
+
+        // The owner accepts: our client hears of it on its subscription.
+        As(session, owner, "game/group/accept_join/", ("group_id", groupId), ("member_id", Me(session).UserId));
+        Assert.True(GameSession.RunUntil(() => GroupStore.Instance.isInGroup, 20));
+
+        // The owner may not leave a clan with members in it; a clan closed to joining refuses requests.
+        Assert.Equal("owner_cannot_leave", Call(session, owner, "game/group/leave_group/", ("group_id", groupId)).Body.Value<string>("code"));
+        As(session, owner, "game/group/set_allow_join/", ("group_id", groupId), ("allow_join", false));
+        Account late = session.Server.State.CreateAccount("Latecomer");
+        Assert.Equal("join_not_allowed", Call(session, late, "game/group/request_join/", ("group_id", groupId)).Body.Value<string>("code"));
+    }
+
+    [Fact]
+    public void ProfileShowsAnotherPlayerAndOwnNameAndAvatarChange()
+    {
+        using var session = new GameSession();
+        session.BootToCity();
+        var (rival, groupId) = RivalClan(session, true);
+
+        OtherUserPacket packet = null;
+        UserManager.GetOtherUserPacket(rival.UserId, p => packet = p);
+        Assert.True(GameSession.RunUntil(() => packet != null, 20), string.Join("\n", session.ServerLog));
+        Assert.Equal(rival.Username, packet.otherUser.user.username);
+        Assert.Equal(groupId, packet.otherUser.groupInfo.groupId);
+
+        // A paid rename takes the jewels and renames everywhere; a free avatar is chosen as the avatar modal does.
+        UserManager.BuyUsernameChange(100, "Seafarer");
+        UserManager.SelectAvatar((int)DataConstants.AvatarClass.NONE, 2001);
+        Assert.True(GameSession.RunUntil(() => UserStore.Instance.gameUser.username == "Seafarer" && UserStore.Instance.gameUser.avatarId == 2001, 20));
+        Assert.Equal(0, BankStore.Instance.bankAccountAmounts[2]);
+        Assert.Equal("Seafarer", Me(session).Username);
+    }
+
+    [Fact]
+    public void RenameAndAvatarRulesRefuseAndKeepTheProfile()
+    {
+        using var session = new GameSession();
+        session.BootToCity();
+        session.Server.State.CreateAccount("Rival");
+        string name = UserStore.Instance.gameUser.username;
+
+        var codes = new List<string>();
+        UserManager.BuyUsernameChange(100, "Rival", null, (data, message) => codes.Add(data.code));
+        UserManager.BuyUsernameChange(100, "ab", null, (data, message) => codes.Add(data.code));
+        UserManager.BuyUsernameChange(1, "Cheapskate", null, (data, message) => codes.Add(data.code));
+        UserManager.ConsumeRenameToken(ConfigStore.Instance.GameConfig.val.tutorialRenameTokenId, "Tokenless", null, (data, message) => codes.Add(data.code));
+        UserManager.SelectAvatar((int)DataConstants.AvatarClass.NONE, 2002, null, (data, message) => codes.Add(data.Value<string>("code")));
+
+        Assert.True(GameSession.RunUntil(() => codes.Count == 5, 20), string.Join("\n", session.ServerLog));
+        Assert.Equal(new[] { "avatar_not_owned", "invalid_username", "item_not_owned", "price_changed", "username_taken" }, codes.OrderBy(c => c));
+        Assert.Equal(name, UserStore.Instance.gameUser.username);
+        Assert.Equal(100, BankStore.Instance.bankAccountAmounts[2]);
+    }
+
+    [Fact]
+    public void LeaderboardsRankPlayersAndClansByPower()
+    {
+        using var session = new GameSession();
+        session.BootToCity();
+        var (rival, groupId) = RivalClan(session, true);
+        // The rival's city holds more troops than ours.
+        var pool = (JObject)((JObject)rival.City["user_troops"]).Properties().First().Value;
+        var amounts = (JObject)((JObject)pool.Properties().First().Value)["amount"];
+        amounts[amounts.Properties().First().Name] = amounts.Properties().First().Value.Value<long>() + 1000;
+
+        LeaderboardPacket users = null, clans = null;
+        LeaderboardManager.GetUserPowerLeaderboard(p => users = p);
+        LeaderboardManager.GetGroupPowerLeaderboard(p => clans = p);
+        Assert.True(GameSession.RunUntil(() => users != null && clans != null, 20), string.Join("\n", session.ServerLog));
+
+        Assert.Equal(new[] { rival.UserId, UserStore.Instance.gameUser.userId }, users.userPowerLeaderboardLeaders.Select(u => u.userId));
+        Assert.Equal(2, users.userPowerLeaderboardUserInfo.rank);
+        Assert.Equal(groupId, clans.groupPowerLeaderboardLeaders.Single().groupId);
+        Assert.Null(clans.groupPowerLeaderboardUserInfo);
+    }
+}
