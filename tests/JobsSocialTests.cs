@@ -80,6 +80,7 @@ public class JobsSocialTests
         ChatService.PostGroupComment(groupId, "hello wall");
         Assert.True(GameSession.RunUntil(() => ChatStore.Instance.groupComments.Values.Any(c => c.message == "hello wall"), 20));
         Assert.True(GameSession.RunUntil(() => ResourceStore.Instance.serverResources[(int)ResourceType.GOLD].amount == gold - 10, 20));
+        Assert.Equal(gold - 10, Me(session).City["resources"]["1"].Value<float>("amount"));
         Me(session).City["resources"]["1"]["amount"] = 5;
         string failure = null;
         ChatService.PostGroupComment(groupId, "too poor", null, (data, message) => failure = message);
@@ -310,5 +311,49 @@ public class JobsSocialTests
         CombatManager.RemoveResultNotice(90001, combatInstanceId: 7, failure: (data, message) => code = data.Value<string>("code"), retry: false);
         Assert.True(GameSession.RunUntil(() => code != null, 20));
         Assert.Equal("report_not_found", code);
+    }
+
+    [Fact]
+    public void AllyIsHiredDroppedAndHiredAwayForGold()
+    {
+        using var session = new GameSession();
+        session.BootToCity();
+        Account rival = session.Server.State.CreateAccount("Rival");
+        Account scout = session.Server.State.CreateAccount("Raider");
+        Func<float> gold = () => ResourceStore.Instance.serverResources[(int)ResourceType.GOLD].amount;
+        float start = gold();
+
+        // Found by name and hired as the ally dialog does.
+        var found = new List<Ally>();
+        AllyManager.SearchAlliesByUsername("a", packet => found.AddRange(packet.allies));
+        Assert.True(GameSession.RunUntil(() => found.Count == 2, 20), string.Join("\n", session.ServerLog));
+        var hired = new List<Ally>();
+        var requester = new UnityEngine.GameObject("AllyDialog");
+        foreach (Ally ally in found)
+        {
+            int count = hired.Count;
+            AllyService.BuyAlly(requester, ally, hired.Add);
+            Assert.True(GameSession.RunUntil(() => hired.Count == count + 1, 20));
+        }
+        Assert.True(GameSession.RunUntil(() => hired.Count == 2 && AllyStore.Instance.Stats.count == 2, 20), string.Join("\n", session.ServerLog));
+        Assert.All(hired, a => Assert.True(a.OwnedByMe));
+        Assert.True(GameSession.RunUntil(() => gold() == start - 2000, 20));
+        Assert.Contains(rival.Notices, n => n.Value<int>("type") == 5);
+
+        // Dropped after the refund is shown (half of what was paid back).
+        long refund = 0;
+        AllyManager.GetDropAllyRefund(scout.UserId, packet => refund = packet.amount);
+        Assert.True(GameSession.RunUntil(() => refund != 0, 20));
+        AllyManager.DropAlly(scout.UserId, update => AllyStore.Instance.UpdateAlly(update.updatedAlly));
+        Assert.True(GameSession.RunUntil(() => AllyStore.Instance.Stats.count == 1 && gold() == start - 2000 + refund, 20));
+        Assert.Equal(500, refund);
+
+        // Another player hires the rival away at the risen price: we are paid and told by an ALLY_SOLD notice.
+        Account buyer = session.Server.State.CreateAccount("Buyer");
+        Assert.Equal("price_changed", Call(session, buyer, "game/ally/buy_ally/", ("ally_user_id", rival.UserId), ("expected_cost", 1000)).Body.Value<string>("code"));
+        As(session, buyer, "game/ally/buy_ally/", ("ally_user_id", rival.UserId), ("expected_cost", 1500));
+        Assert.True(GameSession.RunUntil(() => NoticeStore.Instance.notices.Values.Any(n => n.type == NoticeType.ALLY_SOLD), 20));
+        Assert.Equal(0, AllyStore.Instance.Stats.count);
+        Assert.Equal(start - 2000 + refund + 1500, Me(session).City["resources"]["1"].Value<float>("amount"));
     }
 }

@@ -37,7 +37,10 @@ namespace GameServerStandIn
         const int PERMISSION_DIPLOMACY_DELETE_MESSAGE = 12;
 
         // NoticeType values the social paths send.
+        const int NOTICE_ALLY_SOLD = 4;
+        const int NOTICE_ALLY_HIRE = 5;
         const int NOTICE_GROUP_ALERT = 10;
+        const int NOTICE_ALLY_DROP = 39;
 
         static partial void RegisterSocial(GameServer server)
         {
@@ -48,6 +51,7 @@ namespace GameServerStandIn
             RegisterProfile(server, state);
             RegisterLeaderboards(server, state);
             RegisterReports(server, state);
+            RegisterAllies(server, state);
         }
 
         #region J23 Chat
@@ -262,18 +266,16 @@ namespace GameServerStandIn
                 {
                     throw new GameError("Not enough resources.", "insufficient_resources");
                 }
-                changed[type.ToString()] = resource;
+                changed[type.ToString()] = null;
             }
-            for (int type = 1; type <= price.Count; type++)
+            foreach (var taken in changed.Properties().ToList())
             {
-                var resource = (JObject)changed[type.ToString()];
-                if (resource != null)
-                {
-                    resource["amount"] = resource.Value<long>("amount") - price[type - 1].Value<long>();
-                }
+                var resource = (JObject)resources[taken.Name];
+                resource["amount"] = resource.Value<long>("amount") - price[int.Parse(taken.Name) - 1].Value<long>();
+                taken.Value = resource.DeepClone();
             }
             state.MarkChanged();
-            return (JObject)changed.DeepClone();
+            return changed;
         }
 
         #endregion
@@ -891,7 +893,7 @@ namespace GameServerStandIn
                 {
                     ["user"] = state.User(other),
                     ["group_info"] = info != null && info.Value<int>("role") != ROLE_PENDING ? info.DeepClone() : null,
-                    ["ally"] = null,
+                    ["ally"] = AllyPacket(state, other),
                     ["ally_stats_info"] = other.City["ally_stats_info"]?.DeepClone(),
                 };
                 return Handlers.Answer(("other_user", otherUser));
@@ -1123,6 +1125,196 @@ namespace GameServerStandIn
         static void PushNotices(GameServer server, Account account)
         {
             server.PushToChannel(CHANNEL_NOTICES, null, Handlers.Answer(("notices", new JArray(account.Notices.Last))), account.UserId);
+        }
+
+        #endregion
+
+        #region J33 Allies
+
+        /// <summary>
+        /// Players hire each other as allies for gold. A player's price starts at the config's
+        /// ally_base_cost and rises by ally_cost_increase_percent at each hire; hiring someone
+        /// another player holds pays that player back what they paid plus the profit. Dropping an
+        /// ally refunds ally_drop_refund_percent of what was paid. Each player's record is "ally" in
+        /// their city: {owner_id, cost, paid}; "ally_stats_info" counts the allies one holds.
+        /// </summary>
+        static void RegisterAllies(GameServer server, ServerState state)
+        {
+            server.Route("game/ally/get_status/", r => Handlers.Answer(("ally", AllyPacket(state, r.User))));
+            server.Route("game/ally/get_ally/", r => Merge(AllyPacket(state, AccountById(state, r.Int("ally_user_id"))), Handlers.Answer()));
+            server.Route("game/ally/get_allies/", r => Handlers.Answer(("allies", new JArray(AlliesOf(state, r.User).Select(a => AllyPacket(state, a))))));
+            server.Route("game/ally/search_allies/", r =>
+            {
+                long min = r.Int("min_cost");
+                long max = r.Has("max_cost") ? long.Parse(r.Text("max_cost")) : long.MaxValue;
+                var found = state.Accounts.Where(a => a != r.User && AllyCost(state, a) >= min && AllyCost(state, a) <= max)
+                    .OrderBy(a => AllyCost(state, a)).ThenBy(a => a.UserId)
+                    .Skip(r.Int("offset")).Take(r.Int("limit", LEADERBOARD_SIZE));
+                return Handlers.Answer(("allies", new JArray(found.Select(a => AllyPacket(state, a)))));
+            });
+            server.Route("game/ally/search_allies_by_username/", r =>
+            {
+                string name = r.Text("ally_username") ?? string.Empty;
+                var found = state.Accounts.Where(a => a != r.User && a.Username.IndexOf(name, StringComparison.OrdinalIgnoreCase) >= 0);
+                return Handlers.Answer(("allies", new JArray(found.Select(a => AllyPacket(state, a)))));
+            });
+            server.Route("game/ally/buy_ally/", r => BuyAlly(server, r));
+            server.Route("game/ally/get_drop_ally_refund/", r => Handlers.Answer(("amount", DropRefund(state, r.User, AccountById(state, r.Int("ally_user_id"))))));
+            server.Route("game/ally/drop_ally/", r =>
+            {
+                Account ally = AccountById(state, r.Int("ally_user_id"));
+                long refund = DropRefund(state, r.User, ally);
+                var resources = (JObject)r.User.City["resources"];
+                resources["1"]["amount"] = resources["1"].Value<long>("amount") + refund;
+                AllyRecord(state, ally)["owner_id"] = null;
+                AllyRecord(state, ally)["paid"] = 0;
+                state.AddNotice(ally, NOTICE_ALLY_DROP, r.User.Username + " let you go.");
+                ally.Notices.Last["data"]["username"] = r.User.Username;
+                ally.Notices.Last["data"]["user_id"] = r.User.UserId;
+                PushNotices(server, ally);
+                state.MarkChanged();
+                return Handlers.Answer(("updated_ally", AllyPacket(state, ally)), ("resources", new JObject { ["1"] = resources["1"] }),
+                    ("ally_stats_info", AllyStats(state, r.User)));
+            });
+            server.Route("game/ally/get_ally_stats_info/", r => Handlers.Answer(("ally_stats_info", AllyStats(state, r.User))));
+            server.Route("game/resource/collect_unlootable_resources/", r =>
+            {
+                // What allies earned for the player, kept apart from what raiders can take, goes to the city.
+                var resources = (JObject)r.User.City["resources"];
+                var collected = r.User.City["unlootable_resources"] as JObject ?? new JObject();
+                var changed = new JObject();
+                foreach (var amount in collected.Properties().Where(p => p.Value.Value<long>() > 0))
+                {
+                    resources[amount.Name]["amount"] = resources[amount.Name].Value<long>("amount") + amount.Value.Value<long>();
+                    changed[amount.Name] = resources[amount.Name];
+                }
+                r.User.City["unlootable_resources"] = new JObject();
+                state.MarkChanged();
+                return Handlers.Answer(("resources", changed), ("unlootable_resources", new JObject()));
+            });
+        }
+
+        static JObject BuyAlly(GameServer server, Request r)
+        {
+            ServerState state = server.State;
+            Account buyer = r.User;
+            Account ally = AccountById(state, r.Int("ally_user_id"));
+            JObject record = AllyRecord(state, ally);
+            if (ally == buyer)
+            {
+                throw new GameError("You cannot hire yourself.", "invalid_ally");
+            }
+            if (record.Value<int?>("owner_id") == buyer.UserId)
+            {
+                throw new GameError(ally.Username + " is already your ally.", "already_owned");
+            }
+            long cost = record.Value<long>("cost");
+            if (long.Parse(r.Text("expected_cost") ?? "-1") != cost)
+            {
+                throw new GameError("The price has changed. Please try again.", "price_changed");
+            }
+            JObject resources = TakeGold(state, buyer, new JArray(cost));
+            int? previousOwnerId = record.Value<int?>("owner_id");
+            if (previousOwnerId.HasValue)
+            {
+                // The previous holder gets back what they paid and the rest as profit.
+                Account previous = AccountById(state, previousOwnerId.Value);
+                long paid = record.Value<long>("paid");
+                var gold = previous.City["resources"]["1"];
+                gold["amount"] = gold.Value<long>("amount") + cost;
+                JObject stats = AllyStats(state, previous, ally);
+                state.AddNotice(previous, NOTICE_ALLY_SOLD, buyer.Username + " hired away " + ally.Username + ".");
+                var data = (JObject)previous.Notices.Last["data"];
+                data["username"] = ally.Username;
+                data["user_id"] = ally.UserId;
+                data["previous_cost"] = paid;
+                data["cost"] = cost;
+                data["profit"] = cost - paid;
+                data["count"] = stats["count"];
+                data["total_cost"] = stats["total_cost"];
+                PushNotices(server, previous);
+            }
+            record["owner_id"] = buyer.UserId;
+            record["paid"] = cost;
+            record["cost"] = cost + cost * state.Config.Value<long>("ally_cost_increase_percent") / 100;
+            state.AddNotice(ally, NOTICE_ALLY_HIRE, buyer.Username + " hired you as an ally.");
+            ally.Notices.Last["data"]["username"] = buyer.Username;
+            ally.Notices.Last["data"]["user_id"] = buyer.UserId;
+            ally.Notices.Last["data"]["cost"] = record["cost"];
+            PushNotices(server, ally);
+            state.MarkChanged();
+            return Handlers.Answer(("updated_ally", AllyPacket(state, ally)), ("resources", resources), ("ally_stats_info", AllyStats(state, buyer)));
+        }
+
+        static JObject AllyRecord(ServerState state, Account account)
+        {
+            if (!(account.City["ally"] is JObject record))
+            {
+                account.City["ally"] = record = new JObject { ["owner_id"] = null, ["cost"] = state.Config.Value<long>("ally_base_cost"), ["paid"] = 0 };
+            }
+            return record;
+        }
+
+        static long AllyCost(ServerState state, Account account)
+        {
+            return AllyRecord(state, account).Value<long>("cost");
+        }
+
+        static IEnumerable<Account> AlliesOf(ServerState state, Account owner, Account except = null)
+        {
+            return state.Accounts.Where(a => a != except && a.City["ally"] is JObject record && record.Value<int?>("owner_id") == owner.UserId);
+        }
+
+        static long DropRefund(ServerState state, Account owner, Account ally)
+        {
+            JObject record = AllyRecord(state, ally);
+            if (record.Value<int?>("owner_id") != owner.UserId)
+            {
+                throw new GameError(ally.Username + " is not your ally.", "not_owned");
+            }
+            return record.Value<long>("paid") * state.Config.Value<long>("ally_drop_refund_percent") / 100;
+        }
+
+        /// <summary>Ally: the player, who holds them (a User) and their price.</summary>
+        static JObject AllyPacket(ServerState state, Account account)
+        {
+            JObject record = AllyRecord(state, account);
+            JObject user = state.User(account);
+            int? ownerId = record.Value<int?>("owner_id");
+            var ally = new JObject
+            {
+                ["user_id"] = account.UserId,
+                ["username"] = account.Username,
+                ["avatar_id"] = account.AvatarId,
+                ["avatar_type"] = account.AvatarType,
+                ["owner"] = ownerId.HasValue ? state.User(AccountById(state, ownerId.Value)) : null,
+                ["cost"] = record["cost"],
+                ["group_tag"] = user["group_tag"],
+                ["group_id"] = user["group_id"],
+            };
+            for (int biome = 1; biome <= 8; biome++)
+            {
+                ally["biome" + biome + "_attack_multiplier"] = 0;
+            }
+            return ally;
+        }
+
+        /// <summary>AllyStatsInfo: how many allies the player holds and what they cost (leaving out one being hired away).</summary>
+        static JObject AllyStats(ServerState state, Account owner, Account except = null)
+        {
+            var allies = AlliesOf(state, owner, except).ToList();
+            var stats = new JObject
+            {
+                ["count"] = allies.Count,
+                ["total_cost"] = allies.Sum(a => AllyRecord(state, a).Value<long>("paid")),
+                ["resource_bonus"] = 0,
+            };
+            for (int biome = 1; biome <= 8; biome++)
+            {
+                stats["biome" + biome + "_attack_multiplier"] = 0;
+            }
+            owner.City["ally_stats_info"] = stats;
+            return (JObject)stats.DeepClone();
         }
 
         #endregion
