@@ -189,6 +189,76 @@ public class JobsRealmTests
     }
 
     [Fact]
+    public void AClanMateIsReinforcedUntilTheReinforcementIsSentBackAndCannotBeAttacked()
+    {
+        using var session = new GameSession();
+        session.BootToCity();
+        Site own = RealmStore.Instance.UserCitySite;
+        Account mate = Rival(session, own.x + 2, own.y + 2);
+        var form = new Dictionary<string, List<string>>
+        {
+            { "name", new List<string> { "Krakens" } }, { "tag", new List<string> { "KRK" } }, { "description", new List<string> { "we sail" } },
+            { "auto_accept_join", new List<string> { "True" } }, { "allow_join", new List<string> { "True" } }, { "use_points", new List<string> { "True" } },
+        };
+        int groupId = session.Server.Dispatch(new Request("game/group/create_group/", form, mate)).Body["group_info"].Value<int>("group_id");
+        GroupManager.RequestJoin(groupId, null, null);
+        Assert.True(GameSession.RunUntil(() => GroupStore.Instance.isInGroup, 20));
+        Browse(own.x + 2, own.y + 2);
+        Assert.True(GameSession.RunUntil(() => CitySite(mate.UserId)?.OwnedByMyClan == true, 10));
+        Site target = CitySite(mate.UserId);
+        ulong before = CityTroops(SPEARMAN);
+
+        Assert.Contains("clan mate", Call((ok, failed) => WorldManager.SendUserOffensiveMarch(target.objectType, target.objectId, target.x, target.y, new List<int>(),
+            new Dictionary<int, ulong> { { SPEARMAN, 10 } }, 0, null, p => ok(), Failed(failed))));
+
+        // As the march dialog's defend button sends it: on arrival the troops stay at the mate's city.
+        UserMarchPacket packet = null;
+        Assert.Null(Call((ok, failed) => WorldManager.SendUserDefensiveMarch(target.objectType, target.objectId, target.x, target.y,
+            new Dictionary<int, ulong> { { SPEARMAN, 40 } }, p => { packet = p; ok(); }, Failed(failed))));
+        March reinforcement = packet.RequestMarch;
+        Arrive(session, Me(session), reinforcement);
+        Browse(own.x + 2, own.y + 2);
+        Assert.True(GameSession.RunUntil(() => RealmStore.Instance.userMarches.GetValueOrDefault(reinforcement.key)?.inSite == true, 10));
+        Assert.Equal(40UL, CitySite(mate.UserId).GetAccumulatedComponentSize(RealmComponentType.SITE_REINFORCEMENT_SIZE));
+
+        // The mate sends it back; it comes home with every troop.
+        Assert.Equal(200, session.Server.Dispatch(new Request("game/world/return_other_user_march", new Dictionary<string, List<string>>
+        {
+            { "march_type", new List<string> { ((int)reinforcement.marchType).ToString() } }, { "march_id", new List<string> { reinforcement.objectId.ToString() } },
+        }, mate)).Status);
+        Browse(own.x + 2, own.y + 2);
+        Assert.True(GameSession.RunUntil(() => RealmStore.Instance.userMarches.GetValueOrDefault(reinforcement.key)?.returning == true, 10));
+        Arrive(session, Me(session), RealmStore.Instance.userMarches[reinforcement.key]);
+        Assert.Null(Call((ok, failed) => NonessentialManager.GetUserMarch((int)reinforcement.marchType, reinforcement.objectId, data => ok(), Failed(failed))));
+        Assert.Equal(before, CityTroops(SPEARMAN));
+    }
+
+    [Fact]
+    public void ARallyWaitsForItsChosenDurationBeforeMarching()
+    {
+        using var session = new GameSession();
+        session.BootToCity();
+        Site own = RealmStore.Instance.UserCitySite;
+        Account rival = Rival(session, own.x + 2, own.y);
+        Browse(own.x + 2, own.y);
+        Assert.True(GameSession.RunUntil(() => CitySite(rival.UserId) != null, 10));
+        Site target = CitySite(rival.UserId);
+        var troops = new Dictionary<int, ulong> { { SPEARMAN, 10 } };
+
+        Assert.Contains("rally duration", Call((ok, failed) => WorldManager.SendUserOffensiveMarch(target.objectType, target.objectId, target.x, target.y, new List<int>(),
+            troops, 0, 123, p => ok(), Failed(failed))));
+        int duration = Singleton<ConfigStore>.Instance.GameConfig.val.rallyDurations.First();
+        UserMarchPacket packet = null;
+        Assert.Null(Call((ok, failed) => WorldManager.SendUserOffensiveMarch(target.objectType, target.objectId, target.x, target.y, new List<int>(),
+            troops, 0, duration, p => { packet = p; ok(); }, Failed(failed))));
+        March rally = packet.RequestMarch;
+        Assert.True(rally.isRallyInitiator);
+        Assert.True(rally.delayed);
+        Assert.Equal(duration, rally.DepartureDelay);
+        Assert.False(rally.startedMarching);
+    }
+
+    [Fact]
     public void MarchesAreRecalledAndSpedUpForJewels()
     {
         using var session = new GameSession();
