@@ -523,6 +523,38 @@ public class JobsRealmTests
     }
 
     [Fact]
+    public void AMonsterOnTheMapIsSlainByAnAttackLedByADragonWhoGainsItsExperience()
+    {
+        using var session = WithEgg(10);
+        session.BootToCity();
+        Assert.Null(Call((ok, failed) => HeroManager.HireHero(EMBERWING, data => ok(), Failed(failed))));
+        Site own = RealmStore.Instance.UserCitySite;
+        Browse(own.x, own.y);
+        Site monster = null;
+        Assert.True(GameSession.RunUntil(() => (monster = RealmStore.Instance.sites.Values.FirstOrDefault(s => s.siteType == SiteType.WORLD_PVE && s.level == 1)) != null, 10));
+        Assert.Equal("Sea Wolves", monster.pve.name);
+        SmallPvePacket pve = null;
+        Assert.Null(Call((ok, failed) => NonessentialManager.GetWorldPveInstance(monster.objectId, p => { pve = p; ok(); }, Failed(failed))));
+        Assert.Equal(monster.pve.hitpoints, pve.pveInstance.hitpoints);
+
+        var troops = Singleton<TroopStore>.Instance.cityTroops.BackingDictionary().ToDictionary(t => t.Key, t => t.Value);
+        UserMarchPacket packet = null;
+        Assert.Null(Call((ok, failed) => WorldManager.SendUserOffensiveMarch(monster.objectType, monster.objectId, monster.x, monster.y, new List<int> { EMBERWING },
+            troops, 0, null, p => { packet = p; ok(); }, Failed(failed))));
+        March march = packet.RequestMarch;
+        Assert.Equal("Sea Wolves", march.targetName);
+        Assert.Equal(0UL, CityTroops(SPEARMAN));
+
+        Arrive(session, Me(session), march);
+        Browse(monster.x, monster.y);
+        Assert.True(GameSession.RunUntil(() => !RealmStore.Instance.sites.ContainsKey(monster.key), 10));
+        Assert.True(RealmStore.Instance.userMarches[march.key].returning);
+        Assert.Null(Call((ok, failed) => HeroManager.GetHeroGamestate(EMBERWING, data => ok(), Failed(failed))));
+        Assert.Equal(40, Dragon().experience);
+        Assert.Contains("gone", Call((ok, failed) => NonessentialManager.GetWorldPveInstance(monster.objectId, p => ok(), Failed(failed))));
+    }
+
+    [Fact]
     public void PinsAreCreatedUpToTheSlotsAndDeleted()
     {
         using var session = new GameSession();

@@ -41,6 +41,9 @@ namespace GameServerStandIn
         private static class Realm
         {
             private const int SITE_USER_CITY = 100;
+            private const int SITE_WORLD_PVE = 101;
+            /// <summary>Monsters standing in each segment of the map.</summary>
+            private const int MONSTERS_PER_SEGMENT = 2;
             private const int MARCH_OFFENSIVE = 200;
             private const int MARCH_SCOUTING = 201;
             private const int MARCH_CASTING = 202;
@@ -160,6 +163,19 @@ namespace GameServerStandIn
                 server.Route("game/hero/gamestate/", r => HeroAnswer(state, r.User));
                 server.Route("game/city/assign_defence", r => AssignDefence(state, r));
                 server.Route("game/combat/get_total_attack", r => TotalAttack(state, r));
+
+                server.Route("game/nonessential/get_world_pve_instance", r =>
+                {
+                    _ = r.User;
+                    JObject monster = Monster(state, r.Int("pve_instance_id"));
+                    if (monster == null)
+                    {
+                        throw new GameError("The monster is gone.", "pve_not_found");
+                    }
+                    return Handlers.Answer(
+                        ("pve_instance", new JObject { ["pve_id"] = monster["level"], ["instance_id"] = monster["object_id"], ["hitpoints"] = monster["hitpoints"], ["rating"] = null }),
+                        ("world_state", state.WorldState(new[] { SegmentOf(state, monster.Value<int>("x"), monster.Value<int>("y")) })));
+                });
 
                 // J15: dragon equipment.
                 server.Route("game/equipment/equip/", r => Equip(state, r, true));
@@ -296,6 +312,14 @@ namespace GameServerStandIn
             {
                 Settle(state);
                 var sites = (JObject)worldState["sites"];
+                foreach (int segmentId in segmentIds)
+                {
+                    foreach (int monsterId in MonsterIds(state, segmentId))
+                    {
+                        JObject monster = Monster(state, monsterId);
+                        sites[Key(SITE_WORLD_PVE, monsterId)] = monster;
+                    }
+                }
                 var marches = (JObject)worldState["marches"];
                 foreach (Account account in state.Accounts.ToList())
                 {
@@ -486,6 +510,7 @@ namespace GameServerStandIn
                 CityPosition(state, user, out cityX, out cityY);
                 Account target = CityAt(state, targetX, targetY);
                 int targetType = marchType == MARCH_CASTING ? 0 : marchType == MARCH_RESOURCE ? SITE_USER_CITY : r.Int("target_type");
+                JObject monster = null;
                 var troops = new List<KeyValuePair<string, ulong>>();
                 foreach (var troop in JObject.Parse(string.IsNullOrEmpty(r.Text("troops")) || r.Text("troops") == "null" ? "{}" : r.Text("troops")).Properties())
                 {
@@ -518,6 +543,15 @@ namespace GameServerStandIn
                         // The realm has no resource nodes and no rallies to join.
                         throw new GameError("There is nothing to join there.", "invalid_target");
                     default:
+                        if (targetType == SITE_WORLD_PVE && (marchType == MARCH_OFFENSIVE || marchType == MARCH_SCOUTING))
+                        {
+                            monster = Monster(state, r.Int("target_id"));
+                            if (monster == null || monster.Value<int>("x") != targetX || monster.Value<int>("y") != targetY)
+                            {
+                                throw new GameError("The monster is gone.", "invalid_target");
+                            }
+                            break;
+                        }
                         if (targetType != SITE_USER_CITY || target == null || r.Int("target_id") != state.CitySiteId(target))
                         {
                             throw new GameError("There is no such target there.", "invalid_target");
@@ -533,7 +567,7 @@ namespace GameServerStandIn
                 {
                     throw new GameError("You cannot attack a clan mate.", "clan_mate");
                 }
-                if ((marchType == MARCH_OFFENSIVE || marchType == MARCH_SCOUTING) && Shielded(target))
+                if ((marchType == MARCH_OFFENSIVE || marchType == MARCH_SCOUTING) && target != null && Shielded(target))
                 {
                     throw new GameError("That city is protected by a shield.", "target_shielded");
                 }
@@ -601,9 +635,9 @@ namespace GameServerStandIn
                 {
                     UseItem(state, user, TELEPORT_SPELL_ID, "You have no teleport.");
                 }
-                if (marchType == MARCH_OFFENSIVE || marchType == MARCH_SCOUTING)
+                if ((marchType == MARCH_OFFENSIVE || marchType == MARCH_SCOUTING) && target != null)
                 {
-                    // Attacking or scouting breaks one's own shield.
+                    // Attacking or scouting a city breaks one's own shield.
                     Of(user)["shield_expiry_time"] = 0;
                 }
 
@@ -652,7 +686,7 @@ namespace GameServerStandIn
                     ["owner_group_id"] = GroupId(user),
                     ["owner_group_name"] = GroupTag(user),
                     ["name"] = user.Username,
-                    ["description"] = Description(target, targetX, targetY),
+                    ["description"] = monster != null ? monster.Value<string>("name") + ",,,," : Description(target, targetX, targetY),
                     ["level"] = level,
                     ["size"] = (ulong)troops.Sum(t => (decimal)t.Value),
                     ["state"] = 0,
@@ -660,8 +694,8 @@ namespace GameServerStandIn
                     ["components"] = components,
                     ["source_site_object_type"] = SITE_USER_CITY,
                     ["source_site_object_id"] = state.CitySiteId(user),
-                    ["destination_site_object_type"] = target == null ? null : (JToken)SITE_USER_CITY,
-                    ["destination_site_object_id"] = target == null ? null : (JToken)state.CitySiteId(target),
+                    ["destination_site_object_type"] = monster != null ? SITE_WORLD_PVE : target == null ? null : (JToken)SITE_USER_CITY,
+                    ["destination_site_object_id"] = monster != null ? monster["object_id"] : target == null ? null : (JToken)state.CitySiteId(target),
                     ["stationing_model_type"] = null,
                     ["stationing_object_type"] = null,
                     ["stationing_object_id"] = null,
@@ -843,7 +877,8 @@ namespace GameServerStandIn
                 int marchType = march.Value<int>("object_type");
                 string key = Key(marchType, march.Value<int>("object_id"));
                 int? targetId = march.Value<int?>("destination_site_object_id");
-                Account target = targetId == null ? null : state.Accounts.FirstOrDefault(a => state.CitySiteId(a) == targetId);
+                bool city = march.Value<int?>("destination_site_object_type") == SITE_USER_CITY;
+                Account target = targetId == null || !city ? null : state.Accounts.FirstOrDefault(a => state.CitySiteId(a) == targetId);
                 switch (marchType)
                 {
                     case MARCH_CASTING:
@@ -893,6 +928,10 @@ namespace GameServerStandIn
                         if (target != null)
                         {
                             Fight(state, owner, target, march);
+                        }
+                        else if (march.Value<int?>("destination_site_object_type") == SITE_WORLD_PVE && Monster(state, targetId.Value) != null)
+                        {
+                            FightMonster(state, owner, march, targetId.Value, now);
                         }
                         break;
                 }
@@ -1070,6 +1109,118 @@ namespace GameServerStandIn
                     ("user_city", state.UserCity(user)),
                     ("user_items", Items(user)),
                     ("world_state", state.WorldState(new[] { state.CitySegmentId(user) })));
+            }
+
+            #endregion
+
+            #region Monsters
+
+            /// <summary>The monsters' wounds and deaths (in memory: a restart heals them all).</summary>
+            private static readonly System.Runtime.CompilerServices.ConditionalWeakTable<ServerState, JObject> wounds = new System.Runtime.CompilerServices.ConditionalWeakTable<ServerState, JObject>();
+
+            private static JObject Wounds(ServerState state)
+            {
+                return wounds.GetValue(state, _ => new JObject());
+            }
+
+            private static IEnumerable<int> MonsterIds(ServerState state, int segmentId)
+            {
+                int segmentsPerRow = state.World.Value<int>("width") / state.World.Value<int>("segment_size");
+                int segments = segmentsPerRow * (state.World.Value<int>("height") / state.World.Value<int>("segment_size"));
+                if (segmentId < 0 || segmentId >= segments || ((JObject)TechTree(state, "pves")).Count == 0)
+                {
+                    return Enumerable.Empty<int>();
+                }
+                return Enumerable.Range(0, MONSTERS_PER_SEGMENT).Select(k => segmentId * 10 + k + 1);
+            }
+
+            /// <summary>
+            /// The monster of that id as its site: each segment holds its monsters at places of their
+            /// own (none on a city), of a kind from the tech tree's pves; a slain one is gone until it
+            /// comes back whole after a while. Null when there is none.
+            /// </summary>
+            private static JObject Monster(ServerState state, int monsterId)
+            {
+                int segmentId = (monsterId - 1) / 10;
+                int k = (monsterId - 1) % 10;
+                if (monsterId <= 0 || k >= MONSTERS_PER_SEGMENT || !MonsterIds(state, segmentId).Contains(monsterId))
+                {
+                    return null;
+                }
+                int size = state.World.Value<int>("segment_size");
+                int segmentsPerRow = state.World.Value<int>("width") / size;
+                int x = (segmentId % segmentsPerRow) * size + (segmentId * 7 + k * 11 + 3) % size;
+                int y = (segmentId / segmentsPerRow) * size + (segmentId * 5 + k * 13 + 5) % size;
+                if (CityAt(state, x, y) != null)
+                {
+                    return null;
+                }
+                var pves = ((JObject)TechTree(state, "pves")).Properties().Select(p => (JObject)p.Value).OrderBy(p => p.Value<int>("level")).ToList();
+                JObject pve = pves[(segmentId + k) % pves.Count];
+                var wound = Wounds(state)[monsterId.ToString()] as JObject;
+                if (wound != null && wound.Value<int?>("slain") != null)
+                {
+                    if (wound.Value<int>("slain") + ENDED_KEEP_SECONDS >= ServerState.Now)
+                    {
+                        return null;
+                    }
+                    Wounds(state).Remove(monsterId.ToString());
+                    wound = null;
+                }
+                return new JObject
+                {
+                    ["world_id"] = state.World.Value<int>("world_id"),
+                    ["object_type"] = SITE_WORLD_PVE,
+                    ["object_id"] = monsterId,
+                    ["name"] = pve.Value<string>("name"),
+                    ["description"] = string.Empty,
+                    ["timestamp"] = wound?.Value<int>("time") ?? 0,
+                    ["level"] = pve.Value<int>("level"),
+                    ["size"] = wound?.Value<long>("hitpoints") ?? pve.Value<long>("hitpoints"),
+                    ["hitpoints"] = wound?.Value<long>("hitpoints") ?? pve.Value<long>("hitpoints"),
+                    ["state"] = 0,
+                    ["components"] = new JArray(),
+                    ["x"] = x,
+                    ["y"] = y,
+                };
+            }
+
+            /// <summary>
+            /// The march's attack takes the monster's hitpoints; the monster's attack against the
+            /// troops' defence takes its share of them. A slain monster gives its experience to the
+            /// march's dragons.
+            /// </summary>
+            private static void FightMonster(ServerState state, Account attacker, JObject march, int monsterId, int now)
+            {
+                JObject monster = Monster(state, monsterId);
+                JObject pve = (JObject)TechTree(state, "pves")[monster.Value<string>("level")];
+                var attacking = TroopsOf(march);
+                double attack = Sum(state, attacking, "attack");
+                double defence = Sum(state, attacking, "defence");
+                long hitpoints = Math.Max(0, monster.Value<long>("hitpoints") - (long)attack);
+                double loss = pve.Value<double>("attack") / (pve.Value<double>("attack") + defence);
+                JObject pool = (JObject)TroopPool(attacker, POOL_MARCH, march.Value<int>("object_id"), true)["amount"];
+                AddTroops(pool, attacking.Select(t => new KeyValuePair<string, ulong>(t.Key, (ulong)Math.Floor(t.Value * loss))).ToList(), false);
+                foreach (JToken component in march["components"].Where(c => c.Value<int>("component_type") == COMPONENT_TROOP))
+                {
+                    component["size"] = pool.Value<ulong?>(component.Value<int>("component_id").ToString()) ?? 0;
+                }
+                march["size"] = TroopsOf(march).Sum(t => (long)t.Value);
+                Wounds(state)[monsterId.ToString()] = new JObject { ["hitpoints"] = hitpoints, ["time"] = now, ["slain"] = hitpoints == 0 ? (JToken)now : null };
+                if (hitpoints == 0)
+                {
+                    foreach (JToken dragon in march["components"].Where(c => c.Value<int>("component_type") == COMPONENT_DRAGON))
+                    {
+                        var hero = Heroes(attacker)[dragon.Value<int>("component_id").ToString()] as JObject;
+                        if (hero != null)
+                        {
+                            hero["experience"] = hero.Value<long>("experience") + pve.Value<long>("experience");
+                            Level(state, hero);
+                            HeroChanged(state, hero);
+                        }
+                    }
+                }
+                TroopsChanged(state, attacker);
             }
 
             #endregion
