@@ -5,23 +5,14 @@ using UnityEngine.EventSystems;
 
 namespace UnityEngine.UI
 {
-    public class Scrollbar : Selectable, IDragHandler, IInitializePotentialDragHandler
+    public class Scrollbar : BarBase, IDragHandler
     {
-        public enum Direction
-        {
-            LeftToRight = 0,
-            RightToLeft = 1,
-            BottomToTop = 2,
-            TopToBottom = 3
-        }
-
         [Serializable]
         public class ScrollEvent : UnityEvent<float>
         {
         }
 
         [SerializeField] private RectTransform m_HandleRect;
-        [SerializeField] private Direction m_Direction = Direction.LeftToRight;
         [Range(0f, 1f)] [SerializeField] private float m_Value;
         [Range(0f, 1f)] [SerializeField] private float m_Size = 0.2f;
         [Range(0, 11)] [SerializeField] private int m_NumberOfSteps;
@@ -78,16 +69,6 @@ namespace UnityEngine.UI
             }
         }
 
-        private int Axis
-        {
-            get { return (m_Direction == Direction.LeftToRight || m_Direction == Direction.RightToLeft) ? 0 : 1; }
-        }
-
-        private bool ReverseValue
-        {
-            get { return m_Direction == Direction.RightToLeft || m_Direction == Direction.TopToBottom; }
-        }
-
         /// <summary>
         /// Sizes the handle to size and moves it to the value along the bar's axis.
         /// </summary>
@@ -121,11 +102,6 @@ namespace UnityEngine.UI
             UpdateVisuals();
         }
 
-        private bool MayDrag(PointerEventData eventData)
-        {
-            return IsActive() && IsInteractable() && eventData.button == PointerEventData.InputButton.Left;
-        }
-
         /// <summary>
         /// Moves the value by the pointer's movement relative to the free length of the bar.
         /// </summary>
@@ -148,11 +124,6 @@ namespace UnityEngine.UI
             }
             float delta = (Axis == 0 ? eventData.delta.x : eventData.delta.y) / freeLength;
             value = Mathf.Clamp01(value + (ReverseValue ? -delta : delta));
-        }
-
-        public virtual void OnInitializePotentialDrag(PointerEventData eventData)
-        {
-            eventData.useDragThreshold = false;
         }
     }
 }

@@ -5,16 +5,8 @@ using UnityEngine.EventSystems;
 
 namespace UnityEngine.UI
 {
-    public class Slider : Selectable, IDragHandler, IInitializePotentialDragHandler
+    public class Slider : BarBase, IDragHandler
     {
-        public enum Direction
-        {
-            LeftToRight = 0,
-            RightToLeft = 1,
-            BottomToTop = 2,
-            TopToBottom = 3
-        }
-
         [Serializable]
         public class SliderEvent : UnityEvent<float>
         {
@@ -22,7 +14,6 @@ namespace UnityEngine.UI
 
         [SerializeField] private RectTransform m_FillRect;
         [SerializeField] private RectTransform m_HandleRect;
-        [SerializeField] private Direction m_Direction = Direction.LeftToRight;
         [SerializeField] private float m_MinValue;
         [SerializeField] private float m_MaxValue = 1f;
         [SerializeField] private bool m_WholeNumbers;
@@ -121,16 +112,6 @@ namespace UnityEngine.UI
             }
         }
 
-        private int Axis
-        {
-            get { return (m_Direction == Direction.LeftToRight || m_Direction == Direction.RightToLeft) ? 0 : 1; }
-        }
-
-        private bool ReverseValue
-        {
-            get { return m_Direction == Direction.RightToLeft || m_Direction == Direction.TopToBottom; }
-        }
-
         /// <summary>
         /// Stretches the fill up to the value and sets the handle at it, along the slider's axis.
         /// </summary>
@@ -202,11 +183,6 @@ namespace UnityEngine.UI
             normalizedValue = ReverseValue ? 1f - t : t;
         }
 
-        private bool MayDrag(PointerEventData eventData)
-        {
-            return IsActive() && IsInteractable() && eventData.button == PointerEventData.InputButton.Left;
-        }
-
         public override void OnPointerDown(PointerEventData eventData)
         {
             if (!MayDrag(eventData))
@@ -224,11 +200,6 @@ namespace UnityEngine.UI
                 return;
             }
             UpdateDrag(eventData, eventData.pressEventCamera);
-        }
-
-        public virtual void OnInitializePotentialDrag(PointerEventData eventData)
-        {
-            eventData.useDragThreshold = false;
         }
     }
 }
