@@ -25,13 +25,17 @@ namespace DG.Tweening.Plugins.Core
         }
     }
 
-    internal class FloatPlugin : TweenPlugin<float, float, FloatOptions>
+    /// <summary>A plugin that tweens the very value it reads: the start value is the value read.</summary>
+    internal abstract class SameTypeTweenPlugin<T, TPlugOptions> : TweenPlugin<T, T, TPlugOptions> where TPlugOptions : struct
     {
-        internal override float ConvertToStartValue(TweenerCore<float, float, FloatOptions> t, float value)
+        internal override T ConvertToStartValue(TweenerCore<T, T, TPlugOptions> t, T value)
         {
             return value;
         }
+    }
 
+    internal class FloatPlugin : SameTypeTweenPlugin<float, FloatOptions>
+    {
         internal override void SetRelativeEndValue(TweenerCore<float, float, FloatOptions> t)
         {
             t.endValue = t.startValue + t.endValue;
@@ -54,13 +58,8 @@ namespace DG.Tweening.Plugins.Core
         }
     }
 
-    internal class Vector2Plugin : TweenPlugin<Vector2, Vector2, VectorOptions>
+    internal class Vector2Plugin : SameTypeTweenPlugin<Vector2, VectorOptions>
     {
-        internal override Vector2 ConvertToStartValue(TweenerCore<Vector2, Vector2, VectorOptions> t, Vector2 value)
-        {
-            return value;
-        }
-
         internal override void SetRelativeEndValue(TweenerCore<Vector2, Vector2, VectorOptions> t)
         {
             t.endValue = t.startValue + t.endValue;
@@ -112,13 +111,8 @@ namespace DG.Tweening.Plugins.Core
         }
     }
 
-    internal class Vector3Plugin : TweenPlugin<Vector3, Vector3, VectorOptions>
+    internal class Vector3Plugin : SameTypeTweenPlugin<Vector3, VectorOptions>
     {
-        internal override Vector3 ConvertToStartValue(TweenerCore<Vector3, Vector3, VectorOptions> t, Vector3 value)
-        {
-            return value;
-        }
-
         internal override void SetRelativeEndValue(TweenerCore<Vector3, Vector3, VectorOptions> t)
         {
             t.endValue = t.startValue + t.endValue;
@@ -176,13 +170,8 @@ namespace DG.Tweening.Plugins.Core
         }
     }
 
-    internal class ColorPlugin : TweenPlugin<Color, Color, ColorOptions>
+    internal class ColorPlugin : SameTypeTweenPlugin<Color, ColorOptions>
     {
-        internal override Color ConvertToStartValue(TweenerCore<Color, Color, ColorOptions> t, Color value)
-        {
-            return value;
-        }
-
         internal override void SetRelativeEndValue(TweenerCore<Color, Color, ColorOptions> t)
         {
             t.endValue = t.startValue + t.endValue;
@@ -217,13 +206,8 @@ namespace DG.Tweening.Plugins.Core
         }
     }
 
-    internal class RectPlugin : TweenPlugin<Rect, Rect, RectOptions>
+    internal class RectPlugin : SameTypeTweenPlugin<Rect, RectOptions>
     {
-        internal override Rect ConvertToStartValue(TweenerCore<Rect, Rect, RectOptions> t, Rect value)
-        {
-            return value;
-        }
-
         internal override void SetRelativeEndValue(TweenerCore<Rect, Rect, RectOptions> t)
         {
             t.endValue = new Rect(t.startValue.x + t.endValue.x, t.startValue.y + t.endValue.y, t.startValue.width + t.endValue.width, t.startValue.height + t.endValue.height);
@@ -307,13 +291,8 @@ namespace DG.Tweening.Plugins.Core
     }
 
     /// <summary>Rotations given as a quaternion, spherically interpolated.</summary>
-    internal class PureQuaternionPlugin : TweenPlugin<Quaternion, Quaternion, NoOptions>
+    internal class PureQuaternionPlugin : SameTypeTweenPlugin<Quaternion, NoOptions>
     {
-        internal override Quaternion ConvertToStartValue(TweenerCore<Quaternion, Quaternion, NoOptions> t, Quaternion value)
-        {
-            return value;
-        }
-
         internal override void SetRelativeEndValue(TweenerCore<Quaternion, Quaternion, NoOptions> t)
         {
             t.endValue = t.startValue * t.endValue;
