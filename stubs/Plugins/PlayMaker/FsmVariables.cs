@@ -12,7 +12,11 @@ namespace HutongGames.PlayMaker
 
         public bool IsNone { get; set; }
 
-        internal abstract NamedVariable Copy();
+        /// <summary>A new variable of the same kind with the same name, IsNone and value.</summary>
+        internal NamedVariable Copy()
+        {
+            return (NamedVariable)MemberwiseClone();
+        }
     }
 
     [Serializable]
@@ -24,33 +28,18 @@ namespace HutongGames.PlayMaker
         {
             return new FsmFloat { Value = value };
         }
-
-        internal override NamedVariable Copy()
-        {
-            return new FsmFloat { Name = Name, IsNone = IsNone, Value = Value };
-        }
     }
 
     [Serializable]
     public class FsmInt : NamedVariable
     {
         public int Value;
-
-        internal override NamedVariable Copy()
-        {
-            return new FsmInt { Name = Name, IsNone = IsNone, Value = Value };
-        }
     }
 
     [Serializable]
     public class FsmBool : NamedVariable
     {
         public bool Value;
-
-        internal override NamedVariable Copy()
-        {
-            return new FsmBool { Name = Name, IsNone = IsNone, Value = Value };
-        }
     }
 
     [Serializable]
@@ -61,11 +50,6 @@ namespace HutongGames.PlayMaker
         public static implicit operator FsmString(string value)
         {
             return new FsmString { Value = value };
-        }
-
-        internal override NamedVariable Copy()
-        {
-            return new FsmString { Name = Name, IsNone = IsNone, Value = Value };
         }
     }
 
@@ -78,11 +62,6 @@ namespace HutongGames.PlayMaker
         {
             return new FsmVector3 { Value = value };
         }
-
-        internal override NamedVariable Copy()
-        {
-            return new FsmVector3 { Name = Name, IsNone = IsNone, Value = Value };
-        }
     }
 
     [Serializable]
@@ -93,11 +72,6 @@ namespace HutongGames.PlayMaker
         public static implicit operator FsmGameObject(GameObject value)
         {
             return new FsmGameObject { Value = value };
-        }
-
-        internal override NamedVariable Copy()
-        {
-            return new FsmGameObject { Name = Name, IsNone = IsNone, Value = Value };
         }
     }
 
