@@ -200,4 +200,56 @@ public class JobsCityTests : IDisposable
         Assert.Equal(gold + 300, ServerAmount(1), 0);
         Assert.True(LandService.ConstructionAvailableByLand(6));
     }
+
+    [Fact]
+    public void HealingTheInjuredTakesItsCostAndTheSpeedupReturnsThemToTheCity()
+    {
+        double gold = ServerAmount(1);
+        Assert.Equal(20UL, TroopStore.Instance.cityInjuredTroops[5001]);
+
+        TroopService.HealTroops(Caller());
+
+        Assert.True(GameSession.RunUntil(() => TroopStore.Instance.troopHealings.Count == 1, 20), Trace);
+        Assert.Equal(gold - 100, ServerAmount(1), 0);
+
+        var tracker = (HealingTimerTracker)TimerTrackingController.Instance.GetTracker(TimerType.HEALING, 5001);
+        TroopService.HealingSpeedup(Caller(), tracker);
+
+        Assert.True(GameSession.RunUntil(() => TroopStore.Instance.troopHealings.Count == 0, 20), Trace);
+        Assert.True(GameSession.RunUntil(() => TroopStore.Instance.cityTroops[5001] == 140UL, 5), Trace);
+        Assert.False(TroopStore.Instance.cityInjuredTroops.ContainsKey(5001));
+    }
+
+    [Fact]
+    public void HealingWithEnergyIsRefusedWithoutEnergyAndCostsNothing()
+    {
+        double gold = ServerAmount(1);
+        string failure = null;
+
+        TroopService.HealTroops(Caller(), null, 0, true, null, (data, message) => failure = message);
+
+        Assert.True(GameSession.RunUntil(() => failure != null, 20), Trace);
+        Assert.Empty(TroopStore.Instance.troopHealings);
+        Assert.Equal(20UL, TroopStore.Instance.cityInjuredTroops[5001]);
+        Assert.Equal(gold, ServerAmount(1), 0);
+    }
+
+    [Fact]
+    public void TheWorldMapButtonGoesToTheRealmAndBackToTheCity()
+    {
+        NavigationController navigation = NavigationController.Instance;
+        // The first trip to the city ends when its transition overlay has faded.
+        Assert.True(GameSession.RunUntil(() => !navigation.inTransition, 20), Trace);
+
+        navigation.NavigateToRealm();
+
+        Assert.True(GameSession.RunUntil(() => navigation.currentState == NavigationController.NavigationState.IN_REALM && !navigation.inTransition, 30), Trace);
+        Assert.True(UnityEngine.SceneManagement.SceneManager.GetSceneByName("Realm").isLoaded);
+
+        navigation.NavigateToCity();
+
+        Assert.True(GameSession.RunUntil(() => navigation.currentState == NavigationController.NavigationState.IN_CITY, 30), Trace);
+        Assert.True(UnityEngine.SceneManagement.SceneManager.GetSceneByName("City").isLoaded);
+        Assert.False(UnityEngine.SceneManagement.SceneManager.GetSceneByName("Realm").isLoaded);
+    }
 }

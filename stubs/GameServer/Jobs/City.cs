@@ -66,7 +66,7 @@ namespace GameServerStandIn
         public class Changes
         {
             public readonly HashSet<int> Lands = new HashSet<int>();
-            public bool Requirements, Research, Training, Healing, Troops, Bank, Items;
+            public bool Requirements, Research, Training, Healing, Troops, Bank, Items, Energy;
 
             public Changes With(bool training = false, bool healing = false, bool research = false)
             {
@@ -795,7 +795,15 @@ namespace GameServerStandIn
             {
                 throw new GameError("No troops to heal.", "not_injured");
             }
-            Pay(account, costs);
+            if (r.Bool("use_energy"))
+            {
+                PayEnergy(state, account, healed);
+                changes.Energy = true;
+            }
+            else
+            {
+                Pay(account, costs);
+            }
             JObject healing = Timer(Duration(state, account, "healing_timer", seconds));
             healing["troop_id"] = healed.Count == 1 ? int.Parse(healed.Properties().First().Name, CultureInfo.InvariantCulture) : (int?)null;
             healing["amount"] = total;
@@ -807,6 +815,32 @@ namespace GameServerStandIn
                 FinishHealing(account, changes);
             }
             return Answer(state, account, changes);
+        }
+
+        private const string HEALING_ENERGY = "2";
+
+        /// <summary>
+        /// Healing with energy instead of resources: each troop costs its attack in energy, out of
+        /// what the healing energy has grown to (rate every rate_interval seconds, up to its cap).
+        /// </summary>
+        private static void PayEnergy(ServerState state, Account account, JObject healed)
+        {
+            var energy = Obj(account.City, "user_energy")[HEALING_ENERGY] as JObject;
+            double needed = healed.Properties().Sum(p => (Troop(state, int.Parse(p.Name, CultureInfo.InvariantCulture))["stats"]?["1"]?.Value<double>("attack") ?? 0) * p.Value.Value<double>());
+            int now = ServerState.Now;
+            double have = 0;
+            if (energy != null)
+            {
+                int interval = Math.Max(1, energy.Value<int>("rate_interval"));
+                int ticks = Math.Max(0, now - energy.Value<int>("last_update_time")) / interval;
+                have = Math.Min(energy.Value<double>("cap"), energy.Value<double>("last_update_amount") + ticks * energy.Value<double>("rate"));
+            }
+            if (energy == null || have < needed)
+            {
+                throw new GameError("Not enough energy.", "not_enough_energy");
+            }
+            energy["last_update_amount"] = have - needed;
+            energy["last_update_time"] = now;
         }
 
         /// <summary>Researches the next level of a research requirement: one at a time, the level's costs and time.</summary>
@@ -950,6 +984,10 @@ namespace GameServerStandIn
             if (changes.Bank)
             {
                 answer["bank_account"] = Obj(city, "bank_account").DeepClone();
+            }
+            if (changes.Energy)
+            {
+                answer["user_energy"] = Obj(city, "user_energy").DeepClone();
             }
             if (changes.Items)
             {
