@@ -272,4 +272,39 @@ public class JobsMetaTests
         Assert.Equal(2, City(session)["user_items"]["5001"].Value<int>("count"));
         Assert.Equal(1, session.Server.State.Accounts.Count());
     }
+
+    [Fact]
+    public void DataTheClientLacksIsReportedToSupportOncePerRunAndThePlayerIsAskedToRestart()
+    {
+        using var session = new GameSession();
+        session.BootToCity();
+        int failures = 0;
+
+        ChestService.BuyChest(new GameObject("Store"), 9999, null, () => failures++);
+        ChestService.BuyChest(new GameObject("Store"), 9999, null, () => failures++);
+
+        Assert.True(GameSession.RunUntil(() => session.Answered("game/feedback/debug_info/"), 20));
+        GameSession.RunUntil(() => false, 0.3);
+        var reports = session.Server.State.Accounts.Single().Reports.Where(r => r.Value<string>("text").Contains("reward_container_missing_9999")).ToList();
+        Assert.Single(reports);
+        Assert.Equal("debug_info", reports[0].Value<string>("kind"));
+        Assert.NotNull(UnityEngine.Object.FindObjectOfType<AlertModalController>());
+        Assert.Equal(0, failures);
+        Assert.Equal(100, Singleton<BankStore>.Instance.bankAccountAmounts[2]);
+    }
+
+    [Fact]
+    public void AConversationTheAdvisorHadWithThePlayerIsCompletedAndLeavesThePendingOnes()
+    {
+        using var session = new GameSession();
+        session.BootToCity();
+        ConversationStore conversations = Singleton<ConversationStore>.Instance;
+        Assert.True(conversations.HasPendingConversation());
+
+        conversations.userConversations[0].conversation.Complete(new GameObject("ConversationOverlay"));
+
+        Assert.True(GameSession.RunUntil(() => conversations.userConversations.Count == 0, 20));
+        Assert.False(conversations.HasPendingConversation());
+        Assert.Empty(City(session)["conversations"]);
+    }
 }
