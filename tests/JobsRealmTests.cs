@@ -381,6 +381,7 @@ public class JobsRealmTests
 
     private const int EMBERWING = 1;
     private const int ROAST_BOAR = 1010000001;
+    private const int EMBER_CLAW = 1030000001;
 
     /// <summary>A session whose new player starts with a dragon egg of the given shards and some dragon food.</summary>
     private static GameSession WithEgg(int shards)
@@ -397,7 +398,12 @@ public class JobsRealmTests
                 ["defending"] = false, ["row_version"] = 1,
             },
         };
-        city["user_items"] = new JObject { [ROAST_BOAR.ToString()] = new JObject { ["count"] = 5, ["counter_unit_id"] = ROAST_BOAR, ["last_modified"] = 0 } };
+        city["user_items"] = new JObject
+        {
+            [ROAST_BOAR.ToString()] = new JObject { ["count"] = 5, ["counter_unit_id"] = ROAST_BOAR, ["last_modified"] = 0 },
+            [EMBER_CLAW.ToString()] = new JObject { ["count"] = 1, ["counter_unit_id"] = EMBER_CLAW, ["last_modified"] = 0 },
+            [(EMBER_CLAW + 1).ToString()] = new JObject { ["count"] = 1, ["counter_unit_id"] = EMBER_CLAW + 1, ["last_modified"] = 0 },
+        };
         return session;
     }
 
@@ -445,6 +451,43 @@ public class JobsRealmTests
         Assert.Null(Call((ok, failed) => HeroManager.GetHeroGamestate(EMBERWING, data => ok(), Failed(failed))));
         Assert.Equal(2, Dragon().heroRank);
         Assert.False(Singleton<HeroStore>.Instance.IsProgressTimerRunning());
+    }
+
+    [Fact]
+    public void RelicsFillTheTiersSlotsAtTheirLevelsAndThenTheDragonTiersUp()
+    {
+        using var session = WithEgg(10);
+        session.BootToCity();
+        Assert.Null(Call((ok, failed) => HeroManager.HireHero(EMBERWING, data => ok(), Failed(failed))));
+        Assert.True(GameSession.RunUntil(() => Dragon()?.active == true, 5));
+        var spire = new GameObject("DragonSpire");
+        Assert.Null(Call((ok, failed) => HeroManager.FeedHero(EMBERWING, new Dictionary<int, int> { { ROAST_BOAR, 3 } }, data => ok(), Failed(failed))));
+        Assert.Equal(2, Dragon().level);
+
+        // As the relic modal equips: the first slot wants level 2, the second level 3.
+        bool equipped = false;
+        HeroService.EquipRelicInSlot(spire, EMBERWING, 1, () => equipped = true);
+        Assert.True(GameSession.RunUntil(() => equipped && Dragon().IsRelicSlotFilled(1), 10));
+        Assert.Equal(0, Singleton<ItemStore>.Instance.userItems[EMBER_CLAW].count);
+        Assert.False(Dragon().CanTierUp());
+        Assert.Contains("level 3", Call((ok, failed) => HeroManager.EquipHero(EMBERWING, 2, EMBER_CLAW + 1, data => ok(), Failed(failed))));
+
+        Assert.Null(Call((ok, failed) => HeroManager.FeedHero(EMBERWING, new Dictionary<int, int> { { ROAST_BOAR, 2 } }, data => ok(), Failed(failed))));
+        Assert.Null(Call((ok, failed) => HeroManager.EquipHero(EMBERWING, 2, EMBER_CLAW + 1, data => ok(), Failed(failed))));
+        Assert.True(Dragon().CanTierUp());
+
+        // The tier-up takes its resources and jewels, runs, and leaves a tier 2 dragon with empty slots.
+        int jewels = Singleton<BankStore>.Instance.bankAccountAmounts[2];
+        Assert.Null(Call((ok, failed) => HeroManager.TierHero(EMBERWING, 2, true, data => ok(), Failed(failed))));
+        Assert.Equal(jewels - 10, Singleton<BankStore>.Instance.bankAccountAmounts[2]);
+        lock (session.Server.State)
+        {
+            Me(session).City["hero_tier_timer"]["completion_date"] = ServerState.Now;
+        }
+        Assert.Null(Call((ok, failed) => HeroManager.GetHeroGamestate(EMBERWING, data => ok(), Failed(failed))));
+        Assert.Equal(2, Dragon().heroTier);
+        Assert.Equal(0, Dragon().relicsFilled);
+        Assert.Equal(3, Dragon().level);
     }
 
     [Fact]

@@ -161,6 +161,7 @@ namespace GameServerStandIn
                 server.Route("game/hero/tier_up/", r => PowerUp(state, r, "hero_tier", "hero_tier_timer", "expected_tier"));
                 server.Route("game/hero/rank_up/", r => PowerUp(state, r, "hero_rank", "hero_rank_timer", "expected_rank"));
                 server.Route("game/hero/gamestate/", r => HeroAnswer(state, r.User));
+                server.Route("game/hero/equip_relic/", r => EquipRelic(state, r));
                 server.Route("game/city/assign_defence", r => AssignDefence(state, r));
                 server.Route("game/combat/get_total_attack", r => TotalAttack(state, r));
 
@@ -1372,7 +1373,8 @@ namespace GameServerStandIn
                 {
                     throw new GameError("This dragon needs more shards.", "not_enough_shards");
                 }
-                if (tier && hero.Value<int>("relics_filled") < ((next["relic_slots"] as JObject)?.Count ?? 0))
+                JObject current = (JObject)TechTree(state, "hero_tiers")[heroType.ToString()][hero.Value<string>("hero_tier")];
+                if (tier && ((JObject)current["relic_slots"]).Properties().Any(slot => (hero.Value<int>("relics_filled") & (1 << (int.Parse(slot.Name) - 1))) == 0))
                 {
                     throw new GameError("This dragon needs more relics to tier up.", "relics_missing");
                 }
@@ -1406,6 +1408,35 @@ namespace GameServerStandIn
                 answer["resources"] = user.City["resources"].DeepClone();
                 answer["bank_account"] = user.City["bank_account"].DeepClone();
                 return answer;
+            }
+
+            /// <summary>
+            /// A relic goes into a slot of the dragon's tier: the slot's own relic, held, with the
+            /// dragon at the slot's level; the slot's bit is set in relics_filled.
+            /// </summary>
+            private static JObject EquipRelic(ServerState state, Request r)
+            {
+                Account user = r.User;
+                int heroType = r.Int("hero_type");
+                JObject hero = OwnHero(user, heroType, true);
+                int slotId = r.Int("relic_slot");
+                JObject slot = TechTree(state, "hero_tiers")[heroType.ToString()][hero.Value<string>("hero_tier")]["relic_slots"][slotId.ToString()] as JObject;
+                if (slot == null || slot.Value<int>("relic_id") != r.Int("relic_id"))
+                {
+                    throw new GameError("That relic does not go there.", "invalid_relic_slot");
+                }
+                if ((hero.Value<int>("relics_filled") & (1 << (slotId - 1))) != 0)
+                {
+                    throw new GameError("That slot holds its relic already.", "relic_slot_filled");
+                }
+                if (hero.Value<int>("level") < slot.Value<double>("level_required"))
+                {
+                    throw new GameError("This dragon needs to be level " + slot.Value<int>("level_required") + " to equip this relic.", "level_too_low");
+                }
+                UseItem(state, user, slot.Value<int>("relic_id"), "You don't have this relic.");
+                hero["relics_filled"] = hero.Value<int>("relics_filled") | (1 << (slotId - 1));
+                HeroChanged(state, hero);
+                return Handlers.Answer(("user_heroes", new JObject { [heroType.ToString()] = hero }), ("user_items", Items(user)));
             }
 
             /// <summary>A tier or rank timer that has run out raises the dragon a step and is gone.</summary>
