@@ -356,4 +356,35 @@ public class JobsSocialTests
         Assert.Equal(0, AllyStore.Instance.Stats.count);
         Assert.Equal(start - 2000 + refund + 1500, Me(session).City["resources"]["1"].Value<float>("amount"));
     }
+
+    [Fact]
+    public void ClanChestIsCollectedAndItsKeysGiveTheClanNewChests()
+    {
+        using var session = new GameSession();
+        session.BootToCity();
+        var (owner, groupId) = RivalClan(session, true);
+        GroupManager.RequestJoin(groupId, null, null);
+        Assert.True(GameSession.RunUntil(() => GroupStore.Instance.isInGroup, 20), string.Join("\n", session.ServerLog));
+        GroupService.RefreshUserGroupStatus();
+        Assert.True(GameSession.RunUntil(() => ClanRewardStore.Instance.rewardStats.val != null, 20), string.Join("\n", session.ServerLog));
+
+        // A chest a clan mate's purchase gave us; the clan lacks one key to the next round of chests.
+        JObject group = (JObject)session.Server.State.Shared["groups"][groupId.ToString()];
+        group["chest_keys"] = 4;
+        JObject chest = JObject.FromObject(new { active = true, instance_id = 900, clan_chest_id = 1, receive_date = 1, thanks_username = owner.Username, collected = false });
+        chest["rewards"] = session.Server.State.Seed["tech_tree"]["clan_chests"]["1"]["rewards"].DeepClone();
+        Me(session).City["user_clan_chests"] = new JObject { ["900"] = chest };
+        session.Server.PushToChannel("/game/subscribe/notices/", null, new JObject { ["user_clan_chests"] = new JObject { ["900"] = chest.DeepClone() } }, Me(session).UserId);
+        Assert.True(GameSession.RunUntil(() => ClanRewardStore.Instance.chests.ContainsKey(900), 20));
+        float gold = ResourceStore.Instance.serverResources[(int)ResourceType.GOLD].amount;
+
+        ClanRewardService.CollectClanChest(new UnityEngine.GameObject("ClanChestDialog"), ClanRewardStore.Instance.chests[900]);
+
+        Assert.True(GameSession.RunUntil(() => ClanRewardStore.Instance.chests[900].collected && ClanRewardStore.Instance.chests.Count == 2, 20), string.Join("\n", session.ServerLog));
+        Assert.Equal(gold + 300, ResourceStore.Instance.serverResources[(int)ResourceType.GOLD].amount);
+        Assert.Equal(0, ClanRewardStore.Instance.rewardStats.val.keys);
+        Assert.Equal(100, ClanRewardStore.Instance.rewardStats.val.experience);
+        Assert.Single((JObject)owner.City["user_clan_chests"]);
+        Assert.Equal("already_collected", Call(session, Me(session), "game/clan_reward/collect_user_clan_chest/", ("instance_id", 900)).Body.Value<string>("code"));
+    }
 }

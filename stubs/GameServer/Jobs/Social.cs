@@ -52,6 +52,7 @@ namespace GameServerStandIn
             RegisterLeaderboards(server, state);
             RegisterReports(server, state);
             RegisterAllies(server, state);
+            RegisterClanChests(server, state);
         }
 
         #region J23 Chat
@@ -1315,6 +1316,146 @@ namespace GameServerStandIn
             }
             owner.City["ally_stats_info"] = stats;
             return (JObject)stats.DeepClone();
+        }
+
+        #endregion
+
+        #region J26 Clan chests
+
+        // Reward.Type values of a clan chest that go to the clan.
+        const int REWARD_CLAN_CHEST_EXPERIENCE = 9;
+        const int REWARD_CLAN_CHEST_KEYS = 10;
+
+        /// <summary>
+        /// A clan's chest stats (experience, level by the config's clan_chest_level_experience,
+        /// keys) are kept in the clan. Collecting a chest grants its rewards; its experience and keys
+        /// go to the clan, and each keys_for_clan_chest keys give every member a chest of the clan's
+        /// level (the tech tree's clan_chests, their "rewards").
+        /// </summary>
+        static void RegisterClanChests(GameServer server, ServerState state)
+        {
+            server.Route("game/clan_reward/get_user_clan_chest_reward_stats/", r =>
+            {
+                JObject group = OwnGroup(state, r.User);
+                if (group == null)
+                {
+                    throw new GameError("You are not in a clan.", "not_in_group", 404);
+                }
+                return Merge(ClanChestStats(state, group), Handlers.Answer());
+            });
+            server.Route("game/clan_reward/get_group_clan_chest_reward_stats/", r => Merge(ClanChestStats(state, GroupById(state, r.Int("group_id"))), Handlers.Answer()));
+            server.Route("game/clan_reward/collect_user_clan_chest/", r =>
+            {
+                Account account = r.User;
+                var chest = account.City["user_clan_chests"]?[r.Int("instance_id").ToString()] as JObject;
+                if (chest == null || !chest.Value<bool>("active"))
+                {
+                    throw new GameError("That chest is gone.", "chest_not_found", 404);
+                }
+                if (chest.Value<bool>("collected"))
+                {
+                    throw new GameError("That chest is already open.", "already_collected");
+                }
+                int? expires = chest.Value<int?>("expired_date");
+                if (expires.HasValue && expires.Value <= ServerState.Now)
+                {
+                    throw new GameError("That chest has expired.", "chest_expired");
+                }
+                chest["collected"] = true;
+                var answer = Handlers.Answer(("collected_rewards", chest["rewards"]), ("user_clan_chests", new JObject { [chest.Value<string>("instance_id")] = chest }));
+                GrantRewards(server, account, (JArray)chest["rewards"], answer);
+                state.MarkChanged();
+                return answer;
+            });
+        }
+
+        /// <summary>
+        /// Grants a chest's rewards: the player's own through the rewards of the meta jobs (Grant),
+        /// experience and keys to the clan; the changed state goes in the answer under the hook keys.
+        /// </summary>
+        static void GrantRewards(GameServer server, Account account, JArray rewards, JObject answer)
+        {
+            ServerState state = server.State;
+            JObject group = OwnGroup(state, account);
+            Func<JToken, bool> forClan = reward => reward.Value<int>("reward_type") == REWARD_CLAN_CHEST_EXPERIENCE || reward.Value<int>("reward_type") == REWARD_CLAN_CHEST_KEYS;
+            Grant(state, account, new JArray(rewards.Where(reward => !forClan(reward))), answer);
+            if (group == null)
+            {
+                return;
+            }
+            foreach (JToken reward in rewards.Where(forClan))
+            {
+                string key = reward.Value<int>("reward_type") == REWARD_CLAN_CHEST_KEYS ? "chest_keys" : "chest_experience";
+                group[key] = (group.Value<long?>(key) ?? 0) + reward.Value<long>("amount");
+            }
+            int keysForChest = state.Config.Value<int>("keys_for_clan_chest");
+            while (group.Value<int?>("chest_keys") >= keysForChest)
+            {
+                group["chest_keys"] = group.Value<int>("chest_keys") - keysForChest;
+                GiveClanChests(server, group, answer, account);
+            }
+            answer["user_clan_chest_reward_stats"] = ClanChestStats(state, group);
+        }
+
+        /// <summary>Every member gets a chest of the clan's level; the collector's is in the answer, the others' are pushed.</summary>
+        static void GiveClanChests(GameServer server, JObject group, JObject answer, Account collector)
+        {
+            ServerState state = server.State;
+            var chests = (JObject)state.Seed["tech_tree"]["clan_chests"];
+            int level = ClanChestStats(state, group).Value<int>("level");
+            var chestType = (JObject)(chests[level.ToString()] ?? chests.Properties().Last().Value);
+            foreach (var member in Roster(group).Properties())
+            {
+                Account account = AccountById(state, int.Parse(member.Name));
+                if (!(account.City["user_clan_chests"] is JObject owned))
+                {
+                    account.City["user_clan_chests"] = owned = new JObject();
+                }
+                var chest = new JObject
+                {
+                    ["active"] = true,
+                    ["instance_id"] = NextId(state, "clan_chest"),
+                    ["clan_chest_id"] = chestType["id"],
+                    ["receive_date"] = ServerState.Now,
+                    ["thanks_username"] = null,
+                    ["expired_date"] = null,
+                    ["collected"] = false,
+                    ["rewards"] = chestType["rewards"].DeepClone(),
+                };
+                owned[chest.Value<string>("instance_id")] = chest;
+                var delivered = new JObject { [chest.Value<string>("instance_id")] = chest.DeepClone() };
+                if (account == collector)
+                {
+                    foreach (var property in delivered.Properties())
+                    {
+                        Delta(answer, "user_clan_chests")[property.Name] = property.Value;
+                    }
+                }
+                else
+                {
+                    PushToPlayer(server, account, Handlers.Answer(("user_clan_chests", delivered)));
+                }
+            }
+        }
+
+        /// <summary>ClanChestRewardStats: the level is how many of clan_chest_level_experience's thresholds the experience reached.</summary>
+        static JObject ClanChestStats(ServerState state, JObject group)
+        {
+            var thresholds = state.Config["clan_chest_level_experience"].Values<long>().ToList();
+            long experience = group.Value<long?>("chest_experience") ?? 0;
+            int level = thresholds.Count(t => experience >= t);
+            var chests = (JObject)state.Seed["tech_tree"]["clan_chests"];
+            var chestType = chests[level.ToString()] ?? chests.Properties().Last().Value;
+            return new JObject
+            {
+                ["group_id"] = group["id"],
+                ["experience"] = experience,
+                ["level_experience_start"] = thresholds[level - 1],
+                ["level_experience_end"] = level < thresholds.Count ? (JToken)thresholds[level] : null,
+                ["level"] = level,
+                ["keys"] = group.Value<int?>("chest_keys") ?? 0,
+                ["displayed_asset"] = chestType["displayed_asset"],
+            };
         }
 
         #endregion
