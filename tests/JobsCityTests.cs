@@ -252,4 +252,21 @@ public class JobsCityTests : IDisposable
         Assert.True(UnityEngine.SceneManagement.SceneManager.GetSceneByName("City").isLoaded);
         Assert.False(UnityEngine.SceneManagement.SceneManager.GetSceneByName("Realm").isLoaded);
     }
+
+    [Fact]
+    public void ASpeedupTokenTakesItsMinutesOffTheTrainingAndIsUsedUp()
+    {
+        const int FIVE_MINUTES = 1903000001;
+        Troop spearman = TechTreeStore.Instance.techTree.troops[5001];
+        TroopService.TrainTroops(Caller(), spearman, 10);
+        Assert.True(GameSession.RunUntil(() => TroopStore.Instance.troopTrainings.ContainsKey(5001), 20), Trace);
+
+        var tracker = (TrainingTimerTracker)TimerTrackingController.Instance.GetTracker(TimerType.TRAINING, 5001);
+        TroopService.TrainingSpeedupToken(Caller(), tracker, FIVE_MINUTES, 1);
+
+        Assert.True(GameSession.RunUntil(() => TroopStore.Instance.troopTrainings.Count == 0, 20), Trace);
+        Assert.True(GameSession.RunUntil(() => TroopStore.Instance.cityTroops[5001] == 130UL, 5), Trace);
+        Assert.Equal(2, ItemStore.Instance.userItems[FIVE_MINUTES].count);
+        Assert.Equal(100L, BankStore.Instance.bankAccountAmounts[(int)BankAccountType.POINTS]);
+    }
 }

@@ -48,6 +48,12 @@ namespace GameServerStandIn
             server.Route("game/points/buy_troop_training_speedup/", r => City.Speedup(state, r, "training", 0));
             server.Route("game/points/buy_troop_healing_speedup/", r => City.Speedup(state, r, "healing", 0));
             server.Route("game/points/buy_research_speedup/", r => City.Speedup(state, r, "research", r.Int("research_id")));
+            // ... or with speedup tokens.
+            server.Route("game/city/speedup_building_construction_token/", r => City.SpeedupToken(state, r, "construction", r.Int("land_id")));
+            server.Route("game/city/speedup_land_exploration_token/", r => City.SpeedupToken(state, r, "exploration", r.Int("land_id")));
+            server.Route("game/item/speedup_research/", r => City.SpeedupToken(state, r, "research", r.Int("research_id")));
+            server.Route("game/item/speedup_troop_training/", r => City.SpeedupToken(state, r, "training", 0));
+            server.Route("game/item/speedup_troop_healing/", r => City.SpeedupToken(state, r, "healing", 0));
         }
     }
 
@@ -60,6 +66,7 @@ namespace GameServerStandIn
     {
         public const int LOCKED = 100, UNEXPLORED = 300, COLLECTABLE = 400, UNBUILT = 500, BUILT = 600;
         private const int RESEARCH_TYPE = 2;
+        private const int SPEEDUP_TOKEN = 103;
         private const string CITY_POOL_TYPE = "0", CITY_POOL_ID = "1";
 
         /// <summary>What a call changed, so its answer carries those entries under the hook keys.</summary>
@@ -875,11 +882,9 @@ namespace GameServerStandIn
             return Answer(state, account, changes);
         }
 
-        /// <summary>Finishes a running timer now for the points its remaining time costs.</summary>
-        public static JObject Speedup(ServerState state, Request r, string timer, int id)
+        /// <summary>The running timer of a kind (construction and exploration by land, research by its id), or a refusal.</summary>
+        private static JObject Running(Account account, string timer, int id)
         {
-            Account account = r.User;
-            Changes changes = Settle(state, account);
             JObject running;
             switch (timer)
             {
@@ -901,8 +906,11 @@ namespace GameServerStandIn
             {
                 throw new GameError("Nothing to speed up.", "no_timer");
             }
-            PayPoints(account, SpeedupPrice(state, account, running.Value<int>("completion_date") - ServerState.Now));
-            changes.Bank = true;
+            return running;
+        }
+
+        private static void Finish(ServerState state, Account account, string timer, int id, Changes changes)
+        {
             switch (timer)
             {
                 case "construction":
@@ -920,6 +928,60 @@ namespace GameServerStandIn
                 default:
                     FinishHealing(account, changes);
                     break;
+            }
+        }
+
+        /// <summary>Finishes a running timer now for the points its remaining time costs.</summary>
+        public static JObject Speedup(ServerState state, Request r, string timer, int id)
+        {
+            Account account = r.User;
+            Changes changes = Settle(state, account);
+            JObject running = Running(account, timer, id);
+            PayPoints(account, SpeedupPrice(state, account, running.Value<int>("completion_date") - ServerState.Now));
+            changes.Bank = true;
+            Finish(state, account, timer, id, changes);
+            return Answer(state, account, changes);
+        }
+
+        /// <summary>
+        /// Takes amount speedup tokens (items of type 103) off the timer, each its value in seconds,
+        /// provided the timer still ends when the client expects; it finishes when nothing is left.
+        /// </summary>
+        public static JObject SpeedupToken(ServerState state, Request r, string timer, int id)
+        {
+            Account account = r.User;
+            Changes changes = Settle(state, account);
+            JObject running = Running(account, timer, id);
+            int itemId = r.Int("speedup_token_id");
+            int amount = r.Int("amount");
+            JToken item = Tree(state)["items"]?[Key(itemId)];
+            if (item == null || item.Value<int>("type") != SPEEDUP_TOKEN || amount <= 0)
+            {
+                throw new GameError("That item cannot speed this up.", "not_a_speedup");
+            }
+            var owned = Obj(account.City, "user_items")[Key(itemId)] as JObject;
+            if (owned == null || owned.Value<int>("count") < amount)
+            {
+                throw new GameError("You don't have enough of that item.", "not_enough_items");
+            }
+            if (r.Has("expected_completion_date") && r.Int("expected_completion_date") != running.Value<int>("completion_date"))
+            {
+                throw new GameError("The timer has changed. Please try again.", "timer_changed");
+            }
+            owned["count"] = owned.Value<int>("count") - amount;
+            owned["last_modified"] = ServerState.Now;
+            changes.Items = true;
+            int completion = running.Value<int>("completion_date") - item.Value<int>("value") * amount;
+            running["completion_date"] = completion;
+            if (timer == "construction" || timer == "exploration")
+            {
+                Plot(account, id)[timer] = running.DeepClone();
+                changes.Lands.Add(id);
+            }
+            changes.With(training: timer == "training", healing: timer == "healing", research: timer == "research");
+            if (completion <= ServerState.Now)
+            {
+                Finish(state, account, timer, id, changes);
             }
             return Answer(state, account, changes);
         }
