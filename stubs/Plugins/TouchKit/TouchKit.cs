@@ -102,7 +102,21 @@ public class TouchKit : MonoBehaviour
 
 public abstract class TKAbstractGestureRecognizer
 {
-    internal abstract void TouchBegan(Touch touch);
+    // The touch followed (-1: none yet), and when and where it began.
+    protected int fingerId = -1;
+    protected float startTime;
+    protected Vector2 startPosition;
+
+    /// <summary>Follows the touch unless one is followed already.</summary>
+    internal virtual void TouchBegan(Touch touch)
+    {
+        if (fingerId < 0)
+        {
+            fingerId = touch.fingerId;
+            startTime = Time.time;
+            startPosition = touch.position;
+        }
+    }
 
     internal abstract void TouchMoved(Touch touch);
 
@@ -115,9 +129,6 @@ public class TKTapRecognizer : TKAbstractGestureRecognizer
     private const float MaxDuration = 0.5f;
     private const float MaxMovement = 20f;
 
-    private int fingerId = -1;
-    private float startTime;
-    private Vector2 startPosition;
     private Vector2 location;
 
     public event Action<TKTapRecognizer> gestureRecognizedEvent;
@@ -126,16 +137,6 @@ public class TKTapRecognizer : TKAbstractGestureRecognizer
     public Vector2 touchLocation()
     {
         return TouchKit.Scaled(location);
-    }
-
-    internal override void TouchBegan(Touch touch)
-    {
-        if (fingerId < 0)
-        {
-            fingerId = touch.fingerId;
-            startTime = Time.time;
-            startPosition = touch.position;
-        }
     }
 
     internal override void TouchMoved(Touch touch)
@@ -167,7 +168,6 @@ public class TKTapRecognizer : TKAbstractGestureRecognizer
 /// <summary>A touch dragged across the screen; each movement is recognized with its delta.</summary>
 public class TKPanRecognizer : TKAbstractGestureRecognizer
 {
-    private int fingerId = -1;
     private Vector2 lastPosition;
 
     public event Action<TKPanRecognizer> gestureRecognizedEvent;
@@ -225,10 +225,6 @@ public class TKSwipeRecognizer : TKAbstractGestureRecognizer
 
     private readonly float minimumDistance;
 
-    private int fingerId = -1;
-    private float startTime;
-    private Vector2 startPosition;
-
     public event Action<TKSwipeRecognizer> gestureRecognizedEvent;
 
     /// <summary>A swipe must cover at least minimumDistanceCm centimetres of the screen.</summary>
@@ -238,16 +234,6 @@ public class TKSwipeRecognizer : TKAbstractGestureRecognizer
     }
 
     public TKSwipeDirection completedSwipeDirection { get; private set; }
-
-    internal override void TouchBegan(Touch touch)
-    {
-        if (fingerId < 0)
-        {
-            fingerId = touch.fingerId;
-            startTime = Time.time;
-            startPosition = touch.position;
-        }
-    }
 
     internal override void TouchMoved(Touch touch)
     {
