@@ -84,16 +84,7 @@ namespace DG.Tweening.Core
             {
                 period = duration * 0.3f;
             }
-            float s;
-            if (amplitude < 1)
-            {
-                amplitude = 1;
-                s = period / 4;
-            }
-            else
-            {
-                s = period / TwoPi * (float)Math.Asin(1 / amplitude);
-            }
+            float s = ElasticShift(ref amplitude, period);
             return amplitude * (float)Math.Pow(2, -10 * t) * (float)Math.Sin((t * duration - s) * TwoPi / period) + 1;
         }
 
@@ -112,21 +103,23 @@ namespace DG.Tweening.Core
             {
                 period = duration * (0.3f * 1.5f);
             }
-            float s;
-            if (amplitude < 1)
-            {
-                amplitude = 1;
-                s = period / 4;
-            }
-            else
-            {
-                s = period / TwoPi * (float)Math.Asin(1 / amplitude);
-            }
+            float s = ElasticShift(ref amplitude, period);
             if (t < 1)
             {
                 return -0.5f * (amplitude * (float)Math.Pow(2, 10 * (t - 1)) * (float)Math.Sin(((t - 1) * duration - s) * TwoPi / period));
             }
             return amplitude * (float)Math.Pow(2, -10 * (t - 1)) * (float)Math.Sin(((t - 1) * duration - s) * TwoPi / period) * 0.5f + 1;
+        }
+
+        /// <summary>The elastic curves' phase shift for the amplitude (raised to 1 when below it) and period.</summary>
+        private static float ElasticShift(ref float amplitude, float period)
+        {
+            if (amplitude < 1)
+            {
+                amplitude = 1;
+                return period / 4;
+            }
+            return period / TwoPi * (float)Math.Asin(1 / amplitude);
         }
 
         private static float OutBounce(float t)
