@@ -604,11 +604,16 @@ public class JobsRealmTests
         session.BootToCity();
         Assert.Empty(RealmStore.Instance.bookmarks);
 
-        BookmarksPacket packet = null;
-        Assert.Null(Call((ok, failed) => WorldManager.CreateBookmark(12, 34, "Gold mine", Bookmark.Type.DEFAULT, p => { packet = p; ok(); }, Failed(failed))));
+        // As the realm's pin button opens the pin dialog and the player names the pin.
+        KrakenScreenController.Instance.ShowDialog<CreatePinDialogController>(12, 34, "Pin", null);
+        CreatePinDialogController dialog = null;
+        Assert.True(GameSession.RunUntil(() => (dialog = UnityEngine.Object.FindObjectOfType<CreatePinDialogController>()) != null, 5));
+        dialog.input.text = "Gold mine";
+        dialog.OnPinClicked();
+        Assert.True(GameSession.RunUntil(() => RealmStore.Instance.bookmarks.Count == 1, 10));
         Bookmark pin = RealmStore.Instance.bookmarks.Values.Single();
-        Assert.Equal(packet.bookmarks.Keys.Single(), pin.bookmarkId);
         Assert.Equal("Gold mine", pin.name);
+        Assert.Equal((int)Bookmark.Type.DEFAULT, pin.bookmarkType);
         Assert.Equal(new[] { 12, 34 }, new[] { pin.x, pin.y });
         Assert.Same(pin, RealmStore.Instance.GetBookmarkAt(12, 34));
 
