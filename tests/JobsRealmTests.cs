@@ -142,6 +142,13 @@ public class JobsRealmTests
         March back = RealmStore.Instance.userMarches[march.key];
         Assert.Contains(back.components, c => c.componentType == RealmComponentType.RESOURCE);
 
+        // Both sides get the battle report; the attacker reads it as the report dialog fetches it.
+        Assert.NotNull(rival.City["combats"][march.objectId.ToString()]);
+        Assert.Null(Call((ok, failed) => CombatManager.GetCombat(march.objectId, data => ok(), Failed(failed))));
+        Combat report = Singleton<CombatStore>.Instance.combatResults[march.objectId];
+        Assert.True(report.attackerSuccess);
+        Assert.Equal("Rival", report.defenderName);
+
         // Home: the survivors rejoin the city, the march is gone.
         float gold = Singleton<ResourceStore>.Instance.serverResources[1].amount;
         Arrive(session, Me(session), back);
@@ -334,6 +341,13 @@ public class JobsRealmTests
         Arrive(session, Me(session), scout);
         Browse(own.x, own.y);
         Assert.True(GameSession.RunUntil(() => RealmStore.Instance.userMarches.GetValueOrDefault(scout.key)?.returning == true, 10));
+
+        // The scouts' report: what stands in the rival's city.
+        Assert.Null(Call((ok, failed) => CombatManager.GetScout(scout.objectId, data => ok(), Failed(failed))));
+        ScoutResult seen = Singleton<CombatStore>.Instance.scoutResults[scout.objectId];
+        Assert.Equal("Rival", seen.targetName);
+        Assert.Equal(120, seen.troops.Single(t => t.troopId == SPEARMAN).amount);
+        Assert.Equal(rival.City["resources"]["1"].Value<long>("amount"), seen.res1);
     }
 
     [Fact]

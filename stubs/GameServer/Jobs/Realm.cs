@@ -64,6 +64,8 @@ namespace GameServerStandIn
             private const int ROLE_PENDING = 4;
             private const int NOTICE_CASTING_RESULT = 48;
             private const int NOTICE_RESOURCES_RECEIVED = 13;
+            private const int NOTICE_COMBAT = 2;
+            private const int NOTICE_SCOUT = 3;
             /// <summary>Tiles per second of a march at speed 1 (the client draws marches at this pace too).</summary>
             private const double BASE_TILES_PER_SECOND = 0.2;
             private const int CASTING_SECONDS = 5;
@@ -925,6 +927,9 @@ namespace GameServerStandIn
                             state.AddNotice(target, NOTICE_RESOURCES_RECEIVED, owner.Username + " sent you resources.");
                         }
                         break;
+                    case MARCH_SCOUTING:
+                        Scout(state, owner, target, targetId == null || city ? null : Monster(state, targetId.Value), march, now);
+                        break;
                     case MARCH_OFFENSIVE:
                         if (target != null)
                         {
@@ -987,6 +992,101 @@ namespace GameServerStandIn
                 }
                 TroopsChanged(state, defender);
                 TroopsChanged(state, attacker);
+                int x, y;
+                CityPosition(state, defender, out x, out y);
+                JObject combat = CombatReport(state, attacker, march, SITE_USER_CITY, defender.UserId, defender.Username, GroupId(defender), x, y, attack > defence, true);
+                Report(state, attacker, "combats", "combat_instance_id", NOTICE_COMBAT, combat, "Your troops fought " + defender.Username + ".");
+                Report(state, defender, "combats", "combat_instance_id", NOTICE_COMBAT, combat, attacker.Username + " attacked your city.");
+            }
+
+            /// <summary>A battle report as the client's Combat reads it.</summary>
+            private static JObject CombatReport(ServerState state, Account attacker, JObject march, int defenderType, int defenderId, string defenderName, int? defenderGroupId, int x, int y, bool success, bool survived)
+            {
+                int now = ServerState.Now;
+                return new JObject
+                {
+                    ["combat_instance_id"] = march.Value<int>("object_id"),
+                    ["attacker_type"] = SITE_USER_CITY,
+                    ["attacker_id"] = attacker.UserId,
+                    ["attacker_name"] = attacker.Username,
+                    ["attacker_group_id"] = GroupId(attacker),
+                    ["attacker_group_name"] = GroupTag(attacker),
+                    ["defender_type"] = defenderType,
+                    ["defender_id"] = defenderId,
+                    ["defender_name"] = defenderName,
+                    ["defender_group_id"] = defenderGroupId,
+                    ["x"] = x,
+                    ["y"] = y,
+                    ["site_type"] = defenderType,
+                    ["site_id"] = defenderId,
+                    ["attacker_reinforce_size"] = 0,
+                    ["defender_reinforce_size"] = 0,
+                    ["attacker_success"] = success,
+                    ["target_survival"] = survived,
+                    ["rally_duration"] = march.Value<int>("source_time") - march.Value<int>("departure_time"),
+                    ["start_time"] = now,
+                    ["end_time"] = now,
+                    ["collected"] = false,
+                    ["viewed"] = false,
+                    ["participants"] = new JArray(),
+                    ["loots"] = new JObject(),
+                    ["timestamp"] = now,
+                    ["completed"] = true,
+                };
+            }
+
+            /// <summary>Files a report under the player's reports of that kind with the notice that leads to it (its deletion handle is the report's id).</summary>
+            private static void Report(ServerState state, Account player, string kind, string idKey, int noticeType, JObject report, string message)
+            {
+                if (!(player.City[kind] is JObject))
+                {
+                    player.City[kind] = new JObject();
+                }
+                int id = report.Value<int>(idKey);
+                player.City[kind][id.ToString()] = report.DeepClone();
+                state.AddNotice(player, noticeType, message);
+                var data = (JObject)player.Notices.Last["data"];
+                data[idKey] = id;
+                data["deletion_handle"] = id;
+                if (noticeType == NOTICE_COMBAT)
+                {
+                    player.City["combat_last_update_time"] = report.Value<int>("timestamp");
+                }
+            }
+
+            /// <summary>What the scouts saw at the city or the monster: its strength, its troops and its stores.</summary>
+            private static void Scout(ServerState state, Account scout, Account target, JObject monster, JObject march, int now)
+            {
+                if (target == null && monster == null)
+                {
+                    return;
+                }
+                var troops = target == null ? new List<KeyValuePair<string, ulong>>()
+                    : ((JObject)TroopPool(target, POOL_CITY, 1, true)["amount"]).Properties().Select(p => new KeyValuePair<string, ulong>(p.Name, p.Value.Value<ulong>())).ToList();
+                JObject pve = monster == null ? null : (JObject)TechTree(state, "pves")[monster.Value<string>("level")];
+                var report = new JObject
+                {
+                    ["scout_instance_id"] = march.Value<int>("object_id"),
+                    ["target_type"] = target != null ? SITE_USER_CITY : SITE_WORLD_PVE,
+                    ["target_id"] = target != null ? target.UserId : monster.Value<int>("object_id"),
+                    ["target_name"] = target != null ? target.Username : monster.Value<string>("name"),
+                    ["target_group_id"] = target == null ? null : GroupId(target),
+                    ["target_group_name"] = target == null ? null : GroupTag(target),
+                    ["x"] = march.Value<int>("destination_x"),
+                    ["y"] = march.Value<int>("destination_y"),
+                    ["power"] = target != null ? state.Power(target) : 0,
+                    ["attack"] = target != null ? (ulong)Sum(state, troops, "attack") : pve.Value<ulong>("attack"),
+                    ["defence"] = target != null ? (ulong)Sum(state, troops, "defence") : pve.Value<ulong>("defence"),
+                    ["res1"] = target != null ? ResourceAmount(target, 1) : 0,
+                    ["res2"] = target != null ? ResourceAmount(target, 2) : 0,
+                    ["res3"] = target != null ? ResourceAmount(target, 3) : 0,
+                    ["res4"] = target != null ? ResourceAmount(target, 4) : 0,
+                    ["troops"] = new JArray(troops.Select(t => new JObject { ["troop_id"] = int.Parse(t.Key), ["level"] = 1, ["amount"] = t.Value, ["garrisoned_amount"] = 0 })),
+                    ["heroes"] = new JArray(),
+                    ["viewed"] = false,
+                    ["timestamp"] = now,
+                };
+                Report(state, scout, "scout_results", "scout_instance_id", NOTICE_SCOUT, report, "Your scouts reached " + report.Value<string>("target_name") + ".");
             }
 
             #endregion
@@ -1208,6 +1308,9 @@ namespace GameServerStandIn
                 }
                 march["size"] = TroopsOf(march).Sum(t => (long)t.Value);
                 Wounds(state)[monsterId.ToString()] = new JObject { ["hitpoints"] = hitpoints, ["time"] = now, ["slain"] = hitpoints == 0 ? (JToken)now : null };
+                Report(state, attacker, "combats", "combat_instance_id", NOTICE_COMBAT,
+                    CombatReport(state, attacker, march, SITE_WORLD_PVE, monsterId, monster.Value<string>("name"), null, monster.Value<int>("x"), monster.Value<int>("y"), hitpoints == 0, hitpoints > 0),
+                    "Your troops fought the " + monster.Value<string>("name") + ".");
                 if (hitpoints == 0)
                 {
                     foreach (JToken dragon in march["components"].Where(c => c.Value<int>("component_type") == COMPONENT_DRAGON))
