@@ -160,6 +160,30 @@ public class JobsRealmTests
     }
 
     [Fact]
+    public void AnAttackOnThePlayersCityIsSeenAsItSetsOut()
+    {
+        using var session = new GameSession();
+        session.BootToCity();
+        Site own = RealmStore.Instance.UserCitySite;
+        Account rival = Rival(session, own.x + 3, own.y + 3);
+        Assert.True(GameSession.RunUntil(() => session.ServerLog.Any(l => l.Contains("SUBSCRIBE /game/subscribe/segment/")), 20));
+
+        var form = new Dictionary<string, List<string>>
+        {
+            { "target_type", new List<string> { "100" } }, { "target_id", new List<string> { own.objectId.ToString() } },
+            { "target_x", new List<string> { own.x.ToString() } }, { "target_y", new List<string> { own.y.ToString() } },
+            { "heroes", new List<string> { "[]" } }, { "troops", new List<string> { "{\"5001\":50}" } }, { "departure_delay", new List<string> { "0" } },
+        };
+        Reply sent = session.Server.Dispatch(new Request("game/world/send_user_offensive_march", form, rival));
+        Assert.Equal(200, sent.Status);
+        var key = RealmObject.GetObjectKey((int)MarchType.USER_OFFENSIVE_STATIC, sent.Body.Value<int>("request_march_id"));
+        Assert.True(GameSession.RunUntil(() => RealmStore.Instance.marches.ContainsKey(key), 10));
+        March hostile = RealmStore.Instance.marches[key];
+        Assert.False(hostile.OwnedByMe);
+        Assert.Equal(own.objectId, hostile.destinationSiteObjectId);
+    }
+
+    [Fact]
     public void AMarchTheServerRefusesLeavesTheCityAsItWas()
     {
         using var session = new GameSession();

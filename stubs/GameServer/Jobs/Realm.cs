@@ -113,13 +113,13 @@ namespace GameServerStandIn
                 });
 
                 // J17, J18, J20: sending a march.
-                server.Route("game/world/send_user_offensive_march", r => SendMarch(state, r, MARCH_OFFENSIVE));
-                server.Route("game/world/send_user_offensive_dynamic_march", r => SendMarch(state, r, MARCH_OFFENSIVE));
-                server.Route("game/world/send_user_defensive_march", r => SendMarch(state, r, MARCH_DEFENSIVE));
+                server.Route("game/world/send_user_offensive_march", r => Told(server, SendMarch(state, r, MARCH_OFFENSIVE)));
+                server.Route("game/world/send_user_offensive_dynamic_march", r => Told(server, SendMarch(state, r, MARCH_OFFENSIVE)));
+                server.Route("game/world/send_user_defensive_march", r => Told(server, SendMarch(state, r, MARCH_DEFENSIVE)));
                 server.Route("game/world/send_user_rally_join_march", r => SendMarch(state, r, MARCH_RALLY_JOIN));
                 server.Route("game/world/send_user_gathering_march", r => SendMarch(state, r, MARCH_GATHERING));
-                server.Route("game/world/send_user_scouting_march", r => SendMarch(state, r, MARCH_SCOUTING));
-                server.Route("game/world/send_user_resource_march", r => SendMarch(state, r, MARCH_RESOURCE));
+                server.Route("game/world/send_user_scouting_march", r => Told(server, SendMarch(state, r, MARCH_SCOUTING)));
+                server.Route("game/world/send_user_resource_march", r => Told(server, SendMarch(state, r, MARCH_RESOURCE)));
                 server.Route("game/world/send_user_casting_march", r => SendMarch(state, r, MARCH_CASTING));
 
                 // J19: managing marches.
@@ -717,6 +717,20 @@ namespace GameServerStandIn
                 }
                 state.MarkChanged();
                 return MarchPacket(state, user, march);
+            }
+
+            /// <summary>
+            /// The player whose city a march heads for sees it set out: its world state is pushed to
+            /// that player's subscription to the map's segments.
+            /// </summary>
+            private static JObject Told(GameServer server, JObject packet)
+            {
+                var march = packet["world_state"]["marches"][Key(packet.Value<int>("request_march_type"), packet.Value<int>("request_march_id"))] as JObject;
+                if (march != null && march.Value<int?>("destination_site_object_type") == SITE_USER_CITY && march.Value<int?>("destination_site_object_id") is int userId)
+                {
+                    server.PushToChannel("/game/subscribe/segment/", null, new JObject { ["world_state"] = packet["world_state"].DeepClone(), ["server_time"] = ServerState.Now }, userId);
+                }
+                return packet;
             }
 
             /// <summary>The target's name, clan id, clan tag, activity id and initiator id, as the client splits them.</summary>
