@@ -56,9 +56,14 @@ public class JobsCityTests : IDisposable
         get { lock (errors) return string.Join("\n", errors) + "\n--- server\n" + string.Join("\n", session.ServerLog); }
     }
 
+    private Account Player
+    {
+        get { return session.Server.State.Accounts.First(a => a.UserId == UserStore.Instance.gameUser.userId); }
+    }
+
     private JObject City
     {
-        get { return session.Server.State.Accounts.Single().City; }
+        get { return Player.City; }
     }
 
     private double ServerAmount(int resource)
@@ -268,5 +273,51 @@ public class JobsCityTests : IDisposable
         Assert.True(GameSession.RunUntil(() => TroopStore.Instance.cityTroops[5001] == 130UL, 5), Trace);
         Assert.Equal(2, ItemStore.Instance.userItems[FIVE_MINUTES].count);
         Assert.Equal(100L, BankStore.Instance.bankAccountAmounts[(int)BankAccountType.POINTS]);
+    }
+
+    /// <summary>A call of another player's device, straight to the server.</summary>
+    private JObject CallAs(Account account, string path, params (string key, object value)[] fields)
+    {
+        var form = fields.ToDictionary(f => f.key, f => new List<string> { Convert.ToString(f.value, System.Globalization.CultureInfo.InvariantCulture) });
+        Reply reply = session.Server.Dispatch(new Request(path, form, account));
+        Assert.True(reply.Status == 200, reply.Body.ToString());
+        return reply.Body;
+    }
+
+    [Fact]
+    public void ClanMatesAskForHelpOnTheirTimersAndHelpingShortensThem()
+    {
+        bool founded = false;
+        GroupManager.CreateGroup("Helpers", "HLP", "", true, true, false, packet => founded = true, (data, message) => founded = true);
+        Assert.True(GameSession.RunUntil(() => founded && GroupStore.Instance.isInGroup, 20), Trace);
+        Account mate;
+        lock (session.Server.State)
+        {
+            mate = session.Server.State.CreateAccount("Mate");
+            mate.City["group_info"] = City["group_info"].DeepClone();
+            mate.City["group_info"]["role"] = 3;
+        }
+        CallAs(mate, "game/city/start_building_construction/", ("land_id", 1), ("building_id", 1001), ("building_level", 3), ("use_points", "True"));
+        CallAs(mate, "game/timer/request_timer_helps/", ("timer_type", 0));
+        int mateCompletion = mate.City["constructions"]["1"].Value<int>("completion_date");
+
+        LandService.ConstructionUpgrade(Caller(), 2);
+        Assert.True(GameSession.RunUntil(() => LandStore.Instance.userConstructions.ContainsKey(2), 20), Trace);
+        var tracker = (ConstructionTimerTracker)TimerTrackingController.Instance.GetTracker(TimerType.CONSTRUCTION, 2);
+        TimerService.RequestConstructionTimerHelp(Caller(), tracker);
+        Assert.True(GameSession.RunUntil(() => TimerStore.Instance.userHelpRequests.Count == 1, 20), Trace);
+        Assert.True(LandStore.Instance.userConstructions[2].helpRequested);
+
+        TimerManager.GetTimerHelpRequests(null);
+        Assert.True(GameSession.RunUntil(() => TimerStore.Instance.groupHelpRequests.Count == 1, 20), Trace);
+        TimerService.SendTimerHelpsAll(Caller());
+
+        Assert.True(GameSession.RunUntil(() => TimerStore.Instance.groupHelpRequests.Values.All(h => h.HelpCount == 1), 20), Trace);
+        Assert.Equal(mateCompletion - 60, mate.City["constructions"]["1"].Value<int>("completion_date"));
+        // A request is helped once by each mate.
+        Assert.Equal(400, session.Server.Dispatch(new Request("game/timer/send_timer_helps/", new Dictionary<string, List<string>>
+        {
+            { "recipient_id", new List<string> { mate.UserId.ToString() } }, { "timer_type", new List<string> { "0" } }, { "slot", new List<string> { "0" } },
+        }, Player)).Status);
     }
 }

@@ -54,6 +54,11 @@ namespace GameServerStandIn
             server.Route("game/item/speedup_research/", r => City.SpeedupToken(state, r, "research", r.Int("research_id")));
             server.Route("game/item/speedup_troop_training/", r => City.SpeedupToken(state, r, "training", 0));
             server.Route("game/item/speedup_troop_healing/", r => City.SpeedupToken(state, r, "healing", 0));
+
+            // J12 clan help on timers.
+            server.Route("game/timer/request_timer_helps/", r => City.RequestHelp(state, r));
+            server.Route("game/timer/send_timer_helps/", r => City.SendHelps(state, r));
+            server.Route("game/timer/get_timer_help_requests/", r => Handlers.Answer(("timer_help_requests", City.ClanHelpRequests(state, r.User))));
         }
     }
 
@@ -985,6 +990,190 @@ namespace GameServerStandIn
             }
             return Answer(state, account, changes);
         }
+
+        #region Clan help
+
+        private const int ROLE_PENDING = 4;
+        private static readonly string[] HELPABLE_TIMERS = { "construction", "research", "training", "healing", "exploration" };
+
+        /// <summary>The clan the account belongs to (a pending request to join is no membership), or null.</summary>
+        private static string ClanId(Account account)
+        {
+            var info = account.City["group_info"] as JObject;
+            return info == null || info.Value<int?>("role") == ROLE_PENDING ? null : info["group_id"]?.ToString();
+        }
+
+        private static JObject HelpRequests(Account account)
+        {
+            return Obj(account.City, "timer_help_requests");
+        }
+
+        private static JObject RunningOrNull(Account account, string timer, out int id)
+        {
+            id = 0;
+            switch (timer)
+            {
+                case "construction":
+                case "exploration":
+                    var running = Obj(account.City, timer + "s").Properties().FirstOrDefault(p => p.Value is JObject);
+                    id = running == null ? 0 : int.Parse(running.Name, CultureInfo.InvariantCulture);
+                    return running?.Value as JObject;
+                case "research":
+                    var research = account.City["research"] as JObject;
+                    id = research?.Value<int>("research_id") ?? 0;
+                    return research;
+                default:
+                    return account.City["troop_" + timer] as JObject;
+            }
+        }
+
+        /// <summary>The requests of the clan's members whose timers still run (own ones too).</summary>
+        public static JObject ClanHelpRequests(ServerState state, Account account)
+        {
+            var requests = new JObject();
+            string clan = ClanId(account);
+            foreach (Account member in state.Accounts.Where(a => clan != null && ClanId(a) == clan))
+            {
+                foreach (var pair in HelpRequests(member).Properties())
+                {
+                    int id;
+                    if (RunningOrNull(member, HELPABLE_TIMERS[pair.Value.Value<int>("timer_type")], out id) != null)
+                    {
+                        requests[pair.Name] = pair.Value.DeepClone();
+                    }
+                }
+            }
+            return requests;
+        }
+
+        /// <summary>
+        /// Asks the clan for help on the running timer of a kind: clan members only, one request a
+        /// timer, no more open requests than the timer_help_slots attribute; each request takes up
+        /// to timer_help_amount helps.
+        /// </summary>
+        public static JObject RequestHelp(ServerState state, Request r)
+        {
+            Account account = r.User;
+            Changes changes = Settle(state, account);
+            int type = r.Int("timer_type", -1);
+            if (ClanId(account) == null)
+            {
+                throw new GameError("Join a clan to ask for help.", "not_in_clan");
+            }
+            if (type < 0 || type >= HELPABLE_TIMERS.Length)
+            {
+                throw new GameError("This timer cannot get help.", "not_helpable");
+            }
+            string timer = HELPABLE_TIMERS[type];
+            int id;
+            JObject running = RunningOrNull(account, timer, out id);
+            if (running == null)
+            {
+                throw new GameError("Nothing to ask help for.", "no_timer");
+            }
+            JObject requests = HelpRequests(account);
+            foreach (var stale in requests.Properties().Where(p => { int _; return RunningOrNull(account, HELPABLE_TIMERS[p.Value.Value<int>("timer_type")], out _) == null; }).ToList())
+            {
+                stale.Remove();
+            }
+            if (requests.Properties().Any(p => p.Value.Value<int>("timer_type") == type))
+            {
+                throw new GameError("You already asked for help.", "help_requested");
+            }
+            int slots = (int)Math.Floor(Attribute(state, account, "timer_help_slots"));
+            int helps = (int)Math.Floor(Query(state, account, "timer_help_amount", 0));
+            if (requests.Count >= slots || helps <= 0)
+            {
+                throw new GameError("You can't ask for more help now.", "no_help_slots");
+            }
+            int slot = Enumerable.Range(0, slots).First(n => !requests.Properties().Any(p => p.Value.Value<int>("slot") == n));
+            string key = account.UserId + "_" + type + "_" + slot;
+            requests[key] = new JObject
+            {
+                ["timer_type"] = type,
+                ["slot"] = slot,
+                ["scope_type"] = null,
+                ["scope_id"] = timer == "construction" ? id : (int?)null,
+                ["fire_result_id"] = timer == "construction" ? running.Value<int>("level_regen_unit_id") : timer == "training" || timer == "healing" ? running.Value<int?>("troop_id") : id,
+                ["fire_result_value"] = running.Value<int?>("level"),
+                ["user_id"] = account.UserId,
+                ["username"] = account.Username,
+                ["avatar_type"] = 0,
+                ["avatar_id"] = account.AvatarId,
+                ["helper_user_ids"] = new JArray(),
+                ["max_help_count"] = helps,
+            };
+            running["help_requested"] = true;
+            if (timer == "construction" || timer == "exploration")
+            {
+                Plot(account, id)[timer] = running.DeepClone();
+                changes.Lands.Add(id);
+            }
+            changes.With(research: timer == "research", training: timer == "training", healing: timer == "healing");
+            JObject answer = Answer(state, account, changes);
+            answer["timer_help_requests"] = new JObject { [key] = requests[key].DeepClone() };
+            return answer;
+        }
+
+        /// <summary>
+        /// Helps one clan mate's request (recipient_id, timer_type, slot), or, without them, every
+        /// request of the clan the helper may help: once a request, never one's own, until it is
+        /// full. Each help takes 1% of the timer's length off it, at least a minute.
+        /// </summary>
+        public static JObject SendHelps(ServerState state, Request r)
+        {
+            Account helper = r.User;
+            string clan = ClanId(helper);
+            if (clan == null)
+            {
+                throw new GameError("Join a clan to help.", "not_in_clan");
+            }
+            JObject all = ClanHelpRequests(state, helper);
+            var chosen = all.Properties().Where(p => p.Value.Value<int>("user_id") != helper.UserId
+                && !p.Value["helper_user_ids"].Values<int>().Contains(helper.UserId)
+                && p.Value["helper_user_ids"].Count() < p.Value.Value<int>("max_help_count")).ToList();
+            if (r.Has("recipient_id"))
+            {
+                chosen = chosen.Where(p => p.Value.Value<int>("user_id") == r.Int("recipient_id") && p.Value.Value<int>("timer_type") == r.Int("timer_type")
+                    && p.Value.Value<int>("slot") == r.Int("slot")).ToList();
+                if (chosen.Count == 0)
+                {
+                    throw new GameError("This request can't be helped.", "cannot_help");
+                }
+            }
+            var delta = new JObject();
+            foreach (var pick in chosen)
+            {
+                Account recipient = state.Accounts.First(a => a.UserId == pick.Value.Value<int>("user_id"));
+                Changes changes = Settle(state, recipient);
+                var request = (JObject)HelpRequests(recipient)[pick.Name];
+                string timer = HELPABLE_TIMERS[request.Value<int>("timer_type")];
+                int id;
+                JObject running = RunningOrNull(recipient, timer, out id);
+                ((JArray)request["helper_user_ids"]).Add(helper.UserId);
+                int length = running.Value<int>("completion_date") - running.Value<int>("start_date");
+                int completion = running.Value<int>("completion_date") - Math.Max(60, length / 100);
+                running["completion_date"] = completion;
+                if (timer == "construction" || timer == "exploration")
+                {
+                    Plot(recipient, id)[timer] = running.DeepClone();
+                }
+                bool over = completion <= ServerState.Now || request["helper_user_ids"].Count() >= request.Value<int>("max_help_count");
+                if (completion <= ServerState.Now)
+                {
+                    Finish(state, recipient, timer, id, changes);
+                }
+                if (over)
+                {
+                    HelpRequests(recipient).Remove(pick.Name);
+                }
+                delta[pick.Name] = over ? JValue.CreateNull() : request.DeepClone();
+            }
+            state.MarkChanged();
+            return Handlers.Answer(("timer_help_requests", delta));
+        }
+
+        #endregion
 
         #endregion
 
