@@ -338,4 +338,46 @@ public class JobsMetaTests
         Assert.Equal(gold + 300, Gold());
         Assert.False(adventures.FindQuest(QuestType.CITY_TIMER_QUEST, errand.id).Displayable);
     }
+
+    private static JalmelioIdLoginController IdLogin()
+    {
+        var login = new GameObject("JalmelioIdLogin");
+        login.SetActive(false);
+        var controller = login.AddComponent<JalmelioIdLoginController>();
+        controller.loginButton = login.AddComponent<UnityEngine.UI.Button>();
+        return controller;
+    }
+
+    [Fact]
+    public void LinkingAStudioIdOfAnotherPlayerSwapsTheDeviceToThatPlayer()
+    {
+        using var session = new GameSession();
+        session.BootToCity();
+        int deviceUser = UserStore.Instance.gameUser.userId;
+        GameServerStandIn.Account other = session.Server.State.CreateAccount("Faraway");
+        var form = new System.Collections.Generic.Dictionary<string, System.Collections.Generic.List<string>>
+        {
+            { "username", new System.Collections.Generic.List<string> { "far@away.example" } },
+            { "password", new System.Collections.Generic.List<string> { "secret1" } },
+        };
+        Assert.Equal(200, session.Server.Dispatch(new GameServerStandIn.Request("game/link/jalmelio_create_account/", form, other)).Status);
+        bool finished = false;
+
+        IdLogin().AttemptLink("far@away.example", "wrong-password", () => finished = true);
+
+        Assert.True(GameSession.RunUntil(() => finished, 20));
+        Assert.True(Refused(session, "game/link/jalmelio_get_selections/"));
+        Assert.Equal(deviceUser, UserStore.Instance.gameUser.userId);
+
+        finished = false;
+        IdLogin().AttemptLink("far@away.example", "secret1", () => finished = true);
+        Assert.True(GameSession.RunUntil(() => finished, 20));
+        Confirm();
+
+        Assert.True(GameSession.RunUntil(() => session.Answered("game/link/jalmelio_link_users/") && UserStore.Instance != null
+            && UserStore.Instance.gameUser != null && UserStore.Instance.gameUser.userId == other.UserId
+            && UnityEngine.SceneManagement.SceneManager.GetSceneByName("City").isLoaded, 30));
+        Assert.Equal("Faraway", UserStore.Instance.gameUser.username);
+        Assert.NotNull(other.JalmelioId);
+    }
 }

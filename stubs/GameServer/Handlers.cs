@@ -101,7 +101,10 @@ namespace GameServerStandIn
         /// </summary>
         private static JObject Login(ServerState state, Request request)
         {
-            Account account = state.AccountByRefreshToken(request.Text("refresh_token"));
+            // A studio ID's username and password sign in the game user linked to it.
+            Account account = request.Text("grant_type") == "password"
+                ? Jobs.AccountByJalmelioId(state, request.Text("username"), request.Text("password"))
+                : state.AccountByRefreshToken(request.Text("refresh_token"));
             if (account == null)
             {
                 return Answer(("access_token", null));

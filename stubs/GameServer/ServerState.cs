@@ -23,6 +23,8 @@ namespace GameServerStandIn
         public int FirstDownloadFinished;
         /// <summary>What the player's client sent to support: feedback messages and error reports, oldest first.</summary>
         public JArray Reports = new JArray();
+        /// <summary>The studio ID linked to this game user: {username, salt, password_hash}; null when none.</summary>
+        public JObject JalmelioId;
         /// <summary>The player's part of the realm: the city's place, its shield, the marches (Jobs/Realm.cs).</summary>
         public JObject Realm;
     }

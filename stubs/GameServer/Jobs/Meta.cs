@@ -35,6 +35,7 @@ namespace GameServerStandIn
             RegisterSettings(server, state);
             RegisterTutorial(server, state);
             RegisterDurationQuests(server, state);
+            RegisterLinks(server, state);
         }
 
         #region Rewards and costs
@@ -867,6 +868,97 @@ namespace GameServerStandIn
             state.MarkChanged();
             answer["duration_quests"] = DurationQuests(state, account, name);
             return answer;
+        }
+
+        #endregion
+
+        #region Account links (J02)
+
+        private static void RegisterLinks(GameServer server, ServerState state)
+        {
+            // A new studio ID is linked to the game user who creates it.
+            server.Route("game/link/jalmelio_create_account/", r =>
+            {
+                string username = r.Text("username") ?? string.Empty;
+                string password = r.Text("password") ?? string.Empty;
+                if (username.Length == 0 || password.Length < 5)
+                {
+                    throw new GameError("Please enter an email address and a password of at least 5 characters.", "invalid_credentials");
+                }
+                if (state.Accounts.Any(a => a.JalmelioId != null && a.JalmelioId.Value<string>("username") == username))
+                {
+                    throw new GameError("That email address is already in use.", "username_taken");
+                }
+                string salt = Guid.NewGuid().ToString("N");
+                r.User.JalmelioId = new JObject { ["username"] = username, ["salt"] = salt, ["password_hash"] = PasswordHash(salt, password) };
+                state.MarkChanged();
+                return Handlers.Answer(("user_link_info", LinkInfo(r.User)));
+            });
+            server.Route("game/link/get_link_display_info/", r => Handlers.Answer(("user_link_info", LinkInfo(r.User))));
+            // The users the ID could stand for: the one linked to it and the one asking.
+            server.Route("game/link/jalmelio_get_selections/", r =>
+            {
+                Account linked = LinkedAccount(state, r.Text("username"), r.Text("password"));
+                var users = new JArray(new[] { linked, r.User }.Distinct().Select(a => state.User(a)));
+                return Handlers.Answer(("link_selections", new JObject { [state.World.Value<string>("game_id")] = users }));
+            });
+            // The ID moves to the chosen user (one of the selections).
+            server.Route("game/link/jalmelio_link_users/", r =>
+            {
+                Account linked = LinkedAccount(state, r.Text("username"), r.Text("password"));
+                var selection = JObject.Parse(r.Text("user_id_selection_map", "{}"));
+                int? userId = selection.Value<int?>(state.World.Value<string>("game_id"));
+                if (userId != linked.UserId && userId != r.User.UserId)
+                {
+                    throw new GameError("That user cannot be linked.", "invalid_selection");
+                }
+                Account chosen = userId == linked.UserId ? linked : r.User;
+                JObject id = linked.JalmelioId;
+                linked.JalmelioId = null;
+                chosen.JalmelioId = id;
+                state.MarkChanged();
+                return Handlers.Answer(("linked_user_id", chosen.UserId));
+            });
+        }
+
+        /// <summary>The game user a studio ID's username and password sign in; null for none or a wrong password.</summary>
+        public static Account AccountByJalmelioId(ServerState state, string username, string password)
+        {
+            Account account = state.Accounts.FirstOrDefault(a => a.JalmelioId != null && a.JalmelioId.Value<string>("username") == username);
+            if (account == null || account.JalmelioId.Value<string>("password_hash") != PasswordHash(account.JalmelioId.Value<string>("salt"), password ?? string.Empty))
+            {
+                return null;
+            }
+            return account;
+        }
+
+        private static Account LinkedAccount(ServerState state, string username, string password)
+        {
+            Account account = AccountByJalmelioId(state, username, password);
+            if (account == null)
+            {
+                throw new GameError("Wrong email address or password.", "invalid_credentials");
+            }
+            return account;
+        }
+
+        private static string PasswordHash(string salt, string password)
+        {
+            using (var sha = System.Security.Cryptography.SHA256.Create())
+            {
+                return Convert.ToBase64String(sha.ComputeHash(System.Text.Encoding.UTF8.GetBytes(salt + password)));
+            }
+        }
+
+        /// <summary>What each link channel (Channel: 1 is the studio ID) shows for the user: the studio ID's username.</summary>
+        private static JObject LinkInfo(Account account)
+        {
+            var info = new JObject();
+            if (account.JalmelioId != null)
+            {
+                info["1"] = account.JalmelioId.Value<string>("username");
+            }
+            return info;
         }
 
         #endregion
