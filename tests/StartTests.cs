@@ -84,7 +84,7 @@ public class StartTests : IDisposable
 
         Account account = Assert.Single(server.State.Accounts);
         Assert.True(Logged("game/auth/create_user/"));
-        Assert.Equal(account.UserId, UserStore.Instance.gameUser.userId);
+        Assert.Equal(account.AccessToken, Singleton<BaseAuthStore>.Instance.accessToken);
         Assert.Equal(2, LandStore.Instance.townHallLevel);
         Assert.NotNull(TechTreeStore.Instance.techTree);
         Assert.True(Logged("game/world/get_user_city"));
@@ -103,12 +103,13 @@ public class StartTests : IDisposable
         }
 
         Boot();
-        Assert.True(RunUntil(() => SceneManager.GetSceneByName("Main").isLoaded && UserStore.Instance.gameUser != null), "the second run did not reach Main");
+        Assert.True(RunUntil(() => SceneManager.GetSceneByName("Main").isLoaded), "the second run did not reach Main");
 
-        Assert.Single(server.State.Accounts);
+        Account account = Assert.Single(server.State.Accounts);
+        Assert.Equal(userId, account.UserId);
         Assert.True(Logged("game/auth/login/"));
         Assert.False(Logged("game/auth/create_user/"));
-        Assert.Equal(userId, UserStore.Instance.gameUser.userId);
+        Assert.Equal(account.AccessToken, Singleton<BaseAuthStore>.Instance.accessToken);
     }
 
     [Fact]
