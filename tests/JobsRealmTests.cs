@@ -189,6 +189,76 @@ public class JobsRealmTests
     }
 
     [Fact]
+    public void AClanMateIsReinforcedUntilTheReinforcementIsSentBackAndCannotBeAttacked()
+    {
+        using var session = new GameSession();
+        session.BootToCity();
+        Site own = RealmStore.Instance.UserCitySite;
+        Account mate = Rival(session, own.x + 2, own.y + 2);
+        var form = new Dictionary<string, List<string>>
+        {
+            { "name", new List<string> { "Krakens" } }, { "tag", new List<string> { "KRK" } }, { "description", new List<string> { "we sail" } },
+            { "auto_accept_join", new List<string> { "True" } }, { "allow_join", new List<string> { "True" } }, { "use_points", new List<string> { "True" } },
+        };
+        int groupId = session.Server.Dispatch(new Request("game/group/create_group/", form, mate)).Body["group_info"].Value<int>("group_id");
+        GroupManager.RequestJoin(groupId, null, null);
+        Assert.True(GameSession.RunUntil(() => GroupStore.Instance.isInGroup, 20));
+        Browse(own.x + 2, own.y + 2);
+        Assert.True(GameSession.RunUntil(() => CitySite(mate.UserId)?.OwnedByMyClan == true, 10));
+        Site target = CitySite(mate.UserId);
+        ulong before = CityTroops(SPEARMAN);
+
+        Assert.Contains("clan mate", Call((ok, failed) => WorldManager.SendUserOffensiveMarch(target.objectType, target.objectId, target.x, target.y, new List<int>(),
+            new Dictionary<int, ulong> { { SPEARMAN, 10 } }, 0, null, p => ok(), Failed(failed))));
+
+        // As the march dialog's defend button sends it: on arrival the troops stay at the mate's city.
+        UserMarchPacket packet = null;
+        Assert.Null(Call((ok, failed) => WorldManager.SendUserDefensiveMarch(target.objectType, target.objectId, target.x, target.y,
+            new Dictionary<int, ulong> { { SPEARMAN, 40 } }, p => { packet = p; ok(); }, Failed(failed))));
+        March reinforcement = packet.RequestMarch;
+        Arrive(session, Me(session), reinforcement);
+        Browse(own.x + 2, own.y + 2);
+        Assert.True(GameSession.RunUntil(() => RealmStore.Instance.userMarches.GetValueOrDefault(reinforcement.key)?.inSite == true, 10));
+        Assert.Equal(40UL, CitySite(mate.UserId).GetAccumulatedComponentSize(RealmComponentType.SITE_REINFORCEMENT_SIZE));
+
+        // The mate sends it back; it comes home with every troop.
+        Assert.Equal(200, session.Server.Dispatch(new Request("game/world/return_other_user_march", new Dictionary<string, List<string>>
+        {
+            { "march_type", new List<string> { ((int)reinforcement.marchType).ToString() } }, { "march_id", new List<string> { reinforcement.objectId.ToString() } },
+        }, mate)).Status);
+        Browse(own.x + 2, own.y + 2);
+        Assert.True(GameSession.RunUntil(() => RealmStore.Instance.userMarches.GetValueOrDefault(reinforcement.key)?.returning == true, 10));
+        Arrive(session, Me(session), RealmStore.Instance.userMarches[reinforcement.key]);
+        Assert.Null(Call((ok, failed) => NonessentialManager.GetUserMarch((int)reinforcement.marchType, reinforcement.objectId, data => ok(), Failed(failed))));
+        Assert.Equal(before, CityTroops(SPEARMAN));
+    }
+
+    [Fact]
+    public void ARallyWaitsForItsChosenDurationBeforeMarching()
+    {
+        using var session = new GameSession();
+        session.BootToCity();
+        Site own = RealmStore.Instance.UserCitySite;
+        Account rival = Rival(session, own.x + 2, own.y);
+        Browse(own.x + 2, own.y);
+        Assert.True(GameSession.RunUntil(() => CitySite(rival.UserId) != null, 10));
+        Site target = CitySite(rival.UserId);
+        var troops = new Dictionary<int, ulong> { { SPEARMAN, 10 } };
+
+        Assert.Contains("rally duration", Call((ok, failed) => WorldManager.SendUserOffensiveMarch(target.objectType, target.objectId, target.x, target.y, new List<int>(),
+            troops, 0, 123, p => ok(), Failed(failed))));
+        int duration = Singleton<ConfigStore>.Instance.GameConfig.val.rallyDurations.First();
+        UserMarchPacket packet = null;
+        Assert.Null(Call((ok, failed) => WorldManager.SendUserOffensiveMarch(target.objectType, target.objectId, target.x, target.y, new List<int>(),
+            troops, 0, duration, p => { packet = p; ok(); }, Failed(failed))));
+        March rally = packet.RequestMarch;
+        Assert.True(rally.isRallyInitiator);
+        Assert.True(rally.delayed);
+        Assert.Equal(duration, rally.DepartureDelay);
+        Assert.False(rally.startedMarching);
+    }
+
+    [Fact]
     public void MarchesAreRecalledAndSpedUpForJewels()
     {
         using var session = new GameSession();
@@ -311,6 +381,7 @@ public class JobsRealmTests
 
     private const int EMBERWING = 1;
     private const int ROAST_BOAR = 1010000001;
+    private const int EMBER_CLAW = 1030000001;
 
     /// <summary>A session whose new player starts with a dragon egg of the given shards and some dragon food.</summary>
     private static GameSession WithEgg(int shards)
@@ -327,7 +398,12 @@ public class JobsRealmTests
                 ["defending"] = false, ["row_version"] = 1,
             },
         };
-        city["user_items"] = new JObject { [ROAST_BOAR.ToString()] = new JObject { ["count"] = 5, ["counter_unit_id"] = ROAST_BOAR, ["last_modified"] = 0 } };
+        city["user_items"] = new JObject
+        {
+            [ROAST_BOAR.ToString()] = new JObject { ["count"] = 5, ["counter_unit_id"] = ROAST_BOAR, ["last_modified"] = 0 },
+            [EMBER_CLAW.ToString()] = new JObject { ["count"] = 1, ["counter_unit_id"] = EMBER_CLAW, ["last_modified"] = 0 },
+            [(EMBER_CLAW + 1).ToString()] = new JObject { ["count"] = 1, ["counter_unit_id"] = EMBER_CLAW + 1, ["last_modified"] = 0 },
+        };
         return session;
     }
 
@@ -378,6 +454,43 @@ public class JobsRealmTests
     }
 
     [Fact]
+    public void RelicsFillTheTiersSlotsAtTheirLevelsAndThenTheDragonTiersUp()
+    {
+        using var session = WithEgg(10);
+        session.BootToCity();
+        Assert.Null(Call((ok, failed) => HeroManager.HireHero(EMBERWING, data => ok(), Failed(failed))));
+        Assert.True(GameSession.RunUntil(() => Dragon()?.active == true, 5));
+        var spire = new GameObject("DragonSpire");
+        Assert.Null(Call((ok, failed) => HeroManager.FeedHero(EMBERWING, new Dictionary<int, int> { { ROAST_BOAR, 3 } }, data => ok(), Failed(failed))));
+        Assert.Equal(2, Dragon().level);
+
+        // As the relic modal equips: the first slot wants level 2, the second level 3.
+        bool equipped = false;
+        HeroService.EquipRelicInSlot(spire, EMBERWING, 1, () => equipped = true);
+        Assert.True(GameSession.RunUntil(() => equipped && Dragon().IsRelicSlotFilled(1), 10));
+        Assert.Equal(0, Singleton<ItemStore>.Instance.userItems[EMBER_CLAW].count);
+        Assert.False(Dragon().CanTierUp());
+        Assert.Contains("level 3", Call((ok, failed) => HeroManager.EquipHero(EMBERWING, 2, EMBER_CLAW + 1, data => ok(), Failed(failed))));
+
+        Assert.Null(Call((ok, failed) => HeroManager.FeedHero(EMBERWING, new Dictionary<int, int> { { ROAST_BOAR, 2 } }, data => ok(), Failed(failed))));
+        Assert.Null(Call((ok, failed) => HeroManager.EquipHero(EMBERWING, 2, EMBER_CLAW + 1, data => ok(), Failed(failed))));
+        Assert.True(Dragon().CanTierUp());
+
+        // The tier-up takes its resources and jewels, runs, and leaves a tier 2 dragon with empty slots.
+        int jewels = Singleton<BankStore>.Instance.bankAccountAmounts[2];
+        Assert.Null(Call((ok, failed) => HeroManager.TierHero(EMBERWING, 2, true, data => ok(), Failed(failed))));
+        Assert.Equal(jewels - 10, Singleton<BankStore>.Instance.bankAccountAmounts[2]);
+        lock (session.Server.State)
+        {
+            Me(session).City["hero_tier_timer"]["completion_date"] = ServerState.Now;
+        }
+        Assert.Null(Call((ok, failed) => HeroManager.GetHeroGamestate(EMBERWING, data => ok(), Failed(failed))));
+        Assert.Equal(2, Dragon().heroTier);
+        Assert.Equal(0, Dragon().relicsFilled);
+        Assert.Equal(3, Dragon().level);
+    }
+
+    [Fact]
     public void AnEggWithTooFewShardsIsNotHatched()
     {
         using var session = WithEgg(3);
@@ -415,17 +528,92 @@ public class JobsRealmTests
     }
 
     [Fact]
+    public void DragonstonesAreSetIntoSlotsCraftedToTheNextLevelAndDispelled()
+    {
+        using var session = new GameSession();
+        ((JObject)session.Server.State.Seed["city"])["user_equipment"] = new JObject
+        {
+            ["1"] = new JObject { ["id"] = 1, ["experience_unit_id"] = 3001, ["experience"] = 120, ["experience_required"] = 100, ["level"] = 1, ["location"] = null },
+            ["2"] = new JObject { ["id"] = 2, ["experience_unit_id"] = 3002, ["experience"] = 0, ["experience_required"] = 100, ["level"] = 1, ["location"] = null },
+        };
+        session.BootToCity();
+        var equipment = Singleton<EquipmentStore>.Instance;
+        var spire = new GameObject("DragonSpire");
+
+        // As the equipment selection dialog sets a stone into the research slot, and takes it out.
+        EquipmentService.EquipmentEquip(spire, 1, ExperienceUnitType.DRAGONSTONE, ExperienceUnitSlot.RESEARCH);
+        Assert.True(GameSession.RunUntil(() => equipment.equippedEquipment.GetValueOrDefault(ExperienceUnitSlot.RESEARCH)?.id == 1, 10));
+        Assert.Contains("does not fit", Call((ok, failed) => EquipmentManager.EquipEquipment(2, ExperienceUnitType.DRAGONSTONE, ExperienceUnitSlot.RESEARCH, null, data => ok(), Failed(failed))));
+        EquipmentService.EquipmentUnequip(spire, 1, ExperienceUnitType.DRAGONSTONE, ExperienceUnitSlot.RESEARCH);
+        Assert.True(GameSession.RunUntil(() => equipment.equippedEquipment.GetValueOrDefault(ExperienceUnitSlot.RESEARCH) == null, 10));
+
+        // Crafting to level 2: the level's resources are taken, the craft runs, then the stone is level 2.
+        long gold = Me(session).City["resources"]["1"].Value<long>("amount");
+        Assert.Contains("more experience", Call((ok, failed) => EquipmentManager.CraftEquipment(2, 2, false, data => ok(), Failed(failed))));
+        EquipmentService.CraftingStart(spire, 1, 2);
+        Assert.True(GameSession.RunUntil(() => equipment.crafts.Count == 1, 10));
+        Assert.Equal(gold - 500, Me(session).City["resources"]["1"].Value<long>("amount"));
+        Assert.Contains("currently being crafted", Call((ok, failed) => EquipmentManager.CraftEquipment(2, 2, false, data => ok(), Failed(failed))));
+        Assert.Null(Call((ok, failed) => PointsManager.BuyCraftingSpeedup(1, data => ok(), Failed(failed))));
+        Assert.True(GameSession.RunUntil(() => equipment.crafts.Count == 0 && equipment.userEquipment[1].level == 2, 10));
+        Assert.Equal(20, equipment.userEquipment[1].experience);
+
+        // Dispelling the other stone gives back what it is worth.
+        bool dispelled = false;
+        EquipmentService.EquipmentDispel(spire, 2, ExperienceUnitType.DRAGONSTONE, ExperienceUnitSlot.BUILDING, () => dispelled = true);
+        Assert.True(GameSession.RunUntil(() => dispelled && !equipment.userEquipment.ContainsKey(2), 10));
+        Assert.Equal(gold - 500 + 200, Me(session).City["resources"]["1"].Value<long>("amount"));
+    }
+
+    [Fact]
+    public void AMonsterOnTheMapIsSlainByAnAttackLedByADragonWhoGainsItsExperience()
+    {
+        using var session = WithEgg(10);
+        session.BootToCity();
+        Assert.Null(Call((ok, failed) => HeroManager.HireHero(EMBERWING, data => ok(), Failed(failed))));
+        Site own = RealmStore.Instance.UserCitySite;
+        Browse(own.x, own.y);
+        Site monster = null;
+        Assert.True(GameSession.RunUntil(() => (monster = RealmStore.Instance.sites.Values.FirstOrDefault(s => s.siteType == SiteType.WORLD_PVE && s.level == 1)) != null, 10));
+        Assert.Equal("Sea Wolves", monster.pve.name);
+        SmallPvePacket pve = null;
+        Assert.Null(Call((ok, failed) => NonessentialManager.GetWorldPveInstance(monster.objectId, p => { pve = p; ok(); }, Failed(failed))));
+        Assert.Equal(monster.pve.hitpoints, pve.pveInstance.hitpoints);
+
+        var troops = Singleton<TroopStore>.Instance.cityTroops.BackingDictionary().ToDictionary(t => t.Key, t => t.Value);
+        UserMarchPacket packet = null;
+        Assert.Null(Call((ok, failed) => WorldManager.SendUserOffensiveMarch(monster.objectType, monster.objectId, monster.x, monster.y, new List<int> { EMBERWING },
+            troops, 0, null, p => { packet = p; ok(); }, Failed(failed))));
+        March march = packet.RequestMarch;
+        Assert.Equal("Sea Wolves", march.targetName);
+        Assert.Equal(0UL, CityTroops(SPEARMAN));
+
+        Arrive(session, Me(session), march);
+        Browse(monster.x, monster.y);
+        Assert.True(GameSession.RunUntil(() => !RealmStore.Instance.sites.ContainsKey(monster.key), 10));
+        Assert.True(RealmStore.Instance.userMarches[march.key].returning);
+        Assert.Null(Call((ok, failed) => HeroManager.GetHeroGamestate(EMBERWING, data => ok(), Failed(failed))));
+        Assert.Equal(40, Dragon().experience);
+        Assert.Contains("gone", Call((ok, failed) => NonessentialManager.GetWorldPveInstance(monster.objectId, p => ok(), Failed(failed))));
+    }
+
+    [Fact]
     public void PinsAreCreatedUpToTheSlotsAndDeleted()
     {
         using var session = new GameSession();
         session.BootToCity();
         Assert.Empty(RealmStore.Instance.bookmarks);
 
-        BookmarksPacket packet = null;
-        Assert.Null(Call((ok, failed) => WorldManager.CreateBookmark(12, 34, "Gold mine", Bookmark.Type.DEFAULT, p => { packet = p; ok(); }, Failed(failed))));
+        // As the realm's pin button opens the pin dialog and the player names the pin.
+        KrakenScreenController.Instance.ShowDialog<CreatePinDialogController>(12, 34, "Pin", null);
+        CreatePinDialogController dialog = null;
+        Assert.True(GameSession.RunUntil(() => (dialog = UnityEngine.Object.FindObjectOfType<CreatePinDialogController>()) != null, 5));
+        dialog.input.text = "Gold mine";
+        dialog.OnPinClicked();
+        Assert.True(GameSession.RunUntil(() => RealmStore.Instance.bookmarks.Count == 1, 10));
         Bookmark pin = RealmStore.Instance.bookmarks.Values.Single();
-        Assert.Equal(packet.bookmarks.Keys.Single(), pin.bookmarkId);
         Assert.Equal("Gold mine", pin.name);
+        Assert.Equal((int)Bookmark.Type.DEFAULT, pin.bookmarkType);
         Assert.Equal(new[] { 12, 34 }, new[] { pin.x, pin.y });
         Assert.Same(pin, RealmStore.Instance.GetBookmarkAt(12, 34));
 

@@ -41,6 +41,9 @@ namespace GameServerStandIn
         private static class Realm
         {
             private const int SITE_USER_CITY = 100;
+            private const int SITE_WORLD_PVE = 101;
+            /// <summary>Monsters standing in each segment of the map.</summary>
+            private const int MONSTERS_PER_SEGMENT = 2;
             private const int MARCH_OFFENSIVE = 200;
             private const int MARCH_SCOUTING = 201;
             private const int MARCH_CASTING = 202;
@@ -158,8 +161,32 @@ namespace GameServerStandIn
                 server.Route("game/hero/tier_up/", r => PowerUp(state, r, "hero_tier", "hero_tier_timer", "expected_tier"));
                 server.Route("game/hero/rank_up/", r => PowerUp(state, r, "hero_rank", "hero_rank_timer", "expected_rank"));
                 server.Route("game/hero/gamestate/", r => HeroAnswer(state, r.User));
+                server.Route("game/hero/equip_relic/", r => EquipRelic(state, r));
                 server.Route("game/city/assign_defence", r => AssignDefence(state, r));
                 server.Route("game/combat/get_total_attack", r => TotalAttack(state, r));
+
+                server.Route("game/nonessential/get_world_pve_instance", r =>
+                {
+                    _ = r.User;
+                    JObject monster = Monster(state, r.Int("pve_instance_id"));
+                    if (monster == null)
+                    {
+                        throw new GameError("The monster is gone.", "pve_not_found");
+                    }
+                    return Handlers.Answer(
+                        ("pve_instance", new JObject { ["pve_id"] = monster["level"], ["instance_id"] = monster["object_id"], ["hitpoints"] = monster["hitpoints"], ["rating"] = null }),
+                        ("world_state", state.WorldState(new[] { SegmentOf(state, monster.Value<int>("x"), monster.Value<int>("y")) })));
+                });
+
+                // J15: dragon equipment.
+                server.Route("game/equipment/equip/", r => Equip(state, r, true));
+                server.Route("game/equipment/clear/", r => Equip(state, r, false));
+                server.Route("game/equipment/dispel/", r => Dispel(state, r));
+                server.Route("game/equipment/craft/", r => Craft(state, r));
+                server.Route("game/points/buy_crafting_speedup/", r => CraftingSpeedup(state, r));
+                server.Route("game/poll/equipment/", r => EquipmentAnswer(state, r.User));
+                server.Route("game/hero/speedup_tier_up/", r => HeroSpeedup(state, r, "hero_tier_timer", "expected_tier"));
+                server.Route("game/hero/speedup_rank_up/", r => HeroSpeedup(state, r, "hero_rank_timer", "expected_rank"));
             }
 
             #region The realm state of a player
@@ -286,6 +313,14 @@ namespace GameServerStandIn
             {
                 Settle(state);
                 var sites = (JObject)worldState["sites"];
+                foreach (int segmentId in segmentIds)
+                {
+                    foreach (int monsterId in MonsterIds(state, segmentId))
+                    {
+                        JObject monster = Monster(state, monsterId);
+                        sites[Key(SITE_WORLD_PVE, monsterId)] = monster;
+                    }
+                }
                 var marches = (JObject)worldState["marches"];
                 foreach (Account account in state.Accounts.ToList())
                 {
@@ -476,6 +511,7 @@ namespace GameServerStandIn
                 CityPosition(state, user, out cityX, out cityY);
                 Account target = CityAt(state, targetX, targetY);
                 int targetType = marchType == MARCH_CASTING ? 0 : marchType == MARCH_RESOURCE ? SITE_USER_CITY : r.Int("target_type");
+                JObject monster = null;
                 var troops = new List<KeyValuePair<string, ulong>>();
                 foreach (var troop in JObject.Parse(string.IsNullOrEmpty(r.Text("troops")) || r.Text("troops") == "null" ? "{}" : r.Text("troops")).Properties())
                 {
@@ -508,6 +544,15 @@ namespace GameServerStandIn
                         // The realm has no resource nodes and no rallies to join.
                         throw new GameError("There is nothing to join there.", "invalid_target");
                     default:
+                        if (targetType == SITE_WORLD_PVE && (marchType == MARCH_OFFENSIVE || marchType == MARCH_SCOUTING))
+                        {
+                            monster = Monster(state, r.Int("target_id"));
+                            if (monster == null || monster.Value<int>("x") != targetX || monster.Value<int>("y") != targetY)
+                            {
+                                throw new GameError("The monster is gone.", "invalid_target");
+                            }
+                            break;
+                        }
                         if (targetType != SITE_USER_CITY || target == null || r.Int("target_id") != state.CitySiteId(target))
                         {
                             throw new GameError("There is no such target there.", "invalid_target");
@@ -523,7 +568,7 @@ namespace GameServerStandIn
                 {
                     throw new GameError("You cannot attack a clan mate.", "clan_mate");
                 }
-                if ((marchType == MARCH_OFFENSIVE || marchType == MARCH_SCOUTING) && Shielded(target))
+                if ((marchType == MARCH_OFFENSIVE || marchType == MARCH_SCOUTING) && target != null && Shielded(target))
                 {
                     throw new GameError("That city is protected by a shield.", "target_shielded");
                 }
@@ -591,9 +636,9 @@ namespace GameServerStandIn
                 {
                     UseItem(state, user, TELEPORT_SPELL_ID, "You have no teleport.");
                 }
-                if (marchType == MARCH_OFFENSIVE || marchType == MARCH_SCOUTING)
+                if ((marchType == MARCH_OFFENSIVE || marchType == MARCH_SCOUTING) && target != null)
                 {
-                    // Attacking or scouting breaks one's own shield.
+                    // Attacking or scouting a city breaks one's own shield.
                     Of(user)["shield_expiry_time"] = 0;
                 }
 
@@ -642,7 +687,7 @@ namespace GameServerStandIn
                     ["owner_group_id"] = GroupId(user),
                     ["owner_group_name"] = GroupTag(user),
                     ["name"] = user.Username,
-                    ["description"] = Description(target, targetX, targetY),
+                    ["description"] = monster != null ? monster.Value<string>("name") + ",,,," : Description(target, targetX, targetY),
                     ["level"] = level,
                     ["size"] = (ulong)troops.Sum(t => (decimal)t.Value),
                     ["state"] = 0,
@@ -650,8 +695,8 @@ namespace GameServerStandIn
                     ["components"] = components,
                     ["source_site_object_type"] = SITE_USER_CITY,
                     ["source_site_object_id"] = state.CitySiteId(user),
-                    ["destination_site_object_type"] = target == null ? null : (JToken)SITE_USER_CITY,
-                    ["destination_site_object_id"] = target == null ? null : (JToken)state.CitySiteId(target),
+                    ["destination_site_object_type"] = monster != null ? SITE_WORLD_PVE : target == null ? null : (JToken)SITE_USER_CITY,
+                    ["destination_site_object_id"] = monster != null ? monster["object_id"] : target == null ? null : (JToken)state.CitySiteId(target),
                     ["stationing_model_type"] = null,
                     ["stationing_object_type"] = null,
                     ["stationing_object_id"] = null,
@@ -833,7 +878,8 @@ namespace GameServerStandIn
                 int marchType = march.Value<int>("object_type");
                 string key = Key(marchType, march.Value<int>("object_id"));
                 int? targetId = march.Value<int?>("destination_site_object_id");
-                Account target = targetId == null ? null : state.Accounts.FirstOrDefault(a => state.CitySiteId(a) == targetId);
+                bool city = march.Value<int?>("destination_site_object_type") == SITE_USER_CITY;
+                Account target = targetId == null || !city ? null : state.Accounts.FirstOrDefault(a => state.CitySiteId(a) == targetId);
                 switch (marchType)
                 {
                     case MARCH_CASTING:
@@ -883,6 +929,10 @@ namespace GameServerStandIn
                         if (target != null)
                         {
                             Fight(state, owner, target, march);
+                        }
+                        else if (march.Value<int?>("destination_site_object_type") == SITE_WORLD_PVE && Monster(state, targetId.Value) != null)
+                        {
+                            FightMonster(state, owner, march, targetId.Value, now);
                         }
                         break;
                 }
@@ -1064,6 +1114,118 @@ namespace GameServerStandIn
 
             #endregion
 
+            #region Monsters
+
+            /// <summary>The monsters' wounds and deaths (in memory: a restart heals them all).</summary>
+            private static readonly System.Runtime.CompilerServices.ConditionalWeakTable<ServerState, JObject> wounds = new System.Runtime.CompilerServices.ConditionalWeakTable<ServerState, JObject>();
+
+            private static JObject Wounds(ServerState state)
+            {
+                return wounds.GetValue(state, _ => new JObject());
+            }
+
+            private static IEnumerable<int> MonsterIds(ServerState state, int segmentId)
+            {
+                int segmentsPerRow = state.World.Value<int>("width") / state.World.Value<int>("segment_size");
+                int segments = segmentsPerRow * (state.World.Value<int>("height") / state.World.Value<int>("segment_size"));
+                if (segmentId < 0 || segmentId >= segments || ((JObject)TechTree(state, "pves")).Count == 0)
+                {
+                    return Enumerable.Empty<int>();
+                }
+                return Enumerable.Range(0, MONSTERS_PER_SEGMENT).Select(k => segmentId * 10 + k + 1);
+            }
+
+            /// <summary>
+            /// The monster of that id as its site: each segment holds its monsters at places of their
+            /// own (none on a city), of a kind from the tech tree's pves; a slain one is gone until it
+            /// comes back whole after a while. Null when there is none.
+            /// </summary>
+            private static JObject Monster(ServerState state, int monsterId)
+            {
+                int segmentId = (monsterId - 1) / 10;
+                int k = (monsterId - 1) % 10;
+                if (monsterId <= 0 || k >= MONSTERS_PER_SEGMENT || !MonsterIds(state, segmentId).Contains(monsterId))
+                {
+                    return null;
+                }
+                int size = state.World.Value<int>("segment_size");
+                int segmentsPerRow = state.World.Value<int>("width") / size;
+                int x = (segmentId % segmentsPerRow) * size + (segmentId * 7 + k * 11 + 3) % size;
+                int y = (segmentId / segmentsPerRow) * size + (segmentId * 5 + k * 13 + 5) % size;
+                if (CityAt(state, x, y) != null)
+                {
+                    return null;
+                }
+                var pves = ((JObject)TechTree(state, "pves")).Properties().Select(p => (JObject)p.Value).OrderBy(p => p.Value<int>("level")).ToList();
+                JObject pve = pves[(segmentId + k) % pves.Count];
+                var wound = Wounds(state)[monsterId.ToString()] as JObject;
+                if (wound != null && wound.Value<int?>("slain") != null)
+                {
+                    if (wound.Value<int>("slain") + ENDED_KEEP_SECONDS >= ServerState.Now)
+                    {
+                        return null;
+                    }
+                    Wounds(state).Remove(monsterId.ToString());
+                    wound = null;
+                }
+                return new JObject
+                {
+                    ["world_id"] = state.World.Value<int>("world_id"),
+                    ["object_type"] = SITE_WORLD_PVE,
+                    ["object_id"] = monsterId,
+                    ["name"] = pve.Value<string>("name"),
+                    ["description"] = string.Empty,
+                    ["timestamp"] = wound?.Value<int>("time") ?? 0,
+                    ["level"] = pve.Value<int>("level"),
+                    ["size"] = wound?.Value<long>("hitpoints") ?? pve.Value<long>("hitpoints"),
+                    ["hitpoints"] = wound?.Value<long>("hitpoints") ?? pve.Value<long>("hitpoints"),
+                    ["state"] = 0,
+                    ["components"] = new JArray(),
+                    ["x"] = x,
+                    ["y"] = y,
+                };
+            }
+
+            /// <summary>
+            /// The march's attack takes the monster's hitpoints; the monster's attack against the
+            /// troops' defence takes its share of them. A slain monster gives its experience to the
+            /// march's dragons.
+            /// </summary>
+            private static void FightMonster(ServerState state, Account attacker, JObject march, int monsterId, int now)
+            {
+                JObject monster = Monster(state, monsterId);
+                JObject pve = (JObject)TechTree(state, "pves")[monster.Value<string>("level")];
+                var attacking = TroopsOf(march);
+                double attack = Sum(state, attacking, "attack");
+                double defence = Sum(state, attacking, "defence");
+                long hitpoints = Math.Max(0, monster.Value<long>("hitpoints") - (long)attack);
+                double loss = pve.Value<double>("attack") / (pve.Value<double>("attack") + defence);
+                JObject pool = (JObject)TroopPool(attacker, POOL_MARCH, march.Value<int>("object_id"), true)["amount"];
+                AddTroops(pool, attacking.Select(t => new KeyValuePair<string, ulong>(t.Key, (ulong)Math.Floor(t.Value * loss))).ToList(), false);
+                foreach (JToken component in march["components"].Where(c => c.Value<int>("component_type") == COMPONENT_TROOP))
+                {
+                    component["size"] = pool.Value<ulong?>(component.Value<int>("component_id").ToString()) ?? 0;
+                }
+                march["size"] = TroopsOf(march).Sum(t => (long)t.Value);
+                Wounds(state)[monsterId.ToString()] = new JObject { ["hitpoints"] = hitpoints, ["time"] = now, ["slain"] = hitpoints == 0 ? (JToken)now : null };
+                if (hitpoints == 0)
+                {
+                    foreach (JToken dragon in march["components"].Where(c => c.Value<int>("component_type") == COMPONENT_DRAGON))
+                    {
+                        var hero = Heroes(attacker)[dragon.Value<int>("component_id").ToString()] as JObject;
+                        if (hero != null)
+                        {
+                            hero["experience"] = hero.Value<long>("experience") + pve.Value<long>("experience");
+                            Level(state, hero);
+                            HeroChanged(state, hero);
+                        }
+                    }
+                }
+                TroopsChanged(state, attacker);
+            }
+
+            #endregion
+
             #region Dragons
 
             private static JObject Heroes(Account account)
@@ -1211,7 +1373,8 @@ namespace GameServerStandIn
                 {
                     throw new GameError("This dragon needs more shards.", "not_enough_shards");
                 }
-                if (tier && hero.Value<int>("relics_filled") < ((next["relic_slots"] as JObject)?.Count ?? 0))
+                JObject current = (JObject)TechTree(state, "hero_tiers")[heroType.ToString()][hero.Value<string>("hero_tier")];
+                if (tier && ((JObject)current["relic_slots"]).Properties().Any(slot => (hero.Value<int>("relics_filled") & (1 << (int.Parse(slot.Name) - 1))) == 0))
                 {
                     throw new GameError("This dragon needs more relics to tier up.", "relics_missing");
                 }
@@ -1245,6 +1408,35 @@ namespace GameServerStandIn
                 answer["resources"] = user.City["resources"].DeepClone();
                 answer["bank_account"] = user.City["bank_account"].DeepClone();
                 return answer;
+            }
+
+            /// <summary>
+            /// A relic goes into a slot of the dragon's tier: the slot's own relic, held, with the
+            /// dragon at the slot's level; the slot's bit is set in relics_filled.
+            /// </summary>
+            private static JObject EquipRelic(ServerState state, Request r)
+            {
+                Account user = r.User;
+                int heroType = r.Int("hero_type");
+                JObject hero = OwnHero(user, heroType, true);
+                int slotId = r.Int("relic_slot");
+                JObject slot = TechTree(state, "hero_tiers")[heroType.ToString()][hero.Value<string>("hero_tier")]["relic_slots"][slotId.ToString()] as JObject;
+                if (slot == null || slot.Value<int>("relic_id") != r.Int("relic_id"))
+                {
+                    throw new GameError("That relic does not go there.", "invalid_relic_slot");
+                }
+                if ((hero.Value<int>("relics_filled") & (1 << (slotId - 1))) != 0)
+                {
+                    throw new GameError("That slot holds its relic already.", "relic_slot_filled");
+                }
+                if (hero.Value<int>("level") < slot.Value<double>("level_required"))
+                {
+                    throw new GameError("This dragon needs to be level " + slot.Value<int>("level_required") + " to equip this relic.", "level_too_low");
+                }
+                UseItem(state, user, slot.Value<int>("relic_id"), "You don't have this relic.");
+                hero["relics_filled"] = hero.Value<int>("relics_filled") | (1 << (slotId - 1));
+                HeroChanged(state, hero);
+                return Handlers.Answer(("user_heroes", new JObject { [heroType.ToString()] = hero }), ("user_items", Items(user)));
             }
 
             /// <summary>A tier or rank timer that has run out raises the dragon a step and is gone.</summary>
@@ -1332,6 +1524,212 @@ namespace GameServerStandIn
                     }
                 }
                 return Handlers.Answer(("total_attack", (ulong)total));
+            }
+
+            #endregion
+
+            #region Dragon equipment
+
+            private static JObject Equipment(Account account)
+            {
+                if (!(account.City["user_equipment"] is JObject))
+                {
+                    account.City["user_equipment"] = new JObject();
+                }
+                return (JObject)account.City["user_equipment"];
+            }
+
+            private static JObject OwnEquipment(Account user, int id)
+            {
+                var unit = Equipment(user)[id.ToString()] as JObject;
+                if (unit == null)
+                {
+                    throw new GameError("You do not own that piece.", "equipment_not_owned");
+                }
+                return unit;
+            }
+
+            /// <summary>
+            /// Equipping puts a piece the unit's tech tree allows there into a slot (the piece that was in
+            /// it goes back to the inventory); clearing empties the slot. Equipment on a dragon's body is
+            /// changed only when the dragon is at home, dragonstones any time.
+            /// </summary>
+            private static JObject Equip(ServerState state, Request r, bool equip)
+            {
+                Account user = r.User;
+                int slotType = r.Int("slot_type");
+                int slot = r.Int("slot");
+                int? heroType = r.Has("hero_type") ? r.Int("hero_type") : (int?)null;
+                if (heroType != null)
+                {
+                    OwnHero(user, heroType.Value, true);
+                }
+                var changed = new JObject();
+                JObject unit = null;
+                if (equip)
+                {
+                    unit = OwnEquipment(user, r.Int("user_equipment_id"));
+                    JObject definition = TechTree(state, "equipment")[unit.Value<string>("experience_unit_id")] as JObject;
+                    bool fits = definition != null && definition.Value<int>("type") == slotType
+                        && ((JArray)definition["valid_slots"]).Any(v => v.Value<int>("type") == slotType && v.Value<int>("slot") == slot);
+                    if (!fits)
+                    {
+                        throw new GameError("That piece does not fit there.", "invalid_slot");
+                    }
+                }
+                foreach (JProperty other in Equipment(user).Properties())
+                {
+                    var location = other.Value["location"] as JObject;
+                    if (location != null && location.Value<int>("type") == slotType && location.Value<int>("slot") == slot && (location.Value<int?>("hero_type") ?? 0) == (heroType ?? 0))
+                    {
+                        other.Value["location"] = null;
+                        changed[other.Name] = other.Value;
+                    }
+                }
+                if (unit != null)
+                {
+                    unit["location"] = new JObject { ["type"] = slotType, ["slot"] = slot, ["hero_type"] = heroType ?? 0 };
+                    changed[unit.Value<string>("id")] = unit;
+                }
+                state.MarkChanged();
+                return Handlers.Answer(("user_equipment", changed));
+            }
+
+            /// <summary>Dispelling breaks a piece up into what its tech tree says it is worth.</summary>
+            private static JObject Dispel(ServerState state, Request r)
+            {
+                Account user = r.User;
+                JObject unit = OwnEquipment(user, r.Int("user_equipment_id"));
+                JObject definition = (JObject)TechTree(state, "equipment")[unit.Value<string>("experience_unit_id")];
+                if (user.City["crafting"] is JObject crafting && crafting.Value<int>("equipment_id") == unit.Value<int>("id"))
+                {
+                    throw new GameError("That piece is being crafted.", "equipment_crafting");
+                }
+                for (int id = 1; id <= 4; id++)
+                {
+                    AddResource(user, id, definition.Value<int?>("value_res" + id) ?? 0);
+                }
+                user.City["bank_account"]["points"] = Points(user) + (definition.Value<int?>("value_points") ?? 0);
+                Equipment(user).Remove(unit.Value<string>("id"));
+                state.MarkChanged();
+                return Handlers.Answer(
+                    ("user_equipment", new JObject { [unit.Value<string>("id")] = null }),
+                    ("resources", user.City["resources"]),
+                    ("bank_account", user.City["bank_account"]),
+                    ("user_items", Items(user)));
+            }
+
+            /// <summary>
+            /// Crafting raises a piece one level once it has the experience the level costs: the level's
+            /// resources are taken and the craft runs the level's time; one craft at a time.
+            /// </summary>
+            private static JObject Craft(ServerState state, Request r)
+            {
+                Account user = r.User;
+                SettleCrafting(state, user);
+                JObject unit = OwnEquipment(user, r.Int("user_equipment_id"));
+                JObject definition = (JObject)TechTree(state, "equipment")[unit.Value<string>("experience_unit_id")];
+                JObject level = TechTree(state, "equipment_curves")[definition.Value<string>("level_curve_id")]?["levels"]?[r.Int("expected_level").ToString()] as JObject;
+                if (r.Int("expected_level") != unit.Value<int>("level") + 1 || level == null || (definition.Value<int?>("max_level") != null && r.Int("expected_level") > definition.Value<int>("max_level")))
+                {
+                    throw new GameError("That level cannot be reached.", "invalid_expected_level");
+                }
+                if (user.City["crafting"] is JObject)
+                {
+                    throw new GameError("Another piece of equipment is currently being crafted.", "crafting_running");
+                }
+                if (unit.Value<int>("experience") < level.Value<int>("experience_cost"))
+                {
+                    throw new GameError("That piece needs more experience.", "not_enough_experience");
+                }
+                for (int id = 1; id <= 4; id++)
+                {
+                    if (ResourceAmount(user, id) < (level.Value<int?>("cost_res" + id) ?? 0))
+                    {
+                        throw new GameError("Not enough resources.", "not_enough_resources");
+                    }
+                }
+                if (r.Bool("use_points") && (level.Value<int?>("cost_points") ?? 0) > 0)
+                {
+                    TakePoints(state, user, level.Value<int>("cost_points"));
+                }
+                for (int id = 1; id <= 4; id++)
+                {
+                    AddResource(user, id, -(level.Value<int?>("cost_res" + id) ?? 0));
+                }
+                int now = ServerState.Now;
+                user.City["crafting"] = new JObject
+                {
+                    ["equipment_id"] = unit.Value<int>("id"),
+                    ["equipment_level"] = r.Int("expected_level"),
+                    ["start_date"] = now,
+                    ["completion_date"] = now + (level.Value<int?>("cost_time") ?? 0),
+                };
+                state.MarkChanged();
+                JObject answer = EquipmentAnswer(state, user);
+                answer["resources"] = user.City["resources"].DeepClone();
+                answer["bank_account"] = user.City["bank_account"].DeepClone();
+                return answer;
+            }
+
+            private static void SettleCrafting(ServerState state, Account user)
+            {
+                var crafting = user.City["crafting"] as JObject;
+                if (crafting == null || crafting.Value<int>("completion_date") > ServerState.Now)
+                {
+                    return;
+                }
+                var unit = Equipment(user)[crafting.Value<string>("equipment_id")] as JObject;
+                if (unit != null)
+                {
+                    JObject definition = (JObject)TechTree(state, "equipment")[unit.Value<string>("experience_unit_id")];
+                    JObject levels = (JObject)TechTree(state, "equipment_curves")[definition.Value<string>("level_curve_id")]["levels"];
+                    unit["experience"] = unit.Value<int>("experience") - levels[crafting.Value<string>("equipment_level")].Value<int>("experience_cost");
+                    unit["level"] = crafting.Value<int>("equipment_level");
+                    unit["experience_required"] = levels[(unit.Value<int>("level") + 1).ToString()]?.Value<int?>("experience_cost");
+                }
+                user.City["crafting"] = null;
+                state.MarkChanged();
+            }
+
+            private static JObject EquipmentAnswer(ServerState state, Account user)
+            {
+                SettleCrafting(state, user);
+                return Handlers.Answer(("user_equipment", Equipment(user)), ("crafting", user.City["crafting"]));
+            }
+
+            /// <summary>Finishing the running craft now, for the jewel price of the time left.</summary>
+            private static JObject CraftingSpeedup(ServerState state, Request r)
+            {
+                Account user = r.User;
+                SettleCrafting(state, user);
+                var crafting = user.City["crafting"] as JObject;
+                if (crafting == null || crafting.Value<int>("equipment_id") != r.Int("equipment_id"))
+                {
+                    throw new GameError("That craft is done.", "crafting_not_found");
+                }
+                TakePoints(state, user, City.SpeedupPrice(state, user, crafting.Value<int>("completion_date") - ServerState.Now));
+                crafting["completion_date"] = ServerState.Now;
+                JObject answer = EquipmentAnswer(state, user);
+                answer["bank_account"] = user.City["bank_account"].DeepClone();
+                return answer;
+            }
+
+            /// <summary>Finishing a dragon's running tier-up or rank-up now, for the jewel price of the time left.</summary>
+            private static JObject HeroSpeedup(ServerState state, Request r, string timerKey, string expectedKey)
+            {
+                Account user = r.User;
+                SettleHeroTimers(state, user);
+                var timer = user.City[timerKey] as JObject;
+                if (timer == null || timer.Value<int>("hero_type") != r.Int("hero_type") || timer.Value<int>("expected_value") != r.Int(expectedKey))
+                {
+                    throw new GameError("That power-up is done.", "timer_not_found");
+                }
+                TakePoints(state, user, City.SpeedupPrice(state, user, timer.Value<int>("completion_date") - ServerState.Now));
+                timer["completion_date"] = ServerState.Now;
+                JObject answer = HeroAnswer(state, user);
+                answer["bank_account"] = user.City["bank_account"].DeepClone();
+                return answer;
             }
 
             #endregion
