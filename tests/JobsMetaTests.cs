@@ -380,4 +380,22 @@ public class JobsMetaTests
         Assert.Equal("Faraway", UserStore.Instance.gameUser.username);
         Assert.NotNull(other.JalmelioId);
     }
+
+    [Fact]
+    public void AStartupNoticesActionLinkRunsTheServersRequestAndARestartAction()
+    {
+        using var session = new GameSession();
+        session.BootToCity();
+        var news = new StartupNotice { type = 0, text = "Read the news", url = "action://remote_request?{\"path\":\"game/message/set_notices_last_viewed_id/\",\"data\":{\"last_viewed_id\":1}}" };
+
+        news.GotoAction();
+
+        Assert.True(GameSession.RunUntil(() => session.Answered("game/message/set_notices_last_viewed_id/"), 20));
+        Assert.Equal(1, City(session).Value<int>("notices_last_viewed_id"));
+
+        session.ClearServerLog();
+        new StartupNotice { type = 1, url = "action://restart?{}" }.GotoAction();
+
+        Assert.True(GameSession.RunUntil(() => session.Answered("game/auth/login/") && session.Answered("game/poll/notices/"), 30));
+    }
 }
