@@ -398,4 +398,29 @@ public class JobsMetaTests
 
         Assert.True(GameSession.RunUntil(() => session.Answered("game/auth/login/") && session.Answered("game/poll/notices/"), 30));
     }
+
+    [Fact]
+    public void ThePushSettingFollowsWhetherTheServerHasAnEnabledDeviceOfThePlayer()
+    {
+        using var session = new GameSession();
+        session.BootToCity();
+        GameServerStandIn.Account account = session.Server.State.Accounts.Single();
+
+        PushNotificationService.CheckServerRegistration();
+        Assert.True(GameSession.RunUntil(() => PushNotificationService.IsServerRegistered() == false, 20));
+
+        var form = new System.Collections.Generic.Dictionary<string, System.Collections.Generic.List<string>>
+        {
+            { "bundle_id", new System.Collections.Generic.List<string> { "1" } },
+            { "token", new System.Collections.Generic.List<string> { "device-token" } },
+        };
+        Assert.Equal(200, session.Server.Dispatch(new GameServerStandIn.Request("game/push_notification/gcm/enable/", form, account)).Status);
+        PushNotificationService.CheckServerRegistration();
+        Assert.True(GameSession.RunUntil(() => PushNotificationService.IsServerRegistered() == true, 20));
+
+        form["token"][0] = "token-the-server-never-saw";
+        Assert.Equal(200, session.Server.Dispatch(new GameServerStandIn.Request("game/push_notification/gcm/disable/", form, account)).Status);
+        PushNotificationService.CheckServerRegistration();
+        Assert.True(GameSession.RunUntil(() => PushNotificationService.IsServerRegistered() == false, 20));
+    }
 }

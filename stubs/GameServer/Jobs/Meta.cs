@@ -36,6 +36,7 @@ namespace GameServerStandIn
             RegisterTutorial(server, state);
             RegisterDurationQuests(server, state);
             RegisterLinks(server, state);
+            RegisterPush(server, state);
         }
 
         #region Rewards and costs
@@ -959,6 +960,63 @@ namespace GameServerStandIn
                 info["1"] = account.JalmelioId.Value<string>("username");
             }
             return info;
+        }
+
+        #endregion
+
+        #region Push notifications (J37)
+
+        /// <summary>
+        /// The account's devices that take pushes ({bundle_id, token, enabled}); the stand-in sends
+        /// no pushes itself, it keeps what the devices register.
+        /// </summary>
+        private static void RegisterPush(GameServer server, ServerState state)
+        {
+            server.Route("game/push_notification/gcm/enable/", r =>
+            {
+                string token = r.Text("token");
+                if (string.IsNullOrEmpty(token))
+                {
+                    throw new GameError("No device token.", "missing_token");
+                }
+                JArray devices = PushDevices(r.User);
+                var device = devices.FirstOrDefault(d => d.Value<string>("token") == token) as JObject;
+                if (device == null)
+                {
+                    devices.Add(device = new JObject { ["token"] = token });
+                }
+                device["bundle_id"] = r.Text("bundle_id");
+                device["enabled"] = true;
+                state.MarkChanged();
+                return Handlers.Answer();
+            });
+            // A token the server does not know turns off every device of the user.
+            server.Route("game/push_notification/gcm/disable/", r =>
+            {
+                JArray devices = PushDevices(r.User);
+                var known = devices.Where(d => d.Value<string>("token") == r.Text("token")).ToList();
+                foreach (JToken device in known.Count > 0 ? known : devices.ToList())
+                {
+                    device["enabled"] = false;
+                }
+                state.MarkChanged();
+                return Handlers.Answer();
+            });
+            server.Route("game/push_notification/gcm/track/", r =>
+            {
+                server.Log("push " + r.Int("gcm_id") + " action " + r.Int("action_id") + (r.Int("type") == 1 ? " launched the app" : " reached the running app"));
+                return Handlers.Answer();
+            });
+            server.Route("game/push_notification/is_subscribed/", r => Handlers.Answer(("response", PushDevices(r.User).Any(d => d.Value<bool>("enabled")))));
+        }
+
+        private static JArray PushDevices(Account account)
+        {
+            if (!(account.City["push_devices"] is JArray devices))
+            {
+                account.City["push_devices"] = devices = new JArray();
+            }
+            return devices;
         }
 
         #endregion
