@@ -31,7 +31,12 @@ public class JobsCityTests : IDisposable
     private static void FillNotificationStrings()
     {
         NotificationStringContainer strings = AssetStore.Instance.GetNotificationStrings(new object());
-        strings.toastNotifications = Enum.GetValues(typeof(ToastType)).Cast<ToastType>().Distinct().Select(t => new ToastNotificationDefinition(t)).ToArray();
+        strings.toastNotifications = Enum.GetValues(typeof(ToastType)).Cast<ToastType>().Distinct().Select(t => new ToastNotificationDefinition(t)
+        {
+            singular = new NotificationText(t.ToString(), string.Empty),
+            plural = new NotificationText(t.ToString(), string.Empty),
+            stack = new NotificationText(t.ToString(), string.Empty),
+        }).ToArray();
         strings.localNotifications = Enum.GetValues(typeof(LocalNotificationType)).Cast<LocalNotificationType>().Distinct().Select(t => new LocalNotificationDefinition(t)).ToArray();
         strings.ReconstructDictionaries();
     }
@@ -319,5 +324,20 @@ public class JobsCityTests : IDisposable
         {
             { "recipient_id", new List<string> { mate.UserId.ToString() } }, { "timer_type", new List<string> { "0" } }, { "slot", new List<string> { "0" } },
         }, Player)).Status);
+    }
+
+    [Fact]
+    public void ANewFarmStandsOnceItsTimerHasRunOut()
+    {
+        LandService.ConstructionStart(Caller(), 5, 1002);
+
+        Assert.True(GameSession.RunUntil(() => LandStore.Instance.userConstructions.ContainsKey(5), 20), Trace);
+        // Ten seconds of building, then the poll that the finished timer sends.
+        Assert.True(GameSession.RunUntil(() => LandStore.Instance.lands[5].userBuilding != null, 40), Trace);
+        Assert.Equal(1002, LandStore.Instance.lands[5].userBuilding.levelRegenUnitId);
+        Assert.Null(LandStore.Instance.lands[5].construction);
+        Assert.Equal(LandState.BUILT, LandStore.Instance.userLandStates[5].state);
+        Assert.Equal(2, RequirementStore.Instance.userRequirements[2102].level);
+        Assert.True(session.Answered("game/city/poll_land/"));
     }
 }
