@@ -340,4 +340,24 @@ public class JobsCityTests : IDisposable
         Assert.Equal(2, RequirementStore.Instance.userRequirements[2102].level);
         Assert.True(session.Answered("game/city/poll_land/"));
     }
+
+    [Fact]
+    public void TheRecoveryPackOfAnAttackedCityIsClaimedOnce()
+    {
+        lock (session.Server.State)
+        {
+            City["recovery_resources"] = new JObject { ["res1"] = 500, ["res2"] = 0, ["res3"] = 200, ["res4"] = 0 };
+        }
+        double gold = ServerAmount(1);
+        string failure = null;
+        bool claimed = false;
+
+        ResourceManager.ClaimRecoveryResources(data => claimed = true);
+        Assert.True(GameSession.RunUntil(() => claimed, 20), Trace);
+        ResourceManager.ClaimRecoveryResources(null, (data, message) => failure = message);
+
+        Assert.True(GameSession.RunUntil(() => failure != null, 20), Trace);
+        Assert.Equal(gold + 500, ServerAmount(1), 0);
+        Assert.Null(ResourceStore.Instance.recoveryResources.val);
+    }
 }

@@ -31,6 +31,7 @@ namespace GameServerStandIn
             // J07 resources: taps, unlootable resources.
             server.Route("game/resource/create_resources/", r => City.CreateResources(state, r));
             server.Route("game/resource/collect_unlootable_resources/", r => City.CollectUnlootable(state, r));
+            server.Route("game/resource/claim_recovery_resources/", r => City.ClaimRecovery(state, r));
 
             // J08 training, J09 healing.
             server.Route("game/purchase/buy_troops/", r => City.BuyTroops(state, r));
@@ -710,6 +711,26 @@ namespace GameServerStandIn
             account.City["unlootable_resources"] = answerUnlootable;
             JObject answer = Answer(state, account, changes);
             answer["unlootable_resources"] = answerUnlootable.DeepClone();
+            return answer;
+        }
+
+        /// <summary>The pack of resources (res1..res4) an attacked city was granted: added once, then gone.</summary>
+        public static JObject ClaimRecovery(ServerState state, Request r)
+        {
+            Account account = r.User;
+            Changes changes = Settle(state, account);
+            var pack = account.City["recovery_resources"] as JObject;
+            if (pack == null || !Enumerable.Range(1, 4).Any(n => (pack.Value<double?>("res" + n) ?? 0) > 0))
+            {
+                throw new GameError("There are no resources to claim.", "nothing_to_claim");
+            }
+            for (int n = 1; n <= 4; n++)
+            {
+                Gain(account, n, pack.Value<double?>("res" + n) ?? 0);
+            }
+            account.City["recovery_resources"] = null;
+            JObject answer = Answer(state, account, changes);
+            answer["recovery_resources"] = null;
             return answer;
         }
 
