@@ -1,4 +1,4 @@
-// Stand-in for the UnityEngine.EventSystems handler interfaces (uGUI): what a component implements to receive pointer, drag, scroll and submit events.
+// Stand-in for the UnityEngine.EventSystems handler interfaces (uGUI): what a component implements to receive pointer, drag and selection events.
 namespace UnityEngine.EventSystems
 {
     public interface IEventSystemHandler
@@ -55,11 +55,6 @@ namespace UnityEngine.EventSystems
         void OnDrop(PointerEventData eventData);
     }
 
-    public interface IScrollHandler : IEventSystemHandler
-    {
-        void OnScroll(PointerEventData eventData);
-    }
-
     public interface ISelectHandler : IEventSystemHandler
     {
         void OnSelect(BaseEventData eventData);
@@ -68,15 +63,5 @@ namespace UnityEngine.EventSystems
     public interface IDeselectHandler : IEventSystemHandler
     {
         void OnDeselect(BaseEventData eventData);
-    }
-
-    public interface ISubmitHandler : IEventSystemHandler
-    {
-        void OnSubmit(BaseEventData eventData);
-    }
-
-    public interface ICancelHandler : IEventSystemHandler
-    {
-        void OnCancel(BaseEventData eventData);
     }
 }

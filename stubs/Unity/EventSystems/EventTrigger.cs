@@ -29,7 +29,7 @@ namespace UnityEngine.EventSystems
     public class EventTrigger : MonoBehaviour,
         IPointerEnterHandler, IPointerExitHandler, IPointerDownHandler, IPointerUpHandler, IPointerClickHandler,
         IInitializePotentialDragHandler, IBeginDragHandler, IDragHandler, IEndDragHandler, IDropHandler,
-        IScrollHandler, ISelectHandler, IDeselectHandler, ISubmitHandler, ICancelHandler
+        ISelectHandler, IDeselectHandler
     {
         [Serializable]
         public class TriggerEvent : UnityEvent<BaseEventData>
@@ -123,11 +123,6 @@ namespace UnityEngine.EventSystems
             Execute(EventTriggerType.Drop, eventData);
         }
 
-        public virtual void OnScroll(PointerEventData eventData)
-        {
-            Execute(EventTriggerType.Scroll, eventData);
-        }
-
         public virtual void OnSelect(BaseEventData eventData)
         {
             Execute(EventTriggerType.Select, eventData);
@@ -136,16 +131,6 @@ namespace UnityEngine.EventSystems
         public virtual void OnDeselect(BaseEventData eventData)
         {
             Execute(EventTriggerType.Deselect, eventData);
-        }
-
-        public virtual void OnSubmit(BaseEventData eventData)
-        {
-            Execute(EventTriggerType.Submit, eventData);
-        }
-
-        public virtual void OnCancel(BaseEventData eventData)
-        {
-            Execute(EventTriggerType.Cancel, eventData);
         }
     }
 }

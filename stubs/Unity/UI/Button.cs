@@ -1,11 +1,11 @@
-// Stand-in for UnityEngine.UI.Button (uGUI): a click (pointer click or submit) on an active, interactable button invokes onClick.
+// Stand-in for UnityEngine.UI.Button (uGUI): a pointer click on an active, interactable button invokes onClick.
 using System;
 using UnityEngine.Events;
 using UnityEngine.EventSystems;
 
 namespace UnityEngine.UI
 {
-    public class Button : Selectable, IPointerClickHandler, ISubmitHandler
+    public class Button : Selectable, IPointerClickHandler
     {
         [Serializable]
         public class ButtonClickedEvent : UnityEvent
@@ -35,11 +35,6 @@ namespace UnityEngine.UI
             {
                 return;
             }
-            Press();
-        }
-
-        public virtual void OnSubmit(BaseEventData eventData)
-        {
             Press();
         }
     }

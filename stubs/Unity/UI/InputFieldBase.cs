@@ -8,7 +8,7 @@ namespace UnityEngine.UI
     /// <summary>
     /// An input field whose text is shown by a TText (uGUI's Text or TextMeshPro's TMP_Text).
     /// </summary>
-    public abstract class InputFieldBase<TText> : Selectable, IPointerClickHandler, ISubmitHandler where TText : Graphic
+    public abstract class InputFieldBase<TText> : Selectable, IPointerClickHandler where TText : Graphic
     {
         public enum ContentType
         {
@@ -217,22 +217,6 @@ namespace UnityEngine.UI
                 return;
             }
             ActivateInputField();
-        }
-
-        public virtual void OnSubmit(BaseEventData eventData)
-        {
-            if (!IsActive() || !IsInteractable())
-            {
-                return;
-            }
-            if (isFocused)
-            {
-                DeactivateInputField();
-            }
-            else
-            {
-                ActivateInputField();
-            }
         }
     }
 }
