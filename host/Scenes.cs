@@ -144,6 +144,8 @@ namespace Host
             settings["KrakenApplication"] = component => ((KrakenApplication)component).config = config;
             settings["VillageController"] = component => ((VillageController)component).builderPrefabName = BUILDER;
             settings["KrakenScreenController"] = component => ((KrakenScreenController)component).overlayPrefabAssetNames = new[] { TOAST_OVERLAY };
+            // The nudges that bring a player back: a day, then three days after leaving.
+            settings["KrakenLocalNotificationController"] = component => ((KrakenLocalNotificationController)component).nudgeIntervalsInDays = new[] { 1f, 3f };
             foreach (var scene in scenes)
             {
                 Root[] roots = scene.Value;

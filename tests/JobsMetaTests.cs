@@ -423,4 +423,21 @@ public class JobsMetaTests
         PushNotificationService.CheckServerRegistration();
         Assert.True(GameSession.RunUntil(() => PushNotificationService.IsServerRegistered() == false, 20));
     }
+
+    [Fact]
+    public void LeavingTheGameSchedulesTheNudgesAndComingBackTakesThemAway()
+    {
+        using var session = new GameSession();
+        session.BootToCity();
+
+        UnityEngine.StandIn.Engine.SendApplicationPause(true);
+
+        Assert.True(PushNotificationService.IsScheduled(LocalNotificationType.Nudge, 0));
+        Assert.True(PushNotificationService.IsScheduled(LocalNotificationType.Nudge, 1));
+
+        UnityEngine.StandIn.Engine.SendApplicationPause(false);
+
+        Assert.False(PushNotificationService.IsScheduled(LocalNotificationType.Nudge, 0));
+        Assert.False(PushNotificationService.IsScheduled(LocalNotificationType.Nudge, 1));
+    }
 }
