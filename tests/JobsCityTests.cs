@@ -360,4 +360,25 @@ public class JobsCityTests : IDisposable
         Assert.Equal(gold + 500, ServerAmount(1), 0);
         Assert.Null(ResourceStore.Instance.recoveryResources.val);
     }
+
+    [Fact]
+    public void TroopsSentAgainstAPlotsCampBeatItAndComeHome()
+    {
+        bool sent = false;
+
+        // What the march setup's attack button sends for a plot's camp.
+        CityManager.AttackLandPve(8, new List<int>(), new Dictionary<int, ulong> { { 5001, 50 } }, data => sent = true);
+
+        Assert.True(GameSession.RunUntil(() => sent && LandStore.Instance.userCityCombats.ContainsKey(8), 20), Trace);
+        Assert.Equal(70UL, TroopStore.Instance.cityTroops[5001]);
+        Assert.NotNull(LandStore.Instance.lands[8].landCombat);
+
+        // The fight lasts ten seconds; the poll after it brings the troops home, some injured.
+        Assert.True(GameSession.RunUntil(() => !LandStore.Instance.userCityCombats.ContainsKey(8), 40), Trace);
+        Assert.True(GameSession.RunUntil(() => TroopStore.Instance.cityTroops[5001] == 115UL, 5), Trace);
+        Assert.Equal(25UL, TroopStore.Instance.cityInjuredTroops[5001]);
+        Assert.Equal(LandState.UNEXPLORED, LandStore.Instance.userLandStates[8].state);
+        // With the camp gone the plot holds nothing until it is cleared.
+        Assert.False(LandStore.Instance.lands.ContainsKey(8));
+    }
 }

@@ -28,6 +28,9 @@ namespace GameServerStandIn
             server.Route("game/city/start_land_exploration/", r => City.StartExploration(state, r));
             server.Route("game/city/collect_land_drops/", r => City.CollectDrops(state, r));
 
+            // J06 attack a camp on a city plot.
+            server.Route("game/city/attack_land_pve", r => City.AttackLandPve(state, r));
+
             // J07 resources: taps, unlootable resources.
             server.Route("game/resource/create_resources/", r => City.CreateResources(state, r));
             server.Route("game/resource/collect_unlootable_resources/", r => City.CollectUnlootable(state, r));
@@ -73,13 +76,16 @@ namespace GameServerStandIn
         public const int LOCKED = 100, UNEXPLORED = 300, COLLECTABLE = 400, UNBUILT = 500, BUILT = 600;
         private const int RESEARCH_TYPE = 2;
         private const int SPEEDUP_TOKEN = 103;
+        private const int PVE = 200;
+        /// <summary>How long troops take to fight a camp on a city plot.</summary>
+        private const int CITY_COMBAT_SECONDS = 10;
         private const string CITY_POOL_TYPE = "0", CITY_POOL_ID = "1";
 
         /// <summary>What a call changed, so its answer carries those entries under the hook keys.</summary>
         public class Changes
         {
             public readonly HashSet<int> Lands = new HashSet<int>();
-            public bool Requirements, Research, Training, Healing, Troops, Bank, Items, Energy;
+            public bool Requirements, Research, Training, Healing, Troops, Bank, Items, Energy, CityCombats;
 
             public Changes With(bool training = false, bool healing = false, bool research = false)
             {
@@ -314,6 +320,13 @@ namespace GameServerStandIn
                     FinishExploration(state, account, int.Parse(pair.Name, CultureInfo.InvariantCulture), changes);
                 }
             }
+            foreach (var pair in Obj(city, "city_combats").Properties().ToList())
+            {
+                if (pair.Value is JObject combat && combat.Value<int>("completion_date") <= now)
+                {
+                    FinishCityCombat(state, account, int.Parse(pair.Name, CultureInfo.InvariantCulture), changes);
+                }
+            }
             if (city["research"] is JObject research && research.Value<int>("completion_date") <= now)
             {
                 FinishResearch(state, account, changes);
@@ -437,6 +450,60 @@ namespace GameServerStandIn
                 mapState["next_land_cost"] = details?.Value<long?>("cost_points") ?? 0;
                 mapState["next_land_time_cost"] = details?.Value<long?>("cost_time") ?? 0;
             }
+        }
+
+        /// <summary>
+        /// A fight with a plot's camp ends: troops whose attack reaches the camp's beat it (the
+        /// camp's next stage stands, or after the last the plot can be cleared); the troops come
+        /// home, a tenth of them injured on a win, half on a loss.
+        /// </summary>
+        private static void FinishCityCombat(ServerState state, Account account, int landId, Changes changes)
+        {
+            var combat = (JObject)Obj(account.City, "city_combats")[Key(landId)];
+            Obj(account.City, "city_combats").Remove(Key(landId));
+            var update = (JObject)Obj(Obj(account.City, "map_state"), "land_updates")[Key(landId)];
+            update["land_combat"] = null;
+            JObject land = LandState(account, landId);
+            var troops = (JObject)combat["troops"];
+            double attack = troops.Properties().Sum(p => (Troop(state, int.Parse(p.Name, CultureInfo.InvariantCulture))["stats"]?["1"]?.Value<double>("attack") ?? 0) * p.Value.Value<double>());
+            JToken pve = LandPve(state, landId, land.Value<int?>("land_pve_index") ?? 0);
+            bool won = pve != null && attack >= pve.Value<double>("attack");
+            JObject pool = CityTroops(account);
+            foreach (var sent in troops.Properties())
+            {
+                long count = sent.Value.Value<long>();
+                long injured = (long)Math.Ceiling(count * (won ? 0.1 : 0.5));
+                AddTroops((JObject)pool["amount"], int.Parse(sent.Name, CultureInfo.InvariantCulture), count - injured);
+                AddTroops((JObject)pool["injured_amount"], int.Parse(sent.Name, CultureInfo.InvariantCulture), injured);
+            }
+            BumpTroopsVersion(account);
+            if (won)
+            {
+                int next = pve.Value<int>("land_pve_index") + 1;
+                JToken nextPve = next <= pve.Value<int>("land_pve_max_index") ? LandPve(state, landId, next) : null;
+                if (nextPve != null)
+                {
+                    land["land_pve_index"] = next;
+                    land["land_pve_health"] = nextPve.Value<long>("attack");
+                    update["land_pve"] = new JObject { ["land_id"] = landId, ["land_pve_index"] = next };
+                }
+                else
+                {
+                    land["land_pve_index"] = null;
+                    land["land_pve_health"] = null;
+                    update["land_pve"] = null;
+                    SetLandState(land, UNEXPLORED, null, null);
+                }
+            }
+            land["row_version"] = land.Value<long>("row_version") + 1;
+            changes.Lands.Add(landId);
+            changes.Troops = changes.CityCombats = true;
+        }
+
+        private static JToken LandPve(ServerState state, int landId, int index)
+        {
+            return ((JObject)Tree(state)["land_pves"] ?? new JObject()).Properties().Select(p => p.Value)
+                .FirstOrDefault(p => p.Value<int>("land_id") == landId && p.Value<int>("land_pve_index") == index);
         }
 
         private static void FinishResearch(ServerState state, Account account, Changes changes)
@@ -792,6 +859,60 @@ namespace GameServerStandIn
                 FinishTraining(account, changes);
             }
             return Answer(state, account, changes);
+        }
+
+        /// <summary>
+        /// Sends troops (JSON {troopId: count}, from the city's own) against the camp on a PVE
+        /// plot; one fight a plot at a time; the fight ends after CITY_COMBAT_SECONDS.
+        /// </summary>
+        public static JObject AttackLandPve(ServerState state, Request r)
+        {
+            Account account = r.User;
+            Changes changes = Settle(state, account);
+            int landId = r.Int("land_id");
+            JObject land = LandState(account, landId);
+            if (land.Value<int>("state") != PVE || LandPve(state, landId, land.Value<int?>("land_pve_index") ?? 0) == null)
+            {
+                throw new GameError("There is nothing to attack here.", "no_land_pve");
+            }
+            if (Obj(account.City, "city_combats")[Key(landId)] is JObject)
+            {
+                throw new GameError("Your troops are already fighting here.", "combat_in_progress");
+            }
+            JObject troops = JObject.Parse(string.IsNullOrEmpty(r.Text("troops")) ? "{}" : r.Text("troops"));
+            var amounts = (JObject)CityTroops(account)["amount"];
+            if (!troops.Properties().Any(p => p.Value.Value<long>() > 0))
+            {
+                throw new GameError("Send some troops.", "no_troops");
+            }
+            foreach (var sent in troops.Properties())
+            {
+                Troop(state, int.Parse(sent.Name, CultureInfo.InvariantCulture));
+                if (sent.Value.Value<long>() < 0 || sent.Value.Value<long>() > (amounts.Value<long?>(sent.Name) ?? 0))
+                {
+                    throw new GameError("You don't have those troops.", "not_enough_troops");
+                }
+            }
+            foreach (var sent in troops.Properties())
+            {
+                AddTroops(amounts, int.Parse(sent.Name, CultureInfo.InvariantCulture), -sent.Value.Value<long>());
+            }
+            BumpTroopsVersion(account);
+            JObject combat = Timer(CITY_COMBAT_SECONDS);
+            combat["help_requested"] = false;
+            combat["combat_instance_id"] = (account.City.Value<int?>("next_city_combat_id") ?? 1);
+            account.City["next_city_combat_id"] = combat.Value<int>("combat_instance_id") + 1;
+            combat["land_id"] = landId;
+            Obj(account.City, "city_combats")[Key(landId)] = combat;
+            combat = (JObject)combat.DeepClone();
+            combat.Remove("troops");
+            ((JObject)Obj(account.City, "city_combats")[Key(landId)])["troops"] = troops;
+            Obj(Obj(account.City, "map_state"), "land_updates")[Key(landId)]["land_combat"] = combat;
+            changes.Lands.Add(landId);
+            changes.Troops = changes.CityCombats = true;
+            JObject answer = Answer(state, account, changes);
+            answer["notices"] = state.NoticesAfter(account, r.Int("notices_last_id"));
+            return answer;
         }
 
         /// <summary>Heals the given injured troops (all of them when none are named) for their healing costs and time.</summary>
@@ -1231,6 +1352,17 @@ namespace GameServerStandIn
                 answer["user_lands"] = lands;
                 answer["constructions"] = constructions;
                 answer["explorations"] = explorations;
+            }
+            if (changes.CityCombats)
+            {
+                var combats = new JObject();
+                foreach (int landId in changes.Lands)
+                {
+                    var combat = Obj(city, "city_combats")[Key(landId)]?.DeepClone() as JObject;
+                    combat?.Remove("troops");
+                    combats[Key(landId)] = combat ?? (JToken)JValue.CreateNull();
+                }
+                answer["city_combats"] = combats;
             }
             if (changes.Requirements)
             {
