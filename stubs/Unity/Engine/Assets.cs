@@ -32,13 +32,13 @@ namespace UnityEngine
         internal int m_Width;
         internal int m_Height;
 
-        public virtual int width
+        public int width
         {
             get { return m_Width; }
             set { m_Width = value; }
         }
 
-        public virtual int height
+        public int height
         {
             get { return m_Height; }
             set { m_Height = value; }
@@ -98,18 +98,6 @@ namespace UnityEngine
             m_Height = height;
             this.depth = depth;
             this.format = format;
-        }
-
-        public override int width
-        {
-            get { return m_Width; }
-            set { m_Width = value; }
-        }
-
-        public override int height
-        {
-            get { return m_Height; }
-            set { m_Height = value; }
         }
 
         public int depth { get; set; }
