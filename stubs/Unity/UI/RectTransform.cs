@@ -110,28 +110,24 @@ namespace UnityEngine
         public Vector2 anchorMin
         {
             get { return m_AnchorMin; }
-            set
-            {
-                // The engine keeps anchoredPosition and sizeDelta when anchors change.
-                Vector2 size = rect.size;
-                Vector2 position = anchoredPosition;
-                m_AnchorMin = value;
-                anchoredPosition = position;
-                SendDimensionsChange(size);
-            }
+            set { SetAnchors(value, m_AnchorMax); }
         }
 
         public Vector2 anchorMax
         {
             get { return m_AnchorMax; }
-            set
-            {
-                Vector2 size = rect.size;
-                Vector2 position = anchoredPosition;
-                m_AnchorMax = value;
-                anchoredPosition = position;
-                SendDimensionsChange(size);
-            }
+            set { SetAnchors(m_AnchorMin, value); }
+        }
+
+        // The engine keeps anchoredPosition and sizeDelta when anchors change.
+        private void SetAnchors(Vector2 min, Vector2 max)
+        {
+            Vector2 size = rect.size;
+            Vector2 position = anchoredPosition;
+            m_AnchorMin = min;
+            m_AnchorMax = max;
+            anchoredPosition = position;
+            SendDimensionsChange(size);
         }
 
         public Vector2 pivot
