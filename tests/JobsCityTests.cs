@@ -31,7 +31,12 @@ public class JobsCityTests : IDisposable
     private static void FillNotificationStrings()
     {
         NotificationStringContainer strings = AssetStore.Instance.GetNotificationStrings(new object());
-        strings.toastNotifications = Enum.GetValues(typeof(ToastType)).Cast<ToastType>().Distinct().Select(t => new ToastNotificationDefinition(t)).ToArray();
+        strings.toastNotifications = Enum.GetValues(typeof(ToastType)).Cast<ToastType>().Distinct().Select(t => new ToastNotificationDefinition(t)
+        {
+            singular = new NotificationText(t.ToString(), string.Empty),
+            plural = new NotificationText(t.ToString(), string.Empty),
+            stack = new NotificationText(t.ToString(), string.Empty),
+        }).ToArray();
         strings.localNotifications = Enum.GetValues(typeof(LocalNotificationType)).Cast<LocalNotificationType>().Distinct().Select(t => new LocalNotificationDefinition(t)).ToArray();
         strings.ReconstructDictionaries();
     }
@@ -319,5 +324,61 @@ public class JobsCityTests : IDisposable
         {
             { "recipient_id", new List<string> { mate.UserId.ToString() } }, { "timer_type", new List<string> { "0" } }, { "slot", new List<string> { "0" } },
         }, Player)).Status);
+    }
+
+    [Fact]
+    public void ANewFarmStandsOnceItsTimerHasRunOut()
+    {
+        LandService.ConstructionStart(Caller(), 5, 1002);
+
+        Assert.True(GameSession.RunUntil(() => LandStore.Instance.userConstructions.ContainsKey(5), 20), Trace);
+        // Ten seconds of building, then the poll that the finished timer sends.
+        Assert.True(GameSession.RunUntil(() => LandStore.Instance.lands[5].userBuilding != null, 40), Trace);
+        Assert.Equal(1002, LandStore.Instance.lands[5].userBuilding.levelRegenUnitId);
+        Assert.Null(LandStore.Instance.lands[5].construction);
+        Assert.Equal(LandState.BUILT, LandStore.Instance.userLandStates[5].state);
+        Assert.Equal(2, RequirementStore.Instance.userRequirements[2102].level);
+        Assert.True(session.Answered("game/city/poll_land/"));
+    }
+
+    [Fact]
+    public void TheRecoveryPackOfAnAttackedCityIsClaimedOnce()
+    {
+        lock (session.Server.State)
+        {
+            City["recovery_resources"] = new JObject { ["res1"] = 500, ["res2"] = 0, ["res3"] = 200, ["res4"] = 0 };
+        }
+        double gold = ServerAmount(1);
+        string failure = null;
+        bool claimed = false;
+
+        ResourceManager.ClaimRecoveryResources(data => claimed = true);
+        Assert.True(GameSession.RunUntil(() => claimed, 20), Trace);
+        ResourceManager.ClaimRecoveryResources(null, (data, message) => failure = message);
+
+        Assert.True(GameSession.RunUntil(() => failure != null, 20), Trace);
+        Assert.Equal(gold + 500, ServerAmount(1), 0);
+        Assert.Null(ResourceStore.Instance.recoveryResources.val);
+    }
+
+    [Fact]
+    public void TroopsSentAgainstAPlotsCampBeatItAndComeHome()
+    {
+        bool sent = false;
+
+        // What the march setup's attack button sends for a plot's camp.
+        CityManager.AttackLandPve(8, new List<int>(), new Dictionary<int, ulong> { { 5001, 50 } }, data => sent = true);
+
+        Assert.True(GameSession.RunUntil(() => sent && LandStore.Instance.userCityCombats.ContainsKey(8), 20), Trace);
+        Assert.Equal(70UL, TroopStore.Instance.cityTroops[5001]);
+        Assert.NotNull(LandStore.Instance.lands[8].landCombat);
+
+        // The fight lasts ten seconds; the poll after it brings the troops home, some injured.
+        Assert.True(GameSession.RunUntil(() => !LandStore.Instance.userCityCombats.ContainsKey(8), 40), Trace);
+        Assert.True(GameSession.RunUntil(() => TroopStore.Instance.cityTroops[5001] == 115UL, 5), Trace);
+        Assert.Equal(25UL, TroopStore.Instance.cityInjuredTroops[5001]);
+        Assert.Equal(LandState.UNEXPLORED, LandStore.Instance.userLandStates[8].state);
+        // With the camp gone the plot holds nothing until it is cleared.
+        Assert.False(LandStore.Instance.lands.ContainsKey(8));
     }
 }
