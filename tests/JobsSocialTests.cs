@@ -387,4 +387,40 @@ public class JobsSocialTests
         Assert.Single((JObject)owner.City["user_clan_chests"]);
         Assert.Equal("already_collected", Call(session, Me(session), "game/clan_reward/collect_user_clan_chest/", ("instance_id", 900)).Body.Value<string>("code"));
     }
+
+    [Fact]
+    public void TopicAndWallFollowTheRolesPermissionsAndBlockedPlayersAreHidden()
+    {
+        using var session = new GameSession();
+        session.BootToCity();
+        var (owner, groupId) = RivalClan(session, true);
+        GroupManager.RequestJoin(groupId, null, null);
+        Assert.True(GameSession.RunUntil(() => GroupStore.Instance.isInGroup, 20), string.Join("\n", session.ServerLog));
+        Assert.True(GameSession.RunUntil(() => session.ServerLog.Any(l => l.Contains("SUBSCRIBE /game/subscribe/group_chat/ group_id=" + groupId)), 20));
+
+        // The lowest rank may not set the topic; the owner may, and it reaches us.
+        var codes = new List<string>();
+        MessageManager.UpdateGroupTopic(groupId, "raid at dawn", null, (data, message) => codes.Add(data.Value<string>("code")));
+        Assert.True(GameSession.RunUntil(() => codes.Count == 1, 20));
+        As(session, owner, "game/message/update_group_topic/", ("group_id", groupId), ("topic", "hold the line"));
+        Assert.True(GameSession.RunUntil(() => ChatStore.Instance.groupTopic.val?.topic == "hold the line", 20));
+
+        // Nor may it take down another's wall comment; the owner may, and it shows as removed.
+        int commentId = As(session, owner, "game/group_wall/post_comment/", ("group_id", groupId), ("comment", "welcome all"))["group_comment"].Value<int>("id");
+        Assert.True(GameSession.RunUntil(() => ChatStore.Instance.groupComments.ContainsKey(commentId), 20));
+        GroupWallManager.DeleteGroupComment(groupId, commentId, null, (data, message) => codes.Add(data.Value<string>("code")));
+        Assert.True(GameSession.RunUntil(() => codes.Count == 2, 20));
+        Assert.Equal(new[] { "permission_denied", "permission_denied" }, codes);
+        As(session, owner, "game/group_wall/delete_comment/", ("group_id", groupId), ("comment_id", commentId));
+        Assert.True(GameSession.RunUntil(() => ChatStore.Instance.groupComments[commentId].IsRemoved, 20));
+
+        // A blocked player's global messages stay out of our chat.
+        MessageManager.SetBlockedUser(owner.UserId, true, null);
+        Assert.True(GameSession.RunUntil(() => MailStore.Instance.blockedUserIdList.Contains(owner.UserId), 20));
+        As(session, owner, "game/message/send_global_message/", ("message", "buy my wares"));
+        Account other = session.Server.State.CreateAccount("Other");
+        As(session, other, "game/message/send_global_message/", ("message", "hello all"));
+        Assert.True(GameSession.RunUntil(() => ChatStore.Instance.globalMessages.Values.Any(m => m.message == "hello all"), 20));
+        Assert.DoesNotContain(ChatStore.Instance.globalMessages.Values, m => m.message == "buy my wares");
+    }
 }

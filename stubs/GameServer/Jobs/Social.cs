@@ -145,7 +145,8 @@ namespace GameServerStandIn
                     Require(state, r.User, PERMISSION_DIPLOMACY_DELETE_MESSAGE);
                 }
                 comment["active"] = false;
-                comment["last_modify_time"] = ServerState.Now;
+                // Each change is later than the last, so clients holding the comment take it.
+                comment["last_modify_time"] = Math.Max(ServerState.Now, comment.Value<int>("last_modify_time") + 1);
                 state.MarkChanged();
                 server.PushToChannel(CHANNEL_GROUP_CHAT, "group_id=" + group["id"], Handlers.Answer(("group_comments", new JArray(comment))));
                 return Handlers.Answer(("group_comments", new JArray(comment)));
