@@ -211,8 +211,9 @@ public class JobsSocialTests
 
         // A paid rename takes the jewels and renames everywhere; a free avatar is chosen as the avatar modal does.
         UserManager.BuyUsernameChange(100, "Seafarer");
+        Assert.True(GameSession.RunUntil(() => UserStore.Instance.gameUser.username == "Seafarer", 20));
         UserManager.SelectAvatar((int)DataConstants.AvatarClass.NONE, 2001);
-        Assert.True(GameSession.RunUntil(() => UserStore.Instance.gameUser.username == "Seafarer" && UserStore.Instance.gameUser.avatarId == 2001, 20));
+        Assert.True(GameSession.RunUntil(() => UserStore.Instance.gameUser.avatarId == 2001, 20));
         Assert.Equal(0, BankStore.Instance.bankAccountAmounts[2]);
         Assert.Equal("Seafarer", Me(session).Username);
     }
