@@ -60,11 +60,6 @@ namespace UnityEngine.UI
             set { SetText(value, true); }
         }
 
-        public bool isFocused
-        {
-            get { return m_AllowInput; }
-        }
-
         public TText textComponent
         {
             get { return m_TextComponent; }
