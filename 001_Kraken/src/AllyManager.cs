@@ -24,7 +24,7 @@ public class AllyManager : BaseManager
         KrakenApplication.Instance.remoteClient.PerformRemoteCall("game/ally/get_allies/", Wrap(success), failure, retry);
     }
 
-    public static void GetAllyStatsInfo(RemoteSuccessCallback<JObject> success, RemoteFailureCallback<JObject> failure = null, bool retry = true)
+    public static void GetAllyStatsInfo(RemoteSuccessCallback<JObject> success, RemoteFailureCallback<JObject> failure = null, bool retry = true, bool ignoreErrorCache = false)
     {
         KrakenApplication.Instance.remoteClient.PerformRemoteCall("game/ally/get_ally_stats_info/", Wrap<JObject>(success), failure, retry);
     }

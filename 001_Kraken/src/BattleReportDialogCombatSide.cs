@@ -36,7 +36,7 @@ public class BattleReportDialogCombatSide
     private List<BattleReportDialogDragonItemController> dragonItems = new List<BattleReportDialogDragonItemController>();
     private bool isEmptyReport;
 
-    public void Setup(Combat combat, ProcessedCombatData processedCombatData, CombatSide combatSide, ObjectPool troopItemPool = null, ObjectPool dragonItemPool = null, bool showStats = true, bool isEmptyReport = false)
+    public void Setup(Combat combat, ProcessedCombatData processedCombatData, CombatSide combatSide, ObjectPool troopItemPool = null, ObjectPool dragonItemPool = null, bool showStats = true, bool isEmptyReport = false, bool isAnimated = false)
     {
         string groupTitle;
         string groupName;

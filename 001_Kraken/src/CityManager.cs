@@ -166,7 +166,7 @@ public class CityManager : BaseManager
   public static void PollLand(int landId, int noticesLastId,
     RemoteSuccessCallback<Newtonsoft.Json.Linq.JObject> success,
     RemoteFailureCallback<Newtonsoft.Json.Linq.JObject> failure = null,
-    bool retry = true)
+    bool retry = true, bool autoPromptGroups = false)
   {
     // noticesLastId comes from the caller here, whereas AttackLandPve reads it from NoticeStore
     // itself.
@@ -175,8 +175,8 @@ public class CityManager : BaseManager
       {"land_id", landId},
       {"notices_last_id", noticesLastId},
     };
-    // No loader is shown because this is a background poll and should not block the screen with a
+    // showLoader is false because this is a background poll and should not block the screen with a
     // loader.
-    KrakenApplication.Instance.remoteClient.PerformRemoteCall("game/city/poll_land/", param, success, failure: failure, retry: retry);
+    KrakenApplication.Instance.remoteClient.PerformRemoteCall("game/city/poll_land/", param, success, failure: failure, retry: retry, showLoader: false);
   }
 }

@@ -79,7 +79,7 @@ public class CompetitionManager : BaseManager
   // post /game/competition/collect_rewards
   public static void CollectRewards(int competitionInstanceId, int participantId, int level, RemoteSuccessCallback<RewardCollectingPacket> success,
     RemoteFailureCallback<JObject> failure = null,
-    bool retry = true)
+    bool retry = true, bool isSilentConnection = false)
   {
     // Same endpoint as the two-argument overload, plus the level whose reward is being collected.
     Dictionary<string, object> param = new Dictionary<string, object>()

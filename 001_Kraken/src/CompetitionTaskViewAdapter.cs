@@ -238,7 +238,8 @@ public class CompetitionTaskViewAdapter : ITaskViewAdapter {
 				},
 				toastPreset: null,
 				isCancellable: false
-			)
+			),
+			isSilentConnection: true
 		);
 	}
 

@@ -18,7 +18,7 @@ public class DurationQuestManager : BaseManager
   public static void GetQuestsByType(QuestType questType,
     RemoteSuccessCallback<Newtonsoft.Json.Linq.JObject> success,
     RemoteFailureCallback<Newtonsoft.Json.Linq.JObject> failure = null,
-    bool retry = true)
+    bool retry = true, bool autoPromptGroups = false)
   {
     // Stays null for any quest type other than city or clan, and the null endpoint is still passed
     // to the remote client.

@@ -8,7 +8,7 @@ using System.Collections.Generic;
 /// state.
 /// </summary>
 public class HeroManager : BaseManager {
-    public static void GetHeroGamestate(int? heroType, RemoteSuccessCallback<JObject> success, RemoteFailureCallback<JObject> failure = null, bool retry = true) {
+    public static void GetHeroGamestate(int? heroType, RemoteSuccessCallback<JObject> success, RemoteFailureCallback<JObject> failure = null, bool retry = true, bool autoPromptGroups = false) {
         // With no heroType the args stay null. The server then gets no hero_type and answers for
         // all heroes or its default.
         Dictionary<string, object> args = null;
@@ -61,7 +61,7 @@ public class HeroManager : BaseManager {
             success, failure, retry);
     }
 
-    public static void EquipHero(int heroType, int relicSlot, int relicId, RemoteSuccessCallback<JObject> success, RemoteFailureCallback<JObject> failure = null, bool retry = true) {
+    public static void EquipHero(int heroType, int relicSlot, int relicId, RemoteSuccessCallback<JObject> success, RemoteFailureCallback<JObject> failure = null, bool retry = true, bool useIndicatorSmall = false) {
         Dictionary<string, object> args = new Dictionary<string, object>() {
             { "hero_type", heroType },
             { "relic_slot", relicSlot },
@@ -76,7 +76,7 @@ public class HeroManager : BaseManager {
     /// expected_tier is the tier the client believes comes next. It lets the server reject a
     /// request made from stale state.
     /// </summary>
-    public static void TierHero(int heroType, int expectedTier, bool usePoints, RemoteSuccessCallback<JObject> success, RemoteFailureCallback<JObject> failure = null, bool retry = true) {
+    public static void TierHero(int heroType, int expectedTier, bool usePoints, RemoteSuccessCallback<JObject> success, RemoteFailureCallback<JObject> failure = null, bool retry = true, bool useIndicatorSmall = false) {
         Dictionary<string, object> args = new Dictionary<string, object>() {
             { "hero_type", heroType },
             { "expected_tier", expectedTier },
@@ -119,7 +119,7 @@ public class HeroManager : BaseManager {
     /// <summary>
     /// This mirrors TierHero and uses expected_rank for the same stale-state check.
     /// </summary>
-    public static void RankHero(int heroType, int expectedRank, bool usePoints, RemoteSuccessCallback<JObject> success, RemoteFailureCallback<JObject> failure = null, bool retry = true) {
+    public static void RankHero(int heroType, int expectedRank, bool usePoints, RemoteSuccessCallback<JObject> success, RemoteFailureCallback<JObject> failure = null, bool retry = true, bool useIndicatorSmall = false) {
         Dictionary<string, object> args = new Dictionary<string, object>() {
             { "hero_type", heroType },
             { "expected_rank", expectedRank },

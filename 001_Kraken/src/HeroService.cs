@@ -522,7 +522,8 @@ public class HeroService : AbstractPointsService
 				onComplete();
 			}
 		},
-		KrakenUtility.GetDefaultFailureCallback(requestingController));
+		KrakenUtility.GetDefaultFailureCallback(requestingController),
+		useIndicatorSmall : true);
 	}
 
 	public static void CraftRelic(GameObject requestingController, int relicId, CounterUnitConversion recipe, int recipeCount = 1, ObserverCallback onComplete = null)
@@ -722,9 +723,10 @@ public class HeroService : AbstractPointsService
 					onSuccess();
 				}
 			},
-			KrakenUtility.GetDefaultFailureCallback(requestingController));
+			KrakenUtility.GetDefaultFailureCallback(requestingController),
+			useIndicatorSmall : true);
 		},
-		KrakenUtility.GetDefaultFailureCallback(requestingController));
+		KrakenUtility.GetDefaultFailureCallback(requestingController), useIndicatorSmall : true);
 	}
 
 	/// <summary>
@@ -985,8 +987,9 @@ public class HeroService : AbstractPointsService
 				{
 					ActivityIndicatorController.StopActivityIndicator(requestingController);
 				},
-				                     KrakenUtility.GetDefaultFailureCallback(requestingController));
-		}, KrakenUtility.GetDefaultFailureCallback(requestingController));
+				                     KrakenUtility.GetDefaultFailureCallback(requestingController),
+				                     useIndicatorSmall : true);
+		}, KrakenUtility.GetDefaultFailureCallback(requestingController), useIndicatorSmall : true);
 	}
 
 	/// <summary>

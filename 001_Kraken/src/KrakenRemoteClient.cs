@@ -22,7 +22,7 @@ public class KrakenRemoteClient : BestHttpRemoteClient
 
     public override void PerformRemoteCall(string path, Dictionary<string, object> data,
         RemoteSuccessCallback<JObject> success, RemoteFailureCallback<JObject> failure,
-        bool retry = false, bool useExistingConnection = false, int overwriteTimeout = 0, bool needsUserId = false)
+        bool retry = false, bool useExistingConnection = false, int overwriteTimeout = 0, bool needsUserId = false, bool showLoader = true)
     {
         RemoteSuccessCallback<JObject> newSuccess = success;
 
@@ -59,6 +59,6 @@ public class KrakenRemoteClient : BestHttpRemoteClient
             };
         }
 
-        base.PerformRemoteCall(path, data, newSuccess, failure, retry, useExistingConnection, overwriteTimeout, needsUserId);
+        base.PerformRemoteCall(path, data, newSuccess, failure, retry, useExistingConnection, overwriteTimeout, needsUserId, showLoader);
     }
 }

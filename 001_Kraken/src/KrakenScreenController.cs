@@ -1038,7 +1038,7 @@ public class KrakenScreenController : BaseKrakenScreenController
     }
 
     //------------cost modal
-    public void ShowCostConfirmationModal(string title, string message, ExtendedResourceType resourceType, int cost, ActionCostButtonController.Action actionType, Action callback)
+    public void ShowCostConfirmationModal(string title, string message, ExtendedResourceType resourceType, int cost, ActionCostButtonController.Action actionType, Action callback, string actionName = null)
     {
         ShowModal<CostConfirmationModalController>(title, message, resourceType, cost, actionType, callback);
     }

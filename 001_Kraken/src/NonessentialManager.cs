@@ -37,7 +37,7 @@ public class NonessentialManager : BaseManager
             retry:false);
     }
 
-    public static void GetCombat(int instanceId, RemoteSuccessCallback<JObject> success, RemoteFailureCallback<JObject> failure = null, bool retry = true)
+    public static void GetCombat(int instanceId, RemoteSuccessCallback<JObject> success, RemoteFailureCallback<JObject> failure = null, bool retry = true, bool autoPromptGroups = false)
     {
         var remoteCallParams = new Dictionary<string, object>
         {
@@ -52,7 +52,7 @@ public class NonessentialManager : BaseManager
             retry);
     }
 
-    public static void PollWorldUserState(int objectType, int objectId, int noticesLastId, RemoteSuccessCallback<JObject> success, RemoteFailureCallback<JObject> failure = null, bool retry = true)
+    public static void PollWorldUserState(int objectType, int objectId, int noticesLastId, RemoteSuccessCallback<JObject> success, RemoteFailureCallback<JObject> failure = null, bool retry = true, bool autoPromptGroups = false)
     {
         var remoteCallParams = new Dictionary<string, object>
         {
@@ -73,7 +73,7 @@ public class NonessentialManager : BaseManager
     }
 
     public static void PollSegmentsRealmState(IEnumerable<int> segmentIds, bool includeFutureObjects, 
-        RemoteSuccessCallback<JObject> success, RemoteFailureCallback<JObject> failure = null, bool retry = true)
+        RemoteSuccessCallback<JObject> success, RemoteFailureCallback<JObject> failure = null, bool retry = true, bool autoPromptGroups = false)
     {
         var remoteCallParams = new Dictionary<string, object>
         {
@@ -108,7 +108,7 @@ public class NonessentialManager : BaseManager
     }
 
     public static void GetUserMarch(int marchType, int marchId, 
-        RemoteSuccessCallback<JObject> success, RemoteFailureCallback<JObject> failure = null, bool retry = true)
+        RemoteSuccessCallback<JObject> success, RemoteFailureCallback<JObject> failure = null, bool retry = true, bool autoPromptGroups = false)
     {
         var remoteCallParams = new Dictionary<string, object>
         {
@@ -124,7 +124,7 @@ public class NonessentialManager : BaseManager
     }
 
     public static void GetUserActivity(int activityType, int activityId,
-        RemoteSuccessCallback<JObject> success, RemoteFailureCallback<JObject> failure = null, bool retry = true)
+        RemoteSuccessCallback<JObject> success, RemoteFailureCallback<JObject> failure = null, bool retry = true, bool autoPromptGroups = false)
     {
         var remoteCallParams = new Dictionary<string, object>
         {

@@ -372,7 +372,8 @@ public class PollController : SingletonBehaviour<PollController> {
 			KrakenUtility.GetDefaultFailureCallback(null,
 				delegate(JObject data, string message) {
 					Logging.LogError("Error when polling chat: {0}", message);
-				}));
+				}),
+			autoPromptGroups: true);
 	}
 
 	IEnumerator UserCityPollCoroutine() {
@@ -488,7 +489,8 @@ public class PollController : SingletonBehaviour<PollController> {
 									loadingIndicator.delay = 0f;
 									loadingIndicator.isPolling = false;
 								}
-							}));
+							}),
+						autoPromptGroups: true);
 			}
 			else {
 				OnPollWorldStateBySegmentsSuccess(segmentIds, loadingIndicator);
@@ -556,7 +558,7 @@ public class PollController : SingletonBehaviour<PollController> {
 	void PerformNoticePoll() {
 		PollManager.PollNotices(NoticeStore.Instance.lastId, null, KrakenUtility.GetDefaultFailureCallback(null, delegate(JObject data, string message) {
 			Logging.LogError("Error when polling notices: {0}", message);
-		}));
+		}), autoPromptGroups: true);
 	}
 
 	IEnumerator MailPollCoroutine() {
@@ -569,14 +571,14 @@ public class PollController : SingletonBehaviour<PollController> {
 	void PerformMailPoll() {
 		PollManager.PollMail(MailStore.Instance.lastId, null, KrakenUtility.GetDefaultFailureCallback(null, delegate(JObject data, string message) {
 			Logging.LogError("Error when polling mail: {0}", message);
-		}));
+		}), autoPromptGroups: true);
 	}
 
 	IEnumerator QuestsPollCoroutine() {
 		while (true) {
 			PollManager.PollQuests(QuestStore.Instance.lastUpdated, null, KrakenUtility.GetDefaultFailureCallback(null, delegate(JObject data, string message) {
 				Logging.LogError("Error when polling quests: {0}", message);
-			}));
+			}), autoPromptGroups: true);
 			yield return new WaitForSeconds((float)ConfigStore.Instance.questsPollPeriod);
 		}
 	}
@@ -590,7 +592,8 @@ public class PollController : SingletonBehaviour<PollController> {
 				null,
 				KrakenUtility.GetDefaultFailureCallback(null, (data, message) => {
 					Logging.LogError("Error when polling competitions: {0}", message);
-				})
+				}),
+				autoPromptGroups: true
 			);
 
 			yield return new WaitForSeconds(ConfigStore.Instance.competitionsPollPeriod);
@@ -898,7 +901,7 @@ public class PollController : SingletonBehaviour<PollController> {
 			Logging.LogError("Error when polling research: {0}", message);
 			backOff = Mathf.Min(backOff * 2f, MAX_POLL_WAIT);
 			StartCoroutineIfStillAlive(DelayedPollCallback(PollResearch, id, expected, backOff));
-		}));
+		}), autoPromptGroups: true);
 	}
 
 	public void PollConstruction(int id, object expected, float backOff) {
@@ -922,7 +925,7 @@ public class PollController : SingletonBehaviour<PollController> {
 			Logging.LogError("Error when polling construction: {0}", message);
 			backOff = Mathf.Min(backOff * 2f, MAX_POLL_WAIT);
 			StartCoroutineIfStillAlive(DelayedPollCallback(PollConstruction, id, expected, backOff));
-		}, null, false));
+		}, null, false), autoPromptGroups: true);
 	}
 
 	public void PollExploration(int id, object expected, float backOff) {
@@ -941,7 +944,7 @@ public class PollController : SingletonBehaviour<PollController> {
 			Logging.LogError("Error when polling exploration: {0}", message);
 			backOff = Mathf.Min(backOff * 2f, MAX_POLL_WAIT);
 			StartCoroutineIfStillAlive(DelayedPollCallback(PollExploration, id, expected, backOff));
-		}, null, false));
+		}, null, false), autoPromptGroups: true);
 	}
 
 	public void PollCityCombat(int id, object expected, float backOff) {
@@ -962,7 +965,7 @@ public class PollController : SingletonBehaviour<PollController> {
 			Logging.LogError("Error when polling citycombat: {0}", message);
 			backOff = Mathf.Min(backOff * 2f, MAX_POLL_WAIT);
 			StartCoroutineIfStillAlive(DelayedPollCallback(PollCityCombat, id, expected, backOff));
-		}));
+		}), autoPromptGroups: true);
 	}
 
 	void PollTroopHealing(int id, object expected, float backOff) {
@@ -984,7 +987,7 @@ public class PollController : SingletonBehaviour<PollController> {
 			Logging.LogError("Error when polling troop healing: {0}", message);
 			backOff = Mathf.Min(backOff * 2f, MAX_POLL_WAIT);
 			StartCoroutineIfStillAlive(DelayedPollCallback(PollTroopHealing, id, expected, backOff));
-		}));
+		}), autoPromptGroups: true);
 	}
 
 	void PollTroopTraining(int id, object expected, float backOff) {
@@ -1005,7 +1008,7 @@ public class PollController : SingletonBehaviour<PollController> {
 			Logging.LogError("Error when polling troop training: {0}", message);
 			backOff = Mathf.Min(backOff * 2f, MAX_POLL_WAIT);
 			StartCoroutineIfStillAlive(DelayedPollCallback(PollTroopTraining, id, expected, backOff));
-		}));
+		}), autoPromptGroups: true);
 	}
 
 	public void PollHero(int heroType, object expected, float backOff) {
@@ -1040,7 +1043,7 @@ public class PollController : SingletonBehaviour<PollController> {
 			Logging.LogError("Error when polling hero: {0}", message);
 			backOff = Mathf.Min(backOff * 2f, MAX_POLL_WAIT);
 			StartCoroutineIfStillAlive(DelayedPollCallback(PollHero, heroType, expected, backOff));
-		}));
+		}), autoPromptGroups: true);
 	}
 
 	public void PollCrafting(int id, object expected, float backOff) {
@@ -1064,7 +1067,7 @@ public class PollController : SingletonBehaviour<PollController> {
 			Logging.LogError("Error when polling equipment: {0}", message);
 			backOff = Mathf.Min(backOff * 2f, MAX_POLL_WAIT);
 			StartCoroutineIfStillAlive(DelayedPollCallback(PollCrafting, id, expected, backOff));
-		}));
+		}), autoPromptGroups: true);
 	}
 
 	public void PollUnlocking(int id, object expected, float backOff) {
@@ -1087,7 +1090,7 @@ public class PollController : SingletonBehaviour<PollController> {
 			Logging.LogError("Error when polling unlocking: {0}", message);
 			backOff = Mathf.Min(backOff * 2f, MAX_POLL_WAIT);
 			StartCoroutineIfStillAlive(DelayedPollCallback(PollUnlocking, id, expected, backOff));
-		}));
+		}), autoPromptGroups: true);
 	}
 
 	/// <summary>
@@ -1149,7 +1152,8 @@ public class PollController : SingletonBehaviour<PollController> {
 						backOff = Mathf.Min(backOff * 2f, MAX_POLL_WAIT);
 						TimerTrackingController.Instance.ScheduleCallbackFromNow(() => PollMarch(marchType, id, expected, backOff), backOff);
 					}
-				}));
+				}),
+				autoPromptGroups: true);
 		}
 	}
 
@@ -1160,7 +1164,7 @@ public class PollController : SingletonBehaviour<PollController> {
 					Logging.LogError("Error polling world user state for march ({0}, {1}): {2}", marchType, id, message);
 					backOff = Mathf.Min(backOff * 2f, MAX_POLL_WAIT);
 					TimerTrackingController.Instance.ScheduleCallbackFromNow(() => PollMarchOnClean(marchType, id, expected, backOff), backOff);
-				}));
+				}), autoPromptGroups: true);
 	}
 
 	/// <summary>
@@ -1198,7 +1202,7 @@ public class PollController : SingletonBehaviour<PollController> {
 							backOff = Mathf.Min(backOff * 2f, MAX_POLL_WAIT);
 							TimerTrackingController.Instance.ScheduleCallbackFromNow(() => PollActivityData(activityType, id, expected, backOff), backOff);
 						}
-					}));
+					}), autoPromptGroups: true);
 				}
 
 				// Without a live subscription the site instance is fetched directly, because no
@@ -1267,7 +1271,8 @@ public class PollController : SingletonBehaviour<PollController> {
 						backOff = Mathf.Min(backOff * 2f, MAX_POLL_WAIT);
 						TimerTrackingController.Instance.ScheduleCallbackFromNow(() => PollActivity(activityType, id, expected, backOff, false, 0f), backOff);
 					}
-				}));
+				}),
+				autoPromptGroups: true);
 		}
 	}
 
@@ -1281,7 +1286,7 @@ public class PollController : SingletonBehaviour<PollController> {
 						Logging.LogError("Error polling world user state for activity ({0}, {1}): {2}", activityType, id, message);
 						backOff = Mathf.Min(backOff * 2f, MAX_POLL_WAIT);
 						TimerTrackingController.Instance.ScheduleCallbackFromNow(() => PollActivityOnClean(activityType, id, expected, backOff), backOff);
-					}));
+					}), autoPromptGroups: true);
 		}
 
 		Dictionary<RealmKey, March> marches;
@@ -1316,7 +1321,7 @@ public class PollController : SingletonBehaviour<PollController> {
 			GetDurationQuestsSuccess(id, expected, backOff);
 		}, KrakenUtility.GetDefaultFailureCallback(null, delegate(JObject data, string message) {
 			GetDurationQuestsFailure(message, id, expected, backOff);
-		}));
+		}), autoPromptGroups: true);
 	}
 
 	void GetDurationQuestsSuccess(int id, object expected, float backOff)
@@ -1353,7 +1358,8 @@ public class PollController : SingletonBehaviour<PollController> {
 				Logging.LogError("Error when polling competitions: {0}", message);
 				backOff = Mathf.Min(backOff * 2f, MAX_POLL_WAIT);
 				StartCoroutineIfStillAlive(DelayedPollCallback(PollCompetitions, id, expected, backOff));
-			})
+			}),
+			autoPromptGroups: true
 		);
 	}
 	#endregion

@@ -8,7 +8,7 @@ using JALMELIO;
 public class PollManager : BaseManager
 {
     // 轮询聊天频道
-    public static void PollChat(int globalMessagesLastId, int groupChatLastId, int groupCommentLastModifyTime, RemoteSuccessCallback<JObject> success = null, RemoteFailureCallback<JObject> failure = null, bool retry = true)
+    public static void PollChat(int globalMessagesLastId, int groupChatLastId, int groupCommentLastModifyTime, RemoteSuccessCallback<JObject> success = null, RemoteFailureCallback<JObject> failure = null, bool retry = true, bool isSilentFailure = false, bool autoPromptGroups = false)
     {
         // Each last-id or last-modify-time marks what the client already holds. They are sent
         // together so one request covers the global, group and comment streams.
@@ -22,7 +22,7 @@ public class PollManager : BaseManager
     }
 
     // 轮询更新通知频道
-    public static void PollNotices(int noticesLastId, RemoteSuccessCallback<JObject> success, RemoteFailureCallback<JObject> failure = null, bool retry = true)
+    public static void PollNotices(int noticesLastId, RemoteSuccessCallback<JObject> success, RemoteFailureCallback<JObject> failure = null, bool retry = true, bool autoPromptGroups = false)
     {
         var _args = new Dictionary<string, object>
         {
@@ -32,7 +32,7 @@ public class PollManager : BaseManager
     }
 
     // 轮询邮件频道
-    public static void PollMail(int lastId, RemoteSuccessCallback<JObject> success, RemoteFailureCallback<JObject> failure = null, bool retry = true)
+    public static void PollMail(int lastId, RemoteSuccessCallback<JObject> success, RemoteFailureCallback<JObject> failure = null, bool retry = true, bool autoPromptGroups = false)
     {
         var _args = new Dictionary<string, object>
         {
@@ -43,7 +43,7 @@ public class PollManager : BaseManager
 
     // 轮询科技
     // 成功返回: PollResearchPacket
-    public static void PollResearch(RemoteSuccessCallback<PollResearchPacket> success, RemoteFailureCallback<JObject> failure = null, bool retry = true)
+    public static void PollResearch(RemoteSuccessCallback<PollResearchPacket> success, RemoteFailureCallback<JObject> failure = null, bool retry = true, bool autoPromptGroups = false)
     {
         // Wrap adapts the typed callback to the remote client's response form. The JObject body is
         // turned into PollResearchPacket before success runs.
@@ -52,34 +52,34 @@ public class PollManager : BaseManager
 
     // 轮询选兵
     // 成功返回: PollTroopTrainingPacket
-    public static void PollTroopTraining(RemoteSuccessCallback<PollTroopTrainingPacket> success, RemoteFailureCallback<JObject> failure = null, bool retry = true)
+    public static void PollTroopTraining(RemoteSuccessCallback<PollTroopTrainingPacket> success, RemoteFailureCallback<JObject> failure = null, bool retry = true, bool autoPromptGroups = false)
     {
         KrakenApplication.Instance.remoteClient.PerformRemoteCall("game/poll/troop_training/", Wrap(success), failure, retry);
     }
 
     // 轮询军队自动治疗状态
     // 成功返回: PollTroopHealingPacket
-    public static void PollTroopHealing(RemoteSuccessCallback<PollTroopHealingPacket> success, RemoteFailureCallback<JObject> failure = null, bool retry = true)
+    public static void PollTroopHealing(RemoteSuccessCallback<PollTroopHealingPacket> success, RemoteFailureCallback<JObject> failure = null, bool retry = true, bool autoPromptGroups = false)
     {
         KrakenApplication.Instance.remoteClient.PerformRemoteCall("game/poll/troop_healing/", Wrap(success), failure, retry);
     }
 
     // 轮询装备队列
-    public static void PollEquipment(RemoteSuccessCallback<JObject> success, RemoteFailureCallback<JObject> failure = null, bool retry = true)
+    public static void PollEquipment(RemoteSuccessCallback<JObject> success, RemoteFailureCallback<JObject> failure = null, bool retry = true, bool autoPromptGroups = false)
     {
         // No parameters and no typed wrapper, so success receives the raw JObject.
         KrakenApplication.Instance.remoteClient.PerformRemoteCall("game/poll/equipment/", success, failure, retry);
     }
 
     // 轮询突破队列
-    public static void PollUnlocking(RemoteSuccessCallback<JObject> success, RemoteFailureCallback<JObject> failure = null, bool retry = true)
+    public static void PollUnlocking(RemoteSuccessCallback<JObject> success, RemoteFailureCallback<JObject> failure = null, bool retry = true, bool autoPromptGroups = false)
     {
         KrakenApplication.Instance.remoteClient.PerformRemoteCall("game/poll/unlocking/", success, failure, retry);
     }
 
     // 轮询任务
     // 当last_updated未设置时返回所有任务；否则返回任务列表和所有在last_updated之后更新的任务
-    public static void PollQuests(int? lastUpdated, RemoteSuccessCallback<JObject> success, RemoteFailureCallback<JObject> failure = null, bool retry = true)
+    public static void PollQuests(int? lastUpdated, RemoteSuccessCallback<JObject> success, RemoteFailureCallback<JObject> failure = null, bool retry = true, bool autoPromptGroups = false)
     {
         Dictionary<string, object> _args = null;
         // default(int?) is null, so this only tests HasValue. When lastUpdated is null, _args
@@ -97,15 +97,15 @@ public class PollManager : BaseManager
     /// <summary>
     /// Polls for the competitions the store holds, with the store's last update date.
     /// </summary>
-    public static void PollCompetitions(RemoteSuccessCallback<JObject> success = null, RemoteFailureCallback<JObject> failure = null, bool retry = true)
+    public static void PollCompetitions(RemoteSuccessCallback<JObject> success = null, RemoteFailureCallback<JObject> failure = null, bool retry = true, bool autoPromptGroups = false)
     {
         CompetitionStore store = CompetitionStore.Instance;
-        PollCompetitions(store.competitionInstances.Keys, store.lastInstanceUpdatedDate, success, failure, retry);
+        PollCompetitions(store.competitionInstances.Keys, store.lastInstanceUpdatedDate, success, failure, retry, autoPromptGroups);
     }
 
     // 轮询竞赛
     // 当last_updated_date为0时返回所有竞赛；否则返回竞赛列表和所有在last_updated_date之后更新的竞赛
-    public static void PollCompetitions(IEnumerable<int> existingCompetitionInstanceIds, int? lastUpdatedDate, RemoteSuccessCallback<JObject> success, RemoteFailureCallback<JObject> failure = null, bool retry = true)
+    public static void PollCompetitions(IEnumerable<int> existingCompetitionInstanceIds, int? lastUpdatedDate, RemoteSuccessCallback<JObject> success, RemoteFailureCallback<JObject> failure = null, bool retry = true, bool autoPromptGroups = false)
     {
         var _args = new Dictionary<string, object>();
         // Count() enumerates the sequence once here, and the sequence is enumerated again when the

@@ -195,8 +195,8 @@ public class ReinforcementReportDialogController : CombatReportDialogController,
 
         if (combat != null)
         {
-            userSide.Setup(combat, combat.processedData, combat.processedData.userSide, showStats: combat.IsPvp);
-            enemySide.Setup(combat, combat.processedData, IsAttacker ? CombatSide.DEFENDER : CombatSide.ATTACKER, showStats: combat.IsPvp);
+            userSide.Setup(combat, combat.processedData, combat.processedData.userSide, showStats: combat.IsPvp, isAnimated: true);
+            enemySide.Setup(combat, combat.processedData, IsAttacker ? CombatSide.DEFENDER : CombatSide.ATTACKER, showStats: combat.IsPvp, isAnimated: true);
             
             initiatorsContainer.gameObject.SetActive(true);
         }

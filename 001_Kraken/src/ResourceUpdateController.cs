@@ -389,7 +389,7 @@ public class ResourceUpdateController : SingletonBehaviour<ResourceUpdateControl
     /// Sends the counted creations and summed amounts; calls made while a sync is running are
     /// queued and run after it.
     /// </summary>
-    public void SyncCreatedResources(RemoteSuccessCallback<JObject> success = null, RemoteFailureCallback<JObject> failure = null, bool resetScheduledSync = true)
+    public void SyncCreatedResources(RemoteSuccessCallback<JObject> success = null, RemoteFailureCallback<JObject> failure = null, bool resetScheduledSync = true, bool useIndicatorSmall = false)
     {
         // Reset the sync state
         if (resetScheduledSync)

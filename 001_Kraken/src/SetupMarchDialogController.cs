@@ -816,7 +816,8 @@ public class SetupMarchDialogController : DragonDioramaDialogController, ITableV
 						ActivityIndicatorController.StopActivityIndicator(gameObject);
 						OnAllyStatsUpdate();
 					},
-					KrakenUtility.GetDefaultFailureCallback(gameObject)
+					KrakenUtility.GetDefaultFailureCallback(gameObject),
+					ignoreErrorCache: true
 				);
 			}
 			else

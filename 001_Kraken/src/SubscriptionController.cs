@@ -141,7 +141,8 @@ public class SubscriptionController : SingletonBehaviour<SubscriptionController>
 				PollManager.PollChat(Singleton<ChatStore>.Instance.globalMessagesLastId,
 									 Singleton<ChatStore>.Instance.groupChatLastId,
 									 Singleton<ChatStore>.Instance.groupCommentLastModifyTime,
-									 failure: KrakenUtility.GetDefaultFailureCallback(null, null, null, true));
+									 failure: KrakenUtility.GetDefaultFailureCallback(null, null, null, true),
+									 isSilentFailure: true);
 				TimerManager.GetTimerHelpRequests(null, KrakenUtility.GetDefaultFailureCallback(null, null, null, true), true);
 				SubscriptionManager.SubscribeGroupChat(newGroupId.Value);
 			}
@@ -363,7 +364,7 @@ public class SubscriptionController : SingletonBehaviour<SubscriptionController>
 	void OnReceiveSubscriptions(List<Subscription> subscriptions)
 	{
 		foreach (Subscription subscription in subscriptions) {
-			KrakenApplication.Instance.remoteClient.Subscribe(subscription.channel, subscription.parameters);
+			KrakenApplication.Instance.remoteClient.Subscribe(subscription.channel, subscription.parameters, isSilent: true);
 
 			if (subscription.channel == SubscriptionManager.CHANNEL_GROUP_CHAT) {
 				object groupIdObj = subscription.parameters.GetValueOrNull("group_id");

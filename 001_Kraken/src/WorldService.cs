@@ -243,7 +243,7 @@ public class WorldService : AbstractPointsService
         // separate shield prompt follows. Without it, a shielded user still gets a shield
         // confirmation.
         if (confirmCost)
-            KrakenScreenController.Instance.ShowCostConfirmationModal((string) new LocalizedString("Scout Enemy?"), (string) (!WorldService.IsUserShielded ? WorldService.SCOUT_CONFIRMATION_NORMAL : WorldService.SCOUT_CONFIRMATION_SHIELD), ExtendedResourceType.GOLD, Singleton<ConfigStore>.Instance.GetScoutCost(site), ActionCostButtonController.Action.SCOUT, actionIfOk);
+            KrakenScreenController.Instance.ShowCostConfirmationModal((string) new LocalizedString("Scout Enemy?"), (string) (!WorldService.IsUserShielded ? WorldService.SCOUT_CONFIRMATION_NORMAL : WorldService.SCOUT_CONFIRMATION_SHIELD), ExtendedResourceType.GOLD, Singleton<ConfigStore>.Instance.GetScoutCost(site), ActionCostButtonController.Action.SCOUT, actionIfOk, (string) null);
         else if (WorldService.IsUserShielded)
             KrakenUtility.ConfirmIfShielded((string) new LocalizedString("Scout"), actionIfOk);
         else
@@ -286,7 +286,7 @@ public class WorldService : AbstractPointsService
         else if (Singleton<BankStore>.Instance.bankAccountAmounts[2] < recallPointCost)
             StoreService.JewelStoreLink(recallPointCost);
         else
-            KrakenScreenController.Instance.ShowCostConfirmationModal((string) new LocalizedString("Recall March?"), (string) WorldService.RECALL_CONFIRMATION_NORMAL, ExtendedResourceType.JEWEL, recallPointCost, ActionCostButtonController.Action.RECALL, doAction);
+            KrakenScreenController.Instance.ShowCostConfirmationModal((string) new LocalizedString("Recall March?"), (string) WorldService.RECALL_CONFIRMATION_NORMAL, ExtendedResourceType.JEWEL, recallPointCost, ActionCostButtonController.Action.RECALL, doAction, (string) null);
     }
 
     public static void RecallUserMarchCall(GameObject requestingController, March march)

@@ -423,7 +423,7 @@ public abstract class RemoteClient {
         PerformRemoteCall(path, null, success, failure, retry, useExistingConnection, overwriteTimeout, needsUserId);
     }
 
-    public virtual void PerformRemoteCall(string path, Dictionary<string, object> data, RemoteSuccessCallback<JObject> success, RemoteFailureCallback<JObject> failure, bool retry = false, bool useExistingConnection = false, int overwriteTimeout = 0, bool needsUserId = false) {
+    public virtual void PerformRemoteCall(string path, Dictionary<string, object> data, RemoteSuccessCallback<JObject> success, RemoteFailureCallback<JObject> failure, bool retry = false, bool useExistingConnection = false, int overwriteTimeout = 0, bool needsUserId = false, bool showLoader = true) {
         // A call bound to the current user carries the signed-in user's id, unless the caller has
         // set a user_id of its own.
         if (needsUserId && (data == null || !data.ContainsKey("user_id"))) {
@@ -577,7 +577,7 @@ public abstract class RemoteClient {
 
     protected abstract void SendMessage(string path, string message);
 
-    public void Subscribe(string path, Dictionary<string, object> data = null, RemoteSuccessCallback<SubscriptionResponse> success = null, RemoteFailureCallback<JObject> failure = null, bool retry = true) {
+    public void Subscribe(string path, Dictionary<string, object> data = null, RemoteSuccessCallback<SubscriptionResponse> success = null, RemoteFailureCallback<JObject> failure = null, bool retry = true, bool isSilent = false) {
         RemoteSuccessCallback<JObject> _success = null;
         if (success != null) {
             _success = delegate (JObject response) {
