@@ -34,6 +34,16 @@ public class JobsRealmTests
         return RealmStore.Instance.sites.GetValueOrDefault(RealmObject.GetObjectKey((int)SiteType.USER_CITY, userId));
     }
 
+    /// <summary>Another player's city at (x, y), browsed to until the realm shows it.</summary>
+    private static Site RivalCityInView(GameSession session, int x, int y, out Account rival)
+    {
+        Account created = Rival(session, x, y);
+        Browse(x, y);
+        Assert.True(GameSession.RunUntil(() => CitySite(created.UserId) != null, 10));
+        rival = created;
+        return CitySite(created.UserId);
+    }
+
     /// <summary>The realm poll of the map around (x, y), as the realm view asks when the camera moves there.</summary>
     private static void Browse(int x, int y)
     {
@@ -109,10 +119,7 @@ public class JobsRealmTests
         using var session = new GameSession();
         session.BootToCity();
         Site own = RealmStore.Instance.UserCitySite;
-        Account rival = Rival(session, own.x + 2, own.y);
-        Browse(own.x + 2, own.y);
-        Assert.True(GameSession.RunUntil(() => CitySite(rival.UserId) != null, 10));
-        Site target = CitySite(rival.UserId);
+        Site target = RivalCityInView(session, own.x + 2, own.y, out Account rival);
         ulong before = CityTroops(SPEARMAN);
         lock (session.Server.State)
         {
@@ -270,10 +277,7 @@ public class JobsRealmTests
         using var session = new GameSession();
         session.BootToCity();
         Site own = RealmStore.Instance.UserCitySite;
-        Account rival = Rival(session, own.x + 2, own.y);
-        Browse(own.x + 2, own.y);
-        Assert.True(GameSession.RunUntil(() => CitySite(rival.UserId) != null, 10));
-        Site target = CitySite(rival.UserId);
+        Site target = RivalCityInView(session, own.x + 2, own.y, out Account rival);
         var troops = new Dictionary<int, ulong> { { SPEARMAN, 10 } };
 
         Assert.Contains("rally duration", Call((ok, failed) => WorldManager.SendUserOffensiveMarch(target.objectType, target.objectId, target.x, target.y, new List<int>(),
@@ -295,10 +299,7 @@ public class JobsRealmTests
         using var session = new GameSession();
         session.BootToCity();
         Site own = RealmStore.Instance.UserCitySite;
-        Account rival = Rival(session, own.x + 20, own.y);
-        Browse(own.x + 20, own.y);
-        Assert.True(GameSession.RunUntil(() => CitySite(rival.UserId) != null, 10));
-        Site target = CitySite(rival.UserId);
+        Site target = RivalCityInView(session, own.x + 20, own.y, out Account rival);
         ulong before = CityTroops(SPEARMAN);
         int jewels = Singleton<BankStore>.Instance.bankAccountAmounts[2];
         JObject pricing = (JObject)session.Server.State.Config["pricing"];
@@ -348,10 +349,7 @@ public class JobsRealmTests
         using var session = new GameSession();
         session.BootToCity();
         Site own = RealmStore.Instance.UserCitySite;
-        Account rival = Rival(session, own.x + 2, own.y);
-        Browse(own.x + 2, own.y);
-        Assert.True(GameSession.RunUntil(() => CitySite(rival.UserId) != null, 10));
-        Site target = CitySite(rival.UserId);
+        Site target = RivalCityInView(session, own.x + 2, own.y, out Account rival);
         long gold = Me(session).City["resources"]["1"].Value<long>("amount");
 
         // As the site's scout button asks: the cost is confirmed, then the scouts go.
