@@ -26,11 +26,19 @@ public sealed class GameSession : IDisposable
         Server.Start(0);
     }
 
+    /// <summary>The exceptions the game logged since the last boot.</summary>
+    public readonly List<string> LoggedExceptions = new List<string>();
+
     /// <summary>Starts the game from its first scene, as the host does.</summary>
     public void Boot()
     {
         Engine.Reset();
         Engine.DataPath = Data;
+        lock (LoggedExceptions) LoggedExceptions.Clear();
+        UnityEngine.Application.logMessageReceivedThreaded += (condition, stackTrace, type) =>
+        {
+            if (type == UnityEngine.LogType.Exception) lock (LoggedExceptions) LoggedExceptions.Add(condition);
+        };
         Host.Program.Boot(Host.Settings.Load(), Server.Port);
     }
 

@@ -33,7 +33,10 @@ public class StartTests : IDisposable
         Assert.True(session.Answered("game/auth/create_user/"));
         Assert.Equal(account.AccessToken, Singleton<BaseAuthStore>.Instance.accessToken);
         Assert.Equal(2, LandStore.Instance.townHallLevel);
-        Assert.NotNull(TechTreeStore.Instance.techTree);
+        // The shipped tech tree (empty, version 0) loads, and the server's replaces it.
+        Assert.Empty(session.LoggedExceptions);
+        Assert.Equal(1, TechTreeStore.Instance.techTree.version);
+        Assert.True(TechTreeStore.Instance.techTree.buildings.ContainsKey(1001));
         Assert.True(session.Answered("game/world/get_user_city"));
     }
 

@@ -138,7 +138,8 @@ namespace BestHTTP
                 State = HTTPRequestStates.Queued;
             }
 
-            Task.Run(() => ProcessAsync(source));
+            int run = Engine.Run;
+            Task.Run(() => ProcessAsync(source, run));
             return this;
         }
 
@@ -169,7 +170,7 @@ namespace BestHTTP
             throw new NotSupportedException();
         }
 
-        private async Task ProcessAsync(CancellationTokenSource source)
+        private async Task ProcessAsync(CancellationTokenSource source, int run)
         {
             State = HTTPRequestStates.Processing;
 
@@ -236,7 +237,8 @@ namespace BestHTTP
 
             Engine.Post(() =>
             {
-                if (callback != null)
+                // An answer to a run that has ended (Engine.Reset) reaches nobody.
+                if (callback != null && run == Engine.Run)
                 {
                     callback(this, response);
                 }

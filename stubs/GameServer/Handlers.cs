@@ -130,7 +130,10 @@ namespace GameServerStandIn
             }
             Account account = state.CreateAccount(username);
             state.SignIn(account);
-            return LoginPacket(state, account, request);
+            JObject packet = LoginPacket(state, account, request);
+            // The welcome notice reaches the new player with the first poll, once signed in.
+            packet["game_state"]["notices"] = new JArray();
+            return packet;
         }
 
         /// <summary>Resume after a pause: the same packet as a sign-in, with the notices after the last one the client has.</summary>

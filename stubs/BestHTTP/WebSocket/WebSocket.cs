@@ -52,6 +52,8 @@ namespace BestHTTP.WebSocket
 
         public int PingFrequency { get; set; }
 
+        private int run;
+
         public void Open()
         {
             if (client != null)
@@ -76,7 +78,20 @@ namespace BestHTTP.WebSocket
                 ? TimeSpan.FromMilliseconds(PingFrequency)
                 : TimeSpan.Zero;
 
+            run = Engine.Run;
             Task.Run(() => RunAsync());
+        }
+
+        // Hands an event to the main thread, unless the run that opened the socket has ended (Engine.Reset).
+        private void Report(Action action)
+        {
+            Engine.Post(() =>
+            {
+                if (run == Engine.Run)
+                {
+                    action();
+                }
+            });
         }
 
         public void Send(string message)
@@ -190,7 +205,7 @@ namespace BestHTTP.WebSocket
             }
 
             open = true;
-            Engine.Post(() =>
+            Report(() =>
             {
                 OnWebSocketOpenDelegate onOpen = OnOpen;
                 if (onOpen != null)
@@ -225,7 +240,7 @@ namespace BestHTTP.WebSocket
                         Buffer.BlockCopy(buffer, 0, part, 0, result.Count);
                         WebSocketFrameReader frame = new WebSocketFrameReader(fragmented ? WebSocketFrameTypes.Continuation : type, false, part);
                         fragmented = true;
-                        Engine.Post(() =>
+                        Report(() =>
                         {
                             OnWebSocketIncompleteFrameDelegate onIncompleteFrame = OnIncompleteFrame;
                             if (onIncompleteFrame != null)
@@ -248,7 +263,7 @@ namespace BestHTTP.WebSocket
                     if (type == WebSocketFrameTypes.Text)
                     {
                         string text = Encoding.UTF8.GetString(data, 0, data.Length);
-                        Engine.Post(() =>
+                        Report(() =>
                         {
                             OnWebSocketMessageDelegate onMessage = OnMessage;
                             if (onMessage != null)
@@ -259,7 +274,7 @@ namespace BestHTTP.WebSocket
                     }
                     else
                     {
-                        Engine.Post(() =>
+                        Report(() =>
                         {
                             OnWebSocketBinaryDelegate onBinary = OnBinary;
                             if (onBinary != null)
@@ -296,7 +311,7 @@ namespace BestHTTP.WebSocket
             {
                 return;
             }
-            Engine.Post(() =>
+            Report(() =>
             {
                 OnWebSocketClosedDelegate onClosed = OnClosed;
                 if (onClosed != null)
@@ -314,7 +329,7 @@ namespace BestHTTP.WebSocket
             {
                 return;
             }
-            Engine.Post(() =>
+            Report(() =>
             {
                 OnWebSocketErrorDelegate onError = OnError;
                 if (onError != null)

@@ -129,9 +129,10 @@ namespace UnityEngine
             get { return EnsureFolder("data"); }
         }
 
+        /// <summary>The files shipped beside the program (read-only), as a player's build holds them.</summary>
         public static string streamingAssetsPath
         {
-            get { return Path.Combine(dataPath, "StreamingAssets"); }
+            get { return Path.Combine(AppContext.BaseDirectory, "StreamingAssets"); }
         }
 
         private static string EnsureFolder(string name)

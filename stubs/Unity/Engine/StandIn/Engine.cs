@@ -30,6 +30,12 @@ namespace UnityEngine.StandIn
             public float Due;
         }
 
+        /// <summary>
+        /// Counts the runs: Reset starts the next. Work a run started (a network answer) checks it before it
+        /// reports, since a later run is another process.
+        /// </summary>
+        public static int Run { get; private set; }
+
         /// <summary>True once the application quit (Engine.Quit or Application.Quit).</summary>
         public static bool HasQuit { get; private set; }
 
@@ -147,6 +153,7 @@ namespace UnityEngine.StandIn
             lock (s_PostLock)
             {
                 s_Posted = new List<Action>();
+                Run++;
             }
             foreach (GameObject root in s_Roots.ToArray())
             {
