@@ -261,20 +261,39 @@ public class JobsSocialTests
         Assert.Null(clans.groupPowerLeaderboardUserInfo);
     }
 
-    /// <summary>A battle report the realm gives the player: the combat and its COMBAT notice, pushed on the notices channel.</summary>
-    private static int DeliverCombatReport(GameSession session, Account player, int combatId, long deletionHandle)
+    /// <summary>
+    /// The player's troops attack a monster by their city, as the march dialog sends them, and get there
+    /// (the server's clock moves on); the realm poll of the place settles the fight. Answers the march.
+    /// </summary>
+    private static March SlayAMonster(GameSession session)
     {
-        player.City["combats"][combatId.ToString()] = new JObject
+        Site own = RealmStore.Instance.UserCitySite;
+        Site monster = null;
+        Browse(own.x, own.y);
+        Assert.True(GameSession.RunUntil(() => (monster = RealmStore.Instance.sites.Values.FirstOrDefault(s => s.siteType == SiteType.WORLD_PVE && s.level == 1)) != null, 10));
+        var troops = TroopStore.Instance.cityTroops.BackingDictionary().ToDictionary(t => t.Key, t => t.Value);
+        March march = null;
+        WorldManager.SendUserOffensiveMarch(monster.objectType, monster.objectId, monster.x, monster.y, new List<int>(), troops, 0, null, packet => march = packet.RequestMarch);
+        Assert.True(GameSession.RunUntil(() => march != null, 20), string.Join("\n", session.ServerLog));
+        lock (session.Server.State)
         {
-            ["combat_instance_id"] = combatId, ["attacker_id"] = player.UserId, ["attacker_name"] = player.Username,
-            ["defender_name"] = "Bandits", ["x"] = 12, ["y"] = 34, ["attacker_success"] = true, ["start_time"] = 0, ["end_time"] = 0,
-        };
-        session.Server.State.AddNotice(player, 2, "Battle at 12, 34");
-        JToken notice = player.Notices.Last;
-        notice["data"]["deletion_handle"] = deletionHandle;
-        notice["data"]["combat_instance_id"] = combatId;
-        session.Server.PushToChannel("/game/subscribe/notices/", null, new JObject { ["notices"] = new JArray(notice) }, player.UserId);
-        return notice.Value<int>("id");
+            var sent = (JObject)Me(session).Realm["marches"][march.objectType + "," + march.objectId];
+            int shift = sent.Value<int>("destination_time") - ServerState.Now;
+            foreach (string field in new[] { "source_time", "destination_time", "arrival_time", "departure_time" })
+            {
+                sent[field] = sent.Value<int>(field) - shift;
+            }
+        }
+        Browse(monster.x, monster.y);
+        Assert.True(GameSession.RunUntil(() => RealmStore.Instance.userMarches.GetValueOrDefault(march.key)?.returning == true, 10));
+        return march;
+    }
+
+    /// <summary>The realm poll of the map around (x, y), as the realm view asks when the camera moves there.</summary>
+    private static void Browse(int x, int y)
+    {
+        Assert.True(SingletonBehaviour<PollController>.Instance.PerformWorldPoll(new RealmRange { Left = x - 3, Right = x + 3, Bottom = y - 3, Top = y + 3 }, true));
+        Assert.True(GameSession.RunUntil(() => !RealmStore.Instance.Paused, 10));
     }
 
     [Fact]
@@ -286,30 +305,35 @@ public class JobsSocialTests
         GroupManager.RequestJoin(groupId, null, null);
         Assert.True(GameSession.RunUntil(() => GroupStore.Instance.isInGroup, 20), string.Join("\n", session.ServerLog));
 
-        int noticeId = DeliverCombatReport(session, Me(session), 7, 90001);
-        Assert.True(GameSession.RunUntil(() => NoticeStore.Instance.notices.ContainsKey(noticeId), 20), string.Join("\n", session.ServerLog));
-        Assert.Equal(7, NoticeStore.Instance.notices[noticeId].combatInstanceId);
+        // The fight's notice comes with the march's poll, as the march timer asks once the march is back.
+        March march = SlayAMonster(session);
+        int id = march.objectId;
+        NonessentialManager.PollWorldUserState((int)march.marchType, id, NoticeStore.Instance.lastId, null);
+        Notice notice = null;
+        Assert.True(GameSession.RunUntil(() => (notice = NoticeStore.Instance.notices.Values.FirstOrDefault(n => n.type == NoticeType.COMBAT)) != null, 20), string.Join("\n", session.ServerLog));
+        Assert.Equal(id, notice.combatInstanceId);
 
         // Read, then shared in the clan chat, where a clan mate may open it and an outsider may not.
-        CombatStore.Instance.combatResults.Clear();
-        CombatManager.GetCombat(7, null);
-        Assert.True(GameSession.RunUntil(() => CombatStore.Instance.combatResults.ContainsKey(7), 20));
-        Assert.Equal("Bandits", CombatStore.Instance.combatResults[7].defenderName);
-        ChatService.ShareCombatReport(7);
+        CombatManager.GetCombat(id, null);
+        Assert.True(GameSession.RunUntil(() => CombatStore.Instance.combatResults.ContainsKey(id), 20));
+        Combat report = CombatStore.Instance.combatResults[id];
+        Assert.True(report.IsWorldPve && report.attackerSuccess);
+        Assert.Equal("Sea Wolves", report.defenderName);
+        ChatService.ShareCombatReport(id);
         Assert.True(GameSession.RunUntil(() => ChatStore.Instance.groupChats.Values.Any(m => m.IsCombat), 20));
-        Assert.Equal(7, ((CombatShallow)ChatStore.Instance.groupChats.Values.First(m => m.IsCombat).objectData).combatInstanceId);
-        As(session, owner, "game/combat/get_shared_combat", ("instance_id", 7), ("participant_id", Me(session).UserId));
+        Assert.Equal(id, ((CombatShallow)ChatStore.Instance.groupChats.Values.First(m => m.IsCombat).objectData).combatInstanceId);
+        As(session, owner, "game/combat/get_shared_combat", ("instance_id", id), ("participant_id", Me(session).UserId));
         Account outsider = session.Server.State.CreateAccount("Outsider");
-        Assert.Equal(403, Call(session, outsider, "game/combat/get_shared_combat", ("instance_id", 7), ("participant_id", Me(session).UserId)).Status);
+        Assert.Equal(403, Call(session, outsider, "game/combat/get_shared_combat", ("instance_id", id), ("participant_id", Me(session).UserId)).Status);
 
         // Deleted as the report inbox does: the notice and its report leave the server; a second delete finds nothing.
-        NoticeStore.Instance.notices.Remove(noticeId);
-        CombatManager.RemoveResultNotice(90001, combatInstanceId: 7);
+        NoticeStore.Instance.notices.Remove(notice.id);
+        CombatManager.RemoveResultNotice(notice.deletionHandle, combatInstanceId: id);
         Assert.True(GameSession.RunUntil(() => session.Answered("game/combat/remove_result_notice"), 20));
-        Assert.DoesNotContain(Me(session).Notices, n => n.Value<int>("id") == noticeId);
-        Assert.Null(Me(session).City["combats"]["7"]);
+        Assert.DoesNotContain(Me(session).Notices, n => n.Value<int>("id") == notice.id);
+        Assert.Null(Me(session).City["combats"][id.ToString()]);
         string code = null;
-        CombatManager.RemoveResultNotice(90001, combatInstanceId: 7, failure: (data, message) => code = data.Value<string>("code"), retry: false);
+        CombatManager.RemoveResultNotice(notice.deletionHandle, combatInstanceId: id, failure: (data, message) => code = data.Value<string>("code"), retry: false);
         Assert.True(GameSession.RunUntil(() => code != null, 20));
         Assert.Equal("report_not_found", code);
     }
@@ -359,7 +383,7 @@ public class JobsSocialTests
     }
 
     [Fact]
-    public void ClanChestIsCollectedAndItsKeysGiveTheClanNewChests()
+    public void AMonsterSlainDropsAChestForTheClanWhoseKeysGiveItNewChests()
     {
         using var session = new GameSession();
         session.BootToCity();
@@ -369,24 +393,24 @@ public class JobsSocialTests
         GroupService.RefreshUserGroupStatus();
         Assert.True(GameSession.RunUntil(() => ClanRewardStore.Instance.rewardStats.val != null, 20), string.Join("\n", session.ServerLog));
 
-        // A chest a clan mate's purchase gave us; the clan lacks one key to the next round of chests.
-        JObject group = (JObject)session.Server.State.Shared["groups"][groupId.ToString()];
-        group["chest_keys"] = 4;
-        JObject chest = JObject.FromObject(new { active = true, instance_id = 900, clan_chest_id = 1, receive_date = 1, thanks_username = owner.Username, collected = false });
-        chest["rewards"] = session.Server.State.Seed["tech_tree"]["clan_chests"]["1"]["rewards"].DeepClone();
-        Me(session).City["user_clan_chests"] = new JObject { ["900"] = chest };
-        session.Server.PushToChannel("/game/subscribe/notices/", null, new JObject { ["user_clan_chests"] = new JObject { ["900"] = chest.DeepClone() } }, Me(session).UserId);
-        Assert.True(GameSession.RunUntil(() => ClanRewardStore.Instance.chests.ContainsKey(900), 20));
+        // The monster drops its chest (the tech tree's clan_chest_world_pve_drops) for the slayer and each clan mate; the clan chat shows it.
+        SlayAMonster(session);
+        Assert.True(GameSession.RunUntil(() => ClanRewardStore.Instance.chests.Count == 1 && ChatStore.Instance.groupChats.Values.Any(m => m.IsClanChest && m.userClanChestId != null), 20), string.Join("\n", session.ServerLog));
+        UserClanChest chest = ClanRewardStore.Instance.chests.Values.Single();
+        Assert.True(chest.ClanChest.DropsFromWorldPve);
+        Assert.Equal(UserStore.Instance.gameUser.username, chest.thanksUsername);
+        Assert.Single((JObject)owner.City["user_clan_chests"]);
         float gold = ResourceStore.Instance.serverResources[(int)ResourceType.GOLD].amount;
 
-        ClanRewardService.CollectClanChest(new UnityEngine.GameObject("ClanChestDialog"), ClanRewardStore.Instance.chests[900]);
+        // Opened as the chest dialog does: its gold is ours, its experience and keys the clan's, and a full set of keys gives every member a clan chest.
+        ClanRewardService.CollectClanChest(new UnityEngine.GameObject("ClanChestDialog"), chest);
 
-        Assert.True(GameSession.RunUntil(() => ClanRewardStore.Instance.chests[900].collected && ClanRewardStore.Instance.chests.Count == 2, 20), string.Join("\n", session.ServerLog));
-        Assert.Equal(gold + 300, ResourceStore.Instance.serverResources[(int)ResourceType.GOLD].amount);
+        Assert.True(GameSession.RunUntil(() => ClanRewardStore.Instance.chests[chest.instanceId].collected && ClanRewardStore.Instance.chests.Count == 2, 20), string.Join("\n", session.ServerLog));
+        Assert.Equal(gold + 200, ResourceStore.Instance.serverResources[(int)ResourceType.GOLD].amount);
         Assert.Equal(0, ClanRewardStore.Instance.rewardStats.val.keys);
         Assert.Equal(100, ClanRewardStore.Instance.rewardStats.val.experience);
-        Assert.Single((JObject)owner.City["user_clan_chests"]);
-        Assert.Equal("already_collected", Call(session, Me(session), "game/clan_reward/collect_user_clan_chest/", ("instance_id", 900)).Body.Value<string>("code"));
+        Assert.Equal(2, ((JObject)owner.City["user_clan_chests"]).Count);
+        Assert.Equal("already_collected", Call(session, Me(session), "game/clan_reward/collect_user_clan_chest/", ("instance_id", chest.instanceId)).Body.Value<string>("code"));
     }
 
     [Fact]

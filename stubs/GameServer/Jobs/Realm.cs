@@ -66,6 +66,10 @@ namespace GameServerStandIn
             private const int NOTICE_RESOURCES_RECEIVED = 13;
             private const int NOTICE_COMBAT = 2;
             private const int NOTICE_SCOUT = 3;
+            private const int NOTICE_SCOUTED = 42;
+            private const int NOTICE_DEFENSIVE_REINFORCEMENT = 44;
+            private const int NOTICE_DEFENSIVE_REINFORCEMENT_RETURNED = 45;
+            private const int NOTICE_RESOURCES_RETURNED = 46;
             /// <summary>Tiles per second of a march at speed 1 (the client draws marches at this pace too).</summary>
             private const double BASE_TILES_PER_SECOND = 0.2;
             private const int CASTING_SECONDS = 5;
@@ -931,15 +935,17 @@ namespace GameServerStandIn
                         }
                         break;
                     case MARCH_RESOURCE:
+                        var received = new JObject();
                         if (target != null)
                         {
                             foreach (JToken resource in march["components"].Where(c => c.Value<int>("component_type") == COMPONENT_RESOURCE).ToList())
                             {
                                 AddResource(target, resource.Value<int>("component_id"), resource.Value<long>("size"));
+                                received[resource.Value<string>("component_id")] = resource["size"];
                                 resource.Remove();
                             }
-                            state.AddNotice(target, NOTICE_RESOURCES_RECEIVED, owner.Username + " sent you resources.");
                         }
+                        ResourcesNotices(state, owner, target, march, received);
                         break;
                     case MARCH_SCOUTING:
                         Scout(state, owner, target, targetId == null || city ? null : Monster(state, targetId.Value), march, now);
@@ -1068,6 +1074,46 @@ namespace GameServerStandIn
                 }
             }
 
+            /// <summary>
+            /// Files a notice of a march's outcome with what the inbox row, its dialog and the toast read:
+            /// who it came from, the march (for the toast), its id as the deletion handle.
+            /// </summary>
+            private static void Notify(ServerState state, Account player, int noticeType, string message, JObject march, Account from)
+            {
+                state.AddNotice(player, noticeType, message);
+                var data = (JObject)player.Notices.Last["data"];
+                data["deletion_handle"] = march.Value<int>("object_id");
+                data["march_id"] = march.Value<int>("object_id");
+                if (from != null)
+                {
+                    data["username"] = from.Username;
+                    data["user_id"] = from.UserId;
+                }
+            }
+
+            /// <summary>Resources handed over are told to the clan mate with their amounts; carts that found no city are told to the sender.</summary>
+            private static void ResourcesNotices(ServerState state, Account owner, Account target, JObject march, JObject received)
+            {
+                if (target == null)
+                {
+                    Notify(state, owner, NOTICE_RESOURCES_RETURNED, "The city was gone: your resources are coming back.", march, null);
+                    return;
+                }
+                Notify(state, target, NOTICE_RESOURCES_RECEIVED, owner.Username + " sent you resources.", march, owner);
+                target.Notices.Last["data"]["resources"] = received;
+            }
+
+            /// <summary>A reinforcement called home from a clan mate's city: the clan mate is told.</summary>
+            private static void ReinforcementRecalled(ServerState state, Account owner, JObject march)
+            {
+                int? siteId = march.Value<int?>("stationing_object_id");
+                Account host = siteId == null ? null : state.Accounts.FirstOrDefault(a => state.CitySiteId(a) == siteId);
+                if (march.Value<int>("object_type") == MARCH_DEFENSIVE && host != null)
+                {
+                    Notify(state, host, NOTICE_DEFENSIVE_REINFORCEMENT_RETURNED, owner.Username + " called their reinforcement home.", march, owner);
+                }
+            }
+
             /// <summary>What the scouts saw at the city or the monster: its strength, its troops and its stores.</summary>
             private static void Scout(ServerState state, Account scout, Account target, JObject monster, JObject march, int now)
             {
@@ -1101,6 +1147,10 @@ namespace GameServerStandIn
                     ["timestamp"] = now,
                 };
                 Report(state, scout, "scout_results", "scout_instance_id", NOTICE_SCOUT, report, "Your scouts reached " + report.Value<string>("target_name") + ".");
+                if (target != null)
+                {
+                    Notify(state, target, NOTICE_SCOUTED, scout.Username + " scouted your city.", march, scout);
+                }
             }
 
             #endregion
@@ -1143,6 +1193,7 @@ namespace GameServerStandIn
                     Home(state, user, Key(march.Value<int>("object_type"), march.Value<int>("object_id")), march, now);
                     return Handlers.Answer(("world_state", MarchState(state, null, Key(march.Value<int>("object_type"), march.Value<int>("object_id")))), ("user_troops", user.City["user_troops"]), ("bank_account", user.City["bank_account"]));
                 }
+                ReinforcementRecalled(state, user, march);
                 Return(state, user, march, now);
                 return MarchPacket(state, user, march);
             }
@@ -1193,6 +1244,7 @@ namespace GameServerStandIn
                     throw new GameError("There is no such reinforcement at your city.", "march_not_found");
                 }
                 Return(state, owner, march, ServerState.Now);
+                Notify(state, owner, NOTICE_DEFENSIVE_REINFORCEMENT, user.Username + " sent your reinforcement back home.", march, user);
                 return Handlers.Answer(("world_state", MarchState(state, march, key)));
             }
 
@@ -1322,9 +1374,12 @@ namespace GameServerStandIn
                 }
                 march["size"] = TroopsOf(march).Sum(t => (long)t.Value);
                 Wounds(state)[monsterId.ToString()] = new JObject { ["hitpoints"] = hitpoints, ["time"] = now, ["slain"] = hitpoints == 0 ? (JToken)now : null };
-                Report(state, attacker, "combats", "combat_instance_id", NOTICE_COMBAT,
-                    CombatReport(state, attacker, march, SITE_WORLD_PVE, monsterId, monster.Value<string>("name"), null, monster.Value<int>("x"), monster.Value<int>("y"), hitpoints == 0, hitpoints > 0),
-                    "Your troops fought the " + monster.Value<string>("name") + ".");
+                JObject combat = CombatReport(state, attacker, march, SITE_WORLD_PVE, monsterId, monster.Value<string>("name"), null, monster.Value<int>("x"), monster.Value<int>("y"), hitpoints == 0, hitpoints > 0);
+                if (hitpoints == 0)
+                {
+                    DropWorldPveClanChests(state, attacker, pve.Value<int>("id"), combat);
+                }
+                Report(state, attacker, "combats", "combat_instance_id", NOTICE_COMBAT, combat, "Your troops fought the " + monster.Value<string>("name") + ".");
                 if (hitpoints == 0)
                 {
                     foreach (JToken dragon in march["components"].Where(c => c.Value<int>("component_type") == COMPONENT_DRAGON))

@@ -1326,6 +1326,11 @@ namespace GameServerStandIn
         // Reward.Type values of a clan chest that go to the clan.
         const int REWARD_CLAN_CHEST_EXPERIENCE = 9;
         const int REWARD_CLAN_CHEST_KEYS = 10;
+        // A chest that goes to the one who earned it and to each clan mate.
+        const int REWARD_SENDER_AND_CLAN_SHARED_CLAN_CHEST = 13;
+
+        /// <summary>The server of each state, for the pushes of chests that monsters drop while marches settle.</summary>
+        static readonly System.Runtime.CompilerServices.ConditionalWeakTable<ServerState, GameServer> clanChestServers = new System.Runtime.CompilerServices.ConditionalWeakTable<ServerState, GameServer>();
 
         /// <summary>
         /// A clan's chest stats (experience, level by the config's clan_chest_level_experience,
@@ -1335,6 +1340,7 @@ namespace GameServerStandIn
         /// </summary>
         static void RegisterClanChests(GameServer server, ServerState state)
         {
+            clanChestServers.AddOrUpdate(state, server);
             server.Route("game/clan_reward/get_user_clan_chest_reward_stats/", r =>
             {
                 JObject group = OwnGroup(state, r.User);
@@ -1402,9 +1408,8 @@ namespace GameServerStandIn
         static void GiveClanChests(GameServer server, JObject group, JObject answer, Account collector)
         {
             ServerState state = server.State;
-            var chests = (JObject)state.Seed["tech_tree"]["clan_chests"];
             int level = ClanChestStats(state, group).Value<int>("level");
-            var chestType = (JObject)(chests[level.ToString()] ?? chests.Properties().Last().Value);
+            var chestType = ClanChestOfLevel(state, level);
             foreach (var member in Roster(group).Properties())
             {
                 Account account = AccountById(state, int.Parse(member.Name));
@@ -1439,14 +1444,86 @@ namespace GameServerStandIn
             }
         }
 
+        /// <summary>The keys' chest of a clan level (a monster's chest, listed in clan_chest_world_pve_drops, is no level's).</summary>
+        static JObject ClanChestOfLevel(ServerState state, int level)
+        {
+            var chests = (JObject)state.Seed["tech_tree"]["clan_chests"];
+            var dropped = state.Seed["tech_tree"]["clan_chest_world_pve_drops"].Select(d => d.Value<string>("clan_chest_id")).ToList();
+            return (JObject)(chests[level.ToString()] ?? chests.Properties().Last(p => !dropped.Contains(p.Name)).Value);
+        }
+
+        /// <summary>
+        /// A monster of the realm slain: each chest clan_chest_world_pve_drops lists for it goes to the
+        /// slayer and to every clan mate, thanked to the slayer, as far as each one's monster-chest slots
+        /// (clan_chest_slots_addition) hold unopened ones; the battle report lists it in the slayer's loot
+        /// with the part that found no slot, and the clan chat shows it.
+        /// </summary>
+        static void DropWorldPveClanChests(ServerState state, Account slayer, int worldPveId, JObject combat)
+        {
+            clanChestServers.TryGetValue(state, out GameServer server);
+            JObject group = OwnGroup(state, slayer);
+            var members = group == null ? new List<Account> { slayer } : Roster(group).Properties().Select(m => AccountById(state, int.Parse(m.Name))).ToList();
+            var monsterChestIds = state.Seed["tech_tree"]["clan_chest_world_pve_drops"].Select(d => d.Value<int>("clan_chest_id")).ToList();
+            var dropped = state.Seed["tech_tree"]["clan_chest_world_pve_drops"].Where(d => d.Value<int>("world_pve_id") == worldPveId).ToList();
+            var loots = new JArray();
+            foreach (JToken drop in dropped)
+            {
+                var chestType = (JObject)state.Seed["tech_tree"]["clan_chests"][drop.Value<string>("clan_chest_id")];
+                int now = ServerState.Now;
+                foreach (Account member in members)
+                {
+                    if (!(member.City["user_clan_chests"] is JObject owned))
+                    {
+                        member.City["user_clan_chests"] = owned = new JObject();
+                    }
+                    int unopened = owned.Properties().Count(p => !p.Value.Value<bool>("collected") && monsterChestIds.Contains(p.Value.Value<int>("clan_chest_id")));
+                    bool full = unopened >= City.Attribute(state, member, "clan_chest_slots_addition");
+                    if (member == slayer)
+                    {
+                        loots.Add(new JObject { ["reward_type"] = REWARD_SENDER_AND_CLAN_SHARED_CLAN_CHEST, ["reward_id"] = chestType["id"], ["amount"] = 1, ["amount_not_collected"] = full ? 1 : 0 });
+                    }
+                    if (full)
+                    {
+                        continue;
+                    }
+                    var chest = new JObject
+                    {
+                        ["active"] = true,
+                        ["instance_id"] = NextId(state, "clan_chest"),
+                        ["clan_chest_id"] = chestType["id"],
+                        ["receive_date"] = now,
+                        ["thanks_username"] = slayer.Username,
+                        ["expired_date"] = null,
+                        ["collected"] = false,
+                        ["rewards"] = chestType["rewards"].DeepClone(),
+                    };
+                    owned[chest.Value<string>("instance_id")] = chest;
+                    if (server != null)
+                    {
+                        PushToPlayer(server, member, Handlers.Answer(("user_clan_chests", new JObject { [chest.Value<string>("instance_id")] = chest.DeepClone() })));
+                    }
+                }
+                if (group != null && server != null)
+                {
+                    // UserClanChestShallow: the chat message finds the reader's own chest by chest id, date and thanks name.
+                    var shallow = new JObject { ["clan_chest_id"] = chestType["id"], ["receive_date"] = now, ["thanks_username"] = slayer.Username, ["message"] = slayer.Username + " found a " + chestType["name"] + " for the clan!" };
+                    PostGroupChat(server, group, ChatMessage(state, "group_chat", slayer, "view://UserClanChestShallow#" + shallow.ToString(Newtonsoft.Json.Formatting.None)));
+                }
+            }
+            if (loots.Count > 0)
+            {
+                combat["loots"] = new JObject { [slayer.UserId.ToString()] = loots };
+            }
+            state.MarkChanged();
+        }
+
         /// <summary>ClanChestRewardStats: the level is how many of clan_chest_level_experience's thresholds the experience reached.</summary>
         static JObject ClanChestStats(ServerState state, JObject group)
         {
             var thresholds = state.Config["clan_chest_level_experience"].Values<long>().ToList();
             long experience = group.Value<long?>("chest_experience") ?? 0;
             int level = thresholds.Count(t => experience >= t);
-            var chests = (JObject)state.Seed["tech_tree"]["clan_chests"];
-            var chestType = chests[level.ToString()] ?? chests.Properties().Last().Value;
+            var chestType = ClanChestOfLevel(state, level);
             return new JObject
             {
                 ["group_id"] = group["id"],
