@@ -275,18 +275,26 @@ public class JobsSocialTests
         March march = null;
         WorldManager.SendUserOffensiveMarch(monster.objectType, monster.objectId, monster.x, monster.y, new List<int>(), troops, 0, null, packet => march = packet.RequestMarch);
         Assert.True(GameSession.RunUntil(() => march != null, 20), string.Join("\n", session.ServerLog));
-        lock (session.Server.State)
-        {
-            var sent = (JObject)Me(session).Realm["marches"][march.objectType + "," + march.objectId];
-            int shift = sent.Value<int>("destination_time") - ServerState.Now;
-            foreach (string field in new[] { "source_time", "destination_time", "arrival_time", "departure_time" })
-            {
-                sent[field] = sent.Value<int>(field) - shift;
-            }
-        }
+        Arrive(session, Me(session));
         Browse(monster.x, monster.y);
         Assert.True(GameSession.RunUntil(() => RealmStore.Instance.userMarches.GetValueOrDefault(march.key)?.returning == true, 10));
         return march;
+    }
+
+    /// <summary>The server's clock moves on: the player's marches reach their targets now.</summary>
+    private static void Arrive(GameSession session, Account owner)
+    {
+        lock (session.Server.State)
+        {
+            foreach (JObject sent in ((JObject)owner.Realm["marches"]).Properties().Select(p => p.Value))
+            {
+                int shift = sent.Value<int>("destination_time") - ServerState.Now;
+                foreach (string field in new[] { "source_time", "destination_time", "arrival_time", "departure_time" })
+                {
+                    sent[field] = sent.Value<int>(field) - shift;
+                }
+            }
+        }
     }
 
     /// <summary>The realm poll of the map around (x, y), as the realm view asks when the camera moves there.</summary>
@@ -319,6 +327,7 @@ public class JobsSocialTests
         Combat report = CombatStore.Instance.combatResults[id];
         Assert.True(report.IsWorldPve && report.attackerSuccess);
         Assert.Equal("Sea Wolves", report.defenderName);
+        Assert.Equal(Reward.Type.SENDER_AND_CLAN_SHARED_CLAN_CHEST, report.processedData.userRewards.Single().rewardType);
         ChatService.ShareCombatReport(id);
         Assert.True(GameSession.RunUntil(() => ChatStore.Instance.groupChats.Values.Any(m => m.IsCombat), 20));
         Assert.Equal(id, ((CombatShallow)ChatStore.Instance.groupChats.Values.First(m => m.IsCombat).objectData).combatInstanceId);
@@ -336,6 +345,32 @@ public class JobsSocialTests
         CombatManager.RemoveResultNotice(notice.deletionHandle, combatInstanceId: id, failure: (data, message) => code = data.Value<string>("code"), retry: false);
         Assert.True(GameSession.RunUntil(() => code != null, 20));
         Assert.Equal("report_not_found", code);
+    }
+
+    [Fact]
+    public void BeingScoutedAndSentResourcesByAClanMateReachTheReportInbox()
+    {
+        using var session = new GameSession();
+        session.BootToCity();
+        var (owner, groupId) = RivalClan(session, true);
+        GroupManager.RequestJoin(groupId, null, null);
+        Assert.True(GameSession.RunUntil(() => GroupStore.Instance.isInGroup, 20), string.Join("\n", session.ServerLog));
+        Account spy = session.Server.State.CreateAccount("Spy");
+        Site city = RealmStore.Instance.UserCitySite;
+
+        // Others' marches reach the city; the realm poll settles them and the notice poll brings what they left.
+        As(session, owner, "game/world/send_user_resource_march", ("target_id", city.objectId), ("target_x", city.x), ("target_y", city.y), ("res1", 500));
+        As(session, spy, "game/world/send_user_scouting_march", ("target_type", (int)SiteType.USER_CITY), ("target_id", city.objectId), ("target_x", city.x), ("target_y", city.y));
+        Arrive(session, owner);
+        Arrive(session, spy);
+        Browse(city.x, city.y);
+        PollManager.PollNotices(NoticeStore.Instance.lastId, null);
+        Notice scouted = null, received = null;
+        Assert.True(GameSession.RunUntil(() => (scouted = NoticeStore.Instance.notices.Values.FirstOrDefault(n => n.type == NoticeType.SCOUTED)) != null
+            && (received = NoticeStore.Instance.notices.Values.FirstOrDefault(n => n.type == NoticeType.RESOURCES_RECEIVED)) != null, 20), string.Join("\n", session.ServerLog));
+        Assert.Equal("Spy", scouted.fromUsername);
+        Assert.Equal(owner.Username, received.fromUsername);
+        Assert.Equal(500, ((JObject)received.data["resources"]).Value<int>("1"));
     }
 
     [Fact]
