@@ -313,10 +313,8 @@ public class JobsSocialTests
         GroupManager.RequestJoin(groupId, null, null);
         Assert.True(GameSession.RunUntil(() => GroupStore.Instance.isInGroup, 20), string.Join("\n", session.ServerLog));
 
-        // The fight's notice comes with the march's poll, as the march timer asks once the march is back.
-        March march = SlayAMonster(session);
-        int id = march.objectId;
-        NonessentialManager.PollWorldUserState((int)march.marchType, id, NoticeStore.Instance.lastId, null);
+        // The fight's notice is pushed on the notices channel as the fight is settled.
+        int id = SlayAMonster(session).objectId;
         Notice notice = null;
         Assert.True(GameSession.RunUntil(() => (notice = NoticeStore.Instance.notices.Values.FirstOrDefault(n => n.type == NoticeType.COMBAT)) != null, 20), string.Join("\n", session.ServerLog));
         Assert.Equal(id, notice.combatInstanceId);
@@ -358,13 +356,12 @@ public class JobsSocialTests
         Account spy = session.Server.State.CreateAccount("Spy");
         Site city = RealmStore.Instance.UserCitySite;
 
-        // Others' marches reach the city; the realm poll settles them and the notice poll brings what they left.
+        // Others' marches reach the city; the realm poll settles them and what they left is pushed on the notices channel.
         As(session, owner, "game/world/send_user_resource_march", ("target_id", city.objectId), ("target_x", city.x), ("target_y", city.y), ("res1", 500));
         As(session, spy, "game/world/send_user_scouting_march", ("target_type", (int)SiteType.USER_CITY), ("target_id", city.objectId), ("target_x", city.x), ("target_y", city.y));
         Arrive(session, owner);
         Arrive(session, spy);
         Browse(city.x, city.y);
-        PollManager.PollNotices(NoticeStore.Instance.lastId, null);
         Notice scouted = null, received = null;
         Assert.True(GameSession.RunUntil(() => (scouted = NoticeStore.Instance.notices.Values.FirstOrDefault(n => n.type == NoticeType.SCOUTED)) != null
             && (received = NoticeStore.Instance.notices.Values.FirstOrDefault(n => n.type == NoticeType.RESOURCES_RECEIVED)) != null, 20), string.Join("\n", session.ServerLog));

@@ -1055,7 +1055,7 @@ namespace GameServerStandIn
                 };
             }
 
-            /// <summary>Files a report under the player's reports of that kind with the notice that leads to it (its deletion handle is the report's id).</summary>
+            /// <summary>Files a report under the player's reports of that kind with the notice that leads to it (its deletion handle is the report's id), pushed to the player.</summary>
             private static void Report(ServerState state, Account player, string kind, string idKey, int noticeType, JObject report, string message)
             {
                 if (!(player.City[kind] is JObject))
@@ -1072,13 +1072,14 @@ namespace GameServerStandIn
                 {
                     player.City["combat_last_update_time"] = report.Value<int>("timestamp");
                 }
+                PushNotice(state, player);
             }
 
             /// <summary>
             /// Files a notice of a march's outcome with what the inbox row, its dialog and the toast read:
-            /// who it came from, the march (for the toast), its id as the deletion handle.
+            /// who it came from, the march (for the toast), its id as the deletion handle; pushed to the player.
             /// </summary>
-            private static void Notify(ServerState state, Account player, int noticeType, string message, JObject march, Account from)
+            private static void Notify(ServerState state, Account player, int noticeType, string message, JObject march, Account from, JObject more = null)
             {
                 state.AddNotice(player, noticeType, message);
                 var data = (JObject)player.Notices.Last["data"];
@@ -1089,6 +1090,11 @@ namespace GameServerStandIn
                     data["username"] = from.Username;
                     data["user_id"] = from.UserId;
                 }
+                if (more != null)
+                {
+                    data.Merge(more);
+                }
+                PushNotice(state, player);
             }
 
             /// <summary>Resources handed over are told to the clan mate with their amounts; carts that found no city are told to the sender.</summary>
@@ -1099,8 +1105,7 @@ namespace GameServerStandIn
                     Notify(state, owner, NOTICE_RESOURCES_RETURNED, "The city was gone: your resources are coming back.", march, null);
                     return;
                 }
-                Notify(state, target, NOTICE_RESOURCES_RECEIVED, owner.Username + " sent you resources.", march, owner);
-                target.Notices.Last["data"]["resources"] = received;
+                Notify(state, target, NOTICE_RESOURCES_RECEIVED, owner.Username + " sent you resources.", march, owner, new JObject { ["resources"] = received });
             }
 
             /// <summary>A reinforcement called home from a clan mate's city: the clan mate is told.</summary>

@@ -1045,8 +1045,12 @@ namespace GameServerStandIn
 
         #region J22 Reports and notices
 
+        /// <summary>The server of each state: what happens while the realm's marches settle is pushed through it.</summary>
+        static readonly System.Runtime.CompilerServices.ConditionalWeakTable<ServerState, GameServer> servers = new System.Runtime.CompilerServices.ConditionalWeakTable<ServerState, GameServer>();
+
         static void RegisterReports(GameServer server, ServerState state)
         {
+            servers.AddOrUpdate(state, server);
             server.Route("game/combat/update_combat_timestamp", r =>
             {
                 // Only moves forward.
@@ -1127,6 +1131,15 @@ namespace GameServerStandIn
         static void PushNotices(GameServer server, Account account)
         {
             server.PushToChannel(CHANNEL_NOTICES, null, Handlers.Answer(("notices", new JArray(account.Notices.Last))), account.UserId);
+        }
+
+        /// <summary>The player's newest notice, filed while the realm settles, pushed on their notices channel.</summary>
+        static void PushNotice(ServerState state, Account account)
+        {
+            if (servers.TryGetValue(state, out GameServer server))
+            {
+                PushNotices(server, account);
+            }
         }
 
         #endregion
@@ -1329,9 +1342,6 @@ namespace GameServerStandIn
         // A chest that goes to the one who earned it and to each clan mate.
         const int REWARD_SENDER_AND_CLAN_SHARED_CLAN_CHEST = 13;
 
-        /// <summary>The server of each state, for the pushes of chests that monsters drop while marches settle.</summary>
-        static readonly System.Runtime.CompilerServices.ConditionalWeakTable<ServerState, GameServer> clanChestServers = new System.Runtime.CompilerServices.ConditionalWeakTable<ServerState, GameServer>();
-
         /// <summary>
         /// A clan's chest stats (experience, level by the config's clan_chest_level_experience,
         /// keys) are kept in the clan. Collecting a chest grants its rewards; its experience and keys
@@ -1340,7 +1350,6 @@ namespace GameServerStandIn
         /// </summary>
         static void RegisterClanChests(GameServer server, ServerState state)
         {
-            clanChestServers.AddOrUpdate(state, server);
             server.Route("game/clan_reward/get_user_clan_chest_reward_stats/", r =>
             {
                 JObject group = OwnGroup(state, r.User);
@@ -1460,7 +1469,7 @@ namespace GameServerStandIn
         /// </summary>
         static void DropWorldPveClanChests(ServerState state, Account slayer, int worldPveId, JObject combat)
         {
-            clanChestServers.TryGetValue(state, out GameServer server);
+            servers.TryGetValue(state, out GameServer server);
             JObject group = OwnGroup(state, slayer);
             var members = group == null ? new List<Account> { slayer } : Roster(group).Properties().Select(m => AccountById(state, int.Parse(m.Name))).ToList();
             var monsterChestIds = state.Seed["tech_tree"]["clan_chest_world_pve_drops"].Select(d => d.Value<int>("clan_chest_id")).ToList();
