@@ -702,4 +702,188 @@ public class JobsRealmTests
         Assert.False(WorldService.IsUserShielded);
         Assert.False(WorldService.IsUserTeleporting);
     }
+
+    /// <summary>A resource node in the player's part of the map, browsed to until the realm shows it.</summary>
+    private static Site NodeInView(Site own)
+    {
+        Browse(own.x, own.y);
+        Site node = null;
+        Assert.True(GameSession.RunUntil(() => (node = RealmStore.Instance.sites.Values.FirstOrDefault(s => s.siteType == SiteType.RESOURCE_NODE)) != null, 10));
+        return node;
+    }
+
+    /// <summary>The server's clock moves on: the march's gathering is done now.</summary>
+    private static void GatheringDone(GameSession session, Account owner, March march)
+    {
+        lock (session.Server.State)
+        {
+            owner.Realm["activities"][(int)ActivityType.RESOURCE_GATHERING + "," + march.objectId]["end_time"] = ServerState.Now;
+        }
+    }
+
+    /// <summary>Another player's request, as that player's game sends it.</summary>
+    private static JObject Send(GameSession session, Account player, string path, params (string key, object value)[] fields)
+    {
+        Reply reply = session.Server.Dispatch(new Request(path, fields.ToDictionary(f => f.key, f => new List<string> { f.value.ToString() }), player));
+        Assert.Equal(200, reply.Status);
+        return reply.Body;
+    }
+
+    [Fact]
+    public void AGatheringMarchGathersWhatItsTroopsCarryAtANodeAndBringsItHome()
+    {
+        using var session = WithEgg(10);
+        session.BootToCity();
+        Assert.Null(Call((ok, failed) => HeroManager.HireHero(EMBERWING, data => ok(), Failed(failed))));
+        Site own = RealmStore.Instance.UserCitySite;
+        Site node = NodeInView(own);
+        ResourceNode kind = node.resourceNode;
+        Assert.Equal((ulong)kind.amount, node.size);
+        ResourceNodeInstancePacket instance = null;
+        Assert.Null(Call((ok, failed) => NonessentialManager.GetResourceNodeInstance(node.objectId, p => { instance = p; ok(); }, Failed(failed))));
+        Assert.Equal(kind.amount, instance.resourceNodeInstance.amount);
+        ulong troops = CityTroops(SPEARMAN);
+        float stored = Singleton<ResourceStore>.Instance.serverResources[kind.rewardId].amount;
+
+        // As the march dialog's gather button sends it: 50 spearmen carry 400.
+        UserMarchPacket packet = null;
+        Assert.Null(Call((ok, failed) => WorldManager.SendUserGatheringMarch(node.objectType, node.objectId, node.x, node.y, new List<int> { EMBERWING },
+            new Dictionary<int, ulong> { { SPEARMAN, 50 } }, null, p => { packet = p; ok(); }, Failed(failed))));
+        March march = packet.RequestMarch;
+        Assert.Equal(MarchType.USER_GATHERING, march.marchType);
+        Assert.Equal(node.key, march.DestinationSiteKey);
+        Assert.Equal(kind.name, march.targetName);
+        Assert.Equal(troops - 50, CityTroops(SPEARMAN));
+
+        // At the node it stays, gathering at the node's rate until it holds 400 less.
+        Arrive(session, Me(session), march);
+        Browse(own.x, own.y);
+        Activity gathering = null;
+        Assert.True(GameSession.RunUntil(() => (gathering = RealmStore.Instance.GetOngoingGatheringActivity(node.key, true)) != null, 10));
+        Assert.True(gathering.OwnedByMe);
+        Assert.True(RealmStore.Instance.userMarches[march.key].inActivity);
+        Assert.Equal((ulong)kind.amount - 400, gathering.size);
+        Assert.Equal((int)Math.Ceiling(400 * 60.0 / kind.gatheringRatePerMin), gathering.endTime - gathering.startTime);
+
+        // Done: the march turns home loaded, the node holds less, the gathering report tells of it.
+        GatheringDone(session, Me(session), march);
+        Browse(own.x, own.y);
+        Assert.True(GameSession.RunUntil(() => RealmStore.Instance.userMarches.GetValueOrDefault(march.key)?.returning == true, 10));
+        Assert.Equal(400UL, RealmStore.Instance.userMarches[march.key].GetAccumulatedComponentSize(RealmComponentType.RESOURCE));
+        Assert.True(GameSession.RunUntil(() => RealmStore.Instance.sites.GetValueOrDefault(node.key)?.size == (ulong)kind.amount - 400, 10));
+        Assert.Null(RealmStore.Instance.GetOngoingGatheringActivity(node.key, true));
+        Arrive(session, Me(session), RealmStore.Instance.userMarches[march.key]);
+        Assert.Null(Call((ok, failed) => NonessentialManager.PollWorldUserState((int)march.marchType, march.objectId, 0, data => ok(), Failed(failed))));
+        Notice notice = Singleton<NoticeStore>.Instance.notices.Values.Single(n => n.type == NoticeType.GATHERING);
+        Assert.Null(Call((ok, failed) => CombatManager.GetGathering(notice.gatheringInstanceId, data => ok(), Failed(failed))));
+        ResourceGathering report = Singleton<CombatStore>.Instance.gatheringResults[notice.gatheringInstanceId];
+        Assert.True(report.completed && report.IsSuccess);
+        Assert.Equal(400, report.amountGathered);
+        Assert.Equal(kind.id, report.resNodeId);
+        Assert.Contains(EMBERWING, report.heroes.Keys);
+
+        // Home: the troops rejoin the city, the load goes to the stores.
+        Assert.False(RealmStore.Instance.userMarches.ContainsKey(march.key));
+        Assert.Equal(troops, CityTroops(SPEARMAN));
+        Assert.True(Singleton<ResourceStore>.Instance.serverResources[kind.rewardId].amount >= stored + 400);
+    }
+
+    [Fact]
+    public void AClanMatesRallyIsJoinedAndTheJoinedTroopsFightWithItAndComeHome()
+    {
+        using var session = new GameSession();
+        session.BootToCity();
+        Site own = RealmStore.Instance.UserCitySite;
+        Account mate = Rival(session, own.x + 2, own.y);
+        int groupId = Send(session, mate, "game/group/create_group/", ("name", "Rallies"), ("tag", "RLY"), ("description", "we rally"),
+            ("auto_accept_join", "True"), ("allow_join", "True"), ("use_points", "True"))["group_info"].Value<int>("group_id");
+        GroupManager.RequestJoin(groupId, null, null);
+        Assert.True(GameSession.RunUntil(() => GroupStore.Instance.isInGroup, 20));
+        Account rival = Rival(session, own.x + 4, own.y);
+        lock (session.Server.State)
+        {
+            rival.City["user_troops"]["0"]["1"]["amount"] = new JObject { [SPEARMAN.ToString()] = 100 };
+        }
+
+        // The mate's rally on the rival's city waits for joiners.
+        int rallyId = Send(session, mate, "game/world/send_user_offensive_march", ("target_type", 100), ("target_id", session.Server.State.CitySiteId(rival)),
+            ("target_x", own.x + 4), ("target_y", own.y), ("heroes", "[]"), ("troops", "{\"5001\":100}"), ("departure_delay", 0), ("rally_duration", 300))
+            .Value<int>("request_march_id");
+
+        // The clan's rally poll shows it, open to join.
+        SingletonBehaviour<PollController>.Instance.PerformClanRallyPoll(RealmStore.Instance);
+        Activity rally = null;
+        Assert.True(GameSession.RunUntil(() => (rally = RealmStore.Instance.activities.GetValueOrDefault(RealmObject.GetObjectKey((int)ActivityType.OFFENSIVE_REINFORCE, rallyId))) != null, 10));
+        Assert.True(rally.AllowJoin);
+        Assert.True(rally.OwnedByMyClan);
+        Assert.True(RealmStore.Instance.activities[RealmObject.GetObjectKey((int)ActivityType.COMBAT, rallyId)].IsRallyCombatActivity);
+
+        // As the rally dialog's join button sends the troops.
+        ulong troops = CityTroops(SPEARMAN);
+        UserMarchPacket packet = null;
+        Assert.Null(Call((ok, failed) => WorldManager.SendUserRallyJoinMarch(rally.siteObjectType, rally.siteObjectId, rally.x, rally.y,
+            new Dictionary<int, ulong> { { SPEARMAN, 100 } }, rally.objectId, p => { packet = p; ok(); }, Failed(failed))));
+        March join = packet.RequestMarch;
+        Assert.Equal(MarchType.USER_RALLY_JOIN, join.marchType);
+        Assert.Equal(rallyId, join.targetActivityId);
+        Assert.False(join.isInitiator);
+        Assert.False(join.recallable);
+        Assert.Equal(troops - 100, CityTroops(SPEARMAN));
+
+        // At the mate's city the troops wait in the rally.
+        Arrive(session, Me(session), join);
+        Browse(own.x + 2, own.y);
+        Assert.True(GameSession.RunUntil(() => RealmStore.Instance.userMarches.GetValueOrDefault(join.key)?.inActivity == true, 10));
+        Assert.True(GameSession.RunUntil(() => RealmStore.Instance.activities.GetValueOrDefault(rally.key)?.size == 100, 10));
+        Assert.Contains(RealmStore.Instance.GetMarchesWithTargetActivity(rally.key), m => m.key.Equals(join.key));
+
+        // The rally sets out and wins with both players' troops; the joined march turns home.
+        Arrive(session, mate, RealmStore.Instance.marches[RealmObject.GetObjectKey((int)MarchType.USER_OFFENSIVE_STATIC, rallyId)]);
+        Browse(own.x + 2, own.y);
+        Assert.True(GameSession.RunUntil(() => RealmStore.Instance.userMarches.GetValueOrDefault(join.key)?.returning == true, 10));
+        Assert.True(rival.City["user_troops"]["0"]["1"]["amount"].Value<ulong>(SPEARMAN.ToString()) < 100);
+        Assert.Null(Call((ok, failed) => CombatManager.GetCombat(rallyId, data => ok(), Failed(failed))));
+        Combat report = Singleton<CombatStore>.Instance.combatResults[rallyId];
+        Assert.True(report.attackerSuccess);
+        Assert.Equal(mate.UserId, report.attackerId);
+        Assert.Equal(100, report.attackerReinforceSize);
+
+        // Home with the survivors.
+        Arrive(session, Me(session), RealmStore.Instance.userMarches[join.key]);
+        Assert.Null(Call((ok, failed) => NonessentialManager.GetUserMarch((int)join.marchType, join.objectId, data => ok(), Failed(failed))));
+        Assert.False(RealmStore.Instance.userMarches.ContainsKey(join.key));
+        Assert.InRange(CityTroops(SPEARMAN), troops - 100 + 1, troops - 1);
+    }
+
+    [Fact]
+    public void AGatheringOrRallyJoinTheServerRefusesKeepsTheTroopsInTheCity()
+    {
+        using var session = WithEgg(10);
+        session.BootToCity();
+        Assert.Null(Call((ok, failed) => HeroManager.HireHero(EMBERWING, data => ok(), Failed(failed))));
+        Site own = RealmStore.Instance.UserCitySite;
+        Site node = NodeInView(own);
+        ulong troops = CityTroops(SPEARMAN);
+        var some = new Dictionary<int, ulong> { { SPEARMAN, 20 } };
+
+        // Gatherers need a dragon to lead them, and a node where it stands.
+        Assert.Contains("dragon", Call((ok, failed) => WorldManager.SendUserGatheringMarch(node.objectType, node.objectId, node.x, node.y, new List<int>(), some, null, p => ok(), Failed(failed))));
+        Assert.Contains("gone", Call((ok, failed) => WorldManager.SendUserGatheringMarch(node.objectType, node.objectId, node.x + 1, node.y, new List<int> { EMBERWING }, some, null, p => ok(), Failed(failed))));
+
+        // A node held by a gathering march takes no other.
+        Assert.Null(Call((ok, failed) => WorldManager.SendUserGatheringMarch(node.objectType, node.objectId, node.x, node.y, new List<int> { EMBERWING }, some, null, p => ok(), Failed(failed))));
+        Assert.Contains("already gathering", Call((ok, failed) => WorldManager.SendUserGatheringMarch(node.objectType, node.objectId, node.x, node.y, new List<int> { EMBERWING }, some, null, p => ok(), Failed(failed))));
+        Assert.Equal(troops - 20, CityTroops(SPEARMAN));
+
+        // Only clan mates join a rally.
+        Account stranger = Rival(session, own.x + 2, own.y + 2);
+        Account rival = Rival(session, own.x + 4, own.y + 2);
+        int rallyId = Send(session, stranger, "game/world/send_user_offensive_march", ("target_type", 100), ("target_id", session.Server.State.CitySiteId(rival)),
+            ("target_x", own.x + 4), ("target_y", own.y + 2), ("heroes", "[]"), ("troops", "{\"5001\":50}"), ("departure_delay", 0), ("rally_duration", 300))
+            .Value<int>("request_march_id");
+        Assert.Contains("clan mates", Call((ok, failed) => WorldManager.SendUserRallyJoinMarch((int)SiteType.USER_CITY, session.Server.State.CitySiteId(stranger), own.x + 2, own.y + 2,
+            some, rallyId, p => ok(), Failed(failed))));
+        Assert.Equal(troops - 20, CityTroops(SPEARMAN));
+        Assert.Single((JObject)Me(session).Realm["marches"]);
+    }
 }

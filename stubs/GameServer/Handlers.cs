@@ -81,7 +81,7 @@ namespace GameServerStandIn
                 ("user_city", state.UserCity(r.User)),
                 ("world_state", state.WorldState(new[] { state.CitySegmentId(r.User) }))));
             server.Route("game/nonessential/poll_segments_realm_state", r => Answer(("world_state", state.WorldState(r.Ints("segment_ids")))));
-            server.Route("game/nonessential/poll_clan_realm_state/", r => Answer(("world_state", state.WorldState(Enumerable.Empty<int>()))));
+            server.Route("game/nonessential/poll_clan_realm_state/", r => Answer(("world_state", Jobs.ClanRallyState(state, r.User))));
             server.Route("game/poll/quests/", r => Answer(("quests", r.User.City["quests"] ?? new JObject())));
             server.Route("game/poll/competitions/", r => Answer(
                 ("competition_instances", r.User.City["competition_instances"] ?? new JObject()),

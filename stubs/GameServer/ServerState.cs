@@ -203,7 +203,7 @@ namespace GameServerStandIn
             return Seed.Value<int>("city_site_id_base") + account.UserId;
         }
 
-        /// <summary>The segments asked for, with what stands in them: the cities and the marches (Jobs/Realm.cs); no activities.</summary>
+        /// <summary>The segments asked for, with what stands in them: the cities, monsters, resource nodes, marches and activities (Jobs/Realm*.cs).</summary>
         public JObject WorldState(IEnumerable<int> segmentIds)
         {
             var segments = new JObject();

@@ -38,7 +38,7 @@ namespace GameServerStandIn
         }
 
         /// <summary>The realm's paths and rules, apart from the other groups' helpers.</summary>
-        private static class Realm
+        private static partial class Realm
         {
             private const int SITE_USER_CITY = 100;
             private const int SITE_WORLD_PVE = 101;
@@ -121,6 +121,7 @@ namespace GameServerStandIn
                 server.Route("game/world/send_user_scouting_march", r => Told(server, SendMarch(state, r, MARCH_SCOUTING)));
                 server.Route("game/world/send_user_resource_march", r => Told(server, SendMarch(state, r, MARCH_RESOURCE)));
                 server.Route("game/world/send_user_casting_march", r => SendMarch(state, r, MARCH_CASTING));
+                RegisterGathering(server);
 
                 // J19: managing marches.
                 server.Route("game/world/recall_user_march", r => Recall(state, r));
@@ -323,6 +324,7 @@ namespace GameServerStandIn
                         sites[Key(SITE_WORLD_PVE, monsterId)] = monster;
                     }
                 }
+                FillGathering(state, segmentIds, worldState);
                 var marches = (JObject)worldState["marches"];
                 foreach (Account account in state.Accounts.ToList())
                 {
@@ -543,8 +545,8 @@ namespace GameServerStandIn
                         break;
                     case MARCH_GATHERING:
                     case MARCH_RALLY_JOIN:
-                        // The realm has no resource nodes and no rallies to join.
-                        throw new GameError("There is nothing to join there.", "invalid_target");
+                        CheckGatheringOrJoin(state, user, r, marchType, target, troops, heroes);
+                        break;
                     default:
                         if (targetType == SITE_WORLD_PVE && (marchType == MARCH_OFFENSIVE || marchType == MARCH_SCOUTING))
                         {
@@ -578,7 +580,7 @@ namespace GameServerStandIn
                 {
                     throw new GameError("Only clan mates can be reinforced or sent resources.", "not_clan_mate");
                 }
-                if (marchType == MARCH_OFFENSIVE || marchType == MARCH_DEFENSIVE)
+                if (marchType == MARCH_OFFENSIVE || marchType == MARCH_DEFENSIVE || marchType == MARCH_GATHERING || marchType == MARCH_RALLY_JOIN)
                 {
                     if (troops.Count == 0)
                     {
@@ -708,6 +710,7 @@ namespace GameServerStandIn
                 Move(march, cityX, cityY, targetX, targetY, now + delay, tilesPerSecond, marchType == MARCH_CASTING ? CASTING_SECONDS : (int?)null);
                 march["departure_time"] = now;
                 Marches(user)[Key(marchType, marchId)] = march;
+                SetOut(state, user, march, r);
 
                 if (troops.Count > 0)
                 {
@@ -846,6 +849,7 @@ namespace GameServerStandIn
                         }
                     }
                 }
+                SettleActivities(state, now);
             }
 
             /// <summary>A march back home: its troops rejoin the city, what it carries goes to the city's stores.</summary>
@@ -944,7 +948,15 @@ namespace GameServerStandIn
                     case MARCH_SCOUTING:
                         Scout(state, owner, target, targetId == null || city ? null : Monster(state, targetId.Value), march, now);
                         break;
+                    case MARCH_GATHERING:
+                    case MARCH_RALLY_JOIN:
+                        if (Station(state, owner, march, now))
+                        {
+                            return;
+                        }
+                        break;
                     case MARCH_OFFENSIVE:
+                        RallyLoan loan = LendRallyTroops(state, owner, march);
                         if (target != null)
                         {
                             Fight(state, owner, target, march);
@@ -953,6 +965,7 @@ namespace GameServerStandIn
                         {
                             FightMonster(state, owner, march, targetId.Value, now);
                         }
+                        TakeBackRallyTroops(state, owner, march, loan);
                         break;
                 }
                 Return(state, owner, march, now);
@@ -1143,6 +1156,7 @@ namespace GameServerStandIn
                     Home(state, user, Key(march.Value<int>("object_type"), march.Value<int>("object_id")), march, now);
                     return Handlers.Answer(("world_state", MarchState(state, null, Key(march.Value<int>("object_type"), march.Value<int>("object_id")))), ("user_troops", user.City["user_troops"]), ("bank_account", user.City["bank_account"]));
                 }
+                EndGathering(state, user, march, now);
                 Return(state, user, march, now);
                 return MarchPacket(state, user, march);
             }
