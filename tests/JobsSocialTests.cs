@@ -346,7 +346,7 @@ public class JobsSocialTests
     }
 
     [Fact]
-    public void BeingScoutedAndSentResourcesByAClanMateReachTheReportInbox()
+    public void BeingScoutedSentResourcesAndSentBackByAClanMateReachTheReportInbox()
     {
         using var session = new GameSession();
         session.BootToCity();
@@ -356,12 +356,20 @@ public class JobsSocialTests
         Account spy = session.Server.State.CreateAccount("Spy");
         Site city = RealmStore.Instance.UserCitySite;
 
-        // Others' marches reach the city; the realm poll settles them and what they left is pushed on the notices channel.
+        // Others' marches reach the city and ours the clan mate's; the realm poll settles them and what they left is pushed on the notices channel.
         As(session, owner, "game/world/send_user_resource_march", ("target_id", city.objectId), ("target_x", city.x), ("target_y", city.y), ("res1", 500));
         As(session, spy, "game/world/send_user_scouting_march", ("target_type", (int)SiteType.USER_CITY), ("target_id", city.objectId), ("target_x", city.x), ("target_y", city.y));
-        Arrive(session, owner);
-        Arrive(session, spy);
+        Jobs.CityPosition(session.Server.State, owner, out int x, out int y);
+        March reinforcement = null;
+        WorldManager.SendUserDefensiveMarch((int)SiteType.USER_CITY, session.Server.State.CitySiteId(owner), x, y, new Dictionary<int, ulong> { { 5001, 10 } }, packet => reinforcement = packet.RequestMarch);
+        Assert.True(GameSession.RunUntil(() => reinforcement != null, 20), string.Join("\n", session.ServerLog));
+        foreach (Account sender in new[] { owner, spy, Me(session) })
+        {
+            Arrive(session, sender);
+        }
         Browse(city.x, city.y);
+        As(session, owner, "game/world/return_other_user_march", ("march_type", (int)reinforcement.marchType), ("march_id", reinforcement.objectId));
+        Assert.True(GameSession.RunUntil(() => NoticeStore.Instance.notices.Values.Any(n => n.type == NoticeType.DEFENSIVE_REINFORCEMENT && n.fromUsername == owner.Username), 20));
         Notice scouted = null, received = null;
         Assert.True(GameSession.RunUntil(() => (scouted = NoticeStore.Instance.notices.Values.FirstOrDefault(n => n.type == NoticeType.SCOUTED)) != null
             && (received = NoticeStore.Instance.notices.Values.FirstOrDefault(n => n.type == NoticeType.RESOURCES_RECEIVED)) != null, 20), string.Join("\n", session.ServerLog));
