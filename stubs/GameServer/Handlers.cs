@@ -83,9 +83,6 @@ namespace GameServerStandIn
             server.Route("game/nonessential/poll_segments_realm_state", r => Answer(("world_state", state.WorldState(r.Ints("segment_ids")))));
             server.Route("game/nonessential/poll_clan_realm_state/", r => Answer(("world_state", state.WorldState(Enumerable.Empty<int>()))));
             server.Route("game/poll/quests/", r => Answer(("quests", r.User.City["quests"] ?? new JObject())));
-            server.Route("game/poll/competitions/", r => Answer(
-                ("competition_instances", r.User.City["competition_instances"] ?? new JObject()),
-                ("competition_progresses", r.User.City["competition_progresses"] ?? new JObject())));
 
             // The store's product list: what the seed offers; a purchase through the stand-in stays unpaid.
             server.Route("game/android/get_products/", r => Answer(

@@ -10,11 +10,13 @@ namespace GameServerStandIn
             RegisterRealm(server);
             RegisterSocial(server);
             RegisterMeta(server);
+            RegisterCompetitions(server);
         }
 
         static partial void RegisterCity(GameServer server);
         static partial void RegisterRealm(GameServer server);
         static partial void RegisterSocial(GameServer server);
         static partial void RegisterMeta(GameServer server);
+        static partial void RegisterCompetitions(GameServer server);
     }
 }
