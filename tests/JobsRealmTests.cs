@@ -817,6 +817,9 @@ public class JobsRealmTests
         Assert.True(rally.AllowJoin);
         Assert.True(rally.OwnedByMyClan);
         Assert.True(RealmStore.Instance.activities[RealmObject.GetObjectKey((int)ActivityType.COMBAT, rallyId)].IsRallyCombatActivity);
+        Assert.Null(Call((ok, failed) => NonessentialManager.GetCombat(rallyId, data => ok(), Failed(failed))));
+        Assert.True(Singleton<CombatStore>.Instance.combatResults[rallyId].IsRallyCombat);
+        Assert.False(Singleton<CombatStore>.Instance.combatResults[rallyId].completed);
 
         // As the rally dialog's join button sends the troops.
         ulong troops = CityTroops(SPEARMAN);
@@ -844,7 +847,7 @@ public class JobsRealmTests
         Assert.True(rival.City["user_troops"]["0"]["1"]["amount"].Value<ulong>(SPEARMAN.ToString()) < 100);
         Assert.Null(Call((ok, failed) => CombatManager.GetCombat(rallyId, data => ok(), Failed(failed))));
         Combat report = Singleton<CombatStore>.Instance.combatResults[rallyId];
-        Assert.True(report.attackerSuccess);
+        Assert.True(report.attackerSuccess && report.completed && report.IsRallyCombat);
         Assert.Equal(mate.UserId, report.attackerId);
         Assert.Equal(100, report.attackerReinforceSize);
 

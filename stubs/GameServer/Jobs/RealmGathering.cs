@@ -69,6 +69,21 @@ namespace GameServerStandIn
                         ("reward_descriptions", kind["reward_descriptions"]),
                         ("world_state", state.WorldState(new[] { SegmentOf(state, node.Value<int>("x"), node.Value<int>("y")) })));
                 });
+                server.Route("game/nonessential/get_combat", r =>
+                {
+                    // A battle the player fought, or a rally of the player's clan still to fight.
+                    Account user = r.User;
+                    Settle(state);
+                    int id = r.Int("instance_id");
+                    JObject combat = (user.City["combats"] as JObject)?[id.ToString()] as JObject ?? RallyCombat(state, user, id);
+                    if (combat == null)
+                    {
+                        throw new GameError("That battle is over.", "combat_not_found");
+                    }
+                    return Handlers.Answer(
+                        ("combats", new JObject { [id.ToString()] = combat }),
+                        ("world_state", state.WorldState(new[] { SegmentOf(state, combat.Value<int>("x"), combat.Value<int>("y")) })));
+                });
                 server.Route("game/nonessential/get_user_activity", r =>
                 {
                     _ = r.User;
@@ -651,6 +666,30 @@ namespace GameServerStandIn
                 state.MarkChanged();
             }
 
+            /// <summary>The battle a rally of the player's clan is to fight, as it stands: not fought yet.</summary>
+            private static JObject RallyCombat(ServerState state, Account user, int rallyId)
+            {
+                Account leader;
+                JObject rally = Rally(state, rallyId, out leader);
+                var march = rally == null ? null : Marches(leader)[Key(MARCH_OFFENSIVE, rallyId)] as JObject;
+                var combat = rally == null ? null : (JObject)Activities(leader)[Key(ACTIVITY_COMBAT, rallyId)];
+                if (march == null || (leader != user && (GroupId(user) == null || GroupId(user) != GroupId(leader))))
+                {
+                    return null;
+                }
+                int targetType = combat.Value<int>("site_object_type");
+                int targetId = combat.Value<int>("site_object_id");
+                Account target = targetType == SITE_USER_CITY ? state.Accounts.FirstOrDefault(a => state.CitySiteId(a) == targetId) : null;
+                JObject report = CombatReport(state, leader, march, targetType, target?.UserId ?? targetId, target?.Username ?? Monster(state, targetId)?.Value<string>("name"),
+                    target == null ? null : GroupId(target), combat.Value<int>("x"), combat.Value<int>("y"), false, true);
+                report["rally_initiated_time"] = march["departure_time"];
+                report["attacker_reinforce_size"] = rally["size"];
+                report["start_time"] = march["destination_time"];
+                report["end_time"] = march["destination_time"];
+                report["completed"] = false;
+                return report;
+            }
+
             /// <summary>The rally's activities count the troops and marches joining it.</summary>
             private static void RallyChanged(ServerState state, Account leader, int rallyId)
             {
@@ -688,6 +727,7 @@ namespace GameServerStandIn
             /// <summary>The troops the rally's joined marches lend to the leader's march for its fight.</summary>
             private sealed class RallyLoan
             {
+                public bool IsRally;
                 public readonly List<KeyValuePair<Account, JObject>> Joined = new List<KeyValuePair<Account, JObject>>();
                 public readonly Dictionary<string, ulong> Fighting = new Dictionary<string, ulong>();
             }
@@ -700,6 +740,7 @@ namespace GameServerStandIn
                 {
                     return loan;
                 }
+                loan.IsRally = true;
                 int rallyId = march.Value<int>("object_id");
                 JObject pool = (JObject)TroopPool(leader, POOL_MARCH, rallyId, true)["amount"];
                 foreach (var joiner in RallyJoiners(state, rallyId).Where(j => j.Value.Value<int?>("stationing_object_type") == ACTIVITY_OFFENSIVE_REINFORCE))
@@ -717,11 +758,11 @@ namespace GameServerStandIn
 
             /// <summary>
             /// After the fight each joined march takes back its share of the survivors of each kind, and
-            /// its owner gets the battle report; the leader's march keeps the rest and the loot.
+            /// its owner gets the battle report (a rally's); the leader's march keeps the rest and the loot.
             /// </summary>
             private static void TakeBackRallyTroops(ServerState state, Account leader, JObject march, RallyLoan loan)
             {
-                if (loan.Joined.Count == 0)
+                if (!loan.IsRally)
                 {
                     return;
                 }
@@ -731,6 +772,7 @@ namespace GameServerStandIn
                 var report = (leader.City["combats"] as JObject)?[rallyId.ToString()] as JObject;
                 if (report != null)
                 {
+                    report["rally_initiated_time"] = march["departure_time"];
                     report["attacker_reinforce_size"] = loan.Joined.Sum(j => (long)j.Value.Value<ulong>("size"));
                 }
                 foreach (var joiner in loan.Joined)
