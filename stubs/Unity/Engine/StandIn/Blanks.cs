@@ -9,9 +9,12 @@ namespace UnityEngine.StandIn
     /// What a scene, prefab or asset would hold, for one whose content is not here: its serialized
     /// fields as the engine's deserialization leaves them (lists, arrays and serializable classes
     /// never null, strings empty), a reference to an object or component a blank child carrying it
-    /// (a button drawn by an image of its own), a reference to a settings asset a blank asset. Art
-    /// (sprites, materials, clips) stays unset. The game's own components are made two levels down
-    /// from the blank object, the engine's three.
+    /// (a UI part, a button or one of the game's UI behaviours, drawn by an image of its own), a
+    /// reference to a settings asset a blank asset. Art (sprites, textures, materials, fonts, meshes,
+    /// clips) is a blank placeholder named after its field, and an image part draws a blank sprite
+    /// named after its part. A settings asset's table whose entries lead with enum keys holds an
+    /// entry for each of their values (a style table has every style). The game's own components
+    /// are made two levels down from the blank object, the engine's three.
     /// </summary>
     public static class Blanks
     {
@@ -67,6 +70,13 @@ namespace UnityEngine.StandIn
         {
             ScriptableObject asset = ScriptableObject.CreateUninitialised(type);
             asset.name = type.Name;
+            foreach (FieldInfo field in type.GetFields(BindingFlags.Instance | BindingFlags.Public))
+            {
+                if (field.FieldType.IsArray && !field.IsInitOnly && !field.IsNotSerialized && field.GetValue(asset) == null)
+                {
+                    field.SetValue(asset, Table(field.FieldType.GetElementType(), resolve, depth + 1));
+                }
+            }
             Fill(asset, resolve, depth + 1);
             asset.Activate();
             return asset;
@@ -92,11 +102,22 @@ namespace UnityEngine.StandIn
                 return null;
             }
             Fill(component, resolve, depth + 1);
+            if (component is EventSystems.UIBehaviour && !IsEngineType(type) && go.GetComponent<UI.Graphic>() == null)
+            {
+                go.AddComponent<UI.Image>();
+            }
             foreach (UI.Selectable selectable in go.GetComponents<UI.Selectable>())
             {
                 if (selectable.targetGraphic == null)
                 {
                     selectable.targetGraphic = go.GetComponent<UI.Image>() ?? go.AddComponent<UI.Image>();
+                }
+            }
+            foreach (UI.Image image in go.GetComponents<UI.Image>())
+            {
+                if (image.sprite == null)
+                {
+                    image.sprite = Sprite.Placeholder(go.name);
                 }
             }
             return component;
@@ -105,6 +126,61 @@ namespace UnityEngine.StandIn
         private static bool IsEngineType(Type type)
         {
             return type.Assembly == typeof(Object).Assembly || type == typeof(object);
+        }
+
+        /// <summary>
+        /// A settings asset's table: an entry for each combination of the values of the enum fields
+        /// its entries lead with (none for entries that lead with another field).
+        /// </summary>
+        private static Array Table(Type entry, Resolve resolve, int depth)
+        {
+            var keys = new List<FieldInfo>();
+            if (entry.IsClass && entry.IsDefined(typeof(SerializableAttribute), false) && entry.GetConstructor(Type.EmptyTypes) != null)
+            {
+                foreach (FieldInfo field in entry.GetFields(BindingFlags.Instance | BindingFlags.Public))
+                {
+                    if (!field.FieldType.IsEnum)
+                    {
+                        break;
+                    }
+                    keys.Add(field);
+                }
+            }
+            var entries = new List<object>();
+            if (keys.Count > 0)
+            {
+                AddEntries(entry, keys, new object[keys.Count], 0, entries, resolve, depth);
+            }
+            Array table = Array.CreateInstance(entry, entries.Count);
+            for (int i = 0; i < entries.Count; i++)
+            {
+                table.SetValue(entries[i], i);
+            }
+            return table;
+        }
+
+        private static void AddEntries(Type entry, List<FieldInfo> keys, object[] key, int index, List<object> entries, Resolve resolve, int depth)
+        {
+            if (index == keys.Count)
+            {
+                object value = Activator.CreateInstance(entry);
+                for (int i = 0; i < keys.Count; i++)
+                {
+                    keys[i].SetValue(value, key[i]);
+                }
+                Fill(value, resolve, depth + 1);
+                entries.Add(value);
+                return;
+            }
+            var seen = new HashSet<object>();
+            foreach (object value in Enum.GetValues(keys[index].FieldType))
+            {
+                if (seen.Add(value))
+                {
+                    key[index] = value;
+                    AddEntries(entry, keys, key, index + 1, entries, resolve, depth);
+                }
+            }
         }
 
         private static object Value(Type type, string name, Component owner, Resolve resolve, int depth)
@@ -141,7 +217,7 @@ namespace UnityEngine.StandIn
             }
             if (typeof(Object).IsAssignableFrom(type))
             {
-                return null;
+                return type == typeof(TextAsset) || type == typeof(Shader) ? null : Resources.Placeholder(type, name);
             }
             if (type.IsArray)
             {
