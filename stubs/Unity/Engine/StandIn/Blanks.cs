@@ -18,8 +18,10 @@ namespace UnityEngine.StandIn
     /// </summary>
     public static class Blanks
     {
-        private const int DEPTH = 3;
-        private const int GAME_DEPTH = 2;
+        private const int DEPTH = 5;
+        private const int GAME_DEPTH = 4;
+        /// <summary>How deep the engine's deserialization makes serializable classes held by value.</summary>
+        private const int SERIALIZATION_DEPTH = 10;
 
         /// <summary>
         /// What a field holds when the caller knows (a reference a scene sets to one of its objects),
@@ -101,7 +103,11 @@ namespace UnityEngine.StandIn
             {
                 return null;
             }
-            Fill(component, resolve, depth + 1);
+            // The components it requires came with it, and are filled as well.
+            foreach (Component carried in go.GetComponents<Component>())
+            {
+                Fill(carried, resolve, depth + 1);
+            }
             if (component is EventSystems.UIBehaviour && !IsEngineType(type) && go.GetComponent<UI.Graphic>() == null)
             {
                 go.AddComponent<UI.Image>();
@@ -228,7 +234,7 @@ namespace UnityEngine.StandIn
                 return Activator.CreateInstance(type);
             }
             if (type.IsClass && !type.IsAbstract && type.IsDefined(typeof(SerializableAttribute), false) && !typeof(Delegate).IsAssignableFrom(type)
-                && type.GetConstructor(Type.EmptyTypes) != null && depth < DEPTH)
+                && type.GetConstructor(Type.EmptyTypes) != null && depth < SERIALIZATION_DEPTH)
             {
                 object value = Activator.CreateInstance(type);
                 Fill(value, resolve, depth + 1, owner);
