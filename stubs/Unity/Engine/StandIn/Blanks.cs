@@ -31,7 +31,7 @@ namespace UnityEngine.StandIn
 
         public static readonly object NotDecided = new object();
 
-        /// <summary>The part the editor puts where a field names an abstract kind of UI part.</summary>
+        /// <summary>The part the editor puts where a field names an abstract kind of the engine's UI part (of the game's: its only kind).</summary>
         private static readonly Dictionary<Type, Type> usualParts = new Dictionary<Type, Type>
         {
             { typeof(TMPro.TMP_Text), typeof(TMPro.TextMeshProUGUI) },
@@ -129,6 +129,20 @@ namespace UnityEngine.StandIn
             return component;
         }
 
+        private static readonly Dictionary<Type, Type> onlyKinds = new Dictionary<Type, Type>();
+
+        /// <summary>The one concrete kind of an abstract kind of the game's, when it has only one (what the editor put there).</summary>
+        private static Type OnlyKind(Type type)
+        {
+            Type kind;
+            if (!onlyKinds.TryGetValue(type, out kind))
+            {
+                Type[] kinds = IsEngineType(type) ? new Type[0] : Array.FindAll(type.Assembly.GetTypes(), t => !t.IsAbstract && type.IsAssignableFrom(t));
+                kind = onlyKinds[type] = kinds.Length == 1 ? kinds[0] : null;
+            }
+            return kind;
+        }
+
         private static bool IsEngineType(Type type)
         {
             return type.Assembly == typeof(Object).Assembly || type == typeof(object);
@@ -202,7 +216,7 @@ namespace UnityEngine.StandIn
             if (typeof(Component).IsAssignableFrom(type))
             {
                 Type usual;
-                if (usualParts.TryGetValue(type, out usual))
+                if (usualParts.TryGetValue(type, out usual) || (type.IsAbstract && (usual = OnlyKind(type)) != null))
                 {
                     type = usual;
                 }
