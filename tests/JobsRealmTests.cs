@@ -739,6 +739,7 @@ public class JobsRealmTests
         Site node = NodeInView(own);
         ResourceNode kind = node.resourceNode;
         Assert.Equal((ulong)kind.amount, node.size);
+        Assert.True(AttributeStore.Instance.Query(AttributeType.GATHERING_LEVEL, 0f, AttributeContext.NONE) >= kind.level);
         ResourceNodeInstancePacket instance = null;
         Assert.Null(Call((ok, failed) => NonessentialManager.GetResourceNodeInstance(node.objectId, p => { instance = p; ok(); }, Failed(failed))));
         Assert.Equal(kind.amount, instance.resourceNodeInstance.amount);
