@@ -263,7 +263,7 @@ namespace GameServerStandIn
         /// <summary>
         /// The file of each bundle asset_bundle_config lists under its version (null for any other):
         /// its art is blank; its text assets (data such as the audio event map) are in "texts" by
-        /// asset name.
+        /// asset name, its data assets' serialized fields (the map layout) in "objects".
         /// </summary>
         public byte[] AssetBundle(string version, string name)
         {
@@ -277,6 +277,7 @@ namespace GameServerStandIn
                 ["version"] = version,
                 ["assets"] = Seed["asset_bundles"][name].DeepClone(),
                 ["texts"] = Seed["bundle_texts"]?[name]?.DeepClone() ?? new JObject(),
+                ["objects"] = Jobs.BundleObjects(this, name),
             }.ToString(Formatting.None));
         }
 

@@ -203,12 +203,12 @@ namespace GameServerStandIn
                 return account.Realm;
             }
 
-            /// <summary>Where the city stands: where it teleported to, else a place spread over the world by user id.</summary>
+            /// <summary>Where the city stands: where it teleported to, else a place on land spread over the world by user id.</summary>
             public static void CityPosition(ServerState state, Account account, out int x, out int y)
             {
                 JObject realm = Of(account);
-                x = realm.Value<int?>("x") ?? (account.UserId * 37) % state.World.Value<int>("width");
                 y = realm.Value<int?>("y") ?? (account.UserId * 53) % state.World.Value<int>("height");
+                x = realm.Value<int?>("x") ?? MapLayout.LandEastOf(state, (account.UserId * 37) % state.World.Value<int>("width"), y);
             }
 
             private static int SegmentOf(ServerState state, int x, int y)
@@ -539,6 +539,10 @@ namespace GameServerStandIn
                         if (target != null)
                         {
                             throw new GameError("Another city stands there.", "tile_occupied");
+                        }
+                        if (!MapLayout.IsLand(state, targetX, targetY))
+                        {
+                            throw new GameError("A city cannot stand on the sea.", "invalid_coordinate");
                         }
                         break;
                     case MARCH_GATHERING:
@@ -1210,6 +1214,10 @@ namespace GameServerStandIn
                 {
                     throw new GameError("A shield can only be put on your own city.", "invalid_target");
                 }
+                if (!MapLayout.CanShield(state, x, y))
+                {
+                    throw new GameError("Shields do not work on this island!", "invalid_zone");
+                }
                 int spellId = r.Int("spell_id");
                 JObject item = state.Seed["tech_tree"]["items"][spellId.ToString()] as JObject;
                 if (item == null || item.Value<int?>("lifetime") == null)
@@ -1251,7 +1259,7 @@ namespace GameServerStandIn
 
             /// <summary>
             /// The monster of that id as its site: each segment holds its monsters at places of their
-            /// own (none on a city), of a kind from the tech tree's pves; a slain one is gone until it
+            /// own (none on a city or the sea), of a kind from the tech tree's pves; a slain one is gone until it
             /// comes back whole after a while. Null when there is none.
             /// </summary>
             private static JObject Monster(ServerState state, int monsterId)
@@ -1266,7 +1274,7 @@ namespace GameServerStandIn
                 int segmentsPerRow = state.World.Value<int>("width") / size;
                 int x = (segmentId % segmentsPerRow) * size + (segmentId * 7 + k * 11 + 3) % size;
                 int y = (segmentId / segmentsPerRow) * size + (segmentId * 5 + k * 13 + 5) % size;
-                if (CityAt(state, x, y) != null)
+                if (CityAt(state, x, y) != null || !MapLayout.IsLand(state, x, y))
                 {
                     return null;
                 }

@@ -1,5 +1,5 @@
 // Stand-in for the Unity engine: UnityEngine.AssetBundle. A bundle file is just bytes here; its assets are missing art,
-// so LoadAsset gives a blank placeholder of the asked type named after the asset.
+// so LoadAsset gives a blank placeholder of the asked type named after the asset; its text and data assets are in its JSON.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -78,6 +78,22 @@ namespace UnityEngine
             }
         }
 
+        /// <summary>A data asset's serialized fields: the bundle's JSON object holds them in "objects" by asset name.</summary>
+        private string Fields(string assetName)
+        {
+            try
+            {
+                Newtonsoft.Json.Linq.JObject content = Newtonsoft.Json.Linq.JObject.Parse(new UTF8Encoding(false, true).GetString(m_Bytes));
+                Newtonsoft.Json.Linq.JObject objects = content["objects"] as Newtonsoft.Json.Linq.JObject;
+                Newtonsoft.Json.Linq.JProperty fields = objects == null ? null : objects.Property(assetName, StringComparison.OrdinalIgnoreCase);
+                return fields == null ? Text(assetName) : fields.Value.ToString(Newtonsoft.Json.Formatting.None);
+            }
+            catch (Exception e) when (e is ArgumentException || e is Newtonsoft.Json.JsonException)
+            {
+                return null;
+            }
+        }
+
         public T LoadAsset<T>(string name) where T : Object
         {
             return (T)LoadAsset(name, typeof(T));
@@ -96,13 +112,18 @@ namespace UnityEngine
             {
                 string text = typeof(TextAsset).IsAssignableFrom(kind) ? Text(name) : null;
                 bool registered = (kind == typeof(GameObject) || typeof(Component).IsAssignableFrom(kind)) && Resources.HasPrefab(name);
-                if (text == null && typeof(ScriptableObject).IsAssignableFrom(kind) && !kind.IsAbstract && (text = Text(name)) != null)
+                if (text == null && typeof(ScriptableObject).IsAssignableFrom(kind) && !kind.IsAbstract && (text = Fields(name)) != null)
                 {
-                    // A data asset whose serialized fields the bundle carries: read, filled, then woken.
+                    // A data asset whose serialized fields the bundle carries: read, filled, told it is
+                    // deserialized, then woken.
                     ScriptableObject data = ScriptableObject.CreateUninitialised(kind);
                     data.name = Path.GetFileNameWithoutExtension(name);
                     JsonUtility.FromJsonOverwrite(text, data);
                     StandIn.Blanks.Fill(data);
+                    if (data is ISerializationCallbackReceiver)
+                    {
+                        ((ISerializationCallbackReceiver)data).OnAfterDeserialize();
+                    }
                     data.Activate();
                     m_Assets[key] = data;
                     return data;

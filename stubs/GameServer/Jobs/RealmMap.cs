@@ -1,0 +1,171 @@
+// Stands in for the game server's realm map layout: the land, sea, islands and zones of the world, shipped to the client as its map layout asset.
+using System.Linq;
+using System.Text;
+using Newtonsoft.Json.Linq;
+
+namespace GameServerStandIn
+{
+    public static partial class Jobs
+    {
+        /// <summary>
+        /// The data assets a bundle carries with their serialized fields, by asset name: the world's
+        /// map layout goes in the bundle that names it (not one that holds any asset at all).
+        /// </summary>
+        public static JObject BundleObjects(ServerState state, string bundleName)
+        {
+            var objects = new JObject();
+            string mapName = MapLayout.AssetName(state);
+            if (state.Seed["asset_bundles"][bundleName].Select(entry => entry.Value<string>().TrimEnd('*'))
+                .Any(prefix => prefix.Length > 0 && mapName.StartsWith(prefix, System.StringComparison.Ordinal)))
+            {
+                objects[mapName] = new JRaw(MapLayout.Serialized(state));
+            }
+            return objects;
+        }
+
+        /// <summary>
+        /// The world's map, made from the seed's "map_layout" numbers: the world's width x height in
+        /// tiles, sea in the listed column bands, the isle between its columns and the mainland
+        /// everywhere else. The rows listed as badlands lie in a zone where shields do not work; the
+        /// sea can be neither teleported to nor shielded. Mainland and isle reach each other by
+        /// scouting only. Sites are placed on land (Realm.cs).
+        /// </summary>
+        public static class MapLayout
+        {
+            public const int SEA = 0;
+            public const int MAINLAND = 1;
+            public const int ISLE = 2;
+            private const int GRASSLANDS = 0;
+            private const int BADLANDS = 1;
+            private const int WATER = 2;
+            private const int MARCH_SCOUTING = 201;
+
+            private static JObject Layout(ServerState state)
+            {
+                return (JObject)state.Seed["map_layout"];
+            }
+
+            private static bool Within(JToken band, int value)
+            {
+                return value >= band[0].Value<int>() && value < band[1].Value<int>();
+            }
+
+            /// <summary>The island at (x, y), SEA for none.</summary>
+            public static int IslandAt(ServerState state, int x, int y)
+            {
+                JObject layout = Layout(state);
+                if (layout["sea_columns"].Any(band => Within(band, x)))
+                {
+                    return SEA;
+                }
+                return Within(layout["isle_columns"], x) ? ISLE : MAINLAND;
+            }
+
+            public static bool IsLand(ServerState state, int x, int y)
+            {
+                return IslandAt(state, x, y) != SEA;
+            }
+
+            public static bool CanShield(ServerState state, int x, int y)
+            {
+                return IsLand(state, x, y) && !Within(Layout(state)["badlands_rows"], y);
+            }
+
+            /// <summary>The nearest land eastwards of (x, y) along its row (wrapping round the world).</summary>
+            public static int LandEastOf(ServerState state, int x, int y)
+            {
+                int width = state.World.Value<int>("width");
+                for (int step = 0; step < width; step++)
+                {
+                    if (IsLand(state, (x + step) % width, y))
+                    {
+                        return (x + step) % width;
+                    }
+                }
+                return x;
+            }
+
+            /// <summary>The map layout asset's name, as the client asks for the world's map.</summary>
+            public static string AssetName(ServerState state)
+            {
+                return "[MapLayout]_" + state.World["meta"].Value<string>("filename");
+            }
+
+            /// <summary>
+            /// The map layout asset's serialized fields (the client's RealmMap): the zones, islands and
+            /// tile types, and one tile for each land tile (a tile not listed is open sea). A tile's id
+            /// counts rows from the top: (height - y - 1) * width + x.
+            /// </summary>
+            public static string Serialized(ServerState state)
+            {
+                int width = state.World.Value<int>("width");
+                int height = state.World.Value<int>("height");
+                var map = new JObject
+                {
+                    ["width"] = width,
+                    ["height"] = height,
+                    ["tileTextureSize"] = 1,
+                    ["serializedWaterTileTypeId"] = WATER,
+                    ["serializedZones"] = new JArray
+                    {
+                        new JObject { ["id"] = "Heartland", ["canTeleport"] = true, ["canShield"] = true },
+                        new JObject { ["id"] = "Wilds", ["canTeleport"] = true, ["canShield"] = false },
+                        new JObject { ["id"] = "Sea", ["canTeleport"] = false, ["canShield"] = false },
+                    },
+                    ["serializedIslands"] = new JArray
+                    {
+                        Island(MAINLAND, ISLE),
+                        Island(ISLE, MAINLAND),
+                    },
+                    ["serializedTileTypes"] = new JArray
+                    {
+                        TileType(GRASSLANDS, "Grasslands", "Heartland", 2),
+                        TileType(BADLANDS, "Badlands", "Wilds", 3),
+                        TileType(WATER, "Water", "Sea", 8),
+                    },
+                };
+                // The tiles are many: written straight out, each with only what differs from a tile's defaults.
+                var tiles = new StringBuilder("[");
+                for (int y = 0; y < height; y++)
+                {
+                    for (int x = 0; x < width; x++)
+                    {
+                        int island = IslandAt(state, x, y);
+                        if (island == SEA)
+                        {
+                            continue;
+                        }
+                        tiles.Append(tiles.Length > 1 ? "," : string.Empty).Append("{\"id\":").Append((height - y - 1) * width + x)
+                            .Append(CanShield(state, x, y) ? string.Empty : ",\"baseTileType\":" + BADLANDS)
+                            .Append(",\"islandId\":").Append(island).Append('}');
+                    }
+                }
+                map["serializedTileData"] = new JRaw(tiles.Append(']').ToString());
+                return map.ToString(Newtonsoft.Json.Formatting.None);
+            }
+
+            private static JObject Island(int id, int reaches)
+            {
+                return new JObject
+                {
+                    ["id"] = id,
+                    ["realmMapIslandDestinations"] = new JArray { new JObject { ["id"] = reaches, ["marchTypes"] = new JArray { MARCH_SCOUTING } } },
+                };
+            }
+
+            private static JObject TileType(int id, string name, string zone, int biome)
+            {
+                return new JObject
+                {
+                    ["id"] = id,
+                    ["name"] = name,
+                    ["dominantTerrainName"] = name,
+                    ["zone"] = zone,
+                    ["biomeData"] = biome + "-0",
+                    ["adjacentBiomes"] = new JArray { biome + "-0", biome + "-0", biome + "-0", biome + "-0" },
+                    ["polygons"] = new JArray(),
+                };
+            }
+        }
+    }
+}
