@@ -111,6 +111,10 @@ public class JobsRealmTests
         Assert.Equal(new RealmCoordinate(200, 200), site.Coordinate);
         Assert.False(site.OwnedByMe);
         Assert.Same(site, RealmStore.Instance.GetSiteAt(200, 200));
+
+        // The realm view finds it walking the map's tiles: on the isle, in the badlands.
+        Assert.Contains(site, RealmStore.Instance.GetSitesInRange(new RealmRange { Left = 197, Right = 203, Bottom = 197, Top = 203 }));
+        Assert.Equal("Badlands", WorldService.GetBiomeName(site.x, site.y));
     }
 
     [Fact]
@@ -128,7 +132,8 @@ public class JobsRealmTests
         }
         long rivalGold = rival.City["resources"]["1"].Value<long>("amount");
 
-        // As the march dialog's attack button sends it.
+        // The site's attack button is actionable (the map lets the march go), then the march dialog's attack button sends it.
+        Assert.True(WorldService.CanMarch(target.x, target.y, MarchType.USER_OFFENSIVE_STATIC));
         UserMarchPacket packet = null;
         Assert.Null(Call((ok, failed) => WorldManager.SendUserOffensiveMarch(target.objectType, target.objectId, target.x, target.y, new List<int>(),
             new Dictionary<int, ulong> { { SPEARMAN, 100 }, { 5002, 0 } }, 0, null, p => { packet = p; ok(); }, Failed(failed))));
@@ -666,6 +671,21 @@ public class JobsRealmTests
         Assert.Equal(slots, RealmStore.Instance.bookmarks.Count);
     }
 
+    /// <summary>The game's alert, once it shows a message with the given text.</summary>
+    private static bool Alerted(string text)
+    {
+        AlertModalController alert = null;
+        return GameSession.RunUntil(() => (alert = UnityEngine.Object.FindObjectOfType<AlertModalController>()) != null && alert.gameObject.activeInHierarchy && alert.message.text.Contains(text), 10);
+    }
+
+    /// <summary>Presses continue on the game's confirmation that asks the given question.</summary>
+    private static void Agree(string text)
+    {
+        ConfirmationModalController modal = null;
+        Assert.True(GameSession.RunUntil(() => (modal = UnityEngine.Object.FindObjectOfType<ConfirmationModalController>()) != null && modal.gameObject.activeInHierarchy && modal.description.text.Contains(text), 5), "no confirmation: " + text);
+        modal.OnContinueButtonClicked();
+    }
+
     [Fact]
     public void AShieldProtectsTheCityAndATeleportMovesIt()
     {
@@ -673,33 +693,77 @@ public class JobsRealmTests
         session.BootToCity();
         Site own = RealmStore.Instance.UserCitySite;
         Account me = Me(session);
+        var button = new GameObject("InventoryItem");
         lock (session.Server.State)
         {
             me.City["user_items"]["1906000001"] = new JObject { ["count"] = 1, ["counter_unit_id"] = 1906000001, ["last_modified"] = 0 };
         }
 
         // Without a teleport item the teleport is refused.
-        Assert.Contains("no teleport", Call((ok, failed) => WorldManager.SendUserCastingMarch(own.x + 5, own.y, 1901000001, 1, p => ok(), Failed(failed))));
+        Assert.True(WorldService.CanTeleport(own.x + 5, own.y));
+        WorldService.TeleportCall(button, own.x + 5, own.y);
+        Assert.True(Alerted("no teleport"));
 
-        // The shield, as the shield dialog applies it on the own city.
+        // The shield, as the shield inventory applies it on the own city; another one asks first, and there is none left.
         Assert.False(WorldService.IsUserShielded);
-        Assert.Null(Call((ok, failed) => WorldManager.ApplyInstantSpell(1906000001, own.x, own.y, new Dictionary<string, object> { { "shield_expiry_time", 0 } }, data => ok(), Failed(failed))));
-        Assert.True(WorldService.IsUserShielded);
+        Assert.True(WorldService.CanShield(own.x, own.y));
+        WorldService.ApplyShieldCall(button, 1906000001);
+        Assert.True(GameSession.RunUntil(() => WorldService.IsUserShielded, 10));
         Assert.Equal(0, Singleton<ItemStore>.Instance.userItems[1906000001].count);
-        Assert.NotNull(Call((ok, failed) => WorldManager.ApplyInstantSpell(1906000001, own.x, own.y, null, data => ok(), Failed(failed))));
+        WorldService.ApplyShieldCall(button, 1906000001);
+        Agree("replace the existing one");
+        Assert.True(Alerted("no such shield"));
 
-        // The teleport: a casting march; when it lands the city stands at the new place, unshielded.
+        // The teleport, as the teleport inventory sends it (the shield's loss confirmed): a casting
+        // march; when it lands the city stands at the new place, unshielded.
         lock (session.Server.State)
         {
             me.City["user_items"]["1901000001"] = new JObject { ["count"] = 1, ["counter_unit_id"] = 1901000001, ["last_modified"] = 0 };
         }
-        UserMarchPacket packet = null;
-        Assert.Null(Call((ok, failed) => WorldManager.SendUserCastingMarch(own.x + 5, own.y, 1901000001, 1, p => { packet = p; ok(); }, Failed(failed))));
+        WorldService.TeleportCall(button, own.x + 5, own.y);
+        Agree("shield on your city will be removed");
         Assert.True(GameSession.RunUntil(() => WorldService.IsUserTeleporting, 5));
-        Arrive(session, me, packet.RequestMarch);
+        Arrive(session, me, RealmStore.Instance.userMarches.Values.Single(m => m.marchType == MarchType.USER_CASTING));
         Assert.Null(Call((ok, failed) => WorldManager.GetUserCity(p => ok(), Failed(failed))));
         Assert.True(GameSession.RunUntil(() => RealmStore.Instance.UserCitySite.x == own.x + 5, 10));
         Assert.False(WorldService.IsUserShielded);
         Assert.False(WorldService.IsUserTeleporting);
+    }
+
+    [Fact]
+    public void TheMapDecidesWhereACityMayTeleportShieldAndMarch()
+    {
+        using var session = new GameSession();
+        session.BootToCity();
+        Site own = RealmStore.Instance.UserCitySite;
+        Account me = Me(session);
+        lock (session.Server.State)
+        {
+            me.City["user_items"]["1901000001"] = new JObject { ["count"] = 1, ["counter_unit_id"] = 1901000001, ["last_modified"] = 0 };
+            me.City["user_items"]["1906000001"] = new JObject { ["count"] = 1, ["counter_unit_id"] = 1906000001, ["last_modified"] = 0 };
+        }
+
+        // The sea: no teleport there (the teleport button stays unactionable, and the server refuses too).
+        Assert.False(WorldService.CanTeleport(195, own.y));
+        Assert.Contains("sea", Call((ok, failed) => WorldManager.SendUserCastingMarch(195, own.y, 1901000001, 1, p => ok(), Failed(failed))));
+        Assert.Equal(1, me.City["user_items"]["1901000001"].Value<int>("count"));
+
+        // The isle across it: teleports and scouts reach it, attacks do not.
+        Assert.True(WorldService.CanTeleport(210, own.y));
+        Assert.True(WorldService.CanMarch(210, own.y, MarchType.USER_SCOUTING));
+        Assert.False(WorldService.CanMarch(210, own.y, MarchType.USER_OFFENSIVE_STATIC));
+
+        // In the badlands shields do not work: the shield inventory only tells so, nothing is sent.
+        lock (session.Server.State)
+        {
+            Jobs.RealmOf(me)["y"] = 200;
+        }
+        Assert.Null(Call((ok, failed) => WorldManager.GetUserCity(p => ok(), Failed(failed))));
+        Assert.True(GameSession.RunUntil(() => RealmStore.Instance.UserCitySite.y == 200, 10));
+        Assert.False(WorldService.CanShield(own.x, 200));
+        WorldService.ApplyShieldCall(new GameObject("InventoryItem"), 1906000001);
+        Assert.True(Alerted("Shields do not work"));
+        Assert.Equal(1, me.City["user_items"]["1906000001"].Value<int>("count"));
+        Assert.False(WorldService.IsUserShielded);
     }
 }
