@@ -50,7 +50,7 @@ namespace GameServerStandIn
                 return value >= band[0].Value<int>() && value < band[1].Value<int>();
             }
 
-            /// <summary>The island at (x, y), SEA for none.</summary>
+            /// <summary>The island at (x, y), SEA for none (islands and sea go by column).</summary>
             public static int IslandAt(ServerState state, int x, int y)
             {
                 JObject layout = Layout(state);
@@ -100,6 +100,15 @@ namespace GameServerStandIn
             {
                 int width = state.World.Value<int>("width");
                 int height = state.World.Value<int>("height");
+                string numbers = width + "x" + height + Layout(state).ToString(Newtonsoft.Json.Formatting.None);
+                lock (made)
+                {
+                    string known;
+                    if (made.TryGetValue(numbers, out known))
+                    {
+                        return known;
+                    }
+                }
                 var map = new JObject
                 {
                     ["width"] = width,
@@ -124,25 +133,35 @@ namespace GameServerStandIn
                         TileType(WATER, "Water", "Sea", 8),
                     },
                 };
-                // The tiles are many: written straight out, each with only what differs from a tile's defaults.
+                // The tiles are many: written straight out, each with only what differs from a tile's
+                // defaults. The island goes by column, the zone by row.
+                int[] islands = Enumerable.Range(0, width).Select(x => IslandAt(state, x, 0)).ToArray();
+                bool[] badlands = Enumerable.Range(0, height).Select(y => Within(Layout(state)["badlands_rows"], y)).ToArray();
                 var tiles = new StringBuilder("[");
                 for (int y = 0; y < height; y++)
                 {
                     for (int x = 0; x < width; x++)
                     {
-                        int island = IslandAt(state, x, y);
-                        if (island == SEA)
+                        if (islands[x] == SEA)
                         {
                             continue;
                         }
                         tiles.Append(tiles.Length > 1 ? "," : string.Empty).Append("{\"id\":").Append((height - y - 1) * width + x)
-                            .Append(CanShield(state, x, y) ? string.Empty : ",\"baseTileType\":" + BADLANDS)
-                            .Append(",\"islandId\":").Append(island).Append('}');
+                            .Append(badlands[y] ? ",\"baseTileType\":" + BADLANDS : string.Empty)
+                            .Append(",\"islandId\":").Append(islands[x]).Append('}');
                     }
                 }
                 map["serializedTileData"] = new JRaw(tiles.Append(']').ToString());
-                return map.ToString(Newtonsoft.Json.Formatting.None);
+                string serialized = map.ToString(Newtonsoft.Json.Formatting.None);
+                lock (made)
+                {
+                    made[numbers] = serialized;
+                }
+                return serialized;
             }
+
+            /// <summary>The maps made so far, by the numbers they were made from (a map is large, its numbers few).</summary>
+            private static readonly System.Collections.Generic.Dictionary<string, string> made = new System.Collections.Generic.Dictionary<string, string>();
 
             private static JObject Island(int id, int reaches)
             {

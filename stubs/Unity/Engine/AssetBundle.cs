@@ -45,8 +45,7 @@ namespace UnityEngine
             List<string> names = new List<string>();
             try
             {
-                Newtonsoft.Json.Linq.JObject content = Newtonsoft.Json.Linq.JObject.Parse(new UTF8Encoding(false, true).GetString(m_Bytes));
-                Newtonsoft.Json.Linq.JArray assets = content["assets"] as Newtonsoft.Json.Linq.JArray;
+                Newtonsoft.Json.Linq.JArray assets = Read("assets", null, reader => Newtonsoft.Json.Linq.JToken.ReadFrom(reader)) as Newtonsoft.Json.Linq.JArray;
                 if (assets != null)
                 {
                     foreach (Newtonsoft.Json.Linq.JToken asset in assets)
@@ -67,10 +66,7 @@ namespace UnityEngine
         {
             try
             {
-                Newtonsoft.Json.Linq.JObject content = Newtonsoft.Json.Linq.JObject.Parse(new UTF8Encoding(false, true).GetString(m_Bytes));
-                Newtonsoft.Json.Linq.JObject texts = content["texts"] as Newtonsoft.Json.Linq.JObject;
-                Newtonsoft.Json.Linq.JProperty text = texts == null ? null : texts.Property(assetName, StringComparison.OrdinalIgnoreCase);
-                return text == null ? null : (string)text.Value;
+                return Read("texts", assetName, reader => reader.TokenType == Newtonsoft.Json.JsonToken.String ? (string)reader.Value : null);
             }
             catch (Exception e) when (e is ArgumentException || e is Newtonsoft.Json.JsonException)
             {
@@ -78,20 +74,67 @@ namespace UnityEngine
             }
         }
 
-        /// <summary>A data asset's serialized fields: the bundle's JSON object holds them in "objects" by asset name.</summary>
-        private string Fields(string assetName)
+        /// <summary>
+        /// Deserializes a data asset: the bundle's JSON object holds its serialized fields in "objects"
+        /// by asset name (or as JSON text in "texts"). False when the bundle has none for it.
+        /// </summary>
+        private bool Deserialize(string assetName, ScriptableObject data)
         {
             try
             {
-                Newtonsoft.Json.Linq.JObject content = Newtonsoft.Json.Linq.JObject.Parse(new UTF8Encoding(false, true).GetString(m_Bytes));
-                Newtonsoft.Json.Linq.JObject objects = content["objects"] as Newtonsoft.Json.Linq.JObject;
-                Newtonsoft.Json.Linq.JProperty fields = objects == null ? null : objects.Property(assetName, StringComparison.OrdinalIgnoreCase);
-                return fields == null ? Text(assetName) : fields.Value.ToString(Newtonsoft.Json.Formatting.None);
+                if (Read("objects", assetName, reader =>
+                {
+                    Newtonsoft.Json.JsonSerializer.Create(JsonUtility.Settings).Populate(reader, data);
+                    return data;
+                }) != null)
+                {
+                    return true;
+                }
             }
             catch (Exception e) when (e is ArgumentException || e is Newtonsoft.Json.JsonException)
             {
-                return null;
+                return false;
             }
+            string text = Text(assetName);
+            JsonUtility.FromJsonOverwrite(text, data);
+            return text != null;
+        }
+
+        /// <summary>
+        /// Reads one entry of the bundle's JSON object, section or section[assetName] (any case), with
+        /// the reader on its value; null when there is none. The rest is only streamed past, not
+        /// loaded: a map layout makes a bundle large.
+        /// </summary>
+        private T Read<T>(string section, string assetName, Func<Newtonsoft.Json.JsonReader, T> read) where T : class
+        {
+            using (Newtonsoft.Json.JsonTextReader reader = new Newtonsoft.Json.JsonTextReader(new StreamReader(new MemoryStream(m_Bytes), new UTF8Encoding(false, true))))
+            {
+                if (!reader.Read() || reader.TokenType != Newtonsoft.Json.JsonToken.StartObject || !Find(reader, section))
+                {
+                    return null;
+                }
+                if (assetName != null && (reader.TokenType != Newtonsoft.Json.JsonToken.StartObject || !Find(reader, assetName)))
+                {
+                    return null;
+                }
+                return read(reader);
+            }
+        }
+
+        /// <summary>Moves the reader, inside an object, onto the value of the named property (any case); false when there is none.</summary>
+        private static bool Find(Newtonsoft.Json.JsonReader reader, string property)
+        {
+            while (reader.Read() && reader.TokenType == Newtonsoft.Json.JsonToken.PropertyName)
+            {
+                bool found = string.Equals((string)reader.Value, property, StringComparison.OrdinalIgnoreCase);
+                reader.Read();
+                if (found)
+                {
+                    return true;
+                }
+                reader.Skip();
+            }
+            return false;
         }
 
         public T LoadAsset<T>(string name) where T : Object
@@ -112,13 +155,12 @@ namespace UnityEngine
             {
                 string text = typeof(TextAsset).IsAssignableFrom(kind) ? Text(name) : null;
                 bool registered = (kind == typeof(GameObject) || typeof(Component).IsAssignableFrom(kind)) && Resources.HasPrefab(name);
-                if (text == null && typeof(ScriptableObject).IsAssignableFrom(kind) && !kind.IsAbstract && (text = Fields(name)) != null)
+                ScriptableObject data = text == null && typeof(ScriptableObject).IsAssignableFrom(kind) && !kind.IsAbstract ? ScriptableObject.CreateUninitialised(kind) : null;
+                if (data != null && Deserialize(name, data))
                 {
                     // A data asset whose serialized fields the bundle carries: read, filled, told it is
                     // deserialized, then woken.
-                    ScriptableObject data = ScriptableObject.CreateUninitialised(kind);
                     data.name = Path.GetFileNameWithoutExtension(name);
-                    JsonUtility.FromJsonOverwrite(text, data);
                     StandIn.Blanks.Fill(data);
                     if (data is ISerializationCallbackReceiver)
                     {
