@@ -38,7 +38,7 @@ namespace GameServerStandIn
         }
 
         /// <summary>The realm's paths and rules, apart from the other groups' helpers.</summary>
-        private static class Realm
+        private static partial class Realm
         {
             private const int SITE_USER_CITY = 100;
             private const int SITE_WORLD_PVE = 101;
@@ -66,6 +66,10 @@ namespace GameServerStandIn
             private const int NOTICE_RESOURCES_RECEIVED = 13;
             private const int NOTICE_COMBAT = 2;
             private const int NOTICE_SCOUT = 3;
+            private const int NOTICE_SCOUTED = 42;
+            private const int NOTICE_DEFENSIVE_REINFORCEMENT = 44;
+            private const int NOTICE_DEFENSIVE_REINFORCEMENT_RETURNED = 45;
+            private const int NOTICE_RESOURCES_RETURNED = 46;
             /// <summary>Tiles per second of a march at speed 1 (the client draws marches at this pace too).</summary>
             private const double BASE_TILES_PER_SECOND = 0.2;
             private const int CASTING_SECONDS = 5;
@@ -121,6 +125,7 @@ namespace GameServerStandIn
                 server.Route("game/world/send_user_scouting_march", r => Told(server, SendMarch(state, r, MARCH_SCOUTING)));
                 server.Route("game/world/send_user_resource_march", r => Told(server, SendMarch(state, r, MARCH_RESOURCE)));
                 server.Route("game/world/send_user_casting_march", r => SendMarch(state, r, MARCH_CASTING));
+                RegisterGathering(server);
 
                 // J19: managing marches.
                 server.Route("game/world/recall_user_march", r => Recall(state, r));
@@ -323,6 +328,7 @@ namespace GameServerStandIn
                         sites[Key(SITE_WORLD_PVE, monsterId)] = monster;
                     }
                 }
+                FillGathering(state, segmentIds, worldState);
                 var marches = (JObject)worldState["marches"];
                 foreach (Account account in state.Accounts.ToList())
                 {
@@ -547,8 +553,8 @@ namespace GameServerStandIn
                         break;
                     case MARCH_GATHERING:
                     case MARCH_RALLY_JOIN:
-                        // The realm has no resource nodes and no rallies to join.
-                        throw new GameError("There is nothing to join there.", "invalid_target");
+                        CheckGatheringOrJoin(state, user, r, marchType, target, troops, heroes);
+                        break;
                     default:
                         if (targetType == SITE_WORLD_PVE && (marchType == MARCH_OFFENSIVE || marchType == MARCH_SCOUTING))
                         {
@@ -582,7 +588,7 @@ namespace GameServerStandIn
                 {
                     throw new GameError("Only clan mates can be reinforced or sent resources.", "not_clan_mate");
                 }
-                if (marchType == MARCH_OFFENSIVE || marchType == MARCH_DEFENSIVE)
+                if (marchType == MARCH_OFFENSIVE || marchType == MARCH_DEFENSIVE || marchType == MARCH_GATHERING || marchType == MARCH_RALLY_JOIN)
                 {
                     if (troops.Count == 0)
                     {
@@ -712,6 +718,7 @@ namespace GameServerStandIn
                 Move(march, cityX, cityY, targetX, targetY, now + delay, tilesPerSecond, marchType == MARCH_CASTING ? CASTING_SECONDS : (int?)null);
                 march["departure_time"] = now;
                 Marches(user)[Key(marchType, marchId)] = march;
+                SetOut(state, user, march, r);
 
                 if (troops.Count > 0)
                 {
@@ -850,6 +857,7 @@ namespace GameServerStandIn
                         }
                     }
                 }
+                SettleActivities(state, now);
             }
 
             /// <summary>A march back home: its troops rejoin the city, what it carries goes to the city's stores.</summary>
@@ -935,20 +943,30 @@ namespace GameServerStandIn
                         }
                         break;
                     case MARCH_RESOURCE:
+                        var received = new JObject();
                         if (target != null)
                         {
                             foreach (JToken resource in march["components"].Where(c => c.Value<int>("component_type") == COMPONENT_RESOURCE).ToList())
                             {
                                 AddResource(target, resource.Value<int>("component_id"), resource.Value<long>("size"));
+                                received[resource.Value<string>("component_id")] = resource["size"];
                                 resource.Remove();
                             }
-                            state.AddNotice(target, NOTICE_RESOURCES_RECEIVED, owner.Username + " sent you resources.");
                         }
+                        ResourcesNotices(state, owner, target, march, received);
                         break;
                     case MARCH_SCOUTING:
                         Scout(state, owner, target, targetId == null || city ? null : Monster(state, targetId.Value), march, now);
                         break;
+                    case MARCH_GATHERING:
+                    case MARCH_RALLY_JOIN:
+                        if (Station(state, owner, march, now))
+                        {
+                            return;
+                        }
+                        break;
                     case MARCH_OFFENSIVE:
+                        RallyLoan loan = LendRallyTroops(state, owner, march);
                         if (target != null)
                         {
                             Fight(state, owner, target, march);
@@ -957,6 +975,7 @@ namespace GameServerStandIn
                         {
                             FightMonster(state, owner, march, targetId.Value, now);
                         }
+                        TakeBackRallyTroops(state, owner, march, loan);
                         break;
                 }
                 Return(state, owner, march, now);
@@ -1053,7 +1072,7 @@ namespace GameServerStandIn
                 };
             }
 
-            /// <summary>Files a report under the player's reports of that kind with the notice that leads to it (its deletion handle is the report's id).</summary>
+            /// <summary>Files a report under the player's reports of that kind with the notice that leads to it (its deletion handle is the report's id), pushed to the player.</summary>
             private static void Report(ServerState state, Account player, string kind, string idKey, int noticeType, JObject report, string message)
             {
                 if (!(player.City[kind] is JObject))
@@ -1069,6 +1088,51 @@ namespace GameServerStandIn
                 if (noticeType == NOTICE_COMBAT)
                 {
                     player.City["combat_last_update_time"] = report.Value<int>("timestamp");
+                }
+                PushNotice(state, player);
+            }
+
+            /// <summary>
+            /// Files a notice of a march's outcome with what the inbox row, its dialog and the toast read:
+            /// who it came from, the march (for the toast), its id as the deletion handle; pushed to the player.
+            /// </summary>
+            private static void Notify(ServerState state, Account player, int noticeType, string message, JObject march, Account from, JObject more = null)
+            {
+                state.AddNotice(player, noticeType, message);
+                var data = (JObject)player.Notices.Last["data"];
+                data["deletion_handle"] = march.Value<int>("object_id");
+                data["march_id"] = march.Value<int>("object_id");
+                if (from != null)
+                {
+                    data["username"] = from.Username;
+                    data["user_id"] = from.UserId;
+                }
+                if (more != null)
+                {
+                    data.Merge(more);
+                }
+                PushNotice(state, player);
+            }
+
+            /// <summary>Resources handed over are told to the clan mate with their amounts; carts that found no city are told to the sender.</summary>
+            private static void ResourcesNotices(ServerState state, Account owner, Account target, JObject march, JObject received)
+            {
+                if (target == null)
+                {
+                    Notify(state, owner, NOTICE_RESOURCES_RETURNED, "The city was gone: your resources are coming back.", march, null);
+                    return;
+                }
+                Notify(state, target, NOTICE_RESOURCES_RECEIVED, owner.Username + " sent you resources.", march, owner, new JObject { ["resources"] = received });
+            }
+
+            /// <summary>A reinforcement called home from a clan mate's city: the clan mate is told.</summary>
+            private static void ReinforcementRecalled(ServerState state, Account owner, JObject march)
+            {
+                int? siteId = march.Value<int?>("stationing_object_id");
+                Account host = siteId == null ? null : state.Accounts.FirstOrDefault(a => state.CitySiteId(a) == siteId);
+                if (march.Value<int>("object_type") == MARCH_DEFENSIVE && host != null)
+                {
+                    Notify(state, host, NOTICE_DEFENSIVE_REINFORCEMENT_RETURNED, owner.Username + " called their reinforcement home.", march, owner);
                 }
             }
 
@@ -1105,6 +1169,10 @@ namespace GameServerStandIn
                     ["timestamp"] = now,
                 };
                 Report(state, scout, "scout_results", "scout_instance_id", NOTICE_SCOUT, report, "Your scouts reached " + report.Value<string>("target_name") + ".");
+                if (target != null)
+                {
+                    Notify(state, target, NOTICE_SCOUTED, scout.Username + " scouted your city.", march, scout);
+                }
             }
 
             #endregion
@@ -1147,6 +1215,8 @@ namespace GameServerStandIn
                     Home(state, user, Key(march.Value<int>("object_type"), march.Value<int>("object_id")), march, now);
                     return Handlers.Answer(("world_state", MarchState(state, null, Key(march.Value<int>("object_type"), march.Value<int>("object_id")))), ("user_troops", user.City["user_troops"]), ("bank_account", user.City["bank_account"]));
                 }
+                EndGathering(state, user, march, now);
+                ReinforcementRecalled(state, user, march);
                 Return(state, user, march, now);
                 return MarchPacket(state, user, march);
             }
@@ -1197,6 +1267,7 @@ namespace GameServerStandIn
                     throw new GameError("There is no such reinforcement at your city.", "march_not_found");
                 }
                 Return(state, owner, march, ServerState.Now);
+                Notify(state, owner, NOTICE_DEFENSIVE_REINFORCEMENT, user.Username + " sent your reinforcement back home.", march, user);
                 return Handlers.Answer(("world_state", MarchState(state, march, key)));
             }
 
@@ -1330,9 +1401,12 @@ namespace GameServerStandIn
                 }
                 march["size"] = TroopsOf(march).Sum(t => (long)t.Value);
                 Wounds(state)[monsterId.ToString()] = new JObject { ["hitpoints"] = hitpoints, ["time"] = now, ["slain"] = hitpoints == 0 ? (JToken)now : null };
-                Report(state, attacker, "combats", "combat_instance_id", NOTICE_COMBAT,
-                    CombatReport(state, attacker, march, SITE_WORLD_PVE, monsterId, monster.Value<string>("name"), null, monster.Value<int>("x"), monster.Value<int>("y"), hitpoints == 0, hitpoints > 0),
-                    "Your troops fought the " + monster.Value<string>("name") + ".");
+                JObject combat = CombatReport(state, attacker, march, SITE_WORLD_PVE, monsterId, monster.Value<string>("name"), null, monster.Value<int>("x"), monster.Value<int>("y"), hitpoints == 0, hitpoints > 0);
+                if (hitpoints == 0)
+                {
+                    DropWorldPveClanChests(state, attacker, pve.Value<int>("id"), combat);
+                }
+                Report(state, attacker, "combats", "combat_instance_id", NOTICE_COMBAT, combat, "Your troops fought the " + monster.Value<string>("name") + ".");
                 if (hitpoints == 0)
                 {
                     foreach (JToken dragon in march["components"].Where(c => c.Value<int>("component_type") == COMPONENT_DRAGON))
