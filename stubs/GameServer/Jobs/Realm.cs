@@ -930,6 +930,7 @@ namespace GameServerStandIn
                         var notice = (JObject)owner.Notices.Last;
                         notice["data"]["success"] = free;
                         notice["data"]["spell_id"] = TELEPORT_SPELL_ID;
+                        PushNotice(state, owner);
                         return;
                     case MARCH_DEFENSIVE:
                         if (target != null)
