@@ -32,7 +32,7 @@ public class JobsCompetitionTests
         return Singleton<ResourceStore>.Instance.serverResources[1].amount;
     }
 
-    /// <summary>Boots to the city and waits for the Main scene's competition poll to bring the event and the player's place in it.</summary>
+    /// <summary>Boots to the city with the running event and the player's place in it (the sign-in's game state, then the polls).</summary>
     private static GameSession BootWithTheEvent()
     {
         var session = new GameSession();
@@ -126,5 +126,41 @@ public class JobsCompetitionTests
         Assert.True(GameSession.RunUntil(() => contributions != null, 20));
         Assert.Equal(10, contributions.leaderboard.Single().amount);
         Assert.True(contributions.leaderboard.Single().isOwnContribution);
+    }
+
+    /// <summary>Moves the server's competition cycles back, as if the given seconds had passed since they began.</summary>
+    private static void Elapse(GameSession session, int seconds)
+    {
+        JObject competitions = (JObject)session.Server.State.Shared["competitions"];
+        competitions["epoch"] = competitions.Value<int>("epoch") - seconds;
+    }
+
+    [Fact]
+    public void RankRewardsComeWhenTheProgressionEndsAndTheNextCycleReplacesTheEvent()
+    {
+        using GameSession session = BootWithTheEvent();
+        TapGold(4, 10);
+        Assert.Equal(new[] { 1 }, Progress.uncollectedLevels);
+
+        // Past the progression (22 hours of the day's cycle): the best ranked may collect the champion's tier.
+        Elapse(session, 80000);
+        PollManager.PollCompetitions();
+        Assert.True(GameSession.RunUntil(() => Progress.uncollectedLevels.Contains(11), 20));
+        Assert.Equal(new[] { 1, 11 }, Progress.uncollectedLevels);
+        int jewels = Singleton<BankStore>.Instance.bankAccountAmounts[(int)BankAccountType.POINTS];
+        RewardCollectingPacket collected = null;
+
+        CompetitionManager.CollectRewards(HARVEST, Progress.participantId.Value, 11, data => collected = data);
+
+        Assert.True(GameSession.RunUntil(() => collected != null && Progress.levelsCollected.Contains(11), 20));
+        Assert.Equal(jewels + 100, Singleton<BankStore>.Instance.bankAccountAmounts[(int)BankAccountType.POINTS]);
+
+        // The next day's cycle: the client's instance is over and the next one takes its place.
+        Elapse(session, 86400 - 80000);
+        PollManager.PollCompetitions();
+        Assert.True(GameSession.RunUntil(() => Store.competitionInstances.ContainsKey(HARVEST + 1) && !Store.competitionInstances.ContainsKey(HARVEST), 20));
+        Assert.Null(Progress);
+        Assert.True(GameSession.RunUntil(() => Store.competitionProgresses.ContainsKey(HARVEST + 1), 20));
+        Assert.Equal(0, Store.competitionProgresses[HARVEST + 1].score);
     }
 }

@@ -241,6 +241,7 @@ namespace GameServerStandIn
             gameState["world"] = World.DeepClone();
             gameState["world_state"] = WorldState(new[] { CitySegmentId(account) });
             gameState["notices"] = NoticesAfter(account, 0);
+            Jobs.FillCompetitions(this, account, gameState);
             return gameState;
         }
 

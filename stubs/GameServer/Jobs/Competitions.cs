@@ -25,11 +25,19 @@ namespace GameServerStandIn
             server.Route("game/resource/create_resources/", r => Competitions.ScoreCreatedResources(state, r, () => City.CreateResources(state, r)));
         }
 
+        /// <summary>game_state's competitions: the running instances and the player's progress in them.</summary>
+        public static void FillCompetitions(ServerState state, Account account, JObject gameState)
+        {
+            gameState["competition_progresses"] = Competitions.Refresh(state, account).DeepClone();
+            gameState["competition_instances"] = new JObject(Competitions.Running(state).Select(i => new JProperty(i.Id.ToString(CultureInfo.InvariantCulture), Competitions.InstanceJson(state, i))));
+        }
+
         /// <summary>
         /// Competitions from the seed's definitions: each runs in cycles of cycle_seconds from the
         /// server's first use of them (rounded down to the hour), each cycle one instance whose
         /// progression lasts progression_seconds and whose rewards can be collected until the cycle
-        /// ends. A player joins an instance with the first poll that finds it running; a participant
+        /// ends. A player joins an instance with the first sign-in or poll that finds it running (a
+        /// clan's event stays locked to a player without a clan until one is joined); a participant
         /// is the player (participant_fn "user") or the player's clan ("group"), and its score is the
         /// sum of its players' contributions.
         /// </summary>
@@ -49,7 +57,7 @@ namespace GameServerStandIn
             private const int LEADERBOARD_SIZE = 100;
 
             /// <summary>One running instance: its definition in the seed and its dates.</summary>
-            private class Instance
+            public class Instance
             {
                 public JObject Definition;
                 public int Id, Start, ProgressionEnd, End;
@@ -90,7 +98,7 @@ namespace GameServerStandIn
             }
 
             /// <summary>The instance of each definition's current cycle.</summary>
-            private static List<Instance> Running(ServerState state)
+            public static List<Instance> Running(ServerState state)
             {
                 int epoch = Shared(state).Value<int>("epoch");
                 int now = ServerState.Now;
@@ -123,7 +131,7 @@ namespace GameServerStandIn
             }
 
             /// <summary>The competition_instances entry: visible from its start to its end, rewards after the progression, the next one at the end.</summary>
-            private static JObject InstanceJson(ServerState state, Instance instance)
+            public static JObject InstanceJson(ServerState state, Instance instance)
             {
                 var schedule = (JObject)instance.Definition["schedule"].DeepClone();
                 schedule["start_date"] = Shared(state).Value<int>("epoch");
@@ -252,7 +260,7 @@ namespace GameServerStandIn
             /// running ones' joined while their progression runs, each one's score, rank and reached
             /// levels recomputed (last_updated_date moves when one of them changes).
             /// </summary>
-            private static JObject Refresh(ServerState state, Account account)
+            public static JObject Refresh(ServerState state, Account account)
             {
                 int now = ServerState.Now;
                 JObject progresses = Progresses(account);
@@ -289,6 +297,13 @@ namespace GameServerStandIn
                         state.MarkChanged();
                     }
                     int? participantId = progress.Value<int?>("participant_id");
+                    if (participantId == null && instance.Progressing(now) && (participantId = ParticipantOf(instance, account)) != null)
+                    {
+                        progress["participant_id"] = participantId;
+                        progress["state"] = UNLOCKED;
+                        progress["last_updated_date"] = now;
+                        state.MarkChanged();
+                    }
                     if (participantId == null)
                     {
                         continue;
