@@ -9,14 +9,19 @@ namespace UnityEngine.StandIn
     /// What a scene, prefab or asset would hold, for one whose content is not here: its serialized
     /// fields as the engine's deserialization leaves them (lists, arrays and serializable classes
     /// never null, strings empty), a reference to an object or component a blank child carrying it
-    /// (a button drawn by an image of its own), a reference to a settings asset a blank asset. Art
-    /// (sprites, materials, clips) stays unset. The game's own components are made two levels down
-    /// from the blank object, the engine's three.
+    /// (a UI part, a button or one of the game's UI behaviours, drawn by an image of its own), a
+    /// reference to a settings asset a blank asset. Art (sprites, textures, materials, fonts, meshes,
+    /// clips) is a blank placeholder named after its field, and an image part draws a blank sprite
+    /// named after its part. A settings asset's table whose entries lead with enum keys holds an
+    /// entry for each of their values (a style table has every style). The game's own components
+    /// are made two levels down from the blank object, the engine's three.
     /// </summary>
     public static class Blanks
     {
-        private const int DEPTH = 3;
-        private const int GAME_DEPTH = 2;
+        private const int DEPTH = 5;
+        private const int GAME_DEPTH = 4;
+        /// <summary>How deep the engine's deserialization makes serializable classes held by value.</summary>
+        private const int SERIALIZATION_DEPTH = 10;
 
         /// <summary>
         /// What a field holds when the caller knows (a reference a scene sets to one of its objects),
@@ -26,7 +31,7 @@ namespace UnityEngine.StandIn
 
         public static readonly object NotDecided = new object();
 
-        /// <summary>The part the editor puts where a field names an abstract kind of UI part.</summary>
+        /// <summary>The part the editor puts where a field names an abstract kind of the engine's UI part (of the game's: its only kind).</summary>
         private static readonly Dictionary<Type, Type> usualParts = new Dictionary<Type, Type>
         {
             { typeof(TMPro.TMP_Text), typeof(TMPro.TextMeshProUGUI) },
@@ -67,6 +72,13 @@ namespace UnityEngine.StandIn
         {
             ScriptableObject asset = ScriptableObject.CreateUninitialised(type);
             asset.name = type.Name;
+            foreach (FieldInfo field in type.GetFields(BindingFlags.Instance | BindingFlags.Public))
+            {
+                if (field.FieldType.IsArray && !field.IsInitOnly && !field.IsNotSerialized && field.GetValue(asset) == null)
+                {
+                    field.SetValue(asset, Table(field.FieldType.GetElementType(), resolve, depth + 1));
+                }
+            }
             Fill(asset, resolve, depth + 1);
             asset.Activate();
             return asset;
@@ -91,7 +103,15 @@ namespace UnityEngine.StandIn
             {
                 return null;
             }
-            Fill(component, resolve, depth + 1);
+            // The components it requires came with it, and are filled as well.
+            foreach (Component carried in go.GetComponents<Component>())
+            {
+                Fill(carried, resolve, depth + 1);
+            }
+            if (component is EventSystems.UIBehaviour && !IsEngineType(type) && go.GetComponent<UI.Graphic>() == null)
+            {
+                go.AddComponent<UI.Image>();
+            }
             foreach (UI.Selectable selectable in go.GetComponents<UI.Selectable>())
             {
                 if (selectable.targetGraphic == null)
@@ -99,12 +119,88 @@ namespace UnityEngine.StandIn
                     selectable.targetGraphic = go.GetComponent<UI.Image>() ?? go.AddComponent<UI.Image>();
                 }
             }
+            foreach (UI.Image image in go.GetComponents<UI.Image>())
+            {
+                if (image.sprite == null)
+                {
+                    image.sprite = Sprite.Placeholder(go.name);
+                }
+            }
             return component;
+        }
+
+        private static readonly Dictionary<Type, Type> onlyKinds = new Dictionary<Type, Type>();
+
+        /// <summary>The one concrete kind of an abstract kind of the game's, when it has only one (what the editor put there).</summary>
+        private static Type OnlyKind(Type type)
+        {
+            Type kind;
+            if (!onlyKinds.TryGetValue(type, out kind))
+            {
+                Type[] kinds = IsEngineType(type) ? new Type[0] : Array.FindAll(type.Assembly.GetTypes(), t => !t.IsAbstract && type.IsAssignableFrom(t));
+                kind = onlyKinds[type] = kinds.Length == 1 ? kinds[0] : null;
+            }
+            return kind;
         }
 
         private static bool IsEngineType(Type type)
         {
             return type.Assembly == typeof(Object).Assembly || type == typeof(object);
+        }
+
+        /// <summary>
+        /// A settings asset's table: an entry for each combination of the values of the enum fields
+        /// its entries lead with (none for entries that lead with another field).
+        /// </summary>
+        private static Array Table(Type entry, Resolve resolve, int depth)
+        {
+            var keys = new List<FieldInfo>();
+            if (entry.IsClass && entry.IsDefined(typeof(SerializableAttribute), false) && entry.GetConstructor(Type.EmptyTypes) != null)
+            {
+                foreach (FieldInfo field in entry.GetFields(BindingFlags.Instance | BindingFlags.Public))
+                {
+                    if (!field.FieldType.IsEnum)
+                    {
+                        break;
+                    }
+                    keys.Add(field);
+                }
+            }
+            var entries = new List<object>();
+            if (keys.Count > 0)
+            {
+                AddEntries(entry, keys, new object[keys.Count], 0, entries, resolve, depth);
+            }
+            Array table = Array.CreateInstance(entry, entries.Count);
+            for (int i = 0; i < entries.Count; i++)
+            {
+                table.SetValue(entries[i], i);
+            }
+            return table;
+        }
+
+        private static void AddEntries(Type entry, List<FieldInfo> keys, object[] key, int index, List<object> entries, Resolve resolve, int depth)
+        {
+            if (index == keys.Count)
+            {
+                object value = Activator.CreateInstance(entry);
+                for (int i = 0; i < keys.Count; i++)
+                {
+                    keys[i].SetValue(value, key[i]);
+                }
+                Fill(value, resolve, depth + 1);
+                entries.Add(value);
+                return;
+            }
+            var seen = new HashSet<object>();
+            foreach (object value in Enum.GetValues(keys[index].FieldType))
+            {
+                if (seen.Add(value))
+                {
+                    key[index] = value;
+                    AddEntries(entry, keys, key, index + 1, entries, resolve, depth);
+                }
+            }
         }
 
         private static object Value(Type type, string name, Component owner, Resolve resolve, int depth)
@@ -120,7 +216,7 @@ namespace UnityEngine.StandIn
             if (typeof(Component).IsAssignableFrom(type))
             {
                 Type usual;
-                if (usualParts.TryGetValue(type, out usual))
+                if (usualParts.TryGetValue(type, out usual) || (type.IsAbstract && (usual = OnlyKind(type)) != null))
                 {
                     type = usual;
                 }
@@ -141,7 +237,7 @@ namespace UnityEngine.StandIn
             }
             if (typeof(Object).IsAssignableFrom(type))
             {
-                return null;
+                return type == typeof(TextAsset) || type == typeof(Shader) ? null : Resources.Placeholder(type, name);
             }
             if (type.IsArray)
             {
@@ -152,7 +248,7 @@ namespace UnityEngine.StandIn
                 return Activator.CreateInstance(type);
             }
             if (type.IsClass && !type.IsAbstract && type.IsDefined(typeof(SerializableAttribute), false) && !typeof(Delegate).IsAssignableFrom(type)
-                && type.GetConstructor(Type.EmptyTypes) != null && depth < DEPTH)
+                && type.GetConstructor(Type.EmptyTypes) != null && depth < SERIALIZATION_DEPTH)
             {
                 object value = Activator.CreateInstance(type);
                 Fill(value, resolve, depth + 1, owner);
