@@ -125,7 +125,7 @@ namespace GameServerStandIn
 
             /// <summary>
             /// The node of that id as its site: each segment holds its nodes at places of their own (never
-            /// a monster's: their columns differ; none on a city), of a kind from the tech tree's
+            /// a monster's: their columns differ; none on a city or the sea), of a kind from the tech tree's
             /// resource_nodes, its size what is left in it. A drained node is gone until it comes back
             /// full after a while (asked for even when drained, it is answered with nothing left).
             /// </summary>
@@ -141,7 +141,7 @@ namespace GameServerStandIn
                 int segmentsPerRow = state.World.Value<int>("width") / size;
                 int x = (segmentId % segmentsPerRow) * size + (segmentId * 7 + k * 11 + 11) % size;
                 int y = (segmentId / segmentsPerRow) * size + (segmentId * 3 + k * 9 + 1) % size;
-                if (CityAt(state, x, y) != null)
+                if (CityAt(state, x, y) != null || !MapLayout.IsLand(state, x, y))
                 {
                     return null;
                 }
