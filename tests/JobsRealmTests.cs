@@ -748,10 +748,13 @@ public class JobsRealmTests
         Assert.Contains("sea", Call((ok, failed) => WorldManager.SendUserCastingMarch(195, own.y, 1901000001, 1, p => ok(), Failed(failed))));
         Assert.Equal(1, me.City["user_items"]["1901000001"].Value<int>("count"));
 
-        // The isle across it: teleports and scouts reach it, attacks do not.
+        // The isle across it: teleports and scouts reach it, attacks do not (the attack button stays unactionable, and the server refuses too).
         Assert.True(WorldService.CanTeleport(210, own.y));
         Assert.True(WorldService.CanMarch(210, own.y, MarchType.USER_SCOUTING));
         Assert.False(WorldService.CanMarch(210, own.y, MarchType.USER_OFFENSIVE_STATIC));
+        Site isled = RivalCityInView(session, 210, own.y, out Account islander);
+        Assert.Contains("cross the sea", Call((ok, failed) => WorldManager.SendUserOffensiveMarch(isled.objectType, isled.objectId, isled.x, isled.y, new List<int>(),
+            new Dictionary<int, ulong> { { SPEARMAN, 10 } }, 0, null, p => ok(), Failed(failed))));
 
         // In the badlands shields do not work: the shield inventory only tells so, nothing is sent.
         lock (session.Server.State)

@@ -575,6 +575,10 @@ namespace GameServerStandIn
                         }
                         break;
                 }
+                if (marchType != MARCH_CASTING && !MapLayout.Reaches(state, cityX, cityY, targetX, targetY, marchType))
+                {
+                    throw new GameError("Your troops cannot cross the sea to that island.", "unreachable");
+                }
                 bool clanMate = target != null && GroupId(user) != null && GroupId(user) == GroupId(target);
                 if ((marchType == MARCH_OFFENSIVE || marchType == MARCH_SCOUTING) && clanMate)
                 {

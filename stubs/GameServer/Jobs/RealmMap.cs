@@ -71,6 +71,14 @@ namespace GameServerStandIn
                 return IsLand(state, x, y) && !Within(Layout(state)["badlands_rows"], y);
             }
 
+            /// <summary>Whether a march of that type goes from one place to the other: within an island, or to an island the first one's destinations allow it.</summary>
+            public static bool Reaches(ServerState state, int fromX, int fromY, int toX, int toY, int marchType)
+            {
+                int from = IslandAt(state, fromX, fromY);
+                int to = IslandAt(state, toX, toY);
+                return from == to || (from != SEA && to != SEA && marchType == MARCH_SCOUTING);
+            }
+
             /// <summary>The nearest land eastwards of (x, y) along its row (wrapping round the world).</summary>
             public static int LandEastOf(ServerState state, int x, int y)
             {
