@@ -804,6 +804,7 @@ public class JobsRealmTests
         ResourceNode kind = node.resourceNode;
         Assert.Equal((ulong)kind.amount, node.size);
         Assert.True(AttributeStore.Instance.Query(AttributeType.GATHERING_LEVEL, 0f, AttributeContext.NONE) >= kind.level);
+        Assert.True(WorldService.CanMarch(node.x, node.y, MarchType.USER_GATHERING));
         ResourceNodeInstancePacket instance = null;
         Assert.Null(Call((ok, failed) => NonessentialManager.GetResourceNodeInstance(node.objectId, p => { instance = p; ok(); }, Failed(failed))));
         Assert.Equal(kind.amount, instance.resourceNodeInstance.amount);
@@ -881,6 +882,7 @@ public class JobsRealmTests
         Assert.True(GameSession.RunUntil(() => (rally = RealmStore.Instance.activities.GetValueOrDefault(RealmObject.GetObjectKey((int)ActivityType.OFFENSIVE_REINFORCE, rallyId))) != null, 10));
         Assert.True(rally.AllowJoin);
         Assert.True(rally.OwnedByMyClan);
+        Assert.True(WorldService.CanMarch(rally.x, rally.y, MarchType.USER_RALLY_JOIN));
         Assert.True(RealmStore.Instance.activities[RealmObject.GetObjectKey((int)ActivityType.COMBAT, rallyId)].IsRallyCombatActivity);
         Assert.Null(Call((ok, failed) => NonessentialManager.GetCombat(rallyId, data => ok(), Failed(failed))));
         Assert.True(Singleton<CombatStore>.Instance.combatResults[rallyId].IsRallyCombat);
