@@ -945,7 +945,7 @@ namespace GameServerStandIn
                         break;
                     case MARCH_RESOURCE:
                         var received = new JObject();
-                        if (target != null)
+                        if (target != null && GroupId(target) != null && GroupId(target) == GroupId(owner))
                         {
                             foreach (JToken resource in march["components"].Where(c => c.Value<int>("component_type") == COMPONENT_RESOURCE).ToList())
                             {
@@ -1115,12 +1115,12 @@ namespace GameServerStandIn
                 PushNotice(state, player);
             }
 
-            /// <summary>Resources handed over are told to the clan mate with their amounts; carts that found no city are told to the sender.</summary>
+            /// <summary>Resources handed over are told to the clan mate with their amounts; carts that found no clan mate there (gone, or out of the clan) are told to the sender.</summary>
             private static void ResourcesNotices(ServerState state, Account owner, Account target, JObject march, JObject received)
             {
-                if (target == null)
+                if (received.Count == 0)
                 {
-                    Notify(state, owner, NOTICE_RESOURCES_RETURNED, "The city was gone: your resources are coming back.", march, null);
+                    Notify(state, owner, NOTICE_RESOURCES_RETURNED, "No clan mate took the resources: they are coming back.", march, null);
                     return;
                 }
                 Notify(state, target, NOTICE_RESOURCES_RECEIVED, owner.Username + " sent you resources.", march, owner, new JObject { ["resources"] = received });
