@@ -748,10 +748,13 @@ public class JobsRealmTests
         Assert.Contains("sea", Call((ok, failed) => WorldManager.SendUserCastingMarch(195, own.y, 1901000001, 1, p => ok(), Failed(failed))));
         Assert.Equal(1, me.City["user_items"]["1901000001"].Value<int>("count"));
 
-        // The isle across it: teleports and scouts reach it, attacks do not.
+        // The isle across it: teleports and scouts reach it, attacks do not (the attack button stays unactionable, and the server refuses too).
         Assert.True(WorldService.CanTeleport(210, own.y));
         Assert.True(WorldService.CanMarch(210, own.y, MarchType.USER_SCOUTING));
         Assert.False(WorldService.CanMarch(210, own.y, MarchType.USER_OFFENSIVE_STATIC));
+        Site isled = RivalCityInView(session, 210, own.y, out Account islander);
+        Assert.Contains("cross the sea", Call((ok, failed) => WorldManager.SendUserOffensiveMarch(isled.objectType, isled.objectId, isled.x, isled.y, new List<int>(),
+            new Dictionary<int, ulong> { { SPEARMAN, 10 } }, 0, null, p => ok(), Failed(failed))));
 
         // In the badlands shields do not work: the shield inventory only tells so, nothing is sent.
         lock (session.Server.State)
@@ -804,6 +807,7 @@ public class JobsRealmTests
         ResourceNode kind = node.resourceNode;
         Assert.Equal((ulong)kind.amount, node.size);
         Assert.True(AttributeStore.Instance.Query(AttributeType.GATHERING_LEVEL, 0f, AttributeContext.NONE) >= kind.level);
+        Assert.True(WorldService.CanMarch(node.x, node.y, MarchType.USER_GATHERING));
         ResourceNodeInstancePacket instance = null;
         Assert.Null(Call((ok, failed) => NonessentialManager.GetResourceNodeInstance(node.objectId, p => { instance = p; ok(); }, Failed(failed))));
         Assert.Equal(kind.amount, instance.resourceNodeInstance.amount);
@@ -881,6 +885,7 @@ public class JobsRealmTests
         Assert.True(GameSession.RunUntil(() => (rally = RealmStore.Instance.activities.GetValueOrDefault(RealmObject.GetObjectKey((int)ActivityType.OFFENSIVE_REINFORCE, rallyId))) != null, 10));
         Assert.True(rally.AllowJoin);
         Assert.True(rally.OwnedByMyClan);
+        Assert.True(WorldService.CanMarch(rally.x, rally.y, MarchType.USER_RALLY_JOIN));
         Assert.True(RealmStore.Instance.activities[RealmObject.GetObjectKey((int)ActivityType.COMBAT, rallyId)].IsRallyCombatActivity);
         Assert.Null(Call((ok, failed) => NonessentialManager.GetCombat(rallyId, data => ok(), Failed(failed))));
         Assert.True(Singleton<CombatStore>.Instance.combatResults[rallyId].IsRallyCombat);
