@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using GameServerStandIn;
+using Newtonsoft.Json.Linq;
 using UnityEngine;
 using Xunit;
 
@@ -47,16 +48,29 @@ public class JobsUiTests : IDisposable
         return shown;
     }
 
+    private Account Player(string name, int x, int y)
+    {
+        lock (session.Server.State)
+        {
+            Account player = session.Server.State.CreateAccount(name);
+            Jobs.RealmOf(player)["x"] = x;
+            Jobs.RealmOf(player)["y"] = y;
+            return player;
+        }
+    }
+
+    /// <summary>A request of another player's, straight to the server.</summary>
+    private JObject Send(Account player, string path, params (string key, object value)[] fields)
+    {
+        Reply reply = session.Server.Dispatch(new Request(path, fields.ToDictionary(f => f.key, f => new List<string> { f.value.ToString() }), player));
+        Assert.Equal(200, reply.Status);
+        return reply.Body;
+    }
+
     /// <summary>Another player's city at (x, y), in view on the realm map.</summary>
     private Site RivalCity(int x, int y)
     {
-        Account rival;
-        lock (session.Server.State)
-        {
-            rival = session.Server.State.CreateAccount("Rival");
-            Jobs.RealmOf(rival)["x"] = x;
-            Jobs.RealmOf(rival)["y"] = y;
-        }
+        Account rival = Player("Rival", x, y);
         var range = new RealmRange { Left = x - 3, Right = x + 3, Bottom = y - 3, Top = y + 3 };
         Assert.True(SingletonBehaviour<PollController>.Instance.PerformWorldPoll(range, true));
         var key = RealmObject.GetObjectKey((int)SiteType.USER_CITY, rival.UserId);
@@ -89,5 +103,40 @@ public class JobsUiTests : IDisposable
         // Sent: the dialog closes to follow the march on the realm map.
         Assert.True(GameSession.RunUntil(() => dialog == null || !dialog.gameObject.activeInHierarchy, 5));
         Assert.False(SingletonBehaviour<NavigationController>.Instance.inCityView);
+    }
+
+    [Fact]
+    public void TheRallyDialogShowsAClanMatesRallyAndItsJoinSendsTroopsToIt()
+    {
+        Site own = RealmStore.Instance.UserCitySite;
+        Account mate = Player("Mate", own.x + 2, own.y);
+        int groupId = Send(mate, "game/group/create_group/", ("name", "Rallies"), ("tag", "RLY"), ("description", "we rally"),
+            ("auto_accept_join", "True"), ("allow_join", "True"), ("use_points", "True"))["group_info"].Value<int>("group_id");
+        GroupManager.RequestJoin(groupId, null, null);
+        Assert.True(GameSession.RunUntil(() => GroupStore.Instance.isInGroup, 20), Trace);
+        Account rival = Player("Rival", own.x + 4, own.y);
+        int rallyId = Send(mate, "game/world/send_user_offensive_march", ("target_type", 100), ("target_id", session.Server.State.CitySiteId(rival)),
+            ("target_x", own.x + 4), ("target_y", own.y), ("heroes", "[]"), ("troops", "{\"5001\":100}"), ("departure_delay", 0), ("rally_duration", 300))
+            .Value<int>("request_march_id");
+        SingletonBehaviour<PollController>.Instance.PerformClanRallyPoll(RealmStore.Instance);
+        Activity rally = null;
+        Assert.True(GameSession.RunUntil(() => (rally = RealmStore.Instance.activities.GetValueOrDefault(RealmObject.GetObjectKey((int)ActivityType.OFFENSIVE_REINFORCE, rallyId))) != null, 10), Trace);
+        Activity combat = RealmStore.Instance.activities[RealmObject.GetObjectKey((int)ActivityType.COMBAT, rallyId)];
+        March initiator = RealmStore.Instance.marches[RealmObject.GetObjectKey((int)MarchType.USER_OFFENSIVE_STATIC, rallyId)];
+
+        // As the rallies list's view button opens it.
+        KrakenScreenController.Instance.ShowDialog<TroopActivityRallyInfoDialogController>(combat, rally, initiator);
+        TroopActivityRallyInfoDialogController info = Shown<TroopActivityRallyInfoDialogController>();
+        Assert.True(GameSession.RunUntil(() => info.rallyAction.text == initiator.shortAction, 2), Trace);
+
+        // Its join button opens the march dialog for the rally; the troops picked there join it.
+        info.OnJoinClicked();
+        SetupMarchDialogController dialog = Shown<SetupMarchDialogController>();
+        dialog.UpdateSelectedTroop(TechTreeStore.Instance.techTree.troops[5001], 50);
+        ulong before = Singleton<TroopStore>.Instance.cityTroops[5001];
+        dialog.OnRallyJoinPressed();
+        Assert.True(GameSession.RunUntil(() => RealmStore.Instance.userMarches.Values.Any(m => m.marchType == MarchType.USER_RALLY_JOIN && m.targetActivityId == rallyId), 10), Trace);
+        Assert.Equal(before - 50, Singleton<TroopStore>.Instance.cityTroops[5001]);
+        Assert.True(errors.Count == 0, Trace);
     }
 }

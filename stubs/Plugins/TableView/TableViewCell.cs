@@ -3,6 +3,8 @@ using UnityEngine;
 
 namespace Tacticsoft
 {
+    /// <summary>A row is sized by its layout element: the table sets its preferred height, and data sources read the prefab's.</summary>
+    [RequireComponent(typeof(UnityEngine.UI.LayoutElement))]
     public class TableViewCell : MonoBehaviour
     {
         /// <summary>Set on cells made in code; prefab cells go by their type's name.</summary>
