@@ -131,8 +131,11 @@ public class JobsCompetitionTests
     /// <summary>Moves the server's competition cycles back, as if the given seconds had passed since they began.</summary>
     private static void Elapse(GameSession session, int seconds)
     {
-        JObject competitions = (JObject)session.Server.State.Shared["competitions"];
-        competitions["epoch"] = competitions.Value<int>("epoch") - seconds;
+        lock (session.Server.State)
+        {
+            JObject competitions = (JObject)session.Server.State.Shared["competitions"];
+            competitions["epoch"] = competitions.Value<int>("epoch") - seconds;
+        }
     }
 
     [Fact]
@@ -154,6 +157,11 @@ public class JobsCompetitionTests
 
         Assert.True(GameSession.RunUntil(() => collected != null && Progress.levelsCollected.Contains(11), 20));
         Assert.Equal(jewels + 100, Singleton<BankStore>.Instance.bankAccountAmounts[(int)BankAccountType.POINTS]);
+        // Taps after the progression count for nothing.
+        ResourceUpdateController.Instance.CreateResource(ResourceType.GOLD);
+        ResourceUpdateController.Instance.SyncCreatedResources();
+        Assert.True(GameSession.RunUntil(() => ResourceStore.Instance.modifiedResourceAmounts[1] == 0f, 20));
+        Assert.Equal(10, Progress.score);
 
         // The next day's cycle: the client's instance is over and the next one takes its place.
         Elapse(session, 86400 - 80000);
