@@ -139,4 +139,37 @@ public class JobsUiTests : IDisposable
         Assert.Equal(before - 50, Singleton<TroopStore>.Instance.cityTroops[5001]);
         Assert.True(errors.Count == 0, Trace);
     }
+
+    [Fact]
+    public void ARallyStartedFromTheMarchDialogCountsDownInTheRallyDialog()
+    {
+        Site own = RealmStore.Instance.UserCitySite;
+        Site target = RivalCity(own.x + 2, own.y);
+        int duration = Singleton<ConfigStore>.Instance.GameConfig.val.rallyDurations.First();
+
+        // As the site menu opens it once the rally's duration is chosen.
+        KrakenScreenController.Instance.ShowDialog<SetupMarchDialogController>(SetupMarchDialogController.Mode.SITE, target, MarchType.USER_OFFENSIVE_STATIC, duration);
+        SetupMarchDialogController dialog = Shown<SetupMarchDialogController>();
+        dialog.UpdateSelectedTroop(TechTreeStore.Instance.techTree.troops[5001], 100);
+        dialog.OnAttackPressed();
+        March rally = null;
+        Assert.True(GameSession.RunUntil(() => (rally = RealmStore.Instance.userMarches.Values.FirstOrDefault(m => m.isRallyInitiator)) != null, 10), Trace);
+        Assert.True(rally.delayed);
+        Assert.True(errors.Count == 0, Trace);
+
+        // The realm's next poll brings the rally back (its timer starts with its second update); the rally
+        // dialog, as the rallies list opens it, counts its wait down.
+        var range = new RealmRange { Left = own.x - 3, Right = own.x + 5, Bottom = own.y - 3, Top = own.y + 3 };
+        Assert.True(SingletonBehaviour<PollController>.Instance.PerformWorldPoll(range, true));
+        Activity reinforce = null;
+        Assert.True(GameSession.RunUntil(() => (reinforce = RealmStore.Instance.activities.GetValueOrDefault(RealmObject.GetObjectKey((int)ActivityType.OFFENSIVE_REINFORCE, rally.objectId))) != null, 10), Trace);
+        Activity combat = RealmStore.Instance.activities[RealmObject.GetObjectKey((int)ActivityType.COMBAT, rally.objectId)];
+        KrakenScreenController.Instance.ShowDialog<TroopActivityRallyInfoDialogController>(combat, reinforce, RealmStore.Instance.marches[rally.key]);
+        TroopActivityRallyInfoDialogController info = Shown<TroopActivityRallyInfoDialogController>();
+        TimeSpan left = TimeSpan.Zero;
+        Assert.True(GameSession.RunUntil(() => TimeSpan.TryParse(info.timer.text, out left) && left > TimeSpan.Zero, 5), info.timer.text + Trace);
+        Assert.True(left <= TimeSpan.FromSeconds(duration));
+        TimeSpan later = left;
+        Assert.True(GameSession.RunUntil(() => TimeSpan.TryParse(info.timer.text, out later) && later < left, 5), info.timer.text);
+    }
 }
