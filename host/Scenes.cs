@@ -2,6 +2,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Reflection;
 using UnityEngine;
 using UnityEngine.StandIn;
 
@@ -66,7 +67,7 @@ namespace Host
                 R("TimerTracking", "TimerTrackingController"),
                 R("RenderCamera", "Camera", "RenderCameraController"),
                 R("UIProjectionCamera", "Camera", "UIProjectionCameraController"),
-                R("Audio", "AudioController", "MusicController", "BackgroundAudioSequenceController"),
+                R("Audio", "AudioController", "MusicController", "BackgroundAudioSequenceController", "BackgroundAudioStateController"),
                 R("InternetConnection", "InternetConnectionController", "NoInternetConnectionOverlayController"),
                 R("LocalNotification", "KrakenLocalNotificationController"),
                 R("StoreReview", "StoreReviewController"),
@@ -94,8 +95,9 @@ namespace Host
         };
 
         /// <summary>
-        /// References the scene sets otherwise than a blank placeholder (declaring type.field): the
-        /// components the placeholder object carries, or none for a reference the scene leaves unset.
+        /// References the scene sets otherwise than a blank placeholder (declaring type.field, or for
+        /// a field of a blank part, the part's holder.part.field): the components the placeholder
+        /// object carries, or none for a reference the scene leaves unset.
         /// </summary>
         private static readonly Dictionary<string, string[]> wiring = new Dictionary<string, string[]>
         {
@@ -106,6 +108,11 @@ namespace Host
             { "NavigationController.realmCameraController", null },
             // Outside the game screen (the loading tips' bubble in Splash) no reward animation plays.
             { "BaseSpeechBubbleController.rewardBurstingDriver", null },
+            // The realm's tiles, and the sites its pool hands out (a building that sorts its
+            // renderers, on a pivot that animates).
+            { "RealmLayoutController.tilePrefab", new[] { "RealmLayoutTileController" } },
+            { "RealmController.sitePool.pooledObject", new[] { "SiteController", "LayeredRendererGroup" } },
+            { "SiteController.buildingPivot", new[] { "Animator" } },
         };
 
         /// <summary>
@@ -122,6 +129,11 @@ namespace Host
             { "[CityCharacter]_" + BUILDER, new[] { "BuilderController" } },
             // The game screen's toasts (rewards, chests, notices).
             { "[UI]_" + TOAST_OVERLAY, new[] { "KrakenToastOverlayController" } },
+            // The realm's loading spinner (a control, loaded by name) and the incoming attack warning (a HUD).
+            { "[UI]_" + REALM_LOADING_INDICATOR, new[] { "RealmLoadingIndicatorController" } },
+            { "[UI]_" + ATTACK_INDICATOR, new[] { "AttackIndicatorController" } },
+            // The badge over a realm site (level, name, health).
+            { "[UI]_" + SITE_CANVAS, new[] { "SiteCanvasController" } },
         };
 
         private static KeyValuePair<string, Root[]> Scene(string name, params Root[] roots)
@@ -131,6 +143,9 @@ namespace Host
 
         private const string BUILDER = "Builder";
         private const string TOAST_OVERLAY = "ToastOverlay";
+        private const string SITE_CANVAS = "SiteCanvas";
+        private const string REALM_LOADING_INDICATOR = "RealmLoadingIndicator";
+        private const string ATTACK_INDICATOR = "AttackIndicator";
 
         /// <summary>Components whose serialized settings the host fills itself (the settings assets, prefab names).</summary>
         private static readonly Dictionary<string, Action<Component>> settings = new Dictionary<string, Action<Component>>();
@@ -143,7 +158,29 @@ namespace Host
         {
             settings["KrakenApplication"] = component => ((KrakenApplication)component).config = config;
             settings["VillageController"] = component => ((VillageController)component).builderPrefabName = BUILDER;
-            settings["KrakenScreenController"] = component => ((KrakenScreenController)component).overlayPrefabAssetNames = new[] { TOAST_OVERLAY };
+            settings["KrakenScreenController"] = component =>
+            {
+                ((KrakenScreenController)component).overlayPrefabAssetNames = new[] { TOAST_OVERLAY };
+                ((KrakenScreenController)component).controlPrefabAssetNames = new[] { REALM_LOADING_INDICATOR };
+                // The HUDs it makes as it wakes, for the audio to watch from the start.
+                ((KrakenScreenController)component).hudPrefabs = new JALMELIO.UI.AbstractViewController[] { Resources.Load<AttackIndicatorController>("[UI]_" + ATTACK_INDICATOR) };
+            };
+            // The background audio of each state: the ambience event, set to that state's ambience.
+            settings["BackgroundAudioSequenceController"] = component => ((BackgroundAudioSequenceController)component).audioStates = new[]
+            {
+                Ambience(BackgroundAudioSequenceController.BackgroundState.CITY, AmbienceChoice.CITY),
+                Ambience(BackgroundAudioSequenceController.BackgroundState.REALM, AmbienceChoice.REALM),
+                Ambience(BackgroundAudioSequenceController.BackgroundState.REALM_BATTLE, AmbienceChoice.REALM),
+                Ambience(BackgroundAudioSequenceController.BackgroundState.STORE, AmbienceChoice.STORE),
+            };
+            // The realm's site badges come from a pool of the site canvas prefab, loaded by name.
+            settings["RealmController"] = component =>
+            {
+                AssetPool pool = Blanks.Child(component, "siteCanvasPool", new[] { typeof(AssetPool) }).GetComponent<AssetPool>();
+                pool.assetChannel = AssetChannel.UI;
+                pool.assetName = SITE_CANVAS;
+                ((RealmController)component).siteCanvasPool = pool;
+            };
             // The nudges that bring a player back: a day, then three days after leaving.
             settings["KrakenLocalNotificationController"] = component => ((KrakenLocalNotificationController)component).nudgeIntervalsInDays = new[] { 1f, 3f };
             foreach (var scene in scenes)
@@ -171,6 +208,19 @@ namespace Host
                     return go;
                 });
             }
+        }
+
+        private static BackgroundAudioSequenceController.AudioStateConfig Ambience(BackgroundAudioSequenceController.BackgroundState state, AmbienceChoice choice)
+        {
+            var segment = new BackgroundAudioSequenceController.AudioSegment
+            {
+                name = choice.ToString(),
+                type = BackgroundAudioSequenceController.AudioSegmentType.FMOD_AMBIENCE,
+                ambienceChoice = (int)choice,
+                eventName = string.Empty,
+                parameters = new BackgroundAudioSequenceController.ParameterConfig[0],
+            };
+            return new BackgroundAudioSequenceController.AudioStateConfig { name = state.ToString(), state = state, audioSequence = new[] { segment } };
         }
 
         public static string FirstScene
@@ -226,6 +276,27 @@ namespace Host
                 .FirstOrDefault(t => t.Name == name && typeof(Component).IsAssignableFrom(t) && !t.IsAbstract);
         }
 
+        /// <summary>The wiring table's entry for a field: by its declaring type, or for a blank part (named after the field it fills) by the part's holder.</summary>
+        private static bool Wired(FieldInfo field, Component owner, out string[] carried)
+        {
+            if (wiring.TryGetValue(field.DeclaringType.Name.Split('`')[0] + "." + field.Name, out carried))
+            {
+                return true;
+            }
+            Transform holder = owner.transform.parent;
+            if (holder != null)
+            {
+                foreach (Component component in holder.GetComponents<Component>())
+                {
+                    if (wiring.TryGetValue(component.GetType().Name + "." + owner.name + "." + field.Name, out carried))
+                    {
+                        return true;
+                    }
+                }
+            }
+            return false;
+        }
+
         /// <summary>
         /// What a scene file sets that blank content would not: the wiring table's references, and
         /// references to the scene's own roots' components.
@@ -235,7 +306,7 @@ namespace Host
             return (field, owner, depth) =>
             {
                 string[] carried;
-                if (owner != null && wiring.TryGetValue(field.DeclaringType.Name.Split('`')[0] + "." + field.Name, out carried))
+                if (owner != null && Wired(field, owner, out carried))
                 {
                     if (carried == null)
                     {

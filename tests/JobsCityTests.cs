@@ -255,12 +255,20 @@ public class JobsCityTests : IDisposable
 
         Assert.True(GameSession.RunUntil(() => navigation.currentState == NavigationController.NavigationState.IN_REALM && !navigation.inTransition, 30), Trace);
         Assert.True(UnityEngine.SceneManagement.SceneManager.GetSceneByName("Realm").isLoaded);
+        // The realm shows the sites in view: the player's own city, with its badge.
+        Site own = RealmStore.Instance.UserCitySite;
+        SiteController city = null;
+        Assert.True(GameSession.RunUntil(() => RealmController.Instance.siteControllers.TryGetValue(own.key, out city)
+            && RealmController.Instance.siteCanvasControllers.ContainsKey(own.key), 10), Trace);
+        Assert.True(city.gameObject.activeInHierarchy);
+        Assert.Equal(own.x, city.site.x);
 
         navigation.NavigateToCity();
 
         Assert.True(GameSession.RunUntil(() => navigation.currentState == NavigationController.NavigationState.IN_CITY, 30), Trace);
         Assert.True(UnityEngine.SceneManagement.SceneManager.GetSceneByName("City").isLoaded);
         Assert.False(UnityEngine.SceneManagement.SceneManager.GetSceneByName("Realm").isLoaded);
+        Assert.Empty(session.LoggedExceptions);
     }
 
     [Fact]

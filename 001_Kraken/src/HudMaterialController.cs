@@ -51,7 +51,8 @@ public class HudMaterialController : MonoBehaviour
       if (observing)
       {
         // Removal passes a new delegate instance. This relies on delegate equality by target and
-        // method.
+        // method. A city scene already unloaded took its camera and vignette with it.
+        if (instance.cityCameraController != null)
         NavigationController.Instance.cityCameraController.VignetteController.RemoveObservation(
           new VignetteController.VignetteObserver(OnVignetteUpdate)
         );

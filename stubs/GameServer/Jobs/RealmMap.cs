@@ -9,16 +9,22 @@ namespace GameServerStandIn
     {
         /// <summary>
         /// The data assets a bundle carries with their serialized fields, by asset name: the world's
-        /// map layout goes in the bundle that names it (not one that holds any asset at all).
+        /// map layout and the layout generator go in the bundle that names them (not one that holds
+        /// any asset at all).
         /// </summary>
         public static JObject BundleObjects(ServerState state, string bundleName)
         {
             var objects = new JObject();
+            string[] prefixes = state.Seed["asset_bundles"][bundleName].Select(entry => entry.Value<string>().TrimEnd('*')).ToArray();
+            System.Func<string, bool> holds = name => prefixes.Any(prefix => prefix.Length > 0 && name.StartsWith(prefix, System.StringComparison.Ordinal));
             string mapName = MapLayout.AssetName(state);
-            if (state.Seed["asset_bundles"][bundleName].Select(entry => entry.Value<string>().TrimEnd('*'))
-                .Any(prefix => prefix.Length > 0 && mapName.StartsWith(prefix, System.StringComparison.Ordinal)))
+            if (holds(mapName))
             {
                 objects[mapName] = new JRaw(MapLayout.Serialized(state));
+            }
+            if (holds(MapLayout.GENERATOR))
+            {
+                objects[MapLayout.GENERATOR] = MapLayout.Generator();
             }
             return objects;
         }
@@ -138,7 +144,7 @@ namespace GameServerStandIn
                     {
                         TileType(GRASSLANDS, "Grasslands", "Heartland", 2),
                         TileType(BADLANDS, "Badlands", "Wilds", 3),
-                        TileType(WATER, "Water", "Sea", 8),
+                        TileType(WATER, "water", "Sea", 8),
                     },
                 };
                 // The tiles are many: written straight out, each with only what differs from a tile's
@@ -166,6 +172,43 @@ namespace GameServerStandIn
                     made[numbers] = serialized;
                 }
                 return serialized;
+            }
+
+            /// <summary>The layout generator's asset name, as the client asks for it.</summary>
+            public const string GENERATOR = "[MapLayout]_Generator";
+
+            /// <summary>The prop sets of each biome's settings in the layout generator.</summary>
+            private static readonly (string biome, string[] sets)[] propSets =
+            {
+                ("grassland", new[] { "terrainFeatures", "trees", "largeProps", "mediumProps", "smallProps", "flowerPatches", "forestShadows" }),
+                ("badlands", new[] { "largeRockFeatures", "smallRockFeatures", "smallRocks", "tinyRocks", "bones", "cacti", "palmTrees", "grassTufts", "cracks", "mesaFalloff", "grassPatches" }),
+                ("swamp", new[] { "trees", "stumps", "roots", "tallPlants", "smallPlants", "reeds", "ridgeFeatures", "grassTufts", "lilyPads", "ridgeFalloff", "grassPatches" }),
+                ("tundra", new[] { "trees", "largeGlacierFeatures", "smallGlacierFeatures", "largeIceSlabs", "smallIceSlabs", "largeIceSpikes", "smallIceSpikes", "snowBanks", "iceFlowFalloff" }),
+                ("beach", new[] { "bones" }),
+                ("volcanic", new[] { "caulderaFalloff", "ashPatches", "rockyFalloff" }),
+            };
+
+            /// <summary>
+            /// The layout generator's serialized fields (the client's RealmLayoutGenerator): each
+            /// biome's prop sets, each set with one sprite (art named after the biome and set, which
+            /// the client has only as a blank placeholder); the rest keeps the generator's defaults.
+            /// </summary>
+            public static JObject Generator()
+            {
+                var generator = new JObject();
+                foreach (var (biome, sets) in propSets)
+                {
+                    var settings = new JObject();
+                    foreach (string set in sets)
+                    {
+                        settings[set] = new JObject
+                        {
+                            ["sprites"] = new JArray { new JObject { ["sprite"] = "[MapProps]_" + biome + "_" + set, ["weight"] = 100 } },
+                        };
+                    }
+                    generator[biome] = settings;
+                }
+                return generator;
             }
 
             /// <summary>The maps made so far, by the numbers they were made from (a map is large, its numbers few).</summary>

@@ -58,9 +58,39 @@ namespace UnityEngine
                 property.Writable = true;
                 if (typeof(Object).IsAssignableFrom(property.PropertyType))
                 {
-                    property.Ignored = true;
+                    property.Converter = ArtReference.Instance;
+                    property.ShouldSerialize = owner => false;
                 }
                 return property;
+            }
+        }
+
+        /// <summary>
+        /// A reference to another asset: a data asset's JSON (a bundle's) names the art it uses, which
+        /// is not here, so it reads as a blank placeholder of that name; any other value is skipped.
+        /// </summary>
+        private sealed class ArtReference : JsonConverter
+        {
+            public static readonly ArtReference Instance = new ArtReference();
+
+            public override bool CanConvert(Type objectType)
+            {
+                return typeof(Object).IsAssignableFrom(objectType);
+            }
+
+            public override object ReadJson(JsonReader reader, Type objectType, object existingValue, JsonSerializer serializer)
+            {
+                if (reader.TokenType == JsonToken.String)
+                {
+                    return Resources.Placeholder(objectType, (string)reader.Value) ?? existingValue;
+                }
+                reader.Skip();
+                return existingValue;
+            }
+
+            public override void WriteJson(JsonWriter writer, object value, JsonSerializer serializer)
+            {
+                throw new NotSupportedException();
             }
         }
     }
