@@ -9,7 +9,9 @@ namespace UnityEngine.StandIn
     /// What a scene, prefab or asset would hold, for one whose content is not here: its serialized
     /// fields as the engine's deserialization leaves them (lists, arrays and serializable classes
     /// never null, strings empty), a reference to an object or component a blank child carrying it
-    /// (a UI part, a button or one of the game's UI behaviours, drawn by an image of its own), a
+    /// (a UI part, a button or one of the game's UI behaviours, drawn by an image of its own, a
+    /// scroll view scrolling a content of its own; a
+    /// reference to the kind of an enclosing object that object; one hidden from the editor unset), a
     /// reference to a settings asset a blank asset. Art (sprites, textures, materials, fonts, meshes,
     /// clips) is a blank placeholder named after its field, and an image part draws a blank sprite
     /// named after its part. A settings asset's table whose entries lead with enum keys holds an
@@ -51,6 +53,11 @@ namespace UnityEngine.StandIn
                 foreach (FieldInfo field in type.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
                 {
                     if (field.IsInitOnly || field.IsNotSerialized || !(field.IsPublic || field.IsDefined(typeof(SerializeField), true)) || field.GetValue(target) != null)
+                    {
+                        continue;
+                    }
+                    // A reference the editor does not show is one the code sets.
+                    if (typeof(Object).IsAssignableFrom(field.FieldType) && field.IsDefined(typeof(HideInInspector), true))
                     {
                         continue;
                     }
@@ -117,6 +124,13 @@ namespace UnityEngine.StandIn
                 if (selectable.targetGraphic == null)
                 {
                     selectable.targetGraphic = go.GetComponent<UI.Image>() ?? go.AddComponent<UI.Image>();
+                }
+            }
+            foreach (UI.ScrollRect scrollRect in go.GetComponents<UI.ScrollRect>())
+            {
+                if (scrollRect.content == null)
+                {
+                    scrollRect.content = (RectTransform)Child(scrollRect, "Content", new Type[0], resolve, depth).transform;
                 }
             }
             foreach (UI.Image image in go.GetComponents<UI.Image>())
@@ -225,7 +239,20 @@ namespace UnityEngine.StandIn
                 {
                     return null;
                 }
-                if (owner == null || depth >= DEPTH || (!IsEngineType(type) && depth >= GAME_DEPTH))
+                if (owner == null)
+                {
+                    return null;
+                }
+                // A reference to the kind of part an enclosing object is: that object (a link back to the parent).
+                for (Transform above = owner.transform.parent; above != null; above = above.parent)
+                {
+                    Component enclosing = above.GetComponent(type);
+                    if (enclosing != null)
+                    {
+                        return enclosing;
+                    }
+                }
+                if (depth >= DEPTH || (!IsEngineType(type) && depth >= GAME_DEPTH))
                 {
                     return null;
                 }
