@@ -122,6 +122,9 @@ namespace Host
             { "[CityCharacter]_" + BUILDER, new[] { "BuilderController" } },
             // The game screen's toasts (rewards, chests, notices).
             { "[UI]_" + TOAST_OVERLAY, new[] { "KrakenToastOverlayController" } },
+            // The dragon shown in the UI (the seed's dragons show as Emberwing): its model is drawn
+            // through the UI's material renderer, which the reveal and the spire turn on.
+            { "[Dragon]_Emberwing_UI", new[] { "UIDragonController", "UIMaterialRenderer" } },
         };
 
         private static KeyValuePair<string, Root[]> Scene(string name, params Root[] roots)

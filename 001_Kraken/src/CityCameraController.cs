@@ -242,7 +242,11 @@ public class CityCameraController : MonoBehaviour
 
     private void OnDisable()
     {
-        KrakenScreenController.Instance.hudConfigurationChanged.RemoveObservation(OnHudConfigurationChanged);
+        // The screen may already be gone during teardown, so the instance is checked first.
+        if (KrakenScreenController.Instance != null)
+        {
+            KrakenScreenController.Instance.hudConfigurationChanged.RemoveObservation(OnHudConfigurationChanged);
+        }
     }
 
     public void Initialize(VignetteController vignetteController, Constraints cameraConstraints)

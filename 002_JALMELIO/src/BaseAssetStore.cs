@@ -644,7 +644,7 @@ public abstract class BaseAssetStore : BaseStore<BaseAssetStore>
 	}
 
 	/// <summary>
-	/// A cleared store stops trimming.
+	/// A cleared store stops trimming and loading.
 	/// </summary>
 	public override void ClearSingletonInstance()
 	{
@@ -668,7 +668,8 @@ public abstract class BaseAssetStore : BaseStore<BaseAssetStore>
 	}
 
 	/// <summary>
-	/// Runs the load on the next frame unless the caller's queries were cleared meanwhile.
+	/// Runs the load on the next frame unless the caller's queries, or the store, were cleared
+	/// meanwhile.
 	/// </summary>
 	private IEnumerator LoadLater(object caller, Action load)
 	{
@@ -683,7 +684,7 @@ public abstract class BaseAssetStore : BaseStore<BaseAssetStore>
 		{
 			requestGenerationByCaller.TryGetValue(caller, out currentGeneration);
 		}
-		if (currentGeneration == generation)
+		if (currentGeneration == generation && !cleared)
 		{
 			load();
 		}

@@ -50,7 +50,8 @@ public abstract class BaseStore<T> : Singleton<T>, IScreenObserver where T : cla
 	}
 
 	/// <summary>
-	/// A cleared store stops watching screens and responses, so only its replacement reacts.
+	/// A cleared store stops watching screens and responses (its hooks too), so only its
+	/// replacement reacts.
 	/// </summary>
 	public override void ClearSingletonInstance()
 	{
@@ -58,6 +59,8 @@ public abstract class BaseStore<T> : Singleton<T>, IScreenObserver where T : cla
 		if (observedClient != null)
 		{
 			observedClient.RemoveResponseHookTransactionObserver(OnResponseHookTransaction);
+			observedClient.ClearResponseHooks(this);
+			observedClient.ClearMetaHooks(this);
 			observedClient = null;
 		}
 		base.ClearSingletonInstance();

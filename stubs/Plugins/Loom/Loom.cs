@@ -26,31 +26,56 @@ public static class Loom
             dispatchCall();
             return;
         }
-        Engine.Post(() => dispatchCall());
+        // A worker's result for a run that has ended (Engine.Reset) reaches nobody, as a network answer does not.
+        bool fromWorker = s_IsWorker;
+        int run = s_WorkerRun;
+        Engine.Post(() =>
+        {
+            if (!fromWorker || run == Engine.Run)
+            {
+                dispatchCall();
+            }
+        });
+    }
+
+    [ThreadStatic] private static bool s_IsWorker;
+    /// <summary>On a worker thread of Loom's, the run (Engine.Run) that started it.</summary>
+    [ThreadStatic] private static int s_WorkerRun;
+
+    /// <summary>A worker thread's body that knows the run starting it.</summary>
+    internal static ThreadStart InThisRun(Action body)
+    {
+        int run = Engine.Run;
+        return () =>
+        {
+            s_IsWorker = true;
+            s_WorkerRun = run;
+            body();
+        };
     }
 
     /// <summary>Starts a worker thread running targetMethod(argument); in safe mode its exceptions are logged.</summary>
     public static Thread StartSingleThread(ParameterizedThreadStart targetMethod, object argument, System.Threading.ThreadPriority priority = System.Threading.ThreadPriority.Normal, bool safeMode = true)
     {
-        Thread thread = new Thread(state =>
+        Thread thread = new Thread(InThisRun(() =>
         {
             if (!safeMode)
             {
-                targetMethod(state);
+                targetMethod(argument);
                 return;
             }
             try
             {
-                targetMethod(state);
+                targetMethod(argument);
             }
             catch (Exception e)
             {
                 Debug.LogException(e);
             }
-        });
+        }));
         thread.IsBackground = true;
         thread.Priority = priority;
-        thread.Start(argument);
+        thread.Start();
         return thread;
     }
 
@@ -129,7 +154,7 @@ namespace Frankfort.Threading.Internal
             {
                 int firstIndex = first;
                 int lastIndex = Math.Min(first + packageSize, workLoad.Length) - 1;
-                Thread thread = new Thread(() =>
+                Thread thread = new Thread(Loom.InThisRun(() =>
                 {
                     for (int i = firstIndex; i <= lastIndex; i++)
                     {
@@ -151,7 +176,7 @@ namespace Frankfort.Threading.Internal
                     {
                         DispatchComplete(workLoad, onComplete);
                     }
-                });
+                }));
                 thread.IsBackground = true;
                 thread.Start();
             }
