@@ -492,6 +492,7 @@ public class JobsRealmTests
         Assert.Null(Call((ok, failed) => HeroManager.GetHeroGamestate(EMBERWING, data => ok(), Failed(failed))));
         Assert.Equal(2, Dragon().heroRank);
         Assert.False(Singleton<HeroStore>.Instance.IsProgressTimerRunning());
+        Assert.Empty(session.LoggedExceptions);
     }
 
     [Fact]
@@ -529,6 +530,7 @@ public class JobsRealmTests
         Assert.Equal(2, Dragon().heroTier);
         Assert.Equal(0, Dragon().relicsFilled);
         Assert.Equal(3, Dragon().level);
+        Assert.Empty(session.LoggedExceptions);
     }
 
     [Fact]
@@ -566,6 +568,7 @@ public class JobsRealmTests
         Assert.Null(Call((ok, failed) => CityManager.AssignDefence(new List<int>(), data => ok(), Failed(failed))));
         Assert.False(Dragon().defending);
         Assert.Contains("do not own", Call((ok, failed) => CityManager.AssignDefence(new List<int> { 99 }, data => ok(), Failed(failed))));
+        Assert.Empty(session.LoggedExceptions);
     }
 
     [Fact]
@@ -636,6 +639,7 @@ public class JobsRealmTests
         Assert.Null(Call((ok, failed) => HeroManager.GetHeroGamestate(EMBERWING, data => ok(), Failed(failed))));
         Assert.Equal(40, Dragon().experience);
         Assert.Contains("gone", Call((ok, failed) => NonessentialManager.GetWorldPveInstance(monster.objectId, p => ok(), Failed(failed))));
+        Assert.Empty(session.LoggedExceptions);
     }
 
     [Fact]
@@ -838,6 +842,8 @@ public class JobsRealmTests
         GatheringDone(session, Me(session), march);
         Browse(own.x, own.y);
         Assert.True(GameSession.RunUntil(() => RealmStore.Instance.userMarches.GetValueOrDefault(march.key)?.returning == true, 10));
+        // The report's notice is pushed on the notices channel as the gathering is settled.
+        Assert.True(GameSession.RunUntil(() => Singleton<NoticeStore>.Instance.notices.Values.Any(n => n.type == NoticeType.GATHERING), 10));
         Assert.Equal(400UL, RealmStore.Instance.userMarches[march.key].GetAccumulatedComponentSize(RealmComponentType.RESOURCE));
         Assert.True(GameSession.RunUntil(() => RealmStore.Instance.sites.GetValueOrDefault(node.key)?.size == (ulong)kind.amount - 400, 10));
         Assert.Null(RealmStore.Instance.GetOngoingGatheringActivity(node.key, true));
@@ -855,6 +861,7 @@ public class JobsRealmTests
         Assert.False(RealmStore.Instance.userMarches.ContainsKey(march.key));
         Assert.Equal(troops, CityTroops(SPEARMAN));
         Assert.True(Singleton<ResourceStore>.Instance.serverResources[kind.rewardId].amount >= stored + 400);
+        Assert.Empty(session.LoggedExceptions);
     }
 
     [Fact]
@@ -958,5 +965,6 @@ public class JobsRealmTests
             some, rallyId, p => ok(), Failed(failed))));
         Assert.Equal(troops - 20, CityTroops(SPEARMAN));
         Assert.Single((JObject)Me(session).Realm["marches"]);
+        Assert.Empty(session.LoggedExceptions);
     }
 }
