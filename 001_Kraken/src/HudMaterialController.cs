@@ -53,9 +53,11 @@ public class HudMaterialController : MonoBehaviour
         // Removal passes a new delegate instance. This relies on delegate equality by target and
         // method. A city scene already unloaded took its camera and vignette with it.
         if (instance.cityCameraController != null)
-        NavigationController.Instance.cityCameraController.VignetteController.RemoveObservation(
-          new VignetteController.VignetteObserver(OnVignetteUpdate)
-        );
+        {
+          NavigationController.Instance.cityCameraController.VignetteController.RemoveObservation(
+            new VignetteController.VignetteObserver(OnVignetteUpdate)
+          );
+        }
         observing = false;
       }
       // Realm view always resets Active to false, which makes the groups non-interactable.
