@@ -129,6 +129,9 @@ namespace Host
             { "[CityCharacter]_" + BUILDER, new[] { "BuilderController" } },
             // The game screen's toasts (rewards, chests, notices).
             { "[UI]_" + TOAST_OVERLAY, new[] { "KrakenToastOverlayController" } },
+            // The dragon shown in the UI (the seed's dragons show as Emberwing): its model is drawn
+            // through the UI's material renderer, which the reveal and the spire turn on.
+            { "[Dragon]_Emberwing_UI", new[] { "UIDragonController", "UIMaterialRenderer" } },
             // The realm's loading spinner (a control, loaded by name) and the incoming attack warning (a HUD).
             { "[UI]_" + REALM_LOADING_INDICATOR, new[] { "RealmLoadingIndicatorController" } },
             { "[UI]_" + ATTACK_INDICATOR, new[] { "AttackIndicatorController" } },
