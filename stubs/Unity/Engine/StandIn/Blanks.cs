@@ -10,13 +10,13 @@ namespace UnityEngine.StandIn
     /// fields as the engine's deserialization leaves them (lists, arrays and serializable classes
     /// never null, strings empty), a reference to an object or component a blank child carrying it
     /// (a UI part, a button or one of the game's UI behaviours, drawn by an image of its own, a
-    /// scroll view scrolling a content of its own; a
-    /// reference to the kind of an enclosing object that object; one hidden from the editor unset), a
-    /// reference to a settings asset a blank asset. Art (sprites, textures, materials, fonts, meshes,
-    /// clips) is a blank placeholder named after its field, and an image part draws a blank sprite
-    /// named after its part. A settings asset's table whose entries lead with enum keys holds an
-    /// entry for each of their values (a style table has every style). The game's own components
-    /// are made two levels down from the blank object, the engine's three.
+    /// scroll view scrolling a content of its own), a reference to the kind of an enclosing object
+    /// that object, one hidden from the editor unset, a reference to a settings asset a blank asset.
+    /// Art (sprites, textures, materials, fonts, meshes, clips) is a blank placeholder named after
+    /// its field, and an image part draws a blank sprite named after its part. A settings asset's
+    /// table whose entries lead with enum keys holds an entry for each of their values (a style
+    /// table has every style). The game's own components are made four levels down from the blank
+    /// object, the engine's five.
     /// </summary>
     public static class Blanks
     {
