@@ -150,7 +150,11 @@ public class RealmCameraController : MonoBehaviour
 
     private void OnDisable()
     {
-        KrakenScreenController.Instance.hudConfigurationChanged.RemoveObservation(OnHudConfigurationChanged);
+        // The screen may already be gone during teardown, so the instance is checked first.
+        if (KrakenScreenController.Instance != null)
+        {
+            KrakenScreenController.Instance.hudConfigurationChanged.RemoveObservation(OnHudConfigurationChanged);
+        }
     }
 
     private void OnHudConfigurationChanged()
