@@ -242,11 +242,7 @@ public class CityCameraController : MonoBehaviour
 
     private void OnDisable()
     {
-        // The screen may already be gone during teardown, so the instance is checked first.
-        if (KrakenScreenController.Instance != null)
-        {
-            KrakenScreenController.Instance.hudConfigurationChanged.RemoveObservation(OnHudConfigurationChanged);
-        }
+        KrakenScreenController.Instance.hudConfigurationChanged.RemoveObservation(OnHudConfigurationChanged);
     }
 
     public void Initialize(VignetteController vignetteController, Constraints cameraConstraints)

@@ -150,11 +150,7 @@ public class RealmCameraController : MonoBehaviour
 
     private void OnDisable()
     {
-        // The screen may already be gone during teardown, so the instance is checked first.
-        if (KrakenScreenController.Instance != null)
-        {
-            KrakenScreenController.Instance.hudConfigurationChanged.RemoveObservation(OnHudConfigurationChanged);
-        }
+        KrakenScreenController.Instance.hudConfigurationChanged.RemoveObservation(OnHudConfigurationChanged);
     }
 
     private void OnHudConfigurationChanged()

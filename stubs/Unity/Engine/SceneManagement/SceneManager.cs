@@ -197,9 +197,10 @@ namespace UnityEngine.SceneManagement
         {
             if (mode == LoadSceneMode.Single)
             {
-                foreach (SceneData loaded in s_Loaded.ToArray())
+                // The scene loaded last goes first, as the additive scenes rest on the one beneath.
+                for (int i = s_Loaded.Count - 1; i >= 0; i--)
                 {
-                    Unload(loaded);
+                    Unload(s_Loaded[i]);
                 }
             }
             SceneData data = NewScene(sceneName, s_BuildOrder.IndexOf(sceneName));

@@ -1,6 +1,7 @@
 // Stand-in for the Unity engine: the frame loop and object registry that the engine runs (driven by the host and the tests).
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.IO;
 using System.Reflection;
 using UnityEngine.SceneManagement;
@@ -155,7 +156,8 @@ namespace UnityEngine.StandIn
                 s_Posted = new List<Action>();
                 Run++;
             }
-            foreach (GameObject root in s_Roots.ToArray())
+            // The newest first: an additive scene's objects go before the scene they rest on.
+            foreach (GameObject root in s_Roots.ToArray().Reverse())
             {
                 DestroyNow(root);
             }
