@@ -113,6 +113,25 @@ namespace Host
             { "RealmLayoutController.tilePrefab", new[] { "RealmLayoutTileController" } },
             { "RealmController.sitePool.pooledObject", new[] { "SiteController", "LayeredRendererGroup" } },
             { "SiteController.buildingPivot", new[] { "Animator" } },
+            // The shared UI pools hand out rows of their kind (attributes, list titles, costs,
+            // prerequisites); an attribute list's own pools are optional and left unset.
+            { "SharedUIPoolSingleton.attributeDisplayPool.poolableObject", new[] { "PoolableObject", "AttributeDisplayItem" } },
+            { "SharedUIPoolSingleton.columnarAttributeDisplayPool.poolableObject", new[] { "PoolableObject", "AttributeDisplayItem" } },
+            { "SharedUIPoolSingleton.listTitleDisplayPool.poolableObject", new[] { "PoolableObject", "ListTitleDisplayItem" } },
+            { "SharedUIPoolSingleton.resourceCostDisplayPool.poolableObject", new[] { "PoolableObject", "ResourceCostDisplayItem" } },
+            { "SharedUIPoolSingleton.prerequisiteTextDisplayPool.poolableObject", new[] { "PoolableObject", "PrerequisiteTextDisplay" } },
+            { "SharedUIPoolSingleton.prerequisiteBasicDisplayPool.poolableObject", new[] { "PoolableObject", "PrerequisiteBasicDisplay" } },
+            { "SharedUIPoolSingleton.prerequisiteSetDisplayPool.poolableObject", new[] { "PoolableObject", "PrerequisiteSetDisplay" } },
+            { "AttributeDisplay.customObjectPool", null },
+            { "AttributeDisplay.customCategoryTitlePool", null },
+            { "ResourceCostDisplay.customObjectPool", null },
+            // A research's icon fills its radial mask as its timer runs.
+            { "ResearchIconWidget.radialMaskDriver", new[] { "Image", "ClippingTimerDriver" } },
+            // The research menu's list scrolls.
+            { "ResearchMenuController.scrollView", new[] { "ScrollRect" } },
+            // The training and hospital dialogs page through a troop's item each.
+            { "TroopTrainingDialogController.scrollViewItemPool.pooledObject", new[] { "TroopScrollViewItem" } },
+            { "TroopHospitalDialogController.scrollViewItemPool.pooledObject", new[] { "TroopScrollViewItem" } },
         };
 
         /// <summary>
@@ -137,6 +156,25 @@ namespace Host
             { "[UI]_" + ATTACK_INDICATOR, new[] { "AttackIndicatorController" } },
             // The badge over a realm site (level, name, health).
             { "[UI]_" + SITE_CANVAS, new[] { "SiteCanvasController" } },
+            // The city's dialogs (building, training, hospital, research), whose parts the wiring table sets.
+            { "[UI]_BuildingActionDialog", new[] { "BuildingActionDialogController" } },
+            { "[UI]_TroopTrainingDialog", new[] { "TroopTrainingDialogController" } },
+            { "[UI]_TroopHospitalDialog", new[] { "TroopHospitalDialogController" } },
+            { "[UI]_ResearchMenu", new[] { "ResearchMenuController" } },
+            { "[UI]_ResearchTreeDialog", new[] { "ResearchTreeDialogController" } },
+            // The buildings (the seed's, and the one shown until a building's own has loaded) as the dialogs show them.
+            { "[CityBuilding]_Default", new[] { "BuildingController" } },
+            { "[CityBuilding]_TownHall", new[] { "BuildingController" } },
+            { "[CityBuilding]_Farm", new[] { "BuildingController" } },
+            { "[CityBuilding]_Barracks", new[] { "BuildingController" } },
+            { "[CityBuilding]_Academy", new[] { "BuildingController" } },
+            // The troops (the seed's) as the training and hospital dialogs show them, drawn through the UI's material renderer.
+            { "[Troop]_Spearman_ui", new[] { "CityTroopController", "UIMaterialRenderer" } },
+            { "[Troop]_Archer_ui", new[] { "CityTroopController", "UIMaterialRenderer" } },
+            { "[Troop]_Rider_ui", new[] { "CityTroopController", "UIMaterialRenderer" } },
+            { "[Troop]_Spearman_injured_ui", new[] { "CityTroopController", "UIMaterialRenderer" } },
+            { "[Troop]_Archer_injured_ui", new[] { "CityTroopController", "UIMaterialRenderer" } },
+            { "[Troop]_Rider_injured_ui", new[] { "CityTroopController", "UIMaterialRenderer" } },
         };
 
         private static KeyValuePair<string, Root[]> Scene(string name, params Root[] roots)
@@ -145,6 +183,7 @@ namespace Host
         }
 
         private const string BUILDER = "Builder";
+        private const string RESEARCH_ITEM = "ResearchItem";
         private const string TOAST_OVERLAY = "ToastOverlay";
         private const string SITE_CANVAS = "SiteCanvas";
         private const string REALM_LOADING_INDICATOR = "RealmLoadingIndicator";
@@ -184,6 +223,17 @@ namespace Host
                 pool.assetName = SITE_CANVAS;
                 ((RealmController)component).siteCanvasPool = pool;
             };
+            // The training and hospital dialogs page their troops sideways.
+            settings["TroopTrainingDialogController"] = component => ((TroopTrainingDialogController)component).scrollView = Paged(component);
+            settings["TroopHospitalDialogController"] = component => ((TroopHospitalDialogController)component).scrollView = Paged(component);
+            // The research tree lays its researches out three to a row, each a pooled item of the grid's.
+            settings["ResearchTreeDialogController"] = component =>
+            {
+                var tree = (ResearchTreeDialogController)component;
+                tree.columnCount = 3;
+                tree.reuseIdentifier = RESEARCH_ITEM;
+                tree.itemCollectionView = Grid(tree, "itemCollectionView", RESEARCH_ITEM, "ResearchTreeDialogItem", "PoolableObject");
+            };
             // The nudges that bring a player back: a day, then three days after leaving.
             settings["KrakenLocalNotificationController"] = component => ((KrakenLocalNotificationController)component).nudgeIntervalsInDays = new[] { 1f, 3f };
             foreach (var scene in scenes)
@@ -206,11 +256,30 @@ namespace Host
                         {
                             set(component);
                         }
-                        Blanks.Fill(component);
+                        Blanks.Fill(component, SceneReferences(new List<Component>()));
                     }
                     return go;
                 });
             }
+        }
+
+        /// <summary>A paginated scroll view (its scroll view scrolls sideways only) of a dialog's.</summary>
+        private static ScrollViewController Paged(Component dialog)
+        {
+            GameObject scrollView = Blanks.Child(dialog, "scrollView", new[] { typeof(ScrollViewController) }, SceneReferences(new List<Component>()));
+            scrollView.GetComponent<UnityEngine.UI.ScrollRect>().vertical = false;
+            return scrollView.GetComponent<ScrollViewController>();
+        }
+
+        /// <summary>A dialog's grid (a collection view) whose one reuse source hands out items carrying the given components.</summary>
+        private static JALMELIO.UI.CollectionView Grid(Component dialog, string field, string reuseName, params string[] item)
+        {
+            Blanks.Resolve resolve = SceneReferences(new List<Component>());
+            var grid = Blanks.Child(dialog, field, new[] { typeof(JALMELIO.UI.CollectionView) }, resolve).GetComponent<JALMELIO.UI.CollectionView>();
+            var pool = Blanks.Child(grid, reuseName + "Pool", new[] { typeof(ObjectPool) }, resolve).GetComponent<ObjectPool>();
+            pool.pooledObject = Blanks.Child(pool, reuseName, item.Select(GameType), resolve);
+            grid.reuseSources = new[] { new JALMELIO.UI.CollectionViewReusePool { reuseName = reuseName, objectPool = pool } };
+            return grid;
         }
 
         private static BackgroundAudioSequenceController.AudioStateConfig Ambience(BackgroundAudioSequenceController.BackgroundState state, AmbienceChoice choice)

@@ -172,4 +172,90 @@ public class JobsUiTests : IDisposable
         TimeSpan later = left;
         Assert.True(GameSession.RunUntil(() => TimeSpan.TryParse(info.timer.text, out later) && later < left, 5), info.timer.text);
     }
+
+    private double ServerGold
+    {
+        get { lock (session.Server.State) return session.Server.State.Accounts.First(a => a.UserId == UserStore.Instance.gameUser.userId).City["resources"]["1"].Value<double>("amount"); }
+    }
+
+    [Fact]
+    public void TheBuildingDialogsUpgradeButtonStartsTheConstructionWhoseTimerItThenShows()
+    {
+        double gold = ServerGold;
+
+        // As the farm's menu opens it, then its upgrade button.
+        LandService.BuildingUpgradeLink(2);
+        BuildingActionDialogController dialog = Shown<BuildingActionDialogController>();
+        dialog.OnUpgradeConfirmed();
+
+        Assert.True(GameSession.RunUntil(() => LandStore.Instance.lands[2].construction != null, 10), Trace);
+        Assert.Equal(2, LandStore.Instance.lands[2].construction.level);
+        Assert.Equal(gold - 300, ServerGold, 0);
+        Assert.True(GameSession.RunUntil(() => dialog == null || !dialog.gameObject.activeInHierarchy, 5));
+
+        // Opened again, it shows the construction's timer instead of the upgrade button.
+        LandService.BuildingDetailLink(2);
+        dialog = Shown<BuildingActionDialogController>();
+        Assert.True(GameSession.RunUntil(() => dialog.gameObject.activeInHierarchy, 5));
+        Assert.True(dialog.timerContainer.activeSelf);
+        Assert.False(dialog.upgradeContainer.activeSelf);
+        Assert.Empty(session.LoggedExceptions);
+    }
+
+    [Fact]
+    public void TheTrainingDialogTrainsTheChosenCountOfTheShownTroop()
+    {
+        double gold = ServerGold;
+
+        TroopService.TrainingLink();
+        TroopTrainingDialogController dialog = Shown<TroopTrainingDialogController>();
+        // The spearmen's page is shown first; the player slides to 5 and presses train.
+        Assert.True(GameSession.RunUntil(() => dialog.trainButton.Actionable, 5), Trace);
+        dialog.sliderMenu.currentValue = 5;
+        dialog.OnTrainClicked();
+
+        Assert.True(GameSession.RunUntil(() => TroopStore.Instance.troopTrainings.ContainsKey(5001), 10), Trace);
+        Assert.Equal(5, TroopStore.Instance.troopTrainings[5001].amount);
+        Assert.Equal(gold - 50, ServerGold, 0);
+        Assert.Empty(session.LoggedExceptions);
+    }
+
+    [Fact]
+    public void TheHospitalDialogHealsTheChosenCountOfTheInjured()
+    {
+        double gold = ServerGold;
+
+        TroopService.HealingLink();
+        TroopHospitalDialogController dialog = Shown<TroopHospitalDialogController>();
+        Assert.True(GameSession.RunUntil(() => dialog.healButton.Actionable, 5), Trace);
+        dialog.sliderMenu.currentValue = 20;
+        dialog.OnHealClicked();
+
+        Assert.True(GameSession.RunUntil(() => TroopStore.Instance.troopHealings.ContainsKey(5001), 10), Trace);
+        Assert.Equal(20UL, TroopStore.Instance.troopHealings[5001].amount);
+        Assert.Equal(gold - 100, ServerGold, 0);
+        Assert.Empty(session.LoggedExceptions);
+    }
+
+    [Fact]
+    public void TheResearchMenuOpensACategorysTreeWhoseTrayStartsTheChosenResearch()
+    {
+        double gold = ServerGold;
+
+        KrakenScreenController.Instance.ShowDialog<ResearchMenuController>();
+        ResearchMenuController menu = Shown<ResearchMenuController>();
+        // The Economy row's view button opens its tree; Agriculture (row 1, column 2) is picked and
+        // the tray's research button pressed.
+        menu.listView.GetComponentsInChildren<ResearchMenuItemController>().First(item => item.nameText.text == "Economy").DisplayResearchTreeMenuOrSpeedUp();
+        ResearchTreeDialogController tree = Shown<ResearchTreeDialogController>();
+        tree.OnItemSelected(1);
+        // The tray's panel clip (art, not here) ends with the event that shows the tray.
+        tree.trayController.ExecuteTransition();
+        Assert.True(GameSession.RunUntil(() => tree.trayDisplay.titleText.text.Contains("Agriculture"), 5), tree.trayDisplay.titleText.text + Trace);
+        tree.trayDisplay.OnResearchPressed();
+
+        Assert.True(GameSession.RunUntil(() => RequirementStore.Instance.researches.ContainsKey(3002), 10), Trace);
+        Assert.Equal(gold - 150, ServerGold, 0);
+        Assert.Empty(session.LoggedExceptions);
+    }
 }

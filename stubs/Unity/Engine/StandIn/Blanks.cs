@@ -10,7 +10,7 @@ namespace UnityEngine.StandIn
     /// fields as the engine's deserialization leaves them (lists, arrays and serializable classes
     /// never null, strings empty), a reference to an object or component a blank child carrying it
     /// (a UI part, a button or one of the game's UI behaviours, drawn by an image of its own, a
-    /// scroll view scrolling a content of its own), a reference to the kind of an enclosing object
+    /// scroll view scrolling a content of its own in a viewport of its own), a reference to the kind of an enclosing object
     /// that object, one hidden from the editor unset, a reference to a settings asset a blank asset.
     /// Art (sprites, textures, materials, fonts, meshes, clips) is a blank placeholder named after
     /// its field, and an image part draws a blank sprite named after its part. A settings asset's
@@ -128,6 +128,10 @@ namespace UnityEngine.StandIn
             }
             foreach (UI.ScrollRect scrollRect in go.GetComponents<UI.ScrollRect>())
             {
+                if (scrollRect.viewport == null)
+                {
+                    scrollRect.viewport = (RectTransform)Child(scrollRect, "Viewport", new Type[0], resolve, depth).transform;
+                }
                 if (scrollRect.content == null)
                 {
                     scrollRect.content = (RectTransform)Child(scrollRect, "Content", new Type[0], resolve, depth).transform;
