@@ -113,6 +113,14 @@ namespace Host
             { "RealmLayoutController.tilePrefab", new[] { "RealmLayoutTileController" } },
             { "RealmController.sitePool.pooledObject", new[] { "SiteController", "LayeredRendererGroup" } },
             { "SiteController.buildingPivot", new[] { "Animator" } },
+            // The marches walking on the realm, and the lines drawn from their source to their target.
+            { "RealmController.marchPool.pooledObject", new[] { "MarchController" } },
+            { "RealmIndicatorsController.MarchLineControllerPool.pooledObject", new[] { "MarchLineController" } },
+            // The figures walking with a march (a troop, a dragon, a scout or trader), each run by
+            // the realm character's state machine.
+            { "RealmController.troopPool.pooledObject", new[] { "RealmTroopController", "PlayMakerFSM", "PlayMakerFSMStateNotifier", "Animator" } },
+            { "RealmController.dragonPool.pooledObject", new[] { "RealmDragonController", "PlayMakerFSM", "PlayMakerFSMStateNotifier", "Animator" } },
+            { "RealmController.characterPool.pooledObject", new[] { "RealmCharacterController", "PlayMakerFSM", "PlayMakerFSMStateNotifier", "Animator" } },
         };
 
         /// <summary>
@@ -184,6 +192,31 @@ namespace Host
                 pool.assetName = SITE_CANVAS;
                 ((RealmController)component).siteCanvasPool = pool;
             };
+            // The realm's music: any of its states may start it or follow another.
+            settings["BackgroundAudioStateController"] = component =>
+            {
+                var music = Blanks.Child(component, "realmMusicStateController", new[] { typeof(RealmMusicStateController) }).GetComponent<RealmMusicStateController>();
+                var states = (RealmMusicStateController.State[])Enum.GetValues(typeof(RealmMusicStateController.State));
+                Func<RealmMusicStateController.RealmMusicTransition[]> all = () => states
+                    .Select(state => new RealmMusicStateController.RealmMusicTransition { destination = state, validDirectTransition = true }).ToArray();
+                music.validEntryStates = all();
+                music.stateConfiguration = states.Select(state => new RealmMusicStateController.RealmMusicStateConfiguration
+                {
+                    state = state,
+                    actionPreset = state.ToString(),
+                    validTransitions = all(),
+                }).ToArray();
+                ((BackgroundAudioStateController)component).realmMusicStateController = music;
+            };
+            // A march line is drawn with its own (blank) materials: the line's dashes and the target marker.
+            settings["MarchLineController"] = component =>
+            {
+                ((MarchLineController)component).lineRenderer.sharedMaterial = new Material(Shader.Find("Sprites/Default")) { name = "MarchLine" };
+                ((MarchLineController)component).targetRenderer.sharedMaterial = new Material(Shader.Find("Sprites/Default")) { name = "MarchTarget" };
+            };
+            settings["RealmCharacterController"] = RealmCharacter.Fill;
+            settings["RealmTroopController"] = RealmCharacter.Fill;
+            settings["RealmDragonController"] = RealmCharacter.Fill;
             // The nudges that bring a player back: a day, then three days after leaving.
             settings["KrakenLocalNotificationController"] = component => ((KrakenLocalNotificationController)component).nudgeIntervalsInDays = new[] { 1f, 3f };
             foreach (var scene in scenes)
@@ -271,10 +304,10 @@ namespace Host
             }
         }
 
-        /// <summary>A component of the game's, or of the engine's (a Camera beside a camera controller).</summary>
+        /// <summary>A component of the game's, of the engine's (a Camera beside a camera controller) or of a plug-in's (an FSM).</summary>
         private static Type GameType(string name)
         {
-            return new[] { typeof(KrakenApplication).Assembly, typeof(Camera).Assembly }
+            return new[] { typeof(KrakenApplication).Assembly, typeof(Camera).Assembly, typeof(PlayMakerFSM).Assembly }
                 .SelectMany(assembly => assembly.GetTypes())
                 .FirstOrDefault(t => t.Name == name && typeof(Component).IsAssignableFrom(t) && !t.IsAbstract);
         }
@@ -316,6 +349,19 @@ namespace Host
                         return null;
                     }
                     GameObject child = Blanks.Child(owner, field.Name, carried.Select(GameType), SceneReferences(sceneComponents), depth);
+                    foreach (Component component in child.GetComponents<Component>())
+                    {
+                        Action<Component> set;
+                        if (settings.TryGetValue(component.GetType().Name, out set))
+                        {
+                            set(component);
+                        }
+                    }
+                    // A pool's object is a prefab, kept out of the running scene; the pool's copies run.
+                    if (field.DeclaringType == typeof(ObjectPool))
+                    {
+                        child.SetActive(false);
+                    }
                     return field.FieldType == typeof(GameObject) ? (object)child : child.GetComponent(field.FieldType);
                 }
                 if (typeof(Component).IsAssignableFrom(field.FieldType) && field.FieldType != typeof(Component) && field.FieldType != typeof(Behaviour)

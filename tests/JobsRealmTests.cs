@@ -967,4 +967,30 @@ public class JobsRealmTests
         Assert.Single((JObject)Me(session).Realm["marches"]);
         Assert.Empty(session.LoggedExceptions);
     }
+    [Fact]
+    public void AMarchSentFromTheRealmViewWalksItsLineOnTheMap()
+    {
+        using var session = new GameSession();
+        session.BootToCity();
+        NavigationController navigation = NavigationController.Instance;
+        Assert.True(GameSession.RunUntil(() => !navigation.inTransition, 20));
+        navigation.NavigateToRealm();
+        Assert.True(GameSession.RunUntil(() => navigation.currentState == NavigationController.NavigationState.IN_REALM && !navigation.inTransition, 30));
+        Site own = RealmStore.Instance.UserCitySite;
+        Site target = RivalCityInView(session, own.x + 2, own.y, out Account rival);
+
+        UserMarchPacket packet = null;
+        Assert.Null(Call((ok, failed) => WorldManager.SendUserOffensiveMarch(target.objectType, target.objectId, target.x, target.y, new List<int>(),
+            new Dictionary<int, ulong> { { SPEARMAN, 100 } }, 0, null, p => { packet = p; ok(); }, Failed(failed))));
+        March march = packet.RequestMarch;
+
+        // The realm view walks the march from the city to the target and draws its line.
+        MarchController walking = null;
+        Assert.True(GameSession.RunUntil(() => RealmController.Instance.marchControllers.TryGetValue(march.key, out walking), 10), string.Join("\n", session.LoggedExceptions));
+        Assert.True(walking.gameObject.activeInHierarchy);
+        RealmIndicatorsController indicators = UnityEngine.Object.FindObjectOfType<RealmIndicatorsController>();
+        Assert.True(GameSession.RunUntil(() => indicators.MarchLineControllerPool.GetComponentsInChildren<MarchLineController>()
+            .Any(l => l.lineRenderer.enabled && l.groupTransform.parent == RealmController.Instance.objectsContainer.transform), 10));
+        Assert.Empty(session.LoggedExceptions);
+    }
 }

@@ -445,11 +445,12 @@ namespace GameServerStandIn
                         RallyChanged(state, leader, rally.Value<int>("object_id"));
                         break;
                     case MARCH_OFFENSIVE:
+                        // An attack starts the combat at its target (the combat's id is the march's), led by its sender.
+                        description[3] = marchId.ToString();
+                        description[4] = user.UserId.ToString();
+                        march["description"] = string.Join(",", description);
                         if (march.Value<int>("level") == MARCH_LEVEL_RALLY)
                         {
-                            description[3] = marchId.ToString();
-                            description[4] = user.UserId.ToString();
-                            march["description"] = string.Join(",", description);
                             OpenRally(state, user, march);
                         }
                         break;
