@@ -145,6 +145,8 @@ namespace Host
             { "[UI]_" + ATTACK_INDICATOR, new[] { "AttackIndicatorController" } },
             // The badge over a realm site (level, name, health).
             { "[UI]_" + SITE_CANVAS, new[] { "SiteCanvasController" } },
+            // The march dialog, whose showcase holds the dragons chosen for the march.
+            { "[UI]_" + SETUP_MARCH_DIALOG, new[] { "SetupMarchDialogController" } },
         };
 
         private static KeyValuePair<string, Root[]> Scene(string name, params Root[] roots)
@@ -157,6 +159,9 @@ namespace Host
         private const string SITE_CANVAS = "SiteCanvas";
         private const string REALM_LOADING_INDICATOR = "RealmLoadingIndicator";
         private const string ATTACK_INDICATOR = "AttackIndicator";
+        private const string SETUP_MARCH_DIALOG = "SetupMarchDialog";
+        /// <summary>The dragon pedestals of a dialog's showcase.</summary>
+        private const int SHOWCASE_SLOTS = 3;
 
         /// <summary>Components whose serialized settings the host fills itself (the settings assets, prefab names).</summary>
         private static readonly Dictionary<string, Action<Component>> settings = new Dictionary<string, Action<Component>>();
@@ -214,6 +219,8 @@ namespace Host
                 ((MarchLineController)component).lineRenderer.sharedMaterial = new Material(Shader.Find("Sprites/Default")) { name = "MarchLine" };
                 ((MarchLineController)component).targetRenderer.sharedMaterial = new Material(Shader.Find("Sprites/Default")) { name = "MarchTarget" };
             };
+            settings["SetupMarchDialogController"] = component => ((SetupMarchDialogController)component).heroSlots = Enumerable.Range(0, SHOWCASE_SLOTS)
+                .Select(i => Blanks.Child(component, "HeroSlot" + i, new[] { typeof(UIDragonItemController) }).GetComponent<UIDragonItemController>()).ToArray();
             settings["RealmCharacterController"] = RealmCharacter.Fill;
             settings["RealmTroopController"] = RealmCharacter.Fill;
             settings["RealmDragonController"] = RealmCharacter.Fill;

@@ -993,4 +993,34 @@ public class JobsRealmTests
             .Any(l => l.lineRenderer.enabled && l.groupTransform.parent == RealmController.Instance.objectsContainer.transform), 10));
         Assert.Empty(session.LoggedExceptions);
     }
+
+    [Fact]
+    public void TheMarchDialogsAutoFillTakesTheUnlockedTroopsUpToTheCapAndTheDragon()
+    {
+        using var session = WithEgg(10);
+        session.BootToCity();
+        Assert.Null(Call((ok, failed) => HeroManager.HireHero(EMBERWING, data => ok(), Failed(failed))));
+        Site own = RealmStore.Instance.UserCitySite;
+        Site target = RivalCityInView(session, own.x + 2, own.y, out Account rival);
+        // The barracks unlock spearmen and archers; riders wait for the drill research.
+        Assert.True(TroopStore.IsTroopUnlocked(SPEARMAN));
+        Assert.False(TroopStore.IsTroopUnlocked(5003));
+
+        ulong spearmen = CityTroops(SPEARMAN), archers = CityTroops(5002);
+        Assert.True(spearmen + archers < (ulong)AttributeStore.Instance.GetValueForAttributeKey(AttributeKey.MARCH_TROOP_CAP_ADDITION));
+
+        // Auto-fill is on (the player's default): the attack button sends what it picked, every
+        // unlocked troop up to the march's cap, and the dragon in the march's one dragon slot.
+        KrakenScreenController.Instance.ShowDialog<SetupMarchDialogController>(SetupMarchDialogController.Mode.SITE, target, MarchType.USER_OFFENSIVE_STATIC);
+        SetupMarchDialogController dialog = null;
+        Assert.True(GameSession.RunUntil(() => (dialog = UnityEngine.Object.FindObjectOfType<SetupMarchDialogController>()) != null, 5));
+        dialog.OnAttackPressed();
+
+        March march = null;
+        Assert.True(GameSession.RunUntil(() => (march = RealmStore.Instance.userMarches.Values.FirstOrDefault(m => m.destinationSiteObjectId == target.objectId)) != null, 10));
+        var troops = march.components.Where(c => c.componentType == RealmComponentType.TROOP).ToDictionary(c => c.componentId, c => c.size);
+        Assert.Equal(new Dictionary<int, ulong> { { SPEARMAN, spearmen }, { 5002, archers } }, troops);
+        Assert.Contains(march.components, c => c.componentType == RealmComponentType.DRAGON && c.componentId == EMBERWING);
+        Assert.Empty(session.LoggedExceptions);
+    }
 }
