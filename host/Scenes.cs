@@ -132,6 +132,14 @@ namespace Host
             // The training and hospital dialogs page through a troop's item each.
             { "TroopTrainingDialogController.scrollViewItemPool.pooledObject", new[] { "TroopScrollViewItem" } },
             { "TroopHospitalDialogController.scrollViewItemPool.pooledObject", new[] { "TroopScrollViewItem" } },
+            // The marches walking on the realm, and the lines drawn from their source to their target.
+            { "RealmController.marchPool.pooledObject", new[] { "MarchController" } },
+            { "RealmIndicatorsController.MarchLineControllerPool.pooledObject", new[] { "MarchLineController" } },
+            // The figures walking with a march (a troop, a dragon, a scout or trader), each run by
+            // the realm character's state machine.
+            { "RealmController.troopPool.pooledObject", new[] { "RealmTroopController", "PlayMakerFSM", "PlayMakerFSMStateNotifier", "Animator" } },
+            { "RealmController.dragonPool.pooledObject", new[] { "RealmDragonController", "PlayMakerFSM", "PlayMakerFSMStateNotifier", "Animator" } },
+            { "RealmController.characterPool.pooledObject", new[] { "RealmCharacterController", "PlayMakerFSM", "PlayMakerFSMStateNotifier", "Animator" } },
         };
 
         /// <summary>
@@ -175,6 +183,8 @@ namespace Host
             { "[Troop]_Spearman_injured_ui", new[] { "CityTroopController", "UIMaterialRenderer" } },
             { "[Troop]_Archer_injured_ui", new[] { "CityTroopController", "UIMaterialRenderer" } },
             { "[Troop]_Rider_injured_ui", new[] { "CityTroopController", "UIMaterialRenderer" } },
+            // The march dialog, whose showcase holds the dragons chosen for the march.
+            { "[UI]_" + SETUP_MARCH_DIALOG, new[] { "SetupMarchDialogController" } },
         };
 
         private static KeyValuePair<string, Root[]> Scene(string name, params Root[] roots)
@@ -188,6 +198,9 @@ namespace Host
         private const string SITE_CANVAS = "SiteCanvas";
         private const string REALM_LOADING_INDICATOR = "RealmLoadingIndicator";
         private const string ATTACK_INDICATOR = "AttackIndicator";
+        private const string SETUP_MARCH_DIALOG = "SetupMarchDialog";
+        /// <summary>The dragon pedestals of a dialog's showcase.</summary>
+        private const int SHOWCASE_SLOTS = 3;
 
         /// <summary>Components whose serialized settings the host fills itself (the settings assets, prefab names).</summary>
         private static readonly Dictionary<string, Action<Component>> settings = new Dictionary<string, Action<Component>>();
@@ -234,6 +247,33 @@ namespace Host
                 tree.reuseIdentifier = RESEARCH_ITEM;
                 tree.itemCollectionView = Grid(tree, "itemCollectionView", RESEARCH_ITEM, "ResearchTreeDialogItem", "PoolableObject");
             };
+            // The realm's music: any of its states may start it or follow another.
+            settings["BackgroundAudioStateController"] = component =>
+            {
+                var music = Blanks.Child(component, "realmMusicStateController", new[] { typeof(RealmMusicStateController) }).GetComponent<RealmMusicStateController>();
+                var states = (RealmMusicStateController.State[])Enum.GetValues(typeof(RealmMusicStateController.State));
+                Func<RealmMusicStateController.RealmMusicTransition[]> all = () => states
+                    .Select(state => new RealmMusicStateController.RealmMusicTransition { destination = state, validDirectTransition = true }).ToArray();
+                music.validEntryStates = all();
+                music.stateConfiguration = states.Select(state => new RealmMusicStateController.RealmMusicStateConfiguration
+                {
+                    state = state,
+                    actionPreset = state.ToString(),
+                    validTransitions = all(),
+                }).ToArray();
+                ((BackgroundAudioStateController)component).realmMusicStateController = music;
+            };
+            // A march line is drawn with its own (blank) materials: the line's dashes and the target marker.
+            settings["MarchLineController"] = component =>
+            {
+                ((MarchLineController)component).lineRenderer.sharedMaterial = new Material(Shader.Find("Sprites/Default")) { name = "MarchLine" };
+                ((MarchLineController)component).targetRenderer.sharedMaterial = new Material(Shader.Find("Sprites/Default")) { name = "MarchTarget" };
+            };
+            settings["SetupMarchDialogController"] = component => ((SetupMarchDialogController)component).heroSlots = Enumerable.Range(0, SHOWCASE_SLOTS)
+                .Select(i => Blanks.Child(component, "HeroSlot" + i, new[] { typeof(UIDragonItemController) }).GetComponent<UIDragonItemController>()).ToArray();
+            settings["RealmCharacterController"] = RealmCharacter.Fill;
+            settings["RealmTroopController"] = RealmCharacter.Fill;
+            settings["RealmDragonController"] = RealmCharacter.Fill;
             // The nudges that bring a player back: a day, then three days after leaving.
             settings["KrakenLocalNotificationController"] = component => ((KrakenLocalNotificationController)component).nudgeIntervalsInDays = new[] { 1f, 3f };
             foreach (var scene in scenes)
@@ -340,10 +380,10 @@ namespace Host
             }
         }
 
-        /// <summary>A component of the game's, or of the engine's (a Camera beside a camera controller).</summary>
+        /// <summary>A component of the game's, of the engine's (a Camera beside a camera controller) or of a plug-in's (an FSM).</summary>
         private static Type GameType(string name)
         {
-            return new[] { typeof(KrakenApplication).Assembly, typeof(Camera).Assembly }
+            return new[] { typeof(KrakenApplication).Assembly, typeof(Camera).Assembly, typeof(PlayMakerFSM).Assembly }
                 .SelectMany(assembly => assembly.GetTypes())
                 .FirstOrDefault(t => t.Name == name && typeof(Component).IsAssignableFrom(t) && !t.IsAbstract);
         }
@@ -385,6 +425,19 @@ namespace Host
                         return null;
                     }
                     GameObject child = Blanks.Child(owner, field.Name, carried.Select(GameType), SceneReferences(sceneComponents), depth);
+                    foreach (Component component in child.GetComponents<Component>())
+                    {
+                        Action<Component> set;
+                        if (settings.TryGetValue(component.GetType().Name, out set))
+                        {
+                            set(component);
+                        }
+                    }
+                    // A pool's object is a prefab, kept out of the running scene; the pool's copies run.
+                    if (field.DeclaringType == typeof(ObjectPool))
+                    {
+                        child.SetActive(false);
+                    }
                     return field.FieldType == typeof(GameObject) ? (object)child : child.GetComponent(field.FieldType);
                 }
                 if (typeof(Component).IsAssignableFrom(field.FieldType) && field.FieldType != typeof(Component) && field.FieldType != typeof(Behaviour)
