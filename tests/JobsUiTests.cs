@@ -209,8 +209,10 @@ public class JobsUiTests : IDisposable
 
         TroopService.TrainingLink();
         TroopTrainingDialogController dialog = Shown<TroopTrainingDialogController>();
-        // The spearmen's page is shown first; the player slides to 5 and presses train.
-        Assert.True(GameSession.RunUntil(() => dialog.trainButton.Actionable, 5), Trace);
+        // The archers' page is shown first; the player pages on to the spearmen, slides to 5 and presses train.
+        Assert.True(GameSession.RunUntil(() => dialog.trainingLabelText.text == "Train Archer: ", 5), dialog.trainingLabelText.text + Trace);
+        dialog.scrollView.OnNextPage();
+        Assert.True(GameSession.RunUntil(() => dialog.trainingLabelText.text == "Train Spearman: " && dialog.trainButton.Actionable, 5), dialog.trainingLabelText.text + Trace);
         dialog.sliderMenu.currentValue = 5;
         dialog.OnTrainClicked();
 
