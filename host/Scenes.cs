@@ -118,6 +118,14 @@ namespace Host
             { "RealmIndicatorsController.MarchLineControllerPool.pooledObject", new[] { "MarchLineController" } },
             // The figures walking with a march (a troop, a dragon, a scout or trader), each run by
             // the realm character's state machine.
+            // The activities at a site: a combat, a gathering.
+            { "RealmController.combatPool.pooledObject", new[] { "CombatActivityController" } },
+            { "RealmController.gatheringPool.pooledObject", new[] { "GatheringActivityController" } },
+            // The effect of a gathering at a node, by the resource it yields.
+            { "RealmController.goldGatheringAnimationPool.pooledObject", new[] { "ParticleSystem", "PoolableObject" } },
+            { "RealmController.foodGatheringAnimationPool.pooledObject", new[] { "ParticleSystem", "PoolableObject" } },
+            { "RealmController.oreGatheringAnimationPool.pooledObject", new[] { "ParticleSystem", "PoolableObject" } },
+            { "RealmController.jewelGatheringAnimationPool.pooledObject", new[] { "ParticleSystem", "PoolableObject" } },
             { "RealmController.troopPool.pooledObject", new[] { "RealmTroopController", "PlayMakerFSM", "PlayMakerFSMStateNotifier", "Animator" } },
             { "RealmController.dragonPool.pooledObject", new[] { "RealmDragonController", "PlayMakerFSM", "PlayMakerFSMStateNotifier", "Animator" } },
             { "RealmController.characterPool.pooledObject", new[] { "RealmCharacterController", "PlayMakerFSM", "PlayMakerFSMStateNotifier", "Animator" } },
@@ -221,6 +229,9 @@ namespace Host
             };
             settings["SetupMarchDialogController"] = component => ((SetupMarchDialogController)component).heroSlots = Enumerable.Range(0, SHOWCASE_SLOTS)
                 .Select(i => Blanks.Child(component, "HeroSlot" + i, new[] { typeof(UIDragonItemController) }).GetComponent<UIDragonItemController>()).ToArray();
+            // A gathering's flag over its node, by who gathers: the player (or nobody known), a clan mate, an enemy.
+            settings["GatheringActivityController"] = component => ((GatheringActivityController)component).siteOwnerIndicators = new[] { "Own", "Clan", "Enemy" }
+                .Select(owner => { Sprite flag = Sprite.Create(new Texture2D(1, 1), new Rect(0, 0, 1, 1), Vector2.zero); flag.name = "GatheringFlag" + owner; return flag; }).ToArray();
             settings["RealmCharacterController"] = RealmCharacter.Fill;
             settings["RealmTroopController"] = RealmCharacter.Fill;
             settings["RealmDragonController"] = RealmCharacter.Fill;

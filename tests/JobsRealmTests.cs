@@ -968,10 +968,11 @@ public class JobsRealmTests
         Assert.Empty(session.LoggedExceptions);
     }
     [Fact]
-    public void AMarchSentFromTheRealmViewWalksItsLineOnTheMap()
+    public void MarchesSentWhileInTheRealmWalkThereWithTheirLinesAndAGatheringShowsAtItsNode()
     {
-        using var session = new GameSession();
+        using var session = WithEgg(10);
         session.BootToCity();
+        Assert.Null(Call((ok, failed) => HeroManager.HireHero(EMBERWING, data => ok(), Failed(failed))));
         NavigationController navigation = NavigationController.Instance;
         Assert.True(GameSession.RunUntil(() => !navigation.inTransition, 20));
         navigation.NavigateToRealm();
@@ -979,18 +980,31 @@ public class JobsRealmTests
         Site own = RealmStore.Instance.UserCitySite;
         Site target = RivalCityInView(session, own.x + 2, own.y, out Account rival);
 
+        // An attack: the realm view walks its troops from the city towards the target and draws its line.
         UserMarchPacket packet = null;
         Assert.Null(Call((ok, failed) => WorldManager.SendUserOffensiveMarch(target.objectType, target.objectId, target.x, target.y, new List<int>(),
             new Dictionary<int, ulong> { { SPEARMAN, 100 } }, 0, null, p => { packet = p; ok(); }, Failed(failed))));
-        March march = packet.RequestMarch;
-
-        // The realm view walks the march from the city to the target and draws its line.
+        March attack = packet.RequestMarch;
         MarchController walking = null;
-        Assert.True(GameSession.RunUntil(() => RealmController.Instance.marchControllers.TryGetValue(march.key, out walking), 10), string.Join("\n", session.LoggedExceptions));
+        Assert.True(GameSession.RunUntil(() => RealmController.Instance.marchControllers.TryGetValue(attack.key, out walking), 10));
         Assert.True(walking.gameObject.activeInHierarchy);
+        Assert.NotEmpty(walking.characters);
         RealmIndicatorsController indicators = UnityEngine.Object.FindObjectOfType<RealmIndicatorsController>();
         Assert.True(GameSession.RunUntil(() => indicators.MarchLineControllerPool.GetComponentsInChildren<MarchLineController>()
             .Any(l => l.lineRenderer.enabled && l.groupTransform.parent == RealmController.Instance.objectsContainer.transform), 10));
+
+        // A gathering led by the dragon: once there, its gathering shows at the node.
+        Site node = NodeInView(own);
+        Assert.Null(Call((ok, failed) => WorldManager.SendUserGatheringMarch(node.objectType, node.objectId, node.x, node.y, new List<int> { EMBERWING },
+            new Dictionary<int, ulong> { { SPEARMAN, 10 } }, null, p => { packet = p; ok(); }, Failed(failed))));
+        March gathering = packet.RequestMarch;
+        Assert.True(GameSession.RunUntil(() => RealmController.Instance.marchControllers.TryGetValue(gathering.key, out walking), 10));
+        Assert.Single(walking.dragons);
+        Arrive(session, Me(session), gathering);
+        Browse(own.x, own.y);
+        ActivityController activity = null;
+        Assert.True(GameSession.RunUntil(() => (activity = RealmController.Instance.activityControllers.Values.FirstOrDefault(a => node.key.Equals(a.activity.siteKey))) != null, 10));
+        Assert.True(activity.gameObject.activeInHierarchy);
         Assert.Empty(session.LoggedExceptions);
     }
 
