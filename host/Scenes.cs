@@ -116,8 +116,6 @@ namespace Host
             // The marches walking on the realm, and the lines drawn from their source to their target.
             { "RealmController.marchPool.pooledObject", new[] { "MarchController" } },
             { "RealmIndicatorsController.MarchLineControllerPool.pooledObject", new[] { "MarchLineController" } },
-            // The figures walking with a march (a troop, a dragon, a scout or trader), each run by
-            // the realm character's state machine.
             // The activities at a site: a combat, a gathering.
             { "RealmController.combatPool.pooledObject", new[] { "CombatActivityController" } },
             { "RealmController.gatheringPool.pooledObject", new[] { "GatheringActivityController" } },
@@ -126,9 +124,11 @@ namespace Host
             { "RealmController.foodGatheringAnimationPool.pooledObject", new[] { "ParticleSystem", "PoolableObject" } },
             { "RealmController.oreGatheringAnimationPool.pooledObject", new[] { "ParticleSystem", "PoolableObject" } },
             { "RealmController.jewelGatheringAnimationPool.pooledObject", new[] { "ParticleSystem", "PoolableObject" } },
-            { "RealmController.troopPool.pooledObject", new[] { "RealmTroopController", "PlayMakerFSM", "PlayMakerFSMStateNotifier", "Animator" } },
-            { "RealmController.dragonPool.pooledObject", new[] { "RealmDragonController", "PlayMakerFSM", "PlayMakerFSMStateNotifier", "Animator" } },
-            { "RealmController.characterPool.pooledObject", new[] { "RealmCharacterController", "PlayMakerFSM", "PlayMakerFSMStateNotifier", "Animator" } },
+            // The figures walking with a march (a troop, a dragon, a scout or trader), each run by
+            // the realm character's state machine.
+            { "RealmController.troopPool.pooledObject", new[] { "RealmTroopController", "PlayMakerFSM", "PlayMakerFSMStateNotifier", "Animator", "SpriteRenderer" } },
+            { "RealmController.dragonPool.pooledObject", new[] { "RealmDragonController", "PlayMakerFSM", "PlayMakerFSMStateNotifier", "Animator", "SpriteRenderer" } },
+            { "RealmController.characterPool.pooledObject", new[] { "RealmCharacterController", "PlayMakerFSM", "PlayMakerFSMStateNotifier", "Animator", "SpriteRenderer" } },
         };
 
         /// <summary>

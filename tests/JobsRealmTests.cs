@@ -967,16 +967,22 @@ public class JobsRealmTests
         Assert.Single((JObject)Me(session).Realm["marches"]);
         Assert.Empty(session.LoggedExceptions);
     }
+    /// <summary>As the world map button does: the realm view, once its transition is over.</summary>
+    private static void ToTheRealm()
+    {
+        NavigationController navigation = NavigationController.Instance;
+        Assert.True(GameSession.RunUntil(() => !navigation.inTransition, 20));
+        navigation.NavigateToRealm();
+        Assert.True(GameSession.RunUntil(() => navigation.currentState == NavigationController.NavigationState.IN_REALM && !navigation.inTransition, 30));
+    }
+
     [Fact]
     public void MarchesSentWhileInTheRealmWalkThereWithTheirLinesAndAGatheringShowsAtItsNode()
     {
         using var session = WithEgg(10);
         session.BootToCity();
         Assert.Null(Call((ok, failed) => HeroManager.HireHero(EMBERWING, data => ok(), Failed(failed))));
-        NavigationController navigation = NavigationController.Instance;
-        Assert.True(GameSession.RunUntil(() => !navigation.inTransition, 20));
-        navigation.NavigateToRealm();
-        Assert.True(GameSession.RunUntil(() => navigation.currentState == NavigationController.NavigationState.IN_REALM && !navigation.inTransition, 30));
+        ToTheRealm();
         Site own = RealmStore.Instance.UserCitySite;
         Site target = RivalCityInView(session, own.x + 2, own.y, out Account rival);
 
@@ -1005,6 +1011,34 @@ public class JobsRealmTests
         ActivityController activity = null;
         Assert.True(GameSession.RunUntil(() => (activity = RealmController.Instance.activityControllers.Values.FirstOrDefault(a => node.key.Equals(a.activity.siteKey))) != null, 10));
         Assert.True(activity.gameObject.activeInHierarchy);
+        Assert.Empty(session.LoggedExceptions);
+    }
+
+    [Fact]
+    public void AMarchRecalledInTheRealmViewTurnsHomeThereAndLeavesTheMapAtHome()
+    {
+        using var session = new GameSession();
+        session.BootToCity();
+        ToTheRealm();
+        Site own = RealmStore.Instance.UserCitySite;
+        Site target = RivalCityInView(session, own.x + 6, own.y, out Account rival);
+        UserMarchPacket packet = null;
+        Assert.Null(Call((ok, failed) => WorldManager.SendUserOffensiveMarch(target.objectType, target.objectId, target.x, target.y, new List<int>(),
+            new Dictionary<int, ulong> { { SPEARMAN, 30 } }, 0, null, p => { packet = p; ok(); }, Failed(failed))));
+        March march = packet.RequestMarch;
+        MarchController walking = null;
+        Assert.True(GameSession.RunUntil(() => RealmController.Instance.marchControllers.TryGetValue(march.key, out walking), 10));
+
+        // As the march's button in the realm's context menu does: recalled, it turns home on the map.
+        WorldService.RecallUserMarchCall(new GameObject("MarchButton"), march);
+        Confirm();
+        Assert.True(GameSession.RunUntil(() => walking.march != null && walking.march.returning, 10));
+        Assert.True(walking.gameObject.activeInHierarchy);
+
+        // Home: the march leaves the store and its walkers the map.
+        Arrive(session, Me(session), RealmStore.Instance.userMarches[march.key]);
+        Assert.Null(Call((ok, failed) => NonessentialManager.GetUserMarch((int)march.marchType, march.objectId, data => ok(), Failed(failed))));
+        Assert.True(GameSession.RunUntil(() => !RealmController.Instance.marchControllers.ContainsKey(march.key), 10));
         Assert.Empty(session.LoggedExceptions);
     }
 
