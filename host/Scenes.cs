@@ -129,6 +129,8 @@ namespace Host
             { "ResearchIconWidget.radialMaskDriver", new[] { "Image", "ClippingTimerDriver" } },
             // The research menu's list scrolls.
             { "ResearchMenuController.scrollView", new[] { "ScrollRect" } },
+            // The city goal's rewards.
+            { "CityGoalDialogController.rewardItemPool.pooledObject", new[] { "RewardItemController", "PoolableObject" } },
             // The training and hospital dialogs page through a troop's item each.
             { "TroopTrainingDialogController.scrollViewItemPool.pooledObject", new[] { "TroopScrollViewItem" } },
             { "TroopHospitalDialogController.scrollViewItemPool.pooledObject", new[] { "TroopScrollViewItem" } },
@@ -172,12 +174,13 @@ namespace Host
             { "[UI]_" + ATTACK_INDICATOR, new[] { "AttackIndicatorController" } },
             // The badge over a realm site (level, name, health).
             { "[UI]_" + SITE_CANVAS, new[] { "SiteCanvasController" } },
-            // The city's dialogs (building, training, hospital, research), whose parts the wiring table sets.
+            // The city's dialogs (building, training, hospital, research, city goal), whose parts the wiring table sets.
             { "[UI]_BuildingActionDialog", new[] { "BuildingActionDialogController" } },
             { "[UI]_TroopTrainingDialog", new[] { "TroopTrainingDialogController" } },
             { "[UI]_TroopHospitalDialog", new[] { "TroopHospitalDialogController" } },
             { "[UI]_ResearchMenu", new[] { "ResearchMenuController" } },
             { "[UI]_ResearchTreeDialog", new[] { "ResearchTreeDialogController" } },
+            { "[UI]_CityGoalDialog", new[] { "CityGoalDialogController" } },
             // The buildings (the seed's, and the one shown until a building's own has loaded) as the dialogs show them.
             { "[CityBuilding]_Default", new[] { "BuildingController" } },
             { "[CityBuilding]_TownHall", new[] { "BuildingController" } },
