@@ -153,6 +153,8 @@ namespace Host
             { "[UI]_" + ATTACK_INDICATOR, new[] { "AttackIndicatorController" } },
             // The badge over a realm site (level, name, health).
             { "[UI]_" + SITE_CANVAS, new[] { "SiteCanvasController" } },
+            // The realm's context menu: over a site, a march or a tile, its rows each showing what fits.
+            { "[UI]_" + REALM_CONTEXT_CONTROL, new[] { "RealmContextControlController" } },
             // The march dialog, whose showcase holds the dragons chosen for the march.
             { "[UI]_" + SETUP_MARCH_DIALOG, new[] { "SetupMarchDialogController" } },
         };
@@ -168,6 +170,7 @@ namespace Host
         private const string REALM_LOADING_INDICATOR = "RealmLoadingIndicator";
         private const string ATTACK_INDICATOR = "AttackIndicator";
         private const string SETUP_MARCH_DIALOG = "SetupMarchDialog";
+        private const string REALM_CONTEXT_CONTROL = "RealmContextControl";
         /// <summary>The dragon pedestals of a dialog's showcase.</summary>
         private const int SHOWCASE_SLOTS = 3;
 
@@ -185,7 +188,7 @@ namespace Host
             settings["KrakenScreenController"] = component =>
             {
                 ((KrakenScreenController)component).overlayPrefabAssetNames = new[] { TOAST_OVERLAY };
-                ((KrakenScreenController)component).controlPrefabAssetNames = new[] { REALM_LOADING_INDICATOR };
+                ((KrakenScreenController)component).controlPrefabAssetNames = new[] { REALM_LOADING_INDICATOR, REALM_CONTEXT_CONTROL };
                 // The HUDs it makes as it wakes, for the audio to watch from the start.
                 ((KrakenScreenController)component).hudPrefabs = new JALMELIO.UI.AbstractViewController[] { Resources.Load<AttackIndicatorController>("[UI]_" + ATTACK_INDICATOR) };
             };
@@ -232,6 +235,11 @@ namespace Host
             // A gathering's flag over its node, by who gathers: the player (or nobody known), a clan mate, an enemy.
             settings["GatheringActivityController"] = component => ((GatheringActivityController)component).siteOwnerIndicators = new[] { "Own", "Clan", "Enemy" }
                 .Select(owner => { Sprite flag = Sprite.Create(new Texture2D(1, 1), new Rect(0, 0, 1, 1), Vector2.zero); flag.name = "GatheringFlag" + owner; return flag; }).ToArray();
+            settings["RealmContextControlController"] = component => ((RealmContextControlController)component).contextMenuItems = new[]
+                {
+                    typeof(RealmContextControlHeaderController), typeof(RealmContextControlCoordinateItemController), typeof(RealmContextControlMarchDetailItemController),
+                    typeof(RealmContextControlMarchSpacingItemController), typeof(RealmContextControlMarchButtonItemController), typeof(RealmContextControlSiteButtonItemController),
+                }.Select(item => (RealmContextControlItemController)Blanks.Child(component, item.Name, new[] { item, typeof(UnityEngine.UI.LayoutElement) }).GetComponent(item)).ToArray();
             settings["RealmCharacterController"] = RealmCharacter.Fill;
             settings["RealmTroopController"] = RealmCharacter.Fill;
             settings["RealmDragonController"] = RealmCharacter.Fill;

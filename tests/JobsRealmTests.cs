@@ -1029,8 +1029,13 @@ public class JobsRealmTests
         MarchController walking = null;
         Assert.True(GameSession.RunUntil(() => RealmController.Instance.marchControllers.TryGetValue(march.key, out walking), 10));
 
-        // As the march's button in the realm's context menu does: recalled, it turns home on the map.
-        WorldService.RecallUserMarchCall(new GameObject("MarchButton"), march);
+        // Tapped, the march opens the realm's context menu, whose recall button turns it home on the map.
+        Assert.True(walking.OnClick());
+        RealmContextControlController menu = KrakenScreenController.Instance.realmContextControl;
+        Assert.True(GameSession.RunUntil(() => menu.gameObject.activeInHierarchy && march.key.Equals(menu.march?.key), 10));
+        RealmContextControlMarchButtonItemController buttons = menu.contextMenuItems.OfType<RealmContextControlMarchButtonItemController>().Single();
+        Assert.True(buttons.gameObject.activeSelf);
+        buttons.OnRecallButtonClicked();
         Confirm();
         Assert.True(GameSession.RunUntil(() => walking.march != null && walking.march.returning, 10));
         Assert.True(walking.gameObject.activeInHierarchy);
