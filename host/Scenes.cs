@@ -181,6 +181,7 @@ namespace Host
             { "[UI]_ResearchMenu", new[] { "ResearchMenuController" } },
             { "[UI]_ResearchTreeDialog", new[] { "ResearchTreeDialogController" } },
             { "[UI]_CityGoalDialog", new[] { "CityGoalDialogController" } },
+            { "[UI]_CityDefenceDialog", new[] { "CityDefenceDialogController" } },
             // The buildings (the seed's, and the one shown until a building's own has loaded) as the dialogs show them.
             { "[CityBuilding]_Default", new[] { "BuildingController" } },
             { "[CityBuilding]_TownHall", new[] { "BuildingController" } },
@@ -207,6 +208,8 @@ namespace Host
 
         private const string BUILDER = "Builder";
         private const string RESEARCH_ITEM = "ResearchItem";
+        /// <summary>The reuse identifier of a dragon diorama's grid items (DragonDioramaDialogController's).</summary>
+        private const string DRAGON_GRID_ITEM = "DragonGridItem";
         private const string TOAST_OVERLAY = "ToastOverlay";
         private const string SITE_CANVAS = "SiteCanvas";
         private const string REALM_LOADING_INDICATOR = "RealmLoadingIndicator";
@@ -296,6 +299,13 @@ namespace Host
             settings["RealmCharacterController"] = RealmCharacter.Fill;
             settings["RealmTroopController"] = RealmCharacter.Fill;
             settings["RealmDragonController"] = RealmCharacter.Fill;
+            // The city's defence: the dragons to pick from (a pooled item each of the dragon grid's), and the showcase's pedestals.
+            settings["CityDefenceDialogController"] = component =>
+            {
+                ((CityDefenceDialogController)component).dragonGridView = Grid(component, "dragonGridView", DRAGON_GRID_ITEM, "DragonGridItemController", "PoolableObject");
+                ((CityDefenceDialogController)component).heroSlots = Enumerable.Range(0, SHOWCASE_SLOTS)
+                    .Select(i => Blanks.Child(component, "HeroSlot" + i, new[] { typeof(UIDragonItemController) }).GetComponent<UIDragonItemController>()).ToArray();
+            };
             // The nudges that bring a player back: a day, then three days after leaving.
             settings["KrakenLocalNotificationController"] = component => ((KrakenLocalNotificationController)component).nudgeIntervalsInDays = new[] { 1f, 3f };
             foreach (var scene in scenes)

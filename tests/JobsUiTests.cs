@@ -173,9 +173,14 @@ public class JobsUiTests : IDisposable
         Assert.True(GameSession.RunUntil(() => TimeSpan.TryParse(info.timer.text, out later) && later < left, 5), info.timer.text);
     }
 
+    private Account Me
+    {
+        get { return session.Server.State.Accounts.First(a => a.UserId == UserStore.Instance.gameUser.userId); }
+    }
+
     private double ServerGold
     {
-        get { lock (session.Server.State) return session.Server.State.Accounts.First(a => a.UserId == UserStore.Instance.gameUser.userId).City["resources"]["1"].Value<double>("amount"); }
+        get { lock (session.Server.State) return Me.City["resources"]["1"].Value<double>("amount"); }
     }
 
     [Fact]
@@ -258,6 +263,32 @@ public class JobsUiTests : IDisposable
 
         Assert.True(GameSession.RunUntil(() => RequirementStore.Instance.researches.ContainsKey(3002), 10), Trace);
         Assert.Equal(gold - 150, ServerGold, 0);
+        Assert.Empty(session.LoggedExceptions);
+    }
+
+    [Fact]
+    public void TheCityDefenceDialogSetsTheDragonPickedFromItsGridToDefend()
+    {
+        const int emberwing = 1;
+        // A dragon egg with its shards, hatched.
+        lock (session.Server.State)
+        {
+            Me.City["user_heroes"] = JObject.Parse("{\"1\": {\"hero_type\": 1, \"active\": false, \"unlocked\": true, \"hero_tier\": 0, \"hero_rank\": 0, \"level\": 0,"
+                + " \"experience\": 0, \"level_experience_start\": 0, \"level_experience_end\": null, \"shards\": 10, \"rank_shards_start\": 0, \"rank_shards_end\": 10,"
+                + " \"relics_filled\": 0, \"location_type\": null, \"location_id\": null, \"defending\": false, \"row_version\": 1}}");
+        }
+        HeroManager.HireHero(emberwing, data => { });
+        Assert.True(GameSession.RunUntil(() => HeroStore.Instance.userHeroes.GetValueOrDefault(emberwing)?.active == true, 10), Trace);
+
+        // As the wall's bubble opens it: the dragon's grid item is tapped, and closing the dialog saves the choice.
+        KrakenScreenController.Instance.ShowDialog<CityDefenceDialogController>();
+        CityDefenceDialogController dialog = Shown<CityDefenceDialogController>();
+        Assert.Equal(1, dialog.GetItemCount());
+        dialog.OnItemSelected(0);
+        dialog.SaveAssignedHeroes();
+
+        Assert.True(GameSession.RunUntil(() => HeroStore.Instance.userHeroes[emberwing].defending, 10), Trace);
+        lock (session.Server.State) Assert.True(Me.City["user_heroes"]["1"].Value<bool>("defending"));
         Assert.Empty(session.LoggedExceptions);
     }
 }
