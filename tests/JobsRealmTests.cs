@@ -1015,23 +1015,36 @@ public class JobsRealmTests
     }
 
     [Fact]
-    public void AMarchRecalledInTheRealmViewTurnsHomeThereAndLeavesTheMapAtHome()
+    public void AnAttackSentFromACitysMenuInTheRealmIsRecalledFromItsOwnMenuAndLeavesTheMapAtHome()
     {
         using var session = new GameSession();
         session.BootToCity();
         ToTheRealm();
         Site own = RealmStore.Instance.UserCitySite;
-        Site target = RivalCityInView(session, own.x + 6, own.y, out Account rival);
-        UserMarchPacket packet = null;
-        Assert.Null(Call((ok, failed) => WorldManager.SendUserOffensiveMarch(target.objectType, target.objectId, target.x, target.y, new List<int>(),
-            new Dictionary<int, ulong> { { SPEARMAN, 30 } }, 0, null, p => { packet = p; ok(); }, Failed(failed))));
-        March march = packet.RequestMarch;
+        Site target = RivalCityInView(session, own.x + 20, own.y, out Account rival);
+
+        // The map scrolled there, the rival's city, tapped, opens the realm's context menu; its
+        // attack button opens the march dialog, whose attack (auto-filled) sends the march.
+        NavigationController.Instance.realmCameraController.CenterAt(target.x, target.y);
+        SiteController city = null;
+        Assert.True(GameSession.RunUntil(() => RealmController.Instance.siteControllers.TryGetValue(target.key, out city), 10));
+        Assert.True(city.OnClick());
+        RealmContextControlController menu = KrakenScreenController.Instance.realmContextControl;
+        Assert.True(GameSession.RunUntil(() => menu.gameObject.activeInHierarchy && target.key.Equals(menu.site?.key), 10));
+        menu.contextMenuItems.OfType<RealmContextControlSiteButtonItemController>().Single().OnAttackButtonClicked();
+        SetupMarchDialogController dialog = null;
+        Assert.True(GameSession.RunUntil(() => (dialog = UnityEngine.Object.FindObjectOfType<SetupMarchDialogController>()) != null, 5));
+        dialog.OnAttackPressed();
+        March march = null;
+        Assert.True(GameSession.RunUntil(() => (march = RealmStore.Instance.userMarches.Values.FirstOrDefault(m => m.destinationSiteObjectId == target.objectId)) != null, 10));
+        Assert.Equal(0UL, CityTroops(SPEARMAN));
+        // With more than one march slot the camera stays; the map scrolled back, the march walks from the city.
+        NavigationController.Instance.realmCameraController.CenterAt(own.x, own.y);
         MarchController walking = null;
         Assert.True(GameSession.RunUntil(() => RealmController.Instance.marchControllers.TryGetValue(march.key, out walking), 10));
 
-        // Tapped, the march opens the realm's context menu, whose recall button turns it home on the map.
+        // Tapped, the march opens the menu for itself, whose recall button turns it home on the map.
         Assert.True(walking.OnClick());
-        RealmContextControlController menu = KrakenScreenController.Instance.realmContextControl;
         Assert.True(GameSession.RunUntil(() => menu.gameObject.activeInHierarchy && march.key.Equals(menu.march?.key), 10));
         RealmContextControlMarchButtonItemController buttons = menu.contextMenuItems.OfType<RealmContextControlMarchButtonItemController>().Single();
         Assert.True(buttons.gameObject.activeSelf);
