@@ -129,6 +129,8 @@ namespace Host
             { "ResearchIconWidget.radialMaskDriver", new[] { "Image", "ClippingTimerDriver" } },
             // The research menu's list scrolls.
             { "ResearchMenuController.scrollView", new[] { "ScrollRect" } },
+            // A march's row (troop activity, city defence) lists its troops.
+            { "TableViewMarchItemController.troopDetailItemPool.pooledObject", new[] { "TroopActivityDialogTroopDetailItemController" } },
             // The city goal's rewards.
             { "CityGoalDialogController.rewardItemPool.pooledObject", new[] { "RewardItemController", "PoolableObject" } },
             // The training and hospital dialogs page through a troop's item each.
@@ -182,6 +184,7 @@ namespace Host
             { "[UI]_ResearchTreeDialog", new[] { "ResearchTreeDialogController" } },
             { "[UI]_CityGoalDialog", new[] { "CityGoalDialogController" } },
             { "[UI]_CityDefenceDialog", new[] { "CityDefenceDialogController" } },
+            { "[UI]_TroopActivityDialog", new[] { "TroopActivityDialogController" } },
             // The buildings (the seed's, and the one shown until a building's own has loaded) as the dialogs show them.
             { "[CityBuilding]_Default", new[] { "BuildingController" } },
             { "[CityBuilding]_TownHall", new[] { "BuildingController" } },

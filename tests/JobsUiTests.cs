@@ -291,4 +291,34 @@ public class JobsUiTests : IDisposable
         lock (session.Server.State) Assert.True(Me.City["user_heroes"]["1"].Value<bool>("defending"));
         Assert.Empty(session.LoggedExceptions);
     }
+
+    [Fact]
+    public void TheTroopActivityDialogListsAMarchWithItsTroopsAndItsRecallButtonTurnsItHome()
+    {
+        Site own = RealmStore.Instance.UserCitySite;
+        Site target = RivalCity(own.x + 2, own.y);
+        KrakenScreenController.Instance.ShowDialog<SetupMarchDialogController>(SetupMarchDialogController.Mode.SITE, target, MarchType.USER_OFFENSIVE_STATIC);
+        SetupMarchDialogController setup = Shown<SetupMarchDialogController>();
+        setup.UpdateSelectedTroop(TechTreeStore.Instance.techTree.troops[5001], 100);
+        setup.OnAttackPressed();
+        March march = null;
+        Assert.True(GameSession.RunUntil(() => (march = RealmStore.Instance.userMarches.Values.FirstOrDefault(m => m.destinationSiteObjectId == target.objectId)) != null, 10), Trace);
+
+        // As the HUD's activity button opens it: the march's row lists its troops, a line a kind.
+        KrakenScreenController.Instance.ShowDialog<TroopActivityDialogController>();
+        TroopActivityDialogController dialog = Shown<TroopActivityDialogController>();
+        TableViewMarchItemController row = null;
+        Assert.True(GameSession.RunUntil(() => (row = dialog.GetComponentsInChildren<TableViewMarchItemController>().FirstOrDefault(r => r.March != null && r.March.key == march.key)) != null, 5), Trace);
+        int kinds = march.components.Count(c => c.componentType == RealmComponentType.TROOP);
+        Assert.True(kinds > 0);
+        Assert.Equal(kinds, row.troopDetailContainer.GetComponentsInChildren<TroopActivityDialogTroopDetailItemController>().Length);
+
+        // Its recall button, confirmed at its price, turns the march home.
+        row.OnRecallButtonClicked();
+        CostConfirmationModalController confirm = null;
+        Assert.True(GameSession.RunUntil(() => (confirm = UnityEngine.Object.FindObjectOfType<CostConfirmationModalController>()) != null && confirm.gameObject.activeInHierarchy, 5), Trace);
+        confirm.OnButtonClicked();
+        Assert.True(GameSession.RunUntil(() => RealmStore.Instance.userMarches[march.key].returning, 10), Trace);
+        Assert.Empty(session.LoggedExceptions);
+    }
 }
