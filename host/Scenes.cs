@@ -74,7 +74,7 @@ namespace Host
                 R("IAP", "IAPController"),
                 R("NativeEdit", "NativeEditController"),
                 R("Navigation", "NavigationController"),
-                R("Screen", "KrakenScreenController"),
+                R("Screen", "Canvas", "KrakenScreenController"),
                 R("Metrics", "SessionMetricsController", "FPSMetricsController", "MemoryMetricsController", "ActivityIndicatorMetricsController"),
                 R("Poll", "PollController"),
                 R("Subscription", "SubscriptionController"),
@@ -131,6 +131,26 @@ namespace Host
             { "ResearchMenuController.scrollView", new[] { "ScrollRect" } },
             // A march's row (troop activity, city defence) lists its troops.
             { "TableViewMarchItemController.troopDetailItemPool.pooledObject", new[] { "TroopActivityDialogTroopDetailItemController" } },
+            // The bottom HUD's parts that slide open and shut (each on its collider, fading as a group), and the areas
+            // that close them (a collider of the UI's).
+            { "BottomHudController.actionMenuController", new[] { "ActionMenuController", "BoxCollider2D", "CanvasGroup" } },
+            { "BottomHudController.troopActivityButton", new[] { "TroopActivityDialogButtonController", "BoxCollider2D", "CanvasGroup" } },
+            { "BottomHudController.clanHelpButton", new[] { "ClanHelpDialogButtonController", "BoxCollider2D", "CanvasGroup" } },
+            { "LeftHudController.activityMenuButtonController", new[] { "ActivityMenuButtonController", "BoxCollider2D", "CanvasGroup" } },
+            { "ActivityMenuButtonController.activityMenuController", new[] { "ActivityMenuController", "UICollider", "BoxCollider2D", "CanvasGroup" } },
+            { "BottomHudController.bottomHudClosingArea", new[] { "HudClosingAreaController", "UICollider", "BoxCollider2D" } },
+            { "LeftHudController.leftHudClosingArea", new[] { "HudClosingAreaController", "UICollider", "BoxCollider2D" } },
+            // An activity row's icon and its progress bar's fill are images of their own.
+            { "ActivityMenuItem.icon", new[] { "Image" } },
+            { "ProgressBarStyleController.progressBar", new[] { "Image" } },
+            // An activity row's button (styled by the timer's state) shows one of its own icons.
+            { "ActivityMenuItem.button", new[] { "ActivityMenuItemButtonStyleTimerDriver", "ButtonStyleController" } },
+            { "ActivityMenuItemButtonStyleTimerDriver.helpIcon", new[] { "Image" } },
+            { "ActivityMenuItemButtonStyleTimerDriver.speedUpIcon", new[] { "Image" } },
+            { "ActivityMenuItemButtonStyleTimerDriver.freeSpeedUpIcon", new[] { "Image" } },
+            { "ActivityMenuItemButtonStyleTimerDriver.viewIcon", new[] { "Image" } },
+            // A resource meter's rate pulses as it changes.
+            { "ResourceMeterController.rateText", new[] { "Text", "PulseController" } },
             // The city goal's rewards.
             { "CityGoalDialogController.rewardItemPool.pooledObject", new[] { "RewardItemController", "PoolableObject" } },
             // The training and hospital dialogs page through a troop's item each.
@@ -168,6 +188,13 @@ namespace Host
             { "[CityCharacter]_" + BUILDER, new[] { "BuilderController" } },
             // The game screen's toasts (rewards, chests, notices).
             { "[UI]_" + TOAST_OVERLAY, new[] { "KrakenToastOverlayController" } },
+            // The rewards a collect bursts, flying to the top HUD's meters.
+            { "[UI]_" + REWARD_BURSTING_OVERLAY, new[] { "RewardBurstingCollectingAnimationController" } },
+            // The game screen's HUDs: the top one (profile, resource meters; its background a layout
+            // element), the resources alone, the bottom one.
+            { "[UI]_" + TOP_HUD, new[] { "TopHudController", "LayoutElement" } },
+            { "[UI]_" + RESOURCE_TOP_HUD, new[] { "ResourceTopHudController" } },
+            { "[UI]_" + BOTTOM_HUD, new[] { "BottomHudController" } },
             // The dragon shown in the UI (the seed's dragons show as Emberwing): its model is drawn
             // through the UI's material renderer, which the reveal and the spire turn on.
             { "[Dragon]_Emberwing_UI", new[] { "UIDragonController", "UIMaterialRenderer" } },
@@ -217,6 +244,10 @@ namespace Host
         private const string SITE_CANVAS = "SiteCanvas";
         private const string REALM_LOADING_INDICATOR = "RealmLoadingIndicator";
         private const string ATTACK_INDICATOR = "AttackIndicator";
+        private const string REWARD_BURSTING_OVERLAY = "RewardBurstingOverlay";
+        private const string TOP_HUD = "TopHud";
+        private const string RESOURCE_TOP_HUD = "ResourceTopHud";
+        private const string BOTTOM_HUD = "BottomHud";
         private const string SETUP_MARCH_DIALOG = "SetupMarchDialog";
         private const string REALM_CONTEXT_CONTROL = "RealmContextControl";
         /// <summary>The dragon pedestals of a dialog's showcase.</summary>
@@ -231,11 +262,20 @@ namespace Host
         /// </summary>
         public static void Register(KrakenConfig config)
         {
+            // The reward burst's pools hand out icons of each kind of reward, and the amounts shown with them.
+            foreach (string reward in new[] { "gold", "food", "ore", "jewel", "genericReward" })
+            {
+                wiring["RewardBurstingCollectingAnimationController." + reward + "IconPool.pooledObject"] = new[] { "PoolableObject", "Image" };
+                wiring["RewardBurstingCollectingAnimationController." + reward + "AmountTextPool.pooledObject"] = new[] { "PoolableObject", "TextMeshProUGUI" };
+            }
             settings["KrakenApplication"] = component => ((KrakenApplication)component).config = config;
             settings["VillageController"] = component => ((VillageController)component).builderPrefabName = BUILDER;
             settings["KrakenScreenController"] = component =>
             {
-                ((KrakenScreenController)component).overlayPrefabAssetNames = new[] { TOAST_OVERLAY };
+                ((KrakenScreenController)component).overlayPrefabAssetNames = new[] { TOAST_OVERLAY, REWARD_BURSTING_OVERLAY };
+                ((KrakenScreenController)component).hudPrefabAssetNames = new[] { TOP_HUD, RESOURCE_TOP_HUD, BOTTOM_HUD };
+                // With no menu open the game screen shows the top and bottom HUDs.
+                ((KrakenScreenController)component).defaultHudConfiguration = new JALMELIO.UI.AbstractMenuController.HudConfiguration { topHud = true, bottomHud = true };
                 ((KrakenScreenController)component).controlPrefabAssetNames = new[] { REALM_LOADING_INDICATOR, REALM_CONTEXT_CONTROL };
                 // The HUDs it makes as it wakes, for the audio to watch from the start.
                 ((KrakenScreenController)component).hudPrefabs = new JALMELIO.UI.AbstractViewController[] { Resources.Load<AttackIndicatorController>("[UI]_" + ATTACK_INDICATOR) };
@@ -310,6 +350,16 @@ namespace Host
                     .Select(i => Blanks.Child(component, "HeroSlot" + i, new[] { typeof(UIDragonItemController) }).GetComponent<UIDragonItemController>()).ToArray();
             };
             // The nudges that bring a player back: a day, then three days after leaving.
+            // The activity menu's rows, each a pooled item of its own.
+            settings["ActivityMenuController"] = component =>
+            {
+                ObjectPool pool = ((ActivityMenuController)component).ActivityMenuItemPool;
+                pool.pooledObject = Blanks.Child(pool, "ActivityMenuItem", new[] { typeof(ActivityMenuItem) }, SceneReferences(new List<Component>()));
+                pool.pooledObject.SetActive(false);
+            };
+            // A resource meter shows the resource its place in the HUD names.
+            settings["ResourceTopHudController"] = Meters;
+            settings["TopHudController"] = Meters;
             settings["KrakenLocalNotificationController"] = component => ((KrakenLocalNotificationController)component).nudgeIntervalsInDays = new[] { 1f, 3f };
             foreach (var scene in scenes)
             {
@@ -336,6 +386,23 @@ namespace Host
                     return go;
                 });
             }
+        }
+
+        /// <summary>The top HUD's meters, each of its resource (the jewels of the points account).</summary>
+        private static void Meters(Component component)
+        {
+            var hud = (ResourceTopHudController)component;
+            Func<string, ResourceType, ResourceMeterController> meter = (field, type) =>
+            {
+                var m = Blanks.Child(component, field, new[] { typeof(ResourceMeterController) }, SceneReferences(new List<Component>())).GetComponent<ResourceMeterController>();
+                m.resourceType = type;
+                return m;
+            };
+            hud.goldMeter = meter("goldMeter", ResourceType.GOLD);
+            hud.foodMeter = meter("foodMeter", ResourceType.FOOD);
+            hud.stoneMeter = meter("stoneMeter", ResourceType.STONE);
+            hud.jewelMeter = Blanks.Child(component, "jewelMeter", new[] { typeof(BankMeterController) }).GetComponent<BankMeterController>();
+            hud.jewelMeter.bankAccountType = BankAccountType.POINTS;
         }
 
         /// <summary>A paginated scroll view (its scroll view scrolls sideways only) of a dialog's.</summary>

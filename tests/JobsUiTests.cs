@@ -321,4 +321,24 @@ public class JobsUiTests : IDisposable
         Assert.True(GameSession.RunUntil(() => RealmStore.Instance.userMarches[march.key].returning, 10), Trace);
         Assert.Empty(session.LoggedExceptions);
     }
+    [Fact]
+    public void TheCityGoalsCollectButtonCollectsItsRewardsWhichBurstIntoTheTopHud()
+    {
+        double gold = ServerGold;
+        float clientGold = ResourceStore.Instance.serverResources[1].amount;
+
+        // As the HUD's goal opens it: the first city quest's rewards are pending, its collect button shown.
+        KrakenScreenController.Instance.ShowDialog<CityGoalDialogController>();
+        CityGoalDialogController dialog = Shown<CityGoalDialogController>();
+        Assert.True(GameSession.RunUntil(() => dialog.collectButton.gameObject.activeSelf, 5), Trace);
+        dialog.OnCollectClicked();
+
+        Assert.True(GameSession.RunUntil(() => QuestStore.Instance.FindQuest<CityQuest>(1).visibleLevel == 2, 10), Trace);
+        Assert.Equal(gold + 500, ServerGold, 0);
+        Assert.Equal(clientGold + 500, ResourceStore.Instance.serverResources[1].amount);
+        // The burst shows the gold's amount flying to the top HUD's gold meter, then gives it back to its pool.
+        ObjectPool amounts = KrakenScreenController.Instance.rewardBurstingController.goldAmountTextPool;
+        Assert.True(GameSession.RunUntil(() => amounts.GetComponentsInChildren<TMPro.TextMeshProUGUI>(true).Any(t => t.text == "500" && !t.gameObject.activeSelf), 5), Trace);
+        Assert.Empty(session.LoggedExceptions);
+    }
 }
