@@ -210,6 +210,7 @@ namespace Host
             { "[UI]_ResearchMenu", new[] { "ResearchMenuController" } },
             { "[UI]_ResearchTreeDialog", new[] { "ResearchTreeDialogController" } },
             { "[UI]_CityGoalDialog", new[] { "CityGoalDialogController" } },
+            { "[UI]_TaskListDialog", new[] { "TaskListDialogController" } },
             { "[UI]_CityDefenceDialog", new[] { "CityDefenceDialogController" } },
             { "[UI]_TroopActivityDialog", new[] { "TroopActivityDialogController" } },
             // The buildings (the seed's, and the one shown until a building's own has loaded) as the dialogs show them.
@@ -350,6 +351,8 @@ namespace Host
                     .Select(i => Blanks.Child(component, "HeroSlot" + i, new[] { typeof(UIDragonItemController) }).GetComponent<UIDragonItemController>()).ToArray();
             };
             // The nudges that bring a player back: a day, then three days after leaving.
+            // The task list's event tab: the events of the (seed's only) group 0.
+            settings["TaskListDialogController"] = component => ((TaskListDialogController)component).competitionGroupFilter = new[] { 0 };
             // The activity menu's rows, each a pooled item of its own.
             settings["ActivityMenuController"] = component =>
             {

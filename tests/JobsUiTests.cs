@@ -341,4 +341,34 @@ public class JobsUiTests : IDisposable
         Assert.True(GameSession.RunUntil(() => amounts.GetComponentsInChildren<TMPro.TextMeshProUGUI>(true).Any(t => t.text == "500" && !t.gameObject.activeSelf), 5), Trace);
         Assert.Empty(session.LoggedExceptions);
     }
+    [Fact]
+    public void TheEventTabsCompetitionCardCollectsAReachedLevelsReward()
+    {
+        const int harvest = 100000;
+        CompetitionStore competitions = Singleton<CompetitionStore>.Instance;
+        Assert.True(GameSession.RunUntil(() => competitions.competitionProgresses.ContainsKey(harvest), 20), Trace);
+        // Four taps of gold (2.5 each) reach the event's first level.
+        for (int tap = 0; tap < 4; tap++)
+        {
+            ResourceUpdateController.Instance.CreateResource(ResourceType.GOLD);
+        }
+        ResourceUpdateController.Instance.SyncCreatedResources();
+        Assert.True(GameSession.RunUntil(() => competitions.competitionProgresses[harvest].uncollectedLevels.Contains(1), 20), Trace);
+        double gold = ServerGold;
+        float clientGold = ResourceStore.Instance.serverResources[1].amount;
+
+        // As the HUD's event button opens it: the harvest's card shows its collect button.
+        KrakenScreenController.Instance.ShowDialog<TaskListDialogController>();
+        TaskListDialogController dialog = Shown<TaskListDialogController>();
+        TaskListItemController card = null;
+        Assert.True(GameSession.RunUntil(() => (card = dialog.contentView.GetComponentsInChildren<TaskListItemController>().FirstOrDefault()) != null && card.collectView.activeSelf, 5), Trace);
+        card.OnCollect();
+
+        Assert.True(GameSession.RunUntil(() => competitions.competitionProgresses[harvest].levelsCollected.Contains(1), 10), Trace);
+        Assert.Equal(gold + 500, ServerGold, 0);
+        Assert.Equal(clientGold + 500, ResourceStore.Instance.serverResources[1].amount);
+        // The card's burst ends and the card turns back from collectable.
+        Assert.True(GameSession.RunUntil(() => !dialog.isRewardAnimating && !card.collectView.activeSelf, 5), Trace);
+        Assert.Empty(session.LoggedExceptions);
+    }
 }
