@@ -131,8 +131,8 @@ namespace Host
             { "ResearchMenuController.scrollView", new[] { "ScrollRect" } },
             // A march's row (troop activity, city defence) lists its troops.
             { "TableViewMarchItemController.troopDetailItemPool.pooledObject", new[] { "TroopActivityDialogTroopDetailItemController" } },
-            // The bottom HUD's parts that slide open and shut (each on its collider, fading as a group), and the areas
-            // that close them (a collider of the UI's).
+            // The bottom HUD's parts that slide open and shut (each on its collider, fading as a
+            // group), and the areas that close them (a collider of the UI's).
             { "BottomHudController.actionMenuController", new[] { "ActionMenuController", "BoxCollider2D", "CanvasGroup" } },
             { "BottomHudController.troopActivityButton", new[] { "TroopActivityDialogButtonController", "BoxCollider2D", "CanvasGroup" } },
             { "BottomHudController.clanHelpButton", new[] { "ClanHelpDialogButtonController", "BoxCollider2D", "CanvasGroup" } },
@@ -350,7 +350,6 @@ namespace Host
                 ((CityDefenceDialogController)component).heroSlots = Enumerable.Range(0, SHOWCASE_SLOTS)
                     .Select(i => Blanks.Child(component, "HeroSlot" + i, new[] { typeof(UIDragonItemController) }).GetComponent<UIDragonItemController>()).ToArray();
             };
-            // The nudges that bring a player back: a day, then three days after leaving.
             // The task list's event tab: the events of the (seed's only) group 0.
             settings["TaskListDialogController"] = component => ((TaskListDialogController)component).competitionGroupFilter = new[] { 0 };
             // The activity menu's rows, each a pooled item of its own.
@@ -363,6 +362,7 @@ namespace Host
             // A resource meter shows the resource its place in the HUD names.
             settings["ResourceTopHudController"] = Meters;
             settings["TopHudController"] = Meters;
+            // The nudges that bring a player back: a day, then three days after leaving.
             settings["KrakenLocalNotificationController"] = component => ((KrakenLocalNotificationController)component).nudgeIntervalsInDays = new[] { 1f, 3f };
             foreach (var scene in scenes)
             {
