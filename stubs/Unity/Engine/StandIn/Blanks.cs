@@ -10,7 +10,7 @@ namespace UnityEngine.StandIn
     /// fields as the engine's deserialization leaves them (lists, arrays and serializable classes
     /// never null, strings empty), a reference to an object or component a blank child carrying it
     /// (a UI part, a button or one of the game's UI behaviours, drawn by an image of its own, a
-    /// scroll view scrolling a content of its own in a viewport of its own), a reference to the kind of an enclosing object
+    /// scroll view scrolling a content of its own in a viewport of its own), a reference to the game kind of an enclosing object
     /// that object, one hidden from the editor unset, a reference to a settings asset a blank asset.
     /// Art (sprites, textures, materials, fonts, meshes, clips) is a blank placeholder named after
     /// its field, and an image part draws a blank sprite named after its part. A settings asset's
@@ -247,8 +247,9 @@ namespace UnityEngine.StandIn
                 {
                     return null;
                 }
-                // A reference to the kind of part an enclosing object is: that object (a link back to the parent).
-                for (Transform above = owner.transform.parent; above != null; above = above.parent)
+                // A reference to the kind of game part an enclosing object is: that object (a link back to the
+                // parent). An engine part (an image, a text) is one of the referring object's own.
+                for (Transform above = IsEngineType(type) ? null : owner.transform.parent; above != null; above = above.parent)
                 {
                     Component enclosing = above.GetComponent(type);
                     if (enclosing != null)
