@@ -28,6 +28,19 @@ public sealed class GameSession : IDisposable
 
     /// <summary>The exceptions the game logged since the last boot.</summary>
     public readonly List<string> LoggedExceptions = new List<string>();
+    private readonly List<string> errors = new List<string>();
+
+    /// <summary>The game's errors and exceptions on the main thread (with their stacks) since the City scene loaded.</summary>
+    public string[] Errors
+    {
+        get { lock (errors) return errors.ToArray(); }
+    }
+
+    /// <summary>What went wrong on the way: the game's errors and the server's answers.</summary>
+    public string Trace
+    {
+        get { return string.Join("\n", Errors) + "\n--- server\n" + string.Join("\n", ServerLog); }
+    }
 
     /// <summary>Starts the game from its first scene, as the host does.</summary>
     public void Boot()
@@ -38,6 +51,10 @@ public sealed class GameSession : IDisposable
         UnityEngine.Application.logMessageReceivedThreaded += (condition, stackTrace, type) =>
         {
             if (type == UnityEngine.LogType.Exception) lock (LoggedExceptions) LoggedExceptions.Add(condition);
+        };
+        UnityEngine.Application.logMessageReceived += (condition, stackTrace, type) =>
+        {
+            if (type == UnityEngine.LogType.Error || type == UnityEngine.LogType.Exception) lock (errors) errors.Add(condition + "\n" + stackTrace);
         };
         Host.Program.Boot(Host.Settings.Load(), Server.Port);
     }
@@ -50,6 +67,7 @@ public sealed class GameSession : IDisposable
         {
             throw new InvalidOperationException("the City scene did not load:\n" + string.Join("\n", ServerLog));
         }
+        lock (errors) errors.Clear();
     }
 
     /// <summary>Ends a run as quitting the app does: every object gone, every store and manager dropped.</summary>

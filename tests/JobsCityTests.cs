@@ -14,12 +14,10 @@ using Xunit;
 public class JobsCityTests : IDisposable
 {
     private readonly GameSession session = new GameSession();
-    private readonly List<string> errors = new List<string>();
 
     public JobsCityTests()
     {
         session.BootToCity();
-        Application.logMessageReceived += OnLog;
         FillNotificationStrings();
     }
 
@@ -43,22 +41,7 @@ public class JobsCityTests : IDisposable
 
     public void Dispose()
     {
-        Application.logMessageReceived -= OnLog;
         session.Dispose();
-    }
-
-    private void OnLog(string message, string stackTrace, LogType type)
-    {
-        if (type == LogType.Error || type == LogType.Exception)
-        {
-            lock (errors) errors.Add(message + "\n" + stackTrace);
-        }
-    }
-
-    /// <summary>What went wrong on the way: the game's errors and the server's answers.</summary>
-    private string Trace
-    {
-        get { lock (errors) return string.Join("\n", errors) + "\n--- server\n" + string.Join("\n", session.ServerLog); }
     }
 
     private Account Player
@@ -91,7 +74,7 @@ public class JobsCityTests : IDisposable
 
         LandService.ConstructionUpgrade(Caller(), 2);
 
-        Assert.True(GameSession.RunUntil(() => LandStore.Instance.lands[2].construction != null, 20), Trace);
+        Assert.True(GameSession.RunUntil(() => LandStore.Instance.lands[2].construction != null, 20), session.Trace);
         Assert.Equal(2, LandStore.Instance.lands[2].construction.level);
         Assert.Equal(gold - 300, ServerAmount(1), 0);
         Assert.Equal(2, LandStore.Instance.GetConstructionLandID());
@@ -99,7 +82,7 @@ public class JobsCityTests : IDisposable
         var tracker = (ConstructionTimerTracker)TimerTrackingController.Instance.GetTracker(TimerType.CONSTRUCTION, 2);
         LandService.ConstructionSpeedup(Caller(), tracker);
 
-        Assert.True(GameSession.RunUntil(() => LandStore.Instance.lands[2].construction == null, 20), Trace);
+        Assert.True(GameSession.RunUntil(() => LandStore.Instance.lands[2].construction == null, 20), session.Trace);
         Assert.Equal(2, LandStore.Instance.lands[2].userBuilding.level);
         Assert.Equal(2, RequirementStore.Instance.userRequirements[2002].level);
         Assert.True(BankStore.Instance.bankAccountAmounts[(int)BankAccountType.POINTS] < 100);
@@ -118,9 +101,9 @@ public class JobsCityTests : IDisposable
         Assert.Equal(10f, ResourceStore.Instance.modifiedResourceAmounts[1]);
         ResourceUpdateController.Instance.SyncCreatedResources();
 
-        Assert.True(GameSession.RunUntil(() => ResourceStore.Instance.modifiedResourceAmounts[1] == 0f, 20), Trace);
+        Assert.True(GameSession.RunUntil(() => ResourceStore.Instance.modifiedResourceAmounts[1] == 0f, 20), session.Trace);
         Assert.Equal(gold + 10, ServerAmount(1), 0);
-        Assert.True(GameSession.RunUntil(() => ResourceStore.Instance.serverResources[1].amount >= gold + 10, 5), Trace);
+        Assert.True(GameSession.RunUntil(() => ResourceStore.Instance.serverResources[1].amount >= gold + 10, 5), session.Trace);
     }
 
     [Fact]
@@ -131,7 +114,7 @@ public class JobsCityTests : IDisposable
 
         ResourceManager.CreateResource(2, new Dictionary<int, float> { { 1, 1000f } }, data => answered = true);
 
-        Assert.True(GameSession.RunUntil(() => answered, 20), Trace);
+        Assert.True(GameSession.RunUntil(() => answered, 20), session.Trace);
         Assert.Equal(gold + 5, ServerAmount(1), 0);
     }
 
@@ -143,15 +126,15 @@ public class JobsCityTests : IDisposable
 
         TroopService.TrainTroops(Caller(), spearman, 5);
 
-        Assert.True(GameSession.RunUntil(() => TroopStore.Instance.troopTrainings.ContainsKey(5001), 20), Trace);
+        Assert.True(GameSession.RunUntil(() => TroopStore.Instance.troopTrainings.ContainsKey(5001), 20), session.Trace);
         Assert.Equal(5, TroopStore.Instance.troopTrainings[5001].amount);
         Assert.Equal(gold - 50, ServerAmount(1), 0);
 
         var tracker = (TrainingTimerTracker)TimerTrackingController.Instance.GetTracker(TimerType.TRAINING, 5001);
         TroopService.TrainingSpeedup(Caller(), tracker);
 
-        Assert.True(GameSession.RunUntil(() => TroopStore.Instance.troopTrainings.Count == 0, 20), Trace);
-        Assert.True(GameSession.RunUntil(() => TroopStore.Instance.cityTroops[5001] == 125UL, 5), Trace);
+        Assert.True(GameSession.RunUntil(() => TroopStore.Instance.troopTrainings.Count == 0, 20), session.Trace);
+        Assert.True(GameSession.RunUntil(() => TroopStore.Instance.cityTroops[5001] == 125UL, 5), session.Trace);
     }
 
     [Fact]
@@ -163,7 +146,7 @@ public class JobsCityTests : IDisposable
 
         TroopService.TrainTroops(Caller(), spearman, 50, null, (data, message) => failure = message);
 
-        Assert.True(GameSession.RunUntil(() => failure != null, 20), Trace);
+        Assert.True(GameSession.RunUntil(() => failure != null, 20), session.Trace);
         Assert.Empty(TroopStore.Instance.troopTrainings);
         Assert.Equal(gold, ServerAmount(1), 0);
         Assert.Equal(120UL, TroopStore.Instance.cityTroops[5001]);
@@ -176,13 +159,13 @@ public class JobsCityTests : IDisposable
 
         ResearchService.ResearchStart(Caller(), 3002, 1);
 
-        Assert.True(GameSession.RunUntil(() => RequirementStore.Instance.researches.ContainsKey(3002), 20), Trace);
+        Assert.True(GameSession.RunUntil(() => RequirementStore.Instance.researches.ContainsKey(3002), 20), session.Trace);
         Assert.Equal(gold - 150, ServerAmount(1), 0);
 
         var tracker = (ResearchTimerTracker)TimerTrackingController.Instance.GetTracker(TimerType.RESEARCH, 3002);
         ResearchService.ResearchSpeedup(Caller(), tracker);
 
-        Assert.True(GameSession.RunUntil(() => RequirementStore.Instance.userRequirements.ContainsKey(3002), 20), Trace);
+        Assert.True(GameSession.RunUntil(() => RequirementStore.Instance.userRequirements.ContainsKey(3002), 20), session.Trace);
         Assert.Equal(1, RequirementStore.Instance.userRequirements[3002].level);
         Assert.Empty(RequirementStore.Instance.researches);
         // Agriculture's 5% food bonus on the farm's 600 a second.
@@ -194,19 +177,19 @@ public class JobsCityTests : IDisposable
     {
         LandService.ExplorationStart(Caller(), 6);
 
-        Assert.True(GameSession.RunUntil(() => LandStore.Instance.userExplorations.ContainsKey(6), 20), Trace);
+        Assert.True(GameSession.RunUntil(() => LandStore.Instance.userExplorations.ContainsKey(6), 20), session.Trace);
         Assert.Equal(70L, BankStore.Instance.bankAccountAmounts[(int)BankAccountType.POINTS]);
 
         var tracker = (ExplorationTimerTracker)TimerTrackingController.Instance.GetTracker(TimerType.EXPLORATION, 6);
         LandService.ExplorationSpeedup(Caller(), tracker);
 
-        Assert.True(GameSession.RunUntil(() => LandStore.Instance.userLandStates[6].state == LandState.COLLECTABLE, 20), Trace);
+        Assert.True(GameSession.RunUntil(() => LandStore.Instance.userLandStates[6].state == LandState.COLLECTABLE, 20), session.Trace);
         Assert.Equal(LandState.UNEXPLORED, LandStore.Instance.userLandStates[7].state);
         double gold = ServerAmount(1);
 
         LandService.ExplorationRewardCollect(Caller(), 6);
 
-        Assert.True(GameSession.RunUntil(() => LandStore.Instance.userLandStates[6].state == LandState.UNBUILT, 20), Trace);
+        Assert.True(GameSession.RunUntil(() => LandStore.Instance.userLandStates[6].state == LandState.UNBUILT, 20), session.Trace);
         Assert.Equal(gold + 300, ServerAmount(1), 0);
         Assert.True(LandService.ConstructionAvailableByLand(6));
     }
@@ -219,14 +202,14 @@ public class JobsCityTests : IDisposable
 
         TroopService.HealTroops(Caller());
 
-        Assert.True(GameSession.RunUntil(() => TroopStore.Instance.troopHealings.Count == 1, 20), Trace);
+        Assert.True(GameSession.RunUntil(() => TroopStore.Instance.troopHealings.Count == 1, 20), session.Trace);
         Assert.Equal(gold - 100, ServerAmount(1), 0);
 
         var tracker = (HealingTimerTracker)TimerTrackingController.Instance.GetTracker(TimerType.HEALING, 5001);
         TroopService.HealingSpeedup(Caller(), tracker);
 
-        Assert.True(GameSession.RunUntil(() => TroopStore.Instance.troopHealings.Count == 0, 20), Trace);
-        Assert.True(GameSession.RunUntil(() => TroopStore.Instance.cityTroops[5001] == 140UL, 5), Trace);
+        Assert.True(GameSession.RunUntil(() => TroopStore.Instance.troopHealings.Count == 0, 20), session.Trace);
+        Assert.True(GameSession.RunUntil(() => TroopStore.Instance.cityTroops[5001] == 140UL, 5), session.Trace);
         Assert.False(TroopStore.Instance.cityInjuredTroops.ContainsKey(5001));
     }
 
@@ -238,7 +221,7 @@ public class JobsCityTests : IDisposable
 
         TroopService.HealTroops(Caller(), null, 0, true, null, (data, message) => failure = message);
 
-        Assert.True(GameSession.RunUntil(() => failure != null, 20), Trace);
+        Assert.True(GameSession.RunUntil(() => failure != null, 20), session.Trace);
         Assert.Empty(TroopStore.Instance.troopHealings);
         Assert.Equal(20UL, TroopStore.Instance.cityInjuredTroops[5001]);
         Assert.Equal(gold, ServerAmount(1), 0);
@@ -249,23 +232,23 @@ public class JobsCityTests : IDisposable
     {
         NavigationController navigation = NavigationController.Instance;
         // The first trip to the city ends when its transition overlay has faded.
-        Assert.True(GameSession.RunUntil(() => !navigation.inTransition, 20), Trace);
+        Assert.True(GameSession.RunUntil(() => !navigation.inTransition, 20), session.Trace);
 
         navigation.NavigateToRealm();
 
-        Assert.True(GameSession.RunUntil(() => navigation.currentState == NavigationController.NavigationState.IN_REALM && !navigation.inTransition, 30), Trace);
+        Assert.True(GameSession.RunUntil(() => navigation.currentState == NavigationController.NavigationState.IN_REALM && !navigation.inTransition, 30), session.Trace);
         Assert.True(UnityEngine.SceneManagement.SceneManager.GetSceneByName("Realm").isLoaded);
         // The realm shows the sites in view: the player's own city, with its badge.
         Site own = RealmStore.Instance.UserCitySite;
         SiteController city = null;
         Assert.True(GameSession.RunUntil(() => RealmController.Instance.siteControllers.TryGetValue(own.key, out city)
-            && RealmController.Instance.siteCanvasControllers.ContainsKey(own.key), 10), Trace);
+            && RealmController.Instance.siteCanvasControllers.ContainsKey(own.key), 10), session.Trace);
         Assert.True(city.gameObject.activeInHierarchy);
         Assert.Equal(own.x, city.site.x);
 
         navigation.NavigateToCity();
 
-        Assert.True(GameSession.RunUntil(() => navigation.currentState == NavigationController.NavigationState.IN_CITY, 30), Trace);
+        Assert.True(GameSession.RunUntil(() => navigation.currentState == NavigationController.NavigationState.IN_CITY, 30), session.Trace);
         Assert.True(UnityEngine.SceneManagement.SceneManager.GetSceneByName("City").isLoaded);
         Assert.False(UnityEngine.SceneManagement.SceneManager.GetSceneByName("Realm").isLoaded);
         Assert.Empty(session.LoggedExceptions);
@@ -277,13 +260,13 @@ public class JobsCityTests : IDisposable
         const int FIVE_MINUTES = 1903000001;
         Troop spearman = TechTreeStore.Instance.techTree.troops[5001];
         TroopService.TrainTroops(Caller(), spearman, 10);
-        Assert.True(GameSession.RunUntil(() => TroopStore.Instance.troopTrainings.ContainsKey(5001), 20), Trace);
+        Assert.True(GameSession.RunUntil(() => TroopStore.Instance.troopTrainings.ContainsKey(5001), 20), session.Trace);
 
         var tracker = (TrainingTimerTracker)TimerTrackingController.Instance.GetTracker(TimerType.TRAINING, 5001);
         TroopService.TrainingSpeedupToken(Caller(), tracker, FIVE_MINUTES, 1);
 
-        Assert.True(GameSession.RunUntil(() => TroopStore.Instance.troopTrainings.Count == 0, 20), Trace);
-        Assert.True(GameSession.RunUntil(() => TroopStore.Instance.cityTroops[5001] == 130UL, 5), Trace);
+        Assert.True(GameSession.RunUntil(() => TroopStore.Instance.troopTrainings.Count == 0, 20), session.Trace);
+        Assert.True(GameSession.RunUntil(() => TroopStore.Instance.cityTroops[5001] == 130UL, 5), session.Trace);
         Assert.Equal(2, ItemStore.Instance.userItems[FIVE_MINUTES].count);
         Assert.Equal(100L, BankStore.Instance.bankAccountAmounts[(int)BankAccountType.POINTS]);
     }
@@ -302,7 +285,7 @@ public class JobsCityTests : IDisposable
     {
         bool founded = false;
         GroupManager.CreateGroup("Helpers", "HLP", "", true, true, false, packet => founded = true, (data, message) => founded = true);
-        Assert.True(GameSession.RunUntil(() => founded && GroupStore.Instance.isInGroup, 20), Trace);
+        Assert.True(GameSession.RunUntil(() => founded && GroupStore.Instance.isInGroup, 20), session.Trace);
         Account mate;
         lock (session.Server.State)
         {
@@ -315,17 +298,17 @@ public class JobsCityTests : IDisposable
         int mateCompletion = mate.City["constructions"]["1"].Value<int>("completion_date");
 
         LandService.ConstructionUpgrade(Caller(), 2);
-        Assert.True(GameSession.RunUntil(() => LandStore.Instance.userConstructions.ContainsKey(2), 20), Trace);
+        Assert.True(GameSession.RunUntil(() => LandStore.Instance.userConstructions.ContainsKey(2), 20), session.Trace);
         var tracker = (ConstructionTimerTracker)TimerTrackingController.Instance.GetTracker(TimerType.CONSTRUCTION, 2);
         TimerService.RequestConstructionTimerHelp(Caller(), tracker);
-        Assert.True(GameSession.RunUntil(() => TimerStore.Instance.userHelpRequests.Count == 1, 20), Trace);
+        Assert.True(GameSession.RunUntil(() => TimerStore.Instance.userHelpRequests.Count == 1, 20), session.Trace);
         Assert.True(LandStore.Instance.userConstructions[2].helpRequested);
 
         TimerManager.GetTimerHelpRequests(null);
-        Assert.True(GameSession.RunUntil(() => TimerStore.Instance.groupHelpRequests.Count == 1, 20), Trace);
+        Assert.True(GameSession.RunUntil(() => TimerStore.Instance.groupHelpRequests.Count == 1, 20), session.Trace);
         TimerService.SendTimerHelpsAll(Caller());
 
-        Assert.True(GameSession.RunUntil(() => TimerStore.Instance.groupHelpRequests.Values.All(h => h.HelpCount == 1), 20), Trace);
+        Assert.True(GameSession.RunUntil(() => TimerStore.Instance.groupHelpRequests.Values.All(h => h.HelpCount == 1), 20), session.Trace);
         Assert.Equal(mateCompletion - 60, mate.City["constructions"]["1"].Value<int>("completion_date"));
         // A request is helped once by each mate.
         Assert.Equal(400, session.Server.Dispatch(new Request("game/timer/send_timer_helps/", new Dictionary<string, List<string>>
@@ -339,9 +322,9 @@ public class JobsCityTests : IDisposable
     {
         LandService.ConstructionStart(Caller(), 5, 1002);
 
-        Assert.True(GameSession.RunUntil(() => LandStore.Instance.userConstructions.ContainsKey(5), 20), Trace);
+        Assert.True(GameSession.RunUntil(() => LandStore.Instance.userConstructions.ContainsKey(5), 20), session.Trace);
         // Ten seconds of building, then the poll that the finished timer sends.
-        Assert.True(GameSession.RunUntil(() => LandStore.Instance.lands[5].userBuilding != null, 40), Trace);
+        Assert.True(GameSession.RunUntil(() => LandStore.Instance.lands[5].userBuilding != null, 40), session.Trace);
         Assert.Equal(1002, LandStore.Instance.lands[5].userBuilding.levelRegenUnitId);
         Assert.Null(LandStore.Instance.lands[5].construction);
         Assert.Equal(LandState.BUILT, LandStore.Instance.userLandStates[5].state);
@@ -361,10 +344,10 @@ public class JobsCityTests : IDisposable
         bool claimed = false;
 
         ResourceManager.ClaimRecoveryResources(data => claimed = true);
-        Assert.True(GameSession.RunUntil(() => claimed, 20), Trace);
+        Assert.True(GameSession.RunUntil(() => claimed, 20), session.Trace);
         ResourceManager.ClaimRecoveryResources(null, (data, message) => failure = message);
 
-        Assert.True(GameSession.RunUntil(() => failure != null, 20), Trace);
+        Assert.True(GameSession.RunUntil(() => failure != null, 20), session.Trace);
         Assert.Equal(gold + 500, ServerAmount(1), 0);
         Assert.Null(ResourceStore.Instance.recoveryResources.val);
     }
@@ -377,13 +360,13 @@ public class JobsCityTests : IDisposable
         // What the march setup's attack button sends for a plot's camp.
         CityManager.AttackLandPve(8, new List<int>(), new Dictionary<int, ulong> { { 5001, 50 } }, data => sent = true);
 
-        Assert.True(GameSession.RunUntil(() => sent && LandStore.Instance.userCityCombats.ContainsKey(8), 20), Trace);
+        Assert.True(GameSession.RunUntil(() => sent && LandStore.Instance.userCityCombats.ContainsKey(8), 20), session.Trace);
         Assert.Equal(70UL, TroopStore.Instance.cityTroops[5001]);
         Assert.NotNull(LandStore.Instance.lands[8].landCombat);
 
         // The fight lasts ten seconds; the poll after it brings the troops home, some injured.
-        Assert.True(GameSession.RunUntil(() => !LandStore.Instance.userCityCombats.ContainsKey(8), 40), Trace);
-        Assert.True(GameSession.RunUntil(() => TroopStore.Instance.cityTroops[5001] == 115UL, 5), Trace);
+        Assert.True(GameSession.RunUntil(() => !LandStore.Instance.userCityCombats.ContainsKey(8), 40), session.Trace);
+        Assert.True(GameSession.RunUntil(() => TroopStore.Instance.cityTroops[5001] == 115UL, 5), session.Trace);
         Assert.Equal(25UL, TroopStore.Instance.cityInjuredTroops[5001]);
         Assert.Equal(LandState.UNEXPLORED, LandStore.Instance.userLandStates[8].state);
         // With the camp gone the plot holds nothing until it is cleared.

@@ -14,31 +14,15 @@ using Xunit;
 public class JobsUiTests : IDisposable
 {
     private readonly GameSession session = new GameSession();
-    private readonly List<string> errors = new List<string>();
 
     public JobsUiTests()
     {
         session.BootToCity();
-        Application.logMessageReceived += OnLog;
     }
 
     public void Dispose()
     {
-        Application.logMessageReceived -= OnLog;
         session.Dispose();
-    }
-
-    private void OnLog(string message, string stackTrace, LogType type)
-    {
-        if (type == LogType.Error || type == LogType.Exception)
-        {
-            lock (errors) errors.Add(message + "\n" + stackTrace);
-        }
-    }
-
-    private string Trace
-    {
-        get { lock (errors) return string.Join("\n", errors) + "\n--- server\n" + string.Join("\n", session.ServerLog); }
     }
 
     private static T Shown<T>() where T : UnityEngine.Object
@@ -74,7 +58,7 @@ public class JobsUiTests : IDisposable
         var range = new RealmRange { Left = x - 3, Right = x + 3, Bottom = y - 3, Top = y + 3 };
         Assert.True(SingletonBehaviour<PollController>.Instance.PerformWorldPoll(range, true));
         var key = RealmObject.GetObjectKey((int)SiteType.USER_CITY, rival.UserId);
-        Assert.True(GameSession.RunUntil(() => RealmStore.Instance.sites.ContainsKey(key), 10), Trace);
+        Assert.True(GameSession.RunUntil(() => RealmStore.Instance.sites.ContainsKey(key), 10), session.Trace);
         return RealmStore.Instance.sites[key];
     }
 
@@ -93,12 +77,12 @@ public class JobsUiTests : IDisposable
         dialog.UpdateSelectedTroop(TechTreeStore.Instance.techTree.troops[5001], 100);
         dialog.OnAttackPressed();
 
-        Assert.True(GameSession.RunUntil(() => RealmStore.Instance.userMarches.Values.Any(m => m.destinationSiteObjectId == target.objectId), 10), Trace);
+        Assert.True(GameSession.RunUntil(() => RealmStore.Instance.userMarches.Values.Any(m => m.destinationSiteObjectId == target.objectId), 10), session.Trace);
         March march = RealmStore.Instance.userMarches.Values.Single(m => m.destinationSiteObjectId == target.objectId);
         Assert.Equal(MarchType.USER_OFFENSIVE_STATIC, march.marchType);
         Assert.Equal(before - 100, Singleton<TroopStore>.Instance.cityTroops[5001]);
 
-        Assert.True(errors.Count == 0, Trace);
+        Assert.True(session.Errors.Length == 0, session.Trace);
 
         // Sent: the dialog closes to follow the march on the realm map.
         Assert.True(GameSession.RunUntil(() => dialog == null || !dialog.gameObject.activeInHierarchy, 5));
@@ -113,21 +97,21 @@ public class JobsUiTests : IDisposable
         int groupId = Send(mate, "game/group/create_group/", ("name", "Rallies"), ("tag", "RLY"), ("description", "we rally"),
             ("auto_accept_join", "True"), ("allow_join", "True"), ("use_points", "True"))["group_info"].Value<int>("group_id");
         GroupManager.RequestJoin(groupId, null, null);
-        Assert.True(GameSession.RunUntil(() => GroupStore.Instance.isInGroup, 20), Trace);
+        Assert.True(GameSession.RunUntil(() => GroupStore.Instance.isInGroup, 20), session.Trace);
         Account rival = Player("Rival", own.x + 4, own.y);
         int rallyId = Send(mate, "game/world/send_user_offensive_march", ("target_type", 100), ("target_id", session.Server.State.CitySiteId(rival)),
             ("target_x", own.x + 4), ("target_y", own.y), ("heroes", "[]"), ("troops", "{\"5001\":100}"), ("departure_delay", 0), ("rally_duration", 300))
             .Value<int>("request_march_id");
         SingletonBehaviour<PollController>.Instance.PerformClanRallyPoll(RealmStore.Instance);
         Activity rally = null;
-        Assert.True(GameSession.RunUntil(() => (rally = RealmStore.Instance.activities.GetValueOrDefault(RealmObject.GetObjectKey((int)ActivityType.OFFENSIVE_REINFORCE, rallyId))) != null, 10), Trace);
+        Assert.True(GameSession.RunUntil(() => (rally = RealmStore.Instance.activities.GetValueOrDefault(RealmObject.GetObjectKey((int)ActivityType.OFFENSIVE_REINFORCE, rallyId))) != null, 10), session.Trace);
         Activity combat = RealmStore.Instance.activities[RealmObject.GetObjectKey((int)ActivityType.COMBAT, rallyId)];
         March initiator = RealmStore.Instance.marches[RealmObject.GetObjectKey((int)MarchType.USER_OFFENSIVE_STATIC, rallyId)];
 
         // As the rallies list's view button opens it.
         KrakenScreenController.Instance.ShowDialog<TroopActivityRallyInfoDialogController>(combat, rally, initiator);
         TroopActivityRallyInfoDialogController info = Shown<TroopActivityRallyInfoDialogController>();
-        Assert.True(GameSession.RunUntil(() => info.rallyAction.text == initiator.shortAction, 2), Trace);
+        Assert.True(GameSession.RunUntil(() => info.rallyAction.text == initiator.shortAction, 2), session.Trace);
 
         // Its join button opens the march dialog for the rally; the troops picked there join it.
         info.OnJoinClicked();
@@ -135,9 +119,9 @@ public class JobsUiTests : IDisposable
         dialog.UpdateSelectedTroop(TechTreeStore.Instance.techTree.troops[5001], 50);
         ulong before = Singleton<TroopStore>.Instance.cityTroops[5001];
         dialog.OnRallyJoinPressed();
-        Assert.True(GameSession.RunUntil(() => RealmStore.Instance.userMarches.Values.Any(m => m.marchType == MarchType.USER_RALLY_JOIN && m.targetActivityId == rallyId), 10), Trace);
+        Assert.True(GameSession.RunUntil(() => RealmStore.Instance.userMarches.Values.Any(m => m.marchType == MarchType.USER_RALLY_JOIN && m.targetActivityId == rallyId), 10), session.Trace);
         Assert.Equal(before - 50, Singleton<TroopStore>.Instance.cityTroops[5001]);
-        Assert.True(errors.Count == 0, Trace);
+        Assert.True(session.Errors.Length == 0, session.Trace);
     }
 
     [Fact]
@@ -153,21 +137,21 @@ public class JobsUiTests : IDisposable
         dialog.UpdateSelectedTroop(TechTreeStore.Instance.techTree.troops[5001], 100);
         dialog.OnAttackPressed();
         March rally = null;
-        Assert.True(GameSession.RunUntil(() => (rally = RealmStore.Instance.userMarches.Values.FirstOrDefault(m => m.isRallyInitiator)) != null, 10), Trace);
+        Assert.True(GameSession.RunUntil(() => (rally = RealmStore.Instance.userMarches.Values.FirstOrDefault(m => m.isRallyInitiator)) != null, 10), session.Trace);
         Assert.True(rally.delayed);
-        Assert.True(errors.Count == 0, Trace);
+        Assert.True(session.Errors.Length == 0, session.Trace);
 
         // The realm's next poll brings the rally back (its timer starts with its second update); the rally
         // dialog, as the rallies list opens it, counts its wait down.
         var range = new RealmRange { Left = own.x - 3, Right = own.x + 5, Bottom = own.y - 3, Top = own.y + 3 };
         Assert.True(SingletonBehaviour<PollController>.Instance.PerformWorldPoll(range, true));
         Activity reinforce = null;
-        Assert.True(GameSession.RunUntil(() => (reinforce = RealmStore.Instance.activities.GetValueOrDefault(RealmObject.GetObjectKey((int)ActivityType.OFFENSIVE_REINFORCE, rally.objectId))) != null, 10), Trace);
+        Assert.True(GameSession.RunUntil(() => (reinforce = RealmStore.Instance.activities.GetValueOrDefault(RealmObject.GetObjectKey((int)ActivityType.OFFENSIVE_REINFORCE, rally.objectId))) != null, 10), session.Trace);
         Activity combat = RealmStore.Instance.activities[RealmObject.GetObjectKey((int)ActivityType.COMBAT, rally.objectId)];
         KrakenScreenController.Instance.ShowDialog<TroopActivityRallyInfoDialogController>(combat, reinforce, RealmStore.Instance.marches[rally.key]);
         TroopActivityRallyInfoDialogController info = Shown<TroopActivityRallyInfoDialogController>();
         TimeSpan left = TimeSpan.Zero;
-        Assert.True(GameSession.RunUntil(() => TimeSpan.TryParse(info.timer.text, out left) && left > TimeSpan.Zero, 5), info.timer.text + Trace);
+        Assert.True(GameSession.RunUntil(() => TimeSpan.TryParse(info.timer.text, out left) && left > TimeSpan.Zero, 5), info.timer.text + session.Trace);
         Assert.True(left <= TimeSpan.FromSeconds(duration));
         TimeSpan later = left;
         Assert.True(GameSession.RunUntil(() => TimeSpan.TryParse(info.timer.text, out later) && later < left, 5), info.timer.text);
@@ -193,7 +177,7 @@ public class JobsUiTests : IDisposable
         BuildingActionDialogController dialog = Shown<BuildingActionDialogController>();
         dialog.OnUpgradeConfirmed();
 
-        Assert.True(GameSession.RunUntil(() => LandStore.Instance.lands[2].construction != null, 10), Trace);
+        Assert.True(GameSession.RunUntil(() => LandStore.Instance.lands[2].construction != null, 10), session.Trace);
         Assert.Equal(2, LandStore.Instance.lands[2].construction.level);
         Assert.Equal(gold - 300, ServerGold, 0);
         Assert.True(GameSession.RunUntil(() => dialog == null || !dialog.gameObject.activeInHierarchy, 5));
@@ -215,13 +199,13 @@ public class JobsUiTests : IDisposable
         TroopService.TrainingLink();
         TroopTrainingDialogController dialog = Shown<TroopTrainingDialogController>();
         // The archers' page is shown first; the player pages on to the spearmen, slides to 5 and presses train.
-        Assert.True(GameSession.RunUntil(() => dialog.trainingLabelText.text == "Train Archer: ", 5), dialog.trainingLabelText.text + Trace);
+        Assert.True(GameSession.RunUntil(() => dialog.trainingLabelText.text == "Train Archer: ", 5), dialog.trainingLabelText.text + session.Trace);
         dialog.scrollView.OnNextPage();
-        Assert.True(GameSession.RunUntil(() => dialog.trainingLabelText.text == "Train Spearman: " && dialog.trainButton.Actionable, 5), dialog.trainingLabelText.text + Trace);
+        Assert.True(GameSession.RunUntil(() => dialog.trainingLabelText.text == "Train Spearman: " && dialog.trainButton.Actionable, 5), dialog.trainingLabelText.text + session.Trace);
         dialog.sliderMenu.currentValue = 5;
         dialog.OnTrainClicked();
 
-        Assert.True(GameSession.RunUntil(() => TroopStore.Instance.troopTrainings.ContainsKey(5001), 10), Trace);
+        Assert.True(GameSession.RunUntil(() => TroopStore.Instance.troopTrainings.ContainsKey(5001), 10), session.Trace);
         Assert.Equal(5, TroopStore.Instance.troopTrainings[5001].amount);
         Assert.Equal(gold - 50, ServerGold, 0);
         Assert.Empty(session.LoggedExceptions);
@@ -234,11 +218,11 @@ public class JobsUiTests : IDisposable
 
         TroopService.HealingLink();
         TroopHospitalDialogController dialog = Shown<TroopHospitalDialogController>();
-        Assert.True(GameSession.RunUntil(() => dialog.healButton.Actionable, 5), Trace);
+        Assert.True(GameSession.RunUntil(() => dialog.healButton.Actionable, 5), session.Trace);
         dialog.sliderMenu.currentValue = 20;
         dialog.OnHealClicked();
 
-        Assert.True(GameSession.RunUntil(() => TroopStore.Instance.troopHealings.ContainsKey(5001), 10), Trace);
+        Assert.True(GameSession.RunUntil(() => TroopStore.Instance.troopHealings.ContainsKey(5001), 10), session.Trace);
         Assert.Equal(20UL, TroopStore.Instance.troopHealings[5001].amount);
         Assert.Equal(gold - 100, ServerGold, 0);
         Assert.Empty(session.LoggedExceptions);
@@ -258,10 +242,10 @@ public class JobsUiTests : IDisposable
         tree.OnItemSelected(1);
         // The tray's panel clip (art, not here) ends with the event that shows the tray.
         tree.trayController.ExecuteTransition();
-        Assert.True(GameSession.RunUntil(() => tree.trayDisplay.titleText.text.Contains("Agriculture"), 5), tree.trayDisplay.titleText.text + Trace);
+        Assert.True(GameSession.RunUntil(() => tree.trayDisplay.titleText.text.Contains("Agriculture"), 5), tree.trayDisplay.titleText.text + session.Trace);
         tree.trayDisplay.OnResearchPressed();
 
-        Assert.True(GameSession.RunUntil(() => RequirementStore.Instance.researches.ContainsKey(3002), 10), Trace);
+        Assert.True(GameSession.RunUntil(() => RequirementStore.Instance.researches.ContainsKey(3002), 10), session.Trace);
         Assert.Equal(gold - 150, ServerGold, 0);
         Assert.Empty(session.LoggedExceptions);
     }
@@ -278,7 +262,7 @@ public class JobsUiTests : IDisposable
                 + " \"relics_filled\": 0, \"location_type\": null, \"location_id\": null, \"defending\": false, \"row_version\": 1}}");
         }
         HeroManager.HireHero(emberwing, data => { });
-        Assert.True(GameSession.RunUntil(() => HeroStore.Instance.userHeroes.GetValueOrDefault(emberwing)?.active == true, 10), Trace);
+        Assert.True(GameSession.RunUntil(() => HeroStore.Instance.userHeroes.GetValueOrDefault(emberwing)?.active == true, 10), session.Trace);
 
         // As the wall's bubble opens it: the dragon's grid item is tapped, and closing the dialog saves the choice.
         KrakenScreenController.Instance.ShowDialog<CityDefenceDialogController>();
@@ -287,7 +271,7 @@ public class JobsUiTests : IDisposable
         dialog.OnItemSelected(0);
         dialog.SaveAssignedHeroes();
 
-        Assert.True(GameSession.RunUntil(() => HeroStore.Instance.userHeroes[emberwing].defending, 10), Trace);
+        Assert.True(GameSession.RunUntil(() => HeroStore.Instance.userHeroes[emberwing].defending, 10), session.Trace);
         lock (session.Server.State) Assert.True(Me.City["user_heroes"]["1"].Value<bool>("defending"));
         Assert.Empty(session.LoggedExceptions);
     }
@@ -302,13 +286,13 @@ public class JobsUiTests : IDisposable
         setup.UpdateSelectedTroop(TechTreeStore.Instance.techTree.troops[5001], 100);
         setup.OnAttackPressed();
         March march = null;
-        Assert.True(GameSession.RunUntil(() => (march = RealmStore.Instance.userMarches.Values.FirstOrDefault(m => m.destinationSiteObjectId == target.objectId)) != null, 10), Trace);
+        Assert.True(GameSession.RunUntil(() => (march = RealmStore.Instance.userMarches.Values.FirstOrDefault(m => m.destinationSiteObjectId == target.objectId)) != null, 10), session.Trace);
 
         // As the HUD's activity button opens it: the march's row lists its troops, a line a kind.
         KrakenScreenController.Instance.ShowDialog<TroopActivityDialogController>();
         TroopActivityDialogController dialog = Shown<TroopActivityDialogController>();
         TableViewMarchItemController row = null;
-        Assert.True(GameSession.RunUntil(() => (row = dialog.GetComponentsInChildren<TableViewMarchItemController>().FirstOrDefault(r => r.March != null && r.March.key == march.key)) != null, 5), Trace);
+        Assert.True(GameSession.RunUntil(() => (row = dialog.GetComponentsInChildren<TableViewMarchItemController>().FirstOrDefault(r => r.March != null && r.March.key == march.key)) != null, 5), session.Trace);
         int kinds = march.components.Count(c => c.componentType == RealmComponentType.TROOP);
         Assert.True(kinds > 0);
         Assert.Equal(kinds, row.troopDetailContainer.GetComponentsInChildren<TroopActivityDialogTroopDetailItemController>().Length);
@@ -316,9 +300,9 @@ public class JobsUiTests : IDisposable
         // Its recall button, confirmed at its price, turns the march home.
         row.OnRecallButtonClicked();
         CostConfirmationModalController confirm = null;
-        Assert.True(GameSession.RunUntil(() => (confirm = UnityEngine.Object.FindObjectOfType<CostConfirmationModalController>()) != null && confirm.gameObject.activeInHierarchy, 5), Trace);
+        Assert.True(GameSession.RunUntil(() => (confirm = UnityEngine.Object.FindObjectOfType<CostConfirmationModalController>()) != null && confirm.gameObject.activeInHierarchy, 5), session.Trace);
         confirm.OnButtonClicked();
-        Assert.True(GameSession.RunUntil(() => RealmStore.Instance.userMarches[march.key].returning, 10), Trace);
+        Assert.True(GameSession.RunUntil(() => RealmStore.Instance.userMarches[march.key].returning, 10), session.Trace);
         Assert.Empty(session.LoggedExceptions);
     }
     [Fact]
@@ -330,15 +314,15 @@ public class JobsUiTests : IDisposable
         // As the HUD's goal opens it: the first city quest's rewards are pending, its collect button shown.
         KrakenScreenController.Instance.ShowDialog<CityGoalDialogController>();
         CityGoalDialogController dialog = Shown<CityGoalDialogController>();
-        Assert.True(GameSession.RunUntil(() => dialog.collectButton.gameObject.activeSelf, 5), Trace);
+        Assert.True(GameSession.RunUntil(() => dialog.collectButton.gameObject.activeSelf, 5), session.Trace);
         dialog.OnCollectClicked();
 
-        Assert.True(GameSession.RunUntil(() => QuestStore.Instance.FindQuest<CityQuest>(1).visibleLevel == 2, 10), Trace);
+        Assert.True(GameSession.RunUntil(() => QuestStore.Instance.FindQuest<CityQuest>(1).visibleLevel == 2, 10), session.Trace);
         Assert.Equal(gold + 500, ServerGold, 0);
         Assert.Equal(clientGold + 500, ResourceStore.Instance.serverResources[1].amount);
         // The burst shows the gold's amount flying to the top HUD's gold meter, then gives it back to its pool.
         ObjectPool amounts = KrakenScreenController.Instance.rewardBurstingController.goldAmountTextPool;
-        Assert.True(GameSession.RunUntil(() => amounts.GetComponentsInChildren<TMPro.TextMeshProUGUI>(true).Any(t => t.text == "500" && !t.gameObject.activeSelf), 5), Trace);
+        Assert.True(GameSession.RunUntil(() => amounts.GetComponentsInChildren<TMPro.TextMeshProUGUI>(true).Any(t => t.text == "500" && !t.gameObject.activeSelf), 5), session.Trace);
         Assert.Empty(session.LoggedExceptions);
     }
     [Fact]
@@ -346,14 +330,14 @@ public class JobsUiTests : IDisposable
     {
         const int harvest = 100000;
         CompetitionStore competitions = Singleton<CompetitionStore>.Instance;
-        Assert.True(GameSession.RunUntil(() => competitions.competitionProgresses.ContainsKey(harvest), 20), Trace);
+        Assert.True(GameSession.RunUntil(() => competitions.competitionProgresses.ContainsKey(harvest), 20), session.Trace);
         // Four taps of gold (2.5 each) reach the event's first level.
         for (int tap = 0; tap < 4; tap++)
         {
             ResourceUpdateController.Instance.CreateResource(ResourceType.GOLD);
         }
         ResourceUpdateController.Instance.SyncCreatedResources();
-        Assert.True(GameSession.RunUntil(() => competitions.competitionProgresses[harvest].uncollectedLevels.Contains(1), 20), Trace);
+        Assert.True(GameSession.RunUntil(() => competitions.competitionProgresses[harvest].uncollectedLevels.Contains(1), 20), session.Trace);
         double gold = ServerGold;
         float clientGold = ResourceStore.Instance.serverResources[1].amount;
 
@@ -361,14 +345,14 @@ public class JobsUiTests : IDisposable
         KrakenScreenController.Instance.ShowDialog<TaskListDialogController>();
         TaskListDialogController dialog = Shown<TaskListDialogController>();
         TaskListItemController card = null;
-        Assert.True(GameSession.RunUntil(() => (card = dialog.contentView.GetComponentsInChildren<TaskListItemController>().FirstOrDefault()) != null && card.collectView.activeSelf, 5), Trace);
+        Assert.True(GameSession.RunUntil(() => (card = dialog.contentView.GetComponentsInChildren<TaskListItemController>().FirstOrDefault()) != null && card.collectView.activeSelf, 5), session.Trace);
         card.OnCollect();
 
-        Assert.True(GameSession.RunUntil(() => competitions.competitionProgresses[harvest].levelsCollected.Contains(1), 10), Trace);
+        Assert.True(GameSession.RunUntil(() => competitions.competitionProgresses[harvest].levelsCollected.Contains(1), 10), session.Trace);
         Assert.Equal(gold + 500, ServerGold, 0);
         Assert.Equal(clientGold + 500, ResourceStore.Instance.serverResources[1].amount);
         // The card's burst ends and the card turns back from collectable.
-        Assert.True(GameSession.RunUntil(() => !dialog.isRewardAnimating && !card.collectView.activeSelf, 5), Trace);
+        Assert.True(GameSession.RunUntil(() => !dialog.isRewardAnimating && !card.collectView.activeSelf, 5), session.Trace);
         Assert.Empty(session.LoggedExceptions);
     }
 }
