@@ -235,14 +235,14 @@ namespace BestHTTP
                 State = endState;
             }
 
+            // An answer to a run that has ended (Engine.Reset) reaches nobody.
             Engine.Post(() =>
             {
-                // An answer to a run that has ended (Engine.Reset) reaches nobody.
-                if (callback != null && run == Engine.Run)
+                if (callback != null)
                 {
                     callback(this, response);
                 }
-            });
+            }, run);
         }
 
         private async Task<HTTPResponse> SendOnceAsync(CancellationToken token)

@@ -85,13 +85,7 @@ namespace BestHTTP.WebSocket
         // Hands an event to the main thread, unless the run that opened the socket has ended (Engine.Reset).
         private void Report(Action action)
         {
-            Engine.Post(() =>
-            {
-                if (run == Engine.Run)
-                {
-                    action();
-                }
-            });
+            Engine.Post(action, run);
         }
 
         public void Send(string message)

@@ -27,15 +27,14 @@ public static class Loom
             return;
         }
         // A worker's result for a run that has ended (Engine.Reset) reaches nobody, as a network answer does not.
-        bool fromWorker = s_IsWorker;
-        int run = s_WorkerRun;
-        Engine.Post(() =>
+        if (s_IsWorker)
         {
-            if (!fromWorker || run == Engine.Run)
-            {
-                dispatchCall();
-            }
-        });
+            Engine.Post(() => dispatchCall(), s_WorkerRun);
+        }
+        else
+        {
+            Engine.Post(() => dispatchCall());
+        }
     }
 
     [ThreadStatic] private static bool s_IsWorker;

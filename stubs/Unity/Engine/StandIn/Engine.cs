@@ -106,6 +106,21 @@ namespace UnityEngine.StandIn
             }
         }
 
+        /// <summary>Queues work that a run started (see Run): it runs only if that run has not ended by the next Tick.</summary>
+        public static void Post(Action action, int run)
+        {
+            if (action != null)
+            {
+                Post(() =>
+                {
+                    if (run == Run)
+                    {
+                        action();
+                    }
+                });
+            }
+        }
+
         /// <summary>Registers the builder that creates a scene's root objects when SceneManager loads it.</summary>
         public static void RegisterScene(string sceneName, Action build)
         {
