@@ -172,6 +172,11 @@ namespace Host
             { "RealmController.troopPool.pooledObject", new[] { "RealmTroopController", "PlayMakerFSM", "PlayMakerFSMStateNotifier", "Animator", "SpriteRenderer" } },
             { "RealmController.dragonPool.pooledObject", new[] { "RealmDragonController", "PlayMakerFSM", "PlayMakerFSMStateNotifier", "Animator", "SpriteRenderer" } },
             { "RealmController.characterPool.pooledObject", new[] { "RealmCharacterController", "PlayMakerFSM", "PlayMakerFSMStateNotifier", "Animator", "SpriteRenderer" } },
+            // The bottom HUD's chat bar shows the newest lines, each a pooled item; the chat menu's
+            // send button is the native one, its input a text field the native one mirrors.
+            { "ChatBarController.itemPool.pooledObject", new[] { "ChatBarItemController" } },
+            { "ChatMenuController.chatButton", new[] { "NativeButton", "ChatButtonController" } },
+            { "ChatMenuController.chatInput", new[] { "TMP_InputField", "NativeInputField" } },
         };
 
         /// <summary>
@@ -190,11 +195,13 @@ namespace Host
             { "[UI]_" + TOAST_OVERLAY, new[] { "KrakenToastOverlayController" } },
             // The rewards a collect bursts, flying to the top HUD's meters.
             { "[UI]_" + REWARD_BURSTING_OVERLAY, new[] { "RewardBurstingCollectingAnimationController" } },
+            // The conversations the player has with the advisors, a speaker on either side.
+            { "[UI]_" + CONVERSATION_OVERLAY, new[] { "ConversationOverlayController" } },
             // The game screen's HUDs: the top one (profile, resource meters; its background a layout
             // element), the resources alone, the bottom one.
             { "[UI]_" + TOP_HUD, new[] { "TopHudController", "LayoutElement" } },
             { "[UI]_" + RESOURCE_TOP_HUD, new[] { "ResourceTopHudController" } },
-            { "[UI]_" + BOTTOM_HUD, new[] { "BottomHudController" } },
+            { "[UI]_" + BOTTOM_HUD, new[] { "BottomHudController", "ChatBarController" } },
             // The dragon shown in the UI (the seed's dragons show as Emberwing): its model is drawn
             // through the UI's material renderer, which the reveal and the spire turn on.
             { "[Dragon]_Emberwing_UI", new[] { "UIDragonController", "UIMaterialRenderer" } },
@@ -230,6 +237,8 @@ namespace Host
             { "[UI]_" + REALM_CONTEXT_CONTROL, new[] { "RealmContextControlController" } },
             // The march dialog, whose showcase holds the dragons chosen for the march.
             { "[UI]_" + SETUP_MARCH_DIALOG, new[] { "SetupMarchDialogController" } },
+            // The chat menu (realm and clan chat, a clan's diplomacy board), opened from the bottom HUD's chat bar.
+            { "[UI]_ChatMenu", new[] { "ChatMenuController" } },
         };
 
         private static KeyValuePair<string, Root[]> Scene(string name, params Root[] roots)
@@ -246,6 +255,7 @@ namespace Host
         private const string REALM_LOADING_INDICATOR = "RealmLoadingIndicator";
         private const string ATTACK_INDICATOR = "AttackIndicator";
         private const string REWARD_BURSTING_OVERLAY = "RewardBurstingOverlay";
+        private const string CONVERSATION_OVERLAY = "ConversationOverlay";
         private const string TOP_HUD = "TopHud";
         private const string RESOURCE_TOP_HUD = "ResourceTopHud";
         private const string BOTTOM_HUD = "BottomHud";
@@ -273,7 +283,7 @@ namespace Host
             settings["VillageController"] = component => ((VillageController)component).builderPrefabName = BUILDER;
             settings["KrakenScreenController"] = component =>
             {
-                ((KrakenScreenController)component).overlayPrefabAssetNames = new[] { TOAST_OVERLAY, REWARD_BURSTING_OVERLAY };
+                ((KrakenScreenController)component).overlayPrefabAssetNames = new[] { TOAST_OVERLAY, REWARD_BURSTING_OVERLAY, CONVERSATION_OVERLAY };
                 ((KrakenScreenController)component).hudPrefabAssetNames = new[] { TOP_HUD, RESOURCE_TOP_HUD, BOTTOM_HUD };
                 // With no menu open the game screen shows the top and bottom HUDs.
                 ((KrakenScreenController)component).defaultHudConfiguration = new JALMELIO.UI.AbstractMenuController.HudConfiguration { topHud = true, bottomHud = true };
@@ -300,6 +310,8 @@ namespace Host
             // The training and hospital dialogs page their troops sideways.
             settings["TroopTrainingDialogController"] = component => ((TroopTrainingDialogController)component).scrollView = Paged(component);
             settings["TroopHospitalDialogController"] = component => ((TroopHospitalDialogController)component).scrollView = Paged(component);
+            // The chat bar pages between the realm's lines and the clan's.
+            settings["ChatBarController"] = component => ((ChatBarController)component).carousel = Paged(component, "carousel");
             // The research tree lays its researches out three to a row, each a pooled item of the grid's.
             settings["ResearchTreeDialogController"] = component =>
             {
@@ -408,10 +420,10 @@ namespace Host
             hud.jewelMeter.bankAccountType = BankAccountType.POINTS;
         }
 
-        /// <summary>A paginated scroll view (its scroll view scrolls sideways only) of a dialog's.</summary>
-        private static ScrollViewController Paged(Component dialog)
+        /// <summary>A paginated scroll view (it scrolls sideways only) of a dialog's or a HUD's, in the given field.</summary>
+        private static ScrollViewController Paged(Component dialog, string field = "scrollView")
         {
-            GameObject scrollView = Blanks.Child(dialog, "scrollView", new[] { typeof(ScrollViewController) }, SceneReferences(new List<Component>()));
+            GameObject scrollView = Blanks.Child(dialog, field, new[] { typeof(ScrollViewController) }, SceneReferences(new List<Component>()));
             scrollView.GetComponent<UnityEngine.UI.ScrollRect>().vertical = false;
             return scrollView.GetComponent<ScrollViewController>();
         }

@@ -47,9 +47,16 @@ public class JobsSocialTests
         using var session = new GameSession();
         session.BootToCity();
 
-        ChatService.SendGlobalMessage("hello realm");
+        // The bottom HUD's chat bar opens the chat menu, whose send button sends what was typed.
+        KrakenScreenController.Instance.chatBar.DisplayChatMenu();
+        ChatMenuController chat = KrakenScreenController.Instance.chatMenu;
+        Assert.True(chat.gameObject.activeInHierarchy);
+        chat.chatInput.text = "hello realm";
+        chat.OnInputValueChanged(chat.chatInput.text);
+        chat.OnSendChatClicked();
 
-        Assert.True(GameSession.RunUntil(() => ChatStore.Instance.globalMessages.Values.Any(m => m.message == "hello realm"), 20), string.Join("\n", session.ServerLog));
+        Assert.True(GameSession.RunUntil(() => ChatStore.Instance.globalMessages.Values.Any(m => m.message == "hello realm"), 20), session.Trace);
+        Assert.Empty(session.Errors);
         JToken stored = Assert.Single((JArray)session.Server.State.Shared["global_messages"]);
         Assert.Equal(UserStore.Instance.gameUser.userId, stored.Value<int>("user_id"));
     }
@@ -75,9 +82,17 @@ public class JobsSocialTests
         Assert.Contains(ChatStore.Instance.groupChats.Values, m => m.message == "hi clan");
         Assert.Contains(ChatStore.Instance.groupChats.Values, m => m.IsGroupMemberChange);
 
-        // A wall comment costs gold; without enough the server refuses and the city keeps its gold.
+        // The clan hub opens the clan's diplomacy board, whose send button posts on the wall. A wall
+        // comment costs gold; without enough the server refuses and the city keeps its gold.
         float gold = ResourceStore.Instance.serverResources[(int)ResourceType.GOLD].amount;
-        ChatService.PostGroupComment(groupId, "hello wall");
+        ClanHubInfoDialogController info = KrakenScreenController.Instance.ShowDialog<ClanHubDialogController>().GetComponentInChildren<ClanHubInfoDialogController>();
+        Assert.True(GameSession.RunUntil(() => info.clanName.text.Contains("Krakens"), 20), session.Trace);
+        info.ShowDiplomacyBoard();
+        ChatMenuController board = KrakenScreenController.Instance.chatMenu;
+        Assert.Equal(ChatMenuMode.DIPLOMACY, board.mode);
+        board.chatInput.text = "hello wall";
+        board.OnInputValueChanged(board.chatInput.text);
+        board.OnSendChatClicked();
         Assert.True(GameSession.RunUntil(() => ChatStore.Instance.groupComments.Values.Any(c => c.message == "hello wall"), 20));
         Assert.True(GameSession.RunUntil(() => ResourceStore.Instance.serverResources[(int)ResourceType.GOLD].amount == gold - 10, 20));
         Assert.Equal(gold - 10, Me(session).City["resources"]["1"].Value<float>("amount"));
