@@ -280,6 +280,8 @@ namespace Host
                 wiring["RewardBurstingCollectingAnimationController." + reward + "AmountTextPool.pooledObject"] = new[] { "PoolableObject", "TextMeshProUGUI" };
             }
             settings["KrakenApplication"] = component => ((KrakenApplication)component).config = config;
+            // The notification plug-in's settings name the app in the store, where a review request leads.
+            VoxelBusters.NativePlugins.NPSettings.Application.StoreIdentifier = Application.identifier;
             settings["VillageController"] = component => ((VillageController)component).builderPrefabName = BUILDER;
             settings["KrakenScreenController"] = component =>
             {

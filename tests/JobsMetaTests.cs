@@ -301,10 +301,16 @@ public class JobsMetaTests
         session.BootToCity();
         ConversationStore conversations = Singleton<ConversationStore>.Instance;
         Assert.True(conversations.HasPendingConversation());
+        ConversationOverlayController overlay = KrakenScreenController.Instance.conversationOverlayController;
+        Assert.True(GameSession.RunUntil(() => overlay.isConversationRunning.val && overlay.gameObject.activeInHierarchy, 20), session.Trace);
 
-        conversations.userConversations[0].conversation.Complete(new GameObject("ConversationOverlay"));
+        // A tap shows the whole line; the next one, past the last line, ends the conversation.
+        overlay.OnConversationClicked();
+        Assert.Equal("Welcome to your city, my lord!", overlay.elementLeft.conversationMessage.text);
+        overlay.OnConversationClicked();
 
-        Assert.True(GameSession.RunUntil(() => conversations.userConversations.Count == 0, 20));
+        Assert.True(GameSession.RunUntil(() => conversations.userConversations.Count == 0 && !overlay.gameObject.activeSelf, 20), session.Trace);
+        Assert.Empty(session.Errors);
         Assert.False(conversations.HasPendingConversation());
         Assert.Empty(City(session)["conversations"]);
     }
@@ -393,6 +399,18 @@ public class JobsMetaTests
 
         Assert.True(GameSession.RunUntil(() => session.Answered("game/message/set_notices_last_viewed_id/"), 20));
         Assert.Equal(1, City(session).Value<int>("notices_last_viewed_id"));
+
+        // A review request asks whether the player enjoys the game, then to rate it in the store.
+        new StartupNotice { type = 0, url = "action://review_request?{}" }.GotoAction();
+        FancyConfirmationModalController ask = null;
+        Assert.True(GameSession.RunUntil(() => (ask = UnityEngine.Object.FindObjectOfType<FancyConfirmationModalController>()) != null && ask.gameObject.activeInHierarchy, 10));
+        Assert.Contains(UserStore.Instance.gameUser.username, ask.messageLabel.text);
+        ask.OnConfirmClicked();
+        Assert.True(GameSession.RunUntil(() => (ask = UnityEngine.Object.FindObjectOfType<FancyConfirmationModalController>()) != null && ask.gameObject.activeInHierarchy
+            && ask.titleLabel.text == "Tell the World!", 10));
+        ask.OnConfirmClicked();
+        Assert.NotEqual(0, PreferenceStore.Instance.lastReviewDate);
+        Assert.Empty(session.Errors);
 
         session.ClearServerLog();
         new StartupNotice { type = 1, url = "action://restart?{}" }.GotoAction();
