@@ -55,7 +55,12 @@ namespace Host
                 R("Audio", "AudioController"),
                 R("Strings", "StringContainerController"),
                 R("SplashScreen", "KrakenSplashScreenController"),
-                R("Login", "LoginController", "LoadingTipsController", "DownloadQuitMetricsController")),
+                R("Login", "LoginController", "LoadingTipsController", "DownloadQuitMetricsController"),
+                // The social SDKs, started as the game starts and kept for its whole run, and the
+                // acknowledgement of the push notifications it is opened with.
+                R("Facebook", "FacebookInitController"),
+                R("GooglePlay", "GooglePlayInitController"),
+                R("NotificationTracking", "NotificationTrackingController")),
             // Roots whose Awake others rely on come first: the engine wakes a scene's objects in
             // no fixed order, but each finds the others already there (FindObjectOfType); here the
             // roots wake one after the other.
@@ -239,6 +244,8 @@ namespace Host
             { "[UI]_" + SETUP_MARCH_DIALOG, new[] { "SetupMarchDialogController" } },
             // The chat menu (realm and clan chat, a clan's diplomacy board), opened from the bottom HUD's chat bar.
             { "[UI]_ChatMenu", new[] { "ChatMenuController" } },
+            // The settings, whose account rows link the account with a service.
+            { "[UI]_SettingsDialog", new[] { "SettingsDialogController" } },
         };
 
         private static KeyValuePair<string, Root[]> Scene(string name, params Root[] roots)
@@ -314,6 +321,7 @@ namespace Host
             settings["TroopHospitalDialogController"] = component => ((TroopHospitalDialogController)component).scrollView = Paged(component);
             // The chat bar pages between the realm's lines and the clan's.
             settings["ChatBarController"] = component => ((ChatBarController)component).carousel = Paged(component, "carousel");
+            settings["SettingsDialogController"] = AccountRows;
             // The research tree lays its researches out three to a row, each a pooled item of the grid's.
             settings["ResearchTreeDialogController"] = component =>
             {
@@ -420,6 +428,40 @@ namespace Host
             hud.stoneMeter = meter("stoneMeter", ResourceType.STONE);
             hud.jewelMeter = Blanks.Child(component, "jewelMeter", new[] { typeof(BankMeterController) }).GetComponent<BankMeterController>();
             hud.jewelMeter.bankAccountType = BankAccountType.POINTS;
+        }
+
+        /// <summary>
+        /// The settings' account rows: one a service (Google Play's not on iPhone), each signed in
+        /// or linked through the service's login controller on the row, whose button is the row's.
+        /// </summary>
+        private static void AccountRows(Component dialog)
+        {
+            Blanks.Resolve resolve = SceneReferences(new List<Component>());
+            var details = Blanks.Child(dialog, "accountDetails", new[] { typeof(SettingsAccountDetailsController) }, resolve).GetComponent<SettingsAccountDetailsController>();
+            Func<Channel, Type, RuntimePlatform[], SettingsAccountDetailsController.Service> row = (channel, login, unsupported) =>
+            {
+                GameObject container = Blanks.Child(details, channel.ToString(), new Type[0], resolve);
+                var service = new SettingsAccountDetailsController.Service
+                {
+                    channel = channel,
+                    unsupportedPlatforms = unsupported,
+                    clientSideOnly = typeof(IClientSideSocialService).IsAssignableFrom(login),
+                    container = container,
+                    signInText = "Sign in",
+                };
+                Blanks.Fill(service, resolve, 1, container.transform);
+                var controller = (BaseSocialLoginController)container.AddComponent(login);
+                controller.loginButton = service.textButton;
+                Blanks.Fill(controller, resolve, 1);
+                service.clientSideSocialService = service.clientSideOnly ? controller : null;
+                return service;
+            };
+            details.services = new[]
+            {
+                row(Channel.JALMELIO_ID, typeof(JalmelioIdLoginController), new RuntimePlatform[0]),
+                row(Channel.FACEBOOK, typeof(FacebookLoginController), new RuntimePlatform[0]),
+                row(Channel.GOOGLE_PLAY_GAME_SERVICES, typeof(GooglePlayLoginController), new[] { RuntimePlatform.IPhonePlayer }),
+            };
         }
 
         /// <summary>A paginated scroll view (it scrolls sideways only) of a dialog's or a HUD's, in the given field.</summary>

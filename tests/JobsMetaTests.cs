@@ -220,11 +220,11 @@ public class JobsMetaTests
         Assert.False(session.Answered("game/android/purchase_product/"));
     }
 
+    /// <summary>The settings, opened from the bottom HUD's action menu.</summary>
     private static SettingsDialogController SettingsDialog()
     {
-        var dialog = new GameObject("SettingsDialog");
-        dialog.SetActive(false);
-        return dialog.AddComponent<SettingsDialogController>();
+        KrakenScreenController.Instance.bottomHud.actionMenuController.OnSettingsButtonClick();
+        return (SettingsDialogController)KrakenScreenController.Instance.TopDialog;
     }
 
     private static void Confirm()
@@ -346,15 +346,6 @@ public class JobsMetaTests
         Assert.False(adventures.FindQuest(QuestType.CITY_TIMER_QUEST, errand.id).Displayable);
     }
 
-    private static JalmelioIdLoginController IdLogin()
-    {
-        var login = new GameObject("JalmelioIdLogin");
-        login.SetActive(false);
-        var controller = login.AddComponent<JalmelioIdLoginController>();
-        controller.loginButton = login.AddComponent<UnityEngine.UI.Button>();
-        return controller;
-    }
-
     [Fact]
     public void LinkingAStudioIdOfAnotherPlayerSwapsTheDeviceToThatPlayer()
     {
@@ -368,16 +359,24 @@ public class JobsMetaTests
             { "password", new System.Collections.Generic.List<string> { "secret1" } },
         };
         Assert.Equal(200, session.Server.Dispatch(new GameServerStandIn.Request("game/link/jalmelio_create_account/", form, other)).Status);
-        bool finished = false;
+        // The settings show a row a service; Facebook's sign-in is cancelled, and its row tells so.
+        SettingsAccountDetailsController rows = SettingsDialog().GetComponentInChildren<SettingsAccountDetailsController>();
+        Assert.True(GameSession.RunUntil(() => rows.services.Length == 3 && rows.services.All(row => row.container.activeSelf), 20));
+        FacebookLoginController facebook = rows.GetComponentInChildren<FacebookLoginController>();
+        facebook.AttemptLink();
+        Assert.True(GameSession.RunUntil(() => facebook.message.text == "Facebook login did not succeed.", 10));
+        Assert.Empty(session.Errors.Where(e => !e.StartsWith("Google Play - authenticated?")));
 
-        IdLogin().AttemptLink("far@away.example", "wrong-password", () => finished = true);
+        bool finished = false;
+        JalmelioIdLoginController idLogin = rows.GetComponentInChildren<JalmelioIdLoginController>();
+        idLogin.AttemptLink("far@away.example", "wrong-password", () => finished = true);
 
         Assert.True(GameSession.RunUntil(() => finished, 20));
         Assert.True(Refused(session, "game/link/jalmelio_get_selections/"));
         Assert.Equal(deviceUser, UserStore.Instance.gameUser.userId);
 
         finished = false;
-        IdLogin().AttemptLink("far@away.example", "secret1", () => finished = true);
+        idLogin.AttemptLink("far@away.example", "secret1", () => finished = true);
         Assert.True(GameSession.RunUntil(() => finished, 20));
         Confirm();
 
