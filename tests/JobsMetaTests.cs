@@ -220,11 +220,13 @@ public class JobsMetaTests
         Assert.False(session.Answered("game/android/purchase_product/"));
     }
 
+    /// <summary>The settings, as the action menu's settings button opens them.</summary>
     private static SettingsDialogController SettingsDialog()
     {
-        var dialog = new GameObject("SettingsDialog");
-        dialog.SetActive(false);
-        return dialog.AddComponent<SettingsDialogController>();
+        KrakenScreenController.Instance.ShowDialog<SettingsDialogController>();
+        SettingsDialogController settings = null;
+        Assert.True(GameSession.RunUntil(() => (settings = UnityEngine.Object.FindObjectOfType<SettingsDialogController>()) != null, 5));
+        return settings;
     }
 
     private static void Confirm()
@@ -252,6 +254,22 @@ public class JobsMetaTests
         Assert.Equal(0.25f, PreferenceStore.Instance.masterVolumeAmount);
         Assert.Equal(0.5f, PreferenceStore.Instance.musicVolumeAmount);
         Assert.False(PreferenceStore.Instance.screenTimeout);
+    }
+
+    [Fact]
+    public void FrenchChosenInTheSettingsIsSentWithEveryCallAfterTheRestart()
+    {
+        using var session = new GameSession();
+        session.BootToCity();
+        session.ClearServerLog();
+
+        SettingsDialog().OnLanguageCodeClicked("fr");
+        Confirm();
+
+        Assert.True(GameSession.RunUntil(() => session.Answered("game/auth/login/") && session.Answered("game/poll/notices/"), 30), session.Trace);
+        string[] calls = session.ServerLog.SkipWhile(line => !line.StartsWith("game/auth/login/ ", StringComparison.Ordinal))
+            .Where(line => line.StartsWith("game/", StringComparison.Ordinal)).ToArray();
+        Assert.All(calls, line => Assert.Contains(" [fr] -> ", line));
     }
 
     [Fact]
@@ -401,28 +419,23 @@ public class JobsMetaTests
     }
 
     [Fact]
-    public void ThePushSettingFollowsWhetherTheServerHasAnEnabledDeviceOfThePlayer()
+    public void ANewPlayersDeviceRegistersForPushAndTheSettingsToggleTurnsItOff()
     {
         using var session = new GameSession();
+        // A new install's process: no registration made yet (an earlier run in this test process made one).
+        typeof(PushNotificationService).GetField("registered", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).SetValue(null, false);
         session.BootToCity();
-        GameServerStandIn.Account account = session.Server.State.Accounts.Single();
+        Assert.True(GameSession.RunUntil(() => session.Answered("game/push_notification/gcm/enable/"), 20), session.Trace);
+        Assert.Null(UnityEngine.Object.FindObjectOfType<AlertModalController>());
 
-        PushNotificationService.CheckServerRegistration();
-        Assert.True(GameSession.RunUntil(() => PushNotificationService.IsServerRegistered() == false, 20));
+        SettingsDialogController settings = SettingsDialog();
+        Assert.True(GameSession.RunUntil(() => PushNotificationService.IsServerRegistered() == true && settings.notificationToggle.isOn, 20), session.Trace);
 
-        var form = new System.Collections.Generic.Dictionary<string, System.Collections.Generic.List<string>>
-        {
-            { "bundle_id", new System.Collections.Generic.List<string> { "1" } },
-            { "token", new System.Collections.Generic.List<string> { "device-token" } },
-        };
-        Assert.Equal(200, session.Server.Dispatch(new GameServerStandIn.Request("game/push_notification/gcm/enable/", form, account)).Status);
-        PushNotificationService.CheckServerRegistration();
-        Assert.True(GameSession.RunUntil(() => PushNotificationService.IsServerRegistered() == true, 20));
+        settings.OnNotificationToggled(false);
 
-        form["token"][0] = "token-the-server-never-saw";
-        Assert.Equal(200, session.Server.Dispatch(new GameServerStandIn.Request("game/push_notification/gcm/disable/", form, account)).Status);
+        Assert.True(GameSession.RunUntil(() => session.Answered("game/push_notification/gcm/disable/"), 20), session.Trace);
         PushNotificationService.CheckServerRegistration();
-        Assert.True(GameSession.RunUntil(() => PushNotificationService.IsServerRegistered() == false, 20));
+        Assert.True(GameSession.RunUntil(() => PushNotificationService.IsServerRegistered() == false && !settings.notificationToggle.isOn, 20), session.Trace);
     }
 
     [Fact]

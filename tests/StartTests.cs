@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using GameServerStandIn;
 using UnityEngine.SceneManagement;
 using UnityEngine.StandIn;
@@ -60,17 +61,34 @@ public class StartTests : IDisposable
     }
 
     [Fact]
-    public void ResumingFromAPausePollsTheServerAgain()
+    public void ResumingFromAPausePollsTheServerAgainAndGetsTheNoticesItMissed()
     {
         session.BootToCity();
         session.ClearServerLog();
+        Account account = Assert.Single(session.Server.State.Accounts);
 
         Engine.SendApplicationPause(true);
         Assert.True(KrakenApplication.Instance.Pausing);
+        // The pause sends the metrics gathered so far (the session's end among them).
+        Assert.True(GameSession.RunUntil(() => session.ServerLog.Any(line => line.StartsWith("game/metrics/send_client_metrics/ ") && line.Contains("session_end")), 10), session.Trace);
+        // A notice arrives on the server while the game is away, and no push tells of it.
+        lock (session.Server.State) session.Server.State.AddNotice(account, 1, "While you were away");
         Engine.SendApplicationPause(false);
 
         Assert.False(KrakenApplication.Instance.Pausing);
         Assert.True(GameSession.RunUntil(() => session.Answered("game/poll/chat/") && session.Answered("game/poll/mail/"), 10), "no polls after the resume");
+        Assert.True(GameSession.RunUntil(() => NoticeStore.Instance.lastId == account.Notices.Count, 10), session.Trace);
+    }
+
+    [Fact]
+    public void TheGamesAnalyticsEventsReachTheServersMetricsPath()
+    {
+        session.BootToCity();
+
+        JALMELIO.SharedAnalyticsManager.LogEvent("CityVisited", new System.Collections.Generic.Dictionary<string, object> { { "level", 2 } });
+
+        Assert.True(GameSession.RunUntil(() => session.Answered("game/metrics/android/event/")
+            && session.ServerLog.Any(line => line.StartsWith("game/metrics/android/event/ key=CityVisited__level_2 ")), 10), session.Trace);
     }
 
     [Fact]

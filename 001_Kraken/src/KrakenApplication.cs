@@ -66,6 +66,7 @@ public class KrakenApplication : BaseApplication
 		loadTimeMetrics = new ClientLoadTimeMetricsController();
 
 		AuthManager.Initialize();
+		AnalyticsManager.Initialize();
 		InitializeStores();
 
 		observerController = new ObserverController();
@@ -123,6 +124,22 @@ public class KrakenApplication : BaseApplication
 	{
 		observerController.StartLateObservation();
 		clientMetrics.StartFlushRoutine();
+	}
+
+	/// <summary>
+	/// Back from a pause, the signed-in game asks for what it missed: the notices after the last one
+	/// it has, the quests and competitions changed since it last heard (the answer's game state
+	/// reaches the stores through their hooks).
+	/// </summary>
+	protected override void OnApplicationPause(bool paused)
+	{
+		bool resuming = !paused && Pausing;
+		base.OnApplicationPause(paused);
+		if (resuming && Singleton<BaseAuthStore>.Instance.isLoggedIn)
+		{
+			AuthManager.ResumeConnection<LoginPacket>(Singleton<NoticeStore>.Instance.lastId, Singleton<QuestStore>.Instance.lastUpdated,
+				Singleton<CompetitionStore>.Instance.competitionInstances.Keys, Singleton<CompetitionStore>.Instance.lastInstanceUpdatedDate, null);
+		}
 	}
 
 	/// <summary>

@@ -32,6 +32,7 @@ public class LocalizationService
         if (!String.IsNullOrEmpty(languageName))
         {
             LocalizationManager.CurrentLanguageCode = languageCode;
+            PreferenceStore.Instance.locale = languageCode;
             return true;
         }
         return false;

@@ -153,6 +153,7 @@ namespace GameServerStandIn
             }
             string path = context.Request.Url.AbsolutePath.TrimStart('/');
             var request = new Request(path, Request.ParseForm(body), state.AccountByToken(Request.Token(context.Request.Headers["Authorization"])));
+            request.Language = context.Request.Headers["Application-Language"];
             Reply reply = Dispatch(request);
             Write(context.Response, reply.Status, reply.Body.ToString(Newtonsoft.Json.Formatting.None), "application/json");
         }

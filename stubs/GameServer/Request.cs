@@ -17,6 +17,8 @@ namespace GameServerStandIn
         public readonly string Path;
         public readonly Dictionary<string, List<string>> Form;
         public readonly Account Account;
+        /// <summary>The language the client asked for (its Application-Language header), or null.</summary>
+        public string Language;
 
         public Request(string path, Dictionary<string, List<string>> form, Account account)
         {
@@ -72,9 +74,11 @@ namespace GameServerStandIn
             return values.Select(v => int.Parse(v, CultureInfo.InvariantCulture)).ToList();
         }
 
+        /// <summary>The fields as sent, and the language asked for (for the log).</summary>
         public string FormText()
         {
-            return string.Join("&", Form.SelectMany(kv => kv.Value.Select(v => kv.Key + "=" + v)));
+            string fields = string.Join("&", Form.SelectMany(kv => kv.Value.Select(v => kv.Key + "=" + v)));
+            return Language == null ? fields : fields + " [" + Language + "]";
         }
 
         public static Dictionary<string, List<string>> ParseForm(string body)

@@ -12,7 +12,6 @@ namespace I2.Loc
         private const string PrefsKey = "I2 Language";
         private const string DefaultLanguageCode = "en";
 
-        private static string currentLanguageCode;
         private static HashSet<string> knownCultures;
 
         // The cultures the system knows (ICU would make up one for any code, so unknown codes are told apart here).
@@ -41,12 +40,8 @@ namespace I2.Loc
         {
             get
             {
-                if (currentLanguageCode == null)
-                {
-                    string saved = PlayerPrefs.GetString(PrefsKey, string.Empty);
-                    currentLanguageCode = GetLanguageFromCode(saved, false) != null ? saved : DefaultLanguageCode;
-                }
-                return currentLanguageCode;
+                string saved = PlayerPrefs.GetString(PrefsKey, string.Empty);
+                return GetLanguageFromCode(saved, false) != null ? saved : DefaultLanguageCode;
             }
             set
             {
@@ -54,7 +49,6 @@ namespace I2.Loc
                 {
                     return;
                 }
-                currentLanguageCode = value;
                 PlayerPrefs.SetString(PrefsKey, value);
             }
         }

@@ -1,5 +1,5 @@
 // Stand-in for Voxel Busters' Cross Platform Native Plugins (notifications, utility, settings): local notifications
-// are kept in a list that can be read back; this platform has no push service, so remote registration ends in an error.
+// are kept in a list that can be read back; remote registration gives this device's push token.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -63,7 +63,10 @@ namespace VoxelBusters.NativePlugins
             return enabledTypes;
         }
 
-        /// <summary>The answer comes on the next frame, unless the app unregisters first.</summary>
+        /// <summary>
+        /// The answer, this device's token (one per installation, as a push service gives), comes on the next
+        /// frame, unless the app unregisters first.
+        /// </summary>
         public void RegisterForRemoteNotifications()
         {
             remoteRegistrationPending = true;
@@ -76,7 +79,7 @@ namespace VoxelBusters.NativePlugins
                 remoteRegistrationPending = false;
                 if (DidFinishRegisterForRemoteNotificationEvent != null)
                 {
-                    DidFinishRegisterForRemoteNotificationEvent(null, "Remote notifications are not supported on this platform.");
+                    DidFinishRegisterForRemoteNotificationEvent("push-" + SystemInfo.deviceUniqueIdentifier, null);
                 }
             });
         }

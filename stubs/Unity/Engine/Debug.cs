@@ -16,9 +16,10 @@ namespace UnityEngine
     {
         private static readonly object s_Lock = new object();
 
+        /// <summary>The program the host starts is a player's build.</summary>
         public static bool isDebugBuild
         {
-            get { return true; }
+            get { return false; }
         }
 
         public static void Log(object message)
