@@ -122,12 +122,13 @@ namespace GameServerStandIn
 
         /// <summary>
         /// The sum of one attribute (e.g. "construction_timer_boost") over the buildings that stand
-        /// and the researches done, read from their stats as the tech tree gives them.
+        /// and the researches done, read from their stats as the tech tree gives them, and over what
+        /// the dragons and the dragonstones set in slots give (Jobs.DragonAttribute).
         /// </summary>
         public static double Attribute(ServerState state, Account account, string name)
         {
             JObject tree = Tree(state);
-            double sum = 0;
+            double sum = Jobs.DragonAttribute(state, account, name);
             foreach (var land in Obj(account.City, "user_lands").Properties().Select(p => p.Value as JObject))
             {
                 int? buildingId = land?.Value<int?>("building_id");
@@ -205,7 +206,7 @@ namespace GameServerStandIn
         }
 
         /// <summary>Each resource's rate from the res{n}_production attributes of what stands and what is researched.</summary>
-        private static void UpdateRates(ServerState state, Account account)
+        public static void UpdateRates(ServerState state, Account account)
         {
             foreach (var pair in Obj(account.City, "resources").Properties())
             {

@@ -8,12 +8,22 @@ namespace GameServerStandIn
 {
     public static partial class Jobs
     {
-        // Reward.Type values the stand-in grants.
+        // Reward.Type values (9, 10 and 13 are with the clan chests); 0, a roll, is no reward a store holds.
         private const int REWARD_JEWEL = 1;
         private const int REWARD_RESOURCE = 2;
         private const int REWARD_ITEM = 3;
+        private const int REWARD_EQUIPMENT = 4;
         private const int REWARD_CHEST = 5;
+        private const int REWARD_REQUIREMENT = 6;
+        private const int REWARD_HERO_EXPERIENCE = 7;
+        private const int REWARD_HERO_SHARD = 8;
+        private const int REWARD_UNLOOTABLE_RESOURCES = 11;
+        private const int REWARD_CLAN_CHEST = 12;
         private const int REWARD_USER_ENERGY = 14;
+        private const int REWARD_HERO_UNLOCK = 15;
+        private const int REWARD_CLAN_ONLY_SHARED_CLAN_CHEST = 16;
+        private const int REWARD_HERO_HIRE = 17;
+        private const int REWARD_TROOP = 18;
 
         // UserRewardContainer.State
         private const int CHEST_LOCKED = 1;
@@ -42,19 +52,20 @@ namespace GameServerStandIn
         #region Rewards and costs
 
         /// <summary>
-        /// Adds each reward to the account and puts the changed state under its hook key in the answer;
-        /// a reward of a kind the stand-in does not hold is refused before anything is granted.
+        /// Adds each reward to the account, brought up to now first, and puts the changed state under
+        /// its hook key in the answer, as the client's stores read it back; a reward of an unknown kind
+        /// or for something the tech tree lacks is refused before anything is granted.
         /// </summary>
         private static JArray Grant(ServerState state, Account account, JArray rewards, JObject answer)
         {
             foreach (JToken reward in rewards)
             {
-                int type = reward.Value<int>("reward_type");
-                if (type != REWARD_JEWEL && type != REWARD_RESOURCE && type != REWARD_ITEM && type != REWARD_CHEST && type != REWARD_USER_ENERGY)
+                if (!CanGrant(state, account, reward.Value<int>("reward_type"), reward.Value<int>("reward_id")))
                 {
                     throw new GameError("This reward cannot be granted. Please try again.", "unknown_reward_type");
                 }
             }
+            City.Changes settled = City.Settle(state, account);
             JObject city = account.City;
             foreach (JToken reward in rewards)
             {
@@ -70,16 +81,47 @@ namespace GameServerStandIn
                     case REWARD_RESOURCE:
                         var resource = (JObject)city["resources"][id];
                         resource["amount"] = resource.Value<double>("amount") + amount;
-                        Delta(answer, "resources")[id] = resource.DeepClone();
                         break;
                     case REWARD_ITEM:
                         AddItems(account, int.Parse(id), amount, answer);
+                        break;
+                    case REWARD_EQUIPMENT:
+                        Realm.GrantEquipment(state, account, int.Parse(id), amount, answer);
                         break;
                     case REWARD_CHEST:
                         for (int i = 0; i < amount; i++)
                         {
                             AddChest(account, int.Parse(id), answer);
                         }
+                        break;
+                    case REWARD_REQUIREMENT:
+                        // A requirement rises by the amount in levels, no higher than its last level.
+                        var owned = city["user_requirements"][id] as JObject;
+                        int levels = ((JObject)state.Seed["tech_tree"]["requirements"][id]["levels"]).Count;
+                        city["user_requirements"][id] = new JObject { ["requirement_id"] = int.Parse(id), ["level"] = Math.Min(levels, (owned?.Value<int>("level") ?? 0) + amount), ["last_updated"] = ServerState.Now };
+                        City.UpdateRates(state, account);
+                        settled.Requirements = true;
+                        break;
+                    case REWARD_HERO_EXPERIENCE:
+                    case REWARD_HERO_SHARD:
+                    case REWARD_HERO_UNLOCK:
+                    case REWARD_HERO_HIRE:
+                        Realm.GrantHero(state, account, type, int.Parse(id), amount, answer);
+                        break;
+                    case REWARD_CLAN_CHEST_EXPERIENCE:
+                    case REWARD_CLAN_CHEST_KEYS:
+                        GrantClanRewards(state, account, new[] { reward }, answer);
+                        break;
+                    case REWARD_UNLOOTABLE_RESOURCES:
+                        var unlootable = city["unlootable_resources"] as JObject ?? new JObject();
+                        unlootable[id] = (unlootable.Value<long?>(id) ?? 0) + amount;
+                        city["unlootable_resources"] = unlootable;
+                        answer["unlootable_resources"] = unlootable.DeepClone();
+                        break;
+                    case REWARD_CLAN_CHEST:
+                    case REWARD_SENDER_AND_CLAN_SHARED_CLAN_CHEST:
+                    case REWARD_CLAN_ONLY_SHARED_CLAN_CHEST:
+                        GiveClanChest(state, account, type, int.Parse(id), amount, answer);
                         break;
                     case REWARD_USER_ENERGY:
                         var energy = city["user_energy"]?[id] as JObject;
@@ -91,10 +133,116 @@ namespace GameServerStandIn
                         energy["last_update_time"] = ServerState.Now;
                         Delta(answer, "user_energy")[id] = energy.DeepClone();
                         break;
+                    case REWARD_TROOP:
+                        // Troops join the city's pool (user_troops 0, 1); every pool's version moves on so the client takes them.
+                        var pools = (JObject)city["user_troops"];
+                        var amounts = (JObject)pools["0"]["1"]["amount"];
+                        amounts[id] = (amounts.Value<long?>(id) ?? 0) + amount;
+                        var all = pools.Properties().SelectMany(p => ((JObject)p.Value).Properties()).Select(p => p.Value).ToList();
+                        long version = all.Max(p => p.Value<long>("version")) + 1;
+                        all.ForEach(p => p["version"] = version);
+                        settled.Troops = true;
+                        break;
+                }
+            }
+            // The city's answer (every resource as it is now, and what settling finished) joins the rewards' own.
+            foreach (JProperty property in City.Answer(state, account, settled).Properties())
+            {
+                if (answer[property.Name] == null || property.Name == "resources")
+                {
+                    answer[property.Name] = property.Value;
                 }
             }
             state.MarkChanged();
             return new JArray(rewards.Select(r => r.DeepClone()));
+        }
+
+        /// <summary>Whether a reward is of a kind a store holds and names what the tech tree has.</summary>
+        private static bool CanGrant(ServerState state, Account account, int type, int id)
+        {
+            JToken tree = state.Seed["tech_tree"];
+            string key = id.ToString();
+            switch (type)
+            {
+                case REWARD_JEWEL:
+                case REWARD_ITEM:
+                case REWARD_CHEST:
+                case REWARD_CLAN_CHEST_EXPERIENCE:
+                case REWARD_CLAN_CHEST_KEYS:
+                case REWARD_USER_ENERGY:
+                    return true;
+                case REWARD_RESOURCE:
+                case REWARD_UNLOOTABLE_RESOURCES:
+                    return account.City["resources"][key] != null;
+                case REWARD_EQUIPMENT:
+                    return tree["equipment"][key] != null;
+                case REWARD_REQUIREMENT:
+                    return tree["requirements"][key] != null;
+                case REWARD_HERO_EXPERIENCE:
+                case REWARD_HERO_SHARD:
+                case REWARD_HERO_UNLOCK:
+                case REWARD_HERO_HIRE:
+                    return Realm.CanGrantHero(state, account, type, id);
+                case REWARD_CLAN_CHEST:
+                case REWARD_SENDER_AND_CLAN_SHARED_CLAN_CHEST:
+                case REWARD_CLAN_ONLY_SHARED_CLAN_CHEST:
+                    return tree["clan_chests"][key] != null;
+                case REWARD_TROOP:
+                    return tree["troops"][key] != null;
+                default:
+                    return false;
+            }
+        }
+
+        /// <summary>
+        /// Clan chests as a reward: a clan chest is the player's own; a shared one goes to the player and
+        /// each clan mate, a clan-only one to the clan mates alone, both thanked to the player. The
+        /// player's come in the answer, the clan mates' are pushed to them.
+        /// </summary>
+        private static void GiveClanChest(ServerState state, Account account, int type, int chestId, int amount, JObject answer)
+        {
+            var chestType = (JObject)state.Seed["tech_tree"]["clan_chests"][chestId.ToString()];
+            JObject group = OwnGroup(state, account);
+            var receivers = new List<Account>();
+            if (type != REWARD_CLAN_ONLY_SHARED_CLAN_CHEST)
+            {
+                receivers.Add(account);
+            }
+            if (type != REWARD_CLAN_CHEST && group != null)
+            {
+                receivers.AddRange(Roster(group).Properties().Select(m => AccountById(state, int.Parse(m.Name))).Where(a => a != account));
+            }
+            servers.TryGetValue(state, out GameServer server);
+            foreach (Account receiver in receivers)
+            {
+                if (!(receiver.City["user_clan_chests"] is JObject owned))
+                {
+                    receiver.City["user_clan_chests"] = owned = new JObject();
+                }
+                for (int i = 0; i < amount; i++)
+                {
+                    var chest = new JObject
+                    {
+                        ["active"] = true,
+                        ["instance_id"] = NextId(state, "clan_chest"),
+                        ["clan_chest_id"] = chestId,
+                        ["receive_date"] = ServerState.Now,
+                        ["thanks_username"] = type == REWARD_CLAN_CHEST ? null : account.Username,
+                        ["expired_date"] = null,
+                        ["collected"] = false,
+                        ["rewards"] = chestType["rewards"].DeepClone(),
+                    };
+                    owned[chest.Value<string>("instance_id")] = chest;
+                    if (receiver == account)
+                    {
+                        Delta(answer, "user_clan_chests")[chest.Value<string>("instance_id")] = chest.DeepClone();
+                    }
+                    else if (server != null)
+                    {
+                        PushToPlayer(server, receiver, Handlers.Answer(("user_clan_chests", new JObject { [chest.Value<string>("instance_id")] = chest.DeepClone() })));
+                    }
+                }
+            }
         }
 
         /// <summary>Takes jewels (bank points); refused when the account has fewer.</summary>

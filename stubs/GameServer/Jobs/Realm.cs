@@ -37,6 +37,12 @@ namespace GameServerStandIn
             Realm.FillWorldState(state, segmentIds, worldState);
         }
 
+        /// <summary>What the player's dragons and the pieces set in slots add to one of the city's attributes.</summary>
+        public static double DragonAttribute(ServerState state, Account account, string name)
+        {
+            return Realm.DragonAttribute(state, account, name);
+        }
+
         /// <summary>The realm's paths and rules, apart from the other groups' helpers.</summary>
         private static partial class Realm
         {
@@ -1488,6 +1494,68 @@ namespace GameServerStandIn
                 state.MarkChanged();
             }
 
+            /// <summary>The player's entry of a dragon, made on first use as a locked egg without shards.</summary>
+            private static JObject Egg(ServerState state, Account account, int heroType)
+            {
+                var hero = Heroes(account)[heroType.ToString()] as JObject;
+                if (hero == null)
+                {
+                    Heroes(account)[heroType.ToString()] = hero = new JObject
+                    {
+                        ["hero_type"] = heroType, ["active"] = false, ["unlocked"] = false, ["hero_tier"] = 0, ["hero_rank"] = 0, ["level"] = 0,
+                        ["experience"] = 0, ["level_experience_start"] = 0, ["level_experience_end"] = null, ["shards"] = 0,
+                        ["rank_shards_start"] = 0, ["rank_shards_end"] = TechTree(state, "hero_ranks")[heroType.ToString()]["1"].Value<int>("shards_required"),
+                        ["relics_filled"] = 0, ["location_type"] = null, ["location_id"] = null, ["defending"] = false, ["row_version"] = 0,
+                    };
+                }
+                return hero;
+            }
+
+            /// <summary>Whether a dragon reward can be granted: the dragon is in the tech tree, and hatched for experience.</summary>
+            public static bool CanGrantHero(ServerState state, Account account, int type, int heroType)
+            {
+                var hero = Heroes(account)[heroType.ToString()] as JObject;
+                return TechTree(state, "hero_ranks")[heroType.ToString()]?["1"] != null && (type != REWARD_HERO_EXPERIENCE || hero?.Value<bool>("active") == true);
+            }
+
+            /// <summary>
+            /// A dragon reward as the dragon spire reads it: experience levels a hatched dragon; shards
+            /// count toward hatching and the ranks; an unlock makes the egg one that can hatch; a hire
+            /// hatches it at once, with the shards its first rank asks for.
+            /// </summary>
+            public static void GrantHero(ServerState state, Account account, int type, int heroType, int amount, JObject answer)
+            {
+                JObject hero = Egg(state, account, heroType);
+                switch (type)
+                {
+                    case REWARD_HERO_EXPERIENCE:
+                        hero["experience"] = hero.Value<long>("experience") + amount;
+                        Level(state, hero);
+                        break;
+                    case REWARD_HERO_SHARD:
+                        hero["shards"] = hero.Value<int>("shards") + amount;
+                        break;
+                    case REWARD_HERO_UNLOCK:
+                        hero["unlocked"] = true;
+                        break;
+                    case REWARD_HERO_HIRE:
+                        hero["unlocked"] = true;
+                        if (!hero.Value<bool>("active"))
+                        {
+                            hero["active"] = true;
+                            hero["hero_rank"] = 1;
+                            hero["hero_tier"] = 1;
+                            hero["experience"] = 0;
+                            hero["shards"] = Math.Max(hero.Value<int>("shards"), TechTree(state, "hero_ranks")[heroType.ToString()]["1"].Value<int>("shards_required"));
+                            Level(state, hero);
+                            Ranked(state, hero);
+                        }
+                        break;
+                }
+                HeroChanged(state, hero);
+                Delta(answer, "user_heroes")[heroType.ToString()] = hero.DeepClone();
+            }
+
             /// <summary>Hatching an egg: enough shards for the first rank make it a rank 1, tier 1 dragon at level 1.</summary>
             private static JObject Hatch(ServerState state, Request r)
             {
@@ -1497,6 +1565,10 @@ namespace GameServerStandIn
                 if (hero.Value<bool>("active") || hero.Value<int>("hero_rank") != 0 || hero.Value<int>("hero_tier") != 0 || hero.Value<int>("level") != 0)
                 {
                     throw new GameError("This dragon has already been hatched!", "hero_hatched");
+                }
+                if (!hero.Value<bool>("unlocked"))
+                {
+                    throw new GameError("This egg is still locked.", "hero_locked");
                 }
                 JObject firstRank = TechTree(state, "hero_ranks")[heroType.ToString()]?["1"] as JObject;
                 if (firstRank == null || hero.Value<int>("shards") < firstRank.Value<int>("shards_required"))
@@ -1751,6 +1823,74 @@ namespace GameServerStandIn
                     throw new GameError("You do not own that piece.", "equipment_not_owned");
                 }
                 return unit;
+            }
+
+            /// <summary>
+            /// A piece of equipment as a reward: its amount is experience, which the player's piece of that
+            /// kind gains (up to its max_experience); a kind not held yet comes as a new piece at level 1.
+            /// </summary>
+            public static void GrantEquipment(ServerState state, Account account, int unitId, int amount, JObject answer)
+            {
+                JObject definition = (JObject)TechTree(state, "equipment")[unitId.ToString()];
+                JObject unit = Equipment(account).Properties().Select(p => p.Value).OfType<JObject>().FirstOrDefault(u => u.Value<int>("experience_unit_id") == unitId);
+                if (unit == null)
+                {
+                    int id = Math.Max(Equipment(account).Properties().Select(p => int.Parse(p.Name)).DefaultIfEmpty(0).Max(), account.City.Value<int?>("last_equipment_id") ?? 0) + 1;
+                    account.City["last_equipment_id"] = id;
+                    JToken levels = TechTree(state, "equipment_curves")[definition.Value<string>("level_curve_id")]?["levels"];
+                    Equipment(account)[id.ToString()] = unit = new JObject { ["id"] = id, ["experience_unit_id"] = unitId, ["experience"] = 0, ["experience_required"] = levels?["2"]?.Value<int?>("experience_cost"), ["level"] = 1, ["location"] = null };
+                }
+                int? max = definition.Value<int?>("max_experience");
+                unit["experience"] = Math.Min(unit.Value<int>("experience") + amount, max ?? int.MaxValue);
+                state.MarkChanged();
+                Delta(answer, "user_equipment")[unit.Value<string>("id")] = unit.DeepClone();
+            }
+
+            /// <summary>
+            /// One attribute summed as the client's AttributeStore adds it for the whole city: what the
+            /// hatched dragons give everywhere (the global ones of their tier's level curves, filled relic
+            /// slots and rank abilities), and what each piece set in a slot gives (its attributes and
+            /// its attribute curves at its level).
+            /// </summary>
+            public static double DragonAttribute(ServerState state, Account account, string name)
+            {
+                JObject curves = TechTree(state, "attribute_curves");
+                double sum = 0;
+                foreach (JObject hero in Heroes(account).Properties().Select(p => p.Value).OfType<JObject>().Where(h => h.Value<bool>("active")))
+                {
+                    string heroType = hero.Value<string>("hero_type");
+                    var tier = TechTree(state, "hero_tiers")[heroType]?[hero.Value<string>("hero_tier")] as JObject;
+                    if (tier?["attribute_curves"]?[name] is JObject curve && curve.Value<bool>("is_global"))
+                    {
+                        sum += curve.Value<double>("addition") + (curves[curve.Value<string>("attribute_curve_id") ?? string.Empty]?["levels"]?.Value<double?>(hero.Value<string>("level")) ?? 0);
+                    }
+                    foreach (JProperty slot in (tier?["relic_slots"] as JObject ?? new JObject()).Properties())
+                    {
+                        if ((hero.Value<int>("relics_filled") & (1 << (int.Parse(slot.Name) - 1))) != 0 && slot.Value["relic_attributes"]?[name] is JObject relic && relic.Value<bool>("is_global"))
+                        {
+                            sum += relic.Value<double>("value");
+                        }
+                    }
+                    foreach (JToken abilityId in TechTree(state, "hero_ranks")[heroType]?[hero.Value<string>("hero_rank")]?["abilities"] as JArray ?? new JArray())
+                    {
+                        JToken ability = TechTree(state, "hero_abilities")[abilityId.ToString()];
+                        if (ability != null && ability.Value<bool>("is_global"))
+                        {
+                            sum += ability["attributes"]?.Value<double?>(name) ?? 0;
+                        }
+                    }
+                }
+                foreach (JObject unit in Equipment(account).Properties().Select(p => p.Value).OfType<JObject>().Where(u => u["location"] is JObject))
+                {
+                    JToken definition = TechTree(state, "equipment")[unit.Value<string>("experience_unit_id")];
+                    sum += definition?["attributes"]?.Value<double?>(name) ?? 0;
+                    string curveId = definition?["attribute_curves"]?.Value<string>(name);
+                    if (curveId != null)
+                    {
+                        sum += curves[curveId]?["levels"]?.Value<double?>(unit.Value<string>("level")) ?? 0;
+                    }
+                }
+                return sum;
             }
 
             /// <summary>

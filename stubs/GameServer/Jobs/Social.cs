@@ -1379,27 +1379,24 @@ namespace GameServerStandIn
                 }
                 chest["collected"] = true;
                 var answer = Handlers.Answer(("collected_rewards", chest["rewards"]), ("user_clan_chests", new JObject { [chest.Value<string>("instance_id")] = chest }));
-                GrantRewards(server, account, (JArray)chest["rewards"], answer);
+                Grant(state, account, (JArray)chest["rewards"], answer);
                 state.MarkChanged();
                 return answer;
             });
         }
 
         /// <summary>
-        /// Grants a chest's rewards: the player's own through the rewards of the meta jobs (Grant),
-        /// experience and keys to the clan; the changed state goes in the answer under the hook keys.
+        /// Grants clan chest experience and keys (the rewards of the meta jobs, Grant, hand them here):
+        /// they go to the player's clan, none without one; the changed stats go in the answer.
         /// </summary>
-        static void GrantRewards(GameServer server, Account account, JArray rewards, JObject answer)
+        static void GrantClanRewards(ServerState state, Account account, IEnumerable<JToken> rewards, JObject answer)
         {
-            ServerState state = server.State;
             JObject group = OwnGroup(state, account);
-            Func<JToken, bool> forClan = reward => reward.Value<int>("reward_type") == REWARD_CLAN_CHEST_EXPERIENCE || reward.Value<int>("reward_type") == REWARD_CLAN_CHEST_KEYS;
-            Grant(state, account, new JArray(rewards.Where(reward => !forClan(reward))), answer);
-            if (group == null)
+            if (group == null || !servers.TryGetValue(state, out GameServer server))
             {
                 return;
             }
-            foreach (JToken reward in rewards.Where(forClan))
+            foreach (JToken reward in rewards)
             {
                 string key = reward.Value<int>("reward_type") == REWARD_CLAN_CHEST_KEYS ? "chest_keys" : "chest_experience";
                 group[key] = (group.Value<long?>(key) ?? 0) + reward.Value<long>("amount");
