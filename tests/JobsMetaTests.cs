@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using GameServerStandIn;
 using Newtonsoft.Json.Linq;
 using UnityEngine;
 using Xunit;
@@ -22,7 +23,7 @@ public class JobsMetaTests
     }
 
     [Fact]
-    public void CollectingACompletedFeatGrantsItsRewardAndMovesTheFeatToItsNextLevel()
+    public void CollectingACompletedFeatGrantsItsRewardsADragonEggThatHatchesAndMovesTheFeatToItsNextLevel()
     {
         using var session = new GameSession();
         session.BootToCity();
@@ -37,6 +38,12 @@ public class JobsMetaTests
         Assert.Equal(gold + 500, Gold());
         Assert.False(quests.FindQuest<CityQuest>(1).rewardsPending);
         Assert.Equal(2, City(session)["quests"]["city_quests"][0].Value<int>("level"));
+
+        // Its egg and shards are the Emberwing's, which hatches as the dragon spire's hatch button does.
+        UserHero egg = Singleton<HeroStore>.Instance.userHeroes[1];
+        Assert.True(egg.unlocked && egg.CanHatch());
+        HeroService.HeroHireStart(new GameObject("DragonSpire"), 1);
+        Assert.True(GameSession.RunUntil(() => Singleton<HeroStore>.Instance.userHeroes[1].active, 20));
     }
 
     [Fact]
@@ -89,12 +96,16 @@ public class JobsMetaTests
         var pouch = (InventoryCounterUnit)Singleton<TechTreeStore>.Instance.techTree.items[5001];
         float gold = Gold();
         Assert.Equal(2, OwnedPouches());
+        int used = ServerState.Now;
 
         GoldTab().Use(pouch, 2);
 
         Assert.True(GameSession.RunUntil(() => OwnedPouches() == 0, 20));
         Assert.Equal(gold + 2000, Gold());
         Assert.Equal(0, City(session)["user_items"]["5001"].Value<int>("count"));
+        // The answer holds the city's resources as produced up to the use, food too.
+        Assert.True(City(session).Value<int>("resources_updated_at") >= used);
+        Assert.True(GameSession.RunUntil(() => Singleton<ResourceStore>.Instance.serverResources[2].amount == City(session)["resources"]["2"].Value<float>("amount"), 5));
     }
 
     [Fact]

@@ -468,6 +468,13 @@ public class JobsRealmTests
         Assert.Equal(new[] { 1, 1, 1 }, new[] { Dragon().heroRank, Dragon().heroTier, Dragon().level });
         Assert.Contains(EMBERWING, Singleton<HeroStore>.Instance.ownedHeroTypes);
 
+        // Its tier gives its troops 1% attack a level; its rank's ability trains the city's troops 10% faster, as the client reckons it and as the server times it.
+        Assert.Equal(1, Dragon().GetAttributes()["troop_attack_bonus"]);
+        Assert.Equal(55, AttributeStore.Instance.Query(AttributeType.TRAINING_TIMER, 60));
+        TroopService.TrainTroops(spire, Singleton<TechTreeStore>.Instance.techTree.troops[SPEARMAN], 10);
+        Assert.True(GameSession.RunUntil(() => Singleton<TroopStore>.Instance.troopTrainings.ContainsKey(SPEARMAN), 10));
+        Assert.Equal(55, Singleton<TroopStore>.Instance.troopTrainings[SPEARMAN].completionDate - Singleton<TroopStore>.Instance.troopTrainings[SPEARMAN].startDate);
+
         // Feeding three boars (150 experience) takes it past level 2 (100).
         var boar = (DragonFoodCounterUnit)Singleton<TechTreeStore>.Instance.techTree.items[ROAST_BOAR];
         bool fed = false;
@@ -590,6 +597,16 @@ public class JobsRealmTests
         Assert.Contains("does not fit", Call((ok, failed) => EquipmentManager.EquipEquipment(2, ExperienceUnitType.DRAGONSTONE, ExperienceUnitSlot.RESEARCH, null, data => ok(), Failed(failed))));
         EquipmentService.EquipmentUnequip(spire, 1, ExperienceUnitType.DRAGONSTONE, ExperienceUnitSlot.RESEARCH);
         Assert.True(GameSession.RunUntil(() => equipment.equippedEquipment.GetValueOrDefault(ExperienceUnitSlot.RESEARCH) == null, 10));
+
+        // The Stone of Building set: the farm's upgrade takes less time, as the client reckons it and as the server times it.
+        float before = BuildingConstructability.Get(2, 1002, 2).constructionTime;
+        EquipmentService.EquipmentEquip(spire, 2, ExperienceUnitType.DRAGONSTONE, ExperienceUnitSlot.BUILDING);
+        Assert.True(GameSession.RunUntil(() => equipment.equippedEquipment.GetValueOrDefault(ExperienceUnitSlot.BUILDING)?.id == 2, 10));
+        float after = BuildingConstructability.Get(2, 1002, 2).constructionTime;
+        Assert.True(after < before);
+        LandService.ConstructionUpgrade(spire, 2);
+        Assert.True(GameSession.RunUntil(() => LandStore.Instance.lands[2].construction != null, 10));
+        Assert.Equal(after, LandStore.Instance.lands[2].construction.completionDate - LandStore.Instance.lands[2].construction.startDate);
 
         // Crafting to level 2: the level's resources are taken, the craft runs, then the stone is level 2.
         long gold = Me(session).City["resources"]["1"].Value<long>("amount");
