@@ -71,18 +71,10 @@ namespace GameServerStandIn
 
             // The Main scene's first polls (S01).
             server.Route("game/poll/notices/", r => Answer(("notices", state.NoticesAfter(r.User, r.Int("notices_last_id")))));
-            server.Route("game/poll/chat/", r => Answer(
-                ("global_messages", new JArray()),
-                ("group_chat", new JArray()),
-                ("group_comments", new JArray())));
             server.Route("game/poll/mail/", r => Answer(("mails", new JArray(((JArray)r.User.City["mails"] ?? new JArray()).Where(m => m.Value<int>("id") > r.Int("last_id"))))));
-            server.Route("game/timer/get_timer_help_requests/", r => Answer(("timer_help_requests", new JObject())));
-            server.Route("game/world/get_user_city", r => Answer(
-                ("user_city", state.UserCity(r.User)),
-                ("world_state", state.WorldState(new[] { state.CitySegmentId(r.User) }))));
             server.Route("game/nonessential/poll_segments_realm_state", r => Answer(("world_state", state.WorldState(r.Ints("segment_ids")))));
             server.Route("game/nonessential/poll_clan_realm_state/", r => Answer(("world_state", Jobs.ClanRallyState(state, r.User))));
-            server.Route("game/poll/quests/", r => Answer(("quests", r.User.City["quests"] ?? new JObject())));
+            server.Route("game/poll/quests/", r => Answer(("quests", QuestsAfter(r.User, r.Has("last_updated") ? r.Int("last_updated") : (int?)null))));
 
             // The store's product list: what the seed offers; a purchase through the stand-in stays unpaid.
             server.Route("game/android/get_products/", r => Answer(
@@ -165,6 +157,26 @@ namespace GameServerStandIn
                 packet["tech_tree"] = state.Seed["tech_tree"];
             }
             return packet;
+        }
+
+        /// <summary>
+        /// The quests without last_updated; with it, the counts and times and each list in which a
+        /// quest changed after it (the client replaces a list it is sent whole).
+        /// </summary>
+        private static JObject QuestsAfter(Account account, int? lastUpdated)
+        {
+            var quests = (JObject)(account.City["quests"] ?? new JObject()).DeepClone();
+            if (lastUpdated != null)
+            {
+                foreach (var list in quests.Properties().Where(p => p.Value is JArray).ToList())
+                {
+                    if (!list.Value.Any(q => (q.Value<int?>("last_updated") ?? 0) > lastUpdated))
+                    {
+                        list.Remove();
+                    }
+                }
+            }
+            return quests;
         }
 
         /// <summary>An answer: the given keys and the server clock, which every answer carries.</summary>
