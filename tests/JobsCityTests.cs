@@ -91,18 +91,25 @@ public class JobsCityTests : IDisposable
     [Fact]
     public void TapsOnTheCityAddTheirResourcesWhenTheySync()
     {
-        double gold = ServerAmount(1);
-
-        // Each tap makes the town hall's res1_per_tap (2.5 gold); the sync sends what the taps made.
-        for (int tap = 0; tap < 4; tap++)
+        lock (session.Server.State)
         {
-            ResourceUpdateController.Instance.CreateResource(ResourceType.GOLD);
+            // Food's production held, so only the taps move it.
+            City["production_interrupted"] = 1;
+        }
+        double gold = ServerAmount(1), food = ServerAmount(2);
+
+        // Each tap makes the town hall's res1_per_tap (2.5 gold) or the farm's res2_per_tap (2.5 food); the sync sends what the taps made.
+        for (int tap = 0; tap < 6; tap++)
+        {
+            ResourceUpdateController.Instance.CreateResource(tap < 4 ? ResourceType.GOLD : ResourceType.FOOD);
         }
         Assert.Equal(10f, ResourceStore.Instance.modifiedResourceAmounts[1]);
+        Assert.Equal(5f, ResourceStore.Instance.modifiedResourceAmounts[2]);
         ResourceUpdateController.Instance.SyncCreatedResources();
 
         Assert.True(GameSession.RunUntil(() => ResourceStore.Instance.modifiedResourceAmounts[1] == 0f, 20), session.Trace);
         Assert.Equal(gold + 10, ServerAmount(1), 0);
+        Assert.Equal(food + 5, ServerAmount(2), 0);
         Assert.True(GameSession.RunUntil(() => ResourceStore.Instance.serverResources[1].amount >= gold + 10, 5), session.Trace);
     }
 
@@ -141,15 +148,20 @@ public class JobsCityTests : IDisposable
     public void TrainingMoreThanTheTrainingCapIsRefusedAndNothingTrains()
     {
         Troop spearman = TechTreeStore.Instance.techTree.troops[5001];
+        // The cap the client reckons is the one the server keeps: one more is refused, the cap trains.
+        int cap = (int)AttributeStore.Instance.Query(AttributeType.TRAINING_CAP);
         double gold = ServerAmount(1);
         string failure = null;
 
-        TroopService.TrainTroops(Caller(), spearman, 50, null, (data, message) => failure = message);
+        TroopService.TrainTroops(Caller(), spearman, cap + 1, null, (data, message) => failure = message);
 
         Assert.True(GameSession.RunUntil(() => failure != null, 20), session.Trace);
         Assert.Empty(TroopStore.Instance.troopTrainings);
         Assert.Equal(gold, ServerAmount(1), 0);
         Assert.Equal(120UL, TroopStore.Instance.cityTroops[5001]);
+
+        TroopService.TrainTroops(Caller(), spearman, cap);
+        Assert.True(GameSession.RunUntil(() => TroopStore.Instance.troopTrainings.ContainsKey(5001), 20), session.Trace);
     }
 
     [Fact]
@@ -297,12 +309,12 @@ public class JobsCityTests : IDisposable
         CallAs(mate, "game/timer/request_timer_helps/", ("timer_type", 0));
         int mateCompletion = mate.City["constructions"]["1"].Value<int>("completion_date");
 
-        LandService.ConstructionUpgrade(Caller(), 2);
-        Assert.True(GameSession.RunUntil(() => LandStore.Instance.userConstructions.ContainsKey(2), 20), session.Trace);
-        var tracker = (ConstructionTimerTracker)TimerTrackingController.Instance.GetTracker(TimerType.CONSTRUCTION, 2);
+        LandService.ConstructionUpgrade(Caller(), 1);
+        Assert.True(GameSession.RunUntil(() => LandStore.Instance.userConstructions.ContainsKey(1), 20), session.Trace);
+        var tracker = (ConstructionTimerTracker)TimerTrackingController.Instance.GetTracker(TimerType.CONSTRUCTION, 1);
         TimerService.RequestConstructionTimerHelp(Caller(), tracker);
         Assert.True(GameSession.RunUntil(() => TimerStore.Instance.userHelpRequests.Count == 1, 20), session.Trace);
-        Assert.True(LandStore.Instance.userConstructions[2].helpRequested);
+        Assert.True(LandStore.Instance.userConstructions[1].helpRequested);
 
         TimerManager.GetTimerHelpRequests(null);
         Assert.True(GameSession.RunUntil(() => TimerStore.Instance.groupHelpRequests.Count == 1, 20), session.Trace);
@@ -310,16 +322,31 @@ public class JobsCityTests : IDisposable
 
         Assert.True(GameSession.RunUntil(() => TimerStore.Instance.groupHelpRequests.Values.All(h => h.HelpCount == 1), 20), session.Trace);
         Assert.Equal(mateCompletion - 60, mate.City["constructions"]["1"].Value<int>("completion_date"));
-        // A request is helped once by each mate.
+        // A request is helped once by each mate; helping all again leaves the open request listed.
         Assert.Equal(400, session.Server.Dispatch(new Request("game/timer/send_timer_helps/", new Dictionary<string, List<string>>
         {
             { "recipient_id", new List<string> { mate.UserId.ToString() } }, { "timer_type", new List<string> { "0" } }, { "slot", new List<string> { "0" } },
         }, Player)).Status);
+        bool again = false;
+        TimerService.SendTimerHelpsAll(Caller(), data => again = true);
+        Assert.True(GameSession.RunUntil(() => again, 20), session.Trace);
+        Assert.Equal(1, TimerStore.Instance.groupHelpRequests.Values.Single().HelpCount);
+
+        // The mate's help reaches the player's own timer.
+        int completion = LandStore.Instance.userConstructions[1].completionDate;
+        CallAs(mate, "game/timer/send_timer_helps/", ("recipient_id", Player.UserId), ("timer_type", 0), ("slot", 0));
+        Assert.True(GameSession.RunUntil(() => LandStore.Instance.userConstructions[1].completionDate == completion - 60, 20), session.Trace);
+        Assert.Equal(1, TimerStore.Instance.userHelpRequests.Values.Single().HelpCount);
     }
 
     [Fact]
     public void ANewFarmStandsOnceItsTimerHasRunOut()
     {
+        // A second Barracks (1 of 1 stands) is refused; the plot stays free.
+        LandService.ConstructionStart(Caller(), 5, 1003);
+        Assert.True(GameSession.RunUntil(() => session.ServerLog.Any(l => l.StartsWith("game/city/start_building_construction/ ") && l.Contains("-> 400")), 20), session.Trace);
+        Assert.False(LandStore.Instance.userConstructions.ContainsKey(5));
+
         LandService.ConstructionStart(Caller(), 5, 1002);
 
         Assert.True(GameSession.RunUntil(() => LandStore.Instance.userConstructions.ContainsKey(5), 20), session.Trace);
@@ -349,7 +376,8 @@ public class JobsCityTests : IDisposable
 
         Assert.True(GameSession.RunUntil(() => failure != null, 20), session.Trace);
         Assert.Equal(gold + 500, ServerAmount(1), 0);
-        Assert.Null(ResourceStore.Instance.recoveryResources.val);
+        // The client's pack is what is left of it: nothing.
+        Assert.Equal(new float[4], ResourceStore.Instance.recoveryResources.val.resources);
     }
 
     [Fact]

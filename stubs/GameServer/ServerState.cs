@@ -82,7 +82,7 @@ namespace GameServerStandIn
             return string.IsNullOrEmpty(refreshToken) ? null : accounts.Values.FirstOrDefault(a => a.RefreshToken == refreshToken);
         }
 
-        /// <summary>A new account gets a copy of the seed's starting city and a welcome notice.</summary>
+        /// <summary>A new account gets a copy of the seed's starting city, producing from now on, and a welcome notice.</summary>
         public Account CreateAccount(string username)
         {
             int userId = nextUserId++;
@@ -94,6 +94,7 @@ namespace GameServerStandIn
                 RefreshToken = NewToken(),
                 City = (JObject)Seed["city"].DeepClone(),
             };
+            account.City["resources_updated_at"] = Now;
             AddNotice(account, Seed.Value<int>("welcome_notice_type"), "Welcome, " + account.Username + "!");
             accounts[userId] = account;
             MarkChanged();
@@ -166,11 +167,15 @@ namespace GameServerStandIn
             };
         }
 
-        /// <summary>Power: each troop's power times its count, over every pool (city, marches) of user_troops.</summary>
+        /// <summary>
+        /// Power as the client's ProfileService counts it: the research, building, equipment and
+        /// dragon power attributes (whole), then each troop's power times its count, over every pool
+        /// (city, marches) of user_troops.
+        /// </summary>
         public long Power(Account account)
         {
             var troops = (JObject)Seed["tech_tree"]["troops"];
-            long power = 0;
+            long power = (long)new[] { "research_power", "building_power", "equipment_power", "dragon_power" }.Sum(name => City.Attribute(this, account, name));
             foreach (var poolType in ((JObject)account.City["user_troops"]).Properties())
             {
                 foreach (var pool in ((JObject)poolType.Value).Properties())
@@ -182,6 +187,13 @@ namespace GameServerStandIn
                 }
             }
             return power;
+        }
+
+        /// <summary>The troops a player's fight killed add to their troop_kills (the kills leaderboard's score).</summary>
+        public void AddKills(Account account, long kills)
+        {
+            account.City["troop_kills"] = (account.City.Value<long?>("troop_kills") ?? 0) + kills;
+            MarkChanged();
         }
 
         public JObject World { get { return (JObject)Seed["world"]; } }
@@ -232,9 +244,10 @@ namespace GameServerStandIn
             return (y / segmentSize) * (width / segmentSize) + x / segmentSize;
         }
 
-        /// <summary>game_state: the account's city with the clock, the city's site and the world it stands in.</summary>
+        /// <summary>game_state: the account's city brought up to now, with the clock, the city's site and the world it stands in.</summary>
         public JObject GameState(Account account)
         {
+            City.Settle(this, account);
             var gameState = (JObject)account.City.DeepClone();
             gameState["server_time"] = Now;
             gameState["user_city"] = UserCity(account);

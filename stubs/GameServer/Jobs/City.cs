@@ -31,9 +31,8 @@ namespace GameServerStandIn
             // J06 attack a camp on a city plot.
             server.Route("game/city/attack_land_pve", r => City.AttackLandPve(state, r));
 
-            // J07 resources: taps, unlootable resources.
+            // J07 resources: taps, the recovery pack.
             server.Route("game/resource/create_resources/", r => City.CreateResources(state, r));
-            server.Route("game/resource/collect_unlootable_resources/", r => City.CollectUnlootable(state, r));
             server.Route("game/resource/claim_recovery_resources/", r => City.ClaimRecovery(state, r));
 
             // J08 training, J09 healing.
@@ -61,7 +60,7 @@ namespace GameServerStandIn
 
             // J12 clan help on timers.
             server.Route("game/timer/request_timer_helps/", r => City.RequestHelp(state, r));
-            server.Route("game/timer/send_timer_helps/", r => City.SendHelps(state, r));
+            server.Route("game/timer/send_timer_helps/", r => City.SendHelps(state, r, (account, payload) => PushToPlayer(server, account, payload)));
             server.Route("game/timer/get_timer_help_requests/", r => Handlers.Answer(("timer_help_requests", City.ClanHelpRequests(state, r.User))));
         }
     }
@@ -122,7 +121,8 @@ namespace GameServerStandIn
 
         /// <summary>
         /// The sum of one attribute (e.g. "construction_timer_boost") over the buildings that stand
-        /// and the researches done, read from their stats as the tech tree gives them.
+        /// and every requirement level the player holds (researches, buildings' levels and counts),
+        /// read from their stats as the tech tree gives them, as the client's AttributeStore adds them.
         /// </summary>
         public static double Attribute(ServerState state, Account account, string name)
         {
@@ -140,7 +140,7 @@ namespace GameServerStandIn
             foreach (var owned in Obj(account.City, "user_requirements").Properties().Select(p => p.Value as JObject))
             {
                 JToken requirement = owned == null ? null : tree["requirements"]?[Key(owned.Value<int>("requirement_id"))];
-                if (requirement != null && requirement.Value<int>("type") == RESEARCH_TYPE)
+                if (requirement != null)
                 {
                     sum += requirement["levels"]?[Key(owned.Value<int>("level"))]?["attributes"]?.Value<double?>(name) ?? 0;
                 }
@@ -268,15 +268,16 @@ namespace GameServerStandIn
         }
 
         /// <summary>
-        /// The price in points of the seconds left, as the client's ConfigStore reckons it: the free
-        /// period off, then linear between the configured price points, rounded up, the last
-        /// point's price past its end.
+        /// The price in points of the seconds left, as the client's ConfigStore.ConvertSecondsToPoints
+        /// reckons it: the free period off, then linear (in single precision) between the configured
+        /// price points around it, rounded up, the last point's price past its end; no time left
+        /// costs what the points give 0 seconds. Without price points nothing is charged.
         /// </summary>
         public static int SpeedupPrice(ServerState state, Account account, long seconds)
         {
-            seconds = Math.Max(0, seconds - (long)Attribute(state, account, "free_speedup_period"));
+            seconds = Math.Max(0, seconds - (int)Attribute(state, account, "free_speedup_period"));
             var points = ((JArray)state.Config["pricing"]["time_point_prices"]).OrderBy(p => p.Value<long>("seconds")).ToList();
-            if (seconds == 0 || points.Count == 0)
+            if (points.Count == 0)
             {
                 return 0;
             }
@@ -290,7 +291,7 @@ namespace GameServerStandIn
                 return points[0].Value<int>("points");
             }
             JToken start = points[index - 1], end = points[index];
-            double price = start.Value<int>("points") + (end.Value<int>("points") - start.Value<int>("points")) * 1.0
+            float price = start.Value<int>("points") + (end.Value<int>("points") - start.Value<int>("points")) * 1.0f
                 / (end.Value<long>("seconds") - start.Value<long>("seconds")) * (seconds - start.Value<long>("seconds"));
             return (int)Math.Ceiling(price);
         }
@@ -455,7 +456,8 @@ namespace GameServerStandIn
         /// <summary>
         /// A fight with a plot's camp ends: troops whose attack reaches the camp's beat it (the
         /// camp's next stage stands, or after the last the plot can be cleared); the troops come
-        /// home, a tenth of them injured on a win, half on a loss.
+        /// home, a tenth of them injured on a win, half on a loss: the injured as far as the
+        /// hospital has room (healing_cap less the injured and those in healing), the rest lost.
         /// </summary>
         private static void FinishCityCombat(ServerState state, Account account, int landId, Changes changes)
         {
@@ -469,12 +471,16 @@ namespace GameServerStandIn
             JToken pve = LandPve(state, landId, land.Value<int?>("land_pve_index") ?? 0);
             bool won = pve != null && attack >= pve.Value<double>("attack");
             JObject pool = CityTroops(account);
+            long room = (long)Math.Floor(Query(state, account, "healing_cap", 0)) - ((JObject)pool["injured_amount"]).Properties().Sum(p => p.Value.Value<long>())
+                - ((account.City["troop_healing"] as JObject)?.Value<long>("amount") ?? 0);
             foreach (var sent in troops.Properties())
             {
                 long count = sent.Value.Value<long>();
                 long injured = (long)Math.Ceiling(count * (won ? 0.1 : 0.5));
+                long kept = Math.Max(0, Math.Min(injured, room));
+                room -= kept;
                 AddTroops((JObject)pool["amount"], int.Parse(sent.Name, CultureInfo.InvariantCulture), count - injured);
-                AddTroops((JObject)pool["injured_amount"], int.Parse(sent.Name, CultureInfo.InvariantCulture), injured);
+                AddTroops((JObject)pool["injured_amount"], int.Parse(sent.Name, CultureInfo.InvariantCulture), kept);
             }
             BumpTroopsVersion(account);
             if (won)
@@ -637,6 +643,10 @@ namespace GameServerStandIn
                 {
                     throw new GameError("This building cannot be built here at that level.", "cannot_construct");
                 }
+                if (build)
+                {
+                    CheckCount(state, account, buildingId, landId);
+                }
                 costs = Enumerable.Range(1, 4).Select(n => Cost(state, account, "construction_cost", stats.Value<double>("cost_res" + n))).ToArray();
                 duration = Duration(state, account, "construction_timer", stats.Value<double>("build_time"));
             }
@@ -654,6 +664,28 @@ namespace GameServerStandIn
                 FinishConstruction(state, account, landId, changes);
             }
             return Answer(state, account, changes);
+        }
+
+        /// <summary>
+        /// One more of a building may stand while its count requirement has the level after the
+        /// count that stands (as the client's BuildingConstructability reads it), on the plot that
+        /// level names, if any.
+        /// </summary>
+        private static void CheckCount(ServerState state, Account account, int buildingId, int landId)
+        {
+            JToken first = Tree(state)["buildings"][Key(buildingId)]["stats"].First is JProperty property ? property.Value : null;
+            int? requirementId = first?.Value<int?>("count_requirement_id");
+            if (requirementId == null)
+            {
+                return;
+            }
+            int standing = Obj(account.City, "user_requirements")[Key(requirementId.Value)]?.Value<int>("level") ?? 0;
+            JToken next = Tree(state)["requirements"]?[Key(requirementId.Value)]?["levels"]?[Key(standing + 1)];
+            int? requiredLand = next?.Value<int?>("required_land_id");
+            if (next == null || (requiredLand != null && requiredLand != landId))
+            {
+                throw new GameError("No more of this building may be built.", "building_count");
+            }
         }
 
         /// <summary>Clears an unexplored plot: the plot's land_details costs (resources and points) and time; one at a time.</summary>
@@ -759,29 +791,10 @@ namespace GameServerStandIn
             return Answer(state, account, changes);
         }
 
-        /// <summary>Resources kept out of reach of looters come back into the city's stock.</summary>
-        public static JObject CollectUnlootable(ServerState state, Request r)
-        {
-            Account account = r.User;
-            Changes changes = Settle(state, account);
-            JObject unlootable = Obj(account.City, "unlootable_resources");
-            if (!unlootable.Properties().Any(p => p.Value.Value<double>() > 0))
-            {
-                throw new GameError("Nothing to collect.", "nothing_to_collect");
-            }
-            var answerUnlootable = new JObject();
-            foreach (var pair in unlootable.Properties().ToList())
-            {
-                Gain(account, int.Parse(pair.Name, CultureInfo.InvariantCulture), pair.Value.Value<double>());
-                answerUnlootable[pair.Name] = 0;
-            }
-            account.City["unlootable_resources"] = answerUnlootable;
-            JObject answer = Answer(state, account, changes);
-            answer["unlootable_resources"] = answerUnlootable.DeepClone();
-            return answer;
-        }
-
-        /// <summary>The pack of resources (res1..res4) an attacked city was granted: added once, then gone.</summary>
+        /// <summary>
+        /// The pack of resources (res1..res4) an attacked city was granted: added once; what is left
+        /// (nothing) is answered, since the client keeps its pack on a null.
+        /// </summary>
         public static JObject ClaimRecovery(ServerState state, Request r)
         {
             Account account = r.User;
@@ -794,10 +807,10 @@ namespace GameServerStandIn
             for (int n = 1; n <= 4; n++)
             {
                 Gain(account, n, pack.Value<double?>("res" + n) ?? 0);
+                pack["res" + n] = 0;
             }
-            account.City["recovery_resources"] = null;
             JObject answer = Answer(state, account, changes);
-            answer["recovery_resources"] = null;
+            answer["recovery_resources"] = pack.DeepClone();
             return answer;
         }
 
@@ -813,7 +826,8 @@ namespace GameServerStandIn
 
         /// <summary>
         /// Trains amount troops: allowed for trainable troops, one batch at a time, no more than the
-        /// training cap, the troops then no more than the troop cap; per-troop costs and time.
+        /// training cap, the troops then no more than the troop cap, each cap the one the client
+        /// expects when it sends it; per-troop costs and time.
         /// </summary>
         public static JObject BuyTroops(ServerState state, Request r)
         {
@@ -839,6 +853,11 @@ namespace GameServerStandIn
                 {
                     troops += ((JObject)pool.Value["amount"] ?? new JObject()).Properties().Sum(p => p.Value.Value<long>());
                 }
+            }
+            if ((r.Has("expected_training_cap") && r.Int("expected_training_cap") != (long)trainingCap)
+                || (r.Has("expected_troop_cap") && r.Int("expected_troop_cap") != (long)troopCap))
+            {
+                throw new GameError("Your army's limits have changed. Please try again.", "cap_changed");
             }
             if (amount > trainingCap)
             {
@@ -1260,9 +1279,11 @@ namespace GameServerStandIn
         /// <summary>
         /// Helps one clan mate's request (recipient_id, timer_type, slot), or, without them, every
         /// request of the clan the helper may help: once a request, never one's own, until it is
-        /// full. Each help takes 1% of the timer's length off it, at least a minute.
+        /// full. Each help takes 1% of the timer's length off it, at least a minute; the helped
+        /// player is pushed the timer and the request. One help answers the request it changed; a
+        /// help to all answers every open request of the clan, as the client clears its list for it.
         /// </summary>
-        public static JObject SendHelps(ServerState state, Request r)
+        public static JObject SendHelps(ServerState state, Request r, Action<Account, JObject> push)
         {
             Account helper = r.User;
             string clan = ClanId(helper);
@@ -1299,7 +1320,9 @@ namespace GameServerStandIn
                 if (timer == "construction" || timer == "exploration")
                 {
                     Plot(recipient, id)[timer] = running.DeepClone();
+                    changes.Lands.Add(id);
                 }
+                changes.With(research: timer == "research", training: timer == "training", healing: timer == "healing");
                 bool over = completion <= ServerState.Now || request["helper_user_ids"].Count() >= request.Value<int>("max_help_count");
                 if (completion <= ServerState.Now)
                 {
@@ -1310,9 +1333,12 @@ namespace GameServerStandIn
                     HelpRequests(recipient).Remove(pick.Name);
                 }
                 delta[pick.Name] = over ? JValue.CreateNull() : request.DeepClone();
+                JObject pushed = Answer(state, recipient, changes);
+                pushed["timer_help_requests"] = new JObject { [pick.Name] = delta[pick.Name].DeepClone() };
+                push(recipient, pushed);
             }
             state.MarkChanged();
-            return Handlers.Answer(("timer_help_requests", delta));
+            return Handlers.Answer(("timer_help_requests", r.Has("recipient_id") ? delta : ClanHelpRequests(state, helper)));
         }
 
         #endregion
@@ -1320,9 +1346,9 @@ namespace GameServerStandIn
         #endregion
 
         /// <summary>
-        /// The changed state under the hook keys: resources always; each changed plot's land update,
-        /// land state, construction and exploration (null when none: the client drops it); the
-        /// timers and stores the call touched.
+        /// The changed state under the hook keys: resources always; each changed plot's land update
+        /// (left out when the plot has none: the client drops a plot whose update is null), land
+        /// state, construction and exploration (null when none); the timers and stores the call touched.
         /// </summary>
         public static JObject Answer(ServerState state, Account account, Changes changes)
         {
@@ -1338,7 +1364,10 @@ namespace GameServerStandIn
                 foreach (int landId in changes.Lands)
                 {
                     string key = Key(landId);
-                    updates[key] = Obj(mapState, "land_updates")[key]?.DeepClone() ?? JValue.CreateNull();
+                    if (Obj(mapState, "land_updates")[key] is JObject update)
+                    {
+                        updates[key] = update.DeepClone();
+                    }
                     lands[key] = Obj(city, "user_lands")[key]?.DeepClone() ?? JValue.CreateNull();
                     constructions[key] = Obj(city, "constructions")[key]?.DeepClone() ?? JValue.CreateNull();
                     explorations[key] = Obj(city, "explorations")[key]?.DeepClone() ?? JValue.CreateNull();

@@ -1013,6 +1013,8 @@ namespace GameServerStandIn
                 JObject pool = (JObject)TroopPool(attacker, POOL_MARCH, march.Value<int>("object_id"), true)["amount"];
                 var lost = attacking.Select(t => new KeyValuePair<string, ulong>(t.Key, (ulong)Math.Floor(t.Value * attackerLoss))).ToList();
                 AddTroops(pool, lost, false);
+                state.AddKills(attacker, defenders.Sum(t => (long)Math.Floor(t.Value * defenderLoss)));
+                state.AddKills(defender, lost.Sum(t => (long)t.Value));
                 foreach (JToken component in march["components"].Where(c => c.Value<int>("component_type") == COMPONENT_TROOP))
                 {
                     component["size"] = pool.Value<ulong?>(component.Value<int>("component_id").ToString()) ?? 0;
