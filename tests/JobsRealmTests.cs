@@ -160,6 +160,11 @@ public class JobsRealmTests
         Combat report = Singleton<CombatStore>.Instance.combatResults[march.objectId];
         Assert.True(report.attackerSuccess);
         Assert.Equal("Rival", report.defenderName);
+        // The fallen defenders count on the kills leaderboard.
+        LeaderboardPacket kills = null;
+        LeaderboardManager.GetUserTroopkillLeaderboard(p => kills = p);
+        Assert.True(GameSession.RunUntil(() => kills != null, 10));
+        Assert.Equal(20UL - rival.City["user_troops"]["0"]["1"]["amount"].Value<ulong?>(SPEARMAN.ToString()).GetValueOrDefault(), kills.userTroopkillLeaderboardUserInfo.score);
 
         // Home: the survivors rejoin the city, the march is gone.
         float gold = Singleton<ResourceStore>.Instance.serverResources[1].amount;

@@ -257,6 +257,8 @@ public class JobsSocialTests
 
         Assert.Equal(new[] { rival.UserId, UserStore.Instance.gameUser.userId }, users.userPowerLeaderboardLeaders.Select(u => u.userId));
         Assert.Equal(2, users.userPowerLeaderboardUserInfo.rank);
+        // Others see the power the player's profile shows: buildings, researches and troops.
+        Assert.Equal(ProfileService.GetPower(), users.userPowerLeaderboardUserInfo.score);
         Assert.Equal(groupId, clans.groupPowerLeaderboardLeaders.Single().groupId);
         Assert.Null(clans.groupPowerLeaderboardUserInfo);
     }

@@ -198,16 +198,19 @@ public class JobsUiTests : IDisposable
 
         TroopService.TrainingLink();
         TroopTrainingDialogController dialog = Shown<TroopTrainingDialogController>();
-        // The archers' page is shown first; the player pages on to the spearmen, slides to 5 and presses train.
-        Assert.True(GameSession.RunUntil(() => dialog.trainingLabelText.text == "Train Archer: ", 5), dialog.trainingLabelText.text + session.Trace);
+        // The archers' page is shown first, ready to train; the player pages on to the spearmen, slides to 5 and presses train.
+        Assert.True(GameSession.RunUntil(() => dialog.trainingLabelText.text == "Train Archer: " && dialog.trainButton.gameObject.activeSelf, 5), dialog.trainingLabelText.text + session.Trace);
         dialog.scrollView.OnNextPage();
-        Assert.True(GameSession.RunUntil(() => dialog.trainingLabelText.text == "Train Spearman: " && dialog.trainButton.Actionable, 5), dialog.trainingLabelText.text + session.Trace);
+        Assert.True(GameSession.RunUntil(() => dialog.trainingLabelText.text == "Train Spearman: " && dialog.trainButton.gameObject.activeSelf && dialog.trainButton.Actionable, 5), dialog.trainingLabelText.text + session.Trace);
         dialog.sliderMenu.currentValue = 5;
         dialog.OnTrainClicked();
 
         Assert.True(GameSession.RunUntil(() => TroopStore.Instance.troopTrainings.ContainsKey(5001), 10), session.Trace);
         Assert.Equal(5, TroopStore.Instance.troopTrainings[5001].amount);
         Assert.Equal(gold - 50, ServerGold, 0);
+        // The riders' page comes last, waiting for the research that unlocks them.
+        dialog.scrollView.OnNextPage();
+        Assert.True(GameSession.RunUntil(() => dialog.lockedMessageText.text == "Requires Research: Drill", 5), dialog.lockedMessageText.text + session.Trace);
         Assert.Empty(session.LoggedExceptions);
     }
 
@@ -219,6 +222,8 @@ public class JobsUiTests : IDisposable
         TroopService.HealingLink();
         TroopHospitalDialogController dialog = Shown<TroopHospitalDialogController>();
         Assert.True(GameSession.RunUntil(() => dialog.healButton.Actionable, 5), session.Trace);
+        // The injured against the hospital's room, the town hall's healing cap.
+        Assert.Equal("20/200", dialog.capacityText.text);
         dialog.sliderMenu.currentValue = 20;
         dialog.OnHealClicked();
 
