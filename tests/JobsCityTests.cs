@@ -197,6 +197,8 @@ public class JobsCityTests : IDisposable
 
         Assert.True(GameSession.RunUntil(() => LandStore.Instance.userLandStates[6].state == LandState.COLLECTABLE, 20), session.Trace);
         Assert.Equal(LandState.UNEXPLORED, LandStore.Instance.userLandStates[7].state);
+        // The next plot opens for clearing with no land update of its own, so the client drops none.
+        Assert.Empty(session.Errors);
         double gold = ServerAmount(1);
 
         LandService.ExplorationRewardCollect(Caller(), 6);
