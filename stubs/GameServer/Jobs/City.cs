@@ -1188,13 +1188,14 @@ namespace GameServerStandIn
             }
         }
 
-        /// <summary>The requests of the clan's members whose timers still run (own ones too).</summary>
+        /// <summary>The requests of the clan's members whose timers still run, once settled (own ones too).</summary>
         public static JObject ClanHelpRequests(ServerState state, Account account)
         {
             var requests = new JObject();
             string clan = ClanId(account);
             foreach (Account member in state.Accounts.Where(a => clan != null && ClanId(a) == clan))
             {
+                Settle(state, member);
                 foreach (var pair in HelpRequests(member).Properties())
                 {
                     int id;
