@@ -156,6 +156,19 @@ namespace Host
             // The training and hospital dialogs page through a troop's item each.
             { "TroopTrainingDialogController.scrollViewItemPool.pooledObject", new[] { "TroopScrollViewItem" } },
             { "TroopHospitalDialogController.scrollViewItemPool.pooledObject", new[] { "TroopScrollViewItem" } },
+            // The city's plots: a plot's bubble and its progress bar (each on a canvas of its own), the
+            // particles of a construction, a building's level sign; the building standing on a plot is
+            // set as it loads.
+            { "CityLayoutController.contextBubblePrefab", new[] { "LandContextBubble", "Canvas" } },
+            { "CityLayoutController.progressBarPrefab", new[] { "BuildingProgressBarController", "Canvas" } },
+            { "CityLayoutController.constructionParticlePool.pooledObject", new[] { "ConstructionParticleController" } },
+            { "CityLayoutLandController.structureController", null },
+            { "PositionedPrefab.prefab", new[] { "LevelSignController" } },
+            // The city menu's buttons, each a pooled item.
+            { "CityContextControlController.buttonPool.pooledObject", new[] { "CityContextControlButton" } },
+            // The building list's rows (its scroll view scrolls them).
+            { "BuildingListDialogController.itemPool.pooledObject", new[] { "BuildingListDialogItemController" } },
+            { "BuildingListDialogController.scrollView", new[] { "ScrollRect" } },
             // The marches walking on the realm, and the lines drawn from their source to their target.
             { "RealmController.marchPool.pooledObject", new[] { "MarchController" } },
             { "RealmIndicatorsController.MarchLineControllerPool.pooledObject", new[] { "MarchLineController" } },
@@ -228,6 +241,13 @@ namespace Host
             { "[Troop]_Rider_injured_ui", new[] { "CityTroopController", "UIMaterialRenderer" } },
             // The realm's context menu: over a site, a march or a tile, its rows each showing what fits.
             { "[UI]_" + REALM_CONTEXT_CONTROL, new[] { "RealmContextControlController" } },
+            // The city's plots: the context menu over a selected plot (its buttons on a canvas of its own),
+            // the panel whose taps make a resource building's resource (both controls, loaded by name),
+            // the buildings an empty plot can take, and the building a construction shows until it is done.
+            { "[UI]_" + CITY_CONTEXT_CONTROL, new[] { "Canvas", "CityContextControlController" } },
+            { "[UI]_" + CITY_CREATION_CONTROL, new[] { "CityCreationControlController" } },
+            { "[UI]_BuildingListDialog", new[] { "BuildingListDialogController" } },
+            { "[CityBuilding]_Construction", new[] { "BuildingController" } },
             // The march dialog, whose showcase holds the dragons chosen for the march.
             { "[UI]_" + SETUP_MARCH_DIALOG, new[] { "SetupMarchDialogController" } },
         };
@@ -251,6 +271,10 @@ namespace Host
         private const string BOTTOM_HUD = "BottomHud";
         private const string SETUP_MARCH_DIALOG = "SetupMarchDialog";
         private const string REALM_CONTEXT_CONTROL = "RealmContextControl";
+        private const string CITY_CONTEXT_CONTROL = "CityContextControl";
+        private const string CITY_CREATION_CONTROL = "CityCreationControl";
+        /// <summary>The plots of the city's layout, one for each land of the seed's city (land ids 1 to 8).</summary>
+        private const int CITY_PLOTS = 8;
         /// <summary>The dragon pedestals of a dialog's showcase.</summary>
         private const int SHOWCASE_SLOTS = 3;
 
@@ -277,7 +301,7 @@ namespace Host
                 ((KrakenScreenController)component).hudPrefabAssetNames = new[] { TOP_HUD, RESOURCE_TOP_HUD, BOTTOM_HUD };
                 // With no menu open the game screen shows the top and bottom HUDs.
                 ((KrakenScreenController)component).defaultHudConfiguration = new JALMELIO.UI.AbstractMenuController.HudConfiguration { topHud = true, bottomHud = true };
-                ((KrakenScreenController)component).controlPrefabAssetNames = new[] { REALM_LOADING_INDICATOR, REALM_CONTEXT_CONTROL };
+                ((KrakenScreenController)component).controlPrefabAssetNames = new[] { REALM_LOADING_INDICATOR, REALM_CONTEXT_CONTROL, CITY_CONTEXT_CONTROL, CITY_CREATION_CONTROL };
                 // The HUDs it makes as it wakes, for the audio to watch from the start.
                 ((KrakenScreenController)component).hudPrefabs = new JALMELIO.UI.AbstractViewController[] { Resources.Load<AttackIndicatorController>("[UI]_" + ATTACK_INDICATOR) };
             };
@@ -362,6 +386,22 @@ namespace Host
             // A resource meter shows the resource its place in the HUD names.
             settings["ResourceTopHudController"] = Meters;
             settings["TopHudController"] = Meters;
+            // The city's plots: each a land of its own, tapped on its collider, tracking the resources
+            // its building makes.
+            settings["CityLayoutController"] = component =>
+            {
+                for (int landId = 1; landId <= CITY_PLOTS; landId++)
+                {
+                    GameObject plot = Blanks.Child(component, "Land" + landId,
+                        new[] { typeof(BoxCollider2D), typeof(CityLandResourceTracker), typeof(CityLayoutLandController) }, SceneReferences(new List<Component>()));
+                    plot.GetComponent<CityLayoutLandController>().landId = landId;
+                    plot.transform.localPosition = new Vector3(landId * CityLayoutController.LAND_SIZE, 0f, 0f);
+                }
+            };
+            // The city's menus are saved hidden: a tap on a plot shows its menu, whose resource button
+            // shows the resource taps' panel in its place.
+            settings["CityContextControlController"] = component => component.gameObject.SetActive(false);
+            settings["CityCreationControlController"] = component => component.gameObject.SetActive(false);
             // The nudges that bring a player back: a day, then three days after leaving.
             settings["KrakenLocalNotificationController"] = component => ((KrakenLocalNotificationController)component).nudgeIntervalsInDays = new[] { 1f, 3f };
             foreach (var scene in scenes)

@@ -7,8 +7,9 @@ using UnityEngine;
 using Xunit;
 
 /// <summary>
-/// The city's jobs through the game's own services against the server stand-in: buildings,
-/// land clearing, resources, troops, research and speedups.
+/// The city's jobs against the server stand-in: the plots' jobs from a tap on the plot (buildings,
+/// land clearing, the camp), the others through the game's own services (resources, troops,
+/// research and speedups).
 /// </summary>
 [Collection("Engine")]
 public class JobsCityTests : IDisposable
@@ -67,24 +68,57 @@ public class JobsCityTests : IDisposable
         return new GameObject("requesting controller");
     }
 
+    /// <summary>A tap on a plot (on its ground or its bubble), once the city's layout shows it; -1 taps beside the plots.</summary>
+    private void Tap(int landId)
+    {
+        Assert.True(GameSession.RunUntil(() => CityLayoutController.Instance != null && (landId < 0
+            || CityLayoutController.Instance.GetLandController(landId).State != CityLayoutLandController.OwnedState.UNKNOWN), 20), session.Trace);
+        CityLayoutController.Instance.OnLandClicked(landId);
+    }
+
+    /// <summary>The dialog on top once it has opened.</summary>
+    private T Shown<T>() where T : JALMELIO.UI.AbstractDialogController
+    {
+        Assert.True(GameSession.RunUntil(() => KrakenScreenController.Instance.TopDialog is T, 5), session.Trace);
+        return (T)KrakenScreenController.Instance.TopDialog;
+    }
+
+    /// <summary>The button of the selected plot's menu that reads the given text.</summary>
+    private static CityContextControlButton MenuButton(string text)
+    {
+        return KrakenScreenController.Instance.cityMenu.buttonParent.GetComponentsInChildren<CityContextControlButton>().Single(b => b.buttonTextView.text == text);
+    }
+
     [Fact]
-    public void UpgradingAFarmStartsItsConstructionAndTheSpeedupFinishesIt()
+    public void TheAcademysMenuUpgradesItAndItsTimerButtonOpensTheSpeedups()
     {
         double gold = ServerAmount(1);
 
-        LandService.ConstructionUpgrade(Caller(), 2);
+        Tap(4);
+        MenuButton("Upgrade").OnClick();
+        Shown<BuildingActionDialogController>().OnUpgradeConfirmed();
 
-        Assert.True(GameSession.RunUntil(() => LandStore.Instance.lands[2].construction != null, 20), session.Trace);
-        Assert.Equal(2, LandStore.Instance.lands[2].construction.level);
-        Assert.Equal(gold - 300, ServerAmount(1), 0);
-        Assert.Equal(2, LandStore.Instance.GetConstructionLandID());
+        Assert.True(GameSession.RunUntil(() => LandStore.Instance.lands[4].construction != null, 20), session.Trace);
+        Assert.Equal(2, LandStore.Instance.lands[4].construction.level);
+        Assert.Equal(gold - 900, ServerAmount(1), 0);
+        Assert.Equal(4, LandStore.Instance.GetConstructionLandID());
+        Assert.Equal(CityLayoutLandController.OwnedState.CONSTRUCTING, CityLayoutController.Instance.GetLandController(4).State);
 
-        var tracker = (ConstructionTimerTracker)TimerTrackingController.Instance.GetTracker(TimerType.CONSTRUCTION, 2);
+        // The plot's menu now shows the construction's timer, whose button offers the speedups.
+        Tap(-1);
+        Tap(4);
+        KrakenScreenController.Instance.cityMenu.upgradeSpeedupButton.OnClick();
+        Shown<InventoryDialogController>();
+        Assert.Empty(session.Errors);
+
+        // The speedup inventory has no tabs here (its tab list is blank content), so the speedup
+        // is asked for as its jewel button asks.
+        var tracker = (ConstructionTimerTracker)TimerTrackingController.Instance.GetTracker(TimerType.CONSTRUCTION, 4);
         LandService.ConstructionSpeedup(Caller(), tracker);
 
-        Assert.True(GameSession.RunUntil(() => LandStore.Instance.lands[2].construction == null, 20), session.Trace);
-        Assert.Equal(2, LandStore.Instance.lands[2].userBuilding.level);
-        Assert.Equal(2, RequirementStore.Instance.userRequirements[2002].level);
+        Assert.True(GameSession.RunUntil(() => LandStore.Instance.lands[4].construction == null, 20), session.Trace);
+        Assert.Equal(2, LandStore.Instance.lands[4].userBuilding.level);
+        Assert.Equal(2, RequirementStore.Instance.userRequirements[2004].level);
         Assert.True(BankStore.Instance.bankAccountAmounts[(int)BankAccountType.POINTS] < 100);
     }
 
@@ -175,23 +209,28 @@ public class JobsCityTests : IDisposable
     [Fact]
     public void ClearingLandThenCollectingItsDropsMakesItBuildable()
     {
-        LandService.ExplorationStart(Caller(), 6);
+        Tap(6);
+        KrakenScreenController.Instance.cityMenu.OnExplorePressed();
 
         Assert.True(GameSession.RunUntil(() => LandStore.Instance.userExplorations.ContainsKey(6), 20), session.Trace);
         Assert.Equal(70L, BankStore.Instance.bankAccountAmounts[(int)BankAccountType.POINTS]);
+        Assert.Equal(CityLayoutLandController.OwnedState.EXPLORING, CityLayoutController.Instance.GetLandController(6).State);
 
+        // As the speedup inventory's jewel button asks (its tab list is blank content here).
         var tracker = (ExplorationTimerTracker)TimerTrackingController.Instance.GetTracker(TimerType.EXPLORATION, 6);
         LandService.ExplorationSpeedup(Caller(), tracker);
 
-        Assert.True(GameSession.RunUntil(() => LandStore.Instance.userLandStates[6].state == LandState.COLLECTABLE, 20), session.Trace);
+        Assert.True(GameSession.RunUntil(() => CityLayoutController.Instance.GetLandController(6).State == CityLayoutLandController.OwnedState.COLLECTABLE, 20), session.Trace);
         Assert.Equal(LandState.UNEXPLORED, LandStore.Instance.userLandStates[7].state);
         double gold = ServerAmount(1);
 
-        LandService.ExplorationRewardCollect(Caller(), 6);
+        // A tap on the cleared plot collects what the clearing dropped.
+        Tap(6);
 
         Assert.True(GameSession.RunUntil(() => LandStore.Instance.userLandStates[6].state == LandState.UNBUILT, 20), session.Trace);
         Assert.Equal(gold + 300, ServerAmount(1), 0);
         Assert.True(LandService.ConstructionAvailableByLand(6));
+        Assert.Equal(CityLayoutLandController.OwnedState.AVAILABLE, CityLayoutController.Instance.GetLandController(6).State);
     }
 
     [Fact]
@@ -297,10 +336,14 @@ public class JobsCityTests : IDisposable
         CallAs(mate, "game/timer/request_timer_helps/", ("timer_type", 0));
         int mateCompletion = mate.City["constructions"]["1"].Value<int>("completion_date");
 
-        LandService.ConstructionUpgrade(Caller(), 2);
+        // The farm's upgrade, and the help its timer button asks for from the plot's menu.
+        Tap(2);
+        MenuButton("Upgrade").OnClick();
+        Shown<BuildingActionDialogController>().OnUpgradeConfirmed();
         Assert.True(GameSession.RunUntil(() => LandStore.Instance.userConstructions.ContainsKey(2), 20), session.Trace);
-        var tracker = (ConstructionTimerTracker)TimerTrackingController.Instance.GetTracker(TimerType.CONSTRUCTION, 2);
-        TimerService.RequestConstructionTimerHelp(Caller(), tracker);
+        Tap(-1);
+        Tap(2);
+        KrakenScreenController.Instance.cityMenu.upgradeSpeedupButton.OnClick();
         Assert.True(GameSession.RunUntil(() => TimerStore.Instance.userHelpRequests.Count == 1, 20), session.Trace);
         Assert.True(LandStore.Instance.userConstructions[2].helpRequested);
 
@@ -318,9 +361,12 @@ public class JobsCityTests : IDisposable
     }
 
     [Fact]
-    public void ANewFarmStandsOnceItsTimerHasRunOut()
+    public void AFarmBuiltOnAnEmptyPlotStandsOnceItsTimerHasRunOut()
     {
-        LandService.ConstructionStart(Caller(), 5, 1002);
+        // The empty plot's tap lists what it can take; the farm's row opens its building dialog.
+        Tap(5);
+        Shown<BuildingListDialogController>().listView.GetComponentsInChildren<BuildingListDialogItemController>().Single(i => i.nameText.text == "Farm").Build();
+        Shown<BuildingActionDialogController>().OnUpgradeConfirmed();
 
         Assert.True(GameSession.RunUntil(() => LandStore.Instance.userConstructions.ContainsKey(5), 20), session.Trace);
         // Ten seconds of building, then the poll that the finished timer sends.
@@ -330,6 +376,8 @@ public class JobsCityTests : IDisposable
         Assert.Equal(LandState.BUILT, LandStore.Instance.userLandStates[5].state);
         Assert.Equal(2, RequirementStore.Instance.userRequirements[2102].level);
         Assert.True(session.Answered("game/city/poll_land/"));
+        Assert.Equal(CityLayoutLandController.OwnedState.CONSTRUCTED, CityLayoutController.Instance.GetLandController(5).State);
+        Assert.Empty(session.Errors);
     }
 
     [Fact]
@@ -355,12 +403,14 @@ public class JobsCityTests : IDisposable
     [Fact]
     public void TroopsSentAgainstAPlotsCampBeatItAndComeHome()
     {
-        bool sent = false;
+        // The camp's tap shows its preview, whose attack button sets up the march.
+        Tap(8);
+        Shown<PvePreviewDialogController>().OnAttackButtonClicked();
+        SetupMarchDialogController march = Shown<SetupMarchDialogController>();
+        march.UpdateSelectedTroop(TechTreeStore.Instance.techTree.troops[5001], 50);
+        march.OnAttackPressed();
 
-        // What the march setup's attack button sends for a plot's camp.
-        CityManager.AttackLandPve(8, new List<int>(), new Dictionary<int, ulong> { { 5001, 50 } }, data => sent = true);
-
-        Assert.True(GameSession.RunUntil(() => sent && LandStore.Instance.userCityCombats.ContainsKey(8), 20), session.Trace);
+        Assert.True(GameSession.RunUntil(() => LandStore.Instance.userCityCombats.ContainsKey(8), 20), session.Trace);
         Assert.Equal(70UL, TroopStore.Instance.cityTroops[5001]);
         Assert.NotNull(LandStore.Instance.lands[8].landCombat);
 
@@ -371,5 +421,7 @@ public class JobsCityTests : IDisposable
         Assert.Equal(LandState.UNEXPLORED, LandStore.Instance.userLandStates[8].state);
         // With the camp gone the plot holds nothing until it is cleared.
         Assert.False(LandStore.Instance.lands.ContainsKey(8));
+        Assert.True(GameSession.RunUntil(() => CityLayoutController.Instance.GetLandController(8).State == CityLayoutLandController.OwnedState.UNEXPLORED, 5), session.Trace);
+        Assert.Empty(session.Errors);
     }
 }
