@@ -75,6 +75,11 @@ public class JobsRealmTests
         lock (session.Server.State)
         {
             JObject m = (JObject)((JObject)owner.Realm["marches"])[march.objectType + "," + march.objectId];
+            // A march recalled within the second it set out is home already.
+            if (m == null)
+            {
+                return;
+            }
             int shift = m.Value<int>("destination_time") - ServerState.Now;
             foreach (string field in new[] { "source_time", "destination_time", "arrival_time", "departure_time" })
             {

@@ -307,7 +307,8 @@ public class JobsUiTests : IDisposable
         CostConfirmationModalController confirm = null;
         Assert.True(GameSession.RunUntil(() => (confirm = UnityEngine.Object.FindObjectOfType<CostConfirmationModalController>()) != null && confirm.gameObject.activeInHierarchy, 5), session.Trace);
         confirm.OnButtonClicked();
-        Assert.True(GameSession.RunUntil(() => RealmStore.Instance.userMarches[march.key].returning, 10), session.Trace);
+        // Turned home, or home already when recalled within the second it set out.
+        Assert.True(GameSession.RunUntil(() => !RealmStore.Instance.userMarches.ContainsKey(march.key) || RealmStore.Instance.userMarches[march.key].returning, 10), session.Trace);
         Assert.Empty(session.LoggedExceptions);
     }
     [Fact]

@@ -26,6 +26,7 @@ public class NotificationTrackingController : UnregisteredSingletonBehaviour<Not
         }
         else
         {
+            _instance = this;
             DontDestroyOnLoad(gameObject);
         }
     }
