@@ -18,25 +18,6 @@ public class JobsCityTests : IDisposable
     public JobsCityTests()
     {
         session.BootToCity();
-        FillNotificationStrings();
-    }
-
-    /// <summary>
-    /// The notification strings asset holds one definition per toast and local notification kind
-    /// (the enum's name as its placeholder text until real text is set); its content is not in the
-    /// tree, so the blank asset the strings bundle gives gets those entries here.
-    /// </summary>
-    private static void FillNotificationStrings()
-    {
-        NotificationStringContainer strings = AssetStore.Instance.GetNotificationStrings(new object());
-        strings.toastNotifications = Enum.GetValues(typeof(ToastType)).Cast<ToastType>().Distinct().Select(t => new ToastNotificationDefinition(t)
-        {
-            singular = new NotificationText(t.ToString(), string.Empty),
-            plural = new NotificationText(t.ToString(), string.Empty),
-            stack = new NotificationText(t.ToString(), string.Empty),
-        }).ToArray();
-        strings.localNotifications = Enum.GetValues(typeof(LocalNotificationType)).Cast<LocalNotificationType>().Distinct().Select(t => new LocalNotificationDefinition(t)).ToArray();
-        strings.ReconstructDictionaries();
     }
 
     public void Dispose()

@@ -41,6 +41,22 @@ public class StartTests : IDisposable
     }
 
     [Fact]
+    public void TheCitysBackgroundAudioPlaysTheEventsOfTheShippedEventMap()
+    {
+        var unplayed = new System.Collections.Generic.List<string>();
+        UnityEngine.Application.logMessageReceived += (condition, stackTrace, type) =>
+        {
+            if (condition.StartsWith("AudioController:") && (condition.Contains("ambience.master") || condition.Contains("No events hooks"))) unplayed.Add(condition);
+        };
+
+        // The city's ambience starts, takes its parameters and is ducked under the first alert.
+        session.BootToCity();
+
+        Assert.Empty(unplayed);
+        Assert.Equal("event:/ambience/master", AudioController.Instance.GetEventDescription("ambience.master").Path);
+    }
+
+    [Fact]
     public void SecondRunSignsInToTheAccountTheFirstRunCreated()
     {
         session.Boot();

@@ -263,8 +263,9 @@ namespace GameServerStandIn
 
         /// <summary>
         /// The file of each bundle asset_bundle_config lists under its version (null for any other):
-        /// its art is blank; its text assets (data such as the audio event map) are in "texts" by
-        /// asset name, its data assets' serialized fields (the map layout) in "objects".
+        /// its art is blank; its text assets (data such as the audio event map, and the string
+        /// tables and tab lists written as JSON) are in "texts" by asset name, its data assets'
+        /// serialized fields (the map layout) in "objects".
         /// </summary>
         public byte[] AssetBundle(string version, string name)
         {
@@ -277,9 +278,20 @@ namespace GameServerStandIn
                 ["bundle"] = name,
                 ["version"] = version,
                 ["assets"] = Seed["asset_bundles"][name].DeepClone(),
-                ["texts"] = Seed["bundle_texts"]?[name]?.DeepClone() ?? new JObject(),
+                ["texts"] = BundleTexts(name),
                 ["objects"] = Jobs.BundleObjects(this, name),
             }.ToString(Formatting.None));
+        }
+
+        /// <summary>The text of each text asset of the bundle: the seed writes JSON data as JSON, which the file holds as its text.</summary>
+        private JObject BundleTexts(string name)
+        {
+            var texts = new JObject();
+            foreach (JProperty text in ((JObject)Seed["bundle_texts"]?[name])?.Properties() ?? Enumerable.Empty<JProperty>())
+            {
+                texts[text.Name] = text.Value.Type == JTokenType.String ? text.Value.DeepClone() : text.Value.ToString(Formatting.None);
+            }
+            return texts;
         }
 
         #endregion
