@@ -108,6 +108,8 @@ namespace Host
             { "NavigationController.realmCameraController", null },
             // Outside the game screen (the loading tips' bubble in Splash) no reward animation plays.
             { "BaseSpeechBubbleController.rewardBurstingDriver", null },
+            // A store item's contents are laid out in a column, whose width its header's text wraps to.
+            { "StoreItemContentsDialogController.tableView.contentLayoutGroup", new[] { "VerticalLayoutGroup" } },
             // The realm's tiles, and the sites its pool hands out (a building that sorts its
             // renderers, on a pivot that animates).
             { "RealmLayoutController.tilePrefab", new[] { "RealmLayoutTileController" } },
@@ -230,6 +232,9 @@ namespace Host
             { "[UI]_" + REALM_CONTEXT_CONTROL, new[] { "RealmContextControlController" } },
             // The march dialog, whose showcase holds the dragons chosen for the march.
             { "[UI]_" + SETUP_MARCH_DIALOG, new[] { "SetupMarchDialogController" } },
+            // The store menu, whose tabs list the products, and a product's contents.
+            { "[UI]_StoreMenu", new[] { "StoreMenuController" } },
+            { "[UI]_StoreItemContentsDialog", new[] { "StoreItemContentsDialogController" } },
         };
 
         private static KeyValuePair<string, Root[]> Scene(string name, params Root[] roots)
@@ -251,6 +256,9 @@ namespace Host
         private const string BOTTOM_HUD = "BottomHud";
         private const string SETUP_MARCH_DIALOG = "SetupMarchDialog";
         private const string REALM_CONTEXT_CONTROL = "RealmContextControl";
+        /// <summary>The reuse names of the store's tiles (StoreMenuGridRowController's).</summary>
+        private const string STORE_CHEST_ITEM = "StoreMenuDailyChestItem";
+        private const string STORE_JEWEL_PACK_ITEM = "StoreMenuJewelPackItem";
         /// <summary>The dragon pedestals of a dialog's showcase.</summary>
         private const int SHOWCASE_SLOTS = 3;
 
@@ -362,6 +370,19 @@ namespace Host
             // A resource meter shows the resource its place in the HUD names.
             settings["ResourceTopHudController"] = Meters;
             settings["TopHudController"] = Meters;
+            // The store: billing checks purchases with the app's key from the store's console (a placeholder here).
+            settings["IAPController"] = component => ((IAPController)component).androidConfig = new JALMELIO.IAP.AndroidIAPDelegateConfig { androidPublicKey = "standin" };
+            // The store menu's tabs: chests, gifts and jewel packs a grid of tiles, the app store's bundles a row each;
+            // every category is in the basic style.
+            settings["StoreMenuController"] = component =>
+            {
+                var menu = (StoreMenuController)component;
+                menu.categoryTypeStyles = new List<StoreMenuController.CategoryTypeStyle> { new StoreMenuController.CategoryTypeStyle { categoryType = StoreSortingCategory.CategoryType.BASIC } };
+                menu.chestTab = StoreTab(menu, "chestTab", STORE_CHEST_ITEM, "StoreMenuDailyChestItemController");
+                menu.giftTab = StoreTab(menu, "giftTab", STORE_CHEST_ITEM, "StoreMenuDailyChestItemController");
+                menu.jewelTab = StoreTab(menu, "jewelTab", STORE_JEWEL_PACK_ITEM, "StoreMenuJewelPackItemController");
+                menu.bundleTab = StoreTab(menu, "bundleTab", null, "StoreMenuSpecialBundleItemController");
+            };
             // The nudges that bring a player back: a day, then three days after leaving.
             settings["KrakenLocalNotificationController"] = component => ((KrakenLocalNotificationController)component).nudgeIntervalsInDays = new[] { 1f, 3f };
             foreach (var scene in scenes)
@@ -406,6 +427,32 @@ namespace Host
             hud.stoneMeter = meter("stoneMeter", ResourceType.STONE);
             hud.jewelMeter = Blanks.Child(component, "jewelMeter", new[] { typeof(BankMeterController) }).GetComponent<BankMeterController>();
             hud.jewelMeter.bankAccountType = BankAccountType.POINTS;
+        }
+
+        /// <summary>
+        /// A tab of the store menu: a sectioned table whose rows are a grid of the tiles the reuse name
+        /// hands out, or with none the given row a product.
+        /// </summary>
+        private static StoreMenuTabController StoreTab(StoreMenuController menu, string field, string reuseName, string item)
+        {
+            Blanks.Resolve resolve = SceneReferences(new List<Component>());
+            var tab = Blanks.Child(menu, field, new[] { typeof(StoreMenuTabController) }, resolve).GetComponent<StoreMenuTabController>();
+            tab.useGrid = reuseName != null;
+            if (!tab.useGrid)
+            {
+                tab.rowPrefab = (StoreMenuRowController)Blanks.Child(tab, "rowPrefab", new[] { GameType(item) }, resolve).GetComponent(GameType(item));
+                return tab;
+            }
+            // A grid row of three columns.
+            var row = Blanks.Child(tab, "rowPrefab", new[] { typeof(StoreMenuGridRowController) }, resolve).GetComponent<StoreMenuGridRowController>();
+            row.gridLayout.constraint = UnityEngine.UI.GridLayoutGroup.Constraint.FixedColumnCount;
+            row.gridLayout.constraintCount = 3;
+            tab.rowPrefab = row;
+            var pool = Blanks.Child(tab, reuseName + "Pool", new[] { typeof(ObjectPool) }, resolve).GetComponent<ObjectPool>();
+            pool.pooledObject = Blanks.Child(pool, reuseName, new[] { GameType(item), typeof(PoolableObject) }, resolve);
+            pool.pooledObject.SetActive(false);
+            tab.collectionReuseSources = new[] { new JALMELIO.UI.CollectionViewReusePool { reuseName = reuseName, objectPool = pool } };
+            return tab;
         }
 
         /// <summary>A paginated scroll view (its scroll view scrolls sideways only) of a dialog's.</summary>

@@ -176,46 +176,49 @@ public class JobsMetaTests
         Assert.InRange(Gold(), gold + 100, gold + 300);
     }
 
-    [Fact]
-    public void ALocalStoreBundleIsBoughtWithJewelsOnceAndItsPromotionLimitHolds()
+    private static T Shown<T>() where T : Component
     {
-        using var session = new GameSession();
-        session.BootToCity();
-        StoreStore store = Singleton<StoreStore>.Instance;
-        BankStore bank = Singleton<BankStore>.Instance;
-        Assert.True(GameSession.RunUntil(() => store.localStoreProductDetails.ContainsKey("bundle.pouches"), 20));
-        float gold = Gold();
-        RewardCollectingPacket packet = null;
-
-        StoreService.BuyProduct(new GameObject("StoreMenu"), store.localStoreProductDetails["bundle.pouches"], data => packet = data, null);
-
-        Assert.True(GameSession.RunUntil(() => packet != null && store.localStoreProductDetails["bundle.pouches"].promoPurchaseCount == 1, 20));
-        Assert.Equal(2, packet.collectedRewards.Count);
-        Assert.Equal(80, bank.bankAccountAmounts[2]);
-        Assert.Equal(5, OwnedPouches());
-        Assert.Equal(gold + 500, Gold());
-
-        session.ClearServerLog();
-        StoreService.BuyProduct(new GameObject("StoreMenu"), store.localStoreProductDetails["bundle.pouches"], data => packet = null, null);
-        GameSession.RunUntil(() => false, 0.3);
-
-        Assert.NotNull(packet);
-        Assert.False(session.Answered("game/purchase/buy_local_store_product/"));
-        Assert.Equal(80, City(session)["bank_account"].Value<int>("points"));
+        T shown = null;
+        Assert.True(GameSession.RunUntil(() => (shown = UnityEngine.Object.FindObjectOfType<T>()) != null, 5), typeof(T).Name);
+        return shown;
     }
 
     [Fact]
-    public void AJewelPackBoughtThroughBillingEndsCancelledAndGrantsNothing()
+    public void ABundleOfTheStoresChestTabIsBoughtWithJewelsOnceAndItsPromotionLimitHolds()
     {
         using var session = new GameSession();
         session.BootToCity();
-        bool? successful = null;
+        float gold = Gold();
 
-        SingletonBehaviour<JALMELIO.IAP.BaseIAPController>.Instance.PurchaseConsumableProduct(new GameObject("StoreMenu"), "jewels.pile",
-            (done, code, error) => successful = done);
+        // The store button opens the store on a tab; the bundle's tile opens its contents, whose button buys it.
+        StoreService.StoreLink(StoreMenuController.Tab.Chest);
+        StoreMenuDailyChestItemController tile = Shown<StoreMenuDailyChestItemController>();
+        Assert.Equal("Pouch Bundle", tile.title.text);
+        tile.OnViewDetails();
+        Shown<StoreItemContentsDialogController>().OnBuyClicked();
 
-        Assert.True(GameSession.RunUntil(() => successful != null, 20));
-        Assert.False(successful.Value);
+        Assert.True(GameSession.RunUntil(() => Singleton<StoreStore>.Instance.localStoreProductDetails["bundle.pouches"].promoPurchaseCount == 1 && OwnedPouches() == 5, 20));
+        Assert.Equal(80, Singleton<BankStore>.Instance.bankAccountAmounts[2]);
+        Assert.Equal(gold + 500, Gold());
+        Assert.Equal("Generic Reward Collected", KrakenScreenController.Instance.toastOverlay.toastTitle.text);
+        // Bought as often as its promotion allows, its tile shows it sold out.
+        Assert.True(GameSession.RunUntil(() => tile.purchasedOverlay.activeSelf, 5));
+    }
+
+    [Fact]
+    public void AJewelPackOfTheStoresJewelTabGoesToBillingWhichEndsItCancelledAndGrantsNothing()
+    {
+        using var session = new GameSession();
+        session.BootToCity();
+
+        // Billing lists the server's jewel pack; its tile's buy button hands the purchase to billing.
+        StoreService.StoreLink(StoreMenuController.Tab.Jewel);
+        StoreMenuJewelPackItemController tile = Shown<StoreMenuJewelPackItemController>();
+        Assert.Equal("Pile of Jewels", tile.title.text);
+        tile.OnPurchaseClicked();
+
+        AlertModalController alert = null;
+        Assert.True(GameSession.RunUntil(() => (alert = UnityEngine.Object.FindObjectOfType<AlertModalController>()) != null && alert.message.text == "User canceled.", 20));
         Assert.Equal(100, Singleton<BankStore>.Instance.bankAccountAmounts[2]);
         Assert.False(session.Answered("game/android/purchase_product/"));
     }

@@ -1,6 +1,6 @@
 // Stand-in for Prime31's Google In-App Billing plugin (GoogleIAB, GoogleIABManager): billing answers unpaid.
-// Billing is there, no product is owned and no store listing is known, and a purchase ends cancelled by the
-// user; the answers come as the plugin's events on the next frame.
+// Billing is there, no product is owned, each product asked about is listed by its id (no price is known
+// here), and a purchase ends cancelled by the user; the answers come as the plugin's events on the next frame.
 using System;
 using System.Collections.Generic;
 using UnityEngine;
@@ -130,7 +130,7 @@ namespace Prime31
             Log("auto verify signatures " + shouldVerify);
         }
 
-        /// <summary>Owned purchases and listings of the skus: none are owned, and no listing is known here.</summary>
+        /// <summary>Owned purchases and listings of the skus: none are owned; each sku is listed under its id, with no price known here.</summary>
         public static void queryInventory(string[] skus)
         {
             if (!initialized)
@@ -139,7 +139,12 @@ namespace Prime31
                 return;
             }
             Log("query inventory of " + (skus != null ? skus.Length : 0) + " skus");
-            GoogleIABManager.RaiseQueryInventorySucceeded(new List<GooglePurchase>(), new List<GoogleSkuInfo>());
+            List<GoogleSkuInfo> listings = new List<GoogleSkuInfo>();
+            foreach (string sku in skus ?? new string[0])
+            {
+                listings.Add(new GoogleSkuInfo { productId = sku, title = sku, description = string.Empty, type = "inapp", price = string.Empty, priceCurrencyCode = string.Empty });
+            }
+            GoogleIABManager.RaiseQueryInventorySucceeded(new List<GooglePurchase>(), listings);
         }
 
         /// <summary>No payment is taken here: the purchase ends as cancelled by the user.</summary>
