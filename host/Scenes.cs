@@ -108,6 +108,8 @@ namespace Host
             { "NavigationController.realmCameraController", null },
             // Outside the game screen (the loading tips' bubble in Splash) no reward animation plays.
             { "BaseSpeechBubbleController.rewardBurstingDriver", null },
+            // An inventory's rows are items, each as tall as its layout element says.
+            { "AbstractInventoryController.itemPrefab", new[] { "InventoryItemController", "LayoutElement" } },
             // A store item's contents are laid out in a column, whose width its header's text wraps to.
             { "StoreItemContentsDialogController.tableView.contentLayoutGroup", new[] { "VerticalLayoutGroup" } },
             // The realm's tiles, and the sites its pool hands out (a building that sorts its
@@ -235,6 +237,20 @@ namespace Host
             // The store menu, whose tabs list the products, and a product's contents.
             { "[UI]_StoreMenu", new[] { "StoreMenuController" } },
             { "[UI]_StoreItemContentsDialog", new[] { "StoreItemContentsDialogController" } },
+            // A clan member's rank modal, whose grid lists the clan's ranks.
+            { "[UI]_ClanMemberModal", new[] { "ClanMemberModalController" } },
+            // The inventory's tabs, which its tab lists (the ui bundle's) name: each a tab button (a resource's
+            // with its meter) and the inventory of its kind of item.
+            { "[UI]_InventoryTabButton_Speedup", new[] { "TableViewTabController" } },
+            { "[UI]_InventoryTabButton_Gold", new[] { "TableViewTabController", "ResourceMeterController" } },
+            { "[UI]_InventoryTabButton_Food", new[] { "TableViewTabController", "ResourceMeterController" } },
+            { "[UI]_InventoryTabButton_Stone", new[] { "TableViewTabController", "ResourceMeterController" } },
+            { "[UI]_InventoryTabButton_Shield", new[] { "TableViewTabController" } },
+            { "[UI]_InventoryTabButton_Teleport", new[] { "TableViewTabController" } },
+            { "[UI]_SpeedupInventory", new[] { "SpeedupInventoryController" } },
+            { "[UI]_ResourceInventory", new[] { "ResourceInventoryController" } },
+            { "[UI]_ShieldInventory", new[] { "ShieldInventoryController" } },
+            { "[UI]_TeleportInventory", new[] { "TeleportInventoryController" } },
         };
 
         private static KeyValuePair<string, Root[]> Scene(string name, params Root[] roots)
@@ -383,6 +399,14 @@ namespace Host
                 menu.jewelTab = StoreTab(menu, "jewelTab", STORE_JEWEL_PACK_ITEM, "StoreMenuJewelPackItemController");
                 menu.bundleTab = StoreTab(menu, "bundleTab", null, "StoreMenuSpecialBundleItemController");
             };
+            // A clan member's rank modal: a grid of the clan's ranks.
+            settings["ClanMemberModalController"] = component => ((ClanMemberModalController)component).rankCollectionView =
+                Grid(component, "rankCollectionView", "ClanRankModalItem", "ClanRankModalItemController", "PoolableObject");
+            // A resource's inventory tab shows the meter of its resource (a prefab's own settings go by its name).
+            foreach (var meter in new Dictionary<string, ResourceType> { { "Gold", ResourceType.GOLD }, { "Food", ResourceType.FOOD }, { "Stone", ResourceType.STONE } })
+            {
+                settings["[UI]_InventoryTabButton_" + meter.Key] = prefab => prefab.GetComponent<ResourceMeterController>().resourceType = meter.Value;
+            }
             // The nudges that bring a player back: a day, then three days after leaving.
             settings["KrakenLocalNotificationController"] = component => ((KrakenLocalNotificationController)component).nudgeIntervalsInDays = new[] { 1f, 3f };
             foreach (var scene in scenes)
@@ -406,6 +430,11 @@ namespace Host
                             set(component);
                         }
                         Blanks.Fill(component, SceneReferences(new List<Component>()));
+                    }
+                    Action<Component> own;
+                    if (settings.TryGetValue(prefab.Key, out own))
+                    {
+                        own(go.transform);
                     }
                     return go;
                 });
@@ -585,8 +614,8 @@ namespace Host
                             set(component);
                         }
                     }
-                    // A pool's object is a prefab, kept out of the running scene; the pool's copies run.
-                    if (field.DeclaringType == typeof(ObjectPool))
+                    // A pool's object, or a table's cell, is a prefab, kept out of the running scene; the copies run.
+                    if (field.DeclaringType == typeof(ObjectPool) || typeof(Tacticsoft.TableViewCell).IsAssignableFrom(field.FieldType))
                     {
                         child.SetActive(false);
                     }

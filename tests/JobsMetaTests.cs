@@ -66,14 +66,11 @@ public class JobsMetaTests
         return session.ServerLog.Any(line => line.StartsWith(path + " ", StringComparison.Ordinal) && line.Contains("-> 400"));
     }
 
-    /// <summary>The inventory tab of a resource, as the inventory dialog holds it (its table is not shown here).</summary>
-    private static ResourceInventoryController GoldTab()
+    /// <summary>The gold pouches' row of the inventory, as the resource token link (gold short) opens it on its gold tab.</summary>
+    private static InventoryItemController PouchRow()
     {
-        var tab = new GameObject("ResourceInventory");
-        tab.SetActive(false);
-        var controller = tab.AddComponent<ResourceInventoryController>();
-        controller.Setup((int)ResourceType.GOLD);
-        return controller;
+        InventoryService.ResourceTokenLink(ResourceType.GOLD);
+        return Shown<InventoryItemController>();
     }
 
     private static int OwnedPouches()
@@ -86,11 +83,14 @@ public class JobsMetaTests
     {
         using var session = new GameSession();
         session.BootToCity();
-        var pouch = (InventoryCounterUnit)Singleton<TechTreeStore>.Instance.techTree.items[5001];
         float gold = Gold();
         Assert.Equal(2, OwnedPouches());
 
-        GoldTab().Use(pouch, 2);
+        // Two are owned: the row's use button asks how many, and the modal's use button uses them.
+        PouchRow().Use();
+        InventoryStackModalController stack = Shown<InventoryStackModalController>();
+        stack.sliderMenu.OnIncreaseButtonClicked();
+        stack.Use();
 
         Assert.True(GameSession.RunUntil(() => OwnedPouches() == 0, 20));
         Assert.Equal(gold + 2000, Gold());
@@ -98,31 +98,34 @@ public class JobsMetaTests
     }
 
     [Fact]
-    public void BuyingItemsWithJewelsTakesTheirPriceAndUsingMoreTokensThanOwnedIsRefused()
+    public void BuyingItemsWithJewelsFromTheInventoryTakesTheirPriceAndMoreThanTheJewelsPayForIsRefused()
     {
         using var session = new GameSession();
         session.BootToCity();
-        var pouch = (InventoryCounterUnit)Singleton<TechTreeStore>.Instance.techTree.items[5001];
         BankStore bank = Singleton<BankStore>.Instance;
-        bool bought = false;
 
-        GoldTab().Buy(pouch, 3, () => bought = true);
+        // The row's buy button opens the purchase, whose count goes up to three before its buy button.
+        PouchRow().Buy();
+        InventoryPointsPurchaseModalController purchase = Shown<InventoryPointsPurchaseModalController>();
+        purchase.OnIncrementClicked();
+        purchase.OnIncrementClicked();
+        purchase.Buy();
 
-        Assert.True(GameSession.RunUntil(() => bought && OwnedPouches() == 5, 20));
+        Assert.True(GameSession.RunUntil(() => OwnedPouches() == 5, 20));
         Assert.Equal(100 - 3 * 10, bank.bankAccountAmounts[2]);
 
-        float gold = Gold();
-        GoldTab().Use(pouch, 6);
-
-        Assert.True(GameSession.RunUntil(() => Refused(session, "game/resource/use_resource_tokens/"), 20));
-        GameSession.RunUntil(() => false, 0.3);
-        Assert.Equal(5, OwnedPouches());
-        Assert.Equal(gold, Gold());
-
-        GoldTab().Buy(pouch, 8, null);
+        Assert.True(GameSession.RunUntil(() => !purchase.gameObject.activeInHierarchy, 5));
+        PouchRow().Buy();
+        purchase = Shown<InventoryPointsPurchaseModalController>();
+        for (int more = 1; more < 8; more++)
+        {
+            purchase.OnIncrementClicked();
+        }
+        purchase.Buy();
 
         Assert.True(GameSession.RunUntil(() => Refused(session, "game/item/purchase_items_with_points/"), 20));
         Assert.Equal(70, bank.bankAccountAmounts[2]);
+        Assert.Equal(5, OwnedPouches());
     }
 
     [Fact]
@@ -262,7 +265,7 @@ public class JobsMetaTests
     {
         using var session = new GameSession();
         session.BootToCity();
-        GoldTab().Use((InventoryCounterUnit)Singleton<TechTreeStore>.Instance.techTree.items[5001], 2);
+        ResourceManager.UseResourceTokens(5001, 2, data => { });
         Assert.True(GameSession.RunUntil(() => OwnedPouches() == 0, 20));
         session.ClearServerLog();
 

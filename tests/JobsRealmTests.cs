@@ -690,6 +690,15 @@ public class JobsRealmTests
         modal.OnContinueButtonClicked();
     }
 
+    /// <summary>The item row of the inventory tab the link opens (the city menu's shield or teleport button).</summary>
+    private static InventoryItemController ItemRow<TTab>(Action link) where TTab : AbstractInventoryController
+    {
+        link();
+        InventoryItemController row = null;
+        Assert.True(GameSession.RunUntil(() => (row = UnityEngine.Object.FindObjectOfType<TTab>()?.GetComponentInChildren<InventoryItemController>()) != null, 5), typeof(TTab).Name);
+        return row;
+    }
+
     [Fact]
     public void AShieldProtectsTheCityAndATeleportMovesIt()
     {
@@ -708,23 +717,23 @@ public class JobsRealmTests
         WorldService.TeleportCall(button, own.x + 5, own.y);
         Assert.True(Alerted("no teleport"));
 
-        // The shield, as the shield inventory applies it on the own city; another one asks first, and there is none left.
+        // The shield, used from the shield inventory on the own city; another one asks first, and there is none left.
         Assert.False(WorldService.IsUserShielded);
         Assert.True(WorldService.CanShield(own.x, own.y));
-        WorldService.ApplyShieldCall(button, 1906000001);
+        ItemRow<ShieldInventoryController>(InventoryService.ShieldLink).Use();
         Assert.True(GameSession.RunUntil(() => WorldService.IsUserShielded, 10));
         Assert.Equal(0, Singleton<ItemStore>.Instance.userItems[1906000001].count);
         WorldService.ApplyShieldCall(button, 1906000001);
         Agree("replace the existing one");
         Assert.True(Alerted("no such shield"));
 
-        // The teleport, as the teleport inventory sends it (the shield's loss confirmed): a casting
-        // march; when it lands the city stands at the new place, unshielded.
+        // The teleport, used from the teleport inventory opened on the place (the shield's loss confirmed):
+        // a casting march; when it lands the city stands at the new place, unshielded.
         lock (session.Server.State)
         {
             me.City["user_items"]["1901000001"] = new JObject { ["count"] = 1, ["counter_unit_id"] = 1901000001, ["last_modified"] = 0 };
         }
-        WorldService.TeleportCall(button, own.x + 5, own.y);
+        ItemRow<TeleportInventoryController>(() => InventoryService.TeleportLink(own.x + 5, own.y)).Use();
         Agree("shield on your city will be removed");
         Assert.True(GameSession.RunUntil(() => WorldService.IsUserTeleporting, 5));
         Arrive(session, me, RealmStore.Instance.userMarches.Values.Single(m => m.marchType == MarchType.USER_CASTING));

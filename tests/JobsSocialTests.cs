@@ -158,12 +158,21 @@ public class JobsSocialTests
         Assert.Empty(GroupStore.Instance.joinRequests);
         Assert.Equal(groupId, rival.City["group_info"].Value<int>("group_id"));
 
-        // A member of the lowest rank may not kick; the owner may promote and kick.
+        // A member of the lowest rank may not kick; the owner may promote and kick, from the member's
+        // profile: its rank button opens the rank modal, where the rank picked is saved.
         Reply refused = Call(session, rival, "game/group/drop_member/", ("group_id", groupId), ("member_id", Me(session).UserId));
         Assert.Equal("permission_denied", refused.Body.Value<string>("code"));
-        GroupManager.SetMemberRole(groupId, rival.UserId, (int)Role.SIEGE_SUPERVISOR, member => GroupStore.Instance.HandleUpdateMember(member), null);
+        ProfileService.ProfileLink(rival.UserId);
+        ProfileDialogController profile = null;
+        Assert.True(GameSession.RunUntil(() => (profile = UnityEngine.Object.FindObjectOfType<ProfileDialogController>()) != null, 20));
+        Assert.Equal("Juniory Associate Peon", profile.rankName.text);
+        profile.OnRankButtonClicked();
+        ClanMemberModalController ranks = UnityEngine.Object.FindObjectOfType<ClanMemberModalController>();
+        ranks.OnItemSelected(TechTreeStore.Instance.GetSortedRoles().IndexOf(Role.SIEGE_SUPERVISOR));
+        ranks.OnSaveButtonClicked();
         Assert.True(GameSession.RunUntil(() => GroupStore.Instance.members[rival.UserId].role == Role.SIEGE_SUPERVISOR, 20));
-        GroupManager.DropMember(groupId, rival.UserId, data => GroupStore.Instance.HandleKickMember(rival.UserId), null);
+        profile.OnKickMemberButtonClicked();
+        UnityEngine.Object.FindObjectOfType<ConfirmationModalController>().OnContinueButtonClicked();
         Assert.True(GameSession.RunUntil(() => !GroupStore.Instance.members.ContainsKey(rival.UserId), 20));
         Assert.Equal(JTokenType.Null, rival.City["group_info"].Type);
 

@@ -192,6 +192,31 @@ public class JobsUiTests : IDisposable
     }
 
     [Fact]
+    public void TheBarracksUpgradeWhileTheFarmIsBuiltOpensItsSpeedupMenuWhoseItemButtonSpendsAToken()
+    {
+        LandService.ConstructionUpgrade(new GameObject("Farm"), 2);
+        Assert.True(GameSession.RunUntil(() => LandStore.Instance.lands[2].construction != null, 10), session.Trace);
+
+        // The builder is busy: the Barracks' upgrade button offers the speed-up menu of the farm's timer.
+        LandService.BuildingDetailLink(3);
+        Shown<BuildingActionDialogController>().OnUpgradeConfirmed();
+        SpeedupModalController menu = Shown<SpeedupModalController>();
+        Assert.Equal("Speed Up Construction", menu.titleText.text);
+        Assert.Equal("Construction: Farm", menu.contentText.text);
+
+        // Its item button opens the inventory's speed-up tokens: three are owned, one is used.
+        menu.Speedup();
+        InventoryItemController token = null;
+        Assert.True(GameSession.RunUntil(() => (token = UnityEngine.Object.FindObjectOfType<SpeedupInventoryController>()?.GetComponentInChildren<InventoryItemController>()) != null, 5));
+        token.Use();
+        Shown<InventoryStackModalController>().Use();
+
+        Assert.True(GameSession.RunUntil(() => LandStore.Instance.lands[2].construction == null, 10), session.Trace);
+        Assert.Equal(2, ItemStore.Instance.GetOwnedCount(1903000001));
+        Assert.Empty(session.LoggedExceptions);
+    }
+
+    [Fact]
     public void TheTrainingDialogTrainsTheChosenCountOfTheShownTroop()
     {
         double gold = ServerGold;
@@ -235,18 +260,18 @@ public class JobsUiTests : IDisposable
 
         KrakenScreenController.Instance.ShowDialog<ResearchMenuController>();
         ResearchMenuController menu = Shown<ResearchMenuController>();
-        // The Economy row's view button opens its tree; Agriculture (row 1, column 2) is picked and
-        // the tray's research button pressed.
-        menu.listView.GetComponentsInChildren<ResearchMenuItemController>().First(item => item.nameText.text == "Economy").DisplayResearchTreeMenuOrSpeedUp();
+        // The Military row's view button opens its tree; the Drill (row 1, column 1), which unlocks a
+        // troop, is picked and the tray's research button pressed.
+        menu.listView.GetComponentsInChildren<ResearchMenuItemController>().First(item => item.nameText.text == "Military").DisplayResearchTreeMenuOrSpeedUp();
         ResearchTreeDialogController tree = Shown<ResearchTreeDialogController>();
-        tree.OnItemSelected(1);
+        tree.OnItemSelected(0);
         // The tray's panel clip (art, not here) ends with the event that shows the tray.
         tree.trayController.ExecuteTransition();
-        Assert.True(GameSession.RunUntil(() => tree.trayDisplay.titleText.text.Contains("Agriculture"), 5), tree.trayDisplay.titleText.text + session.Trace);
+        Assert.True(GameSession.RunUntil(() => tree.trayDisplay.titleText.text.Contains("Drill"), 5), tree.trayDisplay.titleText.text + session.Trace);
         tree.trayDisplay.OnResearchPressed();
 
-        Assert.True(GameSession.RunUntil(() => RequirementStore.Instance.researches.ContainsKey(3002), 10), session.Trace);
-        Assert.Equal(gold - 150, ServerGold, 0);
+        Assert.True(GameSession.RunUntil(() => RequirementStore.Instance.researches.ContainsKey(3003), 10), session.Trace);
+        Assert.Equal(gold - 300, ServerGold, 0);
         Assert.Empty(session.LoggedExceptions);
     }
 

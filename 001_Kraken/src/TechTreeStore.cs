@@ -494,7 +494,9 @@ public class TechTreeStore : KrakenBaseStore<TechTreeStore>
 		MergeList<Unfolding>(techTreeData.unfoldings, update.unfoldings);
 		StringsTechTree.Merge(techTreeData.strings, update.strings);
 
-		techTreeData.rolesAndPermissions = update.rolesAndPermissions;
+		// The accessible tree reads this dictionary itself, so the update's roles go into it.
+		techTreeData.rolesAndPermissions.Clear();
+		foreach(var role in update.rolesAndPermissions) techTreeData.rolesAndPermissions[role.Key] = role.Value;
 
 		techTreeData.version = update.version;
 	}

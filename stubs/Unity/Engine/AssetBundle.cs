@@ -80,6 +80,49 @@ namespace UnityEngine
         /// </summary>
         private bool Deserialize(string assetName, ScriptableObject data)
         {
+            Func<Type, string, Object> outer = JsonUtility.s_NamedAsset;
+            JsonUtility.s_NamedAsset = NamedAsset;
+            try
+            {
+                return DeserializeFields(assetName, data);
+            }
+            finally
+            {
+                JsonUtility.s_NamedAsset = outer;
+            }
+        }
+
+        /// <summary>
+        /// The asset a data asset's reference names: a prefab (the component asked for on it), or a data
+        /// asset the bundle holds; null for anything else (art).
+        /// </summary>
+        private Object NamedAsset(Type type, string assetName)
+        {
+            if ((type == typeof(GameObject) || typeof(Component).IsAssignableFrom(type)) && Resources.HasPrefab(assetName))
+            {
+                return LoadAsset(assetName, type);
+            }
+            if (typeof(ScriptableObject).IsAssignableFrom(type) && !type.IsAbstract && (Text(assetName) != null || Has("objects", assetName)))
+            {
+                return LoadAsset(assetName, type);
+            }
+            return null;
+        }
+
+        private bool Has(string section, string assetName)
+        {
+            try
+            {
+                return Read(section, assetName, reader => string.Empty) != null;
+            }
+            catch (Exception e) when (e is ArgumentException || e is Newtonsoft.Json.JsonException)
+            {
+                return false;
+            }
+        }
+
+        private bool DeserializeFields(string assetName, ScriptableObject data)
+        {
             try
             {
                 if (Read("objects", assetName, reader =>

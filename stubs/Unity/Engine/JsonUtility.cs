@@ -18,6 +18,13 @@ namespace UnityEngine
             Error = (sender, args) => args.ErrorContext.Handled = true
         };
 
+        /// <summary>
+        /// While a bundle's data asset is read: the asset of the bundle (or prefab) a reference names,
+        /// or null for art, which is not here.
+        /// </summary>
+        [ThreadStatic]
+        internal static Func<Type, string, Object> s_NamedAsset;
+
         public static void FromJsonOverwrite(string json, object objectToOverwrite)
         {
             if (string.IsNullOrEmpty(json) || objectToOverwrite == null)
@@ -61,13 +68,22 @@ namespace UnityEngine
                     property.Converter = ArtReference.Instance;
                     property.ShouldSerialize = owner => false;
                 }
+                // A list of references (an array or List of assets) reads each the same way.
+                Type element = property.PropertyType.IsArray ? property.PropertyType.GetElementType()
+                    : property.PropertyType.IsGenericType && property.PropertyType.GetGenericTypeDefinition() == typeof(List<>) ? property.PropertyType.GetGenericArguments()[0] : null;
+                if (element != null && typeof(Object).IsAssignableFrom(element))
+                {
+                    property.ItemConverter = ArtReference.Instance;
+                    property.ShouldSerialize = owner => false;
+                }
                 return property;
             }
         }
 
         /// <summary>
-        /// A reference to another asset: a data asset's JSON (a bundle's) names the art it uses, which
-        /// is not here, so it reads as a blank placeholder of that name; any other value is skipped.
+        /// A reference to another asset: a data asset's JSON (a bundle's) names the assets it uses: one
+        /// the bundle holds (a data asset of its own, a prefab) is that asset, art (not here) a blank
+        /// placeholder of that name; any other value is skipped.
         /// </summary>
         private sealed class ArtReference : JsonConverter
         {
@@ -82,7 +98,8 @@ namespace UnityEngine
             {
                 if (reader.TokenType == JsonToken.String)
                 {
-                    return Resources.Placeholder(objectType, (string)reader.Value) ?? existingValue;
+                    string name = (string)reader.Value;
+                    return (s_NamedAsset != null ? s_NamedAsset(objectType, name) : null) ?? Resources.Placeholder(objectType, name) ?? existingValue;
                 }
                 reader.Skip();
                 return existingValue;
