@@ -460,27 +460,37 @@ namespace Host
 
         /// <summary>
         /// A tab of the store menu: a sectioned table whose rows are a grid of the tiles the reuse name
-        /// hands out, or with none the given row a product.
+        /// hands out, or with none the given row a product. Its cells (header, row, footer) are prefabs,
+        /// kept out of the running scene.
         /// </summary>
         private static StoreMenuTabController StoreTab(StoreMenuController menu, string field, string reuseName, string item)
         {
             Blanks.Resolve resolve = SceneReferences(new List<Component>());
-            var tab = Blanks.Child(menu, field, new[] { typeof(StoreMenuTabController) }, resolve).GetComponent<StoreMenuTabController>();
-            tab.useGrid = reuseName != null;
-            if (!tab.useGrid)
+            Type rowType = reuseName != null ? typeof(StoreMenuGridRowController) : GameType(item);
+            Blanks.Resolve cells = (cell, owner, depth) =>
             {
-                tab.rowPrefab = (StoreMenuRowController)Blanks.Child(tab, "rowPrefab", new[] { GameType(item) }, resolve).GetComponent(GameType(item));
-                return tab;
+                if (cell.DeclaringType != typeof(StoreMenuTabController) || !typeof(Tacticsoft.TableViewCell).IsAssignableFrom(cell.FieldType))
+                {
+                    return resolve(cell, owner, depth);
+                }
+                Type type = cell.Name == "rowPrefab" ? rowType : cell.FieldType;
+                GameObject prefab = Blanks.Child(owner, cell.Name, new[] { type }, resolve, depth);
+                prefab.SetActive(false);
+                return prefab.GetComponent(type);
+            };
+            var tab = Blanks.Child(menu, field, new[] { typeof(StoreMenuTabController) }, cells).GetComponent<StoreMenuTabController>();
+            tab.useGrid = reuseName != null;
+            if (tab.useGrid)
+            {
+                // A grid row of three columns.
+                var row = (StoreMenuGridRowController)tab.rowPrefab;
+                row.gridLayout.constraint = UnityEngine.UI.GridLayoutGroup.Constraint.FixedColumnCount;
+                row.gridLayout.constraintCount = 3;
+                var pool = Blanks.Child(tab, reuseName + "Pool", new[] { typeof(ObjectPool) }, resolve).GetComponent<ObjectPool>();
+                pool.pooledObject = Blanks.Child(pool, reuseName, new[] { GameType(item), typeof(PoolableObject) }, resolve);
+                pool.pooledObject.SetActive(false);
+                tab.collectionReuseSources = new[] { new JALMELIO.UI.CollectionViewReusePool { reuseName = reuseName, objectPool = pool } };
             }
-            // A grid row of three columns.
-            var row = Blanks.Child(tab, "rowPrefab", new[] { typeof(StoreMenuGridRowController) }, resolve).GetComponent<StoreMenuGridRowController>();
-            row.gridLayout.constraint = UnityEngine.UI.GridLayoutGroup.Constraint.FixedColumnCount;
-            row.gridLayout.constraintCount = 3;
-            tab.rowPrefab = row;
-            var pool = Blanks.Child(tab, reuseName + "Pool", new[] { typeof(ObjectPool) }, resolve).GetComponent<ObjectPool>();
-            pool.pooledObject = Blanks.Child(pool, reuseName, new[] { GameType(item), typeof(PoolableObject) }, resolve);
-            pool.pooledObject.SetActive(false);
-            tab.collectionReuseSources = new[] { new JALMELIO.UI.CollectionViewReusePool { reuseName = reuseName, objectPool = pool } };
             return tab;
         }
 
