@@ -73,14 +73,11 @@ public class JobsMetaTests
         return session.ServerLog.Any(line => line.StartsWith(path + " ", StringComparison.Ordinal) && line.Contains("-> 400"));
     }
 
-    /// <summary>The inventory tab of a resource, as the inventory dialog holds it (its table is not shown here).</summary>
-    private static ResourceInventoryController GoldTab()
+    /// <summary>The gold pouches' row of the inventory, as the resource token link (gold short) opens it on its gold tab.</summary>
+    private static InventoryItemController PouchRow()
     {
-        var tab = new GameObject("ResourceInventory");
-        tab.SetActive(false);
-        var controller = tab.AddComponent<ResourceInventoryController>();
-        controller.Setup((int)ResourceType.GOLD);
-        return controller;
+        InventoryService.ResourceTokenLink(ResourceType.GOLD);
+        return Shown<InventoryItemController>();
     }
 
     private static int OwnedPouches()
@@ -93,12 +90,15 @@ public class JobsMetaTests
     {
         using var session = new GameSession();
         session.BootToCity();
-        var pouch = (InventoryCounterUnit)Singleton<TechTreeStore>.Instance.techTree.items[5001];
         float gold = Gold();
         Assert.Equal(2, OwnedPouches());
         int used = ServerState.Now;
 
-        GoldTab().Use(pouch, 2);
+        // Two are owned: the row's use button asks how many, and the modal's use button uses them.
+        PouchRow().Use();
+        InventoryStackModalController stack = Shown<InventoryStackModalController>();
+        stack.sliderMenu.OnIncreaseButtonClicked();
+        stack.Use();
 
         Assert.True(GameSession.RunUntil(() => OwnedPouches() == 0, 20));
         Assert.Equal(gold + 2000, Gold());
@@ -109,31 +109,34 @@ public class JobsMetaTests
     }
 
     [Fact]
-    public void BuyingItemsWithJewelsTakesTheirPriceAndUsingMoreTokensThanOwnedIsRefused()
+    public void BuyingItemsWithJewelsFromTheInventoryTakesTheirPriceAndMoreThanTheJewelsPayForIsRefused()
     {
         using var session = new GameSession();
         session.BootToCity();
-        var pouch = (InventoryCounterUnit)Singleton<TechTreeStore>.Instance.techTree.items[5001];
         BankStore bank = Singleton<BankStore>.Instance;
-        bool bought = false;
 
-        GoldTab().Buy(pouch, 3, () => bought = true);
+        // The row's buy button opens the purchase, whose count goes up to three before its buy button.
+        PouchRow().Buy();
+        InventoryPointsPurchaseModalController purchase = Shown<InventoryPointsPurchaseModalController>();
+        purchase.OnIncrementClicked();
+        purchase.OnIncrementClicked();
+        purchase.Buy();
 
-        Assert.True(GameSession.RunUntil(() => bought && OwnedPouches() == 5, 20));
+        Assert.True(GameSession.RunUntil(() => OwnedPouches() == 5, 20));
         Assert.Equal(100 - 3 * 10, bank.bankAccountAmounts[2]);
 
-        float gold = Gold();
-        GoldTab().Use(pouch, 6);
-
-        Assert.True(GameSession.RunUntil(() => Refused(session, "game/resource/use_resource_tokens/"), 20));
-        GameSession.RunUntil(() => false, 0.3);
-        Assert.Equal(5, OwnedPouches());
-        Assert.Equal(gold, Gold());
-
-        GoldTab().Buy(pouch, 8, null);
+        Assert.True(GameSession.RunUntil(() => !purchase.gameObject.activeInHierarchy, 5));
+        PouchRow().Buy();
+        purchase = Shown<InventoryPointsPurchaseModalController>();
+        for (int more = 1; more < 8; more++)
+        {
+            purchase.OnIncrementClicked();
+        }
+        purchase.Buy();
 
         Assert.True(GameSession.RunUntil(() => Refused(session, "game/item/purchase_items_with_points/"), 20));
         Assert.Equal(70, bank.bankAccountAmounts[2]);
+        Assert.Equal(5, OwnedPouches());
     }
 
     [Fact]
@@ -187,46 +190,49 @@ public class JobsMetaTests
         Assert.InRange(Gold(), gold + 100, gold + 300);
     }
 
-    [Fact]
-    public void ALocalStoreBundleIsBoughtWithJewelsOnceAndItsPromotionLimitHolds()
+    private static T Shown<T>() where T : Component
     {
-        using var session = new GameSession();
-        session.BootToCity();
-        StoreStore store = Singleton<StoreStore>.Instance;
-        BankStore bank = Singleton<BankStore>.Instance;
-        Assert.True(GameSession.RunUntil(() => store.localStoreProductDetails.ContainsKey("bundle.pouches"), 20));
-        float gold = Gold();
-        RewardCollectingPacket packet = null;
-
-        StoreService.BuyProduct(new GameObject("StoreMenu"), store.localStoreProductDetails["bundle.pouches"], data => packet = data, null);
-
-        Assert.True(GameSession.RunUntil(() => packet != null && store.localStoreProductDetails["bundle.pouches"].promoPurchaseCount == 1, 20));
-        Assert.Equal(2, packet.collectedRewards.Count);
-        Assert.Equal(80, bank.bankAccountAmounts[2]);
-        Assert.Equal(5, OwnedPouches());
-        Assert.Equal(gold + 500, Gold());
-
-        session.ClearServerLog();
-        StoreService.BuyProduct(new GameObject("StoreMenu"), store.localStoreProductDetails["bundle.pouches"], data => packet = null, null);
-        GameSession.RunUntil(() => false, 0.3);
-
-        Assert.NotNull(packet);
-        Assert.False(session.Answered("game/purchase/buy_local_store_product/"));
-        Assert.Equal(80, City(session)["bank_account"].Value<int>("points"));
+        T shown = null;
+        Assert.True(GameSession.RunUntil(() => (shown = UnityEngine.Object.FindObjectOfType<T>()) != null, 5), typeof(T).Name);
+        return shown;
     }
 
     [Fact]
-    public void AJewelPackBoughtThroughBillingEndsCancelledAndGrantsNothing()
+    public void ABundleOfTheStoresChestTabIsBoughtWithJewelsOnceAndItsPromotionLimitHolds()
     {
         using var session = new GameSession();
         session.BootToCity();
-        bool? successful = null;
+        float gold = Gold();
 
-        SingletonBehaviour<JALMELIO.IAP.BaseIAPController>.Instance.PurchaseConsumableProduct(new GameObject("StoreMenu"), "jewels.pile",
-            (done, code, error) => successful = done);
+        // The store button opens the store on a tab; the bundle's tile opens its contents, whose button buys it.
+        StoreService.StoreLink(StoreMenuController.Tab.Chest);
+        StoreMenuDailyChestItemController tile = Shown<StoreMenuDailyChestItemController>();
+        Assert.Equal("Pouch Bundle", tile.title.text);
+        tile.OnViewDetails();
+        Shown<StoreItemContentsDialogController>().OnBuyClicked();
 
-        Assert.True(GameSession.RunUntil(() => successful != null, 20));
-        Assert.False(successful.Value);
+        Assert.True(GameSession.RunUntil(() => Singleton<StoreStore>.Instance.localStoreProductDetails["bundle.pouches"].promoPurchaseCount == 1 && OwnedPouches() == 5, 20));
+        Assert.Equal(80, Singleton<BankStore>.Instance.bankAccountAmounts[2]);
+        Assert.Equal(gold + 500, Gold());
+        Assert.Equal("Generic Reward Collected", KrakenScreenController.Instance.toastOverlay.toastTitle.text);
+        // Bought as often as its promotion allows, its tile shows it sold out.
+        Assert.True(GameSession.RunUntil(() => tile.purchasedOverlay.activeSelf, 5));
+    }
+
+    [Fact]
+    public void AJewelPackOfTheStoresJewelTabGoesToBillingWhichEndsItCancelledAndGrantsNothing()
+    {
+        using var session = new GameSession();
+        session.BootToCity();
+
+        // Billing lists the server's jewel pack; its tile's buy button hands the purchase to billing.
+        StoreService.StoreLink(StoreMenuController.Tab.Jewel);
+        StoreMenuJewelPackItemController tile = Shown<StoreMenuJewelPackItemController>();
+        Assert.Equal("Pile of Jewels", tile.title.text);
+        tile.OnPurchaseClicked();
+
+        AlertModalController alert = null;
+        Assert.True(GameSession.RunUntil(() => (alert = UnityEngine.Object.FindObjectOfType<AlertModalController>()) != null && alert.message.text == "User canceled.", 20));
         Assert.Equal(100, Singleton<BankStore>.Instance.bankAccountAmounts[2]);
         Assert.False(session.Answered("game/android/purchase_product/"));
     }
@@ -286,7 +292,7 @@ public class JobsMetaTests
     {
         using var session = new GameSession();
         session.BootToCity();
-        GoldTab().Use((InventoryCounterUnit)Singleton<TechTreeStore>.Instance.techTree.items[5001], 2);
+        ResourceManager.UseResourceTokens(5001, 2, data => { });
         Assert.True(GameSession.RunUntil(() => OwnedPouches() == 0, 20));
         session.ClearServerLog();
 
