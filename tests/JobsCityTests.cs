@@ -214,8 +214,9 @@ public class JobsCityTests : IDisposable
         Assert.True(GameSession.RunUntil(() => RequirementStore.Instance.userRequirements.ContainsKey(3002), 20), session.Trace);
         Assert.Equal(1, RequirementStore.Instance.userRequirements[3002].level);
         Assert.Empty(RequirementStore.Instance.researches);
-        // Agriculture's 5% food bonus on the farm's 600 a second.
-        Assert.Equal(630f, ResourceStore.Instance.serverResources[2].rate);
+        // Agriculture's 5% food bonus on the farm's 6 a second (600 hundredths), the rate the client's attributes give.
+        Assert.Equal(6.3f, ResourceStore.Instance.serverResources[2].rate);
+        Assert.Equal(AttributeStore.Instance.Query(AttributeType.RES2_PRODUCTION), ResourceStore.Instance.serverResources[2].rate, 3);
     }
 
     [Fact]

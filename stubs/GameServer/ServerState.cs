@@ -82,7 +82,7 @@ namespace GameServerStandIn
             return string.IsNullOrEmpty(refreshToken) ? null : accounts.Values.FirstOrDefault(a => a.RefreshToken == refreshToken);
         }
 
-        /// <summary>A new account gets a copy of the seed's starting city, producing from now on, and a welcome notice.</summary>
+        /// <summary>A new account gets a copy of the seed's starting city, producing from now on at its buildings' rates, and a welcome notice.</summary>
         public Account CreateAccount(string username)
         {
             int userId = nextUserId++;
@@ -95,6 +95,7 @@ namespace GameServerStandIn
                 City = (JObject)Seed["city"].DeepClone(),
             };
             account.City["resources_updated_at"] = Now;
+            City.UpdateRates(this, account);
             AddNotice(account, Seed.Value<int>("welcome_notice_type"), "Welcome, " + account.Username + "!");
             accounts[userId] = account;
             MarkChanged();

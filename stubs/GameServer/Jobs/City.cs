@@ -120,10 +120,21 @@ namespace GameServerStandIn
         #region Attributes
 
         /// <summary>
+        /// The attributes the client's AttributeKey gives a Scale (its AttributeStore divides the stored
+        /// values by it): the resource production additions are hundredths of a unit a second. The PvE
+        /// energy additions carry one too, but the server reads them nowhere.
+        /// </summary>
+        private static readonly Dictionary<string, double> Scales = new Dictionary<string, double>
+        {
+            { "res1_production_addition", 100 }, { "res2_production_addition", 100 }, { "res3_production_addition", 100 }, { "res4_production_addition", 100 },
+        };
+
+        /// <summary>
         /// The sum of one attribute (e.g. "construction_timer_boost") over the buildings that stand
         /// and every requirement level the player holds (researches, buildings' levels and counts),
         /// read from their stats as the tech tree gives them, as the client's AttributeStore adds them,
-        /// and over what the dragons and the dragonstones set in slots give (Jobs.DragonAttribute).
+        /// and over what the dragons and the dragonstones set in slots give (Jobs.DragonAttribute),
+        /// divided by the attribute's scale.
         /// </summary>
         public static double Attribute(ServerState state, Account account, string name)
         {
@@ -146,7 +157,7 @@ namespace GameServerStandIn
                     sum += requirement["levels"]?[Key(owned.Value<int>("level"))]?["attributes"]?.Value<double?>(name) ?? 0;
                 }
             }
-            return sum;
+            return Scales.TryGetValue(name, out double scale) ? sum / scale : sum;
         }
 
         /// <summary>
@@ -205,7 +216,7 @@ namespace GameServerStandIn
             }
         }
 
-        /// <summary>Each resource's rate from the res{n}_production attributes of what stands and what is researched.</summary>
+        /// <summary>Each resource's rate (a second) from the res{n}_production attributes of what stands and what is researched.</summary>
         public static void UpdateRates(ServerState state, Account account)
         {
             foreach (var pair in Obj(account.City, "resources").Properties())
