@@ -42,8 +42,16 @@ public class JobsMetaTests
         // Its egg and shards are the Emberwing's, which hatches as the dragon spire's hatch button does.
         UserHero egg = Singleton<HeroStore>.Instance.userHeroes[1];
         Assert.True(egg.unlocked && egg.CanHatch());
+        ulong power = ProfileService.GetPower();
         HeroService.HeroHireStart(new GameObject("DragonSpire"), 1);
         Assert.True(GameSession.RunUntil(() => Singleton<HeroStore>.Instance.userHeroes[1].active, 20));
+
+        // The hatchling's power (100 at level 1) counts in the profile and on the power leaderboard alike.
+        Assert.Equal(power + 100, ProfileService.GetPower());
+        LeaderboardPacket users = null;
+        LeaderboardManager.GetUserPowerLeaderboard(p => users = p);
+        Assert.True(GameSession.RunUntil(() => users != null, 20));
+        Assert.Equal(ProfileService.GetPower(), users.userPowerLeaderboardUserInfo.score);
     }
 
     [Fact]
