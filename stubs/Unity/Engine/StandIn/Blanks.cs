@@ -33,12 +33,17 @@ namespace UnityEngine.StandIn
 
         public static readonly object NotDecided = new object();
 
-        /// <summary>The part the editor puts where a field names an abstract kind of the engine's UI part (of the game's: its only kind).</summary>
+        /// <summary>
+        /// The part the editor puts where a field names an abstract kind of the engine's UI part (a layout
+        /// group: a list's, vertical; of the game's: its only kind).
+        /// </summary>
         private static readonly Dictionary<Type, Type> usualParts = new Dictionary<Type, Type>
         {
             { typeof(TMPro.TMP_Text), typeof(TMPro.TextMeshProUGUI) },
             { typeof(UI.Graphic), typeof(UI.Image) },
             { typeof(UI.MaskableGraphic), typeof(UI.Image) },
+            { typeof(UI.LayoutGroup), typeof(UI.VerticalLayoutGroup) },
+            { typeof(UI.HorizontalOrVerticalLayoutGroup), typeof(UI.VerticalLayoutGroup) },
         };
 
         /// <summary>
