@@ -10,7 +10,8 @@ namespace UnityEngine.StandIn
     /// fields as the engine's deserialization leaves them (lists, arrays and serializable classes
     /// never null, strings empty), a reference to an object or component a blank child carrying it
     /// (a UI part, a button or one of the game's UI behaviours, drawn by an image of its own, a
-    /// scroll view scrolling a content of its own in a viewport of its own), a reference to the game kind of an enclosing object
+    /// scroll view scrolling a content of its own in a viewport of its own, a pool's object a row of
+    /// the kind the pool is named after), a reference to the game kind of an enclosing object
     /// that object, one hidden from the editor unset, a reference to a settings asset a blank asset.
     /// Art (sprites, textures, materials, fonts, meshes, clips) is a blank placeholder named after
     /// its field, and an image part draws a blank sprite named after its part. A settings asset's
@@ -166,6 +167,90 @@ namespace UnityEngine.StandIn
             return kind;
         }
 
+        private static readonly Dictionary<string, Type> pooledKinds = new Dictionary<string, Type>();
+
+        /// <summary>
+        /// The game's kind a pool hands out, for a blank pool part named after its field (rallyTimeItemPool:
+        /// RallyTimeItemController): the kind whose name ends with the pool's (less "Pool", with or without
+        /// "Controller"), or failing that with its last words (pvpDragonItemPool: a DragonItem), at least two;
+        /// of several, the one sharing most words with the holder's kind (a BattleReportDialog's
+        /// dragonItemPool: BattleReportDialogDragonItemController), then the shortest.
+        /// </summary>
+        private static Type PooledKind(Component pool)
+        {
+            string name = pool.gameObject.name;
+            Transform holder = pool.transform.parent;
+            if (IsEngineType(pool.GetType()) || holder == null || name.Length <= 4 || !name.EndsWith("Pool", StringComparison.Ordinal))
+            {
+                return null;
+            }
+            var holderWords = new HashSet<string>();
+            foreach (Component component in holder.GetComponents<Component>())
+            {
+                if (component != null && !IsEngineType(component.GetType()))
+                {
+                    holderWords.UnionWith(Words(component.GetType().Name));
+                }
+            }
+            string key = name + ":" + string.Join(" ", holderWords);
+            Type kind;
+            if (pooledKinds.TryGetValue(key, out kind))
+            {
+                return kind;
+            }
+            List<string> stem = Words(name.Substring(0, name.Length - 4));
+            stem.Remove(CONTROLLER);
+            var kinds = new List<Type>();
+            for (int skip = 0; kinds.Count == 0 && (skip == 0 || stem.Count - skip >= 2) && skip < stem.Count; skip++)
+            {
+                List<string> run = stem.GetRange(skip, stem.Count - skip);
+                foreach (Type t in pool.GetType().Assembly.GetTypes())
+                {
+                    if (t.IsAbstract || !typeof(Component).IsAssignableFrom(t))
+                    {
+                        continue;
+                    }
+                    List<string> words = Words(t.Name);
+                    if (words[words.Count - 1] == CONTROLLER)
+                    {
+                        words.RemoveAt(words.Count - 1);
+                    }
+                    if (words.Count >= run.Count && string.Join(" ", words.GetRange(words.Count - run.Count, run.Count)) == string.Join(" ", run))
+                    {
+                        kinds.Add(t);
+                    }
+                }
+                Func<Type, int> shared = t => Words(t.Name).FindAll(w => w != CONTROLLER && !run.Contains(w) && holderWords.Contains(w)).Count;
+                kinds.Sort((a, b) => shared(a) != shared(b) ? shared(b) - shared(a)
+                    : a.Name.Length != b.Name.Length ? a.Name.Length - b.Name.Length : string.CompareOrdinal(a.Name, b.Name));
+            }
+            return pooledKinds[key] = kinds.Count > 0 ? kinds[0] : null;
+        }
+
+        private const string CONTROLLER = "Controller";
+
+        /// <summary>The words of a name in camel case (an acronym one word).</summary>
+        private static List<string> Words(string name)
+        {
+            var words = new List<string>();
+            int start = 0;
+            for (int i = 1; i <= name.Length; i++)
+            {
+                bool boundary = i == name.Length || name[i] == '_'
+                    || (char.IsUpper(name[i]) && (!char.IsUpper(name[i - 1]) || (i + 1 < name.Length && char.IsLower(name[i + 1]))));
+                if (boundary)
+                {
+                    string word = name.Substring(start, i - start).Trim('_');
+                    if (word.Length > 0)
+                    {
+                        words.Add(char.ToUpperInvariant(word[0]) + word.Substring(1));
+                    }
+                    start = i;
+                }
+            }
+            return words;
+        }
+
         private static bool IsEngineType(Type type)
         {
             return type.Assembly == typeof(Object).Assembly || type == typeof(object);
@@ -234,7 +319,20 @@ namespace UnityEngine.StandIn
             }
             if (type == typeof(GameObject))
             {
-                return owner != null && depth < DEPTH ? Child(owner, name, new Type[0], resolve, depth) : null;
+                if (owner == null || depth >= DEPTH)
+                {
+                    return null;
+                }
+                // The object a pool copies: a row of the kind the pool is named after (a layout element, as
+                // a list's rows are), kept out of the running scene.
+                Type item = PooledKind(owner);
+                if (item == null)
+                {
+                    return Child(owner, name, new Type[0], resolve, depth);
+                }
+                GameObject pooled = Child(owner, name, new[] { item, typeof(UI.LayoutElement) }, resolve, depth);
+                pooled.SetActive(false);
+                return pooled;
             }
             if (typeof(Component).IsAssignableFrom(type))
             {
