@@ -10,8 +10,9 @@ namespace UnityEngine.StandIn
     /// fields as the engine's deserialization leaves them (lists, arrays and serializable classes
     /// never null, strings empty), a reference to an object or component a blank child carrying it
     /// (a UI part, a button or one of the game's UI behaviours, drawn by an image of its own, a
-    /// scroll view scrolling a content of its own in a viewport of its own, a pool's object a row of
-    /// the kind the pool is named after), a reference to the game kind of an enclosing object
+    /// scroll view scrolling a content of its own in a viewport of its own, a control of the game's
+    /// named after one of the engine's beside that control, a pool's object a row of the kind the
+    /// pool is named after), a reference to the game kind of an enclosing object
     /// that object, one hidden from the editor unset, a reference to a settings asset a blank asset.
     /// Art (sprites, textures, materials, fonts, meshes, clips) is a blank placeholder named after
     /// its field, and an image part draws a blank sprite named after its part. A settings asset's
@@ -121,6 +122,12 @@ namespace UnityEngine.StandIn
             {
                 Fill(carried, resolve, depth + 1);
             }
+            // A control of the game's named after the engine's (a NativeInputField) works that control beside it.
+            Type control = IsEngineType(type) ? null : Array.Find(Controls, t => type.Name.EndsWith(t.Name, StringComparison.Ordinal) && !t.IsAssignableFrom(type));
+            if (control != null && go.GetComponent(control) == null)
+            {
+                Fill(go.AddComponent(control), resolve, depth + 1);
+            }
             if (component is EventSystems.UIBehaviour && !IsEngineType(type) && go.GetComponent<UI.Graphic>() == null)
             {
                 go.AddComponent<UI.Image>();
@@ -151,6 +158,18 @@ namespace UnityEngine.StandIn
                 }
             }
             return component;
+        }
+
+        private static Type[] controls;
+
+        /// <summary>The engine's controls (buttons, toggles, input fields, ...).</summary>
+        private static Type[] Controls
+        {
+            get
+            {
+                return controls ?? (controls = Array.FindAll(typeof(UI.Selectable).Assembly.GetTypes(),
+                    t => typeof(UI.Selectable).IsAssignableFrom(t) && !t.IsAbstract && t.IsPublic));
+            }
         }
 
         private static readonly Dictionary<Type, Type> onlyKinds = new Dictionary<Type, Type>();
