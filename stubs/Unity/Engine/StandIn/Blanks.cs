@@ -10,9 +10,10 @@ namespace UnityEngine.StandIn
     /// fields as the engine's deserialization leaves them (lists, arrays and serializable classes
     /// never null, strings empty), a reference to an object or component a blank child carrying it
     /// (a UI part, a button or one of the game's UI behaviours, drawn by an image of its own, a
-    /// scroll view scrolling a content of its own in a viewport of its own, a control of the game's
-    /// named after one of the engine's beside that control, a pool's object a row of the kind the
-    /// pool is named after), a reference to the game kind of an enclosing object
+    /// scroll view scrolling a content of its own in a viewport as tall as the screen, a layout
+    /// element asking for the size its part is drawn at, a control of the game's named after one
+    /// of the engine's beside that control, a pool's object a row of the kind the pool is named
+    /// after), a reference to the game kind of an enclosing object
     /// that object, one hidden from the editor unset, a reference to a settings asset a blank asset.
     /// Art (sprites, textures, materials, fonts, meshes, clips) is a blank placeholder named after
     /// its field, and an image part draws a blank sprite named after its part. A settings asset's
@@ -143,12 +144,21 @@ namespace UnityEngine.StandIn
             {
                 if (scrollRect.viewport == null)
                 {
+                    // A list fills its dialog, and the dialog the screen.
                     scrollRect.viewport = (RectTransform)Child(scrollRect, "Viewport", new Type[0], resolve, depth).transform;
+                    scrollRect.viewport.sizeDelta = new Vector2(scrollRect.viewport.sizeDelta.x, Screen.height);
                 }
                 if (scrollRect.content == null)
                 {
                     scrollRect.content = (RectTransform)Child(scrollRect, "Content", new Type[0], resolve, depth).transform;
                 }
+            }
+            // A layout element asks for the size its part was drawn at (lists read their rows' heights).
+            foreach (UI.LayoutElement element in go.GetComponents<UI.LayoutElement>())
+            {
+                Rect drawn = ((RectTransform)go.transform).rect;
+                element.preferredWidth = element.preferredWidth < 0 ? drawn.width : element.preferredWidth;
+                element.preferredHeight = element.preferredHeight < 0 ? drawn.height : element.preferredHeight;
             }
             foreach (UI.Image image in go.GetComponents<UI.Image>())
             {
