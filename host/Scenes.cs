@@ -172,6 +172,12 @@ namespace Host
             { "RealmController.troopPool.pooledObject", new[] { "RealmTroopController", "PlayMakerFSM", "PlayMakerFSMStateNotifier", "Animator", "SpriteRenderer" } },
             { "RealmController.dragonPool.pooledObject", new[] { "RealmDragonController", "PlayMakerFSM", "PlayMakerFSMStateNotifier", "Animator", "SpriteRenderer" } },
             { "RealmController.characterPool.pooledObject", new[] { "RealmCharacterController", "PlayMakerFSM", "PlayMakerFSMStateNotifier", "Animator", "SpriteRenderer" } },
+            // The clan help dialog pages through the player's own requests, a panel each.
+            { "ClanHelpRequestDialogController.scrollViewItemPool.pooledObject", new[] { "ClanHelpRequestPanelItemViewController" } },
+            // A battle's and a gathering's report list their rewards, a cell each, and a gathering's its dragons as a battle's does.
+            { "BattleReportDialogController.rewardItemPool.pooledObject", new[] { "ReportRewardCellController" } },
+            { "GatheringReportDialogController.rewardItemPool.pooledObject", new[] { "ReportRewardCellController" } },
+            { "GatheringReportDialogController.dragonItemPool.pooledObject", new[] { "BattleReportDialogDragonItemController", "LayoutElement" } },
         };
 
         /// <summary>
@@ -230,6 +236,13 @@ namespace Host
             { "[UI]_" + REALM_CONTEXT_CONTROL, new[] { "RealmContextControlController" } },
             // The march dialog, whose showcase holds the dragons chosen for the march.
             { "[UI]_" + SETUP_MARCH_DIALOG, new[] { "SetupMarchDialogController" } },
+            // The clan's help requests, the reports whose rewards the wiring table sets, and the realm's markers at the
+            // screen's edge (pins, marches, fights) whose icons the pin list shows.
+            { "[UI]_ClanHelpRequestDialog", new[] { "ClanHelpRequestDialogController" } },
+            { "[UI]_BattleReportDialog", new[] { "BattleReportDialogController" } },
+            { "[UI]_GatheringReportDialog", new[] { "GatheringReportDialogController" } },
+            { "[UI]_" + REALM_DISCOVERY, new[] { "RealmDiscoveryController" } },
+            { "[UI]_" + REALM_DISCOVERY_INDICATOR, new[] { "RealmDiscoveryIndicatorController" } },
         };
 
         private static KeyValuePair<string, Root[]> Scene(string name, params Root[] roots)
@@ -251,6 +264,8 @@ namespace Host
         private const string BOTTOM_HUD = "BottomHud";
         private const string SETUP_MARCH_DIALOG = "SetupMarchDialog";
         private const string REALM_CONTEXT_CONTROL = "RealmContextControl";
+        private const string REALM_DISCOVERY = "RealmDiscovery";
+        private const string REALM_DISCOVERY_INDICATOR = "RealmDiscoveryIndicator";
         /// <summary>The dragon pedestals of a dialog's showcase.</summary>
         private const int SHOWCASE_SLOTS = 3;
 
@@ -277,7 +292,7 @@ namespace Host
                 ((KrakenScreenController)component).hudPrefabAssetNames = new[] { TOP_HUD, RESOURCE_TOP_HUD, BOTTOM_HUD };
                 // With no menu open the game screen shows the top and bottom HUDs.
                 ((KrakenScreenController)component).defaultHudConfiguration = new JALMELIO.UI.AbstractMenuController.HudConfiguration { topHud = true, bottomHud = true };
-                ((KrakenScreenController)component).controlPrefabAssetNames = new[] { REALM_LOADING_INDICATOR, REALM_CONTEXT_CONTROL };
+                ((KrakenScreenController)component).controlPrefabAssetNames = new[] { REALM_LOADING_INDICATOR, REALM_CONTEXT_CONTROL, REALM_DISCOVERY };
                 // The HUDs it makes as it wakes, for the audio to watch from the start.
                 ((KrakenScreenController)component).hudPrefabs = new JALMELIO.UI.AbstractViewController[] { Resources.Load<AttackIndicatorController>("[UI]_" + ATTACK_INDICATOR) };
             };
@@ -364,6 +379,15 @@ namespace Host
             settings["TopHudController"] = Meters;
             // The nudges that bring a player back: a day, then three days after leaving.
             settings["KrakenLocalNotificationController"] = component => ((KrakenLocalNotificationController)component).nudgeIntervalsInDays = new[] { 1f, 3f };
+            // The clan help dialog's own requests page sideways. The realm's markers (copies of their prefab): an icon for
+            // each kind of pin (by its type, the last a march's), and for a fight and a gathering.
+            settings["ClanHelpRequestDialogController"] = component => ((ClanHelpRequestDialogController)component).scrollView = Paged(component);
+            settings["RealmDiscoveryController"] = component =>
+            {
+                ((RealmDiscoveryController)component).indicatorPrefab = Resources.Load<RealmDiscoveryIndicatorController>("[UI]_" + REALM_DISCOVERY_INDICATOR);
+                ((RealmDiscoveryController)component).otherIcons = Enum.GetNames(typeof(Bookmark.Type)).Select(type => Icon("Pin" + type)).ToArray();
+                ((RealmDiscoveryController)component).activityIcons = new[] { Icon("Combat"), Icon("Gathering") };
+            };
             foreach (var scene in scenes)
             {
                 Root[] roots = scene.Value;
@@ -406,6 +430,14 @@ namespace Host
             hud.stoneMeter = meter("stoneMeter", ResourceType.STONE);
             hud.jewelMeter = Blanks.Child(component, "jewelMeter", new[] { typeof(BankMeterController) }).GetComponent<BankMeterController>();
             hud.jewelMeter.bankAccountType = BankAccountType.POINTS;
+        }
+
+        /// <summary>A blank icon of that name.</summary>
+        private static Sprite Icon(string name)
+        {
+            Sprite icon = Sprite.Create(new Texture2D(1, 1), new Rect(0, 0, 1, 1), Vector2.zero);
+            icon.name = name;
+            return icon;
         }
 
         /// <summary>A paginated scroll view (its scroll view scrolls sideways only) of a dialog's.</summary>

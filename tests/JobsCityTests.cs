@@ -306,7 +306,12 @@ public class JobsCityTests : IDisposable
 
         TimerManager.GetTimerHelpRequests(null);
         Assert.True(GameSession.RunUntil(() => TimerStore.Instance.groupHelpRequests.Count == 1, 20), session.Trace);
-        TimerService.SendTimerHelpsAll(Caller());
+        // The clan help dialog pages through our own request and lists the mate's, whose help button helps it.
+        KrakenScreenController.Instance.ShowDialog<ClanHelpRequestDialogController>();
+        ClanHelpRequestDialogController dialog = null;
+        Assert.True(GameSession.RunUntil(() => (dialog = UnityEngine.Object.FindObjectOfType<ClanHelpRequestDialogController>()) != null, 5));
+        Assert.Single(dialog.scrollView.GetComponentsInChildren<ClanHelpRequestPanelItemViewController>());
+        ((ClanHelpRequestListItemViewController)dialog.tableView.GetCellAtRow(0)).OnHelpButtonClicked();
 
         Assert.True(GameSession.RunUntil(() => TimerStore.Instance.groupHelpRequests.Values.All(h => h.HelpCount == 1), 20), session.Trace);
         Assert.Equal(mateCompletion - 60, mate.City["constructions"]["1"].Value<int>("completion_date"));
@@ -315,6 +320,7 @@ public class JobsCityTests : IDisposable
         {
             { "recipient_id", new List<string> { mate.UserId.ToString() } }, { "timer_type", new List<string> { "0" } }, { "slot", new List<string> { "0" } },
         }, Player)).Status);
+        Assert.True(session.Errors.Length == 0, session.Trace);
     }
 
     [Fact]

@@ -83,6 +83,13 @@ public class JobsRealmTests
         }
     }
 
+    private static T Shown<T>() where T : UnityEngine.Object
+    {
+        T shown = null;
+        Assert.True(GameSession.RunUntil(() => (shown = UnityEngine.Object.FindObjectOfType<T>()) != null, 5), typeof(T).Name + " not shown");
+        return shown;
+    }
+
     private static Account Me(GameSession session)
     {
         return session.Server.State.Accounts.First(a => a.UserId == UserStore.Instance.gameUser.userId);
@@ -369,12 +376,19 @@ public class JobsRealmTests
         Browse(own.x, own.y);
         Assert.True(GameSession.RunUntil(() => RealmStore.Instance.userMarches.GetValueOrDefault(scout.key)?.returning == true, 10));
 
-        // The scouts' report: what stands in the rival's city.
-        Assert.Null(Call((ok, failed) => CombatManager.GetScout(scout.objectId, data => ok(), Failed(failed))));
+        // The scouts' report, opened from the report inbox: what stands in the rival's city.
+        Assert.True(GameSession.RunUntil(() => Singleton<NoticeStore>.Instance.notices.Values.Any(n => n.type == NoticeType.SCOUT), 10));
+        KrakenScreenController.Instance.ShowDialog<CombatDialogController>();
+        CombatDialogController inbox = Shown<CombatDialogController>();
+        Assert.True(GameSession.RunUntil(() => Singleton<CombatStore>.Instance.scoutResults.ContainsKey(scout.objectId), 10));
+        ((CombatDialogItemController)inbox.tableView.GetCellAtRow(0)).OnViewButtonClicked();
+        ScoutReportDialogController report = Shown<ScoutReportDialogController>();
         ScoutResult seen = Singleton<CombatStore>.Instance.scoutResults[scout.objectId];
         Assert.Equal("Rival", seen.targetName);
         Assert.Equal(120, seen.troops.Single(t => t.troopId == SPEARMAN).amount);
         Assert.Equal(rival.City["resources"]["1"].Value<long>("amount"), seen.res1);
+        Assert.Equal(seen.troops.Count, report.GetComponentsInChildren<ScoutReportDialogTroopItemController>().Length);
+        Assert.True(session.Errors.Length == 0, session.Trace);
     }
 
     [Fact]
@@ -662,17 +676,24 @@ public class JobsRealmTests
         Assert.Equal(new[] { 12, 34 }, new[] { pin.x, pin.y });
         Assert.Same(pin, RealmStore.Instance.GetBookmarkAt(12, 34));
 
-        Assert.Null(Call((ok, failed) => WorldManager.DeleteBookmark(pin.bookmarkId, data => ok(), Failed(failed))));
-        Assert.Empty(RealmStore.Instance.bookmarks);
-        Assert.Empty((JObject)Me(session).City["bookmarks"]);
-
         int slots = session.Server.State.Config.Value<int>("max_bookmark_slots");
-        for (int i = 0; i < slots; i++)
+        for (int i = 1; i < slots; i++)
         {
             Assert.Null(Call((ok, failed) => WorldManager.CreateBookmark(i, 1, "Pin " + i, Bookmark.Type.PVE, p => ok(), Failed(failed))));
         }
         Assert.Contains("slots", Call((ok, failed) => WorldManager.CreateBookmark(100, 1, "One more", Bookmark.Type.PVE, p => ok(), Failed(failed))));
         Assert.Equal(slots, RealmStore.Instance.bookmarks.Count);
+
+        // The pin list, as the pin bar opens it, lists them by name; in its trash mode the second row's delete button removes its pin.
+        KrakenScreenController.Instance.ShowDialog<PinDialogController>();
+        PinDialogController list = Shown<PinDialogController>();
+        list.trashToggle.isOn = true;
+        list.OnTrashButtonClicked(true);
+        ((PinDialogItemController)list.tableView.GetCellAtRow(1)).OnDeleteButtonClicked();
+        Assert.True(GameSession.RunUntil(() => RealmStore.Instance.bookmarks.Count == slots - 1, 10));
+        Assert.DoesNotContain(RealmStore.Instance.bookmarks.Values, b => b.name == "Pin 1");
+        Assert.Equal(slots - 1, ((JObject)Me(session).City["bookmarks"]).Count);
+        Assert.True(session.Errors.Length == 0, session.Trace);
     }
 
     /// <summary>The game's alert, once it shows a message with the given text.</summary>
@@ -818,11 +839,18 @@ public class JobsRealmTests
         ulong troops = CityTroops(SPEARMAN);
         float stored = Singleton<ResourceStore>.Instance.serverResources[kind.rewardId].amount;
 
-        // As the march dialog's gather button sends it: 50 spearmen carry 400.
-        UserMarchPacket packet = null;
-        Assert.Null(Call((ok, failed) => WorldManager.SendUserGatheringMarch(node.objectType, node.objectId, node.x, node.y, new List<int> { EMBERWING },
-            new Dictionary<int, ulong> { { SPEARMAN, 50 } }, null, p => { packet = p; ok(); }, Failed(failed))));
-        March march = packet.RequestMarch;
+        // The node, tapped, shows its preview, whose gather button opens the march dialog; its gather button sends the
+        // dragon (auto-filled) and 50 spearmen, who carry 400.
+        KrakenScreenController.Instance.ShowRealmMenu(node, true);
+        RewardNodePreviewDialogController preview = Shown<RewardNodePreviewDialogController>();
+        Assert.Single(preview.GetComponentsInChildren<RewardItemController>());
+        preview.OnGatherButtonClicked();
+        SetupMarchDialogController dialog = Shown<SetupMarchDialogController>();
+        dialog.UpdateSelectedTroop(TechTreeStore.Instance.techTree.troops[SPEARMAN], 50);
+        dialog.UpdateSelectedTroop(TechTreeStore.Instance.techTree.troops[5002], 0);
+        dialog.OnGatherPressed();
+        March march = null;
+        Assert.True(GameSession.RunUntil(() => (march = RealmStore.Instance.userMarches.Values.FirstOrDefault(m => m.marchType == MarchType.USER_GATHERING)) != null, 10), session.Trace);
         Assert.Equal(MarchType.USER_GATHERING, march.marchType);
         Assert.Equal(node.key, march.DestinationSiteKey);
         Assert.Equal(kind.name, march.targetName);
@@ -849,8 +877,13 @@ public class JobsRealmTests
         Assert.Null(RealmStore.Instance.GetOngoingGatheringActivity(node.key, true));
         Arrive(session, Me(session), RealmStore.Instance.userMarches[march.key]);
         Assert.Null(Call((ok, failed) => NonessentialManager.PollWorldUserState((int)march.marchType, march.objectId, 0, data => ok(), Failed(failed))));
+        // Its report, opened from the report inbox, shows the dragon that led it.
         Notice notice = Singleton<NoticeStore>.Instance.notices.Values.Single(n => n.type == NoticeType.GATHERING);
-        Assert.Null(Call((ok, failed) => CombatManager.GetGathering(notice.gatheringInstanceId, data => ok(), Failed(failed))));
+        KrakenScreenController.Instance.ShowDialog<CombatDialogController>();
+        CombatDialogController inbox = Shown<CombatDialogController>();
+        Assert.True(GameSession.RunUntil(() => Singleton<CombatStore>.Instance.gatheringResults.GetValueOrDefault(notice.gatheringInstanceId)?.completed == true, 10));
+        ((CombatDialogItemController)inbox.tableView.GetCellAtRow(0)).OnViewButtonClicked();
+        Assert.Single(Shown<GatheringReportDialogController>().GetComponentsInChildren<BattleReportDialogDragonItemController>());
         ResourceGathering report = Singleton<CombatStore>.Instance.gatheringResults[notice.gatheringInstanceId];
         Assert.True(report.completed && report.IsSuccess);
         Assert.Equal(400, report.amountGathered);

@@ -27,6 +27,13 @@ public class JobsSocialTests
         return session.Server.Dispatch(new Request(path, form, player));
     }
 
+    private static T Shown<T>() where T : UnityEngine.Object
+    {
+        T shown = null;
+        Assert.True(GameSession.RunUntil(() => (shown = UnityEngine.Object.FindObjectOfType<T>()) != null, 5), typeof(T).Name + " not shown");
+        return shown;
+    }
+
     private static Account Me(GameSession session)
     {
         return session.Server.State.Accounts.First(a => a.UserId == UserStore.Instance.gameUser.userId);
@@ -103,20 +110,43 @@ public class JobsSocialTests
         Assert.Equal("truce?", mail.data.subject);
         Assert.Equal(1, MailStore.Instance.unreadCount.val);
 
-        MailStore.Instance.MarkMailRead(mail, null);
+        // Opened from the inbox, it is marked read.
+        KrakenScreenController.Instance.ShowDialog<InboxDialogController>();
+        InboxDialogController inbox = Shown<InboxDialogController>();
+        ((InboxDialogItemController)inbox.tableView.GetCellAtRow(0)).OnViewButtonClicked();
+        InboxMailDialogController read = Shown<InboxMailDialogController>();
         Assert.True(GameSession.RunUntil(() => session.Answered("game/message/mark_mail_read/"), 20));
         Assert.True(((JArray)Me(session).City["mails"]).Single()["data"].Value<bool>("read"));
         Assert.Equal(0, MailStore.Instance.unreadCount.val);
 
-        MessageManager.SendMail("Rival", "re: truce?", "agreed", mail.id, null);
+        // Its reply button opens the compose modal addressed to the sender.
+        read.OnReplyButtonClicked();
+        InboxComposeModalController compose = Shown<InboxComposeModalController>();
+        Assert.Equal("Rival", compose.recipientInput.text);
+        Assert.Equal("Re: truce?", compose.subjectInput.text);
+        compose.messageInput.text = "agreed";
+        compose.OnSendButtonClicked();
         Assert.True(GameSession.RunUntil(() => ((JArray)rival.City["mails"])?.Count == 1, 20));
         JToken reply = ((JArray)rival.City["mails"]).Single();
         Assert.Equal("let us talk", reply["data"]["parent_message"].Value<string>("message"));
         Assert.True(GameSession.RunUntil(() => MailStore.Instance.mails[mail.id].data.replied, 20));
 
-        MailStore.Instance.RemoveMail(MailStore.Instance.mails[mail.id], null);
+        // The inbox's compose button writes a new mail.
+        inbox.OnComposeButtonClicked();
+        Assert.True(GameSession.RunUntil(() => compose.gameObject.activeInHierarchy && compose.recipientInput.interactable, 5));
+        compose.recipientInput.text = "Rival";
+        compose.subjectInput.text = "again";
+        compose.messageInput.text = "still there?";
+        compose.OnSendButtonClicked();
+        Assert.True(GameSession.RunUntil(() => ((JArray)rival.City["mails"]).Count == 2, 20));
+        Assert.Equal("again", ((JArray)rival.City["mails"]).Last()["data"].Value<string>("subject"));
+
+        // The mail's delete button removes it.
+        ((InboxDialogItemController)inbox.tableView.GetCellAtRow(0)).OnViewButtonClicked();
+        Shown<InboxMailDialogController>().OnDeleteButtonClicked();
         Assert.True(GameSession.RunUntil(() => MailStore.Instance.mails.Count == 0, 20));
         Assert.Empty((JArray)Me(session).City["mails"]);
+        Assert.True(session.Errors.Length == 0, session.Trace);
     }
 
     [Fact]
@@ -148,15 +178,22 @@ public class JobsSocialTests
         Assert.Equal(50, BankStore.Instance.bankAccountAmounts[2]);
         int groupId = GroupStore.Instance.groupId.Value;
 
-        // A request waits; the owner hears of it by a GROUP_ALERT notice and loads the requests.
-        Account rival = session.Server.State.CreateAccount("Rival");
-        As(session, rival, "game/group/request_join/", ("group_id", groupId));
-        Assert.True(GameSession.RunUntil(() => GroupStore.Instance.joinRequests.ContainsKey(rival.UserId), 20), string.Join("\n", session.ServerLog));
-
-        GroupManager.AcceptJoin(groupId, rival.UserId, member => GroupStore.Instance.HandleUpdateMember(member), null);
+        // Requests wait; the owner hears of them by a GROUP_ALERT notice. The join requests dialog lists them under
+        // its header, and the second row's accept button takes that player in.
+        Account first = session.Server.State.CreateAccount("Suitor"), second = session.Server.State.CreateAccount("Rival");
+        As(session, first, "game/group/request_join/", ("group_id", groupId));
+        As(session, second, "game/group/request_join/", ("group_id", groupId));
+        Assert.True(GameSession.RunUntil(() => GroupStore.Instance.joinRequests.Count == 2, 20), string.Join("\n", session.ServerLog));
+        KrakenScreenController.Instance.ShowDialog<ClanJoinRequestDialog>();
+        Tacticsoft.TableView requests = Shown<ClanJoinRequestDialog>().tableView;
+        Assert.NotNull(requests.GetCellAtRow(1));
+        var row = (ClanJoinRequestListItemViewController)requests.GetCellAtRow(2);
+        Account rival = row.userName.text == second.Username ? second : first;
+        row.Accept();
         Assert.True(GameSession.RunUntil(() => GroupStore.Instance.members.ContainsKey(rival.UserId), 20));
-        Assert.Empty(GroupStore.Instance.joinRequests);
+        Assert.Single(GroupStore.Instance.joinRequests);
         Assert.Equal(groupId, rival.City["group_info"].Value<int>("group_id"));
+        Assert.True(session.Errors.Length == 0, session.Trace);
 
         // A member of the lowest rank may not kick; the owner may promote and kick.
         Reply refused = Call(session, rival, "game/group/drop_member/", ("group_id", groupId), ("member_id", Me(session).UserId));
@@ -319,30 +356,40 @@ public class JobsSocialTests
         Assert.True(GameSession.RunUntil(() => (notice = NoticeStore.Instance.notices.Values.FirstOrDefault(n => n.type == NoticeType.COMBAT)) != null, 20), string.Join("\n", session.ServerLog));
         Assert.Equal(id, notice.combatInstanceId);
 
-        // Read, then shared in the clan chat, where a clan mate may open it and an outsider may not.
-        CombatManager.GetCombat(id, null);
+        // Read from the report inbox (as the action menu opens it), then shared in the clan chat from the report,
+        // where a clan mate may open it and an outsider may not.
+        KrakenScreenController.Instance.ShowDialog<CombatDialogController>();
+        CombatDialogController inbox = Shown<CombatDialogController>();
+        var row = (CombatDialogItemController)inbox.tableView.GetCellAtRow(0);
         Assert.True(GameSession.RunUntil(() => CombatStore.Instance.combatResults.ContainsKey(id), 20));
+        row.OnViewButtonClicked();
+        BattleReportDialogController battle = Shown<BattleReportDialogController>();
         Combat report = CombatStore.Instance.combatResults[id];
         Assert.True(report.IsWorldPve && report.attackerSuccess);
         Assert.Equal("Sea Wolves", report.defenderName);
         Assert.Equal(Reward.Type.SENDER_AND_CLAN_SHARED_CLAN_CHEST, report.processedData.userRewards.Single().rewardType);
-        ChatService.ShareCombatReport(id);
+        Assert.Single(battle.GetComponentsInChildren<ReportRewardCellController>());
+        battle.OnShareButtonClicked();
         Assert.True(GameSession.RunUntil(() => ChatStore.Instance.groupChats.Values.Any(m => m.IsCombat), 20));
         Assert.Equal(id, ((CombatShallow)ChatStore.Instance.groupChats.Values.First(m => m.IsCombat).objectData).combatInstanceId);
         As(session, owner, "game/combat/get_shared_combat", ("instance_id", id), ("participant_id", Me(session).UserId));
         Account outsider = session.Server.State.CreateAccount("Outsider");
         Assert.Equal(403, Call(session, outsider, "game/combat/get_shared_combat", ("instance_id", id), ("participant_id", Me(session).UserId)).Status);
 
-        // Deleted as the report inbox does: the notice and its report leave the server; a second delete finds nothing.
-        NoticeStore.Instance.notices.Remove(notice.id);
-        CombatManager.RemoveResultNotice(notice.deletionHandle, combatInstanceId: id);
+        // Deleted from the inbox in its trash mode: the notice and its report leave the server; a second delete finds nothing.
+        KrakenScreenController.Instance.HideDialog<BattleReportDialogController>();
+        inbox.trashToggle.isOn = true;
+        inbox.OnTrashButtonClicked(true);
+        ((CombatDialogItemController)inbox.tableView.GetCellAtRow(0)).OnDeleteButtonClicked();
         Assert.True(GameSession.RunUntil(() => session.Answered("game/combat/remove_result_notice"), 20));
+        Assert.Null(inbox.tableView.GetCellAtRow(0));
         Assert.DoesNotContain(Me(session).Notices, n => n.Value<int>("id") == notice.id);
         Assert.Null(Me(session).City["combats"][id.ToString()]);
         string code = null;
         CombatManager.RemoveResultNotice(notice.deletionHandle, combatInstanceId: id, failure: (data, message) => code = data.Value<string>("code"), retry: false);
         Assert.True(GameSession.RunUntil(() => code != null, 20));
         Assert.Equal("report_not_found", code);
+        Assert.True(session.Errors.Length == 0, session.Trace);
     }
 
     [Fact]
@@ -376,6 +423,17 @@ public class JobsSocialTests
         Assert.Equal("Spy", scouted.fromUsername);
         Assert.Equal(owner.Username, received.fromUsername);
         Assert.Equal(500, ((JObject)received.data["resources"]).Value<int>("1"));
+
+        // Each opens from the report inbox.
+        KrakenScreenController.Instance.ShowDialog<CombatDialogController>();
+        CombatDialogController inbox = Shown<CombatDialogController>();
+        for (int row = 0; inbox.tableView.GetCellAtRow(row) != null; row++)
+        {
+            ((CombatDialogItemController)inbox.tableView.GetCellAtRow(row)).OnViewButtonClicked();
+        }
+        Assert.Equal("Spy", Shown<ScoutedReportDialogController>().usernameText.text);
+        Assert.Contains(owner.Username, Shown<ResourceReportDialogController>().descText.text);
+        Assert.True(session.Errors.Length == 0, session.Trace);
     }
 
     [Fact]
@@ -388,20 +446,19 @@ public class JobsSocialTests
         Func<float> gold = () => ResourceStore.Instance.serverResources[(int)ResourceType.GOLD].amount;
         float start = gold();
 
-        // Found by name and hired as the ally dialog does.
-        var found = new List<Ally>();
-        AllyManager.SearchAlliesByUsername("a", packet => found.AddRange(packet.allies));
-        Assert.True(GameSession.RunUntil(() => found.Count == 2, 20), string.Join("\n", session.ServerLog));
-        var hired = new List<Ally>();
-        var requester = new UnityEngine.GameObject("AllyDialog");
-        foreach (Ally ally in found)
+        // The ally dialog (opened on its search tab) finds both by name; each row's hire button hires its player.
+        AllyService.AllyLink(AllyDialogController.TabIndex.SearchTab);
+        AllyDialogController dialog = Shown<AllyDialogController>();
+        dialog.OnSearchToggleClicked();
+        dialog.OnUsernameInputEndEdit("a");
+        Assert.True(GameSession.RunUntil(() => dialog.searchTab.tableView.GetCellAtRow(1) != null, 20), session.Trace);
+        for (int row = 0; row < 2; row++)
         {
-            int count = hired.Count;
-            AllyService.BuyAlly(requester, ally, hired.Add);
-            Assert.True(GameSession.RunUntil(() => hired.Count == count + 1, 20));
+            ((AllyDialogAllyItemController)dialog.searchTab.tableView.GetCellAtRow(row)).OnHireButtonClicked();
+            Assert.True(GameSession.RunUntil(() => AllyStore.Instance.Stats.count == row + 1, 20), session.Trace);
         }
-        Assert.True(GameSession.RunUntil(() => hired.Count == 2 && AllyStore.Instance.Stats.count == 2, 20), string.Join("\n", session.ServerLog));
-        Assert.All(hired, a => Assert.True(a.OwnedByMe));
+        Assert.All(new[] { rival, scout }, a => Assert.Equal(Me(session).UserId, a.City["ally"].Value<int>("owner_id")));
+        Assert.True(session.Errors.Length == 0, session.Trace);
         Assert.True(GameSession.RunUntil(() => gold() == start - 2000, 20));
         Assert.Contains(rival.Notices, n => n.Value<int>("type") == 5);
 
@@ -463,19 +520,29 @@ public class JobsSocialTests
         Assert.True(GameSession.RunUntil(() => GroupStore.Instance.isInGroup, 20), string.Join("\n", session.ServerLog));
         Assert.True(GameSession.RunUntil(() => session.ServerLog.Any(l => l.Contains("SUBSCRIBE /game/subscribe/group_chat/ group_id=" + groupId)), 20));
 
-        // The lowest rank may not set the topic; the owner may, and it reaches us.
-        var codes = new List<string>();
-        MessageManager.UpdateGroupTopic(groupId, "raid at dawn", null, (data, message) => codes.Add(data.Value<string>("code")));
-        Assert.True(GameSession.RunUntil(() => codes.Count == 1, 20));
-        As(session, owner, "game/message/update_group_topic/", ("group_id", groupId), ("topic", "hold the line"));
-        Assert.True(GameSession.RunUntil(() => ChatStore.Instance.groupTopic.val?.topic == "hold the line", 20));
+        // The lowest rank may not set the topic: the topic modal's save is refused. Promoted by the owner, we may, and
+        // the topic reaches the clan.
+        ChatService.ChatTopicLink();
+        ChatTopicModalController topic = Shown<ChatTopicModalController>();
+        topic.topicInput.text = "raid at dawn";
+        topic.OnSaveButtonClicked();
+        Assert.True(Shown<AlertModalController>().gameObject.activeInHierarchy);
+        Assert.Null(ChatStore.Instance.groupTopic.val?.topic);
+        As(session, owner, "game/group/set_member_role/", ("group_id", groupId), ("member_id", Me(session).UserId), ("role", (int)Role.SIEGE_SUPERVISOR));
+        ChatService.ChatTopicLink();
+        topic = Shown<ChatTopicModalController>();
+        topic.topicInput.text = "hold the line";
+        topic.OnSaveButtonClicked();
+        Assert.True(GameSession.RunUntil(() => ChatStore.Instance.groupTopic.val?.topic == "hold the line", 20), session.Trace);
+        Assert.Equal("hold the line", session.Server.State.Shared["groups"][groupId.ToString()]["topic"].Value<string>("topic"));
 
-        // Nor may it take down another's wall comment; the owner may, and it shows as removed.
+        // Nor may that rank take down another's wall comment; the owner may, and it shows as removed.
         int commentId = As(session, owner, "game/group_wall/post_comment/", ("group_id", groupId), ("comment", "welcome all"))["group_comment"].Value<int>("id");
         Assert.True(GameSession.RunUntil(() => ChatStore.Instance.groupComments.ContainsKey(commentId), 20));
-        GroupWallManager.DeleteGroupComment(groupId, commentId, null, (data, message) => codes.Add(data.Value<string>("code")));
-        Assert.True(GameSession.RunUntil(() => codes.Count == 2, 20));
-        Assert.Equal(new[] { "permission_denied", "permission_denied" }, codes);
+        string code = null;
+        GroupWallManager.DeleteGroupComment(groupId, commentId, null, (data, message) => code = data.Value<string>("code"));
+        Assert.True(GameSession.RunUntil(() => code != null, 20));
+        Assert.Equal("permission_denied", code);
         As(session, owner, "game/group_wall/delete_comment/", ("group_id", groupId), ("comment_id", commentId));
         Assert.True(GameSession.RunUntil(() => ChatStore.Instance.groupComments[commentId].IsRemoved, 20));
 

@@ -125,14 +125,18 @@ public class JobsUiTests : IDisposable
     }
 
     [Fact]
-    public void ARallyStartedFromTheMarchDialogCountsDownInTheRallyDialog()
+    public void ARallyStartedFromACitysMenuCountsDownInTheRallyDialog()
     {
         Site own = RealmStore.Instance.UserCitySite;
         Site target = RivalCity(own.x + 2, own.y);
         int duration = Singleton<ConfigStore>.Instance.GameConfig.val.rallyDurations.First();
 
-        // As the site menu opens it once the rally's duration is chosen.
-        KrakenScreenController.Instance.ShowDialog<SetupMarchDialogController>(SetupMarchDialogController.Mode.SITE, target, MarchType.USER_OFFENSIVE_STATIC, duration);
+        // The rival's city menu's rally button asks for the rally's duration (the first is chosen), then opens the march dialog.
+        KrakenScreenController.Instance.ShowRealmMenu(target, true);
+        KrakenScreenController.Instance.realmContextControl.contextMenuItems.OfType<RealmContextControlSiteButtonItemController>().Single().OnRallyButtonClicked();
+        RallyTimeModalController durations = Shown<RallyTimeModalController>();
+        Assert.Equal(Singleton<ConfigStore>.Instance.rallyDurations.Count(), durations.rallyTimeList.GetComponentsInChildren<RallyTimeItemController>().Length);
+        durations.OnContinueButtonClicked();
         SetupMarchDialogController dialog = Shown<SetupMarchDialogController>();
         dialog.UpdateSelectedTroop(TechTreeStore.Instance.techTree.troops[5001], 100);
         dialog.OnAttackPressed();
