@@ -161,9 +161,15 @@ public class JobsRealmTests
         March back = RealmStore.Instance.userMarches[march.key];
         Assert.Contains(back.components, c => c.componentType == RealmComponentType.RESOURCE);
 
-        // Both sides get the battle report; the attacker reads it as the report dialog fetches it.
+        // Both sides get the battle report; the attacker opens it from the report inbox.
         Assert.NotNull(rival.City["combats"][march.objectId.ToString()]);
-        Assert.Null(Call((ok, failed) => CombatManager.GetCombat(march.objectId, data => ok(), Failed(failed))));
+        Assert.True(GameSession.RunUntil(() => Singleton<NoticeStore>.Instance.notices.Values.Any(n => n.type == NoticeType.COMBAT), 10));
+        KrakenScreenController.Instance.ShowDialog<CombatDialogController>();
+        CombatDialogController inbox = Shown<CombatDialogController>();
+        Assert.True(GameSession.RunUntil(() => Singleton<CombatStore>.Instance.combatResults.GetValueOrDefault(march.objectId)?.completed == true, 10));
+        ((CombatDialogItemController)inbox.tableView.GetCellAtRow(0)).OnViewButtonClicked();
+        Shown<BattleReportDialogController>();
+        Assert.True(session.Errors.Length == 0, session.Trace);
         Combat report = Singleton<CombatStore>.Instance.combatResults[march.objectId];
         Assert.True(report.attackerSuccess);
         Assert.Equal("Rival", report.defenderName);
