@@ -345,7 +345,12 @@ public class JobsCityTests : IDisposable
 
         TimerManager.GetTimerHelpRequests(null);
         Assert.True(GameSession.RunUntil(() => TimerStore.Instance.groupHelpRequests.Count == 1, 20), session.Trace);
-        TimerService.SendTimerHelpsAll(Caller());
+        // The clan help dialog pages through our own request and lists the mate's, whose help button helps it.
+        KrakenScreenController.Instance.ShowDialog<ClanHelpRequestDialogController>();
+        ClanHelpRequestDialogController dialog = null;
+        Assert.True(GameSession.RunUntil(() => (dialog = UnityEngine.Object.FindObjectOfType<ClanHelpRequestDialogController>()) != null, 5));
+        Assert.Single(dialog.scrollView.GetComponentsInChildren<ClanHelpRequestPanelItemViewController>());
+        ((ClanHelpRequestListItemViewController)dialog.tableView.GetCellAtRow(0)).OnHelpButtonClicked();
 
         Assert.True(GameSession.RunUntil(() => TimerStore.Instance.groupHelpRequests.Values.All(h => h.HelpCount == 1), 20), session.Trace);
         Assert.Equal(mateCompletion - 60, mate.City["constructions"]["1"].Value<int>("completion_date"));
@@ -364,6 +369,7 @@ public class JobsCityTests : IDisposable
         CallAs(mate, "game/timer/send_timer_helps/", ("recipient_id", Player.UserId), ("timer_type", 0), ("slot", 0));
         Assert.True(GameSession.RunUntil(() => LandStore.Instance.userConstructions[1].completionDate == completion - 60, 20), session.Trace);
         Assert.Equal(1, TimerStore.Instance.userHelpRequests.Values.Single().HelpCount);
+        Assert.True(session.Errors.Length == 0, session.Trace);
     }
 
     [Fact]
