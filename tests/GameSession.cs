@@ -59,10 +59,14 @@ public sealed class GameSession : IDisposable
         Host.Program.Boot(Host.Settings.Load(), Server.Port);
     }
 
-    /// <summary>Boots and runs until the City scene is loaded and its first polls are answered.</summary>
-    public void BootToCity()
+    /// <summary>Boots (taking the startup notice, if one is due) and runs until the City scene is loaded and its first polls are answered.</summary>
+    public void BootToCity(bool startupNotice = false)
     {
         Boot();
+        if (startupNotice)
+        {
+            AcceptStartupNotice();
+        }
         if (!RunUntil(() => SceneManager.GetSceneByName("City").isLoaded && Answered("game/poll/notices/")))
         {
             throw new InvalidOperationException("the City scene did not load:\n" + string.Join("\n", ServerLog));
@@ -91,6 +95,18 @@ public sealed class GameSession : IDisposable
             Thread.Sleep(5);
         }
         return false;
+    }
+
+    /// <summary>Taps OK on the startup notice, which the server shows once on a player's sign-in after the first.</summary>
+    public static NotificationModalController AcceptStartupNotice()
+    {
+        NotificationModalController notice = null;
+        if (!RunUntil(() => (notice = UnityEngine.Object.FindObjectOfType<NotificationModalController>()) != null && notice.okButton.gameObject.activeSelf, 30))
+        {
+            throw new InvalidOperationException("no startup notice shown");
+        }
+        notice.okButton.onClick.Invoke();
+        return notice;
     }
 
     public string[] ServerLog

@@ -247,7 +247,7 @@ public class JobsMetaTests
         session.Stop();
         Assert.Empty(session.LoggedExceptions);
         session.ClearServerLog();
-        session.BootToCity();
+        session.BootToCity(startupNotice: true);
 
         Assert.Equal(0.25f, PreferenceStore.Instance.masterVolumeAmount);
         Assert.Equal(0.5f, PreferenceStore.Instance.musicVolumeAmount);
@@ -267,6 +267,7 @@ public class JobsMetaTests
         Confirm();
         Assert.False(session.Answered("game/admin/reset_user/"));
         Confirm();
+        GameSession.AcceptStartupNotice();
 
         Assert.True(GameSession.RunUntil(() => session.Answered("game/admin/reset_user/") && session.Answered("game/poll/notices/")
             && UnityEngine.SceneManagement.SceneManager.GetSceneByName("City").isLoaded && OwnedPouches() == 2, 30));
@@ -374,6 +375,7 @@ public class JobsMetaTests
         IdLogin().AttemptLink("far@away.example", "secret1", () => finished = true);
         Assert.True(GameSession.RunUntil(() => finished, 20));
         Confirm();
+        GameSession.AcceptStartupNotice();
 
         Assert.True(GameSession.RunUntil(() => session.Answered("game/link/jalmelio_link_users/") && UserStore.Instance != null
             && UserStore.Instance.gameUser != null && UserStore.Instance.gameUser.userId == other.UserId
@@ -397,6 +399,11 @@ public class JobsMetaTests
         session.ClearServerLog();
         new StartupNotice { type = 1, url = "action://restart?{}" }.GotoAction();
 
+        // The server's startup notice shows on this later start, once; its OK goes on into the game.
+        Assert.Equal(session.Server.State.Seed["startup_notice"]["notice"].Value<string>("text"), GameSession.AcceptStartupNotice().messageText.text);
+        Assert.True(GameSession.RunUntil(() => session.Answered("game/auth/login/") && session.Answered("game/poll/notices/"), 30));
+        session.ClearServerLog();
+        KrakenApplication.Instance.Restart();
         Assert.True(GameSession.RunUntil(() => session.Answered("game/auth/login/") && session.Answered("game/poll/notices/"), 30));
     }
 

@@ -50,6 +50,7 @@ public class StartTests : IDisposable
         session.ClearServerLog();
 
         session.Boot();
+        GameSession.AcceptStartupNotice();
         Assert.True(GameSession.RunUntil(() => Loaded("Main")), "the second run did not reach Main");
 
         Account account = Assert.Single(session.Server.State.Accounts);
@@ -83,6 +84,7 @@ public class StartTests : IDisposable
         session.ClearServerLog();
 
         KrakenApplication.Instance.Restart();
+        GameSession.AcceptStartupNotice();
 
         Assert.True(GameSession.RunUntil(() => session.Answered("game/auth/login/") && Loaded("Main")), "the restart did not reach Main again");
         Assert.NotSame(clientBefore, KrakenApplication.Instance.remoteClient);

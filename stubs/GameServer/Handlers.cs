@@ -107,7 +107,7 @@ namespace GameServerStandIn
                 return Answer(("access_token", null));
             }
             state.SignIn(account);
-            return LoginPacket(state, account, request);
+            return Jobs.WithStartupNotice(state, account, LoginPacket(state, account, request));
         }
 
         /// <summary>

@@ -709,6 +709,32 @@ namespace GameServerStandIn
 
         #endregion
 
+        #region Startup notice (J39)
+
+        /// <summary>
+        /// The seed's startup notice (its id, then the notice as the client reads it) goes with a
+        /// sign-in of a player who has not had it yet, once: a new player meets it on a later start,
+        /// not on the sign-up.
+        /// </summary>
+        public static JObject WithStartupNotice(ServerState state, Account account, JObject packet)
+        {
+            var notice = state.Seed["startup_notice"] as JObject;
+            if (!(state.Shared["startup_notices_shown"] is JObject shown))
+            {
+                state.Shared["startup_notices_shown"] = shown = new JObject();
+            }
+            string userId = account.UserId.ToString();
+            if (notice != null && (shown.Value<int?>(userId) ?? 0) < notice.Value<int>("id"))
+            {
+                shown[userId] = notice.Value<int>("id");
+                packet["startup_notice"] = notice["notice"].DeepClone();
+                state.MarkChanged();
+            }
+            return packet;
+        }
+
+        #endregion
+
         #region Tutorial and conversations (J38)
 
         private static void RegisterTutorial(GameServer server, ServerState state)

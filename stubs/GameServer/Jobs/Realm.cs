@@ -57,7 +57,10 @@ namespace GameServerStandIn
             private const int COMPONENT_DRAGON = 2;
             private const int COMPONENT_SPELL = 3;
             private const int COMPONENT_RESOURCE = 4;
+            private const int COMPONENT_REINFORCEMENT_CAP = 10;
             private const int COMPONENT_REINFORCEMENT_SIZE = 11;
+            /// <summary>Building.type of the town hall, whose level is the city's.</summary>
+            private const int BUILDING_TOWN_HALL = 1;
             private const int POOL_CITY = 0;
             private const int POOL_MARCH = 1;
             private const int TELEPORT_SPELL_ID = 1901000001;
@@ -272,7 +275,20 @@ namespace GameServerStandIn
                 return (Of(account).Value<int?>("shield_expiry_time") ?? 0) > ServerState.Now;
             }
 
-            /// <summary>The city's site as the realm map shows it; reinforcements stationed there add to its reinforcement size.</summary>
+            /// <summary>The city's level: its town hall's.</summary>
+            private static int CityLevel(ServerState state, Account account)
+            {
+                var buildings = (JObject)state.Seed["tech_tree"]["buildings"];
+                return ((JObject)account.City["user_lands"]).Properties().Select(p => p.Value as JObject)
+                    .Where(land => land?.Value<int?>("building_id") is int id && buildings[id.ToString()]?.Value<int>("type") == BUILDING_TOWN_HALL)
+                    .Select(land => land.Value<int?>("building_level") ?? 0).DefaultIfEmpty(1).Max();
+            }
+
+            /// <summary>
+            /// The city's site as the realm map shows it: its level is the town hall's, its reinforcement
+            /// capacity what its buildings and researches grant, and reinforcements stationed there add
+            /// to its reinforcement size.
+            /// </summary>
             private static JObject CitySite(ServerState state, Account account)
             {
                 int x, y;
@@ -301,11 +317,13 @@ namespace GameServerStandIn
                     ["name"] = account.Username,
                     ["description"] = string.Empty,
                     ["timestamp"] = Of(account).Value<int?>("site_timestamp") ?? 0,
-                    ["level"] = 1,
+                    ["level"] = CityLevel(state, account),
                     ["size"] = state.Power(account),
                     ["state"] = shieldExpiry > ServerState.Now ? 1 : 0,
                     ["state_expiry_time"] = shieldExpiry > ServerState.Now ? (JToken)shieldExpiry : JValue.CreateNull(),
-                    ["components"] = new JArray(new JObject { ["model_type"] = MODEL_SITE, ["component_type"] = COMPONENT_REINFORCEMENT_SIZE, ["component_id"] = 0, ["level"] = 0, ["size"] = reinforcements }),
+                    ["components"] = new JArray(
+                        new JObject { ["model_type"] = MODEL_SITE, ["component_type"] = COMPONENT_REINFORCEMENT_CAP, ["component_id"] = 0, ["level"] = 0, ["size"] = (ulong)City.Query(state, account, "defensive_reinforcement_capacity", 0) },
+                        new JObject { ["model_type"] = MODEL_SITE, ["component_type"] = COMPONENT_REINFORCEMENT_SIZE, ["component_id"] = 0, ["level"] = 0, ["size"] = reinforcements }),
                     ["x"] = x,
                     ["y"] = y,
                 };
@@ -617,8 +635,10 @@ namespace GameServerStandIn
                 }
                 if (marchType == MARCH_SCOUTING)
                 {
+                    // A city above the scout's own level costs more, one step a level, as the client reckons it.
                     var costs = (JArray)state.Config["pricing"]["scout_res1_costs"];
-                    long cost = costs[0].Value<long>();
+                    int step = target == null ? 0 : Math.Max(0, Math.Min(CityLevel(state, target) - CityLevel(state, user), costs.Count - 1));
+                    long cost = costs[step].Value<long>();
                     if (ResourceAmount(user, 1) < cost)
                     {
                         throw new GameError("Not enough gold to scout.", "not_enough_resources");
@@ -951,10 +971,14 @@ namespace GameServerStandIn
                         var received = new JObject();
                         if (target != null && GroupId(target) != null && GroupId(target) == GroupId(owner))
                         {
+                            // The sender's sending tax (a percentage, as the send dialog shows it) is taken from each resource.
+                            double tax = City.Attribute(state, owner, "resource_sending_tax");
                             foreach (JToken resource in march["components"].Where(c => c.Value<int>("component_type") == COMPONENT_RESOURCE).ToList())
                             {
-                                AddResource(target, resource.Value<int>("component_id"), resource.Value<long>("size"));
-                                received[resource.Value<string>("component_id")] = resource["size"];
+                                long size = resource.Value<long>("size");
+                                long delivered = size - (long)(size * (tax / 100));
+                                AddResource(target, resource.Value<int>("component_id"), delivered);
+                                received[resource.Value<string>("component_id")] = delivered;
                                 resource.Remove();
                             }
                         }

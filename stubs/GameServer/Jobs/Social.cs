@@ -161,7 +161,7 @@ namespace GameServerStandIn
                 JObject group = OwnGroup(state, r.User);
                 if (group != null)
                 {
-                    answer["group_chat"] = new JArray(GroupArray(group, "chat").Where(m => m.Value<int>("id") > r.Int("group_chat_last_id")));
+                    answer["group_chat"] = new JArray(GroupArray(group, "chat").Where(m => m.Value<int>("id") > r.Int("group_chat_last_id")).Select(m => ChatLineFor(r.User, (JObject)m)));
                     answer["group_comments"] = new JArray(GroupArray(group, "comments").Where(c => c.Value<int>("last_modify_time") > r.Int("group_comment_last_modify_time")));
                     if (group["topic"] != null)
                     {
@@ -224,6 +224,31 @@ namespace GameServerStandIn
             server.State.MarkChanged();
             server.PushToChannel(CHANNEL_GROUP_CHAT, "group_id=" + group["id"], Handlers.Answer(("group_chat", new JArray(message))));
             return Merge(message, Handlers.Answer());
+        }
+
+        /// <summary>
+        /// A chat line as one clan member reads it: a clan chest's line names that member's own chest
+        /// of it (user_clan_chest_id: their chest of that kind, date and thanks name), if they hold one.
+        /// </summary>
+        static JObject ChatLineFor(Account reader, JObject line)
+        {
+            const string prefix = "view://UserClanChestShallow#";
+            string text = line.Value<string>("message");
+            if (text == null || !text.StartsWith(prefix, StringComparison.Ordinal))
+            {
+                return line;
+            }
+            var shallow = JObject.Parse(text.Substring(prefix.Length));
+            var own = (reader.City["user_clan_chests"] as JObject)?.Properties().Select(p => (JObject)p.Value).FirstOrDefault(chest =>
+                chest.Value<int>("clan_chest_id") == shallow.Value<int>("clan_chest_id") && chest.Value<int>("receive_date") == shallow.Value<int>("receive_date")
+                && chest.Value<string>("thanks_username") == shallow.Value<string>("thanks_username"));
+            if (own == null)
+            {
+                return line;
+            }
+            var named = (JObject)line.DeepClone();
+            named["user_clan_chest_id"] = own["instance_id"];
+            return named;
         }
 
         /// <summary>A report of the player's own (combats, scout_results, resource_gatherings) by instance id.</summary>
@@ -291,6 +316,11 @@ namespace GameServerStandIn
                 Account sender = r.User;
                 string name = r.Text("recipient_username") ?? string.Empty;
                 Account recipient = state.Accounts.FirstOrDefault(a => string.Equals(a.Username, name.Trim(), StringComparison.OrdinalIgnoreCase));
+                JToken support = state.Seed["support_accounts"]?.FirstOrDefault(a => string.Equals(a.Value<string>("username"), name.Trim(), StringComparison.OrdinalIgnoreCase));
+                if (recipient == null && support != null)
+                {
+                    return SendToSupport(server, sender, support.Value<string>("username"), r.Text("subject"), r.Text("message"));
+                }
                 if (recipient == null)
                 {
                     throw new GameError("There is no player named " + name + ".", "user_not_found", 404);
@@ -355,6 +385,39 @@ namespace GameServerStandIn
                 state.MarkChanged();
                 return Handlers.Answer(("removed_mail_id", r.Int("mail_id")));
             });
+        }
+
+        /// <summary>
+        /// Mail to one of the studio's support accounts (the seed's support_accounts, no players: no city
+        /// on the map, no rank) lands in that account's mailbox in the shared state, for support to read.
+        /// </summary>
+        static JObject SendToSupport(GameServer server, Account sender, string supportName, string subject, string text)
+        {
+            string message = (text ?? string.Empty).Trim();
+            if (message.Length == 0)
+            {
+                throw new GameError("Please enter a message.", "empty_message");
+            }
+            if (!(server.State.Shared["support_mailboxes"] is JObject mailboxes))
+            {
+                server.State.Shared["support_mailboxes"] = mailboxes = new JObject();
+            }
+            if (!(mailboxes[supportName] is JArray mailbox))
+            {
+                mailboxes[supportName] = mailbox = new JArray();
+            }
+            mailbox.Add(new JObject
+            {
+                ["id"] = NextId(server.State, "mail"),
+                ["sender_user_id"] = sender.UserId,
+                ["sender_username"] = sender.Username,
+                ["subject"] = subject ?? string.Empty,
+                ["message"] = message,
+                ["timestamp"] = ServerState.Now,
+            });
+            server.State.MarkChanged();
+            server.Log("mail to " + supportName + " from user " + sender.UserId + ": " + message);
+            return Handlers.Answer();
         }
 
         static JArray Mails(Account account)
@@ -1237,6 +1300,7 @@ namespace GameServerStandIn
                 long paid = record.Value<long>("paid");
                 var gold = previous.City["resources"]["1"];
                 gold["amount"] = gold.Value<long>("amount") + cost;
+                PushToPlayer(server, previous, Handlers.Answer(("resources", new JObject { ["1"] = gold })));
                 JObject stats = AllyStats(state, previous, ally);
                 state.AddNotice(previous, NOTICE_ALLY_SOLD, buyer.Username + " hired away " + ally.Username + ".");
                 var data = (JObject)previous.Notices.Last["data"];
@@ -1244,6 +1308,7 @@ namespace GameServerStandIn
                 data["user_id"] = ally.UserId;
                 data["previous_cost"] = paid;
                 data["cost"] = cost;
+                data["refund"] = paid;
                 data["profit"] = cost - paid;
                 data["count"] = stats["count"];
                 data["total_cost"] = stats["total_cost"];
@@ -1252,11 +1317,22 @@ namespace GameServerStandIn
             record["owner_id"] = buyer.UserId;
             record["paid"] = cost;
             record["cost"] = cost + cost * state.Config.Value<long>("ally_cost_increase_percent") / 100;
+            // The one hired earns a share of the price, kept apart from what raiders can take until collected.
+            long profit = cost * state.Config.Value<long>("ally_hire_profit_percent") / 100;
+            if (!(ally.City["unlootable_resources"] is JObject unlootable))
+            {
+                ally.City["unlootable_resources"] = unlootable = new JObject();
+            }
+            unlootable["1"] = (unlootable.Value<long?>("1") ?? 0) + profit;
             state.AddNotice(ally, NOTICE_ALLY_HIRE, buyer.Username + " hired you as an ally.");
             ally.Notices.Last["data"]["username"] = buyer.Username;
             ally.Notices.Last["data"]["user_id"] = buyer.UserId;
+            ally.Notices.Last["data"]["previous_cost"] = cost;
             ally.Notices.Last["data"]["cost"] = record["cost"];
+            ally.Notices.Last["data"]["profit"] = profit;
+            ally.Notices.Last["data"]["unlootable"] = unlootable["1"];
             PushNotices(server, ally);
+            PushToPlayer(server, ally, Handlers.Answer(("unlootable_resources", unlootable)));
             state.MarkChanged();
             return Handlers.Answer(("updated_ally", AllyPacket(state, ally)), ("resources", resources), ("ally_stats_info", AllyStats(state, buyer)));
         }
@@ -1514,9 +1590,14 @@ namespace GameServerStandIn
                 }
                 if (group != null && server != null)
                 {
-                    // UserClanChestShallow: the chat message finds the reader's own chest by chest id, date and thanks name.
+                    // UserClanChestShallow: each member's line names their own chest of it (by chest id, date and thanks name).
                     var shallow = new JObject { ["clan_chest_id"] = chestType["id"], ["receive_date"] = now, ["thanks_username"] = slayer.Username, ["message"] = slayer.Username + " found a " + chestType["name"] + " for the clan!" };
-                    PostGroupChat(server, group, ChatMessage(state, "group_chat", slayer, "view://UserClanChestShallow#" + shallow.ToString(Newtonsoft.Json.Formatting.None)));
+                    var line = ChatMessage(state, "group_chat", slayer, "view://UserClanChestShallow#" + shallow.ToString(Newtonsoft.Json.Formatting.None));
+                    Append(GroupArray(group, "chat"), line);
+                    foreach (Account member in members)
+                    {
+                        server.PushToChannel(CHANNEL_GROUP_CHAT, "group_id=" + group["id"], Handlers.Answer(("group_chat", new JArray(ChatLineFor(member, line)))), member.UserId);
+                    }
                 }
             }
             if (loots.Count > 0)
