@@ -407,6 +407,65 @@ public class JobsMetaTests
         Assert.True(GameSession.RunUntil(() => session.Answered("game/auth/login/") && session.Answered("game/poll/notices/"), 30));
     }
 
+    /// <summary>A building's next level, as its dialog's upgrade and speed-up buttons have it built.</summary>
+    private static void Upgrade(int landId)
+    {
+        LandService.ConstructionUpgrade(new GameObject("BuildingActionDialog"), landId);
+        Assert.True(GameSession.RunUntil(() => LandStore.Instance.lands[landId].construction != null, 20));
+        LandService.ConstructionSpeedup(new GameObject("BuildingActionDialog"), (ConstructionTimerTracker)TimerTrackingController.Instance.GetTracker(TimerType.CONSTRUCTION, landId));
+        Assert.True(GameSession.RunUntil(() => LandStore.Instance.lands[landId].construction == null, 20));
+    }
+
+    [Fact]
+    public void ANewPlayersTutorialCompletesItsFirstStageAtOnceAndTheNextWhenTheFarmGrows()
+    {
+        using var session = new GameSession();
+        session.BootToCity();
+
+        // The first stage (the city stands) is done at once and told to the server; the tutorial runs on.
+        Assert.True(GameSession.RunUntil(() => TutorialStore.Instance.currentTutorialStage.GetValueOrDefault(1) == 1, 20));
+        Assert.NotNull(City(session)["tutorial"]["1"]["1"]);
+        Assert.NotNull(TutorialController.RunningInstance);
+
+        // The farm's next level completes the next stage, the last of the track: the track is done.
+        Upgrade(2);
+        Assert.True(GameSession.RunUntil(() => TutorialStore.Instance.completedTutorials.Contains(1), 20));
+        Assert.NotNull(City(session)["tutorial"]["1"]["2"]);
+    }
+
+    [Fact]
+    public void TheTownHallsNextLevelUnfoldsTheStoreReviewWhichAsksForARatingOnce()
+    {
+        using var session = new GameSession();
+        session.BootToCity();
+        Assert.True(UnfoldingService.IsUnfolded(UnfoldingStep.REALM));
+        Assert.False(UnfoldingService.IsUnfolded(UnfoldingStep.STORE_REVIEW));
+
+        Upgrade(1);
+
+        FancyConfirmationModalController ask = null;
+        Assert.True(GameSession.RunUntil(() => (ask = UnityEngine.Object.FindObjectOfType<FancyConfirmationModalController>()) != null && ask.gameObject.activeInHierarchy, 20));
+        Assert.True(UnfoldingService.IsUnfolded(UnfoldingStep.STORE_REVIEW));
+        int asked = PreferenceStore.Instance.lastReviewAskDate;
+        Assert.NotEqual(0, asked);
+        UnfoldingStore.Instance.OnDependencyUpdate();
+        Assert.Equal(asked, PreferenceStore.Instance.lastReviewAskDate);
+    }
+
+    [Fact]
+    public void AMessageToTheStudiosSupportIsDelivered()
+    {
+        using var session = new GameSession();
+        session.BootToCity();
+        bool sent = false;
+
+        // As the settings' help button's mail has it: addressed to the studio's support.
+        MessageManager.SendMail("Northwind Studio", "Help", "My farm needs help.", -1, data => sent = true);
+
+        Assert.True(GameSession.RunUntil(() => sent, 20));
+        Assert.Equal("My farm needs help.", session.Server.State.Shared["support_mailboxes"]["Northwind Studio"].Single().Value<string>("message"));
+    }
+
     [Fact]
     public void ThePushSettingFollowsWhetherTheServerHasAnEnabledDeviceOfThePlayer()
     {

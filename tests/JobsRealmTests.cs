@@ -232,7 +232,7 @@ public class JobsRealmTests
     }
 
     [Fact]
-    public void AClanMateIsReinforcedUntilTheReinforcementIsSentBackAndCannotBeAttacked()
+    public void AClanMateIsReinforcedWithinItsCitysRoomUntilTheReinforcementIsSentBackAndCannotBeAttacked()
     {
         using var session = new GameSession();
         session.BootToCity();
@@ -254,15 +254,22 @@ public class JobsRealmTests
         Assert.Contains("clan mate", Call((ok, failed) => WorldManager.SendUserOffensiveMarch(target.objectType, target.objectId, target.x, target.y, new List<int>(),
             new Dictionary<int, ulong> { { SPEARMAN, 10 } }, 0, null, p => ok(), Failed(failed))));
 
-        // As the march dialog's defend button sends it: on arrival the troops stay at the mate's city.
-        UserMarchPacket packet = null;
-        Assert.Null(Call((ok, failed) => WorldManager.SendUserDefensiveMarch(target.objectType, target.objectId, target.x, target.y,
-            new Dictionary<int, ulong> { { SPEARMAN, 40 } }, p => { packet = p; ok(); }, Failed(failed))));
-        March reinforcement = packet.RequestMarch;
+        // The mate's city holds what its town hall grants. The march dialog's defend button sends what
+        // it filled, within that room, with no warning; on arrival the troops stay at the mate's city.
+        Assert.Equal(1000UL, target.GetAccumulatedComponentSize(RealmComponentType.SITE_REINFORCEMENT_CAP));
+        KrakenScreenController.Instance.ShowDialog<SetupMarchDialogController>(SetupMarchDialogController.Mode.SITE, target, MarchType.USER_DEFENSIVE);
+        SetupMarchDialogController dialog = null;
+        Assert.True(GameSession.RunUntil(() => (dialog = UnityEngine.Object.FindObjectOfType<SetupMarchDialogController>()) != null, 5));
+        dialog.OnDefendPressed();
+        March reinforcement = null;
+        Assert.True(GameSession.RunUntil(() => (reinforcement = RealmStore.Instance.userMarches.Values.FirstOrDefault(m => m.marchType == MarchType.USER_DEFENSIVE)) != null, 10));
+        Assert.Null(UnityEngine.Object.FindObjectOfType<AlertModalController>());
+        ulong sent = reinforcement.GetAccumulatedComponentSize(RealmComponentType.TROOP);
+        Assert.True(sent > 0);
         Arrive(session, Me(session), reinforcement);
         Browse(own.x + 2, own.y + 2);
         Assert.True(GameSession.RunUntil(() => RealmStore.Instance.userMarches.GetValueOrDefault(reinforcement.key)?.inSite == true, 10));
-        Assert.Equal(40UL, CitySite(mate.UserId).GetAccumulatedComponentSize(RealmComponentType.SITE_REINFORCEMENT_SIZE));
+        Assert.Equal(sent, CitySite(mate.UserId).GetAccumulatedComponentSize(RealmComponentType.SITE_REINFORCEMENT_SIZE));
 
         // The mate sends it back; it comes home with every troop.
         Assert.Equal(200, session.Server.Dispatch(new Request("game/world/return_other_user_march", new Dictionary<string, List<string>>
@@ -349,13 +356,24 @@ public class JobsRealmTests
     }
 
     [Fact]
-    public void AScoutCostsGoldGoesToTheCityAndTurnsBack()
+    public void AScoutCostsGoldByTheCitysLevelGoesToTheCityAndTurnsBack()
     {
         using var session = new GameSession();
         session.BootToCity();
         Site own = RealmStore.Instance.UserCitySite;
-        Site target = RivalCityInView(session, own.x + 2, own.y, out Account rival);
+        Account rival = Rival(session, own.x + 2, own.y);
+        lock (session.Server.State)
+        {
+            rival.City["user_lands"]["1"]["building_level"] = 3;
+        }
+        Browse(own.x + 2, own.y);
+        Assert.True(GameSession.RunUntil(() => CitySite(rival.UserId) != null, 10));
+        Site target = CitySite(rival.UserId);
         long gold = Me(session).City["resources"]["1"].Value<long>("amount");
+
+        // A city a level above the scout's costs the next step of the scouting price, as the client reckons it.
+        Assert.Equal(3, target.level);
+        Assert.Equal(Singleton<ConfigStore>.Instance.GameConfig.val.pricing.scoutRes1Costs[1], Singleton<ConfigStore>.Instance.GetScoutCost(target));
 
         // As the site's scout button asks: the cost is confirmed, then the scouts go.
         WorldService.SendUserScoutingMarchCall(new GameObject("ScoutButton"), target, true);
@@ -378,7 +396,7 @@ public class JobsRealmTests
     }
 
     [Fact]
-    public void ResourcesSentToAClanMateArriveThereAndTheCartsComeBackEmpty()
+    public void ResourcesSentToAClanMateArriveThereLessTheTaxAndTheCartsComeBackEmpty()
     {
         using var session = new GameSession();
         session.BootToCity();
@@ -405,18 +423,25 @@ public class JobsRealmTests
         // More than the city holds: refused.
         Assert.Contains("Not enough", Call((ok, failed) => WorldManager.SendUserResourceMarch(target.objectId, target.x, target.y, 0, food + 1, 0, 0, p => ok(), Failed(failed))));
 
-        // As the send resources dialog sends them.
-        UserMarchPacket packet = null;
-        Assert.Null(Call((ok, failed) => WorldManager.SendUserResourceMarch(target.objectId, target.x, target.y, 0, 500, 0, 0, p => { packet = p; ok(); }, Failed(failed))));
-        March carts = packet.RequestMarch;
-        Assert.Equal(MarchType.USER_RESOURCE, carts.marchType);
+        // The starting city's Logistics research lets it send resources, for a tax. As the send
+        // resources dialog sends them: the carts take what was picked; the mate gets it less the tax.
+        Assert.True(AttributeStore.Instance.Query(AttributeType.RESOURCE_SENDING_CAP) >= 500);
+        long tax = (long)(500 * (AttributeStore.Instance.Query(AttributeType.RESOURCE_SENDING_TAX) / 100.0));
+        Assert.True(tax > 0);
+        KrakenScreenController.Instance.ShowDialog<SendResourcesDialogController>(target);
+        SendResourcesDialogController dialog = null;
+        Assert.True(GameSession.RunUntil(() => (dialog = UnityEngine.Object.FindObjectOfType<SendResourcesDialogController>()) != null, 5));
+        dialog.SetResourceCount(ResourceType.FOOD, 500);
+        dialog.OnSendButtonClicked();
+        March carts = null;
+        Assert.True(GameSession.RunUntil(() => (carts = RealmStore.Instance.userMarches.Values.FirstOrDefault(m => m.marchType == MarchType.USER_RESOURCE)) != null, 10));
         Assert.Equal(500UL, carts.GetAccumulatedComponentSize(RealmComponentType.RESOURCE));
         Assert.Equal(food - 500, me.City["resources"]["2"].Value<long>("amount"));
 
         Arrive(session, me, carts);
         Browse(own.x, own.y);
         Assert.True(GameSession.RunUntil(() => RealmStore.Instance.userMarches.GetValueOrDefault(carts.key)?.returning == true, 10));
-        Assert.Equal(mateFood + 500, mate.City["resources"]["2"].Value<long>("amount"));
+        Assert.Equal(mateFood + 500 - tax, mate.City["resources"]["2"].Value<long>("amount"));
         Assert.Equal(0UL, RealmStore.Instance.userMarches[carts.key].GetAccumulatedComponentSize(RealmComponentType.RESOURCE));
     }
 

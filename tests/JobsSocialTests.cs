@@ -379,7 +379,7 @@ public class JobsSocialTests
     }
 
     [Fact]
-    public void AllyIsHiredDroppedAndHiredAwayForGold()
+    public void AllyIsHiredDroppedAndHiredAwayForGoldAndBeingHiredEarnsAProfit()
     {
         using var session = new GameSession();
         session.BootToCity();
@@ -419,7 +419,18 @@ public class JobsSocialTests
         As(session, buyer, "game/ally/buy_ally/", ("ally_user_id", rival.UserId), ("expected_cost", 1500));
         Assert.True(GameSession.RunUntil(() => NoticeStore.Instance.notices.Values.Any(n => n.type == NoticeType.ALLY_SOLD), 20));
         Assert.Equal(0, AllyStore.Instance.Stats.count);
-        Assert.Equal(start - 2000 + refund + 1500, Me(session).City["resources"]["1"].Value<float>("amount"));
+        Assert.True(GameSession.RunUntil(() => gold() == start - 2000 + refund + 1500, 20), "the hired-away ally's gold is not shown");
+
+        // Hired ourselves: the profit is kept apart until collected from the ally dialog's notice footer.
+        As(session, rival, "game/ally/buy_ally/", ("ally_user_id", Me(session).UserId), ("expected_cost", 1000));
+        Assert.True(GameSession.RunUntil(() => AllyStore.Instance.unlootableResources.GetValueOrDefault(ResourceType.GOLD) > 0, 20));
+        long profit = AllyStore.Instance.unlootableResources.GetValueOrDefault(ResourceType.GOLD);
+        float before = gold();
+        KrakenScreenController.Instance.ShowDialog<AllyDialogController>();
+        AllyDialogController dialog = null;
+        Assert.True(GameSession.RunUntil(() => (dialog = UnityEngine.Object.FindObjectOfType<AllyDialogController>()) != null && dialog.noticeFooter.container.activeSelf, 10));
+        dialog.OnCollectClicked();
+        Assert.True(GameSession.RunUntil(() => gold() == before + profit && AllyStore.Instance.unlootableResources.GetValueOrDefault(ResourceType.GOLD) == 0, 20));
     }
 
     [Fact]
@@ -435,8 +446,9 @@ public class JobsSocialTests
 
         // The monster drops its chest (the tech tree's clan_chest_world_pve_drops) for the slayer and each clan mate; the clan chat shows it.
         SlayAMonster(session);
-        Assert.True(GameSession.RunUntil(() => ClanRewardStore.Instance.chests.Count == 1 && ChatStore.Instance.groupChats.Values.Any(m => m.IsClanChest && m.userClanChestId != null), 20), string.Join("\n", session.ServerLog));
+        Assert.True(GameSession.RunUntil(() => ClanRewardStore.Instance.chests.Count == 1 && ChatStore.Instance.groupChats.Values.Any(m => m.IsClanChest), 20), string.Join("\n", session.ServerLog));
         UserClanChest chest = ClanRewardStore.Instance.chests.Values.Single();
+        Assert.Equal(chest.instanceId, ChatStore.Instance.groupChats.Values.Single(m => m.IsClanChest).userClanChestId);
         Assert.True(chest.ClanChest.DropsFromWorldPve);
         Assert.Equal(UserStore.Instance.gameUser.username, chest.thanksUsername);
         Assert.Single((JObject)owner.City["user_clan_chests"]);
