@@ -63,6 +63,8 @@ public class KrakenApplication : BaseApplication
 		remoteClient = new KrakenRemoteClient(serverConfiguration, serverConfiguration.appServerSecurePort > 0);
 		feedbackManager = new FeedbackManager(remoteClient);
 		clientMetrics = new KrakenClientMetrics();
+		// The metrics flush on the coroutine runner, which they look up without making it: it is made here.
+		_ = CoroutineRunner.Instance;
 		loadTimeMetrics = new ClientLoadTimeMetricsController();
 
 		AuthManager.Initialize();
