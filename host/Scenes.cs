@@ -230,6 +230,8 @@ namespace Host
             { "[UI]_" + REALM_CONTEXT_CONTROL, new[] { "RealmContextControlController" } },
             // The march dialog, whose showcase holds the dragons chosen for the march.
             { "[UI]_" + SETUP_MARCH_DIALOG, new[] { "SetupMarchDialogController" } },
+            // The march dialog's troop row, a prefab of its own that the dialog's table copies.
+            { "[UI]_" + SETUP_MARCH_TROOP_ITEM, new[] { "SetupMarchDialogTroopItemController" } },
         };
 
         private static KeyValuePair<string, Root[]> Scene(string name, params Root[] roots)
@@ -250,6 +252,7 @@ namespace Host
         private const string RESOURCE_TOP_HUD = "ResourceTopHud";
         private const string BOTTOM_HUD = "BottomHud";
         private const string SETUP_MARCH_DIALOG = "SetupMarchDialog";
+        private const string SETUP_MARCH_TROOP_ITEM = "SetupMarchDialogTroopItem";
         private const string REALM_CONTEXT_CONTROL = "RealmContextControl";
         /// <summary>The dragon pedestals of a dialog's showcase.</summary>
         private const int SHOWCASE_SLOTS = 3;
@@ -330,8 +333,12 @@ namespace Host
                 ((MarchLineController)component).lineRenderer.sharedMaterial = new Material(Shader.Find("Sprites/Default")) { name = "MarchLine" };
                 ((MarchLineController)component).targetRenderer.sharedMaterial = new Material(Shader.Find("Sprites/Default")) { name = "MarchTarget" };
             };
-            settings["SetupMarchDialogController"] = component => ((SetupMarchDialogController)component).heroSlots = Enumerable.Range(0, SHOWCASE_SLOTS)
-                .Select(i => Blanks.Child(component, "HeroSlot" + i, new[] { typeof(UIDragonItemController) }).GetComponent<UIDragonItemController>()).ToArray();
+            settings["SetupMarchDialogController"] = component =>
+            {
+                ((SetupMarchDialogController)component).heroSlots = Enumerable.Range(0, SHOWCASE_SLOTS)
+                    .Select(i => Blanks.Child(component, "HeroSlot" + i, new[] { typeof(UIDragonItemController) }).GetComponent<UIDragonItemController>()).ToArray();
+                ((SetupMarchDialogController)component).troopPrefab = Resources.Load<SetupMarchDialogTroopItemController>("[UI]_" + SETUP_MARCH_TROOP_ITEM);
+            };
             // A gathering's flag over its node, by who gathers: the player (or nobody known), a clan mate, an enemy.
             settings["GatheringActivityController"] = component => ((GatheringActivityController)component).siteOwnerIndicators = new[] { "Own", "Clan", "Enemy" }
                 .Select(owner => { Sprite flag = Sprite.Create(new Texture2D(1, 1), new Rect(0, 0, 1, 1), Vector2.zero); flag.name = "GatheringFlag" + owner; return flag; }).ToArray();

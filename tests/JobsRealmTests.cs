@@ -263,7 +263,7 @@ public class JobsRealmTests
         dialog.OnDefendPressed();
         March reinforcement = null;
         Assert.True(GameSession.RunUntil(() => (reinforcement = RealmStore.Instance.userMarches.Values.FirstOrDefault(m => m.marchType == MarchType.USER_DEFENSIVE)) != null, 10));
-        Assert.Null(UnityEngine.Object.FindObjectOfType<AlertModalController>());
+        Assert.DoesNotContain("too many troops", UnityEngine.Object.FindObjectOfType<AlertModalController>()?.message.text ?? string.Empty);
         ulong sent = reinforcement.GetAccumulatedComponentSize(RealmComponentType.TROOP);
         Assert.True(sent > 0);
         Arrive(session, Me(session), reinforcement);

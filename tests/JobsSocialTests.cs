@@ -375,7 +375,8 @@ public class JobsSocialTests
             && (received = NoticeStore.Instance.notices.Values.FirstOrDefault(n => n.type == NoticeType.RESOURCES_RECEIVED)) != null, 20), string.Join("\n", session.ServerLog));
         Assert.Equal("Spy", scouted.fromUsername);
         Assert.Equal(owner.Username, received.fromUsername);
-        Assert.Equal(500, ((JObject)received.data["resources"]).Value<int>("1"));
+        // What arrived: the 500 sent less the sender's sending tax (their Logistics research's 10%).
+        Assert.Equal(450, ((JObject)received.data["resources"]).Value<int>("1"));
     }
 
     [Fact]
