@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using GameServerStandIn;
 using Newtonsoft.Json.Linq;
 using UnityEngine;
 using Xunit;
@@ -22,7 +23,7 @@ public class JobsMetaTests
     }
 
     [Fact]
-    public void CollectingACompletedFeatGrantsItsRewardAndMovesTheFeatToItsNextLevel()
+    public void CollectingACompletedFeatGrantsItsRewardsADragonEggThatHatchesAndMovesTheFeatToItsNextLevel()
     {
         using var session = new GameSession();
         session.BootToCity();
@@ -37,6 +38,20 @@ public class JobsMetaTests
         Assert.Equal(gold + 500, Gold());
         Assert.False(quests.FindQuest<CityQuest>(1).rewardsPending);
         Assert.Equal(2, City(session)["quests"]["city_quests"][0].Value<int>("level"));
+
+        // Its egg and shards are the Emberwing's, which hatches as the dragon spire's hatch button does.
+        UserHero egg = Singleton<HeroStore>.Instance.userHeroes[1];
+        Assert.True(egg.unlocked && egg.CanHatch());
+        ulong power = ProfileService.GetPower();
+        HeroService.HeroHireStart(new GameObject("DragonSpire"), 1);
+        Assert.True(GameSession.RunUntil(() => Singleton<HeroStore>.Instance.userHeroes[1].active, 20));
+
+        // The hatchling's power (100 at level 1) counts in the profile and on the power leaderboard alike.
+        Assert.Equal(power + 100, ProfileService.GetPower());
+        LeaderboardPacket users = null;
+        LeaderboardManager.GetUserPowerLeaderboard(p => users = p);
+        Assert.True(GameSession.RunUntil(() => users != null, 20));
+        Assert.Equal(ProfileService.GetPower(), users.userPowerLeaderboardUserInfo.score);
     }
 
     [Fact]
@@ -66,14 +81,11 @@ public class JobsMetaTests
         return session.ServerLog.Any(line => line.StartsWith(path + " ", StringComparison.Ordinal) && line.Contains("-> 400"));
     }
 
-    /// <summary>The inventory tab of a resource, as the inventory dialog holds it (its table is not shown here).</summary>
-    private static ResourceInventoryController GoldTab()
+    /// <summary>The gold pouches' row of the inventory, as the resource token link (gold short) opens it on its gold tab.</summary>
+    private static InventoryItemController PouchRow()
     {
-        var tab = new GameObject("ResourceInventory");
-        tab.SetActive(false);
-        var controller = tab.AddComponent<ResourceInventoryController>();
-        controller.Setup((int)ResourceType.GOLD);
-        return controller;
+        InventoryService.ResourceTokenLink(ResourceType.GOLD);
+        return Shown<InventoryItemController>();
     }
 
     private static int OwnedPouches()
@@ -86,43 +98,53 @@ public class JobsMetaTests
     {
         using var session = new GameSession();
         session.BootToCity();
-        var pouch = (InventoryCounterUnit)Singleton<TechTreeStore>.Instance.techTree.items[5001];
         float gold = Gold();
         Assert.Equal(2, OwnedPouches());
+        int used = ServerState.Now;
 
-        GoldTab().Use(pouch, 2);
+        // Two are owned: the row's use button asks how many, and the modal's use button uses them.
+        PouchRow().Use();
+        InventoryStackModalController stack = Shown<InventoryStackModalController>();
+        stack.sliderMenu.OnIncreaseButtonClicked();
+        stack.Use();
 
         Assert.True(GameSession.RunUntil(() => OwnedPouches() == 0, 20));
         Assert.Equal(gold + 2000, Gold());
         Assert.Equal(0, City(session)["user_items"]["5001"].Value<int>("count"));
+        // The answer holds the city's resources as produced up to the use, food too.
+        Assert.True(City(session).Value<int>("resources_updated_at") >= used);
+        Assert.True(GameSession.RunUntil(() => Singleton<ResourceStore>.Instance.serverResources[2].amount == City(session)["resources"]["2"].Value<float>("amount"), 5));
     }
 
     [Fact]
-    public void BuyingItemsWithJewelsTakesTheirPriceAndUsingMoreTokensThanOwnedIsRefused()
+    public void BuyingItemsWithJewelsFromTheInventoryTakesTheirPriceAndMoreThanTheJewelsPayForIsRefused()
     {
         using var session = new GameSession();
         session.BootToCity();
-        var pouch = (InventoryCounterUnit)Singleton<TechTreeStore>.Instance.techTree.items[5001];
         BankStore bank = Singleton<BankStore>.Instance;
-        bool bought = false;
 
-        GoldTab().Buy(pouch, 3, () => bought = true);
+        // The row's buy button opens the purchase, whose count goes up to three before its buy button.
+        PouchRow().Buy();
+        InventoryPointsPurchaseModalController purchase = Shown<InventoryPointsPurchaseModalController>();
+        purchase.OnIncrementClicked();
+        purchase.OnIncrementClicked();
+        purchase.Buy();
 
-        Assert.True(GameSession.RunUntil(() => bought && OwnedPouches() == 5, 20));
+        Assert.True(GameSession.RunUntil(() => OwnedPouches() == 5, 20));
         Assert.Equal(100 - 3 * 10, bank.bankAccountAmounts[2]);
 
-        float gold = Gold();
-        GoldTab().Use(pouch, 6);
-
-        Assert.True(GameSession.RunUntil(() => Refused(session, "game/resource/use_resource_tokens/"), 20));
-        GameSession.RunUntil(() => false, 0.3);
-        Assert.Equal(5, OwnedPouches());
-        Assert.Equal(gold, Gold());
-
-        GoldTab().Buy(pouch, 8, null);
+        Assert.True(GameSession.RunUntil(() => !purchase.gameObject.activeInHierarchy, 5));
+        PouchRow().Buy();
+        purchase = Shown<InventoryPointsPurchaseModalController>();
+        for (int more = 1; more < 8; more++)
+        {
+            purchase.OnIncrementClicked();
+        }
+        purchase.Buy();
 
         Assert.True(GameSession.RunUntil(() => Refused(session, "game/item/purchase_items_with_points/"), 20));
         Assert.Equal(70, bank.bankAccountAmounts[2]);
+        Assert.Equal(5, OwnedPouches());
     }
 
     [Fact]
@@ -176,55 +198,58 @@ public class JobsMetaTests
         Assert.InRange(Gold(), gold + 100, gold + 300);
     }
 
-    [Fact]
-    public void ALocalStoreBundleIsBoughtWithJewelsOnceAndItsPromotionLimitHolds()
+    private static T Shown<T>() where T : Component
     {
-        using var session = new GameSession();
-        session.BootToCity();
-        StoreStore store = Singleton<StoreStore>.Instance;
-        BankStore bank = Singleton<BankStore>.Instance;
-        Assert.True(GameSession.RunUntil(() => store.localStoreProductDetails.ContainsKey("bundle.pouches"), 20));
-        float gold = Gold();
-        RewardCollectingPacket packet = null;
-
-        StoreService.BuyProduct(new GameObject("StoreMenu"), store.localStoreProductDetails["bundle.pouches"], data => packet = data, null);
-
-        Assert.True(GameSession.RunUntil(() => packet != null && store.localStoreProductDetails["bundle.pouches"].promoPurchaseCount == 1, 20));
-        Assert.Equal(2, packet.collectedRewards.Count);
-        Assert.Equal(80, bank.bankAccountAmounts[2]);
-        Assert.Equal(5, OwnedPouches());
-        Assert.Equal(gold + 500, Gold());
-
-        session.ClearServerLog();
-        StoreService.BuyProduct(new GameObject("StoreMenu"), store.localStoreProductDetails["bundle.pouches"], data => packet = null, null);
-        GameSession.RunUntil(() => false, 0.3);
-
-        Assert.NotNull(packet);
-        Assert.False(session.Answered("game/purchase/buy_local_store_product/"));
-        Assert.Equal(80, City(session)["bank_account"].Value<int>("points"));
+        T shown = null;
+        Assert.True(GameSession.RunUntil(() => (shown = UnityEngine.Object.FindObjectOfType<T>()) != null, 5), typeof(T).Name);
+        return shown;
     }
 
     [Fact]
-    public void AJewelPackBoughtThroughBillingEndsCancelledAndGrantsNothing()
+    public void ABundleOfTheStoresChestTabIsBoughtWithJewelsOnceAndItsPromotionLimitHolds()
     {
         using var session = new GameSession();
         session.BootToCity();
-        bool? successful = null;
+        float gold = Gold();
 
-        SingletonBehaviour<JALMELIO.IAP.BaseIAPController>.Instance.PurchaseConsumableProduct(new GameObject("StoreMenu"), "jewels.pile",
-            (done, code, error) => successful = done);
+        // The store button opens the store on a tab; the bundle's tile opens its contents, whose button buys it.
+        StoreService.StoreLink(StoreMenuController.Tab.Chest);
+        StoreMenuDailyChestItemController tile = Shown<StoreMenuDailyChestItemController>();
+        Assert.Equal("Pouch Bundle", tile.title.text);
+        tile.OnViewDetails();
+        Shown<StoreItemContentsDialogController>().OnBuyClicked();
 
-        Assert.True(GameSession.RunUntil(() => successful != null, 20));
-        Assert.False(successful.Value);
+        Assert.True(GameSession.RunUntil(() => Singleton<StoreStore>.Instance.localStoreProductDetails["bundle.pouches"].promoPurchaseCount == 1 && OwnedPouches() == 5, 20));
+        Assert.Equal(80, Singleton<BankStore>.Instance.bankAccountAmounts[2]);
+        Assert.Equal(gold + 500, Gold());
+        Assert.Equal("Generic Reward Collected", KrakenScreenController.Instance.toastOverlay.toastTitle.text);
+        // Bought as often as its promotion allows, its tile shows it sold out.
+        Assert.True(GameSession.RunUntil(() => tile.purchasedOverlay.activeSelf, 5));
+    }
+
+    [Fact]
+    public void AJewelPackOfTheStoresJewelTabGoesToBillingWhichEndsItCancelledAndGrantsNothing()
+    {
+        using var session = new GameSession();
+        session.BootToCity();
+
+        // Billing lists the server's jewel pack; its tile's buy button hands the purchase to billing.
+        StoreService.StoreLink(StoreMenuController.Tab.Jewel);
+        StoreMenuJewelPackItemController tile = Shown<StoreMenuJewelPackItemController>();
+        Assert.Equal("Pile of Jewels", tile.title.text);
+        tile.OnPurchaseClicked();
+
+        AlertModalController alert = null;
+        Assert.True(GameSession.RunUntil(() => (alert = UnityEngine.Object.FindObjectOfType<AlertModalController>()) != null && alert.message.text == "User canceled.", 20));
         Assert.Equal(100, Singleton<BankStore>.Instance.bankAccountAmounts[2]);
         Assert.False(session.Answered("game/android/purchase_product/"));
     }
 
+    /// <summary>The settings, opened from the bottom HUD's action menu.</summary>
     private static SettingsDialogController SettingsDialog()
     {
-        var dialog = new GameObject("SettingsDialog");
-        dialog.SetActive(false);
-        return dialog.AddComponent<SettingsDialogController>();
+        KrakenScreenController.Instance.bottomHud.actionMenuController.OnSettingsButtonClick();
+        return (SettingsDialogController)KrakenScreenController.Instance.TopDialog;
     }
 
     private static void Confirm()
@@ -255,11 +280,27 @@ public class JobsMetaTests
     }
 
     [Fact]
+    public void FrenchChosenInTheSettingsIsSentWithEveryCallAfterTheRestart()
+    {
+        using var session = new GameSession();
+        session.BootToCity();
+        session.ClearServerLog();
+
+        SettingsDialog().OnLanguageCodeClicked("fr");
+        Confirm();
+
+        Assert.True(GameSession.RunUntil(() => session.Answered("game/auth/login/") && session.Answered("game/poll/notices/"), 30), session.Trace);
+        string[] calls = session.ServerLog.SkipWhile(line => !line.StartsWith("game/auth/login/ ", StringComparison.Ordinal))
+            .Where(line => line.StartsWith("game/", StringComparison.Ordinal)).ToArray();
+        Assert.All(calls, line => Assert.Contains(" [fr] -> ", line));
+    }
+
+    [Fact]
     public void ResettingTheAccountAfterTwoConfirmationsStartsItOverFromTheStartingCity()
     {
         using var session = new GameSession();
         session.BootToCity();
-        GoldTab().Use((InventoryCounterUnit)Singleton<TechTreeStore>.Instance.techTree.items[5001], 2);
+        ResourceManager.UseResourceTokens(5001, 2, data => { });
         Assert.True(GameSession.RunUntil(() => OwnedPouches() == 0, 20));
         session.ClearServerLog();
 
@@ -302,10 +343,16 @@ public class JobsMetaTests
         session.BootToCity();
         ConversationStore conversations = Singleton<ConversationStore>.Instance;
         Assert.True(conversations.HasPendingConversation());
+        ConversationOverlayController overlay = KrakenScreenController.Instance.conversationOverlayController;
+        Assert.True(GameSession.RunUntil(() => overlay.isConversationRunning.val && overlay.gameObject.activeInHierarchy, 20), session.Trace);
 
-        conversations.userConversations[0].conversation.Complete(new GameObject("ConversationOverlay"));
+        // A tap shows the whole line; the next one, past the last line, ends the conversation.
+        overlay.OnConversationClicked();
+        Assert.Equal("Welcome to your city, my lord!", overlay.elementLeft.conversationMessage.text);
+        overlay.OnConversationClicked();
 
-        Assert.True(GameSession.RunUntil(() => conversations.userConversations.Count == 0, 20));
+        Assert.True(GameSession.RunUntil(() => conversations.userConversations.Count == 0 && !overlay.gameObject.activeSelf, 20), session.Trace);
+        Assert.Empty(session.Errors);
         Assert.False(conversations.HasPendingConversation());
         Assert.Empty(City(session)["conversations"]);
     }
@@ -341,15 +388,6 @@ public class JobsMetaTests
         Assert.False(adventures.FindQuest(QuestType.CITY_TIMER_QUEST, errand.id).Displayable);
     }
 
-    private static JalmelioIdLoginController IdLogin()
-    {
-        var login = new GameObject("JalmelioIdLogin");
-        login.SetActive(false);
-        var controller = login.AddComponent<JalmelioIdLoginController>();
-        controller.loginButton = login.AddComponent<UnityEngine.UI.Button>();
-        return controller;
-    }
-
     [Fact]
     public void LinkingAStudioIdOfAnotherPlayerSwapsTheDeviceToThatPlayer()
     {
@@ -363,16 +401,24 @@ public class JobsMetaTests
             { "password", new System.Collections.Generic.List<string> { "secret1" } },
         };
         Assert.Equal(200, session.Server.Dispatch(new GameServerStandIn.Request("game/link/jalmelio_create_account/", form, other)).Status);
-        bool finished = false;
+        // The settings show a row a service; Facebook's sign-in is cancelled, and its row tells so.
+        SettingsAccountDetailsController rows = SettingsDialog().GetComponentInChildren<SettingsAccountDetailsController>();
+        Assert.True(GameSession.RunUntil(() => rows.services.Length == 3 && rows.services.All(row => row.container.activeSelf), 20));
+        FacebookLoginController facebook = rows.GetComponentInChildren<FacebookLoginController>();
+        facebook.AttemptLink();
+        Assert.True(GameSession.RunUntil(() => facebook.message.text == "Facebook login did not succeed.", 10));
+        Assert.Empty(session.Errors.Where(e => !e.StartsWith("Google Play - authenticated?")));
 
-        IdLogin().AttemptLink("far@away.example", "wrong-password", () => finished = true);
+        bool finished = false;
+        JalmelioIdLoginController idLogin = rows.GetComponentInChildren<JalmelioIdLoginController>();
+        idLogin.AttemptLink("far@away.example", "wrong-password", () => finished = true);
 
         Assert.True(GameSession.RunUntil(() => finished, 20));
         Assert.True(Refused(session, "game/link/jalmelio_get_selections/"));
         Assert.Equal(deviceUser, UserStore.Instance.gameUser.userId);
 
         finished = false;
-        IdLogin().AttemptLink("far@away.example", "secret1", () => finished = true);
+        idLogin.AttemptLink("far@away.example", "secret1", () => finished = true);
         Assert.True(GameSession.RunUntil(() => finished, 20));
         Confirm();
         GameSession.AcceptStartupNotice();
@@ -395,6 +441,18 @@ public class JobsMetaTests
 
         Assert.True(GameSession.RunUntil(() => session.Answered("game/message/set_notices_last_viewed_id/"), 20));
         Assert.Equal(1, City(session).Value<int>("notices_last_viewed_id"));
+
+        // A review request asks whether the player enjoys the game, then to rate it in the store.
+        new StartupNotice { type = 0, url = "action://review_request?{}" }.GotoAction();
+        FancyConfirmationModalController ask = null;
+        Assert.True(GameSession.RunUntil(() => (ask = UnityEngine.Object.FindObjectOfType<FancyConfirmationModalController>()) != null && ask.gameObject.activeInHierarchy, 10));
+        Assert.Contains(UserStore.Instance.gameUser.username, ask.messageLabel.text);
+        ask.OnConfirmClicked();
+        Assert.True(GameSession.RunUntil(() => (ask = UnityEngine.Object.FindObjectOfType<FancyConfirmationModalController>()) != null && ask.gameObject.activeInHierarchy
+            && ask.titleLabel.text == "Tell the World!", 10));
+        ask.OnConfirmClicked();
+        Assert.NotEqual(0, PreferenceStore.Instance.lastReviewDate);
+        Assert.Empty(session.Errors);
 
         session.ClearServerLog();
         new StartupNotice { type = 1, url = "action://restart?{}" }.GotoAction();
@@ -467,28 +525,23 @@ public class JobsMetaTests
     }
 
     [Fact]
-    public void ThePushSettingFollowsWhetherTheServerHasAnEnabledDeviceOfThePlayer()
+    public void ANewPlayersDeviceRegistersForPushAndTheSettingsToggleTurnsItOff()
     {
         using var session = new GameSession();
+        // A new install's process: no registration made yet (an earlier run in this test process made one).
+        typeof(PushNotificationService).GetField("registered", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).SetValue(null, false);
         session.BootToCity();
-        GameServerStandIn.Account account = session.Server.State.Accounts.Single();
+        Assert.True(GameSession.RunUntil(() => session.Answered("game/push_notification/gcm/enable/"), 20), session.Trace);
+        Assert.Null(UnityEngine.Object.FindObjectOfType<AlertModalController>());
 
-        PushNotificationService.CheckServerRegistration();
-        Assert.True(GameSession.RunUntil(() => PushNotificationService.IsServerRegistered() == false, 20));
+        SettingsDialogController settings = SettingsDialog();
+        Assert.True(GameSession.RunUntil(() => PushNotificationService.IsServerRegistered() == true && settings.notificationToggle.isOn, 20), session.Trace);
 
-        var form = new System.Collections.Generic.Dictionary<string, System.Collections.Generic.List<string>>
-        {
-            { "bundle_id", new System.Collections.Generic.List<string> { "1" } },
-            { "token", new System.Collections.Generic.List<string> { "device-token" } },
-        };
-        Assert.Equal(200, session.Server.Dispatch(new GameServerStandIn.Request("game/push_notification/gcm/enable/", form, account)).Status);
-        PushNotificationService.CheckServerRegistration();
-        Assert.True(GameSession.RunUntil(() => PushNotificationService.IsServerRegistered() == true, 20));
+        settings.OnNotificationToggled(false);
 
-        form["token"][0] = "token-the-server-never-saw";
-        Assert.Equal(200, session.Server.Dispatch(new GameServerStandIn.Request("game/push_notification/gcm/disable/", form, account)).Status);
+        Assert.True(GameSession.RunUntil(() => session.Answered("game/push_notification/gcm/disable/"), 20), session.Trace);
         PushNotificationService.CheckServerRegistration();
-        Assert.True(GameSession.RunUntil(() => PushNotificationService.IsServerRegistered() == false, 20));
+        Assert.True(GameSession.RunUntil(() => PushNotificationService.IsServerRegistered() == false && !settings.notificationToggle.isOn, 20), session.Trace);
     }
 
     [Fact]

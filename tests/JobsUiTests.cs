@@ -192,22 +192,50 @@ public class JobsUiTests : IDisposable
     }
 
     [Fact]
+    public void TheBarracksUpgradeWhileTheFarmIsBuiltOpensItsSpeedupMenuWhoseItemButtonSpendsAToken()
+    {
+        LandService.ConstructionUpgrade(new GameObject("Farm"), 2);
+        Assert.True(GameSession.RunUntil(() => LandStore.Instance.lands[2].construction != null, 10), session.Trace);
+
+        // The builder is busy: the Barracks' upgrade button offers the speed-up menu of the farm's timer.
+        LandService.BuildingDetailLink(3);
+        Shown<BuildingActionDialogController>().OnUpgradeConfirmed();
+        SpeedupModalController menu = Shown<SpeedupModalController>();
+        Assert.Equal("Speed Up Construction", menu.titleText.text);
+        Assert.Equal("Construction: Farm", menu.contentText.text);
+
+        // Its item button opens the inventory's speed-up tokens: three are owned, one is used.
+        menu.Speedup();
+        InventoryItemController token = null;
+        Assert.True(GameSession.RunUntil(() => (token = UnityEngine.Object.FindObjectOfType<SpeedupInventoryController>()?.GetComponentInChildren<InventoryItemController>()) != null, 5));
+        token.Use();
+        Shown<InventoryStackModalController>().Use();
+
+        Assert.True(GameSession.RunUntil(() => LandStore.Instance.lands[2].construction == null, 10), session.Trace);
+        Assert.Equal(2, ItemStore.Instance.GetOwnedCount(1903000001));
+        Assert.Empty(session.LoggedExceptions);
+    }
+
+    [Fact]
     public void TheTrainingDialogTrainsTheChosenCountOfTheShownTroop()
     {
         double gold = ServerGold;
 
         TroopService.TrainingLink();
         TroopTrainingDialogController dialog = Shown<TroopTrainingDialogController>();
-        // The archers' page is shown first; the player pages on to the spearmen, slides to 5 and presses train.
-        Assert.True(GameSession.RunUntil(() => dialog.trainingLabelText.text == "Train Archer: ", 5), dialog.trainingLabelText.text + session.Trace);
+        // The archers' page is shown first, ready to train; the player pages on to the spearmen, slides to 5 and presses train.
+        Assert.True(GameSession.RunUntil(() => dialog.trainingLabelText.text == "Train Archer: " && dialog.trainButton.gameObject.activeSelf, 5), dialog.trainingLabelText.text + session.Trace);
         dialog.scrollView.OnNextPage();
-        Assert.True(GameSession.RunUntil(() => dialog.trainingLabelText.text == "Train Spearman: " && dialog.trainButton.Actionable, 5), dialog.trainingLabelText.text + session.Trace);
+        Assert.True(GameSession.RunUntil(() => dialog.trainingLabelText.text == "Train Spearman: " && dialog.trainButton.gameObject.activeSelf && dialog.trainButton.Actionable, 5), dialog.trainingLabelText.text + session.Trace);
         dialog.sliderMenu.currentValue = 5;
         dialog.OnTrainClicked();
 
         Assert.True(GameSession.RunUntil(() => TroopStore.Instance.troopTrainings.ContainsKey(5001), 10), session.Trace);
         Assert.Equal(5, TroopStore.Instance.troopTrainings[5001].amount);
         Assert.Equal(gold - 50, ServerGold, 0);
+        // The riders' page comes last, waiting for the research that unlocks them.
+        dialog.scrollView.OnNextPage();
+        Assert.True(GameSession.RunUntil(() => dialog.lockedMessageText.text == "Requires Research: Drill", 5), dialog.lockedMessageText.text + session.Trace);
         Assert.Empty(session.LoggedExceptions);
     }
 
@@ -219,6 +247,8 @@ public class JobsUiTests : IDisposable
         TroopService.HealingLink();
         TroopHospitalDialogController dialog = Shown<TroopHospitalDialogController>();
         Assert.True(GameSession.RunUntil(() => dialog.healButton.Actionable, 5), session.Trace);
+        // The injured against the hospital's room, the town hall's healing cap.
+        Assert.Equal("20/200", dialog.capacityText.text);
         dialog.sliderMenu.currentValue = 20;
         dialog.OnHealClicked();
 
@@ -235,18 +265,18 @@ public class JobsUiTests : IDisposable
 
         KrakenScreenController.Instance.ShowDialog<ResearchMenuController>();
         ResearchMenuController menu = Shown<ResearchMenuController>();
-        // The Economy row's view button opens its tree; Agriculture (row 1, column 2) is picked and
-        // the tray's research button pressed.
-        menu.listView.GetComponentsInChildren<ResearchMenuItemController>().First(item => item.nameText.text == "Economy").DisplayResearchTreeMenuOrSpeedUp();
+        // The Military row's view button opens its tree; the Drill (row 1, column 1), which unlocks a
+        // troop, is picked and the tray's research button pressed.
+        menu.listView.GetComponentsInChildren<ResearchMenuItemController>().First(item => item.nameText.text == "Military").DisplayResearchTreeMenuOrSpeedUp();
         ResearchTreeDialogController tree = Shown<ResearchTreeDialogController>();
-        tree.OnItemSelected(1);
+        tree.OnItemSelected(0);
         // The tray's panel clip (art, not here) ends with the event that shows the tray.
         tree.trayController.ExecuteTransition();
-        Assert.True(GameSession.RunUntil(() => tree.trayDisplay.titleText.text.Contains("Agriculture"), 5), tree.trayDisplay.titleText.text + session.Trace);
+        Assert.True(GameSession.RunUntil(() => tree.trayDisplay.titleText.text.Contains("Drill"), 5), tree.trayDisplay.titleText.text + session.Trace);
         tree.trayDisplay.OnResearchPressed();
 
-        Assert.True(GameSession.RunUntil(() => RequirementStore.Instance.researches.ContainsKey(3002), 10), session.Trace);
-        Assert.Equal(gold - 150, ServerGold, 0);
+        Assert.True(GameSession.RunUntil(() => RequirementStore.Instance.researches.ContainsKey(3003), 10), session.Trace);
+        Assert.Equal(gold - 300, ServerGold, 0);
         Assert.Empty(session.LoggedExceptions);
     }
 
@@ -302,7 +332,8 @@ public class JobsUiTests : IDisposable
         CostConfirmationModalController confirm = null;
         Assert.True(GameSession.RunUntil(() => (confirm = UnityEngine.Object.FindObjectOfType<CostConfirmationModalController>()) != null && confirm.gameObject.activeInHierarchy, 5), session.Trace);
         confirm.OnButtonClicked();
-        Assert.True(GameSession.RunUntil(() => RealmStore.Instance.userMarches[march.key].returning, 10), session.Trace);
+        // Turned home, or home already when recalled within the second it set out.
+        Assert.True(GameSession.RunUntil(() => !RealmStore.Instance.userMarches.ContainsKey(march.key) || RealmStore.Instance.userMarches[march.key].returning, 10), session.Trace);
         Assert.Empty(session.LoggedExceptions);
     }
     [Fact]

@@ -82,7 +82,7 @@ namespace GameServerStandIn
             return string.IsNullOrEmpty(refreshToken) ? null : accounts.Values.FirstOrDefault(a => a.RefreshToken == refreshToken);
         }
 
-        /// <summary>A new account gets a copy of the seed's starting city and a welcome notice.</summary>
+        /// <summary>A new account gets a copy of the seed's starting city, producing from now on at its buildings' rates, and a welcome notice.</summary>
         public Account CreateAccount(string username)
         {
             int userId = nextUserId++;
@@ -94,6 +94,8 @@ namespace GameServerStandIn
                 RefreshToken = NewToken(),
                 City = (JObject)Seed["city"].DeepClone(),
             };
+            account.City["resources_updated_at"] = Now;
+            City.UpdateRates(this, account);
             AddNotice(account, Seed.Value<int>("welcome_notice_type"), "Welcome, " + account.Username + "!");
             accounts[userId] = account;
             MarkChanged();
@@ -166,11 +168,15 @@ namespace GameServerStandIn
             };
         }
 
-        /// <summary>Power: each troop's power times its count, over every pool (city, marches) of user_troops.</summary>
+        /// <summary>
+        /// Power as the client's ProfileService counts it: the research, building, equipment and
+        /// dragon power attributes (whole) with the hatched dragons' own entries, then each troop's
+        /// power times its count, over every pool (city, marches) of user_troops.
+        /// </summary>
         public long Power(Account account)
         {
             var troops = (JObject)Seed["tech_tree"]["troops"];
-            long power = 0;
+            long power = (long)new[] { "research_power", "building_power", "equipment_power", "dragon_power" }.Sum(name => City.Attribute(this, account, name) + OwnDragonAttribute(account, name));
             foreach (var poolType in ((JObject)account.City["user_troops"]).Properties())
             {
                 foreach (var pool in ((JObject)poolType.Value).Properties())
@@ -182,6 +188,50 @@ namespace GameServerStandIn
                 }
             }
             return power;
+        }
+
+        /// <summary>
+        /// What the hatched dragons' entries that are not global (their tier's curves at their level,
+        /// filled relic slots, rank abilities) give to one attribute: the client's power query names no
+        /// dragons, so its AttributeStore reads every owned dragon's own entries beside the global ones
+        /// that City.Attribute counts.
+        /// </summary>
+        private double OwnDragonAttribute(Account account, string name)
+        {
+            JToken tree = Seed["tech_tree"];
+            double sum = 0;
+            foreach (JObject hero in (account.City["user_heroes"] as JObject ?? new JObject()).Properties().Select(p => p.Value).OfType<JObject>().Where(h => h.Value<bool>("active")))
+            {
+                string heroType = hero.Value<string>("hero_type");
+                JToken tier = tree["hero_tiers"]?[heroType]?[hero.Value<string>("hero_tier")];
+                if (tier?["attribute_curves"]?[name] is JObject curve && !curve.Value<bool>("is_global"))
+                {
+                    sum += curve.Value<double>("addition") + (tree["attribute_curves"]?[curve.Value<string>("attribute_curve_id") ?? string.Empty]?["levels"]?.Value<double?>(hero.Value<string>("level")) ?? 0);
+                }
+                foreach (JProperty slot in (tier?["relic_slots"] as JObject ?? new JObject()).Properties())
+                {
+                    if ((hero.Value<int>("relics_filled") & (1 << (int.Parse(slot.Name) - 1))) != 0 && slot.Value["relic_attributes"]?[name] is JObject relic && !relic.Value<bool>("is_global"))
+                    {
+                        sum += relic.Value<double>("value");
+                    }
+                }
+                foreach (JToken abilityId in tree["hero_ranks"]?[heroType]?[hero.Value<string>("hero_rank")]?["abilities"] as JArray ?? new JArray())
+                {
+                    JToken ability = tree["hero_abilities"]?[abilityId.ToString()];
+                    if (ability != null && !ability.Value<bool>("is_global"))
+                    {
+                        sum += ability["attributes"]?.Value<double?>(name) ?? 0;
+                    }
+                }
+            }
+            return sum;
+        }
+
+        /// <summary>The troops a player's fight killed add to their troop_kills (the kills leaderboard's score).</summary>
+        public void AddKills(Account account, long kills)
+        {
+            account.City["troop_kills"] = (account.City.Value<long?>("troop_kills") ?? 0) + kills;
+            MarkChanged();
         }
 
         public JObject World { get { return (JObject)Seed["world"]; } }
@@ -232,9 +282,10 @@ namespace GameServerStandIn
             return (y / segmentSize) * (width / segmentSize) + x / segmentSize;
         }
 
-        /// <summary>game_state: the account's city with the clock, the city's site and the world it stands in.</summary>
+        /// <summary>game_state: the account's city brought up to now, with the clock, the city's site and the world it stands in.</summary>
         public JObject GameState(Account account)
         {
+            City.Settle(this, account);
             var gameState = (JObject)account.City.DeepClone();
             gameState["server_time"] = Now;
             gameState["user_city"] = UserCity(account);
@@ -263,8 +314,9 @@ namespace GameServerStandIn
 
         /// <summary>
         /// The file of each bundle asset_bundle_config lists under its version (null for any other):
-        /// its art is blank; its text assets (data such as the audio event map) are in "texts" by
-        /// asset name, its data assets' serialized fields (the map layout) in "objects".
+        /// its art is blank; its text assets (data such as the audio event map, and the string
+        /// tables and tab lists written as JSON) are in "texts" by asset name, its data assets'
+        /// serialized fields (the map layout) in "objects".
         /// </summary>
         public byte[] AssetBundle(string version, string name)
         {
@@ -277,9 +329,20 @@ namespace GameServerStandIn
                 ["bundle"] = name,
                 ["version"] = version,
                 ["assets"] = Seed["asset_bundles"][name].DeepClone(),
-                ["texts"] = Seed["bundle_texts"]?[name]?.DeepClone() ?? new JObject(),
+                ["texts"] = BundleTexts(name),
                 ["objects"] = Jobs.BundleObjects(this, name),
             }.ToString(Formatting.None));
+        }
+
+        /// <summary>The text of each text asset of the bundle: the seed writes JSON data as JSON, which the file holds as its text.</summary>
+        private JObject BundleTexts(string name)
+        {
+            var texts = new JObject();
+            foreach (JProperty text in ((JObject)Seed["bundle_texts"]?[name])?.Properties() ?? Enumerable.Empty<JProperty>())
+            {
+                texts[text.Name] = text.Value.Type == JTokenType.String ? text.Value.DeepClone() : text.Value.ToString(Formatting.None);
+            }
+            return texts;
         }
 
         #endregion
