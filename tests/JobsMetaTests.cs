@@ -288,6 +288,7 @@ public class JobsMetaTests
 
         SettingsDialog().OnLanguageCodeClicked("fr");
         Confirm();
+        GameSession.AcceptStartupNotice();
 
         Assert.True(GameSession.RunUntil(() => session.Answered("game/auth/login/") && session.Answered("game/poll/notices/"), 30), session.Trace);
         string[] calls = session.ServerLog.SkipWhile(line => !line.StartsWith("game/auth/login/ ", StringComparison.Ordinal))
