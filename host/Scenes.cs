@@ -272,6 +272,8 @@ namespace Host
             { "[CityBuilding]_Construction", new[] { "BuildingController" } },
             // The march dialog, whose showcase holds the dragons chosen for the march.
             { "[UI]_" + SETUP_MARCH_DIALOG, new[] { "SetupMarchDialogController" } },
+            // The march dialog's troop row, a prefab of its own that the dialog's table copies.
+            { "[UI]_" + SETUP_MARCH_TROOP_ITEM, new[] { "SetupMarchDialogTroopItemController" } },
             // The chat menu (realm and clan chat, a clan's diplomacy board), opened from the bottom HUD's chat bar.
             { "[UI]_ChatMenu", new[] { "ChatMenuController" } },
             // The settings, whose account rows link the account with a service.
@@ -321,6 +323,7 @@ namespace Host
         private const string RESOURCE_TOP_HUD = "ResourceTopHud";
         private const string BOTTOM_HUD = "BottomHud";
         private const string SETUP_MARCH_DIALOG = "SetupMarchDialog";
+        private const string SETUP_MARCH_TROOP_ITEM = "SetupMarchDialogTroopItem";
         private const string REALM_CONTEXT_CONTROL = "RealmContextControl";
         private const string CITY_CONTEXT_CONTROL = "CityContextControl";
         private const string CITY_CREATION_CONTROL = "CityCreationControl";
@@ -415,8 +418,12 @@ namespace Host
                 ((MarchLineController)component).lineRenderer.sharedMaterial = new Material(Shader.Find("Sprites/Default")) { name = "MarchLine" };
                 ((MarchLineController)component).targetRenderer.sharedMaterial = new Material(Shader.Find("Sprites/Default")) { name = "MarchTarget" };
             };
-            settings["SetupMarchDialogController"] = component => ((SetupMarchDialogController)component).heroSlots = Enumerable.Range(0, SHOWCASE_SLOTS)
-                .Select(i => Blanks.Child(component, "HeroSlot" + i, new[] { typeof(UIDragonItemController) }).GetComponent<UIDragonItemController>()).ToArray();
+            settings["SetupMarchDialogController"] = component =>
+            {
+                ((SetupMarchDialogController)component).heroSlots = Enumerable.Range(0, SHOWCASE_SLOTS)
+                    .Select(i => Blanks.Child(component, "HeroSlot" + i, new[] { typeof(UIDragonItemController) }).GetComponent<UIDragonItemController>()).ToArray();
+                ((SetupMarchDialogController)component).troopPrefab = Resources.Load<SetupMarchDialogTroopItemController>("[UI]_" + SETUP_MARCH_TROOP_ITEM);
+            };
             // A gathering's flag over its node, by who gathers: the player (or nobody known), a clan mate, an enemy.
             settings["GatheringActivityController"] = component => ((GatheringActivityController)component).siteOwnerIndicators = new[] { "Own", "Clan", "Enemy" }
                 .Select(owner => { Sprite flag = Sprite.Create(new Texture2D(1, 1), new Rect(0, 0, 1, 1), Vector2.zero); flag.name = "GatheringFlag" + owner; return flag; }).ToArray();

@@ -272,7 +272,7 @@ public class JobsMetaTests
         session.Stop();
         Assert.Empty(session.LoggedExceptions);
         session.ClearServerLog();
-        session.BootToCity();
+        session.BootToCity(startupNotice: true);
 
         Assert.Equal(0.25f, PreferenceStore.Instance.masterVolumeAmount);
         Assert.Equal(0.5f, PreferenceStore.Instance.musicVolumeAmount);
@@ -288,6 +288,7 @@ public class JobsMetaTests
 
         SettingsDialog().OnLanguageCodeClicked("fr");
         Confirm();
+        GameSession.AcceptStartupNotice();
 
         Assert.True(GameSession.RunUntil(() => session.Answered("game/auth/login/") && session.Answered("game/poll/notices/"), 30), session.Trace);
         string[] calls = session.ServerLog.SkipWhile(line => !line.StartsWith("game/auth/login/ ", StringComparison.Ordinal))
@@ -308,6 +309,7 @@ public class JobsMetaTests
         Confirm();
         Assert.False(session.Answered("game/admin/reset_user/"));
         Confirm();
+        GameSession.AcceptStartupNotice();
 
         Assert.True(GameSession.RunUntil(() => session.Answered("game/admin/reset_user/") && session.Answered("game/poll/notices/")
             && UnityEngine.SceneManagement.SceneManager.GetSceneByName("City").isLoaded && OwnedPouches() == 2, 30));
@@ -420,6 +422,7 @@ public class JobsMetaTests
         idLogin.AttemptLink("far@away.example", "secret1", () => finished = true);
         Assert.True(GameSession.RunUntil(() => finished, 20));
         Confirm();
+        GameSession.AcceptStartupNotice();
 
         Assert.True(GameSession.RunUntil(() => session.Answered("game/link/jalmelio_link_users/") && UserStore.Instance != null
             && UserStore.Instance.gameUser != null && UserStore.Instance.gameUser.userId == other.UserId
@@ -455,7 +458,71 @@ public class JobsMetaTests
         session.ClearServerLog();
         new StartupNotice { type = 1, url = "action://restart?{}" }.GotoAction();
 
+        // The server's startup notice shows on this later start, once; its OK goes on into the game.
+        Assert.Equal(session.Server.State.Seed["startup_notice"]["notice"].Value<string>("text"), GameSession.AcceptStartupNotice().messageText.text);
         Assert.True(GameSession.RunUntil(() => session.Answered("game/auth/login/") && session.Answered("game/poll/notices/"), 30));
+        session.ClearServerLog();
+        KrakenApplication.Instance.Restart();
+        Assert.True(GameSession.RunUntil(() => session.Answered("game/auth/login/") && session.Answered("game/poll/notices/"), 30));
+    }
+
+    /// <summary>A building's next level, as its dialog's upgrade and speed-up buttons have it built.</summary>
+    private static void Upgrade(int landId)
+    {
+        LandService.ConstructionUpgrade(new GameObject("BuildingActionDialog"), landId);
+        Assert.True(GameSession.RunUntil(() => LandStore.Instance.lands[landId].construction != null, 20));
+        LandService.ConstructionSpeedup(new GameObject("BuildingActionDialog"), (ConstructionTimerTracker)TimerTrackingController.Instance.GetTracker(TimerType.CONSTRUCTION, landId));
+        Assert.True(GameSession.RunUntil(() => LandStore.Instance.lands[landId].construction == null, 20));
+    }
+
+    [Fact]
+    public void ANewPlayersTutorialCompletesItsFirstStageAtOnceAndTheNextWhenTheFarmGrows()
+    {
+        using var session = new GameSession();
+        session.BootToCity();
+
+        // The first stage (the city stands) is done at once and told to the server; the tutorial runs on.
+        Assert.True(GameSession.RunUntil(() => TutorialStore.Instance.currentTutorialStage.GetValueOrDefault(1) == 1, 20));
+        Assert.NotNull(City(session)["tutorial"]["1"]["1"]);
+        Assert.NotNull(TutorialController.RunningInstance);
+
+        // The farm's next level completes the next stage, the last of the track: the track is done.
+        Upgrade(2);
+        Assert.True(GameSession.RunUntil(() => TutorialStore.Instance.completedTutorials.Contains(1), 20));
+        Assert.NotNull(City(session)["tutorial"]["1"]["2"]);
+    }
+
+    [Fact]
+    public void TheTownHallsNextLevelUnfoldsTheStoreReviewWhichAsksForARatingOnce()
+    {
+        using var session = new GameSession();
+        session.BootToCity();
+        Assert.True(UnfoldingService.IsUnfolded(UnfoldingStep.REALM));
+        Assert.False(UnfoldingService.IsUnfolded(UnfoldingStep.STORE_REVIEW));
+
+        Upgrade(1);
+
+        FancyConfirmationModalController ask = null;
+        Assert.True(GameSession.RunUntil(() => (ask = UnityEngine.Object.FindObjectOfType<FancyConfirmationModalController>()) != null && ask.gameObject.activeInHierarchy, 20));
+        Assert.True(UnfoldingService.IsUnfolded(UnfoldingStep.STORE_REVIEW));
+        int asked = PreferenceStore.Instance.lastReviewAskDate;
+        Assert.NotEqual(0, asked);
+        UnfoldingStore.Instance.OnDependencyUpdate();
+        Assert.Equal(asked, PreferenceStore.Instance.lastReviewAskDate);
+    }
+
+    [Fact]
+    public void AMessageToTheStudiosSupportIsDelivered()
+    {
+        using var session = new GameSession();
+        session.BootToCity();
+        bool sent = false;
+
+        // As the settings' help button's mail has it: addressed to the studio's support.
+        MessageManager.SendMail("Northwind Studio", "Help", "My farm needs help.", -1, data => sent = true);
+
+        Assert.True(GameSession.RunUntil(() => sent, 20));
+        Assert.Equal("My farm needs help.", session.Server.State.Shared["support_mailboxes"]["Northwind Studio"].Single().Value<string>("message"));
     }
 
     [Fact]
