@@ -511,7 +511,7 @@ public class JobsSocialTests
         long profit = AllyStore.Instance.unlootableResources.GetValueOrDefault(ResourceType.GOLD);
         float before = gold();
         KrakenScreenController.Instance.ShowDialog<AllyDialogController>();
-        AllyDialogController dialog = null;
+        dialog = null;
         Assert.True(GameSession.RunUntil(() => (dialog = UnityEngine.Object.FindObjectOfType<AllyDialogController>()) != null && dialog.noticeFooter.container.activeSelf, 10));
         dialog.OnCollectClicked();
         Assert.True(GameSession.RunUntil(() => gold() == before + profit && AllyStore.Instance.unlootableResources.GetValueOrDefault(ResourceType.GOLD) == 0, 20));
