@@ -516,13 +516,18 @@ public class JobsMetaTests
     {
         using var session = new GameSession();
         session.BootToCity();
-        bool sent = false;
 
-        // As the settings' help button's mail has it: addressed to the studio's support.
-        MessageManager.SendMail("Northwind Studio", "Help", "My farm needs help.", -1, data => sent = true);
+        // The settings' help button opens a mail to the studio's support.
+        SettingsDialog().OnHelpButtonClicked();
+        InboxComposeModalController compose = null;
+        Assert.True(GameSession.RunUntil(() => (compose = UnityEngine.Object.FindObjectOfType<InboxComposeModalController>()) != null && compose.gameObject.activeInHierarchy, 5));
+        compose.subjectInput.text = "Help";
+        compose.messageInput.text = "My farm needs help.";
+        compose.OnSendButtonClicked();
 
-        Assert.True(GameSession.RunUntil(() => sent, 20));
+        Assert.True(GameSession.RunUntil(() => session.Server.State.Shared["support_mailboxes"]?["Northwind Studio"] != null, 20), session.Trace);
         Assert.Equal("My farm needs help.", session.Server.State.Shared["support_mailboxes"]["Northwind Studio"].Single().Value<string>("message"));
+        Assert.Empty(session.Errors.Where(e => !e.StartsWith("Google Play - authenticated?")));
     }
 
     [Fact]
