@@ -156,6 +156,15 @@ namespace Host
             // The training and hospital dialogs page through a troop's item each.
             { "TroopTrainingDialogController.scrollViewItemPool.pooledObject", new[] { "TroopScrollViewItem" } },
             { "TroopHospitalDialogController.scrollViewItemPool.pooledObject", new[] { "TroopScrollViewItem" } },
+            // The relic modal's relic to equip (its button labelled, see the settings); a chest's unlock
+            // slot, which fills its radial mask as the unlock runs; a competition's overview, measured by
+            // its content as the details' first row.
+            { "DragonRelicModalController.equippableRelicPrefab", new[] { "DragonRelicModalEquippableItem" } },
+            { "ChestUnlockItem.clippingTimerDriver", new[] { "Image", "ClippingTimerDriver" } },
+            { "CompetitionDetailDialogController.overviewPrefab", new[] { "CompetitionDetailOverviewController", "LayoutElement", "ContentSizeFitter" } },
+            // The chest tray's reward previews and the chest reveal's rewards, each a pooled item of its own.
+            { "ChestSelectionContextTray.rewardPreviewPool.pooledObject", new[] { "ChestRewardPreviewItem" } },
+            { "ChestRevealModalController.rewardAnimationPool.pooledObject", new[] { "ChestRevealRewardController" } },
             // The marches walking on the realm, and the lines drawn from their source to their target.
             { "RealmController.marchPool.pooledObject", new[] { "MarchController" } },
             { "RealmIndicatorsController.MarchLineControllerPool.pooledObject", new[] { "MarchLineController" } },
@@ -213,6 +222,25 @@ namespace Host
             { "[UI]_TaskListDialog", new[] { "TaskListDialogController" } },
             { "[UI]_CityDefenceDialog", new[] { "CityDefenceDialogController" } },
             { "[UI]_TroopActivityDialog", new[] { "TroopActivityDialogController" } },
+            // The dragon spire (its carousel), a relic slot's modal, the stones to set (its grid), and
+            // the seed's dragon egg in the spire, hatched by its animator and drawn through the UI's
+            // material renderer.
+            { "[UI]_DragonSpireDialog", new[] { "DragonSpireDialogController" } },
+            { "[UI]_DragonRelicModal", new[] { "DragonRelicModalController" } },
+            { "[UI]_EquipmentSelectionDialog", new[] { "EquipmentSelectionDialogController" } },
+            { "[Dragon]_Emberwing_Shard", new[] { "ParticleAnimationHooks", "DragonHatchAnimationController", "Animator", "UIMaterialRenderer" } },
+            // The chests' dialog (its grid and unlock slots), the reveal of a chest's rewards, and the
+            // chests the dialogs open: the default one and the seed's, each opened by its animator through its hooks.
+            { "[UI]_ChestSelectionDialog", new[] { "ChestSelectionDialogController" } },
+            { "[UI]_ChestRevealModal", new[] { "ChestRevealModalController" } },
+            { "[Chest]_Default_Chest", new[] { "ChestRevealAnimationHooks", "Animator" } },
+            { "[Chest]_WoodenChest", new[] { "ChestRevealAnimationHooks", "Animator" } },
+            { "[Chest]_ClanChest", new[] { "ChestRevealAnimationHooks", "Animator" } },
+            { "[Chest]_GreatClanChest", new[] { "ChestRevealAnimationHooks", "Animator" } },
+            { "[Chest]_SlayerChest", new[] { "ChestRevealAnimationHooks", "Animator" } },
+            // A competition's details, and the profile's avatar chooser (its grid).
+            { "[UI]_CompetitionDetailDialog", new[] { "CompetitionDetailDialogController" } },
+            { "[UI]_ProfileAvatarChooseModal", new[] { "ProfileAvatarChooseModalController" } },
             // The buildings (the seed's, and the one shown until a building's own has loaded) as the dialogs show them.
             { "[CityBuilding]_Default", new[] { "BuildingController" } },
             { "[CityBuilding]_TownHall", new[] { "BuildingController" } },
@@ -241,6 +269,9 @@ namespace Host
         private const string RESEARCH_ITEM = "ResearchItem";
         /// <summary>The reuse identifier of a dragon diorama's grid items (DragonDioramaDialogController's).</summary>
         private const string DRAGON_GRID_ITEM = "DragonGridItem";
+        /// <summary>The reuse identifiers of the equipment selection's and the chest selection's grid items.</summary>
+        private const string EQUIPMENT_ITEM = "EquipmentItem";
+        private const string CHEST_ITEM = "ChestItem";
         private const string TOAST_OVERLAY = "ToastOverlay";
         private const string SITE_CANVAS = "SiteCanvas";
         private const string REALM_LOADING_INDICATOR = "RealmLoadingIndicator";
@@ -350,6 +381,28 @@ namespace Host
                 ((CityDefenceDialogController)component).heroSlots = Enumerable.Range(0, SHOWCASE_SLOTS)
                     .Select(i => Blanks.Child(component, "HeroSlot" + i, new[] { typeof(UIDragonItemController) }).GetComponent<UIDragonItemController>()).ToArray();
             };
+            // The dragon spire pages its dragons sideways; an equippable relic's button says what it does
+            // with a label of its own.
+            settings["DragonSpireDialogController"] = component => ((DragonSpireDialogController)component).carousel = Paged(component, "carousel");
+            settings["DragonRelicModalEquippableItem"] = component => Blanks.Child(((DragonRelicModalEquippableItem)component).button, "Label", new[] { typeof(UnityEngine.UI.Text) });
+            // The stones of a slot, a pooled item each of the equipment selection's grid.
+            settings["EquipmentSelectionDialogController"] = component =>
+            {
+                ((EquipmentSelectionDialogController)component).reuseIdentifier = EQUIPMENT_ITEM;
+                ((EquipmentSelectionDialogController)component).itemGridView = Grid(component, "itemGridView", EQUIPMENT_ITEM, "EquipmentSelectionItem");
+            };
+            // The chests collected or bought at once (a pooled item each of the grid's), and a slot for
+            // each locked chest a player may hold.
+            settings["ChestSelectionDialogController"] = component =>
+            {
+                ((ChestSelectionDialogController)component).reuseIdentifier = CHEST_ITEM;
+                ((ChestSelectionDialogController)component).itemGridView = Grid(component, "itemGridView", CHEST_ITEM, "ChestSelectionItem");
+                ((ChestSelectionDialogController)component).unlockItems = Enumerable.Range(0, config.maxLockedRewardContainer)
+                    .Select(i => Blanks.Child(component, "UnlockItem" + i, new[] { typeof(ChestUnlockItem) }, SceneReferences(new List<Component>())).GetComponent<ChestUnlockItem>()).ToArray();
+            };
+            // The avatars to choose from, a pooled item each of the chooser's grid.
+            settings["ProfileAvatarChooseModalController"] = component => ((ProfileAvatarChooseModalController)component).avatarCollectionView =
+                Grid(component, "avatarCollectionView", "ProfileAvatarItem", "ProfileAvatarItemController", "PoolableObject");
             // The task list's event tab: the events of the (seed's only) group 0.
             settings["TaskListDialogController"] = component => ((TaskListDialogController)component).competitionGroupFilter = new[] { 0 };
             // The activity menu's rows, each a pooled item of its own.
@@ -357,7 +410,8 @@ namespace Host
             {
                 ObjectPool pool = ((ActivityMenuController)component).ActivityMenuItemPool;
                 pool.pooledObject = Blanks.Child(pool, "ActivityMenuItem", new[] { typeof(ActivityMenuItem) }, SceneReferences(new List<Component>()));
-                pool.pooledObject.SetActive(false);
+                // A pool's object is a prefab, kept out of the running scene; the pool's copies run.
+            pool.pooledObject.SetActive(false);
             };
             // A resource meter shows the resource its place in the HUD names.
             settings["ResourceTopHudController"] = Meters;
@@ -409,9 +463,9 @@ namespace Host
         }
 
         /// <summary>A paginated scroll view (its scroll view scrolls sideways only) of a dialog's.</summary>
-        private static ScrollViewController Paged(Component dialog)
+        private static ScrollViewController Paged(Component dialog, string field = "scrollView")
         {
-            GameObject scrollView = Blanks.Child(dialog, "scrollView", new[] { typeof(ScrollViewController) }, SceneReferences(new List<Component>()));
+            GameObject scrollView = Blanks.Child(dialog, field, new[] { typeof(ScrollViewController) }, SceneReferences(new List<Component>()));
             scrollView.GetComponent<UnityEngine.UI.ScrollRect>().vertical = false;
             return scrollView.GetComponent<ScrollViewController>();
         }
@@ -423,6 +477,7 @@ namespace Host
             var grid = Blanks.Child(dialog, field, new[] { typeof(JALMELIO.UI.CollectionView) }, resolve).GetComponent<JALMELIO.UI.CollectionView>();
             var pool = Blanks.Child(grid, reuseName + "Pool", new[] { typeof(ObjectPool) }, resolve).GetComponent<ObjectPool>();
             pool.pooledObject = Blanks.Child(pool, reuseName, item.Select(GameType), resolve);
+            pool.pooledObject.SetActive(false);
             grid.reuseSources = new[] { new JALMELIO.UI.CollectionViewReusePool { reuseName = reuseName, objectPool = pool } };
             return grid;
         }

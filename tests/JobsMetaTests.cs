@@ -126,38 +126,54 @@ public class JobsMetaTests
     }
 
     [Fact]
-    public void AChestIsUnlockedSpedUpAndCollectedThroughTheChestService()
+    public void AChestIsUnlockedSpedUpAndCollectedFromTheChestDialog()
     {
         using var session = new GameSession();
         session.BootToCity();
         ChestStore chests = Singleton<ChestStore>.Instance;
         BankStore bank = Singleton<BankStore>.Instance;
-        var dialog = new GameObject("ChestSelection");
         Assert.Equal(UserRewardContainer.State.LOCKED, chests.lockedChests[1].state);
 
-        ChestService.UnlockingStart(dialog, 1);
+        // As the treasure smith's menu opens it: the locked chest's slot is tapped, its tray shown
+        // (the tray's clip, art not here, ends with the event that shows it) and its unlock pressed.
+        ChestService.UnlockingLink();
+        ChestSelectionDialogController dialog = null;
+        Assert.True(GameSession.RunUntil(() => (dialog = UnityEngine.Object.FindObjectOfType<ChestSelectionDialogController>()) != null, 5));
+        dialog.OnUnlockableChestSelected(0);
+        dialog.trayController.ExecuteTransition();
+        dialog.OnUnlockPressed();
 
         Assert.True(GameSession.RunUntil(() => chests.unlockings.ContainsKey(1), 20));
         Assert.False(chests.CanStartUnlocking());
         Assert.Equal(UserRewardContainer.State.LOCKED, chests.lockedChests[1].state);
 
+        // The tray now speeds the unlock up for jewels.
         var tracker = (ChestUnlockingTimerTracker)SingletonBehaviour<TimerTrackingController>.Instance.GetTracker(TimerType.CHEST_UNLOCKING, 1);
         int cost = tracker.GetSpeedupCost();
         Assert.True(cost > 0);
-        ChestService.UnlockingSpeedup(dialog, tracker);
+        Assert.True(GameSession.RunUntil(() => dialog.contextTray.costTimerDriver.gameObject.activeSelf, 5));
+        dialog.contextTray.costTimerDriver.OnClick();
 
         Assert.True(GameSession.RunUntil(() => chests.lockedChests[1].state == UserRewardContainer.State.COLLECTABLE, 20));
         Assert.Empty(chests.unlockings);
         Assert.Equal(100 - cost, bank.bankAccountAmounts[2]);
 
+        // Tapping the slot again collects the chest; the reveal's tap opens it (the chest's clip ends
+        // with the event that emits a reward) and shows its rewards one by one.
         float gold = Gold();
-        bool collected = false;
-        ChestService.CollectChest(dialog, 1, () => collected = true);
+        dialog.OnUnlockableChestSelected(0);
 
-        Assert.True(GameSession.RunUntil(() => collected && !chests.lockedChests.ContainsKey(1), 20));
+        Assert.True(GameSession.RunUntil(() => !chests.lockedChests.ContainsKey(1), 20));
         Assert.InRange(Gold(), gold + 100, gold + 300);
         Assert.Equal(3, OwnedPouches());
         Assert.Null(City(session)["user_reward_containers"]["1"]);
+        ChestRevealModalController reveal = null;
+        Assert.True(GameSession.RunUntil(() => (reveal = UnityEngine.Object.FindObjectOfType<ChestRevealModalController>()) != null
+            && reveal.GetComponentInChildren<ChestRevealAnimationHooks>() != null, 5));
+        reveal.RevealChestReward();
+        reveal.GetComponentInChildren<ChestRevealAnimationHooks>().EmitReward();
+        Assert.Equal(1, reveal.GetComponentsInChildren<ChestRevealRewardController>().Length);
+        Assert.Empty(session.LoggedExceptions);
     }
 
     [Fact]

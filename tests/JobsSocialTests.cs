@@ -209,11 +209,18 @@ public class JobsSocialTests
         Assert.Equal(rival.Username, packet.otherUser.user.username);
         Assert.Equal(groupId, packet.otherUser.groupInfo.groupId);
 
-        // A paid rename takes the jewels and renames everywhere; a free avatar is chosen as the avatar modal does.
+        // A paid rename takes the jewels and renames everywhere; the free avatar, the only one the avatar
+        // chooser (the own profile's avatar button) shows, is picked there and kept with its done button.
         UserManager.BuyUsernameChange(100, "Seafarer");
         Assert.True(GameSession.RunUntil(() => UserStore.Instance.gameUser.username == "Seafarer", 20));
-        UserManager.SelectAvatar((int)DataConstants.AvatarClass.NONE, 2001);
+        KrakenScreenController.Instance.ShowModal<ProfileAvatarChooseModalController>();
+        ProfileAvatarChooseModalController chooser = null;
+        Assert.True(GameSession.RunUntil(() => (chooser = UnityEngine.Object.FindObjectOfType<ProfileAvatarChooseModalController>()) != null, 5));
+        Assert.Single(chooser.avatarCollectionView.GetComponentsInChildren<ProfileAvatarItemController>());
+        chooser.OnItemSelected(0);
+        chooser.OnDoneButtonClick();
         Assert.True(GameSession.RunUntil(() => UserStore.Instance.gameUser.avatarId == 2001, 20));
+        Assert.Empty(session.LoggedExceptions);
         Assert.Equal(0, BankStore.Instance.bankAccountAmounts[2]);
         Assert.Equal("Seafarer", Me(session).Username);
     }
@@ -442,8 +449,13 @@ public class JobsSocialTests
         Assert.Single((JObject)owner.City["user_clan_chests"]);
         float gold = ResourceStore.Instance.serverResources[(int)ResourceType.GOLD].amount;
 
-        // Opened as the chest dialog does: its gold is ours, its experience and keys the clan's, and a full set of keys gives every member a clan chest.
-        ClanRewardService.CollectClanChest(new UnityEngine.GameObject("ClanChestDialog"), chest);
+        // Collected from its row in the clan's chest dialog (the action menu's chest button): its gold is ours, its experience and keys the clan's,
+        // and a full set of keys gives every member a clan chest.
+        ClanRewardService.ClanChestLink();
+        ClanChestViewController row = null;
+        Assert.True(GameSession.RunUntil(() => (row = UnityEngine.Object.FindObjectOfType<ClanHubDialogController>()?.viewMount
+            .GetComponentInChildren<ClanChestDialogController>()?.tableView.GetComponentInChildren<ClanChestViewController>()) != null, 5), session.Trace);
+        row.CollectClanChest();
 
         Assert.True(GameSession.RunUntil(() => ClanRewardStore.Instance.chests[chest.instanceId].collected && ClanRewardStore.Instance.chests.Count == 2, 20), string.Join("\n", session.ServerLog));
         Assert.Equal(gold + 200, ResourceStore.Instance.serverResources[(int)ResourceType.GOLD].amount);

@@ -353,6 +353,13 @@ public class JobsUiTests : IDisposable
         Assert.Equal(clientGold + 500, ResourceStore.Instance.serverResources[1].amount);
         // The card's burst ends and the card turns back from collectable.
         Assert.True(GameSession.RunUntil(() => !dialog.isRewardAnimating && !card.collectView.activeSelf, 5), session.Trace);
+
+        // Its details button shows the event's overview over its reward tiers.
+        card.OnViewDetails();
+        CompetitionDetailDialogController details = Shown<CompetitionDetailDialogController>();
+        CompetitionDetailOverviewController overview = null;
+        Assert.True(GameSession.RunUntil(() => (overview = details.rewardsTableView.GetComponentInChildren<CompetitionDetailOverviewController>()) != null, 5), session.Trace);
+        Assert.Equal("Harvest Festival", overview.title.text);
         Assert.Empty(session.LoggedExceptions);
     }
 }

@@ -84,7 +84,7 @@ public class EquipmentService : AbstractPointsService
     {
         UserExperienceUnit model = Singleton<EquipmentStore>.Instance.userEquipment[userExperienceUnitId];
         ExperienceUnitSlot validSlot = model.ExperienceUnit.GetValidSlot();
-        KrakenScreenController.Instance.ShowDialog<DragonSpireDialogController>();
+        KrakenScreenController.Instance.ShowDialog<DragonSpireDialogController>((UserHero)null);
         KrakenScreenController.Instance.ShowDialog<EquipmentSelectionDialogController>(model.ExperienceUnit.type, validSlot);
     }
 
@@ -131,7 +131,7 @@ public class EquipmentService : AbstractPointsService
             int craftingEquipmentId = Singleton<EquipmentStore>.Instance.GetCraftingEquipmentId();
             UserExperienceUnit model = Singleton<EquipmentStore>.Instance.userEquipment[craftingEquipmentId];
             ExperienceUnitSlot validSlot = model.ExperienceUnit.GetValidSlot();
-            KrakenScreenController.Instance.ShowDialog<DragonSpireDialogController>();
+            KrakenScreenController.Instance.ShowDialog<DragonSpireDialogController>((UserHero)null);
             KrakenScreenController.Instance.ShowDialog<EquipmentSelectionDialogController>(model.ExperienceUnit.type, validSlot);
         }
         else
@@ -141,7 +141,7 @@ public class EquipmentService : AbstractPointsService
             {
                 UserExperienceUnit model2 = Singleton<EquipmentStore>.Instance.userEquipment[craftableExperienceUnitId];
                 ExperienceUnitSlot validSlot2 = model2.ExperienceUnit.GetValidSlot();
-                KrakenScreenController.Instance.ShowDialog<DragonSpireDialogController>();
+                KrakenScreenController.Instance.ShowDialog<DragonSpireDialogController>((UserHero)null);
                 KrakenScreenController.Instance.ShowDialog<EquipmentSelectionDialogController>(model2.ExperienceUnit.type, validSlot2);
             }
         }

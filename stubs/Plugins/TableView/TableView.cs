@@ -104,7 +104,7 @@ namespace Tacticsoft
             return null;
         }
 
-        /// <summary>A cell reused from the pool, or else a new copy of the prefab under parent.</summary>
+        /// <summary>A cell reused from the pool, or else a new copy of the prefab, under parent.</summary>
         public TableViewCell GetOrCreateCell<T>(T prefab, Transform parent, string reuseIdentifier, out T cell) where T : TableViewCell
         {
             cell = null;
@@ -117,6 +117,7 @@ namespace Tacticsoft
                     if (cell != null)
                     {
                         cells.Remove(node);
+                        cell.transform.SetParent(parent, false);
                         break;
                     }
                 }
