@@ -325,35 +325,47 @@ public class JobsMetaTests
         Assert.Empty(City(session)["conversations"]);
     }
 
+    /// <summary>The adventures dialog's row of the adventure with that description.</summary>
+    private static TimerQuestViewController Adventure(string description)
+    {
+        TimerQuestDialogController dialog = UnityEngine.Object.FindObjectOfType<TimerQuestDialogController>();
+        return dialog == null ? null : dialog.GetComponentsInChildren<TimerQuestViewController>().FirstOrDefault(row => row.description.text == description);
+    }
+
     [Fact]
     public void ACityAdventureTakesTheFreeSlotAndIsCollectedOnceItsTimeIsUp()
     {
         using var session = new GameSession();
         session.BootToCity();
         DurationQuestStore adventures = Singleton<DurationQuestStore>.Instance;
-        Assert.True(GameSession.RunUntil(() => adventures.QuestInfo.cityQuests != null && adventures.QuestInfo.cityQuests.Count == 2, 20));
-        DurationQuest errand = adventures.QuestInfo.cityQuests.Single(q => q.questId == 301);
-        DurationQuest road = adventures.QuestInfo.cityQuests.Single(q => q.questId == 302);
-        var dialog = new GameObject("TimerQuestDialog");
 
-        DurationQuestService.StartQuest(dialog, errand);
+        // As the activity menu's adventures row opens it: a row for each adventure offered, whose start
+        // button takes the one free slot.
+        DurationQuestService.DurationQuestLink();
+        TimerQuestViewController errand = null, road = null;
+        Assert.True(GameSession.RunUntil(() => (errand = Adventure("A quick errand for the villagers")) != null
+            && (road = Adventure("Make the road to the hills safe")) != null, 20), session.Trace);
+        int id = adventures.QuestInfo.cityQuests.Single(q => q.questId == 301).id;
+        errand.OnStartQuest();
 
-        Assert.True(GameSession.RunUntil(() => adventures.FindQuest(QuestType.CITY_TIMER_QUEST, errand.id).Started, 20));
+        Assert.True(GameSession.RunUntil(() => adventures.FindQuest(QuestType.CITY_TIMER_QUEST, id).Started, 20));
         Assert.Equal(0, adventures.QuestInfo.CityQuestSlotsRemaining);
 
         session.ClearServerLog();
-        DurationQuestService.StartQuest(dialog, road);
+        road.OnStartQuest();
         Assert.True(GameSession.RunUntil(() => Refused(session, "game/duration_quests/start_city_quest/"), 20));
-        Assert.False(adventures.FindQuest(QuestType.CITY_TIMER_QUEST, road.id).Started);
+        Assert.False(adventures.QuestInfo.cityQuests.Single(q => q.questId == 302).Started);
 
-        Assert.True(GameSession.RunUntil(() => adventures.FindQuest(QuestType.CITY_TIMER_QUEST, errand.id).Collectable, 10));
+        // Its row's collect button, once its time is up, collects its gold.
+        Assert.True(GameSession.RunUntil(() => adventures.FindQuest(QuestType.CITY_TIMER_QUEST, id).Collectable
+            && (errand = Adventure("A quick errand for the villagers")) != null && errand.collectButton.activeSelf, 10), session.Trace);
         float gold = Gold();
-        bool collected = false;
-        DurationQuestService.CollectQuest(dialog, adventures.FindQuest(QuestType.CITY_TIMER_QUEST, errand.id), null, () => collected = true);
+        errand.OnCollectQuest();
 
-        Assert.True(GameSession.RunUntil(() => collected && adventures.QuestInfo.CityQuestSlotsRemaining == 1, 20));
+        Assert.True(GameSession.RunUntil(() => adventures.QuestInfo.CityQuestSlotsRemaining == 1, 20));
         Assert.Equal(gold + 300, Gold());
-        Assert.False(adventures.FindQuest(QuestType.CITY_TIMER_QUEST, errand.id).Displayable);
+        Assert.False(adventures.FindQuest(QuestType.CITY_TIMER_QUEST, id).Displayable);
+        Assert.Empty(session.LoggedExceptions);
     }
 
     private static JalmelioIdLoginController IdLogin()
