@@ -276,6 +276,88 @@ public class JobsUiTests : IDisposable
         Assert.Empty(session.LoggedExceptions);
     }
 
+    private const int EMBERWING = 1;
+
+    /// <summary>
+    /// The player's Emberwing egg with the shards of two ranks, five roast boars, a relic for each of its
+    /// first tier's slots and a dragonstone (no reward of the seed's gives them yet), as the next sign-in
+    /// brings them.
+    /// </summary>
+    private void WithEggAndStone()
+    {
+        lock (session.Server.State)
+        {
+            Me.City["user_heroes"] = JObject.Parse("{\"1\": {\"hero_type\": 1, \"active\": false, \"unlocked\": true, \"hero_tier\": 0, \"hero_rank\": 0,"
+                + " \"level\": 0, \"experience\": 0, \"level_experience_start\": 0, \"level_experience_end\": null, \"shards\": 30, \"rank_shards_start\": 0,"
+                + " \"rank_shards_end\": 10, \"relics_filled\": 0, \"location_type\": null, \"location_id\": null, \"defending\": false, \"row_version\": 1}}");
+            foreach (int item in new[] { 1010000001, 1030000001, 1030000002 })
+            {
+                Me.City["user_items"][item.ToString()] = new JObject { ["count"] = item == 1010000001 ? 5 : 1, ["counter_unit_id"] = item, ["last_modified"] = 0 };
+            }
+            Me.City["user_equipment"] = JObject.Parse("{\"1\": {\"id\": 1, \"experience_unit_id\": 3001, \"experience\": 0, \"experience_required\": 100,"
+                + " \"level\": 1, \"location\": null}}");
+        }
+        session.Stop();
+        session.BootToCity();
+    }
+
+    private static UserHero Dragon
+    {
+        get { return HeroStore.Instance.userHeroes[EMBERWING]; }
+    }
+
+    [Fact]
+    public void TheDragonSpireSetsARelicInEachSlotAndEvolvesTheDragon()
+    {
+        WithEggAndStone();
+        HeroManager.HireHero(EMBERWING, data => HeroManager.FeedHero(EMBERWING, new Dictionary<int, int> { { 1010000001, 5 } }, fed => { }));
+        Assert.True(GameSession.RunUntil(() => Dragon.level == 3, 10), session.Trace);
+
+        // The relic tab's slots each open their relic modal, whose relic is set into the slot.
+        HeroService.HeroDialogLink();
+        DragonSpireDialogController spire = Shown<DragonSpireDialogController>();
+        spire.statsToggle.isOn = false;
+        spire.relicToggle.isOn = true;
+        spire.OnTabClicked(true);
+        foreach (int slot in new[] { 1, 2 })
+        {
+            spire.GetComponentsInChildren<DragonSpireDialogRelicItemController>()[slot - 1].OnClick();
+            Shown<DragonRelicModalController>().relicContentTransform.GetComponentInChildren<DragonRelicModalEquippableItem>().OnButtonClicked();
+            Assert.True(GameSession.RunUntil(() => Dragon.IsRelicSlotFilled(slot), 10), session.Trace);
+        }
+
+        // With its slots filled, the evolve button's tray starts the tier-up for its price.
+        Assert.True(GameSession.RunUntil(() => spire.evolveButton.Actionable, 5), session.Trace);
+        int jewels = BankStore.Instance.bankAccountAmounts[2];
+        spire.OnTierUpClicked();
+        spire.trayController.ExecuteTransition();
+        spire.OnTierUpConfirmed();
+        Assert.True(GameSession.RunUntil(() => HeroStore.Instance.heroTierTimers.ContainsKey(EMBERWING), 10), session.Trace);
+        Assert.Equal(jewels - 10, BankStore.Instance.bankAccountAmounts[2]);
+        lock (session.Server.State) Assert.Equal(2, Me.City["hero_tier_timer"].Value<int>("expected_value"));
+        Assert.Empty(session.LoggedExceptions);
+    }
+
+    [Fact]
+    public void TheEquipmentSelectionOpenedOverTheSpireSetsTheChosenStoneIntoItsSlot()
+    {
+        WithEggAndStone();
+
+        // As a new stone's toast opens it, over the spire: the stone is picked from the grid, its tray
+        // shown, and its equip button pressed.
+        EquipmentService.EquipmentLink(1);
+        Shown<DragonSpireDialogController>();
+        EquipmentSelectionDialogController selection = Shown<EquipmentSelectionDialogController>();
+        Assert.Single(selection.itemGridView.GetComponentsInChildren<EquipmentSelectionItem>());
+        selection.OnItemSelected(0);
+        selection.trayController.ExecuteTransition();
+        selection.OnEquipAttempt();
+
+        Assert.True(GameSession.RunUntil(() => EquipmentStore.Instance.equippedEquipment.GetValueOrDefault(ExperienceUnitSlot.RESEARCH)?.id == 1, 10), session.Trace);
+        lock (session.Server.State) Assert.NotNull(Me.City["user_equipment"]["1"]["location"]);
+        Assert.Empty(session.LoggedExceptions);
+    }
+
     [Fact]
     public void TheTroopActivityDialogListsAMarchWithItsTroopsAndItsRecallButtonTurnsItHome()
     {
