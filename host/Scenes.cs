@@ -55,7 +55,12 @@ namespace Host
                 R("Audio", "AudioController"),
                 R("Strings", "StringContainerController"),
                 R("SplashScreen", "KrakenSplashScreenController"),
-                R("Login", "LoginController", "LoadingTipsController", "DownloadQuitMetricsController")),
+                R("Login", "LoginController", "LoadingTipsController", "DownloadQuitMetricsController"),
+                // The social SDKs, started as the game starts and kept for its whole run, and the
+                // acknowledgement of the push notifications it is opened with.
+                R("Facebook", "FacebookInitController"),
+                R("GooglePlay", "GooglePlayInitController"),
+                R("NotificationTracking", "NotificationTrackingController")),
             // Roots whose Awake others rely on come first: the engine wakes a scene's objects in
             // no fixed order, but each finds the others already there (FindObjectOfType); here the
             // roots wake one after the other.
@@ -156,6 +161,19 @@ namespace Host
             // The training and hospital dialogs page through a troop's item each.
             { "TroopTrainingDialogController.scrollViewItemPool.pooledObject", new[] { "TroopScrollViewItem" } },
             { "TroopHospitalDialogController.scrollViewItemPool.pooledObject", new[] { "TroopScrollViewItem" } },
+            // The city's plots: a plot's bubble and its progress bar (each on a canvas of its own), the
+            // particles of a construction, a building's level sign; the building standing on a plot is
+            // set as it loads.
+            { "CityLayoutController.contextBubblePrefab", new[] { "LandContextBubble", "Canvas" } },
+            { "CityLayoutController.progressBarPrefab", new[] { "BuildingProgressBarController", "Canvas" } },
+            { "CityLayoutController.constructionParticlePool.pooledObject", new[] { "ConstructionParticleController" } },
+            { "CityLayoutLandController.structureController", null },
+            { "PositionedPrefab.prefab", new[] { "LevelSignController" } },
+            // The city menu's buttons, each a pooled item.
+            { "CityContextControlController.buttonPool.pooledObject", new[] { "CityContextControlButton" } },
+            // The building list's rows (its scroll view scrolls them).
+            { "BuildingListDialogController.itemPool.pooledObject", new[] { "BuildingListDialogItemController" } },
+            { "BuildingListDialogController.scrollView", new[] { "ScrollRect" } },
             // The relic modal's relic to equip (its button labelled, see the settings); a chest's unlock
             // slot, which fills its radial mask as the unlock runs; a competition's overview, measured by
             // its content as the details' first row.
@@ -181,6 +199,11 @@ namespace Host
             { "RealmController.troopPool.pooledObject", new[] { "RealmTroopController", "PlayMakerFSM", "PlayMakerFSMStateNotifier", "Animator", "SpriteRenderer" } },
             { "RealmController.dragonPool.pooledObject", new[] { "RealmDragonController", "PlayMakerFSM", "PlayMakerFSMStateNotifier", "Animator", "SpriteRenderer" } },
             { "RealmController.characterPool.pooledObject", new[] { "RealmCharacterController", "PlayMakerFSM", "PlayMakerFSMStateNotifier", "Animator", "SpriteRenderer" } },
+            // The bottom HUD's chat bar shows the newest lines, each a pooled item; the chat menu's
+            // send button is the native one, its input a text field the native one mirrors.
+            { "ChatBarController.itemPool.pooledObject", new[] { "ChatBarItemController" } },
+            { "ChatMenuController.chatButton", new[] { "NativeButton", "ChatButtonController" } },
+            { "ChatMenuController.chatInput", new[] { "TMP_InputField", "NativeInputField" } },
         };
 
         /// <summary>
@@ -199,11 +222,13 @@ namespace Host
             { "[UI]_" + TOAST_OVERLAY, new[] { "KrakenToastOverlayController" } },
             // The rewards a collect bursts, flying to the top HUD's meters.
             { "[UI]_" + REWARD_BURSTING_OVERLAY, new[] { "RewardBurstingCollectingAnimationController" } },
+            // The conversations the player has with the advisors, a speaker on either side.
+            { "[UI]_" + CONVERSATION_OVERLAY, new[] { "ConversationOverlayController" } },
             // The game screen's HUDs: the top one (profile, resource meters; its background a layout
             // element), the resources alone, the bottom one.
             { "[UI]_" + TOP_HUD, new[] { "TopHudController", "LayoutElement" } },
             { "[UI]_" + RESOURCE_TOP_HUD, new[] { "ResourceTopHudController" } },
-            { "[UI]_" + BOTTOM_HUD, new[] { "BottomHudController" } },
+            { "[UI]_" + BOTTOM_HUD, new[] { "BottomHudController", "ChatBarController" } },
             // The dragon shown in the UI (the seed's dragons show as Emberwing): its model is drawn
             // through the UI's material renderer, which the reveal and the spire turn on.
             { "[Dragon]_Emberwing_UI", new[] { "UIDragonController", "UIMaterialRenderer" } },
@@ -256,8 +281,19 @@ namespace Host
             { "[Troop]_Rider_injured_ui", new[] { "CityTroopController", "UIMaterialRenderer" } },
             // The realm's context menu: over a site, a march or a tile, its rows each showing what fits.
             { "[UI]_" + REALM_CONTEXT_CONTROL, new[] { "RealmContextControlController" } },
+            // The city's plots: the context menu over a selected plot (its buttons on a canvas of its own),
+            // the panel whose taps make a resource building's resource (both controls, loaded by name),
+            // the buildings an empty plot can take, and the building a construction shows until it is done.
+            { "[UI]_" + CITY_CONTEXT_CONTROL, new[] { "Canvas", "CityContextControlController" } },
+            { "[UI]_" + CITY_CREATION_CONTROL, new[] { "CityCreationControlController" } },
+            { "[UI]_BuildingListDialog", new[] { "BuildingListDialogController" } },
+            { "[CityBuilding]_Construction", new[] { "BuildingController" } },
             // The march dialog, whose showcase holds the dragons chosen for the march.
             { "[UI]_" + SETUP_MARCH_DIALOG, new[] { "SetupMarchDialogController" } },
+            // The chat menu (realm and clan chat, a clan's diplomacy board), opened from the bottom HUD's chat bar.
+            { "[UI]_ChatMenu", new[] { "ChatMenuController" } },
+            // The settings, whose account rows link the account with a service.
+            { "[UI]_SettingsDialog", new[] { "SettingsDialogController" } },
         };
 
         private static KeyValuePair<string, Root[]> Scene(string name, params Root[] roots)
@@ -277,11 +313,16 @@ namespace Host
         private const string REALM_LOADING_INDICATOR = "RealmLoadingIndicator";
         private const string ATTACK_INDICATOR = "AttackIndicator";
         private const string REWARD_BURSTING_OVERLAY = "RewardBurstingOverlay";
+        private const string CONVERSATION_OVERLAY = "ConversationOverlay";
         private const string TOP_HUD = "TopHud";
         private const string RESOURCE_TOP_HUD = "ResourceTopHud";
         private const string BOTTOM_HUD = "BottomHud";
         private const string SETUP_MARCH_DIALOG = "SetupMarchDialog";
         private const string REALM_CONTEXT_CONTROL = "RealmContextControl";
+        private const string CITY_CONTEXT_CONTROL = "CityContextControl";
+        private const string CITY_CREATION_CONTROL = "CityCreationControl";
+        /// <summary>The plots of the city's layout, one for each land of the seed's city (land ids 1 to 8).</summary>
+        private const int CITY_PLOTS = 8;
         /// <summary>The dragon pedestals of a dialog's showcase.</summary>
         private const int SHOWCASE_SLOTS = 3;
 
@@ -301,14 +342,16 @@ namespace Host
                 wiring["RewardBurstingCollectingAnimationController." + reward + "AmountTextPool.pooledObject"] = new[] { "PoolableObject", "TextMeshProUGUI" };
             }
             settings["KrakenApplication"] = component => ((KrakenApplication)component).config = config;
+            // The notification plug-in's settings name the app in the store, where a review request leads.
+            VoxelBusters.NativePlugins.NPSettings.Application.StoreIdentifier = Application.identifier;
             settings["VillageController"] = component => ((VillageController)component).builderPrefabName = BUILDER;
             settings["KrakenScreenController"] = component =>
             {
-                ((KrakenScreenController)component).overlayPrefabAssetNames = new[] { TOAST_OVERLAY, REWARD_BURSTING_OVERLAY };
+                ((KrakenScreenController)component).overlayPrefabAssetNames = new[] { TOAST_OVERLAY, REWARD_BURSTING_OVERLAY, CONVERSATION_OVERLAY };
                 ((KrakenScreenController)component).hudPrefabAssetNames = new[] { TOP_HUD, RESOURCE_TOP_HUD, BOTTOM_HUD };
                 // With no menu open the game screen shows the top and bottom HUDs.
                 ((KrakenScreenController)component).defaultHudConfiguration = new JALMELIO.UI.AbstractMenuController.HudConfiguration { topHud = true, bottomHud = true };
-                ((KrakenScreenController)component).controlPrefabAssetNames = new[] { REALM_LOADING_INDICATOR, REALM_CONTEXT_CONTROL };
+                ((KrakenScreenController)component).controlPrefabAssetNames = new[] { REALM_LOADING_INDICATOR, REALM_CONTEXT_CONTROL, CITY_CONTEXT_CONTROL, CITY_CREATION_CONTROL };
                 // The HUDs it makes as it wakes, for the audio to watch from the start.
                 ((KrakenScreenController)component).hudPrefabs = new JALMELIO.UI.AbstractViewController[] { Resources.Load<AttackIndicatorController>("[UI]_" + ATTACK_INDICATOR) };
             };
@@ -331,6 +374,9 @@ namespace Host
             // The training and hospital dialogs page their troops sideways.
             settings["TroopTrainingDialogController"] = component => ((TroopTrainingDialogController)component).scrollView = Paged(component);
             settings["TroopHospitalDialogController"] = component => ((TroopHospitalDialogController)component).scrollView = Paged(component);
+            // The chat bar pages between the realm's lines and the clan's.
+            settings["ChatBarController"] = component => ((ChatBarController)component).carousel = Paged(component, "carousel");
+            settings["SettingsDialogController"] = AccountRows;
             // The research tree lays its researches out three to a row, each a pooled item of the grid's.
             settings["ResearchTreeDialogController"] = component =>
             {
@@ -416,6 +462,22 @@ namespace Host
             // A resource meter shows the resource its place in the HUD names.
             settings["ResourceTopHudController"] = Meters;
             settings["TopHudController"] = Meters;
+            // The city's plots: each a land of its own, tapped on its collider, tracking the resources
+            // its building makes.
+            settings["CityLayoutController"] = component =>
+            {
+                for (int landId = 1; landId <= CITY_PLOTS; landId++)
+                {
+                    GameObject plot = Blanks.Child(component, "Land" + landId,
+                        new[] { typeof(BoxCollider2D), typeof(CityLandResourceTracker), typeof(CityLayoutLandController) }, SceneReferences(new List<Component>()));
+                    plot.GetComponent<CityLayoutLandController>().landId = landId;
+                    plot.transform.localPosition = new Vector3(landId * CityLayoutController.LAND_SIZE, 0f, 0f);
+                }
+            };
+            // The city's menus are saved hidden: a tap on a plot shows its menu, whose resource button
+            // shows the resource taps' panel in its place.
+            settings["CityContextControlController"] = component => component.gameObject.SetActive(false);
+            settings["CityCreationControlController"] = component => component.gameObject.SetActive(false);
             // The nudges that bring a player back: a day, then three days after leaving.
             settings["KrakenLocalNotificationController"] = component => ((KrakenLocalNotificationController)component).nudgeIntervalsInDays = new[] { 1f, 3f };
             foreach (var scene in scenes)
@@ -462,7 +524,41 @@ namespace Host
             hud.jewelMeter.bankAccountType = BankAccountType.POINTS;
         }
 
-        /// <summary>A paginated scroll view (its scroll view scrolls sideways only) of a dialog's.</summary>
+        /// <summary>
+        /// The settings' account rows: one a service (Google Play's not on iPhone), each signed in
+        /// or linked through the service's login controller on the row, whose button is the row's.
+        /// </summary>
+        private static void AccountRows(Component dialog)
+        {
+            Blanks.Resolve resolve = SceneReferences(new List<Component>());
+            var details = Blanks.Child(dialog, "accountDetails", new[] { typeof(SettingsAccountDetailsController) }, resolve).GetComponent<SettingsAccountDetailsController>();
+            Func<Channel, Type, RuntimePlatform[], SettingsAccountDetailsController.Service> row = (channel, login, unsupported) =>
+            {
+                GameObject container = Blanks.Child(details, channel.ToString(), new Type[0], resolve);
+                var service = new SettingsAccountDetailsController.Service
+                {
+                    channel = channel,
+                    unsupportedPlatforms = unsupported,
+                    clientSideOnly = typeof(IClientSideSocialService).IsAssignableFrom(login),
+                    container = container,
+                    signInText = "Sign in",
+                };
+                Blanks.Fill(service, resolve, 1, container.transform);
+                var controller = (BaseSocialLoginController)container.AddComponent(login);
+                controller.loginButton = service.textButton;
+                Blanks.Fill(controller, resolve, 1);
+                service.clientSideSocialService = service.clientSideOnly ? controller : null;
+                return service;
+            };
+            details.services = new[]
+            {
+                row(Channel.JALMELIO_ID, typeof(JalmelioIdLoginController), new RuntimePlatform[0]),
+                row(Channel.FACEBOOK, typeof(FacebookLoginController), new RuntimePlatform[0]),
+                row(Channel.GOOGLE_PLAY_GAME_SERVICES, typeof(GooglePlayLoginController), new[] { RuntimePlatform.IPhonePlayer }),
+            };
+        }
+
+        /// <summary>A paginated scroll view (it scrolls sideways only) of a dialog's or a HUD's, in the given field.</summary>
         private static ScrollViewController Paged(Component dialog, string field = "scrollView")
         {
             GameObject scrollView = Blanks.Child(dialog, field, new[] { typeof(ScrollViewController) }, SceneReferences(new List<Component>()));

@@ -7,8 +7,9 @@ using UnityEngine;
 using Xunit;
 
 /// <summary>
-/// The city's jobs through the game's own services against the server stand-in: buildings,
-/// land clearing, resources, troops, research and speedups.
+/// The city's jobs against the server stand-in: the plots' jobs from a tap on the plot (buildings,
+/// land clearing, the camp), the others through the game's own services (resources, troops,
+/// research and speedups).
 /// </summary>
 [Collection("Engine")]
 public class JobsCityTests : IDisposable
@@ -67,42 +68,82 @@ public class JobsCityTests : IDisposable
         return new GameObject("requesting controller");
     }
 
+    /// <summary>A tap on a plot (on its ground or its bubble), once the city's layout shows it; -1 taps beside the plots.</summary>
+    private void Tap(int landId)
+    {
+        Assert.True(GameSession.RunUntil(() => CityLayoutController.Instance != null && (landId < 0
+            || CityLayoutController.Instance.GetLandController(landId).State != CityLayoutLandController.OwnedState.UNKNOWN), 20), session.Trace);
+        CityLayoutController.Instance.OnLandClicked(landId);
+    }
+
+    /// <summary>The dialog on top once it has opened.</summary>
+    private T Shown<T>() where T : JALMELIO.UI.AbstractDialogController
+    {
+        Assert.True(GameSession.RunUntil(() => KrakenScreenController.Instance.TopDialog is T, 5), session.Trace);
+        return (T)KrakenScreenController.Instance.TopDialog;
+    }
+
+    /// <summary>The button of the selected plot's menu that reads the given text.</summary>
+    private static CityContextControlButton MenuButton(string text)
+    {
+        return KrakenScreenController.Instance.cityMenu.buttonParent.GetComponentsInChildren<CityContextControlButton>().Single(b => b.buttonTextView.text == text);
+    }
+
     [Fact]
-    public void UpgradingAFarmStartsItsConstructionAndTheSpeedupFinishesIt()
+    public void TheAcademysMenuUpgradesItAndItsTimerButtonOpensTheSpeedups()
     {
         double gold = ServerAmount(1);
 
-        LandService.ConstructionUpgrade(Caller(), 2);
+        Tap(4);
+        MenuButton("Upgrade").OnClick();
+        Shown<BuildingActionDialogController>().OnUpgradeConfirmed();
 
-        Assert.True(GameSession.RunUntil(() => LandStore.Instance.lands[2].construction != null, 20), session.Trace);
-        Assert.Equal(2, LandStore.Instance.lands[2].construction.level);
-        Assert.Equal(gold - 300, ServerAmount(1), 0);
-        Assert.Equal(2, LandStore.Instance.GetConstructionLandID());
+        Assert.True(GameSession.RunUntil(() => LandStore.Instance.lands[4].construction != null, 20), session.Trace);
+        Assert.Equal(2, LandStore.Instance.lands[4].construction.level);
+        Assert.Equal(gold - 900, ServerAmount(1), 0);
+        Assert.Equal(4, LandStore.Instance.GetConstructionLandID());
+        Assert.Equal(CityLayoutLandController.OwnedState.CONSTRUCTING, CityLayoutController.Instance.GetLandController(4).State);
 
-        var tracker = (ConstructionTimerTracker)TimerTrackingController.Instance.GetTracker(TimerType.CONSTRUCTION, 2);
+        // The plot's menu now shows the construction's timer, whose button offers the speedups.
+        Tap(-1);
+        Tap(4);
+        KrakenScreenController.Instance.cityMenu.upgradeSpeedupButton.OnClick();
+        Shown<InventoryDialogController>();
+        Assert.Empty(session.Errors);
+
+        // The speedup inventory has no tabs here (its tab list is blank content), so the speedup
+        // is asked for as its jewel button asks.
+        var tracker = (ConstructionTimerTracker)TimerTrackingController.Instance.GetTracker(TimerType.CONSTRUCTION, 4);
         LandService.ConstructionSpeedup(Caller(), tracker);
 
-        Assert.True(GameSession.RunUntil(() => LandStore.Instance.lands[2].construction == null, 20), session.Trace);
-        Assert.Equal(2, LandStore.Instance.lands[2].userBuilding.level);
-        Assert.Equal(2, RequirementStore.Instance.userRequirements[2002].level);
+        Assert.True(GameSession.RunUntil(() => LandStore.Instance.lands[4].construction == null, 20), session.Trace);
+        Assert.Equal(2, LandStore.Instance.lands[4].userBuilding.level);
+        Assert.Equal(2, RequirementStore.Instance.userRequirements[2004].level);
         Assert.True(BankStore.Instance.bankAccountAmounts[(int)BankAccountType.POINTS] < 100);
     }
 
     [Fact]
     public void TapsOnTheCityAddTheirResourcesWhenTheySync()
     {
-        double gold = ServerAmount(1);
-
-        // Each tap makes the town hall's res1_per_tap (2.5 gold); the sync sends what the taps made.
-        for (int tap = 0; tap < 4; tap++)
+        lock (session.Server.State)
         {
-            ResourceUpdateController.Instance.CreateResource(ResourceType.GOLD);
+            // Food's production held, so only the taps move it.
+            City["production_interrupted"] = 1;
+        }
+        double gold = ServerAmount(1), food = ServerAmount(2);
+
+        // Each tap makes the town hall's res1_per_tap (2.5 gold) or the farm's res2_per_tap (2.5 food); the sync sends what the taps made.
+        for (int tap = 0; tap < 6; tap++)
+        {
+            ResourceUpdateController.Instance.CreateResource(tap < 4 ? ResourceType.GOLD : ResourceType.FOOD);
         }
         Assert.Equal(10f, ResourceStore.Instance.modifiedResourceAmounts[1]);
+        Assert.Equal(5f, ResourceStore.Instance.modifiedResourceAmounts[2]);
         ResourceUpdateController.Instance.SyncCreatedResources();
 
         Assert.True(GameSession.RunUntil(() => ResourceStore.Instance.modifiedResourceAmounts[1] == 0f, 20), session.Trace);
         Assert.Equal(gold + 10, ServerAmount(1), 0);
+        Assert.Equal(food + 5, ServerAmount(2), 0);
         Assert.True(GameSession.RunUntil(() => ResourceStore.Instance.serverResources[1].amount >= gold + 10, 5), session.Trace);
     }
 
@@ -141,15 +182,20 @@ public class JobsCityTests : IDisposable
     public void TrainingMoreThanTheTrainingCapIsRefusedAndNothingTrains()
     {
         Troop spearman = TechTreeStore.Instance.techTree.troops[5001];
+        // The cap the client reckons is the one the server keeps: one more is refused, the cap trains.
+        int cap = (int)AttributeStore.Instance.Query(AttributeType.TRAINING_CAP);
         double gold = ServerAmount(1);
         string failure = null;
 
-        TroopService.TrainTroops(Caller(), spearman, 50, null, (data, message) => failure = message);
+        TroopService.TrainTroops(Caller(), spearman, cap + 1, null, (data, message) => failure = message);
 
         Assert.True(GameSession.RunUntil(() => failure != null, 20), session.Trace);
         Assert.Empty(TroopStore.Instance.troopTrainings);
         Assert.Equal(gold, ServerAmount(1), 0);
         Assert.Equal(120UL, TroopStore.Instance.cityTroops[5001]);
+
+        TroopService.TrainTroops(Caller(), spearman, cap);
+        Assert.True(GameSession.RunUntil(() => TroopStore.Instance.troopTrainings.ContainsKey(5001), 20), session.Trace);
     }
 
     [Fact]
@@ -175,23 +221,30 @@ public class JobsCityTests : IDisposable
     [Fact]
     public void ClearingLandThenCollectingItsDropsMakesItBuildable()
     {
-        LandService.ExplorationStart(Caller(), 6);
+        Tap(6);
+        KrakenScreenController.Instance.cityMenu.OnExplorePressed();
 
         Assert.True(GameSession.RunUntil(() => LandStore.Instance.userExplorations.ContainsKey(6), 20), session.Trace);
         Assert.Equal(70L, BankStore.Instance.bankAccountAmounts[(int)BankAccountType.POINTS]);
+        Assert.Equal(CityLayoutLandController.OwnedState.EXPLORING, CityLayoutController.Instance.GetLandController(6).State);
 
+        // As the speedup inventory's jewel button asks (its tab list is blank content here).
         var tracker = (ExplorationTimerTracker)TimerTrackingController.Instance.GetTracker(TimerType.EXPLORATION, 6);
         LandService.ExplorationSpeedup(Caller(), tracker);
 
-        Assert.True(GameSession.RunUntil(() => LandStore.Instance.userLandStates[6].state == LandState.COLLECTABLE, 20), session.Trace);
+        Assert.True(GameSession.RunUntil(() => CityLayoutController.Instance.GetLandController(6).State == CityLayoutLandController.OwnedState.COLLECTABLE, 20), session.Trace);
         Assert.Equal(LandState.UNEXPLORED, LandStore.Instance.userLandStates[7].state);
+        // The next plot opens for clearing with no land update of its own, so the client drops none.
+        Assert.Empty(session.Errors);
         double gold = ServerAmount(1);
 
-        LandService.ExplorationRewardCollect(Caller(), 6);
+        // A tap on the cleared plot collects what the clearing dropped.
+        Tap(6);
 
         Assert.True(GameSession.RunUntil(() => LandStore.Instance.userLandStates[6].state == LandState.UNBUILT, 20), session.Trace);
         Assert.Equal(gold + 300, ServerAmount(1), 0);
         Assert.True(LandService.ConstructionAvailableByLand(6));
+        Assert.Equal(CityLayoutLandController.OwnedState.AVAILABLE, CityLayoutController.Instance.GetLandController(6).State);
     }
 
     [Fact]
@@ -297,12 +350,16 @@ public class JobsCityTests : IDisposable
         CallAs(mate, "game/timer/request_timer_helps/", ("timer_type", 0));
         int mateCompletion = mate.City["constructions"]["1"].Value<int>("completion_date");
 
-        LandService.ConstructionUpgrade(Caller(), 2);
-        Assert.True(GameSession.RunUntil(() => LandStore.Instance.userConstructions.ContainsKey(2), 20), session.Trace);
-        var tracker = (ConstructionTimerTracker)TimerTrackingController.Instance.GetTracker(TimerType.CONSTRUCTION, 2);
-        TimerService.RequestConstructionTimerHelp(Caller(), tracker);
+        // The town hall's upgrade, and the help its timer button asks for from the plot's menu.
+        Tap(1);
+        MenuButton("Upgrade").OnClick();
+        Shown<BuildingActionDialogController>().OnUpgradeConfirmed();
+        Assert.True(GameSession.RunUntil(() => LandStore.Instance.userConstructions.ContainsKey(1), 20), session.Trace);
+        Tap(-1);
+        Tap(1);
+        KrakenScreenController.Instance.cityMenu.upgradeSpeedupButton.OnClick();
         Assert.True(GameSession.RunUntil(() => TimerStore.Instance.userHelpRequests.Count == 1, 20), session.Trace);
-        Assert.True(LandStore.Instance.userConstructions[2].helpRequested);
+        Assert.True(LandStore.Instance.userConstructions[1].helpRequested);
 
         TimerManager.GetTimerHelpRequests(null);
         Assert.True(GameSession.RunUntil(() => TimerStore.Instance.groupHelpRequests.Count == 1, 20), session.Trace);
@@ -310,17 +367,35 @@ public class JobsCityTests : IDisposable
 
         Assert.True(GameSession.RunUntil(() => TimerStore.Instance.groupHelpRequests.Values.All(h => h.HelpCount == 1), 20), session.Trace);
         Assert.Equal(mateCompletion - 60, mate.City["constructions"]["1"].Value<int>("completion_date"));
-        // A request is helped once by each mate.
+        // A request is helped once by each mate; helping all again leaves the open request listed.
         Assert.Equal(400, session.Server.Dispatch(new Request("game/timer/send_timer_helps/", new Dictionary<string, List<string>>
         {
             { "recipient_id", new List<string> { mate.UserId.ToString() } }, { "timer_type", new List<string> { "0" } }, { "slot", new List<string> { "0" } },
         }, Player)).Status);
+        bool again = false;
+        TimerService.SendTimerHelpsAll(Caller(), data => again = true);
+        Assert.True(GameSession.RunUntil(() => again, 20), session.Trace);
+        Assert.Equal(1, TimerStore.Instance.groupHelpRequests.Values.Single().HelpCount);
+
+        // The mate's help reaches the player's own timer.
+        int completion = LandStore.Instance.userConstructions[1].completionDate;
+        CallAs(mate, "game/timer/send_timer_helps/", ("recipient_id", Player.UserId), ("timer_type", 0), ("slot", 0));
+        Assert.True(GameSession.RunUntil(() => LandStore.Instance.userConstructions[1].completionDate == completion - 60, 20), session.Trace);
+        Assert.Equal(1, TimerStore.Instance.userHelpRequests.Values.Single().HelpCount);
     }
 
     [Fact]
-    public void ANewFarmStandsOnceItsTimerHasRunOut()
+    public void AFarmBuiltOnAnEmptyPlotStandsOnceItsTimerHasRunOut()
     {
-        LandService.ConstructionStart(Caller(), 5, 1002);
+        // A second Barracks (1 of 1 stands) is refused; the plot stays free.
+        LandService.ConstructionStart(Caller(), 5, 1003);
+        Assert.True(GameSession.RunUntil(() => session.ServerLog.Any(l => l.StartsWith("game/city/start_building_construction/ ") && l.Contains("-> 400")), 20), session.Trace);
+        Assert.False(LandStore.Instance.userConstructions.ContainsKey(5));
+
+        // The empty plot's tap lists what it can take; the farm's row opens its building dialog.
+        Tap(5);
+        Shown<BuildingListDialogController>().listView.GetComponentsInChildren<BuildingListDialogItemController>().Single(i => i.nameText.text == "Farm").Build();
+        Shown<BuildingActionDialogController>().OnUpgradeConfirmed();
 
         Assert.True(GameSession.RunUntil(() => LandStore.Instance.userConstructions.ContainsKey(5), 20), session.Trace);
         // Ten seconds of building, then the poll that the finished timer sends.
@@ -330,6 +405,8 @@ public class JobsCityTests : IDisposable
         Assert.Equal(LandState.BUILT, LandStore.Instance.userLandStates[5].state);
         Assert.Equal(2, RequirementStore.Instance.userRequirements[2102].level);
         Assert.True(session.Answered("game/city/poll_land/"));
+        Assert.Equal(CityLayoutLandController.OwnedState.CONSTRUCTED, CityLayoutController.Instance.GetLandController(5).State);
+        Assert.Empty(session.Errors);
     }
 
     [Fact]
@@ -349,18 +426,21 @@ public class JobsCityTests : IDisposable
 
         Assert.True(GameSession.RunUntil(() => failure != null, 20), session.Trace);
         Assert.Equal(gold + 500, ServerAmount(1), 0);
-        Assert.Null(ResourceStore.Instance.recoveryResources.val);
+        // The client's pack is what is left of it: nothing.
+        Assert.Equal(new float[4], ResourceStore.Instance.recoveryResources.val.resources);
     }
 
     [Fact]
     public void TroopsSentAgainstAPlotsCampBeatItAndComeHome()
     {
-        bool sent = false;
+        // The camp's tap shows its preview, whose attack button sets up the march.
+        Tap(8);
+        Shown<PvePreviewDialogController>().OnAttackButtonClicked();
+        SetupMarchDialogController march = Shown<SetupMarchDialogController>();
+        march.UpdateSelectedTroop(TechTreeStore.Instance.techTree.troops[5001], 50);
+        march.OnAttackPressed();
 
-        // What the march setup's attack button sends for a plot's camp.
-        CityManager.AttackLandPve(8, new List<int>(), new Dictionary<int, ulong> { { 5001, 50 } }, data => sent = true);
-
-        Assert.True(GameSession.RunUntil(() => sent && LandStore.Instance.userCityCombats.ContainsKey(8), 20), session.Trace);
+        Assert.True(GameSession.RunUntil(() => LandStore.Instance.userCityCombats.ContainsKey(8), 20), session.Trace);
         Assert.Equal(70UL, TroopStore.Instance.cityTroops[5001]);
         Assert.NotNull(LandStore.Instance.lands[8].landCombat);
 
@@ -371,5 +451,7 @@ public class JobsCityTests : IDisposable
         Assert.Equal(LandState.UNEXPLORED, LandStore.Instance.userLandStates[8].state);
         // With the camp gone the plot holds nothing until it is cleared.
         Assert.False(LandStore.Instance.lands.ContainsKey(8));
+        Assert.True(GameSession.RunUntil(() => CityLayoutController.Instance.GetLandController(8).State == CityLayoutLandController.OwnedState.UNEXPLORED, 5), session.Trace);
+        Assert.Empty(session.Errors);
     }
 }

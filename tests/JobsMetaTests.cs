@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using GameServerStandIn;
 using Newtonsoft.Json.Linq;
 using UnityEngine;
 using Xunit;
@@ -22,7 +23,7 @@ public class JobsMetaTests
     }
 
     [Fact]
-    public void CollectingACompletedFeatGrantsItsRewardAndMovesTheFeatToItsNextLevel()
+    public void CollectingACompletedFeatGrantsItsRewardsADragonEggThatHatchesAndMovesTheFeatToItsNextLevel()
     {
         using var session = new GameSession();
         session.BootToCity();
@@ -37,6 +38,12 @@ public class JobsMetaTests
         Assert.Equal(gold + 500, Gold());
         Assert.False(quests.FindQuest<CityQuest>(1).rewardsPending);
         Assert.Equal(2, City(session)["quests"]["city_quests"][0].Value<int>("level"));
+
+        // Its egg and shards are the Emberwing's, which hatches as the dragon spire's hatch button does.
+        UserHero egg = Singleton<HeroStore>.Instance.userHeroes[1];
+        Assert.True(egg.unlocked && egg.CanHatch());
+        HeroService.HeroHireStart(new GameObject("DragonSpire"), 1);
+        Assert.True(GameSession.RunUntil(() => Singleton<HeroStore>.Instance.userHeroes[1].active, 20));
     }
 
     [Fact]
@@ -89,12 +96,16 @@ public class JobsMetaTests
         var pouch = (InventoryCounterUnit)Singleton<TechTreeStore>.Instance.techTree.items[5001];
         float gold = Gold();
         Assert.Equal(2, OwnedPouches());
+        int used = ServerState.Now;
 
         GoldTab().Use(pouch, 2);
 
         Assert.True(GameSession.RunUntil(() => OwnedPouches() == 0, 20));
         Assert.Equal(gold + 2000, Gold());
         Assert.Equal(0, City(session)["user_items"]["5001"].Value<int>("count"));
+        // The answer holds the city's resources as produced up to the use, food too.
+        Assert.True(City(session).Value<int>("resources_updated_at") >= used);
+        Assert.True(GameSession.RunUntil(() => Singleton<ResourceStore>.Instance.serverResources[2].amount == City(session)["resources"]["2"].Value<float>("amount"), 5));
     }
 
     [Fact]
@@ -236,11 +247,11 @@ public class JobsMetaTests
         Assert.False(session.Answered("game/android/purchase_product/"));
     }
 
+    /// <summary>The settings, opened from the bottom HUD's action menu.</summary>
     private static SettingsDialogController SettingsDialog()
     {
-        var dialog = new GameObject("SettingsDialog");
-        dialog.SetActive(false);
-        return dialog.AddComponent<SettingsDialogController>();
+        KrakenScreenController.Instance.bottomHud.actionMenuController.OnSettingsButtonClick();
+        return (SettingsDialogController)KrakenScreenController.Instance.TopDialog;
     }
 
     private static void Confirm()
@@ -268,6 +279,22 @@ public class JobsMetaTests
         Assert.Equal(0.25f, PreferenceStore.Instance.masterVolumeAmount);
         Assert.Equal(0.5f, PreferenceStore.Instance.musicVolumeAmount);
         Assert.False(PreferenceStore.Instance.screenTimeout);
+    }
+
+    [Fact]
+    public void FrenchChosenInTheSettingsIsSentWithEveryCallAfterTheRestart()
+    {
+        using var session = new GameSession();
+        session.BootToCity();
+        session.ClearServerLog();
+
+        SettingsDialog().OnLanguageCodeClicked("fr");
+        Confirm();
+
+        Assert.True(GameSession.RunUntil(() => session.Answered("game/auth/login/") && session.Answered("game/poll/notices/"), 30), session.Trace);
+        string[] calls = session.ServerLog.SkipWhile(line => !line.StartsWith("game/auth/login/ ", StringComparison.Ordinal))
+            .Where(line => line.StartsWith("game/", StringComparison.Ordinal)).ToArray();
+        Assert.All(calls, line => Assert.Contains(" [fr] -> ", line));
     }
 
     [Fact]
@@ -317,10 +344,16 @@ public class JobsMetaTests
         session.BootToCity();
         ConversationStore conversations = Singleton<ConversationStore>.Instance;
         Assert.True(conversations.HasPendingConversation());
+        ConversationOverlayController overlay = KrakenScreenController.Instance.conversationOverlayController;
+        Assert.True(GameSession.RunUntil(() => overlay.isConversationRunning.val && overlay.gameObject.activeInHierarchy, 20), session.Trace);
 
-        conversations.userConversations[0].conversation.Complete(new GameObject("ConversationOverlay"));
+        // A tap shows the whole line; the next one, past the last line, ends the conversation.
+        overlay.OnConversationClicked();
+        Assert.Equal("Welcome to your city, my lord!", overlay.elementLeft.conversationMessage.text);
+        overlay.OnConversationClicked();
 
-        Assert.True(GameSession.RunUntil(() => conversations.userConversations.Count == 0, 20));
+        Assert.True(GameSession.RunUntil(() => conversations.userConversations.Count == 0 && !overlay.gameObject.activeSelf, 20), session.Trace);
+        Assert.Empty(session.Errors);
         Assert.False(conversations.HasPendingConversation());
         Assert.Empty(City(session)["conversations"]);
     }
@@ -368,15 +401,6 @@ public class JobsMetaTests
         Assert.Empty(session.LoggedExceptions);
     }
 
-    private static JalmelioIdLoginController IdLogin()
-    {
-        var login = new GameObject("JalmelioIdLogin");
-        login.SetActive(false);
-        var controller = login.AddComponent<JalmelioIdLoginController>();
-        controller.loginButton = login.AddComponent<UnityEngine.UI.Button>();
-        return controller;
-    }
-
     [Fact]
     public void LinkingAStudioIdOfAnotherPlayerSwapsTheDeviceToThatPlayer()
     {
@@ -390,16 +414,24 @@ public class JobsMetaTests
             { "password", new System.Collections.Generic.List<string> { "secret1" } },
         };
         Assert.Equal(200, session.Server.Dispatch(new GameServerStandIn.Request("game/link/jalmelio_create_account/", form, other)).Status);
-        bool finished = false;
+        // The settings show a row a service; Facebook's sign-in is cancelled, and its row tells so.
+        SettingsAccountDetailsController rows = SettingsDialog().GetComponentInChildren<SettingsAccountDetailsController>();
+        Assert.True(GameSession.RunUntil(() => rows.services.Length == 3 && rows.services.All(row => row.container.activeSelf), 20));
+        FacebookLoginController facebook = rows.GetComponentInChildren<FacebookLoginController>();
+        facebook.AttemptLink();
+        Assert.True(GameSession.RunUntil(() => facebook.message.text == "Facebook login did not succeed.", 10));
+        Assert.Empty(session.Errors.Where(e => !e.StartsWith("Google Play - authenticated?")));
 
-        IdLogin().AttemptLink("far@away.example", "wrong-password", () => finished = true);
+        bool finished = false;
+        JalmelioIdLoginController idLogin = rows.GetComponentInChildren<JalmelioIdLoginController>();
+        idLogin.AttemptLink("far@away.example", "wrong-password", () => finished = true);
 
         Assert.True(GameSession.RunUntil(() => finished, 20));
         Assert.True(Refused(session, "game/link/jalmelio_get_selections/"));
         Assert.Equal(deviceUser, UserStore.Instance.gameUser.userId);
 
         finished = false;
-        IdLogin().AttemptLink("far@away.example", "secret1", () => finished = true);
+        idLogin.AttemptLink("far@away.example", "secret1", () => finished = true);
         Assert.True(GameSession.RunUntil(() => finished, 20));
         Confirm();
 
@@ -422,6 +454,18 @@ public class JobsMetaTests
         Assert.True(GameSession.RunUntil(() => session.Answered("game/message/set_notices_last_viewed_id/"), 20));
         Assert.Equal(1, City(session).Value<int>("notices_last_viewed_id"));
 
+        // A review request asks whether the player enjoys the game, then to rate it in the store.
+        new StartupNotice { type = 0, url = "action://review_request?{}" }.GotoAction();
+        FancyConfirmationModalController ask = null;
+        Assert.True(GameSession.RunUntil(() => (ask = UnityEngine.Object.FindObjectOfType<FancyConfirmationModalController>()) != null && ask.gameObject.activeInHierarchy, 10));
+        Assert.Contains(UserStore.Instance.gameUser.username, ask.messageLabel.text);
+        ask.OnConfirmClicked();
+        Assert.True(GameSession.RunUntil(() => (ask = UnityEngine.Object.FindObjectOfType<FancyConfirmationModalController>()) != null && ask.gameObject.activeInHierarchy
+            && ask.titleLabel.text == "Tell the World!", 10));
+        ask.OnConfirmClicked();
+        Assert.NotEqual(0, PreferenceStore.Instance.lastReviewDate);
+        Assert.Empty(session.Errors);
+
         session.ClearServerLog();
         new StartupNotice { type = 1, url = "action://restart?{}" }.GotoAction();
 
@@ -429,28 +473,23 @@ public class JobsMetaTests
     }
 
     [Fact]
-    public void ThePushSettingFollowsWhetherTheServerHasAnEnabledDeviceOfThePlayer()
+    public void ANewPlayersDeviceRegistersForPushAndTheSettingsToggleTurnsItOff()
     {
         using var session = new GameSession();
+        // A new install's process: no registration made yet (an earlier run in this test process made one).
+        typeof(PushNotificationService).GetField("registered", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).SetValue(null, false);
         session.BootToCity();
-        GameServerStandIn.Account account = session.Server.State.Accounts.Single();
+        Assert.True(GameSession.RunUntil(() => session.Answered("game/push_notification/gcm/enable/"), 20), session.Trace);
+        Assert.Null(UnityEngine.Object.FindObjectOfType<AlertModalController>());
 
-        PushNotificationService.CheckServerRegistration();
-        Assert.True(GameSession.RunUntil(() => PushNotificationService.IsServerRegistered() == false, 20));
+        SettingsDialogController settings = SettingsDialog();
+        Assert.True(GameSession.RunUntil(() => PushNotificationService.IsServerRegistered() == true && settings.notificationToggle.isOn, 20), session.Trace);
 
-        var form = new System.Collections.Generic.Dictionary<string, System.Collections.Generic.List<string>>
-        {
-            { "bundle_id", new System.Collections.Generic.List<string> { "1" } },
-            { "token", new System.Collections.Generic.List<string> { "device-token" } },
-        };
-        Assert.Equal(200, session.Server.Dispatch(new GameServerStandIn.Request("game/push_notification/gcm/enable/", form, account)).Status);
-        PushNotificationService.CheckServerRegistration();
-        Assert.True(GameSession.RunUntil(() => PushNotificationService.IsServerRegistered() == true, 20));
+        settings.OnNotificationToggled(false);
 
-        form["token"][0] = "token-the-server-never-saw";
-        Assert.Equal(200, session.Server.Dispatch(new GameServerStandIn.Request("game/push_notification/gcm/disable/", form, account)).Status);
+        Assert.True(GameSession.RunUntil(() => session.Answered("game/push_notification/gcm/disable/"), 20), session.Trace);
         PushNotificationService.CheckServerRegistration();
-        Assert.True(GameSession.RunUntil(() => PushNotificationService.IsServerRegistered() == false, 20));
+        Assert.True(GameSession.RunUntil(() => PushNotificationService.IsServerRegistered() == false && !settings.notificationToggle.isOn, 20), session.Trace);
     }
 
     [Fact]

@@ -75,6 +75,11 @@ public class JobsRealmTests
         lock (session.Server.State)
         {
             JObject m = (JObject)((JObject)owner.Realm["marches"])[march.objectType + "," + march.objectId];
+            // A march recalled within the second it set out is home already.
+            if (m == null)
+            {
+                return;
+            }
             int shift = m.Value<int>("destination_time") - ServerState.Now;
             foreach (string field in new[] { "source_time", "destination_time", "arrival_time", "departure_time" })
             {
@@ -160,6 +165,11 @@ public class JobsRealmTests
         Combat report = Singleton<CombatStore>.Instance.combatResults[march.objectId];
         Assert.True(report.attackerSuccess);
         Assert.Equal("Rival", report.defenderName);
+        // The fallen defenders count on the kills leaderboard.
+        LeaderboardPacket kills = null;
+        LeaderboardManager.GetUserTroopkillLeaderboard(p => kills = p);
+        Assert.True(GameSession.RunUntil(() => kills != null, 10));
+        Assert.Equal(20UL - rival.City["user_troops"]["0"]["1"]["amount"].Value<ulong?>(SPEARMAN.ToString()).GetValueOrDefault(), kills.userTroopkillLeaderboardUserInfo.score);
 
         // Home: the survivors rejoin the city, the march is gone.
         float gold = Singleton<ResourceStore>.Instance.serverResources[1].amount;
@@ -468,6 +478,13 @@ public class JobsRealmTests
         Assert.Equal(new[] { 1, 1, 1 }, new[] { Dragon().heroRank, Dragon().heroTier, Dragon().level });
         Assert.Contains(EMBERWING, Singleton<HeroStore>.Instance.ownedHeroTypes);
 
+        // Its tier gives its troops 1% attack a level; its rank's ability trains the city's troops 10% faster, as the client reckons it and as the server times it.
+        Assert.Equal(1, Dragon().GetAttributes()["troop_attack_bonus"]);
+        Assert.Equal(55, AttributeStore.Instance.Query(AttributeType.TRAINING_TIMER, 60));
+        TroopService.TrainTroops(spire, Singleton<TechTreeStore>.Instance.techTree.troops[SPEARMAN], 10);
+        Assert.True(GameSession.RunUntil(() => Singleton<TroopStore>.Instance.troopTrainings.ContainsKey(SPEARMAN), 10));
+        Assert.Equal(55, Singleton<TroopStore>.Instance.troopTrainings[SPEARMAN].completionDate - Singleton<TroopStore>.Instance.troopTrainings[SPEARMAN].startDate);
+
         // Feeding three boars (150 experience) takes it past level 2 (100).
         var boar = (DragonFoodCounterUnit)Singleton<TechTreeStore>.Instance.techTree.items[ROAST_BOAR];
         bool fed = false;
@@ -590,6 +607,16 @@ public class JobsRealmTests
         Assert.Contains("does not fit", Call((ok, failed) => EquipmentManager.EquipEquipment(2, ExperienceUnitType.DRAGONSTONE, ExperienceUnitSlot.RESEARCH, null, data => ok(), Failed(failed))));
         EquipmentService.EquipmentUnequip(spire, 1, ExperienceUnitType.DRAGONSTONE, ExperienceUnitSlot.RESEARCH);
         Assert.True(GameSession.RunUntil(() => equipment.equippedEquipment.GetValueOrDefault(ExperienceUnitSlot.RESEARCH) == null, 10));
+
+        // The Stone of Building set: the farm's upgrade takes less time, as the client reckons it and as the server times it.
+        float before = BuildingConstructability.Get(2, 1002, 2).constructionTime;
+        EquipmentService.EquipmentEquip(spire, 2, ExperienceUnitType.DRAGONSTONE, ExperienceUnitSlot.BUILDING);
+        Assert.True(GameSession.RunUntil(() => equipment.equippedEquipment.GetValueOrDefault(ExperienceUnitSlot.BUILDING)?.id == 2, 10));
+        float after = BuildingConstructability.Get(2, 1002, 2).constructionTime;
+        Assert.True(after < before);
+        LandService.ConstructionUpgrade(spire, 2);
+        Assert.True(GameSession.RunUntil(() => LandStore.Instance.lands[2].construction != null, 10));
+        Assert.Equal(after, LandStore.Instance.lands[2].construction.completionDate - LandStore.Instance.lands[2].construction.startDate);
 
         // Crafting to level 2: the level's resources are taken, the craft runs, then the stone is level 2.
         long gold = Me(session).City["resources"]["1"].Value<long>("amount");
