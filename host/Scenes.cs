@@ -178,6 +178,8 @@ namespace Host
             // slot, which fills its radial mask as the unlock runs; a competition's overview, measured by
             // its content as the details' first row.
             { "DragonRelicModalController.equippableRelicPrefab", new[] { "DragonRelicModalEquippableItem" } },
+            // A dragon ability's row lists its attributes from a pool of its own (not the pool the row comes from).
+            { "DragonSpireDialogAbilityItemController.attributePool", new[] { "ObjectPool" } },
             { "ChestUnlockItem.clippingTimerDriver", new[] { "Image", "ClippingTimerDriver" } },
             { "CompetitionDetailDialogController.overviewPrefab", new[] { "CompetitionDetailOverviewController", "LayoutElement", "ContentSizeFitter" } },
             // The chest tray's reward previews and the chest reveal's rewards, each a pooled item of its own.

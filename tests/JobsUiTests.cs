@@ -285,8 +285,8 @@ public class JobsUiTests : IDisposable
 
     /// <summary>
     /// The player's Emberwing egg with the shards of two ranks, five roast boars, a relic for each of its
-    /// first tier's slots and a dragonstone (no reward of the seed's gives them yet), as the next sign-in
-    /// brings them.
+    /// first tier's slots and a dragonstone, as the next sign-in brings them (the first feat's egg and the
+    /// dragon bundle's food and stone come by play; no reward gives the relics or a second rank's shards).
     /// </summary>
     private void WithEggAndStone()
     {
@@ -309,6 +309,41 @@ public class JobsUiTests : IDisposable
     private static UserHero Dragon
     {
         get { return HeroStore.Instance.userHeroes[EMBERWING]; }
+    }
+
+    [Fact]
+    public void TheDragonSpireHatchesTheEggFeedsTheDragonAndRanksItUp()
+    {
+        WithEggAndStone();
+
+        // As the action menu's dragon button opens it: the egg's page, whose hatch button hatches it (the
+        // egg's clip, art not here, ends with the event that ends the hatch).
+        HeroService.HeroDialogLink();
+        DragonSpireDialogController spire = Shown<DragonSpireDialogController>();
+        spire.OnDragonHatchButtonClicked();
+        Assert.True(GameSession.RunUntil(() => Dragon.active, 10), session.Trace);
+        spire.GetComponentInChildren<DragonHatchAnimationController>().OnDragonHatchComplete();
+
+        // The feeding tab lists the food held; five boars (250 experience) fed take it to level 3.
+        spire.statsToggle.isOn = false;
+        spire.feedingToggle.isOn = true;
+        spire.OnTabClicked(true);
+        spire.GetComponentInChildren<DragonSpireDialogFoodItemController>().sliderMenu.currentValue = 5;
+        spire.OnFeedButtonClicked();
+        Assert.True(GameSession.RunUntil(() => Dragon.level == 3, 10), session.Trace);
+        Assert.Equal(0, ItemStore.Instance.GetOwnedCount(1010000001));
+
+        // The rank button's tray confirms the rank-up, whose timer is then sped up for jewels.
+        int jewels = BankStore.Instance.bankAccountAmounts[2];
+        spire.OnRankUpClicked();
+        spire.trayController.ExecuteTransition();
+        spire.OnRankUpConfirmed();
+        Assert.True(GameSession.RunUntil(() => HeroStore.Instance.IsProgressTimerRunning() && spire.rankSpeedupButton.gameObject.activeSelf, 10), session.Trace);
+        spire.rankSpeedupButton.OnClick();
+        Assert.True(GameSession.RunUntil(() => Dragon.heroRank == 2, 10), session.Trace);
+        Assert.True(BankStore.Instance.bankAccountAmounts[2] < jewels);
+        lock (session.Server.State) Assert.Equal(2, Me.City["user_heroes"]["1"].Value<int>("hero_rank"));
+        Assert.Empty(session.LoggedExceptions);
     }
 
     [Fact]
