@@ -265,8 +265,9 @@ namespace Host
             { "[Chest]_ClanChest", new[] { "ChestRevealAnimationHooks", "Animator" } },
             { "[Chest]_GreatClanChest", new[] { "ChestRevealAnimationHooks", "Animator" } },
             { "[Chest]_SlayerChest", new[] { "ChestRevealAnimationHooks", "Animator" } },
-            // A competition's details, and the profile's avatar chooser (its grid).
+            // A competition's details, and a player's profile (its stats) with its avatar chooser (its grid).
             { "[UI]_CompetitionDetailDialog", new[] { "CompetitionDetailDialogController" } },
+            { "[UI]_ProfileDialog", new[] { "ProfileDialogController" } },
             { "[UI]_ProfileAvatarChooseModal", new[] { "ProfileAvatarChooseModalController" } },
             // The buildings (the seed's, and the one shown until a building's own has loaded) as the dialogs show them.
             { "[CityBuilding]_Default", new[] { "BuildingController" } },
@@ -448,6 +449,17 @@ namespace Host
                 ((ChestSelectionDialogController)component).unlockItems = Enumerable.Range(0, config.maxLockedRewardContainer)
                     .Select(i => Blanks.Child(component, "UnlockItem" + i, new[] { typeof(ChestUnlockItem) }, SceneReferences(new List<Component>())).GetComponent<ChestUnlockItem>()).ToArray();
             };
+            // The profile's stats by category, each row a pooled item of its collection view: an attribute's, a category's title.
+            settings["ProfileDialogController"] = component =>
+            {
+                var stats = Blanks.Child(component, "statsDisplay", new Type[0]).AddComponent<StatsDisplay>();
+                stats.displayCategories = true;
+                stats.collectionView = Grid(stats, "collectionView", "attribute", "AttributeDisplayItem", "PoolableObject");
+                stats.collectionView.reuseSources = stats.collectionView.reuseSources
+                    .Concat(new[] { Source(stats.collectionView, "category", "ListTitleDisplayItem", "PoolableObject") }).ToArray();
+                Blanks.Fill(stats, SceneReferences(new List<Component>()));
+                ((ProfileDialogController)component).statsDisplay = stats;
+            };
             // The avatars to choose from, a pooled item each of the chooser's grid.
             settings["ProfileAvatarChooseModalController"] = component => ((ProfileAvatarChooseModalController)component).avatarCollectionView =
                 Grid(component, "avatarCollectionView", "ProfileAvatarItem", "ProfileAvatarItemController", "PoolableObject");
@@ -571,13 +583,20 @@ namespace Host
         /// <summary>A dialog's grid (a collection view) whose one reuse source hands out items carrying the given components.</summary>
         private static JALMELIO.UI.CollectionView Grid(Component dialog, string field, string reuseName, params string[] item)
         {
+            var grid = Blanks.Child(dialog, field, new[] { typeof(JALMELIO.UI.CollectionView) }, SceneReferences(new List<Component>())).GetComponent<JALMELIO.UI.CollectionView>();
+            grid.reuseSources = new[] { Source(grid, reuseName, item) };
+            return grid;
+        }
+
+        /// <summary>A grid's reuse source: a pool handing out items carrying the given components.</summary>
+        private static JALMELIO.UI.CollectionViewReusePool Source(JALMELIO.UI.CollectionView grid, string reuseName, params string[] item)
+        {
             Blanks.Resolve resolve = SceneReferences(new List<Component>());
-            var grid = Blanks.Child(dialog, field, new[] { typeof(JALMELIO.UI.CollectionView) }, resolve).GetComponent<JALMELIO.UI.CollectionView>();
             var pool = Blanks.Child(grid, reuseName + "Pool", new[] { typeof(ObjectPool) }, resolve).GetComponent<ObjectPool>();
             pool.pooledObject = Blanks.Child(pool, reuseName, item.Select(GameType), resolve);
+            // A pool's object is a prefab, kept out of the running scene; the pool's copies run.
             pool.pooledObject.SetActive(false);
-            grid.reuseSources = new[] { new JALMELIO.UI.CollectionViewReusePool { reuseName = reuseName, objectPool = pool } };
-            return grid;
+            return new JALMELIO.UI.CollectionViewReusePool { reuseName = reuseName, objectPool = pool };
         }
 
         private static BackgroundAudioSequenceController.AudioStateConfig Ambience(BackgroundAudioSequenceController.BackgroundState state, AmbienceChoice choice)
