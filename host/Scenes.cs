@@ -182,6 +182,11 @@ namespace Host
             { "DragonSpireDialogAbilityItemController.attributePool", new[] { "ObjectPool" } },
             { "ChestUnlockItem.clippingTimerDriver", new[] { "Image", "ClippingTimerDriver" } },
             { "CompetitionDetailDialogController.overviewPrefab", new[] { "CompetitionDetailOverviewController", "LayoutElement", "ContentSizeFitter" } },
+            // A competition's reward tiers: the rows (a tier's and a leaderboard rank's, each sized by its layout
+            // element) show their rewards, pooled items of the details' own.
+            { "CompetitionDetailTierRewardsRowController.rowControllerPrefab", new[] { "CompetitionDetailTierRewardRowItemController", "LayoutElement" } },
+            { "CompetitionDetailDialogController.leaderboardRewardRowPrefab", new[] { "CompetitionDetailLeaderboardsRewardsRowController", "LayoutElement" } },
+            { "CompetitionDetailDialogController.rewardObjectPool.pooledObject", new[] { "RewardItemController", "PoolableObject" } },
             // The chest tray's reward previews and the chest reveal's rewards, each a pooled item of its own.
             { "ChestSelectionContextTray.rewardPreviewPool.pooledObject", new[] { "ChestRewardPreviewItem" } },
             { "ChestRevealModalController.rewardAnimationPool.pooledObject", new[] { "ChestRevealRewardController" } },

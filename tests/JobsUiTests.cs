@@ -481,12 +481,16 @@ public class JobsUiTests : IDisposable
         // The card's burst ends and the card turns back from collectable.
         Assert.True(GameSession.RunUntil(() => !dialog.isRewardAnimating && !card.collectView.activeSelf, 5), session.Trace);
 
-        // Its details button shows the event's overview over its reward tiers.
+        // Its details button shows the event's overview over its reward tiers, each with its rewards, and the
+        // rewards of the leaderboard's ranks.
         card.OnViewDetails();
         CompetitionDetailDialogController details = Shown<CompetitionDetailDialogController>();
         CompetitionDetailOverviewController overview = null;
         Assert.True(GameSession.RunUntil(() => (overview = details.rewardsTableView.GetComponentInChildren<CompetitionDetailOverviewController>()) != null, 5), session.Trace);
         Assert.Equal("Harvest Festival", overview.title.text);
+        Assert.Equal(new[] { "10 PTS", "1k PTS", "5k PTS" }, details.rewardsTableView.GetComponentsInChildren<CompetitionDetailTierRewardRowItemController>()
+            .Where(tier => tier.rewardList.GetComponentInChildren<RewardItemController>() != null).Select(tier => tier.title.text));
+        Assert.Equal(2, details.rewardsTableView.GetComponentsInChildren<CompetitionDetailLeaderboardsRewardsRowController>().Length);
         Assert.Empty(session.LoggedExceptions);
     }
 }
