@@ -113,6 +113,10 @@ namespace Host
             { "NavigationController.realmCameraController", null },
             // Outside the game screen (the loading tips' bubble in Splash) no reward animation plays.
             { "BaseSpeechBubbleController.rewardBurstingDriver", null },
+            // An inventory's rows are items, each as tall as its layout element says.
+            { "AbstractInventoryController.itemPrefab", new[] { "InventoryItemController", "LayoutElement" } },
+            // A store item's contents are laid out in a column, whose width its header's text wraps to.
+            { "StoreItemContentsDialogController.tableView.contentLayoutGroup", new[] { "VerticalLayoutGroup" } },
             // The realm's tiles, and the sites its pool hands out (a building that sorts its
             // renderers, on a pivot that animates).
             { "RealmLayoutController.tilePrefab", new[] { "RealmLayoutTileController" } },
@@ -308,6 +312,23 @@ namespace Host
             { "[UI]_ChatMenu", new[] { "ChatMenuController" } },
             // The settings, whose account rows link the account with a service.
             { "[UI]_SettingsDialog", new[] { "SettingsDialogController" } },
+            // The store menu, whose tabs list the products, and a product's contents.
+            { "[UI]_StoreMenu", new[] { "StoreMenuController" } },
+            { "[UI]_StoreItemContentsDialog", new[] { "StoreItemContentsDialogController" } },
+            // A clan member's rank modal, whose grid lists the clan's ranks.
+            { "[UI]_ClanMemberModal", new[] { "ClanMemberModalController" } },
+            // The inventory's tabs, which its tab lists (the ui bundle's) name: each a tab button (a resource's
+            // with its meter) and the inventory of its kind of item.
+            { "[UI]_InventoryTabButton_Speedup", new[] { "TableViewTabController" } },
+            { "[UI]_InventoryTabButton_Gold", new[] { "TableViewTabController", "ResourceMeterController" } },
+            { "[UI]_InventoryTabButton_Food", new[] { "TableViewTabController", "ResourceMeterController" } },
+            { "[UI]_InventoryTabButton_Stone", new[] { "TableViewTabController", "ResourceMeterController" } },
+            { "[UI]_InventoryTabButton_Shield", new[] { "TableViewTabController" } },
+            { "[UI]_InventoryTabButton_Teleport", new[] { "TableViewTabController" } },
+            { "[UI]_SpeedupInventory", new[] { "SpeedupInventoryController" } },
+            { "[UI]_ResourceInventory", new[] { "ResourceInventoryController" } },
+            { "[UI]_ShieldInventory", new[] { "ShieldInventoryController" } },
+            { "[UI]_TeleportInventory", new[] { "TeleportInventoryController" } },
             // The clan's help requests, the reports whose rewards the wiring table sets, and the realm's markers at the
             // screen's edge (pins, marches, fights) whose icons the pin list shows.
             { "[UI]_ClanHelpRequestDialog", new[] { "ClanHelpRequestDialogController" } },
@@ -344,6 +365,9 @@ namespace Host
         private const string CITY_CREATION_CONTROL = "CityCreationControl";
         /// <summary>The plots of the city's layout, one for each land of the seed's city (land ids 1 to 8).</summary>
         private const int CITY_PLOTS = 8;
+        /// <summary>The reuse names of the store's tiles (StoreMenuGridRowController's).</summary>
+        private const string STORE_CHEST_ITEM = "StoreMenuDailyChestItem";
+        private const string STORE_JEWEL_PACK_ITEM = "StoreMenuJewelPackItem";
         private const string REALM_DISCOVERY = "RealmDiscovery";
         private const string REALM_DISCOVERY_INDICATOR = "RealmDiscoveryIndicator";
         /// <summary>The dragon pedestals of a dialog's showcase.</summary>
@@ -512,6 +536,25 @@ namespace Host
             // shows the resource taps' panel in its place.
             settings["CityContextControlController"] = component => component.gameObject.SetActive(false);
             settings["CityCreationControlController"] = component => component.gameObject.SetActive(false);
+            // The store menu's tabs: chests, gifts and jewel packs a grid of tiles, the app store's bundles a row each;
+            // every category is in the basic style.
+            settings["StoreMenuController"] = component =>
+            {
+                var menu = (StoreMenuController)component;
+                menu.categoryTypeStyles = new List<StoreMenuController.CategoryTypeStyle> { new StoreMenuController.CategoryTypeStyle { categoryType = StoreSortingCategory.CategoryType.BASIC } };
+                menu.chestTab = StoreTab(menu, "chestTab", STORE_CHEST_ITEM, "StoreMenuDailyChestItemController");
+                menu.giftTab = StoreTab(menu, "giftTab", STORE_CHEST_ITEM, "StoreMenuDailyChestItemController");
+                menu.jewelTab = StoreTab(menu, "jewelTab", STORE_JEWEL_PACK_ITEM, "StoreMenuJewelPackItemController");
+                menu.bundleTab = StoreTab(menu, "bundleTab", null, "StoreMenuSpecialBundleItemController");
+            };
+            // A clan member's rank modal: a grid of the clan's ranks.
+            settings["ClanMemberModalController"] = component => ((ClanMemberModalController)component).rankCollectionView =
+                Grid(component, "rankCollectionView", "ClanRankModalItem", "ClanRankModalItemController", "PoolableObject");
+            // A resource's inventory tab shows the meter of its resource (a prefab's own settings go by its name).
+            foreach (var meter in new Dictionary<string, ResourceType> { { "Gold", ResourceType.GOLD }, { "Food", ResourceType.FOOD }, { "Stone", ResourceType.STONE } })
+            {
+                settings["[UI]_InventoryTabButton_" + meter.Key] = prefab => prefab.GetComponent<ResourceMeterController>().resourceType = meter.Value;
+            }
             // The nudges that bring a player back: a day, then three days after leaving.
             settings["KrakenLocalNotificationController"] = component => ((KrakenLocalNotificationController)component).nudgeIntervalsInDays = new[] { 1f, 3f };
             // The clan help dialog's own requests page sideways. The realm's markers (copies of their prefab): an icon for
@@ -544,6 +587,11 @@ namespace Host
                             set(component);
                         }
                         Blanks.Fill(component, SceneReferences(new List<Component>()));
+                    }
+                    Action<Component> own;
+                    if (settings.TryGetValue(prefab.Key, out own))
+                    {
+                        own(go.transform);
                     }
                     return go;
                 });
@@ -607,6 +655,42 @@ namespace Host
                 row(Channel.FACEBOOK, typeof(FacebookLoginController), new RuntimePlatform[0]),
                 row(Channel.GOOGLE_PLAY_GAME_SERVICES, typeof(GooglePlayLoginController), new[] { RuntimePlatform.IPhonePlayer }),
             };
+        }
+
+        /// <summary>
+        /// A tab of the store menu: a sectioned table whose rows are a grid of the tiles the reuse name
+        /// hands out, or with none the given row a product. Its cells (header, row, footer) are prefabs,
+        /// kept out of the running scene.
+        /// </summary>
+        private static StoreMenuTabController StoreTab(StoreMenuController menu, string field, string reuseName, string item)
+        {
+            Blanks.Resolve resolve = SceneReferences(new List<Component>());
+            Type rowType = reuseName != null ? typeof(StoreMenuGridRowController) : GameType(item);
+            Blanks.Resolve cells = (cell, owner, depth) =>
+            {
+                if (cell.DeclaringType != typeof(StoreMenuTabController) || !typeof(Tacticsoft.TableViewCell).IsAssignableFrom(cell.FieldType))
+                {
+                    return resolve(cell, owner, depth);
+                }
+                Type type = cell.Name == "rowPrefab" ? rowType : cell.FieldType;
+                GameObject prefab = Blanks.Child(owner, cell.Name, new[] { type }, resolve, depth);
+                prefab.SetActive(false);
+                return prefab.GetComponent(type);
+            };
+            var tab = Blanks.Child(menu, field, new[] { typeof(StoreMenuTabController) }, cells).GetComponent<StoreMenuTabController>();
+            tab.useGrid = reuseName != null;
+            if (tab.useGrid)
+            {
+                // A grid row of three columns.
+                var row = (StoreMenuGridRowController)tab.rowPrefab;
+                row.gridLayout.constraint = UnityEngine.UI.GridLayoutGroup.Constraint.FixedColumnCount;
+                row.gridLayout.constraintCount = 3;
+                var pool = Blanks.Child(tab, reuseName + "Pool", new[] { typeof(ObjectPool) }, resolve).GetComponent<ObjectPool>();
+                pool.pooledObject = Blanks.Child(pool, reuseName, new[] { GameType(item), typeof(PoolableObject) }, resolve);
+                pool.pooledObject.SetActive(false);
+                tab.collectionReuseSources = new[] { new JALMELIO.UI.CollectionViewReusePool { reuseName = reuseName, objectPool = pool } };
+            }
+            return tab;
         }
 
         /// <summary>A paginated scroll view (it scrolls sideways only) of a dialog's or a HUD's, in the given field.</summary>
@@ -747,8 +831,8 @@ namespace Host
                             set(component);
                         }
                     }
-                    // A pool's object is a prefab, kept out of the running scene; the pool's copies run.
-                    if (field.DeclaringType == typeof(ObjectPool))
+                    // A pool's object, or a table's cell, is a prefab, kept out of the running scene; the copies run.
+                    if (field.DeclaringType == typeof(ObjectPool) || typeof(Tacticsoft.TableViewCell).IsAssignableFrom(field.FieldType))
                     {
                         child.SetActive(false);
                     }

@@ -19,25 +19,6 @@ public class JobsCityTests : IDisposable
     public JobsCityTests()
     {
         session.BootToCity();
-        FillNotificationStrings();
-    }
-
-    /// <summary>
-    /// The notification strings asset holds one definition per toast and local notification kind
-    /// (the enum's name as its placeholder text until real text is set); its content is not in the
-    /// tree, so the blank asset the strings bundle gives gets those entries here.
-    /// </summary>
-    private static void FillNotificationStrings()
-    {
-        NotificationStringContainer strings = AssetStore.Instance.GetNotificationStrings(new object());
-        strings.toastNotifications = Enum.GetValues(typeof(ToastType)).Cast<ToastType>().Distinct().Select(t => new ToastNotificationDefinition(t)
-        {
-            singular = new NotificationText(t.ToString(), string.Empty),
-            plural = new NotificationText(t.ToString(), string.Empty),
-            stack = new NotificationText(t.ToString(), string.Empty),
-        }).ToArray();
-        strings.localNotifications = Enum.GetValues(typeof(LocalNotificationType)).Cast<LocalNotificationType>().Distinct().Select(t => new LocalNotificationDefinition(t)).ToArray();
-        strings.ReconstructDictionaries();
     }
 
     public void Dispose()
@@ -214,8 +195,9 @@ public class JobsCityTests : IDisposable
         Assert.True(GameSession.RunUntil(() => RequirementStore.Instance.userRequirements.ContainsKey(3002), 20), session.Trace);
         Assert.Equal(1, RequirementStore.Instance.userRequirements[3002].level);
         Assert.Empty(RequirementStore.Instance.researches);
-        // Agriculture's 5% food bonus on the farm's 600 a second.
-        Assert.Equal(630f, ResourceStore.Instance.serverResources[2].rate);
+        // Agriculture's 5% food bonus on the farm's 6 a second (600 hundredths), the rate the client's attributes give.
+        Assert.Equal(6.3f, ResourceStore.Instance.serverResources[2].rate);
+        Assert.Equal(AttributeStore.Instance.Query(AttributeType.RES2_PRODUCTION), ResourceStore.Instance.serverResources[2].rate, 3);
     }
 
     [Fact]

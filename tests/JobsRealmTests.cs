@@ -166,9 +166,15 @@ public class JobsRealmTests
         March back = RealmStore.Instance.userMarches[march.key];
         Assert.Contains(back.components, c => c.componentType == RealmComponentType.RESOURCE);
 
-        // Both sides get the battle report; the attacker reads it as the report dialog fetches it.
+        // Both sides get the battle report; the attacker opens it from the report inbox.
         Assert.NotNull(rival.City["combats"][march.objectId.ToString()]);
-        Assert.Null(Call((ok, failed) => CombatManager.GetCombat(march.objectId, data => ok(), Failed(failed))));
+        Assert.True(GameSession.RunUntil(() => Singleton<NoticeStore>.Instance.notices.Values.Any(n => n.type == NoticeType.COMBAT), 10));
+        KrakenScreenController.Instance.ShowDialog<CombatDialogController>();
+        CombatDialogController inbox = Shown<CombatDialogController>();
+        Assert.True(GameSession.RunUntil(() => Singleton<CombatStore>.Instance.combatResults.GetValueOrDefault(march.objectId)?.completed == true, 10));
+        ((CombatDialogItemController)inbox.tableView.GetCellAtRow(0)).OnViewButtonClicked();
+        Shown<BattleReportDialogController>();
+        Assert.True(session.Errors.Length == 0, session.Trace);
         Combat report = Singleton<CombatStore>.Instance.combatResults[march.objectId];
         Assert.True(report.attackerSuccess);
         Assert.Equal("Rival", report.defenderName);
@@ -738,6 +744,15 @@ public class JobsRealmTests
         modal.OnContinueButtonClicked();
     }
 
+    /// <summary>The item row of the inventory tab the link opens (the city menu's shield or teleport button).</summary>
+    private static InventoryItemController ItemRow<TTab>(Action link) where TTab : AbstractInventoryController
+    {
+        link();
+        InventoryItemController row = null;
+        Assert.True(GameSession.RunUntil(() => (row = UnityEngine.Object.FindObjectOfType<TTab>()?.GetComponentInChildren<InventoryItemController>()) != null, 5), typeof(TTab).Name);
+        return row;
+    }
+
     [Fact]
     public void AShieldProtectsTheCityAndATeleportMovesIt()
     {
@@ -756,23 +771,23 @@ public class JobsRealmTests
         WorldService.TeleportCall(button, own.x + 5, own.y);
         Assert.True(Alerted("no teleport"));
 
-        // The shield, as the shield inventory applies it on the own city; another one asks first, and there is none left.
+        // The shield, used from the shield inventory on the own city; another one asks first, and there is none left.
         Assert.False(WorldService.IsUserShielded);
         Assert.True(WorldService.CanShield(own.x, own.y));
-        WorldService.ApplyShieldCall(button, 1906000001);
+        ItemRow<ShieldInventoryController>(InventoryService.ShieldLink).Use();
         Assert.True(GameSession.RunUntil(() => WorldService.IsUserShielded, 10));
         Assert.Equal(0, Singleton<ItemStore>.Instance.userItems[1906000001].count);
         WorldService.ApplyShieldCall(button, 1906000001);
         Agree("replace the existing one");
         Assert.True(Alerted("no such shield"));
 
-        // The teleport, as the teleport inventory sends it (the shield's loss confirmed): a casting
-        // march; when it lands the city stands at the new place, unshielded.
+        // The teleport, used from the teleport inventory opened on the place (the shield's loss confirmed):
+        // a casting march; when it lands the city stands at the new place, unshielded.
         lock (session.Server.State)
         {
             me.City["user_items"]["1901000001"] = new JObject { ["count"] = 1, ["counter_unit_id"] = 1901000001, ["last_modified"] = 0 };
         }
-        WorldService.TeleportCall(button, own.x + 5, own.y);
+        ItemRow<TeleportInventoryController>(() => InventoryService.TeleportLink(own.x + 5, own.y)).Use();
         Agree("shield on your city will be removed");
         Assert.True(GameSession.RunUntil(() => WorldService.IsUserTeleporting, 5));
         Arrive(session, me, RealmStore.Instance.userMarches.Values.Single(m => m.marchType == MarchType.USER_CASTING));
