@@ -270,11 +270,18 @@ public class JobsSocialTests
         Assert.Equal(rival.Username, packet.otherUser.user.username);
         Assert.Equal(groupId, packet.otherUser.groupInfo.groupId);
 
-        // A paid rename takes the jewels and renames everywhere; the free avatar, the only one the avatar
-        // chooser (the own profile's avatar button) shows, is picked there and kept with its done button.
+        // A paid rename takes the jewels and renames everywhere. The own profile (the top HUD's profile
+        // button) lists its stats by category; its avatar button opens the avatar chooser, where the free
+        // avatar, the only one shown, is picked and kept with the done button.
         UserManager.BuyUsernameChange(100, "Seafarer");
         Assert.True(GameSession.RunUntil(() => UserStore.Instance.gameUser.username == "Seafarer", 20));
-        KrakenScreenController.Instance.ShowModal<ProfileAvatarChooseModalController>();
+        KrakenScreenController.Instance.topHud.OnProfileButtonClicked();
+        ProfileDialogController profile = null;
+        Assert.True(GameSession.RunUntil(() => (profile = UnityEngine.Object.FindObjectOfType<ProfileDialogController>()) != null, 5));
+        StatsDisplay stats = profile.statsDisplay;
+        Assert.Contains(stats.collectionView.GetComponentsInChildren<AttributeDisplayItem>(), row => row.tmpAttributeName.text == "Troops Available");
+        Assert.NotEmpty(stats.collectionView.GetComponentsInChildren<ListTitleDisplayItem>());
+        profile.OnAvatarClicked();
         ProfileAvatarChooseModalController chooser = null;
         Assert.True(GameSession.RunUntil(() => (chooser = UnityEngine.Object.FindObjectOfType<ProfileAvatarChooseModalController>()) != null, 5));
         Assert.Single(chooser.avatarCollectionView.GetComponentsInChildren<ProfileAvatarItemController>());
