@@ -178,20 +178,20 @@ namespace Host
             // The building list's rows (its scroll view scrolls them).
             { "BuildingListDialogController.itemPool.pooledObject", new[] { "BuildingListDialogItemController" } },
             { "BuildingListDialogController.scrollView", new[] { "ScrollRect" } },
-            // The relic modal's relic to equip (its button labelled, see the settings); a chest's unlock
-            // slot, which fills its radial mask as the unlock runs; a competition's overview, measured by
-            // its content as the details' first row.
+            // The relic modal's relic to equip (its button labelled, see the settings), and a dragon ability's
+            // row, which lists its attributes from a pool of its own (not the pool the row comes from).
             { "DragonRelicModalController.equippableRelicPrefab", new[] { "DragonRelicModalEquippableItem" } },
-            // A dragon ability's row lists its attributes from a pool of its own (not the pool the row comes from).
             { "DragonSpireDialogAbilityItemController.attributePool", new[] { "ObjectPool" } },
-            { "ChestUnlockItem.clippingTimerDriver", new[] { "Image", "ClippingTimerDriver" } },
+            // A competition's overview, measured by its content as the details' first row; its reward tiers'
+            // rows (a tier's and a leaderboard rank's, each sized by its layout element) show their rewards,
+            // pooled items of the details' own.
             { "CompetitionDetailDialogController.overviewPrefab", new[] { "CompetitionDetailOverviewController", "LayoutElement", "ContentSizeFitter" } },
-            // A competition's reward tiers: the rows (a tier's and a leaderboard rank's, each sized by its layout
-            // element) show their rewards, pooled items of the details' own.
             { "CompetitionDetailTierRewardsRowController.rowControllerPrefab", new[] { "CompetitionDetailTierRewardRowItemController", "LayoutElement" } },
             { "CompetitionDetailDialogController.leaderboardRewardRowPrefab", new[] { "CompetitionDetailLeaderboardsRewardsRowController", "LayoutElement" } },
             { "CompetitionDetailDialogController.rewardObjectPool.pooledObject", new[] { "RewardItemController", "PoolableObject" } },
-            // The chest tray's reward previews and the chest reveal's rewards, each a pooled item of its own.
+            // A chest's unlock slot fills its radial mask as the unlock runs; the chest tray's reward previews
+            // and the chest reveal's rewards are each a pooled item of its own.
+            { "ChestUnlockItem.clippingTimerDriver", new[] { "Image", "ClippingTimerDriver" } },
             { "ChestSelectionContextTray.rewardPreviewPool.pooledObject", new[] { "ChestRewardPreviewItem" } },
             { "ChestRevealModalController.rewardAnimationPool.pooledObject", new[] { "ChestRevealRewardController" } },
             // The marches walking on the realm, and the lines drawn from their source to their target.
@@ -514,8 +514,7 @@ namespace Host
             {
                 ObjectPool pool = ((ActivityMenuController)component).ActivityMenuItemPool;
                 pool.pooledObject = Blanks.Child(pool, "ActivityMenuItem", new[] { typeof(ActivityMenuItem) }, SceneReferences(new List<Component>()));
-                // A pool's object is a prefab, kept out of the running scene; the pool's copies run.
-            pool.pooledObject.SetActive(false);
+                pool.pooledObject.SetActive(false);
             };
             // A resource meter shows the resource its place in the HUD names.
             settings["ResourceTopHudController"] = Meters;
