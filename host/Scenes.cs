@@ -178,6 +178,22 @@ namespace Host
             // The building list's rows (its scroll view scrolls them).
             { "BuildingListDialogController.itemPool.pooledObject", new[] { "BuildingListDialogItemController" } },
             { "BuildingListDialogController.scrollView", new[] { "ScrollRect" } },
+            // The relic modal's relic to equip (its button labelled, see the settings), and a dragon ability's
+            // row, which lists its attributes from a pool of its own (not the pool the row comes from).
+            { "DragonRelicModalController.equippableRelicPrefab", new[] { "DragonRelicModalEquippableItem" } },
+            { "DragonSpireDialogAbilityItemController.attributePool", new[] { "ObjectPool" } },
+            // A competition's overview, measured by its content as the details' first row; its reward tiers'
+            // rows (a tier's and a leaderboard rank's, each sized by its layout element) show their rewards,
+            // pooled items of the details' own.
+            { "CompetitionDetailDialogController.overviewPrefab", new[] { "CompetitionDetailOverviewController", "LayoutElement", "ContentSizeFitter" } },
+            { "CompetitionDetailTierRewardsRowController.rowControllerPrefab", new[] { "CompetitionDetailTierRewardRowItemController", "LayoutElement" } },
+            { "CompetitionDetailDialogController.leaderboardRewardRowPrefab", new[] { "CompetitionDetailLeaderboardsRewardsRowController", "LayoutElement" } },
+            { "CompetitionDetailDialogController.rewardObjectPool.pooledObject", new[] { "RewardItemController", "PoolableObject" } },
+            // A chest's unlock slot fills its radial mask as the unlock runs; the chest tray's reward previews
+            // and the chest reveal's rewards are each a pooled item of its own.
+            { "ChestUnlockItem.clippingTimerDriver", new[] { "Image", "ClippingTimerDriver" } },
+            { "ChestSelectionContextTray.rewardPreviewPool.pooledObject", new[] { "ChestRewardPreviewItem" } },
+            { "ChestRevealModalController.rewardAnimationPool.pooledObject", new[] { "ChestRevealRewardController" } },
             // The marches walking on the realm, and the lines drawn from their source to their target.
             { "RealmController.marchPool.pooledObject", new[] { "MarchController" } },
             { "RealmIndicatorsController.MarchLineControllerPool.pooledObject", new[] { "MarchLineController" } },
@@ -248,6 +264,26 @@ namespace Host
             { "[UI]_TaskListDialog", new[] { "TaskListDialogController" } },
             { "[UI]_CityDefenceDialog", new[] { "CityDefenceDialogController" } },
             { "[UI]_TroopActivityDialog", new[] { "TroopActivityDialogController" } },
+            // The dragon spire (its carousel), a relic slot's modal, the stones to set (its grid), and
+            // the seed's dragon egg in the spire, hatched by its animator and drawn through the UI's
+            // material renderer.
+            { "[UI]_DragonSpireDialog", new[] { "DragonSpireDialogController" } },
+            { "[UI]_DragonRelicModal", new[] { "DragonRelicModalController" } },
+            { "[UI]_EquipmentSelectionDialog", new[] { "EquipmentSelectionDialogController" } },
+            { "[Dragon]_Emberwing_Shard", new[] { "ParticleAnimationHooks", "DragonHatchAnimationController", "Animator", "UIMaterialRenderer" } },
+            // The chests' dialog (its grid and unlock slots), the reveal of a chest's rewards, and the
+            // chests the dialogs open: the default one and the seed's, each opened by its animator through its hooks.
+            { "[UI]_ChestSelectionDialog", new[] { "ChestSelectionDialogController" } },
+            { "[UI]_ChestRevealModal", new[] { "ChestRevealModalController" } },
+            { "[Chest]_Default_Chest", new[] { "ChestRevealAnimationHooks", "Animator" } },
+            { "[Chest]_WoodenChest", new[] { "ChestRevealAnimationHooks", "Animator" } },
+            { "[Chest]_ClanChest", new[] { "ChestRevealAnimationHooks", "Animator" } },
+            { "[Chest]_GreatClanChest", new[] { "ChestRevealAnimationHooks", "Animator" } },
+            { "[Chest]_SlayerChest", new[] { "ChestRevealAnimationHooks", "Animator" } },
+            // A competition's details, and a player's profile (its stats) with its avatar chooser (its grid).
+            { "[UI]_CompetitionDetailDialog", new[] { "CompetitionDetailDialogController" } },
+            { "[UI]_ProfileDialog", new[] { "ProfileDialogController" } },
+            { "[UI]_ProfileAvatarChooseModal", new[] { "ProfileAvatarChooseModalController" } },
             // The buildings (the seed's, and the one shown until a building's own has loaded) as the dialogs show them.
             { "[CityBuilding]_Default", new[] { "BuildingController" } },
             { "[CityBuilding]_TownHall", new[] { "BuildingController" } },
@@ -313,6 +349,9 @@ namespace Host
         private const string RESEARCH_ITEM = "ResearchItem";
         /// <summary>The reuse identifier of a dragon diorama's grid items (DragonDioramaDialogController's).</summary>
         private const string DRAGON_GRID_ITEM = "DragonGridItem";
+        /// <summary>The reuse identifiers of the equipment selection's and the chest selection's grid items.</summary>
+        private const string EQUIPMENT_ITEM = "EquipmentItem";
+        private const string CHEST_ITEM = "ChestItem";
         private const string TOAST_OVERLAY = "ToastOverlay";
         private const string SITE_CANVAS = "SiteCanvas";
         private const string REALM_LOADING_INDICATOR = "RealmLoadingIndicator";
@@ -442,6 +481,39 @@ namespace Host
                 ((CityDefenceDialogController)component).heroSlots = Enumerable.Range(0, SHOWCASE_SLOTS)
                     .Select(i => Blanks.Child(component, "HeroSlot" + i, new[] { typeof(UIDragonItemController) }).GetComponent<UIDragonItemController>()).ToArray();
             };
+            // The dragon spire pages its dragons sideways; an equippable relic's button says what it does
+            // with a label of its own.
+            settings["DragonSpireDialogController"] = component => ((DragonSpireDialogController)component).carousel = Paged(component, "carousel");
+            settings["DragonRelicModalEquippableItem"] = component => Blanks.Child(((DragonRelicModalEquippableItem)component).button, "Label", new[] { typeof(UnityEngine.UI.Text) });
+            // The stones of a slot, a pooled item each of the equipment selection's grid.
+            settings["EquipmentSelectionDialogController"] = component =>
+            {
+                ((EquipmentSelectionDialogController)component).reuseIdentifier = EQUIPMENT_ITEM;
+                ((EquipmentSelectionDialogController)component).itemGridView = Grid(component, "itemGridView", EQUIPMENT_ITEM, "EquipmentSelectionItem");
+            };
+            // The chests collected or bought at once (a pooled item each of the grid's), and a slot for
+            // each locked chest a player may hold.
+            settings["ChestSelectionDialogController"] = component =>
+            {
+                ((ChestSelectionDialogController)component).reuseIdentifier = CHEST_ITEM;
+                ((ChestSelectionDialogController)component).itemGridView = Grid(component, "itemGridView", CHEST_ITEM, "ChestSelectionItem");
+                ((ChestSelectionDialogController)component).unlockItems = Enumerable.Range(0, config.maxLockedRewardContainer)
+                    .Select(i => Blanks.Child(component, "UnlockItem" + i, new[] { typeof(ChestUnlockItem) }, SceneReferences(new List<Component>())).GetComponent<ChestUnlockItem>()).ToArray();
+            };
+            // The profile's stats by category, each row a pooled item of its collection view: an attribute's, a category's title.
+            settings["ProfileDialogController"] = component =>
+            {
+                var stats = Blanks.Child(component, "statsDisplay", new Type[0]).AddComponent<StatsDisplay>();
+                stats.displayCategories = true;
+                stats.collectionView = Grid(stats, "collectionView", "attribute", "AttributeDisplayItem", "PoolableObject");
+                stats.collectionView.reuseSources = stats.collectionView.reuseSources
+                    .Concat(new[] { Source(stats.collectionView, "category", "ListTitleDisplayItem", "PoolableObject") }).ToArray();
+                Blanks.Fill(stats, SceneReferences(new List<Component>()));
+                ((ProfileDialogController)component).statsDisplay = stats;
+            };
+            // The avatars to choose from, a pooled item each of the chooser's grid.
+            settings["ProfileAvatarChooseModalController"] = component => ((ProfileAvatarChooseModalController)component).avatarCollectionView =
+                Grid(component, "avatarCollectionView", "ProfileAvatarItem", "ProfileAvatarItemController", "PoolableObject");
             // The task list's event tab: the events of the (seed's only) group 0.
             settings["TaskListDialogController"] = component => ((TaskListDialogController)component).competitionGroupFilter = new[] { 0 };
             // The activity menu's rows, each a pooled item of its own.
@@ -638,12 +710,20 @@ namespace Host
         /// <summary>A dialog's grid (a collection view) whose one reuse source hands out items carrying the given components.</summary>
         private static JALMELIO.UI.CollectionView Grid(Component dialog, string field, string reuseName, params string[] item)
         {
+            var grid = Blanks.Child(dialog, field, new[] { typeof(JALMELIO.UI.CollectionView) }, SceneReferences(new List<Component>())).GetComponent<JALMELIO.UI.CollectionView>();
+            grid.reuseSources = new[] { Source(grid, reuseName, item) };
+            return grid;
+        }
+
+        /// <summary>A grid's reuse source: a pool handing out items carrying the given components.</summary>
+        private static JALMELIO.UI.CollectionViewReusePool Source(JALMELIO.UI.CollectionView grid, string reuseName, params string[] item)
+        {
             Blanks.Resolve resolve = SceneReferences(new List<Component>());
-            var grid = Blanks.Child(dialog, field, new[] { typeof(JALMELIO.UI.CollectionView) }, resolve).GetComponent<JALMELIO.UI.CollectionView>();
             var pool = Blanks.Child(grid, reuseName + "Pool", new[] { typeof(ObjectPool) }, resolve).GetComponent<ObjectPool>();
             pool.pooledObject = Blanks.Child(pool, reuseName, item.Select(GameType), resolve);
-            grid.reuseSources = new[] { new JALMELIO.UI.CollectionViewReusePool { reuseName = reuseName, objectPool = pool } };
-            return grid;
+            // A pool's object is a prefab, kept out of the running scene; the pool's copies run.
+            pool.pooledObject.SetActive(false);
+            return new JALMELIO.UI.CollectionViewReusePool { reuseName = reuseName, objectPool = pool };
         }
 
         private static BackgroundAudioSequenceController.AudioStateConfig Ambience(BackgroundAudioSequenceController.BackgroundState state, AmbienceChoice choice)

@@ -148,38 +148,54 @@ public class JobsMetaTests
     }
 
     [Fact]
-    public void AChestIsUnlockedSpedUpAndCollectedThroughTheChestService()
+    public void AChestIsUnlockedSpedUpAndCollectedFromTheChestDialog()
     {
         using var session = new GameSession();
         session.BootToCity();
         ChestStore chests = Singleton<ChestStore>.Instance;
         BankStore bank = Singleton<BankStore>.Instance;
-        var dialog = new GameObject("ChestSelection");
         Assert.Equal(UserRewardContainer.State.LOCKED, chests.lockedChests[1].state);
 
-        ChestService.UnlockingStart(dialog, 1);
+        // As the treasure smith's menu opens it: the locked chest's slot is tapped, its tray shown
+        // (the tray's clip, art not here, ends with the event that shows it) and its unlock pressed.
+        ChestService.UnlockingLink();
+        ChestSelectionDialogController dialog = null;
+        Assert.True(GameSession.RunUntil(() => (dialog = UnityEngine.Object.FindObjectOfType<ChestSelectionDialogController>()) != null, 5));
+        dialog.OnUnlockableChestSelected(0);
+        dialog.trayController.ExecuteTransition();
+        dialog.OnUnlockPressed();
 
         Assert.True(GameSession.RunUntil(() => chests.unlockings.ContainsKey(1), 20));
         Assert.False(chests.CanStartUnlocking());
         Assert.Equal(UserRewardContainer.State.LOCKED, chests.lockedChests[1].state);
 
+        // The tray now speeds the unlock up for jewels.
         var tracker = (ChestUnlockingTimerTracker)SingletonBehaviour<TimerTrackingController>.Instance.GetTracker(TimerType.CHEST_UNLOCKING, 1);
         int cost = tracker.GetSpeedupCost();
         Assert.True(cost > 0);
-        ChestService.UnlockingSpeedup(dialog, tracker);
+        Assert.True(GameSession.RunUntil(() => dialog.contextTray.costTimerDriver.gameObject.activeSelf, 5));
+        dialog.contextTray.costTimerDriver.OnClick();
 
         Assert.True(GameSession.RunUntil(() => chests.lockedChests[1].state == UserRewardContainer.State.COLLECTABLE, 20));
         Assert.Empty(chests.unlockings);
         Assert.Equal(100 - cost, bank.bankAccountAmounts[2]);
 
+        // Tapping the slot again collects the chest; the reveal's tap opens it (the chest's clip ends
+        // with the event that emits a reward) and shows its rewards one by one.
         float gold = Gold();
-        bool collected = false;
-        ChestService.CollectChest(dialog, 1, () => collected = true);
+        dialog.OnUnlockableChestSelected(0);
 
-        Assert.True(GameSession.RunUntil(() => collected && !chests.lockedChests.ContainsKey(1), 20));
+        Assert.True(GameSession.RunUntil(() => !chests.lockedChests.ContainsKey(1), 20));
         Assert.InRange(Gold(), gold + 100, gold + 300);
         Assert.Equal(3, OwnedPouches());
         Assert.Null(City(session)["user_reward_containers"]["1"]);
+        ChestRevealModalController reveal = null;
+        Assert.True(GameSession.RunUntil(() => (reveal = UnityEngine.Object.FindObjectOfType<ChestRevealModalController>()) != null
+            && reveal.GetComponentInChildren<ChestRevealAnimationHooks>() != null, 5));
+        reveal.RevealChestReward();
+        reveal.GetComponentInChildren<ChestRevealAnimationHooks>().EmitReward();
+        Assert.Equal(1, reveal.GetComponentsInChildren<ChestRevealRewardController>().Length);
+        Assert.Empty(session.LoggedExceptions);
     }
 
     [Fact]
@@ -358,35 +374,47 @@ public class JobsMetaTests
         Assert.Empty(City(session)["conversations"]);
     }
 
+    /// <summary>The adventures dialog's row of the adventure with that description.</summary>
+    private static TimerQuestViewController Adventure(string description)
+    {
+        TimerQuestDialogController dialog = UnityEngine.Object.FindObjectOfType<TimerQuestDialogController>();
+        return dialog == null ? null : dialog.GetComponentsInChildren<TimerQuestViewController>().FirstOrDefault(row => row.description.text == description);
+    }
+
     [Fact]
     public void ACityAdventureTakesTheFreeSlotAndIsCollectedOnceItsTimeIsUp()
     {
         using var session = new GameSession();
         session.BootToCity();
         DurationQuestStore adventures = Singleton<DurationQuestStore>.Instance;
-        Assert.True(GameSession.RunUntil(() => adventures.QuestInfo.cityQuests != null && adventures.QuestInfo.cityQuests.Count == 2, 20));
-        DurationQuest errand = adventures.QuestInfo.cityQuests.Single(q => q.questId == 301);
-        DurationQuest road = adventures.QuestInfo.cityQuests.Single(q => q.questId == 302);
-        var dialog = new GameObject("TimerQuestDialog");
 
-        DurationQuestService.StartQuest(dialog, errand);
+        // As the activity menu's adventures row opens it: a row for each adventure offered, whose start
+        // button takes the one free slot.
+        DurationQuestService.DurationQuestLink();
+        TimerQuestViewController errand = null, road = null;
+        Assert.True(GameSession.RunUntil(() => (errand = Adventure("A quick errand for the villagers")) != null
+            && (road = Adventure("Make the road to the hills safe")) != null, 20), session.Trace);
+        int id = adventures.QuestInfo.cityQuests.Single(q => q.questId == 301).id;
+        errand.OnStartQuest();
 
-        Assert.True(GameSession.RunUntil(() => adventures.FindQuest(QuestType.CITY_TIMER_QUEST, errand.id).Started, 20));
+        Assert.True(GameSession.RunUntil(() => adventures.FindQuest(QuestType.CITY_TIMER_QUEST, id).Started, 20));
         Assert.Equal(0, adventures.QuestInfo.CityQuestSlotsRemaining);
 
         session.ClearServerLog();
-        DurationQuestService.StartQuest(dialog, road);
+        road.OnStartQuest();
         Assert.True(GameSession.RunUntil(() => Refused(session, "game/duration_quests/start_city_quest/"), 20));
-        Assert.False(adventures.FindQuest(QuestType.CITY_TIMER_QUEST, road.id).Started);
+        Assert.False(adventures.QuestInfo.cityQuests.Single(q => q.questId == 302).Started);
 
-        Assert.True(GameSession.RunUntil(() => adventures.FindQuest(QuestType.CITY_TIMER_QUEST, errand.id).Collectable, 10));
+        // Its row's collect button, once its time is up, collects its gold.
+        Assert.True(GameSession.RunUntil(() => adventures.FindQuest(QuestType.CITY_TIMER_QUEST, id).Collectable
+            && (errand = Adventure("A quick errand for the villagers")) != null && errand.collectButton.activeSelf, 10), session.Trace);
         float gold = Gold();
-        bool collected = false;
-        DurationQuestService.CollectQuest(dialog, adventures.FindQuest(QuestType.CITY_TIMER_QUEST, errand.id), null, () => collected = true);
+        errand.OnCollectQuest();
 
-        Assert.True(GameSession.RunUntil(() => collected && adventures.QuestInfo.CityQuestSlotsRemaining == 1, 20));
+        Assert.True(GameSession.RunUntil(() => adventures.QuestInfo.CityQuestSlotsRemaining == 1, 20));
         Assert.Equal(gold + 300, Gold());
-        Assert.False(adventures.FindQuest(QuestType.CITY_TIMER_QUEST, errand.id).Displayable);
+        Assert.False(adventures.FindQuest(QuestType.CITY_TIMER_QUEST, id).Displayable);
+        Assert.Empty(session.LoggedExceptions);
     }
 
     [Fact]
