@@ -332,7 +332,7 @@ public class JobsUiTests : IDisposable
                 + " \"level\": 1, \"location\": null}}");
         }
         session.Stop();
-        session.BootToCity();
+        session.BootToCity(startupNotice: true);
     }
 
     private static UserHero Dragon
