@@ -70,6 +70,15 @@ public class JobsCityTests : IDisposable
         return KrakenScreenController.Instance.cityMenu.buttonParent.GetComponentsInChildren<CityContextControlButton>().Single(b => b.buttonTextView.text == text);
     }
 
+    /// <summary>The speed-up tab of the inventory dialog a timer button opened.</summary>
+    private SpeedupInventoryController SpeedupInventory()
+    {
+        Shown<InventoryDialogController>();
+        SpeedupInventoryController speedups = null;
+        Assert.True(GameSession.RunUntil(() => (speedups = UnityEngine.Object.FindObjectOfType<SpeedupInventoryController>()) != null && speedups.gameObject.activeInHierarchy, 5), session.Trace);
+        return speedups;
+    }
+
     [Fact]
     public void TheAcademysMenuUpgradesItAndItsTimerButtonOpensTheSpeedups()
     {
@@ -89,18 +98,13 @@ public class JobsCityTests : IDisposable
         Tap(-1);
         Tap(4);
         KrakenScreenController.Instance.cityMenu.upgradeSpeedupButton.OnClick();
-        Shown<InventoryDialogController>();
-        Assert.Empty(session.Errors);
-
-        // The speedup inventory has no tabs here (its tab list is blank content), so the speedup
-        // is asked for as its jewel button asks.
-        var tracker = (ConstructionTimerTracker)TimerTrackingController.Instance.GetTracker(TimerType.CONSTRUCTION, 4);
-        LandService.ConstructionSpeedup(Caller(), tracker);
+        SpeedupInventory().speedupButton.OnClick();
 
         Assert.True(GameSession.RunUntil(() => LandStore.Instance.lands[4].construction == null, 20), session.Trace);
         Assert.Equal(2, LandStore.Instance.lands[4].userBuilding.level);
         Assert.Equal(2, RequirementStore.Instance.userRequirements[2004].level);
         Assert.True(BankStore.Instance.bankAccountAmounts[(int)BankAccountType.POINTS] < 100);
+        Assert.Empty(session.Errors);
     }
 
     [Fact]
@@ -210,11 +214,14 @@ public class JobsCityTests : IDisposable
         Assert.Equal(70L, BankStore.Instance.bankAccountAmounts[(int)BankAccountType.POINTS]);
         Assert.Equal(CityLayoutLandController.OwnedState.EXPLORING, CityLayoutController.Instance.GetLandController(6).State);
 
-        // As the speedup inventory's jewel button asks (its tab list is blank content here).
-        var tracker = (ExplorationTimerTracker)TimerTrackingController.Instance.GetTracker(TimerType.EXPLORATION, 6);
-        LandService.ExplorationSpeedup(Caller(), tracker);
+        // The plot's timer button opens the speedups, whose own button spends jewels on the rest.
+        Tap(-1);
+        Tap(6);
+        KrakenScreenController.Instance.cityMenu.exploreSpeedupButton.OnClick();
+        SpeedupInventory().speedupButton.OnClick();
 
         Assert.True(GameSession.RunUntil(() => CityLayoutController.Instance.GetLandController(6).State == CityLayoutLandController.OwnedState.COLLECTABLE, 20), session.Trace);
+        Assert.True(BankStore.Instance.bankAccountAmounts[(int)BankAccountType.POINTS] < 70);
         Assert.Equal(LandState.UNEXPLORED, LandStore.Instance.userLandStates[7].state);
         // The next plot opens for clearing with no land update of its own, so the client drops none.
         Assert.Empty(session.Errors);
