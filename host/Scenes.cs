@@ -248,6 +248,7 @@ namespace Host
             { "[CityBuilding]_Farm", new[] { "BuildingController" } },
             { "[CityBuilding]_Barracks", new[] { "BuildingController" } },
             { "[CityBuilding]_Academy", new[] { "BuildingController" } },
+            { "[CityBuilding]_GoldMine", new[] { "BuildingController" } },
             // The troops (the seed's) as the training and hospital dialogs show them, drawn through the UI's material renderer.
             { "[Troop]_Spearman_ui", new[] { "CityTroopController", "UIMaterialRenderer" } },
             { "[Troop]_Archer_ui", new[] { "CityTroopController", "UIMaterialRenderer" } },
@@ -311,8 +312,8 @@ namespace Host
         private const string REALM_CONTEXT_CONTROL = "RealmContextControl";
         private const string CITY_CONTEXT_CONTROL = "CityContextControl";
         private const string CITY_CREATION_CONTROL = "CityCreationControl";
-        /// <summary>The plots of the city's layout, one for each land of the seed's city (land ids 1 to 8).</summary>
-        private const int CITY_PLOTS = 8;
+        /// <summary>The plots of the city's layout, one for each land of the seed's city (land ids 1 to 9).</summary>
+        private const int CITY_PLOTS = 9;
         /// <summary>The reuse names of the store's tiles (StoreMenuGridRowController's).</summary>
         private const string STORE_CHEST_ITEM = "StoreMenuDailyChestItem";
         private const string STORE_JEWEL_PACK_ITEM = "StoreMenuJewelPackItem";

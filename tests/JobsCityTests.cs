@@ -8,8 +8,8 @@ using Xunit;
 
 /// <summary>
 /// The city's jobs against the server stand-in: the plots' jobs from a tap on the plot (buildings,
-/// land clearing, the camp), the others through the game's own services (resources, troops,
-/// research and speedups).
+/// their speedups, resource taps, land clearing, the camp), the others through the game's own
+/// services (troops, research and their speedups).
 /// </summary>
 [Collection("Engine")]
 public class JobsCityTests : IDisposable
@@ -108,28 +108,27 @@ public class JobsCityTests : IDisposable
     }
 
     [Fact]
-    public void TapsOnTheCityAddTheirResourcesWhenTheySync()
+    public void TheGoldMinesTapsAddItsGoldWhenTheySync()
     {
-        lock (session.Server.State)
-        {
-            // Food's production held, so only the taps move it.
-            City["production_interrupted"] = 1;
-        }
-        double gold = ServerAmount(1), food = ServerAmount(2);
+        double gold = ServerAmount(1);
 
-        // Each tap makes the town hall's res1_per_tap (2.5 gold) or the farm's res2_per_tap (2.5 food); the sync sends what the taps made.
-        for (int tap = 0; tap < 6; tap++)
+        // The mine's menu shows its resource's button, which opens the panel whose taps make the
+        // mine's res1_per_tap (2.5 gold); a tap beside the plot ends its selection and syncs them.
+        Tap(9);
+        MenuButton("Get Gold").OnClick();
+        CityCreationControlController taps = KrakenScreenController.Instance.cityCreation;
+        Assert.True(GameSession.RunUntil(() => taps.gameObject.activeInHierarchy, 5), session.Trace);
+        for (int tap = 0; tap < 4; tap++)
         {
-            ResourceUpdateController.Instance.CreateResource(tap < 4 ? ResourceType.GOLD : ResourceType.FOOD);
+            taps.OnClick();
         }
         Assert.Equal(10f, ResourceStore.Instance.modifiedResourceAmounts[1]);
-        Assert.Equal(5f, ResourceStore.Instance.modifiedResourceAmounts[2]);
-        ResourceUpdateController.Instance.SyncCreatedResources();
+        Tap(-1);
 
         Assert.True(GameSession.RunUntil(() => ResourceStore.Instance.modifiedResourceAmounts[1] == 0f, 20), session.Trace);
         Assert.Equal(gold + 10, ServerAmount(1), 0);
-        Assert.Equal(food + 5, ServerAmount(2), 0);
-        Assert.True(GameSession.RunUntil(() => ResourceStore.Instance.serverResources[1].amount >= gold + 10, 5), session.Trace);
+        Assert.True(GameSession.RunUntil(() => ResourceStore.Instance.serverResources[1].amount == gold + 10, 5), session.Trace);
+        Assert.Empty(session.Errors);
     }
 
     [Fact]
