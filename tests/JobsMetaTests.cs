@@ -336,21 +336,27 @@ public class JobsMetaTests
     }
 
     [Fact]
-    public void AConversationTheAdvisorHadWithThePlayerIsCompletedAndLeavesThePendingOnes()
+    public void TheAdvisorsPendingConversationsShowInTurnAndEachEndCompletesIt()
     {
         using var session = new GameSession();
         session.BootToCity();
         ConversationStore conversations = Singleton<ConversationStore>.Instance;
-        Assert.True(conversations.HasPendingConversation());
+        Assert.Equal(2, conversations.userConversations.Count);
         ConversationOverlayController overlay = KrakenScreenController.Instance.conversationOverlayController;
-        Assert.True(GameSession.RunUntil(() => overlay.isConversationRunning.val && overlay.gameObject.activeInHierarchy, 20), session.Trace);
 
-        // A tap shows the whole line; the next one, past the last line, ends the conversation.
-        overlay.OnConversationClicked();
-        Assert.Equal("Welcome to your city, my lord!", overlay.elementLeft.conversationMessage.text);
-        overlay.OnConversationClicked();
+        // By their rank: the welcome, then the troops' one, whose end brings the barracks into view.
+        foreach (string line in new[] { "Welcome to your city, my lord!", "Your barracks stand ready to train troops." })
+        {
+            int pending = conversations.userConversations.Count;
+            Assert.True(GameSession.RunUntil(() => overlay.isConversationRunning.val && overlay.gameObject.activeInHierarchy, 20), session.Trace);
+            // A tap shows the whole line; the next one, past the last line, ends the conversation.
+            overlay.OnConversationClicked();
+            Assert.Equal(line, overlay.elementLeft.conversationMessage.text);
+            overlay.OnConversationClicked();
+            Assert.True(GameSession.RunUntil(() => conversations.userConversations.Count == pending - 1, 20), session.Trace);
+        }
 
-        Assert.True(GameSession.RunUntil(() => conversations.userConversations.Count == 0 && !overlay.gameObject.activeSelf, 20), session.Trace);
+        Assert.True(GameSession.RunUntil(() => !overlay.gameObject.activeSelf && KrakenScreenController.Instance.cityMenu.nameView.text == "BARRACKS", 20), session.Trace);
         Assert.Empty(session.Errors);
         Assert.False(conversations.HasPendingConversation());
         Assert.Empty(City(session)["conversations"]);
