@@ -8,8 +8,8 @@ using Xunit;
 
 /// <summary>
 /// The city's jobs against the server stand-in: the plots' jobs from a tap on the plot (buildings,
-/// land clearing, the camp), the others through the game's own services (resources, troops,
-/// research and speedups).
+/// their speedups, resource taps, land clearing, the camp), the others through the game's own
+/// services (troops, research and their speedups).
 /// </summary>
 [Collection("Engine")]
 public class JobsCityTests : IDisposable
@@ -70,6 +70,15 @@ public class JobsCityTests : IDisposable
         return KrakenScreenController.Instance.cityMenu.buttonParent.GetComponentsInChildren<CityContextControlButton>().Single(b => b.buttonTextView.text == text);
     }
 
+    /// <summary>The speed-up tab of the inventory dialog a timer button opened.</summary>
+    private SpeedupInventoryController SpeedupInventory()
+    {
+        Shown<InventoryDialogController>();
+        SpeedupInventoryController speedups = null;
+        Assert.True(GameSession.RunUntil(() => (speedups = UnityEngine.Object.FindObjectOfType<SpeedupInventoryController>()) != null && speedups.gameObject.activeInHierarchy, 5), session.Trace);
+        return speedups;
+    }
+
     [Fact]
     public void TheAcademysMenuUpgradesItAndItsTimerButtonOpensTheSpeedups()
     {
@@ -89,43 +98,37 @@ public class JobsCityTests : IDisposable
         Tap(-1);
         Tap(4);
         KrakenScreenController.Instance.cityMenu.upgradeSpeedupButton.OnClick();
-        Shown<InventoryDialogController>();
-        Assert.Empty(session.Errors);
-
-        // The speedup inventory has no tabs here (its tab list is blank content), so the speedup
-        // is asked for as its jewel button asks.
-        var tracker = (ConstructionTimerTracker)TimerTrackingController.Instance.GetTracker(TimerType.CONSTRUCTION, 4);
-        LandService.ConstructionSpeedup(Caller(), tracker);
+        SpeedupInventory().speedupButton.OnClick();
 
         Assert.True(GameSession.RunUntil(() => LandStore.Instance.lands[4].construction == null, 20), session.Trace);
         Assert.Equal(2, LandStore.Instance.lands[4].userBuilding.level);
         Assert.Equal(2, RequirementStore.Instance.userRequirements[2004].level);
         Assert.True(BankStore.Instance.bankAccountAmounts[(int)BankAccountType.POINTS] < 100);
+        Assert.Empty(session.Errors);
     }
 
     [Fact]
-    public void TapsOnTheCityAddTheirResourcesWhenTheySync()
+    public void TheGoldMinesTapsAddItsGoldWhenTheySync()
     {
-        lock (session.Server.State)
-        {
-            // Food's production held, so only the taps move it.
-            City["production_interrupted"] = 1;
-        }
-        double gold = ServerAmount(1), food = ServerAmount(2);
+        double gold = ServerAmount(1);
 
-        // Each tap makes the town hall's res1_per_tap (2.5 gold) or the farm's res2_per_tap (2.5 food); the sync sends what the taps made.
-        for (int tap = 0; tap < 6; tap++)
+        // The mine's menu shows its resource's button, which opens the panel whose taps make the
+        // mine's res1_per_tap (2.5 gold); a tap beside the plot ends its selection and syncs them.
+        Tap(9);
+        MenuButton("Get Gold").OnClick();
+        CityCreationControlController taps = KrakenScreenController.Instance.cityCreation;
+        Assert.True(GameSession.RunUntil(() => taps.gameObject.activeInHierarchy, 5), session.Trace);
+        for (int tap = 0; tap < 4; tap++)
         {
-            ResourceUpdateController.Instance.CreateResource(tap < 4 ? ResourceType.GOLD : ResourceType.FOOD);
+            taps.OnClick();
         }
         Assert.Equal(10f, ResourceStore.Instance.modifiedResourceAmounts[1]);
-        Assert.Equal(5f, ResourceStore.Instance.modifiedResourceAmounts[2]);
-        ResourceUpdateController.Instance.SyncCreatedResources();
+        Tap(-1);
 
         Assert.True(GameSession.RunUntil(() => ResourceStore.Instance.modifiedResourceAmounts[1] == 0f, 20), session.Trace);
         Assert.Equal(gold + 10, ServerAmount(1), 0);
-        Assert.Equal(food + 5, ServerAmount(2), 0);
-        Assert.True(GameSession.RunUntil(() => ResourceStore.Instance.serverResources[1].amount >= gold + 10, 5), session.Trace);
+        Assert.True(GameSession.RunUntil(() => ResourceStore.Instance.serverResources[1].amount == gold + 10, 5), session.Trace);
+        Assert.Empty(session.Errors);
     }
 
     [Fact]
@@ -210,11 +213,14 @@ public class JobsCityTests : IDisposable
         Assert.Equal(70L, BankStore.Instance.bankAccountAmounts[(int)BankAccountType.POINTS]);
         Assert.Equal(CityLayoutLandController.OwnedState.EXPLORING, CityLayoutController.Instance.GetLandController(6).State);
 
-        // As the speedup inventory's jewel button asks (its tab list is blank content here).
-        var tracker = (ExplorationTimerTracker)TimerTrackingController.Instance.GetTracker(TimerType.EXPLORATION, 6);
-        LandService.ExplorationSpeedup(Caller(), tracker);
+        // The plot's timer button opens the speedups, whose own button spends jewels on the rest.
+        Tap(-1);
+        Tap(6);
+        KrakenScreenController.Instance.cityMenu.exploreSpeedupButton.OnClick();
+        SpeedupInventory().speedupButton.OnClick();
 
         Assert.True(GameSession.RunUntil(() => CityLayoutController.Instance.GetLandController(6).State == CityLayoutLandController.OwnedState.COLLECTABLE, 20), session.Trace);
+        Assert.True(BankStore.Instance.bankAccountAmounts[(int)BankAccountType.POINTS] < 70);
         Assert.Equal(LandState.UNEXPLORED, LandStore.Instance.userLandStates[7].state);
         // The next plot opens for clearing with no land update of its own, so the client drops none.
         Assert.Empty(session.Errors);
