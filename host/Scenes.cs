@@ -466,7 +466,7 @@ namespace Host
             };
             // A gathering's flag over its node, by who gathers: the player (or nobody known), a clan mate, an enemy.
             settings["GatheringActivityController"] = component => ((GatheringActivityController)component).siteOwnerIndicators = new[] { "Own", "Clan", "Enemy" }
-                .Select(owner => { Sprite flag = Sprite.Create(new Texture2D(1, 1), new Rect(0, 0, 1, 1), Vector2.zero); flag.name = "GatheringFlag" + owner; return flag; }).ToArray();
+                .Select(owner => Icon("GatheringFlag" + owner)).ToArray();
             settings["RealmContextControlController"] = component => ((RealmContextControlController)component).contextMenuItems = new[]
                 {
                     typeof(RealmContextControlHeaderController), typeof(RealmContextControlCoordinateItemController), typeof(RealmContextControlMarchDetailItemController),
@@ -692,10 +692,7 @@ namespace Host
                 var row = (StoreMenuGridRowController)tab.rowPrefab;
                 row.gridLayout.constraint = UnityEngine.UI.GridLayoutGroup.Constraint.FixedColumnCount;
                 row.gridLayout.constraintCount = 3;
-                var pool = Blanks.Child(tab, reuseName + "Pool", new[] { typeof(ObjectPool) }, resolve).GetComponent<ObjectPool>();
-                pool.pooledObject = Blanks.Child(pool, reuseName, new[] { GameType(item), typeof(PoolableObject) }, resolve);
-                pool.pooledObject.SetActive(false);
-                tab.collectionReuseSources = new[] { new JALMELIO.UI.CollectionViewReusePool { reuseName = reuseName, objectPool = pool } };
+                tab.collectionReuseSources = new[] { Source(tab, reuseName, item, "PoolableObject") };
             }
             return tab;
         }
@@ -716,8 +713,8 @@ namespace Host
             return grid;
         }
 
-        /// <summary>A grid's reuse source: a pool handing out items carrying the given components.</summary>
-        private static JALMELIO.UI.CollectionViewReusePool Source(JALMELIO.UI.CollectionView grid, string reuseName, params string[] item)
+        /// <summary>A grid's reuse source: a pool (under the grid's holder) handing out items carrying the given components.</summary>
+        private static JALMELIO.UI.CollectionViewReusePool Source(Component grid, string reuseName, params string[] item)
         {
             Blanks.Resolve resolve = SceneReferences(new List<Component>());
             var pool = Blanks.Child(grid, reuseName + "Pool", new[] { typeof(ObjectPool) }, resolve).GetComponent<ObjectPool>();
