@@ -109,6 +109,17 @@ public sealed class GameSession : IDisposable
         return notice;
     }
 
+    /// <summary>Waits until an object of the kind is shown (a dialog, a modal, a control).</summary>
+    public static T Shown<T>() where T : UnityEngine.Object
+    {
+        T shown = null;
+        if (!RunUntil(() => (shown = UnityEngine.Object.FindObjectOfType<T>()) != null, 5))
+        {
+            throw new InvalidOperationException(typeof(T).Name + " not shown");
+        }
+        return shown;
+    }
+
     public string[] ServerLog
     {
         get { lock (serverLog) return serverLog.ToArray(); }

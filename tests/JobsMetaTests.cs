@@ -4,6 +4,7 @@ using GameServerStandIn;
 using Newtonsoft.Json.Linq;
 using UnityEngine;
 using Xunit;
+using static GameSession;
 
 /// <summary>
 /// The meta jobs (quests, inventory, chests, store, settings, tutorial, feedback, account links)
@@ -159,8 +160,7 @@ public class JobsMetaTests
         // As the treasure smith's menu opens it: the locked chest's slot is tapped, its tray shown
         // (the tray's clip, art not here, ends with the event that shows it) and its unlock pressed.
         ChestService.UnlockingLink();
-        ChestSelectionDialogController dialog = null;
-        Assert.True(GameSession.RunUntil(() => (dialog = UnityEngine.Object.FindObjectOfType<ChestSelectionDialogController>()) != null, 5));
+        ChestSelectionDialogController dialog = Shown<ChestSelectionDialogController>();
         dialog.OnUnlockableChestSelected(0);
         dialog.trayController.ExecuteTransition();
         dialog.OnUnlockPressed();
@@ -212,13 +212,6 @@ public class JobsMetaTests
         Assert.True(GameSession.RunUntil(() => bought && OwnedPouches() == 3, 20));
         Assert.Equal(50, bank.bankAccountAmounts[2]);
         Assert.InRange(Gold(), gold + 100, gold + 300);
-    }
-
-    private static T Shown<T>() where T : Component
-    {
-        T shown = null;
-        Assert.True(GameSession.RunUntil(() => (shown = UnityEngine.Object.FindObjectOfType<T>()) != null, 5), typeof(T).Name);
-        return shown;
     }
 
     [Fact]

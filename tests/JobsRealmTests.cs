@@ -6,6 +6,7 @@ using JALMELIO;
 using Newtonsoft.Json.Linq;
 using UnityEngine;
 using Xunit;
+using static GameSession;
 
 /// <summary>
 /// The realm jobs (J16-J21) through the game's own stores, services and managers against the
@@ -86,13 +87,6 @@ public class JobsRealmTests
                 m[field] = m.Value<int>(field) - shift;
             }
         }
-    }
-
-    private static T Shown<T>() where T : UnityEngine.Object
-    {
-        T shown = null;
-        Assert.True(GameSession.RunUntil(() => (shown = UnityEngine.Object.FindObjectOfType<T>()) != null, 5), typeof(T).Name + " not shown");
-        return shown;
     }
 
     private static Account Me(GameSession session)

@@ -4,6 +4,7 @@ using System.Linq;
 using GameServerStandIn;
 using Newtonsoft.Json.Linq;
 using Xunit;
+using static GameSession;
 
 /// <summary>
 /// The social jobs through the game's own services, stores and managers against the server stand-in:
@@ -25,13 +26,6 @@ public class JobsSocialTests
     {
         var form = fields.ToDictionary(f => f.key, f => new List<string> { Convert.ToString(f.value, System.Globalization.CultureInfo.InvariantCulture) });
         return session.Server.Dispatch(new Request(path, form, player));
-    }
-
-    private static T Shown<T>() where T : UnityEngine.Object
-    {
-        T shown = null;
-        Assert.True(GameSession.RunUntil(() => (shown = UnityEngine.Object.FindObjectOfType<T>()) != null, 5), typeof(T).Name + " not shown");
-        return shown;
     }
 
     private static Account Me(GameSession session)

@@ -5,6 +5,7 @@ using GameServerStandIn;
 using Newtonsoft.Json.Linq;
 using UnityEngine;
 using Xunit;
+using static GameSession;
 
 /// <summary>
 /// The jobs' dialogs and timer displays as the game's UI opens them (blank prefab content, art a
@@ -23,13 +24,6 @@ public class JobsUiTests : IDisposable
     public void Dispose()
     {
         session.Dispose();
-    }
-
-    private static T Shown<T>() where T : UnityEngine.Object
-    {
-        T shown = null;
-        Assert.True(GameSession.RunUntil(() => (shown = UnityEngine.Object.FindObjectOfType<T>()) != null, 5));
-        return shown;
     }
 
     private Account Player(string name, int x, int y)
