@@ -176,7 +176,7 @@ namespace GameServerStandIn
         public long Power(Account account)
         {
             var troops = (JObject)Seed["tech_tree"]["troops"];
-            long power = (long)new[] { "research_power", "building_power", "equipment_power", "dragon_power" }.Sum(name => City.Attribute(this, account, name) + OwnDragonAttribute(account, name));
+            long power = (long)new[] { "research_power", "building_power", "equipment_power", "dragon_power" }.Sum(name => City.Attribute(this, account, name) + Jobs.HeroAttribute(this, account, name, false));
             foreach (var poolType in ((JObject)account.City["user_troops"]).Properties())
             {
                 foreach (var pool in ((JObject)poolType.Value).Properties())
@@ -188,43 +188,6 @@ namespace GameServerStandIn
                 }
             }
             return power;
-        }
-
-        /// <summary>
-        /// What the hatched dragons' entries that are not global (their tier's curves at their level,
-        /// filled relic slots, rank abilities) give to one attribute: the client's power query names no
-        /// dragons, so its AttributeStore reads every owned dragon's own entries beside the global ones
-        /// that City.Attribute counts.
-        /// </summary>
-        private double OwnDragonAttribute(Account account, string name)
-        {
-            JToken tree = Seed["tech_tree"];
-            double sum = 0;
-            foreach (JObject hero in (account.City["user_heroes"] as JObject ?? new JObject()).Properties().Select(p => p.Value).OfType<JObject>().Where(h => h.Value<bool>("active")))
-            {
-                string heroType = hero.Value<string>("hero_type");
-                JToken tier = tree["hero_tiers"]?[heroType]?[hero.Value<string>("hero_tier")];
-                if (tier?["attribute_curves"]?[name] is JObject curve && !curve.Value<bool>("is_global"))
-                {
-                    sum += curve.Value<double>("addition") + (tree["attribute_curves"]?[curve.Value<string>("attribute_curve_id") ?? string.Empty]?["levels"]?.Value<double?>(hero.Value<string>("level")) ?? 0);
-                }
-                foreach (JProperty slot in (tier?["relic_slots"] as JObject ?? new JObject()).Properties())
-                {
-                    if ((hero.Value<int>("relics_filled") & (1 << (int.Parse(slot.Name) - 1))) != 0 && slot.Value["relic_attributes"]?[name] is JObject relic && !relic.Value<bool>("is_global"))
-                    {
-                        sum += relic.Value<double>("value");
-                    }
-                }
-                foreach (JToken abilityId in tree["hero_ranks"]?[heroType]?[hero.Value<string>("hero_rank")]?["abilities"] as JArray ?? new JArray())
-                {
-                    JToken ability = tree["hero_abilities"]?[abilityId.ToString()];
-                    if (ability != null && !ability.Value<bool>("is_global"))
-                    {
-                        sum += ability["attributes"]?.Value<double?>(name) ?? 0;
-                    }
-                }
-            }
-            return sum;
         }
 
         /// <summary>The troops a player's fight killed add to their troop_kills (the kills leaderboard's score).</summary>

@@ -43,6 +43,11 @@ namespace GameServerStandIn
             return Realm.DragonAttribute(state, account, name);
         }
 
+        public static double HeroAttribute(ServerState state, Account account, string name, bool global)
+        {
+            return Realm.HeroAttribute(state, account, name, global);
+        }
+
         /// <summary>The realm's paths and rules, apart from the other groups' helpers.</summary>
         private static partial class Realm
         {
@@ -1874,38 +1879,13 @@ namespace GameServerStandIn
 
             /// <summary>
             /// One attribute summed as the client's AttributeStore adds it for the whole city: what the
-            /// hatched dragons give everywhere (the global ones of their tier's level curves, filled relic
-            /// slots and rank abilities), and what each piece set in a slot gives (its attributes and
-            /// its attribute curves at its level).
+            /// hatched dragons give everywhere (HeroAttribute's global entries), and what each piece set
+            /// in a slot gives (its attributes and its attribute curves at its level).
             /// </summary>
             public static double DragonAttribute(ServerState state, Account account, string name)
             {
                 JObject curves = TechTree(state, "attribute_curves");
-                double sum = 0;
-                foreach (JObject hero in Heroes(account).Properties().Select(p => p.Value).OfType<JObject>().Where(h => h.Value<bool>("active")))
-                {
-                    string heroType = hero.Value<string>("hero_type");
-                    var tier = TechTree(state, "hero_tiers")[heroType]?[hero.Value<string>("hero_tier")] as JObject;
-                    if (tier?["attribute_curves"]?[name] is JObject curve && curve.Value<bool>("is_global"))
-                    {
-                        sum += curve.Value<double>("addition") + (curves[curve.Value<string>("attribute_curve_id") ?? string.Empty]?["levels"]?.Value<double?>(hero.Value<string>("level")) ?? 0);
-                    }
-                    foreach (JProperty slot in (tier?["relic_slots"] as JObject ?? new JObject()).Properties())
-                    {
-                        if ((hero.Value<int>("relics_filled") & (1 << (int.Parse(slot.Name) - 1))) != 0 && slot.Value["relic_attributes"]?[name] is JObject relic && relic.Value<bool>("is_global"))
-                        {
-                            sum += relic.Value<double>("value");
-                        }
-                    }
-                    foreach (JToken abilityId in TechTree(state, "hero_ranks")[heroType]?[hero.Value<string>("hero_rank")]?["abilities"] as JArray ?? new JArray())
-                    {
-                        JToken ability = TechTree(state, "hero_abilities")[abilityId.ToString()];
-                        if (ability != null && ability.Value<bool>("is_global"))
-                        {
-                            sum += ability["attributes"]?.Value<double?>(name) ?? 0;
-                        }
-                    }
-                }
+                double sum = HeroAttribute(state, account, name, true);
                 foreach (JObject unit in Equipment(account).Properties().Select(p => p.Value).OfType<JObject>().Where(u => u["location"] is JObject))
                 {
                     JToken definition = TechTree(state, "equipment")[unit.Value<string>("experience_unit_id")];
@@ -1914,6 +1894,41 @@ namespace GameServerStandIn
                     if (curveId != null)
                     {
                         sum += curves[curveId]?["levels"]?.Value<double?>(unit.Value<string>("level")) ?? 0;
+                    }
+                }
+                return sum;
+            }
+
+            /// <summary>
+            /// What the hatched dragons' entries give to one attribute (their tier's curves at their level,
+            /// filled relic slots, rank abilities): the global ones, or the dragons' own ones.
+            /// </summary>
+            public static double HeroAttribute(ServerState state, Account account, string name, bool global)
+            {
+                JObject curves = TechTree(state, "attribute_curves");
+                double sum = 0;
+                foreach (JObject hero in Heroes(account).Properties().Select(p => p.Value).OfType<JObject>().Where(h => h.Value<bool>("active")))
+                {
+                    string heroType = hero.Value<string>("hero_type");
+                    var tier = TechTree(state, "hero_tiers")[heroType]?[hero.Value<string>("hero_tier")] as JObject;
+                    if (tier?["attribute_curves"]?[name] is JObject curve && curve.Value<bool>("is_global") == global)
+                    {
+                        sum += curve.Value<double>("addition") + (curves[curve.Value<string>("attribute_curve_id") ?? string.Empty]?["levels"]?.Value<double?>(hero.Value<string>("level")) ?? 0);
+                    }
+                    foreach (JProperty slot in (tier?["relic_slots"] as JObject ?? new JObject()).Properties())
+                    {
+                        if ((hero.Value<int>("relics_filled") & (1 << (int.Parse(slot.Name) - 1))) != 0 && slot.Value["relic_attributes"]?[name] is JObject relic && relic.Value<bool>("is_global") == global)
+                        {
+                            sum += relic.Value<double>("value");
+                        }
+                    }
+                    foreach (JToken abilityId in TechTree(state, "hero_ranks")[heroType]?[hero.Value<string>("hero_rank")]?["abilities"] as JArray ?? new JArray())
+                    {
+                        JToken ability = TechTree(state, "hero_abilities")[abilityId.ToString()];
+                        if (ability != null && ability.Value<bool>("is_global") == global)
+                        {
+                            sum += ability["attributes"]?.Value<double?>(name) ?? 0;
+                        }
                     }
                 }
                 return sum;
