@@ -328,10 +328,12 @@ namespace Host
             { "[UI]_InventoryTabButton_Stone", new[] { "TableViewTabController", "ResourceMeterController" } },
             { "[UI]_InventoryTabButton_Shield", new[] { "TableViewTabController" } },
             { "[UI]_InventoryTabButton_Teleport", new[] { "TableViewTabController" } },
+            { "[UI]_InventoryTabButton_PveEnergy", new[] { "TableViewTabController" } },
             { "[UI]_SpeedupInventory", new[] { "SpeedupInventoryController" } },
             { "[UI]_ResourceInventory", new[] { "ResourceInventoryController" } },
             { "[UI]_ShieldInventory", new[] { "ShieldInventoryController" } },
             { "[UI]_TeleportInventory", new[] { "TeleportInventoryController" } },
+            { "[UI]_PveEnergyInventory", new[] { "PveEnergyInventoryController" } },
             // The clan's help requests, the reports whose rewards the wiring table sets, and the realm's markers at the
             // screen's edge (pins, marches, fights) whose icons the pin list shows.
             { "[UI]_ClanHelpRequestDialog", new[] { "ClanHelpRequestDialogController" } },

@@ -255,17 +255,19 @@ public class JobsCityTests : IDisposable
     }
 
     [Fact]
-    public void HealingWithEnergyIsRefusedWithoutEnergyAndCostsNothing()
+    public void HealingWithEnergyIsRefusedShortOfEnergyAndCostsNothing()
     {
         double gold = ServerAmount(1);
         string failure = null;
 
+        // All 20 injured spearmen (an attack of 10 each) would take 200 energy; the city has 100.
         TroopService.HealTroops(Caller(), null, 0, true, null, (data, message) => failure = message);
 
         Assert.True(GameSession.RunUntil(() => failure != null, 20), session.Trace);
         Assert.Empty(TroopStore.Instance.troopHealings);
         Assert.Equal(20UL, TroopStore.Instance.cityInjuredTroops[5001]);
         Assert.Equal(gold, ServerAmount(1), 0);
+        Assert.Equal(100, ResourceStore.Instance.userEnergy[(int)EnergyType.TROOP_HEAL].DisplayedAmount);
     }
 
     [Fact]

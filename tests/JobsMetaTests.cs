@@ -149,6 +149,30 @@ public class JobsMetaTests
     }
 
     [Fact]
+    public void AnEnergyPotionBoughtOnTheTopHudsEnergyTabIsUsedFromItsRowAndAddsItsEnergy()
+    {
+        using var session = new GameSession();
+        session.BootToCity();
+        Func<int> potions = () => Singleton<ItemStore>.Instance.GetOwnedCount(1902000001);
+        Assert.Equal(100, Singleton<ResourceStore>.Instance.userEnergy[(int)EnergyType.PVE].DisplayedAmount);
+
+        // The top HUD's energy opens the inventory on its energy tab; the potion's row buys one with jewels, then uses it.
+        KrakenScreenController.Instance.topHud.OnEnergyClicked();
+        Shown<InventoryItemController>().Buy();
+        Shown<InventoryPointsPurchaseModalController>().Buy();
+        Assert.True(GameSession.RunUntil(() => potions() == 1, 20));
+        Assert.Equal(90, Singleton<BankStore>.Instance.bankAccountAmounts[2]);
+        Shown<InventoryItemController>().Use();
+
+        Assert.True(GameSession.RunUntil(() => potions() == 0, 20));
+        Assert.Equal(150, Singleton<ResourceStore>.Instance.userEnergy[(int)EnergyType.PVE].DisplayedAmount);
+        // The tab's meter counts up to the energy over its cap.
+        TMPro.TextMeshProUGUI meter = Shown<PveEnergyInventoryController>().energyTracker.titleText;
+        Assert.True(GameSession.RunUntil(() => meter.text == "150/100", 5), meter.text);
+        Assert.Empty(session.LoggedExceptions);
+    }
+
+    [Fact]
     public void AChestIsUnlockedSpedUpAndCollectedFromTheChestDialog()
     {
         using var session = new GameSession();

@@ -238,21 +238,23 @@ public class JobsUiTests : IDisposable
     }
 
     [Fact]
-    public void TheHospitalDialogHealsTheChosenCountOfTheInjured()
+    public void TheHospitalDialogHealsWithItsEnergyAsManyOfTheInjuredAsItPaysFor()
     {
         double gold = ServerGold;
 
         TroopService.HealingLink();
         TroopHospitalDialogController dialog = Shown<TroopHospitalDialogController>();
-        Assert.True(GameSession.RunUntil(() => dialog.healButton.Actionable, 5), session.Trace);
+        Assert.True(GameSession.RunUntil(() => dialog.healButton.Actionable && dialog.freeHealButton.gameObject.activeSelf, 5), session.Trace);
         // The injured against the hospital's room, the town hall's healing cap.
         Assert.Equal("20/200", dialog.capacityText.text);
-        dialog.sliderMenu.currentValue = 20;
+        // The healing energy (100) pays for 10 spearmen (an attack of 10 each), healed for no gold.
+        Assert.Equal(10, dialog.sliderMenu.currentValue);
         dialog.OnHealClicked();
 
         Assert.True(GameSession.RunUntil(() => TroopStore.Instance.troopHealings.ContainsKey(5001), 10), session.Trace);
-        Assert.Equal(20UL, TroopStore.Instance.troopHealings[5001].amount);
-        Assert.Equal(gold - 100, ServerGold, 0);
+        Assert.Equal(10UL, TroopStore.Instance.troopHealings[5001].amount);
+        Assert.Equal(gold, ServerGold, 0);
+        Assert.Equal(0, ResourceStore.Instance.userEnergy[(int)EnergyType.TROOP_HEAL].DisplayedAmount);
         Assert.Empty(session.LoggedExceptions);
     }
 
