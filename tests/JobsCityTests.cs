@@ -448,6 +448,12 @@ public class JobsCityTests : IDisposable
         // With the camp gone the plot holds nothing until it is cleared.
         Assert.False(LandStore.Instance.lands.ContainsKey(8));
         Assert.True(GameSession.RunUntil(() => CityLayoutController.Instance.GetLandController(8).State == CityLayoutLandController.OwnedState.UNEXPLORED, 5), session.Trace);
+
+        // A tap on the plot now offers its clearing, whose button starts it.
+        Tap(8);
+        Assert.True(KrakenScreenController.Instance.cityMenu.exploreStartButton.gameObject.activeSelf);
+        KrakenScreenController.Instance.cityMenu.OnExplorePressed();
+        Assert.True(GameSession.RunUntil(() => LandStore.Instance.userExplorations.ContainsKey(8), 20), session.Trace);
         Assert.Empty(session.Errors);
     }
 }
