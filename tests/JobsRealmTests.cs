@@ -167,11 +167,20 @@ public class JobsRealmTests
         CombatDialogController inbox = Shown<CombatDialogController>();
         Assert.True(GameSession.RunUntil(() => Singleton<CombatStore>.Instance.combatResults.GetValueOrDefault(march.objectId)?.completed == true, 10));
         ((CombatDialogItemController)inbox.tableView.GetCellAtRow(0)).OnViewButtonClicked();
-        Shown<BattleReportDialogController>();
+        BattleReportDialogController battle = Shown<BattleReportDialogController>();
         Assert.True(session.Errors.Length == 0, session.Trace);
         Combat report = Singleton<CombatStore>.Instance.combatResults[march.objectId];
         Assert.True(report.attackerSuccess);
         Assert.Equal("Rival", report.defenderName);
+        // It shows each side's power (our 100 spearmen's attack, the rival's 20's defence) and troops, and the gold we took.
+        ulong fallen = 20UL - rival.City["user_troops"]["0"]["1"]["amount"].Value<ulong?>(SPEARMAN.ToString()).GetValueOrDefault();
+        Assert.Equal(new[] { "1,000", "240" }, new[] { battle.userSide.powerText.text, battle.enemySide.powerText.text });
+        Assert.Equal(100L, report.processedData.attacker.all.troopTotalCount);
+        Assert.Equal(fallen.ToString(), battle.enemySide.totalTroopKilledLayout.count.text.TrimStart('-'));
+        Assert.Equal((20 - fallen).ToString(), battle.enemySide.totalTroopSurvivedLayout.count.text);
+        Assert.Equal(report.processedData.attacker.all.troopSurvivedCount.ToString(), battle.userSide.totalTroopSurvivedLayout.count.text);
+        Assert.True(battle.resourceLootContainer.activeSelf);
+        Assert.Equal(rivalGold - rival.City["resources"]["1"].Value<long>("amount"), report.processedData.userResources[ResourceType.GOLD]);
         // The fallen defenders count on the kills leaderboard.
         LeaderboardPacket kills = null;
         LeaderboardManager.GetUserTroopkillLeaderboard(p => kills = p);

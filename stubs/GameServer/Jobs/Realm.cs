@@ -84,6 +84,9 @@ namespace GameServerStandIn
             private const int NOTICE_DEFENSIVE_REINFORCEMENT = 44;
             private const int NOTICE_DEFENSIVE_REINFORCEMENT_RETURNED = 45;
             private const int NOTICE_RESOURCES_RETURNED = 46;
+            private const int COMBAT_SIDE_ATTACKER = 1;
+            private const int COMBAT_SIDE_DEFENDER = 2;
+            private const int COMBAT_ACTION_INITIATE = 1;
             /// <summary>Tiles per second of a march at speed 1 (the client draws marches at this pace too).</summary>
             private const double BASE_TILES_PER_SECOND = 0.2;
             private const int CASTING_SECONDS = 5;
@@ -1029,7 +1032,8 @@ namespace GameServerStandIn
             /// <summary>
             /// The attack's total against the city's total defence: each side loses the share of its
             /// troops that the other side's strength has of both; a winning attacker loads what its
-            /// survivors can carry, up to half of each of the city's resources.
+            /// survivors can carry, up to half of each of the city's resources, and what it took is
+            /// the city's recovery pack, pushed to its owner. The report lists both sides and the loot.
             /// </summary>
             private static void Fight(ServerState state, Account attacker, Account defender, JObject march)
             {
@@ -1055,9 +1059,11 @@ namespace GameServerStandIn
                     component["size"] = pool.Value<ulong?>(component.Value<int>("component_id").ToString()) ?? 0;
                 }
                 march["size"] = TroopsOf(march).Sum(t => (long)t.Value);
+                var loots = new JArray();
                 if (attack > defence)
                 {
                     double carry = Sum(state, TroopsOf(march), "load");
+                    var pack = defender.City["recovery_resources"] as JObject ?? new JObject { ["res1"] = 0, ["res2"] = 0, ["res3"] = 0, ["res4"] = 0 };
                     for (int id = 1; id <= 3 && carry > 0; id++)
                     {
                         long loot = (long)Math.Min(carry, ResourceAmount(defender, id) / 2);
@@ -1065,7 +1071,17 @@ namespace GameServerStandIn
                         {
                             AddResource(defender, id, -loot);
                             ((JArray)march["components"]).Add(new JObject { ["model_type"] = MODEL_MARCH, ["component_type"] = COMPONENT_RESOURCE, ["component_id"] = id, ["level"] = 0, ["size"] = loot });
+                            loots.Add(new JObject { ["reward_type"] = REWARD_RESOURCE, ["reward_id"] = id, ["amount"] = loot });
+                            pack["res" + id] = (pack.Value<long?>("res" + id) ?? 0) + loot;
                             carry -= loot;
+                        }
+                    }
+                    if (loots.Count > 0)
+                    {
+                        defender.City["recovery_resources"] = pack;
+                        if (servers.TryGetValue(state, out GameServer server))
+                        {
+                            PushToPlayer(server, defender, Handlers.Answer(("recovery_resources", pack.DeepClone())));
                         }
                     }
                 }
@@ -1074,8 +1090,36 @@ namespace GameServerStandIn
                 int x, y;
                 CityPosition(state, defender, out x, out y);
                 JObject combat = CombatReport(state, attacker, march, SITE_USER_CITY, defender.UserId, defender.Username, GroupId(defender), x, y, attack > defence, true);
+                combat["participants"] = new JArray(Participant(attacker, COMBAT_SIDE_ATTACKER, attack, attacking, attackerLoss), Participant(defender, COMBAT_SIDE_DEFENDER, defence, defenders, defenderLoss));
+                combat["loots"] = new JObject { [attacker.UserId.ToString()] = loots };
                 Report(state, attacker, "combats", "combat_instance_id", NOTICE_COMBAT, combat, "Your troops fought " + defender.Username + ".");
                 Report(state, defender, "combats", "combat_instance_id", NOTICE_COMBAT, combat, attacker.Username + " attacked your city.");
+            }
+
+            /// <summary>One side of a fight as the report's CombatParticipant reads it: its strength, and of each troop kind sent the share lost (killed; the fight injures none) and the rest survived.</summary>
+            private static JObject Participant(Account owner, int side, double strength, List<KeyValuePair<string, ulong>> sent, double loss)
+            {
+                return new JObject
+                {
+                    ["owner_type"] = SITE_USER_CITY,
+                    ["owner_id"] = owner.UserId,
+                    ["owner_name"] = owner.Username,
+                    ["owner_group_id"] = GroupId(owner),
+                    ["owner_group_name"] = GroupTag(owner),
+                    ["side"] = side,
+                    ["action"] = COMBAT_ACTION_INITIATE,
+                    ["attack_base"] = (long)strength,
+                    ["attack_total"] = (long)strength,
+                    ["troops"] = new JObject(sent.Select(t => new JProperty(t.Key, new JObject
+                    {
+                        ["troop_id"] = int.Parse(t.Key),
+                        ["level"] = 1,
+                        ["survived_amount"] = t.Value - (ulong)Math.Floor(t.Value * loss),
+                        ["injured_amount"] = 0,
+                        ["killed_amount"] = (ulong)Math.Floor(t.Value * loss),
+                        ["garrisoned_amount"] = 0,
+                    }))),
+                };
             }
 
             /// <summary>A battle report as the client's Combat reads it.</summary>
