@@ -148,6 +148,8 @@ namespace Host
             { "LeftHudController.activityMenuButtonController", new[] { "ActivityMenuButtonController", "BoxCollider2D", "CanvasGroup" } },
             { "ActivityMenuButtonController.activityMenuController", new[] { "ActivityMenuController", "UICollider", "BoxCollider2D", "CanvasGroup" } },
             { "BottomHudController.bottomHudClosingArea", new[] { "HudClosingAreaController", "UICollider", "BoxCollider2D" } },
+            // The bottom HUD's notifications that slide out (the recovery pack's button).
+            { "BottomHudController.notificationMenuController", new[] { "SlidingNotificationMenuController" } },
             { "LeftHudController.leftHudClosingArea", new[] { "HudClosingAreaController", "UICollider", "BoxCollider2D" } },
             // An activity row's icon and its progress bar's fill are images of their own.
             { "ActivityMenuItem.icon", new[] { "Image" } },
@@ -523,6 +525,14 @@ namespace Host
                 ObjectPool pool = ((ActivityMenuController)component).ActivityMenuItemPool;
                 pool.pooledObject = Blanks.Child(pool, "ActivityMenuItem", new[] { typeof(ActivityMenuItem) }, SceneReferences(new List<Component>()));
                 pool.pooledObject.SetActive(false);
+            };
+            // The notification menu's button, the recovery pack's, slides into its one place.
+            settings["SlidingNotificationMenuController"] = component =>
+            {
+                var menu = (SlidingNotificationMenuController)component;
+                menu.buttons = new SlidingNotificationButtonController[] { Blanks.Child(component, "recoveryResourcesButton",
+                    new[] { typeof(SlidingNotificationRecoveryResourcesButtonController) }, SceneReferences(new List<Component>())).GetComponent<SlidingNotificationRecoveryResourcesButtonController>() };
+                menu.buttonPositions = new[] { (RectTransform)Blanks.Child(component, "buttonPosition", new Type[0]).transform };
             };
             // A resource meter shows the resource its place in the HUD names.
             settings["ResourceTopHudController"] = Meters;

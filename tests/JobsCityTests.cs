@@ -406,22 +406,45 @@ public class JobsCityTests : IDisposable
     [Fact]
     public void TheRecoveryPackOfAnAttackedCityIsClaimedOnce()
     {
+        // A rival next door attacks with all its troops and wins: what it took is pushed as the city's pack.
+        Site own = RealmStore.Instance.UserCitySite;
+        Account rival;
+        int arrival;
         lock (session.Server.State)
         {
-            City["recovery_resources"] = new JObject { ["res1"] = 500, ["res2"] = 0, ["res3"] = 200, ["res4"] = 0 };
+            rival = session.Server.State.CreateAccount("Rival");
+            Jobs.RealmOf(rival)["x"] = own.x + 1;
+            Jobs.RealmOf(rival)["y"] = own.y + 1;
         }
+        var form = new Dictionary<string, List<string>>
+        {
+            { "target_type", new List<string> { "100" } }, { "target_id", new List<string> { own.objectId.ToString() } },
+            { "target_x", new List<string> { own.x.ToString() } }, { "target_y", new List<string> { own.y.ToString() } },
+            { "heroes", new List<string> { "[]" } }, { "troops", new List<string> { "{\"5001\":120,\"5002\":60,\"5003\":10}" } }, { "departure_delay", new List<string> { "0" } },
+        };
+        Assert.Equal(200, session.Server.Dispatch(new Request("game/world/send_user_offensive_march", form, rival)).Status);
+        lock (session.Server.State)
+        {
+            arrival = ((JObject)rival.Realm["marches"]).Properties().Single().Value.Value<int>("destination_time");
+        }
+        Assert.True(GameSession.RunUntil(() => ServerState.Now >= arrival, 30));
+        Assert.Equal(200, session.Server.Dispatch(new Request("game/world/get_user_city", new Dictionary<string, List<string>>(), rival)).Status);
+
+        // The bottom HUD's notification lights up; its alert's collect claims the pack, and the button goes dark.
+        var button = KrakenScreenController.Instance.bottomHud.notificationMenuController.buttons.OfType<SlidingNotificationRecoveryResourcesButtonController>().Single();
+        Assert.True(GameSession.RunUntil(() => button.State == SlidingNotificationButtonController.VisibilityState.HIGHLIGHT, 20), session.Trace);
+        float[] pack = ResourceStore.Instance.recoveryResources.val.resources;
+        Assert.True(pack[0] > 0);
         double gold = ServerAmount(1);
-        string failure = null;
-        bool claimed = false;
-
-        ResourceManager.ClaimRecoveryResources(data => claimed = true);
-        Assert.True(GameSession.RunUntil(() => claimed, 20), session.Trace);
-        ResourceManager.ClaimRecoveryResources(null, (data, message) => failure = message);
-
-        Assert.True(GameSession.RunUntil(() => failure != null, 20), session.Trace);
-        Assert.Equal(gold + 500, ServerAmount(1), 0);
+        button.OnClick();
+        AlertModalController alert = GameSession.Shown<AlertModalController>();
+        Assert.StartsWith("You've been attacked!", alert.message.text);
+        alert.OnContinueButtonClicked();
+        Assert.True(GameSession.RunUntil(() => button.State == SlidingNotificationButtonController.VisibilityState.NORMAL, 20), session.Trace);
+        Assert.InRange(ServerAmount(1), gold + pack[0], gold + pack[0] + 1);
         // The client's pack is what is left of it: nothing.
         Assert.Equal(new float[4], ResourceStore.Instance.recoveryResources.val.resources);
+        Assert.True(session.Errors.Length == 0, session.Trace);
     }
 
     [Fact]
