@@ -1488,6 +1488,7 @@ namespace GameServerStandIn
                 march["size"] = TroopsOf(march).Sum(t => (long)t.Value);
                 Wounds(state)[monsterId.ToString()] = new JObject { ["hitpoints"] = hitpoints, ["time"] = now, ["slain"] = hitpoints == 0 ? (JToken)now : null };
                 JObject combat = CombatReport(state, attacker, march, SITE_WORLD_PVE, monsterId, monster.Value<string>("name"), null, monster.Value<int>("x"), monster.Value<int>("y"), hitpoints == 0, hitpoints > 0);
+                combat["participants"] = new JArray(Participant(attacker, COMBAT_SIDE_ATTACKER, attack, attacking, loss));
                 if (hitpoints == 0)
                 {
                     DropWorldPveClanChests(state, attacker, pve.Value<int>("id"), combat);
