@@ -221,6 +221,8 @@ namespace Host
             { "BattleReportDialogController.rewardItemPool.pooledObject", new[] { "ReportRewardCellController" } },
             { "GatheringReportDialogController.rewardItemPool.pooledObject", new[] { "ReportRewardCellController" } },
             { "GatheringReportDialogController.dragonItemPool.pooledObject", new[] { "BattleReportDialogDragonItemController", "LayoutElement" } },
+            // The world map marks the places on it (the own city) with the realm's edge markers, a pooled item each.
+            { "WorldMapMenuController.POIPool.pooledObject", new[] { "RealmDiscoveryIndicatorController" } },
         };
 
         /// <summary>
@@ -339,6 +341,12 @@ namespace Host
             { "[UI]_GatheringReportDialog", new[] { "GatheringReportDialogController" } },
             { "[UI]_" + REALM_DISCOVERY, new[] { "RealmDiscoveryController" } },
             { "[UI]_" + REALM_DISCOVERY_INDICATOR, new[] { "RealmDiscoveryIndicatorController" } },
+            // The realm's pin bar (the pin list, the coordinate search) and world map button, controls of the game screen,
+            // the coordinate search the bar opens and the world map the button shows.
+            { "[UI]_" + PIN_BAR, new[] { "PinBarController" } },
+            { "[UI]_" + WORLD_MAP_BUTTON, new[] { "WorldMapButtonController" } },
+            { "[UI]_WorldMapMenu", new[] { "WorldMapMenuController" } },
+            { "[UI]_CoordinateDialog", new[] { "CoordinateDialogController" } },
         };
 
         private static KeyValuePair<string, Root[]> Scene(string name, params Root[] roots)
@@ -374,6 +382,8 @@ namespace Host
         private const string STORE_JEWEL_PACK_ITEM = "StoreMenuJewelPackItem";
         private const string REALM_DISCOVERY = "RealmDiscovery";
         private const string REALM_DISCOVERY_INDICATOR = "RealmDiscoveryIndicator";
+        private const string PIN_BAR = "PinBar";
+        private const string WORLD_MAP_BUTTON = "WorldMapButton";
         /// <summary>The dragon pedestals of a dialog's showcase.</summary>
         private const int SHOWCASE_SLOTS = 3;
 
@@ -402,7 +412,8 @@ namespace Host
                 ((KrakenScreenController)component).hudPrefabAssetNames = new[] { TOP_HUD, RESOURCE_TOP_HUD, BOTTOM_HUD };
                 // With no menu open the game screen shows the top and bottom HUDs.
                 ((KrakenScreenController)component).defaultHudConfiguration = new JALMELIO.UI.AbstractMenuController.HudConfiguration { topHud = true, bottomHud = true };
-                ((KrakenScreenController)component).controlPrefabAssetNames = new[] { REALM_LOADING_INDICATOR, REALM_CONTEXT_CONTROL, CITY_CONTEXT_CONTROL, CITY_CREATION_CONTROL, REALM_DISCOVERY };
+                ((KrakenScreenController)component).controlPrefabAssetNames = new[] { REALM_LOADING_INDICATOR, REALM_CONTEXT_CONTROL, CITY_CONTEXT_CONTROL, CITY_CREATION_CONTROL, REALM_DISCOVERY,
+                    PIN_BAR, WORLD_MAP_BUTTON };
                 // The HUDs it makes as it wakes, for the audio to watch from the start.
                 ((KrakenScreenController)component).hudPrefabs = new JALMELIO.UI.AbstractViewController[] { Resources.Load<AttackIndicatorController>("[UI]_" + ATTACK_INDICATOR) };
             };
@@ -572,6 +583,14 @@ namespace Host
                 ((RealmDiscoveryController)component).indicatorPrefab = Resources.Load<RealmDiscoveryIndicatorController>("[UI]_" + REALM_DISCOVERY_INDICATOR);
                 ((RealmDiscoveryController)component).otherIcons = Enum.GetNames(typeof(Bookmark.Type)).Select(type => Icon("Pin" + type)).ToArray();
                 ((RealmDiscoveryController)component).activityIcons = new[] { Icon("Combat"), Icon("Gathering") };
+            };
+            // The coordinate search's inputs show the view's centre as their placeholder, a text of their own.
+            settings["[UI]_CoordinateDialog"] = prefab =>
+            {
+                foreach (var input in new[] { prefab.GetComponent<CoordinateDialogController>().xInput, prefab.GetComponent<CoordinateDialogController>().yInput })
+                {
+                    input.placeholder = Blanks.Child(input, "Placeholder", new[] { typeof(UnityEngine.UI.Text) }).GetComponent<UnityEngine.UI.Text>();
+                }
             };
             foreach (var scene in scenes)
             {

@@ -269,13 +269,13 @@ public class JobsCityTests : IDisposable
     }
 
     [Fact]
-    public void TheWorldMapButtonGoesToTheRealmAndBackToTheCity()
+    public void TheRealmButtonGoesToTheRealmWhoseWorldMapButtonShowsTheMapAndBackToTheCity()
     {
         NavigationController navigation = NavigationController.Instance;
         // The first trip to the city ends when its transition overlay has faded.
         Assert.True(GameSession.RunUntil(() => !navigation.inTransition, 20), session.Trace);
 
-        navigation.NavigateToRealm();
+        KrakenScreenController.Instance.bottomHud.realmMenuButton.OnClick();
 
         Assert.True(GameSession.RunUntil(() => navigation.currentState == NavigationController.NavigationState.IN_REALM && !navigation.inTransition, 30), session.Trace);
         Assert.True(UnityEngine.SceneManagement.SceneManager.GetSceneByName("Realm").isLoaded);
@@ -287,7 +287,14 @@ public class JobsCityTests : IDisposable
         Assert.True(city.gameObject.activeInHierarchy);
         Assert.Equal(own.x, city.site.x);
 
-        navigation.NavigateToCity();
+        // The world map button shows the world's map, the own city marked on it; its back button closes it.
+        KrakenScreenController.Instance.worldMapButton.OnButtonClicked();
+        WorldMapMenuController map = GameSession.Shown<WorldMapMenuController>();
+        Assert.Equal("[WorldMap]_realm_1", map.mapImage.sprite.name);
+        Assert.Single(map.POIContainer.GetComponentsInChildren<RealmDiscoveryIndicatorController>());
+        map.OnBackButtonClick();
+
+        KrakenScreenController.Instance.bottomHud.realmMenuButton.OnClick();
 
         Assert.True(GameSession.RunUntil(() => navigation.currentState == NavigationController.NavigationState.IN_CITY, 30), session.Trace);
         Assert.True(UnityEngine.SceneManagement.SceneManager.GetSceneByName("City").isLoaded);

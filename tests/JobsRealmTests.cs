@@ -736,8 +736,22 @@ public class JobsRealmTests
         Assert.Contains("slots", Call((ok, failed) => WorldManager.CreateBookmark(100, 1, "One more", Bookmark.Type.PVE, p => ok(), Failed(failed))));
         Assert.Equal(slots, RealmStore.Instance.bookmarks.Count);
 
-        // The pin list, as the pin bar opens it, lists them by name; in its trash mode the second row's delete button removes its pin.
-        KrakenScreenController.Instance.ShowDialog<PinDialogController>();
+        // In the realm the pin bar's button opens the pin list, by name: the first row's view button jumps to its pin,
+        // whose coordinate the bar then shows; in its trash mode the second row's delete button removes its pin.
+        ToTheRealm();
+        KrakenScreenController.Instance.pinBar.OnPinsButtonClicked();
+        ((PinDialogItemController)Shown<PinDialogController>().tableView.GetCellAtRow(0)).OnViewButtonClicked();
+        PinBarController bar = KrakenScreenController.Instance.pinBar;
+        Assert.True(GameSession.RunUntil(() => bar.xText.text == "12" && bar.yText.text == "34", 10), bar.xText.text + "," + bar.yText.text + session.Trace);
+        // Its search button opens the coordinate dialog at the view's centre, whose search jumps to the coordinate typed.
+        bar.OnSearchButtonClicked();
+        CoordinateDialogController search = Shown<CoordinateDialogController>();
+        Assert.Equal("12", ((UnityEngine.UI.Text)search.xInput.placeholder).text);
+        search.xInput.text = "40";
+        search.yInput.text = "50";
+        search.OnSearchButtonClicked();
+        Assert.True(GameSession.RunUntil(() => bar.xText.text == "40" && bar.yText.text == "50", 10), bar.xText.text + "," + bar.yText.text + session.Trace);
+        bar.OnPinsButtonClicked();
         PinDialogController list = Shown<PinDialogController>();
         list.trashToggle.isOn = true;
         list.OnTrashButtonClicked(true);
@@ -1061,12 +1075,12 @@ public class JobsRealmTests
         Assert.Single((JObject)Me(session).Realm["marches"]);
         Assert.Empty(session.LoggedExceptions);
     }
-    /// <summary>As the world map button does: the realm view, once its transition is over.</summary>
+    /// <summary>The bottom HUD's realm button: the realm view, once its transition is over.</summary>
     private static void ToTheRealm()
     {
         NavigationController navigation = NavigationController.Instance;
         Assert.True(GameSession.RunUntil(() => !navigation.inTransition, 20));
-        navigation.NavigateToRealm();
+        KrakenScreenController.Instance.bottomHud.realmMenuButton.OnClick();
         Assert.True(GameSession.RunUntil(() => navigation.currentState == NavigationController.NavigationState.IN_REALM && !navigation.inTransition, 30));
     }
 
