@@ -263,6 +263,8 @@ namespace Host
             { "[UI]_ResearchMenu", new[] { "ResearchMenuController" } },
             { "[UI]_ResearchTreeDialog", new[] { "ResearchTreeDialogController" } },
             { "[UI]_CityGoalDialog", new[] { "CityGoalDialogController" } },
+            // A timer's speed-up offer, whose research icon fills its radial mask as the wiring table says.
+            { "[UI]_SpeedupModal", new[] { "SpeedupModalController" } },
             { "[UI]_TaskListDialog", new[] { "TaskListDialogController" } },
             { "[UI]_CityDefenceDialog", new[] { "CityDefenceDialogController" } },
             { "[UI]_TroopActivityDialog", new[] { "TroopActivityDialogController" } },
@@ -550,6 +552,13 @@ namespace Host
                     plot.transform.localPosition = new Vector3(landId * CityLayoutController.LAND_SIZE, 0f, 0f);
                 }
             };
+            // A plot's progress bar: its style is the one its timer driver drives, showing the time left.
+            settings["BuildingProgressBarController"] = component =>
+            {
+                var bar = (BuildingProgressBarController)component;
+                bar.styleController = bar.timerDriver.GetComponent<ProgressBarStyleController>();
+                bar.styleController.displayType = ProgressBarDisplayType.PROGRESS_BAR_DISPLAY_TIME;
+            };
             // The city's menus are saved hidden: a tap on a plot shows its menu, whose resource button
             // shows the resource taps' panel in its place.
             settings["CityContextControlController"] = component => component.gameObject.SetActive(false);
@@ -587,7 +596,8 @@ namespace Host
             // The coordinate search's inputs show the view's centre as their placeholder, a text of their own.
             settings["[UI]_CoordinateDialog"] = prefab =>
             {
-                foreach (var input in new[] { prefab.GetComponent<CoordinateDialogController>().xInput, prefab.GetComponent<CoordinateDialogController>().yInput })
+                var search = prefab.GetComponent<CoordinateDialogController>();
+                foreach (var input in new[] { search.xInput, search.yInput })
                 {
                     input.placeholder = Blanks.Child(input, "Placeholder", new[] { typeof(UnityEngine.UI.Text) }).GetComponent<UnityEngine.UI.Text>();
                 }

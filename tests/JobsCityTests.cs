@@ -9,7 +9,7 @@ using Xunit;
 /// <summary>
 /// The city's jobs against the server stand-in: the plots' jobs from a tap on the plot (buildings,
 /// their speedups, resource taps, land clearing, the camp), the others through the game's own
-/// services (troops, research and their speedups).
+/// services (troops and their speedups).
 /// </summary>
 [Collection("Engine")]
 public class JobsCityTests : IDisposable
@@ -180,27 +180,6 @@ public class JobsCityTests : IDisposable
 
         TroopService.TrainTroops(Caller(), spearman, cap);
         Assert.True(GameSession.RunUntil(() => TroopStore.Instance.troopTrainings.ContainsKey(5001), 20), session.Trace);
-    }
-
-    [Fact]
-    public void ResearchStartsForItsCostAndTheSpeedupRaisesItsLevelAndItsBonus()
-    {
-        double gold = ServerAmount(1);
-
-        ResearchService.ResearchStart(Caller(), 3002, 1);
-
-        Assert.True(GameSession.RunUntil(() => RequirementStore.Instance.researches.ContainsKey(3002), 20), session.Trace);
-        Assert.Equal(gold - 150, ServerAmount(1), 0);
-
-        var tracker = (ResearchTimerTracker)TimerTrackingController.Instance.GetTracker(TimerType.RESEARCH, 3002);
-        ResearchService.ResearchSpeedup(Caller(), tracker);
-
-        Assert.True(GameSession.RunUntil(() => RequirementStore.Instance.userRequirements.ContainsKey(3002), 20), session.Trace);
-        Assert.Equal(1, RequirementStore.Instance.userRequirements[3002].level);
-        Assert.Empty(RequirementStore.Instance.researches);
-        // Agriculture's 5% food bonus on the farm's 6 a second (600 hundredths), the rate the client's attributes give.
-        Assert.Equal(6.3f, ResourceStore.Instance.serverResources[2].rate);
-        Assert.Equal(AttributeStore.Instance.Query(AttributeType.RES2_PRODUCTION), ResourceStore.Instance.serverResources[2].rate, 3);
     }
 
     [Fact]
@@ -399,6 +378,10 @@ public class JobsCityTests : IDisposable
         Shown<BuildingActionDialogController>().OnUpgradeConfirmed();
 
         Assert.True(GameSession.RunUntil(() => LandStore.Instance.userConstructions.ContainsKey(5), 20), session.Trace);
+        // The plot's bar counts the time left down.
+        BuildingProgressBarController bar = null;
+        Assert.True(GameSession.RunUntil(() => (bar = CityLayoutController.Instance.GetLandController(5).GetComponentInChildren<BuildingProgressBarController>()) != null, 5), session.Trace);
+        Assert.True(GameSession.RunUntil(() => bar.styleController.internalValueText.text == "0:05", 10), bar.styleController.internalValueText.text);
         // Ten seconds of building, then the poll that the finished timer sends.
         Assert.True(GameSession.RunUntil(() => LandStore.Instance.lands[5].userBuilding != null, 40), session.Trace);
         Assert.Equal(1002, LandStore.Instance.lands[5].userBuilding.levelRegenUnitId);

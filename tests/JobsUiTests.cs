@@ -257,24 +257,39 @@ public class JobsUiTests : IDisposable
     }
 
     [Fact]
-    public void TheResearchMenuOpensACategorysTreeWhoseTrayStartsTheChosenResearch()
+    public void TheResearchTrayStartsAResearchForItsCostAndASecondOnesSpeedupOfferFinishesItWithItsBonus()
     {
         double gold = ServerGold;
 
-        KrakenScreenController.Instance.ShowDialog<ResearchMenuController>();
-        ResearchMenuController menu = Shown<ResearchMenuController>();
-        // The Military row's view button opens its tree; the Drill (row 1, column 1), which unlocks a
-        // troop, is picked and the tray's research button pressed.
-        menu.listView.GetComponentsInChildren<ResearchMenuItemController>().First(item => item.nameText.text == "Military").DisplayResearchTreeMenuOrSpeedUp();
+        // The bottom HUD's research button opens the menu, whose Economy row opens its tree; Agriculture (row 1,
+        // column 2) is picked and the tray's research button pressed.
+        KrakenScreenController.Instance.bottomHud.actionMenuController.OnResearchButtonClick();
+        Shown<ResearchMenuController>().listView.GetComponentsInChildren<ResearchMenuItemController>().First(item => item.nameText.text == "Economy").DisplayResearchTreeMenuOrSpeedUp();
         ResearchTreeDialogController tree = Shown<ResearchTreeDialogController>();
-        tree.OnItemSelected(0);
-        // The tray's panel clip (art, not here) ends with the event that shows the tray.
-        tree.trayController.ExecuteTransition();
-        Assert.True(GameSession.RunUntil(() => tree.trayDisplay.titleText.text.Contains("Drill"), 5), tree.trayDisplay.titleText.text + session.Trace);
-        tree.trayDisplay.OnResearchPressed();
+        Action<int, string, int> research = (item, name, clips) =>
+        {
+            tree.OnItemSelected(item);
+            // The tray's panel clips (art, not here) end with the event that shows the tray (a shown tray's hides it first).
+            for (int clip = 0; clip < clips; clip++) tree.trayController.ExecuteTransition();
+            Assert.True(GameSession.RunUntil(() => tree.trayDisplay.titleText.text.Contains(name), 5), tree.trayDisplay.titleText.text + session.Trace);
+            tree.trayDisplay.OnResearchPressed();
+        };
+        research(1, "Agriculture", 1);
+        Assert.True(GameSession.RunUntil(() => RequirementStore.Instance.researches.ContainsKey(3002), 10), session.Trace);
+        Assert.Equal(gold - 150, ServerGold, 0);
 
-        Assert.True(GameSession.RunUntil(() => RequirementStore.Instance.researches.ContainsKey(3003), 10), session.Trace);
-        Assert.Equal(gold - 300, ServerGold, 0);
+        // Masonry's second level while Agriculture runs: the speed-up offer shows the running research,
+        // and its jewel button finishes it, then starts Masonry.
+        research(0, "Masonry", 2);
+        SpeedupModalController offer = Shown<SpeedupModalController>();
+        Assert.True(offer.researchWidget.gameObject.activeSelf);
+        offer.Purchase();
+
+        Assert.True(GameSession.RunUntil(() => RequirementStore.Instance.researches.ContainsKey(3001), 10), session.Trace);
+        Assert.Equal(1, RequirementStore.Instance.userRequirements[3002].level);
+        // Agriculture's 5% food bonus on the farm's 6 a second (600 hundredths), the rate the client's attributes give.
+        Assert.Equal(6.3f, ResourceStore.Instance.serverResources[2].rate);
+        Assert.Equal(AttributeStore.Instance.Query(AttributeType.RES2_PRODUCTION), ResourceStore.Instance.serverResources[2].rate, 3);
         Assert.Empty(session.LoggedExceptions);
     }
 
