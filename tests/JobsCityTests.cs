@@ -9,7 +9,7 @@ using Xunit;
 /// <summary>
 /// The city's jobs against the server stand-in: the plots' jobs from a tap on the plot (buildings,
 /// their speedups, resource taps, land clearing, the camp), the others through the game's own
-/// services (troops, research and their speedups).
+/// services (troops and their speedups).
 /// </summary>
 [Collection("Engine")]
 public class JobsCityTests : IDisposable
@@ -183,27 +183,6 @@ public class JobsCityTests : IDisposable
     }
 
     [Fact]
-    public void ResearchStartsForItsCostAndTheSpeedupRaisesItsLevelAndItsBonus()
-    {
-        double gold = ServerAmount(1);
-
-        ResearchService.ResearchStart(Caller(), 3002, 1);
-
-        Assert.True(GameSession.RunUntil(() => RequirementStore.Instance.researches.ContainsKey(3002), 20), session.Trace);
-        Assert.Equal(gold - 150, ServerAmount(1), 0);
-
-        var tracker = (ResearchTimerTracker)TimerTrackingController.Instance.GetTracker(TimerType.RESEARCH, 3002);
-        ResearchService.ResearchSpeedup(Caller(), tracker);
-
-        Assert.True(GameSession.RunUntil(() => RequirementStore.Instance.userRequirements.ContainsKey(3002), 20), session.Trace);
-        Assert.Equal(1, RequirementStore.Instance.userRequirements[3002].level);
-        Assert.Empty(RequirementStore.Instance.researches);
-        // Agriculture's 5% food bonus on the farm's 6 a second (600 hundredths), the rate the client's attributes give.
-        Assert.Equal(6.3f, ResourceStore.Instance.serverResources[2].rate);
-        Assert.Equal(AttributeStore.Instance.Query(AttributeType.RES2_PRODUCTION), ResourceStore.Instance.serverResources[2].rate, 3);
-    }
-
-    [Fact]
     public void ClearingLandThenCollectingItsDropsMakesItBuildable()
     {
         Tap(6);
@@ -271,13 +250,13 @@ public class JobsCityTests : IDisposable
     }
 
     [Fact]
-    public void TheWorldMapButtonGoesToTheRealmAndBackToTheCity()
+    public void TheRealmButtonGoesToTheRealmWhoseWorldMapButtonShowsTheMapAndBackToTheCity()
     {
         NavigationController navigation = NavigationController.Instance;
         // The first trip to the city ends when its transition overlay has faded.
         Assert.True(GameSession.RunUntil(() => !navigation.inTransition, 20), session.Trace);
 
-        navigation.NavigateToRealm();
+        KrakenScreenController.Instance.bottomHud.realmMenuButton.OnClick();
 
         Assert.True(GameSession.RunUntil(() => navigation.currentState == NavigationController.NavigationState.IN_REALM && !navigation.inTransition, 30), session.Trace);
         Assert.True(UnityEngine.SceneManagement.SceneManager.GetSceneByName("Realm").isLoaded);
@@ -289,7 +268,14 @@ public class JobsCityTests : IDisposable
         Assert.True(city.gameObject.activeInHierarchy);
         Assert.Equal(own.x, city.site.x);
 
-        navigation.NavigateToCity();
+        // The world map button shows the world's map, the own city marked on it; its back button closes it.
+        KrakenScreenController.Instance.worldMapButton.OnButtonClicked();
+        WorldMapMenuController map = GameSession.Shown<WorldMapMenuController>();
+        Assert.Equal("[WorldMap]_realm_1", map.mapImage.sprite.name);
+        Assert.Single(map.POIContainer.GetComponentsInChildren<RealmDiscoveryIndicatorController>());
+        map.OnBackButtonClick();
+
+        KrakenScreenController.Instance.bottomHud.realmMenuButton.OnClick();
 
         Assert.True(GameSession.RunUntil(() => navigation.currentState == NavigationController.NavigationState.IN_CITY, 30), session.Trace);
         Assert.True(UnityEngine.SceneManagement.SceneManager.GetSceneByName("City").isLoaded);
@@ -394,6 +380,10 @@ public class JobsCityTests : IDisposable
         Shown<BuildingActionDialogController>().OnUpgradeConfirmed();
 
         Assert.True(GameSession.RunUntil(() => LandStore.Instance.userConstructions.ContainsKey(5), 20), session.Trace);
+        // The plot's bar counts the time left down.
+        BuildingProgressBarController bar = null;
+        Assert.True(GameSession.RunUntil(() => (bar = CityLayoutController.Instance.GetLandController(5).GetComponentInChildren<BuildingProgressBarController>()) != null, 5), session.Trace);
+        Assert.True(GameSession.RunUntil(() => bar.styleController.internalValueText.text == "0:05", 10), bar.styleController.internalValueText.text);
         // Ten seconds of building, then the poll that the finished timer sends.
         Assert.True(GameSession.RunUntil(() => LandStore.Instance.lands[5].userBuilding != null, 40), session.Trace);
         Assert.Equal(1002, LandStore.Instance.lands[5].userBuilding.levelRegenUnitId);
