@@ -120,6 +120,38 @@ public sealed class GameSession : IDisposable
         return shown;
     }
 
+    /// <summary>
+    /// Collects the first feat (the Town Hall's), as the city goal's collect button does: it brings the
+    /// Emberwing's egg with the ten shards that hatch it.
+    /// </summary>
+    public static void CollectTheFirstFeat()
+    {
+        QuestService.CollectQuest(new UnityEngine.GameObject("CityGoal"), Singleton<QuestStore>.Instance.FindQuest<CityQuest>(1), null);
+        if (!RunUntil(() => Singleton<HeroStore>.Instance.userHeroes.GetValueOrDefault(1)?.unlocked == true, 20))
+        {
+            throw new InvalidOperationException("the first feat brought no egg");
+        }
+    }
+
+    /// <summary>
+    /// Buys the store's Dragon Hoard for jewels, as its contents' buy button does: twenty Emberwing
+    /// shards, five roast boars, a relic for each of the hatchling's slots and a Stone of Study.
+    /// </summary>
+    public static void BuyTheDragonHoard()
+    {
+        var products = Singleton<StoreStore>.Instance.localStoreProductDetails;
+        bool bought = false;
+        if (!RunUntil(() => products.ContainsKey("bundle.dragon"), 20))
+        {
+            throw new InvalidOperationException("the store holds no Dragon Hoard");
+        }
+        StoreService.BuyProduct(new UnityEngine.GameObject("Store"), products["bundle.dragon"], packet => bought = true, null);
+        if (!RunUntil(() => bought, 20))
+        {
+            throw new InvalidOperationException("the Dragon Hoard was not bought");
+        }
+    }
+
     public string[] ServerLog
     {
         get { lock (serverLog) return serverLog.ToArray(); }

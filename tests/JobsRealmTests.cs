@@ -473,27 +473,19 @@ public class JobsRealmTests
     private const int ROAST_BOAR = 1010000001;
     private const int EMBER_CLAW = 1030000001;
 
-    /// <summary>A session whose new player starts with a dragon egg of the given shards and some dragon food.</summary>
-    private static GameSession WithEgg(int shards)
+    /// <summary>
+    /// A new player in the city with the Emberwing's egg (the first feat's) and, with the hoard, what
+    /// the store's Dragon Hoard brings: twenty shards more, roast boars, the relics and a Stone of Study.
+    /// </summary>
+    private static GameSession WithEgg(bool hoard = false)
     {
         var session = new GameSession();
-        var city = (JObject)session.Server.State.Seed["city"];
-        city["user_heroes"] = new JObject
+        session.BootToCity();
+        GameSession.CollectTheFirstFeat();
+        if (hoard)
         {
-            [EMBERWING.ToString()] = new JObject
-            {
-                ["hero_type"] = EMBERWING, ["active"] = false, ["unlocked"] = true, ["hero_tier"] = 0, ["hero_rank"] = 0, ["level"] = 0,
-                ["experience"] = 0, ["level_experience_start"] = 0, ["level_experience_end"] = null, ["shards"] = shards,
-                ["rank_shards_start"] = 0, ["rank_shards_end"] = 10, ["relics_filled"] = 0, ["location_type"] = null, ["location_id"] = null,
-                ["defending"] = false, ["row_version"] = 1,
-            },
-        };
-        city["user_items"] = new JObject
-        {
-            [ROAST_BOAR.ToString()] = new JObject { ["count"] = 5, ["counter_unit_id"] = ROAST_BOAR, ["last_modified"] = 0 },
-            [EMBER_CLAW.ToString()] = new JObject { ["count"] = 1, ["counter_unit_id"] = EMBER_CLAW, ["last_modified"] = 0 },
-            [(EMBER_CLAW + 1).ToString()] = new JObject { ["count"] = 1, ["counter_unit_id"] = EMBER_CLAW + 1, ["last_modified"] = 0 },
-        };
+            GameSession.BuyTheDragonHoard();
+        }
         return session;
     }
 
@@ -505,8 +497,7 @@ public class JobsRealmTests
     [Fact]
     public void ADragonIsHatchedFedToHigherLevelsAndRankedUp()
     {
-        using var session = WithEgg(30);
-        session.BootToCity();
+        using var session = WithEgg(hoard: true);
         Assert.False(Dragon().active);
         var spire = new GameObject("DragonSpire");
 
@@ -554,8 +545,7 @@ public class JobsRealmTests
     [Fact]
     public void RelicsFillTheTiersSlotsAtTheirLevelsAndThenTheDragonTiersUp()
     {
-        using var session = WithEgg(10);
-        session.BootToCity();
+        using var session = WithEgg(hoard: true);
         Assert.Null(Call((ok, failed) => HeroManager.HireHero(EMBERWING, data => ok(), Failed(failed))));
         Assert.True(GameSession.RunUntil(() => Dragon()?.active == true, 5));
         var spire = new GameObject("DragonSpire");
@@ -592,8 +582,21 @@ public class JobsRealmTests
     [Fact]
     public void AnEggWithTooFewShardsIsNotHatched()
     {
-        using var session = WithEgg(3);
+        using var session = new GameSession();
         session.BootToCity();
+        // The road adventure, its hour gone by, brings five shards: an egg too few to hatch.
+        DurationQuestStore adventures = Singleton<DurationQuestStore>.Instance;
+        DurationQuest road = null;
+        Assert.True(GameSession.RunUntil(() => (road = adventures.QuestInfo?.cityQuests.FirstOrDefault(q => q.questId == 302)) != null, 10));
+        DurationQuestService.StartQuest(new GameObject("Adventures"), road);
+        Assert.True(GameSession.RunUntil(() => adventures.FindQuest(QuestType.CITY_TIMER_QUEST, road.id).Started, 10));
+        lock (session.Server.State)
+        {
+            Me(session).City["duration_quests"]["city_quests"].First(q => q.Value<int>("quest_id") == 302)["completion_date"] = ServerState.Now;
+        }
+        DurationQuestService.CollectQuest(new GameObject("Adventures"), adventures.FindQuest(QuestType.CITY_TIMER_QUEST, road.id), null);
+        Assert.True(GameSession.RunUntil(() => Dragon()?.shards == 5, 10));
+
         string failure = null;
         HeroService.HeroHireStart(new GameObject("DragonSpire"), EMBERWING, null, (data, message) => failure = message);
         Assert.Contains("shards", failure);
@@ -605,8 +608,7 @@ public class JobsRealmTests
     [Fact]
     public void TheCityIsDefendedByTheChosenDragonsAndItsStrengthCounted()
     {
-        using var session = WithEgg(10);
-        session.BootToCity();
+        using var session = WithEgg();
         Assert.Null(Call((ok, failed) => HeroManager.HireHero(EMBERWING, data => ok(), Failed(failed))));
         Assert.True(GameSession.RunUntil(() => Dragon().active, 5));
 
@@ -631,14 +633,19 @@ public class JobsRealmTests
     public void DragonstonesAreSetIntoSlotsCraftedToTheNextLevelAndDispelled()
     {
         using var session = new GameSession();
-        ((JObject)session.Server.State.Seed["city"])["user_equipment"] = new JObject
-        {
-            ["1"] = new JObject { ["id"] = 1, ["experience_unit_id"] = 3001, ["experience"] = 120, ["experience_required"] = 100, ["level"] = 1, ["location"] = null },
-            ["2"] = new JObject { ["id"] = 2, ["experience_unit_id"] = 3002, ["experience"] = 0, ["experience_required"] = 100, ["level"] = 1, ["location"] = null },
-        };
         session.BootToCity();
         var equipment = Singleton<EquipmentStore>.Instance;
         var spire = new GameObject("DragonSpire");
+
+        // The Dragon Hoard's Stone of Study, and the Stone of Building of the new player's chest, unlocked
+        // for jewels and collected.
+        GameSession.BuyTheDragonHoard();
+        ChestService.UnlockingStart(spire, 1);
+        Assert.True(GameSession.RunUntil(() => Singleton<ChestStore>.Instance.unlockings.ContainsKey(1), 10));
+        Assert.Null(Call((ok, failed) => PointsManager.BuyUnlockingSpeedup(1, data => ok(), Failed(failed))));
+        Assert.True(GameSession.RunUntil(() => Singleton<ChestStore>.Instance.lockedChests[1].state == UserRewardContainer.State.COLLECTABLE, 10));
+        ChestService.CollectChest(spire, 1);
+        Assert.True(GameSession.RunUntil(() => equipment.userEquipment.Count == 2, 10));
 
         // As the equipment selection dialog sets a stone into the research slot, and takes it out.
         EquipmentService.EquipmentEquip(spire, 1, ExperienceUnitType.DRAGONSTONE, ExperienceUnitSlot.RESEARCH);
@@ -666,7 +673,7 @@ public class JobsRealmTests
         Assert.Contains("currently being crafted", Call((ok, failed) => EquipmentManager.CraftEquipment(2, 2, false, data => ok(), Failed(failed))));
         Assert.Null(Call((ok, failed) => PointsManager.BuyCraftingSpeedup(1, data => ok(), Failed(failed))));
         Assert.True(GameSession.RunUntil(() => equipment.crafts.Count == 0 && equipment.userEquipment[1].level == 2, 10));
-        Assert.Equal(20, equipment.userEquipment[1].experience);
+        Assert.Equal(0, equipment.userEquipment[1].experience);
 
         // Dispelling the other stone gives back what it is worth.
         bool dispelled = false;
@@ -678,8 +685,7 @@ public class JobsRealmTests
     [Fact]
     public void AMonsterOnTheMapIsSlainByAnAttackLedByADragonWhoGainsItsExperience()
     {
-        using var session = WithEgg(10);
-        session.BootToCity();
+        using var session = WithEgg();
         Assert.Null(Call((ok, failed) => HeroManager.HireHero(EMBERWING, data => ok(), Failed(failed))));
         Site own = RealmStore.Instance.UserCitySite;
         Browse(own.x, own.y);
@@ -885,8 +891,7 @@ public class JobsRealmTests
     [Fact]
     public void AGatheringMarchGathersWhatItsTroopsCarryAtANodeAndBringsItHome()
     {
-        using var session = WithEgg(10);
-        session.BootToCity();
+        using var session = WithEgg();
         Assert.Null(Call((ok, failed) => HeroManager.HireHero(EMBERWING, data => ok(), Failed(failed))));
         Site own = RealmStore.Instance.UserCitySite;
         Site node = NodeInView(own);
@@ -1032,8 +1037,7 @@ public class JobsRealmTests
     [Fact]
     public void AGatheringOrRallyJoinTheServerRefusesKeepsTheTroopsInTheCity()
     {
-        using var session = WithEgg(10);
-        session.BootToCity();
+        using var session = WithEgg();
         Assert.Null(Call((ok, failed) => HeroManager.HireHero(EMBERWING, data => ok(), Failed(failed))));
         Site own = RealmStore.Instance.UserCitySite;
         Site node = NodeInView(own);
@@ -1073,8 +1077,7 @@ public class JobsRealmTests
     [Fact]
     public void MarchesSentWhileInTheRealmWalkThereWithTheirLinesAndAGatheringShowsAtItsNode()
     {
-        using var session = WithEgg(10);
-        session.BootToCity();
+        using var session = WithEgg();
         Assert.Null(Call((ok, failed) => HeroManager.HireHero(EMBERWING, data => ok(), Failed(failed))));
         ToTheRealm();
         Site own = RealmStore.Instance.UserCitySite;
@@ -1157,8 +1160,7 @@ public class JobsRealmTests
     [Fact]
     public void TheMarchDialogsAutoFillTakesTheUnlockedTroopsUpToTheCapAndTheDragon()
     {
-        using var session = WithEgg(10);
-        session.BootToCity();
+        using var session = WithEgg();
         Assert.Null(Call((ok, failed) => HeroManager.HireHero(EMBERWING, data => ok(), Failed(failed))));
         Site own = RealmStore.Instance.UserCitySite;
         Site target = RivalCityInView(session, own.x + 2, own.y, out Account rival);

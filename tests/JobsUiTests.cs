@@ -282,13 +282,8 @@ public class JobsUiTests : IDisposable
     public void TheCityDefenceDialogSetsTheDragonPickedFromItsGridToDefend()
     {
         const int emberwing = 1;
-        // A dragon egg with its shards, hatched.
-        lock (session.Server.State)
-        {
-            Me.City["user_heroes"] = JObject.Parse("{\"1\": {\"hero_type\": 1, \"active\": false, \"unlocked\": true, \"hero_tier\": 0, \"hero_rank\": 0, \"level\": 0,"
-                + " \"experience\": 0, \"level_experience_start\": 0, \"level_experience_end\": null, \"shards\": 10, \"rank_shards_start\": 0, \"rank_shards_end\": 10,"
-                + " \"relics_filled\": 0, \"location_type\": null, \"location_id\": null, \"defending\": false, \"row_version\": 1}}");
-        }
+        // The first feat's dragon egg with its shards, hatched.
+        GameSession.CollectTheFirstFeat();
         HeroManager.HireHero(emberwing, data => { });
         Assert.True(GameSession.RunUntil(() => HeroStore.Instance.userHeroes.GetValueOrDefault(emberwing)?.active == true, 10), session.Trace);
 
@@ -308,25 +303,12 @@ public class JobsUiTests : IDisposable
 
     /// <summary>
     /// The player's Emberwing egg with the shards of two ranks, five roast boars, a relic for each of its
-    /// first tier's slots and a dragonstone, as the next sign-in brings them (the first feat's egg and the
-    /// dragon bundle's food and stone come by play; no reward gives the relics or a second rank's shards).
+    /// first tier's slots and a Stone of Study, by play: the first feat's egg and the Dragon Hoard's rest.
     /// </summary>
-    private void WithEggAndStone()
+    private static void WithEggAndStone()
     {
-        lock (session.Server.State)
-        {
-            Me.City["user_heroes"] = JObject.Parse("{\"1\": {\"hero_type\": 1, \"active\": false, \"unlocked\": true, \"hero_tier\": 0, \"hero_rank\": 0,"
-                + " \"level\": 0, \"experience\": 0, \"level_experience_start\": 0, \"level_experience_end\": null, \"shards\": 30, \"rank_shards_start\": 0,"
-                + " \"rank_shards_end\": 10, \"relics_filled\": 0, \"location_type\": null, \"location_id\": null, \"defending\": false, \"row_version\": 1}}");
-            foreach (int item in new[] { 1010000001, 1030000001, 1030000002 })
-            {
-                Me.City["user_items"][item.ToString()] = new JObject { ["count"] = item == 1010000001 ? 5 : 1, ["counter_unit_id"] = item, ["last_modified"] = 0 };
-            }
-            Me.City["user_equipment"] = JObject.Parse("{\"1\": {\"id\": 1, \"experience_unit_id\": 3001, \"experience\": 0, \"experience_required\": 100,"
-                + " \"level\": 1, \"location\": null}}");
-        }
-        session.Stop();
-        session.BootToCity(startupNotice: true);
+        GameSession.CollectTheFirstFeat();
+        GameSession.BuyTheDragonHoard();
     }
 
     private static UserHero Dragon
@@ -389,7 +371,8 @@ public class JobsUiTests : IDisposable
             Assert.True(GameSession.RunUntil(() => Dragon.IsRelicSlotFilled(slot), 10), session.Trace);
         }
 
-        // With its slots filled, the evolve button's tray starts the tier-up for its price.
+        // With its slots filled, the evolve button's tray starts the tier-up for its price, whose timer is
+        // then sped up for jewels: the dragon is tier 2, its slots empty again.
         Assert.True(GameSession.RunUntil(() => spire.evolveButton.Actionable, 5), session.Trace);
         int jewels = BankStore.Instance.bankAccountAmounts[2];
         spire.OnTierUpClicked();
@@ -397,7 +380,14 @@ public class JobsUiTests : IDisposable
         spire.OnTierUpConfirmed();
         Assert.True(GameSession.RunUntil(() => HeroStore.Instance.heroTierTimers.ContainsKey(EMBERWING), 10), session.Trace);
         Assert.Equal(jewels - 10, BankStore.Instance.bankAccountAmounts[2]);
-        lock (session.Server.State) Assert.Equal(2, Me.City["hero_tier_timer"].Value<int>("expected_value"));
+        Assert.True(GameSession.RunUntil(() => spire.evolveSpeedupButton.gameObject.activeSelf, 10), session.Trace);
+        spire.evolveSpeedupButton.OnClick();
+        Shown<InventoryDialogController>();
+        SpeedupInventoryController speedups = null;
+        Assert.True(GameSession.RunUntil(() => (speedups = UnityEngine.Object.FindObjectOfType<SpeedupInventoryController>()) != null && speedups.gameObject.activeInHierarchy, 5), session.Trace);
+        speedups.speedupButton.OnClick();
+        Assert.True(GameSession.RunUntil(() => Dragon.heroTier == 2, 10), session.Trace);
+        Assert.Equal(0, Dragon.relicsFilled);
         Assert.Empty(session.LoggedExceptions);
     }
 
