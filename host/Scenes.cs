@@ -182,6 +182,10 @@ namespace Host
             // row, which lists its attributes from a pool of its own (not the pool the row comes from).
             { "DragonRelicModalController.equippableRelicPrefab", new[] { "DragonRelicModalEquippableItem" } },
             { "DragonSpireDialogAbilityItemController.attributePool", new[] { "ObjectPool" } },
+            // A stone's icon fills its radial mask as its craft runs; the reveal of an upgraded stone lists its
+            // attributes, a pooled row each.
+            { "EquipmentDisplayWidget.equipmentRadialTimer", new[] { "Image", "ClippingTimerDriver" } },
+            { "EquipmentRevealDialogController.attributeRowObjectPool.pooledObject", new[] { "EquipmentRevealAttributeDisplay" } },
             // A competition's overview, measured by its content as the details' first row; its reward tiers'
             // rows (a tier's and a leaderboard rank's, each sized by its layout element) show their rewards,
             // pooled items of the details' own.
@@ -264,12 +268,13 @@ namespace Host
             { "[UI]_TaskListDialog", new[] { "TaskListDialogController" } },
             { "[UI]_CityDefenceDialog", new[] { "CityDefenceDialogController" } },
             { "[UI]_TroopActivityDialog", new[] { "TroopActivityDialogController" } },
-            // The dragon spire (its carousel), a relic slot's modal, the stones to set (its grid), and
+            // The dragon spire (its carousel), a relic slot's modal, the stones to set (its grid), an upgraded stone's reveal, and
             // the seed's dragon egg in the spire, hatched by its animator and drawn through the UI's
             // material renderer.
             { "[UI]_DragonSpireDialog", new[] { "DragonSpireDialogController" } },
             { "[UI]_DragonRelicModal", new[] { "DragonRelicModalController" } },
             { "[UI]_EquipmentSelectionDialog", new[] { "EquipmentSelectionDialogController" } },
+            { "[UI]_EquipmentRevealDialog", new[] { "EquipmentRevealDialogController" } },
             { "[Dragon]_Emberwing_Shard", new[] { "ParticleAnimationHooks", "DragonHatchAnimationController", "Animator", "UIMaterialRenderer" } },
             // The chests' dialog (its grid and unlock slots), the reveal of a chest's rewards, and the
             // chests the dialogs open: the default one and the seed's, each opened by its animator through its hooks.
@@ -554,6 +559,9 @@ namespace Host
                 menu.jewelTab = StoreTab(menu, "jewelTab", STORE_JEWEL_PACK_ITEM, "StoreMenuJewelPackItemController");
                 menu.bundleTab = StoreTab(menu, "bundleTab", null, "StoreMenuSpecialBundleItemController");
             };
+            // An upgraded stone's reveal has a background for each rarity (common, rare, epic).
+            settings["EquipmentRevealDialogController"] = component => ((EquipmentRevealDialogController)component).backgrounds = new[] { 1, 2, 3 }
+                .Select(rarity => new EquipmentRevealBackground { rarity = rarity, backgroundGradient = Icon("RevealGradient" + rarity), backgroundShadow = Icon("RevealShadow" + rarity) }).ToArray();
             // A clan member's rank modal: a grid of the clan's ranks.
             settings["ClanMemberModalController"] = component => ((ClanMemberModalController)component).rankCollectionView =
                 Grid(component, "rankCollectionView", "ClanRankModalItem", "ClanRankModalItemController", "PoolableObject");

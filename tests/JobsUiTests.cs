@@ -392,7 +392,7 @@ public class JobsUiTests : IDisposable
     }
 
     [Fact]
-    public void TheEquipmentSelectionOpenedOverTheSpireSetsTheChosenStoneIntoItsSlot()
+    public void TheEquipmentSelectionOpenedOverTheSpireSetsTheChosenStoneIntoItsSlotAndUpgradesIt()
     {
         WithEggAndStone();
 
@@ -408,6 +408,20 @@ public class JobsUiTests : IDisposable
 
         Assert.True(GameSession.RunUntil(() => EquipmentStore.Instance.equippedEquipment.GetValueOrDefault(ExperienceUnitSlot.RESEARCH)?.id == 1, 10), session.Trace);
         lock (session.Server.State) Assert.NotNull(Me.City["user_equipment"]["1"]["location"]);
+
+        // Its upgrade button's prompt, confirmed, crafts it with the hoard's experience; the craft's timer
+        // button speeds it up for jewels, and the stone, level 2, is revealed.
+        selection.OnUpgradeAttempt();
+        selection.trayController.ExecuteTransition();
+        selection.OnYesButtonPress();
+        Assert.True(GameSession.RunUntil(() => EquipmentStore.Instance.crafts.Count == 1, 10), session.Trace);
+        selection.trayController.ExecuteTransition();
+        Assert.True(GameSession.RunUntil(() => selection.contextPanel.speedupButtonDriver.gameObject.activeSelf, 10), session.Trace);
+        selection.contextPanel.speedupButtonDriver.OnClick();
+        EquipmentRevealDialogController reveal = Shown<EquipmentRevealDialogController>();
+        Assert.Equal("LV 2", reveal.levelText.text);
+        Assert.Single(reveal.attributeListParent.GetComponentsInChildren<EquipmentRevealAttributeDisplay>());
+        Assert.Equal(2, EquipmentStore.Instance.userEquipment[1].level);
         Assert.Empty(session.LoggedExceptions);
     }
 
