@@ -117,6 +117,8 @@ namespace Host
             { "AbstractInventoryController.itemPrefab", new[] { "InventoryItemController", "LayoutElement" } },
             // A store item's contents are laid out in a column, whose width its header's text wraps to.
             { "StoreItemContentsDialogController.tableView.contentLayoutGroup", new[] { "VerticalLayoutGroup" } },
+            // A content row's icon is a poolable reward item, which the row lets go of as it is stored for reuse.
+            { "StoreItemContentsItemController.iconController", new[] { "RewardItemController", "PoolableObject" } },
             // The realm's tiles, and the sites its pool hands out (a building that sorts its
             // renderers, on a pivot that animates).
             { "RealmLayoutController.tilePrefab", new[] { "RealmLayoutTileController" } },
@@ -318,6 +320,8 @@ namespace Host
             // The store menu, whose tabs list the products, and a product's contents.
             { "[UI]_StoreMenu", new[] { "StoreMenuController" } },
             { "[UI]_StoreItemContentsDialog", new[] { "StoreItemContentsDialogController" } },
+            // The offer shown when jewels or resources run short.
+            { "[UI]_StoreModal", new[] { "StoreModalController" } },
             // A clan member's rank modal, whose grid lists the clan's ranks.
             { "[UI]_ClanMemberModal", new[] { "ClanMemberModalController" } },
             // The inventory's tabs, which its tab lists (the ui bundle's) name: each a tab button (a resource's
@@ -339,6 +343,9 @@ namespace Host
             { "[UI]_GatheringReportDialog", new[] { "GatheringReportDialogController" } },
             { "[UI]_" + REALM_DISCOVERY, new[] { "RealmDiscoveryController" } },
             { "[UI]_" + REALM_DISCOVERY_INDICATOR, new[] { "RealmDiscoveryIndicatorController" } },
+            // The game screen's popups: a message with its buttons, and a wait with its message.
+            { "[UI]_" + CONFIRM_POPUP, new[] { "ConfirmPopupController" } },
+            { "[UI]_" + LOADING_POPUP, new[] { "LoadingPopupController" } },
         };
 
         private static KeyValuePair<string, Root[]> Scene(string name, params Root[] roots)
@@ -374,6 +381,8 @@ namespace Host
         private const string STORE_JEWEL_PACK_ITEM = "StoreMenuJewelPackItem";
         private const string REALM_DISCOVERY = "RealmDiscovery";
         private const string REALM_DISCOVERY_INDICATOR = "RealmDiscoveryIndicator";
+        private const string CONFIRM_POPUP = "ConfirmPopup";
+        private const string LOADING_POPUP = "LoadingPopup";
         /// <summary>The dragon pedestals of a dialog's showcase.</summary>
         private const int SHOWCASE_SLOTS = 3;
 
@@ -405,6 +414,11 @@ namespace Host
                 ((KrakenScreenController)component).controlPrefabAssetNames = new[] { REALM_LOADING_INDICATOR, REALM_CONTEXT_CONTROL, CITY_CONTEXT_CONTROL, CITY_CREATION_CONTROL, REALM_DISCOVERY };
                 // The HUDs it makes as it wakes, for the audio to watch from the start.
                 ((KrakenScreenController)component).hudPrefabs = new JALMELIO.UI.AbstractViewController[] { Resources.Load<AttackIndicatorController>("[UI]_" + ATTACK_INDICATOR) };
+                // The popups it holds from the start (none is loaded on demand).
+                ((KrakenScreenController)component).popupPrefabs = new JALMELIO.UI.AbstractPopupController[]
+                {
+                    Resources.Load<ConfirmPopupController>("[UI]_" + CONFIRM_POPUP), Resources.Load<LoadingPopupController>("[UI]_" + LOADING_POPUP),
+                };
             };
             // The background audio of each state: the ambience event, set to that state's ambience.
             settings["BackgroundAudioSequenceController"] = component => ((BackgroundAudioSequenceController)component).audioStates = new[]
@@ -553,6 +567,12 @@ namespace Host
                 menu.giftTab = StoreTab(menu, "giftTab", STORE_CHEST_ITEM, "StoreMenuDailyChestItemController");
                 menu.jewelTab = StoreTab(menu, "jewelTab", STORE_JEWEL_PACK_ITEM, "StoreMenuJewelPackItemController");
                 menu.bundleTab = StoreTab(menu, "bundleTab", null, "StoreMenuSpecialBundleItemController");
+            };
+            // The store's offer when jewels run short (its first item) and when resources do (its second).
+            settings["StoreModalController"] = component => ((StoreModalController)component).items = new[]
+            {
+                new StoreModalController.StoreModalItem { icon = Icon("Jewels"), titleText = "Not enough Jewels", messageText = "Get more Jewels in the store.", titleColor = Color.white },
+                new StoreModalController.StoreModalItem { icon = Icon("Resources"), titleText = "Not enough Resources", messageText = "Buy the missing resources with Jewels.", titleColor = Color.white },
             };
             // A clan member's rank modal: a grid of the clan's ranks.
             settings["ClanMemberModalController"] = component => ((ClanMemberModalController)component).rankCollectionView =
