@@ -199,19 +199,25 @@ public class JobsMetaTests
     }
 
     [Fact]
-    public void BuyingAChestTakesItsJewelPriceAndGrantsItsContents()
+    public void BuyingAChestFromTheChestDialogsGridTakesItsJewelPriceAndGrantsItsContents()
     {
         using var session = new GameSession();
         session.BootToCity();
-        BankStore bank = Singleton<BankStore>.Instance;
         float gold = Gold();
-        bool bought = false;
 
-        ChestService.BuyChest(new GameObject("Store"), 7001, () => bought = true);
+        // The grid holds the chest on sale (the supply chest, with no unlock time); its tile opens the tray, whose buy button buys it.
+        ChestService.UnlockingLink();
+        ChestSelectionDialogController dialog = Shown<ChestSelectionDialogController>();
+        Assert.Single(dialog.itemGridView.GetComponentsInChildren<ChestSelectionItem>());
+        dialog.OnItemSelected(0);
+        dialog.trayController.ExecuteTransition();
+        dialog.OnBuyPressed();
 
-        Assert.True(GameSession.RunUntil(() => bought && OwnedPouches() == 3, 20));
-        Assert.Equal(50, bank.bankAccountAmounts[2]);
+        Assert.True(GameSession.RunUntil(() => OwnedPouches() == 3, 20), session.Trace);
+        Assert.Equal(100 - 30, Singleton<BankStore>.Instance.bankAccountAmounts[2]);
         Assert.InRange(Gold(), gold + 100, gold + 300);
+        Shown<ChestRevealModalController>();
+        Assert.Empty(session.LoggedExceptions);
     }
 
     [Fact]
@@ -221,19 +227,26 @@ public class JobsMetaTests
         session.BootToCity();
         float gold = Gold();
 
-        // The store button opens the store on a tab; the bundle's tile opens its contents, whose button buys it.
+        // The store button opens the store on a tab; the bundle's tile opens its contents (again after its back button, its
+        // rows reused), whose button buys it.
         StoreService.StoreLink(StoreMenuController.Tab.Chest);
-        StoreMenuDailyChestItemController tile = Shown<StoreMenuDailyChestItemController>();
-        Assert.Equal("Pouch Bundle", tile.title.text);
-        tile.OnViewDetails();
-        Shown<StoreItemContentsDialogController>().OnBuyClicked();
+        Func<StoreMenuDailyChestItemController> tile = () => KrakenScreenController.Instance.GetComponentsInChildren<StoreMenuDailyChestItemController>().FirstOrDefault(t => t.title.text == "Pouch Bundle");
+        Assert.True(GameSession.RunUntil(() => tile() != null, 5));
+        tile().OnViewDetails();
+        Shown<StoreItemContentsDialogController>().OnBackButtonClicked();
+        Assert.True(GameSession.RunUntil(() => tile() != null, 5));
+        tile().OnViewDetails();
+        StoreItemContentsDialogController contents = Shown<StoreItemContentsDialogController>();
+        Assert.True(GameSession.RunUntil(() => contents.GetComponentsInChildren<StoreItemContentsItemController>().Any(row => row.title.text == "Gold Pouch"), 5), session.Trace);
+        contents.OnBuyClicked();
 
         Assert.True(GameSession.RunUntil(() => Singleton<StoreStore>.Instance.localStoreProductDetails["bundle.pouches"].promoPurchaseCount == 1 && OwnedPouches() == 5, 20));
         Assert.Equal(80, Singleton<BankStore>.Instance.bankAccountAmounts[2]);
         Assert.Equal(gold + 500, Gold());
         Assert.Equal("Generic Reward Collected", KrakenScreenController.Instance.toastOverlay.toastTitle.text);
         // Bought as often as its promotion allows, its tile shows it sold out.
-        Assert.True(GameSession.RunUntil(() => tile.purchasedOverlay.activeSelf, 5));
+        Assert.True(GameSession.RunUntil(() => tile().purchasedOverlay.activeSelf, 5));
+        Assert.Empty(session.LoggedExceptions);
     }
 
     [Fact]
@@ -252,6 +265,37 @@ public class JobsMetaTests
         Assert.True(GameSession.RunUntil(() => (alert = UnityEngine.Object.FindObjectOfType<AlertModalController>()) != null && alert.message.text == "User canceled.", 20));
         Assert.Equal(100, Singleton<BankStore>.Instance.bankAccountAmounts[2]);
         Assert.False(session.Answered("game/android/purchase_product/"));
+    }
+
+    [Fact]
+    public void ASpeedupShortOfJewelsShowsTheJewelStoreOfferWhoseButtonOpensTheStore()
+    {
+        using var session = new GameSession();
+        session.BootToCity();
+        // All the jewels go on ten pouches.
+        PouchRow().Buy();
+        InventoryPointsPurchaseModalController purchase = Shown<InventoryPointsPurchaseModalController>();
+        for (int more = 1; more < 10; more++)
+        {
+            purchase.OnIncrementClicked();
+        }
+        purchase.Buy();
+        Assert.True(GameSession.RunUntil(() => Singleton<BankStore>.Instance.bankAccountAmounts[2] == 0, 20), session.Trace);
+
+        // The Barracks' upgrade while the farm is built offers the farm's speed-up menu, whose jewel button finds too few.
+        LandService.ConstructionUpgrade(new GameObject("Farm"), 2);
+        Assert.True(GameSession.RunUntil(() => LandStore.Instance.lands[2].construction != null, 10), session.Trace);
+        LandService.BuildingDetailLink(3);
+        Shown<BuildingActionDialogController>().OnUpgradeConfirmed();
+        Shown<SpeedupModalController>().Purchase();
+
+        StoreModalController offer = Shown<StoreModalController>();
+        Assert.Equal("Not enough Jewels", offer.title.text);
+        Assert.True(offer.storeButton.gameObject.activeSelf);
+        offer.OnStoreButtonClicked();
+        Shown<StoreMenuController>();
+        Assert.NotNull(LandStore.Instance.lands[2].construction);
+        Assert.Empty(session.LoggedExceptions);
     }
 
     /// <summary>The settings, opened from the bottom HUD's action menu.</summary>

@@ -119,8 +119,9 @@ public class JobsSocialTests
         Assert.Equal("truce?", mail.data.subject);
         Assert.Equal(1, MailStore.Instance.unreadCount.val);
 
-        // Opened from the inbox, it is marked read.
-        KrakenScreenController.Instance.ShowDialog<InboxDialogController>();
+        // Opened from the inbox (the profile's inbox button), it is marked read.
+        KrakenScreenController.Instance.topHud.OnProfileButtonClicked();
+        Shown<ProfileDialogController>().OnInboxButtonClicked();
         InboxDialogController inbox = Shown<InboxDialogController>();
         ((InboxDialogItemController)inbox.tableView.GetCellAtRow(0)).OnViewButtonClicked();
         InboxMailDialogController read = Shown<InboxMailDialogController>();
@@ -150,29 +151,59 @@ public class JobsSocialTests
         Assert.True(GameSession.RunUntil(() => ((JArray)rival.City["mails"]).Count == 2, 20));
         Assert.Equal("again", ((JArray)rival.City["mails"]).Last()["data"].Value<string>("subject"));
 
-        // The mail's delete button removes it.
+        // The mail's delete button removes it, the deleting popup shown until the server has.
         ((InboxDialogItemController)inbox.tableView.GetCellAtRow(0)).OnViewButtonClicked();
         Shown<InboxMailDialogController>().OnDeleteButtonClicked();
-        Assert.True(GameSession.RunUntil(() => MailStore.Instance.mails.Count == 0, 20));
+        Assert.Equal("Deleting Message…", UnityEngine.Object.FindObjectOfType<LoadingPopupController>().message.text);
+        Assert.True(GameSession.RunUntil(() => MailStore.Instance.mails.Count == 0 && UnityEngine.Object.FindObjectOfType<LoadingPopupController>() == null, 20));
         Assert.Empty((JArray)Me(session).City["mails"]);
         Assert.True(session.Errors.Length == 0, session.Trace);
     }
 
+    /// <summary>The compose modal's popup that refuses the mail, with its title and message; its OK unlocks the modal.</summary>
+    private static void Refused(InboxComposeModalController compose, string title, string message)
+    {
+        ConfirmPopupController popup = Shown<ConfirmPopupController>();
+        Assert.Equal(title, popup.title.text);
+        Assert.Equal(message, popup.message.text);
+        Assert.False(compose.recipientInput.interactable);
+        popup.OnConfirmClicked();
+        Assert.True(compose.recipientInput.interactable && compose.messageInput.interactable);
+    }
+
     [Fact]
-    public void MailToAnUnknownOrBlockingPlayerIsRefused()
+    public void MailToAnUnknownOrBlockingPlayerIsRefusedAndTheComposeModalCorrectedSendsIt()
     {
         using var session = new GameSession();
         session.BootToCity();
         Account rival = session.Server.State.CreateAccount("Rival");
+        Account friend = session.Server.State.CreateAccount("Friend");
         As(session, rival, "game/message/set_blocked_user/", ("from_user_id", UserStore.Instance.gameUser.userId), ("blocked", true));
 
-        var failures = new List<string>();
-        MessageManager.SendMail("Nobody", "hi", "hello", -1, null, (data, message) => failures.Add(data.Value<string>("code")));
-        MessageManager.SendMail("Rival", "hi", "hello", -1, null, (data, message) => failures.Add(data.Value<string>("code")));
+        // The profile's inbox button opens the inbox, whose compose button writes a mail; a blank message is not sent.
+        KrakenScreenController.Instance.topHud.OnProfileButtonClicked();
+        Shown<ProfileDialogController>().OnInboxButtonClicked();
+        Shown<InboxDialogController>().OnComposeButtonClicked();
+        InboxComposeModalController compose = Shown<InboxComposeModalController>();
+        compose.recipientInput.text = "Nobody";
+        compose.OnSendButtonClicked();
+        Refused(compose, "Cannot Send!", "Recipient and message must not be blank");
 
-        Assert.True(GameSession.RunUntil(() => failures.Count == 2, 20), string.Join("\n", session.ServerLog));
-        Assert.Equal(new[] { "blocked", "user_not_found" }, failures.OrderBy(f => f));
+        // Sent, it waits on the sending popup; the server refuses an unknown name and a player who blocks us.
+        compose.messageInput.text = "hello";
+        compose.OnSendButtonClicked();
+        Assert.Equal("Sending Message…", UnityEngine.Object.FindObjectOfType<LoadingPopupController>().message.text);
+        Refused(compose, "Error", "There is no player named Nobody.");
+        compose.recipientInput.text = "Rival";
+        compose.OnSendButtonClicked();
+        Refused(compose, "Error", "Rival does not accept your mail.");
+
+        compose.recipientInput.text = "Friend";
+        compose.OnSendButtonClicked();
+        Assert.True(GameSession.RunUntil(() => ((JArray)friend.City["mails"])?.Count == 1 && !compose.gameObject.activeInHierarchy, 20), session.Trace);
         Assert.Empty((JArray)rival.City["mails"]);
+        Assert.Null(UnityEngine.Object.FindObjectOfType<LoadingPopupController>());
+        Assert.Empty(session.LoggedExceptions);
     }
 
     [Fact]
