@@ -117,6 +117,8 @@ namespace Host
             { "AbstractInventoryController.itemPrefab", new[] { "InventoryItemController", "LayoutElement" } },
             // A store item's contents are laid out in a column, whose width its header's text wraps to.
             { "StoreItemContentsDialogController.tableView.contentLayoutGroup", new[] { "VerticalLayoutGroup" } },
+            // A content row's icon is a poolable reward item, which the row lets go of as it is stored for reuse.
+            { "StoreItemContentsItemController.iconController", new[] { "RewardItemController", "PoolableObject" } },
             // The realm's tiles, and the sites its pool hands out (a building that sorts its
             // renderers, on a pivot that animates).
             { "RealmLayoutController.tilePrefab", new[] { "RealmLayoutTileController" } },
@@ -329,6 +331,8 @@ namespace Host
             // The store menu, whose tabs list the products, and a product's contents.
             { "[UI]_StoreMenu", new[] { "StoreMenuController" } },
             { "[UI]_StoreItemContentsDialog", new[] { "StoreItemContentsDialogController" } },
+            // The offer shown when jewels or resources run short.
+            { "[UI]_StoreModal", new[] { "StoreModalController" } },
             // A clan member's rank modal, whose grid lists the clan's ranks.
             { "[UI]_ClanMemberModal", new[] { "ClanMemberModalController" } },
             // The inventory's tabs, which its tab lists (the ui bundle's) name: each a tab button (a resource's
@@ -358,6 +362,9 @@ namespace Host
             { "[UI]_" + WORLD_MAP_BUTTON, new[] { "WorldMapButtonController" } },
             { "[UI]_WorldMapMenu", new[] { "WorldMapMenuController" } },
             { "[UI]_CoordinateDialog", new[] { "CoordinateDialogController" } },
+            // The game screen's popups: a message with its buttons, and a wait with its message.
+            { "[UI]_" + CONFIRM_POPUP, new[] { "ConfirmPopupController" } },
+            { "[UI]_" + LOADING_POPUP, new[] { "LoadingPopupController" } },
         };
 
         private static KeyValuePair<string, Root[]> Scene(string name, params Root[] roots)
@@ -395,6 +402,8 @@ namespace Host
         private const string REALM_DISCOVERY_INDICATOR = "RealmDiscoveryIndicator";
         private const string PIN_BAR = "PinBar";
         private const string WORLD_MAP_BUTTON = "WorldMapButton";
+        private const string CONFIRM_POPUP = "ConfirmPopup";
+        private const string LOADING_POPUP = "LoadingPopup";
         /// <summary>The dragon pedestals of a dialog's showcase.</summary>
         private const int SHOWCASE_SLOTS = 3;
 
@@ -427,6 +436,11 @@ namespace Host
                     PIN_BAR, WORLD_MAP_BUTTON };
                 // The HUDs it makes as it wakes, for the audio to watch from the start.
                 ((KrakenScreenController)component).hudPrefabs = new JALMELIO.UI.AbstractViewController[] { Resources.Load<AttackIndicatorController>("[UI]_" + ATTACK_INDICATOR) };
+                // The popups it holds from the start (none is loaded on demand).
+                ((KrakenScreenController)component).popupPrefabs = new JALMELIO.UI.AbstractPopupController[]
+                {
+                    Resources.Load<ConfirmPopupController>("[UI]_" + CONFIRM_POPUP), Resources.Load<LoadingPopupController>("[UI]_" + LOADING_POPUP),
+                };
             };
             // The background audio of each state: the ambience event, set to that state's ambience.
             settings["BackgroundAudioSequenceController"] = component => ((BackgroundAudioSequenceController)component).audioStates = new[]
@@ -594,6 +608,12 @@ namespace Host
             // An upgraded stone's reveal has a background for each rarity (common, rare, epic).
             settings["EquipmentRevealDialogController"] = component => ((EquipmentRevealDialogController)component).backgrounds = new[] { 1, 2, 3 }
                 .Select(rarity => new EquipmentRevealBackground { rarity = rarity, backgroundGradient = Icon("RevealGradient" + rarity), backgroundShadow = Icon("RevealShadow" + rarity) }).ToArray();
+            // The store's offer when jewels run short (its first item) and when resources do (its second).
+            settings["StoreModalController"] = component => ((StoreModalController)component).items = new[]
+            {
+                new StoreModalController.StoreModalItem { icon = Icon("Jewels"), titleText = "Not enough Jewels", messageText = "Get more Jewels in the store.", titleColor = Color.white },
+                new StoreModalController.StoreModalItem { icon = Icon("Resources"), titleText = "Not enough Resources", messageText = "Buy the missing resources with Jewels.", titleColor = Color.white },
+            };
             // A clan member's rank modal: a grid of the clan's ranks.
             settings["ClanMemberModalController"] = component => ((ClanMemberModalController)component).rankCollectionView =
                 Grid(component, "rankCollectionView", "ClanRankModalItem", "ClanRankModalItemController", "PoolableObject");
