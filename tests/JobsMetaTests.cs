@@ -317,7 +317,7 @@ public class JobsMetaTests
         Assert.Equal("Not enough Jewels", offer.title.text);
         Assert.True(offer.storeButton.gameObject.activeSelf);
         offer.OnStoreButtonClicked();
-        Shown<StoreMenuController>();
+        Assert.True(Shown<StoreMenuController>().jewelTab.isOn);
         Assert.NotNull(LandStore.Instance.lands[2].construction);
         Assert.Empty(session.LoggedExceptions);
     }

@@ -244,10 +244,12 @@ public class StoreModalController : KrakenModalController {
     #region Callback Functions
 
     public void OnStoreButtonClicked() {
+        // Hiding resets storeType (OnHide), so the offer's type is read first.
+        StoreType shownType = storeType;
         KrakenScreenController.Instance.HideModals();
         KrakenScreenController.Instance.HideDialogs();
         
-        if (storeType == StoreType.JEWEL) {
+        if (shownType == StoreType.JEWEL) {
             StoreService.StoreLink(StoreMenuController.Tab.Jewel);
         }
         else {
