@@ -136,6 +136,8 @@ namespace Host
             { "ResourceCostDisplay.customObjectPool", null },
             // A research's icon fills its radial mask as its timer runs.
             { "ResearchIconWidget.radialMaskDriver", new[] { "Image", "ClippingTimerDriver" } },
+            // The event HUD's timer shows on a TextMeshPro text, as the rest of its view does.
+            { "QuestInfoViewController.timerDriver", new[] { "TMPTimerDriver" } },
             // The research menu's list scrolls.
             { "ResearchMenuController.scrollView", new[] { "ScrollRect" } },
             // A march's row (troop activity, city defence) lists its troops.
@@ -526,7 +528,11 @@ namespace Host
             };
             // A resource meter shows the resource its place in the HUD names.
             settings["ResourceTopHudController"] = Meters;
-            settings["TopHudController"] = Meters;
+            settings["TopHudController"] = component =>
+            {
+                Meters(component);
+                QuestParts((TopHudController)component);
+            };
             // The city's plots: each a land of its own, tapped on its collider, tracking the resources
             // its building makes.
             settings["CityLayoutController"] = component =>
@@ -620,6 +626,27 @@ namespace Host
             hud.stoneMeter = meter("stoneMeter", ResourceType.STONE);
             hud.jewelMeter = Blanks.Child(component, "jewelMeter", new[] { typeof(BankMeterController) }).GetComponent<BankMeterController>();
             hud.jewelMeter.bankAccountType = BankAccountType.POINTS;
+        }
+
+        /// <summary>
+        /// The top HUD's quest parts in its quest container: the city goal, the story quests and the
+        /// events (its drivers those of the seed's event group 0, warned of a minute after the start
+        /// and two before the end), each HUD with the factory of its drivers.
+        /// </summary>
+        private static void QuestParts(TopHudController hud)
+        {
+            Blanks.Resolve resolve = SceneReferences(new List<Component>());
+            hud.questPartContainer = Blanks.Child(hud, "questPartContainer", new Type[0], resolve);
+            Transform container = hud.questPartContainer.transform;
+            Blanks.Child(container, "CityGoalHud", new[] { typeof(CityGoalHUDController) }, resolve);
+            GameObject story = Blanks.Child(container, "StoryQuestHud", new[] { typeof(StoryQuestHudController), typeof(StoryQuestDriverFactory) }, resolve);
+            story.GetComponent<StoryQuestHudController>().driverFactories = new BaseQuestDriverFactory[] { story.GetComponent<StoryQuestDriverFactory>() };
+            GameObject events = Blanks.Child(container, "EventQuestHud", new[] { typeof(EventQuestHudController), typeof(EventQuestCompetitionDriverFactory) }, resolve);
+            var factory = events.GetComponent<EventQuestCompetitionDriverFactory>();
+            factory.competitionGroupFilter = new[] { 0 };
+            factory.beginningWarningTime = 60f;
+            factory.endingWarningTime = 120f;
+            events.GetComponent<EventQuestHudController>().driverFactories = new BaseQuestDriverFactory[] { factory };
         }
 
         /// <summary>A blank icon of that name.</summary>

@@ -33,7 +33,8 @@ public class JobsMetaTests
         Assert.True(feat.rewardsPending);
         float gold = Gold();
 
-        QuestService.CollectQuest(new GameObject("TaskInfo"), feat, null);
+        // As the top HUD's city goal collects it.
+        Shown<CityGoalHUDController>().OnCollectButton();
 
         Assert.True(GameSession.RunUntil(() => quests.FindQuest<CityQuest>(1).visibleLevel == 2, 20));
         Assert.Equal(gold + 500, Gold());

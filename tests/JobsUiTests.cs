@@ -452,16 +452,15 @@ public class JobsUiTests : IDisposable
         Assert.Empty(session.LoggedExceptions);
     }
     [Fact]
-    public void TheCityGoalsCollectButtonCollectsItsRewardsWhichBurstIntoTheTopHud()
+    public void TheTopHudsCityGoalCollectsItsRewardsWhichBurstIntoTheTopHudAndOpensItsDialog()
     {
         double gold = ServerGold;
         float clientGold = ResourceStore.Instance.serverResources[1].amount;
 
-        // As the HUD's goal opens it: the first city quest's rewards are pending, its collect button shown.
-        KrakenScreenController.Instance.ShowDialog<CityGoalDialogController>();
-        CityGoalDialogController dialog = Shown<CityGoalDialogController>();
-        Assert.True(GameSession.RunUntil(() => dialog.collectButton.gameObject.activeSelf, 5), session.Trace);
-        dialog.OnCollectClicked();
+        // The top HUD's city goal: the first city quest's rewards are pending, its collect button shown.
+        CityGoalHUDController goal = Shown<CityGoalHUDController>();
+        Assert.True(GameSession.RunUntil(() => goal.collectButton.gameObject.activeSelf, 5), session.Trace);
+        goal.OnCollectButton();
 
         Assert.True(GameSession.RunUntil(() => QuestStore.Instance.FindQuest<CityQuest>(1).visibleLevel == 2, 10), session.Trace);
         Assert.Equal(gold + 500, ServerGold, 0);
@@ -469,10 +468,16 @@ public class JobsUiTests : IDisposable
         // The burst shows the gold's amount flying to the top HUD's gold meter, then gives it back to its pool.
         ObjectPool amounts = KrakenScreenController.Instance.rewardBurstingController.goldAmountTextPool;
         Assert.True(GameSession.RunUntil(() => amounts.GetComponentsInChildren<TMPro.TextMeshProUGUI>(true).Any(t => t.text == "500" && !t.gameObject.activeSelf), 5), session.Trace);
+
+        // The goal, tapped, opens its dialog on the quest's next level: the Town Hall's level 2 of 3, nothing to collect.
+        goal.OnDisplayClicked();
+        CityGoalDialogController dialog = Shown<CityGoalDialogController>();
+        Assert.True(GameSession.RunUntil(() => dialog.progressText.text == "2/3", 5), dialog.progressText.text);
+        Assert.False(dialog.collectButton.gameObject.activeSelf);
         Assert.Empty(session.LoggedExceptions);
     }
     [Fact]
-    public void TheEventTabsCompetitionCardCollectsAReachedLevelsReward()
+    public void TheEventHudOpensTheEventsListWhoseCardCollectsAReachedLevelsReward()
     {
         const int harvest = 100000;
         CompetitionStore competitions = Singleton<CompetitionStore>.Instance;
@@ -487,8 +492,8 @@ public class JobsUiTests : IDisposable
         double gold = ServerGold;
         float clientGold = ResourceStore.Instance.serverResources[1].amount;
 
-        // As the HUD's event button opens it: the harvest's card shows its collect button.
-        KrakenScreenController.Instance.ShowDialog<TaskListDialogController>();
+        // The top HUD's event part, tapped, opens the events' list: the harvest's card shows its collect button.
+        Shown<EventQuestHudController>().OnDisplayClicked();
         TaskListDialogController dialog = Shown<TaskListDialogController>();
         TaskListItemController card = null;
         Assert.True(GameSession.RunUntil(() => (card = dialog.contentView.GetComponentsInChildren<TaskListItemController>().FirstOrDefault()) != null && card.collectView.activeSelf, 5), session.Trace);
