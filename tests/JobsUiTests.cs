@@ -477,6 +477,25 @@ public class JobsUiTests : IDisposable
         Assert.Empty(session.LoggedExceptions);
     }
     [Fact]
+    public void TheStoryQuestHudCollectsAPartsRewardsAndItsNextPartStarts()
+    {
+        // The seed's story quest: its first part (a farm) is done, its collect button shown once the bubble has popped up.
+        StoryQuestHudController story = Shown<StoryQuestHudController>();
+        QuestSpeechBubbleController bubble = story.speechBubbleController;
+        Assert.True(GameSession.RunUntil(() => bubble.collectButton.gameObject.activeSelf && !bubble.enabled, 10), session.Trace);
+        Assert.Equal("The Farmlands Part 1 has completed!", bubble.textContent.text);
+        double gold = ServerGold;
+
+        story.OnCollectButtonClick();
+
+        // Its rewards are granted and its second part (the farm at level 2) starts.
+        Assert.True(GameSession.RunUntil(() => bubble.textContent.text == "The Farmlands Part 2 has started!", 10), session.Trace);
+        Assert.Equal(gold + 300, ServerGold, 0);
+        StoryQuest quest = QuestStore.Instance.FindQuest<StoryQuest>(3);
+        Assert.True(quest.started && !quest.rewardsPending && quest.level == 2);
+        Assert.Empty(session.LoggedExceptions);
+    }
+    [Fact]
     public void TheEventHudOpensTheEventsListWhoseCardCollectsAReachedLevelsReward()
     {
         const int harvest = 100000;

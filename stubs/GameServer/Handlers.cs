@@ -74,7 +74,12 @@ namespace GameServerStandIn
             server.Route("game/poll/mail/", r => Answer(("mails", new JArray(((JArray)r.User.City["mails"] ?? new JArray()).Where(m => m.Value<int>("id") > r.Int("last_id"))))));
             server.Route("game/nonessential/poll_segments_realm_state", r => Answer(("world_state", state.WorldState(r.Ints("segment_ids")))));
             server.Route("game/nonessential/poll_clan_realm_state/", r => Answer(("world_state", Jobs.ClanRallyState(state, r.User))));
-            server.Route("game/poll/quests/", r => Answer(("quests", QuestsAfter(r.User, r.Has("last_updated") ? r.Int("last_updated") : (int?)null))));
+            // The quests polled are brought up to date first (a feat's or a story quest's score, a part done).
+            server.Route("game/poll/quests/", r =>
+            {
+                Jobs.Quests(state, r.User);
+                return Answer(("quests", QuestsAfter(r.User, r.Has("last_updated") ? r.Int("last_updated") : (int?)null)));
+            });
 
             // The store's product list: what the seed offers; a purchase through the stand-in stays unpaid.
             server.Route("game/android/get_products/", r => Answer(

@@ -365,13 +365,14 @@ namespace GameServerStandIn
         }
 
         /// <summary>
-        /// The account's quests brought up to date: a feat that follows a requirement (a building's
-        /// level) scores that requirement's level; the timer quests' refresh times roll on.
+        /// The account's quests brought up to date: a feat or a story quest that follows a requirement
+        /// (a building's level) scores that requirement's level; a started story quest's part that is
+        /// done waits to be collected; the timer quests' refresh times roll on.
         /// </summary>
-        private static JObject Quests(ServerState state, Account account)
+        internal static JObject Quests(ServerState state, Account account)
         {
             var quests = (JObject)account.City["quests"];
-            foreach (JObject quest in quests["city_quests"].Cast<JObject>())
+            foreach (JObject quest in quests["city_quests"].Concat(quests["story_quests"]).Cast<JObject>())
             {
                 string requirementId = quest.Value<string>("requirement_id");
                 if (requirementId == null)
@@ -382,6 +383,15 @@ namespace GameServerStandIn
                 if (quest.Value<int>("score") != level)
                 {
                     quest["score"] = quest["visible_score"] = level;
+                    quest["last_updated"] = ServerState.Now;
+                    state.MarkChanged();
+                }
+            }
+            foreach (JObject quest in quests["story_quests"].Cast<JObject>())
+            {
+                if (quest.Value<int?>("start_date") != null && quest.Value<int?>("uncollected_level") == null && QuestCompleted(quest))
+                {
+                    quest["completed_level"] = quest["uncollected_level"] = quest.Value<int>("level");
                     quest["last_updated"] = ServerState.Now;
                     state.MarkChanged();
                 }
@@ -499,13 +509,14 @@ namespace GameServerStandIn
 
         /// <summary>
         /// Grants a completed quest's rewards. A feat with further levels moves on to its next level
-        /// (required_levels: the score each level asks for); any other quest leaves the list.
+        /// (required_levels: the score each level asks for), a story quest with further parts starts
+        /// its next part; any other quest leaves the list.
         /// </summary>
         private static JObject CollectQuest(ServerState state, Account account, string list, int instanceId)
         {
             JObject quests = Quests(state, account);
             JObject quest = FindQuest(account, list, instanceId);
-            if (!QuestCompleted(quest))
+            if (!QuestCompleted(quest) || (list == "story_quests" && quest.Value<int?>("uncollected_level") == null))
             {
                 throw new GameError("That quest is not complete yet.", "quest_not_complete");
             }
@@ -513,11 +524,16 @@ namespace GameServerStandIn
             answer["collected_rewards"] = Grant(state, account, (JArray)quest["rewards"], answer);
             int level = quest.Value<int>("level");
             var requiredLevels = quest["required_levels"] as JArray;
-            if (list == "city_quests" && requiredLevels != null && level < quest.Value<int>("max_level"))
+            if ((list == "city_quests" || list == "story_quests") && requiredLevels != null && level < quest.Value<int>("max_level"))
             {
                 quest["completed_level"] = level;
                 quest["level"] = quest["visible_level"] = level + 1;
                 quest["required_score"] = quest["visible_required_score"] = requiredLevels[level];
+                if (list == "story_quests")
+                {
+                    quest["uncollected_level"] = null;
+                    quest["start_date"] = ServerState.Now;
+                }
             }
             else
             {
