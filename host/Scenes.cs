@@ -215,6 +215,14 @@ namespace Host
             { "ChatBarController.itemPool.pooledObject", new[] { "ChatBarItemController" } },
             { "ChatMenuController.chatButton", new[] { "NativeButton", "ChatButtonController" } },
             { "ChatMenuController.chatInput", new[] { "TMP_InputField", "NativeInputField" } },
+            // A chat line's marks over its coordinates and its clan chest are pooled items of the chat menu's;
+            // the clan's topic lays its icon and text out in a row.
+            { "ChatMenuController.hotLinkPool.pooledObject", new[] { "HotLinkMarkController" } },
+            { "ChatMenuController.clanChestPool.pooledObject", new[] { "ClanChestViewController", "PoolableObject" } },
+            { "ChatMenuController.groupTopicLayout", new[] { "StatLayoutController", "HorizontalLayoutGroup" } },
+            // A clan chest's rewards, an item each; the clan hub's info view says whether the clan is public.
+            { "ClanChestViewController.chestRewardPrefab", new[] { "RewardItemController" } },
+            { "ClanHubDialogController.infoControllerPrefab", new[] { "ClanHubInfoDialogController" } },
             // The clan help dialog pages through the player's own requests, a panel each.
             { "ClanHelpRequestDialogController.scrollViewItemPool.pooledObject", new[] { "ClanHelpRequestPanelItemViewController" } },
             // A battle's and a gathering's report list their rewards, a cell each, and a gathering's its dragons as a battle's does.
@@ -313,6 +321,9 @@ namespace Host
             { "[UI]_" + SETUP_MARCH_TROOP_ITEM, new[] { "SetupMarchDialogTroopItemController" } },
             // The chat menu (realm and clan chat, a clan's diplomacy board), opened from the bottom HUD's chat bar.
             { "[UI]_ChatMenu", new[] { "ChatMenuController" } },
+            // The clan topic's modal, and the clan hub (its info and its chests).
+            { "[UI]_ChatTopicModal", new[] { "ChatTopicModalController" } },
+            { "[UI]_ClanHubDialog", new[] { "ClanHubDialogController" } },
             // The settings, whose account rows link the account with a service.
             { "[UI]_SettingsDialog", new[] { "SettingsDialogController" } },
             // The store menu, whose tabs list the products, and a product's contents.
@@ -427,6 +438,13 @@ namespace Host
             settings["TroopHospitalDialogController"] = component => ((TroopHospitalDialogController)component).scrollView = Paged(component);
             // The chat bar pages between the realm's lines and the clan's.
             settings["ChatBarController"] = component => ((ChatBarController)component).carousel = Paged(component, "carousel");
+            // The clan topic's modal counts the characters left of 100; a clan that takes anyone who asks is public.
+            settings["ChatTopicModalController"] = component => ((ChatTopicModalController)component).characterLimit = 100;
+            settings["ClanHubInfoDialogController"] = component =>
+            {
+                ((ClanHubInfoDialogController)component).clanIsPublicText = "Public";
+                ((ClanHubInfoDialogController)component).clanIsPrivateText = "Private";
+            };
             settings["SettingsDialogController"] = AccountRows;
             // The research tree lays its researches out three to a row, each a pooled item of the grid's.
             settings["ResearchTreeDialogController"] = component =>
