@@ -78,16 +78,33 @@ public class JobsSocialTests
         ChatService.SendGroupChat("hi clan");
         Assert.True(GameSession.RunUntil(() => session.Answered("game/message/send_group_chat/"), 20));
         Assert.True(GameSession.RunUntil(() => session.ServerLog.Any(l => l.Contains("SUBSCRIBE /game/subscribe/group_chat/ group_id=" + groupId)), 20));
-        As(session, owner, "game/message/send_group_chat/", ("group_id", groupId), ("message", "welcome aboard"), ("share_coordinate", false));
-        Assert.True(GameSession.RunUntil(() => ChatStore.Instance.groupChats.Values.Any(m => m.message == "welcome aboard"), 20));
+        Jobs.CityPosition(session.Server.State, owner, out int x, out int y);
+        As(session, owner, "game/message/send_group_chat/", ("group_id", groupId), ("message", "welcome aboard, come to X: " + x + " Y: " + y), ("share_coordinate", false));
+        Assert.True(GameSession.RunUntil(() => ChatStore.Instance.groupChats.Values.Any(m => m.message.StartsWith("welcome aboard")), 20));
         Assert.Contains(ChatStore.Instance.groupChats.Values, m => m.message == "hi clan");
         Assert.Contains(ChatStore.Instance.groupChats.Values, m => m.IsGroupMemberChange);
 
-        // The clan hub opens the clan's diplomacy board, whose send button posts on the wall. A wall
-        // comment costs gold; without enough the server refuses and the city keeps its gold.
+        // On the chat's clan page the coordinate in the owner's line is a link, whose tap centres the realm on it.
+        KrakenScreenController.Instance.chatBar.DisplayChatMenu();
+        ChatMenuController chat = KrakenScreenController.Instance.chatMenu;
+        chat.OnPageRightClicked();
+        HotLinkMarkController link = null;
+        Assert.True(GameSession.RunUntil(() => (link = chat.groupTableView.GetComponentInChildren<HotLinkMarkController>()) != null, 5), session.Trace);
+        Assert.Equal(KrakenUtility.FormatCoordinate(x, y), link.text.text);
+        link.OnLinkClicked();
+        NavigationController navigation = NavigationController.Instance;
+        Assert.True(GameSession.RunUntil(() => navigation.currentState == NavigationController.NavigationState.IN_REALM && !navigation.inTransition
+            && !chat.gameObject.activeInHierarchy, 30), session.Trace);
+        Assert.Equal(new RealmCoordinate(x, y), navigation.realmCameraController.currentUiCenter);
+
+        // The clan hub (the own profile's clan button) shows the clan as public and opens the clan's diplomacy board, whose send
+        // button posts on the wall. A wall comment costs gold; without enough the server refuses and the city keeps its gold.
         float gold = ResourceStore.Instance.serverResources[(int)ResourceType.GOLD].amount;
-        ClanHubInfoDialogController info = KrakenScreenController.Instance.ShowDialog<ClanHubDialogController>().GetComponentInChildren<ClanHubInfoDialogController>();
-        Assert.True(GameSession.RunUntil(() => info.clanName.text.Contains("Krakens"), 20), session.Trace);
+        KrakenScreenController.Instance.topHud.OnProfileButtonClicked();
+        Shown<ProfileDialogController>().OnClanButtonClicked();
+        ClanHubInfoDialogController info = null;
+        Assert.True(GameSession.RunUntil(() => (info = Shown<ClanHubDialogController>().viewMount.GetComponentInChildren<ClanHubInfoDialogController>())?.clanName.text.Contains("Krakens") == true, 20), session.Trace);
+        Assert.Equal("Public", info.clanPrivacy.text);
         info.ShowDiplomacyBoard();
         ChatMenuController board = KrakenScreenController.Instance.chatMenu;
         Assert.Equal(ChatMenuMode.DIPLOMACY, board.mode);
@@ -103,6 +120,7 @@ public class JobsSocialTests
         Assert.True(GameSession.RunUntil(() => failure != null, 20));
         Assert.DoesNotContain(ChatStore.Instance.groupComments.Values, c => c.message == "too poor");
         Assert.Single((JArray)session.Server.State.Shared["groups"][groupId.ToString()]["comments"]);
+        Assert.Empty(session.LoggedExceptions);
     }
 
     [Fact]
@@ -187,13 +205,18 @@ public class JobsSocialTests
         Assert.Equal(50, BankStore.Instance.bankAccountAmounts[2]);
         int groupId = GroupStore.Instance.groupId.Value;
 
-        // Requests wait; the owner hears of them by a GROUP_ALERT notice. The join requests dialog lists them under
-        // its header, and the second row's accept button takes that player in.
+        // Requests wait (the clan hub, the own profile's clan button, shows the clan private); the owner hears of them by a
+        // GROUP_ALERT notice. The join requests dialog (the hub's requests button) lists them under its header, and the second
+        // row's accept button takes that player in.
         Account first = session.Server.State.CreateAccount("Suitor"), second = session.Server.State.CreateAccount("Rival");
         As(session, first, "game/group/request_join/", ("group_id", groupId));
         As(session, second, "game/group/request_join/", ("group_id", groupId));
         Assert.True(GameSession.RunUntil(() => GroupStore.Instance.joinRequests.Count == 2, 20), string.Join("\n", session.ServerLog));
-        KrakenScreenController.Instance.ShowDialog<ClanJoinRequestDialog>();
+        KrakenScreenController.Instance.topHud.OnProfileButtonClicked();
+        Shown<ProfileDialogController>().OnClanButtonClicked();
+        ClanHubInfoDialogController info = null;
+        Assert.True(GameSession.RunUntil(() => (info = Shown<ClanHubDialogController>().viewMount.GetComponentInChildren<ClanHubInfoDialogController>())?.clanPrivacy.text == "Private", 20), session.Trace);
+        info.ShowRequests();
         Tacticsoft.TableView requests = Shown<ClanJoinRequestDialog>().tableView;
         Assert.NotNull(requests.GetCellAtRow(1));
         var row = (ClanJoinRequestListItemViewController)requests.GetCellAtRow(2);
@@ -208,6 +231,7 @@ public class JobsSocialTests
         // profile: its rank button opens the rank modal, where the rank picked is saved.
         Reply refused = Call(session, rival, "game/group/drop_member/", ("group_id", groupId), ("member_id", Me(session).UserId));
         Assert.Equal("permission_denied", refused.Body.Value<string>("code"));
+        KrakenScreenController.Instance.HideDialog<ProfileDialogController>();
         ProfileService.ProfileLink(rival.UserId);
         ProfileDialogController profile = null;
         Assert.True(GameSession.RunUntil(() => (profile = UnityEngine.Object.FindObjectOfType<ProfileDialogController>()) != null, 20));
@@ -546,20 +570,37 @@ public class JobsSocialTests
         Assert.Single((JObject)owner.City["user_clan_chests"]);
         float gold = ResourceStore.Instance.serverResources[(int)ResourceType.GOLD].amount;
 
-        // Collected from its row in the clan's chest dialog (the action menu's chest button): its gold is ours, its experience and keys the clan's,
-        // and a full set of keys gives every member a clan chest.
-        ClanRewardService.ClanChestLink();
-        ClanChestViewController row = null;
-        Assert.True(GameSession.RunUntil(() => (row = UnityEngine.Object.FindObjectOfType<ClanHubDialogController>()?.viewMount
-            .GetComponentInChildren<ClanChestDialogController>()?.tableView.GetComponentInChildren<ClanChestViewController>()) != null, 5), session.Trace);
-        row.CollectClanChest();
-
+        // Opened from its line on the chat's clan page: its gold is ours, its experience and keys the clan's, and a full set of keys
+        // gives every member a clan chest. The line, shown again as the chat reopens, shows the chest's rewards.
+        KrakenScreenController.Instance.chatBar.DisplayChatMenu();
+        ChatMenuController chat = KrakenScreenController.Instance.chatMenu;
+        chat.OnPageRightClicked();
+        ClanChestViewController line = null;
+        Assert.True(GameSession.RunUntil(() => (line = chat.groupTableView.GetComponentInChildren<ClanChestViewController>()) != null, 5), session.Trace);
+        line.CollectClanChest();
         Assert.True(GameSession.RunUntil(() => ClanRewardStore.Instance.chests[chest.instanceId].collected && ClanRewardStore.Instance.chests.Count == 2, 20), string.Join("\n", session.ServerLog));
+        chat.HideChatMenu();
+        Assert.True(GameSession.RunUntil(() => !chat.gameObject.activeInHierarchy, 5));
+        KrakenScreenController.Instance.chatBar.DisplayChatMenu();
+        Assert.True(GameSession.RunUntil(() => (line = KrakenScreenController.Instance.chatMenu?.groupTableView.GetComponentInChildren<ClanChestViewController>())?.chestRewardContent
+            .GetComponentsInChildren<RewardItemController>().Length == chest.rewards.Count, 5), session.Trace);
         Assert.Equal(gold + 200, ResourceStore.Instance.serverResources[(int)ResourceType.GOLD].amount);
         Assert.Equal(0, ClanRewardStore.Instance.rewardStats.val.keys);
         Assert.Equal(100, ClanRewardStore.Instance.rewardStats.val.experience);
         Assert.Equal(2, ((JObject)owner.City["user_clan_chests"]).Count);
         Assert.Equal("already_collected", Call(session, Me(session), "game/clan_reward/collect_user_clan_chest/", ("instance_id", chest.instanceId)).Body.Value<string>("code"));
+
+        // The keys' chest, collected from its row (the first) in the clan hub's chest tab (the action menu's chest button), shows
+        // its rewards in the row shown again.
+        UserClanChest keys = ClanRewardStore.Instance.chests.Values.Single(c => !c.collected);
+        KrakenScreenController.Instance.bottomHud.actionMenuController.OnChestsButtonClick();
+        ClanChestViewController row = null;
+        Assert.True(GameSession.RunUntil(() => (row = UnityEngine.Object.FindObjectOfType<ClanHubDialogController>()?.viewMount
+            .GetComponentInChildren<ClanChestDialogController>()?.tableView.GetComponentInChildren<ClanChestViewController>()) != null, 5), session.Trace);
+        row.CollectClanChest();
+        Assert.True(GameSession.RunUntil(() => ClanRewardStore.Instance.chests[keys.instanceId].collected
+            && row.chestRewardContent.GetComponentsInChildren<RewardItemController>().Length == keys.rewards.Count, 20), session.Trace);
+        Assert.Empty(session.LoggedExceptions);
     }
 
     [Fact]
@@ -572,23 +613,15 @@ public class JobsSocialTests
         Assert.True(GameSession.RunUntil(() => GroupStore.Instance.isInGroup, 20), string.Join("\n", session.ServerLog));
         Assert.True(GameSession.RunUntil(() => session.ServerLog.Any(l => l.Contains("SUBSCRIBE /game/subscribe/group_chat/ group_id=" + groupId)), 20));
 
-        // The lowest rank may not set the topic: the topic modal's save is refused. Promoted by the owner, we may, and
-        // the topic reaches the clan.
-        ChatService.ChatTopicLink();
-        ChatTopicModalController topic = Shown<ChatTopicModalController>();
-        topic.topicInput.text = "raid at dawn";
-        topic.OnSaveButtonClicked();
-        Assert.True(Shown<AlertModalController>().gameObject.activeInHierarchy);
-        Assert.Null(ChatStore.Instance.groupTopic.val?.topic);
-        As(session, owner, "game/group/set_member_role/", ("group_id", groupId), ("member_id", Me(session).UserId), ("role", (int)Role.SIEGE_SUPERVISOR));
-        ChatService.ChatTopicLink();
-        topic = Shown<ChatTopicModalController>();
-        topic.topicInput.text = "hold the line";
-        topic.OnSaveButtonClicked();
-        Assert.True(GameSession.RunUntil(() => ChatStore.Instance.groupTopic.val?.topic == "hold the line", 20), session.Trace);
-        Assert.Equal("hold the line", session.Server.State.Shared["groups"][groupId.ToString()]["topic"].Value<string>("topic"));
+        // The chat's clan page shows the lowest rank no topic, and a tap on it opens nothing.
+        KrakenScreenController.Instance.chatBar.DisplayChatMenu();
+        ChatMenuController chat = KrakenScreenController.Instance.chatMenu;
+        chat.OnPageRightClicked();
+        Assert.False(chat.groupTopicTicker.gameObject.activeSelf);
+        chat.OnGroupTopicClicked();
+        Assert.False(GameSession.RunUntil(() => UnityEngine.Object.FindObjectOfType<ChatTopicModalController>() != null, 1));
 
-        // Nor may that rank take down another's wall comment; the owner may, and it shows as removed.
+        // Nor may the lowest rank take down another's wall comment; the owner may, and it shows as removed.
         int commentId = As(session, owner, "game/group_wall/post_comment/", ("group_id", groupId), ("comment", "welcome all"))["group_comment"].Value<int>("id");
         Assert.True(GameSession.RunUntil(() => ChatStore.Instance.groupComments.ContainsKey(commentId), 20));
         string code = null;
@@ -598,6 +631,21 @@ public class JobsSocialTests
         As(session, owner, "game/group_wall/delete_comment/", ("group_id", groupId), ("comment_id", commentId));
         Assert.True(GameSession.RunUntil(() => ChatStore.Instance.groupComments[commentId].IsRemoved, 20));
 
+        // Made a vice president by the owner, we tap the topic: the topic modal counts the characters left as we type, and the
+        // topic saved reaches the clan and shows on the page.
+        As(session, owner, "game/group/set_member_role/", ("group_id", groupId), ("member_id", Me(session).UserId), ("role", (int)Role.VP_OF_CONQUEST));
+        Assert.True(GameSession.RunUntil(() => GroupStore.Instance.isAdminInGroup, 20), session.Trace);
+        chat.OnGroupTopicClicked();
+        ChatTopicModalController topic = Shown<ChatTopicModalController>();
+        topic.topicInput.text = "hold the line";
+        topic.OnTopicInputChanged();
+        Assert.Equal("Characters Left: 87", topic.limitText.text);
+        topic.OnSaveButtonClicked();
+        Assert.True(GameSession.RunUntil(() => ChatStore.Instance.groupTopic.val?.topic == "hold the line", 20), session.Trace);
+        Assert.Equal("hold the line", session.Server.State.Shared["groups"][groupId.ToString()]["topic"].Value<string>("topic"));
+        Assert.True(GameSession.RunUntil(() => chat.groupTopicTicker.gameObject.activeSelf, 5));
+        Assert.Contains("hold the line", chat.groupTopicLayout.statText);
+
         // A blocked player's global messages stay out of our chat.
         MessageManager.SetBlockedUser(owner.UserId, true, null);
         Assert.True(GameSession.RunUntil(() => MailStore.Instance.blockedUserIdList.Contains(owner.UserId), 20));
@@ -606,5 +654,6 @@ public class JobsSocialTests
         As(session, other, "game/message/send_global_message/", ("message", "hello all"));
         Assert.True(GameSession.RunUntil(() => ChatStore.Instance.globalMessages.Values.Any(m => m.message == "hello all"), 20));
         Assert.DoesNotContain(ChatStore.Instance.globalMessages.Values, m => m.message == "buy my wares");
+        Assert.Empty(session.LoggedExceptions);
     }
 }
