@@ -233,6 +233,7 @@ namespace Host
             // A clan chest's rewards, an item each; the clan hub's info view says whether the clan is public.
             { "ClanChestViewController.chestRewardPrefab", new[] { "RewardItemController" } },
             { "ClanHubDialogController.infoControllerPrefab", new[] { "ClanHubInfoDialogController" } },
+            { "ClanInfoDialogController.infoControllerPrefab", new[] { "ClanHubInfoDialogController" } },
             // The clan help dialog pages through the player's own requests, a panel each.
             { "ClanHelpRequestDialogController.scrollViewItemPool.pooledObject", new[] { "ClanHelpRequestPanelItemViewController" } },
             // A battle's and a gathering's report list their rewards, a cell each, and a gathering's its dragons as a battle's does.
@@ -336,9 +337,10 @@ namespace Host
             { "[UI]_" + SETUP_MARCH_TROOP_ITEM, new[] { "SetupMarchDialogTroopItemController" } },
             // The chat menu (realm and clan chat, a clan's diplomacy board), opened from the bottom HUD's chat bar.
             { "[UI]_ChatMenu", new[] { "ChatMenuController" } },
-            // The clan topic's modal, and the clan hub (its info and its chests).
+            // The clan topic's modal, the clan hub (its info and its chests) and another clan's info.
             { "[UI]_ChatTopicModal", new[] { "ChatTopicModalController" } },
             { "[UI]_ClanHubDialog", new[] { "ClanHubDialogController" } },
+            { "[UI]_ClanInfoDialog", new[] { "ClanInfoDialogController" } },
             // The settings, whose account rows link the account with a service.
             { "[UI]_SettingsDialog", new[] { "SettingsDialogController" } },
             // The store menu, whose tabs list the products, and a product's contents.
@@ -476,12 +478,23 @@ namespace Host
             settings["TroopHospitalDialogController"] = component => ((TroopHospitalDialogController)component).scrollView = Paged(component);
             // The chat bar pages between the realm's lines and the clan's.
             settings["ChatBarController"] = component => ((ChatBarController)component).carousel = Paged(component, "carousel");
-            // The clan topic's modal counts the characters left of 100; a clan that takes anyone who asks is public.
+            // The clan topic's modal counts the characters left of 100; a clan that takes anyone who asks is public, and
+            // asking to join one while a request to another waits is confirmed first.
             settings["ChatTopicModalController"] = component => ((ChatTopicModalController)component).characterLimit = 100;
             settings["ClanHubInfoDialogController"] = component =>
             {
                 ((ClanHubInfoDialogController)component).clanIsPublicText = "Public";
                 ((ClanHubInfoDialogController)component).clanIsPrivateText = "Private";
+                ((ClanHubInfoDialogController)component).joinConfirmationTitle = "Join Clan?";
+                ((ClanHubInfoDialogController)component).joinConfirmationDescription = "Joining this clan cancels your request to join another clan.";
+            };
+            // The clan hub's chest view is a prefab the hub copies into its chest tab (which shows the copy), kept out of the running
+            // scene, so its table fills only in the copy.
+            settings["ClanHubDialogController"] = component =>
+            {
+                GameObject chests = Blanks.Child(component, "clanChestControllerPrefab", new[] { typeof(ClanChestDialogController) }, SceneReferences(new List<Component>()));
+                chests.SetActive(false);
+                ((ClanHubDialogController)component).clanChestControllerPrefab = chests.GetComponent<ClanChestDialogController>();
             };
             settings["SettingsDialogController"] = AccountRows;
             // The research tree lays its researches out three to a row, each a pooled item of the grid's.
