@@ -908,12 +908,13 @@ namespace GameServerStandIn
             state.MarkChanged();
         }
 
+        /// <summary>The player's own request to another clan, dropped as they found or ask to join one: their answer tells them of it.</summary>
         static void WithdrawPendingRequest(GameServer server, Account account)
         {
             var info = account.City["group_info"] as JObject;
             if (info != null && info.Value<int>("role") == ROLE_PENDING && Groups(server.State)[info.Value<string>("group_id")] is JObject group)
             {
-                WithdrawRequest(server, group, account);
+                JoinRequests(group).Where(id => id.Value<int>() == account.UserId).ToList().ForEach(id => id.Remove());
             }
         }
 
