@@ -288,12 +288,36 @@ public class JobsSocialTests
     {
         using var session = new GameSession();
         session.BootToCity();
+        var (first, firstId) = RivalClan(session, false);
         var (owner, groupId) = RivalClan(session, false);
 
-        GroupManager.RequestJoin(groupId, null, null);
-        Assert.True(GameSession.RunUntil(() => GroupStore.Instance.requestedGroupId == groupId, 20), string.Join("\n", session.ServerLog));
+        // The own profile's clan button, with no clan, opens the clans to join; a row's view button shows that clan's info, private,
+        // whose apply button asks to join. Asking another clan, its info's apply button first confirms that the request waiting is
+        // withdrawn.
+        KrakenScreenController.Instance.topHud.OnProfileButtonClicked();
+        Shown<ProfileDialogController>().OnClanButtonClicked();
+        ClanJoinDialogController join = Shown<ClanJoinDialogController>();
+        foreach (var (rival, id) in new[] { (first, firstId), (owner, groupId) })
+        {
+            Assert.True(GameSession.RunUntil(() => join.tableView.GetComponentsInChildren<ClanSummaryViewController>().Length == 2
+                && UnityEngine.Object.FindObjectOfType<ClanInfoDialogController>() == null, 20), session.Trace);
+            join.tableView.GetComponentsInChildren<ClanSummaryViewController>().Single(row => row.title.text.EndsWith("Krakens " + rival.UserId)).ViewGroup();
+            ClanInfoDialogController dialog = Shown<ClanInfoDialogController>();
+            ClanHubInfoDialogController info = dialog.viewMount.GetComponentInChildren<ClanHubInfoDialogController>();
+            Assert.Equal("Private", info.clanPrivacy.text);
+            info.RequestJoinGroup();
+            if (id == groupId)
+            {
+                ConfirmationModalController confirm = Shown<ConfirmationModalController>();
+                Assert.Equal("Join Clan?", confirm.title.text);
+                confirm.OnContinueButtonClicked();
+            }
+            Assert.True(GameSession.RunUntil(() => GroupStore.Instance.requestedGroupId == id && info.requestedButton.activeSelf && !join.gameObject.activeSelf, 20), session.Trace);
+            dialog.OnBackButtonClicked();
+        }
         Assert.False(GroupStore.Instance.isInGroup);
         Assert.Contains(owner.Notices, n => n.Value<int>("type") == 10);
+        Assert.Empty(session.Server.State.Shared["groups"][firstId.ToString()]["join_requests"]);
 
         // The owner accepts: our client hears of it on its subscription.
         As(session, owner, "game/group/accept_join/", ("group_id", groupId), ("member_id", Me(session).UserId));
@@ -304,6 +328,7 @@ public class JobsSocialTests
         As(session, owner, "game/group/set_allow_join/", ("group_id", groupId), ("allow_join", false));
         Account late = session.Server.State.CreateAccount("Latecomer");
         Assert.Equal("join_not_allowed", Call(session, late, "game/group/request_join/", ("group_id", groupId)).Body.Value<string>("code"));
+        Assert.Empty(session.LoggedExceptions);
     }
 
     [Fact]
@@ -628,6 +653,8 @@ public class JobsSocialTests
         ClanChestViewController row = null;
         Assert.True(GameSession.RunUntil(() => (row = UnityEngine.Object.FindObjectOfType<ClanHubDialogController>()?.viewMount
             .GetComponentInChildren<ClanChestDialogController>()?.tableView.GetComponentInChildren<ClanChestViewController>()) != null, 5), session.Trace);
+        Tacticsoft.TableView table = row.GetComponentInParent<Tacticsoft.TableView>();
+        Assert.Equal(table.visibleRowRange.count, table.GetComponentsInChildren<Tacticsoft.TableViewCell>().Length);
         row.CollectClanChest();
         Assert.True(GameSession.RunUntil(() => ClanRewardStore.Instance.chests[keys.instanceId].collected
             && row.chestRewardContent.GetComponentsInChildren<RewardItemController>().Length == keys.rewards.Count, 20), session.Trace);
