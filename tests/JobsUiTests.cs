@@ -495,8 +495,9 @@ public class JobsUiTests : IDisposable
         CityGoalDialogController dialog = Shown<CityGoalDialogController>();
         Assert.True(GameSession.RunUntil(() => dialog.progressText.text == "2/3", 5), dialog.progressText.text);
         Assert.False(dialog.collectButton.gameObject.activeSelf);
-        Assert.Empty(session.LoggedExceptions);
+        Assert.Empty(session.Errors);
     }
+
     [Fact]
     public void TheStoryQuestHudCollectsAPartsRewardsAndItsNextPartStarts()
     {

@@ -469,6 +469,7 @@ public class TechTreeStore : KrakenBaseStore<TechTreeStore>
 
 		// Merge all possible updates
 		MergeDict<Building>(techTreeData.buildings, update.buildings);
+		MergeDict<TechTreeCityQuest>(techTreeData.cityQuests, update.cityQuests);
 		MergeDict<Requirement>(techTreeData.requirements, update.requirements);
 		MergeDict<Troop>(techTreeData.troops, update.troops);
 		MergeDict<WorldPve>(techTreeData.pves, update.pves);
