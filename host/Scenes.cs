@@ -488,14 +488,6 @@ namespace Host
                 ((ClanHubInfoDialogController)component).joinConfirmationTitle = "Join Clan?";
                 ((ClanHubInfoDialogController)component).joinConfirmationDescription = "Joining this clan cancels your request to join another clan.";
             };
-            // The clan hub's chest view is a prefab the hub copies into its chest tab (which shows the copy), kept out of the running
-            // scene, so its table fills only in the copy.
-            settings["ClanHubDialogController"] = component =>
-            {
-                GameObject chests = Blanks.Child(component, "clanChestControllerPrefab", new[] { typeof(ClanChestDialogController) }, SceneReferences(new List<Component>()));
-                chests.SetActive(false);
-                ((ClanHubDialogController)component).clanChestControllerPrefab = chests.GetComponent<ClanChestDialogController>();
-            };
             settings["SettingsDialogController"] = AccountRows;
             // The research tree lays its researches out three to a row, each a pooled item of the grid's.
             settings["ResearchTreeDialogController"] = component =>
@@ -807,9 +799,7 @@ namespace Host
                     return resolve(cell, owner, depth);
                 }
                 Type type = cell.Name == "rowPrefab" ? rowType : cell.FieldType;
-                GameObject prefab = Blanks.Child(owner, cell.Name, new[] { type }, resolve, depth);
-                prefab.SetActive(false);
-                return prefab.GetComponent(type);
+                return Blanks.Part(owner, cell.Name, new[] { type }, resolve, depth).GetComponent(type);
             };
             var tab = Blanks.Child(menu, field, new[] { typeof(StoreMenuTabController) }, cells).GetComponent<StoreMenuTabController>();
             tab.useGrid = reuseName != null;
@@ -953,17 +943,20 @@ namespace Host
                     {
                         return null;
                     }
-                    GameObject child = Blanks.Child(owner, field.Name, carried.Select(GameType), SceneReferences(sceneComponents), depth);
-                    foreach (Component component in child.GetComponents<Component>())
+                    GameObject child = Blanks.Part(owner, field.Name, carried.Select(GameType), SceneReferences(sceneComponents), depth, part =>
                     {
-                        Action<Component> set;
-                        if (settings.TryGetValue(component.GetType().Name, out set))
+                        foreach (Component component in part.GetComponents<Component>())
                         {
-                            set(component);
+                            Action<Component> set;
+                            if (settings.TryGetValue(component.GetType().Name, out set))
+                            {
+                                set(component);
+                            }
                         }
-                    }
-                    // A pool's object, or a table's cell, is a prefab, kept out of the running scene; the copies run.
-                    if (field.DeclaringType == typeof(ObjectPool) || typeof(Tacticsoft.TableViewCell).IsAssignableFrom(field.FieldType))
+                    });
+                    // A pool's object, or a table's cell, made a child (not a prefab asset of its own), is a prefab kept out of the
+                    // running scene; the copies run.
+                    if (child.transform.parent != null && (field.DeclaringType == typeof(ObjectPool) || typeof(Tacticsoft.TableViewCell).IsAssignableFrom(field.FieldType)))
                     {
                         child.SetActive(false);
                     }

@@ -263,6 +263,8 @@ public class JobsMetaTests
         tile().OnViewDetails();
         StoreItemContentsDialogController contents = Shown<StoreItemContentsDialogController>();
         Assert.True(GameSession.RunUntil(() => contents.GetComponentsInChildren<StoreItemContentsItemController>().Any(row => row.title.text == "Gold Pouch"), 5), session.Trace);
+        // It shows the bundle's rows, sorted, and no other (its row prefab is no row of its own).
+        Assert.Equal(new[] { "Gold", "Gold Pouch" }, contents.GetComponentsInChildren<StoreItemContentsItemController>().Select(row => row.title.text));
         contents.OnBuyClicked();
 
         Assert.True(GameSession.RunUntil(() => Singleton<StoreStore>.Instance.localStoreProductDetails["bundle.pouches"].promoPurchaseCount == 1 && OwnedPouches() == 5, 20));

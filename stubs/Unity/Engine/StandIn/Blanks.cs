@@ -13,7 +13,8 @@ namespace UnityEngine.StandIn
     /// scroll view scrolling a content of its own in a viewport as tall as the screen, a layout
     /// element asking for the size its part is drawn at, a control of the game's named after one
     /// of the engine's beside that control, a pool's object a row of the kind the pool is named
-    /// after), a reference to the game kind of an enclosing object
+    /// after), or for a reference named after a prefab (listItemPrefab) a blank prefab asset carrying
+    /// it, out of the scene, a reference to the game kind of an enclosing object
     /// that object, one hidden from the editor unset, a reference to a settings asset a blank asset.
     /// Art (sprites, textures, materials, fonts, meshes, clips) is a blank placeholder named after
     /// its field, and an image part draws a blank sprite named after its part. A settings asset's
@@ -99,16 +100,42 @@ namespace UnityEngine.StandIn
             return asset;
         }
 
-        /// <summary>A blank child of the owner carrying the given components (filled in turn).</summary>
+        /// <summary>A blank child of the owner (with none, a root) carrying the given components (filled in turn).</summary>
         public static GameObject Child(Component owner, string name, IEnumerable<Type> components, Resolve resolve = null, int depth = 0)
         {
             GameObject child = new GameObject(name, typeof(RectTransform));
-            child.transform.SetParent(owner.transform, false);
+            if (owner != null)
+            {
+                child.transform.SetParent(owner.transform, false);
+            }
             foreach (Type type in components)
             {
                 Carry(child, type, resolve, depth);
             }
             return child;
+        }
+
+        /// <summary>
+        /// The blank part a field of the owner references, carrying the given components (filled in turn, then handed to
+        /// made): for a field named after a prefab (listItemPrefab), a prefab asset of its own, out of the scene as a loaded
+        /// prefab is (no lifecycle, and a copy of the owner references the same asset); otherwise a blank child of the owner.
+        /// </summary>
+        public static GameObject Part(Component owner, string field, IEnumerable<Type> components, Resolve resolve = null, int depth = 0, Action<GameObject> made = null)
+        {
+            if (field.EndsWith("Prefab", StringComparison.Ordinal) || field.EndsWith("prefab", StringComparison.Ordinal))
+            {
+                return Engine.CreateAsset(() => Made(Child(null, field, components, resolve, depth), made));
+            }
+            return Made(Child(owner, field, components, resolve, depth), made);
+        }
+
+        private static GameObject Made(GameObject part, Action<GameObject> made)
+        {
+            if (made != null)
+            {
+                made(part);
+            }
+            return part;
         }
 
         private static Component Carry(GameObject go, Type type, Resolve resolve, int depth)
@@ -357,7 +384,7 @@ namespace UnityEngine.StandIn
                 Type item = PooledKind(owner);
                 if (item == null)
                 {
-                    return Child(owner, name, new Type[0], resolve, depth);
+                    return Part(owner, name, new Type[0], resolve, depth);
                 }
                 GameObject pooled = Child(owner, name, new[] { item, typeof(UI.LayoutElement) }, resolve, depth);
                 pooled.SetActive(false);
@@ -393,7 +420,7 @@ namespace UnityEngine.StandIn
                 {
                     return null;
                 }
-                return Child(owner, name, new[] { type }, resolve, depth).GetComponent(type);
+                return Part(owner, name, new[] { type }, resolve, depth).GetComponent(type);
             }
             if (typeof(ScriptableObject).IsAssignableFrom(type))
             {
