@@ -234,6 +234,11 @@ namespace Host
             { "ClanChestViewController.chestRewardPrefab", new[] { "RewardItemController" } },
             { "ClanHubDialogController.infoControllerPrefab", new[] { "ClanHubInfoDialogController" } },
             { "ClanInfoDialogController.infoControllerPrefab", new[] { "ClanHubInfoDialogController" } },
+            // The reports', mail, news and pins' lists copy their rows from a cell kept out of the running scene.
+            { "CombatDialogController.itemController", new[] { "CombatDialogItemController" } },
+            { "InboxDialogController.itemController", new[] { "InboxDialogItemController" } },
+            { "NewsDialogController.itemController", new[] { "NewsDialogItemController" } },
+            { "PinDialogController.itemController", new[] { "PinDialogItemController" } },
             // The clan help dialog pages through the player's own requests, a panel each.
             { "ClanHelpRequestDialogController.scrollViewItemPool.pooledObject", new[] { "ClanHelpRequestPanelItemViewController" } },
             // A battle's and a gathering's report list their rewards, a cell each, and a gathering's its dragons as a battle's does.
@@ -341,6 +346,11 @@ namespace Host
             { "[UI]_ChatTopicModal", new[] { "ChatTopicModalController" } },
             { "[UI]_ClanHubDialog", new[] { "ClanHubDialogController" } },
             { "[UI]_ClanInfoDialog", new[] { "ClanInfoDialogController" } },
+            // The lists of reports, mail, news and pins.
+            { "[UI]_CombatDialog", new[] { "CombatDialogController" } },
+            { "[UI]_InboxDialog", new[] { "InboxDialogController" } },
+            { "[UI]_NewsDialog", new[] { "NewsDialogController" } },
+            { "[UI]_PinDialog", new[] { "PinDialogController" } },
             // The settings, whose account rows link the account with a service.
             { "[UI]_SettingsDialog", new[] { "SettingsDialogController" } },
             // The store menu, whose tabs list the products, and a product's contents.
@@ -943,6 +953,7 @@ namespace Host
                     {
                         return null;
                     }
+                    // A table's cell is a prefab asset of its own, copied into the table.
                     GameObject child = Blanks.Part(owner, field.Name, carried.Select(GameType), SceneReferences(sceneComponents), depth, part =>
                     {
                         foreach (Component component in part.GetComponents<Component>())
@@ -953,10 +964,10 @@ namespace Host
                                 set(component);
                             }
                         }
-                    });
-                    // A pool's object, or a table's cell, made a child (not a prefab asset of its own), is a prefab kept out of the
-                    // running scene; the copies run.
-                    if (child.transform.parent != null && (field.DeclaringType == typeof(ObjectPool) || typeof(Tacticsoft.TableViewCell).IsAssignableFrom(field.FieldType)))
+                    }, typeof(Tacticsoft.TableViewCell).IsAssignableFrom(field.FieldType));
+                    // A pool's object made a child (not a prefab asset of its own) is a prefab kept out of the running scene; the
+                    // copies run.
+                    if (child.transform.parent != null && field.DeclaringType == typeof(ObjectPool))
                     {
                         child.SetActive(false);
                     }

@@ -768,6 +768,8 @@ public class JobsRealmTests
         Assert.True(GameSession.RunUntil(() => bar.xText.text == "40" && bar.yText.text == "50", 10), bar.xText.text + "," + bar.yText.text + session.Trace);
         bar.OnPinsButtonClicked();
         PinDialogController list = Shown<PinDialogController>();
+        // Only the pins' rows show: the row they are copied from is not one.
+        Assert.DoesNotContain(list.GetComponentsInChildren<PinDialogItemController>(), row => row.nameText.text == "");
         list.trashToggle.isOn = true;
         list.OnTrashButtonClicked(true);
         ((PinDialogItemController)list.tableView.GetCellAtRow(1)).OnDeleteButtonClicked();

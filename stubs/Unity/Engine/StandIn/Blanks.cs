@@ -119,10 +119,11 @@ namespace UnityEngine.StandIn
         /// The blank part a field of the owner references, carrying the given components (filled in turn, then handed to
         /// made): for a field named after a prefab (listItemPrefab), a prefab asset of its own, out of the scene as a loaded
         /// prefab is (no lifecycle, and a copy of the owner references the same asset); otherwise a blank child of the owner.
+        /// A caller that knows the reference is to a prefab (a table's cell) says so.
         /// </summary>
-        public static GameObject Part(Component owner, string field, IEnumerable<Type> components, Resolve resolve = null, int depth = 0, Action<GameObject> made = null)
+        public static GameObject Part(Component owner, string field, IEnumerable<Type> components, Resolve resolve = null, int depth = 0, Action<GameObject> made = null, bool prefab = false)
         {
-            if (field.EndsWith("Prefab", StringComparison.Ordinal) || field.EndsWith("prefab", StringComparison.Ordinal))
+            if (prefab || field.EndsWith("Prefab", StringComparison.Ordinal) || field.EndsWith("prefab", StringComparison.Ordinal))
             {
                 return Engine.CreateAsset(() => Made(Child(null, field, components, resolve, depth), made));
             }
