@@ -340,7 +340,7 @@ public class JobsCityTests : IDisposable
         TimerManager.GetTimerHelpRequests(null);
         Assert.True(GameSession.RunUntil(() => TimerStore.Instance.groupHelpRequests.Count == 1, 20), session.Trace);
         // The clan help dialog pages through our own request and lists the mate's, whose help button helps it.
-        KrakenScreenController.Instance.ShowDialog<ClanHelpRequestDialogController>();
+        KrakenScreenController.Instance.bottomHud.clanHelpButton.OnButtonClick();
         ClanHelpRequestDialogController dialog = null;
         Assert.True(GameSession.RunUntil(() => (dialog = UnityEngine.Object.FindObjectOfType<ClanHelpRequestDialogController>()) != null, 5));
         Assert.Single(dialog.scrollView.GetComponentsInChildren<ClanHelpRequestPanelItemViewController>());

@@ -163,7 +163,7 @@ public class JobsRealmTests
         // Both sides get the battle report; the attacker opens it from the report inbox.
         Assert.NotNull(rival.City["combats"][march.objectId.ToString()]);
         Assert.True(GameSession.RunUntil(() => Singleton<NoticeStore>.Instance.notices.Values.Any(n => n.type == NoticeType.COMBAT), 10));
-        KrakenScreenController.Instance.ShowDialog<CombatDialogController>();
+        KrakenScreenController.Instance.bottomHud.actionMenuController.OnReportsButtonClick();
         CombatDialogController inbox = Shown<CombatDialogController>();
         Assert.True(GameSession.RunUntil(() => Singleton<CombatStore>.Instance.combatResults.GetValueOrDefault(march.objectId)?.completed == true, 10));
         ((CombatDialogItemController)inbox.tableView.GetCellAtRow(0)).OnViewButtonClicked();
@@ -415,7 +415,7 @@ public class JobsRealmTests
 
         // The scouts' report, opened from the report inbox: what stands in the rival's city.
         Assert.True(GameSession.RunUntil(() => Singleton<NoticeStore>.Instance.notices.Values.Any(n => n.type == NoticeType.SCOUT), 10));
-        KrakenScreenController.Instance.ShowDialog<CombatDialogController>();
+        KrakenScreenController.Instance.bottomHud.actionMenuController.OnReportsButtonClick();
         CombatDialogController inbox = Shown<CombatDialogController>();
         Assert.True(GameSession.RunUntil(() => Singleton<CombatStore>.Instance.scoutResults.ContainsKey(scout.objectId), 10));
         ((CombatDialogItemController)inbox.tableView.GetCellAtRow(0)).OnViewButtonClicked();
@@ -970,7 +970,7 @@ public class JobsRealmTests
         Assert.Null(Call((ok, failed) => NonessentialManager.PollWorldUserState((int)march.marchType, march.objectId, 0, data => ok(), Failed(failed))));
         // Its report, opened from the report inbox, shows the dragon that led it.
         Notice notice = Singleton<NoticeStore>.Instance.notices.Values.Single(n => n.type == NoticeType.GATHERING);
-        KrakenScreenController.Instance.ShowDialog<CombatDialogController>();
+        KrakenScreenController.Instance.bottomHud.actionMenuController.OnReportsButtonClick();
         CombatDialogController inbox = Shown<CombatDialogController>();
         Assert.True(GameSession.RunUntil(() => Singleton<CombatStore>.Instance.gatheringResults.GetValueOrDefault(notice.gatheringInstanceId)?.completed == true, 10));
         ((CombatDialogItemController)inbox.tableView.GetCellAtRow(0)).OnViewButtonClicked();

@@ -472,7 +472,7 @@ public class JobsSocialTests
 
         // Read from the report inbox (as the action menu opens it), then shared in the clan chat from the report,
         // where a clan mate may open it and an outsider may not.
-        KrakenScreenController.Instance.ShowDialog<CombatDialogController>();
+        KrakenScreenController.Instance.bottomHud.actionMenuController.OnReportsButtonClick();
         CombatDialogController inbox = Shown<CombatDialogController>();
         var row = (CombatDialogItemController)inbox.tableView.GetCellAtRow(0);
         Assert.True(GameSession.RunUntil(() => CombatStore.Instance.combatResults.ContainsKey(id), 20));
@@ -540,7 +540,7 @@ public class JobsSocialTests
         Assert.Equal(450, ((JObject)received.data["resources"]).Value<int>("1"));
 
         // Each opens from the report inbox.
-        KrakenScreenController.Instance.ShowDialog<CombatDialogController>();
+        KrakenScreenController.Instance.bottomHud.actionMenuController.OnReportsButtonClick();
         CombatDialogController inbox = Shown<CombatDialogController>();
         for (int row = 0; inbox.tableView.GetCellAtRow(row) != null; row++)
         {
@@ -598,7 +598,7 @@ public class JobsSocialTests
         Assert.True(GameSession.RunUntil(() => AllyStore.Instance.unlootableResources.GetValueOrDefault(ResourceType.GOLD) > 0, 20));
         long profit = AllyStore.Instance.unlootableResources.GetValueOrDefault(ResourceType.GOLD);
         float before = gold();
-        KrakenScreenController.Instance.ShowDialog<AllyDialogController>();
+        KrakenScreenController.Instance.bottomHud.actionMenuController.OnAlliesButtonClick();
         dialog = null;
         Assert.True(GameSession.RunUntil(() => (dialog = UnityEngine.Object.FindObjectOfType<AllyDialogController>()) != null && dialog.noticeFooter.container.activeSelf, 10));
         dialog.OnCollectClicked();
