@@ -454,8 +454,8 @@ public class JobsUiTests : IDisposable
         March march = null;
         Assert.True(GameSession.RunUntil(() => (march = RealmStore.Instance.userMarches.Values.FirstOrDefault(m => m.destinationSiteObjectId == target.objectId)) != null, 10), session.Trace);
 
-        // As the HUD's activity button opens it: the march's row lists its troops, a line a kind.
-        KrakenScreenController.Instance.ShowDialog<TroopActivityDialogController>();
+        // The HUD's activity button opens it: the march's row lists its troops, a line a kind.
+        KrakenScreenController.Instance.bottomHud.troopActivityButton.OnButtonClick();
         TroopActivityDialogController dialog = Shown<TroopActivityDialogController>();
         TableViewMarchItemController row = null;
         Assert.True(GameSession.RunUntil(() => (row = dialog.GetComponentsInChildren<TableViewMarchItemController>().FirstOrDefault(r => r.March != null && r.March.key == march.key)) != null, 5), session.Trace);
