@@ -730,18 +730,30 @@ public class JobsRealmTests
         session.BootToCity();
         Assert.Empty(RealmStore.Instance.bookmarks);
 
-        // As the realm's pin button opens the pin dialog and the player names the pin.
-        KrakenScreenController.Instance.ShowDialog<CreatePinDialogController>(12, 34, "Pin", null);
-        CreatePinDialogController dialog = null;
-        Assert.True(GameSession.RunUntil(() => (dialog = UnityEngine.Object.FindObjectOfType<CreatePinDialogController>()) != null, 5));
+        // In the realm a rival's city, tapped, opens the context menu whose header's pin button opens the
+        // pin dialog with the city's name; the player names the pin, and the header then offers to remove it.
+        ToTheRealm();
+        Site own = RealmStore.Instance.UserCitySite;
+        Site target = RivalCityInView(session, own.x + 20, own.y, out Account rival);
+        NavigationController.Instance.realmCameraController.CenterAt(target.x, target.y);
+        SiteController city = null;
+        Assert.True(GameSession.RunUntil(() => RealmController.Instance.siteControllers.TryGetValue(target.key, out city), 10));
+        Assert.True(city.OnClick());
+        RealmContextControlController menu = KrakenScreenController.Instance.realmContextControl;
+        Assert.True(GameSession.RunUntil(() => menu.gameObject.activeInHierarchy && target.key.Equals(menu.site?.key), 10));
+        RealmPinSiteButtonController pinButtons = menu.contextMenuItems.OfType<RealmContextControlHeaderController>().Single().pinController;
+        Assert.True(pinButtons.addPinButton.gameObject.activeSelf);
+        pinButtons.OnAddPinClicked();
+        CreatePinDialogController dialog = Shown<CreatePinDialogController>();
+        Assert.Equal("Rival", dialog.input.text);
         dialog.input.text = "Gold mine";
         dialog.OnPinClicked();
         Assert.True(GameSession.RunUntil(() => RealmStore.Instance.bookmarks.Count == 1, 10));
         Bookmark pin = RealmStore.Instance.bookmarks.Values.Single();
         Assert.Equal("Gold mine", pin.name);
-        Assert.Equal((int)Bookmark.Type.DEFAULT, pin.bookmarkType);
-        Assert.Equal(new[] { 12, 34 }, new[] { pin.x, pin.y });
-        Assert.Same(pin, RealmStore.Instance.GetBookmarkAt(12, 34));
+        Assert.Equal((int)Bookmark.Type.OPPONENT, pin.bookmarkType);
+        Assert.Equal(new[] { target.x, target.y }, new[] { pin.x, pin.y });
+        Assert.True(GameSession.RunUntil(() => pinButtons.removePinButton.gameObject.activeSelf && !pinButtons.addPinButton.gameObject.activeSelf, 5));
 
         int slots = session.Server.State.Config.Value<int>("max_bookmark_slots");
         for (int i = 1; i < slots; i++)
@@ -753,15 +765,14 @@ public class JobsRealmTests
 
         // In the realm the pin bar's button opens the pin list, by name: the first row's view button jumps to its pin,
         // whose coordinate the bar then shows; in its trash mode the second row's delete button removes its pin.
-        ToTheRealm();
         KrakenScreenController.Instance.pinBar.OnPinsButtonClicked();
         ((PinDialogItemController)Shown<PinDialogController>().tableView.GetCellAtRow(0)).OnViewButtonClicked();
         PinBarController bar = KrakenScreenController.Instance.pinBar;
-        Assert.True(GameSession.RunUntil(() => bar.xText.text == "12" && bar.yText.text == "34", 10), bar.xText.text + "," + bar.yText.text + session.Trace);
+        Assert.True(GameSession.RunUntil(() => bar.xText.text == target.x.ToString() && bar.yText.text == target.y.ToString(), 10), bar.xText.text + "," + bar.yText.text + session.Trace);
         // Its search button opens the coordinate dialog at the view's centre, whose search jumps to the coordinate typed.
         bar.OnSearchButtonClicked();
         CoordinateDialogController search = Shown<CoordinateDialogController>();
-        Assert.Equal("12", ((UnityEngine.UI.Text)search.xInput.placeholder).text);
+        Assert.Equal(target.x.ToString(), ((UnityEngine.UI.Text)search.xInput.placeholder).text);
         search.xInput.text = "40";
         search.yInput.text = "50";
         search.OnSearchButtonClicked();
