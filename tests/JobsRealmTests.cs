@@ -424,6 +424,7 @@ public class JobsRealmTests
         Assert.Equal("Rival", seen.targetName);
         Assert.Equal(120, seen.troops.Single(t => t.troopId == SPEARMAN).amount);
         Assert.Equal(rival.City["resources"]["1"].Value<long>("amount"), seen.res1);
+        Assert.Equal("Rival", report.usernameText.text);
         Assert.Equal(seen.troops.Count, report.GetComponentsInChildren<ScoutReportDialogTroopItemController>().Length);
         Assert.True(session.Errors.Length == 0, session.Trace);
     }
@@ -985,7 +986,9 @@ public class JobsRealmTests
         CombatDialogController inbox = Shown<CombatDialogController>();
         Assert.True(GameSession.RunUntil(() => Singleton<CombatStore>.Instance.gatheringResults.GetValueOrDefault(notice.gatheringInstanceId)?.completed == true, 10));
         ((CombatDialogItemController)inbox.tableView.GetCellAtRow(0)).OnViewButtonClicked();
-        Assert.Single(Shown<GatheringReportDialogController>().GetComponentsInChildren<BattleReportDialogDragonItemController>());
+        GatheringReportDialogController shown = Shown<GatheringReportDialogController>();
+        Assert.Single(shown.GetComponentsInChildren<BattleReportDialogDragonItemController>());
+        Assert.Contains(">400</color>", shown.gatheredCountText.text);
         ResourceGathering report = Singleton<CombatStore>.Instance.gatheringResults[notice.gatheringInstanceId];
         Assert.True(report.completed && report.IsSuccess);
         Assert.Equal(400, report.amountGathered);

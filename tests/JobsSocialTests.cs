@@ -547,7 +547,10 @@ public class JobsSocialTests
             ((CombatDialogItemController)inbox.tableView.GetCellAtRow(row)).OnViewButtonClicked();
         }
         Assert.Equal("Spy", Shown<ScoutedReportDialogController>().usernameText.text);
-        Assert.Contains(owner.Username, Shown<ResourceReportDialogController>().descText.text);
+        ResourceReportDialogController resources = Shown<ResourceReportDialogController>();
+        Assert.Contains(owner.Username, resources.descText.text);
+        Assert.Equal("450", resources.resourceLayout.tmpGoldCostText.text);
+        Assert.Contains(owner.Username, Shown<ReinforcementReportDialogController>().descText.text);
         Assert.True(session.Errors.Length == 0, session.Trace);
     }
 
