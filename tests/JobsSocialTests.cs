@@ -230,21 +230,24 @@ public class JobsSocialTests
         using var session = new GameSession();
         session.BootToCity();
 
-        GroupManager.CreateGroup("Deep Ones", "DEEP", "from below", false, true, true, data => GroupService.RefreshUserGroupStatus(), null);
+        // The own profile's clan button, with no clan, opens the clans to join, whose form founds a private clan for jewels.
+        KrakenScreenController.Instance.topHud.OnProfileButtonClicked();
+        Shown<ProfileDialogController>().OnClanButtonClicked();
+        ClanJoinDialogController found = Shown<ClanJoinDialogController>();
+        (found.nameInput.text, found.tagInput.text, found.descriptionInput.text, found.publicToggle.isOn) = ("Deep Ones", "DEEP", "from below", false);
+        found.OnCreateWithJewelsClicked();
         Assert.True(GameSession.RunUntil(() => GroupStore.Instance.group.val != null, 20), string.Join("\n", session.ServerLog));
         Assert.Equal(Role.OWNER, GroupStore.Instance.groupInfo.val.role);
         Assert.Equal(50, BankStore.Instance.bankAccountAmounts[2]);
         int groupId = GroupStore.Instance.groupId.Value;
 
-        // Requests wait (the clan hub, the own profile's clan button, shows the clan private); the owner hears of them by a
+        // Requests wait (the clan hub, opened as the clan is founded, shows the clan private); the owner hears of them by a
         // GROUP_ALERT notice. The join requests dialog (the hub's requests button) lists them under its header, and the second
         // row's accept button takes that player in.
         Account first = session.Server.State.CreateAccount("Suitor"), second = session.Server.State.CreateAccount("Rival");
         As(session, first, "game/group/request_join/", ("group_id", groupId));
         As(session, second, "game/group/request_join/", ("group_id", groupId));
         Assert.True(GameSession.RunUntil(() => GroupStore.Instance.joinRequests.Count == 2, 20), string.Join("\n", session.ServerLog));
-        KrakenScreenController.Instance.topHud.OnProfileButtonClicked();
-        Shown<ProfileDialogController>().OnClanButtonClicked();
         ClanHubInfoDialogController info = null;
         Assert.True(GameSession.RunUntil(() => (info = Shown<ClanHubDialogController>().viewMount.GetComponentInChildren<ClanHubInfoDialogController>())?.clanPrivacy.text == "Private", 20), session.Trace);
         info.ShowRequests();
@@ -259,13 +262,17 @@ public class JobsSocialTests
         Assert.True(session.Errors.Length == 0, session.Trace);
 
         // A member of the lowest rank may not kick; the owner may promote and kick, from the member's
-        // profile: its rank button opens the rank modal, where the rank picked is saved.
+        // profile (the hub's member list, the member's row): its rank button opens the rank modal, where the rank picked is saved.
         Reply refused = Call(session, rival, "game/group/drop_member/", ("group_id", groupId), ("member_id", Me(session).UserId));
         Assert.Equal("permission_denied", refused.Body.Value<string>("code"));
-        KrakenScreenController.Instance.HideDialog<ProfileDialogController>();
-        ProfileService.ProfileLink(rival.UserId);
+        KrakenScreenController.Instance.HideDialog<ClanJoinRequestDialog>();
+        info.ShowMemberList();
+        ClanMemberListDialogController list = Shown<ClanMemberListDialogController>();
+        ClanMemberViewController member = null;
+        Assert.True(GameSession.RunUntil(() => (member = list.memberTableView.GetComponentsInChildren<ClanMemberViewController>().FirstOrDefault(m => m.memberName.text == rival.Username)) != null, 20), session.Trace);
+        member.ViewGroupMember();
         ProfileDialogController profile = null;
-        Assert.True(GameSession.RunUntil(() => (profile = UnityEngine.Object.FindObjectOfType<ProfileDialogController>()) != null, 20));
+        Assert.True(GameSession.RunUntil(() => (profile = UnityEngine.Object.FindObjectOfType<ProfileDialogController>())?.rankName.text.Length > 0, 20));
         Assert.Equal("Juniory Associate Peon", profile.rankName.text);
         profile.OnRankButtonClicked();
         ClanMemberModalController ranks = UnityEngine.Object.FindObjectOfType<ClanMemberModalController>();
@@ -277,10 +284,19 @@ public class JobsSocialTests
         Assert.True(GameSession.RunUntil(() => !GroupStore.Instance.members.ContainsKey(rival.UserId), 20));
         Assert.Equal(JTokenType.Null, rival.City["group_info"].Type);
 
-        // The last member leaving ends the clan.
-        GroupManager.LeaveGroup(groupId, null, null);
+        // The hub's settings change the description; their leave button, for the last member, disbands the clan once confirmed.
+        KrakenScreenController.Instance.HideDialog<ProfileDialogController>();
+        KrakenScreenController.Instance.HideDialog<ClanMemberListDialogController>();
+        info.ShowClanSettings();
+        ClanSettingDialogController settings = Shown<ClanSettingDialogController>();
+        Assert.Equal("from below", settings.descriptionInput.text);
+        settings.OnDescriptionEditEnded("from the deep");
+        Assert.True(GameSession.RunUntil(() => GroupStore.Instance.group.val.description == "from the deep", 20), session.Trace);
+        settings.OnLeaveClanButtonClicked();
+        Shown<ConfirmationModalController>().OnContinueButtonClicked();
         Assert.True(GameSession.RunUntil(() => GroupStore.Instance.groupInfo.val == null, 20));
         Assert.Empty((JObject)session.Server.State.Shared["groups"]);
+        Assert.True(session.Errors.Length == 0, session.Trace);
     }
 
     [Fact]

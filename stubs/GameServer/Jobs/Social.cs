@@ -633,6 +633,7 @@ namespace GameServerStandIn
             AddMember(server, group, founder, ROLE_OWNER);
             answer["group_info"] = founder.City["group_info"].DeepClone();
             answer["user"] = state.User(founder);
+            answer["user_clan_chest_reward_stats"] = ClanChestStats(state, group);
             return answer;
         }
 
@@ -665,6 +666,7 @@ namespace GameServerStandIn
             if (group.Value<bool>("auto_accept_join"))
             {
                 AddMember(server, group, account, ROLE_LOWEST);
+                return Handlers.Answer(("group_info", account.City["group_info"]), ("user", state.User(account)), ("user_clan_chest_reward_stats", ClanChestStats(state, group)));
             }
             else
             {
