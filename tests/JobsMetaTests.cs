@@ -458,9 +458,9 @@ public class JobsMetaTests
         session.BootToCity();
         DurationQuestStore adventures = Singleton<DurationQuestStore>.Instance;
 
-        // As the activity menu's adventures row opens it: a row for each adventure offered, whose start
+        // The action menu's adventures button opens them: a row for each adventure offered, whose start
         // button takes the one free slot.
-        DurationQuestService.DurationQuestLink();
+        KrakenScreenController.Instance.bottomHud.actionMenuController.OnTimerQuestButtonClick();
         TimerQuestViewController errand = null, road = null;
         Assert.True(GameSession.RunUntil(() => (errand = Adventure("A quick errand for the villagers")) != null
             && (road = Adventure("Make the road to the hills safe")) != null, 20), session.Trace);
@@ -484,6 +484,16 @@ public class JobsMetaTests
         Assert.True(GameSession.RunUntil(() => adventures.QuestInfo.CityQuestSlotsRemaining == 1, 20));
         Assert.Equal(gold + 300, Gold());
         Assert.False(adventures.FindQuest(QuestType.CITY_TIMER_QUEST, id).Displayable);
+
+        // In a clan, the dialog's clan tab lists the clan's adventures, whose start button takes the clan's slot.
+        GroupManager.CreateGroup("Deep Ones", "DEEP", "from below", true, true, true, data => GroupService.RefreshUserGroupStatus(), null);
+        Assert.True(GameSession.RunUntil(() => Singleton<GroupStore>.Instance.isInGroup, 20), session.Trace);
+        Shown<TimerQuestDialogController>().ShowClanTimerQuests();
+        TimerQuestViewController caravan = null;
+        Assert.True(GameSession.RunUntil(() => (caravan = Adventure("Guard the caravan together")) != null, 5), session.Trace);
+        caravan.OnStartQuest();
+        Assert.True(GameSession.RunUntil(() => adventures.QuestInfo.clanQuests.Single().Started, 20), session.Trace);
+        Assert.Equal(0, adventures.QuestInfo.ClanQuestSlotsRemaining);
         Assert.Empty(session.LoggedExceptions);
     }
 
