@@ -393,23 +393,33 @@ public class JobsSocialTests
     {
         using var session = new GameSession();
         session.BootToCity();
-        var (rival, groupId) = RivalClan(session, true);
+        var (rival, _) = RivalClan(session, true);
         // The rival's city holds more troops than ours.
         var pool = (JObject)((JObject)rival.City["user_troops"]).Properties().First().Value;
         var amounts = (JObject)((JObject)pool.Properties().First().Value)["amount"];
         amounts[amounts.Properties().First().Name] = amounts.Properties().First().Value.Value<long>() + 1000;
 
-        LeaderboardPacket users = null, clans = null;
-        LeaderboardManager.GetUserPowerLeaderboard(p => users = p);
-        LeaderboardManager.GetGroupPowerLeaderboard(p => clans = p);
-        Assert.True(GameSession.RunUntil(() => users != null && clans != null, 20), string.Join("\n", session.ServerLog));
+        // The own profile (the top HUD's profile button) opens the leaderboards on the players' power.
+        KrakenScreenController.Instance.topHud.OnProfileButtonClicked();
+        Shown<ProfileDialogController>().OnLeaderboardButtonClicked();
+        LeaderboardDialogController board = Shown<LeaderboardDialogController>();
+        Func<Tacticsoft.TableView, int, BaseLeaderboardItemController> row = (table, index) => (BaseLeaderboardItemController)table.GetCellAtRow(index);
+        Assert.True(GameSession.RunUntil(() => row(board.userPowerTab.tableView, 1) != null, 20), session.Trace);
 
-        Assert.Equal(new[] { rival.UserId, UserStore.Instance.gameUser.userId }, users.userPowerLeaderboardLeaders.Select(u => u.userId));
-        Assert.Equal(2, users.userPowerLeaderboardUserInfo.rank);
+        Assert.Contains(rival.Username, row(board.userPowerTab.tableView, 0).title.text);
+        Assert.Equal("2.", row(board.userPowerTab.tableView, 1).rank.text);
         // Others see the power the player's profile shows: buildings, researches and troops.
-        Assert.Equal(ProfileService.GetPower(), users.userPowerLeaderboardUserInfo.score);
-        Assert.Equal(groupId, clans.groupPowerLeaderboardLeaders.Single().groupId);
-        Assert.Null(clans.groupPowerLeaderboardUserInfo);
+        Assert.Equal("Might: " + KrakenUtility.FormatDecimal(ProfileService.GetPower()), row(board.userPowerTab.tableView, 1).subtitle.text);
+        Assert.True(row(board.userPowerTab.tableView, 1).ownItemView.activeSelf);
+
+        // The clans' tab lists the rival's clan alone.
+        board.userPowerTab.isOn = false;
+        board.groupPowerTab.isOn = true;
+        board.OnTabClicked(true);
+        Assert.True(GameSession.RunUntil(() => row(board.groupPowerTab.tableView, 0) != null, 20), session.Trace);
+        Assert.Contains("Krakens " + rival.UserId, row(board.groupPowerTab.tableView, 0).title.text);
+        Assert.Null(board.groupPowerTab.tableView.GetCellAtRow(1));
+        Assert.True(session.Errors.Length == 0, session.Trace);
     }
 
     /// <summary>
