@@ -252,9 +252,13 @@ public class JobsMetaTests
         session.BootToCity();
         float gold = Gold();
 
-        // The store button opens the store on a tab; the bundle's tile opens its contents (again after its back button, its
-        // rows reused), whose button buys it.
-        StoreService.StoreLink(StoreMenuController.Tab.Chest);
+        // The action menu's shop button opens the store, where the chest tab is tapped; the bundle's tile opens its contents
+        // (again after its back button, its rows reused), whose button buys it.
+        KrakenScreenController.Instance.bottomHud.actionMenuController.OnShopButtonClick();
+        StoreMenuController store = Shown<StoreMenuController>();
+        store.bundleTab.isOn = false;
+        store.chestTab.isOn = true;
+        store.OnTabClicked(true);
         Func<StoreMenuDailyChestItemController> tile = () => KrakenScreenController.Instance.GetComponentsInChildren<StoreMenuDailyChestItemController>().FirstOrDefault(t => t.title.text == "Pouch Bundle");
         Assert.True(GameSession.RunUntil(() => tile() != null, 5));
         tile().OnViewDetails();
