@@ -571,12 +571,16 @@ public class JobsSocialTests
         Func<float> gold = () => ResourceStore.Instance.serverResources[(int)ResourceType.GOLD].amount;
         float start = gold();
 
-        // The ally dialog (opened on its search tab) finds both by name; each row's hire button hires its player.
-        AllyService.AllyLink(AllyDialogController.TabIndex.SearchTab);
+        // The ally dialog (the action menu's allies button opens it on its search tab, with no notice to read) finds both by
+        // name; each row's hire button hires its player.
+        KrakenScreenController.Instance.bottomHud.actionMenuController.OnAlliesButtonClick();
         AllyDialogController dialog = Shown<AllyDialogController>();
         dialog.OnSearchToggleClicked();
         dialog.OnUsernameInputEndEdit("a");
         Assert.True(GameSession.RunUntil(() => dialog.searchTab.tableView.GetCellAtRow(1) != null, 20), session.Trace);
+        string names = string.Concat(Enumerable.Range(0, 2).Select(row => ((AllyDialogAllyItemController)dialog.searchTab.tableView.GetCellAtRow(row)).username.text));
+        Assert.Contains("Rival", names);
+        Assert.Contains("Raider", names);
         for (int row = 0; row < 2; row++)
         {
             ((AllyDialogAllyItemController)dialog.searchTab.tableView.GetCellAtRow(row)).OnHireButtonClicked();
