@@ -538,12 +538,23 @@ public class JobsMetaTests
     {
         using var session = new GameSession();
         session.BootToCity();
-        var news = new StartupNotice { type = 0, text = "Read the news", url = "action://remote_request?{\"path\":\"game/message/set_notices_last_viewed_id/\",\"data\":{\"last_viewed_id\":1}}" };
+        // The studio links its startup notice to a request the game makes for the player: the first notice is viewed.
+        var notice = (JObject)session.Server.State.Seed["startup_notice"]["notice"];
+        notice["url"] = "action://remote_request?{\"path\":\"game/message/set_notices_last_viewed_id/\",\"data\":{\"last_viewed_id\":1}}";
+        notice["action_text"] = "Read the news";
+        session.Stop();
+        session.Boot();
 
-        news.GotoAction();
-
-        Assert.True(GameSession.RunUntil(() => session.Answered("game/message/set_notices_last_viewed_id/"), 20));
+        // On the next start the notice shows; its goto button, labelled as the studio says, runs the request, and its OK goes on.
+        NotificationModalController shown = null;
+        Assert.True(GameSession.RunUntil(() => (shown = UnityEngine.Object.FindObjectOfType<NotificationModalController>()) != null && shown.gotoButton.gameObject.activeSelf, 30));
+        Assert.Equal(notice.Value<string>("text"), shown.messageText.text);
+        Assert.Equal("Read the news", shown.gotoButtonText.text);
+        shown.gotoButton.onClick.Invoke();
+        Assert.True(GameSession.RunUntil(() => session.Answered("game/message/set_notices_last_viewed_id/"), 20), session.Trace);
         Assert.Equal(1, City(session).Value<int>("notices_last_viewed_id"));
+        GameSession.AcceptStartupNotice();
+        Assert.True(GameSession.RunUntil(() => UnityEngine.SceneManagement.SceneManager.GetSceneByName("City").isLoaded && session.Answered("game/poll/notices/"), 30));
 
         // A review request asks whether the player enjoys the game, then to rate it in the store.
         new StartupNotice { type = 0, url = "action://review_request?{}" }.GotoAction();
@@ -557,12 +568,11 @@ public class JobsMetaTests
         Assert.NotEqual(0, PreferenceStore.Instance.lastReviewDate);
         Assert.Empty(session.Errors);
 
+        // A restart action starts the game over, the notice (seen once) not shown again.
         session.ClearServerLog();
         new StartupNotice { type = 1, url = "action://restart?{}" }.GotoAction();
-
-        // The server's startup notice shows on this later start, once; its OK goes on into the game.
-        Assert.Equal(session.Server.State.Seed["startup_notice"]["notice"].Value<string>("text"), GameSession.AcceptStartupNotice().messageText.text);
         Assert.True(GameSession.RunUntil(() => session.Answered("game/auth/login/") && session.Answered("game/poll/notices/"), 30));
+        Assert.Null(UnityEngine.Object.FindObjectOfType<NotificationModalController>());
         session.ClearServerLog();
         KrakenApplication.Instance.Restart();
         Assert.True(GameSession.RunUntil(() => session.Answered("game/auth/login/") && session.Answered("game/poll/notices/"), 30));
