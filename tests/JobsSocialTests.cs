@@ -411,14 +411,24 @@ public class JobsSocialTests
         // Others see the power the player's profile shows: buildings, researches and troops.
         Assert.Equal("Might: " + KrakenUtility.FormatDecimal(ProfileService.GetPower()), row(board.userPowerTab.tableView, 1).subtitle.text);
         Assert.True(row(board.userPowerTab.tableView, 1).ownItemView.activeSelf);
+        // The rival's row leads to the rival's profile, with the rival's clan.
+        row(board.userPowerTab.tableView, 0).OnDetailButtonClicked();
+        ProfileDialogController profile = null;
+        Assert.True(GameSession.RunUntil(() => (profile = UnityEngine.Object.FindObjectOfType<ProfileDialogController>()) != null && profile.username.text == rival.Username, 20), session.Trace);
+        Assert.Equal("[K" + rival.UserId + "]", profile.clanTag.text);
+        profile.OnBackButtonClicked();
 
-        // The clans' tab lists the rival's clan alone.
+        // The clans' tab lists the rival's clan alone, whose row leads to its info: its power and rank.
         board.userPowerTab.isOn = false;
         board.groupPowerTab.isOn = true;
         board.OnTabClicked(true);
         Assert.True(GameSession.RunUntil(() => row(board.groupPowerTab.tableView, 0) != null, 20), session.Trace);
         Assert.Contains("Krakens " + rival.UserId, row(board.groupPowerTab.tableView, 0).title.text);
         Assert.Null(board.groupPowerTab.tableView.GetCellAtRow(1));
+        row(board.groupPowerTab.tableView, 0).OnDetailButtonClicked();
+        ClanHubInfoDialogController clan = null;
+        Assert.True(GameSession.RunUntil(() => (clan = UnityEngine.Object.FindObjectOfType<ClanHubInfoDialogController>()) != null && clan.leaderboardRank.text == "1", 20), session.Trace);
+        Assert.Contains("Krakens " + rival.UserId, clan.clanName.text);
         Assert.True(session.Errors.Length == 0, session.Trace);
     }
 
