@@ -344,14 +344,19 @@ public class JobsSocialTests
         Assert.Equal(rival.Username, packet.otherUser.user.username);
         Assert.Equal(groupId, packet.otherUser.groupInfo.groupId);
 
-        // A paid rename takes the jewels and renames everywhere. The own profile (the top HUD's profile
-        // button) lists its stats by category; its avatar button opens the avatar chooser, where the free
-        // avatar, the only one shown, is picked and kept with the done button.
-        UserManager.BuyUsernameChange(100, "Seafarer");
-        Assert.True(GameSession.RunUntil(() => UserStore.Instance.gameUser.username == "Seafarer", 20));
+        // The own profile (the top HUD's profile button): its rename button's paid rename, confirmed at its
+        // price, takes the jewels and renames everywhere. It lists its stats by category; its avatar button
+        // opens the avatar chooser, where the free avatar, the only one shown, is picked and kept with the done button.
         KrakenScreenController.Instance.topHud.OnProfileButtonClicked();
-        ProfileDialogController profile = null;
-        Assert.True(GameSession.RunUntil(() => (profile = UnityEngine.Object.FindObjectOfType<ProfileDialogController>()) != null, 5));
+        ProfileDialogController profile = Shown<ProfileDialogController>();
+        profile.OnRenameButtonClicked();
+        PaidNameChangeModalController rename = Shown<PaidNameChangeModalController>();
+        Assert.Equal("100", rename.priceText.text);
+        rename.usernameField.text = "Seafarer";
+        rename.OnUsernameChanged();
+        rename.OnRenameButtonClicked();
+        Shown<ConfirmationModalController>().OnContinueButtonClicked();
+        Assert.True(GameSession.RunUntil(() => UserStore.Instance.gameUser.username == "Seafarer" && profile.username.text == "Seafarer", 20), session.Trace);
         StatsDisplay stats = profile.statsDisplay;
         Assert.Contains(stats.collectionView.GetComponentsInChildren<AttributeDisplayItem>(), row => row.tmpAttributeName.text == "Troops Available");
         Assert.NotEmpty(stats.collectionView.GetComponentsInChildren<ListTitleDisplayItem>());
