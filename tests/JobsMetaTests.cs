@@ -83,10 +83,10 @@ public class JobsMetaTests
         return session.ServerLog.Any(line => line.StartsWith(path + " ", StringComparison.Ordinal) && line.Contains("-> 400"));
     }
 
-    /// <summary>The gold pouches' row of the inventory, as the resource token link (gold short) opens it on its gold tab.</summary>
+    /// <summary>The gold pouches' row of the inventory, as the top HUD's gold meter opens it on its gold tab.</summary>
     private static InventoryItemController PouchRow()
     {
-        InventoryService.ResourceTokenLink(ResourceType.GOLD);
+        KrakenScreenController.Instance.topHud.OnGoldClicked();
         return Shown<InventoryItemController>();
     }
 
