@@ -360,14 +360,19 @@ public class JobsSocialTests
         Assert.Equal(rival.Username, packet.otherUser.user.username);
         Assert.Equal(groupId, packet.otherUser.groupInfo.groupId);
 
-        // A paid rename takes the jewels and renames everywhere. The own profile (the top HUD's profile
-        // button) lists its stats by category; its avatar button opens the avatar chooser, where the free
-        // avatar, the only one shown, is picked and kept with the done button.
-        UserManager.BuyUsernameChange(100, "Seafarer");
-        Assert.True(GameSession.RunUntil(() => UserStore.Instance.gameUser.username == "Seafarer", 20));
+        // The own profile (the top HUD's profile button): its rename button's paid rename, confirmed at its
+        // price, takes the jewels and renames everywhere. It lists its stats by category; its avatar button
+        // opens the avatar chooser, where the free avatar, the only one shown, is picked and kept with the done button.
         KrakenScreenController.Instance.topHud.OnProfileButtonClicked();
-        ProfileDialogController profile = null;
-        Assert.True(GameSession.RunUntil(() => (profile = UnityEngine.Object.FindObjectOfType<ProfileDialogController>()) != null, 5));
+        ProfileDialogController profile = Shown<ProfileDialogController>();
+        profile.OnRenameButtonClicked();
+        PaidNameChangeModalController rename = Shown<PaidNameChangeModalController>();
+        Assert.Equal("100", rename.priceText.text);
+        rename.usernameField.text = "Seafarer";
+        rename.OnUsernameChanged();
+        rename.OnRenameButtonClicked();
+        Shown<ConfirmationModalController>().OnContinueButtonClicked();
+        Assert.True(GameSession.RunUntil(() => UserStore.Instance.gameUser.username == "Seafarer" && profile.username.text == "Seafarer", 20), session.Trace);
         StatsDisplay stats = profile.statsDisplay;
         Assert.Contains(stats.collectionView.GetComponentsInChildren<AttributeDisplayItem>(), row => row.tmpAttributeName.text == "Troops Available");
         Assert.NotEmpty(stats.collectionView.GetComponentsInChildren<ListTitleDisplayItem>());
@@ -409,23 +414,43 @@ public class JobsSocialTests
     {
         using var session = new GameSession();
         session.BootToCity();
-        var (rival, groupId) = RivalClan(session, true);
+        var (rival, _) = RivalClan(session, true);
         // The rival's city holds more troops than ours.
         var pool = (JObject)((JObject)rival.City["user_troops"]).Properties().First().Value;
         var amounts = (JObject)((JObject)pool.Properties().First().Value)["amount"];
         amounts[amounts.Properties().First().Name] = amounts.Properties().First().Value.Value<long>() + 1000;
 
-        LeaderboardPacket users = null, clans = null;
-        LeaderboardManager.GetUserPowerLeaderboard(p => users = p);
-        LeaderboardManager.GetGroupPowerLeaderboard(p => clans = p);
-        Assert.True(GameSession.RunUntil(() => users != null && clans != null, 20), string.Join("\n", session.ServerLog));
+        // The own profile (the top HUD's profile button) opens the leaderboards on the players' power.
+        KrakenScreenController.Instance.topHud.OnProfileButtonClicked();
+        Shown<ProfileDialogController>().OnLeaderboardButtonClicked();
+        LeaderboardDialogController board = Shown<LeaderboardDialogController>();
+        Func<Tacticsoft.TableView, int, BaseLeaderboardItemController> row = (table, index) => (BaseLeaderboardItemController)table.GetCellAtRow(index);
+        Assert.True(GameSession.RunUntil(() => row(board.userPowerTab.tableView, 1) != null, 20), session.Trace);
 
-        Assert.Equal(new[] { rival.UserId, UserStore.Instance.gameUser.userId }, users.userPowerLeaderboardLeaders.Select(u => u.userId));
-        Assert.Equal(2, users.userPowerLeaderboardUserInfo.rank);
+        Assert.Contains(rival.Username, row(board.userPowerTab.tableView, 0).title.text);
+        Assert.Equal("2.", row(board.userPowerTab.tableView, 1).rank.text);
         // Others see the power the player's profile shows: buildings, researches and troops.
-        Assert.Equal(ProfileService.GetPower(), users.userPowerLeaderboardUserInfo.score);
-        Assert.Equal(groupId, clans.groupPowerLeaderboardLeaders.Single().groupId);
-        Assert.Null(clans.groupPowerLeaderboardUserInfo);
+        Assert.Equal("Might: " + KrakenUtility.FormatDecimal(ProfileService.GetPower()), row(board.userPowerTab.tableView, 1).subtitle.text);
+        Assert.True(row(board.userPowerTab.tableView, 1).ownItemView.activeSelf);
+        // The rival's row leads to the rival's profile, with the rival's clan.
+        row(board.userPowerTab.tableView, 0).OnDetailButtonClicked();
+        ProfileDialogController profile = null;
+        Assert.True(GameSession.RunUntil(() => (profile = UnityEngine.Object.FindObjectOfType<ProfileDialogController>()) != null && profile.username.text == rival.Username, 20), session.Trace);
+        Assert.Equal("[K" + rival.UserId + "]", profile.clanTag.text);
+        profile.OnBackButtonClicked();
+
+        // The clans' tab lists the rival's clan alone, whose row leads to its info: its power and rank.
+        board.userPowerTab.isOn = false;
+        board.groupPowerTab.isOn = true;
+        board.OnTabClicked(true);
+        Assert.True(GameSession.RunUntil(() => row(board.groupPowerTab.tableView, 0) != null, 20), session.Trace);
+        Assert.Contains("Krakens " + rival.UserId, row(board.groupPowerTab.tableView, 0).title.text);
+        Assert.Null(board.groupPowerTab.tableView.GetCellAtRow(1));
+        row(board.groupPowerTab.tableView, 0).OnDetailButtonClicked();
+        ClanHubInfoDialogController clan = null;
+        Assert.True(GameSession.RunUntil(() => (clan = UnityEngine.Object.FindObjectOfType<ClanHubInfoDialogController>()) != null && clan.leaderboardRank.text == "1", 20), session.Trace);
+        Assert.Contains("Krakens " + rival.UserId, clan.clanName.text);
+        Assert.True(session.Errors.Length == 0, session.Trace);
     }
 
     /// <summary>
@@ -580,12 +605,16 @@ public class JobsSocialTests
         Func<float> gold = () => ResourceStore.Instance.serverResources[(int)ResourceType.GOLD].amount;
         float start = gold();
 
-        // The ally dialog (opened on its search tab) finds both by name; each row's hire button hires its player.
-        AllyService.AllyLink(AllyDialogController.TabIndex.SearchTab);
+        // The ally dialog (the action menu's allies button opens it on its search tab, with no notice to read) finds both by
+        // name; each row's hire button hires its player.
+        KrakenScreenController.Instance.bottomHud.actionMenuController.OnAlliesButtonClick();
         AllyDialogController dialog = Shown<AllyDialogController>();
         dialog.OnSearchToggleClicked();
         dialog.OnUsernameInputEndEdit("a");
         Assert.True(GameSession.RunUntil(() => dialog.searchTab.tableView.GetCellAtRow(1) != null, 20), session.Trace);
+        string names = string.Concat(Enumerable.Range(0, 2).Select(row => ((AllyDialogAllyItemController)dialog.searchTab.tableView.GetCellAtRow(row)).username.text));
+        Assert.Contains("Rival", names);
+        Assert.Contains("Raider", names);
         for (int row = 0; row < 2; row++)
         {
             ((AllyDialogAllyItemController)dialog.searchTab.tableView.GetCellAtRow(row)).OnHireButtonClicked();
