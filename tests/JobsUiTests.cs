@@ -338,9 +338,9 @@ public class JobsUiTests : IDisposable
     {
         WithEggAndStone();
 
-        // As the action menu's dragon button opens it: the egg's page, whose hatch button hatches it (the
+        // The action menu's dragon button opens it: the egg's page, whose hatch button hatches it (the
         // egg's clip, art not here, ends with the event that ends the hatch).
-        HeroService.HeroDialogLink();
+        KrakenScreenController.Instance.bottomHud.actionMenuController.OnDragonButtonClick();
         DragonSpireDialogController spire = Shown<DragonSpireDialogController>();
         spire.OnDragonHatchButtonClicked();
         Assert.True(GameSession.RunUntil(() => Dragon.active, 10), session.Trace);
