@@ -621,6 +621,8 @@ namespace Host
                     plot.GetComponent<CityLayoutLandController>().landId = landId;
                     plot.transform.localPosition = new Vector3(landId * CityLayoutController.LAND_SIZE, 0f, 0f);
                 }
+                // The city's wall, whose bubble (shown while no plot is selected) opens the city's defence.
+                Blanks.Child(component, "WallContextBubble", new[] { typeof(WallContextBubble) }, SceneReferences(new List<Component>()));
             };
             // A plot's progress bar: its style is the one its timer driver drives, showing the time left.
             settings["BuildingProgressBarController"] = component =>

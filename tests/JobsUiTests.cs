@@ -304,11 +304,13 @@ public class JobsUiTests : IDisposable
         HeroManager.HireHero(emberwing, data => { });
         Assert.True(GameSession.RunUntil(() => HeroStore.Instance.userHeroes.GetValueOrDefault(emberwing)?.active == true, 10), session.Trace);
 
-        // As the wall's bubble opens it: the dragon's grid item is tapped, and closing the dialog saves the choice.
-        KrakenScreenController.Instance.ShowDialog<CityDefenceDialogController>();
+        // The wall's bubble opens it: the dragon's grid item is tapped, and closing the dialog saves the choice.
+        Assert.True(Shown<WallContextBubble>().OnClick());
         CityDefenceDialogController dialog = Shown<CityDefenceDialogController>();
         Assert.Equal(1, dialog.GetItemCount());
         dialog.OnItemSelected(0);
+        // The city's power with the dragon, as the server counts it.
+        Assert.True(GameSession.RunUntil(() => dialog.powerText.text != "" && dialog.powerText.text != "0", 5), dialog.powerText.text + session.Trace);
         dialog.SaveAssignedHeroes();
 
         Assert.True(GameSession.RunUntil(() => HeroStore.Instance.userHeroes[emberwing].defending, 10), session.Trace);
