@@ -415,9 +415,11 @@ public class JobsUiTests : IDisposable
     {
         WithEggAndStone();
 
-        // As a new stone's toast opens it, over the spire: the stone is picked from the grid, its tray
+        // The new stone's toast, tapped, opens it over the spire: the stone is picked from the grid, its tray
         // shown, and its equip button pressed.
-        EquipmentService.EquipmentLink(1);
+        KrakenToastOverlayController toast = KrakenScreenController.Instance.toastOverlay;
+        Assert.True(GameSession.RunUntil(() => toast.toastWrapper.activeSelf && toast.toastTitle.text == "Equipment Collected", 30), toast.toastTitle.text + session.Trace);
+        toast.OnToastClick();
         Shown<DragonSpireDialogController>();
         EquipmentSelectionDialogController selection = Shown<EquipmentSelectionDialogController>();
         Assert.Single(selection.itemGridView.GetComponentsInChildren<EquipmentSelectionItem>());
