@@ -446,25 +446,37 @@ public class JobsRealmTests
         Assert.Contains("clan mates", Call((ok, failed) => WorldManager.SendUserResourceMarch(target.objectId, target.x, target.y, 0, 500, 0, 0, p => ok(), Failed(failed))));
         Assert.Equal(food, me.City["resources"]["2"].Value<long>("amount"));
 
-        lock (session.Server.State)
-        {
-            foreach (Account member in new[] { me, mate })
-            {
-                member.City["group_info"] = new JObject { ["group_id"] = 7, ["role"] = 140, ["group_name"] = "Seven", ["group_tag"] = "SVN" };
-            }
-        }
+        int groupId = Send(session, mate, "game/group/create_group/", ("name", "Seven"), ("tag", "SVN"), ("description", "we send"),
+            ("auto_accept_join", "True"), ("allow_join", "True"), ("use_points", "True"))["group_info"].Value<int>("group_id");
+        GroupManager.RequestJoin(groupId, null, null);
+        Assert.True(GameSession.RunUntil(() => GroupStore.Instance.isInGroup, 20));
+        Browse(own.x + 3, own.y);
+        Assert.True(GameSession.RunUntil(() => CitySite(mate.UserId)?.OwnedByMyClan == true, 10));
+        target = CitySite(mate.UserId);
         // More than the city holds: refused.
-        Assert.Contains("Not enough", Call((ok, failed) => WorldManager.SendUserResourceMarch(target.objectId, target.x, target.y, 0, food + 1, 0, 0, p => ok(), Failed(failed))));
+        Assert.Contains("Not enough", Call((ok, failed) => WorldManager.SendUserResourceMarch(target.objectId, target.x, target.y, 0, food * 2, 0, 0, p => ok(), Failed(failed))));
 
-        // The starting city's Logistics research lets it send resources, for a tax. As the send
-        // resources dialog sends them: the carts take what was picked; the mate gets it less the tax.
+        // The starting city's Logistics research lets it send resources, for a tax. The mate's city
+        // menu's gifting button opens the send resources dialog: the carts take what was picked; the
+        // mate gets it less the tax.
         Assert.True(AttributeStore.Instance.Query(AttributeType.RESOURCE_SENDING_CAP) >= 500);
         long tax = (long)(500 * (AttributeStore.Instance.Query(AttributeType.RESOURCE_SENDING_TAX) / 100.0));
         Assert.True(tax > 0);
-        KrakenScreenController.Instance.ShowDialog<SendResourcesDialogController>(target);
-        SendResourcesDialogController dialog = null;
-        Assert.True(GameSession.RunUntil(() => (dialog = UnityEngine.Object.FindObjectOfType<SendResourcesDialogController>()) != null, 5));
+        KrakenScreenController.Instance.ShowRealmMenu(target, true);
+        RealmContextControlSiteButtonItemController buttons = KrakenScreenController.Instance.realmContextControl.contextMenuItems.OfType<RealmContextControlSiteButtonItemController>().Single();
+        Assert.True(buttons.giftingButton.gameObject.activeSelf && buttons.giftingButton.Actionable);
+        buttons.OnGiftingButtonClicked();
+        SendResourcesDialogController dialog = Shown<SendResourcesDialogController>();
+        // To the mate, a row a resource, each with its tax; the food row's 500 counts against the carts' cap.
+        Assert.Contains("Rival", dialog.recipientText.text);
+        Assert.Equal(dialog.GetNumberOfRowsForTableView(dialog.tableView), dialog.tableView.GetComponentsInChildren<SendResourcesDialogItemController>().Count(row => row.taxText.text.StartsWith("Tax")));
         dialog.SetResourceCount(ResourceType.FOOD, 500);
+        Assert.StartsWith("500 / ", dialog.carryCapText.text);
+        lock (session.Server.State)
+        {
+            food = me.City["resources"]["2"].Value<long>("amount");
+            mateFood = mate.City["resources"]["2"].Value<long>("amount");
+        }
         dialog.OnSendButtonClicked();
         March carts = null;
         Assert.True(GameSession.RunUntil(() => (carts = RealmStore.Instance.userMarches.Values.FirstOrDefault(m => m.marchType == MarchType.USER_RESOURCE)) != null, 10));
@@ -476,6 +488,7 @@ public class JobsRealmTests
         Assert.True(GameSession.RunUntil(() => RealmStore.Instance.userMarches.GetValueOrDefault(carts.key)?.returning == true, 10));
         Assert.Equal(mateFood + 500 - tax, mate.City["resources"]["2"].Value<long>("amount"));
         Assert.Equal(0UL, RealmStore.Instance.userMarches[carts.key].GetAccumulatedComponentSize(RealmComponentType.RESOURCE));
+        Assert.Empty(session.LoggedExceptions);
     }
 
     private const int EMBERWING = 1;
