@@ -807,6 +807,12 @@ public class JobsRealmTests
         modal.OnContinueButtonClicked();
     }
 
+    /// <summary>The buttons of the realm's context menu.</summary>
+    private static RealmContextControlSiteButtonItemController MenuButtons()
+    {
+        return KrakenScreenController.Instance.realmContextControl.contextMenuItems.OfType<RealmContextControlSiteButtonItemController>().Single();
+    }
+
     /// <summary>The item row of the inventory tab the link opens (the city menu's shield or teleport button).</summary>
     private static InventoryItemController ItemRow<TTab>(Action link) where TTab : AbstractInventoryController
     {
@@ -834,23 +840,30 @@ public class JobsRealmTests
         WorldService.TeleportCall(button, own.x + 5, own.y);
         Assert.True(Alerted("no teleport"));
 
-        // The shield, used from the shield inventory on the own city; another one asks first, and there is none left.
+        // The shield, used from the shield inventory the own city's menu opens; another one asks first, and there is none left.
         Assert.False(WorldService.IsUserShielded);
         Assert.True(WorldService.CanShield(own.x, own.y));
-        ItemRow<ShieldInventoryController>(InventoryService.ShieldLink).Use();
+        KrakenScreenController.Instance.ShowRealmMenu(own, true);
+        ItemRow<ShieldInventoryController>(MenuButtons().OnShieldButtonClicked).Use();
         Assert.True(GameSession.RunUntil(() => WorldService.IsUserShielded, 10));
         Assert.Equal(0, Singleton<ItemStore>.Instance.userItems[1906000001].count);
         WorldService.ApplyShieldCall(button, 1906000001);
         Agree("replace the existing one");
         Assert.True(Alerted("no such shield"));
 
-        // The teleport, used from the teleport inventory opened on the place (the shield's loss confirmed):
-        // a casting march; when it lands the city stands at the new place, unshielded.
+        // The teleport, used from the teleport inventory the place's menu opens on the map (the shield's loss
+        // confirmed): a casting march; when it lands the city stands at the new place, unshielded.
         lock (session.Server.State)
         {
             me.City["user_items"]["1901000001"] = new JObject { ["count"] = 1, ["counter_unit_id"] = 1901000001, ["last_modified"] = 0 };
         }
-        ItemRow<TeleportInventoryController>(() => InventoryService.TeleportLink(own.x + 5, own.y)).Use();
+        ToTheRealm();
+        NavigationController.Instance.realmCameraController.CenterAt(own.x + 5, own.y);
+        RealmLayoutTileController place = null;
+        Assert.True(GameSession.RunUntil(() => (place = UnityEngine.Object.FindObjectOfType<RealmLayoutController>().GetTileController(own.x + 5, own.y)) != null, 10));
+        Assert.True(place.OnClick());
+        Assert.True(GameSession.RunUntil(() => KrakenScreenController.Instance.realmContextControl.tile == place && MenuButtons().teleportButton.Actionable, 10));
+        ItemRow<TeleportInventoryController>(MenuButtons().OnTeleportButtonClicked).Use();
         Agree("shield on your city will be removed");
         Assert.True(GameSession.RunUntil(() => WorldService.IsUserTeleporting, 5));
         Arrive(session, me, RealmStore.Instance.userMarches.Values.Single(m => m.marchType == MarchType.USER_CASTING));
@@ -858,6 +871,7 @@ public class JobsRealmTests
         Assert.True(GameSession.RunUntil(() => RealmStore.Instance.UserCitySite.x == own.x + 5, 10));
         Assert.False(WorldService.IsUserShielded);
         Assert.False(WorldService.IsUserTeleporting);
+        Assert.Empty(session.LoggedExceptions);
     }
 
     [Fact]
