@@ -99,11 +99,13 @@ public class JobsUiTests : IDisposable
         SingletonBehaviour<PollController>.Instance.PerformClanRallyPoll(RealmStore.Instance);
         Activity rally = null;
         Assert.True(GameSession.RunUntil(() => (rally = RealmStore.Instance.activities.GetValueOrDefault(RealmObject.GetObjectKey((int)ActivityType.OFFENSIVE_REINFORCE, rallyId))) != null, 10), session.Trace);
-        Activity combat = RealmStore.Instance.activities[RealmObject.GetObjectKey((int)ActivityType.COMBAT, rallyId)];
         March initiator = RealmStore.Instance.marches[RealmObject.GetObjectKey((int)MarchType.USER_OFFENSIVE_STATIC, rallyId)];
 
-        // As the rallies list's view button opens it.
-        KrakenScreenController.Instance.ShowDialog<TroopActivityRallyInfoDialogController>(combat, rally, initiator);
+        // The HUD's activity button opens the clan's rallies, whose row's view button opens it.
+        KrakenScreenController.Instance.bottomHud.troopActivityButton.OnButtonClick();
+        TroopActivityDialogRallyItemController row = null;
+        Assert.True(GameSession.RunUntil(() => (row = Shown<TroopActivityDialogController>().GetComponentInChildren<TroopActivityDialogRallyItemController>()) != null, 5), session.Trace);
+        row.OnViewButtonClicked();
         TroopActivityRallyInfoDialogController info = Shown<TroopActivityRallyInfoDialogController>();
         Assert.True(GameSession.RunUntil(() => info.rallyAction.text == initiator.shortAction, 2), session.Trace);
 
