@@ -280,10 +280,12 @@ public class JobsRealmTests
         Assert.Contains("clan mate", Call((ok, failed) => WorldManager.SendUserOffensiveMarch(target.objectType, target.objectId, target.x, target.y, new List<int>(),
             new Dictionary<int, ulong> { { SPEARMAN, 10 } }, 0, null, p => ok(), Failed(failed))));
 
-        // The mate's city holds what its town hall grants. The march dialog's defend button sends what
-        // it filled, within that room, with no warning; on arrival the troops stay at the mate's city.
+        // The mate's city holds what its town hall grants. The defend button of the mate's city menu opens
+        // the march dialog, whose defend button sends what it filled, within that room, with no warning;
+        // on arrival the troops stay at the mate's city.
         Assert.Equal(1000UL, target.GetAccumulatedComponentSize(RealmComponentType.SITE_REINFORCEMENT_CAP));
-        KrakenScreenController.Instance.ShowDialog<SetupMarchDialogController>(SetupMarchDialogController.Mode.SITE, target, MarchType.USER_DEFENSIVE);
+        KrakenScreenController.Instance.ShowRealmMenu(target, true);
+        MenuButtons().OnDefendButtonClicked();
         SetupMarchDialogController dialog = null;
         Assert.True(GameSession.RunUntil(() => (dialog = UnityEngine.Object.FindObjectOfType<SetupMarchDialogController>()) != null, 5));
         dialog.OnDefendPressed();
@@ -401,9 +403,10 @@ public class JobsRealmTests
         Assert.Equal(3, target.level);
         Assert.Equal(Singleton<ConfigStore>.Instance.GameConfig.val.pricing.scoutRes1Costs[1], Singleton<ConfigStore>.Instance.GetScoutCost(target));
 
-        // As the site's scout button asks: the cost is confirmed, then the scouts go.
-        WorldService.SendUserScoutingMarchCall(new GameObject("ScoutButton"), target, true);
-        Confirm();
+        // The rival's city menu's scout button, its cost shown beside it, sends the scouts.
+        KrakenScreenController.Instance.ShowRealmMenu(target, true);
+        Assert.True(MenuButtons().scoutCostContainer.activeSelf);
+        MenuButtons().OnScoutButtonClicked();
         Assert.True(GameSession.RunUntil(() => RealmStore.Instance.userMarches.Values.Any(m => m.marchType == MarchType.USER_SCOUTING), 10));
         March scout = RealmStore.Instance.userMarches.Values.Single();
         Assert.Equal(target.objectId, scout.destinationSiteObjectId);

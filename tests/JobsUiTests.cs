@@ -62,8 +62,9 @@ public class JobsUiTests : IDisposable
         Site own = RealmStore.Instance.UserCitySite;
         Site target = RivalCity(own.x + 2, own.y);
 
-        // As the realm's site menu opens it for an attack.
-        KrakenScreenController.Instance.ShowDialog<SetupMarchDialogController>(SetupMarchDialogController.Mode.SITE, target, MarchType.USER_OFFENSIVE_STATIC);
+        // The rival's city menu's attack button opens it.
+        KrakenScreenController.Instance.ShowRealmMenu(target, true);
+        KrakenScreenController.Instance.realmContextControl.contextMenuItems.OfType<RealmContextControlSiteButtonItemController>().Single().OnAttackButtonClicked();
         SetupMarchDialogController dialog = Shown<SetupMarchDialogController>();
         ulong before = Singleton<TroopStore>.Instance.cityTroops[5001];
 
