@@ -612,7 +612,7 @@ public class JobsRealmTests
         // The road adventure, its hour gone by, brings five shards: an egg too few to hatch.
         DurationQuestStore adventures = Singleton<DurationQuestStore>.Instance;
         DurationQuest road = null;
-        Assert.True(GameSession.RunUntil(() => (road = adventures.QuestInfo?.cityQuests.FirstOrDefault(q => q.questId == 302)) != null, 10));
+        Assert.True(GameSession.RunUntil(() => (road = adventures.QuestInfo?.cityQuests?.FirstOrDefault(q => q.questId == 302)) != null, 10));
         DurationQuestService.StartQuest(new GameObject("Adventures"), road);
         Assert.True(GameSession.RunUntil(() => adventures.FindQuest(QuestType.CITY_TIMER_QUEST, road.id).Started, 10));
         lock (session.Server.State)
