@@ -280,10 +280,12 @@ public class JobsRealmTests
         Assert.Contains("clan mate", Call((ok, failed) => WorldManager.SendUserOffensiveMarch(target.objectType, target.objectId, target.x, target.y, new List<int>(),
             new Dictionary<int, ulong> { { SPEARMAN, 10 } }, 0, null, p => ok(), Failed(failed))));
 
-        // The mate's city holds what its town hall grants. The march dialog's defend button sends what
-        // it filled, within that room, with no warning; on arrival the troops stay at the mate's city.
+        // The mate's city holds what its town hall grants. The defend button of the mate's city menu opens
+        // the march dialog, whose defend button sends what it filled, within that room, with no warning;
+        // on arrival the troops stay at the mate's city.
         Assert.Equal(1000UL, target.GetAccumulatedComponentSize(RealmComponentType.SITE_REINFORCEMENT_CAP));
-        KrakenScreenController.Instance.ShowDialog<SetupMarchDialogController>(SetupMarchDialogController.Mode.SITE, target, MarchType.USER_DEFENSIVE);
+        KrakenScreenController.Instance.ShowRealmMenu(target, true);
+        MenuButtons().OnDefendButtonClicked();
         SetupMarchDialogController dialog = null;
         Assert.True(GameSession.RunUntil(() => (dialog = UnityEngine.Object.FindObjectOfType<SetupMarchDialogController>()) != null, 5));
         dialog.OnDefendPressed();
@@ -401,9 +403,10 @@ public class JobsRealmTests
         Assert.Equal(3, target.level);
         Assert.Equal(Singleton<ConfigStore>.Instance.GameConfig.val.pricing.scoutRes1Costs[1], Singleton<ConfigStore>.Instance.GetScoutCost(target));
 
-        // As the site's scout button asks: the cost is confirmed, then the scouts go.
-        WorldService.SendUserScoutingMarchCall(new GameObject("ScoutButton"), target, true);
-        Confirm();
+        // The rival's city menu's scout button, its cost shown beside it, sends the scouts.
+        KrakenScreenController.Instance.ShowRealmMenu(target, true);
+        Assert.True(MenuButtons().scoutCostContainer.activeSelf);
+        MenuButtons().OnScoutButtonClicked();
         Assert.True(GameSession.RunUntil(() => RealmStore.Instance.userMarches.Values.Any(m => m.marchType == MarchType.USER_SCOUTING), 10));
         March scout = RealmStore.Instance.userMarches.Values.Single();
         Assert.Equal(target.objectId, scout.destinationSiteObjectId);
@@ -447,25 +450,37 @@ public class JobsRealmTests
         Assert.Contains("clan mates", Call((ok, failed) => WorldManager.SendUserResourceMarch(target.objectId, target.x, target.y, 0, 500, 0, 0, p => ok(), Failed(failed))));
         Assert.Equal(food, me.City["resources"]["2"].Value<long>("amount"));
 
-        lock (session.Server.State)
-        {
-            foreach (Account member in new[] { me, mate })
-            {
-                member.City["group_info"] = new JObject { ["group_id"] = 7, ["role"] = 140, ["group_name"] = "Seven", ["group_tag"] = "SVN" };
-            }
-        }
+        int groupId = Send(session, mate, "game/group/create_group/", ("name", "Seven"), ("tag", "SVN"), ("description", "we send"),
+            ("auto_accept_join", "True"), ("allow_join", "True"), ("use_points", "True"))["group_info"].Value<int>("group_id");
+        GroupManager.RequestJoin(groupId, null, null);
+        Assert.True(GameSession.RunUntil(() => GroupStore.Instance.isInGroup, 20));
+        Browse(own.x + 3, own.y);
+        Assert.True(GameSession.RunUntil(() => CitySite(mate.UserId)?.OwnedByMyClan == true, 10));
+        target = CitySite(mate.UserId);
         // More than the city holds: refused.
-        Assert.Contains("Not enough", Call((ok, failed) => WorldManager.SendUserResourceMarch(target.objectId, target.x, target.y, 0, food + 1, 0, 0, p => ok(), Failed(failed))));
+        Assert.Contains("Not enough", Call((ok, failed) => WorldManager.SendUserResourceMarch(target.objectId, target.x, target.y, 0, food * 2, 0, 0, p => ok(), Failed(failed))));
 
-        // The starting city's Logistics research lets it send resources, for a tax. As the send
-        // resources dialog sends them: the carts take what was picked; the mate gets it less the tax.
+        // The starting city's Logistics research lets it send resources, for a tax. The mate's city
+        // menu's gifting button opens the send resources dialog: the carts take what was picked; the
+        // mate gets it less the tax.
         Assert.True(AttributeStore.Instance.Query(AttributeType.RESOURCE_SENDING_CAP) >= 500);
         long tax = (long)(500 * (AttributeStore.Instance.Query(AttributeType.RESOURCE_SENDING_TAX) / 100.0));
         Assert.True(tax > 0);
-        KrakenScreenController.Instance.ShowDialog<SendResourcesDialogController>(target);
-        SendResourcesDialogController dialog = null;
-        Assert.True(GameSession.RunUntil(() => (dialog = UnityEngine.Object.FindObjectOfType<SendResourcesDialogController>()) != null, 5));
+        KrakenScreenController.Instance.ShowRealmMenu(target, true);
+        RealmContextControlSiteButtonItemController buttons = KrakenScreenController.Instance.realmContextControl.contextMenuItems.OfType<RealmContextControlSiteButtonItemController>().Single();
+        Assert.True(buttons.giftingButton.gameObject.activeSelf && buttons.giftingButton.Actionable);
+        buttons.OnGiftingButtonClicked();
+        SendResourcesDialogController dialog = Shown<SendResourcesDialogController>();
+        // To the mate, a row a resource, each with its tax; the food row's 500 counts against the carts' cap.
+        Assert.Contains("Rival", dialog.recipientText.text);
+        Assert.Equal(dialog.GetNumberOfRowsForTableView(dialog.tableView), dialog.tableView.GetComponentsInChildren<SendResourcesDialogItemController>().Count(row => row.taxText.text.StartsWith("Tax")));
         dialog.SetResourceCount(ResourceType.FOOD, 500);
+        Assert.StartsWith("500 / ", dialog.carryCapText.text);
+        lock (session.Server.State)
+        {
+            food = me.City["resources"]["2"].Value<long>("amount");
+            mateFood = mate.City["resources"]["2"].Value<long>("amount");
+        }
         dialog.OnSendButtonClicked();
         March carts = null;
         Assert.True(GameSession.RunUntil(() => (carts = RealmStore.Instance.userMarches.Values.FirstOrDefault(m => m.marchType == MarchType.USER_RESOURCE)) != null, 10));
@@ -477,6 +492,7 @@ public class JobsRealmTests
         Assert.True(GameSession.RunUntil(() => RealmStore.Instance.userMarches.GetValueOrDefault(carts.key)?.returning == true, 10));
         Assert.Equal(mateFood + 500 - tax, mate.City["resources"]["2"].Value<long>("amount"));
         Assert.Equal(0UL, RealmStore.Instance.userMarches[carts.key].GetAccumulatedComponentSize(RealmComponentType.RESOURCE));
+        Assert.Empty(session.LoggedExceptions);
     }
 
     private const int EMBERWING = 1;
@@ -597,7 +613,7 @@ public class JobsRealmTests
         // The road adventure, its hour gone by, brings five shards: an egg too few to hatch.
         DurationQuestStore adventures = Singleton<DurationQuestStore>.Instance;
         DurationQuest road = null;
-        Assert.True(GameSession.RunUntil(() => (road = adventures.QuestInfo?.cityQuests.FirstOrDefault(q => q.questId == 302)) != null, 10));
+        Assert.True(GameSession.RunUntil(() => (road = adventures.QuestInfo?.cityQuests?.FirstOrDefault(q => q.questId == 302)) != null, 10));
         DurationQuestService.StartQuest(new GameObject("Adventures"), road);
         Assert.True(GameSession.RunUntil(() => adventures.FindQuest(QuestType.CITY_TIMER_QUEST, road.id).Started, 10));
         lock (session.Server.State)
@@ -806,6 +822,12 @@ public class JobsRealmTests
         modal.OnContinueButtonClicked();
     }
 
+    /// <summary>The buttons of the realm's context menu.</summary>
+    private static RealmContextControlSiteButtonItemController MenuButtons()
+    {
+        return KrakenScreenController.Instance.realmContextControl.contextMenuItems.OfType<RealmContextControlSiteButtonItemController>().Single();
+    }
+
     /// <summary>The item row of the inventory tab the link opens (the city menu's shield or teleport button).</summary>
     private static InventoryItemController ItemRow<TTab>(Action link) where TTab : AbstractInventoryController
     {
@@ -833,23 +855,30 @@ public class JobsRealmTests
         WorldService.TeleportCall(button, own.x + 5, own.y);
         Assert.True(Alerted("no teleport"));
 
-        // The shield, used from the shield inventory on the own city; another one asks first, and there is none left.
+        // The shield, used from the shield inventory the own city's menu opens; another one asks first, and there is none left.
         Assert.False(WorldService.IsUserShielded);
         Assert.True(WorldService.CanShield(own.x, own.y));
-        ItemRow<ShieldInventoryController>(InventoryService.ShieldLink).Use();
+        KrakenScreenController.Instance.ShowRealmMenu(own, true);
+        ItemRow<ShieldInventoryController>(MenuButtons().OnShieldButtonClicked).Use();
         Assert.True(GameSession.RunUntil(() => WorldService.IsUserShielded, 10));
         Assert.Equal(0, Singleton<ItemStore>.Instance.userItems[1906000001].count);
         WorldService.ApplyShieldCall(button, 1906000001);
         Agree("replace the existing one");
         Assert.True(Alerted("no such shield"));
 
-        // The teleport, used from the teleport inventory opened on the place (the shield's loss confirmed):
-        // a casting march; when it lands the city stands at the new place, unshielded.
+        // The teleport, used from the teleport inventory the place's menu opens on the map (the shield's loss
+        // confirmed): a casting march; when it lands the city stands at the new place, unshielded.
         lock (session.Server.State)
         {
             me.City["user_items"]["1901000001"] = new JObject { ["count"] = 1, ["counter_unit_id"] = 1901000001, ["last_modified"] = 0 };
         }
-        ItemRow<TeleportInventoryController>(() => InventoryService.TeleportLink(own.x + 5, own.y)).Use();
+        ToTheRealm();
+        NavigationController.Instance.realmCameraController.CenterAt(own.x + 5, own.y);
+        RealmLayoutTileController place = null;
+        Assert.True(GameSession.RunUntil(() => (place = UnityEngine.Object.FindObjectOfType<RealmLayoutController>().GetTileController(own.x + 5, own.y)) != null, 10));
+        Assert.True(place.OnClick());
+        Assert.True(GameSession.RunUntil(() => KrakenScreenController.Instance.realmContextControl.tile == place && MenuButtons().teleportButton.Actionable, 10));
+        ItemRow<TeleportInventoryController>(MenuButtons().OnTeleportButtonClicked).Use();
         Agree("shield on your city will be removed");
         Assert.True(GameSession.RunUntil(() => WorldService.IsUserTeleporting, 5));
         Arrive(session, me, RealmStore.Instance.userMarches.Values.Single(m => m.marchType == MarchType.USER_CASTING));
@@ -857,6 +886,7 @@ public class JobsRealmTests
         Assert.True(GameSession.RunUntil(() => RealmStore.Instance.UserCitySite.x == own.x + 5, 10));
         Assert.False(WorldService.IsUserShielded);
         Assert.False(WorldService.IsUserTeleporting);
+        Assert.Empty(session.LoggedExceptions);
     }
 
     [Fact]

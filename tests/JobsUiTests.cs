@@ -62,8 +62,9 @@ public class JobsUiTests : IDisposable
         Site own = RealmStore.Instance.UserCitySite;
         Site target = RivalCity(own.x + 2, own.y);
 
-        // As the realm's site menu opens it for an attack.
-        KrakenScreenController.Instance.ShowDialog<SetupMarchDialogController>(SetupMarchDialogController.Mode.SITE, target, MarchType.USER_OFFENSIVE_STATIC);
+        // The rival's city menu's attack button opens it.
+        KrakenScreenController.Instance.ShowRealmMenu(target, true);
+        KrakenScreenController.Instance.realmContextControl.contextMenuItems.OfType<RealmContextControlSiteButtonItemController>().Single().OnAttackButtonClicked();
         SetupMarchDialogController dialog = Shown<SetupMarchDialogController>();
         ulong before = Singleton<TroopStore>.Instance.cityTroops[5001];
 
@@ -99,11 +100,13 @@ public class JobsUiTests : IDisposable
         SingletonBehaviour<PollController>.Instance.PerformClanRallyPoll(RealmStore.Instance);
         Activity rally = null;
         Assert.True(GameSession.RunUntil(() => (rally = RealmStore.Instance.activities.GetValueOrDefault(RealmObject.GetObjectKey((int)ActivityType.OFFENSIVE_REINFORCE, rallyId))) != null, 10), session.Trace);
-        Activity combat = RealmStore.Instance.activities[RealmObject.GetObjectKey((int)ActivityType.COMBAT, rallyId)];
         March initiator = RealmStore.Instance.marches[RealmObject.GetObjectKey((int)MarchType.USER_OFFENSIVE_STATIC, rallyId)];
 
-        // As the rallies list's view button opens it.
-        KrakenScreenController.Instance.ShowDialog<TroopActivityRallyInfoDialogController>(combat, rally, initiator);
+        // The HUD's activity button opens the clan's rallies, whose row's view button opens it.
+        KrakenScreenController.Instance.bottomHud.troopActivityButton.OnButtonClick();
+        TroopActivityDialogRallyItemController row = null;
+        Assert.True(GameSession.RunUntil(() => (row = Shown<TroopActivityDialogController>().GetComponentInChildren<TroopActivityDialogRallyItemController>()) != null, 5), session.Trace);
+        row.OnViewButtonClicked();
         TroopActivityRallyInfoDialogController info = Shown<TroopActivityRallyInfoDialogController>();
         Assert.True(GameSession.RunUntil(() => info.rallyAction.text == initiator.shortAction, 2), session.Trace);
 
@@ -304,11 +307,13 @@ public class JobsUiTests : IDisposable
         HeroManager.HireHero(emberwing, data => { });
         Assert.True(GameSession.RunUntil(() => HeroStore.Instance.userHeroes.GetValueOrDefault(emberwing)?.active == true, 10), session.Trace);
 
-        // As the wall's bubble opens it: the dragon's grid item is tapped, and closing the dialog saves the choice.
-        KrakenScreenController.Instance.ShowDialog<CityDefenceDialogController>();
+        // The wall's bubble opens it: the dragon's grid item is tapped, and closing the dialog saves the choice.
+        Assert.True(Shown<WallContextBubble>().OnClick());
         CityDefenceDialogController dialog = Shown<CityDefenceDialogController>();
         Assert.Equal(1, dialog.GetItemCount());
         dialog.OnItemSelected(0);
+        // The city's power with the dragon, as the server counts it.
+        Assert.True(GameSession.RunUntil(() => dialog.powerText.text != "" && dialog.powerText.text != "0", 5), dialog.powerText.text + session.Trace);
         dialog.SaveAssignedHeroes();
 
         Assert.True(GameSession.RunUntil(() => HeroStore.Instance.userHeroes[emberwing].defending, 10), session.Trace);
@@ -338,9 +343,9 @@ public class JobsUiTests : IDisposable
     {
         WithEggAndStone();
 
-        // As the action menu's dragon button opens it: the egg's page, whose hatch button hatches it (the
+        // The action menu's dragon button opens it: the egg's page, whose hatch button hatches it (the
         // egg's clip, art not here, ends with the event that ends the hatch).
-        HeroService.HeroDialogLink();
+        KrakenScreenController.Instance.bottomHud.actionMenuController.OnDragonButtonClick();
         DragonSpireDialogController spire = Shown<DragonSpireDialogController>();
         spire.OnDragonHatchButtonClicked();
         Assert.True(GameSession.RunUntil(() => Dragon.active, 10), session.Trace);
@@ -413,9 +418,11 @@ public class JobsUiTests : IDisposable
     {
         WithEggAndStone();
 
-        // As a new stone's toast opens it, over the spire: the stone is picked from the grid, its tray
+        // The new stone's toast, tapped, opens it over the spire: the stone is picked from the grid, its tray
         // shown, and its equip button pressed.
-        EquipmentService.EquipmentLink(1);
+        KrakenToastOverlayController toast = KrakenScreenController.Instance.toastOverlay;
+        Assert.True(GameSession.RunUntil(() => toast.toastWrapper.activeSelf && toast.toastTitle.text == "Equipment Collected", 30), toast.toastTitle.text + session.Trace);
+        toast.OnToastClick();
         Shown<DragonSpireDialogController>();
         EquipmentSelectionDialogController selection = Shown<EquipmentSelectionDialogController>();
         Assert.Single(selection.itemGridView.GetComponentsInChildren<EquipmentSelectionItem>());
