@@ -219,7 +219,8 @@ public class JobsUiTests : IDisposable
     {
         double gold = ServerGold;
 
-        TroopService.TrainingLink();
+        // The bottom HUD's training button opens the dialog.
+        KrakenScreenController.Instance.bottomHud.actionMenuController.OnTrainingButtonClick();
         TroopTrainingDialogController dialog = Shown<TroopTrainingDialogController>();
         // The archers' page is shown first, ready to train; the player pages on to the spearmen, slides to 5 and presses train.
         Assert.True(GameSession.RunUntil(() => dialog.trainingLabelText.text == "Train Archer: " && dialog.trainButton.gameObject.activeSelf, 5), dialog.trainingLabelText.text + session.Trace);
@@ -242,7 +243,13 @@ public class JobsUiTests : IDisposable
     {
         double gold = ServerGold;
 
-        TroopService.HealingLink();
+        // The left HUD's activity button opens its menu, whose healing row (the city has injured) opens the hospital.
+        ActivityMenuButtonController activity = KrakenScreenController.Instance.bottomHud.leftHud.activityMenuButtonController;
+        activity.OnButtonClick();
+        ActivityMenuItem heal = null;
+        Assert.True(GameSession.RunUntil(() => (heal = activity.activityMenuController.menuContentContainer.GetComponentsInChildren<ActivityMenuItem>()
+            .FirstOrDefault(item => item.activityName.text == "Heal")) != null, 5), session.Trace);
+        heal.button.OnClick();
         TroopHospitalDialogController dialog = Shown<TroopHospitalDialogController>();
         Assert.True(GameSession.RunUntil(() => dialog.healButton.Actionable && dialog.freeHealButton.gameObject.activeSelf, 5), session.Trace);
         // The injured against the hospital's room, the town hall's healing cap.
