@@ -508,17 +508,18 @@ public class JobsMetaTests
         Assert.True(GameSession.RunUntil(() => facebook.message.text == "Facebook login did not succeed.", 10));
         Assert.Empty(session.Errors.Where(e => !e.StartsWith("Google Play - authenticated?")));
 
-        bool finished = false;
-        JalmelioIdLoginController idLogin = rows.GetComponentInChildren<JalmelioIdLoginController>();
-        idLogin.AttemptLink("far@away.example", "wrong-password", () => finished = true);
+        // The JALMELIO ID row's button opens its sign-in, whose submit links with the email and password typed in.
+        rows.GetComponentInChildren<JalmelioIdLoginController>().ShowLoginDialog();
+        JalmelioIdLoginDialogController login = GameSession.Shown<JalmelioIdLoginDialogController>();
+        login.email.text = "far@away.example";
+        login.password.text = "wrong-password";
+        login.OnLogin();
 
-        Assert.True(GameSession.RunUntil(() => finished, 20));
-        Assert.True(Refused(session, "game/link/jalmelio_get_selections/"));
+        Assert.True(GameSession.RunUntil(() => Refused(session, "game/link/jalmelio_get_selections/") && login.submit.Actionable, 20));
         Assert.Equal(deviceUser, UserStore.Instance.gameUser.userId);
 
-        finished = false;
-        idLogin.AttemptLink("far@away.example", "secret1", () => finished = true);
-        Assert.True(GameSession.RunUntil(() => finished, 20));
+        login.password.text = "secret1";
+        login.OnLogin();
         Confirm();
         GameSession.AcceptStartupNotice();
 
