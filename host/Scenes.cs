@@ -499,6 +499,14 @@ namespace Host
                 ((ClanHubInfoDialogController)component).joinConfirmationDescription = "Joining this clan cancels your request to join another clan.";
             };
             settings["SettingsDialogController"] = AccountRows;
+            // The research menu copies its rows and its separator line from prefabs kept out of the running scene.
+            settings["ResearchMenuController"] = component =>
+            {
+                var menu = (ResearchMenuController)component;
+                menu.researchCategoryItemController = Blanks.Part(menu, "researchCategoryItemController", new[] { typeof(ResearchMenuItemController) },
+                    SceneReferences(new List<Component>()), 0, null, true).GetComponent<ResearchMenuItemController>();
+                menu.researchCategorySeparateLine = Blanks.Part(menu, "researchCategorySeparateLine", new Type[0], null, 0, null, true);
+            };
             // The research tree lays its researches out three to a row, each a pooled item of the grid's.
             settings["ResearchTreeDialogController"] = component =>
             {

@@ -273,7 +273,10 @@ public class JobsUiTests : IDisposable
         // The bottom HUD's research button opens the menu, whose Economy row opens its tree; Agriculture (row 1,
         // column 2) is picked and the tray's research button pressed.
         KrakenScreenController.Instance.bottomHud.actionMenuController.OnResearchButtonClick();
-        Shown<ResearchMenuController>().listView.GetComponentsInChildren<ResearchMenuItemController>().First(item => item.nameText.text == "Economy").DisplayResearchTreeMenuOrSpeedUp();
+        ResearchMenuController menu = Shown<ResearchMenuController>();
+        // Only the categories' rows show: the row they are copied from is not one.
+        Assert.DoesNotContain(menu.GetComponentsInChildren<ResearchMenuItemController>(), row => row.nameText.text == "");
+        menu.listView.GetComponentsInChildren<ResearchMenuItemController>().First(item => item.nameText.text == "Economy").DisplayResearchTreeMenuOrSpeedUp();
         ResearchTreeDialogController tree = Shown<ResearchTreeDialogController>();
         Action<int, string, int> research = (item, name, clips) =>
         {
