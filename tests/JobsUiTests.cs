@@ -254,12 +254,14 @@ public class JobsUiTests : IDisposable
         Assert.True(GameSession.RunUntil(() => dialog.healButton.Actionable && dialog.freeHealButton.gameObject.activeSelf, 5), session.Trace);
         // The injured against the hospital's room, the town hall's healing cap.
         Assert.Equal("20/200", dialog.capacityText.text);
-        // The healing energy (100) pays for 10 spearmen (an attack of 10 each), healed for no gold.
+        // The healing energy (100) pays for 10 spearmen (an attack of 10 each), healed for no gold and at once.
         Assert.Equal(10, dialog.sliderMenu.currentValue);
+        Assert.Equal("0s", dialog.healingTimeText.text);
         dialog.OnHealClicked();
 
-        Assert.True(GameSession.RunUntil(() => TroopStore.Instance.troopHealings.ContainsKey(5001), 10), session.Trace);
-        Assert.Equal(10UL, TroopStore.Instance.troopHealings[5001].amount);
+        Assert.True(GameSession.RunUntil(() => TroopStore.Instance.cityTroops[5001] == 130UL, 10), session.Trace);
+        Assert.Equal(10UL, TroopStore.Instance.cityInjuredTroops[5001]);
+        Assert.Empty(TroopStore.Instance.troopHealings);
         Assert.Equal(gold, ServerGold, 0);
         Assert.Equal(0, ResourceStore.Instance.userEnergy[(int)EnergyType.TROOP_HEAL].DisplayedAmount);
         Assert.Empty(session.LoggedExceptions);

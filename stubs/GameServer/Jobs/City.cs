@@ -946,7 +946,7 @@ namespace GameServerStandIn
             return answer;
         }
 
-        /// <summary>Heals the given injured troops (all of them when none are named) for their healing costs and time.</summary>
+        /// <summary>Heals the given injured troops (all of them when none are named) for their healing costs and time, or at once for energy.</summary>
         public static JObject HealTroops(ServerState state, Request r)
         {
             Account account = r.User;
@@ -989,7 +989,8 @@ namespace GameServerStandIn
             {
                 Pay(account, costs);
             }
-            JObject healing = Timer(Duration(state, account, "healing_timer", seconds));
+            // An energy heal is done at once, as the hospital shows it taking no time.
+            JObject healing = Timer(r.Bool("use_energy") ? 0 : Duration(state, account, "healing_timer", seconds));
             healing["troop_id"] = healed.Count == 1 ? int.Parse(healed.Properties().First().Name, CultureInfo.InvariantCulture) : (int?)null;
             healing["amount"] = total;
             healing["troops"] = healed;
