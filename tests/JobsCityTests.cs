@@ -442,9 +442,11 @@ public class JobsCityTests : IDisposable
     [Fact]
     public void TroopsSentAgainstAPlotsCampBeatItAndComeHome()
     {
-        // The camp's tap shows its preview, whose attack button sets up the march.
+        // The camp's tap shows its preview (the camp's land named), whose attack button sets up the march.
         Tap(8);
-        Shown<PvePreviewDialogController>().OnAttackButtonClicked();
+        PvePreviewDialogController preview = Shown<PvePreviewDialogController>();
+        Assert.Equal("Grasslands", preview.type.text);
+        preview.OnAttackButtonClicked();
         SetupMarchDialogController march = Shown<SetupMarchDialogController>();
         march.UpdateSelectedTroop(TechTreeStore.Instance.techTree.troops[5001], 50);
         march.OnAttackPressed();
