@@ -222,7 +222,8 @@ public class JobsUiTests : IDisposable
     {
         double gold = ServerGold;
 
-        TroopService.TrainingLink();
+        // The bottom HUD's training button opens the dialog.
+        KrakenScreenController.Instance.bottomHud.actionMenuController.OnTrainingButtonClick();
         TroopTrainingDialogController dialog = Shown<TroopTrainingDialogController>();
         // The archers' page is shown first, ready to train; the player pages on to the spearmen, slides to 5 and presses train.
         Assert.True(GameSession.RunUntil(() => dialog.trainingLabelText.text == "Train Archer: " && dialog.trainButton.gameObject.activeSelf, 5), dialog.trainingLabelText.text + session.Trace);
@@ -245,17 +246,25 @@ public class JobsUiTests : IDisposable
     {
         double gold = ServerGold;
 
-        TroopService.HealingLink();
+        // The left HUD's activity button opens its menu, whose healing row (the city has injured) opens the hospital.
+        ActivityMenuButtonController activity = KrakenScreenController.Instance.bottomHud.leftHud.activityMenuButtonController;
+        activity.OnButtonClick();
+        ActivityMenuItem heal = null;
+        Assert.True(GameSession.RunUntil(() => (heal = activity.activityMenuController.menuContentContainer.GetComponentsInChildren<ActivityMenuItem>()
+            .FirstOrDefault(item => item.activityName.text == "Heal")) != null, 5), session.Trace);
+        heal.button.OnClick();
         TroopHospitalDialogController dialog = Shown<TroopHospitalDialogController>();
         Assert.True(GameSession.RunUntil(() => dialog.healButton.Actionable && dialog.freeHealButton.gameObject.activeSelf, 5), session.Trace);
         // The injured against the hospital's room, the town hall's healing cap.
         Assert.Equal("20/200", dialog.capacityText.text);
-        // The healing energy (100) pays for 10 spearmen (an attack of 10 each), healed for no gold.
+        // The healing energy (100) pays for 10 spearmen (an attack of 10 each), healed for no gold and at once.
         Assert.Equal(10, dialog.sliderMenu.currentValue);
+        Assert.Equal("0s", dialog.healingTimeText.text);
         dialog.OnHealClicked();
 
-        Assert.True(GameSession.RunUntil(() => TroopStore.Instance.troopHealings.ContainsKey(5001), 10), session.Trace);
-        Assert.Equal(10UL, TroopStore.Instance.troopHealings[5001].amount);
+        Assert.True(GameSession.RunUntil(() => TroopStore.Instance.cityTroops[5001] == 130UL, 10), session.Trace);
+        Assert.Equal(10UL, TroopStore.Instance.cityInjuredTroops[5001]);
+        Assert.Empty(TroopStore.Instance.troopHealings);
         Assert.Equal(gold, ServerGold, 0);
         Assert.Equal(0, ResourceStore.Instance.userEnergy[(int)EnergyType.TROOP_HEAL].DisplayedAmount);
         Assert.Empty(session.LoggedExceptions);
@@ -269,7 +278,10 @@ public class JobsUiTests : IDisposable
         // The bottom HUD's research button opens the menu, whose Economy row opens its tree; Agriculture (row 1,
         // column 2) is picked and the tray's research button pressed.
         KrakenScreenController.Instance.bottomHud.actionMenuController.OnResearchButtonClick();
-        Shown<ResearchMenuController>().listView.GetComponentsInChildren<ResearchMenuItemController>().First(item => item.nameText.text == "Economy").DisplayResearchTreeMenuOrSpeedUp();
+        ResearchMenuController menu = Shown<ResearchMenuController>();
+        // Only the categories' rows show: the row they are copied from is not one.
+        Assert.DoesNotContain(menu.GetComponentsInChildren<ResearchMenuItemController>(), row => row.nameText.text == "");
+        menu.listView.GetComponentsInChildren<ResearchMenuItemController>().First(item => item.nameText.text == "Economy").DisplayResearchTreeMenuOrSpeedUp();
         ResearchTreeDialogController tree = Shown<ResearchTreeDialogController>();
         Action<int, string, int> research = (item, name, clips) =>
         {
