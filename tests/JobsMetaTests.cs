@@ -551,8 +551,6 @@ public class JobsMetaTests
         session.BootToCity();
         // The studio links its startup notice to a request the game makes for the player: the first notice is viewed.
         var notice = (JObject)session.Server.State.Seed["startup_notice"]["notice"];
-        notice["url"] = "action://remote_request?{\"path\":\"game/message/set_notices_last_viewed_id/\",\"data\":{\"last_viewed_id\":1}}";
-        notice["action_text"] = "Read the news";
         session.Stop();
         session.Boot();
 
