@@ -245,10 +245,11 @@ namespace GameServerStandIn
             return (y / segmentSize) * (width / segmentSize) + x / segmentSize;
         }
 
-        /// <summary>game_state: the account's city brought up to now, with the clock, the city's site and the world it stands in.</summary>
+        /// <summary>game_state: the account's city brought up to now (its quests as a poll brings them), with the clock, the city's site and the world it stands in.</summary>
         public JObject GameState(Account account)
         {
             City.Settle(this, account);
+            Jobs.Quests(this, account);
             var gameState = (JObject)account.City.DeepClone();
             gameState["server_time"] = Now;
             gameState["user_city"] = UserCity(account);
