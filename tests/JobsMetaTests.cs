@@ -173,6 +173,21 @@ public class JobsMetaTests
         Assert.Empty(session.LoggedExceptions);
     }
 
+    /// <summary>
+    /// As a new player first opens the chest dialog: the story quest's first part, collected from its HUD, gives a
+    /// locked chest, whose toast, tapped, opens the dialog.
+    /// </summary>
+    private static ChestSelectionDialogController ChestDialogFromTheStoryQuestsChest(GameSession session)
+    {
+        StoryQuestHudController story = Shown<StoryQuestHudController>();
+        Assert.True(GameSession.RunUntil(() => story.speechBubbleController.collectButton.gameObject.activeSelf && !story.speechBubbleController.enabled, 10), session.Trace);
+        story.OnCollectButtonClick();
+        KrakenToastOverlayController toast = KrakenScreenController.Instance.toastOverlay;
+        Assert.True(GameSession.RunUntil(() => toast.toastWrapper.activeSelf && toast.toastTitle.text == "Locked Chest Received", 20), toast.toastTitle.text + session.Trace);
+        toast.OnToastClick();
+        return Shown<ChestSelectionDialogController>();
+    }
+
     [Fact]
     public void AChestIsUnlockedSpedUpAndCollectedFromTheChestDialog()
     {
@@ -182,10 +197,10 @@ public class JobsMetaTests
         BankStore bank = Singleton<BankStore>.Instance;
         Assert.Equal(UserRewardContainer.State.LOCKED, chests.lockedChests[1].state);
 
-        // As the treasure smith's menu opens it: the locked chest's slot is tapped, its tray shown
+        // In the dialog the oldest locked chest's slot (the new player's) is tapped, its tray shown
         // (the tray's clip, art not here, ends with the event that shows it) and its unlock pressed.
-        ChestService.UnlockingLink();
-        ChestSelectionDialogController dialog = Shown<ChestSelectionDialogController>();
+        ChestSelectionDialogController dialog = ChestDialogFromTheStoryQuestsChest(session);
+        Assert.Equal(2, chests.lockedChests.Count);
         dialog.OnUnlockableChestSelected(0);
         dialog.trayController.ExecuteTransition();
         dialog.OnUnlockPressed();
@@ -228,11 +243,10 @@ public class JobsMetaTests
     {
         using var session = new GameSession();
         session.BootToCity();
-        float gold = Gold();
 
         // The grid holds the chest on sale (the supply chest, with no unlock time); its tile opens the tray, whose buy button buys it.
-        ChestService.UnlockingLink();
-        ChestSelectionDialogController dialog = Shown<ChestSelectionDialogController>();
+        ChestSelectionDialogController dialog = ChestDialogFromTheStoryQuestsChest(session);
+        float gold = Gold();
         Assert.Single(dialog.itemGridView.GetComponentsInChildren<ChestSelectionItem>());
         dialog.OnItemSelected(0);
         dialog.trayController.ExecuteTransition();
