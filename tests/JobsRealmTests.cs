@@ -752,12 +752,7 @@ public class JobsRealmTests
         ToTheRealm();
         Site own = RealmStore.Instance.UserCitySite;
         Site target = RivalCityInView(session, own.x + 20, own.y, out Account rival);
-        NavigationController.Instance.realmCameraController.CenterAt(target.x, target.y);
-        SiteController city = null;
-        Assert.True(GameSession.RunUntil(() => RealmController.Instance.siteControllers.TryGetValue(target.key, out city), 10));
-        Assert.True(city.OnClick());
-        RealmContextControlController menu = KrakenScreenController.Instance.realmContextControl;
-        Assert.True(GameSession.RunUntil(() => menu.gameObject.activeInHierarchy && target.key.Equals(menu.site?.key), 10));
+        RealmContextControlController menu = TappedMenu(target);
         RealmPinSiteButtonController pinButtons = menu.contextMenuItems.OfType<RealmContextControlHeaderController>().Single().pinController;
         Assert.True(pinButtons.addPinButton.gameObject.activeSelf);
         pinButtons.OnAddPinClicked();
@@ -820,6 +815,18 @@ public class JobsRealmTests
         ConfirmationModalController modal = null;
         Assert.True(GameSession.RunUntil(() => (modal = UnityEngine.Object.FindObjectOfType<ConfirmationModalController>()) != null && modal.gameObject.activeInHierarchy && modal.description.text.Contains(text), 5), "no confirmation: " + text);
         modal.OnContinueButtonClicked();
+    }
+
+    /// <summary>The realm's context menu, opened as the map, scrolled to the site, has the site tapped.</summary>
+    private static RealmContextControlController TappedMenu(Site target)
+    {
+        NavigationController.Instance.realmCameraController.CenterAt(target.x, target.y);
+        SiteController city = null;
+        Assert.True(GameSession.RunUntil(() => RealmController.Instance.siteControllers.TryGetValue(target.key, out city), 10));
+        Assert.True(city.OnClick());
+        RealmContextControlController menu = KrakenScreenController.Instance.realmContextControl;
+        Assert.True(GameSession.RunUntil(() => menu.gameObject.activeInHierarchy && target.key.Equals(menu.site?.key), 10));
+        return menu;
     }
 
     /// <summary>The buttons of the realm's context menu.</summary>
@@ -1191,12 +1198,7 @@ public class JobsRealmTests
 
         // The map scrolled there, the rival's city, tapped, opens the realm's context menu; its
         // attack button opens the march dialog, whose attack (auto-filled) sends the march.
-        NavigationController.Instance.realmCameraController.CenterAt(target.x, target.y);
-        SiteController city = null;
-        Assert.True(GameSession.RunUntil(() => RealmController.Instance.siteControllers.TryGetValue(target.key, out city), 10));
-        Assert.True(city.OnClick());
-        RealmContextControlController menu = KrakenScreenController.Instance.realmContextControl;
-        Assert.True(GameSession.RunUntil(() => menu.gameObject.activeInHierarchy && target.key.Equals(menu.site?.key), 10));
+        RealmContextControlController menu = TappedMenu(target);
         menu.contextMenuItems.OfType<RealmContextControlSiteButtonItemController>().Single().OnAttackButtonClicked();
         SetupMarchDialogController dialog = null;
         Assert.True(GameSession.RunUntil(() => (dialog = UnityEngine.Object.FindObjectOfType<SetupMarchDialogController>()) != null, 5));
