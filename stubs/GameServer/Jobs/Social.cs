@@ -745,6 +745,12 @@ namespace GameServerStandIn
             return GroupArray(group, "join_requests");
         }
 
+        /// <summary>Takes the account off the clan's waiting join requests.</summary>
+        static void DropJoinRequest(JObject group, Account account)
+        {
+            JoinRequests(group).Where(id => id.Value<int>() == account.UserId).ToList().ForEach(id => id.Remove());
+        }
+
         static int OwnerId(JObject group)
         {
             return group.Value<int>("owner_id");
@@ -866,7 +872,7 @@ namespace GameServerStandIn
         /// <summary>A member: in the roster, group_info in their city (pushed to them), a join line in the clan chat.</summary>
         static void AddMember(GameServer server, JObject group, Account account, int role)
         {
-            JoinRequests(group).Where(id => id.Value<int>() == account.UserId).ToList().ForEach(id => id.Remove());
+            DropJoinRequest(group, account);
             Roster(group)[account.UserId.ToString()] = new JObject { ["role"] = role, ["joined"] = ServerState.Now };
             account.City["group_info"] = GroupInfo(group, role);
             server.State.MarkChanged();
@@ -916,13 +922,13 @@ namespace GameServerStandIn
             var info = account.City["group_info"] as JObject;
             if (info != null && info.Value<int>("role") == ROLE_PENDING && Groups(server.State)[info.Value<string>("group_id")] is JObject group)
             {
-                JoinRequests(group).Where(id => id.Value<int>() == account.UserId).ToList().ForEach(id => id.Remove());
+                DropJoinRequest(group, account);
             }
         }
 
         static void WithdrawRequest(GameServer server, JObject group, Account account)
         {
-            JoinRequests(group).Where(id => id.Value<int>() == account.UserId).ToList().ForEach(id => id.Remove());
+            DropJoinRequest(group, account);
             var info = account.City["group_info"] as JObject;
             if (info != null && info.Value<int>("role") == ROLE_PENDING && info.Value<int>("group_id") == group.Value<int>("id"))
             {
