@@ -135,7 +135,7 @@ public sealed class GameSession : IDisposable
 
     /// <summary>
     /// Buys the store's Dragon Hoard for jewels, as its contents' buy button does: twenty Emberwing
-    /// shards, five roast boars, a relic for each of the hatchling's slots and a Stone of Study.
+    /// shards, five roast boars, three Ember Claws and a Stone of Study.
     /// </summary>
     public static void BuyTheDragonHoard()
     {

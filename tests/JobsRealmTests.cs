@@ -501,7 +501,7 @@ public class JobsRealmTests
 
     /// <summary>
     /// A new player in the city with the Emberwing's egg (the first feat's) and, with the hoard, what
-    /// the store's Dragon Hoard brings: twenty shards more, roast boars, the relics and a Stone of Study.
+    /// the store's Dragon Hoard brings: twenty shards more, roast boars, three Ember Claws and a Stone of Study.
     /// </summary>
     private static GameSession WithEgg(bool hoard = false)
     {
@@ -582,9 +582,16 @@ public class JobsRealmTests
         bool equipped = false;
         HeroService.EquipRelicInSlot(spire, EMBERWING, 1, () => equipped = true);
         Assert.True(GameSession.RunUntil(() => equipped && Dragon().IsRelicSlotFilled(1), 10));
-        Assert.Equal(0, Singleton<ItemStore>.Instance.userItems[EMBER_CLAW].count);
+        Assert.Equal(2, Singleton<ItemStore>.Instance.userItems[EMBER_CLAW].count);
         Assert.False(Dragon().CanTierUp());
         Assert.Contains("level 3", Call((ok, failed) => HeroManager.EquipHero(EMBERWING, 2, EMBER_CLAW + 1, data => ok(), Failed(failed))));
+
+        // The second slot's Ember Scale is crafted by its recipe from the two claws left.
+        var scale = (RelicCounterUnit)Singleton<TechTreeStore>.Instance.techTree.items[EMBER_CLAW + 1];
+        bool crafted = false;
+        HeroService.CraftRelic(spire, scale.id, scale.CraftMap.Values.Single(), 1, () => crafted = true);
+        Assert.True(GameSession.RunUntil(() => crafted, 10));
+        Assert.Equal(0, Singleton<ItemStore>.Instance.userItems[EMBER_CLAW].count);
 
         Assert.Null(Call((ok, failed) => HeroManager.FeedHero(EMBERWING, new Dictionary<int, int> { { ROAST_BOAR, 2 } }, data => ok(), Failed(failed))));
         Assert.Null(Call((ok, failed) => HeroManager.EquipHero(EMBERWING, 2, EMBER_CLAW + 1, data => ok(), Failed(failed))));
@@ -701,11 +708,11 @@ public class JobsRealmTests
         Assert.True(GameSession.RunUntil(() => equipment.crafts.Count == 0 && equipment.userEquipment[1].level == 2, 10));
         Assert.Equal(0, equipment.userEquipment[1].experience);
 
-        // Dispelling the other stone gives back what it is worth.
+        // Dispelling the other stone gives back what it is worth: its level's 10 experience and its own 10, times 200 gold.
         bool dispelled = false;
         EquipmentService.EquipmentDispel(spire, 2, ExperienceUnitType.DRAGONSTONE, ExperienceUnitSlot.BUILDING, () => dispelled = true);
         Assert.True(GameSession.RunUntil(() => dispelled && !equipment.userEquipment.ContainsKey(2), 10));
-        Assert.Equal(gold - 500 + 200, Me(session).City["resources"]["1"].Value<long>("amount"));
+        Assert.Equal(gold - 500 + (10 + 10) * 200, Me(session).City["resources"]["1"].Value<long>("amount"));
     }
 
     [Fact]

@@ -336,8 +336,9 @@ public class JobsUiTests : IDisposable
     private const int EMBERWING = 1;
 
     /// <summary>
-    /// The player's Emberwing egg with the shards of two ranks, five roast boars, a relic for each of its
-    /// first tier's slots and a Stone of Study, by play: the first feat's egg and the Dragon Hoard's rest.
+    /// The player's Emberwing egg with the shards of two ranks, five roast boars, three Ember Claws (the
+    /// first slot's relic, and the second's recipe) and a Stone of Study, by play: the first feat's egg and
+    /// the Dragon Hoard's rest.
     /// </summary>
     private static void WithEggAndStone()
     {
@@ -392,21 +393,32 @@ public class JobsUiTests : IDisposable
         HeroManager.HireHero(EMBERWING, data => HeroManager.FeedHero(EMBERWING, new Dictionary<int, int> { { 1010000001, 5 } }, fed => { }));
         Assert.True(GameSession.RunUntil(() => Dragon.level == 3, 10), session.Trace);
 
-        // The relic tab's slots each open their relic modal, whose relic is set into the slot.
+        // The relic tab's slots each open their relic modal, whose relic is set into the slot; the second
+        // slot's Ember Scale, not held, is first crafted there from two Ember Claws.
         HeroService.HeroDialogLink();
         DragonSpireDialogController spire = Shown<DragonSpireDialogController>();
         spire.statsToggle.isOn = false;
         spire.relicToggle.isOn = true;
         spire.OnTabClicked(true);
+        DragonRelicModalEquippableItem Relic() => Shown<DragonRelicModalController>().relicContentTransform.GetComponentInChildren<DragonRelicModalEquippableItem>();
+        string Action() => Relic().button.GetComponentInChildren<UnityEngine.UI.Text>().text;
         foreach (int slot in new[] { 1, 2 })
         {
             spire.GetComponentsInChildren<DragonSpireDialogRelicItemController>()[slot - 1].OnClick();
-            Shown<DragonRelicModalController>().relicContentTransform.GetComponentInChildren<DragonRelicModalEquippableItem>().OnButtonClicked();
+            if (slot == 2)
+            {
+                Assert.Equal("CRAFT", Action());
+                Relic().OnButtonClicked();
+                Assert.True(GameSession.RunUntil(() => ItemStore.Instance.GetOwnedCount(1030000002) == 1, 10), session.Trace);
+                Assert.Equal(0, ItemStore.Instance.GetOwnedCount(1030000001));
+                Assert.True(GameSession.RunUntil(() => Action() == "EQUIP", 5), session.Trace);
+            }
+            Relic().OnButtonClicked();
             Assert.True(GameSession.RunUntil(() => Dragon.IsRelicSlotFilled(slot), 10), session.Trace);
         }
 
         // With its slots filled, the evolve button's tray starts the tier-up for its price, whose timer is
-        // then sped up for jewels: the dragon is tier 2, its slots empty again.
+        // then sped up by a five-minute token and for jewels: the dragon is tier 2, its slots empty again.
         Assert.True(GameSession.RunUntil(() => spire.evolveButton.Actionable, 5), session.Trace);
         int jewels = BankStore.Instance.bankAccountAmounts[2];
         spire.OnTierUpClicked();
@@ -419,6 +431,13 @@ public class JobsUiTests : IDisposable
         Shown<InventoryDialogController>();
         SpeedupInventoryController speedups = null;
         Assert.True(GameSession.RunUntil(() => (speedups = UnityEngine.Object.FindObjectOfType<SpeedupInventoryController>()) != null && speedups.gameObject.activeInHierarchy, 5), session.Trace);
+        int completion = HeroStore.Instance.heroTierTimers[EMBERWING].completionDate;
+        InventoryItemController token = null;
+        Assert.True(GameSession.RunUntil(() => (token = speedups.GetComponentInChildren<InventoryItemController>()) != null, 5), session.Trace);
+        token.Use();
+        Shown<InventoryStackModalController>().Use();
+        Assert.True(GameSession.RunUntil(() => HeroStore.Instance.heroTierTimers[EMBERWING].completionDate == completion - 300, 10), session.Trace);
+        Assert.Equal(2, ItemStore.Instance.GetOwnedCount(1903000001));
         speedups.speedupButton.OnClick();
         Assert.True(GameSession.RunUntil(() => Dragon.heroTier == 2, 10), session.Trace);
         Assert.Equal(0, Dragon.relicsFilled);
@@ -426,7 +445,7 @@ public class JobsUiTests : IDisposable
     }
 
     [Fact]
-    public void TheEquipmentSelectionOpenedOverTheSpireSetsTheChosenStoneIntoItsSlotAndUpgradesIt()
+    public void TheEquipmentSelectionOpenedOverTheSpireSetsTheChosenStoneIntoItsSlotUpgradesItAndDispelsIt()
     {
         WithEggAndStone();
 
@@ -458,6 +477,20 @@ public class JobsUiTests : IDisposable
         Assert.Equal("LV 2", reveal.levelText.text);
         Assert.Single(reveal.attributeListParent.GetComponentsInChildren<EquipmentRevealAttributeDisplay>());
         Assert.Equal(2, EquipmentStore.Instance.userEquipment[1].level);
+
+        // The reveal dismissed, its dispel prompt shows what the stone is worth at level 2 (the level's 30
+        // experience, none gained since, times its 200 gold and 100 stone); confirmed, the gold and the
+        // stone rise by that.
+        reveal.Dismiss();
+        float gold = ResourceStore.Instance.serverResources[1].amount;
+        float stone = ResourceStore.Instance.serverResources[3].amount;
+        selection.OnDispelAttempt();
+        selection.trayController.ExecuteTransition();
+        Assert.Equal("+6k", selection.contextPanel.dispelRewardDisplay.amountText.text);
+        selection.OnYesButtonPress();
+        Assert.True(GameSession.RunUntil(() => !EquipmentStore.Instance.userEquipment.ContainsKey(1), 10), session.Trace);
+        Assert.Equal(gold + 6000, ResourceStore.Instance.serverResources[1].amount);
+        Assert.Equal(stone + 3000, ResourceStore.Instance.serverResources[3].amount);
         Assert.Empty(session.LoggedExceptions);
     }
 

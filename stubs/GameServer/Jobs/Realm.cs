@@ -186,6 +186,7 @@ namespace GameServerStandIn
                 server.Route("game/hero/rank_up/", r => PowerUp(state, r, "hero_rank", "hero_rank_timer", "expected_rank"));
                 server.Route("game/hero/gamestate/", r => HeroAnswer(state, r.User));
                 server.Route("game/hero/equip_relic/", r => EquipRelic(state, r));
+                server.Route("game/item/craft_relic/", r => CraftRelic(state, r));
                 server.Route("game/city/assign_defence", r => AssignDefence(state, r));
                 server.Route("game/combat/get_total_attack", r => TotalAttack(state, r));
 
@@ -210,6 +211,7 @@ namespace GameServerStandIn
                 server.Route("game/points/buy_crafting_speedup/", r => CraftingSpeedup(state, r));
                 server.Route("game/poll/equipment/", r => EquipmentAnswer(state, r.User));
                 server.Route("game/hero/speedup_tier_up/", r => HeroSpeedup(state, r, "hero_tier_timer", "expected_tier"));
+                server.Route("game/hero/speedup_tier_up_with_tokens/", r => HeroSpeedup(state, r, "hero_tier_timer", "expected_tier"));
                 server.Route("game/hero/speedup_rank_up/", r => HeroSpeedup(state, r, "hero_rank_timer", "expected_rank"));
             }
 
@@ -1791,6 +1793,35 @@ namespace GameServerStandIn
                 return Handlers.Answer(("user_heroes", new JObject { [heroType.ToString()] = hero }), ("user_items", Items(user)));
             }
 
+            /// <summary>
+            /// A relic crafted by a recipe of its conversion map, recipe_count times: the recipe's items
+            /// are taken and the relic given, as many as the recipe makes.
+            /// </summary>
+            private static JObject CraftRelic(ServerState state, Request r)
+            {
+                Account user = r.User;
+                int relicId = r.Int("relic_id");
+                int count = r.Int("recipe_count", 1);
+                var recipe = TechTree(state, "items")[relicId.ToString()]?["conversion_map"]?[r.Int("recipe_id").ToString()] as JObject;
+                if (recipe == null || count <= 0)
+                {
+                    throw new GameError("That relic is not made that way.", "invalid_recipe");
+                }
+                var inputs = recipe["input_counter_units"].Select(i => (id: i.Value<int>("counter_unit_id"), amount: i.Value<int>("count") * count)).ToList();
+                if (inputs.Any(i => (Items(user)[i.id.ToString()]?.Value<int>("count") ?? 0) < i.amount))
+                {
+                    throw new GameError("Missing crafting ingredients for this relic.", "not_enough_items");
+                }
+                var answer = new JObject();
+                foreach (var input in inputs)
+                {
+                    TakeItems(user, input.id, input.amount, answer);
+                }
+                AddItems(user, relicId, (recipe.Value<int?>("output_count") ?? 1) * count, answer);
+                state.MarkChanged();
+                return answer;
+            }
+
             /// <summary>A tier or rank timer that has run out raises the dragon a step and is gone.</summary>
             private static void SettleHeroTimers(ServerState state, Account user)
             {
@@ -2025,7 +2056,10 @@ namespace GameServerStandIn
                 return Handlers.Answer(("user_equipment", changed));
             }
 
-            /// <summary>Dispelling breaks a piece up into what its tech tree says it is worth.</summary>
+            /// <summary>
+            /// Dispelling breaks a piece up into what it is worth: its level's experience value plus its
+            /// experience, times each of its tech tree's values.
+            /// </summary>
             private static JObject Dispel(ServerState state, Request r)
             {
                 Account user = r.User;
@@ -2035,11 +2069,12 @@ namespace GameServerStandIn
                 {
                     throw new GameError("That piece is being crafted.", "equipment_crafting");
                 }
+                int worth = TechTree(state, "equipment_curves")[definition.Value<string>("level_curve_id")]["levels"][unit.Value<string>("level")].Value<int>("experience_value") + unit.Value<int>("experience");
                 for (int id = 1; id <= 4; id++)
                 {
-                    AddResource(user, id, definition.Value<int?>("value_res" + id) ?? 0);
+                    AddResource(user, id, worth * (definition.Value<int?>("value_res" + id) ?? 0));
                 }
-                user.City["bank_account"]["points"] = Points(user) + (definition.Value<int?>("value_points") ?? 0);
+                user.City["bank_account"]["points"] = Points(user) + worth * (definition.Value<int?>("value_points") ?? 0);
                 Equipment(user).Remove(unit.Value<string>("id"));
                 state.MarkChanged();
                 return Handlers.Answer(
@@ -2145,7 +2180,11 @@ namespace GameServerStandIn
                 return answer;
             }
 
-            /// <summary>Finishing a dragon's running tier-up or rank-up now, for the jewel price of the time left.</summary>
+            /// <summary>
+            /// Finishing a dragon's running tier-up or rank-up now, for the jewel price of the time left;
+            /// or, with speedup tokens (items of type 103), taking each token's value in seconds off it,
+            /// provided the timer still ends when the client expects.
+            /// </summary>
             private static JObject HeroSpeedup(ServerState state, Request r, string timerKey, string expectedKey)
             {
                 Account user = r.User;
@@ -2155,10 +2194,29 @@ namespace GameServerStandIn
                 {
                     throw new GameError("That power-up is done.", "timer_not_found");
                 }
-                TakePoints(state, user, City.SpeedupPrice(state, user, timer.Value<int>("completion_date") - ServerState.Now));
-                timer["completion_date"] = ServerState.Now;
+                if (r.Has("speedup_token_id"))
+                {
+                    JToken item = TechTree(state, "items")[r.Int("speedup_token_id").ToString()];
+                    if (item == null || item.Value<int>("type") != 103 || r.Int("amount") <= 0)
+                    {
+                        throw new GameError("That item cannot speed this up.", "not_a_speedup");
+                    }
+                    if (r.Int("expected_completion_date") != timer.Value<int>("completion_date"))
+                    {
+                        throw new GameError("The timer has changed. Please try again.", "timer_changed");
+                    }
+                    TakeItems(user, item.Value<int>("id"), r.Int("amount"), new JObject());
+                    timer["completion_date"] = timer.Value<int>("completion_date") - item.Value<int>("value") * r.Int("amount");
+                    state.MarkChanged();
+                }
+                else
+                {
+                    TakePoints(state, user, City.SpeedupPrice(state, user, timer.Value<int>("completion_date") - ServerState.Now));
+                    timer["completion_date"] = ServerState.Now;
+                }
                 JObject answer = HeroAnswer(state, user);
                 answer["bank_account"] = user.City["bank_account"].DeepClone();
+                answer["user_items"] = Items(user).DeepClone();
                 return answer;
             }
 
