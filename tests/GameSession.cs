@@ -134,6 +134,24 @@ public sealed class GameSession : IDisposable
     }
 
     /// <summary>
+    /// Collects the story quest's first part (the farm), as its HUD's collect button does once its bubble has
+    /// popped up: it brings a wooden chest, an 8 hour shield and a teleport.
+    /// </summary>
+    public static void CollectTheStoryQuestsFirstPart()
+    {
+        StoryQuestHudController story = Shown<StoryQuestHudController>();
+        if (!RunUntil(() => story.speechBubbleController.collectButton.gameObject.activeSelf && !story.speechBubbleController.enabled, 10))
+        {
+            throw new InvalidOperationException("the story quest's first part shows no collect button");
+        }
+        story.OnCollectButtonClick();
+        if (!RunUntil(() => Singleton<ItemStore>.Instance.userItems.ContainsKey(1901000001), 20))
+        {
+            throw new InvalidOperationException("the story quest's first part brought no teleport");
+        }
+    }
+
+    /// <summary>
     /// Buys the store's Dragon Hoard for jewels, as its contents' buy button does: twenty Emberwing
     /// shards, five roast boars, a relic for each of the hatchling's slots and a Stone of Study.
     /// </summary>

@@ -179,9 +179,7 @@ public class JobsMetaTests
     /// </summary>
     private static ChestSelectionDialogController ChestDialogFromTheStoryQuestsChest(GameSession session)
     {
-        StoryQuestHudController story = Shown<StoryQuestHudController>();
-        Assert.True(GameSession.RunUntil(() => story.speechBubbleController.collectButton.gameObject.activeSelf && !story.speechBubbleController.enabled, 10), session.Trace);
-        story.OnCollectButtonClick();
+        GameSession.CollectTheStoryQuestsFirstPart();
         KrakenToastOverlayController toast = KrakenScreenController.Instance.toastOverlay;
         Assert.True(GameSession.RunUntil(() => toast.toastWrapper.activeSelf && toast.toastTitle.text == "Locked Chest Received", 20), toast.toastTitle.text + session.Trace);
         toast.OnToastClick();

@@ -852,15 +852,13 @@ public class JobsRealmTests
         Site own = RealmStore.Instance.UserCitySite;
         Account me = Me(session);
         var button = new GameObject("InventoryItem");
-        lock (session.Server.State)
-        {
-            me.City["user_items"]["1906000001"] = new JObject { ["count"] = 1, ["counter_unit_id"] = 1906000001, ["last_modified"] = 0 };
-        }
 
-        // Without a teleport item the teleport is refused.
+        // Without a teleport item the teleport is refused; the story quest's first part then brings a shield and a teleport.
         Assert.True(WorldService.CanTeleport(own.x + 5, own.y));
         WorldService.TeleportCall(button, own.x + 5, own.y);
         Assert.True(Alerted("no teleport"));
+        UnityEngine.Object.FindObjectOfType<AlertModalController>().OnContinueButtonClicked();
+        GameSession.CollectTheStoryQuestsFirstPart();
 
         // The shield, used from the shield inventory the own city's menu opens; another one asks first, and there is none left.
         Assert.False(WorldService.IsUserShielded);
@@ -875,10 +873,6 @@ public class JobsRealmTests
 
         // The teleport, used from the teleport inventory the place's menu opens on the map (the shield's loss
         // confirmed): a casting march; when it lands the city stands at the new place, unshielded.
-        lock (session.Server.State)
-        {
-            me.City["user_items"]["1901000001"] = new JObject { ["count"] = 1, ["counter_unit_id"] = 1901000001, ["last_modified"] = 0 };
-        }
         ToTheRealm();
         NavigationController.Instance.realmCameraController.CenterAt(own.x + 5, own.y);
         RealmLayoutTileController place = null;
@@ -903,11 +897,7 @@ public class JobsRealmTests
         session.BootToCity();
         Site own = RealmStore.Instance.UserCitySite;
         Account me = Me(session);
-        lock (session.Server.State)
-        {
-            me.City["user_items"]["1901000001"] = new JObject { ["count"] = 1, ["counter_unit_id"] = 1901000001, ["last_modified"] = 0 };
-            me.City["user_items"]["1906000001"] = new JObject { ["count"] = 1, ["counter_unit_id"] = 1906000001, ["last_modified"] = 0 };
-        }
+        GameSession.CollectTheStoryQuestsFirstPart();
 
         // The sea: no teleport there (the teleport button stays unactionable, and the server refuses too).
         Assert.False(WorldService.CanTeleport(195, own.y));

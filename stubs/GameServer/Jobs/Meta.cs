@@ -553,10 +553,10 @@ namespace GameServerStandIn
         private static void RegisterInventory(GameServer server, ServerState state)
         {
             var items = (JObject)state.Seed["tech_tree"]["items"];
-            server.Route("game/item/purchase_items_with_points/", r =>
+            Func<Request, string, JObject> buy = (r, amountKey) =>
             {
                 JToken item = items[r.Text("item_id", "")];
-                int amount = r.Int("amount");
+                int amount = r.Int(amountKey);
                 if (item == null || item.Value<int>("points_cost") <= 0 || amount <= 0)
                 {
                     throw new GameError("That item cannot be bought.", "item_not_for_sale");
@@ -566,7 +566,10 @@ namespace GameServerStandIn
                 AddItems(r.User, item.Value<int>("id"), amount, answer);
                 state.MarkChanged();
                 return answer;
-            });
+            };
+            server.Route("game/item/purchase_items_with_points/", r => buy(r, "amount"));
+            // The teleport modal's buy button: the same purchase, its amount sent as count.
+            server.Route("game/points/buy_item/", r => buy(r, "count"));
             server.Route("game/resource/use_resource_tokens/", r =>
             {
                 JToken item = items[r.Text("resource_token_id", "")];
