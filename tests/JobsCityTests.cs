@@ -314,14 +314,12 @@ public class JobsCityTests : IDisposable
     {
         bool founded = false;
         GroupManager.CreateGroup("Helpers", "HLP", "", true, true, false, packet => founded = true, (data, message) => founded = true);
-        Assert.True(GameSession.RunUntil(() => founded && GroupStore.Instance.isInGroup, 20), session.Trace);
-        Account mate;
-        lock (session.Server.State)
-        {
-            mate = session.Server.State.CreateAccount("Mate");
-            mate.City["group_info"] = City["group_info"].DeepClone();
-            mate.City["group_info"]["role"] = 3;
-        }
+        Assert.True(GameSession.RunUntil(() => founded && GroupStore.Instance.isInGroup
+            && session.ServerLog.Any(l => l.StartsWith("websocket SUBSCRIBE /game/subscribe/group_chat/")), 20), session.Trace);
+        session.ClearServerLog();
+        // A mate joins the open clan and asks for help on a construction of its own.
+        Account mate = session.Server.State.CreateAccount("Mate");
+        CallAs(mate, "game/group/request_join/", ("group_id", GroupStore.Instance.groupInfo.val.ActiveGroupId));
         CallAs(mate, "game/city/start_building_construction/", ("land_id", 1), ("building_id", 1001), ("building_level", 3), ("use_points", "True"));
         CallAs(mate, "game/timer/request_timer_helps/", ("timer_type", 0));
         int mateCompletion = mate.City["constructions"]["1"].Value<int>("completion_date");
@@ -337,8 +335,9 @@ public class JobsCityTests : IDisposable
         Assert.True(GameSession.RunUntil(() => TimerStore.Instance.userHelpRequests.Count == 1, 20), session.Trace);
         Assert.True(LandStore.Instance.userConstructions[1].helpRequested);
 
-        TimerManager.GetTimerHelpRequests(null);
+        // The mate's ask came with the clan's push, no poll of the requests made.
         Assert.True(GameSession.RunUntil(() => TimerStore.Instance.groupHelpRequests.Count == 1, 20), session.Trace);
+        Assert.False(session.ServerLog.Any(l => l.StartsWith("game/timer/get_timer_help_requests/")), session.Trace);
         // The clan help dialog pages through our own request and lists the mate's, whose help button helps it.
         KrakenScreenController.Instance.bottomHud.clanHelpButton.OnButtonClick();
         ClanHelpRequestDialogController dialog = null;
@@ -363,6 +362,32 @@ public class JobsCityTests : IDisposable
         CallAs(mate, "game/timer/send_timer_helps/", ("recipient_id", Player.UserId), ("timer_type", 0), ("slot", 0));
         Assert.True(GameSession.RunUntil(() => LandStore.Instance.userConstructions[1].completionDate == completion - 60, 20), session.Trace);
         Assert.Equal(1, TimerStore.Instance.userHelpRequests.Values.Single().HelpCount);
+
+        // A token from the timer's speed-up tab finishes the upgrade, and its request goes with it.
+        KrakenScreenController.Instance.HideDialog<ClanHelpRequestDialogController>();
+        Tap(-1);
+        Tap(1);
+        KrakenScreenController.Instance.cityMenu.upgradeSpeedupButton.OnClick();
+        InventoryItemController token = null;
+        Assert.True(GameSession.RunUntil(() => (token = SpeedupInventory().GetComponentInChildren<InventoryItemController>()) != null, 5), session.Trace);
+        token.Use();
+        GameSession.Shown<InventoryStackModalController>().Use();
+        Assert.True(GameSession.RunUntil(() => !LandStore.Instance.userConstructions.ContainsKey(1), 20), session.Trace);
+        Assert.True(GameSession.RunUntil(() => TimerStore.Instance.userHelpRequests.Count == 0, 20), session.Trace);
+
+        // The academy's upgrade asks for help in turn; then its timer button opens the speed-ups.
+        Tap(-1);
+        Tap(4);
+        MenuButton("Upgrade").OnClick();
+        Shown<BuildingActionDialogController>().OnUpgradeConfirmed();
+        Assert.True(GameSession.RunUntil(() => LandStore.Instance.userConstructions.ContainsKey(4), 20), session.Trace);
+        Tap(-1);
+        Tap(4);
+        KrakenScreenController.Instance.cityMenu.upgradeSpeedupButton.OnClick();
+        Assert.True(GameSession.RunUntil(() => LandStore.Instance.userConstructions[4].helpRequested, 20), session.Trace);
+        Assert.Equal(4, TimerStore.Instance.userHelpRequests.Values.Single().scopeId);
+        KrakenScreenController.Instance.cityMenu.upgradeSpeedupButton.OnClick();
+        SpeedupInventory();
         Assert.True(session.Errors.Length == 0, session.Trace);
     }
 

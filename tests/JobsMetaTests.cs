@@ -559,23 +559,27 @@ public class JobsMetaTests
     }
 
     [Fact]
-    public void AStartupNoticesActionLinkRunsTheServersRequestAndARestartAction()
+    public void AStartupNoticesNewsLinkOpensItsPageAndItsActionLinksRunInTheGame()
     {
         using var session = new GameSession();
         session.BootToCity();
-        // The studio links its startup notice to a request the game makes for the player: the first notice is viewed.
+        // The studio links its startup notice to its news page.
         var notice = (JObject)session.Server.State.Seed["startup_notice"]["notice"];
         session.Stop();
         session.Boot();
+        var opened = new System.Collections.Generic.List<string>();
+        UnityEngine.Application.logMessageReceived += (condition, stackTrace, type) =>
+        {
+            if (condition.StartsWith("Application.OpenURL: ")) opened.Add(condition.Substring("Application.OpenURL: ".Length));
+        };
 
-        // On the next start the notice shows; its goto button, labelled as the studio says, runs the request, and its OK goes on.
+        // On the next start the notice shows; its goto button, labelled as the studio says, opens the news page outside the game, and its OK goes on.
         NotificationModalController shown = null;
         Assert.True(GameSession.RunUntil(() => (shown = UnityEngine.Object.FindObjectOfType<NotificationModalController>()) != null && shown.gotoButton.gameObject.activeSelf, 30));
         Assert.Equal(notice.Value<string>("text"), shown.messageText.text);
         Assert.Equal("Read the news", shown.gotoButtonText.text);
         shown.gotoButton.onClick.Invoke();
-        Assert.True(GameSession.RunUntil(() => session.Answered("game/message/set_notices_last_viewed_id/"), 20), session.Trace);
-        Assert.Equal(1, City(session).Value<int>("notices_last_viewed_id"));
+        Assert.Equal(notice.Value<string>("url"), Assert.Single(opened));
         GameSession.AcceptStartupNotice();
         Assert.True(GameSession.RunUntil(() => UnityEngine.SceneManagement.SceneManager.GetSceneByName("City").isLoaded && session.Answered("game/poll/notices/"), 30));
 

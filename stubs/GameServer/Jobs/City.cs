@@ -59,7 +59,7 @@ namespace GameServerStandIn
             server.Route("game/item/speedup_troop_healing/", r => City.SpeedupToken(state, r, "healing", 0));
 
             // J12 clan help on timers.
-            server.Route("game/timer/request_timer_helps/", r => City.RequestHelp(state, r));
+            server.Route("game/timer/request_timer_helps/", r => City.RequestHelp(state, r, (account, payload) => PushToPlayer(server, account, payload)));
             server.Route("game/timer/send_timer_helps/", r => City.SendHelps(state, r, (account, payload) => PushToPlayer(server, account, payload)));
             server.Route("game/timer/get_timer_help_requests/", r => Handlers.Answer(("timer_help_requests", City.ClanHelpRequests(state, r.User))));
         }
@@ -84,6 +84,7 @@ namespace GameServerStandIn
         public class Changes
         {
             public readonly HashSet<int> Lands = new HashSet<int>();
+            public readonly JObject Helps = new JObject();
             public bool Requirements, Research, Training, Healing, Troops, Bank, Items, Energy, CityCombats;
 
             public Changes With(bool training = false, bool healing = false, bool research = false)
@@ -407,6 +408,7 @@ namespace GameServerStandIn
             }
             UpdateBuildingRequirements(state, account, buildingId);
             UpdateRates(state, account);
+            DropHelpRequest(account, "construction", changes);
             changes.Lands.Add(landId);
             changes.Requirements = true;
         }
@@ -450,6 +452,7 @@ namespace GameServerStandIn
             plot["exploration"] = null;
             plot["drops"] = Tree(state)["land_details"]?[Key(landId)]?["drops"]?.DeepClone() ?? new JArray();
             SetLandState(LandState(account, landId), COLLECTABLE, null, null);
+            DropHelpRequest(account, "exploration", changes);
             changes.Lands.Add(landId);
             // The next locked plot opens for clearing.
             var next = Obj(account.City, "user_lands").Properties().Select(p => (JObject)p.Value)
@@ -530,6 +533,7 @@ namespace GameServerStandIn
             account.City["research"] = null;
             SetRequirement(account, research.Value<int>("research_id"), research.Value<int>("level"));
             UpdateRates(state, account);
+            DropHelpRequest(account, "research", changes);
             changes.Research = changes.Requirements = true;
         }
 
@@ -580,6 +584,7 @@ namespace GameServerStandIn
             account.City["troop_training"] = null;
             AddTroops((JObject)CityTroops(account)["amount"], training.Value<int>("troop_id"), training.Value<long>("amount"));
             BumpTroopsVersion(account);
+            DropHelpRequest(account, "training", changes);
             changes.Training = changes.Troops = true;
         }
 
@@ -595,6 +600,7 @@ namespace GameServerStandIn
                 AddTroops((JObject)pool["amount"], troopId, healed.Value.Value<long>());
             }
             BumpTroopsVersion(account);
+            DropHelpRequest(account, "healing", changes);
             changes.Healing = changes.Troops = true;
         }
 
@@ -1224,9 +1230,9 @@ namespace GameServerStandIn
         /// <summary>
         /// Asks the clan for help on the running timer of a kind: clan members only, one request a
         /// timer, no more open requests than the timer_help_slots attribute; each request takes up
-        /// to timer_help_amount helps.
+        /// to timer_help_amount helps. The ask is pushed to the clan's other members.
         /// </summary>
-        public static JObject RequestHelp(ServerState state, Request r)
+        public static JObject RequestHelp(ServerState state, Request r, Action<Account, JObject> push)
         {
             Account account = r.User;
             Changes changes = Settle(state, account);
@@ -1247,10 +1253,6 @@ namespace GameServerStandIn
                 throw new GameError("Nothing to ask help for.", "no_timer");
             }
             JObject requests = HelpRequests(account);
-            foreach (var stale in requests.Properties().Where(p => { int _; return RunningOrNull(account, HELPABLE_TIMERS[p.Value.Value<int>("timer_type")], out _) == null; }).ToList())
-            {
-                stale.Remove();
-            }
             if (requests.Properties().Any(p => p.Value.Value<int>("timer_type") == type))
             {
                 throw new GameError("You already asked for help.", "help_requested");
@@ -1285,9 +1287,22 @@ namespace GameServerStandIn
                 changes.Lands.Add(id);
             }
             changes.With(research: timer == "research", training: timer == "training", healing: timer == "healing");
-            JObject answer = Answer(state, account, changes);
-            answer["timer_help_requests"] = new JObject { [key] = requests[key].DeepClone() };
-            return answer;
+            changes.Helps[key] = requests[key].DeepClone();
+            foreach (Account mate in state.Accounts.Where(a => a != account && ClanId(a) == ClanId(account)))
+            {
+                push(mate, Handlers.Answer(("timer_help_requests", new JObject { [key] = requests[key] })));
+            }
+            return Answer(state, account, changes);
+        }
+
+        /// <summary>A timer's end drops its help request; the answer tells the client it is gone.</summary>
+        private static void DropHelpRequest(Account account, string timer, Changes changes)
+        {
+            foreach (var request in HelpRequests(account).Properties().Where(p => p.Value.Value<int>("timer_type") == Array.IndexOf(HELPABLE_TIMERS, timer)).ToList())
+            {
+                request.Remove();
+                changes.Helps[request.Name] = null;
+            }
         }
 
         /// <summary>
@@ -1439,6 +1454,10 @@ namespace GameServerStandIn
             if (changes.Items)
             {
                 answer["user_items"] = Obj(city, "user_items").DeepClone();
+            }
+            if (changes.Helps.Count > 0)
+            {
+                answer["timer_help_requests"] = changes.Helps.DeepClone();
             }
             return answer;
         }
