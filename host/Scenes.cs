@@ -28,6 +28,9 @@ namespace Host
         /// <summary>The tag NavigationController looks for on a loaded scene's roots.</summary>
         private const string SCENE_LOADING_TAG = "SceneLoadingController";
 
+        /// <summary>The tag of the camera the realm is seen through (Camera.main: the world map measures taps by it).</summary>
+        private const string MAIN_CAMERA_TAG = "MainCamera";
+
         private class Root
         {
             public string Name;
@@ -94,7 +97,7 @@ namespace Host
                 Loading("RealmRange", "RealmRangeController"),
                 Loading("RealmLayoutProps", "RealmLayoutPropController"),
                 R("Realm", "RealmController"),
-                R("RealmCamera", "Camera", "RealmCameraController"),
+                new Root { Name = "RealmCamera", Tag = MAIN_CAMERA_TAG, Components = new[] { "Camera", "RealmCameraController" } },
                 R("RealmInput", "RealmInputController"),
                 R("RealmIndicators", "RealmIndicatorsController")),
         };
@@ -427,6 +430,8 @@ namespace Host
         private const string REALM_DISCOVERY_INDICATOR = "RealmDiscoveryIndicator";
         private const string PIN_BAR = "PinBar";
         private const string WORLD_MAP_BUTTON = "WorldMapButton";
+        /// <summary>The world map's art, in pixels a side: the tiles it covers are 3.2 pixels wide and high within its borders.</summary>
+        private const float WORLD_MAP_ART_SIZE = 2048f;
         private const string CONFIRM_POPUP = "ConfirmPopup";
         private const string LOADING_POPUP = "LoadingPopup";
         /// <summary>The dragon pedestals of a dialog's showcase.</summary>
@@ -690,6 +695,14 @@ namespace Host
                 {
                     input.placeholder = Blanks.Child(input, "Placeholder", new[] { typeof(UnityEngine.UI.Text) }).GetComponent<UnityEngine.UI.Text>();
                 }
+            };
+            // The world map menu fills the screen, its map image as large as the map's art; its pans and taps reach it.
+            settings["[UI]_WorldMapMenu"] = prefab =>
+            {
+                var map = prefab.GetComponent<WorldMapMenuController>();
+                ((RectTransform)map.transform).sizeDelta = new Vector2(Screen.width, Screen.height);
+                map.mapImage.rectTransform.sizeDelta = new Vector2(WORLD_MAP_ART_SIZE, WORLD_MAP_ART_SIZE);
+                map.gameObject.AddComponent<WorldMapGestures>();
             };
             foreach (var scene in scenes)
             {

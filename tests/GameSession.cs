@@ -97,6 +97,17 @@ public sealed class GameSession : IDisposable
         return false;
     }
 
+    /// <summary>A finger on the screen, a frame at each point: down at the first, moved to each next one, lifted at the last.</summary>
+    public static void Touch(params UnityEngine.Vector2[] points)
+    {
+        for (int i = 0; i < points.Length; i++)
+        {
+            UnityEngine.TouchPhase phase = i == 0 ? UnityEngine.TouchPhase.Began : i == points.Length - 1 ? UnityEngine.TouchPhase.Ended : UnityEngine.TouchPhase.Moved;
+            Engine.Touches(new UnityEngine.Touch { position = points[i], phase = phase });
+            Engine.Tick(1f / 30f);
+        }
+    }
+
     /// <summary>Taps OK on the startup notice, which the server shows once on a player's sign-in after the first.</summary>
     public static NotificationModalController AcceptStartupNotice()
     {

@@ -268,12 +268,40 @@ public class JobsCityTests : IDisposable
         Assert.True(city.gameObject.activeInHierarchy);
         Assert.Equal(own.x, city.site.x);
 
-        // The world map button shows the world's map, the own city marked on it; its back button closes it.
+        // The world map button shows the world's map, the own city marked on it; a finger dragged across it
+        // moves the map and its marker, the map no further than its edge; its back button closes it.
         KrakenScreenController.Instance.worldMapButton.OnButtonClicked();
         WorldMapMenuController map = GameSession.Shown<WorldMapMenuController>();
         Assert.Equal("[WorldMap]_realm_1", map.mapImage.sprite.name);
-        Assert.Single(map.POIContainer.GetComponentsInChildren<RealmDiscoveryIndicatorController>());
+        var marker = (RectTransform)Assert.Single(map.POIContainer.GetComponentsInChildren<RealmDiscoveryIndicatorController>()).transform;
+        Vector2 markedAt = marker.anchoredPosition;
+        Vector2 screen = ((RectTransform)map.transform).rect.size;
+        Assert.True(markedAt.x > 0f && markedAt.x < screen.x && markedAt.y > 0f && markedAt.y < screen.y, markedAt.ToString());
+        Vector3 mapAt = map.mapImage.transform.localPosition;
+        GameSession.Touch(new Vector2(900f, 500f), new Vector2(600f, 400f), new Vector2(600f, 400f));
+        Vector3 moved = map.mapImage.transform.localPosition - mapAt;
+        Assert.Equal(-100f, moved.y);
+        Assert.True(moved.x < 0f && moved.x > -300f, moved.ToString());
+        Assert.Equal(screen.x, map.mapImage.rectTransform.rect.width + map.mapImage.transform.localPosition.x);
+        Assert.Equal(markedAt + (Vector2)moved, marker.anchoredPosition);
         map.OnBackButtonClick();
+
+        // A tap on the map takes the realm's camera to the tile tapped, closing the map: one up and right of the
+        // city's place, then, on the map opened there, one on the place the marker's pin (55 above it) stands on.
+        RealmCameraController camera = navigation.realmCameraController;
+        RealmCoordinate TapFromCity(Vector2 fromCity)
+        {
+            KrakenScreenController.Instance.worldMapButton.OnButtonClicked();
+            map = GameSession.Shown<WorldMapMenuController>();
+            marker = (RectTransform)Assert.Single(map.POIContainer.GetComponentsInChildren<RealmDiscoveryIndicatorController>()).transform;
+            Vector2 place = marker.anchoredPosition - new Vector2(0f, 55f) + Vector2.one + fromCity;
+            GameSession.Touch(place, place);
+            Assert.True(GameSession.RunUntil(() => !map.gameObject.activeSelf && !camera.IsTranslationAnimating, 10), session.Trace);
+            return camera.currentUiCenter;
+        }
+        RealmCoordinate tapped = TapFromCity(new Vector2(300f, 300f));
+        Assert.True(tapped.x > own.x + 50 && tapped.y > own.y + 50, tapped.ToString());
+        Assert.Equal(new RealmCoordinate(own.x, own.y), TapFromCity(Vector2.zero));
 
         KrakenScreenController.Instance.bottomHud.realmMenuButton.OnClick();
 

@@ -225,12 +225,12 @@ namespace GameServerStandIn
                 return account.Realm;
             }
 
-            /// <summary>Where the city stands: where it teleported to, else a place on land spread over the world by user id.</summary>
+            /// <summary>Where the city stands: where it teleported to, else a place on land spread by user id over the columns and rows new cities take.</summary>
             public static void CityPosition(ServerState state, Account account, out int x, out int y)
             {
                 JObject realm = Of(account);
-                y = realm.Value<int?>("y") ?? (account.UserId * 53) % state.World.Value<int>("height");
-                x = realm.Value<int?>("x") ?? MapLayout.LandEastOf(state, (account.UserId * 37) % state.World.Value<int>("width"), y);
+                y = realm.Value<int?>("y") ?? MapLayout.Spread(state, "city_rows", account.UserId * 53);
+                x = realm.Value<int?>("x") ?? MapLayout.LandEastOf(state, MapLayout.Spread(state, "city_columns", account.UserId * 37), y);
             }
 
             private static int SegmentOf(ServerState state, int x, int y)

@@ -34,7 +34,8 @@ namespace GameServerStandIn
         /// tiles, sea in the listed column bands, the isle between its columns and the mainland
         /// everywhere else. The rows listed as badlands lie in a zone where shields do not work; the
         /// sea can be neither teleported to nor shielded. Mainland and isle reach each other by
-        /// scouting only. Sites are placed on land (Realm.cs).
+        /// scouting only. Sites are placed on land (Realm.cs), new cities within the city columns and rows
+        /// (the tiles the world map's art covers).
         /// </summary>
         public static class MapLayout
         {
@@ -83,6 +84,13 @@ namespace GameServerStandIn
                 int from = IslandAt(state, fromX, fromY);
                 int to = IslandAt(state, toX, toY);
                 return from == to || (from != SEA && to != SEA && marchType == MARCH_SCOUTING);
+            }
+
+            /// <summary>A value brought into the layout's band of that name.</summary>
+            public static int Spread(ServerState state, string band, int value)
+            {
+                JToken bounds = Layout(state)[band];
+                return bounds[0].Value<int>() + value % (bounds[1].Value<int>() - bounds[0].Value<int>());
             }
 
             /// <summary>The nearest land eastwards of (x, y) along its row (wrapping round the world).</summary>

@@ -1,5 +1,5 @@
 // Stand-in for the Unity engine: Input, Touch, KeyCode, TouchScreenKeyboard, Screen, SleepTimeout, SystemInfo, Event, LayerMask
-// (a headless device: no touches, keys or buttons down, no on-screen keyboard, a fixed-size screen).
+// (a headless device: no keys or buttons down, no on-screen keyboard, a fixed-size screen; touches only as Engine.Touches puts them).
 using System;
 using System.Runtime.InteropServices;
 
@@ -61,7 +61,8 @@ namespace UnityEngine
 
     public static class Input
     {
-        private static readonly Touch[] s_NoTouches = new Touch[0];
+        internal static readonly Touch[] s_NoTouches = new Touch[0];
+        internal static Touch[] s_Touches = s_NoTouches;
 
         public static Vector3 mousePosition
         {
@@ -70,17 +71,21 @@ namespace UnityEngine
 
         public static int touchCount
         {
-            get { return s_NoTouches.Length; }
+            get { return s_Touches.Length; }
         }
 
         public static Touch[] touches
         {
-            get { return (Touch[])s_NoTouches.Clone(); }
+            get { return (Touch[])s_Touches.Clone(); }
         }
 
         public static Touch GetTouch(int index)
         {
-            throw new ArgumentException("Index out of bounds.");
+            if (index < 0 || index >= s_Touches.Length)
+            {
+                throw new ArgumentException("Index out of bounds.");
+            }
+            return s_Touches[index];
         }
 
         public static bool GetKey(KeyCode key) { return false; }

@@ -91,6 +91,13 @@ namespace UnityEngine.StandIn
             ProcessDestroyQueue(false);
             Time.EndFrame();
             s_Behaviours.RemoveAll(b => b.m_Destroyed);
+            Input.s_Touches = Input.s_NoTouches;
+        }
+
+        /// <summary>The fingers on the screen in the next frame (Input.touches), as a player's touches: each lasts that one frame.</summary>
+        public static void Touches(params Touch[] touches)
+        {
+            Input.s_Touches = touches;
         }
 
         /// <summary>Queues an action to run on the main thread at the start of the next Tick. Thread-safe.</summary>
