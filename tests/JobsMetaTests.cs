@@ -267,22 +267,26 @@ public class JobsMetaTests
         float gold = Gold();
 
         // The action menu's shop button opens the store, where the chest tab is tapped; the bundle's tile opens its contents
-        // (again after its back button, its rows reused), whose button buys it.
+        // (each time after its back button, its rows reused, each row showing its icon), whose button buys it.
         KrakenScreenController.Instance.bottomHud.actionMenuController.OnShopButtonClick();
         StoreMenuController store = Shown<StoreMenuController>();
         store.bundleTab.isOn = false;
         store.chestTab.isOn = true;
         store.OnTabClicked(true);
         Func<StoreMenuDailyChestItemController> tile = () => KrakenScreenController.Instance.GetComponentsInChildren<StoreMenuDailyChestItemController>().FirstOrDefault(t => t.title.text == "Pouch Bundle");
-        Assert.True(GameSession.RunUntil(() => tile() != null, 5));
-        tile().OnViewDetails();
-        Shown<StoreItemContentsDialogController>().OnBackButtonClicked();
-        Assert.True(GameSession.RunUntil(() => tile() != null, 5));
-        tile().OnViewDetails();
-        StoreItemContentsDialogController contents = Shown<StoreItemContentsDialogController>();
-        Assert.True(GameSession.RunUntil(() => contents.GetComponentsInChildren<StoreItemContentsItemController>().Any(row => row.title.text == "Gold Pouch"), 5), session.Trace);
-        // It shows the bundle's rows, sorted, and no other (its row prefab is no row of its own).
-        Assert.Equal(new[] { "Gold", "Gold Pouch" }, contents.GetComponentsInChildren<StoreItemContentsItemController>().Select(row => row.title.text));
+        StoreItemContentsDialogController contents = null;
+        for (int opening = 0; opening < 3; opening++)
+        {
+            if (contents != null) contents.OnBackButtonClicked();
+            Assert.True(GameSession.RunUntil(() => tile() != null, 5));
+            tile().OnViewDetails();
+            contents = Shown<StoreItemContentsDialogController>();
+            Assert.True(GameSession.RunUntil(() => contents.GetComponentsInChildren<StoreItemContentsItemController>().Any(row => row.title.text == "Gold Pouch"), 5), session.Trace);
+            // It shows the bundle's rows, sorted, and no other (its row prefab is no row of its own), each with its icon.
+            StoreItemContentsItemController[] rows = contents.GetComponentsInChildren<StoreItemContentsItemController>();
+            Assert.Equal(new[] { "Gold", "Gold Pouch" }, rows.Select(row => row.title.text));
+            Assert.True(GameSession.RunUntil(() => rows.All(row => row.iconController != null && row.iconController.icon.isActiveAndEnabled && row.iconController.icon.sprite != null), 5), "opening " + (opening + 1));
+        }
         contents.OnBuyClicked();
 
         Assert.True(GameSession.RunUntil(() => Singleton<StoreStore>.Instance.localStoreProductDetails["bundle.pouches"].promoPurchaseCount == 1 && OwnedPouches() == 5, 20));

@@ -167,7 +167,7 @@ public class BaseObjectPool : MonoBehaviour
 		return obj;
 	}
 
-	private static List<IPoolableLifecycleListener> GetListeners(GameObject obj)
+	internal static List<IPoolableLifecycleListener> GetListeners(GameObject obj)
 	{
 		List<IPoolableLifecycleListener> listeners = new List<IPoolableLifecycleListener>();
 		foreach (MonoBehaviour behaviour in obj.GetComponents<MonoBehaviour>())

@@ -2,7 +2,8 @@ using UnityEngine;
 
 /// <summary>
 /// A component of an object that comes from a pool. Destroy gives the object back to its pool
-/// (or destroys it when it has none); Setup runs each time the pool hands it out.
+/// (or destroys it when its pool is gone); Setup runs each time the pool hands it out. An object
+/// no pool made (one a prefab holds in place) is let go of where it is, for its holder to fill again.
 /// </summary>
 public class BasePoolableObject : MonoBehaviour
 {
@@ -12,9 +13,11 @@ public class BasePoolableObject : MonoBehaviour
 	public bool reparentOnReturn = true;
 
 	protected BaseObjectPool parentPool;
+	private bool madeByPool;
 
 	internal void AttachToPool(BaseObjectPool pool)
 	{
+		madeByPool = true;
 		Init(pool);
 	}
 
@@ -31,12 +34,20 @@ public class BasePoolableObject : MonoBehaviour
 	}
 
 	/// <summary>
-	/// Returns true when the object went back to its pool, false when it was destroyed.
+	/// Returns true when the object went back to its pool (or was let go of in place), false when it was destroyed.
 	/// </summary>
 	public virtual bool Destroy()
 	{
 		if (ReturnToPool())
 		{
+			return true;
+		}
+		if (!madeByPool)
+		{
+			foreach (IPoolableLifecycleListener listener in BaseObjectPool.GetListeners(gameObject))
+			{
+				listener.OnReturnToPool();
+			}
 			return true;
 		}
 		Destroy(gameObject);
