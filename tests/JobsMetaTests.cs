@@ -396,6 +396,7 @@ public class JobsMetaTests
         string[] calls = session.ServerLog.SkipWhile(line => !line.StartsWith("game/auth/login/ ", StringComparison.Ordinal))
             .Where(line => line.StartsWith("game/", StringComparison.Ordinal)).ToArray();
         Assert.All(calls, line => Assert.Contains(" [fr] -> ", line));
+        Assert.Empty(session.LoggedExceptions);
     }
 
     [Fact]
@@ -524,6 +525,8 @@ public class JobsMetaTests
     {
         using var session = new GameSession();
         session.BootToCity();
+        // The top HUD shows the running event, as the swap's restart finds it.
+        Assert.True(GameSession.RunUntil(() => Shown<EventQuestHudController>().ActiveDriver != null, 5));
         int deviceUser = UserStore.Instance.gameUser.userId;
         GameServerStandIn.Account other = session.Server.State.CreateAccount("Faraway");
         var form = new System.Collections.Generic.Dictionary<string, System.Collections.Generic.List<string>>
@@ -560,6 +563,7 @@ public class JobsMetaTests
             && UnityEngine.SceneManagement.SceneManager.GetSceneByName("City").isLoaded, 30));
         Assert.Equal("Faraway", UserStore.Instance.gameUser.username);
         Assert.NotNull(other.JalmelioId);
+        Assert.Empty(session.LoggedExceptions);
     }
 
     [Fact]

@@ -238,10 +238,7 @@ namespace UnityEngine.SceneManagement
 
         private static void Unload(SceneData data)
         {
-            foreach (GameObject root in Engine.RootsOfScene(data.Handle))
-            {
-                Engine.DestroyNow(root);
-            }
+            Engine.DestroyAllNow(Engine.RootsOfScene(data.Handle));
             data.IsLoaded = false;
             s_Loaded.Remove(data);
             if (s_ActiveHandle == data.Handle && s_Loaded.Count > 0)

@@ -172,10 +172,7 @@ namespace UnityEngine.StandIn
                 Run++;
             }
             // The newest first: an additive scene's objects go before the scene they rest on.
-            foreach (GameObject root in s_Roots.ToArray().Reverse())
-            {
-                DestroyNow(root);
-            }
+            DestroyAllNow(s_Roots.ToArray().Reverse());
             s_AllObjects.Clear();
             s_Roots.Clear();
             s_Behaviours.Clear();
@@ -541,6 +538,20 @@ namespace UnityEngine.StandIn
             foreach (PendingDestroy pending in due)
             {
                 DestroyNow(pending.Target);
+            }
+        }
+
+        /// <summary>Destroys these roots as the engine unloads a scene: every object is disabled before any is destroyed.</summary>
+        internal static void DestroyAllNow(IEnumerable<GameObject> roots)
+        {
+            GameObject[] all = roots.ToArray();
+            foreach (GameObject root in all)
+            {
+                Lifecycle.DisableHierarchy(root);
+            }
+            foreach (GameObject root in all)
+            {
+                DestroyNow(root);
             }
         }
 

@@ -131,6 +131,15 @@ namespace UnityEngine.StandIn
             }
         }
 
+        /// <summary>Sends OnDisable through an object's hierarchy, its objects staying as they are (the engine's first step of a scene's unload).</summary>
+        internal static void DisableHierarchy(GameObject go)
+        {
+            if (!go.m_Destroyed && go.activeInHierarchy)
+            {
+                Propagate(go, false, true);
+            }
+        }
+
         internal static void DestroyGameObject(GameObject go)
         {
             if (go.m_Destroyed)
