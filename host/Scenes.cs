@@ -499,6 +499,18 @@ namespace Host
                 ((ClanHubInfoDialogController)component).joinConfirmationDescription = "Joining this clan cancels your request to join another clan.";
             };
             settings["SettingsDialogController"] = AccountRows;
+            // The item strings the scene's string holder references name the slots the seed's stones go in.
+            settings["StringContainerController"] = component =>
+            {
+                var items = (ItemStringContainer)Blanks.Asset(typeof(ItemStringContainer));
+                items.equipmentSlotNames = new[]
+                {
+                    new EquipmentStringMapping { slot = ExperienceUnitSlot.RESEARCH, text = "Research" },
+                    new EquipmentStringMapping { slot = ExperienceUnitSlot.BUILDING, text = "Building" },
+                };
+                items.ReconstructDictionaries();
+                ((StringContainerController)component).itemStringContainer = items;
+            };
             // The research menu copies its rows and its separator line from prefabs kept out of the running scene.
             settings["ResearchMenuController"] = component =>
             {

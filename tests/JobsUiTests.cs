@@ -437,6 +437,8 @@ public class JobsUiTests : IDisposable
         toast.OnToastClick();
         Shown<DragonSpireDialogController>();
         EquipmentSelectionDialogController selection = Shown<EquipmentSelectionDialogController>();
+        // Its header names the stone's slot.
+        Assert.Equal("Research", selection.headerText.text);
         Assert.Single(selection.itemGridView.GetComponentsInChildren<EquipmentSelectionItem>());
         selection.OnItemSelected(0);
         selection.trayController.ExecuteTransition();
