@@ -265,22 +265,26 @@ public class JobsMetaTests
         float gold = Gold();
 
         // The action menu's shop button opens the store, where the chest tab is tapped; the bundle's tile opens its contents
-        // (again after its back button, its rows reused), whose button buys it.
+        // (each time after its back button, its rows reused, each row showing its icon), whose button buys it.
         KrakenScreenController.Instance.bottomHud.actionMenuController.OnShopButtonClick();
         StoreMenuController store = Shown<StoreMenuController>();
         store.bundleTab.isOn = false;
         store.chestTab.isOn = true;
         store.OnTabClicked(true);
         Func<StoreMenuDailyChestItemController> tile = () => KrakenScreenController.Instance.GetComponentsInChildren<StoreMenuDailyChestItemController>().FirstOrDefault(t => t.title.text == "Pouch Bundle");
-        Assert.True(GameSession.RunUntil(() => tile() != null, 5));
-        tile().OnViewDetails();
-        Shown<StoreItemContentsDialogController>().OnBackButtonClicked();
-        Assert.True(GameSession.RunUntil(() => tile() != null, 5));
-        tile().OnViewDetails();
-        StoreItemContentsDialogController contents = Shown<StoreItemContentsDialogController>();
-        Assert.True(GameSession.RunUntil(() => contents.GetComponentsInChildren<StoreItemContentsItemController>().Any(row => row.title.text == "Gold Pouch"), 5), session.Trace);
-        // It shows the bundle's rows, sorted, and no other (its row prefab is no row of its own).
-        Assert.Equal(new[] { "Gold", "Gold Pouch" }, contents.GetComponentsInChildren<StoreItemContentsItemController>().Select(row => row.title.text));
+        StoreItemContentsDialogController contents = null;
+        for (int opening = 0; opening < 3; opening++)
+        {
+            if (contents != null) contents.OnBackButtonClicked();
+            Assert.True(GameSession.RunUntil(() => tile() != null, 5));
+            tile().OnViewDetails();
+            contents = Shown<StoreItemContentsDialogController>();
+            Assert.True(GameSession.RunUntil(() => contents.GetComponentsInChildren<StoreItemContentsItemController>().Any(row => row.title.text == "Gold Pouch"), 5), session.Trace);
+            // It shows the bundle's rows, sorted, and no other (its row prefab is no row of its own), each with its icon.
+            StoreItemContentsItemController[] rows = contents.GetComponentsInChildren<StoreItemContentsItemController>();
+            Assert.Equal(new[] { "Gold", "Gold Pouch" }, rows.Select(row => row.title.text));
+            Assert.True(GameSession.RunUntil(() => rows.All(row => row.iconController != null && row.iconController.icon.isActiveAndEnabled && row.iconController.icon.sprite != null), 5), "opening " + (opening + 1));
+        }
         contents.OnBuyClicked();
 
         Assert.True(GameSession.RunUntil(() => Singleton<StoreStore>.Instance.localStoreProductDetails["bundle.pouches"].promoPurchaseCount == 1 && OwnedPouches() == 5, 20));
@@ -390,6 +394,7 @@ public class JobsMetaTests
         string[] calls = session.ServerLog.SkipWhile(line => !line.StartsWith("game/auth/login/ ", StringComparison.Ordinal))
             .Where(line => line.StartsWith("game/", StringComparison.Ordinal)).ToArray();
         Assert.All(calls, line => Assert.Contains(" [fr] -> ", line));
+        Assert.Empty(session.LoggedExceptions);
     }
 
     [Fact]
@@ -518,6 +523,8 @@ public class JobsMetaTests
     {
         using var session = new GameSession();
         session.BootToCity();
+        // The top HUD shows the running event, as the swap's restart finds it.
+        Assert.True(GameSession.RunUntil(() => Shown<EventQuestHudController>().ActiveDriver != null, 5));
         int deviceUser = UserStore.Instance.gameUser.userId;
         GameServerStandIn.Account other = session.Server.State.CreateAccount("Faraway");
         var form = new System.Collections.Generic.Dictionary<string, System.Collections.Generic.List<string>>
@@ -554,6 +561,7 @@ public class JobsMetaTests
             && UnityEngine.SceneManagement.SceneManager.GetSceneByName("City").isLoaded, 30));
         Assert.Equal("Faraway", UserStore.Instance.gameUser.username);
         Assert.NotNull(other.JalmelioId);
+        Assert.Empty(session.LoggedExceptions);
     }
 
     [Fact]

@@ -179,10 +179,7 @@ namespace UnityEngine.StandIn
                 Run++;
             }
             // The newest first: an additive scene's objects go before the scene they rest on.
-            foreach (GameObject root in s_Roots.ToArray().Reverse())
-            {
-                DestroyNow(root);
-            }
+            DestroyAllNow(s_Roots.ToArray().Reverse());
             s_AllObjects.Clear();
             s_Roots.Clear();
             s_Behaviours.Clear();
@@ -548,6 +545,20 @@ namespace UnityEngine.StandIn
             foreach (PendingDestroy pending in due)
             {
                 DestroyNow(pending.Target);
+            }
+        }
+
+        /// <summary>Destroys these roots as the engine unloads a scene: every object is disabled before any is destroyed.</summary>
+        internal static void DestroyAllNow(IEnumerable<GameObject> roots)
+        {
+            GameObject[] all = roots.ToArray();
+            foreach (GameObject root in all)
+            {
+                Lifecycle.DisableHierarchy(root);
+            }
+            foreach (GameObject root in all)
+            {
+                DestroyNow(root);
             }
         }
 
