@@ -486,6 +486,11 @@ namespace Host
             // The training and hospital dialogs page their troops sideways.
             settings["TroopTrainingDialogController"] = component => ((TroopTrainingDialogController)component).scrollView = Paged(component);
             settings["TroopHospitalDialogController"] = component => ((TroopHospitalDialogController)component).scrollView = Paged(component);
+            // Their bars, driven by the training's or healing's times, count the time left down.
+            foreach (string dialog in new[] { "[UI]_TroopTrainingDialog", "[UI]_TroopHospitalDialog" })
+            {
+                settings[dialog] = prefab => prefab.GetComponentInChildren<ProgressBarTimeDriver>(true).GetComponent<ProgressBarStyleController>().displayType = ProgressBarDisplayType.PROGRESS_BAR_DISPLAY_TIME;
+            }
             // The chat bar pages between the realm's lines and the clan's.
             settings["ChatBarController"] = component => ((ChatBarController)component).carousel = Paged(component, "carousel");
             // The clan topic's modal counts the characters left of 100; a clan that takes anyone who asks is public, and
@@ -637,7 +642,6 @@ namespace Host
             {
                 var bar = (BuildingProgressBarController)component;
                 bar.styleController = bar.timerDriver.GetComponent<ProgressBarStyleController>();
-                bar.styleController.displayType = ProgressBarDisplayType.PROGRESS_BAR_DISPLAY_TIME;
             };
             // The city's menus are saved hidden: a tap on a plot shows its menu, whose resource button
             // shows the resource taps' panel in its place.

@@ -193,6 +193,23 @@ public class JobsUiTests : IDisposable
     }
 
     [Fact]
+    public void TheGoldMinesUpgradeShortOfGoldOpensItsDialogWhoseButtonOffersTheGoldPouches()
+    {
+        // The mine's next level costs 6000 gold, more than the city's 5000: its dialog opens as the mine's menu opens it.
+        LandService.BuildingUpgradeLink(9);
+        BuildingActionDialogController dialog = Shown<BuildingActionDialogController>();
+        Assert.True(GameSession.RunUntil(() => dialog.gameObject.activeInHierarchy, 5));
+        Assert.True(dialog.upgradeContainer.activeSelf);
+        Assert.Empty(session.LoggedExceptions);
+
+        // Its upgrade button offers the gold it lacks: the inventory's gold tab, with the pouches owned.
+        dialog.OnUpgradeConfirmed();
+        Assert.Equal("Gold Pouch", Shown<InventoryItemController>().nameText.text);
+        Assert.Null(LandStore.Instance.lands[9].construction);
+        Assert.Empty(session.LoggedExceptions);
+    }
+
+    [Fact]
     public void TheBarracksUpgradeWhileTheFarmIsBuiltOpensItsSpeedupMenuWhoseItemButtonSpendsAToken()
     {
         LandService.ConstructionUpgrade(new GameObject("Farm"), 2);
@@ -217,6 +234,23 @@ public class JobsUiTests : IDisposable
         Assert.Empty(session.LoggedExceptions);
     }
 
+    /// <summary>The activity menu's row of that title, as the left HUD's activity button opens the menu.</summary>
+    private ActivityMenuItem ActivityRow(string title)
+    {
+        ActivityMenuButtonController activity = KrakenScreenController.Instance.bottomHud.leftHud.activityMenuButtonController;
+        activity.OnButtonClick();
+        ActivityMenuItem row = null;
+        Assert.True(GameSession.RunUntil(() => (row = activity.activityMenuController.menuContentContainer.GetComponentsInChildren<ActivityMenuItem>()
+            .FirstOrDefault(item => item.activityName.text == title)) != null, 5), session.Trace);
+        return row;
+    }
+
+    /// <summary>Whether a timer's bar shows the time its tracker has left.</summary>
+    private static bool ShowsTimeLeft(Component bar, AbstractTimerTracker tracker)
+    {
+        return bar.GetComponent<ProgressBarStyleController>().internalValueText.text == KrakenUtility.FormatTimeSpan(TimeSpan.FromSeconds(tracker.GetTimeRemaining()));
+    }
+
     [Fact]
     public void TheTrainingDialogTrainsTheChosenCountOfTheShownTroop()
     {
@@ -235,6 +269,11 @@ public class JobsUiTests : IDisposable
         Assert.True(GameSession.RunUntil(() => TroopStore.Instance.troopTrainings.ContainsKey(5001), 10), session.Trace);
         Assert.Equal(5, TroopStore.Instance.troopTrainings[5001].amount);
         Assert.Equal(gold - 50, ServerGold, 0);
+        // The dialog's bar, and the activity menu's training row, count the training's time left down.
+        AbstractTimerTracker training = TimerTrackingController.Instance.GetTracker(TimerType.TRAINING, 5001);
+        Assert.True(GameSession.RunUntil(() => ShowsTimeLeft(dialog.progressDriver, training) && training.GetTimeRemaining() < 30, 10), session.Trace);
+        ActivityMenuItem row = ActivityRow("Training");
+        Assert.True(GameSession.RunUntil(() => ShowsTimeLeft(row.progressBarDriver, row.tracker), 5), session.Trace);
         // The riders' page comes last, waiting for the research that unlocks them.
         dialog.scrollView.OnNextPage();
         Assert.True(GameSession.RunUntil(() => dialog.lockedMessageText.text == "Requires Research: Drill", 5), dialog.lockedMessageText.text + session.Trace);
@@ -247,12 +286,7 @@ public class JobsUiTests : IDisposable
         double gold = ServerGold;
 
         // The left HUD's activity button opens its menu, whose healing row (the city has injured) opens the hospital.
-        ActivityMenuButtonController activity = KrakenScreenController.Instance.bottomHud.leftHud.activityMenuButtonController;
-        activity.OnButtonClick();
-        ActivityMenuItem heal = null;
-        Assert.True(GameSession.RunUntil(() => (heal = activity.activityMenuController.menuContentContainer.GetComponentsInChildren<ActivityMenuItem>()
-            .FirstOrDefault(item => item.activityName.text == "Heal")) != null, 5), session.Trace);
-        heal.button.OnClick();
+        ActivityRow("Heal").button.OnClick();
         TroopHospitalDialogController dialog = Shown<TroopHospitalDialogController>();
         Assert.True(GameSession.RunUntil(() => dialog.healButton.Actionable && dialog.freeHealButton.gameObject.activeSelf, 5), session.Trace);
         // The injured against the hospital's room, the town hall's healing cap.
@@ -294,6 +328,11 @@ public class JobsUiTests : IDisposable
         research(1, "Agriculture", 1);
         Assert.True(GameSession.RunUntil(() => RequirementStore.Instance.researches.ContainsKey(3002), 10), session.Trace);
         Assert.Equal(gold - 150, ServerGold, 0);
+        // The tray's bar and the activity menu's row count its time left down.
+        AbstractTimerTracker agriculture = TimerTrackingController.Instance.GetTracker(TimerType.RESEARCH, 3002);
+        Assert.True(GameSession.RunUntil(() => ShowsTimeLeft(tree.trayDisplay.progressBarDriver, agriculture) && agriculture.GetTimeRemaining() < 60, 10), session.Trace);
+        ActivityMenuItem row = ActivityRow("Researching");
+        Assert.True(GameSession.RunUntil(() => ShowsTimeLeft(row.progressBarDriver, row.tracker), 5), session.Trace);
 
         // Masonry's second level while Agriculture runs: the speed-up offer shows the running research,
         // and its jewel button finishes it, then starts Masonry.

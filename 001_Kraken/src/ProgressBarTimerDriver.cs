@@ -33,6 +33,7 @@ public class ProgressBarTimerDriver : MonoBehaviour
         {
             progressBar = GetComponent<ProgressBarStyleController>();
             runningStyle = progressBar.style;
+            progressBar.displayType = ProgressBarDisplayType.PROGRESS_BAR_DISPLAY_TIME;
         }
     }
 
@@ -59,7 +60,7 @@ public class ProgressBarTimerDriver : MonoBehaviour
     #region Setup
     /// <summary>
     /// A textFormat writes the bar's text as that format of the time left ("{0} left"); without
-    /// one the bar shows its own value. A null tracker empties the bar.
+    /// one the bar shows its own value. A null tracker empties the bar, with no time shown.
     /// </summary>
     public void Setup(AbstractTimerTracker tracker = null, string textFormat = null)
     {
@@ -91,7 +92,7 @@ public class ProgressBarTimerDriver : MonoBehaviour
     private void ShowEmpty()
     {
         shownDuration = -1;
-        progressBar.ClearTextOverride();
+        progressBar.SetTextOverride(string.Empty);
         progressBar.SetStyle(runningStyle, progressBar.background);
         progressBar.Setup(0f, 1f);
         progressBar.SetProgressNormalized(0f);

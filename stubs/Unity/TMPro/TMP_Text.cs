@@ -86,15 +86,34 @@ namespace TMPro
             }
         }
 
+        private static Material s_DefaultFontMaterial;
+
+        /// <summary>
+        /// The material of the default font (TMP_Settings' LiberationSans SDF), which the engine gives a text with no font asset
+        /// (or one with no material) of its own.
+        /// </summary>
+        private static Material DefaultFontMaterial
+        {
+            get
+            {
+                if (s_DefaultFontMaterial == null)
+                {
+                    s_DefaultFontMaterial = new Material(Shader.Find("TextMeshPro/Mobile/Distance Field"));
+                    s_DefaultFontMaterial.name = "LiberationSans SDF Material";
+                }
+                return s_DefaultFontMaterial;
+            }
+        }
+
         public virtual Material fontSharedMaterial
         {
             get
             {
-                if (m_sharedMaterial == null && m_fontAsset != null)
+                if (m_sharedMaterial == null && m_fontAsset != null && m_fontAsset.material != null)
                 {
                     return m_fontAsset.material;
                 }
-                return m_sharedMaterial;
+                return m_sharedMaterial != null ? m_sharedMaterial : DefaultFontMaterial;
             }
             set
             {
