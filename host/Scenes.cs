@@ -509,10 +509,11 @@ namespace Host
                 ((ClanHubInfoDialogController)component).joinConfirmationDescription = "Joining this clan cancels your request to join another clan.";
             };
             settings["SettingsDialogController"] = AccountRows;
-            // The item strings the scene's string holder references name the slots the seed's stones go in.
+            // The item strings the scene's string holder references name the rarities (from 1) and the slots the seed's stones go in.
             settings["StringContainerController"] = component =>
             {
                 var items = (ItemStringContainer)Blanks.Asset(typeof(ItemStringContainer));
+                items.rarityStrings = new LocalizedString[] { "Common", "Rare", "Epic" };
                 items.equipmentSlotNames = new[]
                 {
                     new EquipmentStringMapping { slot = ExperienceUnitSlot.RESEARCH, text = "Research" },

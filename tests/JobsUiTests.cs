@@ -588,6 +588,12 @@ public class JobsUiTests : IDisposable
         CityGoalDialogController dialog = Shown<CityGoalDialogController>();
         Assert.True(GameSession.RunUntil(() => dialog.progressText.text == "2/3", 5), dialog.progressText.text);
         Assert.False(dialog.collectButton.gameObject.activeSelf);
+
+        // Its first reward, tapped, is described: the gold's name and its rarity's.
+        dialog.rewardGrid.GetComponentInChildren<RewardItemController>().OnClick();
+        RewardDescriptionModalController description = Shown<RewardDescriptionModalController>();
+        Assert.Equal("Gold", description.rewardName.text);
+        Assert.Equal("Common", description.rewardRarity.text);
         Assert.Empty(session.Errors);
     }
 
