@@ -317,6 +317,8 @@ public class JobsUiTests : IDisposable
         Assert.DoesNotContain(menu.GetComponentsInChildren<ResearchMenuItemController>(), row => row.nameText.text == "");
         menu.listView.GetComponentsInChildren<ResearchMenuItemController>().First(item => item.nameText.text == "Economy").DisplayResearchTreeMenuOrSpeedUp();
         ResearchTreeDialogController tree = Shown<ResearchTreeDialogController>();
+        // The tree slides over the menu, which hides once covered.
+        Assert.True(GameSession.RunUntil(() => !menu.gameObject.activeSelf, 5), session.Trace);
         Action<int, string, int> research = (item, name, clips) =>
         {
             tree.OnItemSelected(item);
@@ -333,10 +335,18 @@ public class JobsUiTests : IDisposable
         Assert.True(GameSession.RunUntil(() => ShowsTimeLeft(tree.trayDisplay.progressBarDriver, agriculture) && agriculture.GetTimeRemaining() < 60, 10), session.Trace);
         ActivityMenuItem row = ActivityRow("Researching");
         Assert.True(GameSession.RunUntil(() => ShowsTimeLeft(row.progressBarDriver, row.tracker), 5), session.Trace);
+        // So does the research menu's row of it, its only ongoing one, once the tree has slid away; the Economy row
+        // opens the tree again.
+        tree.OnBackButtonClicked();
+        Assert.True(GameSession.RunUntil(() => !tree.gameObject.activeSelf && menu.listView.GetComponentsInChildren<ResearchMenuItemController>()
+            .Where(item => item.ongoingResearchDisplay.activeSelf).ToArray() is var ongoing && ongoing.Length == 1
+            && ongoing[0].speedupText.text == "Agriculture Lv. 1" && ShowsTimeLeft(ongoing[0].progressBarDriver, agriculture), 5), session.Trace);
+        menu.listView.GetComponentsInChildren<ResearchMenuItemController>().First(item => item.nameText.text == "Economy").DisplayResearchTreeMenuOrSpeedUp();
+        Assert.True(GameSession.RunUntil(() => !menu.gameObject.activeSelf, 5), session.Trace);
 
         // Masonry's second level while Agriculture runs: the speed-up offer shows the running research,
         // and its jewel button finishes it, then starts Masonry.
-        research(0, "Masonry", 2);
+        research(0, "Masonry", 1);
         SpeedupModalController offer = Shown<SpeedupModalController>();
         Assert.True(offer.researchWidget.gameObject.activeSelf);
         offer.Purchase();
