@@ -262,7 +262,8 @@ public class JobsSocialTests
         Assert.True(session.Errors.Length == 0, session.Trace);
 
         // A member of the lowest rank may not kick; the owner may promote and kick, from the member's
-        // profile (the hub's member list, the member's row): its rank button opens the rank modal, where the rank picked is saved.
+        // profile (the hub's member list, the member's row, which shows where the member's city is): its rank button opens the
+        // rank modal, where the rank picked is saved.
         Reply refused = Call(session, rival, "game/group/drop_member/", ("group_id", groupId), ("member_id", Me(session).UserId));
         Assert.Equal("permission_denied", refused.Body.Value<string>("code"));
         KrakenScreenController.Instance.HideDialog<ClanJoinRequestDialog>();
@@ -270,6 +271,8 @@ public class JobsSocialTests
         ClanMemberListDialogController list = Shown<ClanMemberListDialogController>();
         ClanMemberViewController member = null;
         Assert.True(GameSession.RunUntil(() => (member = list.memberTableView.GetComponentsInChildren<ClanMemberViewController>().FirstOrDefault(m => m.memberName.text == rival.Username)) != null, 20), session.Trace);
+        Jobs.CityPosition(session.Server.State, rival, out int x, out int y);
+        Assert.Equal(KrakenUtility.FormatCoordinate(x, y), member.location.text);
         member.ViewGroupMember();
         ProfileDialogController profile = null;
         Assert.True(GameSession.RunUntil(() => (profile = UnityEngine.Object.FindObjectOfType<ProfileDialogController>())?.rankName.text.Length > 0, 20));

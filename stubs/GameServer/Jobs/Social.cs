@@ -837,6 +837,7 @@ namespace GameServerStandIn
         static JObject MemberPacket(ServerState state, Account account)
         {
             var info = (JObject)account.City["group_info"];
+            Jobs.CityPosition(state, account, out int x, out int y);
             return new JObject
             {
                 ["user_id"] = account.UserId,
@@ -849,6 +850,8 @@ namespace GameServerStandIn
                 ["title"] = info["title"],
                 ["avatar_id"] = account.AvatarId,
                 ["avatar_type"] = account.AvatarType,
+                ["x"] = x,
+                ["y"] = y,
             };
         }
 
