@@ -349,6 +349,9 @@ namespace Host
             { "[UI]_ChatTopicModal", new[] { "ChatTopicModalController" } },
             { "[UI]_ClanHubDialog", new[] { "ClanHubDialogController" } },
             { "[UI]_ClanInfoDialog", new[] { "ClanInfoDialogController" } },
+            // The allies (their notices, the player's own, a search) and the leaderboards, each in tabs.
+            { "[UI]_AllyDialog", new[] { "AllyDialogController" } },
+            { "[UI]_LeaderboardDialog", new[] { "LeaderboardDialogController" } },
             // The lists of reports, mail, news and pins.
             { "[UI]_CombatDialog", new[] { "CombatDialogController" } },
             { "[UI]_InboxDialog", new[] { "InboxDialogController" } },
@@ -704,6 +707,22 @@ namespace Host
                 ((RealmDiscoveryController)component).otherIcons = Enum.GetNames(typeof(Bookmark.Type)).Select(type => Icon("Pin" + type)).ToArray();
                 ((RealmDiscoveryController)component).activityIcons = new[] { Icon("Combat"), Icon("Gathering") };
             };
+            // The tabs of the clan hub, the allies and the leaderboards.
+            settings["[UI]_ClanHubDialog"] = prefab =>
+            {
+                var hub = prefab.GetComponent<ClanHubDialogController>();
+                Tabs(hub, hub.infoTab, hub.clanChestTab);
+            };
+            settings["[UI]_AllyDialog"] = prefab =>
+            {
+                var allies = prefab.GetComponent<AllyDialogController>();
+                Tabs(allies, allies.noticeTab, allies.ownTab, allies.searchTab);
+            };
+            settings["[UI]_LeaderboardDialog"] = prefab =>
+            {
+                var board = prefab.GetComponent<LeaderboardDialogController>();
+                Tabs(board, board.userPowerTab, board.groupPowerTab, board.userTroopKillTab);
+            };
             // The coordinate search's inputs show the view's centre as their placeholder, a text of their own.
             settings["[UI]_CoordinateDialog"] = prefab =>
             {
@@ -865,6 +884,19 @@ namespace Host
         }
 
         /// <summary>A paginated scroll view (it scrolls sideways only) of a dialog's or a HUD's, in the given field.</summary>
+        /// <summary>A dialog's tabs, their toggles in one group, each joined to the dialog's tab handler.</summary>
+        private static void Tabs(MonoBehaviour dialog, params TabController[] tabs)
+        {
+            var group = dialog.gameObject.AddComponent<UnityEngine.UI.ToggleGroup>();
+            foreach (TabController tab in tabs)
+            {
+                tab.tab.group = group;
+            }
+            var joined = dialog.gameObject.AddComponent<DialogTabs>();
+            joined.dialog = dialog;
+            joined.tabs = tabs;
+        }
+
         private static ScrollViewController Paged(Component dialog, string field = "scrollView")
         {
             GameObject scrollView = Blanks.Child(dialog, field, new[] { typeof(ScrollViewController) }, SceneReferences(new List<Component>()));

@@ -608,10 +608,11 @@ public class JobsSocialTests
         Func<float> gold = () => ResourceStore.Instance.serverResources[(int)ResourceType.GOLD].amount;
         float start = gold();
 
-        // The ally dialog (the action menu's allies button opens it on its search tab, with no notice to read) finds both by
-        // name; each row's hire button hires its player.
+        // The ally dialog (the action menu's allies button opens it on its search tab, with no notice to read, showing the allies
+        // held of the slots the city has: none without a Warritorium) finds both by name; each row's hire button hires its player.
         KrakenScreenController.Instance.bottomHud.actionMenuController.OnAlliesButtonClick();
         AllyDialogController dialog = Shown<AllyDialogController>();
+        Assert.Equal("0/0", dialog.ownedCount.text);
         dialog.OnSearchToggleClicked();
         dialog.OnUsernameInputEndEdit("a");
         Assert.True(GameSession.RunUntil(() => dialog.searchTab.tableView.GetCellAtRow(1) != null, 20), session.Trace);
@@ -709,6 +710,11 @@ public class JobsSocialTests
         row.CollectClanChest();
         Assert.True(GameSession.RunUntil(() => ClanRewardStore.Instance.chests[keys.instanceId].collected
             && row.chestRewardContent.GetComponentsInChildren<RewardItemController>().Length == keys.rewards.Count, 20), session.Trace);
+        // The hub's info tab, tapped, shows the clan's info in place of the chests.
+        ClanHubDialogController hub = UnityEngine.Object.FindObjectOfType<ClanHubDialogController>();
+        hub.infoTab.isOn = true;
+        Assert.True(hub.viewMount.GetComponentInChildren<ClanHubInfoDialogController>(true).gameObject.activeSelf);
+        Assert.False(row.gameObject.activeInHierarchy);
         Assert.Empty(session.LoggedExceptions);
     }
 
