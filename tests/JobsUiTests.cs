@@ -662,7 +662,7 @@ public class JobsUiTests : IDisposable
         CompetitionDetailOverviewController overview = null;
         Assert.True(GameSession.RunUntil(() => (overview = details.rewardsTableView.GetComponentInChildren<CompetitionDetailOverviewController>()) != null, 5), session.Trace);
         Assert.Equal("Harvest Festival", overview.title.text);
-        Assert.Equal(new[] { "10 PTS", "1k PTS", "5k PTS" }, details.rewardsTableView.GetComponentsInChildren<CompetitionDetailTierRewardRowItemController>()
+        Assert.Equal(new[] { "10 PTS", "1,000 PTS", "5,000 PTS" }, details.rewardsTableView.GetComponentsInChildren<CompetitionDetailTierRewardRowItemController>()
             .Where(tier => tier.rewardList.GetComponentInChildren<RewardItemController>() != null).Select(tier => tier.title.text));
         Assert.Equal(2, details.rewardsTableView.GetComponentsInChildren<CompetitionDetailLeaderboardsRewardsRowController>().Length);
         Assert.Empty(session.LoggedExceptions);

@@ -95,17 +95,17 @@ public static class KrakenUtility
 	}
 
 	/// <summary>
-	/// With abbreviation, thousands and more are shortened ("12.5k"; without full, "12k");
-	/// otherwise the digits are grouped ("12,500").
+	/// The digits grouped ("12,500"), as a cost box reads back; with abbreviation, thousands and
+	/// more are shortened ("12.5k"; without full, "12k").
 	/// </summary>
-	public static string FormatDecimal(this long value, bool abbreviation = true, bool full = true)
+	public static string FormatDecimal(this long value, bool abbreviation = false, bool full = true)
 	{
 		string sign = value < 0 ? "-" : string.Empty;
 		ulong magnitude = value < 0 ? (ulong)(-(value + 1)) + 1 : (ulong)value;
 		return sign + FormatDecimal(magnitude, abbreviation, full);
 	}
 
-	public static string FormatDecimal(this ulong value, bool abbreviation = true, bool full = true)
+	public static string FormatDecimal(this ulong value, bool abbreviation = false, bool full = true)
 	{
 		if (!abbreviation)
 		{
