@@ -412,6 +412,8 @@ public class JobsUiTests : IDisposable
         spire.OnDragonHatchButtonClicked();
         Assert.True(GameSession.RunUntil(() => Dragon.active, 10), session.Trace);
         spire.GetComponentInChildren<DragonHatchAnimationController>().OnDragonHatchComplete();
+        // The hatchling's page names its biome.
+        Assert.True(GameSession.RunUntil(() => spire.dragonType.text == "Badlands", 5), spire.dragonType.text);
 
         // The feeding tab lists the food held; five boars (250 experience) fed take it to level 3.
         spire.statsToggle.isOn = false;
