@@ -488,6 +488,9 @@ namespace Host
                 pool.assetName = SITE_CANVAS;
                 ((RealmController)component).siteCanvasPool = pool;
             };
+            // A resource node's badge shows the icon of the resource gathered there.
+            settings["SiteCanvasController"] = component => ((SiteCanvasController)component).rewardIcons = new[] { ResourceType.GOLD, ResourceType.FOOD, ResourceType.STONE }
+                .Select(resource => new SiteCanvasController.RewardIcon { rewardType = Reward.Type.RESOURCE, resourceType = resource, sprite = Icon(resource.ToString()) }).ToArray();
             // The training and hospital dialogs page their troops sideways.
             settings["TroopTrainingDialogController"] = component => ((TroopTrainingDialogController)component).scrollView = Paged(component);
             settings["TroopHospitalDialogController"] = component => ((TroopHospitalDialogController)component).scrollView = Paged(component);
@@ -713,6 +716,8 @@ namespace Host
                     input.placeholder = Blanks.Child(input, "Placeholder", new[] { typeof(UnityEngine.UI.Text) }).GetComponent<UnityEngine.UI.Text>();
                 }
             };
+            // The realm's markers stand over the whole screen, at its edge when what they mark is off it.
+            settings["[UI]_" + REALM_DISCOVERY] = prefab => ((RectTransform)prefab).sizeDelta = new Vector2(Screen.width, Screen.height);
             // The world map menu fills the screen, its map image as large as the map's art; its pans and taps reach it.
             settings["[UI]_WorldMapMenu"] = prefab =>
             {

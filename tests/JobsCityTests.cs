@@ -267,6 +267,29 @@ public class JobsCityTests : IDisposable
             && RealmController.Instance.siteCanvasControllers.ContainsKey(own.key), 10), session.Trace);
         Assert.True(city.gameObject.activeInHierarchy);
         Assert.Equal(own.x, city.site.x);
+        // A resource node's badge shows the icon of its resource, each resource's its own.
+        var nodeIcons = new Dictionary<int, Sprite>();
+        foreach (Site node in RealmStore.Instance.sites.Values.Where(s => s.siteType == SiteType.RESOURCE_NODE).ToList())
+        {
+            navigation.realmCameraController.CenterAt(node.x, node.y, false);
+            SiteCanvasController badge = null;
+            Assert.True(GameSession.RunUntil(() => RealmController.Instance.siteCanvasControllers.TryGetValue(node.key, out badge), 10), session.Trace);
+            Assert.NotSame(badge.defaultRewardSprite, badge.icon.overrideSprite);
+            nodeIcons[node.resourceNode.rewardId] = badge.icon.overrideSprite;
+        }
+        Assert.Equal(3, nodeIcons.Values.Distinct().Count());
+
+        // Scrolled away, the home marker stands at the screen's edge on the way to the city, with the march time there;
+        // tapped, it takes the view back to the city and opens the city's menu.
+        navigation.realmCameraController.CenterAt(own.x + 30, own.y, false);
+        RealmDiscoveryIndicatorController home = GameSession.Shown<RealmDiscoveryIndicatorController>();
+        Assert.True(GameSession.RunUntil(() => home.distanceLabel.text.EndsWith("s") && home.distanceLabel.text != "< 1s", 5), home.distanceLabel.text);
+        Vector2 edge = ((RectTransform)home.transform).anchoredPosition;
+        Assert.Equal(0f, edge.x);
+        Assert.InRange(edge.y, Screen.height / 4f, Screen.height * 3 / 4f + 120f);
+        home.OnClick();
+        RealmContextControlController menu = KrakenScreenController.Instance.realmContextControl;
+        Assert.True(GameSession.RunUntil(() => menu.gameObject.activeInHierarchy && own.key.Equals(menu.site?.key), 10), session.Trace);
 
         // The world map button shows the world's map, the own city marked on it; a finger dragged across it
         // moves the map and its marker, the map no further than its edge; its back button closes it.
