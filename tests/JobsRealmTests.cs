@@ -720,6 +720,9 @@ public class JobsRealmTests
     {
         using var session = WithEgg();
         Assert.Null(Call((ok, failed) => HeroManager.HireHero(EMBERWING, data => ok(), Failed(failed))));
+        // The hatched dragon's reveal, tapped away.
+        DragonRevealModalController reveal = Shown<DragonRevealModalController>();
+        Assert.True(GameSession.RunUntil(() => { reveal.OnModalClicked(); return !reveal.gameObject.activeInHierarchy; }, 10));
         Site own = RealmStore.Instance.UserCitySite;
         Browse(own.x, own.y);
         Site monster = null;
@@ -740,6 +743,12 @@ public class JobsRealmTests
         Arrive(session, Me(session), march);
         Browse(monster.x, monster.y);
         Assert.True(GameSession.RunUntil(() => !RealmStore.Instance.sites.ContainsKey(monster.key), 10));
+        // The battle's toast (after the slayer's chest's) tells its report is ready; tapped, it opens the report.
+        KrakenToastOverlayController toast = KrakenScreenController.Instance.toastOverlay;
+        Assert.True(GameSession.RunUntil(() => toast.toastWrapper.activeSelf && toast.toastTitle.text == "Battle Complete", 30), toast.toastTitle.text + session.Trace);
+        Assert.Equal("Your battle report is ready.", toast.toastSubtitle.text);
+        toast.OnToastClick();
+        Assert.True(Shown<BattleReportDialogController>().userSide.powerText.text != "", session.Trace);
         Assert.True(RealmStore.Instance.userMarches[march.key].returning);
         Assert.Null(Call((ok, failed) => HeroManager.GetHeroGamestate(EMBERWING, data => ok(), Failed(failed))));
         Assert.Equal(40, Dragon().experience);

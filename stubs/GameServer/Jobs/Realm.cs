@@ -1177,7 +1177,7 @@ namespace GameServerStandIn
                 {
                     player.City["combat_last_update_time"] = report.Value<int>("timestamp");
                 }
-                PushNotice(state, player);
+                PushNotice(state, player, kind, id);
             }
 
             /// <summary>

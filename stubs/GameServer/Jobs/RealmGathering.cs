@@ -613,7 +613,7 @@ namespace GameServerStandIn
                 var data = (JObject)owner.Notices.Last["data"];
                 data["gathering_instance_id"] = id;
                 data["deletion_handle"] = id;
-                PushNotice(state, owner);
+                PushNotice(state, owner, "resource_gatherings", id);
             }
 
             #endregion

@@ -1200,17 +1200,25 @@ namespace GameServerStandIn
             return owner;
         }
 
-        static void PushNotices(GameServer server, Account account)
+        static void PushNotices(GameServer server, Account account, string reportKind = null, int reportId = 0)
         {
-            server.PushToChannel(CHANNEL_NOTICES, null, Handlers.Answer(("notices", new JArray(account.Notices.Last))), account.UserId);
+            JObject push = Handlers.Answer(("notices", new JArray(account.Notices.Last)));
+            if (reportKind != null)
+            {
+                push[reportKind] = new JObject { [reportId.ToString()] = account.City[reportKind][reportId.ToString()].DeepClone() };
+            }
+            server.PushToChannel(CHANNEL_NOTICES, null, push, account.UserId);
         }
 
-        /// <summary>The player's newest notice, filed while the realm settles, pushed on their notices channel.</summary>
-        static void PushNotice(ServerState state, Account account)
+        /// <summary>
+        /// The player's newest notice, filed while the realm settles, pushed on their notices channel; a report's notice
+        /// comes with its report (of that kind and id), which its toast opens.
+        /// </summary>
+        static void PushNotice(ServerState state, Account account, string reportKind = null, int reportId = 0)
         {
             if (servers.TryGetValue(state, out GameServer server))
             {
-                PushNotices(server, account);
+                PushNotices(server, account, reportKind, reportId);
             }
         }
 
