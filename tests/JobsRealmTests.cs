@@ -879,9 +879,14 @@ public class JobsRealmTests
         // The shield, used from the shield inventory the own city's menu opens; another one asks first, and there is none left.
         Assert.False(WorldService.IsUserShielded);
         Assert.True(WorldService.CanShield(own.x, own.y));
+        // Its header tells the city is open to attack, then how long the shield lasts.
         KrakenScreenController.Instance.ShowRealmMenu(own, true);
-        ItemRow<ShieldInventoryController>(MenuButtons().OnShieldButtonClicked).Use();
+        InventoryItemController shield = ItemRow<ShieldInventoryController>(MenuButtons().OnShieldButtonClicked);
+        ShieldInventoryHeaderController header = Shown<ShieldInventoryController>().headerController;
+        Assert.Equal("Your city is vulnerable!", header.label.text);
+        shield.Use();
         Assert.True(GameSession.RunUntil(() => WorldService.IsUserShielded, 10));
+        Assert.True(GameSession.RunUntil(() => header.label.text == "Expires in" && header.shieldTimerDriver.gameObject.activeSelf, 5), header.label.text);
         Assert.Equal(0, Singleton<ItemStore>.Instance.userItems[1906000001].count);
         WorldService.ApplyShieldCall(button, 1906000001);
         Agree("replace the existing one");

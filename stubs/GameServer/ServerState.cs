@@ -206,7 +206,7 @@ namespace GameServerStandIn
             {
                 ["site_object_id"] = CitySiteId(account),
                 ["shield_expiry_time"] = Jobs.RealmOf(account).Value<int?>("shield_expiry_time") ?? 0,
-                ["shield_prevention_expiry_time"] = null,
+                ["shield_prevention_expiry_time"] = 0,
                 ["last_casting_time"] = Jobs.RealmOf(account).Value<int?>("last_casting_time") ?? 0,
             };
         }
