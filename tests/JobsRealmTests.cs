@@ -429,6 +429,9 @@ public class JobsRealmTests
         Assert.Equal(rival.City["resources"]["1"].Value<long>("amount"), seen.res1);
         Assert.Equal("Rival", report.usernameText.text);
         Assert.Equal(seen.troops.Count, report.GetComponentsInChildren<ScoutReportDialogTroopItemController>().Length);
+        // Each troop's row shows a troop's attack, defence and load.
+        ScoutReportDialogTroopItemController spearmen = report.GetComponentsInChildren<ScoutReportDialogTroopItemController>().Single(row => row.nameCountText.text.StartsWith("Spearman"));
+        Assert.Equal(new[] { "10", "12", "8" }, new[] { spearmen.attackText.text, spearmen.defenceText.text, spearmen.loadText.text });
         Assert.True(session.Errors.Length == 0, session.Trace);
     }
 

@@ -1251,7 +1251,9 @@ namespace GameServerStandIn
                     ["res2"] = target != null ? ResourceAmount(target, 2) : 0,
                     ["res3"] = target != null ? ResourceAmount(target, 3) : 0,
                     ["res4"] = target != null ? ResourceAmount(target, 4) : 0,
-                    ["troops"] = new JArray(troops.Select(t => new JObject { ["troop_id"] = int.Parse(t.Key), ["level"] = 1, ["amount"] = t.Value, ["garrisoned_amount"] = 0 })),
+                    // Each troop's group with its strength: its attack, defence and load all told.
+                    ["troops"] = new JArray(troops.Select(t => new JObject { ["troop_id"] = int.Parse(t.Key), ["level"] = 1, ["amount"] = t.Value, ["garrisoned_amount"] = 0,
+                        ["attack"] = (ulong)Sum(state, new[] { t }, "attack"), ["defence"] = (ulong)Sum(state, new[] { t }, "defence"), ["load"] = (ulong)Sum(state, new[] { t }, "load") })),
                     ["heroes"] = new JArray(),
                     ["viewed"] = false,
                     ["timestamp"] = now,
