@@ -751,7 +751,9 @@ public class JobsRealmTests
         Assert.True(GameSession.RunUntil(() => toast.toastWrapper.activeSelf && toast.toastTitle.text == "Battle Complete", 30), toast.toastTitle.text + session.Trace);
         Assert.Equal("Your battle report is ready.", toast.toastSubtitle.text);
         toast.OnToastClick();
-        Assert.True(Shown<BattleReportDialogController>().userSide.powerText.text != "", session.Trace);
+        // It shows the monster's hitpoints the march took: all of them.
+        BattleReportDialogController battle = Shown<BattleReportDialogController>();
+        Assert.True(GameSession.RunUntil(() => battle.hpText.text == "HP: 0.00%" && battle.damageText.text == "100.00% Damage Dealt!", 10), battle.hpText.text + " " + battle.damageText.text);
         Assert.True(RealmStore.Instance.userMarches[march.key].returning);
         Assert.Null(Call((ok, failed) => HeroManager.GetHeroGamestate(EMBERWING, data => ok(), Failed(failed))));
         Assert.Equal(40, Dragon().experience);

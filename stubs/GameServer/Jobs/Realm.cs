@@ -1492,7 +1492,20 @@ namespace GameServerStandIn
                 march["size"] = TroopsOf(march).Sum(t => (long)t.Value);
                 Wounds(state)[monsterId.ToString()] = new JObject { ["hitpoints"] = hitpoints, ["time"] = now, ["slain"] = hitpoints == 0 ? (JToken)now : null };
                 JObject combat = CombatReport(state, attacker, march, SITE_WORLD_PVE, monsterId, monster.Value<string>("name"), null, monster.Value<int>("x"), monster.Value<int>("y"), hitpoints == 0, hitpoints > 0);
-                combat["participants"] = new JArray(Participant(attacker, COMBAT_SIDE_ATTACKER, attack, attacking, loss));
+                // The monster's side: its kind (by the tech tree's pves) and its hitpoints as its troops, those taken killed.
+                long before = monster.Value<long>("hitpoints");
+                var beast = new JObject
+                {
+                    ["owner_type"] = SITE_WORLD_PVE,
+                    ["owner_id"] = monsterId,
+                    ["owner_name"] = monster.Value<string>("name"),
+                    ["owner_group_id"] = pve.Value<int>("id"),
+                    ["side"] = COMBAT_SIDE_DEFENDER,
+                    ["action"] = COMBAT_ACTION_INITIATE,
+                    ["troops"] = new JObject { [pve.Value<string>("displayed_troop_id")] = new JObject { ["troop_id"] = pve.Value<int>("displayed_troop_id"), ["level"] = 1,
+                        ["survived_amount"] = hitpoints, ["injured_amount"] = 0, ["killed_amount"] = before - hitpoints, ["garrisoned_amount"] = 0 } },
+                };
+                combat["participants"] = new JArray(Participant(attacker, COMBAT_SIDE_ATTACKER, attack, attacking, loss), beast);
                 if (hitpoints == 0)
                 {
                     DropWorldPveClanChests(state, attacker, pve.Value<int>("id"), combat);
