@@ -429,6 +429,9 @@ public class JobsRealmTests
         Assert.Equal(rival.City["resources"]["1"].Value<long>("amount"), seen.res1);
         Assert.Equal("Rival", report.usernameText.text);
         Assert.Equal(seen.troops.Count, report.GetComponentsInChildren<ScoutReportDialogTroopItemController>().Length);
+        // Each troop's row shows a troop's attack, defence and load.
+        ScoutReportDialogTroopItemController spearmen = report.GetComponentsInChildren<ScoutReportDialogTroopItemController>().Single(row => row.nameCountText.text.StartsWith("Spearman"));
+        Assert.Equal(new[] { "10", "12", "8" }, new[] { spearmen.attackText.text, spearmen.defenceText.text, spearmen.loadText.text });
         Assert.True(session.Errors.Length == 0, session.Trace);
     }
 
@@ -720,6 +723,9 @@ public class JobsRealmTests
     {
         using var session = WithEgg();
         Assert.Null(Call((ok, failed) => HeroManager.HireHero(EMBERWING, data => ok(), Failed(failed))));
+        // The hatched dragon's reveal, tapped away.
+        DragonRevealModalController reveal = Shown<DragonRevealModalController>();
+        Assert.True(GameSession.RunUntil(() => { reveal.OnModalClicked(); return !reveal.gameObject.activeInHierarchy; }, 10));
         Site own = RealmStore.Instance.UserCitySite;
         Browse(own.x, own.y);
         Site monster = null;
@@ -740,6 +746,14 @@ public class JobsRealmTests
         Arrive(session, Me(session), march);
         Browse(monster.x, monster.y);
         Assert.True(GameSession.RunUntil(() => !RealmStore.Instance.sites.ContainsKey(monster.key), 10));
+        // The battle's toast (after the slayer's chest's) tells its report is ready; tapped, it opens the report.
+        KrakenToastOverlayController toast = KrakenScreenController.Instance.toastOverlay;
+        Assert.True(GameSession.RunUntil(() => toast.toastWrapper.activeSelf && toast.toastTitle.text == "Battle Complete", 30), toast.toastTitle.text + session.Trace);
+        Assert.Equal("Your battle report is ready.", toast.toastSubtitle.text);
+        toast.OnToastClick();
+        // It shows the monster's hitpoints the march took: all of them.
+        BattleReportDialogController battle = Shown<BattleReportDialogController>();
+        Assert.True(GameSession.RunUntil(() => battle.hpText.text == "HP: 0.00%" && battle.damageText.text == "100.00% Damage Dealt!", 10), battle.hpText.text + " " + battle.damageText.text);
         Assert.True(RealmStore.Instance.userMarches[march.key].returning);
         Assert.Null(Call((ok, failed) => HeroManager.GetHeroGamestate(EMBERWING, data => ok(), Failed(failed))));
         Assert.Equal(40, Dragon().experience);
@@ -870,9 +884,14 @@ public class JobsRealmTests
         // The shield, used from the shield inventory the own city's menu opens; another one asks first, and there is none left.
         Assert.False(WorldService.IsUserShielded);
         Assert.True(WorldService.CanShield(own.x, own.y));
+        // Its header tells the city is open to attack, then how long the shield lasts.
         KrakenScreenController.Instance.ShowRealmMenu(own, true);
-        ItemRow<ShieldInventoryController>(MenuButtons().OnShieldButtonClicked).Use();
+        InventoryItemController shield = ItemRow<ShieldInventoryController>(MenuButtons().OnShieldButtonClicked);
+        ShieldInventoryHeaderController header = Shown<ShieldInventoryController>().headerController;
+        Assert.Equal("Your city is vulnerable!", header.label.text);
+        shield.Use();
         Assert.True(GameSession.RunUntil(() => WorldService.IsUserShielded, 10));
+        Assert.True(GameSession.RunUntil(() => header.label.text == "Expires in" && header.shieldTimerDriver.gameObject.activeSelf, 5), header.label.text);
         Assert.Equal(0, Singleton<ItemStore>.Instance.userItems[1906000001].count);
         WorldService.ApplyShieldCall(button, 1906000001);
         Agree("replace the existing one");
