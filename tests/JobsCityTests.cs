@@ -468,6 +468,10 @@ public class JobsCityTests : IDisposable
         Assert.Equal(2, RequirementStore.Instance.userRequirements[2102].level);
         Assert.True(session.Answered("game/city/poll_land/"));
         Assert.Equal(CityLayoutLandController.OwnedState.CONSTRUCTED, CityLayoutController.Instance.GetLandController(5).State);
+        // Its toast tells which building was finished and its level.
+        KrakenToastOverlayController toast = KrakenScreenController.Instance.toastOverlay;
+        Assert.True(GameSession.RunUntil(() => toast.toastWrapper.activeSelf && toast.toastTitle.text == "Construction Complete", 10), toast.toastTitle.text + session.Trace);
+        Assert.Equal("Your Farm is now level 1.", toast.toastSubtitle.text);
         Assert.Empty(session.Errors);
     }
 

@@ -182,6 +182,7 @@ public class JobsMetaTests
         GameSession.CollectTheStoryQuestsFirstPart();
         KrakenToastOverlayController toast = KrakenScreenController.Instance.toastOverlay;
         Assert.True(GameSession.RunUntil(() => toast.toastWrapper.activeSelf && toast.toastTitle.text == "Locked Chest Received", 20), toast.toastTitle.text + session.Trace);
+        Assert.Equal("You received a Wooden Chest; 1 chest slot is left.", toast.toastSubtitle.text);
         toast.OnToastClick();
         return Shown<ChestSelectionDialogController>();
     }
