@@ -449,6 +449,28 @@ public class JobsCityTests : IDisposable
     }
 
     [Fact]
+    public void AFarmsBuildInTheTownHallsFreePeriodIsFinishedFromThePlotsMenuForNoJewels()
+    {
+        // The farm's 10 seconds are within the town hall's 30 free ones: the plot's timer button offers it free.
+        Tap(5);
+        Shown<BuildingListDialogController>().listView.GetComponentsInChildren<BuildingListDialogItemController>().Single(i => i.nameText.text == "Farm").Build();
+        BuildingActionDialogController dialog = Shown<BuildingActionDialogController>();
+        dialog.OnUpgradeConfirmed();
+        Assert.True(GameSession.RunUntil(() => LandStore.Instance.userConstructions.ContainsKey(5) && !dialog.gameObject.activeInHierarchy, 20), session.Trace);
+        Tap(-1);
+        Tap(5);
+        ButtonStyleTimerDriver timer = KrakenScreenController.Instance.cityMenu.upgradeSpeedupButton;
+        Assert.Equal("FREE!", timer.tmpContent.text);
+        timer.OnClick();
+
+        Assert.True(GameSession.RunUntil(() => LandStore.Instance.lands[5].userBuilding != null, 5), session.Trace);
+        Assert.True(session.Answered("game/city/speedup_building_construction/"));
+        Assert.Equal(100L, BankStore.Instance.bankAccountAmounts[(int)BankAccountType.POINTS]);
+        lock (session.Server.State) Assert.Equal(100, City["bank_account"].Value<int>("points"));
+        Assert.True(session.Errors.Length == 0, session.Trace);
+    }
+
+    [Fact]
     public void TheRecoveryPackOfAnAttackedCityIsClaimedOnce()
     {
         // A rival next door attacks with all its troops and wins: what it took is pushed as the city's pack.

@@ -282,13 +282,14 @@ namespace GameServerStandIn
 
         /// <summary>
         /// The price in points of the seconds left, as the client's ConfigStore.ConvertSecondsToPoints
-        /// reckons it: the free period off, then linear (in single precision) between the configured
-        /// price points around it, rounded up, the last point's price past its end; no time left
-        /// costs what the points give 0 seconds. Without price points nothing is charged.
+        /// reckons it: the free period off (for a timer that can be free), then linear (in single
+        /// precision) between the configured price points around it, rounded up, the last point's
+        /// price past its end; no time left costs what the points give 0 seconds. Without price
+        /// points nothing is charged.
         /// </summary>
-        public static int SpeedupPrice(ServerState state, Account account, long seconds)
+        public static int SpeedupPrice(ServerState state, Account account, long seconds, bool canBeFree = true)
         {
-            seconds = Math.Max(0, seconds - (int)Attribute(state, account, "free_speedup_period"));
+            seconds = Math.Max(0, seconds - (canBeFree ? (int)Attribute(state, account, "free_speedup_period") : 0));
             var points = ((JArray)state.Config["pricing"]["time_point_prices"]).OrderBy(p => p.Value<long>("seconds")).ToList();
             if (points.Count == 0)
             {
@@ -1122,7 +1123,7 @@ namespace GameServerStandIn
             Account account = r.User;
             Changes changes = Settle(state, account);
             JObject running = Running(account, timer, id);
-            PayPoints(account, SpeedupPrice(state, account, running.Value<int>("completion_date") - ServerState.Now));
+            PayPoints(account, SpeedupPrice(state, account, running.Value<int>("completion_date") - ServerState.Now, timer != "training" && timer != "healing"));
             changes.Bank = true;
             Finish(state, account, timer, id, changes);
             return Answer(state, account, changes);
