@@ -84,9 +84,12 @@ public class JobsCityTests : IDisposable
     {
         double gold = ServerAmount(1);
 
+        // Its dialog lists what the next level needs, the town hall's second level, which stands.
         Tap(4);
         MenuButton("Upgrade").OnClick();
-        Shown<BuildingActionDialogController>().OnUpgradeConfirmed();
+        BuildingActionDialogController dialog = Shown<BuildingActionDialogController>();
+        Assert.Equal("Lv 2 Town Hall", dialog.prerequisiteDisplay.GetComponentInChildren<PrerequisiteBasicDisplay>().nameDisplay.text);
+        dialog.OnUpgradeConfirmed();
 
         Assert.True(GameSession.RunUntil(() => LandStore.Instance.lands[4].construction != null, 20), session.Trace);
         Assert.Equal(2, LandStore.Instance.lands[4].construction.level);
