@@ -360,6 +360,25 @@ public class JobsUiTests : IDisposable
     }
 
     [Fact]
+    public void TheResearchTrayListsDrillsMissingBarracksLevelAndItsButtonTellsWhyItCannotStart()
+    {
+        // The Military row's tree, its Drill picked: the tray lists the Barracks' second level it needs.
+        KrakenScreenController.Instance.bottomHud.actionMenuController.OnResearchButtonClick();
+        Shown<ResearchMenuController>().listView.GetComponentsInChildren<ResearchMenuItemController>().First(item => item.nameText.text == "Military").DisplayResearchTreeMenuOrSpeedUp();
+        ResearchTreeDialogController tree = Shown<ResearchTreeDialogController>();
+        tree.OnItemSelected(0);
+        tree.trayController.ExecuteTransition();
+        Assert.True(GameSession.RunUntil(() => tree.trayDisplay.titleText.text.Contains("Drill"), 5), tree.trayDisplay.titleText.text + session.Trace);
+        Assert.Equal("Lv 2 Barracks", tree.trayDisplay.requirementDisplay.GetComponentInChildren<PrerequisiteBasicDisplay>().nameDisplay.text);
+
+        // Its research button tells what is missing and starts nothing.
+        tree.trayDisplay.researchButtonController.OnClick();
+        Assert.Equal("Missing Prerequisite:\n   Barracks lvl 2", Shown<AlertModalController>().message.text);
+        Assert.False(session.ServerLog.Any(line => line.StartsWith("game/purchase/buy_research/")));
+        Assert.Empty(session.LoggedExceptions);
+    }
+
+    [Fact]
     public void TheCityDefenceDialogSetsTheDragonPickedFromItsGridToDefend()
     {
         const int emberwing = 1;
