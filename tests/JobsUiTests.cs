@@ -360,7 +360,7 @@ public class JobsUiTests : IDisposable
     }
 
     [Fact]
-    public void TheResearchTrayListsDrillsMissingBarracksLevelAndItsButtonTellsWhyItCannotStart()
+    public void TheResearchTrayListsDrillsMissingBarracksLevelWhoseLinkGoesToTheBarracksAndItsButtonTellsWhyItCannotStart()
     {
         // The Military row's tree, its Drill picked: the tray lists the Barracks' second level it needs.
         KrakenScreenController.Instance.bottomHud.actionMenuController.OnResearchButtonClick();
@@ -369,12 +369,15 @@ public class JobsUiTests : IDisposable
         tree.OnItemSelected(0);
         tree.trayController.ExecuteTransition();
         Assert.True(GameSession.RunUntil(() => tree.trayDisplay.titleText.text.Contains("Drill"), 5), tree.trayDisplay.titleText.text + session.Trace);
-        Assert.Equal("Lv 2 Barracks", tree.trayDisplay.requirementDisplay.GetComponentInChildren<PrerequisiteBasicDisplay>().nameDisplay.text);
+        PrerequisiteBasicDisplay barracks = tree.trayDisplay.requirementDisplay.GetComponentInChildren<PrerequisiteBasicDisplay>();
+        Assert.Equal("Lv 2 Barracks", barracks.nameDisplay.text);
 
-        // Its research button tells what is missing and starts nothing.
+        // Its research button tells what is missing and starts nothing; the row's link goes to the Barracks.
         tree.trayDisplay.researchButtonController.OnClick();
         Assert.Equal("Missing Prerequisite:\n   Barracks lvl 2", Shown<AlertModalController>().message.text);
         Assert.False(session.ServerLog.Any(line => line.StartsWith("game/purchase/buy_research/")));
+        barracks.OnHotlinkClick();
+        Assert.True(GameSession.RunUntil(() => KrakenScreenController.Instance.cityMenu.gameObject.activeInHierarchy && KrakenScreenController.Instance.cityMenu.nameView.text == "BARRACKS", 5), session.Trace);
         Assert.Empty(session.LoggedExceptions);
     }
 
