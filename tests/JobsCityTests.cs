@@ -84,9 +84,12 @@ public class JobsCityTests : IDisposable
     {
         double gold = ServerAmount(1);
 
+        // Its dialog lists what the next level needs, the town hall's second level, which stands.
         Tap(4);
         MenuButton("Upgrade").OnClick();
-        Shown<BuildingActionDialogController>().OnUpgradeConfirmed();
+        BuildingActionDialogController dialog = Shown<BuildingActionDialogController>();
+        Assert.Equal("Lv 2 Town Hall", dialog.prerequisiteDisplay.GetComponentInChildren<PrerequisiteBasicDisplay>().nameDisplay.text);
+        dialog.OnUpgradeConfirmed();
 
         Assert.True(GameSession.RunUntil(() => LandStore.Instance.lands[4].construction != null, 20), session.Trace);
         Assert.Equal(2, LandStore.Instance.lands[4].construction.level);
@@ -473,6 +476,28 @@ public class JobsCityTests : IDisposable
         Assert.True(GameSession.RunUntil(() => toast.toastWrapper.activeSelf && toast.toastTitle.text == "Construction Complete", 10), toast.toastTitle.text + session.Trace);
         Assert.Equal("Your Farm is now level 1.", toast.toastSubtitle.text);
         Assert.Empty(session.Errors);
+    }
+
+    [Fact]
+    public void AFarmsBuildInTheTownHallsFreePeriodIsFinishedFromThePlotsMenuForNoJewels()
+    {
+        // The farm's 10 seconds are within the town hall's 30 free ones: the plot's timer button offers it free.
+        Tap(5);
+        Shown<BuildingListDialogController>().listView.GetComponentsInChildren<BuildingListDialogItemController>().Single(i => i.nameText.text == "Farm").Build();
+        BuildingActionDialogController dialog = Shown<BuildingActionDialogController>();
+        dialog.OnUpgradeConfirmed();
+        Assert.True(GameSession.RunUntil(() => LandStore.Instance.userConstructions.ContainsKey(5) && !dialog.gameObject.activeInHierarchy, 20), session.Trace);
+        Tap(-1);
+        Tap(5);
+        ButtonStyleTimerDriver timer = KrakenScreenController.Instance.cityMenu.upgradeSpeedupButton;
+        Assert.Equal("FREE!", timer.tmpContent.text);
+        timer.OnClick();
+
+        Assert.True(GameSession.RunUntil(() => LandStore.Instance.lands[5].userBuilding != null, 5), session.Trace);
+        Assert.True(session.Answered("game/city/speedup_building_construction/"));
+        Assert.Equal(100L, BankStore.Instance.bankAccountAmounts[(int)BankAccountType.POINTS]);
+        lock (session.Server.State) Assert.Equal(100, City["bank_account"].Value<int>("points"));
+        Assert.True(session.Errors.Length == 0, session.Trace);
     }
 
     [Fact]
