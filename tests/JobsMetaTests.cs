@@ -395,7 +395,7 @@ public class JobsMetaTests
         string[] calls = session.ServerLog.SkipWhile(line => !line.StartsWith("game/auth/login/ ", StringComparison.Ordinal))
             .Where(line => line.StartsWith("game/", StringComparison.Ordinal)).ToArray();
         Assert.All(calls, line => Assert.Contains(" [fr] -> ", line));
-        Assert.Empty(session.LoggedExceptions);
+        Assert.True(session.ExceptionsBesideEarlierAnswers.Length == 0, session.Trace);
     }
 
     [Fact]
@@ -562,7 +562,7 @@ public class JobsMetaTests
             && UnityEngine.SceneManagement.SceneManager.GetSceneByName("City").isLoaded, 30));
         Assert.Equal("Faraway", UserStore.Instance.gameUser.username);
         Assert.NotNull(other.JalmelioId);
-        Assert.Empty(session.LoggedExceptions);
+        Assert.True(session.ExceptionsBesideEarlierAnswers.Length == 0, session.Trace);
     }
 
     [Fact]
