@@ -605,14 +605,15 @@ public class JobsSocialTests
         session.BootToCity();
         Account rival = session.Server.State.CreateAccount("Rival");
         Account scout = session.Server.State.CreateAccount("Raider");
+        session.Server.State.CreateAccount("Ranger");
         Func<float> gold = () => ResourceStore.Instance.serverResources[(int)ResourceType.GOLD].amount;
         float start = gold();
 
         // The ally dialog (the action menu's allies button opens it on its search tab, with no notice to read, showing the allies
-        // held of the slots the city has: none without a Warritorium) finds both by name; each row's hire button hires its player.
+        // held of the slots the city has: the town hall's two) finds them by name; each row's hire button hires its player.
         KrakenScreenController.Instance.bottomHud.actionMenuController.OnAlliesButtonClick();
         AllyDialogController dialog = Shown<AllyDialogController>();
-        Assert.Equal("0/0", dialog.ownedCount.text);
+        Assert.Equal("0/2", dialog.ownedCount.text);
         // Its opening search asks for the allies the gold held pays for, as its cost box shows: both are found.
         Assert.True(GameSession.RunUntil(() => dialog.searchTab.tableView.GetCellAtRow(1) != null, 20), session.Trace);
         Assert.Equal("5,000", dialog.maxCostInput.text);
@@ -629,6 +630,10 @@ public class JobsSocialTests
         }
         Assert.All(new[] { rival, scout }, a => Assert.Equal(Me(session).UserId, a.City["ally"].Value<int>("owner_id")));
         Assert.True(session.Errors.Length == 0, session.Trace);
+        // With the slots full, the third player's hire is refused in an alert and the count stays.
+        ((AllyDialogAllyItemController)dialog.searchTab.tableView.GetCellAtRow(2)).OnHireButtonClicked();
+        Assert.Equal("You have no free ally slot.", Shown<AlertModalController>().message.text);
+        Assert.Equal(2, AllyStore.Instance.Stats.count);
         Assert.True(GameSession.RunUntil(() => gold() == start - 2000, 20));
         Assert.Contains(rival.Notices, n => n.Value<int>("type") == 5);
 

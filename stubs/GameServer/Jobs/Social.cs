@@ -1231,10 +1231,11 @@ namespace GameServerStandIn
 
         /// <summary>
         /// Players hire each other as allies for gold. A player's price starts at the config's
-        /// ally_base_cost and rises by ally_cost_increase_percent at each hire; hiring someone
-        /// another player holds pays that player back what they paid plus the profit. Dropping an
-        /// ally refunds ally_drop_refund_percent of what was paid. Each player's record is "ally" in
-        /// their city: {owner_id, cost, paid}; "ally_stats_info" counts the allies one holds.
+        /// ally_base_cost and rises by ally_cost_increase_percent at each hire; one holds as many as
+        /// the ally_slots their city's attributes give. Hiring someone another player holds pays
+        /// that player back what they paid plus the profit. Dropping an ally refunds
+        /// ally_drop_refund_percent of what was paid. Each player's record is "ally" in their city:
+        /// {owner_id, cost, paid}; "ally_stats_info" counts the allies one holds.
         /// </summary>
         static void RegisterAllies(GameServer server, ServerState state)
         {
@@ -1305,6 +1306,10 @@ namespace GameServerStandIn
             if (record.Value<int?>("owner_id") == buyer.UserId)
             {
                 throw new GameError(ally.Username + " is already your ally.", "already_owned");
+            }
+            if (AlliesOf(state, buyer).Count() >= City.Attribute(state, buyer, "ally_slots"))
+            {
+                throw new GameError("You have no free ally slot.", "no_ally_slot");
             }
             long cost = record.Value<long>("cost");
             if (long.Parse(r.Text("expected_cost") ?? "-1") != cost)
