@@ -614,7 +614,7 @@ public class JobsSocialTests
         KrakenScreenController.Instance.bottomHud.actionMenuController.OnAlliesButtonClick();
         AllyDialogController dialog = Shown<AllyDialogController>();
         Assert.Equal("0/2", dialog.ownedCount.text);
-        // Its opening search asks for the allies the gold held pays for, as its cost box shows: both are found.
+        // Its opening search asks for the allies the gold held pays for, as its cost box shows: they are found.
         Assert.True(GameSession.RunUntil(() => dialog.searchTab.tableView.GetCellAtRow(1) != null, 20), session.Trace);
         Assert.Equal("5,000", dialog.maxCostInput.text);
         dialog.OnSearchToggleClicked();
