@@ -302,6 +302,8 @@ namespace Host
             { "[UI]_DragonRelicModal", new[] { "DragonRelicModalController" } },
             { "[UI]_EquipmentSelectionDialog", new[] { "EquipmentSelectionDialogController" } },
             { "[UI]_EquipmentRevealDialog", new[] { "EquipmentRevealDialogController" } },
+            // A dragon's level-up, its item's experience bar rolled up as the settings say.
+            { "[UI]_DragonLevelUpModal", new[] { "DragonLevelUpModalController" } },
             { "[Dragon]_Emberwing_Shard", new[] { "ParticleAnimationHooks", "DragonHatchAnimationController", "Animator", "UIMaterialRenderer" } },
             // The chests' dialog (its grid and unlock slots), the reveal of a chest's rewards, and the
             // chests the dialogs open: the default one and the seed's, each opened by its animator through its hooks.
@@ -594,6 +596,12 @@ namespace Host
             // with a label of its own.
             settings["DragonSpireDialogController"] = component => ((DragonSpireDialogController)component).carousel = Paged(component, "carousel");
             settings["DragonRelicModalEquippableItem"] = component => Blanks.Child(((DragonRelicModalEquippableItem)component).button, "Label", new[] { typeof(UnityEngine.UI.Text) });
+            // A level-up item's roll-up fills the item's own experience bar.
+            settings["[UI]_DragonLevelUpModal"] = prefab =>
+            {
+                var item = prefab.GetComponent<DragonLevelUpModalController>().itemPrefab;
+                item.progressBarAnimator.progressBarToAnimate = item.progressBar;
+            };
             // The stones of a slot, a pooled item each of the equipment selection's grid.
             settings["EquipmentSelectionDialogController"] = component =>
             {

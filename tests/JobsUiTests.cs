@@ -445,6 +445,11 @@ public class JobsUiTests : IDisposable
         spire.OnFeedButtonClicked();
         Assert.True(GameSession.RunUntil(() => Dragon.level == 3, 10), session.Trace);
         Assert.Equal(0, ItemStore.Instance.GetOwnedCount(1010000001));
+        // The level-up modal's item rolls its experience bar up (its Show clip, art not here, ends with the
+        // event that starts the roll-up) to the 250 experience in level 3's range, up to level 4's 500.
+        DragonLevelUpItemController levelUp = Shown<DragonLevelUpModalController>().itemControllers.Single();
+        levelUp.OnShowAnimationFinished();
+        Assert.True(GameSession.RunUntil(() => levelUp.progressBar.internalValueTextTMP.text == "250/500", 5), levelUp.progressBar.internalValueTextTMP.text);
 
         // The rank button's tray confirms the rank-up, whose timer is then sped up for jewels.
         int jewels = BankStore.Instance.bankAccountAmounts[2];
