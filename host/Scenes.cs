@@ -617,6 +617,13 @@ namespace Host
                 ((ChestSelectionDialogController)component).unlockItems = Enumerable.Range(0, config.maxLockedRewardContainer)
                     .Select(i => Blanks.Child(component, "UnlockItem" + i, new[] { typeof(ChestUnlockItem) }, SceneReferences(new List<Component>())).GetComponent<ChestUnlockItem>()).ToArray();
             };
+            // The chest reveal's timings: a reward flies out in half a second, its name and amount shown on the way.
+            settings["ChestRevealModalController"] = component =>
+            {
+                ((ChestRevealModalController)component).revealDuration = 0.5f;
+                ((ChestRevealModalController)component).nameRevealTime = 0.25f;
+                ((ChestRevealModalController)component).hideDuration = 0.25f;
+            };
             // The profile's stats by category, each row a pooled item of its collection view: an attribute's, a category's title.
             settings["ProfileDialogController"] = component =>
             {

@@ -234,6 +234,10 @@ public class JobsMetaTests
         reveal.RevealChestReward();
         reveal.GetComponentInChildren<ChestRevealAnimationHooks>().EmitReward();
         Assert.Equal(1, reveal.GetComponentsInChildren<ChestRevealRewardController>().Length);
+        // On its way out the reward's name and amount show in the reveal's details.
+        Reward shown = reveal.GetComponentInChildren<ChestRevealRewardController>().Reward;
+        Assert.True(GameSession.RunUntil(() => reveal.rewardDetailsReveal.titleText.text == Reward.GetName(shown.rewardType, shown.rewardId), 5), reveal.rewardDetailsReveal.titleText.text);
+        Assert.Equal("+" + KrakenUtility.FormatDecimal(shown.amount, true), reveal.rewardDetailsReveal.countText.text);
         Assert.Empty(session.LoggedExceptions);
     }
 
