@@ -33,10 +33,15 @@ public class JobsMetaTests
         Assert.True(feat.rewardsPending);
         float gold = Gold();
 
-        // As the top HUD's city goal collects it.
-        Shown<CityGoalHUDController>().OnCollectButton();
+        // As the top HUD's city goal, which tells what the feat asks for, collects it.
+        CityGoalHUDController goal = Shown<CityGoalHUDController>();
+        Assert.Equal("Upgrade the Town Hall to level 2", goal.goalDescription.text);
+        goal.OnCollectButton();
 
         Assert.True(GameSession.RunUntil(() => quests.FindQuest<CityQuest>(1).visibleLevel == 2, 20));
+        // The goal's dialog (the HUD's goal tapped) tells what the next level asks for.
+        goal.OnDisplayClicked();
+        Assert.Equal("Upgrade the Town Hall to level 3", Shown<CityGoalDialogController>().description.text);
         Assert.Equal(gold + 500, Gold());
         Assert.False(quests.FindQuest<CityQuest>(1).rewardsPending);
         Assert.Equal(2, City(session)["quests"]["city_quests"][0].Value<int>("level"));

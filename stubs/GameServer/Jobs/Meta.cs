@@ -509,8 +509,8 @@ namespace GameServerStandIn
 
         /// <summary>
         /// Grants a completed quest's rewards. A feat with further levels moves on to its next level
-        /// (required_levels: the score each level asks for), a story quest with further parts starts
-        /// its next part; any other quest leaves the list.
+        /// (required_levels: the score each level asks for, level_descriptions: what each level asks
+        /// for), a story quest with further parts starts its next part; any other quest leaves the list.
         /// </summary>
         private static JObject CollectQuest(ServerState state, Account account, string list, int instanceId)
         {
@@ -529,6 +529,10 @@ namespace GameServerStandIn
                 quest["completed_level"] = level;
                 quest["level"] = quest["visible_level"] = level + 1;
                 quest["required_score"] = quest["visible_required_score"] = requiredLevels[level];
+                if (quest["level_descriptions"] is JArray descriptions)
+                {
+                    quest["level_description"] = quest["visible_level_description"] = descriptions[level];
+                }
                 if (list == "story_quests")
                 {
                     quest["uncollected_level"] = null;
