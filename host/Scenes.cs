@@ -617,6 +617,13 @@ namespace Host
                 ((ChestSelectionDialogController)component).unlockItems = Enumerable.Range(0, config.maxLockedRewardContainer)
                     .Select(i => Blanks.Child(component, "UnlockItem" + i, new[] { typeof(ChestUnlockItem) }, SceneReferences(new List<Component>())).GetComponent<ChestUnlockItem>()).ToArray();
             };
+            // The event overview's bar is a share of its tiers, its points written beside it: it shows no value of its own.
+            settings["CompetitionDetailOverviewController"] = component =>
+            {
+                ProgressBarStyleController bar = ((CompetitionDetailOverviewController)component).progressBar;
+                bar.internalValueText = bar.externalValueText = null;
+                bar.internalValueTextTMP = bar.externalValueTextTMP = null;
+            };
             // The chest reveal's timings: a reward flies out in half a second, its name and amount shown on the way.
             settings["ChestRevealModalController"] = component =>
             {

@@ -691,6 +691,10 @@ public class JobsUiTests : IDisposable
         CompetitionDetailOverviewController overview = null;
         Assert.True(GameSession.RunUntil(() => (overview = details.rewardsTableView.GetComponentInChildren<CompetitionDetailOverviewController>()) != null, 5), session.Trace);
         Assert.Equal("Harvest Festival", overview.title.text);
+        // Its bar shows the points reached (a share of the tiers), and no value of its own.
+        Assert.Equal("10 PTS", overview.progressBarText.text);
+        Assert.DoesNotContain(overview.progressBar.GetComponentsInChildren<TMPro.TMP_Text>().Select(label => label.text)
+            .Concat(overview.progressBar.GetComponentsInChildren<UnityEngine.UI.Text>().Select(label => label.text)), text => text.Contains("/"));
         Assert.Equal(new[] { "10 PTS", "1,000 PTS", "5,000 PTS" }, details.rewardsTableView.GetComponentsInChildren<CompetitionDetailTierRewardRowItemController>()
             .Where(tier => tier.rewardList.GetComponentInChildren<RewardItemController>() != null).Select(tier => tier.title.text));
         Assert.Equal(2, details.rewardsTableView.GetComponentsInChildren<CompetitionDetailLeaderboardsRewardsRowController>().Length);
