@@ -696,6 +696,7 @@ namespace Host
                 menu.giftTab = StoreTab(menu, "giftTab", STORE_CHEST_ITEM, "StoreMenuDailyChestItemController");
                 menu.jewelTab = StoreTab(menu, "jewelTab", STORE_JEWEL_PACK_ITEM, "StoreMenuJewelPackItemController");
                 menu.bundleTab = StoreTab(menu, "bundleTab", null, "StoreMenuSpecialBundleItemController");
+                Tabs(menu, menu.chestTab, menu.giftTab, menu.jewelTab, menu.bundleTab);
             };
             // An upgraded stone's reveal has a background for each rarity (common, rare, epic).
             settings["EquipmentRevealDialogController"] = component => ((EquipmentRevealDialogController)component).backgrounds = new[] { 1, 2, 3 }
@@ -891,6 +892,8 @@ namespace Host
                 return Blanks.Part(owner, cell.Name, new[] { type }, resolve, depth).GetComponent(type);
             };
             var tab = Blanks.Child(menu, field, new[] { typeof(StoreMenuTabController) }, cells).GetComponent<StoreMenuTabController>();
+            // The tab shows its table (and its empty label) only while it is on.
+            tab.views = new[] { tab.tableView.gameObject, tab.emptyLabel.gameObject };
             tab.useGrid = reuseName != null;
             if (tab.useGrid)
             {

@@ -269,13 +269,13 @@ public class JobsMetaTests
         session.BootToCity();
         float gold = Gold();
 
-        // The action menu's shop button opens the store, where the chest tab is tapped; the bundle's tile opens its contents
+        // The action menu's shop button opens the store, where the chest tab is tapped (the tab it opened on, and the other tabs'
+        // tables, switch off); the bundle's tile opens its contents
         // (each time after its back button, its rows reused, each row showing its icon), whose button buys it.
         KrakenScreenController.Instance.bottomHud.actionMenuController.OnShopButtonClick();
         StoreMenuController store = Shown<StoreMenuController>();
-        store.bundleTab.isOn = false;
-        store.chestTab.isOn = true;
-        store.OnTabClicked(true);
+        store.chestTab.tab.isOn = true;
+        Assert.False(store.bundleTab.isOn || store.jewelTab.tableView.gameObject.activeInHierarchy);
         Func<StoreMenuDailyChestItemController> tile = () => KrakenScreenController.Instance.GetComponentsInChildren<StoreMenuDailyChestItemController>().FirstOrDefault(t => t.title.text == "Pouch Bundle");
         StoreItemContentsDialogController contents = null;
         for (int opening = 0; opening < 3; opening++)
