@@ -169,8 +169,9 @@ namespace Host
             { "ActivityMenuItemButtonStyleTimerDriver.viewIcon", new[] { "Image" } },
             // A resource meter's rate pulses as it changes.
             { "ResourceMeterController.rateText", new[] { "Text", "PulseController" } },
-            // The city goal's rewards.
+            // The city goal's rewards, and a store bundle row's.
             { "CityGoalDialogController.rewardItemPool.pooledObject", new[] { "RewardItemController", "PoolableObject" } },
+            { "StoreMenuController.rewardItemPool.pooledObject", new[] { "RewardItemController", "PoolableObject" } },
             // The training and hospital dialogs page through a troop's item each.
             { "TroopTrainingDialogController.scrollViewItemPool.pooledObject", new[] { "TroopScrollViewItem" } },
             { "TroopHospitalDialogController.scrollViewItemPool.pooledObject", new[] { "TroopScrollViewItem" } },

@@ -274,6 +274,8 @@ public class JobsMetaTests
         // (each time after its back button, its rows reused, each row showing its icon), whose button buys it.
         KrakenScreenController.Instance.bottomHud.actionMenuController.OnShopButtonClick();
         StoreMenuController store = Shown<StoreMenuController>();
+        // It opens on its bundle tab, which lists the app store's bundle.
+        Assert.Equal("Starter Chest", Shown<StoreMenuSpecialBundleItemController>().name.text);
         store.chestTab.tab.isOn = true;
         Assert.False(store.bundleTab.isOn || store.jewelTab.tableView.gameObject.activeInHierarchy);
         Func<StoreMenuDailyChestItemController> tile = () => KrakenScreenController.Instance.GetComponentsInChildren<StoreMenuDailyChestItemController>().FirstOrDefault(t => t.title.text == "Pouch Bundle");
@@ -298,6 +300,9 @@ public class JobsMetaTests
         Assert.Equal("Generic Reward Collected", KrakenScreenController.Instance.toastOverlay.toastTitle.text);
         // Bought as often as its promotion allows, its tile shows it sold out.
         Assert.True(GameSession.RunUntil(() => tile().purchasedOverlay.activeSelf, 5));
+        // The bundle tab tapped again lists its bundle anew.
+        store.bundleTab.tab.isOn = true;
+        Assert.Equal("Starter Chest", Shown<StoreMenuSpecialBundleItemController>().name.text);
         Assert.Empty(session.LoggedExceptions);
     }
 
