@@ -150,6 +150,26 @@ public class JobsMetaTests
     }
 
     [Fact]
+    public void TheFoodMetersTabListsAFoodTokenWhichIsBoughtAndUsed()
+    {
+        using var session = new GameSession();
+        session.BootToCity();
+        float food = Singleton<ResourceStore>.Instance.serverResources[2].amount;
+
+        // The top HUD's food meter opens the inventory on its food tab, whose token row buys one with jewels, then uses it.
+        KrakenScreenController.Instance.topHud.OnFoodClicked();
+        InventoryItemController row = Shown<InventoryItemController>();
+        Assert.Equal("Food Sack", row.nameText.text);
+        row.Buy();
+        Shown<InventoryPointsPurchaseModalController>().Buy();
+        Assert.True(GameSession.RunUntil(() => Singleton<ItemStore>.Instance.GetOwnedCount(5002) == 1 && row.useButton.activeSelf, 20), session.Trace);
+        row.Use();
+        Assert.True(GameSession.RunUntil(() => Singleton<ItemStore>.Instance.GetOwnedCount(5002) == 0, 20), session.Trace);
+        Assert.True(Singleton<ResourceStore>.Instance.serverResources[2].amount >= food + 1000);
+        Assert.Empty(session.LoggedExceptions);
+    }
+
+    [Fact]
     public void AnEnergyPotionBoughtOnTheTopHudsEnergyTabIsUsedFromItsRowAndAddsItsEnergy()
     {
         using var session = new GameSession();
