@@ -155,6 +155,26 @@ public class JobsMetaTests
     }
 
     [Fact]
+    public void TheFoodMetersTabListsAFoodTokenWhichIsBoughtAndUsed()
+    {
+        using var session = new GameSession();
+        session.BootToCity();
+        float food = Singleton<ResourceStore>.Instance.serverResources[2].amount;
+
+        // The top HUD's food meter opens the inventory on its food tab, whose token row buys one with jewels, then uses it.
+        KrakenScreenController.Instance.topHud.OnFoodClicked();
+        InventoryItemController row = Shown<InventoryItemController>();
+        Assert.Equal("Food Sack", row.nameText.text);
+        row.Buy();
+        Shown<InventoryPointsPurchaseModalController>().Buy();
+        Assert.True(GameSession.RunUntil(() => Singleton<ItemStore>.Instance.GetOwnedCount(5002) == 1 && row.useButton.activeSelf, 20), session.Trace);
+        row.Use();
+        Assert.True(GameSession.RunUntil(() => Singleton<ItemStore>.Instance.GetOwnedCount(5002) == 0, 20), session.Trace);
+        Assert.True(Singleton<ResourceStore>.Instance.serverResources[2].amount >= food + 1000);
+        Assert.Empty(session.LoggedExceptions);
+    }
+
+    [Fact]
     public void AnEnergyPotionBoughtOnTheTopHudsEnergyTabIsUsedFromItsRowAndAddsItsEnergy()
     {
         using var session = new GameSession();
@@ -274,13 +294,15 @@ public class JobsMetaTests
         session.BootToCity();
         float gold = Gold();
 
-        // The action menu's shop button opens the store, where the chest tab is tapped; the bundle's tile opens its contents
+        // The action menu's shop button opens the store, where the chest tab is tapped (the tab it opened on, and the other tabs'
+        // tables, switch off); the bundle's tile opens its contents
         // (each time after its back button, its rows reused, each row showing its icon), whose button buys it.
         KrakenScreenController.Instance.bottomHud.actionMenuController.OnShopButtonClick();
         StoreMenuController store = Shown<StoreMenuController>();
-        store.bundleTab.isOn = false;
-        store.chestTab.isOn = true;
-        store.OnTabClicked(true);
+        // It opens on its bundle tab, which lists the app store's bundle.
+        Assert.Equal("Starter Chest", Shown<StoreMenuSpecialBundleItemController>().name.text);
+        store.chestTab.tab.isOn = true;
+        Assert.False(store.bundleTab.isOn || store.jewelTab.tableView.gameObject.activeInHierarchy);
         Func<StoreMenuDailyChestItemController> tile = () => KrakenScreenController.Instance.GetComponentsInChildren<StoreMenuDailyChestItemController>().FirstOrDefault(t => t.title.text == "Pouch Bundle");
         StoreItemContentsDialogController contents = null;
         for (int opening = 0; opening < 3; opening++)
@@ -303,6 +325,9 @@ public class JobsMetaTests
         Assert.Equal("Generic Reward Collected", KrakenScreenController.Instance.toastOverlay.toastTitle.text);
         // Bought as often as its promotion allows, its tile shows it sold out.
         Assert.True(GameSession.RunUntil(() => tile().purchasedOverlay.activeSelf, 5));
+        // The bundle tab tapped again lists its bundle anew.
+        store.bundleTab.tab.isOn = true;
+        Assert.Equal("Starter Chest", Shown<StoreMenuSpecialBundleItemController>().name.text);
         Assert.Empty(session.LoggedExceptions);
     }
 
