@@ -628,9 +628,10 @@ namespace Host
             // The chest reveal's timings: a reward flies out in half a second, its name and amount shown on the way.
             settings["ChestRevealModalController"] = component =>
             {
-                ((ChestRevealModalController)component).revealDuration = 0.5f;
-                ((ChestRevealModalController)component).nameRevealTime = 0.25f;
-                ((ChestRevealModalController)component).hideDuration = 0.25f;
+                var reveal = (ChestRevealModalController)component;
+                reveal.revealDuration = 0.5f;
+                reveal.nameRevealTime = 0.25f;
+                reveal.hideDuration = 0.25f;
             };
             // The profile's stats by category, each row a pooled item of its collection view: an attribute's, a category's title.
             settings["ProfileDialogController"] = component =>

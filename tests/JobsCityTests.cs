@@ -379,13 +379,17 @@ public class JobsCityTests : IDisposable
         int mateCompletion = mate.City["constructions"]["1"].Value<int>("completion_date");
 
         // The town hall's upgrade, and the help its timer button asks for from the plot's menu.
-        Tap(1);
-        MenuButton("Upgrade").OnClick();
-        Shown<BuildingActionDialogController>().OnUpgradeConfirmed();
-        Assert.True(GameSession.RunUntil(() => LandStore.Instance.userConstructions.ContainsKey(1), 20), session.Trace);
-        Tap(-1);
-        Tap(1);
-        KrakenScreenController.Instance.cityMenu.upgradeSpeedupButton.OnClick();
+        void UpgradeAndTapItsTimer(int land)
+        {
+            Tap(land);
+            MenuButton("Upgrade").OnClick();
+            Shown<BuildingActionDialogController>().OnUpgradeConfirmed();
+            Assert.True(GameSession.RunUntil(() => LandStore.Instance.userConstructions.ContainsKey(land), 20), session.Trace);
+            Tap(-1);
+            Tap(land);
+            KrakenScreenController.Instance.cityMenu.upgradeSpeedupButton.OnClick();
+        }
+        UpgradeAndTapItsTimer(1);
         Assert.True(GameSession.RunUntil(() => TimerStore.Instance.userHelpRequests.Count == 1, 20), session.Trace);
         Assert.True(LandStore.Instance.userConstructions[1].helpRequested);
 
@@ -431,13 +435,7 @@ public class JobsCityTests : IDisposable
 
         // The academy's upgrade asks for help in turn; then its timer button opens the speed-ups.
         Tap(-1);
-        Tap(4);
-        MenuButton("Upgrade").OnClick();
-        Shown<BuildingActionDialogController>().OnUpgradeConfirmed();
-        Assert.True(GameSession.RunUntil(() => LandStore.Instance.userConstructions.ContainsKey(4), 20), session.Trace);
-        Tap(-1);
-        Tap(4);
-        KrakenScreenController.Instance.cityMenu.upgradeSpeedupButton.OnClick();
+        UpgradeAndTapItsTimer(4);
         Assert.True(GameSession.RunUntil(() => LandStore.Instance.userConstructions[4].helpRequested, 20), session.Trace);
         Assert.Equal(4, TimerStore.Instance.userHelpRequests.Values.Single().scopeId);
         KrakenScreenController.Instance.cityMenu.upgradeSpeedupButton.OnClick();

@@ -655,6 +655,7 @@ public class JobsUiTests : IDisposable
         Assert.True(quest.started && !quest.rewardsPending && quest.level == 2);
         Assert.Empty(session.LoggedExceptions);
     }
+
     [Fact]
     public void TheEventHudOpensTheEventsListWhoseCardCollectsAReachedLevelsReward()
     {
