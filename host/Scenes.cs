@@ -770,6 +770,8 @@ namespace Host
                 map.mapImage.rectTransform.sizeDelta = new Vector2(WORLD_MAP_ART_SIZE, WORLD_MAP_ART_SIZE);
                 map.gameObject.AddComponent<WorldMapGestures>();
             };
+            // The clips of the prefabs that wait on a clip's events.
+            Clips.Register(settings);
             foreach (var scene in scenes)
             {
                 Root[] roots = scene.Value;

@@ -221,12 +221,12 @@ public class JobsMetaTests
         BankStore bank = Singleton<BankStore>.Instance;
         Assert.Equal(UserRewardContainer.State.LOCKED, chests.lockedChests[1].state);
 
-        // In the dialog the oldest locked chest's slot (the new player's) is tapped, its tray shown
-        // (the tray's clip, art not here, ends with the event that shows it) and its unlock pressed.
+        // In the dialog the oldest locked chest's slot (the new player's) is tapped, its tray shown and
+        // its unlock pressed.
         ChestSelectionDialogController dialog = ChestDialogFromTheStoryQuestsChest(session);
         Assert.Equal(2, chests.lockedChests.Count);
         dialog.OnUnlockableChestSelected(0);
-        dialog.trayController.ExecuteTransition();
+        Assert.True(GameSession.RunUntil(() => dialog.contextTray.headerText.text.StartsWith("Unlock "), 5), dialog.contextTray.headerText.text);
         dialog.OnUnlockPressed();
 
         Assert.True(GameSession.RunUntil(() => chests.unlockings.ContainsKey(1), 20));
@@ -244,8 +244,8 @@ public class JobsMetaTests
         Assert.Empty(chests.unlockings);
         Assert.Equal(100 - cost, bank.bankAccountAmounts[2]);
 
-        // Tapping the slot again collects the chest; the reveal's tap opens it (the chest's clip ends
-        // with the event that emits a reward) and shows its rewards one by one.
+        // Tapping the slot again collects the chest; the reveal's tap opens it and, as the chest's clip
+        // ends, shows its first reward.
         float gold = Gold();
         dialog.OnUnlockableChestSelected(0);
 
@@ -257,8 +257,7 @@ public class JobsMetaTests
         Assert.True(GameSession.RunUntil(() => (reveal = UnityEngine.Object.FindObjectOfType<ChestRevealModalController>()) != null
             && reveal.GetComponentInChildren<ChestRevealAnimationHooks>() != null, 5));
         reveal.RevealChestReward();
-        reveal.GetComponentInChildren<ChestRevealAnimationHooks>().EmitReward();
-        Assert.Equal(1, reveal.GetComponentsInChildren<ChestRevealRewardController>().Length);
+        Assert.True(GameSession.RunUntil(() => reveal.GetComponentsInChildren<ChestRevealRewardController>().Length == 1, 5), session.Trace);
         // On its way out the reward's name and amount show in the reveal's details.
         Reward shown = reveal.GetComponentInChildren<ChestRevealRewardController>().Reward;
         Assert.True(GameSession.RunUntil(() => reveal.rewardDetailsReveal.titleText.text == Reward.GetName(shown.rewardType, shown.rewardId), 5), reveal.rewardDetailsReveal.titleText.text);
@@ -277,7 +276,7 @@ public class JobsMetaTests
         float gold = Gold();
         Assert.Single(dialog.itemGridView.GetComponentsInChildren<ChestSelectionItem>());
         dialog.OnItemSelected(0);
-        dialog.trayController.ExecuteTransition();
+        Assert.True(GameSession.RunUntil(() => dialog.contextTray.headerText.text.StartsWith("Buy "), 5), dialog.contextTray.headerText.text);
         dialog.OnBuyPressed();
 
         Assert.True(GameSession.RunUntil(() => OwnedPouches() == 3, 20), session.Trace);

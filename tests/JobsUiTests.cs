@@ -319,15 +319,14 @@ public class JobsUiTests : IDisposable
         ResearchTreeDialogController tree = Shown<ResearchTreeDialogController>();
         // The tree slides over the menu, which hides once covered.
         Assert.True(GameSession.RunUntil(() => !menu.gameObject.activeSelf, 5), session.Trace);
-        Action<int, string, int> research = (item, name, clips) =>
+        Action<int, string> research = (item, name) =>
         {
             tree.OnItemSelected(item);
-            // The tray's panel clips (art, not here) end with the event that shows the tray (a shown tray's hides it first).
-            for (int clip = 0; clip < clips; clip++) tree.trayController.ExecuteTransition();
+            // The tray shows the research once its panel's clip ends.
             Assert.True(GameSession.RunUntil(() => tree.trayDisplay.titleText.text.Contains(name), 5), tree.trayDisplay.titleText.text + session.Trace);
             tree.trayDisplay.OnResearchPressed();
         };
-        research(1, "Agriculture", 1);
+        research(1, "Agriculture");
         Assert.True(GameSession.RunUntil(() => RequirementStore.Instance.researches.ContainsKey(3002), 10), session.Trace);
         Assert.Equal(gold - 150, ServerGold, 0);
         // The tray's bar and the activity menu's row count its time left down.
@@ -346,7 +345,7 @@ public class JobsUiTests : IDisposable
 
         // Masonry's second level while Agriculture runs: the speed-up offer shows the running research,
         // and its jewel button finishes it, then starts Masonry.
-        research(0, "Masonry", 1);
+        research(0, "Masonry");
         SpeedupModalController offer = Shown<SpeedupModalController>();
         Assert.True(offer.researchWidget.gameObject.activeSelf);
         offer.Purchase();
@@ -367,7 +366,6 @@ public class JobsUiTests : IDisposable
         Shown<ResearchMenuController>().listView.GetComponentsInChildren<ResearchMenuItemController>().First(item => item.nameText.text == "Military").DisplayResearchTreeMenuOrSpeedUp();
         ResearchTreeDialogController tree = Shown<ResearchTreeDialogController>();
         tree.OnItemSelected(0);
-        tree.trayController.ExecuteTransition();
         Assert.True(GameSession.RunUntil(() => tree.trayDisplay.titleText.text.Contains("Drill"), 5), tree.trayDisplay.titleText.text + session.Trace);
         PrerequisiteBasicDisplay barracks = tree.trayDisplay.requirementDisplay.GetComponentInChildren<PrerequisiteBasicDisplay>();
         Assert.Equal("Lv 2 Barracks", barracks.nameDisplay.text);
@@ -427,14 +425,12 @@ public class JobsUiTests : IDisposable
     {
         WithEggAndStone();
 
-        // The action menu's dragon button opens it: the egg's page, whose hatch button hatches it (the
-        // egg's clip, art not here, ends with the event that ends the hatch).
+        // The action menu's dragon button opens it: the egg's page, whose hatch button hatches it; once
+        // the egg's clip has hatched it, the hatchling's page names its biome.
         KrakenScreenController.Instance.bottomHud.actionMenuController.OnDragonButtonClick();
         DragonSpireDialogController spire = Shown<DragonSpireDialogController>();
         spire.OnDragonHatchButtonClicked();
         Assert.True(GameSession.RunUntil(() => Dragon.active, 10), session.Trace);
-        spire.GetComponentInChildren<DragonHatchAnimationController>().OnDragonHatchComplete();
-        // The hatchling's page names its biome.
         Assert.True(GameSession.RunUntil(() => spire.dragonType.text == "Badlands", 5), spire.dragonType.text);
 
         // The feeding tab lists the food held; five boars (250 experience) fed take it to level 3.
@@ -445,16 +441,15 @@ public class JobsUiTests : IDisposable
         spire.OnFeedButtonClicked();
         Assert.True(GameSession.RunUntil(() => Dragon.level == 3, 10), session.Trace);
         Assert.Equal(0, ItemStore.Instance.GetOwnedCount(1010000001));
-        // The level-up modal's item rolls its experience bar up (its Show clip, art not here, ends with the
-        // event that starts the roll-up) to the 250 experience in level 3's range, up to level 4's 500.
+        // The level-up modal's item, once shown, rolls its experience bar up to the 250 experience in level
+        // 3's range, up to level 4's 500.
         DragonLevelUpItemController levelUp = Shown<DragonLevelUpModalController>().itemControllers.Single();
-        levelUp.OnShowAnimationFinished();
         Assert.True(GameSession.RunUntil(() => levelUp.progressBar.internalValueTextTMP.text == "250/500", 5), levelUp.progressBar.internalValueTextTMP.text);
 
         // The rank button's tray confirms the rank-up, whose timer is then sped up for jewels.
         int jewels = BankStore.Instance.bankAccountAmounts[2];
         spire.OnRankUpClicked();
-        spire.trayController.ExecuteTransition();
+        Assert.True(GameSession.RunUntil(() => spire.contextTray.header.text == "Evolve To Rank 2?", 5), spire.contextTray.header.text);
         spire.OnRankUpConfirmed();
         Assert.True(GameSession.RunUntil(() => HeroStore.Instance.IsProgressTimerRunning() && spire.rankSpeedupButton.gameObject.activeSelf, 10), session.Trace);
         spire.rankSpeedupButton.OnClick();
@@ -500,7 +495,7 @@ public class JobsUiTests : IDisposable
         Assert.True(GameSession.RunUntil(() => spire.evolveButton.Actionable, 5), session.Trace);
         int jewels = BankStore.Instance.bankAccountAmounts[2];
         spire.OnTierUpClicked();
-        spire.trayController.ExecuteTransition();
+        Assert.True(GameSession.RunUntil(() => spire.contextTray.header.text == "Evolve To Tier 2?", 5), spire.contextTray.header.text);
         spire.OnTierUpConfirmed();
         Assert.True(GameSession.RunUntil(() => HeroStore.Instance.heroTierTimers.ContainsKey(EMBERWING), 10), session.Trace);
         Assert.Equal(jewels - 10, BankStore.Instance.bankAccountAmounts[2]);
@@ -538,7 +533,7 @@ public class JobsUiTests : IDisposable
         Assert.Equal("Research", selection.headerText.text);
         Assert.Single(selection.itemGridView.GetComponentsInChildren<EquipmentSelectionItem>());
         selection.OnItemSelected(0);
-        selection.trayController.ExecuteTransition();
+        Assert.True(GameSession.RunUntil(() => selection.contextPanel.CurrentVarient == EquipmentContextPanel.Variant.STATS_COMPARISON, 5), session.Trace);
         selection.OnEquipAttempt();
 
         Assert.True(GameSession.RunUntil(() => EquipmentStore.Instance.equippedEquipment.GetValueOrDefault(ExperienceUnitSlot.RESEARCH)?.id == 1, 10), session.Trace);
@@ -547,10 +542,9 @@ public class JobsUiTests : IDisposable
         // Its upgrade button's prompt, confirmed, crafts it with the hoard's experience; the craft's timer
         // button speeds it up for jewels, and the stone, level 2, is revealed.
         selection.OnUpgradeAttempt();
-        selection.trayController.ExecuteTransition();
+        Assert.True(GameSession.RunUntil(() => selection.contextPanel.CurrentVarient == EquipmentContextPanel.Variant.UPGRADE_PROMPT, 5), session.Trace);
         selection.OnYesButtonPress();
         Assert.True(GameSession.RunUntil(() => EquipmentStore.Instance.crafts.Count == 1, 10), session.Trace);
-        selection.trayController.ExecuteTransition();
         Assert.True(GameSession.RunUntil(() => selection.contextPanel.speedupButtonDriver.gameObject.activeSelf, 10), session.Trace);
         selection.contextPanel.speedupButtonDriver.OnClick();
         EquipmentRevealDialogController reveal = Shown<EquipmentRevealDialogController>();
@@ -565,7 +559,7 @@ public class JobsUiTests : IDisposable
         float gold = ResourceStore.Instance.serverResources[1].amount;
         float stone = ResourceStore.Instance.serverResources[3].amount;
         selection.OnDispelAttempt();
-        selection.trayController.ExecuteTransition();
+        Assert.True(GameSession.RunUntil(() => selection.contextPanel.CurrentVarient == EquipmentContextPanel.Variant.DISPEL_PROMPT, 5), session.Trace);
         Assert.Equal("+6k", selection.contextPanel.dispelRewardDisplay.amountText.text);
         selection.OnYesButtonPress();
         Assert.True(GameSession.RunUntil(() => !EquipmentStore.Instance.userEquipment.ContainsKey(1), 10), session.Trace);

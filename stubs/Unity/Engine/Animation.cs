@@ -1,5 +1,6 @@
-// Stand-in for the Unity engine: Animator, Animation, AnimationCurve, Keyframe and the animation data types; the animator
-// keeps its parameters and the state it was told to play (clips are missing art: a state lasts one second).
+// Stand-in for the Unity engine: Animator, Animation, AnimationClip, AnimationCurve, Keyframe and the animation data types; the
+// animator keeps its parameters and the state it was told to play (clips are missing art: a state lasts one second), and plays
+// the placeholder clips its controller starts on a parameter, calling their events' methods on its object as the engine does.
 using System;
 using System.Collections.Generic;
 
@@ -34,6 +35,63 @@ namespace UnityEngine
     public class RuntimeAnimatorController : Object
     {
         internal readonly List<AnimatorControllerParameter> m_Parameters = new List<AnimatorControllerParameter>();
+        internal readonly List<ClipState> m_Clips = new List<ClipState>();
+
+        internal sealed class ClipState
+        {
+            public string Parameter;
+            public object Value;
+            public AnimationClip Clip;
+        }
+
+        /// <summary>Stand-in only (a controller's state machine is art, not here): the clip plays each time the trigger is set.</summary>
+        public void AddClip(string trigger, AnimationClip clip)
+        {
+            Add(trigger, AnimatorControllerParameterType.Trigger, true, clip);
+        }
+
+        /// <summary>Stand-in only: the clip plays when the bool parameter turns to the value.</summary>
+        public void AddClip(string parameter, bool value, AnimationClip clip)
+        {
+            Add(parameter, AnimatorControllerParameterType.Bool, value, clip);
+        }
+
+        private void Add(string parameter, AnimatorControllerParameterType type, object value, AnimationClip clip)
+        {
+            if (!m_Parameters.Exists(p => p.name == parameter))
+            {
+                m_Parameters.Add(new AnimatorControllerParameter { m_Name = parameter, type = type });
+            }
+            m_Clips.Add(new ClipState { Parameter = parameter, Value = value, Clip = clip });
+        }
+    }
+
+    /// <summary>A clip: here a placeholder for the missing art, its length and its events.</summary>
+    public sealed class AnimationClip : Object
+    {
+        private readonly List<AnimationEvent> m_Events = new List<AnimationEvent>();
+
+        /// <summary>In seconds (a placeholder's is set; a clip's own comes from its curves).</summary>
+        public float length { get; set; }
+
+        public AnimationEvent[] events
+        {
+            get { return m_Events.ToArray(); }
+            set
+            {
+                m_Events.Clear();
+                foreach (AnimationEvent animationEvent in value ?? new AnimationEvent[0])
+                {
+                    AddEvent(animationEvent);
+                }
+            }
+        }
+
+        public void AddEvent(AnimationEvent evt)
+        {
+            int index = m_Events.FindLastIndex(e => e.time <= evt.time) + 1;
+            m_Events.Insert(index, evt);
+        }
     }
 
     public struct AnimatorStateInfo
@@ -69,6 +127,10 @@ namespace UnityEngine
         private readonly Dictionary<string, object> m_Values = new Dictionary<string, object>();
         private readonly Dictionary<int, State> m_States = new Dictionary<int, State>();
         private float m_Speed = 1f;
+        [NonSerialized] private AnimationClip m_Clip;
+        [NonSerialized] private float m_ClipTime;
+        [NonSerialized] private int m_ClipEventsFired;
+        private static readonly List<Animator> s_Playing = new List<Animator>();
 
         private sealed class State
         {
@@ -129,7 +191,76 @@ namespace UnityEngine
             {
                 m_Parameters[name] = new AnimatorControllerParameter { m_Name = name, type = type };
             }
+            object before;
+            bool wasSet = m_Values.TryGetValue(name, out before);
             m_Values[name] = value;
+            // The controller's clip on this parameter plays: a trigger's each time it is set, a bool's when it turns to its value.
+            RuntimeAnimatorController controller = runtimeAnimatorController;
+            if (controller == null || (type == AnimatorControllerParameterType.Bool && value.Equals(wasSet ? before : false)))
+            {
+                return;
+            }
+            RuntimeAnimatorController.ClipState state = controller.m_Clips.Find(c => c.Parameter == name && c.Value.Equals(value));
+            if (state != null)
+            {
+                m_Clip = state.Clip;
+                m_ClipTime = 0f;
+                m_ClipEventsFired = 0;
+                if (!s_Playing.Contains(this))
+                {
+                    s_Playing.Add(this);
+                }
+            }
+        }
+
+        /// <summary>
+        /// The frame's animation update: each playing clip moves on by the frame's time, and each of its events reached calls
+        /// its method on the animator's object (with the event as its argument, to a method that takes one).
+        /// </summary>
+        internal static void Advance(float deltaTime)
+        {
+            foreach (Animator animator in s_Playing.ToArray())
+            {
+                AnimationClip clip = animator.m_Clip;
+                if (animator.m_Destroyed || clip == null)
+                {
+                    s_Playing.Remove(animator);
+                    continue;
+                }
+                if (!animator.isActiveAndEnabled)
+                {
+                    continue;
+                }
+                animator.m_ClipTime += deltaTime * animator.m_Speed;
+                AnimationEvent[] events = clip.events;
+                while (animator.m_Clip == clip && animator.m_ClipEventsFired < events.Length && events[animator.m_ClipEventsFired].time <= animator.m_ClipTime
+                    && !animator.m_Destroyed && animator.isActiveAndEnabled)
+                {
+                    AnimationEvent fired = events[animator.m_ClipEventsFired++];
+                    if (!StandIn.Messages.SendToObject(animator.gameObject, fired.functionName, fired))
+                    {
+                        Debug.LogError("'" + animator.gameObject.name + "' AnimationEvent '" + fired.functionName + "' on animation '" + clip.name + "' has no receiver!");
+                    }
+                }
+                if (animator.m_Clip == clip && animator.m_ClipEventsFired == events.Length && animator.m_ClipTime >= clip.length)
+                {
+                    animator.m_Clip = null;
+                    s_Playing.Remove(animator);
+                }
+            }
+        }
+
+        /// <summary>As the engine does when an animator is disabled: its clip stops and its controller's parameters go back to their defaults.</summary>
+        internal void Rewind()
+        {
+            m_Clip = null;
+            if (runtimeAnimatorController != null)
+            {
+                foreach (AnimatorControllerParameter parameter in runtimeAnimatorController.m_Parameters)
+                {
+                    m_Values.Remove(parameter.name);
+                }
+            }
         }
 
         private T Get<T>(string name, T fallback)
@@ -197,9 +328,18 @@ namespace UnityEngine
 
     public sealed class AnimationEvent
     {
+        public string functionName { get; set; }
+
+        /// <summary>In seconds from the clip's start.</summary>
+        public float time { get; set; }
+
         public string stringParameter { get; set; }
 
         public int intParameter { get; set; }
+
+        public float floatParameter { get; set; }
+
+        public Object objectReferenceParameter { get; set; }
     }
 
     public sealed class Animation : Behaviour

@@ -85,6 +85,8 @@ namespace UnityEngine.StandIn
             RunUpdates(false);
             Invokes.Run();
             Coroutines.Run(false);
+            // The animation update, between Update and LateUpdate: clips move on and their events are called.
+            Animator.Advance(deltaTime);
             RunUpdates(true);
             RunGui();
             Coroutines.Run(true);

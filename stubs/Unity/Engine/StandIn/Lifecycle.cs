@@ -63,6 +63,10 @@ namespace UnityEngine.StandIn
 
         internal static void OnEnabledChanged(Behaviour component, bool enabled)
         {
+            if (!enabled && component is Animator && IsLive(component))
+            {
+                ((Animator)component).Rewind();
+            }
             MonoBehaviour behaviour = component as MonoBehaviour;
             if (behaviour == null || !IsLive(behaviour) || !behaviour.m_GameObject.activeInHierarchy)
             {
@@ -102,6 +106,10 @@ namespace UnityEngine.StandIn
             }
             foreach (Component component in go.m_Components.ToArray())
             {
+                if (!active && component is Animator)
+                {
+                    ((Animator)component).Rewind();
+                }
                 MonoBehaviour behaviour = component as MonoBehaviour;
                 if (behaviour == null || behaviour.m_Destroyed)
                 {
