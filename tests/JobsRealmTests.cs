@@ -754,6 +754,9 @@ public class JobsRealmTests
         // It shows the monster's hitpoints the march took: all of them.
         BattleReportDialogController battle = Shown<BattleReportDialogController>();
         Assert.True(GameSession.RunUntil(() => battle.hpText.text == "HP: 0.00%" && battle.damageText.text == "100.00% Damage Dealt!", 10), battle.hpText.text + " " + battle.damageText.text);
+        // And the dragon that led the march.
+        BattleReportDialogDragonItemController led = Assert.Single(battle.GetComponentsInChildren<BattleReportDialogDragonItemController>());
+        Assert.Equal(HeroService.GetHeroTier(EMBERWING, Dragon().heroTier).name, led.name.text);
         Assert.True(RealmStore.Instance.userMarches[march.key].returning);
         Assert.Null(Call((ok, failed) => HeroManager.GetHeroGamestate(EMBERWING, data => ok(), Failed(failed))));
         Assert.Equal(40, Dragon().experience);

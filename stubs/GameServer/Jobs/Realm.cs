@@ -1092,14 +1092,15 @@ namespace GameServerStandIn
                 int x, y;
                 CityPosition(state, defender, out x, out y);
                 JObject combat = CombatReport(state, attacker, march, SITE_USER_CITY, defender.UserId, defender.Username, GroupId(defender), x, y, attack > defence, true);
-                combat["participants"] = new JArray(Participant(attacker, COMBAT_SIDE_ATTACKER, attack, attacking, attackerLoss), Participant(defender, COMBAT_SIDE_DEFENDER, defence, defenders, defenderLoss));
+                combat["participants"] = new JArray(Participant(attacker, COMBAT_SIDE_ATTACKER, attack, attacking, attackerLoss, FoughtHeroes(attacker, MarchHeroes(march), 0)),
+                    Participant(defender, COMBAT_SIDE_DEFENDER, defence, defenders, defenderLoss, FoughtHeroes(defender, DefendingHeroes(defender), 0)));
                 combat["loots"] = new JObject { [attacker.UserId.ToString()] = loots };
                 Report(state, attacker, "combats", "combat_instance_id", NOTICE_COMBAT, combat, "Your troops fought " + defender.Username + ".");
                 Report(state, defender, "combats", "combat_instance_id", NOTICE_COMBAT, combat, attacker.Username + " attacked your city.");
             }
 
-            /// <summary>One side of a fight as the report's CombatParticipant reads it: its strength, and of each troop kind sent the share lost (killed; the fight injures none) and the rest survived.</summary>
-            private static JObject Participant(Account owner, int side, double strength, List<KeyValuePair<string, ulong>> sent, double loss)
+            /// <summary>One side of a fight as the report's CombatParticipant reads it: its strength, its dragons, and of each troop kind sent the share lost (killed; the fight injures none) and the rest survived.</summary>
+            private static JObject Participant(Account owner, int side, double strength, List<KeyValuePair<string, ulong>> sent, double loss, JObject heroes)
             {
                 return new JObject
                 {
@@ -1112,6 +1113,7 @@ namespace GameServerStandIn
                     ["action"] = COMBAT_ACTION_INITIATE,
                     ["attack_base"] = (long)strength,
                     ["attack_total"] = (long)strength,
+                    ["heroes"] = heroes,
                     ["troops"] = new JObject(sent.Select(t => new JProperty(t.Key, new JObject
                     {
                         ["troop_id"] = int.Parse(t.Key),
@@ -1122,6 +1124,38 @@ namespace GameServerStandIn
                         ["garrisoned_amount"] = 0,
                     }))),
                 };
+            }
+
+            /// <summary>The dragons a march took along.</summary>
+            private static IEnumerable<int> MarchHeroes(JObject march)
+            {
+                return march["components"].Where(c => c.Value<int>("component_type") == COMPONENT_DRAGON).Select(c => c.Value<int>("component_id"));
+            }
+
+            /// <summary>The dragons that defend a city: hatched, chosen to defend and not away on a march.</summary>
+            private static IEnumerable<int> DefendingHeroes(Account owner)
+            {
+                var away = Marches(owner).Properties().SelectMany(m => MarchHeroes((JObject)m.Value)).ToList();
+                return Heroes(owner).Properties().Where(h => h.Value.Value<bool>("active") && h.Value.Value<bool>("defending")).Select(h => int.Parse(h.Name)).Where(h => !away.Contains(h)).ToList();
+            }
+
+            /// <summary>Each dragon of a side as the report's CombatHero reads it: its tier, rank and level, and its experience before the fight and after what the fight gives it.</summary>
+            private static JObject FoughtHeroes(Account owner, IEnumerable<int> heroTypes, long gained)
+            {
+                var heroes = new JObject();
+                foreach (int heroType in heroTypes)
+                {
+                    if (Heroes(owner)[heroType.ToString()] is JObject hero)
+                    {
+                        long experience = hero.Value<long>("experience");
+                        heroes[heroType.ToString()] = new JObject
+                        {
+                            ["hero_type"] = heroType, ["hero_tier"] = hero["hero_tier"], ["hero_rank"] = hero["hero_rank"], ["level"] = hero["level"],
+                            ["experience_before"] = experience, ["experience_after"] = experience + gained, ["hitpoints"] = 0, ["start_hitpoints"] = 0,
+                        };
+                    }
+                }
+                return heroes;
             }
 
             /// <summary>A battle report as the client's Combat reads it.</summary>
@@ -1505,7 +1539,7 @@ namespace GameServerStandIn
                     ["troops"] = new JObject { [pve.Value<string>("displayed_troop_id")] = new JObject { ["troop_id"] = pve.Value<int>("displayed_troop_id"), ["level"] = 1,
                         ["survived_amount"] = hitpoints, ["injured_amount"] = 0, ["killed_amount"] = before - hitpoints, ["garrisoned_amount"] = 0 } },
                 };
-                combat["participants"] = new JArray(Participant(attacker, COMBAT_SIDE_ATTACKER, attack, attacking, loss), beast);
+                combat["participants"] = new JArray(Participant(attacker, COMBAT_SIDE_ATTACKER, attack, attacking, loss, FoughtHeroes(attacker, MarchHeroes(march), hitpoints == 0 ? pve.Value<long>("experience") : 0)), beast);
                 if (hitpoints == 0)
                 {
                     DropWorldPveClanChests(state, attacker, pve.Value<int>("id"), combat);
