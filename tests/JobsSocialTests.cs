@@ -423,8 +423,19 @@ public class JobsSocialTests
         var amounts = (JObject)((JObject)pool.Properties().First().Value)["amount"];
         amounts[amounts.Properties().First().Name] = amounts.Properties().First().Value.Value<long>() + 1000;
 
+        // Half our troops march out against a monster by the city, as the march dialog sends them.
+        Site own = RealmStore.Instance.UserCitySite;
+        Site monster = null;
+        Browse(own.x, own.y);
+        Assert.True(GameSession.RunUntil(() => (monster = RealmStore.Instance.sites.Values.FirstOrDefault(s => s.siteType == SiteType.WORLD_PVE && s.level == 1)) != null, 10));
+        March march = null;
+        WorldManager.SendUserOffensiveMarch(monster.objectType, monster.objectId, monster.x, monster.y, new List<int>(),
+            TroopStore.Instance.cityTroops.BackingDictionary().ToDictionary(t => t.Key, t => t.Value / 2), 0, null, packet => march = packet.RequestMarch);
+        Assert.True(GameSession.RunUntil(() => march != null && TroopStore.Instance.marchTroops.Count == 1, 20), string.Join("\n", session.ServerLog));
+
         // The own profile (the top HUD's profile button) opens the leaderboards on the players' power.
         KrakenScreenController.Instance.topHud.OnProfileButtonClicked();
+        string might = Shown<ProfileDialogController>().power.text;
         Shown<ProfileDialogController>().OnLeaderboardButtonClicked();
         LeaderboardDialogController board = Shown<LeaderboardDialogController>();
         Func<Tacticsoft.TableView, int, BaseLeaderboardItemController> row = (table, index) => (BaseLeaderboardItemController)table.GetCellAtRow(index);
@@ -432,7 +443,8 @@ public class JobsSocialTests
 
         Assert.Contains(rival.Username, row(board.userPowerTab.tableView, 0).title.text);
         Assert.Equal("2.", row(board.userPowerTab.tableView, 1).rank.text);
-        // Others see the power the player's profile shows: buildings, researches and troops.
+        // Others see the power the player's profile shows: buildings, researches and troops, those marching too.
+        Assert.Equal("Might: " + might, row(board.userPowerTab.tableView, 1).subtitle.text);
         Assert.Equal("Might: " + KrakenUtility.FormatDecimal(ProfileService.GetPower()), row(board.userPowerTab.tableView, 1).subtitle.text);
         Assert.True(row(board.userPowerTab.tableView, 1).ownItemView.activeSelf);
         // The rival's row leads to the rival's profile, with the rival's clan.
@@ -650,6 +662,10 @@ public class JobsSocialTests
         Assert.Equal("price_changed", Call(session, buyer, "game/ally/buy_ally/", ("ally_user_id", rival.UserId), ("expected_cost", 1000)).Body.Value<string>("code"));
         As(session, buyer, "game/ally/buy_ally/", ("ally_user_id", rival.UserId), ("expected_cost", 1500));
         Assert.True(GameSession.RunUntil(() => NoticeStore.Instance.notices.Values.Any(n => n.type == NoticeType.ALLY_SOLD), 20));
+        // Its toast names the ally hired away.
+        KrakenToastOverlayController toast = KrakenScreenController.Instance.toastOverlay;
+        Assert.True(GameSession.RunUntil(() => toast.toastWrapper.activeSelf && toast.toastTitle.text == "Ally Sold", 30), toast.toastTitle.text);
+        Assert.Equal("Rival was hired away from you, earning you 500 gold.", toast.toastSubtitle.text);
         Assert.Equal(0, AllyStore.Instance.Stats.count);
         Assert.True(GameSession.RunUntil(() => gold() == start - 2000 + refund + 1500, 20), "the hired-away ally's gold is not shown");
 
@@ -657,10 +673,16 @@ public class JobsSocialTests
         As(session, rival, "game/ally/buy_ally/", ("ally_user_id", Me(session).UserId), ("expected_cost", 1000));
         Assert.True(GameSession.RunUntil(() => AllyStore.Instance.unlootableResources.GetValueOrDefault(ResourceType.GOLD) > 0, 20));
         long profit = AllyStore.Instance.unlootableResources.GetValueOrDefault(ResourceType.GOLD);
+        Assert.True(GameSession.RunUntil(() => toast.toastWrapper.activeSelf && toast.toastTitle.text == "Ally Hire", 30), toast.toastTitle.text);
+        Assert.Equal("Rival hired you as an ally, earning you " + profit + " gold.", toast.toastSubtitle.text);
         float before = gold();
         KrakenScreenController.Instance.bottomHud.actionMenuController.OnAlliesButtonClick();
         dialog = null;
         Assert.True(GameSession.RunUntil(() => (dialog = UnityEngine.Object.FindObjectOfType<AllyDialogController>()) != null && dialog.noticeFooter.container.activeSelf, 10));
+        // Its notices name the players: the rival who hired us, and the rival hired away from us by the buyer.
+        var notices = Enumerable.Range(1, 2).Select(r => (AllyDialogNoticeItemController)dialog.noticeTab.tableView.GetCellAtRow(r)).ToList();
+        Assert.All(notices, n => Assert.Contains("Rival", n.username.text));
+        Assert.Contains(notices, n => n.message.text.Contains("Buyer"));
         dialog.OnCollectClicked();
         Assert.True(GameSession.RunUntil(() => gold() == before + profit && AllyStore.Instance.unlootableResources.GetValueOrDefault(ResourceType.GOLD) == 0, 20));
     }

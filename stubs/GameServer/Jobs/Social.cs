@@ -1268,8 +1268,7 @@ namespace GameServerStandIn
                 AllyRecord(state, ally)["owner_id"] = null;
                 AllyRecord(state, ally)["paid"] = 0;
                 state.AddNotice(ally, NOTICE_ALLY_DROP, r.User.Username + " let you go.");
-                ally.Notices.Last["data"]["username"] = r.User.Username;
-                ally.Notices.Last["data"]["user_id"] = r.User.UserId;
+                NoticeUser((JObject)ally.Notices.Last["data"], "owner", r.User);
                 PushNotices(server, ally);
                 state.MarkChanged();
                 return Handlers.Answer(("updated_ally", AllyPacket(state, ally)), ("resources", new JObject { ["1"] = resources["1"] }),
@@ -1329,8 +1328,8 @@ namespace GameServerStandIn
                 JObject stats = AllyStats(state, previous, ally);
                 state.AddNotice(previous, NOTICE_ALLY_SOLD, buyer.Username + " hired away " + ally.Username + ".");
                 var data = (JObject)previous.Notices.Last["data"];
-                data["username"] = ally.Username;
-                data["user_id"] = ally.UserId;
+                NoticeUser(data, "ally", ally);
+                NoticeUser(data, "owner", buyer);
                 data["previous_cost"] = paid;
                 data["cost"] = cost;
                 data["refund"] = paid;
@@ -1350,8 +1349,7 @@ namespace GameServerStandIn
             }
             unlootable["1"] = (unlootable.Value<long?>("1") ?? 0) + profit;
             state.AddNotice(ally, NOTICE_ALLY_HIRE, buyer.Username + " hired you as an ally.");
-            ally.Notices.Last["data"]["username"] = buyer.Username;
-            ally.Notices.Last["data"]["user_id"] = buyer.UserId;
+            NoticeUser((JObject)ally.Notices.Last["data"], "owner", buyer);
             ally.Notices.Last["data"]["previous_cost"] = cost;
             ally.Notices.Last["data"]["cost"] = record["cost"];
             ally.Notices.Last["data"]["profit"] = profit;
@@ -1360,6 +1358,15 @@ namespace GameServerStandIn
             PushToPlayer(server, ally, Handlers.Answer(("unlootable_resources", unlootable)));
             state.MarkChanged();
             return Handlers.Answer(("updated_ally", AllyPacket(state, ally)), ("resources", resources), ("ally_stats_info", AllyStats(state, buyer)));
+        }
+
+        /// <summary>A player named in an ally notice as the client's Notice reads it: the ally (who was hired) or the owner (who hired or let go).</summary>
+        static void NoticeUser(JObject data, string role, Account who)
+        {
+            data[role + "_user_id"] = who.UserId;
+            data[role + "_username"] = who.Username;
+            data[role + "_avatar_type"] = who.AvatarType;
+            data[role + "_avatar_id"] = who.AvatarId;
         }
 
         static JObject AllyRecord(ServerState state, Account account)
