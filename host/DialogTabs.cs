@@ -12,14 +12,14 @@ namespace Host
     public class DialogTabs : MonoBehaviour
     {
         public MonoBehaviour dialog;
-        public TabController[] tabs;
+        public UnityEngine.UI.Toggle[] tabs;
 
         void Awake()
         {
             var onTabClicked = (UnityAction<bool>)Delegate.CreateDelegate(typeof(UnityAction<bool>), dialog, "OnTabClicked");
-            foreach (TabController tab in tabs)
+            foreach (UnityEngine.UI.Toggle tab in tabs)
             {
-                tab.tab.onValueChanged.AddListener(onTabClicked);
+                tab.onValueChanged.AddListener(onTabClicked);
             }
         }
     }

@@ -387,6 +387,7 @@ namespace Host
             // screen's edge (pins, marches, fights) whose icons the pin list shows.
             { "[UI]_ClanHelpRequestDialog", new[] { "ClanHelpRequestDialogController" } },
             { "[UI]_BattleReportDialog", new[] { "BattleReportDialogController" } },
+            { "[UI]_ReinforcementReportDialog", new[] { "ReinforcementReportDialogController" } },
             { "[UI]_GatheringReportDialog", new[] { "GatheringReportDialogController" } },
             { "[UI]_" + REALM_DISCOVERY, new[] { "RealmDiscoveryController" } },
             { "[UI]_" + REALM_DISCOVERY_INDICATOR, new[] { "RealmDiscoveryIndicatorController" } },
@@ -530,6 +531,24 @@ namespace Host
                 };
                 items.ReconstructDictionaries();
                 ((StringContainerController)component).itemStringContainer = items;
+            };
+            // The stones' prompts name the stone in their header ({0}); a dispel's line names what it turns into ({0}).
+            settings["[UI]_EquipmentSelectionDialog"] = prefab =>
+            {
+                EquipmentContextPanel panel = prefab.GetComponent<EquipmentSelectionDialogController>().contextPanel;
+                panel.upgradeHeaderFormat = "Upgrade {0}?";
+                panel.upgradingHeaderFormat = "Upgrading {0}";
+                panel.dispelHeaderFormat = "Dispel {0}?";
+                panel.conversionStringFormat = "Dispelling converts this stone into {0}.";
+            };
+            // The no-internet overlay's title and message: for the internet lost, the game server reconnecting, and the
+            // game server lost.
+            settings["NoInternetConnectionOverlayController"] = component =>
+            {
+                var overlay = (NoInternetConnectionOverlayController)component;
+                overlay.internetConfig = new NoInternetConnectionOverlayController.DisplayConfig { title = "No Internet Connection", message = "Check your connection; the game resumes once it is back.", titleColor = Color.red };
+                overlay.wailordRetryConfig = new NoInternetConnectionOverlayController.DisplayConfig { title = "Reconnecting", message = "The connection to the game server was lost. Reconnecting...", titleColor = Color.yellow };
+                overlay.wailordErrorConfig = new NoInternetConnectionOverlayController.DisplayConfig { title = "Connection Lost", message = "The game server cannot be reached. Please try again later.", titleColor = Color.red };
             };
             // The research menu copies its rows and its separator line from prefabs kept out of the running scene.
             settings["ResearchMenuController"] = component =>
@@ -751,6 +770,33 @@ namespace Host
                 var board = prefab.GetComponent<LeaderboardDialogController>();
                 Tabs(board, board.userPowerTab, board.groupPowerTab, board.userTroopKillTab);
             };
+            // The tabs of the dragon spire, the march setup, the battle and reinforcement reports (in their own tab group)
+            // and a competition's detail.
+            settings["[UI]_DragonSpireDialog"] = prefab =>
+            {
+                var spire = prefab.GetComponent<DragonSpireDialogController>();
+                Tabs(spire, null, spire.statsToggle, spire.relicToggle, spire.feedingToggle);
+            };
+            settings["[UI]_" + SETUP_MARCH_DIALOG] = prefab =>
+            {
+                var march = prefab.GetComponent<SetupMarchDialogController>();
+                Tabs(march, null, march.troopTab, march.dragonTab);
+            };
+            settings["[UI]_BattleReportDialog"] = prefab =>
+            {
+                var report = prefab.GetComponent<BattleReportDialogController>();
+                Tabs(report, report.tabs, report.overviewTab, report.participantTab);
+            };
+            settings["[UI]_ReinforcementReportDialog"] = prefab =>
+            {
+                var report = prefab.GetComponent<ReinforcementReportDialogController>();
+                Tabs(report, report.tabs, report.overviewTab, report.participantTab);
+            };
+            settings["[UI]_CompetitionDetailDialog"] = prefab =>
+            {
+                var detail = prefab.GetComponent<CompetitionDetailDialogController>();
+                Tabs(detail, null, detail.infoTab, detail.clanTab, detail.leaderboardTab);
+            };
             // The coordinate search's inputs show the view's centre as their placeholder, a text of their own.
             settings["[UI]_CoordinateDialog"] = prefab =>
             {
@@ -919,10 +965,23 @@ namespace Host
         /// <summary>A dialog's tabs, their toggles in one group, each joined to the dialog's tab handler.</summary>
         private static void Tabs(MonoBehaviour dialog, params TabController[] tabs)
         {
-            var group = dialog.gameObject.AddComponent<UnityEngine.UI.ToggleGroup>();
-            foreach (TabController tab in tabs)
+            Tabs(dialog, null, tabs.Select(tab => tab.tab).ToArray());
+        }
+
+        /// <summary>
+        /// A dialog's tab toggles, each joined to the dialog's tab handler, in one group: the dialog's own tab bar (the toggles
+        /// on it, shown and hidden with it), or with none a group of their own.
+        /// </summary>
+        private static void Tabs(MonoBehaviour dialog, UnityEngine.UI.ToggleGroup bar, params UnityEngine.UI.Toggle[] tabs)
+        {
+            UnityEngine.UI.ToggleGroup group = bar ?? dialog.gameObject.AddComponent<UnityEngine.UI.ToggleGroup>();
+            foreach (UnityEngine.UI.Toggle tab in tabs)
             {
-                tab.tab.group = group;
+                if (bar != null)
+                {
+                    tab.transform.SetParent(bar.transform, false);
+                }
+                tab.group = group;
             }
             var joined = dialog.gameObject.AddComponent<DialogTabs>();
             joined.dialog = dialog;

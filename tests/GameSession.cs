@@ -117,6 +117,12 @@ public sealed class GameSession : IDisposable
         }
     }
 
+    /// <summary>A tap on a toggle (a dialog's tab): the engine's click on it.</summary>
+    public static void Tap(UnityEngine.UI.Toggle toggle)
+    {
+        toggle.OnPointerClick(new UnityEngine.EventSystems.PointerEventData(UnityEngine.EventSystems.EventSystem.current));
+    }
+
     /// <summary>Taps OK on the startup notice, which the server shows once on a player's sign-in after the first.</summary>
     public static NotificationModalController AcceptStartupNotice()
     {

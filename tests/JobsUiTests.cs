@@ -437,10 +437,10 @@ public class JobsUiTests : IDisposable
         // The hatchling's page names its biome.
         Assert.True(GameSession.RunUntil(() => spire.dragonType.text == "Badlands", 5), spire.dragonType.text);
 
-        // The feeding tab lists the food held; five boars (250 experience) fed take it to level 3.
-        spire.statsToggle.isOn = false;
-        spire.feedingToggle.isOn = true;
-        spire.OnTabClicked(true);
+        // The feeding tab, tapped, shows its panel in the stats' place: it lists the food held; five boars
+        // (250 experience) fed take it to level 3.
+        Tap(spire.feedingToggle);
+        Assert.True(spire.feedingPanel.activeSelf && !spire.statsPanel.activeSelf);
         spire.GetComponentInChildren<DragonSpireDialogFoodItemController>().sliderMenu.currentValue = 5;
         spire.OnFeedButtonClicked();
         Assert.True(GameSession.RunUntil(() => Dragon.level == 3, 10), session.Trace);
@@ -471,13 +471,12 @@ public class JobsUiTests : IDisposable
         HeroManager.HireHero(EMBERWING, data => HeroManager.FeedHero(EMBERWING, new Dictionary<int, int> { { 1010000001, 5 } }, fed => { }));
         Assert.True(GameSession.RunUntil(() => Dragon.level == 3, 10), session.Trace);
 
-        // The relic tab's slots each open their relic modal, whose relic is set into the slot; the second
+        // The relic tab, tapped, shows its panel, whose slots each open their relic modal, whose relic is set into the slot; the second
         // slot's Ember Scale, not held, is first crafted there from two Ember Claws.
         HeroService.HeroDialogLink();
         DragonSpireDialogController spire = Shown<DragonSpireDialogController>();
-        spire.statsToggle.isOn = false;
-        spire.relicToggle.isOn = true;
-        spire.OnTabClicked(true);
+        Tap(spire.relicToggle);
+        Assert.True(spire.relicPanel.activeSelf && !spire.statsPanel.activeSelf);
         DragonRelicModalEquippableItem Relic() => Shown<DragonRelicModalController>().relicContentTransform.GetComponentInChildren<DragonRelicModalEquippableItem>();
         string Action() => Relic().button.GetComponentInChildren<UnityEngine.UI.Text>().text;
         foreach (int slot in new[] { 1, 2 })
