@@ -588,8 +588,10 @@ namespace Host
                 ((MarchLineController)component).lineRenderer.sharedMaterial = new Material(Shader.Find("Sprites/Default")) { name = "MarchLine" };
                 ((MarchLineController)component).targetRenderer.sharedMaterial = new Material(Shader.Find("Sprites/Default")) { name = "MarchTarget" };
             };
+            // The march setup's dragons to pick from on its dragon tab: a pooled item each of the dragon grid's.
             settings["SetupMarchDialogController"] = component =>
             {
+                ((SetupMarchDialogController)component).dragonGridView = Grid(component, "dragonGridView", DRAGON_GRID_ITEM, "DragonGridItemController", "PoolableObject");
                 ((SetupMarchDialogController)component).heroSlots = Enumerable.Range(0, SHOWCASE_SLOTS)
                     .Select(i => Blanks.Child(component, "HeroSlot" + i, new[] { typeof(UIDragonItemController) }).GetComponent<UIDragonItemController>()).ToArray();
                 ((SetupMarchDialogController)component).troopPrefab = Resources.Load<SetupMarchDialogTroopItemController>("[UI]_" + SETUP_MARCH_TROOP_ITEM);

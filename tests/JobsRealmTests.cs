@@ -180,6 +180,9 @@ public class JobsRealmTests
         Assert.Equal((20 - fallen).ToString(), battle.enemySide.totalTroopSurvivedLayout.count.text);
         Assert.Equal(report.processedData.attacker.all.troopSurvivedCount.ToString(), battle.userSide.totalTroopSurvivedLayout.count.text);
         Assert.True(battle.resourceLootContainer.activeSelf);
+        // Its participants' tab, tapped, shows their table in the overview's place.
+        Tap(battle.participantTab);
+        Assert.True(battle.participantTableView.gameObject.activeSelf && !battle.overviewScrollRect.gameObject.activeSelf);
         Assert.Equal(rivalGold - rival.City["resources"]["1"].Value<long>("amount"), report.processedData.userResources[ResourceType.GOLD]);
         // The fallen defenders count on the kills leaderboard.
         LeaderboardPacket kills = null;
@@ -995,13 +998,18 @@ public class JobsRealmTests
         ulong troops = CityTroops(SPEARMAN);
         float stored = Singleton<ResourceStore>.Instance.serverResources[kind.rewardId].amount;
 
-        // The node, tapped, shows its preview, whose gather button opens the march dialog; its gather button sends the
-        // dragon (auto-filled) and 50 spearmen, who carry 400.
+        // The node, tapped, shows its preview, whose gather button opens the march dialog (its dragon tab, tapped, shows
+        // the dragons in the troops' place, and its troop tab the troops again); its gather button sends the dragon
+        // (auto-filled) and 50 spearmen, who carry 400.
         KrakenScreenController.Instance.ShowRealmMenu(node, true);
         RewardNodePreviewDialogController preview = Shown<RewardNodePreviewDialogController>();
         Assert.Single(preview.GetComponentsInChildren<RewardItemController>());
         preview.OnGatherButtonClicked();
         SetupMarchDialogController dialog = Shown<SetupMarchDialogController>();
+        Tap(dialog.dragonTab);
+        Assert.True(dialog.dragonContainer.activeSelf && !dialog.troopContainer.activeSelf);
+        Tap(dialog.troopTab);
+        Assert.True(dialog.troopContainer.activeSelf && !dialog.dragonContainer.activeSelf);
         dialog.UpdateSelectedTroop(TechTreeStore.Instance.techTree.troops[SPEARMAN], 50);
         dialog.UpdateSelectedTroop(TechTreeStore.Instance.techTree.troops[5002], 0);
         dialog.OnGatherPressed();

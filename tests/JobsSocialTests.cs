@@ -440,12 +440,13 @@ public class JobsSocialTests
         ProfileDialogController profile = null;
         Assert.True(GameSession.RunUntil(() => (profile = UnityEngine.Object.FindObjectOfType<ProfileDialogController>()) != null && profile.username.text == rival.Username, 20), session.Trace);
         Assert.Equal("[K" + rival.UserId + "]", profile.clanTag.text);
+        // Back, once the leaderboards have slid away under the profile, they are shown again.
+        Assert.True(GameSession.RunUntil(() => !board.gameObject.activeSelf, 5), session.Trace);
         profile.OnBackButtonClicked();
+        Assert.True(GameSession.RunUntil(() => board.gameObject.activeInHierarchy, 5), session.Trace);
 
-        // The clans' tab lists the rival's clan alone, whose row leads to its info: its power and rank.
-        board.userPowerTab.isOn = false;
-        board.groupPowerTab.isOn = true;
-        board.OnTabClicked(true);
+        // The clans' tab, tapped, lists the rival's clan alone, whose row leads to its info: its power and rank.
+        Tap(board.groupPowerTab.tab);
         Assert.True(GameSession.RunUntil(() => row(board.groupPowerTab.tableView, 0) != null, 20), session.Trace);
         Assert.Contains("Krakens " + rival.UserId, row(board.groupPowerTab.tableView, 0).title.text);
         Assert.Null(board.groupPowerTab.tableView.GetCellAtRow(1));
@@ -594,7 +595,11 @@ public class JobsSocialTests
         ResourceReportDialogController resources = Shown<ResourceReportDialogController>();
         Assert.Contains(owner.Username, resources.descText.text);
         Assert.Equal("450", resources.resourceLayout.tmpGoldCostText.text);
-        Assert.Contains(owner.Username, Shown<ReinforcementReportDialogController>().descText.text);
+        ReinforcementReportDialogController reinforced = Shown<ReinforcementReportDialogController>();
+        Assert.Contains(owner.Username, reinforced.descText.text);
+        // Its participants' tab, tapped, shows their table in the overview's place.
+        Tap(reinforced.participantTab);
+        Assert.True(reinforced.participantTableView.gameObject.activeSelf && !reinforced.overviewScrollRect.gameObject.activeSelf);
         Assert.True(session.Errors.Length == 0, session.Trace);
     }
 

@@ -543,14 +543,16 @@ public class JobsUiTests : IDisposable
         Assert.True(GameSession.RunUntil(() => EquipmentStore.Instance.equippedEquipment.GetValueOrDefault(ExperienceUnitSlot.RESEARCH)?.id == 1, 10), session.Trace);
         lock (session.Server.State) Assert.NotNull(Me.City["user_equipment"]["1"]["location"]);
 
-        // Its upgrade button's prompt, confirmed, crafts it with the hoard's experience; the craft's timer
-        // button speeds it up for jewels, and the stone, level 2, is revealed.
+        // Its upgrade button's prompt (headed with the stone's name), confirmed, crafts it with the hoard's experience; the
+        // craft's timer button speeds it up for jewels, and the stone, level 2, is revealed.
         selection.OnUpgradeAttempt();
         selection.trayController.ExecuteTransition();
+        Assert.Equal("Upgrade Stone of Study?", selection.contextPanel.nameText.text);
         selection.OnYesButtonPress();
         Assert.True(GameSession.RunUntil(() => EquipmentStore.Instance.crafts.Count == 1, 10), session.Trace);
         selection.trayController.ExecuteTransition();
         Assert.True(GameSession.RunUntil(() => selection.contextPanel.speedupButtonDriver.gameObject.activeSelf, 10), session.Trace);
+        Assert.Equal("Upgrading Stone of Study", selection.contextPanel.nameText.text);
         selection.contextPanel.speedupButtonDriver.OnClick();
         EquipmentRevealDialogController reveal = Shown<EquipmentRevealDialogController>();
         Assert.Equal("LV 2", reveal.levelText.text);
@@ -566,6 +568,7 @@ public class JobsUiTests : IDisposable
         selection.OnDispelAttempt();
         selection.trayController.ExecuteTransition();
         Assert.Equal("+6k", selection.contextPanel.dispelRewardDisplay.amountText.text);
+        Assert.Equal(("Dispel Stone of Study?", "Dispelling converts this stone into GOLD."), (selection.contextPanel.nameText.text, selection.contextPanel.conversionText.text));
         selection.OnYesButtonPress();
         Assert.True(GameSession.RunUntil(() => !EquipmentStore.Instance.userEquipment.ContainsKey(1), 10), session.Trace);
         Assert.Equal(gold + 6000, ResourceStore.Instance.serverResources[1].amount);
@@ -698,6 +701,9 @@ public class JobsUiTests : IDisposable
         Assert.Equal(new[] { "10 PTS", "1,000 PTS", "5,000 PTS" }, details.rewardsTableView.GetComponentsInChildren<CompetitionDetailTierRewardRowItemController>()
             .Where(tier => tier.rewardList.GetComponentInChildren<RewardItemController>() != null).Select(tier => tier.title.text));
         Assert.Equal(2, details.rewardsTableView.GetComponentsInChildren<CompetitionDetailLeaderboardsRewardsRowController>().Length);
+        // Its leaderboard's tab, tapped, shows the leaderboard in the overview's place.
+        Tap(details.leaderboardTab);
+        Assert.True(details.leaderboardView.activeSelf && !details.infoView.activeSelf);
         Assert.Empty(session.LoggedExceptions);
     }
 }
