@@ -706,4 +706,17 @@ public class JobsUiTests : IDisposable
         Assert.True(details.leaderboardView.activeSelf && !details.infoView.activeSelf);
         Assert.Empty(session.LoggedExceptions);
     }
+
+    [Fact]
+    public void TheNoInternetOverlayNamesTheLostGameServerWhileItReconnects()
+    {
+        // The game server gone, the subscription's retries fail until the overlay shows, titled and worded for the
+        // reconnection.
+        session.Server.Stop();
+        NoInternetConnectionOverlayController overlay = null;
+        Assert.True(GameSession.RunUntil(() => (overlay = UnityEngine.Object.FindObjectOfType<NoInternetConnectionOverlayController>()) != null, 30),
+            session.Trace);
+        Assert.True(KrakenApplication.Instance.remoteClient.Reconnecting);
+        Assert.Equal(("Reconnecting", "The connection to the game server was lost. Reconnecting..."), (overlay.title.text, overlay.message.text));
+    }
 }
