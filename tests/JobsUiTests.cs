@@ -433,10 +433,10 @@ public class JobsUiTests : IDisposable
         Assert.True(GameSession.RunUntil(() => Dragon.active, 10), session.Trace);
         Assert.True(GameSession.RunUntil(() => spire.dragonType.text == "Badlands", 5), spire.dragonType.text);
 
-        // The feeding tab lists the food held; five boars (250 experience) fed take it to level 3.
-        spire.statsToggle.isOn = false;
-        spire.feedingToggle.isOn = true;
-        spire.OnTabClicked(true);
+        // The feeding tab, tapped, shows its panel in the stats' place: it lists the food held; five boars
+        // (250 experience) fed take it to level 3.
+        Tap(spire.feedingToggle);
+        Assert.True(spire.feedingPanel.activeSelf && !spire.statsPanel.activeSelf);
         spire.GetComponentInChildren<DragonSpireDialogFoodItemController>().sliderMenu.currentValue = 5;
         spire.OnFeedButtonClicked();
         Assert.True(GameSession.RunUntil(() => Dragon.level == 3, 10), session.Trace);
@@ -466,13 +466,12 @@ public class JobsUiTests : IDisposable
         HeroManager.HireHero(EMBERWING, data => HeroManager.FeedHero(EMBERWING, new Dictionary<int, int> { { 1010000001, 5 } }, fed => { }));
         Assert.True(GameSession.RunUntil(() => Dragon.level == 3, 10), session.Trace);
 
-        // The relic tab's slots each open their relic modal, whose relic is set into the slot; the second
+        // The relic tab, tapped, shows its panel, whose slots each open their relic modal, whose relic is set into the slot; the second
         // slot's Ember Scale, not held, is first crafted there from two Ember Claws.
         HeroService.HeroDialogLink();
         DragonSpireDialogController spire = Shown<DragonSpireDialogController>();
-        spire.statsToggle.isOn = false;
-        spire.relicToggle.isOn = true;
-        spire.OnTabClicked(true);
+        Tap(spire.relicToggle);
+        Assert.True(spire.relicPanel.activeSelf && !spire.statsPanel.activeSelf);
         DragonRelicModalEquippableItem Relic() => Shown<DragonRelicModalController>().relicContentTransform.GetComponentInChildren<DragonRelicModalEquippableItem>();
         string Action() => Relic().button.GetComponentInChildren<UnityEngine.UI.Text>().text;
         foreach (int slot in new[] { 1, 2 })
@@ -539,13 +538,15 @@ public class JobsUiTests : IDisposable
         Assert.True(GameSession.RunUntil(() => EquipmentStore.Instance.equippedEquipment.GetValueOrDefault(ExperienceUnitSlot.RESEARCH)?.id == 1, 10), session.Trace);
         lock (session.Server.State) Assert.NotNull(Me.City["user_equipment"]["1"]["location"]);
 
-        // Its upgrade button's prompt, confirmed, crafts it with the hoard's experience; the craft's timer
-        // button speeds it up for jewels, and the stone, level 2, is revealed.
+        // Its upgrade button's prompt (headed with the stone's name), confirmed, crafts it with the hoard's experience; the
+        // craft's timer button speeds it up for jewels, and the stone, level 2, is revealed.
         selection.OnUpgradeAttempt();
         Assert.True(GameSession.RunUntil(() => selection.contextPanel.CurrentVarient == EquipmentContextPanel.Variant.UPGRADE_PROMPT, 5), session.Trace);
+        Assert.Equal("Upgrade Stone of Study?", selection.contextPanel.nameText.text);
         selection.OnYesButtonPress();
         Assert.True(GameSession.RunUntil(() => EquipmentStore.Instance.crafts.Count == 1, 10), session.Trace);
         Assert.True(GameSession.RunUntil(() => selection.contextPanel.speedupButtonDriver.gameObject.activeSelf, 10), session.Trace);
+        Assert.Equal("Upgrading Stone of Study", selection.contextPanel.nameText.text);
         selection.contextPanel.speedupButtonDriver.OnClick();
         EquipmentRevealDialogController reveal = Shown<EquipmentRevealDialogController>();
         Assert.Equal("LV 2", reveal.levelText.text);
@@ -561,6 +562,7 @@ public class JobsUiTests : IDisposable
         selection.OnDispelAttempt();
         Assert.True(GameSession.RunUntil(() => selection.contextPanel.CurrentVarient == EquipmentContextPanel.Variant.DISPEL_PROMPT, 5), session.Trace);
         Assert.Equal("+6k", selection.contextPanel.dispelRewardDisplay.amountText.text);
+        Assert.Equal(("Dispel Stone of Study?", "Dispelling converts this stone into GOLD."), (selection.contextPanel.nameText.text, selection.contextPanel.conversionText.text));
         selection.OnYesButtonPress();
         Assert.True(GameSession.RunUntil(() => !EquipmentStore.Instance.userEquipment.ContainsKey(1), 10), session.Trace);
         Assert.Equal(gold + 6000, ResourceStore.Instance.serverResources[1].amount);
@@ -693,6 +695,22 @@ public class JobsUiTests : IDisposable
         Assert.Equal(new[] { "10 PTS", "1,000 PTS", "5,000 PTS" }, details.rewardsTableView.GetComponentsInChildren<CompetitionDetailTierRewardRowItemController>()
             .Where(tier => tier.rewardList.GetComponentInChildren<RewardItemController>() != null).Select(tier => tier.title.text));
         Assert.Equal(2, details.rewardsTableView.GetComponentsInChildren<CompetitionDetailLeaderboardsRewardsRowController>().Length);
+        // Its leaderboard's tab, tapped, shows the leaderboard in the overview's place.
+        Tap(details.leaderboardTab);
+        Assert.True(details.leaderboardView.activeSelf && !details.infoView.activeSelf);
         Assert.Empty(session.LoggedExceptions);
+    }
+
+    [Fact]
+    public void TheNoInternetOverlayNamesTheLostGameServerWhileItReconnects()
+    {
+        // The game server gone, the subscription's retries fail until the overlay shows, titled and worded for the
+        // reconnection.
+        session.Server.Stop();
+        NoInternetConnectionOverlayController overlay = null;
+        Assert.True(GameSession.RunUntil(() => (overlay = UnityEngine.Object.FindObjectOfType<NoInternetConnectionOverlayController>()) != null, 30),
+            session.Trace);
+        Assert.True(KrakenApplication.Instance.remoteClient.Reconnecting);
+        Assert.Equal(("Reconnecting", "The connection to the game server was lost. Reconnecting..."), (overlay.title.text, overlay.message.text));
     }
 }
