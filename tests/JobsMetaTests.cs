@@ -299,8 +299,18 @@ public class JobsMetaTests
         // (each time after its back button, its rows reused, each row showing its icon), whose button buys it.
         KrakenScreenController.Instance.bottomHud.actionMenuController.OnShopButtonClick();
         StoreMenuController store = Shown<StoreMenuController>();
-        // It opens on its bundle tab, which lists the app store's bundle.
-        Assert.Equal("Starter Chest", Shown<StoreMenuSpecialBundleItemController>().name.text);
+        // It opens on its bundle tab, which lists the app store's bundle at the platform store's price; its contents list
+        // its jewels once, as Jewels, and its buy button shows that price.
+        StoreMenuSpecialBundleItemController starter = Shown<StoreMenuSpecialBundleItemController>();
+        Assert.Equal("Starter Chest", starter.name.text);
+        Assert.Equal("$4.99", starter.cost.text);
+        starter.OnViewDetails();
+        StoreItemContentsDialogController starterContents = Shown<StoreItemContentsDialogController>();
+        Assert.True(GameSession.RunUntil(() => starterContents.GetComponentsInChildren<StoreItemContentsItemController>().Length == 2, 5), session.Trace);
+        Assert.Equal(new[] { "Gold Pouch × 5", "Jewels × 200" }, starterContents.GetComponentsInChildren<StoreItemContentsItemController>().Select(row => row.title.text + " " + row.count.text).OrderBy(row => row));
+        Assert.Equal("$4.99", starterContents.iapBuyButtonText.text);
+        starterContents.OnBackButtonClicked();
+        Assert.True(GameSession.RunUntil(() => !starterContents.gameObject.activeInHierarchy, 5));
         store.chestTab.tab.isOn = true;
         Assert.False(store.bundleTab.isOn || store.jewelTab.tableView.gameObject.activeInHierarchy);
         Func<StoreMenuDailyChestItemController> tile = () => KrakenScreenController.Instance.GetComponentsInChildren<StoreMenuDailyChestItemController>().FirstOrDefault(t => t.title.text == "Pouch Bundle");
@@ -337,10 +347,11 @@ public class JobsMetaTests
         using var session = new GameSession();
         session.BootToCity();
 
-        // Billing lists the server's jewel pack; its tile's buy button hands the purchase to billing.
+        // Billing lists the server's jewel pack at the platform store's price; its tile's buy button hands the purchase to billing.
         StoreService.StoreLink(StoreMenuController.Tab.Jewel);
         StoreMenuJewelPackItemController tile = Shown<StoreMenuJewelPackItemController>();
         Assert.Equal("Pile of Jewels", tile.title.text);
+        Assert.Equal("$0.99", tile.cost.text);
         tile.OnPurchaseClicked();
 
         AlertModalController alert = null;

@@ -1,6 +1,7 @@
-// Stand-in for Prime31's Google In-App Billing plugin (GoogleIAB, GoogleIABManager): billing answers unpaid.
-// Billing is there, no product is owned, each product asked about is listed by its id (no price is known
-// here), and a purchase ends cancelled by the user; the answers come as the plugin's events on the next frame.
+// Stand-in for Prime31's Google In-App Billing plugin (GoogleIABManager, GoogleIAB) and the platform store behind it:
+// billing answers unpaid. Billing is there, no product is owned, the products asked about that the store lists
+// come back with the store's price and currency (one not listed comes back as nothing), and a purchase ends
+// cancelled by the user; the answers come as the plugin's events on the next frame.
 using System;
 using System.Collections.Generic;
 using UnityEngine;
@@ -104,6 +105,13 @@ namespace Prime31
         private static bool initialized;
         private static bool logging;
 
+        /// <summary>The platform store's listing of the game's products: id, title, price and its currency.</summary>
+        private static readonly GoogleSkuInfo[] storeListing =
+        {
+            new GoogleSkuInfo { productId = "jewels.pile", title = "Pile of Jewels", description = "100 jewels", type = "inapp", price = "$0.99", priceCurrencyCode = "USD" },
+            new GoogleSkuInfo { productId = "bundle.starter", title = "Starter Chest", description = "Jewels and gold pouches for a new city", type = "inapp", price = "$4.99", priceCurrencyCode = "USD" },
+        };
+
         /// <summary>Billing is there; the key only verifies a purchase's signature, and no purchase completes here.</summary>
         public static void init(string publicKey)
         {
@@ -121,7 +129,7 @@ namespace Prime31
             Log("auto verify signatures " + shouldVerify);
         }
 
-        /// <summary>Owned purchases and listings of the skus: none are owned; each sku is listed under its id, with no price known here.</summary>
+        /// <summary>Owned purchases and listings of the skus: none are owned; each sku the store lists comes with its price.</summary>
         public static void queryInventory(string[] skus)
         {
             if (!initialized)
@@ -133,7 +141,11 @@ namespace Prime31
             List<GoogleSkuInfo> listings = new List<GoogleSkuInfo>();
             foreach (string sku in skus ?? new string[0])
             {
-                listings.Add(new GoogleSkuInfo { productId = sku, title = sku, description = string.Empty, type = "inapp", price = string.Empty, priceCurrencyCode = string.Empty });
+                GoogleSkuInfo listed = Array.Find(storeListing, info => info.productId == sku);
+                if (listed != null)
+                {
+                    listings.Add(new GoogleSkuInfo { productId = listed.productId, title = listed.title, description = listed.description, type = listed.type, price = listed.price, priceCurrencyCode = listed.priceCurrencyCode });
+                }
             }
             GoogleIABManager.RaiseQueryInventorySucceeded(new List<GooglePurchase>(), listings);
         }
