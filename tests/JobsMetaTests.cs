@@ -731,6 +731,14 @@ public class JobsMetaTests
         Assert.True(GameSession.RunUntil(() => session.Answered("game/push_notification/gcm/enable/"), 20), session.Trace);
         Assert.Null(UnityEngine.Object.FindObjectOfType<AlertModalController>());
 
+        // A push to the device, tapped by the player, is told to the server with its id and type.
+        VoxelBusters.NativePlugins.NPBinding.NotificationService.ReceiveRemoteNotification(new VoxelBusters.NativePlugins.CrossPlatformNotification
+        {
+            AlertBody = "Your farm is ready.",
+            UserInfo = new System.Collections.Generic.Dictionary<string, string> { { "id", "42" }, { "type", "3" } },
+        }, true);
+        Assert.True(GameSession.RunUntil(() => session.ServerLog.Any(line => line.StartsWith("game/push_notification/gcm/track/ gcm_id=42&action_id=1&type=3&")), 20), session.Trace);
+
         SettingsDialogController settings = SettingsDialog();
         Assert.True(GameSession.RunUntil(() => PushNotificationService.IsServerRegistered() == true && settings.notificationToggle.isOn, 20), session.Trace);
 

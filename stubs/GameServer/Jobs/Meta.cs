@@ -1201,7 +1201,8 @@ namespace GameServerStandIn
             });
             server.Route("game/push_notification/gcm/track/", r =>
             {
-                server.Log("push " + r.Int("gcm_id") + " action " + r.Int("action_id") + (r.Int("type") == 1 ? " launched the app" : " reached the running app"));
+                // action_id: 1 the player tapped the push, opening the app; 2 it reached the running app.
+                server.Log("push " + r.Int("gcm_id") + " of type " + r.Int("type") + (r.Int("action_id") == 1 ? " opened the app" : " reached the running app"));
                 return Handlers.Answer();
             });
             server.Route("game/push_notification/is_subscribed/", r => Handlers.Answer(("response", PushDevices(r.User).Any(d => d.Value<bool>("enabled")))));

@@ -1,5 +1,6 @@
 // Stand-in for Voxel Busters' Cross Platform Native Plugins (notifications, utility, settings): local notifications
-// are kept in a list that can be read back; remote registration gives this device's push token.
+// are kept in a list that can be read back; remote registration gives this device's push token; a push the device
+// gets is handed to the app (as it runs, or tapped to open it) with its payload's fields at the top of its JSON.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -89,6 +90,22 @@ namespace VoxelBusters.NativePlugins
             remoteRegistrationPending = false;
         }
 
+        /// <summary>
+        /// A push this device got: handed to the running app, or, tapped in the tray, to the app it opens; on the next frame.
+        /// </summary>
+        public void ReceiveRemoteNotification(CrossPlatformNotification notification, bool tapped)
+        {
+            notification.remote = true;
+            Engine.Post(() =>
+            {
+                ReceivedNotificationResponse handler = tapped ? DidLaunchWithRemoteNotificationEvent : DidReceiveRemoteNotificationEvent;
+                if (handler != null)
+                {
+                    handler(notification);
+                }
+            });
+        }
+
         /// <summary>Schedules the notification and gives it its id.</summary>
         public string ScheduleLocalNotification(CrossPlatformNotification notification)
         {
@@ -117,6 +134,7 @@ namespace VoxelBusters.NativePlugins
     public class CrossPlatformNotification
     {
         internal string id;
+        internal bool remote;
 
         public string AlertBody { get; set; }
 
@@ -128,7 +146,10 @@ namespace VoxelBusters.NativePlugins
 
         public AndroidSpecificProperties AndroidProperties { get; set; }
 
-        /// <summary>The notification as JSON: its text, fire date and user info.</summary>
+        /// <summary>
+        /// The notification as JSON: its text, fire date and user info; a push's user info is its payload, whose
+        /// fields (id, type, ...) stand at the top, beside its text, as the push service delivers them.
+        /// </summary>
         public string Json
         {
             get
@@ -136,9 +157,19 @@ namespace VoxelBusters.NativePlugins
                 Dictionary<string, object> data = new Dictionary<string, object>
                 {
                     { "alert-body", AlertBody },
-                    { "fire-date", FireDate },
-                    { "user-info", UserInfo }
+                    { "fire-date", FireDate }
                 };
+                if (remote && UserInfo != null)
+                {
+                    foreach (DictionaryEntry entry in UserInfo)
+                    {
+                        data[entry.Key.ToString()] = entry.Value;
+                    }
+                }
+                else
+                {
+                    data["user-info"] = UserInfo;
+                }
                 return JsonConvert.SerializeObject(data);
             }
         }
