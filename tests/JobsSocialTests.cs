@@ -392,6 +392,34 @@ public class JobsSocialTests
     }
 
     [Fact]
+    public void ANewPlayerIsAskedForANameByTheTutorialAndPaysItWithTheFreeToken()
+    {
+        using var session = new GameSession();
+        session.BootToCity();
+        int token = ConfigStore.Instance.GameConfig.val.tutorialRenameTokenId;
+        Assert.Equal(1, ItemStore.Instance.GetOwnedCount(token));
+
+        // The tutorial's stage asks the new player for a name: a name too short is refused, a good one is paid with the free token.
+        NameChangeDialogController dialog = Shown<NameChangeDialogController>();
+        Assert.Equal("CHOOSE", dialog.buttonText.text);
+        dialog.usernameField.text = "Al";
+        dialog.OnUsernameChanged();
+        Assert.Equal("Username too short!", dialog.error.text);
+        Assert.False(dialog.button.Actionable);
+        dialog.usernameField.text = "Tidewarden";
+        dialog.OnUsernameChanged();
+        Assert.True(dialog.button.Actionable);
+        dialog.OnChooseButtonClicked();
+
+        Assert.True(GameSession.RunUntil(() => UserStore.Instance.gameUser.username == "Tidewarden" && !dialog.gameObject.activeInHierarchy, 20), session.Trace);
+        Assert.True(session.Answered("game/user/consume_rename_token/"));
+        Assert.Equal(0, ItemStore.Instance.GetOwnedCount(token));
+        Assert.Equal("Tidewarden", Me(session).Username);
+        Assert.Equal(100, BankStore.Instance.bankAccountAmounts[2]);
+        Assert.Empty(session.LoggedExceptions);
+    }
+
+    [Fact]
     public void RenameAndAvatarRulesRefuseAndKeepTheProfile()
     {
         using var session = new GameSession();
@@ -403,13 +431,14 @@ public class JobsSocialTests
         UserManager.BuyUsernameChange(100, "Rival", null, (data, message) => codes.Add(data.code));
         UserManager.BuyUsernameChange(100, "ab", null, (data, message) => codes.Add(data.code));
         UserManager.BuyUsernameChange(1, "Cheapskate", null, (data, message) => codes.Add(data.code));
-        UserManager.ConsumeRenameToken(ConfigStore.Instance.GameConfig.val.tutorialRenameTokenId, "Tokenless", null, (data, message) => codes.Add(data.code));
+        UserManager.ConsumeRenameToken(ConfigStore.Instance.GameConfig.val.tutorialRenameTokenId, "cd", null, (data, message) => codes.Add(data.code));
         UserManager.SelectAvatar((int)DataConstants.AvatarClass.NONE, 2002, null, (data, message) => codes.Add(data.Value<string>("code")));
 
         Assert.True(GameSession.RunUntil(() => codes.Count == 5, 20), string.Join("\n", session.ServerLog));
-        Assert.Equal(new[] { "avatar_not_owned", "invalid_username", "item_not_owned", "price_changed", "username_taken" }, codes.OrderBy(c => c));
+        Assert.Equal(new[] { "avatar_not_owned", "invalid_username", "invalid_username", "price_changed", "username_taken" }, codes.OrderBy(c => c));
         Assert.Equal(name, UserStore.Instance.gameUser.username);
         Assert.Equal(100, BankStore.Instance.bankAccountAmounts[2]);
+        Assert.Equal(1, ItemStore.Instance.GetOwnedCount(ConfigStore.Instance.GameConfig.val.tutorialRenameTokenId));
     }
 
     [Fact]
