@@ -68,8 +68,11 @@ public sealed class GameSession : IDisposable
         Host.Program.Boot(Host.Settings.Load(), Server.Port);
     }
 
-    /// <summary>Boots (taking the startup notice, if one is due) and runs until the City scene is loaded and its first polls are answered.</summary>
-    public void BootToCity(bool startupNotice = false)
+    /// <summary>
+    /// Boots (taking the startup notice, if one is due) and runs until the City scene is loaded and its first polls are answered;
+    /// the name dialog that the tutorial shows a new player is closed with its back button, unless it is asked for.
+    /// </summary>
+    public void BootToCity(bool startupNotice = false, bool nameDialog = false)
     {
         Boot();
         if (startupNotice)
@@ -79,6 +82,12 @@ public sealed class GameSession : IDisposable
         if (!RunUntil(() => SceneManager.GetSceneByName("City").isLoaded && Answered("game/poll/notices/")))
         {
             throw new InvalidOperationException("the City scene did not load:\n" + string.Join("\n", ServerLog));
+        }
+        NameChangeDialogController dialog = null;
+        if (!nameDialog && RunUntil(() => (dialog = UnityEngine.Object.FindObjectOfType<NameChangeDialogController>()) != null && dialog.gameObject.activeInHierarchy, 5))
+        {
+            dialog.OnBackButtonClicked();
+            RunUntil(() => !dialog.gameObject.activeInHierarchy, 5);
         }
         lock (errors) errors.Clear();
     }

@@ -395,7 +395,7 @@ public class JobsSocialTests
     public void ANewPlayerIsAskedForANameByTheTutorialAndPaysItWithTheFreeToken()
     {
         using var session = new GameSession();
-        session.BootToCity();
+        session.BootToCity(nameDialog: true);
         int token = ConfigStore.Instance.GameConfig.val.tutorialRenameTokenId;
         Assert.Equal(1, ItemStore.Instance.GetOwnedCount(token));
 
