@@ -36,15 +36,6 @@ public sealed class GameSession : IDisposable
         get { lock (errors) return errors.ToArray(); }
     }
 
-    /// <summary>
-    /// The exceptions since the City scene loaded, less those of an answer taken before a restart and handed to the
-    /// stores after it, when the new run's user is not signed in yet (the game's own race).
-    /// </summary>
-    public string[] ExceptionsBesideEarlierAnswers
-    {
-        get { return Errors.Where(e => e.Contains("Exception") && !e.Contains("<TriggerResponseHooks>")).ToArray(); }
-    }
-
     /// <summary>What went wrong on the way: the game's errors and the server's answers.</summary>
     public string Trace
     {

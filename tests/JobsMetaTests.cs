@@ -429,7 +429,7 @@ public class JobsMetaTests
         string[] calls = session.ServerLog.SkipWhile(line => !line.StartsWith("game/auth/login/ ", StringComparison.Ordinal))
             .Where(line => line.StartsWith("game/", StringComparison.Ordinal)).ToArray();
         Assert.All(calls, line => Assert.Contains(" [fr] -> ", line));
-        Assert.True(session.ExceptionsBesideEarlierAnswers.Length == 0, session.Trace);
+        Assert.True(session.LoggedExceptions.Count == 0, string.Join("\n", session.LoggedExceptions) + "\n" + session.Trace);
     }
 
     [Fact]
@@ -596,7 +596,7 @@ public class JobsMetaTests
             && UnityEngine.SceneManagement.SceneManager.GetSceneByName("City").isLoaded, 30));
         Assert.Equal("Faraway", UserStore.Instance.gameUser.username);
         Assert.NotNull(other.JalmelioId);
-        Assert.True(session.ExceptionsBesideEarlierAnswers.Length == 0, session.Trace);
+        Assert.True(session.LoggedExceptions.Count == 0, string.Join("\n", session.LoggedExceptions) + "\n" + session.Trace);
     }
 
     [Fact]

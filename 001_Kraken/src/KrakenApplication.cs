@@ -1,7 +1,9 @@
 using System.Collections;
+using System.Collections.Generic;
 using JALMELIO.Observation;
 using JALMELIO.Utility;
 using Metrics;
+using Newtonsoft.Json.Linq;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 
@@ -60,7 +62,7 @@ public class KrakenApplication : BaseApplication
 		JsonSerializationUtility.UseServerNamingByDefault();
 
 		// A configuration without a secure port talks plain HTTP on the insecure one.
-		remoteClient = new KrakenRemoteClient(serverConfiguration, serverConfiguration.appServerSecurePort > 0);
+		remoteClient = new SessionRemoteClient(serverConfiguration, serverConfiguration.appServerSecurePort > 0);
 		feedbackManager = new FeedbackManager(remoteClient);
 		clientMetrics = new KrakenClientMetrics();
 		// The metrics flush on the coroutine runner, which they look up without making it: it is made here.
@@ -250,19 +252,60 @@ public class KrakenApplication : BaseApplication
 	#endregion
 
 	/// <summary>
-	/// Starts the game over: closes the subscription, drops every store and manager singleton (the
-	/// answers still on their way reach only the old ones, through the old remote client), builds
-	/// the session's parts anew and loads the first scene. This object stays; the one the Splash
-	/// scene brings removes itself.
+	/// Starts the game over: closes the subscription, drops what the old remote client still has on
+	/// its way (its queued answers and its hooks, so none reaches the new run's stores), drops every
+	/// store and manager singleton, builds the session's parts anew and loads the first scene. This
+	/// object stays; the one the Splash scene brings removes itself.
 	/// </summary>
 	public void Restart()
 	{
 		Logging.Log("{0}: Restarting", Logging.GetLogPrefix(this));
 		StopReconnecting();
 		remoteClient.Disconnect(false);
+		((SessionRemoteClient)remoteClient).DropAnswers();
 		observerController.StopObservation();
 		SingletonUtility.ClearSingletons();
 		Initialize();
 		SceneManager.LoadScene(0);
+	}
+
+	/// <summary>
+	/// The game's remote client for one run of the session: a restart drops the answers it still has
+	/// on their way, as their success and failure callbacks and the response hooks they carry.
+	/// </summary>
+	private sealed class SessionRemoteClient : KrakenRemoteClient
+	{
+		private volatile bool dropped;
+
+		public SessionRemoteClient(RemoteClientConfiguration hostConfig, bool secure) : base(hostConfig, secure)
+		{
+		}
+
+		public override void PostHttp(string path, Dictionary<string, object> data, RemoteSuccessCallback<JObject> success, RemoteFailureCallback<JObject> failure, bool retry = false, int overwriteTimeout = 0)
+		{
+			RemoteSuccessCallback<JObject> runSuccess = success == null ? null : (RemoteSuccessCallback<JObject>)(answer => { if (!dropped) success(answer); });
+			RemoteFailureCallback<JObject> runFailure = failure == null ? null : (RemoteFailureCallback<JObject>)((answer, message) => { if (!dropped) failure(answer, message); });
+			base.PostHttp(path, data, runSuccess, runFailure, retry, overwriteTimeout);
+		}
+
+		/// <summary>
+		/// From now on no answer of this client calls back, and its hooks (those an answer already
+		/// queued for the main thread holds too) have no callbacks left.
+		/// </summary>
+		public void DropAnswers()
+		{
+			dropped = true;
+			foreach (Dictionary<string, Dictionary<object, IResponseHookMeta>> hooksByKey in new[] { responseHooks, metaHooks })
+			{
+				foreach (Dictionary<object, IResponseHookMeta> hooks in hooksByKey.Values)
+				{
+					foreach (IResponseHookMeta hook in hooks.Values)
+					{
+						hook.GetType().GetField("dataCallback").SetValue(hook, null);
+						hook.GetType().GetField("postDataCallback").SetValue(hook, null);
+					}
+				}
+			}
+		}
 	}
 }
