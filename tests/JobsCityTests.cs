@@ -433,6 +433,12 @@ public class JobsCityTests : IDisposable
         Assert.True(GameSession.RunUntil(() => !LandStore.Instance.userConstructions.ContainsKey(1), 20), session.Trace);
         Assert.True(GameSession.RunUntil(() => TimerStore.Instance.userHelpRequests.Count == 0, 20), session.Trace);
 
+        // The mate finishes its own upgrade with jewels: its request leaves the player's list with the clan's push, no poll made.
+        session.ClearServerLog();
+        CallAs(mate, "game/city/speedup_building_construction/", ("land_id", 1));
+        Assert.True(GameSession.RunUntil(() => TimerStore.Instance.groupHelpRequests.Count == 0, 20), session.Trace);
+        Assert.False(session.ServerLog.Any(l => l.StartsWith("game/timer/get_timer_help_requests/")), session.Trace);
+
         // The academy's upgrade asks for help in turn; then its timer button opens the speed-ups.
         Tap(-1);
         UpgradeAndTapItsTimer(4);

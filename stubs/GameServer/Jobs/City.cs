@@ -3,6 +3,7 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
+using System.Runtime.CompilerServices;
 using Newtonsoft.Json.Linq;
 
 namespace GameServerStandIn
@@ -59,6 +60,7 @@ namespace GameServerStandIn
             server.Route("game/item/speedup_troop_healing/", r => City.SpeedupToken(state, r, "healing", 0));
 
             // J12 clan help on timers.
+            City.Pushes.AddOrUpdate(state, (account, payload) => PushToPlayer(server, account, payload));
             server.Route("game/timer/request_timer_helps/", r => City.RequestHelp(state, r, (account, payload) => PushToPlayer(server, account, payload)));
             server.Route("game/timer/send_timer_helps/", r => City.SendHelps(state, r, (account, payload) => PushToPlayer(server, account, payload)));
             server.Route("game/timer/get_timer_help_requests/", r => Handlers.Answer(("timer_help_requests", City.ClanHelpRequests(state, r.User))));
@@ -348,11 +350,11 @@ namespace GameServerStandIn
             }
             if (city["troop_training"] is JObject training && training.Value<int>("completion_date") <= now)
             {
-                FinishTraining(account, changes);
+                FinishTraining(state, account, changes);
             }
             if (city["troop_healing"] is JObject healing && healing.Value<int>("completion_date") <= now)
             {
-                FinishHealing(account, changes);
+                FinishHealing(state, account, changes);
             }
             state.MarkChanged();
             return changes;
@@ -409,7 +411,7 @@ namespace GameServerStandIn
             }
             UpdateBuildingRequirements(state, account, buildingId);
             UpdateRates(state, account);
-            DropHelpRequest(account, "construction", changes);
+            DropHelpRequest(state, account, "construction", changes);
             changes.Lands.Add(landId);
             changes.Requirements = true;
         }
@@ -453,7 +455,7 @@ namespace GameServerStandIn
             plot["exploration"] = null;
             plot["drops"] = Tree(state)["land_details"]?[Key(landId)]?["drops"]?.DeepClone() ?? new JArray();
             SetLandState(LandState(account, landId), COLLECTABLE, null, null);
-            DropHelpRequest(account, "exploration", changes);
+            DropHelpRequest(state, account, "exploration", changes);
             changes.Lands.Add(landId);
             // The next locked plot opens for clearing.
             var next = Obj(account.City, "user_lands").Properties().Select(p => (JObject)p.Value)
@@ -534,7 +536,7 @@ namespace GameServerStandIn
             account.City["research"] = null;
             SetRequirement(account, research.Value<int>("research_id"), research.Value<int>("level"));
             UpdateRates(state, account);
-            DropHelpRequest(account, "research", changes);
+            DropHelpRequest(state, account, "research", changes);
             changes.Research = changes.Requirements = true;
         }
 
@@ -579,17 +581,17 @@ namespace GameServerStandIn
             }
         }
 
-        private static void FinishTraining(Account account, Changes changes)
+        private static void FinishTraining(ServerState state, Account account, Changes changes)
         {
             var training = (JObject)account.City["troop_training"];
             account.City["troop_training"] = null;
             AddTroops((JObject)CityTroops(account)["amount"], training.Value<int>("troop_id"), training.Value<long>("amount"));
             BumpTroopsVersion(account);
-            DropHelpRequest(account, "training", changes);
+            DropHelpRequest(state, account, "training", changes);
             changes.Training = changes.Troops = true;
         }
 
-        private static void FinishHealing(Account account, Changes changes)
+        private static void FinishHealing(ServerState state, Account account, Changes changes)
         {
             var healing = (JObject)account.City["troop_healing"];
             account.City["troop_healing"] = null;
@@ -601,7 +603,7 @@ namespace GameServerStandIn
                 AddTroops((JObject)pool["amount"], troopId, healed.Value.Value<long>());
             }
             BumpTroopsVersion(account);
-            DropHelpRequest(account, "healing", changes);
+            DropHelpRequest(state, account, "healing", changes);
             changes.Healing = changes.Troops = true;
         }
 
@@ -894,7 +896,7 @@ namespace GameServerStandIn
             changes.With(training: true);
             if (training.Value<int>("completion_date") <= ServerState.Now)
             {
-                FinishTraining(account, changes);
+                FinishTraining(state, account, changes);
             }
             return Answer(state, account, changes);
         }
@@ -1005,7 +1007,7 @@ namespace GameServerStandIn
             changes.With(healing: true);
             if (healing.Value<int>("completion_date") <= ServerState.Now)
             {
-                FinishHealing(account, changes);
+                FinishHealing(state, account, changes);
             }
             return Answer(state, account, changes);
         }
@@ -1109,10 +1111,10 @@ namespace GameServerStandIn
                     FinishResearch(state, account, changes);
                     break;
                 case "training":
-                    FinishTraining(account, changes);
+                    FinishTraining(state, account, changes);
                     break;
                 default:
-                    FinishHealing(account, changes);
+                    FinishHealing(state, account, changes);
                     break;
             }
         }
@@ -1123,7 +1125,9 @@ namespace GameServerStandIn
             Account account = r.User;
             Changes changes = Settle(state, account);
             JObject running = Running(account, timer, id);
-            PayPoints(account, SpeedupPrice(state, account, running.Value<int>("completion_date") - ServerState.Now, timer != "training" && timer != "healing"));
+            // The whole seconds left, cut from the exact time, as the client's timer counts them.
+            long left = (long)(running.Value<int>("completion_date") - DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() / 1000.0);
+            PayPoints(account, SpeedupPrice(state, account, left, timer != "training" && timer != "healing"));
             changes.Bank = true;
             Finish(state, account, timer, id, changes);
             return Answer(state, account, changes);
@@ -1296,13 +1300,27 @@ namespace GameServerStandIn
             return Answer(state, account, changes);
         }
 
-        /// <summary>A timer's end drops its help request; the answer tells the client it is gone.</summary>
-        private static void DropHelpRequest(Account account, string timer, Changes changes)
+        /// <summary>Each server's push to one player, for the requests that end outside a help route.</summary>
+        public static readonly ConditionalWeakTable<ServerState, Action<Account, JObject>> Pushes = new ConditionalWeakTable<ServerState, Action<Account, JObject>>();
+
+        /// <summary>
+        /// A timer's end drops its help request; the answer tells the client it is gone, and the
+        /// clan's other members are pushed it as null, as they were pushed the ask.
+        /// </summary>
+        private static void DropHelpRequest(ServerState state, Account account, string timer, Changes changes)
         {
+            string clan = ClanId(account);
             foreach (var request in HelpRequests(account).Properties().Where(p => p.Value.Value<int>("timer_type") == Array.IndexOf(HELPABLE_TIMERS, timer)).ToList())
             {
                 request.Remove();
                 changes.Helps[request.Name] = null;
+                if (clan != null && Pushes.TryGetValue(state, out var push))
+                {
+                    foreach (Account mate in state.Accounts.Where(a => a != account && ClanId(a) == clan))
+                    {
+                        push(mate, Handlers.Answer(("timer_help_requests", new JObject { [request.Name] = JValue.CreateNull() })));
+                    }
+                }
             }
         }
 
