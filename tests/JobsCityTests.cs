@@ -483,7 +483,7 @@ public class JobsCityTests : IDisposable
     }
 
     [Fact]
-    public void AFarmsBuildInTheTownHallsFreePeriodIsFinishedFromThePlotsMenuForNoJewels()
+    public void AFarmsBuildInTheTownHallsFreePeriodIsFinishedFromThePlotsMenuForNoJewelsAsIsAnUpgradeTappedTheMomentItTurnsFree()
     {
         // The farm's 10 seconds are within the town hall's 30 free ones: the plot's timer button offers it free.
         Tap(5);
@@ -500,6 +500,24 @@ public class JobsCityTests : IDisposable
         Assert.True(GameSession.RunUntil(() => LandStore.Instance.lands[5].userBuilding != null, 5), session.Trace);
         Assert.True(session.Answered("game/city/speedup_building_construction/"));
         Assert.Equal(100L, BankStore.Instance.bankAccountAmounts[(int)BankAccountType.POINTS]);
+        lock (session.Server.State) Assert.Equal(100, City["bank_account"].Value<int>("points"));
+
+        // Both farms' 40-second upgrades: FREE!, tapped the moment the timer button shows it, costs no jewels either.
+        foreach (int land in new[] { 2, 5 })
+        {
+            Tap(-1);
+            Tap(land);
+            MenuButton("Upgrade").OnClick();
+            Shown<BuildingActionDialogController>().OnUpgradeConfirmed();
+            Assert.True(GameSession.RunUntil(() => LandStore.Instance.userConstructions.ContainsKey(land), 20), session.Trace);
+            Tap(-1);
+            Tap(land);
+            Assert.NotEqual("FREE!", timer.tmpContent.text);
+            Assert.True(GameSession.RunUntil(() => timer.tmpContent.text == "FREE!", 20), timer.tmpContent.text);
+            timer.OnClick();
+            Assert.True(GameSession.RunUntil(() => LandStore.Instance.lands[land].userBuilding?.level == 2, 5), session.Trace);
+            Assert.Equal(100L, BankStore.Instance.bankAccountAmounts[(int)BankAccountType.POINTS]);
+        }
         lock (session.Server.State) Assert.Equal(100, City["bank_account"].Value<int>("points"));
         Assert.True(session.Errors.Length == 0, session.Trace);
     }
