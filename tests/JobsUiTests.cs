@@ -532,7 +532,7 @@ public class JobsUiTests : IDisposable
         KrakenToastOverlayController toast = KrakenScreenController.Instance.toastOverlay;
         Assert.True(GameSession.RunUntil(() => toast.toastWrapper.activeSelf && toast.toastTitle.text == "Equipment Collected", 30), toast.toastTitle.text + session.Trace);
         toast.OnToastClick();
-        Shown<DragonSpireDialogController>();
+        DragonSpireDialogController spire = Shown<DragonSpireDialogController>();
         EquipmentSelectionDialogController selection = Shown<EquipmentSelectionDialogController>();
         // Its header names the stone's slot.
         Assert.Equal("Research", selection.headerText.text);
@@ -559,18 +559,62 @@ public class JobsUiTests : IDisposable
         Assert.Equal(2, EquipmentStore.Instance.userEquipment[1].level);
 
         // The reveal dismissed, its dispel prompt shows what the stone is worth at level 2 (the level's 30
-        // experience, none gained since, times its 200 gold and 100 stone); confirmed, the gold and the
-        // stone rise by that.
+        // experience, none gained since, times its 200 gold); confirmed, the gold rises by that, and nothing else.
         reveal.Dismiss();
-        float gold = ResourceStore.Instance.serverResources[1].amount;
-        float stone = ResourceStore.Instance.serverResources[3].amount;
-        selection.OnDispelAttempt();
+        void DispelShows(string prompt, int worth)
+        {
+            float gold = ResourceStore.Instance.serverResources[1].amount;
+            float stone = ResourceStore.Instance.serverResources[3].amount;
+            int id = EquipmentStore.Instance.userEquipment.Keys.Single();
+            selection.OnDispelAttempt();
+            selection.trayController.ExecuteTransition();
+            Assert.Equal(prompt, selection.contextPanel.dispelRewardDisplay.amountText.text);
+            selection.OnYesButtonPress();
+            Assert.True(GameSession.RunUntil(() => !EquipmentStore.Instance.userEquipment.ContainsKey(id), 10), session.Trace);
+            Assert.Equal(gold + worth, ResourceStore.Instance.serverResources[1].amount);
+            Assert.Equal(stone, ResourceStore.Instance.serverResources[3].amount);
+        }
+        DispelShows("+6k", 6000);
+
+        // Both dialogs backed out of (each gone before the next step), the new player's chest, from the chest
+        // dialog the story quest's chest toast opens: unlocked, sped up for jewels and collected, it brings the
+        // Stone of Building, whose toast opens it over the spire; its dispel prompt shows its level's 10
+        // experience and its own 10 times 200 gold, and that is what it gives.
+        Transform layer = selection.transform.parent;
+        selection.OnBackButtonPress();
+        Assert.True(GameSession.RunUntil(() => selection == null || selection.transform.parent != layer, 5), session.Trace);
+        KrakenScreenController.Instance.HideDialog();
+        Assert.True(GameSession.RunUntil(() => spire == null || spire.transform.parent != layer, 5), session.Trace);
+        GameSession.CollectTheStoryQuestsFirstPart();
+        Assert.True(GameSession.RunUntil(() => toast.toastWrapper.activeSelf && toast.toastTitle.text == "Locked Chest Received", 20), toast.toastTitle.text + session.Trace);
+        toast.OnToastClick();
+        ChestSelectionDialogController chests = Shown<ChestSelectionDialogController>();
+        chests.OnUnlockableChestSelected(0);
+        chests.trayController.ExecuteTransition();
+        chests.OnUnlockPressed();
+        Assert.True(GameSession.RunUntil(() => chests.contextTray.costTimerDriver.gameObject.activeSelf, 10), session.Trace);
+        chests.contextTray.costTimerDriver.OnClick();
+        Assert.True(GameSession.RunUntil(() => Singleton<ChestStore>.Instance.lockedChests[1].state == UserRewardContainer.State.COLLECTABLE, 20), session.Trace);
+        chests.OnUnlockableChestSelected(0);
+        // Its reveal tapped through, a reward a tap (the chest's clip, art not here, ends with the event that emits it), and away.
+        ChestRevealModalController chestReveal = null;
+        Assert.True(GameSession.RunUntil(() => (chestReveal = UnityEngine.Object.FindObjectOfType<ChestRevealModalController>()) != null
+            && chestReveal.GetComponentInChildren<ChestRevealAnimationHooks>() != null, 10), session.Trace);
+        for (int tap = 0; tap == 0 || chestReveal.itemsRemainingContainer.activeSelf; tap++)
+        {
+            Assert.True(tap < 10);
+            chestReveal.RevealChestReward();
+            chestReveal.GetComponentInChildren<ChestRevealAnimationHooks>().EmitReward();
+        }
+        chestReveal.RevealChestReward();
+        Assert.True(GameSession.RunUntil(() => !chestReveal.gameObject.activeInHierarchy, 10), session.Trace);
+        Assert.True(GameSession.RunUntil(() => toast.toastWrapper.activeSelf && toast.toastTitle.text == "Equipment Collected", 30), toast.toastTitle.text + session.Trace);
+        toast.OnToastClick();
+        selection = Shown<EquipmentSelectionDialogController>();
+        Assert.Equal("Building", selection.headerText.text);
+        selection.OnItemSelected(0);
         selection.trayController.ExecuteTransition();
-        Assert.Equal("+6k", selection.contextPanel.dispelRewardDisplay.amountText.text);
-        selection.OnYesButtonPress();
-        Assert.True(GameSession.RunUntil(() => !EquipmentStore.Instance.userEquipment.ContainsKey(1), 10), session.Trace);
-        Assert.Equal(gold + 6000, ResourceStore.Instance.serverResources[1].amount);
-        Assert.Equal(stone + 3000, ResourceStore.Instance.serverResources[3].amount);
+        DispelShows("+4k", 4000);
         Assert.Empty(session.LoggedExceptions);
     }
 
