@@ -73,9 +73,10 @@ namespace JALMELIO.Observation
 		}
 
 		/// <summary>
-		/// Diff observers hear each change right away (even inside a transaction) and before it is
-		/// made, so the dictionary still holds the old value: the diff maps the changed key to its
-		/// new value, or to null (default) when the entry goes.
+		/// Diff observers hear each change right away (even inside a transaction): the diff maps the
+		/// changed key to its new value, or to null (default) when the entry goes. An entry added or
+		/// set is told after it is written, so the dictionary already holds the new value; an entry
+		/// removed is told before it goes, so the dictionary still holds the leaving value.
 		/// </summary>
 		public void ObserveDiff(ObserverCallback<Dictionary<TKey, TValue>> callback)
 		{
@@ -188,8 +189,8 @@ namespace JALMELIO.Observation
 			{
 				TValue oldValue;
 				backingDictionary.TryGetValue(key, out oldValue);
-				NotifyDiffObservers(key, value);
 				backingDictionary[key] = value;
+				NotifyDiffObservers(key, value);
 				NotifyKeyObservers(key, oldValue, value);
 				NotifyObservers();
 			}
@@ -222,8 +223,8 @@ namespace JALMELIO.Observation
 				// Throws as Dictionary.Add does, before any observer hears of it.
 				backingDictionary.Add(key, value);
 			}
-			NotifyDiffObservers(key, value);
 			backingDictionary.Add(key, value);
+			NotifyDiffObservers(key, value);
 			NotifyKeyObservers(key, default(TValue), value);
 			NotifyObservers();
 		}
