@@ -908,9 +908,7 @@ public class JobsRealmTests
         ItemRow<TeleportInventoryController>(MenuButtons().OnTeleportButtonClicked).Use();
         Agree("shield on your city will be removed");
         Assert.True(GameSession.RunUntil(() => WorldService.IsUserTeleporting, 5));
-        Arrive(session, me, RealmStore.Instance.userMarches.Values.Single(m => m.marchType == MarchType.USER_CASTING));
-        Assert.Null(Call((ok, failed) => WorldManager.GetUserCity(p => ok(), Failed(failed))));
-        Assert.True(GameSession.RunUntil(() => RealmStore.Instance.UserCitySite.x == own.x + 5, 10));
+        Assert.True(GameSession.RunUntil(() => RealmStore.Instance.UserCitySite.x == own.x + 5, 15));
         Assert.False(WorldService.IsUserShielded);
         Assert.False(WorldService.IsUserTeleporting);
         Assert.Empty(session.LoggedExceptions);

@@ -87,8 +87,8 @@ namespace GameServerStandIn
             private const int COMBAT_SIDE_ATTACKER = 1;
             private const int COMBAT_SIDE_DEFENDER = 2;
             private const int COMBAT_ACTION_INITIATE = 1;
-            /// <summary>Tiles per second of a march at speed 1 (the client draws marches at this pace too).</summary>
-            private const double BASE_TILES_PER_SECOND = 0.2;
+            /// <summary>Tiles per second of a march at speed 1, as the game's march dialog reckons a march's time.</summary>
+            private const double BASE_TILES_PER_SECOND = 1.0;
             private const int CASTING_SECONDS = 5;
             /// <summary>How long an ended march is still answered as a removal.</summary>
             private const int ENDED_KEEP_SECONDS = 600;
@@ -113,12 +113,14 @@ namespace GameServerStandIn
                 });
                 server.Route("game/nonessential/get_user_march", r =>
                 {
-                    // A march that ended has brought its troops and load home: those stores come along.
+                    // A march that ended has brought its troops and load home (or moved the city and dropped
+                    // its shield): those stores and the city come along.
                     JObject march = FindMarch(state, r.Int("march_type"), r.Int("march_id"));
                     return Handlers.Answer(
                         ("world_state", MarchState(state, march, Key(r.Int("march_type"), r.Int("march_id")))),
                         ("user_troops", r.User.City["user_troops"]),
-                        ("resources", r.User.City["resources"]));
+                        ("resources", r.User.City["resources"]),
+                        ("user_city", state.UserCity(r.User)));
                 });
                 server.Route("game/nonessential/world_user_state/", r =>
                 {
@@ -393,6 +395,14 @@ namespace GameServerStandIn
             {
                 if (march == null)
                 {
+                    // An ended march is answered from where it ended: its removal with the cities there (a
+                    // teleport's owner at the new place), while the server still keeps those ends.
+                    var ends = state.Accounts.SelectMany(a => ((JObject)Of(a)["ended"]).Properties())
+                        .Where(p => p.Name == key || p.Name == key + ",1").Select(p => p.Value.Value<int>("segment_id")).ToList();
+                    if (ends.Count > 0)
+                    {
+                        return state.WorldState(ends.Distinct());
+                    }
                     return new JObject { ["marches"] = new JObject { [key] = null }, ["sites"] = new JObject(), ["activities"] = new JObject(), ["segments"] = new JObject() };
                 }
                 var segments = new[]
