@@ -950,22 +950,14 @@ public class JobsRealmTests
         Assert.False(WorldService.IsUserShielded);
     }
 
-    /// <summary>A resource node in the player's part of the map, browsed to until the realm shows it.</summary>
+    /// <summary>The resource node nearest the player's city, browsed to until the realm shows it.</summary>
     private static Site NodeInView(Site own)
     {
         Browse(own.x, own.y);
         Site node = null;
-        Assert.True(GameSession.RunUntil(() => (node = RealmStore.Instance.sites.Values.FirstOrDefault(s => s.siteType == SiteType.RESOURCE_NODE)) != null, 10));
+        Assert.True(GameSession.RunUntil(() => (node = RealmStore.Instance.sites.Values.Where(s => s.siteType == SiteType.RESOURCE_NODE)
+            .OrderBy(s => (s.x - own.x) * (s.x - own.x) + (s.y - own.y) * (s.y - own.y)).FirstOrDefault()) != null, 10));
         return node;
-    }
-
-    /// <summary>The server's clock moves on: the march's gathering is done now.</summary>
-    private static void GatheringDone(GameSession session, Account owner, March march)
-    {
-        lock (session.Server.State)
-        {
-            owner.Realm["activities"][(int)ActivityType.RESOURCE_GATHERING + "," + march.objectId]["end_time"] = ServerState.Now;
-        }
     }
 
     /// <summary>Another player's request, as that player's game sends it.</summary>
@@ -994,13 +986,13 @@ public class JobsRealmTests
         float stored = Singleton<ResourceStore>.Instance.serverResources[kind.rewardId].amount;
 
         // The node, tapped, shows its preview, whose gather button opens the march dialog; its gather button sends the
-        // dragon (auto-filled) and 50 spearmen, who carry 400.
+        // dragon (auto-filled) and 5 spearmen, who carry 40.
         KrakenScreenController.Instance.ShowRealmMenu(node, true);
         RewardNodePreviewDialogController preview = Shown<RewardNodePreviewDialogController>();
         Assert.Single(preview.GetComponentsInChildren<RewardItemController>());
         preview.OnGatherButtonClicked();
         SetupMarchDialogController dialog = Shown<SetupMarchDialogController>();
-        dialog.UpdateSelectedTroop(TechTreeStore.Instance.techTree.troops[SPEARMAN], 50);
+        dialog.UpdateSelectedTroop(TechTreeStore.Instance.techTree.troops[SPEARMAN], 5);
         dialog.UpdateSelectedTroop(TechTreeStore.Instance.techTree.troops[5002], 0);
         dialog.OnGatherPressed();
         March march = null;
@@ -1008,29 +1000,26 @@ public class JobsRealmTests
         Assert.Equal(MarchType.USER_GATHERING, march.marchType);
         Assert.Equal(node.key, march.DestinationSiteKey);
         Assert.Equal(kind.name, march.targetName);
-        Assert.Equal(troops - 50, CityTroops(SPEARMAN));
+        Assert.Equal(troops - 5, CityTroops(SPEARMAN));
 
-        // At the node it stays, gathering at the node's rate until it holds 400 less.
-        Arrive(session, Me(session), march);
-        Browse(own.x, own.y);
+        // At the node (the game polls the march as it gets there) it stays, gathering at the node's rate until it holds 40 less.
         Activity gathering = null;
-        Assert.True(GameSession.RunUntil(() => (gathering = RealmStore.Instance.GetOngoingGatheringActivity(node.key, true)) != null, 10));
+        Assert.True(GameSession.RunUntil(() => (gathering = RealmStore.Instance.GetOngoingGatheringActivity(node.key, true)) != null, 30), session.Trace);
         Assert.True(gathering.OwnedByMe);
         Assert.True(RealmStore.Instance.userMarches[march.key].inActivity);
-        Assert.Equal((ulong)kind.amount - 400, gathering.size);
-        Assert.Equal((int)Math.Ceiling(400 * 60.0 / kind.gatheringRatePerMin), gathering.endTime - gathering.startTime);
+        Assert.Equal((ulong)kind.amount - 40, gathering.size);
+        Assert.Equal((int)Math.Ceiling(40 * 60.0 / kind.gatheringRatePerMin), gathering.endTime - gathering.startTime);
 
-        // Done: the march turns home loaded, the node holds less, the gathering report tells of it.
-        GatheringDone(session, Me(session), march);
-        Browse(own.x, own.y);
-        Assert.True(GameSession.RunUntil(() => RealmStore.Instance.userMarches.GetValueOrDefault(march.key)?.returning == true, 10));
+        // Done (the game polls the gathering at its end): the march turns home loaded, the node holds less, the
+        // gathering report tells of it.
+        Assert.True(GameSession.RunUntil(() => RealmStore.Instance.userMarches.GetValueOrDefault(march.key)?.returning == true, 30), session.Trace);
         // The report's notice is pushed on the notices channel as the gathering is settled.
         Assert.True(GameSession.RunUntil(() => Singleton<NoticeStore>.Instance.notices.Values.Any(n => n.type == NoticeType.GATHERING), 10));
-        Assert.Equal(400UL, RealmStore.Instance.userMarches[march.key].GetAccumulatedComponentSize(RealmComponentType.RESOURCE));
-        Assert.True(GameSession.RunUntil(() => RealmStore.Instance.sites.GetValueOrDefault(node.key)?.size == (ulong)kind.amount - 400, 10));
+        Assert.Equal(40UL, RealmStore.Instance.userMarches[march.key].GetAccumulatedComponentSize(RealmComponentType.RESOURCE));
+        Assert.True(GameSession.RunUntil(() => RealmStore.Instance.sites.GetValueOrDefault(node.key)?.size == (ulong)kind.amount - 40, 10));
         Assert.Null(RealmStore.Instance.GetOngoingGatheringActivity(node.key, true));
-        Arrive(session, Me(session), RealmStore.Instance.userMarches[march.key]);
-        Assert.Null(Call((ok, failed) => NonessentialManager.PollWorldUserState((int)march.marchType, march.objectId, 0, data => ok(), Failed(failed))));
+        // Home, as the game polls the march at its end.
+        Assert.True(GameSession.RunUntil(() => !RealmStore.Instance.userMarches.ContainsKey(march.key), 30), session.Trace);
         // Its report, opened from the report inbox, shows the dragon that led it.
         Notice notice = Singleton<NoticeStore>.Instance.notices.Values.Single(n => n.type == NoticeType.GATHERING);
         KrakenScreenController.Instance.bottomHud.actionMenuController.OnReportsButtonClick();
@@ -1039,17 +1028,17 @@ public class JobsRealmTests
         ((CombatDialogItemController)inbox.tableView.GetCellAtRow(0)).OnViewButtonClicked();
         GatheringReportDialogController shown = Shown<GatheringReportDialogController>();
         Assert.Single(shown.GetComponentsInChildren<BattleReportDialogDragonItemController>());
-        Assert.Contains(">400</color>", shown.gatheredCountText.text);
+        Assert.Contains(">40</color>", shown.gatheredCountText.text);
         ResourceGathering report = Singleton<CombatStore>.Instance.gatheringResults[notice.gatheringInstanceId];
         Assert.True(report.completed && report.IsSuccess);
-        Assert.Equal(400, report.amountGathered);
+        Assert.Equal(40, report.amountGathered);
         Assert.Equal(kind.id, report.resNodeId);
         Assert.Contains(EMBERWING, report.heroes.Keys);
 
         // Home: the troops rejoin the city, the load goes to the stores.
         Assert.False(RealmStore.Instance.userMarches.ContainsKey(march.key));
         Assert.Equal(troops, CityTroops(SPEARMAN));
-        Assert.True(Singleton<ResourceStore>.Instance.serverResources[kind.rewardId].amount >= stored + 400);
+        Assert.True(Singleton<ResourceStore>.Instance.serverResources[kind.rewardId].amount >= stored + 40);
         Assert.Empty(session.LoggedExceptions);
     }
 

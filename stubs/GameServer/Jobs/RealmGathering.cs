@@ -90,9 +90,12 @@ namespace GameServerStandIn
                     Settle(state);
                     string key = Key(r.Int("activity_type"), r.Int("activity_id"));
                     JObject activity = state.Accounts.Select(a => Activities(a)[key] as JObject).FirstOrDefault(a => a != null);
-                    JObject worldState = activity == null
-                        ? new JObject { ["marches"] = new JObject(), ["sites"] = new JObject(), ["activities"] = new JObject { [key] = null }, ["segments"] = new JObject() }
-                        : state.WorldState(new[] { SegmentOf(state, activity.Value<int>("x"), activity.Value<int>("y")) });
+                    // An ended activity is answered from where it stood: its removal with what is there now
+                    // (a gathering's march turning home), while the server still keeps that place.
+                    JObject ended = state.Accounts.Select(a => EndedActivities(a)[key] as JObject).FirstOrDefault(e => e != null);
+                    JObject worldState = activity != null ? state.WorldState(new[] { SegmentOf(state, activity.Value<int>("x"), activity.Value<int>("y")) })
+                        : ended != null ? state.WorldState(new[] { ended.Value<int>("segment_id") })
+                        : new JObject { ["marches"] = new JObject(), ["sites"] = new JObject(), ["activities"] = new JObject { [key] = null }, ["segments"] = new JObject() };
                     return Handlers.Answer(("world_state", worldState));
                 });
             }
