@@ -176,7 +176,8 @@ public class UIDragonItemController : MonoBehaviour
 			// The dragon starts at the offset, so the entrance moves it from there to the origin.
 			dragonTransform.localPosition = transitionOffset;
 			
-			// Lets play the animations; a slot emptied while its dragon loaded sends the late dragon down again.
+			// Lets play the animations
+			// (a slot emptied while its dragon loaded sends the late dragon down again)
 			if (userHero == null)
 				AnimateExit();
 			else
