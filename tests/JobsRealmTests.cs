@@ -70,23 +70,10 @@ public class JobsRealmTests
         return (data, message) => failed(message);
     }
 
-    /// <summary>The server's clock moves on: the march arrives (or gets home) now.</summary>
-    private static void Arrive(GameSession session, Account owner, March march)
+    /// <summary>Time passes until the game's own poll at a march's end brings the change (a near target: seconds).</summary>
+    private static void Until(Func<bool> condition, GameSession session)
     {
-        lock (session.Server.State)
-        {
-            JObject m = (JObject)((JObject)owner.Realm["marches"])[march.objectType + "," + march.objectId];
-            // A march recalled within the second it set out is home already.
-            if (m == null)
-            {
-                return;
-            }
-            int shift = m.Value<int>("destination_time") - ServerState.Now;
-            foreach (string field in new[] { "source_time", "destination_time", "arrival_time", "departure_time" })
-            {
-                m[field] = m.Value<int>(field) - shift;
-            }
-        }
+        Assert.True(GameSession.RunUntil(condition, 30), session.Trace);
     }
 
     private static Account Me(GameSession session)
@@ -150,11 +137,10 @@ public class JobsRealmTests
         Assert.Equal(before - 100, CityTroops(SPEARMAN));
         Assert.Equal("Rival", march.targetName);
         Assert.True(march.recallable);
+        float gold = Singleton<ResourceStore>.Instance.serverResources[1].amount;
 
         // At the city: the defenders fall, the march turns home with loot.
-        Arrive(session, Me(session), march);
-        Browse(own.x, own.y);
-        Assert.True(GameSession.RunUntil(() => RealmStore.Instance.userMarches.GetValueOrDefault(march.key)?.returning == true, 10));
+        Until(() => RealmStore.Instance.userMarches.GetValueOrDefault(march.key)?.returning == true, session);
         Assert.True(rival.City["user_troops"]["0"]["1"]["amount"].Value<ulong?>(SPEARMAN.ToString()).GetValueOrDefault() < 20);
         Assert.True(rival.City["resources"]["1"].Value<long>("amount") < rivalGold);
         March back = RealmStore.Instance.userMarches[march.key];
@@ -188,11 +174,7 @@ public class JobsRealmTests
         Assert.Equal(20UL - rival.City["user_troops"]["0"]["1"]["amount"].Value<ulong?>(SPEARMAN.ToString()).GetValueOrDefault(), kills.userTroopkillLeaderboardUserInfo.score);
 
         // Home: the survivors rejoin the city, the march is gone.
-        float gold = Singleton<ResourceStore>.Instance.serverResources[1].amount;
-        Arrive(session, Me(session), back);
-        Browse(own.x, own.y);
-        Assert.True(GameSession.RunUntil(() => !RealmStore.Instance.userMarches.ContainsKey(march.key), 10));
-        Assert.Null(Call((ok, failed) => NonessentialManager.PollWorldUserState((int)march.marchType, march.objectId, 0, data => ok(), Failed(failed))));
+        Until(() => !RealmStore.Instance.userMarches.ContainsKey(march.key), session);
         Assert.InRange(CityTroops(SPEARMAN), before - 100 + 1, before);
         Assert.True(Singleton<ResourceStore>.Instance.serverResources[1].amount > gold);
     }
@@ -294,9 +276,7 @@ public class JobsRealmTests
         Assert.DoesNotContain("too many troops", UnityEngine.Object.FindObjectOfType<AlertModalController>()?.message.text ?? string.Empty);
         ulong sent = reinforcement.GetAccumulatedComponentSize(RealmComponentType.TROOP);
         Assert.True(sent > 0);
-        Arrive(session, Me(session), reinforcement);
-        Browse(own.x + 2, own.y + 2);
-        Assert.True(GameSession.RunUntil(() => RealmStore.Instance.userMarches.GetValueOrDefault(reinforcement.key)?.inSite == true, 10));
+        Until(() => RealmStore.Instance.userMarches.GetValueOrDefault(reinforcement.key)?.inSite == true, session);
         Assert.Equal(sent, CitySite(mate.UserId).GetAccumulatedComponentSize(RealmComponentType.SITE_REINFORCEMENT_SIZE));
 
         // The mate sends it back; it comes home with every troop.
@@ -304,10 +284,8 @@ public class JobsRealmTests
         {
             { "march_type", new List<string> { ((int)reinforcement.marchType).ToString() } }, { "march_id", new List<string> { reinforcement.objectId.ToString() } },
         }, mate)).Status);
-        Browse(own.x + 2, own.y + 2);
-        Assert.True(GameSession.RunUntil(() => RealmStore.Instance.userMarches.GetValueOrDefault(reinforcement.key)?.returning == true, 10));
-        Arrive(session, Me(session), RealmStore.Instance.userMarches[reinforcement.key]);
-        Assert.Null(Call((ok, failed) => NonessentialManager.GetUserMarch((int)reinforcement.marchType, reinforcement.objectId, data => ok(), Failed(failed))));
+        Until(() => RealmStore.Instance.userMarches.GetValueOrDefault(reinforcement.key)?.returning == true, session);
+        Until(() => !RealmStore.Instance.userMarches.ContainsKey(reinforcement.key), session);
         Assert.Equal(before, CityTroops(SPEARMAN));
     }
 
@@ -369,9 +347,7 @@ public class JobsRealmTests
         Assert.Equal(jewels - pricing.Value<int>("march_speedup_point_cost") - pricing.Value<int>("recall_point_cost"), Singleton<BankStore>.Instance.bankAccountAmounts[2]);
         Assert.NotNull(Call((ok, failed) => WorldManager.RecallUserMarch((int)march.marchType, march.objectId, data => ok(), Failed(failed))));
 
-        Arrive(session, Me(session), RealmStore.Instance.userMarches[march.key]);
-        Assert.Null(Call((ok, failed) => NonessentialManager.GetUserMarch((int)march.marchType, march.objectId, data => ok(), Failed(failed))));
-        Assert.False(RealmStore.Instance.userMarches.ContainsKey(march.key));
+        Until(() => !RealmStore.Instance.userMarches.ContainsKey(march.key), session);
         Assert.Equal(before, CityTroops(SPEARMAN));
     }
 
@@ -412,9 +388,7 @@ public class JobsRealmTests
         Assert.Equal(target.objectId, scout.destinationSiteObjectId);
         Assert.Equal(gold - Singleton<ConfigStore>.Instance.GetScoutCost(target), Me(session).City["resources"]["1"].Value<long>("amount"));
 
-        Arrive(session, Me(session), scout);
-        Browse(own.x, own.y);
-        Assert.True(GameSession.RunUntil(() => RealmStore.Instance.userMarches.GetValueOrDefault(scout.key)?.returning == true, 10));
+        Until(() => RealmStore.Instance.userMarches.GetValueOrDefault(scout.key)?.returning == true, session);
 
         // The scouts' report, opened from the report inbox: what stands in the rival's city.
         Assert.True(GameSession.RunUntil(() => Singleton<NoticeStore>.Instance.notices.Values.Any(n => n.type == NoticeType.SCOUT), 10));
@@ -490,9 +464,7 @@ public class JobsRealmTests
         Assert.Equal(500UL, carts.GetAccumulatedComponentSize(RealmComponentType.RESOURCE));
         Assert.Equal(food - 500, me.City["resources"]["2"].Value<long>("amount"));
 
-        Arrive(session, me, carts);
-        Browse(own.x, own.y);
-        Assert.True(GameSession.RunUntil(() => RealmStore.Instance.userMarches.GetValueOrDefault(carts.key)?.returning == true, 10));
+        Until(() => RealmStore.Instance.userMarches.GetValueOrDefault(carts.key)?.returning == true, session);
         Assert.Equal(mateFood + 500 - tax, mate.City["resources"]["2"].Value<long>("amount"));
         Assert.Equal(0UL, RealmStore.Instance.userMarches[carts.key].GetAccumulatedComponentSize(RealmComponentType.RESOURCE));
         Assert.Empty(session.LoggedExceptions);
@@ -743,9 +715,7 @@ public class JobsRealmTests
         Assert.Equal("Sea Wolves", march.targetName);
         Assert.Equal(0UL, CityTroops(SPEARMAN));
 
-        Arrive(session, Me(session), march);
-        Browse(monster.x, monster.y);
-        Assert.True(GameSession.RunUntil(() => !RealmStore.Instance.sites.ContainsKey(monster.key), 10));
+        Until(() => !RealmStore.Instance.sites.ContainsKey(monster.key), session);
         // The battle's toast (after the slayer's chest's) tells its report is ready; tapped, it opens the report.
         KrakenToastOverlayController toast = KrakenScreenController.Instance.toastOverlay;
         Assert.True(GameSession.RunUntil(() => toast.toastWrapper.activeSelf && toast.toastTitle.text == "Battle Complete", 30), toast.toastTitle.text + session.Trace);
@@ -1059,9 +1029,10 @@ public class JobsRealmTests
             rival.City["user_troops"]["0"]["1"]["amount"] = new JObject { [SPEARMAN.ToString()] = 100 };
         }
 
-        // The mate's rally on the rival's city waits for joiners.
+        // The mate's rally on the rival's city waits for joiners, for the shortest rally duration.
         int rallyId = Send(session, mate, "game/world/send_user_offensive_march", ("target_type", 100), ("target_id", session.Server.State.CitySiteId(rival)),
-            ("target_x", own.x + 4), ("target_y", own.y), ("heroes", "[]"), ("troops", "{\"5001\":100}"), ("departure_delay", 0), ("rally_duration", 300))
+            ("target_x", own.x + 4), ("target_y", own.y), ("heroes", "[]"), ("troops", "{\"5001\":100}"), ("departure_delay", 0),
+            ("rally_duration", Singleton<ConfigStore>.Instance.GameConfig.val.rallyDurations.First()))
             .Value<int>("request_march_id");
 
         // The clan's rally poll shows it, open to join.
@@ -1089,16 +1060,12 @@ public class JobsRealmTests
         Assert.Equal(troops - 100, CityTroops(SPEARMAN));
 
         // At the mate's city the troops wait in the rally.
-        Arrive(session, Me(session), join);
-        Browse(own.x + 2, own.y);
-        Assert.True(GameSession.RunUntil(() => RealmStore.Instance.userMarches.GetValueOrDefault(join.key)?.inActivity == true, 10));
+        Until(() => RealmStore.Instance.userMarches.GetValueOrDefault(join.key)?.inActivity == true, session);
         Assert.True(GameSession.RunUntil(() => RealmStore.Instance.activities.GetValueOrDefault(rally.key)?.size == 100, 10));
         Assert.Contains(RealmStore.Instance.GetMarchesWithTargetActivity(rally.key), m => m.key.Equals(join.key));
 
-        // The rally sets out and wins with both players' troops; the joined march turns home.
-        Arrive(session, mate, RealmStore.Instance.marches[RealmObject.GetObjectKey((int)MarchType.USER_OFFENSIVE_STATIC, rallyId)]);
-        Browse(own.x + 2, own.y);
-        Assert.True(GameSession.RunUntil(() => RealmStore.Instance.userMarches.GetValueOrDefault(join.key)?.returning == true, 10));
+        // The rally sets out at its end and wins with both players' troops; the joined march turns home.
+        Until(() => RealmStore.Instance.userMarches.GetValueOrDefault(join.key)?.returning == true, session);
         Assert.True(rival.City["user_troops"]["0"]["1"]["amount"].Value<ulong>(SPEARMAN.ToString()) < 100);
         Assert.Null(Call((ok, failed) => CombatManager.GetCombat(rallyId, data => ok(), Failed(failed))));
         Combat report = Singleton<CombatStore>.Instance.combatResults[rallyId];
@@ -1107,9 +1074,7 @@ public class JobsRealmTests
         Assert.Equal(100, report.attackerReinforceSize);
 
         // Home with the survivors.
-        Arrive(session, Me(session), RealmStore.Instance.userMarches[join.key]);
-        Assert.Null(Call((ok, failed) => NonessentialManager.GetUserMarch((int)join.marchType, join.objectId, data => ok(), Failed(failed))));
-        Assert.False(RealmStore.Instance.userMarches.ContainsKey(join.key));
+        Until(() => !RealmStore.Instance.userMarches.ContainsKey(join.key), session);
         Assert.InRange(CityTroops(SPEARMAN), troops - 100 + 1, troops - 1);
     }
 
@@ -1182,10 +1147,8 @@ public class JobsRealmTests
         March gathering = packet.RequestMarch;
         Assert.True(GameSession.RunUntil(() => RealmController.Instance.marchControllers.TryGetValue(gathering.key, out walking), 10));
         Assert.Single(walking.dragons);
-        Arrive(session, Me(session), gathering);
-        Browse(own.x, own.y);
         ActivityController activity = null;
-        Assert.True(GameSession.RunUntil(() => (activity = RealmController.Instance.activityControllers.Values.FirstOrDefault(a => node.key.Equals(a.activity.siteKey))) != null, 10));
+        Until(() => (activity = RealmController.Instance.activityControllers.Values.FirstOrDefault(a => node.key.Equals(a.activity.siteKey))) != null, session);
         Assert.True(activity.gameObject.activeInHierarchy);
         Assert.Empty(session.LoggedExceptions);
     }
@@ -1225,9 +1188,7 @@ public class JobsRealmTests
         Assert.True(walking.gameObject.activeInHierarchy);
 
         // Home: the march leaves the store and its walkers the map.
-        Arrive(session, Me(session), RealmStore.Instance.userMarches[march.key]);
-        Assert.Null(Call((ok, failed) => NonessentialManager.GetUserMarch((int)march.marchType, march.objectId, data => ok(), Failed(failed))));
-        Assert.True(GameSession.RunUntil(() => !RealmController.Instance.marchControllers.ContainsKey(march.key), 10));
+        Until(() => !RealmController.Instance.marchControllers.ContainsKey(march.key), session);
         Assert.Empty(session.LoggedExceptions);
     }
 
