@@ -149,7 +149,14 @@ namespace GameServerStandIn
                 // J19: managing marches.
                 server.Route("game/world/recall_user_march", r => Recall(state, r));
                 server.Route("game/points/buy_march_speedup/", r => Speedup(state, r));
-                server.Route("game/world/return_other_user_march", r => SendBack(state, r));
+                server.Route("game/world/return_other_user_march", r =>
+                {
+                    // The reinforcement's owner sees it turn home: its world state is pushed to the owner's subscription.
+                    JObject packet = SendBack(state, r);
+                    var march = (JObject)packet["world_state"]["marches"][Key(r.Int("march_type"), r.Int("march_id"))];
+                    server.PushToChannel("/game/subscribe/segment/", null, new JObject { ["world_state"] = packet["world_state"].DeepClone(), ["server_time"] = ServerState.Now }, march.Value<int>("owner_user_id"));
+                    return packet;
+                });
 
                 // J20: shields.
                 server.Route("game/world/apply_instant_spell", r => ApplyShield(state, r));
