@@ -177,7 +177,11 @@ public class UIDragonItemController : MonoBehaviour
 			dragonTransform.localPosition = transitionOffset;
 			
 			// Lets play the animations
-			AnimateEntrance( userHero.IsAway() );
+			// (a slot emptied while its dragon loaded sends the late dragon down again)
+			if (userHero == null)
+				AnimateExit();
+			else
+				AnimateEntrance( userHero.IsAway() );
 		}
 	}
 
