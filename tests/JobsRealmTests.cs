@@ -912,13 +912,10 @@ public class JobsRealmTests
         Assert.Contains("cross the sea", Call((ok, failed) => WorldManager.SendUserOffensiveMarch(isled.objectType, isled.objectId, isled.x, isled.y, new List<int>(),
             new Dictionary<int, ulong> { { SPEARMAN, 10 } }, 0, null, p => ok(), Failed(failed))));
 
-        // In the badlands shields do not work: the shield inventory only tells so, nothing is sent.
-        lock (session.Server.State)
-        {
-            Jobs.RealmOf(me)["y"] = 200;
-        }
-        Assert.Null(Call((ok, failed) => WorldManager.GetUserCity(p => ok(), Failed(failed))));
-        Assert.True(GameSession.RunUntil(() => RealmStore.Instance.UserCitySite.y == 200, 10));
+        // In the badlands shields do not work: the city teleported there, the shield inventory only tells so, nothing is sent.
+        Assert.True(WorldService.CanTeleport(own.x, 200));
+        Assert.Null(Call((ok, failed) => WorldManager.SendUserCastingMarch(own.x, 200, 1901000001, 1, p => ok(), Failed(failed))));
+        Assert.True(GameSession.RunUntil(() => RealmStore.Instance.UserCitySite.y == 200, 15));
         Assert.False(WorldService.CanShield(own.x, 200));
         WorldService.ApplyShieldCall(new GameObject("InventoryItem"), 1906000001);
         Assert.True(Alerted("Shields do not work"));
