@@ -1185,9 +1185,14 @@ public class JobsRealmTests
         MarchController walking = null;
         Assert.True(GameSession.RunUntil(() => RealmController.Instance.marchControllers.TryGetValue(march.key, out walking), 10));
 
-        // Tapped, the march opens the menu for itself, whose recall button turns it home on the map.
+        // Tapped, the march opens the menu for itself, its time left counting down, whose recall button turns it home on the map.
         Assert.True(walking.OnClick());
         Assert.True(GameSession.RunUntil(() => menu.gameObject.activeInHierarchy && march.key.Equals(menu.march?.key), 10));
+        AbstractTimerTracker tracker = TimerTrackingController.Instance.GetTracker(TimerTrackingController.marchToTimer[march.marchType], march.objectId);
+        ProgressBarStyleController bar = menu.contextMenuItems.OfType<RealmContextControlMarchDetailItemController>().Single().timer.GetComponent<ProgressBarStyleController>();
+        string shown = bar.internalValueText.text;
+        Assert.True(GameSession.RunUntil(() => bar.internalValueText.text != shown
+            && bar.internalValueText.text == KrakenUtility.FormatTimeSpan(TimeSpan.FromSeconds(tracker.GetTimeRemaining())), 5), shown);
         RealmContextControlMarchButtonItemController buttons = menu.contextMenuItems.OfType<RealmContextControlMarchButtonItemController>().Single();
         Assert.True(buttons.gameObject.activeSelf);
         buttons.OnRecallButtonClicked();

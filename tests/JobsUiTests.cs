@@ -629,6 +629,8 @@ public class JobsUiTests : IDisposable
         TroopActivityDialogController dialog = Shown<TroopActivityDialogController>();
         TableViewMarchItemController row = null;
         Assert.True(GameSession.RunUntil(() => (row = dialog.GetComponentsInChildren<TableViewMarchItemController>().FirstOrDefault(r => r.March != null && r.March.key == march.key)) != null, 5), session.Trace);
+        AbstractTimerTracker tracker = TimerTrackingController.Instance.GetTracker(TimerTrackingController.marchToTimer[march.marchType], march.objectId);
+        Assert.True(GameSession.RunUntil(() => tracker.GetTimeRemaining() > 0 && ShowsTimeLeft(row.timer, tracker), 5), session.Trace);
         int kinds = march.components.Count(c => c.componentType == RealmComponentType.TROOP);
         Assert.True(kinds > 0);
         Assert.Equal(kinds, row.troopDetailContainer.GetComponentsInChildren<TroopActivityDialogTroopDetailItemController>().Length);
