@@ -540,6 +540,7 @@ namespace Host
                 panel.upgradingHeaderFormat = "Upgrading {0}";
                 panel.dispelHeaderFormat = "Dispel {0}?";
                 panel.conversionStringFormat = "Dispelling converts this stone into {0}.";
+                Clips.Tray(prefab.GetComponent<EquipmentSelectionDialogController>().trayController);
             };
             // The no-internet overlay's title and message: for the internet lost, the game server reconnecting, and the
             // game server lost.
@@ -566,6 +567,7 @@ namespace Host
                 tree.reuseIdentifier = RESEARCH_ITEM;
                 tree.itemCollectionView = Grid(tree, "itemCollectionView", RESEARCH_ITEM, "ResearchTreeDialogItem", "PoolableObject");
             };
+            settings["[UI]_ResearchTreeDialog"] = prefab => Clips.Tray(prefab.GetComponent<ResearchTreeDialogController>().trayController);
             // The realm's music: any of its states may start it or follow another.
             settings["BackgroundAudioStateController"] = component =>
             {
@@ -618,12 +620,17 @@ namespace Host
             // with a label of its own.
             settings["DragonSpireDialogController"] = component => ((DragonSpireDialogController)component).carousel = Paged(component, "carousel");
             settings["DragonRelicModalEquippableItem"] = component => Blanks.Child(((DragonRelicModalEquippableItem)component).button, "Label", new[] { typeof(UnityEngine.UI.Text) });
-            // A level-up item's roll-up fills the item's own experience bar.
+            // A level-up item's roll-up fills the item's own experience bar; the item's animator sits with it, and its Show
+            // clip ends with the start of the roll-up.
             settings["[UI]_DragonLevelUpModal"] = prefab =>
             {
                 var item = prefab.GetComponent<DragonLevelUpModalController>().itemPrefab;
                 item.progressBarAnimator.progressBarToAnimate = item.progressBar;
+                item.animator = Clips.Animate(item.gameObject, c => c.AddClip("Show", true, Clips.Clip("Show", 0.25f, Clips.Event("OnShowAnimationFinished", 0.25f))));
             };
+            // The egg's hatch clip cracks it open halfway (the hatch is complete) and ends with the effect's end.
+            settings["[Dragon]_Emberwing_Shard"] = prefab => Clips.Animate(prefab.gameObject, c => c.AddClip("playHatch", true,
+                Clips.Clip("Hatch", 1f, Clips.Event("OnDragonHatchComplete", 0.5f), Clips.Event("OnDragonHatchEnd", 1f))));
             // The stones of a slot, a pooled item each of the equipment selection's grid.
             settings["EquipmentSelectionDialogController"] = component =>
             {
@@ -639,6 +646,7 @@ namespace Host
                 ((ChestSelectionDialogController)component).unlockItems = Enumerable.Range(0, config.maxLockedRewardContainer)
                     .Select(i => Blanks.Child(component, "UnlockItem" + i, new[] { typeof(ChestUnlockItem) }, SceneReferences(new List<Component>())).GetComponent<ChestUnlockItem>()).ToArray();
             };
+            settings["[UI]_ChestSelectionDialog"] = prefab => Clips.Tray(prefab.GetComponent<ChestSelectionDialogController>().trayController);
             // The event overview's bar is a share of its tiers, its points written beside it: it shows no value of its own.
             settings["CompetitionDetailOverviewController"] = component =>
             {
@@ -654,6 +662,15 @@ namespace Host
                 reveal.nameRevealTime = 0.25f;
                 reveal.hideDuration = 0.25f;
             };
+            // The chests it opens: their open and bounce clips each end with a reward's emission.
+            foreach (string chest in new[] { "[Chest]_Default_Chest", "[Chest]_WoodenChest", "[Chest]_ClanChest", "[Chest]_GreatClanChest", "[Chest]_SlayerChest" })
+            {
+                settings[chest] = prefab => Clips.Animate(prefab.gameObject, c =>
+                {
+                    c.AddClip("Open", Clips.Clip("Open", 0.5f, Clips.Event("EmitReward", 0.5f)));
+                    c.AddClip("Bounce", Clips.Clip("Bounce", 0.25f, Clips.Event("EmitReward", 0.25f)));
+                });
+            }
             // The profile's stats by category, each row a pooled item of its collection view: an attribute's, a category's title.
             settings["ProfileDialogController"] = component =>
             {
@@ -778,6 +795,7 @@ namespace Host
             {
                 var spire = prefab.GetComponent<DragonSpireDialogController>();
                 Tabs(spire, null, spire.statsToggle, spire.relicToggle, spire.feedingToggle);
+                Clips.Tray(spire.trayController);
             };
             settings["[UI]_" + SETUP_MARCH_DIALOG] = prefab =>
             {
@@ -818,8 +836,6 @@ namespace Host
                 map.mapImage.rectTransform.sizeDelta = new Vector2(WORLD_MAP_ART_SIZE, WORLD_MAP_ART_SIZE);
                 map.gameObject.AddComponent<WorldMapGestures>();
             };
-            // The clips of the prefabs that wait on a clip's events.
-            Clips.Register(settings);
             foreach (var scene in scenes)
             {
                 Root[] roots = scene.Value;

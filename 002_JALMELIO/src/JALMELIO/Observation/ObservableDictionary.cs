@@ -218,11 +218,7 @@ namespace JALMELIO.Observation
 
 		public void Add(TKey key, TValue value)
 		{
-			if (backingDictionary.ContainsKey(key))
-			{
-				// Throws as Dictionary.Add does, before any observer hears of it.
-				backingDictionary.Add(key, value);
-			}
+			// Throws on a key already there, before any observer hears of it.
 			backingDictionary.Add(key, value);
 			NotifyDiffObservers(key, value);
 			NotifyKeyObservers(key, default(TValue), value);
