@@ -991,8 +991,10 @@ public class JobsRealmTests
         // Done (the game polls the gathering at its end): the march turns home loaded, the node holds less, the
         // gathering report tells of it.
         Assert.True(GameSession.RunUntil(() => RealmStore.Instance.userMarches.GetValueOrDefault(march.key)?.returning == true, 30), session.Trace);
-        // The report's notice is pushed on the notices channel as the gathering is settled.
+        // The report's notice is pushed on the notices channel as the gathering is settled, and its toast shown.
         Assert.True(GameSession.RunUntil(() => Singleton<NoticeStore>.Instance.notices.Values.Any(n => n.type == NoticeType.GATHERING), 10));
+        KrakenToastOverlayController toast = KrakenScreenController.Instance.toastOverlay;
+        Assert.True(GameSession.RunUntil(() => toast.toastWrapper.activeSelf && toast.toastTitle.text == "Gathering Complete", 30), toast.toastTitle.text + session.Trace);
         Assert.Equal(40UL, RealmStore.Instance.userMarches[march.key].GetAccumulatedComponentSize(RealmComponentType.RESOURCE));
         Assert.True(GameSession.RunUntil(() => RealmStore.Instance.sites.GetValueOrDefault(node.key)?.size == (ulong)kind.amount - 40, 10));
         Assert.Null(RealmStore.Instance.GetOngoingGatheringActivity(node.key, true));
