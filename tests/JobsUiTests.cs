@@ -616,7 +616,7 @@ public class JobsUiTests : IDisposable
     public void TheTroopActivityDialogListsAMarchWithItsTroopsAndItsRecallButtonTurnsItHome()
     {
         Site own = RealmStore.Instance.UserCitySite;
-        Site target = RivalCity(own.x + 2, own.y);
+        Site target = RivalCity(own.x + 10, own.y);
         KrakenScreenController.Instance.ShowDialog<SetupMarchDialogController>(SetupMarchDialogController.Mode.SITE, target, MarchType.USER_OFFENSIVE_STATIC);
         SetupMarchDialogController setup = Shown<SetupMarchDialogController>();
         setup.UpdateSelectedTroop(TechTreeStore.Instance.techTree.troops[5001], 100);
@@ -629,8 +629,8 @@ public class JobsUiTests : IDisposable
         TroopActivityDialogController dialog = Shown<TroopActivityDialogController>();
         TableViewMarchItemController row = null;
         Assert.True(GameSession.RunUntil(() => (row = dialog.GetComponentsInChildren<TableViewMarchItemController>().FirstOrDefault(r => r.March != null && r.March.key == march.key)) != null, 5), session.Trace);
-        AbstractTimerTracker tracker = TimerTrackingController.Instance.GetTracker(TimerTrackingController.marchToTimer[march.marchType], march.objectId);
-        Assert.True(GameSession.RunUntil(() => tracker.GetTimeRemaining() > 0 && ShowsTimeLeft(row.timer, tracker), 5), session.Trace);
+        Assert.True(GameSession.RunUntil(() => TimerTrackingController.Instance.GetTracker(TimerTrackingController.marchToTimer[march.marchType], march.objectId) is AbstractTimerTracker tracker
+            && tracker.GetTimeRemaining() > 0 && ShowsTimeLeft(row.timer, tracker), 5), session.Trace);
         int kinds = march.components.Count(c => c.componentType == RealmComponentType.TROOP);
         Assert.True(kinds > 0);
         Assert.Equal(kinds, row.troopDetailContainer.GetComponentsInChildren<TroopActivityDialogTroopDetailItemController>().Length);
