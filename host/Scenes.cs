@@ -305,7 +305,7 @@ namespace Host
             { "[UI]_EquipmentRevealDialog", new[] { "EquipmentRevealDialogController" } },
             // A dragon's level-up, its item's experience bar rolled up as the settings say.
             { "[UI]_DragonLevelUpModal", new[] { "DragonLevelUpModalController" } },
-            { "[Dragon]_Emberwing_Shard", new[] { "ParticleAnimationHooks", "DragonHatchAnimationController", "Animator", "UIMaterialRenderer" } },
+            { "[Dragon]_Emberwing_Shard", new string[0] },
             // The chests' dialog (its grid and unlock slots), the reveal of a chest's rewards, and the
             // chests the dialogs open: the default one and the seed's, each opened by its animator through its hooks.
             { "[UI]_ChestSelectionDialog", new[] { "ChestSelectionDialogController" } },
@@ -628,8 +628,10 @@ namespace Host
                 item.progressBarAnimator.progressBarToAnimate = item.progressBar;
                 item.animator = Clips.Animate(item.gameObject, c => c.AddClip("Show", true, Clips.Clip("Show", 0.25f, Clips.Event("OnShowAnimationFinished", 0.25f))));
             };
-            // The egg's hatch clip cracks it open halfway (the hatch is complete) and ends with the effect's end.
-            settings["[Dragon]_Emberwing_Shard"] = prefab => Clips.Animate(prefab.gameObject, c => c.AddClip("playHatch", true,
+            // The egg's hatch clip cracks it open halfway (the hatch is complete) and ends with the effect's end, which destroys
+            // the egg's container: the egg sits under the prefab's top object.
+            settings["[Dragon]_Emberwing_Shard"] = prefab => Clips.Animate(Blanks.Child(prefab, "Egg", new[] { typeof(ParticleAnimationHooks),
+                typeof(DragonHatchAnimationController), typeof(Animator), typeof(JALMELIO.UI.UIMaterialRenderer) }, SceneReferences(new List<Component>())), c => c.AddClip("playHatch", true,
                 Clips.Clip("Hatch", 1f, Clips.Event("OnDragonHatchComplete", 0.5f), Clips.Event("OnDragonHatchEnd", 1f))));
             // The stones of a slot, a pooled item each of the equipment selection's grid.
             settings["EquipmentSelectionDialogController"] = component =>
