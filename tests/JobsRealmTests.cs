@@ -166,9 +166,11 @@ public class JobsRealmTests
         Assert.Equal((20 - fallen).ToString(), battle.enemySide.totalTroopSurvivedLayout.count.text);
         Assert.Equal(report.processedData.attacker.all.troopSurvivedCount.ToString(), battle.userSide.totalTroopSurvivedLayout.count.text);
         Assert.True(battle.resourceLootContainer.activeSelf);
-        // Its participants' tab, tapped, shows their table in the overview's place.
+        // Its participants' tab, tapped, shows their table in the overview's place, and its overview's tab the overview again.
         Tap(battle.participantTab);
         Assert.True(battle.participantTableView.gameObject.activeSelf && !battle.overviewScrollRect.gameObject.activeSelf);
+        Tap(battle.overviewTab);
+        Assert.True(battle.overviewScrollRect.gameObject.activeSelf && !battle.participantTableView.gameObject.activeSelf);
         Assert.Equal(rivalGold - rival.City["resources"]["1"].Value<long>("amount"), report.processedData.userResources[ResourceType.GOLD]);
         // The fallen defenders count on the kills leaderboard.
         LeaderboardPacket kills = null;

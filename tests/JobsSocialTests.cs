@@ -638,9 +638,11 @@ public class JobsSocialTests
         Assert.Equal("450", resources.resourceLayout.tmpGoldCostText.text);
         ReinforcementReportDialogController reinforced = Shown<ReinforcementReportDialogController>();
         Assert.Contains(owner.Username, reinforced.descText.text);
-        // Its participants' tab, tapped, shows their table in the overview's place.
+        // Its participants' tab, tapped, shows their table in the overview's place, and its overview's tab the overview again.
         Tap(reinforced.participantTab);
         Assert.True(reinforced.participantTableView.gameObject.activeSelf && !reinforced.overviewScrollRect.gameObject.activeSelf);
+        Tap(reinforced.overviewTab);
+        Assert.True(reinforced.overviewScrollRect.gameObject.activeSelf && !reinforced.participantTableView.gameObject.activeSelf);
         Assert.True(session.Errors.Length == 0, session.Trace);
     }
 

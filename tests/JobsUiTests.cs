@@ -441,6 +441,8 @@ public class JobsUiTests : IDisposable
         spire.OnFeedButtonClicked();
         Assert.True(GameSession.RunUntil(() => Dragon.level == 3, 10), session.Trace);
         Assert.Equal(0, ItemStore.Instance.GetOwnedCount(1010000001));
+        Tap(spire.statsToggle);
+        Assert.True(spire.statsPanel.activeSelf && !spire.feedingPanel.activeSelf);
         // The level-up modal's item, once shown, rolls its experience bar up to the 250 experience in level
         // 3's range, up to level 4's 500.
         DragonLevelUpItemController levelUp = Shown<DragonLevelUpModalController>().itemControllers.Single();
@@ -739,9 +741,11 @@ public class JobsUiTests : IDisposable
         Assert.Equal(new[] { "10 PTS", "1,000 PTS", "5,000 PTS" }, details.rewardsTableView.GetComponentsInChildren<CompetitionDetailTierRewardRowItemController>()
             .Where(tier => tier.rewardList.GetComponentInChildren<RewardItemController>() != null).Select(tier => tier.title.text));
         Assert.Equal(2, details.rewardsTableView.GetComponentsInChildren<CompetitionDetailLeaderboardsRewardsRowController>().Length);
-        // Its leaderboard's tab, tapped, shows the leaderboard in the overview's place.
+        // Its leaderboard's tab, tapped, shows the leaderboard in the overview's place, and its info tab the overview again.
         Tap(details.leaderboardTab);
         Assert.True(details.leaderboardView.activeSelf && !details.infoView.activeSelf);
+        Tap(details.infoTab);
+        Assert.True(details.infoView.activeSelf && !details.leaderboardView.activeSelf);
         Assert.Empty(session.LoggedExceptions);
     }
 
