@@ -438,6 +438,12 @@ public class JobsCityTests : IDisposable
         CallAs(mate, "game/city/speedup_building_construction/", ("land_id", 1));
         Assert.True(GameSession.RunUntil(() => TimerStore.Instance.groupHelpRequests.Count == 0, 20), session.Trace);
         Assert.False(session.ServerLog.Any(l => l.StartsWith("game/timer/get_timer_help_requests/")), session.Trace);
+        // The mate's farm asks for help and ends on its own, no call made about it: its request leaves the list too.
+        CallAs(mate, "game/city/start_building_construction/", ("land_id", 5), ("building_id", 1002), ("building_level", 1), ("use_points", "True"));
+        CallAs(mate, "game/timer/request_timer_helps/", ("timer_type", 0));
+        Assert.True(GameSession.RunUntil(() => TimerStore.Instance.groupHelpRequests.Count == 1, 20), session.Trace);
+        Assert.True(GameSession.RunUntil(() => TimerStore.Instance.groupHelpRequests.Count == 0, 20), session.Trace);
+        Assert.False(session.ServerLog.Any(l => l.StartsWith("game/timer/get_timer_help_requests/")), session.Trace);
 
         // The academy's upgrade asks for help in turn; then its timer button opens the speed-ups.
         Tap(-1);

@@ -26,6 +26,7 @@ namespace GameServerStandIn
         private HttpListener listener;
         private CancellationTokenSource stopping;
         private Timer pushTimer;
+        private Timer tickTimer;
 
         public int Port { get; private set; }
         public string Url { get { return "http://127.0.0.1:" + Port + "/"; } }
@@ -39,6 +40,18 @@ namespace GameServerStandIn
             state = new ServerState(seedPath ?? Path.Combine(AppContext.BaseDirectory, "seed.json"), statePath);
             Handlers.Register(this);
             Jobs.Register(this);
+        }
+
+        /// <summary>Run each second while the server listens, under the state's lock: what ends on its own with no call made.</summary>
+        public event Action Tick;
+
+        /// <summary>Whether a game of the account holds a subscription open.</summary>
+        public bool Subscribed(Account account)
+        {
+            lock (subscribers)
+            {
+                return subscribers.Any(s => s.Account.UserId == account.UserId && s.Socket.State == WebSocketState.Open);
+            }
         }
 
         public void Route(string path, Func<Request, JObject> handler)
@@ -58,6 +71,14 @@ namespace GameServerStandIn
             // The subscription server keeps the clock of its subscribers in step between polls.
             int period = state.Seed.Value<JObject>("config").Value<int?>("ping_period") ?? 30;
             pushTimer = new Timer(_ => PushToAll(new JObject { ["server_time"] = ServerState.Now }), null, period * 1000, period * 1000);
+            tickTimer = new Timer(_ =>
+            {
+                lock (state)
+                {
+                    Tick?.Invoke();
+                    state.SaveIfChanged();
+                }
+            }, null, 1000, 1000);
         }
 
         public void Stop()
@@ -67,6 +88,7 @@ namespace GameServerStandIn
                 return;
             }
             pushTimer.Dispose();
+            tickTimer.Dispose();
             stopping.Cancel();
             lock (subscribers)
             {

@@ -63,6 +63,14 @@ namespace GameServerStandIn
             City.Pushes.AddOrUpdate(state, (account, payload) => PushToPlayer(server, account, payload));
             server.Route("game/timer/request_timer_helps/", r => City.RequestHelp(state, r, (account, payload) => PushToPlayer(server, account, payload)));
             server.Route("game/timer/send_timer_helps/", r => City.SendHelps(state, r, (account, payload) => PushToPlayer(server, account, payload)));
+            // A helped timer of a player whose game is not open ends on its own: settled then, its request goes from the mates' lists.
+            server.Tick += () =>
+            {
+                foreach (Account account in state.Accounts.Where(a => City.HelpedTimerEnded(a) && !server.Subscribed(a)).ToList())
+                {
+                    City.Settle(state, account);
+                }
+            };
             server.Route("game/timer/get_timer_help_requests/", r => Handlers.Answer(("timer_help_requests", City.ClanHelpRequests(state, r.User))));
         }
     }
@@ -1210,6 +1218,12 @@ namespace GameServerStandIn
                 default:
                     return account.City["troop_" + timer] as JObject;
             }
+        }
+
+        /// <summary>Whether a timer the account asked its clan to help on has ended.</summary>
+        public static bool HelpedTimerEnded(Account account)
+        {
+            return HelpRequests(account).Properties().Any(p => RunningOrNull(account, HELPABLE_TIMERS[p.Value.Value<int>("timer_type")], out _)?.Value<int>("completion_date") <= ServerState.Now);
         }
 
         /// <summary>The requests of the clan's members whose timers still run, once settled (own ones too).</summary>
