@@ -447,10 +447,9 @@ public class JobsSocialTests
         using var session = new GameSession();
         session.BootToCity();
         var (rival, _) = RivalClan(session, true);
-        // The rival's city holds more troops than ours.
-        var pool = (JObject)((JObject)rival.City["user_troops"]).Properties().First().Value;
-        var amounts = (JObject)((JObject)pool.Properties().First().Value)["amount"];
-        amounts[amounts.Properties().First().Name] = amounts.Properties().First().Value.Value<long>() + 1000;
+        // The rival trains spearmen and finishes them with jewels: its city holds more troops than ours.
+        As(session, rival, "game/purchase/buy_troops/", ("troop_id", 5001), ("amount", 20));
+        As(session, rival, "game/points/buy_troop_training_speedup/");
 
         // Half our troops march out against a monster by the city, as the march dialog sends them.
         Site own = RealmStore.Instance.UserCitySite;
