@@ -710,13 +710,25 @@ public class JobsRealmTests
         Assert.Null(Call((ok, failed) => NonessentialManager.GetWorldPveInstance(monster.objectId, p => { pve = p; ok(); }, Failed(failed))));
         Assert.Equal(monster.pve.hitpoints, pve.pveInstance.hitpoints);
 
-        var troops = Singleton<TroopStore>.Instance.cityTroops.BackingDictionary().ToDictionary(t => t.Key, t => t.Value);
-        UserMarchPacket packet = null;
-        Assert.Null(Call((ok, failed) => WorldManager.SendUserOffensiveMarch(monster.objectType, monster.objectId, monster.x, monster.y, new List<int> { EMBERWING },
-            troops, 0, null, p => { packet = p; ok(); }, Failed(failed))));
-        March march = packet.RequestMarch;
+        // In the realm, the monster, tapped, opens its preview, whose attack button opens the march dialog; its attack
+        // (the dragon auto-filled, every spearman and archer chosen) sends the march.
+        ToTheRealm();
+        NavigationController.Instance.realmCameraController.CenterAt(monster.x, monster.y);
+        SiteController tapped = null;
+        Assert.True(GameSession.RunUntil(() => RealmController.Instance.siteControllers.TryGetValue(monster.key, out tapped), 10));
+        Assert.True(tapped.OnClick());
+        Shown<PvePreviewDialogController>().OnAttackButtonClicked();
+        SetupMarchDialogController dialog = Shown<SetupMarchDialogController>();
+        foreach (int troop in new[] { SPEARMAN, 5002 })
+        {
+            dialog.UpdateSelectedTroop(TechTreeStore.Instance.techTree.troops[troop], CityTroops(troop));
+        }
+        dialog.OnAttackPressed();
+        March march = null;
+        Assert.True(GameSession.RunUntil(() => (march = RealmStore.Instance.userMarches.Values.FirstOrDefault(m => m.destinationSiteObjectId == monster.objectId)) != null, 10), session.Trace);
         Assert.Equal("Sea Wolves", march.targetName);
-        Assert.Equal(0UL, CityTroops(SPEARMAN));
+        Assert.Contains(march.components, c => c.componentType == RealmComponentType.DRAGON && c.componentId == EMBERWING);
+        Assert.True(GameSession.RunUntil(() => CityTroops(SPEARMAN) == 0, 5), session.Trace);
 
         Until(() => !RealmStore.Instance.sites.ContainsKey(monster.key), session);
         // The battle's toast (after the slayer's chest's) tells its report is ready; tapped, it opens the report.
