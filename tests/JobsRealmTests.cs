@@ -45,14 +45,15 @@ public class JobsRealmTests
         return CitySite(created.UserId);
     }
 
-    /// <summary>The realm poll of the map around (x, y), as the realm view asks when the camera moves there.</summary>
+    /// <summary>The map around (x, y), as the player goes to the realm and scrolls there: the realm view polls it as its camera moves.</summary>
     private static void Browse(int x, int y)
     {
-        var range = new RealmRange { Left = x - 3, Right = x + 3, Bottom = y - 3, Top = y + 3 };
-        int polls = 0;
-        Assert.True(SingletonBehaviour<PollController>.Instance.PerformWorldPoll(range, true));
-        polls++;
-        Assert.True(GameSession.RunUntil(() => !RealmStore.Instance.Paused && polls > 0, 10));
+        if (!NavigationController.Instance.inRealmView)
+        {
+            ToTheRealm();
+        }
+        NavigationController.Instance.realmCameraController.CenterAt(x, y);
+        Assert.True(GameSession.RunUntil(() => !RealmStore.Instance.Paused, 10));
     }
 
     /// <summary>Runs a remote call of the game and waits for its answer; the failure's message, or null on success.</summary>
@@ -312,6 +313,11 @@ public class JobsRealmTests
         Assert.True(rally.delayed);
         Assert.Equal(duration, rally.DepartureDelay);
         Assert.False(rally.startedMarching);
+
+        // At its end it sets out, fights at the city and comes home by itself.
+        Until(() => RealmStore.Instance.userMarches.GetValueOrDefault(rally.key)?.returning == true, session);
+        Until(() => !RealmStore.Instance.userMarches.ContainsKey(rally.key), session);
+        Assert.Empty(session.LoggedExceptions);
     }
 
     [Fact]
@@ -419,6 +425,8 @@ public class JobsRealmTests
         session.BootToCity();
         Site own = RealmStore.Instance.UserCitySite;
         Account mate = Rival(session, own.x + 3, own.y);
+        int groupId = Send(session, mate, "game/group/create_group/", ("name", "Seven"), ("tag", "SVN"), ("description", "we send"),
+            ("auto_accept_join", "True"), ("allow_join", "True"), ("use_points", "True"))["group_info"].Value<int>("group_id");
         Browse(own.x + 3, own.y);
         Assert.True(GameSession.RunUntil(() => CitySite(mate.UserId) != null, 10));
         Site target = CitySite(mate.UserId);
@@ -430,11 +438,8 @@ public class JobsRealmTests
         Assert.Contains("clan mates", Call((ok, failed) => WorldManager.SendUserResourceMarch(target.objectId, target.x, target.y, 0, 500, 0, 0, p => ok(), Failed(failed))));
         Assert.Equal(food, me.City["resources"]["2"].Value<long>("amount"));
 
-        int groupId = Send(session, mate, "game/group/create_group/", ("name", "Seven"), ("tag", "SVN"), ("description", "we send"),
-            ("auto_accept_join", "True"), ("allow_join", "True"), ("use_points", "True"))["group_info"].Value<int>("group_id");
         GroupManager.RequestJoin(groupId, null, null);
         Assert.True(GameSession.RunUntil(() => GroupStore.Instance.isInGroup, 20));
-        Browse(own.x + 3, own.y);
         Assert.True(GameSession.RunUntil(() => CitySite(mate.UserId)?.OwnedByMyClan == true, 10));
         target = CitySite(mate.UserId);
         // More than the city holds: refused.
