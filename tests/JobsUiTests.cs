@@ -616,21 +616,24 @@ public class JobsUiTests : IDisposable
     public void TheTroopActivityDialogListsAMarchWithItsTroopsAndItsRecallButtonTurnsItHome()
     {
         Site own = RealmStore.Instance.UserCitySite;
-        Site target = RivalCity(own.x + 2, own.y);
+        Site target = RivalCity(own.x + 20, own.y);
         KrakenScreenController.Instance.ShowDialog<SetupMarchDialogController>(SetupMarchDialogController.Mode.SITE, target, MarchType.USER_OFFENSIVE_STATIC);
         SetupMarchDialogController setup = Shown<SetupMarchDialogController>();
         setup.UpdateSelectedTroop(TechTreeStore.Instance.techTree.troops[5001], 100);
         setup.OnAttackPressed();
         March march = null;
         Assert.True(GameSession.RunUntil(() => (march = RealmStore.Instance.userMarches.Values.FirstOrDefault(m => m.destinationSiteObjectId == target.objectId)) != null, 10), session.Trace);
+        // The game goes to the realm to follow it.
+        Assert.True(GameSession.RunUntil(() => NavigationController.Instance.currentState == NavigationController.NavigationState.IN_REALM && !NavigationController.Instance.inTransition, 30), session.Trace);
 
-        // The HUD's activity button opens it: the march's row lists its troops, a line a kind.
+        // The HUD's activity button opens it: the march's row lists its troops, a line a kind, and counts its time left down.
         KrakenScreenController.Instance.bottomHud.troopActivityButton.OnButtonClick();
         TroopActivityDialogController dialog = Shown<TroopActivityDialogController>();
         TableViewMarchItemController row = null;
-        Assert.True(GameSession.RunUntil(() => (row = dialog.GetComponentsInChildren<TableViewMarchItemController>().FirstOrDefault(r => r.March != null && r.March.key == march.key)) != null, 5), session.Trace);
+        Assert.True(GameSession.RunUntil(() => (row = dialog.GetComponentsInChildren<TableViewMarchItemController>().FirstOrDefault(r => r.March != null && r.March.key.Equals(march.key))) != null, 5), session.Trace);
         AbstractTimerTracker tracker = TimerTrackingController.Instance.GetTracker(TimerTrackingController.marchToTimer[march.marchType], march.objectId);
-        Assert.True(GameSession.RunUntil(() => tracker.GetTimeRemaining() > 0 && ShowsTimeLeft(row.timer, tracker), 5), session.Trace);
+        string shown = row.timer.GetComponent<ProgressBarStyleController>().internalValueText.text;
+        Assert.True(GameSession.RunUntil(() => tracker.GetTimeRemaining() > 0 && row.timer.GetComponent<ProgressBarStyleController>().internalValueText.text != shown && ShowsTimeLeft(row.timer, tracker), 5), shown + session.Trace);
         int kinds = march.components.Count(c => c.componentType == RealmComponentType.TROOP);
         Assert.True(kinds > 0);
         Assert.Equal(kinds, row.troopDetailContainer.GetComponentsInChildren<TroopActivityDialogTroopDetailItemController>().Length);
