@@ -415,6 +415,7 @@ public class JobsRealmTests
         // Each troop's row shows a troop's attack, defence and load.
         ScoutReportDialogTroopItemController spearmen = report.GetComponentsInChildren<ScoutReportDialogTroopItemController>().Single(row => row.nameCountText.text.StartsWith("Spearman"));
         Assert.Equal(new[] { "10", "12", "8" }, new[] { spearmen.attackText.text, spearmen.defenceText.text, spearmen.loadText.text });
+        Until(() => !RealmStore.Instance.userMarches.ContainsKey(scout.key), session);
         Assert.True(session.Errors.Length == 0, session.Trace);
     }
 
@@ -475,6 +476,7 @@ public class JobsRealmTests
         Until(() => RealmStore.Instance.userMarches.GetValueOrDefault(carts.key)?.returning == true, session);
         Assert.Equal(mateFood + 500 - tax, mate.City["resources"]["2"].Value<long>("amount"));
         Assert.Equal(0UL, RealmStore.Instance.userMarches[carts.key].GetAccumulatedComponentSize(RealmComponentType.RESOURCE));
+        Until(() => !RealmStore.Instance.userMarches.ContainsKey(carts.key), session);
         Assert.Empty(session.LoggedExceptions);
     }
 
@@ -739,6 +741,7 @@ public class JobsRealmTests
         Assert.Null(Call((ok, failed) => HeroManager.GetHeroGamestate(EMBERWING, data => ok(), Failed(failed))));
         Assert.Equal(40, Dragon().experience);
         Assert.Contains("gone", Call((ok, failed) => NonessentialManager.GetWorldPveInstance(monster.objectId, p => ok(), Failed(failed))));
+        Until(() => !RealmStore.Instance.userMarches.ContainsKey(march.key), session);
         Assert.Empty(session.LoggedExceptions);
     }
 
@@ -1036,8 +1039,6 @@ public class JobsRealmTests
         Account mate = Rival(session, own.x + 2, own.y);
         int groupId = Send(session, mate, "game/group/create_group/", ("name", "Rallies"), ("tag", "RLY"), ("description", "we rally"),
             ("auto_accept_join", "True"), ("allow_join", "True"), ("use_points", "True"))["group_info"].Value<int>("group_id");
-        GroupManager.RequestJoin(groupId, null, null);
-        Assert.True(GameSession.RunUntil(() => GroupStore.Instance.isInGroup, 20));
         Account rival = Rival(session, own.x + 4, own.y);
         lock (session.Server.State)
         {
@@ -1050,8 +1051,9 @@ public class JobsRealmTests
             ("rally_duration", Singleton<ConfigStore>.Instance.GameConfig.val.rallyDurations.First()))
             .Value<int>("request_march_id");
 
-        // The clan's rally poll shows it, open to join.
-        SingletonBehaviour<PollController>.Instance.PerformClanRallyPoll(RealmStore.Instance);
+        // Joining the mate's clan, the game's clan rally poll shows it, open to join.
+        GroupManager.RequestJoin(groupId, null, null);
+        Assert.True(GameSession.RunUntil(() => GroupStore.Instance.isInGroup, 20));
         Activity rally = null;
         Assert.True(GameSession.RunUntil(() => (rally = RealmStore.Instance.activities.GetValueOrDefault(RealmObject.GetObjectKey((int)ActivityType.OFFENSIVE_REINFORCE, rallyId))) != null, 10));
         Assert.True(rally.AllowJoin);
