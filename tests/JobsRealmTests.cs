@@ -45,14 +45,15 @@ public class JobsRealmTests
         return CitySite(created.UserId);
     }
 
-    /// <summary>The realm poll of the map around (x, y), as the realm view asks when the camera moves there.</summary>
+    /// <summary>The map around (x, y), as the player goes to the realm and scrolls there: the realm view polls it as its camera moves.</summary>
     private static void Browse(int x, int y)
     {
-        var range = new RealmRange { Left = x - 3, Right = x + 3, Bottom = y - 3, Top = y + 3 };
-        int polls = 0;
-        Assert.True(SingletonBehaviour<PollController>.Instance.PerformWorldPoll(range, true));
-        polls++;
-        Assert.True(GameSession.RunUntil(() => !RealmStore.Instance.Paused && polls > 0, 10));
+        if (!NavigationController.Instance.inRealmView)
+        {
+            ToTheRealm();
+        }
+        NavigationController.Instance.realmCameraController.CenterAt(x, y);
+        Assert.True(GameSession.RunUntil(() => !RealmStore.Instance.Paused, 10));
     }
 
     /// <summary>Runs a remote call of the game and waits for its answer; the failure's message, or null on success.</summary>
@@ -314,6 +315,11 @@ public class JobsRealmTests
         Assert.True(rally.delayed);
         Assert.Equal(duration, rally.DepartureDelay);
         Assert.False(rally.startedMarching);
+
+        // At its end it sets out, fights at the city and comes home by itself.
+        Until(() => RealmStore.Instance.userMarches.GetValueOrDefault(rally.key)?.returning == true, session);
+        Until(() => !RealmStore.Instance.userMarches.ContainsKey(rally.key), session);
+        Assert.Empty(session.LoggedExceptions);
     }
 
     [Fact]
@@ -411,6 +417,7 @@ public class JobsRealmTests
         // Each troop's row shows a troop's attack, defence and load.
         ScoutReportDialogTroopItemController spearmen = report.GetComponentsInChildren<ScoutReportDialogTroopItemController>().Single(row => row.nameCountText.text.StartsWith("Spearman"));
         Assert.Equal(new[] { "10", "12", "8" }, new[] { spearmen.attackText.text, spearmen.defenceText.text, spearmen.loadText.text });
+        Until(() => !RealmStore.Instance.userMarches.ContainsKey(scout.key), session);
         Assert.True(session.Errors.Length == 0, session.Trace);
     }
 
@@ -421,6 +428,8 @@ public class JobsRealmTests
         session.BootToCity();
         Site own = RealmStore.Instance.UserCitySite;
         Account mate = Rival(session, own.x + 3, own.y);
+        int groupId = Send(session, mate, "game/group/create_group/", ("name", "Seven"), ("tag", "SVN"), ("description", "we send"),
+            ("auto_accept_join", "True"), ("allow_join", "True"), ("use_points", "True"))["group_info"].Value<int>("group_id");
         Browse(own.x + 3, own.y);
         Assert.True(GameSession.RunUntil(() => CitySite(mate.UserId) != null, 10));
         Site target = CitySite(mate.UserId);
@@ -432,11 +441,8 @@ public class JobsRealmTests
         Assert.Contains("clan mates", Call((ok, failed) => WorldManager.SendUserResourceMarch(target.objectId, target.x, target.y, 0, 500, 0, 0, p => ok(), Failed(failed))));
         Assert.Equal(food, me.City["resources"]["2"].Value<long>("amount"));
 
-        int groupId = Send(session, mate, "game/group/create_group/", ("name", "Seven"), ("tag", "SVN"), ("description", "we send"),
-            ("auto_accept_join", "True"), ("allow_join", "True"), ("use_points", "True"))["group_info"].Value<int>("group_id");
         GroupManager.RequestJoin(groupId, null, null);
         Assert.True(GameSession.RunUntil(() => GroupStore.Instance.isInGroup, 20));
-        Browse(own.x + 3, own.y);
         Assert.True(GameSession.RunUntil(() => CitySite(mate.UserId)?.OwnedByMyClan == true, 10));
         target = CitySite(mate.UserId);
         // More than the city holds: refused.
@@ -472,6 +478,7 @@ public class JobsRealmTests
         Until(() => RealmStore.Instance.userMarches.GetValueOrDefault(carts.key)?.returning == true, session);
         Assert.Equal(mateFood + 500 - tax, mate.City["resources"]["2"].Value<long>("amount"));
         Assert.Equal(0UL, RealmStore.Instance.userMarches[carts.key].GetAccumulatedComponentSize(RealmComponentType.RESOURCE));
+        Until(() => !RealmStore.Instance.userMarches.ContainsKey(carts.key), session);
         Assert.Empty(session.LoggedExceptions);
     }
 
@@ -748,6 +755,7 @@ public class JobsRealmTests
         Assert.Null(Call((ok, failed) => HeroManager.GetHeroGamestate(EMBERWING, data => ok(), Failed(failed))));
         Assert.Equal(40, Dragon().experience);
         Assert.Contains("gone", Call((ok, failed) => NonessentialManager.GetWorldPveInstance(monster.objectId, p => ok(), Failed(failed))));
+        Until(() => !RealmStore.Instance.userMarches.ContainsKey(march.key), session);
         Assert.Empty(session.LoggedExceptions);
     }
 
@@ -1045,8 +1053,6 @@ public class JobsRealmTests
         Account mate = Rival(session, own.x + 2, own.y);
         int groupId = Send(session, mate, "game/group/create_group/", ("name", "Rallies"), ("tag", "RLY"), ("description", "we rally"),
             ("auto_accept_join", "True"), ("allow_join", "True"), ("use_points", "True"))["group_info"].Value<int>("group_id");
-        GroupManager.RequestJoin(groupId, null, null);
-        Assert.True(GameSession.RunUntil(() => GroupStore.Instance.isInGroup, 20));
         Account rival = Rival(session, own.x + 4, own.y);
         lock (session.Server.State)
         {
@@ -1059,8 +1065,9 @@ public class JobsRealmTests
             ("rally_duration", Singleton<ConfigStore>.Instance.GameConfig.val.rallyDurations.First()))
             .Value<int>("request_march_id");
 
-        // The clan's rally poll shows it, open to join.
-        SingletonBehaviour<PollController>.Instance.PerformClanRallyPoll(RealmStore.Instance);
+        // Joining the mate's clan, the game's clan rally poll shows it, open to join.
+        GroupManager.RequestJoin(groupId, null, null);
+        Assert.True(GameSession.RunUntil(() => GroupStore.Instance.isInGroup, 20));
         Activity rally = null;
         Assert.True(GameSession.RunUntil(() => (rally = RealmStore.Instance.activities.GetValueOrDefault(RealmObject.GetObjectKey((int)ActivityType.OFFENSIVE_REINFORCE, rallyId))) != null, 10));
         Assert.True(rally.AllowJoin);
