@@ -499,7 +499,7 @@ public class JobsSocialTests
 
     /// <summary>
     /// The player's troops attack a monster by their city, as the march dialog sends them, and get there
-    /// (the server's clock moves on); the realm poll of the place settles the fight. Answers the march.
+    /// (a near target: seconds); the game's own poll at the march's end settles the fight. Answers the march.
     /// </summary>
     private static March SlayAMonster(GameSession session)
     {
@@ -511,32 +511,27 @@ public class JobsSocialTests
         March march = null;
         WorldManager.SendUserOffensiveMarch(monster.objectType, monster.objectId, monster.x, monster.y, new List<int>(), troops, 0, null, packet => march = packet.RequestMarch);
         Assert.True(GameSession.RunUntil(() => march != null, 20), string.Join("\n", session.ServerLog));
-        Arrive(session, Me(session));
-        Browse(monster.x, monster.y);
-        Assert.True(GameSession.RunUntil(() => RealmStore.Instance.userMarches.GetValueOrDefault(march.key)?.returning == true, 10));
+        Until(() => RealmStore.Instance.userMarches.GetValueOrDefault(march.key)?.returning == true, session);
         return march;
     }
 
-    /// <summary>The server's clock moves on: the player's marches reach their targets now.</summary>
-    private static void Arrive(GameSession session, Account owner)
+    /// <summary>Time passes until the game's own poll at a march's end brings the change (a near target: seconds).</summary>
+    private static void Until(Func<bool> condition, GameSession session)
     {
-        lock (session.Server.State)
-        {
-            foreach (JObject sent in ((JObject)owner.Realm["marches"]).Properties().Select(p => p.Value))
-            {
-                int shift = sent.Value<int>("destination_time") - ServerState.Now;
-                foreach (string field in new[] { "source_time", "destination_time", "arrival_time", "departure_time" })
-                {
-                    sent[field] = sent.Value<int>(field) - shift;
-                }
-            }
-        }
+        Assert.True(GameSession.RunUntil(condition, 30), session.Trace);
     }
 
-    /// <summary>The realm poll of the map around (x, y), as the realm view asks when the camera moves there.</summary>
+    /// <summary>The map around (x, y), as the player goes to the realm and scrolls there: the realm view polls it as its camera moves.</summary>
     private static void Browse(int x, int y)
     {
-        Assert.True(SingletonBehaviour<PollController>.Instance.PerformWorldPoll(new RealmRange { Left = x - 3, Right = x + 3, Bottom = y - 3, Top = y + 3 }, true));
+        NavigationController navigation = NavigationController.Instance;
+        if (!navigation.inRealmView)
+        {
+            Assert.True(GameSession.RunUntil(() => !navigation.inTransition, 20));
+            KrakenScreenController.Instance.bottomHud.realmMenuButton.OnClick();
+            Assert.True(GameSession.RunUntil(() => navigation.currentState == NavigationController.NavigationState.IN_REALM && !navigation.inTransition, 30));
+        }
+        navigation.realmCameraController.CenterAt(x, y);
         Assert.True(GameSession.RunUntil(() => !RealmStore.Instance.Paused, 10));
     }
 
@@ -601,19 +596,23 @@ public class JobsSocialTests
         Assert.True(GameSession.RunUntil(() => GroupStore.Instance.isInGroup, 20), string.Join("\n", session.ServerLog));
         Account spy = session.Server.State.CreateAccount("Spy");
         Site city = RealmStore.Instance.UserCitySite;
+        lock (session.Server.State)
+        {
+            Jobs.RealmOf(owner)["x"] = city.x + 2;
+            Jobs.RealmOf(owner)["y"] = city.y;
+            Jobs.RealmOf(spy)["x"] = city.x + 1;
+            Jobs.RealmOf(spy)["y"] = city.y;
+        }
 
-        // Others' marches reach the city and ours the clan mate's; the realm poll settles them and what they left is pushed on the notices channel.
+        // Others' marches reach the city, then ours the clan mate's near by (seconds); the game's own poll at our march's end
+        // settles them, and what they left is pushed on the notices channel.
         As(session, owner, "game/world/send_user_resource_march", ("target_id", city.objectId), ("target_x", city.x), ("target_y", city.y), ("res1", 500));
         As(session, spy, "game/world/send_user_scouting_march", ("target_type", (int)SiteType.USER_CITY), ("target_id", city.objectId), ("target_x", city.x), ("target_y", city.y));
         Jobs.CityPosition(session.Server.State, owner, out int x, out int y);
         March reinforcement = null;
         WorldManager.SendUserDefensiveMarch((int)SiteType.USER_CITY, session.Server.State.CitySiteId(owner), x, y, new Dictionary<int, ulong> { { 5001, 10 } }, packet => reinforcement = packet.RequestMarch);
         Assert.True(GameSession.RunUntil(() => reinforcement != null, 20), string.Join("\n", session.ServerLog));
-        foreach (Account sender in new[] { owner, spy, Me(session) })
-        {
-            Arrive(session, sender);
-        }
-        Browse(city.x, city.y);
+        Until(() => RealmStore.Instance.userMarches.GetValueOrDefault(reinforcement.key)?.inSite == true, session);
         As(session, owner, "game/world/return_other_user_march", ("march_type", (int)reinforcement.marchType), ("march_id", reinforcement.objectId));
         Assert.True(GameSession.RunUntil(() => NoticeStore.Instance.notices.Values.Any(n => n.type == NoticeType.DEFENSIVE_REINFORCEMENT && n.fromUsername == owner.Username), 20));
         Notice scouted = null, received = null;

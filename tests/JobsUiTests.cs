@@ -45,12 +45,19 @@ public class JobsUiTests : IDisposable
         return reply.Body;
     }
 
-    /// <summary>Another player's city at (x, y), in view on the realm map.</summary>
+    /// <summary>Another player's city at (x, y), in view on the realm map as the player goes to the realm and scrolls there.</summary>
     private Site RivalCity(int x, int y)
     {
         Account rival = Player("Rival", x, y);
-        var range = new RealmRange { Left = x - 3, Right = x + 3, Bottom = y - 3, Top = y + 3 };
-        Assert.True(SingletonBehaviour<PollController>.Instance.PerformWorldPoll(range, true));
+        NavigationController navigation = NavigationController.Instance;
+        if (!navigation.inRealmView)
+        {
+            Assert.True(GameSession.RunUntil(() => !navigation.inTransition, 20));
+            KrakenScreenController.Instance.bottomHud.realmMenuButton.OnClick();
+            Assert.True(GameSession.RunUntil(() => navigation.currentState == NavigationController.NavigationState.IN_REALM && !navigation.inTransition, 30));
+        }
+        // The realm view polls the map around its camera as it moves there.
+        navigation.realmCameraController.CenterAt(x, y);
         var key = RealmObject.GetObjectKey((int)SiteType.USER_CITY, rival.UserId);
         Assert.True(GameSession.RunUntil(() => RealmStore.Instance.sites.ContainsKey(key), 10), session.Trace);
         return RealmStore.Instance.sites[key];
@@ -91,13 +98,13 @@ public class JobsUiTests : IDisposable
         Account mate = Player("Mate", own.x + 2, own.y);
         int groupId = Send(mate, "game/group/create_group/", ("name", "Rallies"), ("tag", "RLY"), ("description", "we rally"),
             ("auto_accept_join", "True"), ("allow_join", "True"), ("use_points", "True"))["group_info"].Value<int>("group_id");
-        GroupManager.RequestJoin(groupId, null, null);
-        Assert.True(GameSession.RunUntil(() => GroupStore.Instance.isInGroup, 20), session.Trace);
         Account rival = Player("Rival", own.x + 4, own.y);
         int rallyId = Send(mate, "game/world/send_user_offensive_march", ("target_type", 100), ("target_id", session.Server.State.CitySiteId(rival)),
             ("target_x", own.x + 4), ("target_y", own.y), ("heroes", "[]"), ("troops", "{\"5001\":100}"), ("departure_delay", 0), ("rally_duration", 300))
             .Value<int>("request_march_id");
-        SingletonBehaviour<PollController>.Instance.PerformClanRallyPoll(RealmStore.Instance);
+        // Joining the mate's clan, the game's clan rally poll shows it.
+        GroupManager.RequestJoin(groupId, null, null);
+        Assert.True(GameSession.RunUntil(() => GroupStore.Instance.isInGroup, 20), session.Trace);
         Activity rally = null;
         Assert.True(GameSession.RunUntil(() => (rally = RealmStore.Instance.activities.GetValueOrDefault(RealmObject.GetObjectKey((int)ActivityType.OFFENSIVE_REINFORCE, rallyId))) != null, 10), session.Trace);
         March initiator = RealmStore.Instance.marches[RealmObject.GetObjectKey((int)MarchType.USER_OFFENSIVE_STATIC, rallyId)];
@@ -142,10 +149,7 @@ public class JobsUiTests : IDisposable
         Assert.True(rally.delayed);
         Assert.True(session.Errors.Length == 0, session.Trace);
 
-        // The realm's next poll brings the rally back (its timer starts with its second update); the rally
-        // dialog, as the rallies list opens it, counts its wait down.
-        var range = new RealmRange { Left = own.x - 3, Right = own.x + 5, Bottom = own.y - 3, Top = own.y + 3 };
-        Assert.True(SingletonBehaviour<PollController>.Instance.PerformWorldPoll(range, true));
+        // The game, following its march, shows the rally; the rally dialog, as the rallies list opens it, counts its wait down.
         Activity reinforce = null;
         Assert.True(GameSession.RunUntil(() => (reinforce = RealmStore.Instance.activities.GetValueOrDefault(RealmObject.GetObjectKey((int)ActivityType.OFFENSIVE_REINFORCE, rally.objectId))) != null, 10), session.Trace);
         Activity combat = RealmStore.Instance.activities[RealmObject.GetObjectKey((int)ActivityType.COMBAT, rally.objectId)];
@@ -625,7 +629,7 @@ public class JobsUiTests : IDisposable
         setup.OnAttackPressed();
         March march = null;
         Assert.True(GameSession.RunUntil(() => (march = RealmStore.Instance.userMarches.Values.FirstOrDefault(m => m.destinationSiteObjectId == target.objectId)) != null, 10), session.Trace);
-        // The game goes to the realm to follow it.
+        // The game stays in the realm (where the rival's city was seen) to follow it.
         Assert.True(GameSession.RunUntil(() => NavigationController.Instance.currentState == NavigationController.NavigationState.IN_REALM && !NavigationController.Instance.inTransition, 30), session.Trace);
 
         // The HUD's activity button opens it: the march's row lists its troops, a line a kind, and counts its time left down.
