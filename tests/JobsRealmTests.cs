@@ -721,7 +721,6 @@ public class JobsRealmTests
 
         // In the realm, the monster, tapped, opens its preview, whose attack button opens the march dialog; its attack
         // (the dragon auto-filled, every spearman and archer chosen) sends the march.
-        ToTheRealm();
         NavigationController.Instance.realmCameraController.CenterAt(monster.x, monster.y);
         SiteController tapped = null;
         Assert.True(GameSession.RunUntil(() => RealmController.Instance.siteControllers.TryGetValue(monster.key, out tapped), 10));
