@@ -7,6 +7,7 @@ using System.Threading;
 using GameServerStandIn;
 using UnityEngine.SceneManagement;
 using UnityEngine.StandIn;
+using Xunit;
 
 /// <summary>
 /// One run of the game against the server stand-in (in-process on a free port), on a device whose data
@@ -104,6 +105,18 @@ public sealed class GameSession : IDisposable
             Thread.Sleep(5);
         }
         return false;
+    }
+
+    /// <summary>The bottom HUD's realm button, unless the realm is shown already: the realm view, once its transition is over.</summary>
+    public static void ToTheRealm()
+    {
+        NavigationController navigation = NavigationController.Instance;
+        if (!navigation.inRealmView)
+        {
+            Assert.True(RunUntil(() => !navigation.inTransition, 20));
+            KrakenScreenController.Instance.bottomHud.realmMenuButton.OnClick();
+            Assert.True(RunUntil(() => navigation.currentState == NavigationController.NavigationState.IN_REALM && !navigation.inTransition, 30));
+        }
     }
 
     /// <summary>A finger on the screen, a frame at each point: down at the first, moved to each next one, lifted at the last.</summary>

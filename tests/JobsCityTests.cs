@@ -70,6 +70,17 @@ public class JobsCityTests : IDisposable
         return KrakenScreenController.Instance.cityMenu.buttonParent.GetComponentsInChildren<CityContextControlButton>().Single(b => b.buttonTextView.text == text);
     }
 
+    /// <summary>The plot's menu's upgrade, confirmed; the plot tapped again, its menu shows the upgrade's timer.</summary>
+    private void UpgradeFromItsMenu(int land)
+    {
+        Tap(land);
+        MenuButton("Upgrade").OnClick();
+        Shown<BuildingActionDialogController>().OnUpgradeConfirmed();
+        Assert.True(GameSession.RunUntil(() => LandStore.Instance.userConstructions.ContainsKey(land), 20), session.Trace);
+        Tap(-1);
+        Tap(land);
+    }
+
     /// <summary>The speed-up tab of the inventory dialog a timer button opened.</summary>
     private SpeedupInventoryController SpeedupInventory()
     {
@@ -381,12 +392,7 @@ public class JobsCityTests : IDisposable
         // The town hall's upgrade, and the help its timer button asks for from the plot's menu.
         void UpgradeAndTapItsTimer(int land)
         {
-            Tap(land);
-            MenuButton("Upgrade").OnClick();
-            Shown<BuildingActionDialogController>().OnUpgradeConfirmed();
-            Assert.True(GameSession.RunUntil(() => LandStore.Instance.userConstructions.ContainsKey(land), 20), session.Trace);
-            Tap(-1);
-            Tap(land);
+            UpgradeFromItsMenu(land);
             KrakenScreenController.Instance.cityMenu.upgradeSpeedupButton.OnClick();
         }
         UpgradeAndTapItsTimer(1);
@@ -512,12 +518,7 @@ public class JobsCityTests : IDisposable
         foreach (int land in new[] { 2, 5 })
         {
             Tap(-1);
-            Tap(land);
-            MenuButton("Upgrade").OnClick();
-            Shown<BuildingActionDialogController>().OnUpgradeConfirmed();
-            Assert.True(GameSession.RunUntil(() => LandStore.Instance.userConstructions.ContainsKey(land), 20), session.Trace);
-            Tap(-1);
-            Tap(land);
+            UpgradeFromItsMenu(land);
             Assert.NotEqual("FREE!", timer.tmpContent.text);
             Assert.True(GameSession.RunUntil(() => timer.tmpContent.text == "FREE!", 20), timer.tmpContent.text);
             timer.OnClick();

@@ -48,10 +48,7 @@ public class JobsRealmTests
     /// <summary>The map around (x, y), as the player goes to the realm and scrolls there: the realm view polls it as its camera moves.</summary>
     private static void Browse(int x, int y)
     {
-        if (!NavigationController.Instance.inRealmView)
-        {
-            ToTheRealm();
-        }
+        ToTheRealm();
         NavigationController.Instance.realmCameraController.CenterAt(x, y);
         Assert.True(GameSession.RunUntil(() => !RealmStore.Instance.Paused, 10));
     }
@@ -1138,14 +1135,6 @@ public class JobsRealmTests
         Assert.Equal(troops - 20, CityTroops(SPEARMAN));
         Assert.Single((JObject)Me(session).Realm["marches"]);
         Assert.Empty(session.LoggedExceptions);
-    }
-    /// <summary>The bottom HUD's realm button: the realm view, once its transition is over.</summary>
-    private static void ToTheRealm()
-    {
-        NavigationController navigation = NavigationController.Instance;
-        Assert.True(GameSession.RunUntil(() => !navigation.inTransition, 20));
-        KrakenScreenController.Instance.bottomHud.realmMenuButton.OnClick();
-        Assert.True(GameSession.RunUntil(() => navigation.currentState == NavigationController.NavigationState.IN_REALM && !navigation.inTransition, 30));
     }
 
     [Fact]

@@ -524,14 +524,8 @@ public class JobsSocialTests
     /// <summary>The map around (x, y), as the player goes to the realm and scrolls there: the realm view polls it as its camera moves.</summary>
     private static void Browse(int x, int y)
     {
-        NavigationController navigation = NavigationController.Instance;
-        if (!navigation.inRealmView)
-        {
-            Assert.True(GameSession.RunUntil(() => !navigation.inTransition, 20));
-            KrakenScreenController.Instance.bottomHud.realmMenuButton.OnClick();
-            Assert.True(GameSession.RunUntil(() => navigation.currentState == NavigationController.NavigationState.IN_REALM && !navigation.inTransition, 30));
-        }
-        navigation.realmCameraController.CenterAt(x, y);
+        ToTheRealm();
+        NavigationController.Instance.realmCameraController.CenterAt(x, y);
         Assert.True(GameSession.RunUntil(() => !RealmStore.Instance.Paused, 10));
     }
 

@@ -49,15 +49,9 @@ public class JobsUiTests : IDisposable
     private Site RivalCity(int x, int y)
     {
         Account rival = Player("Rival", x, y);
-        NavigationController navigation = NavigationController.Instance;
-        if (!navigation.inRealmView)
-        {
-            Assert.True(GameSession.RunUntil(() => !navigation.inTransition, 20));
-            KrakenScreenController.Instance.bottomHud.realmMenuButton.OnClick();
-            Assert.True(GameSession.RunUntil(() => navigation.currentState == NavigationController.NavigationState.IN_REALM && !navigation.inTransition, 30));
-        }
+        ToTheRealm();
         // The realm view polls the map around its camera as it moves there.
-        navigation.realmCameraController.CenterAt(x, y);
+        NavigationController.Instance.realmCameraController.CenterAt(x, y);
         var key = RealmObject.GetObjectKey((int)SiteType.USER_CITY, rival.UserId);
         Assert.True(GameSession.RunUntil(() => RealmStore.Instance.sites.ContainsKey(key), 10), session.Trace);
         return RealmStore.Instance.sites[key];
