@@ -60,9 +60,10 @@ namespace GameServerStandIn
             server.Route("game/item/speedup_troop_healing/", r => City.SpeedupToken(state, r, "healing", 0));
 
             // J12 clan help on timers.
-            City.Pushes.AddOrUpdate(state, (account, payload) => PushToPlayer(server, account, payload));
-            server.Route("game/timer/request_timer_helps/", r => City.RequestHelp(state, r, (account, payload) => PushToPlayer(server, account, payload)));
-            server.Route("game/timer/send_timer_helps/", r => City.SendHelps(state, r, (account, payload) => PushToPlayer(server, account, payload)));
+            Action<Account, JObject> push = (account, payload) => PushToPlayer(server, account, payload);
+            City.Pushes.AddOrUpdate(state, push);
+            server.Route("game/timer/request_timer_helps/", r => City.RequestHelp(state, r, push));
+            server.Route("game/timer/send_timer_helps/", r => City.SendHelps(state, r, push));
             // A helped timer of a player whose game is not open ends on its own: settled then, its request goes from the mates' lists.
             server.Tick += () =>
             {
@@ -288,6 +289,12 @@ namespace GameServerStandIn
                 total = Math.Min(total, Math.Max(have, cap.Value));
             }
             resource["amount"] = Math.Floor(total);
+        }
+
+        /// <summary>The whole seconds left until a completion date, cut from the exact time, as the client's timer counts them.</summary>
+        public static long SecondsLeft(int completionDate)
+        {
+            return (long)(completionDate - DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() / 1000.0);
         }
 
         /// <summary>
@@ -1133,9 +1140,7 @@ namespace GameServerStandIn
             Account account = r.User;
             Changes changes = Settle(state, account);
             JObject running = Running(account, timer, id);
-            // The whole seconds left, cut from the exact time, as the client's timer counts them.
-            long left = (long)(running.Value<int>("completion_date") - DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() / 1000.0);
-            PayPoints(account, SpeedupPrice(state, account, left, timer != "training" && timer != "healing"));
+            PayPoints(account, SpeedupPrice(state, account, SecondsLeft(running.Value<int>("completion_date")), timer != "training" && timer != "healing"));
             changes.Bank = true;
             Finish(state, account, timer, id, changes);
             return Answer(state, account, changes);

@@ -2239,7 +2239,7 @@ namespace GameServerStandIn
                 {
                     throw new GameError("That craft is done.", "crafting_not_found");
                 }
-                TakePoints(state, user, City.SpeedupPrice(state, user, (long)(crafting.Value<int>("completion_date") - DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() / 1000.0)));
+                TakePoints(state, user, City.SpeedupPrice(state, user, City.SecondsLeft(crafting.Value<int>("completion_date"))));
                 crafting["completion_date"] = ServerState.Now;
                 JObject answer = EquipmentAnswer(state, user);
                 answer["bank_account"] = user.City["bank_account"].DeepClone();
@@ -2277,7 +2277,7 @@ namespace GameServerStandIn
                 }
                 else
                 {
-                    TakePoints(state, user, City.SpeedupPrice(state, user, (long)(timer.Value<int>("completion_date") - DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() / 1000.0)));
+                    TakePoints(state, user, City.SpeedupPrice(state, user, City.SecondsLeft(timer.Value<int>("completion_date"))));
                     timer["completion_date"] = ServerState.Now;
                 }
                 JObject answer = HeroAnswer(state, user);
