@@ -450,6 +450,20 @@ public class JobsCityTests : IDisposable
         Assert.True(GameSession.RunUntil(() => TimerStore.Instance.groupHelpRequests.Count == 1, 20), session.Trace);
         Assert.True(GameSession.RunUntil(() => TimerStore.Instance.groupHelpRequests.Count == 0, 20), session.Trace);
         Assert.False(session.ServerLog.Any(l => l.StartsWith("game/timer/get_timer_help_requests/")), session.Trace);
+        // The mate's 21 riders (past its barracks' second level, raised with jewels) ask for help; five more mates use up
+        // its helps before the training ends: the request leaves the player's list too.
+        CallAs(mate, "game/city/start_building_construction/", ("land_id", 3), ("building_id", 1003), ("building_level", 2), ("use_points", "True"));
+        CallAs(mate, "game/city/speedup_building_construction/", ("land_id", 3));
+        CallAs(mate, "game/purchase/buy_troops/", ("troop_id", 5003), ("amount", 21));
+        CallAs(mate, "game/timer/request_timer_helps/", ("timer_type", 2));
+        Assert.True(GameSession.RunUntil(() => TimerStore.Instance.groupHelpRequests.Count == 1, 20), session.Trace);
+        foreach (Account helper in Enumerable.Range(1, 5).Select(n => session.Server.State.CreateAccount("Helper" + n)))
+        {
+            CallAs(helper, "game/group/request_join/", ("group_id", GroupStore.Instance.groupInfo.val.ActiveGroupId));
+            CallAs(helper, "game/timer/send_timer_helps/");
+        }
+        Assert.NotNull(mate.City["troop_training"] as JObject);
+        Assert.True(GameSession.RunUntil(() => TimerStore.Instance.groupHelpRequests.Count == 0, 20), session.Trace);
 
         // The academy's upgrade asks for help in turn; then its timer button opens the speed-ups.
         Tap(-1);

@@ -1323,8 +1323,8 @@ namespace GameServerStandIn
         public static readonly ConditionalWeakTable<ServerState, Action<Account, JObject>> Pushes = new ConditionalWeakTable<ServerState, Action<Account, JObject>>();
 
         /// <summary>
-        /// A timer's end drops its help request; the answer tells the client it is gone, and the
-        /// clan's other members are pushed it as null, as they were pushed the ask.
+        /// A timer's end, or its request's used-up helps, drops its help request; the answer tells the
+        /// client it is gone, and the clan's other members are pushed it as null, as they were pushed the ask.
         /// </summary>
         private static void DropHelpRequest(ServerState state, Account account, string timer, Changes changes)
         {
@@ -1347,7 +1347,7 @@ namespace GameServerStandIn
         /// Helps one clan mate's request (recipient_id, timer_type, slot), or, without them, every
         /// request of the clan the helper may help: once a request, never one's own, until it is
         /// full. Each help takes 1% of the timer's length off it, at least a minute; the helped
-        /// player is pushed the timer and the request. One help answers the request it changed; a
+        /// player is pushed the timer and the request, the other mates a full request as dropped. One help answers the request it changed; a
         /// help to all answers every open request of the clan, as the client clears its list for it.
         /// </summary>
         public static JObject SendHelps(ServerState state, Request r, Action<Account, JObject> push)
@@ -1397,7 +1397,7 @@ namespace GameServerStandIn
                 }
                 if (over)
                 {
-                    HelpRequests(recipient).Remove(pick.Name);
+                    DropHelpRequest(state, recipient, timer, changes);
                 }
                 delta[pick.Name] = over ? JValue.CreateNull() : request.DeepClone();
                 JObject pushed = Answer(state, recipient, changes);
