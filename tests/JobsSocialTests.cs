@@ -646,6 +646,9 @@ public class JobsSocialTests
         Account rival = session.Server.State.CreateAccount("Rival");
         Account scout = session.Server.State.CreateAccount("Raider");
         session.Server.State.CreateAccount("Ranger");
+        // The rival raises its town hall to the level that gives a hirer more in biome 4.
+        As(session, rival, "game/city/start_building_construction/", ("land_id", 1), ("building_id", 1001), ("building_level", 3), ("use_points", "True"));
+        As(session, rival, "game/city/speedup_building_construction/", ("land_id", 1));
         Func<float> gold = () => ResourceStore.Instance.serverResources[(int)ResourceType.GOLD].amount;
         float start = gold();
 
@@ -663,6 +666,11 @@ public class JobsSocialTests
         string names = string.Concat(Enumerable.Range(0, 2).Select(row => ((AllyDialogAllyItemController)dialog.searchTab.tableView.GetCellAtRow(row)).username.text));
         Assert.Contains("Rival", names);
         Assert.Contains("Raider", names);
+        // Each row shows the biome bonuses its player's own attributes give a hirer.
+        var rows = Enumerable.Range(0, 2).Select(row => (AllyDialogAllyItemController)dialog.searchTab.tableView.GetCellAtRow(row)).ToList();
+        AllyDialogAllyItemController rivalRow = rows.Single(c => c.username.text.Contains("Rival"));
+        Assert.Equal(new[] { "+5%", "+10%", "+5%" }, new[] { rivalRow.bonusOne, rivalRow.bonusTwo, rivalRow.bonusThree }.Select(b => b.statText));
+        Assert.Equal("+5%", rows.Single(c => c.username.text.Contains("Raider")).bonusTwo.statText);
         for (int row = 0; row < 2; row++)
         {
             ((AllyDialogAllyItemController)dialog.searchTab.tableView.GetCellAtRow(row)).OnHireButtonClicked();
@@ -676,6 +684,12 @@ public class JobsSocialTests
         Assert.Equal(2, AllyStore.Instance.Stats.count);
         Assert.True(GameSession.RunUntil(() => gold() == start - 2000, 20));
         Assert.Contains(rival.Notices, n => n.Value<int>("type") == 5);
+        // The own tab's header sums what the two give: biome 4's bonus and the resource bonus under the town hall's cap.
+        Tap(dialog.ownTab.tab);
+        AllyDialogStatsItemController header = null;
+        Assert.True(GameSession.RunUntil(() => (header = dialog.ownTab.tableView.GetCellAtRow(0) as AllyDialogStatsItemController) != null, 20), session.Trace);
+        Assert.Equal("+15%", header.biome2Bonus.statText);
+        Assert.Equal("+10%/+20%", header.resourceBonus.statText);
 
         // Dropped after the refund is shown (half of what was paid back).
         long refund = 0;

@@ -1417,12 +1417,26 @@ namespace GameServerStandIn
             };
             for (int biome = 1; biome <= 8; biome++)
             {
-                ally["biome" + biome + "_attack_multiplier"] = 0;
+                ally["biome" + biome + "_attack_multiplier"] = AllyGiven(state, account, biome);
             }
             return ally;
         }
 
-        /// <summary>AllyStatsInfo: how many allies the player holds and what they cost (leaving out one being hired away).</summary>
+        /// <summary>
+        /// What a player gives its hirer as an ally in a biome's attack, in percent: its ally_stats_given_bonus
+        /// and the biome's per_biome_ally_stats_given_bonus_N (the player's own attributes, not the hirer's).
+        /// </summary>
+        static int AllyGiven(ServerState state, Account ally, int biome)
+        {
+            return (int)(City.Attribute(state, ally, "ally_stats_given_bonus") + City.Attribute(state, ally, "per_biome_ally_stats_given_bonus_" + biome));
+        }
+
+        /// <summary>
+        /// AllyStatsInfo: how many allies the player holds and what they cost (leaving out one being hired away),
+        /// and what they give: each biome's attack the sum of theirs, which the client raises itself by the
+        /// holder's ally_stats_gained bonuses (general and the biome's) as its march power does; the resource
+        /// bonus the sum of their ally_stats_given_bonus raised so by the holder (the client caps it only).
+        /// </summary>
         static JObject AllyStats(ServerState state, Account owner, Account except = null)
         {
             var allies = AlliesOf(state, owner, except).ToList();
@@ -1430,11 +1444,11 @@ namespace GameServerStandIn
             {
                 ["count"] = allies.Count,
                 ["total_cost"] = allies.Sum(a => AllyRecord(state, a).Value<long>("paid")),
-                ["resource_bonus"] = 0,
+                ["resource_bonus"] = City.Query(state, owner, "ally_stats_gained", allies.Sum(a => City.Attribute(state, a, "ally_stats_given_bonus"))),
             };
             for (int biome = 1; biome <= 8; biome++)
             {
-                stats["biome" + biome + "_attack_multiplier"] = 0;
+                stats["biome" + biome + "_attack_multiplier"] = allies.Sum(a => AllyGiven(state, a, biome));
             }
             owner.City["ally_stats_info"] = stats;
             return (JObject)stats.DeepClone();
