@@ -615,7 +615,7 @@ public class JobsMetaTests
         using var session = new GameSession();
         session.BootToCity();
         // The studio links its startup notice to its news page.
-        var notice = (JObject)session.Server.State.Seed["startup_notice"]["notice"];
+        var notice = (JObject)session.Server.State.Seed["startup_notices"][0]["notice"];
         session.Stop();
         session.Boot();
         var opened = new System.Collections.Generic.List<string>();
@@ -646,14 +646,21 @@ public class JobsMetaTests
         Assert.NotEqual(0, PreferenceStore.Instance.lastReviewDate);
         Assert.Empty(session.Errors);
 
-        // A restart action starts the game over, the notice (seen once) not shown again.
+        // A restart action starts the game over; the studio's next notice shows then, its goto button sending the request its action names, which the server answers.
         session.ClearServerLog();
         new StartupNotice { type = 1, url = "action://restart?{}" }.GotoAction();
+        Assert.True(GameSession.RunUntil(() => (shown = UnityEngine.Object.FindObjectOfType<NotificationModalController>()) != null && shown.gotoButton.gameObject.activeSelf
+            && shown.gotoButtonText.text == "Send for them", 30));
+        shown.gotoButton.onClick.Invoke();
+        Assert.True(GameSession.RunUntil(() => session.Answered("game/duration_quests/get_quests/"), 20), session.Trace);
+        GameSession.AcceptStartupNotice();
         Assert.True(GameSession.RunUntil(() => session.Answered("game/auth/login/") && session.Answered("game/poll/notices/"), 30));
-        Assert.Null(UnityEngine.Object.FindObjectOfType<NotificationModalController>());
+
+        // Each notice seen once, the next start shows none.
         session.ClearServerLog();
         KrakenApplication.Instance.Restart();
         Assert.True(GameSession.RunUntil(() => session.Answered("game/auth/login/") && session.Answered("game/poll/notices/"), 30));
+        Assert.Null(UnityEngine.Object.FindObjectOfType<NotificationModalController>());
     }
 
     /// <summary>A building's next level, as its dialog's upgrade and speed-up buttons have it built.</summary>

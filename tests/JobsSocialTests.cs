@@ -417,6 +417,13 @@ public class JobsSocialTests
         Assert.Equal("Tidewarden", Me(session).Username);
         Assert.Equal(100, BankStore.Instance.bankAccountAmounts[2]);
         Assert.Empty(session.LoggedExceptions);
+
+        // The stage ends with the name chosen, told to the server: the next start asks no more.
+        Assert.True(GameSession.RunUntil(() => Me(session).City["tutorial"]["2"]?["1"] != null, 20), session.Trace);
+        session.Stop();
+        session.BootToCity(startupNotice: true, nameDialog: true);
+        Assert.False(GameSession.RunUntil(() => UnityEngine.Object.FindObjectOfType<NameChangeDialogController>()?.gameObject.activeInHierarchy == true, 5));
+        Assert.Equal("Tidewarden", UserStore.Instance.gameUser.username);
     }
 
     [Fact]

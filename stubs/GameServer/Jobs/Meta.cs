@@ -883,19 +883,20 @@ namespace GameServerStandIn
         #region Startup notice (J39)
 
         /// <summary>
-        /// The seed's startup notice (its id, then the notice as the client reads it) goes with a
-        /// sign-in of a player who has not had it yet, once: a new player meets it on a later start,
-        /// not on the sign-up.
+        /// The seed's startup notices (each its id, then the notice as the client reads it), in order
+        /// of their ids, go one a sign-in to a player who has not had them yet, each once: a new player
+        /// meets the first on a later start, not on the sign-up, and the next on the start after the
+        /// one that brought it (the client tells no more than that it signed in again).
         /// </summary>
         public static JObject WithStartupNotice(ServerState state, Account account, JObject packet)
         {
-            var notice = state.Seed["startup_notice"] as JObject;
             if (!(state.Shared["startup_notices_shown"] is JObject shown))
             {
                 state.Shared["startup_notices_shown"] = shown = new JObject();
             }
             string userId = account.UserId.ToString();
-            if (notice != null && (shown.Value<int?>(userId) ?? 0) < notice.Value<int>("id"))
+            JToken notice = state.Seed["startup_notices"].FirstOrDefault(n => n.Value<int>("id") > (shown.Value<int?>(userId) ?? 0));
+            if (notice != null)
             {
                 shown[userId] = notice.Value<int>("id");
                 packet["startup_notice"] = notice["notice"].DeepClone();
