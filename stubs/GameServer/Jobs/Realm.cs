@@ -756,7 +756,7 @@ namespace GameServerStandIn
                     ["owner_group_id"] = GroupId(user),
                     ["owner_group_name"] = GroupTag(user),
                     ["name"] = user.Username,
-                    ["description"] = monster != null ? monster.Value<string>("name") + ",,,," : Description(target, targetX, targetY),
+                    ["description"] = monster != null ? monster.Value<string>("name") + ",,,," : Description(target, targetX, targetY, marchType == MARCH_DEFENSIVE ? state.CitySiteId(target) : (int?)null),
                     ["level"] = level,
                     ["size"] = (ulong)troops.Sum(t => (decimal)t.Value),
                     ["state"] = 0,
@@ -801,11 +801,11 @@ namespace GameServerStandIn
                 return packet;
             }
 
-            /// <summary>The target's name, clan id, clan tag, activity id and initiator id, as the client splits them.</summary>
-            private static string Description(Account target, int x, int y)
+            /// <summary>The target's name, clan id, clan tag, activity id (a reinforcement's: the city's site) and initiator id, as the client splits them.</summary>
+            private static string Description(Account target, int x, int y, int? activity)
             {
                 string name = target == null ? "(" + x + "," + y + ")" : target.Username;
-                return string.Join(",", name, GroupId(target ?? new Account { City = new JObject() })?.ToString() ?? string.Empty, target == null ? string.Empty : GroupTag(target) ?? string.Empty, string.Empty, string.Empty);
+                return string.Join(",", name, GroupId(target ?? new Account { City = new JObject() })?.ToString() ?? string.Empty, target == null ? string.Empty : GroupTag(target) ?? string.Empty, activity?.ToString() ?? string.Empty, string.Empty);
             }
 
             /// <summary>The slowest troop sets the pace; a march without troops goes at the base pace.</summary>
