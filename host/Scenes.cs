@@ -296,6 +296,8 @@ namespace Host
             { "[UI]_TaskListDialog", new[] { "TaskListDialogController" } },
             { "[UI]_CityDefenceDialog", new[] { "CityDefenceDialogController" } },
             { "[UI]_TroopActivityDialog", new[] { "TroopActivityDialogController" } },
+            // The timer quests (the city's and the clan's, in tabs).
+            { "[UI]_TimerQuestDialog", new[] { "TimerQuestDialogController" } },
             // The dragon spire (its carousel), a relic slot's modal, the stones to set (its grid), an upgraded stone's reveal, and
             // the seed's dragon egg in the spire, hatched by its animator and drawn through the UI's
             // material renderer.
@@ -819,6 +821,37 @@ namespace Host
                 var detail = prefab.GetComponent<CompetitionDetailDialogController>();
                 Tabs(detail, null, detail.infoTab, detail.clanTab, detail.leaderboardTab);
             };
+            // The tabs of the city defence, the troop activity (marches and rallies, and in each view its own two, in a group
+            // on the view, sharing the view's table) and the timer quests (the city's on, as the dialog takes it; each tab's
+            // look follows its toggle; each view holds its list), each tab's toggle joined to its own handler.
+            settings["[UI]_CityDefenceDialog"] = prefab =>
+            {
+                var defence = prefab.GetComponent<CityDefenceDialogController>();
+                Tabs(defence, null, (defence.overviewTab.tab, "ShowOverview"), (defence.reinforcementsTab.tab, "ShowReinforcements"));
+            };
+            settings["[UI]_TroopActivityDialog"] = prefab =>
+            {
+                var activity = prefab.GetComponent<TroopActivityDialogController>();
+                Tabs(activity, null, (activity.marchesTab.tab, "ShowMarches"), (activity.ralliesTab.tab, "ShowRallies"));
+                Tabs(activity, activity.marchesView.AddComponent<UnityEngine.UI.ToggleGroup>(), (activity.myMarchesTab.tab, "ShowMyMarches"), (activity.enemyMarchesTab.tab, "ShowEnemyMarches"));
+                Tabs(activity, activity.ralliesView.AddComponent<UnityEngine.UI.ToggleGroup>(), (activity.clanRalliesTab.tab, "ShowClanRallies"), (activity.enemyRalliesTab.tab, "ShowEnemyRallies"));
+                activity.myMarchesTab.tableView.transform.SetParent(activity.marchesView.transform, false);
+                activity.enemyMarchesTab.tableView = activity.myMarchesTab.tableView;
+                activity.clanRalliesTab.tableView.transform.SetParent(activity.ralliesView.transform, false);
+                activity.enemyRalliesTab.tableView = activity.clanRalliesTab.tableView;
+            };
+            settings["[UI]_TimerQuestDialog"] = prefab =>
+            {
+                var quests = prefab.GetComponent<TimerQuestDialogController>();
+                quests.cityTimerQuestTab.tab = quests.cityTimerQuestToggle;
+                quests.clanTimerQuestTab.tab = quests.clanTimerQuestToggle;
+                quests.cityTimerQuestToggle.isOn = true;
+                quests.cityRefreshTimerMount.SetParent(quests.cityView.transform, false);
+                quests.cityQuestMount.SetParent(quests.cityView.transform, false);
+                quests.clanRefreshTimerMount.SetParent(quests.clanView.transform, false);
+                quests.clanQuestMount.SetParent(quests.clanView.transform, false);
+                Tabs(quests, null, (quests.cityTimerQuestToggle, "ShowCityTimerQuests"), (quests.clanTimerQuestToggle, "ShowClanTimerQuests"));
+            };
             // The coordinate search's inputs show the view's centre as their placeholder, a text of their own.
             settings["[UI]_CoordinateDialog"] = prefab =>
             {
@@ -994,7 +1027,7 @@ namespace Host
         /// A dialog's tab toggles, each joined to the dialog's tab handler, in one group: the dialog's own tab bar (the toggles
         /// on it, shown and hidden with it), or with none a group of their own.
         /// </summary>
-        private static void Tabs(MonoBehaviour dialog, UnityEngine.UI.ToggleGroup bar, params UnityEngine.UI.Toggle[] tabs)
+        private static DialogTabs Tabs(MonoBehaviour dialog, UnityEngine.UI.ToggleGroup bar, params UnityEngine.UI.Toggle[] tabs)
         {
             UnityEngine.UI.ToggleGroup group = bar ?? dialog.gameObject.AddComponent<UnityEngine.UI.ToggleGroup>();
             foreach (UnityEngine.UI.Toggle tab in tabs)
@@ -1008,6 +1041,13 @@ namespace Host
             var joined = dialog.gameObject.AddComponent<DialogTabs>();
             joined.dialog = dialog;
             joined.tabs = tabs;
+            return joined;
+        }
+
+        /// <summary>A dialog's tab toggles in one group, as above, each joined to the dialog's own handler of its tab (one without arguments).</summary>
+        private static void Tabs(MonoBehaviour dialog, UnityEngine.UI.ToggleGroup bar, params (UnityEngine.UI.Toggle tab, string handler)[] tabs)
+        {
+            Tabs(dialog, bar, tabs.Select(tab => tab.tab).ToArray()).handlers = tabs.Select(tab => tab.handler).ToArray();
         }
 
         private static ScrollViewController Paged(Component dialog, string field = "scrollView")

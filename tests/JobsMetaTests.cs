@@ -551,15 +551,20 @@ public class JobsMetaTests
         Assert.Equal(gold + 300, Gold());
         Assert.False(adventures.FindQuest(QuestType.CITY_TIMER_QUEST, id).Displayable);
 
-        // In a clan, the dialog's clan tab lists the clan's adventures, whose start button takes the clan's slot.
+        // In a clan, the dialog's clan tab, tapped (the city's then off), lists the clan's adventures, whose start button takes
+        // the clan's slot; the city's tab, tapped back, lists the city's again.
         GroupManager.CreateGroup("Deep Ones", "DEEP", "from below", true, true, true, data => GroupService.RefreshUserGroupStatus(), null);
         Assert.True(GameSession.RunUntil(() => Singleton<GroupStore>.Instance.isInGroup, 20), session.Trace);
-        Shown<TimerQuestDialogController>().ShowClanTimerQuests();
+        TimerQuestDialogController dialog = Shown<TimerQuestDialogController>();
+        Tap(dialog.clanTimerQuestToggle);
+        Assert.True(dialog.clanTimerQuestToggle.isOn && !dialog.cityTimerQuestToggle.isOn);
         TimerQuestViewController caravan = null;
-        Assert.True(GameSession.RunUntil(() => (caravan = Adventure("Guard the caravan together")) != null, 5), session.Trace);
+        Assert.True(GameSession.RunUntil(() => (caravan = Adventure("Guard the caravan together")) != null && Adventure("Make the road to the hills safe") == null, 5), session.Trace);
         caravan.OnStartQuest();
         Assert.True(GameSession.RunUntil(() => adventures.QuestInfo.clanQuests.Single().Started, 20), session.Trace);
         Assert.Equal(0, adventures.QuestInfo.ClanQuestSlotsRemaining);
+        Tap(dialog.cityTimerQuestToggle);
+        Assert.True(dialog.cityTimerQuestToggle.isOn && !dialog.clanTimerQuestToggle.isOn && Adventure("Make the road to the hills safe") != null && Adventure("Guard the caravan together") == null);
         Assert.Empty(session.LoggedExceptions);
     }
 

@@ -107,6 +107,12 @@ public class JobsUiTests : IDisposable
         KrakenScreenController.Instance.bottomHud.troopActivityButton.OnButtonClick();
         TroopActivityDialogRallyItemController row = null;
         Assert.True(GameSession.RunUntil(() => (row = Shown<TroopActivityDialogController>().GetComponentInChildren<TroopActivityDialogRallyItemController>()) != null, 5), session.Trace);
+        // The enemies' rallies tab, tapped, holds none of it; the clan's, tapped again, lists it.
+        TroopActivityDialogController activity = Shown<TroopActivityDialogController>();
+        Tap(activity.enemyRalliesTab.tab);
+        Assert.True(GameSession.RunUntil(() => activity.GetComponentInChildren<TroopActivityDialogRallyItemController>() == null, 2) && !activity.clanRalliesTab.isOn, session.Trace);
+        Tap(activity.clanRalliesTab.tab);
+        Assert.True(GameSession.RunUntil(() => (row = activity.GetComponentInChildren<TroopActivityDialogRallyItemController>()) != null, 2) && !activity.enemyRalliesTab.isOn, session.Trace);
         row.OnViewButtonClicked();
         TroopActivityRallyInfoDialogController info = Shown<TroopActivityRallyInfoDialogController>();
         Assert.True(GameSession.RunUntil(() => info.rallyAction.text == initiator.shortAction, 2), session.Trace);
@@ -400,6 +406,41 @@ public class JobsUiTests : IDisposable
         Assert.Empty(session.LoggedExceptions);
     }
 
+    [Fact]
+    public void AClanMatesReinforcementsToastOpensTheCityDefencesReinforcementsWhoseTabFromTheWallsBubbleListsItToSendBack()
+    {
+        Site own = RealmStore.Instance.UserCitySite;
+        Account mate = Player("Mate", own.x + 2, own.y);
+        int groupId = Send(mate, "game/group/create_group/", ("name", "Wardens"), ("tag", "WRD"), ("description", "we guard"),
+            ("auto_accept_join", "True"), ("allow_join", "True"), ("use_points", "True"))["group_info"].Value<int>("group_id");
+        GroupManager.RequestJoin(groupId, null, null);
+        Assert.True(GameSession.RunUntil(() => GroupStore.Instance.isInGroup, 20), session.Trace);
+        int marchId = Send(mate, "game/world/send_user_defensive_march", ("target_type", 100), ("target_id", own.objectId), ("target_x", own.x), ("target_y", own.y),
+            ("heroes", "[]"), ("troops", "{\"5001\":100}"), ("departure_delay", 0)).Value<int>("request_march_id");
+        RealmKey key = RealmObject.GetObjectKey((int)MarchType.USER_DEFENSIVE, marchId);
+        Func<CityDefenceDialogController, TableViewMarchItemController> row = dialog =>
+            dialog.GetComponentsInChildren<TableViewMarchItemController>().FirstOrDefault(r => r.March != null && r.March.key.Equals(key));
+
+        // Its toast, tapped, opens the city defence on its reinforcements, listing it.
+        KrakenToastOverlayController toast = KrakenScreenController.Instance.toastOverlay;
+        Assert.True(GameSession.RunUntil(() => toast.toastWrapper.activeSelf && toast.toastTitle.text == "Incoming Defensive Reinforcements", 20), toast.toastTitle.text + session.Trace);
+        toast.OnToastClick();
+        CityDefenceDialogController defence = Shown<CityDefenceDialogController>();
+        Assert.True(GameSession.RunUntil(() => row(defence) != null, 5) && defence.reinforcementsTab.isOn && !defence.overviewTab.isOn, session.Trace);
+        defence.OnBackButtonClicked();
+
+        // From the wall's bubble it opens on its overview; a tap on the reinforcements tab lists the stationed
+        // reinforcement, whose row's send back button sends it home.
+        Assert.True(GameSession.RunUntil(() => RealmStore.Instance.marches.GetValueOrDefault(key)?.inSite == true, 20), session.Trace);
+        Assert.True(Shown<WallContextBubble>().OnClick());
+        Assert.True(GameSession.RunUntil(() => (defence = UnityEngine.Object.FindObjectOfType<CityDefenceDialogController>()) != null && defence.gameObject.activeInHierarchy && defence.overviewTab.isOn && row(defence) == null, 5), session.Trace);
+        Tap(defence.reinforcementsTab.tab);
+        Assert.True(GameSession.RunUntil(() => row(defence) != null, 5) && defence.reinforcementsTab.isOn && !defence.overviewTab.isOn, session.Trace);
+        row(defence).OnSendbackButtonClicked();
+        Assert.True(GameSession.RunUntil(() => RealmStore.Instance.marches.GetValueOrDefault(key)?.returning != false, 10), session.Trace);
+        Assert.Empty(session.LoggedExceptions);
+    }
+
     private const int EMBERWING = 1;
 
     /// <summary>
@@ -637,6 +678,21 @@ public class JobsUiTests : IDisposable
         int kinds = march.components.Count(c => c.componentType == RealmComponentType.TROOP);
         Assert.True(kinds > 0);
         Assert.Equal(kinds, row.troopDetailContainer.GetComponentsInChildren<TroopActivityDialogTroopDetailItemController>().Length);
+
+        // Each tab, tapped, shows its own list with only its toggle on in its bar: the march is under the own marches alone.
+        Func<TableViewMarchItemController> listed = () => dialog.GetComponentsInChildren<TableViewMarchItemController>().FirstOrDefault(r => r.March != null && r.March.key.Equals(march.key));
+        Tap(dialog.enemyMarchesTab.tab);
+        Assert.True(GameSession.RunUntil(() => listed() == null, 2) && dialog.enemyMarchesTab.isOn && !dialog.myMarchesTab.isOn, session.Trace);
+        Tap(dialog.myMarchesTab.tab);
+        Assert.True(GameSession.RunUntil(() => listed() != null, 2) && dialog.myMarchesTab.isOn && !dialog.enemyMarchesTab.isOn, session.Trace);
+        Tap(dialog.ralliesTab.tab);
+        Assert.True(GameSession.RunUntil(() => listed() == null, 2) && dialog.ralliesTab.isOn && !dialog.marchesTab.isOn && dialog.ralliesView.activeSelf && !dialog.marchesView.activeSelf, session.Trace);
+        Tap(dialog.enemyRalliesTab.tab);
+        Assert.True(dialog.enemyRalliesTab.isOn && !dialog.clanRalliesTab.isOn);
+        Tap(dialog.clanRalliesTab.tab);
+        Assert.True(dialog.clanRalliesTab.isOn && !dialog.enemyRalliesTab.isOn);
+        Tap(dialog.marchesTab.tab);
+        Assert.True(GameSession.RunUntil(() => (row = listed()) != null, 2) && dialog.marchesTab.isOn && !dialog.ralliesTab.isOn && dialog.marchesView.activeSelf, session.Trace);
 
         // Its recall button, confirmed at its price, turns the march home.
         row.OnRecallButtonClicked();
