@@ -188,7 +188,7 @@ public class JobsRealmTests
         using var session = new GameSession();
         session.BootToCity();
         Site own = RealmStore.Instance.UserCitySite;
-        Account rival = Rival(session, own.x + 3, own.y + 3);
+        Account rival = Rival(session, own.x + 12, own.y);
         Assert.True(GameSession.RunUntil(() => session.ServerLog.Any(l => l.Contains("SUBSCRIBE /game/subscribe/segment/")), 20));
 
         var form = new Dictionary<string, List<string>>
@@ -204,6 +204,14 @@ public class JobsRealmTests
         March hostile = RealmStore.Instance.marches[key];
         Assert.False(hostile.OwnedByMe);
         Assert.Equal(own.objectId, hostile.destinationSiteObjectId);
+
+        // The rival speeds it up: the player's game follows it to its new arrival and sees it turn there, before the old one.
+        int slow = hostile.destinationTime;
+        JObject fast = Send(session, rival, "game/points/buy_march_speedup/", ("march_type", (int)hostile.marchType), ("march_id", hostile.objectId));
+        int arrival = fast["world_state"]["marches"][(int)hostile.marchType + "," + hostile.objectId].Value<int>("destination_time");
+        Assert.True(GameSession.RunUntil(() => RealmStore.Instance.marches[key].destinationTime == arrival, 10));
+        Assert.True(GameSession.RunUntil(() => RealmStore.Instance.marches.GetValueOrDefault(key)?.returning != false, 30), session.Trace);
+        Assert.InRange(ServerState.Now, arrival, slow - 1);
     }
 
     [Fact]
@@ -432,7 +440,6 @@ public class JobsRealmTests
         Site target = CitySite(mate.UserId);
         Account me = Me(session);
         long food = me.City["resources"]["2"].Value<long>("amount");
-        long mateFood = mate.City["resources"]["2"].Value<long>("amount");
 
         // Not in one clan: refused, nothing taken.
         Assert.Contains("clan mates", Call((ok, failed) => WorldManager.SendUserResourceMarch(target.objectId, target.x, target.y, 0, 500, 0, 0, p => ok(), Failed(failed))));
@@ -461,19 +468,22 @@ public class JobsRealmTests
         Assert.Equal(dialog.GetNumberOfRowsForTableView(dialog.tableView), dialog.tableView.GetComponentsInChildren<SendResourcesDialogItemController>().Count(row => row.taxText.text.StartsWith("Tax")));
         dialog.SetResourceCount(ResourceType.FOOD, 500);
         Assert.StartsWith("500 / ", dialog.carryCapText.text);
+        // The food less what production brought it by when it was last counted (it goes on as the carts go).
+        double Net(Account a) => a.City["resources"]["2"].Value<double>("amount") - a.City["resources"]["2"].Value<double>("rate") * a.City.Value<int>("resources_updated_at");
+        double net, mateNet;
         lock (session.Server.State)
         {
-            food = me.City["resources"]["2"].Value<long>("amount");
-            mateFood = mate.City["resources"]["2"].Value<long>("amount");
+            net = Net(me);
+            mateNet = Net(mate);
         }
         dialog.OnSendButtonClicked();
         March carts = null;
         Assert.True(GameSession.RunUntil(() => (carts = RealmStore.Instance.userMarches.Values.FirstOrDefault(m => m.marchType == MarchType.USER_RESOURCE)) != null, 10));
         Assert.Equal(500UL, carts.GetAccumulatedComponentSize(RealmComponentType.RESOURCE));
-        Assert.Equal(food - 500, me.City["resources"]["2"].Value<long>("amount"));
+        Assert.Equal(net - 500, Net(me), 1.0);
 
         Until(() => RealmStore.Instance.userMarches.GetValueOrDefault(carts.key)?.returning == true, session);
-        Assert.Equal(mateFood + 500 - tax, mate.City["resources"]["2"].Value<long>("amount"));
+        Assert.Equal(mateNet + 500 - tax, Net(mate), 1.0);
         Assert.Equal(0UL, RealmStore.Instance.userMarches[carts.key].GetAccumulatedComponentSize(RealmComponentType.RESOURCE));
         Until(() => !RealmStore.Instance.userMarches.ContainsKey(carts.key), session);
         Assert.Empty(session.LoggedExceptions);
@@ -920,6 +930,9 @@ public class JobsRealmTests
         // The sea: no teleport there (the teleport button stays unactionable, and the server refuses too).
         Assert.False(WorldService.CanTeleport(195, own.y));
         Assert.Contains("sea", Call((ok, failed) => WorldManager.SendUserCastingMarch(195, own.y, 1901000001, 1, p => ok(), Failed(failed))));
+        // A resource node's tile: no teleport there either.
+        Site node = NodeInView(own);
+        Assert.Contains("resource node", Call((ok, failed) => WorldManager.SendUserCastingMarch(node.x, node.y, 1901000001, 1, p => ok(), Failed(failed))));
         Assert.Equal(1, me.City["user_items"]["1901000001"].Value<int>("count"));
 
         // The isle across it: teleports and scouts reach it, attacks do not (the attack button stays unactionable, and the server refuses too).
@@ -941,12 +954,12 @@ public class JobsRealmTests
         Assert.False(WorldService.IsUserShielded);
     }
 
-    /// <summary>The resource node nearest the player's city, browsed to until the realm shows it.</summary>
-    private static Site NodeInView(Site own)
+    /// <summary>The resource node (of that resource, if given) nearest the player's city, browsed to until the realm shows it.</summary>
+    private static Site NodeInView(Site own, int? resource = null)
     {
         Browse(own.x, own.y);
         Site node = null;
-        Assert.True(GameSession.RunUntil(() => (node = RealmStore.Instance.sites.Values.Where(s => s.siteType == SiteType.RESOURCE_NODE)
+        Assert.True(GameSession.RunUntil(() => (node = RealmStore.Instance.sites.Values.Where(s => s.siteType == SiteType.RESOURCE_NODE && (resource == null || s.resourceNode.rewardId == resource))
             .OrderBy(s => (s.x - own.x) * (s.x - own.x) + (s.y - own.y) * (s.y - own.y)).FirstOrDefault()) != null, 10));
         return node;
     }
@@ -965,7 +978,7 @@ public class JobsRealmTests
         using var session = WithEgg();
         Assert.Null(Call((ok, failed) => HeroManager.HireHero(EMBERWING, data => ok(), Failed(failed))));
         Site own = RealmStore.Instance.UserCitySite;
-        Site node = NodeInView(own);
+        Site node = NodeInView(own, (int)ResourceType.FOOD);
         ResourceNode kind = node.resourceNode;
         Assert.Equal((ulong)kind.amount, node.size);
         Assert.True(AttributeStore.Instance.Query(AttributeType.GATHERING_LEVEL, 0f, AttributeContext.NONE) >= kind.level);
@@ -997,6 +1010,8 @@ public class JobsRealmTests
         Assert.Equal(node.key, march.DestinationSiteKey);
         Assert.Equal(kind.name, march.targetName);
         Assert.Equal(troops - 5, CityTroops(SPEARMAN));
+        Resource food = Singleton<ResourceStore>.Instance.serverResources[kind.rewardId];
+        int sent = ServerState.Now;
 
         // At the node (the game polls the march as it gets there) it stays, gathering at the node's rate until it holds 40 less.
         Activity gathering = null;
@@ -1016,8 +1031,10 @@ public class JobsRealmTests
         Assert.Equal(40UL, RealmStore.Instance.userMarches[march.key].GetAccumulatedComponentSize(RealmComponentType.RESOURCE));
         Assert.True(GameSession.RunUntil(() => RealmStore.Instance.sites.GetValueOrDefault(node.key)?.size == (ulong)kind.amount - 40, 10));
         Assert.Null(RealmStore.Instance.GetOngoingGatheringActivity(node.key, true));
-        // Home, as the game polls the march at its end.
+        // Home, as the game polls the march at its end: the load adds to the food the send left, and what was produced since
+        // (by the server's clock: the frames here run ahead of it).
         Assert.True(GameSession.RunUntil(() => !RealmStore.Instance.userMarches.ContainsKey(march.key), 30), session.Trace);
+        Assert.InRange(Singleton<ResourceStore>.Instance.serverResources[kind.rewardId].amount - food.amount - food.rate * (ServerState.Now - sent), 40 - 3 * food.rate, 40 + 3 * food.rate);
         // Its report, opened from the report inbox, shows the dragon that led it.
         Notice notice = Singleton<NoticeStore>.Instance.notices.Values.Single(n => n.type == NoticeType.GATHERING);
         KrakenScreenController.Instance.bottomHud.actionMenuController.OnReportsButtonClick();

@@ -119,7 +119,7 @@ namespace GameServerStandIn
                     return Handlers.Answer(
                         ("world_state", MarchState(state, march, Key(r.Int("march_type"), r.Int("march_id")))),
                         ("user_troops", r.User.City["user_troops"]),
-                        ("resources", r.User.City["resources"]),
+                        ("resources", Resources(r.User)),
                         ("user_city", state.UserCity(r.User)));
                 });
                 server.Route("game/nonessential/world_user_state/", r =>
@@ -131,7 +131,7 @@ namespace GameServerStandIn
                     return Handlers.Answer(
                         ("world_state", worldState),
                         ("user_troops", user.City["user_troops"]),
-                        ("resources", user.City["resources"]),
+                        ("resources", Resources(user)),
                         ("notices", state.NoticesAfter(user, r.Int("notices_last_id"))));
                 });
 
@@ -148,7 +148,7 @@ namespace GameServerStandIn
 
                 // J19: managing marches.
                 server.Route("game/world/recall_user_march", r => Recall(state, r));
-                server.Route("game/points/buy_march_speedup/", r => Speedup(state, r));
+                server.Route("game/points/buy_march_speedup/", r => Told(server, Speedup(state, r)));
                 server.Route("game/world/return_other_user_march", r =>
                 {
                     // The reinforcement's owner sees it turn home: its world state is pushed to the owner's subscription.
@@ -490,8 +490,10 @@ namespace GameServerStandIn
                 return troops.Sum(t => (TroopStats(state, t.Key)?.Value<double?>(stat) ?? 0) * t.Value);
             }
 
+            /// <summary>The city's resources, brought up to now at their rates first, as the city's answers bring them.</summary>
             private static JObject Resources(Account account)
             {
+                City.Produce(account, ServerState.Now);
                 return (JObject)account.City["resources"];
             }
 
@@ -596,6 +598,10 @@ namespace GameServerStandIn
                         if (target != null)
                         {
                             throw new GameError("Another city stands there.", "tile_occupied");
+                        }
+                        if (NodeIds(state, SegmentOf(state, targetX, targetY)).Select(id => Node(state, id, false)).Any(n => n != null && n.Value<int>("x") == targetX && n.Value<int>("y") == targetY))
+                        {
+                            throw new GameError("A resource node stands there.", "tile_occupied");
                         }
                         if (!MapLayout.IsLand(state, targetX, targetY))
                         {
@@ -840,7 +846,7 @@ namespace GameServerStandIn
                     ("request_march_type", march.Value<int>("object_type")),
                     ("request_march_id", march.Value<int>("object_id")),
                     ("user_troops", user.City["user_troops"]),
-                    ("resources", user.City["resources"]),
+                    ("resources", Resources(user)),
                     ("user_items", user.City["user_items"]),
                     ("user_city", state.UserCity(user)),
                     ("bank_account", user.City["bank_account"]));
@@ -1825,7 +1831,7 @@ namespace GameServerStandIn
                 state.MarkChanged();
                 SettleHeroTimers(state, user);
                 JObject answer = HeroAnswer(state, user);
-                answer["resources"] = user.City["resources"].DeepClone();
+                answer["resources"] = Resources(user).DeepClone();
                 answer["bank_account"] = user.City["bank_account"].DeepClone();
                 return answer;
             }
@@ -2145,7 +2151,7 @@ namespace GameServerStandIn
                 state.MarkChanged();
                 return Handlers.Answer(
                     ("user_equipment", new JObject { [unit.Value<string>("id")] = null }),
-                    ("resources", user.City["resources"]),
+                    ("resources", Resources(user)),
                     ("bank_account", user.City["bank_account"]),
                     ("user_items", Items(user)));
             }
@@ -2198,7 +2204,7 @@ namespace GameServerStandIn
                 };
                 state.MarkChanged();
                 JObject answer = EquipmentAnswer(state, user);
-                answer["resources"] = user.City["resources"].DeepClone();
+                answer["resources"] = Resources(user).DeepClone();
                 answer["bank_account"] = user.City["bank_account"].DeepClone();
                 return answer;
             }
