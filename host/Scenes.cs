@@ -122,6 +122,9 @@ namespace Host
             { "StoreItemContentsDialogController.tableView.contentLayoutGroup", new[] { "VerticalLayoutGroup" } },
             // A content row's icon is a poolable reward item, which the row lets go of as it is stored for reuse.
             { "StoreItemContentsItemController.iconController", new[] { "RewardItemController", "PoolableObject" } },
+            // A scout report's troop and dragon rows are poolable, given back to their pools as the report closes.
+            { "ScoutReportDialogController.troopItemPool.pooledObject", new[] { "ScoutReportDialogTroopItemController", "PoolableObject", "LayoutElement" } },
+            { "ScoutReportDialogController.dragonItemPool.pooledObject", new[] { "ScoutReportDialogDragonItemController", "PoolableObject", "LayoutElement" } },
             // The realm's tiles, and the sites its pool hands out (a building that sorts its
             // renderers, on a pivot that animates).
             { "RealmLayoutController.tilePrefab", new[] { "RealmLayoutTileController" } },
@@ -389,6 +392,7 @@ namespace Host
             { "[UI]_BattleReportDialog", new[] { "BattleReportDialogController" } },
             { "[UI]_ReinforcementReportDialog", new[] { "ReinforcementReportDialogController" } },
             { "[UI]_GatheringReportDialog", new[] { "GatheringReportDialogController" } },
+            { "[UI]_ScoutReportDialog", new[] { "ScoutReportDialogController" } },
             { "[UI]_" + REALM_DISCOVERY, new[] { "RealmDiscoveryController" } },
             { "[UI]_" + REALM_DISCOVERY_INDICATOR, new[] { "RealmDiscoveryIndicatorController" } },
             // The realm's pin bar (the pin list, the coordinate search) and world map button, controls of the game screen,

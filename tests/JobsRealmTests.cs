@@ -414,6 +414,10 @@ public class JobsRealmTests
         // Each troop's row shows a troop's attack, defence and load.
         ScoutReportDialogTroopItemController spearmen = report.GetComponentsInChildren<ScoutReportDialogTroopItemController>().Single(row => row.nameCountText.text.StartsWith("Spearman"));
         Assert.Equal(new[] { "10", "12", "8" }, new[] { spearmen.attackText.text, spearmen.defenceText.text, spearmen.loadText.text });
+        // Closed with its back button, its rows go back to their pools.
+        report.OnBackButtonClicked();
+        Assert.True(GameSession.RunUntil(() => !report.gameObject.activeInHierarchy, 5));
+        Assert.DoesNotContain(report.GetComponentsInChildren<ScoutReportDialogTroopItemController>(true), row => row.gameObject.activeSelf);
         Until(() => !RealmStore.Instance.userMarches.ContainsKey(scout.key), session);
         Assert.True(session.Errors.Length == 0, session.Trace);
     }
