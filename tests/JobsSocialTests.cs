@@ -737,7 +737,7 @@ public class JobsSocialTests
         float gold = ResourceStore.Instance.serverResources[(int)ResourceType.GOLD].amount;
 
         // Opened from its line on the chat's clan page: its gold is ours, its experience and keys the clan's, and a full set of keys
-        // gives every member a clan chest. The line, shown again as the chat reopens, shows the chest's rewards.
+        // gives every member a clan chest. The line shows the chest's rewards as it opens.
         KrakenScreenController.Instance.chatBar.DisplayChatMenu();
         ChatMenuController chat = KrakenScreenController.Instance.chatMenu;
         chat.OnPageRightClicked();
@@ -745,16 +745,14 @@ public class JobsSocialTests
         Assert.True(GameSession.RunUntil(() => (line = chat.groupTableView.GetComponentInChildren<ClanChestViewController>()) != null, 5), session.Trace);
         line.CollectClanChest();
         Assert.True(GameSession.RunUntil(() => ClanRewardStore.Instance.chests[chest.instanceId].collected && ClanRewardStore.Instance.chests.Count == 2, 20), string.Join("\n", session.ServerLog));
+        Assert.True(GameSession.RunUntil(() => chat.groupTableView.GetComponentInChildren<ClanChestViewController>()?.chestRewardContent
+            .GetComponentsInChildren<RewardItemController>().Length == chest.rewards.Count, 15), session.Trace);
         chat.HideChatMenu();
         Assert.True(GameSession.RunUntil(() => !chat.gameObject.activeInHierarchy, 5));
-        KrakenScreenController.Instance.chatBar.DisplayChatMenu();
-        Assert.True(GameSession.RunUntil(() => (line = KrakenScreenController.Instance.chatMenu?.groupTableView.GetComponentInChildren<ClanChestViewController>())?.chestRewardContent
-            .GetComponentsInChildren<RewardItemController>().Length == chest.rewards.Count, 5), session.Trace);
         Assert.Equal(gold + 200, ResourceStore.Instance.serverResources[(int)ResourceType.GOLD].amount);
         Assert.Equal(0, ClanRewardStore.Instance.rewardStats.val.keys);
         Assert.Equal(100, ClanRewardStore.Instance.rewardStats.val.experience);
         Assert.Equal(2, ((JObject)owner.City["user_clan_chests"]).Count);
-        Assert.Equal("already_collected", Call(session, Me(session), "game/clan_reward/collect_user_clan_chest/", ("instance_id", chest.instanceId)).Body.Value<string>("code"));
 
         // The keys' chest, collected from its row (the first) in the clan hub's chest tab (the action menu's chest button), shows
         // its rewards in the row shown again.

@@ -84,7 +84,10 @@ namespace Tacticsoft
             scrollY = m_scrollY;
         }
 
-        /// <summary>A cell waiting for reuse under that identifier, taken out of the pool, or null.</summary>
+        /// <summary>
+        /// A cell waiting for reuse under that identifier, taken out of the pool into the content (enabled before its data
+        /// source sets it up, as a new cell and one of GetOrCreateCell are), or null.
+        /// </summary>
         public TableViewCell GetReusableCell(string reuseIdentifier)
         {
             LinkedList<TableViewCell> cells;
@@ -98,6 +101,7 @@ namespace Tacticsoft
                 cells.RemoveFirst();
                 if (cell != null)
                 {
+                    cell.transform.SetParent(Content, false);
                     return cell;
                 }
             }
