@@ -766,6 +766,10 @@ public class JobsSocialTests
         row.CollectClanChest();
         Assert.True(GameSession.RunUntil(() => ClanRewardStore.Instance.chests[keys.instanceId].collected
             && row.chestRewardContent.GetComponentsInChildren<RewardItemController>().Length == keys.rewards.Count, 20), session.Trace);
+        // Opened, its button clears it: the chest leaves the hub's rows.
+        Assert.Equal("Clear", row.chestButtonText.text);
+        row.CollectClanChest();
+        Assert.True(GameSession.RunUntil(() => !ClanRewardStore.Instance.chests[keys.instanceId].active && table.GetComponentsInChildren<ClanChestViewController>().Length == 1, 20), session.Trace);
         // The hub's info tab, tapped, shows the clan's info in place of the chests.
         ClanHubDialogController hub = UnityEngine.Object.FindObjectOfType<ClanHubDialogController>();
         hub.infoTab.isOn = true;

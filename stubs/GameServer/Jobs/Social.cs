@@ -1476,14 +1476,13 @@ namespace GameServerStandIn
                 {
                     throw new GameError("That chest is gone.", "chest_not_found", 404);
                 }
-                if (chest.Value<bool>("collected"))
-                {
-                    throw new GameError("That chest is already open.", "already_collected");
-                }
+                // A chest already open, or expired, is cleared: it goes, and the answer gives it as null.
                 int? expires = chest.Value<int?>("expired_date");
-                if (expires.HasValue && expires.Value <= ServerState.Now)
+                if (chest.Value<bool>("collected") || (expires.HasValue && expires.Value <= ServerState.Now))
                 {
-                    throw new GameError("That chest has expired.", "chest_expired");
+                    chest.Parent.Remove();
+                    state.MarkChanged();
+                    return Handlers.Answer(("collected_rewards", new JArray()), ("user_clan_chests", new JObject { [chest.Value<string>("instance_id")] = null }));
                 }
                 chest["collected"] = true;
                 var answer = Handlers.Answer(("collected_rewards", chest["rewards"]), ("user_clan_chests", new JObject { [chest.Value<string>("instance_id")] = chest }));
