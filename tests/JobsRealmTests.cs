@@ -212,6 +212,13 @@ public class JobsRealmTests
         Assert.True(GameSession.RunUntil(() => RealmStore.Instance.marches[key].destinationTime == arrival, 10));
         Assert.True(GameSession.RunUntil(() => RealmStore.Instance.marches.GetValueOrDefault(key)?.returning != false, 30), session.Trace);
         Assert.InRange(ServerState.Now, arrival, slow - 1);
+
+        // A second attack the rival recalls: the player's game sees it turn home at once.
+        sent = session.Server.Dispatch(new Request("game/world/send_user_offensive_march", form, rival));
+        key = RealmObject.GetObjectKey((int)MarchType.USER_OFFENSIVE_STATIC, sent.Body.Value<int>("request_march_id"));
+        Assert.True(GameSession.RunUntil(() => RealmStore.Instance.marches.ContainsKey(key), 10));
+        Send(session, rival, "game/world/recall_user_march", ("march_type", (int)MarchType.USER_OFFENSIVE_STATIC), ("march_id", sent.Body.Value<int>("request_march_id")));
+        Assert.True(GameSession.RunUntil(() => RealmStore.Instance.marches.GetValueOrDefault(key)?.returning != false, 5), session.Trace);
     }
 
     [Fact]

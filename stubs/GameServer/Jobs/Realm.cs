@@ -147,7 +147,13 @@ namespace GameServerStandIn
                 RegisterGathering(server);
 
                 // J19: managing marches.
-                server.Route("game/world/recall_user_march", r => Recall(state, r));
+                server.Route("game/world/recall_user_march", r =>
+                {
+                    // The player whose city it headed for sees it turn back.
+                    var march = Marches(r.User)[Key(r.Int("march_type"), r.Int("march_id"))] as JObject;
+                    int? target = march?.Value<int?>("destination_site_object_type") == SITE_USER_CITY ? march.Value<int?>("destination_site_object_id") : null;
+                    return Told(server, Recall(state, r), target);
+                });
                 server.Route("game/points/buy_march_speedup/", r => Told(server, Speedup(state, r)));
                 server.Route("game/world/return_other_user_march", r =>
                 {
@@ -794,13 +800,13 @@ namespace GameServerStandIn
             }
 
             /// <summary>
-            /// The player whose city a march heads for sees it set out: its world state is pushed to
+            /// The player whose city a march heads for (or, given, headed for) sees it set out: its world state is pushed to
             /// that player's subscription to the map's segments.
             /// </summary>
-            private static JObject Told(GameServer server, JObject packet)
+            private static JObject Told(GameServer server, JObject packet, int? target = null)
             {
                 var march = packet["world_state"]["marches"][Key(packet.Value<int>("request_march_type"), packet.Value<int>("request_march_id"))] as JObject;
-                if (march != null && march.Value<int?>("destination_site_object_type") == SITE_USER_CITY && march.Value<int?>("destination_site_object_id") is int userId)
+                if ((target ?? (march != null && march.Value<int?>("destination_site_object_type") == SITE_USER_CITY ? march.Value<int?>("destination_site_object_id") : null)) is int userId)
                 {
                     server.PushToChannel("/game/subscribe/segment/", null, new JObject { ["world_state"] = packet["world_state"].DeepClone(), ["server_time"] = ServerState.Now }, userId);
                 }
