@@ -157,11 +157,9 @@ namespace GameServerStandIn
                 server.Route("game/points/buy_march_speedup/", r => Told(server, Speedup(state, r)));
                 server.Route("game/world/return_other_user_march", r =>
                 {
-                    // The reinforcement's owner sees it turn home: its world state is pushed to the owner's subscription.
+                    // The reinforcement's owner sees it turn home.
                     JObject packet = SendBack(state, r);
-                    var march = (JObject)packet["world_state"]["marches"][Key(r.Int("march_type"), r.Int("march_id"))];
-                    server.PushToChannel("/game/subscribe/segment/", null, new JObject { ["world_state"] = packet["world_state"].DeepClone(), ["server_time"] = ServerState.Now }, march.Value<int>("owner_user_id"));
-                    return packet;
+                    return Told(server, packet, packet["world_state"]["marches"][Key(r.Int("march_type"), r.Int("march_id"))].Value<int>("owner_user_id"));
                 });
 
                 // J20: shields.
@@ -800,8 +798,8 @@ namespace GameServerStandIn
             }
 
             /// <summary>
-            /// The player whose city a march heads for (or, given, headed for) sees it set out: its world state is pushed to
-            /// that player's subscription to the map's segments.
+            /// The player whose city a march heads for sees it set out (or the given player, whose city it headed for or who
+            /// owns it, sees it turn back): its world state is pushed to that player's subscription to the map's segments.
             /// </summary>
             private static JObject Told(GameServer server, JObject packet, int? target = null)
             {
