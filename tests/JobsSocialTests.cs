@@ -96,6 +96,15 @@ public class JobsSocialTests
         Assert.True(GameSession.RunUntil(() => navigation.currentState == NavigationController.NavigationState.IN_REALM && !navigation.inTransition
             && !chat.gameObject.activeInHierarchy, 30), session.Trace);
         Assert.Equal(new RealmCoordinate(x, y), navigation.realmCameraController.currentUiCenter);
+        // A coordinate typed y first in the clan chat's input links to the same place as one typed x first.
+        KrakenScreenController.Instance.chatBar.DisplayChatMenu();
+        chat = KrakenScreenController.Instance.chatMenu;
+        chat.OnPageRightClicked();
+        chat.chatInput.text = "meet at 40y18x or 18x40y";
+        chat.OnInputValueChanged(chat.chatInput.text);
+        chat.OnSendChatClicked();
+        Assert.True(GameSession.RunUntil(() => chat.groupTableView.GetComponentsInChildren<HotLinkMarkController>()
+            .Count(l => l.text.text == KrakenUtility.FormatCoordinate(18, 40)) == 2, 20), session.Trace);
 
         // The clan hub (the own profile's clan button) shows the clan as public and opens the clan's diplomacy board, whose send
         // button posts on the wall. A wall comment costs gold; without enough the server refuses and the city keeps its gold.

@@ -171,8 +171,8 @@ public class ChatService : AbstractPointsService {
       var length = outerMatch.Length;
 
       var innerMatches = Regex.Matches(message.Substring(start, length), innerRegex, RegexOptions.IgnoreCase);
-      // The first number found becomes x and the second becomes y, whatever the order in the text.
-      // So "34y12x" is read as x=34, y=12.
+      // The first number found becomes x and the second becomes y; the y-first form (group 6,
+      // "34y12x") is swapped after, so it is read as x=12, y=34.
       var x = -1;
       var y = -1;
       foreach (Match innerMatch in innerMatches) {
@@ -181,6 +181,9 @@ public class ChatService : AbstractPointsService {
         } else {
           int.TryParse(innerMatch.Groups[1].Value, out y);
         }
+      }
+      if (outerMatch.Groups[6].Success) {
+        var swap = x; x = y; y = swap;
       }
 
       // Only values past the map edge are skipped; a skipped token stays in the text because
