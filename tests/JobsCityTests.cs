@@ -378,8 +378,10 @@ public class JobsCityTests : IDisposable
     public void ClanMatesAskForHelpOnTheirTimersAndHelpingShortensThem()
     {
         bool founded = false;
+        session.ClearServerLog();
         GroupManager.CreateGroup("Helpers", "HLP", "", true, true, false, packet => founded = true, (data, message) => founded = true);
-        Assert.True(GameSession.RunUntil(() => founded && GroupStore.Instance.isInGroup
+        // The game fetches the new clan's help requests as it subscribes to its chat.
+        Assert.True(GameSession.RunUntil(() => founded && GroupStore.Instance.isInGroup && session.Answered("game/timer/get_timer_help_requests/")
             && session.ServerLog.Any(l => l.StartsWith("websocket SUBSCRIBE /game/subscribe/group_chat/")), 20), session.Trace);
         session.ClearServerLog();
         // A mate joins the open clan and asks for help on a construction of its own.
