@@ -409,10 +409,16 @@ public class JobsCityTests : IDisposable
         ClanHelpRequestDialogController dialog = null;
         Assert.True(GameSession.RunUntil(() => (dialog = UnityEngine.Object.FindObjectOfType<ClanHelpRequestDialogController>()) != null, 5));
         Assert.Single(dialog.scrollView.GetComponentsInChildren<ClanHelpRequestPanelItemViewController>());
+        // A second mate's help on the mate's request comes to its row with the clan's push, no poll made.
+        Account second = session.Server.State.CreateAccount("Second");
+        CallAs(second, "game/group/request_join/", ("group_id", GroupStore.Instance.groupInfo.val.ActiveGroupId));
+        CallAs(second, "game/timer/send_timer_helps/", ("recipient_id", mate.UserId), ("timer_type", 0), ("slot", 0));
+        Assert.True(GameSession.RunUntil(() => (dialog.tableView.GetCellAtRow(0) as ClanHelpRequestListItemViewController)?.progressName.text == "1/5", 20), session.Trace);
+        Assert.False(session.ServerLog.Any(l => l.StartsWith("game/timer/get_timer_help_requests/")), session.Trace);
         ((ClanHelpRequestListItemViewController)dialog.tableView.GetCellAtRow(0)).OnHelpButtonClicked();
 
-        Assert.True(GameSession.RunUntil(() => TimerStore.Instance.groupHelpRequests.Values.All(h => h.HelpCount == 1), 20), session.Trace);
-        Assert.Equal(mateCompletion - 60, mate.City["constructions"]["1"].Value<int>("completion_date"));
+        Assert.True(GameSession.RunUntil(() => TimerStore.Instance.groupHelpRequests.Values.All(h => h.HelpCount == 2), 20), session.Trace);
+        Assert.Equal(mateCompletion - 120, mate.City["constructions"]["1"].Value<int>("completion_date"));
         // A request is helped once by each mate; helping all again leaves the open request listed.
         Assert.Equal(400, session.Server.Dispatch(new Request("game/timer/send_timer_helps/", new Dictionary<string, List<string>>
         {
@@ -421,7 +427,7 @@ public class JobsCityTests : IDisposable
         bool again = false;
         TimerService.SendTimerHelpsAll(Caller(), data => again = true);
         Assert.True(GameSession.RunUntil(() => again, 20), session.Trace);
-        Assert.Equal(1, TimerStore.Instance.groupHelpRequests.Values.Single().HelpCount);
+        Assert.Equal(2, TimerStore.Instance.groupHelpRequests.Values.Single().HelpCount);
 
         // The mate's help reaches the player's own timer.
         int completion = LandStore.Instance.userConstructions[1].completionDate;

@@ -1347,7 +1347,7 @@ namespace GameServerStandIn
         /// Helps one clan mate's request (recipient_id, timer_type, slot), or, without them, every
         /// request of the clan the helper may help: once a request, never one's own, until it is
         /// full. Each help takes 1% of the timer's length off it, at least a minute; the helped
-        /// player is pushed the timer and the request, the other mates a full request as dropped. One help answers the request it changed; a
+        /// player is pushed the timer and the request, the other mates the request, or a full one as dropped. One help answers the request it changed; a
         /// help to all answers every open request of the clan, as the client clears its list for it.
         /// </summary>
         public static JObject SendHelps(ServerState state, Request r, Action<Account, JObject> push)
@@ -1398,6 +1398,13 @@ namespace GameServerStandIn
                 if (over)
                 {
                     DropHelpRequest(state, recipient, timer, changes);
+                }
+                else
+                {
+                    foreach (Account mate in state.Accounts.Where(a => a != recipient && ClanId(a) == clan))
+                    {
+                        push(mate, Handlers.Answer(("timer_help_requests", new JObject { [pick.Name] = request.DeepClone() })));
+                    }
                 }
                 delta[pick.Name] = over ? JValue.CreateNull() : request.DeepClone();
                 JObject pushed = Answer(state, recipient, changes);
