@@ -549,7 +549,8 @@ public class JobsMetaTests
 
         Assert.True(GameSession.RunUntil(() => adventures.QuestInfo.CityQuestSlotsRemaining == 1, 20));
         Assert.Equal(gold + 300, Gold());
-        Assert.False(adventures.FindQuest(QuestType.CITY_TIMER_QUEST, id).Displayable);
+        Assert.True(GameSession.RunUntil(() => Adventure("A quick errand for the villagers") == null, 5), session.Trace);
+        Assert.Null(adventures.FindQuest(QuestType.CITY_TIMER_QUEST, id));
 
         // In a clan, the dialog's clan tab, tapped (the city's then off), lists the clan's adventures, whose start button takes
         // the clan's slot; the city's tab, tapped back, lists the city's again.
@@ -566,6 +567,15 @@ public class JobsMetaTests
         Tap(dialog.cityTimerQuestToggle);
         Assert.True(dialog.cityTimerQuestToggle.isOn && !dialog.clanTimerQuestToggle.isOn && Adventure("Make the road to the hills safe") != null && Adventure("Guard the caravan together") == null);
         Assert.Empty(session.LoggedExceptions);
+
+        // After a restart the dialog, opened again, asks for the adventures afresh: the collected one has no row.
+        session.ClearServerLog();
+        KrakenApplication.Instance.Restart();
+        GameSession.AcceptStartupNotice();
+        Assert.True(GameSession.RunUntil(() => UnityEngine.SceneManagement.SceneManager.GetSceneByName("City").isLoaded && session.Answered("game/poll/notices/"), 30), session.Trace);
+        KrakenScreenController.Instance.bottomHud.actionMenuController.OnTimerQuestButtonClick();
+        Assert.True(GameSession.RunUntil(() => session.Answered("game/duration_quests/get_quests/") && Adventure("Make the road to the hills safe") != null, 20), session.Trace);
+        Assert.Null(Adventure("A quick errand for the villagers"));
     }
 
     [Fact]

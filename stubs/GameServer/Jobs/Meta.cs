@@ -976,7 +976,7 @@ namespace GameServerStandIn
         /// <summary>
         /// The account's duration quests brought up to date: a kind whose refresh time has come drops
         /// its unstarted and collected quests for a fresh offer and sets its next refresh. The answer
-        /// holds one kind's list (or both) and what the client reads of the rest.
+        /// holds one kind's list (or both), less its collected quests, and what the client reads of the rest.
         /// </summary>
         private static JObject DurationQuests(ServerState state, Account account, string only)
         {
@@ -1012,7 +1012,9 @@ namespace GameServerStandIn
             {
                 if (only == null || !property.Name.EndsWith("_quests", StringComparison.Ordinal) || property.Name == only + "_quests")
                 {
-                    answer[property.Name] = property.Value.DeepClone();
+                    answer[property.Name] = property.Value is JArray list
+                        ? new JArray(list.Where(q => q.Value<int?>("collection_date") == null).Select(q => q.DeepClone()))
+                        : property.Value.DeepClone();
                 }
             }
             return answer;
