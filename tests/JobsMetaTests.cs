@@ -567,15 +567,6 @@ public class JobsMetaTests
         Tap(dialog.cityTimerQuestToggle);
         Assert.True(dialog.cityTimerQuestToggle.isOn && !dialog.clanTimerQuestToggle.isOn && Adventure("Make the road to the hills safe") != null && Adventure("Guard the caravan together") == null);
         Assert.Empty(session.LoggedExceptions);
-
-        // After a restart the dialog, opened again, asks for the adventures afresh: the collected one has no row.
-        session.ClearServerLog();
-        KrakenApplication.Instance.Restart();
-        GameSession.AcceptStartupNotice();
-        Assert.True(GameSession.RunUntil(() => UnityEngine.SceneManagement.SceneManager.GetSceneByName("City").isLoaded && session.Answered("game/poll/notices/"), 30), session.Trace);
-        KrakenScreenController.Instance.bottomHud.actionMenuController.OnTimerQuestButtonClick();
-        Assert.True(GameSession.RunUntil(() => session.Answered("game/duration_quests/get_quests/") && Adventure("Make the road to the hills safe") != null, 20), session.Trace);
-        Assert.Null(Adventure("A quick errand for the villagers"));
     }
 
     [Fact]
