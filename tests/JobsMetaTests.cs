@@ -549,7 +549,8 @@ public class JobsMetaTests
 
         Assert.True(GameSession.RunUntil(() => adventures.QuestInfo.CityQuestSlotsRemaining == 1, 20));
         Assert.Equal(gold + 300, Gold());
-        Assert.False(adventures.FindQuest(QuestType.CITY_TIMER_QUEST, id).Displayable);
+        Assert.True(GameSession.RunUntil(() => Adventure("A quick errand for the villagers") == null, 5), session.Trace);
+        Assert.Null(adventures.FindQuest(QuestType.CITY_TIMER_QUEST, id));
 
         // In a clan, the dialog's clan tab, tapped (the city's then off), lists the clan's adventures, whose start button takes
         // the clan's slot; the city's tab, tapped back, lists the city's again.
