@@ -1312,10 +1312,7 @@ namespace GameServerStandIn
             }
             changes.With(research: timer == "research", training: timer == "training", healing: timer == "healing");
             changes.Helps[key] = requests[key].DeepClone();
-            foreach (Account mate in state.Accounts.Where(a => a != account && ClanId(a) == ClanId(account)))
-            {
-                push(mate, Handlers.Answer(("timer_help_requests", new JObject { [key] = requests[key] })));
-            }
+            PushToMates(state, account, key, requests[key], push);
             return Answer(state, account, changes);
         }
 
@@ -1335,11 +1332,17 @@ namespace GameServerStandIn
                 changes.Helps[request.Name] = null;
                 if (clan != null && Pushes.TryGetValue(state, out var push))
                 {
-                    foreach (Account mate in state.Accounts.Where(a => a != account && ClanId(a) == clan))
-                    {
-                        push(mate, Handlers.Answer(("timer_help_requests", new JObject { [request.Name] = JValue.CreateNull() })));
-                    }
+                    PushToMates(state, account, request.Name, JValue.CreateNull(), push);
                 }
+            }
+        }
+
+        /// <summary>A help request's change, pushed to its owner's clan mates.</summary>
+        private static void PushToMates(ServerState state, Account owner, string key, JToken request, Action<Account, JObject> push)
+        {
+            foreach (Account mate in state.Accounts.Where(a => a != owner && ClanId(a) == ClanId(owner)))
+            {
+                push(mate, Handlers.Answer(("timer_help_requests", new JObject { [key] = request })));
             }
         }
 
@@ -1401,10 +1404,7 @@ namespace GameServerStandIn
                 }
                 else
                 {
-                    foreach (Account mate in state.Accounts.Where(a => a != recipient && ClanId(a) == clan))
-                    {
-                        push(mate, Handlers.Answer(("timer_help_requests", new JObject { [pick.Name] = request.DeepClone() })));
-                    }
+                    PushToMates(state, recipient, pick.Name, request.DeepClone(), push);
                 }
                 delta[pick.Name] = over ? JValue.CreateNull() : request.DeepClone();
                 JObject pushed = Answer(state, recipient, changes);
