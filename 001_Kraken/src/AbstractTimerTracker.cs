@@ -230,7 +230,7 @@ public abstract class AbstractTimerTracker {
             KrakenApplication.Instance.feedbackManager.SendDebugInfo("devUser - AbstractTimerTracker - GetTimeRemaining - timeRemaining is NaN - timeRemaining: " + timeRemaining +
                                                                      "     this.finishDateTime: " + this.finishDateTime + "     currentDateTime: " + now + "    (this.finishDateTime - currentDateTime).TotalSeconds: " + (this.finishDateTime - now).TotalSeconds);
         }
-        return (int)timeRemaining;
+        return (int)Math.Min(timeRemaining, int.MaxValue);
     }
     public virtual bool CanUseSpeedupTokens() { return false; }
     public virtual bool IsDynamicSpeedupCost() { return true; }
