@@ -287,9 +287,12 @@ public class Activity : RealmObject
                 return null;
             if (descriptives == null)
                 descriptives = description.Split(',');
-            // Only logs on a short description; the index below still throws in that case.
+            // Logs on a short description and reports no target in that case.
             if (descriptives.Length < 3)
+            {
                 Debug.LogError(key);
+                return null;
+            }
             return String.IsNullOrEmpty(descriptives[2]) ? null : (int?)Int32.Parse(descriptives[2]);
         }
     }
@@ -302,6 +305,8 @@ public class Activity : RealmObject
                 return null;
             if (descriptives == null)
                 descriptives = description.Split(',');
+            if (descriptives.Length < 4)
+                return null;
             return String.IsNullOrEmpty(descriptives[3]) ? null : (int?)Int32.Parse(descriptives[3]);
         }
     }
