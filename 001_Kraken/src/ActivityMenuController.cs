@@ -155,6 +155,11 @@ public class ActivityMenuController : BaseMovingHUDController {
                 Singleton<QuestStore>.Instance.observableQuestInfo.RemoveObservation(OnCityTimerQuestUpdate);
             }
 
+            if (DurationQuestStore.Instance != null) {
+                Singleton<DurationQuestStore>.Instance.observableQuestInfo.RemoveObservation(OnGroupTimerQuestUpdate);
+                Singleton<DurationQuestStore>.Instance.observableQuestInfo.RemoveObservation(OnCityTimerQuestUpdate);
+            }
+
             if (TroopStore.Instance != null) {
                 Singleton<TroopStore>.Instance.troopTrainings.RemoveObservation(OnTroopTrainingUpdate);
                 Singleton<TroopStore>.Instance.troopHealings.RemoveObservation(OnTroopHealingUpdate);
@@ -172,6 +177,8 @@ public class ActivityMenuController : BaseMovingHUDController {
                 Singleton<UnfoldingStore>.Instance.userUnfoldings.RemoveObservationOnKey(UnfoldingStep.TRAINING, OnTrainingUnfoldingUpdate);
                 Singleton<UnfoldingStore>.Instance.userUnfoldings.RemoveObservationOnKey(UnfoldingStep.HEALING, OnHealingUnfoldingUpdate);
                 Singleton<UnfoldingStore>.Instance.userUnfoldings.RemoveObservationOnKey(UnfoldingStep.TIMER_QUEST, OnTimerQuestUnfoldingUpdate);
+                Singleton<UnfoldingStore>.Instance.userUnfoldings.RemoveObservationOnKey(UnfoldingStep.GROUP, OnGroupUnfoldingUpdate);
+                Singleton<UnfoldingStore>.Instance.userUnfoldings.RemoveObservationOnKey(UnfoldingStep.HERO, OnHeroUnfoldingUpdate);
             }
 
             observing = false;
