@@ -48,6 +48,9 @@ public class ActivityMenuItem : PoolableObject {
     bool isObserving;
 
     public void Setup(ActivityDatum item) {
+        if (tracker != item.Tracker) {
+            StopObservingTrackerState();
+        }
         data = item;
         tracker = item.Tracker;
         icon.sprite = data.icon;
@@ -117,6 +120,7 @@ public class ActivityMenuItem : PoolableObject {
         // alpha is left alone.
         if (crossfadeCoroutine == null) {
             description.gameObject.SetActive(true);
+            activityName.canvasRenderer.SetAlpha(1.0f);
             description.canvasRenderer.SetAlpha(0.0f);
         }
 
