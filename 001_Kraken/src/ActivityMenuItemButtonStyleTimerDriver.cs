@@ -121,9 +121,9 @@ public class ActivityMenuItemButtonStyleTimerDriver : MonoBehaviour
 		buttonController.interactable = true;
 		#endregion
 
-		// forceView shows the view icon for every state, but OnClick still dispatches by the
-		// tracker's state.
-		if(forceView)
+		// forceView shows the view icon for every state except STATE_CLEANED, but OnClick still
+		// dispatches by the tracker's state.
+		if(forceView && state != TimerState.STATE_CLEANED)
 		{
 			viewIcon.gameObject.SetActive(true);
 			buttonController.SetStyle(viewStyle);
