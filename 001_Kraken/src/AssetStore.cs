@@ -498,8 +498,9 @@ public class AssetStore : BaseAssetStore
         {
             Sprite spriteResult = null;
 
-            // A null prefab, which happens when the load fails without a default, throws here
-            // before the callback runs.
+            // A null prefab, which happens when the load fails without a default, leaves the
+            // sprite null and the callback still runs.
+            if (buildingPrefab != null)
             foreach (var spriteRenderer in buildingPrefab.GetComponentsInChildren<SpriteRenderer>(true))
             {
                 spriteResult = spriteRenderer.sprite;
