@@ -106,8 +106,8 @@ public class AttributeDisplayItem : MonoBehaviour, IStatItem {
                 // Colour compares target with 0, so a positive value shows in the positive colour.
                 Colorize(Side.RIGHT, 0, target);
                 break;
-            // COMPARISON sets comparisonIcon and the left text but leaves displayLeft false, so
-            // the left value is hidden at the end.
+            // COMPARISON sets comparisonIcon and the left text and sets displayLeft, so
+            // the left value is shown at the end.
             case AttributeDisplay.DisplayStyle.COMPARISON:
                 if (comparisonIcon != null) {
                     comparisonIcon.gameObject.SetActive(true);
@@ -116,6 +116,7 @@ public class AttributeDisplayItem : MonoBehaviour, IStatItem {
                 }
                 SetupDisplay(Side.LEFT, false, attribute, 0, current, attributeStrings);
                 Colorize(Side.LEFT, neutralColor);
+                displayLeft = true;
                 displayRight = true;
 
                 SetupDisplay(Side.RIGHT, DisplayDifference, attribute, current, target, attributeStrings);
