@@ -34,6 +34,8 @@ public static class AttributeRenderOptionsExtensions
     // order is not symmetric.
     if (self.category != null)
     {
+      if (other.category == null)
+        return -1; // the other's null category counts as greater
       int comparison = self.category.ToString().CompareTo(other.category.ToString());
       return (comparison != 0 ? comparison : self.sortOrder.CompareTo(other.sortOrder));
     }
