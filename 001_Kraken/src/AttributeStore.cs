@@ -94,7 +94,9 @@ public class AttributeStore : KrakenBaseStore<AttributeStore>
 				// read through the list; its per-hero biome index is passed separately instead,
 				// and it is re-added afterwards so the list is unchanged for later lookups.
 				queryHeroTypes.Remove(heroType); // The query will apply any matched hero type attributes, while the heroType comes with it's own count based on index.
-				multiplier = Singleton<AttributeStore>.Instance.Query(AttributeType.HERO_ABILITY_MULTIPLIER, 0, AttributeContext.NONE, AttributeTarget.GENERAL, AttributeModifier.ALL, queryHeroTypes, GetHeroIndexLookup(heroType));
+				Dictionary<int, float> outerWorkingDictionary = workingDictionary;
+				multiplier = Singleton<AttributeStore>.Instance.Query(AttributeType.HERO_ABILITY_MULTIPLIER, 0, AttributeContext.NONE, AttributeTarget.GENERAL, AttributeModifier.ALL, new List<int>(queryHeroTypes), GetHeroIndexLookup(heroType));
+				workingDictionary = outerWorkingDictionary;
 				queryHeroTypes.Add(heroType);
 				runningHeroQuery = false;
 				// Cached only after the flag is reset, so a recursive call never sees a partial
@@ -511,7 +513,7 @@ public class AttributeStore : KrakenBaseStore<AttributeStore>
 				if (!string.IsNullOrEmpty(possibleAttributeKey) && !string.IsNullOrEmpty(possibleIndex) && Int32.TryParse(possibleIndex, out possibleIndexInt))
 				{
 					AttributeKey indexedAttributeKey;
-					if (attributeLookup.TryGetValue(possibleAttributeKey, out indexedAttributeKey))
+					if (attributeLookup.TryGetValue(possibleAttributeKey, out indexedAttributeKey) && indexedAttributeKey.IsIndexed())
 					{
 						object modifiableAttribute; 
 						Dictionary<int, object> modifiableIndexedAttribute;
