@@ -98,7 +98,8 @@ public class AttributeStringContainer : ScriptableObject
       break;
     }
     // ret is a struct copy, so this formatting never changes the stored entry.
-    ret.name = string.Format(ret.name, keyName);
+    if (ret.name != null)
+      ret.name = string.Format(ret.name, keyName);
 
     return ret;
   }
