@@ -144,6 +144,7 @@ public class BackgroundAudioSequenceController : SingletonBehaviour<BackgroundAu
         // used here.
         if (stoppedState != BackgroundState.INVALID)
         {
+            CancelInvoke();
             StartSequence(stoppedState);
         }
     }
