@@ -82,6 +82,7 @@ public class BaseInputController : MonoBehaviour
 			}
 			else if (hasMouseDown && isSwipe)
 			{
+				hasMouseDown = false;
 				inputController.OnSwipeRelease(mousePosition);
 				lastMousePosition = mousePosition;
 			}
