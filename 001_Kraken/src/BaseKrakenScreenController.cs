@@ -43,6 +43,8 @@ public abstract class BaseKrakenScreenController : JALMELIO.UI.BaseScreenControl
                 : Vector2.down * dialogLayer.rect.height;
 
             SlideViewController(dialog, travel, onComplete, true);
+        } else {
+            onComplete();
         }
     }
 
@@ -56,8 +58,8 @@ public abstract class BaseKrakenScreenController : JALMELIO.UI.BaseScreenControl
 
             SlideViewController(dialog, travel, onComplete, false);
         } else {
-            // Non-slide dialogs still get the callback here, unlike PresentDialog and
-            // RevealDialog, which never call it.
+            // Non-slide dialogs still get the callback here, as in PresentDialog and
+            // RevealDialog.
             onComplete();
         }
     }
@@ -69,6 +71,8 @@ public abstract class BaseKrakenScreenController : JALMELIO.UI.BaseScreenControl
                 (dialogLayer.rect.width * Vector2.left),
                 onComplete, true
             );
+        } else {
+            onComplete();
         }
     }
 
