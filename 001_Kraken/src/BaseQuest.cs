@@ -132,7 +132,7 @@ public class BaseQuest : IComparable<BaseQuest>
 	}
 	
 	/// <summary>
-	/// ClanTimerQuest has no branch, so it maps to NON_QUEST, as does any other unlisted class.
+	/// Any unlisted class maps to NON_QUEST.
 	/// </summary>
 	public static QuestType GetQuestTypeForClass (Type questClassType)
 	{
@@ -144,6 +144,10 @@ public class BaseQuest : IComparable<BaseQuest>
 		else if (questClassType == typeof (CityTimerQuest))
 		{
 			questType = QuestType.CITY_TIMER_QUEST;
+		}
+		else if (questClassType == typeof (ClanTimerQuest))
+		{
+			questType = QuestType.CLAN_TIMER_QUEST;
 		}
 		else if (questClassType == typeof (RealmQuest))
 		{
