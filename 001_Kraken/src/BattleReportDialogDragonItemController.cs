@@ -70,7 +70,7 @@ public class BattleReportDialogDragonItemController : PoolableObject
             rankIcon.sprite = sprite;
         }, false, true);
 
-        name.text = heroTier.name;
+        name.text = heroTier != null ? heroTier.name : string.Empty;
 
         level.text = string.Format("{0}", combatHero.level);
         
