@@ -246,6 +246,7 @@ public class BuildingController : CityStructureController
 		{
 			DestroyImmediate(go);
 		}
+		decorativeList.Clear();
 
 		if(decorativePivot != null)
 			DestroyImmediate(decorativePivot.gameObject);
