@@ -152,6 +152,7 @@ public class BuildingListDialogItemController : PoolableObject
 
         this.buildButton.gameObject.SetActive(false);
         this.infoButton.gameObject.SetActive(true);
+        this.infoButton.interactable = true;
 
         this.benefitText.gameObject.SetActive(false);
         this.restrictionText.gameObject.SetActive(true);
