@@ -468,8 +468,8 @@ public class ButtonStyleController : UIBehaviour {
                 // With a layout, sinking is done through padding: top grows by 3 × pressedOffset
                 // and bottom shrinks by the same amount. Without a layout, the offsets move by
                 // -pressedOffset.
-                contentLayout.padding.top = pressed ? (int)buttonAsset.pressedOffset * 3 : originalContentLayoutPadding.top;
-                contentLayout.padding.bottom = pressed ? -(int)buttonAsset.pressedOffset * 3 : originalContentLayoutPadding.bottom;
+                int paddingShift = pressed ? (int)buttonAsset.pressedOffset * 3 : 0;
+                contentLayout.padding = new RectOffset(originalContentLayoutPadding.left, originalContentLayoutPadding.right, originalContentLayoutPadding.top + paddingShift, originalContentLayoutPadding.bottom - paddingShift);
             }
             else {
                 content.offsetMin = new Vector2(content.offsetMin.x, offset);
