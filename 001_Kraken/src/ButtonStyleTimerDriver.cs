@@ -218,6 +218,10 @@ public class ButtonStyleTimerDriver : MonoBehaviour
 		{
 			OnDisable();
 			this.tracker = null;
+			if(tracker == null)
+			{
+				OnStateUpdate(TimerState.STATE_UNSTARTED);
+			}
 		}
 
 		// Setup with the same tracker only updates callbacks and options; the button is not
