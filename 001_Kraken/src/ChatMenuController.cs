@@ -955,11 +955,12 @@ public class ChatMenuController : KrakenMenuController, ITableViewDataSource, IC
     }
     private void GetOtherGroupComments(bool firstTime = false)
     {
-        // The in-flight flag prevents overlapping requests. On failure the success callback never
-        // runs, so the flag is cleared only in OnHide.
+        // The in-flight flag prevents overlapping requests. It is cleared when the request succeeds
+        // or fails, and in OnHide.
         if (!this.onProcessingGetCommentRequest && commentGroupId != null)
         {
             this.onProcessingGetCommentRequest = true;
+            var defaultFailureCallback = KrakenUtility.GetDefaultFailureCallback(null, null, null, false);
             int? limit = null;
             if (firstTime)
             {
@@ -978,7 +979,14 @@ public class ChatMenuController : KrakenMenuController, ITableViewDataSource, IC
                         ProcessOtherGroupCommentList(response.response);
                     }
                 },
-                KrakenUtility.GetDefaultFailureCallback(null, null, null, false),
+                (data, errorMessage) =>
+                {
+                    if (this)
+                    {
+                        this.onProcessingGetCommentRequest = false;
+                    }
+                    defaultFailureCallback(data, errorMessage);
+                },
                 true);
         }
     }
