@@ -107,7 +107,15 @@ public class ChatMessage
 
                 // The type is recorded only after deserializing succeeds, so a throw leaves the
                 // message as plain text.
-                _objectData = JsonConvert.DeserializeObject(message.Substring(separatorIndex + 1), type);
+                try
+                {
+                    _objectData = JsonConvert.DeserializeObject(message.Substring(separatorIndex + 1), type);
+                }
+                catch (JsonException e)
+                {
+                    Logging.LogWarning("{0}: Cannot parse objectType \"{1}\": {2}", Logging.GetLogPrefix(this), typeName, e.Message);
+                    return;
+                }
                 _objectType = parsedType;
             }
         }
@@ -184,7 +192,11 @@ public class ChatMessage
         {
             if (_chatItemMessage == null)
             {
-                if (IsScoutResult)
+                if (IsRemoved)
+                {
+                    _chatItemMessage = new LocalizedString("Message was Removed");
+                }
+                else if (IsScoutResult)
                 {
                     string targetName = null;
 
@@ -211,10 +223,6 @@ public class ChatMessage
                 else if (IsClanChest)
                 {
                     _chatItemMessage = (objectData as UserClanChestShallow).message;
-                }
-                else if (IsRemoved)
-                {
-                    _chatItemMessage = new LocalizedString("Message was Removed");
                 }
                 else
                 {
