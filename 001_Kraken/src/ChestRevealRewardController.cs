@@ -163,6 +163,7 @@ public class ChestRevealRewardController : PoolableObject
             sparkleMagicSystem.Clear();
         }
         assetStore.ClearQueriedAssets(this);
+        _reward = null;
         rewardIcon.sprite = null;
         return base.Destroy();
     }
