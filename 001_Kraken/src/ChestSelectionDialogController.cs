@@ -217,12 +217,23 @@ public class ChestSelectionDialogController : KrakenDialogController, JALMELIO.U
 			}
 			else if (this.selectedContainer == null || this.selectedContainer.instanceId != selectedContainer.instanceId || selectionUnlocking != flag)
 			{
-				trayController.BeginTransition(DialogTrayStateController.State.HIGHLIGHT, delegate
+				DialogTrayStateController.EnterDelegate showSelection = delegate
 				{
 					contextTray.Setup(selectedContainer);
+					UpdateNormalHighlight(-1);
 					UpdateLockedHighlight(index);
 					scrollRect.UpdateScrollability();
-				});
+				};
+				// A tray already showing a chest stays highlighted, and the tray ignores a request
+				// for the state it shows, so the new chest is drawn in it at once.
+				if (contextTray.gameObject.activeSelf)
+				{
+					showSelection();
+				}
+				else
+				{
+					trayController.BeginTransition(DialogTrayStateController.State.HIGHLIGHT, showSelection);
+				}
 			}
 			else
 			{
@@ -237,12 +248,21 @@ public class ChestSelectionDialogController : KrakenDialogController, JALMELIO.U
 		// Grid entries are compared by rewardContainerId, as placeholders share instanceId -1.
 		if (this.selectedContainer == null || this.selectedContainer.rewardContainerId != selectedContainer.rewardContainerId)
 		{
-			trayController.BeginTransition(DialogTrayStateController.State.HIGHLIGHT, delegate
+			DialogTrayStateController.EnterDelegate showSelection = delegate
 			{
 				contextTray.Setup(selectedContainer);
+				UpdateLockedHighlight(-1);
 				UpdateNormalHighlight(index);
 				scrollRect.UpdateScrollability();
-			});
+			};
+			if (contextTray.gameObject.activeSelf)
+			{
+				showSelection();
+			}
+			else
+			{
+				trayController.BeginTransition(DialogTrayStateController.State.HIGHLIGHT, showSelection);
+			}
 		}
 		else
 		{
