@@ -113,7 +113,7 @@ public class ChestStore : KrakenBaseStore<ChestStore>
 				else
 				{
 					// new rewards
-					if (!this.chests.ContainsKey(updatedUserReward.Key) && !this.lockedChests.ContainsKey(updatedUserReward.Key) || updatedUserReward.Value.count > this.chests[updatedUserReward.Key].count)
+					if (!this.chests.ContainsKey(updatedUserReward.Key) && !this.lockedChests.ContainsKey(updatedUserReward.Key) || this.chests.ContainsKey(updatedUserReward.Key) && updatedUserReward.Value.count > this.chests[updatedUserReward.Key].count)
 					{
 						toast = new ToastOverlayController<ToastType>.ToastNotification(ToastType.ChestsCollected, OnToastClick);
 						AssetStore.Instance.GetChestSpriteAsync(
