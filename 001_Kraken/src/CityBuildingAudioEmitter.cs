@@ -58,6 +58,8 @@ public class CityBuildingAudioEmitter : AudioEmitter
 
 	protected ActivityState activityState;
 
+	private bool started;
+
  	protected static ActivityState GetActivityStateFromString(string activityState)
  	{
  		// Unknown strings map to the enum default, which is DEFAULT.
@@ -73,6 +75,18 @@ public class CityBuildingAudioEmitter : AudioEmitter
 		// that state.
 		activityState = GetActivityStateFromString(buildingController.activityState);
 		OnBuildingActivityStateChanged(buildingController.activityState, true);
+		started = true;
+	}
+
+	protected override void OnEnable()
+	{
+		base.OnEnable();
+
+		if(started)
+		{
+			buildingController.SelectionStateUpdated += OnBuildingSelectionStateChanged;
+			buildingController.ActivityStateUpdated += OnBuildingActivityStateChanged;
+		}
 	}
 
 	protected override void OnDisable()
