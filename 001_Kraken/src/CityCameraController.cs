@@ -263,6 +263,7 @@ public class CityCameraController : MonoBehaviour
     private void OnHudConfigurationChanged()
     {
         Rect hudViewRect;
+        Rect defaultRect = defaultCityCameraRect;
         // The HUD rect is used only when the camera should not render behind the HUD and a rect is
         // available. Otherwise it falls back to the rect captured on first use.
         if (!renderBehindHud && KrakenScreenController.Instance.GetHudViewRect(cityCamera, out hudViewRect))
@@ -271,7 +272,7 @@ public class CityCameraController : MonoBehaviour
         }
         else
         {
-            cityCamera.rect = defaultCityCameraRect;
+            cityCamera.rect = defaultRect;
         }
     }
 
