@@ -12,13 +12,11 @@ namespace CityCharacter
 		{
 			controller = Owner.GetComponent<BaseCharacterController>();
 			controller.DoIdle();
-			Finish();
 		}
 
 		public override void OnUpdate()
 		{
 			controller.DoIdleUpdate();
-			Finish();
 		}
 
 		public override void OnExit()
