@@ -57,12 +57,15 @@ public class CityDragonsController : MonoBehaviour {
 			if (userHero != null && userHero.HeroRank != null) {
 				if (!cityDragonControllers.ContainsKey (heroType)) {
 					// Loading is async, so the same hero can start a second load if the store
-					// fires again before the first finishes; the later callback overwrites the
-					// dictionary entry.
+					// fires again before the first finishes; the later callback finds the entry
+					// taken and destroys its own dragon.
 					Actor.ConstructFromBundleAsync<CityDragonController> (AssetChannel.Dragon,
 						userHero.HeroRank.displayedAsset,
 						dragon => {
-						if (dragon != null) {
+						if (dragon != null && cityDragonControllers.ContainsKey (userHero.heroType)) {
+							// An earlier load for this hero already finished; keep that dragon.
+							Destroy (dragon.gameObject);
+						} else if (dragon != null) {
 							// Keyed by the captured userHero's heroType, which is the same value
 							// as heroType from the loop.
 							cityDragonControllers[userHero.heroType] = dragon;
@@ -83,27 +86,32 @@ public class CityDragonsController : MonoBehaviour {
 		}
 		
 		// Destroy any controllers that correspond to heroes we no longer have.
+		List<int> removedHeroIds = new List<int> ();
 		foreach (KeyValuePair<int, CityDragonController> kv in cityDragonControllers) {
 			int userHeroId = kv.Key;
 			UserHero hero = null;
 			if (!Singleton<HeroStore>.Instance.userHeroes.TryGetValue (userHeroId, out hero)
 				|| hero == null || !hero.active) {
 				Singleton<HeroStore>.Instance.userHeroes.RemoveObservationOnKey (userHeroId, OnUserHeroUpdate);
-				// Only the dragon's GameObject is destroyed here; its entry stays in
-				// cityDragonControllers, and the loop does not change the dictionary while it
-				// iterates it.
+				// Only the dragon's GameObject is destroyed here; its entry is removed from
+				// cityDragonControllers after the loop, since the loop does not change the
+				// dictionary while it iterates it.
 				Destroy (kv.Value.gameObject);
+				removedHeroIds.Add (userHeroId);
 				dragonsInCombat.Remove (userHeroId);
 				dragonsWandering.Remove (userHeroId);
 			}
+		}
+		for (int i = 0; i < removedHeroIds.Count; i++) {
+			cityDragonControllers.Remove (removedHeroIds[i]);
 		}
 	}
 
 	void OnUserHeroUpdate (UserHero oldUserHero, UserHero newUserHero) {
 		CityDragonController dragonController = null;
-		// newUserHero is dereferenced here, before the null check below, so a null new value
-		// throws at this line.
-		cityDragonControllers.TryGetValue (newUserHero.heroType, out dragonController);
+		// A removed hero arrives with a null new value, so its type is read from the old value.
+		int heroType = newUserHero != null ? newUserHero.heroType : oldUserHero.heroType;
+		cityDragonControllers.TryGetValue (heroType, out dragonController);
 		
 		if (newUserHero != null && newUserHero.IsAttackingLandPVE ()) {
 			dragonsInCombat.Add (newUserHero.heroType);
@@ -114,7 +122,7 @@ public class CityDragonsController : MonoBehaviour {
 				dragonController.combatIndex = dragonsInCombat.Count - 1;
 			}
 		} else {
-			dragonsInCombat.Remove (newUserHero.heroType);
+			dragonsInCombat.Remove (heroType);
 		}
 		
 		if (dragonController != null) {
@@ -127,7 +135,7 @@ public class CityDragonsController : MonoBehaviour {
 		// observer is dropped here.
 		Singleton<HeroStore>.Instance.userHeroes.RemoveObservation (OnUserHeroesUpdated);
 		foreach (KeyValuePair<int, CityDragonController> kv in cityDragonControllers) {
-			Singleton<HeroStore>.Instance.userHeroes.RemoveObservationOnKey (kv.Key, kv.Value.OnUserHeroUpdate);
+			Singleton<HeroStore>.Instance.userHeroes.RemoveObservationOnKey (kv.Key, OnUserHeroUpdate);
 			Destroy (kv.Value.gameObject);
 		}
 		
