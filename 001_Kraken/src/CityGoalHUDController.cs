@@ -220,10 +220,16 @@ public class CityGoalHUDController : BaseQuestHudController
 	public override void Clean()
 	{
 		base.Clean();
-		ResetUI();
+		ClearGoalDisplay();
 	}
 
 	public void ResetUI()
+    {
+        ClearGoalDisplay();
+        CurrentQuest = null;
+    }
+
+	void ClearGoalDisplay()
     {
         goalTitle.text = string.Empty;
         goalDescription.text = string.Empty;
