@@ -161,7 +161,7 @@ public class CityLandResourceTracker : MonoBehaviour
             // new; a type without a prefab gets no icon.
             if (accumulationControllers.TryGetValue(resourceType, out accController) && !canProduce)
             {
-                GameObject.Destroy(accController);
+                GameObject.Destroy(accController.gameObject);
                 accumulationControllers.Remove(resourceType);
             }
             else if (canProduce && !accumulationControllers.TryGetValue(resourceType, out accController))
