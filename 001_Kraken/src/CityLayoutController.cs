@@ -262,6 +262,7 @@ public class CityLayoutController : SingletonBehaviour<CityLayoutController> {
 				
 				// The artificial index could technically have duplicates, so lets check that first
 				if (!tempTargetHook.Equals(activeSelectionHook)) {
+					activeSelectionHook = tempTargetHook;
 					// This would also account for the -1 for end land tutorial tracking
 					if (tempTargetHook.intParameter != selectedLandId) {
 						OnLandClicked (tempTargetHook.intParameter, true);
