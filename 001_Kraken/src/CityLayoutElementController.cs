@@ -46,6 +46,7 @@ public class CityLayoutElementController : MonoBehaviour
     /// FireTrigger reads only the argument that matches triggerType: spriteArg, colorArg,
     /// materialArg, or boolArg for ACTIVE_SET.
     /// </summary>
+    [Serializable]
     public abstract class BaseTrigger
     {
         public CityElementTriggerType triggerType;
@@ -169,6 +170,23 @@ public class CityLayoutElementController : MonoBehaviour
             }
 
             subscribedController.ObserveSelectionState(OnSelectionStateChanged);
+        }
+    }
+
+    void OnDestroy()
+    {
+        if (subscribedController == null)
+        {
+            return;
+        }
+
+        if (ownedTriggers.Length > 0)
+        {
+            subscribedController.RemoveLandStateObservation(OnOwnedStateChange);
+        }
+        if (selectionTriggers.Length > 0)
+        {
+            subscribedController.RemoveSelectionStateObservation(OnSelectionStateChanged);
         }
     }
 
