@@ -248,7 +248,7 @@ public class ClanChestExperienceViewController : TableViewCell {
     if (stats != null) {
       if (stats.levelExperienceEnd != null) {
         nextLevelInfo.text = string.Format((string)new LocalizedString("Next level: {0}"), stats.level + 1);
-        progressBarStyle.Setup((int) stats.levelExperienceEnd);
+        progressBarStyle.Setup((int) (stats.levelExperienceEnd - stats.levelExperienceStart));
         // Progress counts from the current level's start, so 1500 xp with a start of 1000 shows
         // 500.
         progressBarStyle.SetProgress(stats.experience - stats.levelExperienceStart);
