@@ -157,8 +157,7 @@ public class ClanMemberListDialogController : KrakenDialogController, ITableView
         if (groupMembers != null) {
             members.AddRange(groupMembers);
             // Members are sorted by role enum value ascending, then by power descending.
-            // power.Value is read without a check, so a member with no power value would throw
-            // here.
+            // A member with no power value is sorted as if its power were zero.
             members.Sort((gm1, gm2) => {
                 // Sort by rank
                 int rankCompare = gm1.role.CompareTo(gm2.role);
@@ -167,7 +166,7 @@ public class ClanMemberListDialogController : KrakenDialogController, ITableView
                 }
 
                 // Sort by descending power
-                return ((int)gm2.power.Value).CompareTo((int)gm1.power.Value);
+                return ((int)gm2.power.GetValueOrDefault()).CompareTo((int)gm1.power.GetValueOrDefault());
             });
         }
 
@@ -177,7 +176,7 @@ public class ClanMemberListDialogController : KrakenDialogController, ITableView
         // empty, C, c1.
         for (int i = 0; i < members.Count; i++) {
             // Put all rank that skipped to get here until the current one
-            while (rolesQueue.Count != 0 && rolesQueue.Peek() != members[i].role && (i > 0 && members[i - 1].role != members[i].role)) {
+            while (rolesQueue.Count != 0 && rolesQueue.Peek() != members[i].role && (i == 0 || members[i - 1].role != members[i].role)) {
                 var nextHeaderRow = i + headerRowIndexMap.Count + emptyRowIndexMap.Count;
                 var rank = (int)rolesQueue.Dequeue();
 
