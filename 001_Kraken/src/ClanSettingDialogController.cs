@@ -153,7 +153,7 @@ public class ClanSettingDialogController : KrakenDialogController {
                   return roleComparison;
                 }
 
-                return ((int)gm2.power).CompareTo((int)gm1.power);
+                return ((int)gm2.power.GetValueOrDefault()).CompareTo((int)gm1.power.GetValueOrDefault());
               });
 
               // Owner is the only member. Delete group.
@@ -170,11 +170,18 @@ public class ClanSettingDialogController : KrakenDialogController {
               else {
                 // Ownership must move before leaving, since LeaveGroup runs only after
                 // ChangeGroupOwner succeeds.
-                GroupManager.ChangeGroupOwner(group.id, members[1].userId,
-                  (Group groupData) => {
-                    LeaveGroup();
-                  },
-                  KrakenUtility.GetDefaultFailureCallback(null));
+                var newOwnerId = members[1].userId;
+                KrakenScreenController.Instance.ShowConfirmationModal(
+                  (string)new LocalizedString("Confirmation"),
+                  (string)new LocalizedString("Are you sure you want to leave your clan?\n\nThis will make you ineligible to participate in current Clan Quests!\n\nContinue?"),
+                  null,
+                  () => {
+                    GroupManager.ChangeGroupOwner(group.id, newOwnerId,
+                      (Group groupData) => {
+                        LeaveGroup();
+                      },
+                      KrakenUtility.GetDefaultFailureCallback(null));
+                  });
               }
             },
             KrakenUtility.GetDefaultFailureCallback(this.gameObject));
