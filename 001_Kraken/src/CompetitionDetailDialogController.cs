@@ -93,6 +93,11 @@ public class CompetitionDetailDialogController : KrakenDialogController, ITableV
     private CompetitionParticipantContributionLeaderboard clanLeaderboard;
 
     /// <summary>
+    /// Latest icon request per leaderboard cell, so a late icon only lands on the cell it was asked for.
+    /// </summary>
+    private Dictionary<BaseLeaderboardItemController, object> cellIconRequests = new Dictionary<BaseLeaderboardItemController, object>();
+
+    /// <summary>
     /// Rebuilds rewardTableRows from fixedTiers and leaderboardTiers. For example, 7 fixed tiers
     /// give one header and rows of 3, 3 and 1; 2 leaderboard tiers give one header and 2 rows. An
     /// empty list adds no header.
@@ -166,8 +171,8 @@ public class CompetitionDetailDialogController : KrakenDialogController, ITableV
         if (competitionProgress != null)
         {
             competitionInstance.GetCompetitionRewardTiers(competitionProgress, out maxFixedTierScore, fixedTiers, leaderboardTiers);
-            BuildRewardTableRowsHelper();
         }
+        BuildRewardTableRowsHelper();
     }
 
     /// <summary>
@@ -309,12 +314,14 @@ public class CompetitionDetailDialogController : KrakenDialogController, ITableV
     }
 
     /// <summary>
-    /// Only the overview cell is refreshed. The tier rows and the tier lists keep the data from the
-    /// last Setup.
+    /// The tier lists and reward rows are rebuilt from the new progress and the rewards table is
+    /// reloaded.
     /// </summary>
     public void OnCompetitionProgressUpdate(UserCompetition oldProgress, UserCompetition newProgress)
     {
         competitionProgress = newProgress;
+        SetupHelperData();
+        rewardsTableView.ReloadData();
         if (newProgress != null)
         {
             // GetCellAtRow returns null when row 0 is not visible or is not the overview cell, and
@@ -533,14 +540,17 @@ public class CompetitionDetailDialogController : KrakenDialogController, ITableV
                 break;
             }
         }
+        cellIconRequests.Remove(cell);
         if (rightIconPath != null)
         {
             // Loads asynchronously. The cell is drawn first without an icon and updated again when
-            // the asset arrives. If the cell has been reused by then, it is overwritten with this
-            // item.
+            // the asset arrives. If the cell has been reused by then, the late result is dropped.
+            object request = new object();
+            cellIconRequests[cell] = request;
             AssetBundleService.GetQuestRewardTierDialogAssetAsync(this, rightIconPath, tierConfig =>
             {
-                if (tierConfig != null)
+                object current;
+                if (tierConfig != null && cellIconRequests.TryGetValue(cell, out current) && current == request)
                 {
                     viewItem.rightIcon = tierConfig.leaderboardUserIcon;
                     cell.UpdateWithInfo(viewItem);
