@@ -138,10 +138,10 @@ public class CompetitionDetailOverviewController : TableViewCell
         }
 
         int lastTierCompletedAt = 0;
-        float remainingProgress = 1f;
+        float remainingProgress = 0f;
         int i;
         // Finds the first tier the score has not passed and the fraction reached within it; if the
-        // score passes every tier, i ends at Count and remainingProgress stays 1.
+        // score passes every tier, i ends at Count and remainingProgress stays 0.
         for (i = 0; i < distinctTiers.Count; i++)
         {
             int tier = distinctTiers[i];
