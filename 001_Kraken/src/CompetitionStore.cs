@@ -89,9 +89,16 @@ public class CompetitionStore : KrakenBaseStore<CompetitionStore>
             else
             {
                 var currentValue = kv.Value;
+                var previousValue = competitionInstances.GetValueOrNull(kv.Key);
+                int previousGroup;
+                if (previousValue != null &&
+                    competitionInstanceIdToGroup.TryGetValue(kv.Key, out previousGroup))
+                {
+                    competitionGroupInstances[previousGroup].Remove(previousValue);
+                }
                 competitionInstances[kv.Key] = currentValue;
-                // An instance that updates and changes group is added to the new set, but the
-                // earlier set still holds it.
+                // An instance that updates and changes group is removed from the earlier set
+                // and added to the new set.
                 int groupInstance = currentValue.competition.properties.group;
                 competitionInstanceIdToGroup[kv.Key] = groupInstance;
 
@@ -99,8 +106,8 @@ public class CompetitionStore : KrakenBaseStore<CompetitionStore>
                 {
                     competitionGroupInstances[groupInstance] = new HashSet<CompetitionInstance>();
                 }
-                // The HashSet compares by reference, so each updated copy of an instance with the
-                // same key is stored as a separate entry.
+                // The HashSet compares by reference, so the earlier copy of an instance with the
+                // same key is removed above before the updated copy is stored.
                 competitionGroupInstances[groupInstance].Add(currentValue);
 
                 if (currentValue.lastUpdatedDate > lastInstanceUpdatedDate)
