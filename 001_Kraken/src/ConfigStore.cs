@@ -241,7 +241,7 @@ public class ConfigStore : KrakenBaseStore<ConfigStore>
 
 		// With no price points configured, -1 is returned so callers can tell this apart from a
 		// price of 0.
-		if (timePointPrices.Count <= 0) {
+		if (timePointPrices == null || timePointPrices.Count <= 0) {
 			return -1;
 		}
 		if (seconds < 0) {
