@@ -25,9 +25,9 @@ public abstract class CustomHorizontalOrVerticalLayoutGroup : HorizontalOrVertic
 			float preferred = LayoutUtility.GetPreferredSize(child, axis);
 			float flexible = LayoutUtility.GetFlexibleSize(child, axis);
 			
-			// With force expand on this axis, each child's flexible size is capped at 1.
+			// With force expand on this axis, each child's flexible size is raised to at least 1.
 			if (axis == 0 ? childForceExpandWidth : childForceExpandHeight)
-				flexible = Mathf.Min(flexible, 1f);
+				flexible = Mathf.Max(flexible, 1f);
 			
 			if (alongOtherAxis)
 			{
@@ -71,7 +71,7 @@ public abstract class CustomHorizontalOrVerticalLayoutGroup : HorizontalOrVertic
 				float flexible = LayoutUtility.GetFlexibleSize(child, axis);
 				
 				if (axis == 0 ? childForceExpandWidth : childForceExpandHeight)
-					flexible = Mathf.Min(flexible, 1f);
+					flexible = Mathf.Max(flexible, 1f);
 				
 				// A flexible child may grow to the whole rect; otherwise it stops at its preferred
 				// size, and it never goes below min.
@@ -110,7 +110,7 @@ public abstract class CustomHorizontalOrVerticalLayoutGroup : HorizontalOrVertic
 				float flexible = LayoutUtility.GetFlexibleSize(child, axis);
 				
 				if (axis == 0 ? childForceExpandWidth : childForceExpandHeight)
-					flexible = Mathf.Min(flexible, 1f);
+					flexible = Mathf.Max(flexible, 1f);
 				
 				float size = Mathf.Lerp(min, preferred, itemFlexibleMultiplier);
 				
