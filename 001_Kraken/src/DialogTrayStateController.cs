@@ -154,8 +154,9 @@ public class DialogTrayStateController : MonoBehaviour
         }
         else
         {
-            // Aliases intendedState to currentState, so both share one object from here on.
-            intendedState = currentState;
+            // Copies the shown state into intendedState; the two stay separate objects.
+            intendedState.state = currentState.state;
+            intendedState.enterCallback = currentState.enterCallback;
         }
     }
 
