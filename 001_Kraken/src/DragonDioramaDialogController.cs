@@ -253,6 +253,10 @@ public abstract class DragonDioramaDialogController : TableViewMarchItemControll
         if (willBeSelected)
         {
             AddDragon(selectedHero);
+            if (!selectedHeros.ContainsKey(selectedHero.heroType))
+            {
+                return;
+            }
         }
         else
         {
