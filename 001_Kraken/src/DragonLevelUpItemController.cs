@@ -266,12 +266,16 @@ public class DragonLevelUpItemController : MonoBehaviour
 		if (animatingDragonLevelRange.lowerId == originalDragonLevelId)
 		{
 			// We're going through the original level range.
-			long levelMaxXP = animatingDragonLevelRange.upperLevel.experienceRequired - originalUserHero.experience;
+			long originalRangeEndXP = originalDragonLevelId == targetDragonLevelId
+				? newUserHero.experience
+				: animatingDragonLevelRange.upperLevel.experienceRequired;
+			long levelMaxXP = originalRangeEndXP - originalUserHero.experience;
 			// In the original range the bar fills from the current experience to the range's upper
-			// bound, and the counter drops by the xp needed to reach that bound.
+			// bound (or to the new experience when the hero stays in this range), and the counter
+			// drops by the xp needed to reach that point.
 			RollUpProgressBar(
 			    originalUserHero.experience,
-			    animatingDragonLevelRange.upperLevel.experienceRequired,
+			    originalRangeEndXP,
 			    animatingDragonLevelRange);
 			// The counter drops from the xp still unshown to that amount minus this range's share.
 			// Example: 300 gained with 100 needed gives 300 to 200.
