@@ -37,6 +37,7 @@ public class DragonRevealModalController : KrakenModalController
     private UIDragonController uiDragonController;
     private Sequence revealSequence;
     private Sequence hideSequence;
+    private bool isLoadingHero;
 
     public override void Setup(params object[] args)
     {
@@ -73,6 +74,7 @@ public class DragonRevealModalController : KrakenModalController
     {
         var result = userHeroesToDisplay.Dequeue();
         var assetName = AssetStore.GetAssetName(AssetChannel.Dragon, result.HeroRank.displayedAsset, "UI");
+        isLoadingHero = true;
         this.assetStore.GetManagedAssetAsync<UIDragonController>(assetName, OnDragonAssetLoaded);
 
         dragonNameText.text = result.HeroTier.name;
@@ -116,6 +118,7 @@ public class DragonRevealModalController : KrakenModalController
     /// </summary>
     public void OnDragonAssetLoaded(UIDragonController dragon)
     {
+        isLoadingHero = false;
         CleanCurrentHero();
 
         if (dragon != null)
@@ -175,7 +178,7 @@ public class DragonRevealModalController : KrakenModalController
     /// </summary>
     public void OnModalClicked()
     {
-        if (revealSequence == null || revealSequence.IsComplete() || !revealSequence.IsPlaying())
+        if (!isLoadingHero && (revealSequence == null || revealSequence.IsComplete() || !revealSequence.IsPlaying()))
         {
             if (hideSequence == null || hideSequence.IsComplete() || !hideSequence.IsPlaying())
             {
