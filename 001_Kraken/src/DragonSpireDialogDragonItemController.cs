@@ -28,6 +28,8 @@ public class DragonSpireDialogDragonItemController : PoolableObject
     private readonly List<GameObject> showcases = new List<GameObject>();
     private GameObject pillageSign;
     private const int NUM_SHOWCASE_ASSETS = 4;
+    private int showcaseLoadId;
+    private int dragonLoadId;
     
     public int UserHeroTypeId { get { return userHero != null ? userHero.heroType : 0; } }
 
@@ -85,7 +87,8 @@ public class DragonSpireDialogDragonItemController : PoolableObject
         // The dragon model only reloads when the egg/dragon switch happens or the displayed asset
         // changes. Otherwise the existing model is kept and only its lock tint is refreshed.
         bool setupUserHero = userHero == null || newUserHero.active != userHero.active ||
-                (newUserHero.active && userHero.active && newUserHero.HeroRank.displayedAsset.CompareTo(userHero.HeroRank.displayedAsset) != 0);
+                (newUserHero.active && userHero.active && newUserHero.HeroRank.displayedAsset.CompareTo(userHero.HeroRank.displayedAsset) != 0) ||
+                (!newUserHero.active && newUserHero.heroType != userHero.heroType);
         bool setupPillageSign = userHero == null || newUserHero.IsAway() != userHero.IsAway();
         userHero = newUserHero;
         index = newIndex;
@@ -128,10 +131,17 @@ public class DragonSpireDialogDragonItemController : PoolableObject
     {
         string fileName = string.Format("DragonspireCarousel{0}", id);
         string assetName = AssetStore.GetAssetName(AssetChannel.UI, fileName);
-        // Loads are asynchronous. Instances are added to showcases only when they arrive, so a
-        // destroy issued before arrival will not remove them.
+        // Loads are asynchronous. Instances are added to showcases only when they arrive, and an
+        // instance arriving after a destroy is discarded on arrival.
+        int loadId = showcaseLoadId;
         AssetStore.Instance.GetManagedAssetAsync(assetName, (GameObject instance) =>
         {
+            if (loadId != showcaseLoadId)
+            {
+                if (instance != null)
+                    Destroy(instance);
+                return;
+            }
             if (instance != null)
             {
                 instance.transform.SnapTo(transform, showcaseLocation);
@@ -143,6 +153,7 @@ public class DragonSpireDialogDragonItemController : PoolableObject
 
     void DestroyShowcaseObjects()
     {
+        showcaseLoadId++;
         foreach (GameObject showcase in showcases)
             Destroy(showcase);
         showcases.Clear();
@@ -189,10 +200,23 @@ public class DragonSpireDialogDragonItemController : PoolableObject
         DestroyDragonObjects();
         if (userHero == null)
             return;
+        int loadId = dragonLoadId;
         if (userHero.active)
-            assetStore.GetManagedAssetAsync<UIDragonController>(AssetStore.GetAssetName(AssetChannel.Dragon, userHero.HeroRank.displayedAsset, "UI"), OnDragonAssetLoaded);
+            assetStore.GetManagedAssetAsync<UIDragonController>(AssetStore.GetAssetName(AssetChannel.Dragon, userHero.HeroRank.displayedAsset, "UI"), (UIDragonController dragon) =>
+            {
+                if (loadId == dragonLoadId)
+                    OnDragonAssetLoaded(dragon);
+                else if (dragon != null)
+                    Destroy(dragon.gameObject);
+            });
         else
-            assetStore.GetManagedAssetAsync(AssetStore.GetAssetName(AssetChannel.Dragon, GetDragonEggDisplayedAsset(userHero.heroType), "Shard"), OnEggAssetLoaded);
+            assetStore.GetManagedAssetAsync(AssetStore.GetAssetName(AssetChannel.Dragon, GetDragonEggDisplayedAsset(userHero.heroType), "Shard"), (GameObject egg) =>
+            {
+                if (loadId == dragonLoadId)
+                    OnEggAssetLoaded(egg);
+                else if (egg != null)
+                    Destroy(egg);
+            });
     }
 
     /// <summary>
@@ -239,6 +263,7 @@ public class DragonSpireDialogDragonItemController : PoolableObject
 
     void DestroyDragonObjects()
     {
+        dragonLoadId++;
         if (uiDragonController != null)
         {
             Destroy(uiDragonController.gameObject);
