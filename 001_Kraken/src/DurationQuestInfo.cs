@@ -33,6 +33,12 @@ public class DurationQuestInfo
 
     // Private members follow
 
+    /// <summary>
+    /// Newest lastUpdated merged so far, for the stale check. lastUpdated itself stays as it is,
+    /// since a null there makes the quests dialog fetch the quests again when it is shown.
+    /// </summary>
+    private int? newestLastUpdated;
+
     private int ongoingCityQuestCount;
     /// <summary>
     /// Derived in Update; these values are only refreshed when a new quest list arrives.
@@ -85,9 +91,14 @@ public class DurationQuestInfo
         }
 
         // Skip updates if the other model is outdated
-        if (updatedInfo.lastUpdated != null && updatedInfo.lastUpdated < this.lastUpdated)
+        if (updatedInfo.lastUpdated != null && updatedInfo.lastUpdated < this.newestLastUpdated)
         {
             return;
+        }
+
+        if (updatedInfo.lastUpdated != null)
+        {
+            this.newestLastUpdated = updatedInfo.lastUpdated;
         }
 
         // Only non-null fields overwrite existing ones, so the server can send partial updates.
