@@ -28,11 +28,11 @@ public class DurationQuestRefreshTimerTracker : AbstractTimerTracker
         }
         else if (this.timerType == TimerType.QUESTING_CITY_DURATION_QUEST_REFRESH)
         {
-            return this.model.cityQuestUpdate.duration;
+            return this.model.cityQuestUpdate != null ? this.model.cityQuestUpdate.duration : -1;
         }
         else if (this.timerType == TimerType.QUESTING_CLAN_DURATION_QUEST_REFRESH)
         {
-            return this.model.clanQuestUpdate.duration;
+            return this.model.clanQuestUpdate != null ? this.model.clanQuestUpdate.duration : -1;
         }
 
         return -1;
