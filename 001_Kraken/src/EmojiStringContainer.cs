@@ -41,7 +41,8 @@ public class EmojiStringContainer : ScriptableObject
 					}
 					string unicode = string.Join(string.Empty, hexCodePair);
 
-					unicodeToSpriteIds.Add(unicode, i);
+					if (!unicodeToSpriteIds.ContainsKey(unicode))
+						unicodeToSpriteIds.Add(unicode, i);
 				}
 			}
 		}
