@@ -79,7 +79,7 @@ public class Energy
 
         // Rounds up to whole intervals; for example, 5 missing at rate 2 with interval 60 gives
         // ceil(2.5) × 60 = 180 s.
-        return Mathf.Ceil((float)(fillTime / rateInterval)) * rateInterval;
+        return Mathf.Ceil((float)fillTime) * rateInterval;
     }
 
     /// <summary>
