@@ -129,7 +129,11 @@ public class EquipmentService : AbstractPointsService
         if (Singleton<EquipmentStore>.Instance.crafts.Count > 0)
         {
             int craftingEquipmentId = Singleton<EquipmentStore>.Instance.GetCraftingEquipmentId();
-            UserExperienceUnit model = Singleton<EquipmentStore>.Instance.userEquipment[craftingEquipmentId];
+            UserExperienceUnit model;
+            if (!Singleton<EquipmentStore>.Instance.userEquipment.TryGetValue(craftingEquipmentId, out model))
+            {
+                return;
+            }
             ExperienceUnitSlot validSlot = model.ExperienceUnit.GetValidSlot();
             KrakenScreenController.Instance.ShowDialog<DragonSpireDialogController>((UserHero)null);
             KrakenScreenController.Instance.ShowDialog<EquipmentSelectionDialogController>(model.ExperienceUnit.type, validSlot);
