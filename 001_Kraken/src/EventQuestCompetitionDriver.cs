@@ -103,7 +103,7 @@ public class EventQuestCompetitionDriver : BaseQuestDriver
 
                     string rewardMessage = level == lastLevel && competitionInstance.competition.properties.rewardMessage != null ? competitionInstance.competition.properties.rewardMessage : new LocalizedString("You earned a {0} reward!");
 
-                    string message = string.Format(rewardMessage, competitionReward.properties.rankName);
+                    string message = competitionReward != null ? string.Format(rewardMessage, competitionReward.properties.rankName) : new LocalizedString("You earned a reward!");
 
 
                     controller.EnqueueQuestInfo(new QuestInfoData(QuestInfoData.Type.REWARD_PENDING, message, this, audioAsset, true, level));
@@ -140,7 +140,7 @@ public class EventQuestCompetitionDriver : BaseQuestDriver
                     controller.EnqueueQuestInfo(new QuestInfoData(QuestInfoData.Type.REWARD_PENDING, message, this, audioAsset, true, level));
                 }
             }
-            else if (currentUserCompetition != null && currentUserCompetition.uncollectedLevels.Count > userCompetition.uncollectedLevels.Count)
+            else if (currentUserCompetition != null && userCompetition != null && currentUserCompetition.uncollectedLevels.Count > userCompetition.uncollectedLevels.Count)
             {
                 controller.RemoveQuestInfoFromQueue(this, QuestInfoData.Type.REWARD_PENDING, currentUserCompetition.uncollectedLevels[0]);
             }
