@@ -123,7 +123,10 @@ public class HeroRank {
         // The break leaves only the inner loop; the outer loop still visits the remaining
         // abilities.
         foreach (var ability in Abilities) {
-            // A null entry in Abilities, or an ability with null attributes, throws here.
+            // Null entries in Abilities are skipped; an ability with null attributes throws here.
+            if (ability == null) {
+                continue;
+            }
             foreach (var key in ability.attributes.Keys) {
                 if (matchingAbilityKeys.Contains(key)) {
                     result = true;
