@@ -374,7 +374,7 @@ public class HeroService : AbstractPointsService
 
 			UserCounterUnit userCounterUnit;
 			// The held count must cover the amount. A missing inventory entry counts as not held.
-			if (!ItemStore.Instance.userItems.TryGetValue(itemId, out userCounterUnit) || userCounterUnit.count < amountToFeed)
+			if (amountToFeed > 0 && (!ItemStore.Instance.userItems.TryGetValue(itemId, out userCounterUnit) || userCounterUnit.count < amountToFeed))
 			{
 				KrakenScreenController.Instance.ShowAlertModal(new LocalizedString("Cannot feed dragon"), string.Format(new LocalizedString("You need {0} {1}"), amountToFeed, dragonFoodItem.Key.name));
 				return;
