@@ -241,7 +241,7 @@ public class HeroStore : KrakenBaseStore<HeroStore>
 
 		foreach (var userHero in userHeroes.Values)
 		{
-			if (userHero.HasRelicToEquipOrCraft() && userHero.heroRank < heroAvailableTier)
+			if (userHero.HasRelicToEquipOrCraft() && userHero.heroTier < heroAvailableTier)
 			{
 				heroAvailableTier = userHero.heroTier;
 				heroAvailableRelic = userHero.heroType;
