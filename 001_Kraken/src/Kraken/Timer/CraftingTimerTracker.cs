@@ -21,12 +21,13 @@ public class CraftingTimerTracker : AbstractTimerTracker {
             // which avoids repeated async loads on each update.
             if(this.model == null || (craftingModel.equipmentId != this.model.equipmentId || craftingModel.equipmentLevel != this.model.equipmentLevel)) {
                 UserExperienceUnit unit;
-                // The equipment is assumed to be owned; an absent entry leaves unit null and the
-                // next line throws.
-                EquipmentStore.Instance.userEquipment.TryGetValue(craftingModel.equipmentId, out unit);
-                SpeedupIcon = assetStore.GetDefaultEquipmentIcon(this, unit.ExperienceUnit.GetValidSlot());
-                assetStore.ClearQueriedAssets(this);
-                assetStore.GetEquipmentAssetAsync(this, unit.ExperienceUnit, unit.ExperienceUnit.GetValidSlot(), OnIconUpdate, false);
+                // The equipment may not be owned yet; an absent entry skips the
+                // asset loading.
+                if(EquipmentStore.Instance.userEquipment.TryGetValue(craftingModel.equipmentId, out unit) && unit != null) {
+                    SpeedupIcon = assetStore.GetDefaultEquipmentIcon(this, unit.ExperienceUnit.GetValidSlot());
+                    assetStore.ClearQueriedAssets(this);
+                    assetStore.GetEquipmentAssetAsync(this, unit.ExperienceUnit, unit.ExperienceUnit.GetValidSlot(), OnIconUpdate, false);
+                }
             }
         }
         // The model is assigned after the comparison because the check needs the previous model.
