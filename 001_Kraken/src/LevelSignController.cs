@@ -102,9 +102,9 @@ public class LevelSignController : MonoBehaviour
 		}
 		else
 		{
-			// Unlocking reapplies the stored upgradable look before m_locked is cleared. Its check
-			// therefore still sees the old locked flag and skips the sprite change when the sign
-			// was locked.
+			// Unlocking clears m_locked first and then reapplies the stored upgradable look, so its
+			// check sees the sign as unlocked and restores the sprite.
+			m_locked = false;
 			SetUpgradable(m_upgradable);
 		}
 
