@@ -120,7 +120,7 @@ public class MarchLineController: BasePoolableObject {
 		if(showTarget) {
 			Color tColor = color;
 			tColor.a = 0.9f;
-			RenderTarget(march.returning ? end : start, tColor);
+			RenderTarget(march.returning ? start : end, tColor);
 
 			// Keeps the marker hidden once a fade-out or pool return has begun.
 			if(!hiding && !returningToPool)
