@@ -147,7 +147,7 @@ namespace Metrics
 
 					// Advance, and possibly to the end of the collection:
 					currentBucketIndex++;
-					if (currentBucketIndex < bucketCount)
+					if (currentBucketIndex < bucketCount && highWatermarkMetrics[currentBucketIndex].Contains(appRunningSpan))
 					{
 						bucket = highWatermarkMetrics[currentBucketIndex];
 					}
