@@ -87,7 +87,10 @@ public class NativeInputField : AbstractNativeComponent
 
                 // The placeholder comes back only when the native side is not being edited and the
                 // new text is empty.
-                if (!m_editing && value.Length == 0 && m_placeholder != null) {
+                if (m_placeholder != null && value.Length > 0) {
+                    m_placeholder.SetActive(false);
+                }
+                else if (!m_editing && value.Length == 0 && m_placeholder != null) {
                     m_placeholder.SetActive(true);
                 }
             }
