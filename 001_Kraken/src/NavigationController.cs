@@ -255,7 +255,10 @@ public class NavigationController : SingletonBehaviour<NavigationController>
         }
 
         //added for tips
-        loadingTipsController.StartDisplaying();
+        if (loadingTipsController != null)
+        {
+            loadingTipsController.StartDisplaying();
+        }
 
         bool tracking = LogStartTransition(currentState, targetState);
 
@@ -312,7 +315,10 @@ public class NavigationController : SingletonBehaviour<NavigationController>
         // IN_REALM once the scene is enabled.
         currentState = targetState;
 
-        loadingTipsController.Finish(true);
+        if (loadingTipsController != null)
+        {
+            loadingTipsController.Finish(true);
+        }
 
         sceneTransitioning = false;
 
