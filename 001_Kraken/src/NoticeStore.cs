@@ -235,9 +235,11 @@ public class NoticeStore : KrakenBaseStore<NoticeStore>
                 break;
             case ToastType.IncomingAttackOnDefendedCity:
                 RealmKey cityAttackMarchKey = RealmObject.GetObjectKey(203, Convert.ToInt32(notice.data["march_id"]));
-                // The indexer is used here rather than TryGetValue, so this assumes the march is
-                // among the player's own marches when the toast is clicked.
-                March cityAttackMarch = Singleton<RealmStore>.Instance.userMarches[cityAttackMarchKey];
+                // The player's own marches are checked first, then all marches, matching how the
+                // toast was built.
+                March cityAttackMarch;
+                if (!Singleton<RealmStore>.Instance.userMarches.TryGetValue(cityAttackMarchKey, out cityAttackMarch))
+                    cityAttackMarch = Singleton<RealmStore>.Instance.marches[cityAttackMarchKey];
                 Site cityDefendedSite = Singleton<RealmStore>.Instance.GetSiteAt(cityAttackMarch.actionX, cityAttackMarch.actionY);
                 KrakenScreenController.Instance.ShowRealmMenuOrCenterAt(cityDefendedSite, cityAttackMarch.actionX, cityAttackMarch.actionY);
                 break;
