@@ -272,9 +272,11 @@ public class PollController : SingletonBehaviour<PollController> {
 		if (KrakenConfig.Instance.serverConfiguration.helpfishEnabled)
 			HelpfishManager.Instance.EndPolling();
 
-		// This also ends the fallback and ping coroutines. The lists and handles that track them
-		// are not cleared here, though.
+		// This also ends the fallback and ping coroutines, so the lists and handles that track them
+		// are cleared here too.
 		StopAllCoroutines();
+		fallbackPollingCoroutines.Clear();
+		pingCoroutine = null;
 
 		polling = false;
 
@@ -1292,10 +1294,10 @@ public class PollController : SingletonBehaviour<PollController> {
 		Dictionary<RealmKey, March> marches;
 		if (RealmStore.Instance.marchesByWorldModelType.TryGetValue(WorldModelType.ACTIVITY, out marches)) {
 			var march = marches.GetValueOrNull(expectedActivity.key);
-			// A march linked to this activity is polled as well, from back-off 0. On failure it
-			// grows from 0 and stays at 0, which is then clamped by Mathf.Min.
+			// A march linked to this activity is polled as well, from the default back-off. On
+			// failure it doubles from there, clamped by Mathf.Min.
 			if (march != null)
-				PollMarch(march.marchType, march.objectId, march, 0f, GetWorldCompletionPollDelay(march));
+				PollMarch(march.marchType, march.objectId, march, DEFAULT_INITIAL_BACKOFF, GetWorldCompletionPollDelay(march));
 		}
 
 		if (pollActivityData)
