@@ -861,8 +861,8 @@ public class PrerequisiteSet
 	}
 
 	/// <summary>
-	/// The merged set keeps the default compatible value of true, so a false flag on either input
-	/// is lost.
+	/// The merged set is compatible only when both inputs are, so a false flag on either input
+	/// carries over.
 	/// </summary>
 	public static PrerequisiteSet Merge(PrerequisiteSet left, PrerequisiteSet right)
 	{
@@ -888,7 +888,8 @@ public class PrerequisiteSet
 			questsUncollected = PrerequisiteSet.MergePrerequisites(left.questsUncollected, right.questsUncollected),
 			requirements = PrerequisiteSet.MergePrerequisites(left.requirements, right.requirements),
 			troopsOwned = PrerequisiteSet.MergePrerequisites(left.troopsOwned, right.troopsOwned),
-			troopsInjured = PrerequisiteSet.MergePrerequisites(left.troopsInjured, right.troopsInjured)
+			troopsInjured = PrerequisiteSet.MergePrerequisites(left.troopsInjured, right.troopsInjured),
+			compatible = left.compatible && right.compatible
 		};
 	}
 }
