@@ -140,8 +140,9 @@ public class PushNotificationService
                 OnKrakenUnRegistrationSuccess, OnKrakenUnRegistrationFailure);
         }
 
-        // Only the local tracking dictionary is cleared here; notifications already handed to the
-        // OS are not cancelled.
+        // Local notifications already handed to the OS are cancelled, then the tracking dictionary
+        // is cleared.
+        NPBinding.NotificationService.CancelAllLocalNotification();
         notifications.Clear();
         serverRegistered = null;
         TriggerRegistrationUpdatedEvent();
