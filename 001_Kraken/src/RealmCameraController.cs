@@ -253,7 +253,7 @@ public class RealmCameraController : MonoBehaviour
         else if (!zoomCompleted)
         {
             // If we're zooming: if we're beyond max/min zoom levels, start the elasticity
-            if (!zoomElastic && realmCamera.fieldOfView > CAMERA_ZOOM_MAX || realmCamera.fieldOfView < CAMERA_ZOOM_MIN)
+            if (!zoomElastic && (realmCamera.fieldOfView > CAMERA_ZOOM_MAX || realmCamera.fieldOfView < CAMERA_ZOOM_MIN))
             {
                 zoomElastic = true;
             }
@@ -640,7 +640,7 @@ public class RealmCameraController : MonoBehaviour
     {
         get
         {
-            Vector3 stoppingDirection = deltaPosition.normalized * (TRANSLATE_FRICTION / (1 - TRANSLATE_FRICTION));
+            Vector3 stoppingDirection = deltaPosition * (TRANSLATE_FRICTION / (1 - TRANSLATE_FRICTION));
             return RealmPositionToRealmCoordinate(transform.position + stoppingDirection, false, false);
         }
     }
