@@ -50,7 +50,7 @@ public class RealmInputController : KrakenInputController
         bool wasStopping = !realmCamera.IsStopping;
         bool stoppedPanFollow = realmCamera.StopFollowing() || realmCamera.StopPanning();
         bool stoppedZoom = realmCamera.StopZooming(); // Have to check this last otherwise it will shortcut this statement out and not stop zooming
-        skipNextTap = wasStopping && stoppedPanFollow && stoppedZoom;
+        skipNextTap = wasStopping && (stoppedPanFollow || stoppedZoom);
     }
 
     protected override void OnTap(Vector3 downPosition)
