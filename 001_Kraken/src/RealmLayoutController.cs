@@ -122,9 +122,9 @@ public class RealmLayoutController : MonoBehaviour, ISceneLoadingController
         }
         if (Singleton<RealmStore>.Instance.currentWorldMap == null)
         {
-            // This only logs and does not return, so the loop below still runs with a null map and
-            // fails at GetTileData.
+            // This logs and returns, so the loop below never runs with a null map.
             Logging.LogError("Realm Map Generation Error! The Realm Map is null. Most likely because the world id has not been defined.");
+            return;
         }
         RealmFrustumRange range = rangeController.frustumRange;
         // Attempt to cull the tiles from any tiles no in the range.
