@@ -520,8 +520,11 @@ public class RealmLayoutGenerator : ScriptableObject
                         // tile.
                         RealmLayoutElement[] elements = results.decals.elements;
 
-                        // Unlike GenerateAndAddDecal, this path does not call HasSpace before
-                        // reserving an index.
+                        // As in GenerateAndAddDecal, HasSpace is checked before reserving an
+                        // index.
+                        if (!results.decals.HasSpace())
+                            break;
+
                         int elementIndex = results.decals.ReserveNextElementIndex();
                         elements[elementIndex].Reset();
 
