@@ -216,8 +216,8 @@ public class RealmLayoutPropController : MonoBehaviour, ISceneLoadingController
     {
         int coordinateIndex = RealmCoordinate.IndexFromCoordinates( x, y );
 
-        // Marks the tile occupied whatever the visibility argument is.
-        Singleton<RealmStore>.Instance.currentWorldMap.SetOccupied( x, y, true );
+        // Marks the tile occupied while its props are hidden.
+        Singleton<RealmStore>.Instance.currentWorldMap.SetOccupied( x, y, !visible );
 
         List<RealmPropController> props;
         if( usedProps.TryGetValue( coordinateIndex, out props ) ) {
