@@ -41,7 +41,7 @@ public class RealmLoadingIndicatorController : AbstractViewController {
 			} else {
 				gameObject.SetActive(true);
 			}
-		} else if ((!_isPolling && !_isSpawning || !nav.inRealmView) && gameObject.activeSelf) {
+		} else if (!_isPolling && !_isSpawning || !nav.inRealmView) {
 			gameObject.SetActive(false);
 			CancelInvoke("ActivateWithDelay");
 		}
