@@ -116,10 +116,9 @@ public class RealmMapTileData {
             }
         }
         
-        // Covers both a missing elevation layer and elevation hits on the Empty biome;
-        // FromKey(null) gives Unknown, which is not Empty, so a miss on the elevation layer skips
-        // the base layer.
-        if( this.elevationTileType == null || RealmMapBiomeVariation.FromKey( biomeKey ).biome == RealmMapBiome.Empty ) {
+        // Covers a missing elevation layer, a miss on the elevation layer, and elevation hits on
+        // the Empty biome; each of these checks the base layer.
+        if( this.elevationTileType == null || biomeKey == null || RealmMapBiomeVariation.FromKey( biomeKey ).biome == RealmMapBiome.Empty ) {
             // If there is no elevation type, or we did not get a biome from the elevation type, check actual
             // data model to make sure that we aren't missing data due to our polygon checks
             biomeKey = null;
