@@ -720,7 +720,7 @@ public class RealmStore : KrakenBaseStore<RealmStore> {
         else {
             // The capacity can be an estimate only; the protected set may hold keys that are not
             // in allObjectKeys.
-            localKeys = new List<RealmKey>(allObjectKeys.Count - userAndClanRallyObjectKeys.Count);
+            localKeys = new List<RealmKey>(Math.Max(0, allObjectKeys.Count - userAndClanRallyObjectKeys.Count));
             foreach (RealmKey objectKey in allObjectKeys) {
                 if (userAndClanRallyObjectKeys.Contains(objectKey)) {
                     continue;
