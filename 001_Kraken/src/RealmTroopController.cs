@@ -30,7 +30,7 @@ public class RealmTroopController : RealmCharacterController {
 
         CombatActivityController controller = ParentActivity as CombatActivityController;
         // The deploy sound plays only when the base deploy succeeds.
-        if (deployed && ParentActivity != null) {
+        if (deployed && controller != null) {
             controller.audioController.PlayTroopEvent("deploying", side, troop.troopId);
         }
 
