@@ -60,6 +60,7 @@ public class ReinforcementReportDialogController : CombatReportDialogController,
         {
             combat = args[1] as Combat;
             processedCombatData = combat.processedData;
+            participantTableView.dataSource = this;
         }
 
         SetupOverview();
@@ -213,15 +214,15 @@ public class ReinforcementReportDialogController : CombatReportDialogController,
             return 0;
         }
         
-        // Rows are a header, the attackers, a second header, then the defenders. For example, 3
-        // attackers and 2 defenders give 7 rows, with headers at 0 and 4.
+        // Rows are a header, the user's side, a second header, then the enemy side. For example, 3
+        // user and 2 enemy participants give 7 rows, with headers at 0 and 4.
         return combat.processedData.attacker.participants.Count + combat.processedData.defender.participants.Count + 2; // +2 for headers
     }
     
     private TableViewCell GetPrefabForRow(TableView tableView, int row)
     {
-        // The second header sits right after the last attacker row.
-        if (row == 0 || row == combat.processedData.attacker.participants.Count + 1)
+        // The second header sits right after the last user row.
+        if (row == 0 || row == UserCollection.participants.Count + 1)
         {
             return participantHeaderPrefab;
         }
@@ -264,8 +265,7 @@ public class ReinforcementReportDialogController : CombatReportDialogController,
         {
             CombatParticipant participant;
             
-            // Item rows are split using the UserCollection count, while headers are placed using
-            // the attacker count. These match only when the user's collection is the attacker's.
+            // Item rows and headers are both placed using the UserCollection count.
             if (row <= UserCollection.participants.Count)
             {
                 int userIndex = row - 1;
