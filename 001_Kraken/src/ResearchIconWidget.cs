@@ -209,10 +209,13 @@ public class ResearchIconWidget : MonoBehaviour
                 this.iconAddonImage.color = Color.clear; 
             }
 
-            // Unlike the checks above, ringAsset is read without a null test here, so every loaded
-            // asset needs one. maskOverride, when set, replaces the ring's own mask.
-            this.ringImage.sprite = this.itemAsset.ringAsset.ring;
-            this.radialMaskImage.sprite = this.itemAsset.maskOverride == null ? this.itemAsset.ringAsset.mask : this.itemAsset.maskOverride;
+            // Like the checks above, ringAsset may be missing. maskOverride, when set, replaces
+            // the ring's own mask.
+            if (this.itemAsset.ringAsset != null)
+            {
+                this.ringImage.sprite = this.itemAsset.ringAsset.ring;
+            }
+            this.radialMaskImage.sprite = this.itemAsset.maskOverride == null ? (this.itemAsset.ringAsset != null ? this.itemAsset.ringAsset.mask : null) : this.itemAsset.maskOverride;
 
             this.SetState(this.internalState);
         }
@@ -272,7 +275,10 @@ public class ResearchIconWidget : MonoBehaviour
                 this.OverrideMaterials(darkenMaterial);
                 
                 // Level Display
-                this.levelDisplayText.color = darkenColor;
+                if (levelDisplayEnabled)
+                {
+                    this.levelDisplayText.color = darkenColor;
+                }
 
                 // Ring
                 if (this.itemAsset.ringAsset != null)
