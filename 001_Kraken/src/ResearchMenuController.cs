@@ -22,11 +22,12 @@ public class ResearchMenuController : KrakenDialogController, IClearableSingleto
     {
         base.Awake();
 
-        // If another instance already exists, this duplicate's object is destroyed, but Instance
-        // is still set to this one.
+        // If another instance already exists, this duplicate's object is destroyed and Instance
+        // keeps pointing at the existing one.
         if (Instance != null && Instance != this)
         {
             Destroy(this.gameObject);
+            return;
         }
 
         Instance = this;
