@@ -187,7 +187,7 @@ public class ResearchTreeDialogConnectionMapper
                                 // the prerequisite's row and then goes sideways; with
                                 // lowHorizontal it goes sideways first from the item's own row.
                                 if((i / columnCount - fromIndex / columnCount <= 1 && !requirement.lowHorizontal) 
-                                    || (toIndex / columnCount - i / columnCount >= 1 && requirement.lowHorizontal))
+                                    || ((toIndex / columnCount - i / columnCount >= 1 || i / columnCount <= fromIndex / columnCount) && requirement.lowHorizontal))
                                 {
                                     // segment to next column based on direction
                                     int diff = fromIndex % columnCount - i % columnCount;
