@@ -46,15 +46,14 @@ public class ResourceCostDisplay : MonoBehaviour
         {
             ResourceCostDisplayItem displayItem = GetDisplayItem();
             Resource playerResource;
-            // The error is only logged; the amount check below still runs on whatever TryGetValue
-            // left.
+            // The error is only logged; a missing resource shows the row as not affordable.
             if (!ResourceStore.Instance.displayedResources.TryGetValue(1, out playerResource))
             {
                 Logging.LogError("Error getting resource store displayed resources for resource 1", Logging.GetLogPrefix(this));
             }
             // Key 1 is shown as GOLD, 2 as FOOD, 3 as STONE and 4 as EVENT; the row is green when
             // the held amount is at least the cost.
-            displayItem.SetResource(ResourceType.GOLD, res1Amount, playerResource.amount >= res1Amount);
+            displayItem.SetResource(ResourceType.GOLD, res1Amount, playerResource != null && playerResource.amount >= res1Amount);
             displayItem.transform.SetParent(transform, false);
             resourceCostDisplays.Add(displayItem);
         }
@@ -67,7 +66,7 @@ public class ResourceCostDisplay : MonoBehaviour
             {
                 Logging.LogError("Error getting resource store displayed resources for resource 2", Logging.GetLogPrefix(this));
             }
-            displayItem.SetResource(ResourceType.FOOD, res2Amount, playerResource.amount >= res2Amount);
+            displayItem.SetResource(ResourceType.FOOD, res2Amount, playerResource != null && playerResource.amount >= res2Amount);
             displayItem.transform.SetParent(transform, false);
             resourceCostDisplays.Add(displayItem);
         }
@@ -80,7 +79,7 @@ public class ResourceCostDisplay : MonoBehaviour
             {
                 Logging.LogError("Error getting resource store displayed resources for resource 3", Logging.GetLogPrefix(this));
             }
-            displayItem.SetResource(ResourceType.STONE, res3Amount, playerResource.amount >= res3Amount);
+            displayItem.SetResource(ResourceType.STONE, res3Amount, playerResource != null && playerResource.amount >= res3Amount);
             displayItem.transform.SetParent(transform, false);
             resourceCostDisplays.Add(displayItem);
         }
@@ -93,7 +92,7 @@ public class ResourceCostDisplay : MonoBehaviour
             {
                 Logging.LogError("Error getting resource store displayed resources for resource 4", Logging.GetLogPrefix(this));
             }
-            displayItem.SetResource(ResourceType.EVENT, res4Amount, playerResource.amount >= res4Amount);
+            displayItem.SetResource(ResourceType.EVENT, res4Amount, playerResource != null && playerResource.amount >= res4Amount);
             displayItem.transform.SetParent(transform, false);
             resourceCostDisplays.Add(displayItem);
         }
