@@ -115,7 +115,10 @@ public class ResourceMeterController : MonoBehaviour
         if (rateText != null && rate != rateText.text)
         {
             rateText.text = rate;
-            ratePulseController.Pulse();
+            if (ratePulseController != null)
+            {
+                ratePulseController.Pulse();
+            }
         }
 
         if (rateContainer != null)
