@@ -296,8 +296,10 @@ public class RewardItemController : UIBehaviour, IPoolableLifecycleListener
 
     public void SetSize(float dimension)
     {
+        // originalSize is read first so it keeps the layout size from before any change.
+        Vector2 baseSize = originalSize;
         // Skipped when the size already matches, so no layout rebuild is requested for nothing.
-        if (dimension != originalSize.x && dimension != layoutElement.preferredWidth)
+        if (dimension != layoutElement.preferredWidth)
         {
             layoutElement.preferredWidth = dimension;
             layoutElement.preferredHeight = dimension;
