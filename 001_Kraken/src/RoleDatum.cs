@@ -25,17 +25,17 @@ public class RoleDatum : IRankDatum
 
     public string DisplayName
     {
-        get { return roleInfo.name; }
+        get { return roleInfo != null ? roleInfo.name : string.Empty; }
     }
 
     public string DisplayValue
     {
-        get { return roleInfo.description; }
+        get { return roleInfo != null ? roleInfo.description : string.Empty; }
     }
 
     public Sprite DisplayIcon
     {
-        get { return roleInfo.icon; }
+        get { return roleInfo != null ? roleInfo.icon : null; }
     }
 
     public void Clean()
