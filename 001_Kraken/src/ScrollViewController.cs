@@ -46,9 +46,9 @@ public class ScrollViewController : UIBehaviour, IBeginDragHandler, IEndDragHand
 
     /// <summary>
     /// Fractional page under the view. With 5 pages and position 0.6 this gives 2.4. It uses the
-    /// horizontal axis only.
+    /// horizontal axis, or the vertical axis when the view does not scroll horizontally.
     /// </summary>
-    public float pagePosition => scrollRect.horizontalNormalizedPosition * (pageCount - 1);
+    public float pagePosition => (scrollRect.horizontal ? scrollRect.horizontalNormalizedPosition : scrollRect.verticalNormalizedPosition) * (pageCount - 1);
 
     public float scrollingFlingSensitivity = 5f;
 
@@ -184,9 +184,9 @@ public class ScrollViewController : UIBehaviour, IBeginDragHandler, IEndDragHand
 
         pageCount = pages.Count;
 
-        // Scrolls smoothly back to the current index after the rebuild. The index is not clamped,
-        // so it can be beyond the new page count.
-        SetCurrentPage(currentPage);
+        // Scrolls smoothly back to the current index after the rebuild. The index is clamped to
+        // the last page of the new page count.
+        SetCurrentPage(Mathf.Min(currentPage, Mathf.Max(pageCount - 1, 0)));
     }
 
     private int GetClosestPage()
