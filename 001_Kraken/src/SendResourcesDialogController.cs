@@ -48,12 +48,11 @@
 
     		tableView.dataSource = this;
 
-    		// Every allowed type is seeded with 0, so the dictionary lookups in SetResourceCount
-    		// and in building cells never miss. The config is read once here, while the rows read
-    		// it on every call.
+    		// Every type that can be allowed is seeded with 0, so the dictionary lookups in
+    		// SetResourceCount and in building cells never miss, even if the config changes later.
     		selectedResourceCounts = new Dictionary<ResourceType, long> (new ResourceTypeEqualityComparer ());
 
-            foreach (ResourceType resourceType in ResourceTypesAllowed) {
+            foreach (ResourceType resourceType in resourceTypesAllowedEvent) {
     			selectedResourceCounts [resourceType] = 0;
     		}
     	}
@@ -127,8 +126,7 @@
     			return;
     		}
     		ActivityIndicatorController.StartActivityIndicator (gameObject, true);
-    		// EVENT is read with a default of 0, because it is only present when event resources
-    		// were enabled at Awake.
+    		// EVENT is read with a default of 0; it stays 0 unless an event row was used.
     		WorldManager.SendUserResourceMarch (site.objectId, site.x, site.y, selectedResourceCounts [ResourceType.GOLD], selectedResourceCounts [ResourceType.FOOD], selectedResourceCounts [ResourceType.STONE], selectedResourceCounts.GetValueOrDefault (ResourceType.EVENT, 0L), OnSendMarchSuccess, KrakenUtility.GetDefaultFailureCallback (gameObject, null, null, false), false);
     	}
 
