@@ -63,10 +63,11 @@ public class ShieldInventoryHeaderController : MonoBehaviour {
 	private void OnShieldStateUpdate(TimerState state) {
 		
 		// NB: these values may be incorrect until their if block gets evaluated and set to be visible
-		// hide all data by default
+		// hide all data except the label by default
 		title.gameObject.SetActive(false);
 		description.gameObject.SetActive(false);
 		helpButton.SetActive(false);
+		label.gameObject.SetActive(true);
 		
 		// Precedence: cannot shield, then shield prevention ongoing, then active shield, then
 		// vulnerable.
