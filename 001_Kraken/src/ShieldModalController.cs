@@ -38,10 +38,10 @@ public class ShieldModalController : KrakenModalController {
     }
 
     public override void OnHide() {
-        // The tracker is cleared on hide, so showing again requires another Setup to fetch it.
+        // The tracker is kept on hide, so a modal shown again from under another one observes it
+        // again in OnShow.
         if (tracker != null) {
             tracker.RemoveStateObservation(OnShieldExpiryStateUpdate);
-            tracker = null;
         }
 
         base.OnHide();
