@@ -18,6 +18,7 @@ public class SimpleProgressBarController : MonoBehaviour
     public void Setup(int startDate, int completionDate)
     {
         running = true;
+        complete = false;
         completionDateTime = BaseUtility.TimestampToDateTime(completionDate);
         // The duration is at least one second, so start and end being equal cannot divide by zero.
         totalDuration = Mathf.Max(completionDate - startDate, 1);
