@@ -30,6 +30,7 @@ public class SiteController : PoolableObject, IClickListener
 
     //--- Private fields
     private bool isSpawned = false;
+    private bool isEliteLoading = false;
 
     //--- Defensive Characters
     public readonly List<RealmDragonController> defensiveDragons = new List<RealmDragonController>();	//	List of dragons defending the site
@@ -713,14 +714,16 @@ public class SiteController : PoolableObject, IClickListener
     }
     void SpawnElite()
     {
-        if (titan == null && site.pve != null)
+        if (titan == null && !isEliteLoading && site.pve != null)
         {
             string assetName = AssetStore.GetAssetName(AssetChannel.RealmTroop, site.pve.displayedAsset);
 
             // A load that finishes after ClearElite still instantiates the titan. The null check
-            // only guards calls made before the load finishes.
+            // and the loading flag keep a second load from starting while one is pending.
+            isEliteLoading = true;
             assetStore.GetAssetAsync<RealmTitanController>(this, assetName, prefab =>
             {
+                isEliteLoading = false;
                 titan = UnityEngine.Object.Instantiate(prefab);
                 titan.transform.SetParent(titanContainer);
                 titan.transform.SetToIndentity();
@@ -751,6 +754,7 @@ public class SiteController : PoolableObject, IClickListener
 
         // Drops this owner's pending asset queries so late loads do not reach a recycled object.
         assetStore.ClearQueriedAssets(this);
+        isEliteLoading = false;
 
         buildingSprite.sprite = null;
 
