@@ -102,14 +102,13 @@ public class SlidingNotificationButtonController : MonoBehaviour
     /// </summary>
     private void Update()
     {
+        if (!targetPosition.HasValue) { enabled = false; return; }
         // The duration is read from the menu on every frame, so changing it mid-move changes the
         // remaining timing.
         if (Time.time >= startTime + notificationMenuController.animationDuration)
         {
             // Time ran out; stop the sequence and set the final position.
             enabled = false;
-            // Assumes targetPosition was set by AnimateToPosition before the component was
-            // enabled.
             transform.position = targetPosition.Value;
 
             // If so specified, now disable the visible renderer for this component.
