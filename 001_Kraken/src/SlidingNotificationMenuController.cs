@@ -27,7 +27,7 @@ public class SlidingNotificationMenuController : MonoBehaviour
   }
 
   /// <summary>
-  /// Visible (NORMAL) buttons take the next free slot in buttonPositions in array order, so the
+  /// Visible (HIGHLIGHT) buttons take the next free slot in buttonPositions in array order, so the
   /// first visible button gets slot 0. Hidden buttons slide back to buttonContainer's position with
   /// a bounce.
   /// </summary>
@@ -42,13 +42,13 @@ public class SlidingNotificationMenuController : MonoBehaviour
       AnimationCurve curve = slideInCurve;
       bool bounce = true;
 
-      if (buttons[i].State == SlidingNotificationButtonController.VisibilityState.NORMAL)
+      if (buttons[i].State == SlidingNotificationButtonController.VisibilityState.HIGHLIGHT)
       {
         curve = slideOutCurve;
 
         Vector3 buttonPosition = buttons[i].transform.position;
         // Only the y comes from the slot, so a button keeps its own x and z. buttonPositions needs
-        // at least as many entries as buttons can be NORMAL at once.
+        // at least as many entries as buttons can be HIGHLIGHT at once.
         position = new Vector3(buttonPosition.x, buttonPositions[activeCount].position.y, buttonPosition.z);
         activeCount++;
         bounce = false;
