@@ -501,8 +501,8 @@ public class SpeedupInventoryController : AbstractInventoryController
 		{
 			troopHealingDisplay.Clean();
 		}
-		// If the timer already finished, OnTimerStateUpdate nulled the tracker, so this block is
-		// skipped and the toast category is not re-enabled here.
+		// If the timer already finished, OnTimerStateUpdate re-enabled the toast category and
+		// nulled the tracker, so this block is skipped.
 		if (abstractTimerTracker != null)
 		{
 			EnableToasts(abstractTimerTracker);
@@ -529,6 +529,7 @@ public class SpeedupInventoryController : AbstractInventoryController
 		{
 			if (abstractTimerTracker != null)
 			{
+				EnableToasts(abstractTimerTracker);
 				abstractTimerTracker.RemoveStateObservation(OnTimerStateUpdate);
 				abstractTimerTracker = null;
 			}
