@@ -118,11 +118,11 @@ public class StatsDisplay : MonoBehaviour, ICollectionViewDataSource
 			int result;
 			result = first.CategorySortOrder.CompareTo(second.CategorySortOrder);
 			if (result != 0) return result;
-			result = first.Category != null ? first.Category.CompareTo(second.Category) : (second.Category != null ? 1 : 0);
+			result = first.Category != null ? (second.Category != null ? first.Category.CompareTo(second.Category) : -1) : (second.Category != null ? 1 : 0);
 			if (result != 0) return result;
 			result = first.SortOrder.CompareTo(second.SortOrder);
 			if (result != 0) return result;
-			result = first.DisplayName != null ? first.DisplayName.CompareTo(second.DisplayName) : (second.DisplayName != null ? 1 : 0);
+			result = first.DisplayName != null ? (second.DisplayName != null ? first.DisplayName.CompareTo(second.DisplayName) : -1) : (second.DisplayName != null ? 1 : 0);
 			if (result != 0) return result;
 			return first.GetHashCode().CompareTo(second.GetHashCode());
 		});
