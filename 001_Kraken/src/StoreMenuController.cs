@@ -413,9 +413,8 @@ public class StoreMenuController : KrakenMenuController
     // Return the banner sprite asset for a category's bannerAsset
     public Sprite GetCategoryBanner(StoreSortingCategory categoryInfo)
     {
-        // A null bannerAsset makes ContainsKey throw ArgumentNullException, so a category needs a
-        // non-null banner name to reach this lookup.
-        if (categoryInfo != null && bannerStyleMap.ContainsKey(categoryInfo.bannerAsset))
+        // A category without a banner name skips the lookup and gets the default banner.
+        if (categoryInfo != null && categoryInfo.bannerAsset != null && bannerStyleMap.ContainsKey(categoryInfo.bannerAsset))
         {
             return bannerStyleMap[categoryInfo.bannerAsset];
         }
