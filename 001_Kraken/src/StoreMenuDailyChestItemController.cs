@@ -50,8 +50,7 @@ public class StoreMenuDailyChestItemController : MonoBehaviour, IPoolableLifecyc
             }, defaultSprite);
         }
         title.text = product.productName;
-        // Only the first cost is displayed. With no costs at all the cost text keeps its previous
-        // value.
+        // Only the first cost is displayed. With no costs at all the cost text is cleared.
         if (product.costs != null && product.costs.Count > 0) {
             LocalStoreProductDetails.Cost cost = product.costs[0];
             if (cost.amount > 0) {
@@ -63,6 +62,9 @@ public class StoreMenuDailyChestItemController : MonoBehaviour, IPoolableLifecyc
             else {
                 this.cost.text = (string)new LocalizedString("Free");
             }
+        }
+        else {
+            this.cost.text = String.Empty;
         }
         Color topColor = ColorUtility.CreateFromRGBInt(product.titleTopColor);
         Color bottomColor = ColorUtility.CreateFromRGBInt(product.titleBottomColor);
