@@ -96,9 +96,9 @@ public class StoreMenuTabController : TabController, ISectionedTableViewDataSour
             }
             else if (sorting2 != null)
             {
-                // The argument order is swapped here, so this result is read from sorting2's side
-                // rather than sorting1's.
-                return sorting2.CompareTo(sorting1);
+                // The argument order is swapped here, so the result is negated to read from
+                // sorting1's side.
+                return -sorting2.CompareTo(sorting1);
             }
 
             return 0;
