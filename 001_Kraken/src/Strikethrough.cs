@@ -21,8 +21,8 @@ public class Strikethrough : MonoBehaviour {
             RectTransform imageTransform = (RectTransform)image.transform;
             imageTransform.pivot = new Vector2(0.5f, 0.5f);
 
-            float x = padding.left + (imageTransform.pivot.x - rectTransform.pivot.x) * rectTransform.sizeDelta.x;
-            float y = padding.bottom + (imageTransform.pivot.y - rectTransform.pivot.y) * rectTransform.sizeDelta.y;
+            float x = (padding.left - padding.right) * 0.5f + (imageTransform.pivot.x - rectTransform.pivot.x) * rectTransform.sizeDelta.x;
+            float y = (padding.bottom - padding.top) * 0.5f + (imageTransform.pivot.y - rectTransform.pivot.y) * rectTransform.sizeDelta.y;
             imageTransform.localPosition = new Vector2(x, y);
 
             // Length is the padded diagonal. For a 100x40 rect with no padding: about 107.7 long,
