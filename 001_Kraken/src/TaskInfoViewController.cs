@@ -69,7 +69,7 @@ public class TaskInfoViewController : MonoBehaviour {
 	public virtual void SetupWithQuest<T>(T quest) where T : BaseQuest {
 		// Forces a page reset only when the card switches to a different quest, so a refresh of
 		// the same quest keeps the page the player had swiped to.
-		bool forceUpdate = (_quest == null || _quest.GetQuestType() != quest.GetQuestType() || _quest.questInstanceId != quest.questInstanceId);
+		bool forceUpdate = (_quest == null || quest == null || _quest.GetQuestType() != quest.GetQuestType() || _quest.questInstanceId != quest.questInstanceId);
 
 		// Assets queried for the previous quest are released before the new quest queries its own.
 		AssetStore.Instance.ClearQueriedAssets(this);
@@ -93,8 +93,12 @@ public class TaskInfoViewController : MonoBehaviour {
 	}
 
 	protected virtual void SetupDetailWithQuest(BaseQuest quest) {
-		SetupRewards(quest.rewards);
-		SetupActions(quest);
+		SetupRewards(quest != null ? quest.rewards : new List<Reward>());
+		if (quest != null) {
+			SetupActions(quest);
+		} else {
+			actionsView.SetActive(false);
+		}
 	}
 
 	protected virtual void SetupEmpty() {
@@ -106,7 +110,7 @@ public class TaskInfoViewController : MonoBehaviour {
 
 		swipeView.gameObject.SetActive(false);
 
-		// Passes null on, so SetupRewards and SetupActions must cope with a null quest here.
+		// Passes null on, so SetupDetailWithQuest must cope with a null quest here.
 		SetupDetailWithQuest(null);
 	}
 
