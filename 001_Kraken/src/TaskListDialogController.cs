@@ -126,7 +126,11 @@ public class TaskListDialogController : KrakenDialogController {
         StopObserving();
 
         if (currentListAnimation != null) {
-            currentListAnimation.Kill();
+            // Completing with callbacks runs the cleanups of removed cells held in the sequence,
+            // which a kill, even a completing one, skips.
+            Tween animation = currentListAnimation;
+            animation.Complete(true);
+            animation.Kill();
             currentListAnimation = null;
         }
     }
@@ -150,6 +154,7 @@ public class TaskListDialogController : KrakenDialogController {
             cardController.Clean();
         }
         cardControllers.Clear();
+        data.Clear();
 
         foreach (Transform cell in contentView.transform) {
             Destroy(cell.gameObject);
@@ -242,6 +247,7 @@ public class TaskListDialogController : KrakenDialogController {
             }
             else {
                 cellRect.anchoredPosition = new Vector2(0, y);
+                cell.GetComponent<CanvasGroup>().alpha = 1;
             }
 
             // Rows stack downward from the top of the content, so y only gets more negative. For
