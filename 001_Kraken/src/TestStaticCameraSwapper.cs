@@ -16,7 +16,7 @@ public class TestStaticCameraSwapper : MonoBehaviour
     Rect screenRect;
     RenderTexture rt;
 
-    float prevTimeScale;
+    float prevTimeScale = 1f;
 
     void Awake()
     {
