@@ -105,9 +105,9 @@ public class TimerBase
                         troop = techTree.troops[TroopId.Value].name;
                     }
 
-                    // The count is prefixed only for one or fewer units, so larger batches show
+                    // The count is prefixed only for more than one unit, so a single unit shows
                     // just the troop name.
-                    if (Amount.HasValue && Amount.Value <= 1)
+                    if (Amount.HasValue && Amount.Value > 1)
                     {
                         troop = string.Format(new LocalizedString("{0} {1}"), Amount.Value, troop);
                     }
