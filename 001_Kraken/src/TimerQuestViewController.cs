@@ -67,6 +67,12 @@ public class TimerQuestViewController : MonoBehaviour
 		// Rows can be set up again, so assets queried for a previous quest are released first.
 		AssetStore.Instance.ClearQueriedAssets(this);
 
+		// Observers of the previous quest's tracker are removed while its fields still name it.
+		if (this.quest != null)
+		{
+			StopTimerTracking();
+		}
+
 		this.controller = controller;
 		this.viewState = viewState;
 		this.quest = quest;
