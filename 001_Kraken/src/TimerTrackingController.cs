@@ -257,7 +257,7 @@ public class TimerTrackingController : SingletonBehaviour<TimerTrackingControlle
 	{
 		// The sum is truncated to whole seconds. An offset of 2.7s from timestamp 100.0 gives 102,
 		// so the callback can fire up to a second early, before the tick throttle is even counted.
-		return ScheduleCallback(callback, (int)(TimeSyncStore.Instance.CurrentClientTimestamp + offsetSeconds), existingCallback);
+		return ScheduleCallback(callback, (int)(TimeSyncStore.Instance.CurrentClientTimestamp - TimeSyncStore.Instance.ClientServerTimeDifference.TotalSeconds + offsetSeconds), existingCallback);
 	}
 
 	public ScheduledCallback ScheduleCallback(TimerScheduledCallback callback, int executeTime, ScheduledCallback existingCallback = null)
@@ -819,7 +819,7 @@ public class TimerTrackingController : SingletonBehaviour<TimerTrackingControlle
 	public void OnEnergyUpdate()
 	{
 		UpdateTimerType(TimerType.ENERGY, ResourceStore.Instance.userEnergy.Values,
-			trackerId => ResourceStore.Instance.userEnergy[trackerId].TimeToFull <= 0, 
+			trackerId => ResourceStore.Instance.userEnergy[trackerId].TimeToFull > 0, 
 			((Energy energy) => energy.GetID()), 
 			(trackerId, model) =>
 			{
