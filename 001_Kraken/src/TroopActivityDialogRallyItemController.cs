@@ -82,9 +82,9 @@ public class TroopActivityDialogRallyItemController : Tacticsoft.TableViewCell {
         // find initiator march first, which serves as foundation for other data
         // no way of referencing the march from combatActivity
         Dictionary<RealmKey, March> marchDict = null;
+        initiatorMarch = null;
         // The search only finds the initiator when the march store already holds marches for the
-        // site. Otherwise initiatorMarch stays as it was, and on a reused cell that can be the
-        // previous rally's march.
+        // site. Otherwise initiatorMarch stays null.
         if( Singleton<RealmStore>.Instance.marchesByDestination.TryGetValue(combatActivity.siteKey, out marchDict) ) {
             foreach( March march in marchDict.Values ) {
                 if( march.isRallyInitiator && march.targetActivityId == combatActivity.objectId ) {
@@ -217,8 +217,7 @@ public class TroopActivityDialogRallyItemController : Tacticsoft.TableViewCell {
         // -- bottom data --
 
         joinedStateContainer.SetActive(false);
-        // The joined state shows only for clan-owned rallies. myJoinedTroopSize reads size.Value
-        // directly, so the joined march needs a size.
+        // The joined state shows only for clan-owned rallies. A joined march without a size shows 0.
         if (initiatorMarch.OwnedByMyClan) {
             joinedStateContainer.SetActive(true);
 
@@ -228,7 +227,7 @@ public class TroopActivityDialogRallyItemController : Tacticsoft.TableViewCell {
 
             myJoinedTroopSize.gameObject.SetActive(isJoined);
             if (isJoined) {
-                myJoinedTroopSize.text = string.Format(new LocalizedString("+{0}"), KrakenUtility.FormatTroopCount(currentMarchForCapacity.size.Value));
+                myJoinedTroopSize.text = string.Format(new LocalizedString("+{0}"), KrakenUtility.FormatTroopCount(currentMarchForCapacity.size.HasValue ? currentMarchForCapacity.size.Value : 0));
             }
         }
     }
@@ -315,8 +314,8 @@ public class TroopActivityDialogRallyItemController : Tacticsoft.TableViewCell {
     // callback when pressing "view" on the clicker
     public void OnViewButtonClicked () {
         // ask rally participation to KrakenScreenController
-        if (combatActivity.OwnedByMyClan) {
-            // Clan-owned rallies pass the rally activity, and others pass the defending site.
+        if (combatActivity.OwnedByMeOrMyClan) {
+            // Own or clan-owned rallies pass the rally activity, and others pass the defending site.
             // Either one may be null if its lookup failed.
             KrakenScreenController.Instance.ShowDialog<TroopActivityRallyInfoDialogController> (combatActivity, rallyActivity, initiatorMarch);
         }
