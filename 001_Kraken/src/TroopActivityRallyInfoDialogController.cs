@@ -46,6 +46,8 @@ public class TroopActivityRallyInfoDialogController : TableViewMarchItemControll
     private Activity combatActivity;
     private Activity rallyActivity;
     private Site defendingSite;
+    private Activity shownRallyActivity;
+    private Site shownDefendingSite;
     private bool isOffensive;
     private const int DEFAULT_ROW_OFFSET = 2;
     private int rowOffset = DEFAULT_ROW_OFFSET;
@@ -108,6 +110,8 @@ public class TroopActivityRallyInfoDialogController : TableViewMarchItemControll
     public override void OnShow()
     {
         Singleton<RealmStore>.Instance.activities.ObserveKey(originalCombatActivity.key, OnActivityUpdate);
+        shownRallyActivity = rallyActivity;
+        shownDefendingSite = defendingSite;
 
         // NOTE: if user is opening reinforcement activity for offensive combat from outposts, user will NEVER be able to just send defend troop from this windows.
         // Only join is possible since combatAcitivy can obviously be seen ONLY IF user sent some attack troops to the monsters already.
@@ -159,15 +163,15 @@ public class TroopActivityRallyInfoDialogController : TableViewMarchItemControll
 		base.OnHide();
         Singleton<RealmStore>.Instance.activities.RemoveObservationOnKey(originalCombatActivity.key, OnActivityUpdate);
 
-        if (rallyActivity != null)
+        if (shownRallyActivity != null)
         {
-            Singleton<RealmStore>.Instance.activities.RemoveObservationOnKey(rallyActivity.key, OnActivityUpdate);
-            RealmKey key = RealmObject.GetObjectKey(rallyActivity.siteObjectType, rallyActivity.siteObjectId);
+            Singleton<RealmStore>.Instance.activities.RemoveObservationOnKey(shownRallyActivity.key, OnActivityUpdate);
+            RealmKey key = RealmObject.GetObjectKey(shownRallyActivity.siteObjectType, shownRallyActivity.siteObjectId);
             Singleton<RealmStore>.Instance.marchesByDestination.RemoveObservationOnKey(key, OnMarchesToReinforceActivitySiteUpdate);
         }
-        else if (defendingSite != null)
+        else if (shownDefendingSite != null)
         {
-            RealmKey siteKey = defendingSite.key;
+            RealmKey siteKey = shownDefendingSite.key;
             Singleton<RealmStore>.Instance.sites.RemoveObservationOnKey(siteKey, OnSiteUpdate);
             Singleton<RealmStore>.Instance.marchesByDestination.RemoveObservationOnKey(siteKey, OnMarchesToReinforceActivitySiteUpdate);
         }
