@@ -8,7 +8,7 @@ public class TroopHealing {
     /// Reads "&lt;amount&gt; &lt;name&gt;". When the troop id is unknown or null, it falls back to
     /// a generic noun; "troop" is used only when amount is exactly 1.
     /// </summary>
-    public string ToString() {
+    public override string ToString() {
         Troop troop;
         string name;
         if(troopId != null && Singleton<TechTreeStore>.Instance.techTree.troops.TryGetValue(troopId.Value, out troop))
