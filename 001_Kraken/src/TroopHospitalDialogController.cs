@@ -100,6 +100,7 @@ public class TroopHospitalDialogController : KrakenDialogController, ISliderMenu
 	private ulong totalInjured;
 
 	private int openingPage = 0;
+	private int? openingTroopId = null;
 	private ulong selectedInjuredAmount = 0;
 	private bool selectedCanUseEnergy = false;
 
@@ -116,7 +117,17 @@ public class TroopHospitalDialogController : KrakenDialogController, ISliderMenu
 		base.Start();
 		healButton.SetUnactionableAction(OnHealUnactionableClicked);
 		
-		scrollView.SetCurrentPage(openingPage);
+		scrollView.SetCurrentPage(GetOpeningPage());
+	}
+	
+	private int GetOpeningPage()
+	{
+		if(openingTroopId != null)
+		{
+			int index = troops.FindIndex(troop => troop != null && troop.id == openingTroopId);
+			if(index >= 0) return index;
+		}
+		return openingPage;
 	}
 	
 	public override void Setup(params object[] args)
@@ -136,14 +147,14 @@ public class TroopHospitalDialogController : KrakenDialogController, ISliderMenu
 				// opening page.
 				if(pair.Value.troopId != null)
 				{
-					openingPage = (int)pair.Value.troopId;
+					openingTroopId = pair.Value.troopId;
 				}
 				break;
 			}
 		}
 		
 		// Before Start has run, the page is applied in Start instead.
-		if(IsActive()) scrollView.SetCurrentPage(openingPage);
+		if(IsActive()) scrollView.SetCurrentPage(GetOpeningPage());
 	}
 	
 	public override void OnShow()
