@@ -7,7 +7,7 @@ public class TroopTraining {
     /// <summary>
     /// Same format as TroopHealing, but troopId is never null here.
     /// </summary>
-    public string ToString() {
+    public override string ToString() {
         Troop troop;
         string name;
         if (Singleton<TechTreeStore>.Instance.techTree.troops.TryGetValue(troopId, out troop))
