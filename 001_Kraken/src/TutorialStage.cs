@@ -63,7 +63,7 @@ public class TutorialStage
             }
         }
 
-        bool prerequisitesMet = startPrerequisites.AreMet();
+        bool prerequisitesMet = startPrerequisites == null || startPrerequisites.AreMet();
 
         return triggersMet && prerequisitesMet;
     }
@@ -74,7 +74,7 @@ public class TutorialStage
     /// </summary>
     public bool IsComplete()
     {
-        return active && IsCompatible() && completePrerequisites.AreMet();
+        return active && IsCompatible() && (completePrerequisites == null || completePrerequisites.AreMet());
     }
 
     /// <summary>
@@ -105,12 +105,15 @@ public class TutorialStage
                 }
             }
 
-            foreach (TutorialTrigger trigger in triggers)
+            if (triggers != null)
             {
-                if (!trigger.IsCompatible())
+                foreach (TutorialTrigger trigger in triggers)
                 {
-                    _compatibleCache = false;
-                    return _compatibleCache.Value;
+                    if (!trigger.IsCompatible())
+                    {
+                        _compatibleCache = false;
+                        return _compatibleCache.Value;
+                    }
                 }
             }
 
