@@ -136,13 +136,14 @@ public class TutorialStore : KrakenBaseStore<TutorialStore>
 
     public void SanityCheckTutorials()
     {
-        // Throws if a track has stages but no completed stage recorded in currentTutorialStage.
+        // A track with stages but no completed stage recorded in currentTutorialStage counts as stage 0.
         foreach (int trackId in userTutorials.Keys)
         {
-            if (userTutorials[trackId].Count != currentTutorialStage[trackId])
+            int completedStage = currentTutorialStage.GetValueOrDefault(trackId, 0);
+            if (userTutorials[trackId].Count != completedStage)
             {
                 //sanity check - client and server don't match
-                for (int i = 1; i < currentTutorialStage[trackId]; i++)
+                for (int i = 1; i < completedStage; i++)
                 {
                     // client complete but missing stage, report this stage so server completes itself
                     if (!userTutorials[trackId].ContainsKey(i))
