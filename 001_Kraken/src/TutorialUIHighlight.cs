@@ -221,6 +221,10 @@ public class TutorialUIHighlight : MonoBehaviour
 		if (SingletonBehaviour<NavigationController>.Instance != null)
 		{
 			SingletonBehaviour<NavigationController>.Instance.RemoveCameraObservation(OnNavigationCameraChange);
+			if (SingletonBehaviour<NavigationController>.Instance.cityCameraController != null)
+			{
+				SingletonBehaviour<NavigationController>.Instance.cityCameraController.animatingObservable.RemoveObservation(OnCityCameraAnimating);
+			}
 		}
 	}
 
@@ -308,6 +312,7 @@ public class TutorialUIHighlight : MonoBehaviour
 		}
 		else
 		{
+			delayedGameObjectHighlightTarget = null;
 			SetUIItemTarget(highlightTarget, true);
 		}
 	}
@@ -418,6 +423,7 @@ public class TutorialUIHighlight : MonoBehaviour
 		}
 		else
 		{
+			delayedLandHighlightTarget = null;
 			SetLandTarget(highlightTarget);
 		}
 	}
