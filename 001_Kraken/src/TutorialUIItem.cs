@@ -81,6 +81,8 @@ public class TutorialUIItem : MonoBehaviour, IPoolableLifecycleListener, ISelect
 			}
 			this.tutorialItemName = tutorialItemName;
 			TutorialController.Instance.AddTutorialUIItem (this);
+		} else {
+			this.tutorialItemName = tutorialItemName;
 		}
 	}
 
