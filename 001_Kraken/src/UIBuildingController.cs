@@ -13,6 +13,7 @@ public class UIBuildingController : MonoBehaviour
     public Transform buildingLocation;
     private AssetStore assetStore;
     private BuildingController buildingController;
+    private Coroutine delayedInstantiateRoutine;
     private float expectedHeight = 0.75f;
     private float heightOffset = 0.2f;
     private float scaleRatio = 0.75f;
@@ -59,6 +60,11 @@ public class UIBuildingController : MonoBehaviour
             Destroy(buildingController.gameObject);
             buildingController = null;
         }
+        if (delayedInstantiateRoutine != null)
+        {
+            StopCoroutine(delayedInstantiateRoutine);
+            delayedInstantiateRoutine = null;
+        }
         AssetStore.Instance.ClearQueriedAssets(this);
     }
 
@@ -72,7 +78,11 @@ public class UIBuildingController : MonoBehaviour
             buildingController = null;
         }
 
-        StartCoroutine(DelayedInstantiate(loadedBuilding));
+        if (delayedInstantiateRoutine != null)
+        {
+            StopCoroutine(delayedInstantiateRoutine);
+        }
+        delayedInstantiateRoutine = StartCoroutine(DelayedInstantiate(loadedBuilding));
     }
 
     private IEnumerator DelayedInstantiate(GameObject loadedBuilding)
