@@ -150,9 +150,10 @@ public class UIDragonItemController : MonoBehaviour
 				else
 					HideShadow();
 				
-				// The old model is destroyed whenever its exit tween is killed, whether it
-				// finished or was stopped.
-				Destroy(dragon);
+				// The old model is destroyed when its exit tween is killed, whether it finished or
+				// was stopped, unless a waiting entrance animates this same model.
+				if(entranceTween == null || controller == null || dragon != controller.gameObject)
+					Destroy(dragon);
 			});
 			exitTween = tween;
 		}
