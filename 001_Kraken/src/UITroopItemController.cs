@@ -12,6 +12,7 @@ public class UITroopItemController : MonoBehaviour
     private CityTroopController _troopController;
     private ShaderSwapMap _shaderSwapMap;
     private Troop _troop;
+    private int _loadVersion;
     public Troop troop
     {
         get { return _troop; }
@@ -39,7 +40,7 @@ public class UITroopItemController : MonoBehaviour
             }
             RemoveTroop();
         }
-        else if (_troopController == null || fromTroop.id != toTroop.id)
+        else if (_troopController == null || fromTroop == null || fromTroop.id != toTroop.id)
         {
             PlayFx();
             RemoveTroop();
@@ -49,7 +50,18 @@ public class UITroopItemController : MonoBehaviour
 
     private void AddTroop(int troopId)
     {
-        CityTroopController.ConstuctFromBundleAsync(troopId, OnTroopLoaded);
+        int version = _loadVersion;
+        CityTroopController.ConstuctFromBundleAsync(troopId, c =>
+        {
+            if (version == _loadVersion)
+            {
+                OnTroopLoaded(c);
+            }
+            else if (c != null)
+            {
+                Destroy(c.gameObject);
+            }
+        });
     }
 
     /// <summary>
@@ -75,6 +87,7 @@ public class UITroopItemController : MonoBehaviour
 
     private void RemoveTroop()
     {
+        _loadVersion++;
         if (_troopController != null)
         {
             Destroy(_troopController.gameObject);
