@@ -14,11 +14,12 @@ namespace UnityKnowledgeTests {
         void Start() { PushDialog(); }
         private int count;
         private List<UIAnimTestDialog> resultSet = new List<UIAnimTestDialog>(8);
+        private Coroutine pendingDeactivate;
         void PushDialog() {
             // The old top is switched off only after hideDelay, so it stays visible while the new
             // dialog slides in over it.
             UIAnimTestDialog top = screenMount.GetComponentInChild<UIAnimTestDialog>(screenMount.childCount - 1);
-            if (top != null) StartCoroutine(DeactivateAfterDelay(top.gameObject, hideDelay));
+            if (top != null) pendingDeactivate = StartCoroutine(DeactivateAfterDelay(top.gameObject, hideDelay));
             // Read before the new dialog is parented, so num equals its child index: the first
             // dialog gets 0.
             int num = screenMount.childCount;
@@ -40,6 +41,10 @@ namespace UnityKnowledgeTests {
             }
             if (bottom != null) {
                 // The dialog below is switched on at once so it shows behind the one sliding out.
+                if (pendingDeactivate != null) {
+                    StopCoroutine(pendingDeactivate);
+                    pendingDeactivate = null;
+                }
                 bottom.gameObject.SetActive(true);
             }
         }
