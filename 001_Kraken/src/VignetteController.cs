@@ -293,11 +293,11 @@ public class VignetteController : MonoBehaviour
         }
 
         int count = 1;
-        // TryGetValue sets count to 0 on a miss, so the new entry is stored with count 0, not 1.
-        // One remove after one add then decrements to -1 and never removes it.
+        // TryGetValue sets count to 0 on a miss, so the new entry is stored with an explicit 1.
+        // One remove after one add then drops it from the list.
         if (!observingMaterials.TryGetValue(materialToAdd, out count))
         {
-            observingMaterials.Add(materialToAdd, count);
+            observingMaterials.Add(materialToAdd, 1);
             fullMaterialsList.Add(materialToAdd);
             UpdateRadius(materialToAdd);
             UpdateColor(materialToAdd);
