@@ -106,6 +106,12 @@ public class VillageController : SingletonBehaviour<VillageController>
 
     public void OnDisable()
     {
+        // A copy destroyed in Awake never built its lists and has nothing to clean.
+        if (villagerControllers == null)
+        {
+            return;
+        }
+
         Clean();
     }
 
