@@ -137,6 +137,10 @@ namespace JALMELIO.Audio
                     
                         Logging.Log("{0}: Loaded audio event map from streaming assets with {1} events", this.logPrefix, this.hooks.Count);
                     }
+                    else
+                    {
+                        hooks = new Dictionary<string, string>();
+                    }
                 }
                 catch (IOException e)
                 {
@@ -319,6 +323,10 @@ namespace JALMELIO.Audio
                     if (looping)
                     {
                         events[name] = inst;
+                    }
+                    else
+                    {
+                        inst.release();
                     }
                 }
             }
