@@ -272,7 +272,7 @@ namespace JALMELIO.Audio
             }
 
             // Set the instance based on our ID
-            instance.SetLocation(this.gameObject);
+            instance.SetLocation(this.gameObject, new Vector3(offsetX, offsetY, offsetZ));
 
             // Start the Event Instance
             instance.Start();
