@@ -23,6 +23,8 @@ namespace JALMELIO.Audio
         public float gizmoRadius = 0.5f;
         public bool isStationary;
         private Vector3 lastPosition = Vector3.zero;
+        private Quaternion lastRotation = Quaternion.identity;
+        private bool hasSentLocation;
         private Transform ownTransform;
 
         private string logPrefix;
@@ -51,9 +53,9 @@ namespace JALMELIO.Audio
         }
         private void Update()
         {
-            if (!isStationary)
+            if (!isStationary || !hasSentLocation)
             {
-                if (ownTransform.position != lastPosition)
+                if (!hasSentLocation || ownTransform.position != lastPosition || ownTransform.rotation != lastRotation)
                 {
                     SetListenerLocation();
                 }
@@ -71,6 +73,7 @@ namespace JALMELIO.Audio
             try
             {
                 FMODRuntimeManagerProxy.SetListenerLocation(ListenerNumber, this.gameObject, rigidBody);
+                hasSentLocation = true;
             }
             catch (SystemNotInitializedException e)
             {
@@ -80,6 +83,7 @@ namespace JALMELIO.Audio
             if (ownTransform != null)
             {
                 lastPosition = ownTransform.position;
+                lastRotation = ownTransform.rotation;
             }
         }
     }
