@@ -36,7 +36,7 @@ namespace JALMELIO.Extension
                 return;
             }
             var epoch = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc);
-            long ts = (int)(DateTime.UtcNow - epoch).TotalMilliseconds;
+            long ts = (long)(DateTime.UtcNow - epoch).TotalMilliseconds;
             // Example: length 5 and a timestamp ending in 13 give offset 3, so [a,b,c,d,e] becomes
             // [d,e,a,b,c].
             var offset = (int)(ts % array.Length);
@@ -58,7 +58,7 @@ namespace JALMELIO.Extension
                 //insert tmp array in order
                 for (i = 0; i < offset; i++)
                 {
-                    array[i+offset] = tmp[i];
+                    array[array.Length - offset + i] = tmp[i];
                 }
             }
         }
