@@ -41,7 +41,7 @@ namespace JALMELIO.Extension
 
             v = Mathf.Clamp01(v * multiplier);
 
-            return Color.HSVToRGB(h, s, v);
+            return Color.HSVToRGB(h, s, v).ChangeAlpha(color.a);
         }
 
         public static Color32 AdjustValue(this Color32 color, float multiplier)
