@@ -98,11 +98,11 @@ namespace JALMELIO.Extension
         public static void FisherYatesShuffle<T>(this IList<T> list)
         {
             // Index 0 is never a swap source; it is only reached as a target.
+            System.Random rng = new System.Random();
             for (int i = list.Count - 1; i > 0; i--)
             {
-                // A new Random is built on every pass. Passes made within the same clock tick
-                // share a seed, so the picks can repeat.
-                int nextSwapIndex = new System.Random().Next(0, i + 1);
+                // One Random serves every pass, so the picks follow a single sequence.
+                int nextSwapIndex = rng.Next(0, i + 1);
 
                 T temp = list[i];
                 list[i] = list[nextSwapIndex];
