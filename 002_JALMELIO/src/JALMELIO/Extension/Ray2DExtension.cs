@@ -33,15 +33,15 @@ namespace JALMELIO.Extension
             Vector2 q = line[1] - line[0];
             Vector2 s = ray.direction;
 
-            // A zero dot product is treated as no intersection. This also avoids dividing by zero.
-            if (Dot2(q, s) == 0)
+            // A zero cross product is treated as no intersection. This also avoids dividing by zero.
+            if (Det2(q, s) == 0)
             {
                 intersectionPoint = null;
                 return false;
             }
 
-            var t = Det2(q, p) / Dot2(q, s);
-            var u = Dot2(p, s) / Dot2(q, s);
+            var t = Det2(p, q) / Det2(q, s);
+            var u = Det2(p, s) / Det2(q, s);
             // Returns the (t, u) parameters, not a point in the line's space.
             intersectionPoint = new Vector2(t, u);
             return true;
