@@ -17,7 +17,7 @@ namespace JALMELIO.Extension
             rectTransform.GetWorldCorners(worldCorners);
 
             // Build a range for width/height. Since we've already transformed to world space, don't need pivots etc.
-            return new Rect(worldCorners[0], worldCorners[1] - worldCorners[0]);
+            return new Rect(worldCorners[0], worldCorners[2] - worldCorners[0]);
         }
 
         // Returns the Screen Space Rect for this RectTransform.
@@ -205,7 +205,9 @@ namespace JALMELIO.Extension
             rect.center += parentPivotOffset;
 
             // Set the anchoredposition relative to the pivot, taking into account the anchors of this RectTransform.
-            rectTransform.anchoredPosition = new Vector2(rect.min.x + (rect.max.x - rect.min.x) * rectTransform.pivot.x, rect.min.y + (rect.max.y - rect.min.y) * rectTransform.pivot.y - anchorMaxOffset.y);
+            rectTransform.SetSizeWithCurrentAnchors(RectTransform.Axis.Horizontal, rect.width);
+            rectTransform.SetSizeWithCurrentAnchors(RectTransform.Axis.Vertical, rect.height);
+            rectTransform.anchoredPosition = new Vector2(rect.min.x + (rect.max.x - rect.min.x) * rectTransform.pivot.x - anchorMaxOffset.x, rect.min.y + (rect.max.y - rect.min.y) * rectTransform.pivot.y - anchorMaxOffset.y);
         }
 
         /// <summary>
