@@ -218,12 +218,15 @@ namespace JALMELIO.Observation
 		{
 			List<TValue> added = new List<TValue>();
 			List<TValue> removed = new List<TValue>();
-			// Observers are told the item was removed and notified even when Remove returns false
-			// and nothing changed.
+			// Observers are told the item was removed and notified only when Remove returns true
+			// and the list changed.
 			removed.Add(item);
 			var result = backingList.Remove(item);
-			NotifyDiffObservers(added, removed);
-			NotifyObservers();
+			if (result)
+			{
+				NotifyDiffObservers(added, removed);
+				NotifyObservers();
+			}
 			return result;
 		}
 
