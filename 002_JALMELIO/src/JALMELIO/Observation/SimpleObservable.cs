@@ -14,7 +14,6 @@ namespace JALMELIO.Observation
 		/// defined.
 		/// </summary>
 		readonly HashSet<ObserverCallback> callbacks = new HashSet<ObserverCallback>();
-		List<ObserverCallback> enumerableCallbacks = new List<ObserverCallback>();
 
 		public void Observe(ObserverCallback callback)
 		{
@@ -35,16 +34,15 @@ namespace JALMELIO.Observation
 		{
 			if (callbacks.Count > 0)
 			{
-				// The shared copy buffer is refilled on each call, so a callback that notifies
-				// this same observable again replaces the list being looped over.
-				enumerableCallbacks.Clear();
+				// Each call copies into its own list, so a callback that notifies this same
+				// observable again does not disturb the list being looped over.
 				// Callbacks are copied first so a callback may add or remove observers while the
 				// loop runs.
-				enumerableCallbacks.AddRange(callbacks);
+				var snapshot = new List<ObserverCallback>(callbacks);
 #pragma warning disable 618
 				// One throwing callback ends the loop and the exception reaches the caller; use
 				// the safe variant to keep going.
-				foreach (var callback in enumerableCallbacks)
+				foreach (var callback in snapshot)
 				{
 					callback();
 				}
@@ -59,9 +57,8 @@ namespace JALMELIO.Observation
 		{
 			if (callbacks.Count > 0)
 			{
-				enumerableCallbacks.Clear();
-				enumerableCallbacks.AddRange(callbacks);
-				foreach (var callback in enumerableCallbacks)
+				var snapshot = new List<ObserverCallback>(callbacks);
+				foreach (var callback in snapshot)
 				{
 					// A null callback is logged and skipped, not thrown.
 					if (callback == null)
@@ -96,7 +93,6 @@ namespace JALMELIO.Observation
 	public class SimpleObservable<TFirst>
 	{
 		readonly HashSet<ObserverCallback<TFirst>> callbacks = new HashSet<ObserverCallback<TFirst>>();
-		List<ObserverCallback<TFirst>> enumerableCallbacks = new List<ObserverCallback<TFirst>>();
 
 		public void Observe(ObserverCallback<TFirst> callback)
 		{
@@ -117,10 +113,9 @@ namespace JALMELIO.Observation
 		{
 			if (callbacks.Count > 0)
 			{
-				enumerableCallbacks.Clear();
-				enumerableCallbacks.AddRange(callbacks);
+				var snapshot = new List<ObserverCallback<TFirst>>(callbacks);
 #pragma warning disable 618
-				foreach (var callback in enumerableCallbacks)
+				foreach (var callback in snapshot)
 				{
 					callback(first);
 				}
@@ -135,9 +130,8 @@ namespace JALMELIO.Observation
 		{
 			if (callbacks.Count > 0)
 			{
-				enumerableCallbacks.Clear();
-				enumerableCallbacks.AddRange(callbacks);
-				foreach (var callback in enumerableCallbacks)
+				var snapshot = new List<ObserverCallback<TFirst>>(callbacks);
+				foreach (var callback in snapshot)
 				{
 					if (callback == null)
 					{
@@ -172,7 +166,6 @@ namespace JALMELIO.Observation
 	public class SimpleObservable<TFirst, TSecond>
 	{
 		readonly HashSet<ObserverCallback<TFirst, TSecond>> callbacks = new HashSet<ObserverCallback<TFirst, TSecond>>();
-		List<ObserverCallback<TFirst, TSecond>> enumerableCallbacks = new List<ObserverCallback<TFirst, TSecond>>();
 
 		public void Observe(ObserverCallback<TFirst, TSecond> callback)
 		{
@@ -193,10 +186,9 @@ namespace JALMELIO.Observation
 		{
 			if (callbacks.Count > 0)
 			{
-				enumerableCallbacks.Clear();
-				enumerableCallbacks.AddRange(callbacks);
+				var snapshot = new List<ObserverCallback<TFirst, TSecond>>(callbacks);
 #pragma warning disable 618
-				foreach (var callback in enumerableCallbacks)
+				foreach (var callback in snapshot)
 				{
 					callback(first, second);
 				}
@@ -211,9 +203,8 @@ namespace JALMELIO.Observation
 		{
 			if (callbacks.Count > 0)
 			{
-				enumerableCallbacks.Clear();
-				enumerableCallbacks.AddRange(callbacks);
-				foreach (var callback in enumerableCallbacks)
+				var snapshot = new List<ObserverCallback<TFirst, TSecond>>(callbacks);
+				foreach (var callback in snapshot)
 				{
 					if (callback == null)
 					{
