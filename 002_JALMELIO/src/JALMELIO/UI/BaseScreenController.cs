@@ -348,7 +348,9 @@ namespace JALMELIO.UI {
 
             // This sets the field on the loaded prefab asset itself, not on an instance; instances
             // set it again after Instantiate.
-            prefab.parentScreenController = this;
+            if (prefab != null) {
+                prefab.parentScreenController = this;
+            }
 
             return prefab;
         }
@@ -1218,6 +1220,13 @@ namespace JALMELIO.UI {
 
                     modalStack.RemoveAt(i);
                 }
+            }
+
+            AbstractModalController topModal = modalStack.Peek();
+            if (topModal != null && topModal.transform.parent != modalLayer) {
+                topModal.transform.SetParent(modalLayer, false);
+                topModal.gameObject.SetActive(true);
+                topModal.OnShow();
             }
 
             OnModalStackChange();
