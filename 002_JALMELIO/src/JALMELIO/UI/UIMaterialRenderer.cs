@@ -42,6 +42,11 @@ namespace JALMELIO.UI
                     {
                         UpdateClipParent();
                     }
+                    else if (parentMask != null)
+                    {
+                        parentMask.RemoveClippable(this);
+                        parentMask = null;
+                    }
 
                     clipping = value;
                 }
@@ -220,9 +225,9 @@ namespace JALMELIO.UI
             if (renderers != null && renderers.Count > 0)
             {
                 var count = renderers.Count;
-                // Applies when the component is enabled or the mask supplied a usable rect.
+                // Applies when the component is enabled and the mask supplied a usable rect.
                 // Otherwise clipping is lifted with an unbounded rect.
-                if (subscribed || validRect)
+                if (subscribed && validRect)
                 {
                     Vector4 clipRect;
                     
