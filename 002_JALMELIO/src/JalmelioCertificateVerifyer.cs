@@ -43,7 +43,8 @@ public class JalmelioCertificateVerifyer : ICertificateVerifyer
                 {
                     Logging.LogWarning("{0}: Self-signed certificate", Logging.GetLogPrefix(this));
 
-                    return true;
+                    badCertificateFound = true;
+                    break;
                 }
                 else
                 {
