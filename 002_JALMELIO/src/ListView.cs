@@ -351,7 +351,7 @@ public class ListView : MonoBehaviour, ILayoutGroup
 	public void ClearListView()
   {
 		// The manager holds the caller's list itself, so clearing here empties that list too.
-		// Populate also clears it before switching to the new list.
+		// Populate also clears a previous, different list before switching to the new list.
 		_data.Clear();
 		_sizeCache.Clear();
     _topPos = defaultTopPos();
@@ -374,6 +374,7 @@ public class ListView : MonoBehaviour, ILayoutGroup
     if(data==null) { 
       Logging.LogError("ListView.Populate : Data (ArrayList) is null"); 
     }
+    if( data != null && data == _data.GetData() ) _data.SetData(null);
     ClearListView();
 
     _data.SetData(data);
@@ -619,11 +620,11 @@ public class ListView : MonoBehaviour, ILayoutGroup
         return;
       }
 
-      if (nextPushUpper + _topPushCount >= _data.Count) {
+      if (nextPushUpper + _bottomPushCount >= _data.Count) {
         return;
       }
 
-      _topPushCount = 0;
+      _bottomPushCount = 0;
     }
   }
 
