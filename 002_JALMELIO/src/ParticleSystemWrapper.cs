@@ -143,11 +143,10 @@ public class ParticleSystemWrapper : MonoBehaviour
 
     private ParticleSystemWrapper[] GetChildWrappers()
     {
-        // GetComponentsInChildren includes this object's own wrapper, so with children a handler
-        // on this wrapper runs twice.
+        // GetComponentsInChildren includes this object's own wrapper, so it is left out of the list.
         if (childWrappers == null)
         {
-            childWrappers = GetComponentsInChildren<ParticleSystemWrapper>();
+            childWrappers = Array.FindAll(GetComponentsInChildren<ParticleSystemWrapper>(), w => w != this);
         }
 
         return childWrappers;
@@ -198,12 +197,11 @@ public class ParticleSystemWrapper : MonoBehaviour
     }
 
     /// <summary>
-    /// The withChildren flag is passed only to observers; the ParticleSystem.Pause call always uses
-    /// its default.
+    /// The withChildren flag is passed to both the ParticleSystem.Pause call and the observers.
     /// </summary>
     public void Pause(bool withChildren = true)
     {
-        particleSystem.Pause();
+        particleSystem.Pause(withChildren);
 
         NotifyObservers(
             (ParticleSystemWrapper wrapper,
