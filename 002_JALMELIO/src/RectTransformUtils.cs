@@ -20,10 +20,10 @@ public static class RectTransformUtils{
 		rtf.anchorMin = new Vector2(x, rtf.anchorMin.y);
 		rtf.anchorMax = new Vector2(x + width, rtf.anchorMax.y);
 
-		// Both axes' offsets end at zero only when the old offsets already matched; Position and
+		// Both axes' offsets end at zero only when the old vertical offsets were already zero; Position and
 		// PlaceBlock zero both outright.
-		rtf.offsetMin = new Vector2(0, rtf.offsetMax.y);
-		rtf.offsetMax = new Vector2(0, rtf.offsetMin.y);
+		rtf.offsetMin = new Vector2(0, rtf.offsetMin.y);
+		rtf.offsetMax = new Vector2(0, rtf.offsetMax.y);
 	}
 
 	public static void Y(this RectTransform rtf, float y) {
@@ -33,8 +33,8 @@ public static class RectTransformUtils{
 		rtf.anchorMin = new Vector2(rtf.anchorMin.x, 1 - y - height);
 		rtf.anchorMax = new Vector2(rtf.anchorMax.x, 1 - y);
 
-		rtf.offsetMin = new Vector2(rtf.offsetMax.x, 0);
-		rtf.offsetMax = new Vector2(rtf.offsetMin.x, 0);
+		rtf.offsetMin = new Vector2(rtf.offsetMin.x, 0);
+		rtf.offsetMax = new Vector2(rtf.offsetMax.x, 0);
 	}
 
 	public static void Position(RectTransform rtf, float x, float y) {
