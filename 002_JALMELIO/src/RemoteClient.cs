@@ -61,6 +61,7 @@ public abstract class RemoteClient {
     protected readonly Dictionary<string, Dictionary<object, IResponseHookMeta>> responseHooks = new Dictionary<string, Dictionary<object, IResponseHookMeta>>();
     protected readonly Dictionary<string, Dictionary<object, IResponseHookMeta>> metaHooks = new Dictionary<string, Dictionary<object, IResponseHookMeta>>();
     protected readonly Dictionary<string, string> metaHookKeys = new Dictionary<string, string>();
+    private readonly object hookLock = new object();
 
     protected static int WEBSOCKET_HEARTBEAT_INTERVAL = 10;
     private static readonly string META_HOOK_KEY_PREFIX = "__meta_";
@@ -83,25 +84,31 @@ public abstract class RemoteClient {
         JsonConverter typeConverter = null,
         ResponseHookCallback<T> postDataCallback = null)
     {
-        Dictionary<object, IResponseHookMeta> hooks = responseHooks.GetValueOrDefault(key);
-        if (hooks == null) {
-            hooks = new Dictionary<object, IResponseHookMeta>();
-            responseHooks[key] = hooks;
+        lock (hookLock) {
+            Dictionary<object, IResponseHookMeta> hooks = responseHooks.GetValueOrDefault(key);
+            if (hooks == null) {
+                hooks = new Dictionary<object, IResponseHookMeta>();
+                responseHooks[key] = hooks;
+            }
+            ResponseHookMeta<T> responseHook = new ResponseHookMeta<T>(dataCallback, typeConverter, postDataCallback);
+            responseHooks[key][caller] = responseHook;
         }
-        ResponseHookMeta<T> responseHook = new ResponseHookMeta<T>(dataCallback, typeConverter, postDataCallback);
-        responseHooks[key][caller] = responseHook;
     }
 
     public void RemoveResponseHook(string key, object caller) {
-        Dictionary<object, IResponseHookMeta> hooks = responseHooks.GetValueOrDefault(key);
-        if (hooks != null) {
-            hooks.Remove(caller);
+        lock (hookLock) {
+            Dictionary<object, IResponseHookMeta> hooks = responseHooks.GetValueOrDefault(key);
+            if (hooks != null) {
+                hooks.Remove(caller);
+            }
         }
     }
 
     public void ClearResponseHooks(object caller) {
-        foreach (Dictionary<object, IResponseHookMeta> hooks in responseHooks.Values) {
-            hooks.Remove(caller);
+        lock (hookLock) {
+            foreach (Dictionary<object, IResponseHookMeta> hooks in responseHooks.Values) {
+                hooks.Remove(caller);
+            }
         }
     }
 
@@ -111,29 +118,35 @@ public abstract class RemoteClient {
         JsonConverter typeConverter = null,
         ResponseHookCallback<T> postDataCallback = null)
     {
-        Dictionary<object, IResponseHookMeta> hooks = metaHooks.GetValueOrDefault(key);
-        if (hooks == null) {
-            hooks = new Dictionary<object, IResponseHookMeta>();
-            metaHooks[key] = hooks;
-        }
-        ResponseHookMeta<T> responseHook = new ResponseHookMeta<T>(dataCallback, typeConverter, postDataCallback);
-        metaHooks[key][caller] = responseHook;
+        lock (hookLock) {
+            Dictionary<object, IResponseHookMeta> hooks = metaHooks.GetValueOrDefault(key);
+            if (hooks == null) {
+                hooks = new Dictionary<object, IResponseHookMeta>();
+                metaHooks[key] = hooks;
+            }
+            ResponseHookMeta<T> responseHook = new ResponseHookMeta<T>(dataCallback, typeConverter, postDataCallback);
+            metaHooks[key][caller] = responseHook;
 
-        if (!metaHookKeys.ContainsKey(key)) {
-            metaHookKeys[key] = META_HOOK_KEY_PREFIX + key;
+            if (!metaHookKeys.ContainsKey(key)) {
+                metaHookKeys[key] = META_HOOK_KEY_PREFIX + key;
+            }
         }
     }
 
     public void RemoveMetaHook(string key, object caller) {
-        Dictionary<object, IResponseHookMeta> hooks = metaHooks.GetValueOrDefault(key);
-        if (hooks != null) {
-            hooks.Remove(caller);
+        lock (hookLock) {
+            Dictionary<object, IResponseHookMeta> hooks = metaHooks.GetValueOrDefault(key);
+            if (hooks != null) {
+                hooks.Remove(caller);
+            }
         }
     }
 
     public void ClearMetaHooks(object caller) {
-        foreach (Dictionary<object, IResponseHookMeta> hooks in metaHooks.Values) {
-            hooks.Remove(caller);
+        lock (hookLock) {
+            foreach (Dictionary<object, IResponseHookMeta> hooks in metaHooks.Values) {
+                hooks.Remove(caller);
+            }
         }
     }
 
@@ -141,48 +154,50 @@ public abstract class RemoteClient {
         // Hook data is converted here on the calling thread, which may be a worker thread. Only
         // the callbacks are deferred to the main thread, so conversion cost stays off it.
         List<Tuple<IResponseHookMeta, object>> hooks = new List<Tuple<IResponseHookMeta, object>>();
-        Dictionary<string, Dictionary<object, IResponseHookMeta>> lookForHooks = meta ? this.metaHooks : this.responseHooks;
-        foreach (KeyValuePair<string, Dictionary<object, IResponseHookMeta>> kvp in lookForHooks) {
-            // Each hook key is a JSON path evaluated against the object. Keys that do not resolve
-            // are skipped without error.
-            JToken token = obj.SelectToken(kvp.Key);
-            if (token == null) {
-                continue;
-            }
-            foreach (IResponseHookMeta responseHook in kvp.Value.Values) {
-                object data = null;
-                try {
-                    data = responseHook.GetData(token);
-                } catch (Exception e) {
-                    Logging.LogException(e, "{0}: Error converting JToken on {1}\n{2}\n{3}", this.logPrefix, responseHook.GetType(), e.Message, e.StackTrace);
-                }
-                // A hook whose conversion threw is still queued, with null data, so its callbacks
-                // run and receive null.
-                hooks.Add(new Tuple<IResponseHookMeta, object>(responseHook, data));
-            }
-        }
-
-        // collect hooks for meta
-        if (!meta) {
-            // In a normal response, meta hooks also fire when the reserved "__meta_"-prefixed path
-            // is present. Example: key "user" matches token "__meta_user".
-            foreach (KeyValuePair<string, string> kvp in metaHookKeys) {
-                JToken token = obj.SelectToken(kvp.Value);
+        lock (hookLock) {
+            Dictionary<string, Dictionary<object, IResponseHookMeta>> lookForHooks = meta ? this.metaHooks : this.responseHooks;
+            foreach (KeyValuePair<string, Dictionary<object, IResponseHookMeta>> kvp in lookForHooks) {
+                // Each hook key is a JSON path evaluated against the object. Keys that do not resolve
+                // are skipped without error.
+                JToken token = obj.SelectToken(kvp.Key);
                 if (token == null) {
                     continue;
                 }
-                Dictionary<object, IResponseHookMeta> metaResponseHooks = this.metaHooks.GetValueOrNull(kvp.Key);
-                if (metaResponseHooks == null) {
-                    continue;
-                }
-                foreach (IResponseHookMeta responseHook in metaResponseHooks.Values) {
+                foreach (IResponseHookMeta responseHook in kvp.Value.Values) {
                     object data = null;
                     try {
                         data = responseHook.GetData(token);
                     } catch (Exception e) {
                         Logging.LogException(e, "{0}: Error converting JToken on {1}\n{2}\n{3}", this.logPrefix, responseHook.GetType(), e.Message, e.StackTrace);
                     }
+                    // A hook whose conversion threw is still queued, with null data, so its callbacks
+                    // run and receive null.
                     hooks.Add(new Tuple<IResponseHookMeta, object>(responseHook, data));
+                }
+            }
+
+            // collect hooks for meta
+            if (!meta) {
+                // In a normal response, meta hooks also fire when the reserved "__meta_"-prefixed path
+                // is present. Example: key "user" matches token "__meta_user".
+                foreach (KeyValuePair<string, string> kvp in metaHookKeys) {
+                    JToken token = obj.SelectToken(kvp.Value);
+                    if (token == null) {
+                        continue;
+                    }
+                    Dictionary<object, IResponseHookMeta> metaResponseHooks = this.metaHooks.GetValueOrNull(kvp.Key);
+                    if (metaResponseHooks == null) {
+                        continue;
+                    }
+                    foreach (IResponseHookMeta responseHook in metaResponseHooks.Values) {
+                        object data = null;
+                        try {
+                            data = responseHook.GetData(token);
+                        } catch (Exception e) {
+                            Logging.LogException(e, "{0}: Error converting JToken on {1}\n{2}\n{3}", this.logPrefix, responseHook.GetType(), e.Message, e.StackTrace);
+                        }
+                        hooks.Add(new Tuple<IResponseHookMeta, object>(responseHook, data));
+                    }
                 }
             }
         }
@@ -289,8 +304,10 @@ public abstract class RemoteClient {
             if (requestIdToken != null && statusCodeToken != null) {
                 requestId = (int)requestIdToken;
                 statusCode = (int)statusCodeToken;
-                if (!webSocketRequestParams.TryGetValue(requestId, out requestParams)) {
-                    requestParams = null;
+                lock (webSocketRequestParams) {
+                    if (!webSocketRequestParams.TryGetValue(requestId, out requestParams)) {
+                        requestParams = null;
+                    }
                 }
             }
             if (responseObject != null) {
@@ -309,10 +326,9 @@ public abstract class RemoteClient {
                         });
                     }
                 } else {
-                    // Here the status is not 200, or the response carries an exception. If the
-                    // status is not 200 and the response object is missing, this dereferences
-                    // null.
-                    JToken errorToken = responseObject.GetValueOrDefault("exception");
+                    // Here the status is not 200, or the response carries an exception. A missing
+                    // response object is treated as carrying no exception.
+                    JToken errorToken = responseObject != null ? responseObject.GetValueOrDefault("exception") : null;
                     if (errorToken != null) {
                         JToken dataToken;
                         responseObject.TryGetValue("data", out dataToken);
@@ -376,7 +392,9 @@ public abstract class RemoteClient {
             // because the coroutines also iterate this dictionary there.
             if (!setupRetry && requestId > 0) {
                 Loom.DispatchToMainThread(delegate {
-                    this.webSocketRequestParams.Remove(requestId);
+                    lock (this.webSocketRequestParams) {
+                        this.webSocketRequestParams.Remove(requestId);
+                    }
                 });
             }
         }
@@ -557,7 +575,9 @@ public abstract class RemoteClient {
 
         // The entry is registered before sending, so a reply that arrives quickly can still find
         // it.
-        webSocketRequestParams[requestId] = requestParams;
+        lock (webSocketRequestParams) {
+            webSocketRequestParams[requestId] = requestParams;
+        }
 
         // Json.NET escapes backslashes and forward slashes in strings. These replacements undo
         // that, so paths reach the server unescaped.
@@ -725,7 +745,9 @@ public abstract class RemoteClient {
                     }
                 }
                 if (!setupRetry) {
-                    this.webSocketRequestParams.Remove(timeoutRequestId);
+                    lock (this.webSocketRequestParams) {
+                        this.webSocketRequestParams.Remove(timeoutRequestId);
+                    }
                 }
             }
             timeoutRequestIds.Clear();
@@ -783,7 +805,9 @@ public abstract class RemoteClient {
                 }
             }
         }
-        webSocketRequestParams.Clear();
+        lock (webSocketRequestParams) {
+            webSocketRequestParams.Clear();
+        }
 
         if (OnDisconnected != null) {
             OnDisconnected();
