@@ -504,13 +504,22 @@ public class RemoteClientConfiguration : ScriptableObject
         }
     }
     /// <summary>
-    /// EndGetHostAddresses rethrows any lookup failure here. An empty result still saves and
+    /// A lookup failure is logged and leaves the cached backups as they are. An empty result still saves and
     /// assigns an empty list, which leaves the index unchanged.
     /// </summary>
     public void GetDNSResolvedCallback(IAsyncResult result)
     {
         var callback = (Action<List<string>>)result.AsyncState;
-        var addresses = Dns.EndGetHostAddresses(result);
+        IPAddress[] addresses;
+        try
+        {
+            addresses = Dns.EndGetHostAddresses(result);
+        }
+        catch (Exception e)
+        {
+            Logging.LogError("{0}: DNS lookup failed: {1}", Logging.GetLogPrefix(this), e.Message);
+            return;
+        }
         var setupList = new List<string>();
         if (addresses != null && addresses.Length > 0)
         {
