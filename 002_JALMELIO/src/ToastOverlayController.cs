@@ -438,6 +438,10 @@ public abstract class ToastOverlayController<T> : AbstractViewController where T
         // Pausing hides the banner and holds back auto-dismiss. A timer that ends meanwhile is
         // deferred until unpause.
         toastWrapper.SetActive(!paused);
+        if (!paused && !autoDismissWaiting)
+        {
+            Display();
+        }
         SetAllowAutoDismiss(!paused);
     }
 
