@@ -23,7 +23,7 @@ public class View : InjectionBehaviour {
 	private void OnGUI() {
 		// Android back button
 		Event e = Event.current;
-		if (e.isKey && e.keyCode == KeyCode.Escape && ViewStack.instance.topView == this) {
+		if (e.type == EventType.KeyUp && e.keyCode == KeyCode.Escape && ViewStack.instance.topView == this) {
 			if (getBackButtonCallback() != null) {
 				getBackButtonCallback()();
 			} else {
