@@ -309,6 +309,37 @@ public class JobsUiTests : IDisposable
     }
 
     [Fact]
+    public void TheActivityMenuRebuiltByAHealWhileTheTrainingRowShowsItsDescriptionStillShowsEveryRowsTitleOrDescription()
+    {
+        // Five spearmen in training give the activity menu's training row a description, which the open menu fades in
+        // over the row's title.
+        KrakenScreenController.Instance.bottomHud.actionMenuController.OnTrainingButtonClick();
+        TroopTrainingDialogController training = Shown<TroopTrainingDialogController>();
+        Assert.True(GameSession.RunUntil(() => training.trainingLabelText.text == "Train Archer: " && training.trainButton.gameObject.activeSelf, 5), training.trainingLabelText.text + session.Trace);
+        training.scrollView.OnNextPage();
+        Assert.True(GameSession.RunUntil(() => training.trainingLabelText.text == "Train Spearman: " && training.trainButton.gameObject.activeSelf && training.trainButton.Actionable, 5), training.trainingLabelText.text + session.Trace);
+        training.sliderMenu.currentValue = 5;
+        training.OnTrainClicked();
+        Assert.True(GameSession.RunUntil(() => TroopStore.Instance.troopTrainings.ContainsKey(5001), 10), session.Trace);
+        ActivityMenuItem row = ActivityRow("Training");
+        Assert.Equal("5 Spearman", row.description.text);
+        Assert.True(GameSession.RunUntil(() => row.description.canvasRenderer.GetColor().a == 1f && row.activityName.canvasRenderer.GetColor().a == 0f, 10), session.Trace);
+
+        // Meanwhile the menu's healing row opens the hospital, whose heal rebuilds the menu's rows from their pool: each
+        // row still shows its title, or its description.
+        ActivityMenuController menu = KrakenScreenController.Instance.bottomHud.leftHud.activityMenuButtonController.activityMenuController;
+        menu.menuContentContainer.GetComponentsInChildren<ActivityMenuItem>().Single(item => item.activityName.text == "Heal").button.OnClick();
+        TroopHospitalDialogController hospital = Shown<TroopHospitalDialogController>();
+        Assert.True(GameSession.RunUntil(() => hospital.healButton.Actionable, 5), session.Trace);
+        hospital.OnHealClicked();
+        Assert.True(GameSession.RunUntil(() => TroopStore.Instance.cityInjuredTroops[5001] == 10UL, 10), session.Trace);
+        Assert.Equal(BaseMovingHUDController.State.OPEN, menu.GetState());
+        Assert.All(menu.menuContentContainer.GetComponentsInChildren<ActivityMenuItem>(), item =>
+            Assert.True(item.activityName.canvasRenderer.GetColor().a == 1f || item.description.canvasRenderer.GetColor().a == 1f, item.activityName.text));
+        Assert.Empty(session.LoggedExceptions);
+    }
+
+    [Fact]
     public void TheResearchTrayStartsAResearchForItsCostAndASecondOnesSpeedupOfferFinishesItWithItsBonus()
     {
         double gold = ServerGold;
