@@ -287,6 +287,34 @@ public class JobsMetaTests
     }
 
     [Fact]
+    public void TheChestDialogsTrayFollowsTheChestTappedFromTheGridToALockedSlotAndBack()
+    {
+        using var session = new GameSession();
+        session.BootToCity();
+
+        // The grid's chest on sale, tapped, opens the tray to buy it and lifts its tile over the dialog.
+        ChestSelectionDialogController dialog = ChestDialogFromTheStoryQuestsChest(session);
+        ChestSelectionItem tile = dialog.itemGridView.GetComponentsInChildren<ChestSelectionItem>().Single();
+        ChestUnlockItem slot = dialog.unlockItems[0];
+        dialog.OnItemSelected(0);
+        Assert.True(GameSession.RunUntil(() => dialog.contextTray.headerText.text.StartsWith("Buy "), 5), dialog.contextTray.headerText.text);
+        Assert.Equal(dialog.highlightParent, tile.transform.parent);
+
+        // The oldest locked chest's slot, tapped next, turns the tray to its unlock and is lifted in turn; the tile goes
+        // back into the grid.
+        dialog.OnUnlockableChestSelected(0);
+        Assert.True(GameSession.RunUntil(() => dialog.contextTray.headerText.text.StartsWith("Unlock ") && slot.scalePoint.parent == dialog.highlightParent, 5), dialog.contextTray.headerText.text);
+        Assert.NotEqual(dialog.highlightParent, tile.transform.parent);
+
+        // The tile, tapped again, turns the tray back to buying it, and the slot's chest goes back into its slot.
+        dialog.OnItemSelected(0);
+        Assert.True(GameSession.RunUntil(() => dialog.contextTray.headerText.text.StartsWith("Buy "), 5), dialog.contextTray.headerText.text);
+        Assert.Equal(dialog.highlightParent, tile.transform.parent);
+        Assert.Equal(slot.transform, slot.scalePoint.parent);
+        Assert.Empty(session.LoggedExceptions);
+    }
+
+    [Fact]
     public void ABundleOfTheStoresChestTabIsBoughtWithJewelsOnceAndItsPromotionLimitHolds()
     {
         using var session = new GameSession();
