@@ -157,6 +157,7 @@ public class RealmCameraController : MonoBehaviour
     {
         // Attempt to get a new view rect w.r.t. the hud (which may have changed as a result of the observation above)
         Rect newViewRect;
+        Rect defaultRect = defaultRealmCameraRect;
         if (!renderBehindHud && KrakenScreenController.Instance.GetHudViewRect(realmCamera, out newViewRect))
         {
             // New view rect found. Resize the viewport to the new size.
@@ -165,7 +166,7 @@ public class RealmCameraController : MonoBehaviour
         else
         {
             // Revert back to the default realm camera rect
-            realmCamera.rect = defaultRealmCameraRect;
+            realmCamera.rect = defaultRect;
         }
     }
 
