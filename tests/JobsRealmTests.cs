@@ -222,6 +222,29 @@ public class JobsRealmTests
     }
 
     [Fact]
+    public void AnAttackOnThePlayersCitySeenInTheRealmHasItsTargetMarkedOverThePlayersCity()
+    {
+        using var session = new GameSession();
+        session.BootToCity();
+        Site own = RealmStore.Instance.UserCitySite;
+        RivalCityInView(session, own.x + 4, own.y, out Account rival);
+
+        // The rival's attack on the player's city: the realm view draws its line with the target marked over the
+        // player's city, not over the rival's city it sets out from.
+        JObject sent = Send(session, rival, "game/world/send_user_offensive_march", ("target_type", (int)SiteType.USER_CITY), ("target_id", own.objectId),
+            ("target_x", own.x), ("target_y", own.y), ("heroes", "[]"), ("troops", "{\"5001\":50}"), ("departure_delay", 0));
+        RealmKey key = RealmObject.GetObjectKey((int)MarchType.USER_OFFENSIVE_STATIC, sent.Value<int>("request_march_id"));
+        RealmIndicatorsController indicators = UnityEngine.Object.FindObjectOfType<RealmIndicatorsController>();
+        MarchLineController line = null;
+        Until(() => RealmStore.Instance.marches.ContainsKey(key)
+            && (line = indicators.MarchLineControllerPool.GetComponentsInChildren<MarchLineController>().FirstOrDefault(l => l.targetRenderer.enabled)) != null, session);
+        Vector2 city = RealmLayoutTileController.GetTilePosition(own.x, own.y);
+        Assert.Equal(city.x, line.targetTransform.localPosition.x, 3);
+        Assert.Equal(city.y + 0.85f, line.targetTransform.localPosition.y, 3);
+        Assert.Empty(session.LoggedExceptions);
+    }
+
+    [Fact]
     public void AMarchTheServerRefusesLeavesTheCityAsItWas()
     {
         using var session = new GameSession();
