@@ -31,6 +31,9 @@ public class PermissionDatum : IRankDatum {
             
             string permission = string.Empty;
             RoleInfo roleInfo = roleContainer.getRoleInfo(roleKey);
+            if (roleInfo == null) {
+                return permission;
+            }
             // Without a break, the last permission whose key matches wins; with no match the value
             // is an empty string.
             for(int i=0; i<roleInfo.permissions.Count; i++){
