@@ -122,6 +122,23 @@ public class JobsCityTests : IDisposable
     }
 
     [Fact]
+    public void AFarmsUpgradeThatEndsWhileItsSpeedupsAreOpenStillShowsItsToast()
+    {
+        // The farm's 40-second upgrade: its timer button, not yet free, opens the speed-ups, left open until the
+        // timer runs out and the tab closes itself.
+        UpgradeFromItsMenu(2);
+        KrakenScreenController.Instance.cityMenu.upgradeSpeedupButton.OnClick();
+        SpeedupInventory();
+        Assert.True(GameSession.RunUntil(() => !(KrakenScreenController.Instance.TopDialog is InventoryDialogController), 60), session.Trace);
+
+        // The farm stands at its new level, and its toast tells so.
+        Assert.True(GameSession.RunUntil(() => LandStore.Instance.lands[2].userBuilding?.level == 2, 20), session.Trace);
+        KrakenToastOverlayController toast = KrakenScreenController.Instance.toastOverlay;
+        Assert.True(GameSession.RunUntil(() => toast.toastWrapper.activeSelf && toast.toastSubtitle.text == "Your Farm is now level 2.", 10), toast.toastSubtitle.text + session.Trace);
+        Assert.Empty(session.Errors);
+    }
+
+    [Fact]
     public void TheGoldMinesTapsAddItsGoldWhenTheySync()
     {
         double gold = ServerAmount(1);
