@@ -16,8 +16,8 @@ public class ClanMemberRankHeaderController : TableViewCell {
         this.roleContainer = AssetStore.Instance.GetRolePermissionStrings(this);
         var roleInfo = this.roleContainer.getRoleInfo(roleKey);
 
-        rankText.text = roleInfo.name;
-        rankIcon.sprite = roleInfo.icon;
+        rankText.text = roleInfo != null ? roleInfo.name : string.Empty;
+        rankIcon.sprite = roleInfo != null ? roleInfo.icon : null;
     }
 
     public void Cleanup() {
