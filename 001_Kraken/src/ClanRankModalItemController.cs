@@ -36,13 +36,14 @@ public class ClanRankModalItemController : MonoBehaviour, IPoolableLifecycleList
 
     public void Setup(Role role, RoleInfo roleInfo, bool current, bool selected, bool locked) {
         this.role = role;
+        string name = roleInfo != null ? roleInfo.name : string.Empty;
 
         if (current) {
-            rankName.text = string.Format((string)new LocalizedString("{0} (Current)"), roleInfo.name);
+            rankName.text = string.Format((string)new LocalizedString("{0} (Current)"), name);
         } else {
-            rankName.text = roleInfo.name;
+            rankName.text = name;
         }
-        rankIcon.sprite = roleInfo.icon;
+        rankIcon.sprite = roleInfo != null ? roleInfo.icon : null;
 
         // Colour precedence is: selected first, then current, then locked, then default. A row
         // that is both current and selected uses the selected style.
