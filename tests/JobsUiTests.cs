@@ -532,6 +532,30 @@ public class JobsUiTests : IDisposable
     }
 
     [Fact]
+    public void AToastThatArrivesBehindTheDragonLevelUpModalShowsOnceTheModalIsClosed()
+    {
+        // The egg and the hoard's toasts shown and gone, the hatched dragon fed up two levels shows the level-up modal.
+        WithEggAndStone();
+        KrakenToastOverlayController toast = KrakenScreenController.Instance.toastOverlay;
+        Assert.True(GameSession.RunUntil(() => toast.GetToastQueueCount() == 0 && !toast.toastWrapper.activeSelf, 40), toast.toastTitle.text + session.Trace);
+        HeroManager.HireHero(EMBERWING, data => HeroManager.FeedHero(EMBERWING, new Dictionary<int, int> { { 1010000001, 5 } }, fed => { }));
+        Shown<DragonLevelUpModalController>();
+
+        // Meanwhile a farm is built on the empty plot 5; the toast of its end waits behind the modal.
+        LandService.ConstructionStart(new GameObject("requesting controller"), 5, 1002);
+        Assert.True(GameSession.RunUntil(() => LandStore.Instance.lands[5].userBuilding != null, 40), session.Trace);
+        Assert.True(GameSession.RunUntil(() => toast.GetToastQueueCount() > 0, 10), session.Trace);
+
+        // A tap on the modal's background closes it, and the banner shows the toast.
+        KrakenScreenController.Instance.ModalBackgroundClicked();
+        Assert.True(GameSession.RunUntil(() => toast.toastWrapper.activeSelf && toast.toastTitle.text == "Construction Complete", 10), toast.toastTitle.text + session.Trace);
+        Assert.Equal("Your Farm is now level 1.", toast.toastSubtitle.text);
+        // Its time up, the banner goes.
+        Assert.True(GameSession.RunUntil(() => !toast.toastWrapper.activeSelf, 15), session.Trace);
+        Assert.Empty(session.LoggedExceptions);
+    }
+
+    [Fact]
     public void TheDragonSpireSetsARelicInEachSlotAndEvolvesTheDragon()
     {
         WithEggAndStone();
