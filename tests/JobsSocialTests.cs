@@ -312,6 +312,40 @@ public class JobsSocialTests
     }
 
     [Fact]
+    public void TheOwnersLeaveButtonWithAMemberLeftAsksFirstThenHandsTheClanOverAndLeaves()
+    {
+        using var session = new GameSession();
+        session.BootToCity();
+
+        // The own profile's clan button opens the clans to join, whose form founds a public clan; a rival joins it at once.
+        KrakenScreenController.Instance.topHud.OnProfileButtonClicked();
+        Shown<ProfileDialogController>().OnClanButtonClicked();
+        ClanJoinDialogController found = Shown<ClanJoinDialogController>();
+        (found.nameInput.text, found.tagInput.text, found.descriptionInput.text, found.publicToggle.isOn) = ("Deep Ones", "DEEP", "from below", true);
+        found.OnCreateWithJewelsClicked();
+        Assert.True(GameSession.RunUntil(() => GroupStore.Instance.group.val != null, 20), string.Join("\n", session.ServerLog));
+        int groupId = GroupStore.Instance.groupId.Value;
+        Account rival = session.Server.State.CreateAccount("Rival");
+        As(session, rival, "game/group/request_join/", ("group_id", groupId));
+        Assert.Equal(groupId, rival.City["group_info"].Value<int>("group_id"));
+
+        // The hub's settings' leave button first asks; until confirmed the clan stays the owner's.
+        ClanHubInfoDialogController info = null;
+        Assert.True(GameSession.RunUntil(() => (info = Shown<ClanHubDialogController>().viewMount.GetComponentInChildren<ClanHubInfoDialogController>()) != null, 20), session.Trace);
+        info.ShowClanSettings();
+        Shown<ClanSettingDialogController>().OnLeaveClanButtonClicked();
+        ConfirmationModalController confirm = Shown<ConfirmationModalController>();
+        Assert.Equal(groupId, Me(session).City["group_info"].Value<int>("group_id"));
+        Assert.Equal((int)Role.OWNER, Me(session).City["group_info"].Value<int>("role"));
+
+        // Confirmed, the clan goes to the rival and the player is out of it.
+        confirm.OnContinueButtonClicked();
+        Assert.True(GameSession.RunUntil(() => GroupStore.Instance.groupInfo.val == null, 20), session.Trace);
+        Assert.Equal(JTokenType.Null, Me(session).City["group_info"].Type);
+        Assert.Equal((int)Role.OWNER, rival.City["group_info"].Value<int>("role"));
+    }
+
+    [Fact]
     public void JoinRequestWaitsForTheOwnerAndAClosedClanRefuses()
     {
         using var session = new GameSession();
