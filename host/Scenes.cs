@@ -10,7 +10,7 @@ namespace Host
 {
     /// <summary>
     /// The scene files are not here, so each scene is written down as its root objects and the
-    /// game's components on them (gaps/own-missing.md section 2 and jobs-and-server-paths.md 2.2).
+    /// game's components on them.
     /// Loading one does what the engine does with a scene file: it makes every object (inactive,
     /// on a canvas, so with a RectTransform), sets the serialized fields, then activates the roots
     /// in order (Awake, OnEnable). A field that references another root's component gets that

@@ -9,7 +9,7 @@ using Xunit;
 using static GameSession;
 
 /// <summary>
-/// The realm jobs (J16-J21) through the game's own stores, services and managers against the
+/// The realm jobs through the game's own stores, services and managers against the
 /// server stand-in: browsing the map, sending and managing marches, shields and teleports, pins.
 /// </summary>
 [Collection("Engine")]

@@ -69,7 +69,7 @@ namespace GameServerStandIn
                 ("client_server_timestamp", r.Text("client_server_timestamp")),
                 ("client_device_timestamp", r.Text("client_device_timestamp"))));
 
-            // The Main scene's first polls (S01).
+            // The Main scene's first polls.
             server.Route("game/poll/notices/", r => Answer(("notices", state.NoticesAfter(r.User, r.Int("notices_last_id")))));
             server.Route("game/poll/mail/", r => Answer(("mails", new JArray(((JArray)r.User.City["mails"] ?? new JArray()).Where(m => m.Value<int>("id") > r.Int("last_id"))))));
             server.Route("game/nonessential/poll_segments_realm_state", r => Answer(("world_state", state.WorldState(r.Ints("segment_ids")))));

@@ -14,7 +14,7 @@ namespace GameServerStandIn
         {
             ServerState state = server.State;
 
-            // J04 construct, upgrade (level + 1) or demolish (level 0) a building.
+            // Construct, upgrade (level + 1) or demolish (level 0) a building.
             server.Route("game/city/start_building_construction/", r => City.StartConstruction(state, r));
             server.Route("game/city/poll_land/", r =>
             {
@@ -25,28 +25,28 @@ namespace GameServerStandIn
                 return answer;
             });
 
-            // J05 clear a plot and collect what it drops.
+            // Clear a plot and collect what it drops.
             server.Route("game/city/start_land_exploration/", r => City.StartExploration(state, r));
             server.Route("game/city/collect_land_drops/", r => City.CollectDrops(state, r));
 
-            // J06 attack a camp on a city plot.
+            // Attack a camp on a city plot.
             server.Route("game/city/attack_land_pve", r => City.AttackLandPve(state, r));
 
-            // J07 resources: taps, the recovery pack.
+            // Resources: taps, the recovery pack.
             server.Route("game/resource/create_resources/", r => City.CreateResources(state, r));
             server.Route("game/resource/claim_recovery_resources/", r => City.ClaimRecovery(state, r));
 
-            // J08 training, J09 healing.
+            // Training, healing.
             server.Route("game/purchase/buy_troops/", r => City.BuyTroops(state, r));
             server.Route("game/poll/troop_training/", r => City.Answer(state, r.User, City.Settle(state, r.User).With(training: true)));
             server.Route("game/purchase/heal_troops/", r => City.HealTroops(state, r));
             server.Route("game/poll/troop_healing/", r => City.Answer(state, r.User, City.Settle(state, r.User).With(healing: true)));
 
-            // J10 research.
+            // Research.
             server.Route("game/purchase/buy_research/", r => City.BuyResearch(state, r));
             server.Route("game/poll/research/", r => City.Answer(state, r.User, City.Settle(state, r.User).With(research: true)));
 
-            // J11 finish a running timer with points (jewels).
+            // Finish a running timer with points (jewels).
             server.Route("game/city/speedup_building_construction/", r => City.Speedup(state, r, "construction", r.Int("land_id")));
             server.Route("game/city/speedup_land_exploration/", r => City.Speedup(state, r, "exploration", r.Int("land_id")));
             server.Route("game/points/buy_troop_training_speedup/", r => City.Speedup(state, r, "training", 0));
@@ -59,7 +59,7 @@ namespace GameServerStandIn
             server.Route("game/item/speedup_troop_training/", r => City.SpeedupToken(state, r, "training", 0));
             server.Route("game/item/speedup_troop_healing/", r => City.SpeedupToken(state, r, "healing", 0));
 
-            // J12 clan help on timers.
+            // Clan help on timers.
             Action<Account, JObject> push = (account, payload) => PushToPlayer(server, account, payload);
             City.Pushes.AddOrUpdate(state, push);
             server.Route("game/timer/request_timer_helps/", r => City.RequestHelp(state, r, push));

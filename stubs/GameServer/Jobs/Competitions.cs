@@ -13,7 +13,7 @@ namespace GameServerStandIn
         {
             ServerState state = server.State;
 
-            // J30 competitions: the poll, collecting a reached level's rewards, the leaderboards.
+            // Competitions: the poll, collecting a reached level's rewards, the leaderboards.
             server.Route("game/poll/competitions/", r => Competitions.Poll(state, r));
             server.Route("game/competition/collect_rewards/", r => Competitions.CollectRewards(state, r));
             server.Route("game/competition/get_leaderboard/", r => Competitions.Leaderboard(state, r));

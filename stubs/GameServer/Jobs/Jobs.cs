@@ -1,7 +1,7 @@
 // Stands in for the game server's endpoints of the player's jobs; each group of jobs is answered in a file of its own.
 namespace GameServerStandIn
 {
-    /// <summary>The paths of the player's jobs (gaps/jobs-and-server-paths.md section 4), by group.</summary>
+    /// <summary>The paths of the player's jobs, by group.</summary>
     public static partial class Jobs
     {
         public static void Register(GameServer server)

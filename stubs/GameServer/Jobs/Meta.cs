@@ -333,7 +333,7 @@ namespace GameServerStandIn
 
         #endregion
 
-        #region Quests (J28)
+        #region Quests
 
         /// <summary>The quest path's kind (start_city_timer_quest, ...) and the list of quests it works on.</summary>
         private static readonly Dictionary<string, string> questLists = new Dictionary<string, string>
@@ -552,7 +552,7 @@ namespace GameServerStandIn
 
         #endregion
 
-        #region Inventory (J35)
+        #region Inventory
 
         private static void RegisterInventory(GameServer server, ServerState state)
         {
@@ -607,7 +607,7 @@ namespace GameServerStandIn
 
         #endregion
 
-        #region Chests (J27)
+        #region Chests
 
         private static void RegisterChests(GameServer server, ServerState state)
         {
@@ -769,7 +769,7 @@ namespace GameServerStandIn
 
         #endregion
 
-        #region Store (J34)
+        #region Store
 
         /// <summary>
         /// The store's products with the account's own promotion purchase counts; a local product is
@@ -865,7 +865,7 @@ namespace GameServerStandIn
 
         #endregion
 
-        #region Settings (J36)
+        #region Settings
 
         private static void RegisterSettings(GameServer server, ServerState state)
         {
@@ -880,7 +880,7 @@ namespace GameServerStandIn
 
         #endregion
 
-        #region Startup notice (J39)
+        #region Startup notice
 
         /// <summary>
         /// The seed's startup notices (each its id, then the notice as the client reads it), in order
@@ -907,7 +907,7 @@ namespace GameServerStandIn
 
         #endregion
 
-        #region Tutorial and conversations (J38)
+        #region Tutorial and conversations
 
         private static void RegisterTutorial(GameServer server, ServerState state)
         {
@@ -951,7 +951,7 @@ namespace GameServerStandIn
 
         #endregion
 
-        #region Duration quests (J29)
+        #region Duration quests
 
         /// <summary>The quest_type of each kind of duration quest and its list.</summary>
         private static readonly Dictionary<string, string> durationQuestLists = new Dictionary<string, string>
@@ -1073,7 +1073,7 @@ namespace GameServerStandIn
 
         #endregion
 
-        #region Account links (J02)
+        #region Account links
 
         private static void RegisterLinks(GameServer server, ServerState state)
         {
@@ -1164,7 +1164,7 @@ namespace GameServerStandIn
 
         #endregion
 
-        #region Push notifications (J37)
+        #region Push notifications
 
         /// <summary>
         /// The account's devices that take pushes ({bundle_id, token, enabled}); the stand-in sends

@@ -7,7 +7,7 @@ using Newtonsoft.Json.Linq;
 namespace GameServerStandIn
 {
     /// <summary>
-    /// The realm (jobs J16-J21): each player's city stands on the world map; marches go from it and
+    /// The realm: each player's city stands on the world map; marches go from it and
     /// come back, each one's troops held in the march pool of user_troops while out. A march is
     /// settled when the clock reaches its arrival: an attack fights the city's defenders and brings
     /// back loot, a scout turns back, a reinforcement stays at the clan mate's city, resources are
@@ -97,7 +97,7 @@ namespace GameServerStandIn
             {
                 ServerState state = server.State;
 
-                // J16: the city (settled first: a teleport that landed has moved it), what stands around a
+                // The city (settled first: a teleport that landed has moved it), what stands around a
                 // place, one march, the world seen from one object.
                 server.Route("game/world/get_user_city", r =>
                 {
@@ -135,7 +135,7 @@ namespace GameServerStandIn
                         ("notices", state.NoticesAfter(user, r.Int("notices_last_id"))));
                 });
 
-                // J17, J18, J20: sending a march.
+                // Sending a march.
                 server.Route("game/world/send_user_offensive_march", r => Told(server, SendMarch(state, r, MARCH_OFFENSIVE)));
                 server.Route("game/world/send_user_offensive_dynamic_march", r => Told(server, SendMarch(state, r, MARCH_OFFENSIVE)));
                 server.Route("game/world/send_user_defensive_march", r => Told(server, SendMarch(state, r, MARCH_DEFENSIVE)));
@@ -146,7 +146,7 @@ namespace GameServerStandIn
                 server.Route("game/world/send_user_casting_march", r => SendMarch(state, r, MARCH_CASTING));
                 RegisterGathering(server);
 
-                // J19: managing marches.
+                // Managing marches.
                 server.Route("game/world/recall_user_march", r =>
                 {
                     // The player whose city it headed for sees it turn back.
@@ -162,10 +162,10 @@ namespace GameServerStandIn
                     return Told(server, packet, packet["world_state"]["marches"][Key(r.Int("march_type"), r.Int("march_id"))].Value<int>("owner_user_id"));
                 });
 
-                // J20: shields.
+                // Shields.
                 server.Route("game/world/apply_instant_spell", r => ApplyShield(state, r));
 
-                // J21: bookmarks, kept in the city's "bookmarks" (which game_state carries).
+                // Bookmarks, kept in the city's "bookmarks" (which game_state carries).
                 server.Route("game/world/get_bookmarks", r => Handlers.Answer(("bookmarks", Bookmarks(r.User))));
                 server.Route("game/world/create_bookmark", r => CreateBookmark(state, r));
                 server.Route("game/world/rename_bookmark", r =>
@@ -191,7 +191,7 @@ namespace GameServerStandIn
                     return Handlers.Answer(("bookmarks", new JObject { [id] = null }));
                 });
 
-                // J13, J14: dragons.
+                // Dragons.
                 server.Route("game/hero/hire/", r => Hatch(state, r));
                 server.Route("game/hero/feed_v2/", r => Feed(state, r, JObject.Parse(r.Text("counter_unit_amount_map", "{}"))));
                 server.Route("game/hero/feed/", r => Feed(state, r, new JObject { [r.Int("counter_unit_id").ToString()] = r.Int("amount") }));
@@ -216,7 +216,7 @@ namespace GameServerStandIn
                         ("world_state", state.WorldState(new[] { SegmentOf(state, monster.Value<int>("x"), monster.Value<int>("y")) })));
                 });
 
-                // J15: dragon equipment.
+                // Dragon equipment.
                 server.Route("game/equipment/equip/", r => Equip(state, r, true));
                 server.Route("game/equipment/clear/", r => Equip(state, r, false));
                 server.Route("game/equipment/dispel/", r => Dispel(state, r));

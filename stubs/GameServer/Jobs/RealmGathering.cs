@@ -16,7 +16,7 @@ namespace GameServerStandIn
         }
 
         /// <summary>
-        /// Gathering and rallies (J16, J17). Each segment of the map holds resource nodes of the tech
+        /// Gathering and rallies. Each segment of the map holds resource nodes of the tech
         /// tree's kinds. A gathering march that reaches a free node stays there as a gathering
         /// activity: it gathers at the node's rate what its troops can carry (no more than the node
         /// holds), then brings it home, leaving the node that much poorer and a gathering report.

@@ -7,8 +7,8 @@ using Newtonsoft.Json.Linq;
 namespace GameServerStandIn
 {
     /// <summary>
-    /// The social jobs (J22 reports and notices, J23 chat, J24 mail, J25 clans, J31 leaderboards,
-    /// J32 profiles). What players share (clans with their members, chat, wall and topic; the global
+    /// The social jobs (reports and notices, chat, mail, clans, leaderboards,
+    /// profiles). What players share (clans with their members, chat, wall and topic; the global
     /// chat; id counters) is kept in ServerState.Shared; what is one player's (mails, blocked
     /// players, clan membership as group_info) in the account's city.
     /// </summary>
@@ -55,7 +55,7 @@ namespace GameServerStandIn
             RegisterClanChests(server, state);
         }
 
-        #region J23 Chat
+        #region Chat
 
         static void RegisterChat(GameServer server, ServerState state)
         {
@@ -307,7 +307,7 @@ namespace GameServerStandIn
 
         #endregion
 
-        #region J24 Mail
+        #region Mail
 
         static void RegisterMail(GameServer server, ServerState state)
         {
@@ -441,7 +441,7 @@ namespace GameServerStandIn
 
         #endregion
 
-        #region J25 Clans
+        #region Clans
 
         static void RegisterClans(GameServer server, ServerState state)
         {
@@ -958,7 +958,7 @@ namespace GameServerStandIn
 
         #endregion
 
-        #region J32 Profiles
+        #region Profiles
 
         static void RegisterProfile(GameServer server, ServerState state)
         {
@@ -1063,7 +1063,7 @@ namespace GameServerStandIn
 
         #endregion
 
-        #region J31 Leaderboards
+        #region Leaderboards
 
         static void RegisterLeaderboards(GameServer server, ServerState state)
         {
@@ -1118,7 +1118,7 @@ namespace GameServerStandIn
 
         #endregion
 
-        #region J22 Reports and notices
+        #region Reports and notices
 
         /// <summary>The server of each state: what happens while the realm's marches settle is pushed through it.</summary>
         static readonly System.Runtime.CompilerServices.ConditionalWeakTable<ServerState, GameServer> servers = new System.Runtime.CompilerServices.ConditionalWeakTable<ServerState, GameServer>();
@@ -1227,7 +1227,7 @@ namespace GameServerStandIn
 
         #endregion
 
-        #region J33 Allies
+        #region Allies
 
         /// <summary>
         /// Players hire each other as allies for gold. A player's price starts at the config's
@@ -1456,7 +1456,7 @@ namespace GameServerStandIn
 
         #endregion
 
-        #region J26 Clan chests
+        #region Clan chests
 
         // Reward.Type values of a clan chest that go to the clan.
         const int REWARD_CLAN_CHEST_EXPERIENCE = 9;
