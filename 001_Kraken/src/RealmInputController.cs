@@ -47,10 +47,10 @@ public class RealmInputController : KrakenInputController
     protected override void OnTouchDown(Vector3 downPosition)
     {
         // Skip the tap if we are coming to a stop during the tap
-        bool wasStopping = !realmCamera.IsStopping;
+        bool wasMovingFast = !realmCamera.IsStopping;
         bool stoppedPanFollow = realmCamera.StopFollowing() || realmCamera.StopPanning();
         bool stoppedZoom = realmCamera.StopZooming(); // Have to check this last otherwise it will shortcut this statement out and not stop zooming
-        skipNextTap = wasStopping && (stoppedPanFollow || stoppedZoom);
+        skipNextTap = wasMovingFast && (stoppedPanFollow || stoppedZoom);
     }
 
     protected override void OnTap(Vector3 downPosition)
