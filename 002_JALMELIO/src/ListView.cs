@@ -482,7 +482,7 @@ public class ListView : MonoBehaviour, ILayoutGroup
     float eltSize = 0;
     for( int i = 0; i < blockCount; i++ ) {
 
-      block = (GameObject)_activeBlocks[i];
+      block = _activeBlocks[i];
       containerBot = (block.transform as RectTransform).Bottom () + (Spacing.y * _content.VertScaleFactor);
       diff = _content.WindowTop - containerBot;
 
@@ -513,7 +513,7 @@ public class ListView : MonoBehaviour, ILayoutGroup
     float eltSize = 0;
     for( int i = blockCount-1; i >= 0; i-- ) {
 
-      block = (GameObject)_activeBlocks[i];
+      block = _activeBlocks[i];
       containerTop = (block.transform as RectTransform).Top ();
       diff = containerTop - _content.WindowBot;
 
@@ -718,13 +718,13 @@ public class ListView : MonoBehaviour, ILayoutGroup
   private GameObject getFirstActiveBlock()
   {
     if( _activeBlocks.Count == 0 ) return null;
-    return (GameObject) _activeBlocks[0];
+    return _activeBlocks[0];
   }
 
   private GameObject getLastActiveBlock()
   {
     if( _activeBlocks.Count == 0 ) return null;
-    return (GameObject) _activeBlocks[_activeBlocks.Count-1];
+    return _activeBlocks[_activeBlocks.Count-1];
   }
 
   private void removeActiveBlockAt( int index )
@@ -1141,7 +1141,7 @@ public class ListView : MonoBehaviour, ILayoutGroup
       for( int i=0; i < numBlocksToCreate; i++ ) {
 
         // Instantiating with false keeps the prefab's local layout under the content rect.
-        GameObject newBlock = MonoBehaviour.Instantiate(_templatePrefab, ParentRef, false) as GameObject;
+        GameObject newBlock = MonoBehaviour.Instantiate(_templatePrefab, ParentRef, false);
         newBlock.SetActive(false);
 
         if ( _callback != null ) {
