@@ -100,7 +100,7 @@ public class ViewStack : InjectionBehaviour {
 			return null;
 		}
 		
-		GameObject go = (GameObject)GameObject.Instantiate(prefab);
+		GameObject go = GameObject.Instantiate(prefab);
 		View view = go.GetComponent<View>();
 		if (view == null) {
 			Logging.LogError("Tried to load a view that doesn't have a view object! Tried to load " + viewName);
