@@ -22,9 +22,9 @@ public class LoadingStatus
 		case global::LoadingState.Downloading:
 			return 0f;
 		case global::LoadingState.LoadingBundle:
-			return (float)((object)request != null ? (request.progress * 0.5f) : 0f);
+			return (object)request != null ? (request.progress * 0.5f) : 0f;
 		case LoadingState.LoadingAsset:
-			return 0.5f + (float)((object)request != null ? (request.progress * 0.5f) : 0f);
+			return 0.5f + ((object)request != null ? (request.progress * 0.5f) : 0f);
 		default:
 			// Any state past the listed ones counts as finished.
 			return 1f;
