@@ -346,7 +346,7 @@ public class BestHttpRemoteClient : RemoteClient
 			tempSocket.InternalRequest.SetHeader("Application-Language", Singleton<BasePreferenceStore>.Instance.locale);
 		}
 
-		tempSocket.PingFrequency = (int) (WEBSOCKET_HEARTBEAT_INTERVAL * 1000);
+		tempSocket.PingFrequency = WEBSOCKET_HEARTBEAT_INTERVAL * 1000;
 		tempSocket.StartPingThread = true;
 
 		SetupWebSocketCallbacks(tempSocket);
