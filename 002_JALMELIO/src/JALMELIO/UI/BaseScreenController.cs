@@ -809,8 +809,7 @@ namespace JALMELIO.UI {
 
         public AbstractMenuController TopMenu {
             get {
-                AbstractMenuController topMenu = menuLayer.GetComponentInChild<AbstractMenuController>(menuLayer.childCount - 1);
-                return topMenu;
+                return menuLayer.GetComponentInChild<AbstractMenuController>(menuLayer.childCount - 1);
             }
         }
 
@@ -1245,8 +1244,7 @@ namespace JALMELIO.UI {
         /// </summary>
         public AbstractModalController TopModal {
             get {
-                AbstractModalController topModal = modalLayer.GetComponentInChild<AbstractModalController>(modalLayer.childCount - 1);
-                return topModal;
+                return modalLayer.GetComponentInChild<AbstractModalController>(modalLayer.childCount - 1);
             }
         }
 
@@ -1334,8 +1332,7 @@ namespace JALMELIO.UI {
         /// </summary>
         public AbstractPopupController TopPopup {
             get {
-                AbstractPopupController topMenu = popupLayer.GetComponentInChild<AbstractPopupController>(popupLayer.childCount - 1);
-                return topMenu;
+                return popupLayer.GetComponentInChild<AbstractPopupController>(popupLayer.childCount - 1);
             }
         }
 
