@@ -64,9 +64,7 @@ namespace JALMELIO.UI
 
             // If the content is no larger than the viewport on an axis, that axis goes to its
             // start: left for x, top (1) for y.
-            Vector2 normalizedContentPosition = new Vector2(viewportDifference.x > 0 ? Mathf.Clamp01(contentPosition.x / viewportDifference.x) : 0, viewportDifference.y > 0 ? Mathf.Clamp01(1 + (contentPosition.y / viewportDifference.y)) : 1);
-
-            return normalizedContentPosition;
+            return new Vector2(viewportDifference.x > 0 ? Mathf.Clamp01(contentPosition.x / viewportDifference.x) : 0, viewportDifference.y > 0 ? Mathf.Clamp01(1 + (contentPosition.y / viewportDifference.y)) : 1);
         }
 
         private IEnumerator SnapToCoroutine(RectTransform target, Vector2 focus)
