@@ -23,8 +23,7 @@ namespace UnityEngine
             {
                 return null;
             }
-            AssetBundle bundle = new AssetBundle((byte[])binary.Clone());
-            return bundle;
+            return new AssetBundle((byte[])binary.Clone());
         }
 
         public static AssetBundle LoadFromFile(string path)
