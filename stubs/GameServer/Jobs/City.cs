@@ -233,8 +233,7 @@ namespace GameServerStandIn
         {
             foreach (var pair in Obj(account.City, "resources").Properties())
             {
-                string n = pair.Name;
-                pair.Value["rate"] = Query(state, account, "res" + n + "_production", 0);
+                pair.Value["rate"] = Query(state, account, "res" + pair.Name + "_production", 0);
             }
         }
 
