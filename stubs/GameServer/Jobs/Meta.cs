@@ -965,7 +965,6 @@ namespace GameServerStandIn
             server.Route("game/duration_quests/get_quests/", r => Handlers.Answer(("duration_quests", DurationQuests(state, r.User, null))));
             foreach (var kind in durationQuestLists)
             {
-                string type = kind.Key;
                 string name = kind.Value;
                 server.Route("game/duration_quests/get_" + name + "_quests/", r => Handlers.Answer(("duration_quests", DurationQuests(state, r.User, name))));
                 server.Route("game/duration_quests/start_" + name + "_quest/", r => StartDurationQuest(state, r.User, name, r.Int("quest_instance_id")));
