@@ -1,4 +1,4 @@
-// Stand-in for BestHTTP's ServerSentEvents.EventSource: only the type the first commit's delegates name.
+// Stand-in for BestHTTP's ServerSentEvents.EventSource: only the type the delegates of 002_JALMELIO/src/BestHTTP/ServerSentEvents name.
 namespace BestHTTP.ServerSentEvents
 {
     public sealed class EventSource

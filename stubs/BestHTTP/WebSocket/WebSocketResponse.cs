@@ -1,5 +1,5 @@
-// Stand-in for BestHTTP's WebSocket.WebSocketResponse: the handshake answer that the first commit's
-// IExtension receives; the WebSocket stream itself is System.Net.WebSockets' here.
+// Stand-in for BestHTTP's WebSocket.WebSocketResponse: the handshake answer that BestHTTP's
+// IExtension (002_JALMELIO/src/BestHTTP) receives; the WebSocket stream itself is System.Net.WebSockets' here.
 using System.Collections.Generic;
 
 namespace BestHTTP.WebSocket
