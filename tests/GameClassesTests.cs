@@ -7,7 +7,7 @@ using Xunit;
 
 namespace Tests
 {
-    /// <summary>The game's own classes the first commit lacked, through the game code that uses them.</summary>
+    /// <summary>The game's small classes (realm math and coordinates, attribute display, timer displays, the attack warning), through the game code that uses them.</summary>
     public class GameClassesTests
     {
         [Fact]
