@@ -5,11 +5,11 @@ using UnityEngine.SceneManagement;
 using Xunit;
 
 /// <summary>
-/// The mends that a job rests on, through the game's own classes against the server stand-in: a call
-/// marked needsUserId carries the signed-in user's id.
+/// The game's remote calls through its own classes against the server stand-in: a call marked
+/// needsUserId carries the signed-in user's id.
 /// </summary>
 [Collection("Engine")]
-public class MendsTests
+public class NeedsUserIdTests
 {
     [Fact]
     public void CallMarkedNeedsUserIdCarriesTheSignedInUsersId()
@@ -30,7 +30,7 @@ public class MendsTests
         });
         server.Route("game/feedback/debug_info/", r =>
         {
-            if (r.Text("debug_info") == "mends test")
+            if (r.Text("debug_info") == "needsUserId test")
             {
                 sent["debug"] = r.Text("user_id", "");
             }
@@ -44,7 +44,7 @@ public class MendsTests
 
         ResourceManager.ClaimRecoveryResources(null);
         PushNotificationManager.TrackGCM(5, 1, 0, userId + 100);
-        KrakenApplication.Instance.feedbackManager.SendDebugInfo("mends test");
+        KrakenApplication.Instance.feedbackManager.SendDebugInfo("needsUserId test");
         Assert.True(GameSession.RunUntil(() => sent.Count == 3), "not every request reached the server");
 
         Assert.Equal(userId.ToString(), sent["claim"]);
