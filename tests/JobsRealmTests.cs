@@ -1107,7 +1107,7 @@ public class JobsRealmTests
         }
 
         // The mate's rally on the rival's city waits for joiners, for the shortest rally duration.
-        int rallyId = Send(session, mate, "game/world/send_user_offensive_march", ("target_type", 100), ("target_id", session.Server.State.CitySiteId(rival)),
+        int rallyId = Send(session, mate, "game/world/send_user_offensive_march", ("target_type", (int)SiteType.USER_CITY), ("target_id", session.Server.State.CitySiteId(rival)),
             ("target_x", own.x + 4), ("target_y", own.y), ("heroes", "[]"), ("troops", "{\"5001\":100}"), ("departure_delay", 0),
             ("rally_duration", Singleton<ConfigStore>.Instance.GameConfig.val.rallyDurations.First()))
             .Value<int>("request_march_id");
@@ -1178,7 +1178,7 @@ public class JobsRealmTests
         // Only clan mates join a rally.
         Account stranger = Rival(session, own.x + 2, own.y + 2);
         Account rival = Rival(session, own.x + 4, own.y + 2);
-        int rallyId = Send(session, stranger, "game/world/send_user_offensive_march", ("target_type", 100), ("target_id", session.Server.State.CitySiteId(rival)),
+        int rallyId = Send(session, stranger, "game/world/send_user_offensive_march", ("target_type", (int)SiteType.USER_CITY), ("target_id", session.Server.State.CitySiteId(rival)),
             ("target_x", own.x + 4), ("target_y", own.y + 2), ("heroes", "[]"), ("troops", "{\"5001\":50}"), ("departure_delay", 0), ("rally_duration", 300))
             .Value<int>("request_march_id");
         Assert.Contains("clan mates", Call((ok, failed) => WorldManager.SendUserRallyJoinMarch((int)SiteType.USER_CITY, session.Server.State.CitySiteId(stranger), own.x + 2, own.y + 2,
