@@ -93,7 +93,7 @@ public class JobsUiTests : IDisposable
         int groupId = Send(mate, "game/group/create_group/", ("name", "Rallies"), ("tag", "RLY"), ("description", "we rally"),
             ("auto_accept_join", "True"), ("allow_join", "True"), ("use_points", "True"))["group_info"].Value<int>("group_id");
         Account rival = Player("Rival", own.x + 4, own.y);
-        int rallyId = Send(mate, "game/world/send_user_offensive_march", ("target_type", 100), ("target_id", session.Server.State.CitySiteId(rival)),
+        int rallyId = Send(mate, "game/world/send_user_offensive_march", ("target_type", (int)SiteType.USER_CITY), ("target_id", session.Server.State.CitySiteId(rival)),
             ("target_x", own.x + 4), ("target_y", own.y), ("heroes", "[]"), ("troops", "{\"5001\":100}"), ("departure_delay", 0), ("rally_duration", 300))
             .Value<int>("request_march_id");
         // Joining the mate's clan, the game's clan rally poll shows it.
@@ -446,7 +446,7 @@ public class JobsUiTests : IDisposable
             ("auto_accept_join", "True"), ("allow_join", "True"), ("use_points", "True"))["group_info"].Value<int>("group_id");
         GroupManager.RequestJoin(groupId, null, null);
         Assert.True(GameSession.RunUntil(() => GroupStore.Instance.isInGroup, 20), session.Trace);
-        int marchId = Send(mate, "game/world/send_user_defensive_march", ("target_type", 100), ("target_id", own.objectId), ("target_x", own.x), ("target_y", own.y),
+        int marchId = Send(mate, "game/world/send_user_defensive_march", ("target_type", (int)SiteType.USER_CITY), ("target_id", own.objectId), ("target_x", own.x), ("target_y", own.y),
             ("heroes", "[]"), ("troops", "{\"5001\":100}"), ("departure_delay", 0)).Value<int>("request_march_id");
         RealmKey key = RealmObject.GetObjectKey((int)MarchType.USER_DEFENSIVE, marchId);
         Func<CityDefenceDialogController, TableViewMarchItemController> row = dialog =>
