@@ -378,7 +378,7 @@ public class JobsSocialTests
             dialog.OnBackButtonClicked();
         }
         Assert.False(GroupStore.Instance.isInGroup);
-        Assert.Contains(owner.Notices, n => n.Value<int>("type") == 10);
+        Assert.Contains(owner.Notices, n => n.Value<int>("type") == (int)NoticeType.GROUP_ALERT);
         Assert.Empty(session.Server.State.Shared["groups"][firstId.ToString()]["join_requests"]);
 
         // The owner accepts: our client hears of it on its subscription.
@@ -733,7 +733,7 @@ public class JobsSocialTests
         Assert.Equal("You have no free ally slot.", Shown<AlertModalController>().message.text);
         Assert.Equal(2, AllyStore.Instance.Stats.count);
         Assert.True(GameSession.RunUntil(() => gold() == start - 2000, 20));
-        Assert.Contains(rival.Notices, n => n.Value<int>("type") == 5);
+        Assert.Contains(rival.Notices, n => n.Value<int>("type") == (int)NoticeType.ALLY_HIRE);
         // The own tab's header sums what the two give: biome 4's bonus and the resource bonus under the town hall's cap.
         Tap(dialog.ownTab.tab);
         AllyDialogStatsItemController header = null;
