@@ -1388,7 +1388,7 @@ namespace GameServerStandIn
                     throw new GameError("That march cannot be sped up.", "not_speedable");
                 }
                 JObject pricing = (JObject)state.Config["pricing"];
-                TakePoints(state, user, march.Value<int>("level") == 2 && march.Value<int>("object_type") == MARCH_OFFENSIVE ? pricing.Value<int>("rally_march_speedup_point_cost") : pricing.Value<int>("march_speedup_point_cost"));
+                TakePoints(state, user, march.Value<int>("level") == MARCH_LEVEL_RALLY && march.Value<int>("object_type") == MARCH_OFFENSIVE ? pricing.Value<int>("rally_march_speedup_point_cost") : pricing.Value<int>("march_speedup_point_cost"));
                 int x, y;
                 Position(march, now, out x, out y);
                 int start = Math.Max(now, march.Value<int>("source_time"));
