@@ -1472,7 +1472,7 @@ namespace GameServerStandIn
             {
                 int segmentsPerRow = state.World.Value<int>("width") / state.World.Value<int>("segment_size");
                 int segments = segmentsPerRow * (state.World.Value<int>("height") / state.World.Value<int>("segment_size"));
-                if (segmentId < 0 || segmentId >= segments || ((JObject)TechTree(state, "pves")).Count == 0)
+                if (segmentId < 0 || segmentId >= segments || TechTree(state, "pves").Count == 0)
                 {
                     return Enumerable.Empty<int>();
                 }
@@ -1500,7 +1500,7 @@ namespace GameServerStandIn
                 {
                     return null;
                 }
-                var pves = ((JObject)TechTree(state, "pves")).Properties().Select(p => (JObject)p.Value).OrderBy(p => p.Value<int>("level")).ToList();
+                var pves = TechTree(state, "pves").Properties().Select(p => (JObject)p.Value).OrderBy(p => p.Value<int>("level")).ToList();
                 JObject pve = pves[(segmentId + k) % pves.Count];
                 var wound = Wounds(state)[monsterId.ToString()] as JObject;
                 if (wound != null && wound.Value<int?>("slain") != null)
