@@ -77,7 +77,7 @@ public abstract class AbstractPointsService
 	/// </summary>
 	protected static void ConfirmPoints(GameObject gameObject, int cost, string title, string message, OperationContinueCallback successCallback, OperationContinueCallback failureCallback = null)
 	{
-		int jewelAmount = (int)Singleton<BankStore>.Instance.bankAccountAmounts[(int)BankAccountType.POINTS];
+		int jewelAmount = Singleton<BankStore>.Instance.bankAccountAmounts[(int)BankAccountType.POINTS];
 
 		if(jewelAmount < cost)
 		{
