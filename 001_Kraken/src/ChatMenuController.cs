@@ -1004,7 +1004,7 @@ public class ChatMenuController : KrakenMenuController, ITableViewDataSource, IC
                 // strictly newer modify time, and the message is formatted once per stored copy.
                 if (ChatStore.IsGroupCommentActive(newGroupComment))
                 {
-                    this.otherGroupCommentIdList.Add((int)newGroupComment.id);
+                    this.otherGroupCommentIdList.Add(newGroupComment.id);
                     newGroupComment.message = ChatService.FormatMessage(newGroupComment.message);
                     this.otherGroupComments.Add(newGroupComment.id, newGroupComment);
                 }
