@@ -16,8 +16,7 @@ public class CombatAllyLayoutController : MonoBehaviour
         if (showStats)
         {
             SetAllyCount(collection.allyCount, shorten);
-            // The multiplier is truncated to an int for display.
-            SetBiomeMultiplier(biome, (int)collection.allyAttackMultiplier, shorten);
+            SetBiomeMultiplier(biome, collection.allyAttackMultiplier, shorten);
         }
         else
         {
@@ -30,7 +29,7 @@ public class CombatAllyLayoutController : MonoBehaviour
     public void Setup(ScoutResult scout, string biome, bool shorten)
     {
         SetAllyCount(scout.allyCount, shorten);
-        SetBiomeMultiplier(biome, (int)scout.allyAttackMultiplier, shorten);
+        SetBiomeMultiplier(biome, scout.allyAttackMultiplier, shorten);
     }
 
     private void SetAllyCount(int count, bool shorten)
