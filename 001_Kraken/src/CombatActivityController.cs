@@ -1290,7 +1290,7 @@ public class CombatActivityController : ActivityController
 		// Number of surplus on-screen troops. For example, 7 existing and 5 displayed gives 2 to
 		// retire; when there are more displayed than existing it is negative and the loop below
 		// does nothing.
-		int missingTroops = ((int) filteredTroops.Count - displayTroops.Count);
+		int missingTroops = (filteredTroops.Count - displayTroops.Count);
 		for (int i = 0, ii = 0; i < filteredTroops.Count && ii < missingTroops; i++)
 		{
 			if (!sameExistingTroops[i] && !filteredTroops[i].ShouldBeRemoved)
@@ -1592,7 +1592,7 @@ public class CombatActivityController : ActivityController
 
 			// For example, 250 killed against 1000 hitpoints gives 0.25, shown as a percentage
 			// with two decimals.
-			float lostHealthRatio = (float) ((float)this.combat.processedData.defender.initiator.troopKilledCount / (float) pve.hitpoints);
+			float lostHealthRatio = (float)this.combat.processedData.defender.initiator.troopKilledCount / (float) pve.hitpoints;
 
 			this.pveHpLoss.text = string.Format(new LocalizedString("-{0}"), KrakenUtility.FormatPercentage(lostHealthRatio, 2, 2));
 
@@ -1678,7 +1678,7 @@ public class CombatActivityController : ActivityController
 
 		GameObject lootingEffectPrefab = this.assetStore.GetAsset<GameObject>(this, AssetChannel.MapFx, "LootingEffect");
 
-		GameObject lootingEffectGameObject = (GameObject)UnityEngine.Object.Instantiate(lootingEffectPrefab, Vector3.zero, Quaternion.identity);
+		GameObject lootingEffectGameObject = UnityEngine.Object.Instantiate(lootingEffectPrefab, Vector3.zero, Quaternion.identity);
 		lootingEffectGameObject.transform.SetParent(this.transform, false);
 		lootingEffectGameObject.transform.localPosition = RealmLayoutTileController.TILE_UPPER_CENTER;
 		lootingEffect = lootingEffectGameObject.GetComponent<ParticleSystem>();
@@ -1694,7 +1694,7 @@ public class CombatActivityController : ActivityController
 
 		GameObject goreEffectPrefab = this.assetStore.GetAsset<GameObject>(this, AssetChannel.MapFx, "GoreEffect");
 
-		GameObject goreEffectGameObject = (GameObject)UnityEngine.Object.Instantiate(goreEffectPrefab, Vector3.zero, Quaternion.identity);
+		GameObject goreEffectGameObject = UnityEngine.Object.Instantiate(goreEffectPrefab, Vector3.zero, Quaternion.identity);
 		goreEffectGameObject.transform.SetParent(this.transform, false);
 		// The effect sits midway between the two fighters, and only one plays at a time.
 		goreEffectGameObject.transform.localPosition = (attacker.localPosition + target.localPosition) / 2f;
