@@ -411,7 +411,7 @@ public class CompetitionDetailDialogController : KrakenDialogController, ITableV
                 var cell = overviewInstance;
                 if (cell == null) 
                 {
-                    cell = (CompetitionDetailOverviewController)Instantiate(overviewPrefab);
+                    cell = Instantiate(overviewPrefab);
                     cell.name = "CompetitionDetailOverviewController";
                     overviewInstance = cell;
                 }
@@ -431,7 +431,7 @@ public class CompetitionDetailDialogController : KrakenDialogController, ITableV
                     TableViewCell cell = tableView.GetReusableCell(tierRewardsHeaderPrefab.reuseIdentifier);
                     if (cell == null)
                     {
-                        cell = (TableViewCell)Instantiate(tierRewardsHeaderPrefab);
+                        cell = Instantiate(tierRewardsHeaderPrefab);
                         cell.name = "CompetitionDetailInfoTierRewardsHeader";
                     }
                     return cell;
@@ -442,7 +442,7 @@ public class CompetitionDetailDialogController : KrakenDialogController, ITableV
                     CompetitionDetailTierRewardsRowController cell = (CompetitionDetailTierRewardsRowController)tableView.GetReusableCell(tierRewardRowPrefab.reuseIdentifier);
                     if (cell == null)
                     {
-                        cell = (CompetitionDetailTierRewardsRowController)Instantiate(tierRewardRowPrefab);
+                        cell = Instantiate(tierRewardRowPrefab);
                         cell.name = "CompetitionDetailTierRewardsRowController";
                         // Setup with the pool runs only for newly created cells. Reused cells
                         // already hold it.
@@ -457,7 +457,7 @@ public class CompetitionDetailDialogController : KrakenDialogController, ITableV
                     TableViewCell cell = tableView.GetReusableCell(leaderboardRewardsHeaderPrefab.reuseIdentifier);
                     if (cell == null)
                     {
-                        cell = (TableViewCell)Instantiate(leaderboardRewardsHeaderPrefab);
+                        cell = Instantiate(leaderboardRewardsHeaderPrefab);
                         cell.name = "CompetitionDetailInfoLeaderboardRewardsHeader";
                     }
                     return cell;
@@ -468,7 +468,7 @@ public class CompetitionDetailDialogController : KrakenDialogController, ITableV
                     CompetitionDetailLeaderboardsRewardsRowController cell = (CompetitionDetailLeaderboardsRewardsRowController)tableView.GetReusableCell(leaderboardRewardRowPrefab.reuseIdentifier);
                     if (cell == null)
                     {
-                        cell = (CompetitionDetailLeaderboardsRewardsRowController)Instantiate(leaderboardRewardRowPrefab);
+                        cell = Instantiate(leaderboardRewardRowPrefab);
                         cell.Setup(rewardObjectPool);
                         cell.name = "CompetitionDetailLeaderboardsRewardsRowController";
                     }
@@ -482,7 +482,7 @@ public class CompetitionDetailDialogController : KrakenDialogController, ITableV
             BaseLeaderboardItemController cell = (BaseLeaderboardItemController)tableView.GetReusableCell(leaderboardItemControllerPrefab.reuseIdentifier);
             if (cell == null)
             {
-                cell = (BaseLeaderboardItemController)Instantiate(leaderboardItemControllerPrefab);
+                cell = Instantiate(leaderboardItemControllerPrefab);
                 cell.name = "CompetitionDetailLeaderboardItem";
             }
             CompetitionLeaderboardItem leaderboardItem = competitionLeaderboard.leaderboard[row];
@@ -496,7 +496,7 @@ public class CompetitionDetailDialogController : KrakenDialogController, ITableV
             BaseLeaderboardItemController cell = (BaseLeaderboardItemController)tableView.GetReusableCell(leaderboardItemControllerPrefab.reuseIdentifier);
             if (cell == null)
             {
-                cell = (BaseLeaderboardItemController)Instantiate(leaderboardItemControllerPrefab);
+                cell = Instantiate(leaderboardItemControllerPrefab);
                 cell.name = "CompetitionDetailLeaderboardItem";
             }
             CompetitionParticipantContributionLeaderboardItem contributionItem = clanLeaderboard.leaderboard[row];
