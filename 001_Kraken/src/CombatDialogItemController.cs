@@ -648,15 +648,15 @@ public class CombatDialogItemController : TableViewCell {
 		if (notice.deletionHandle != Notice.NULL) {
 			switch (notice.type) {
 			case NoticeType.COMBAT:
-				CombatManager.RemoveResultNotice((long)notice.deletionHandle, combatInstanceId: notice.combatInstanceId,
+				CombatManager.RemoveResultNotice(notice.deletionHandle, combatInstanceId: notice.combatInstanceId,
 					failure: KrakenUtility.GetDefaultFailureCallback());
 				break;
 			case NoticeType.SCOUT:
-				CombatManager.RemoveResultNotice((long)notice.deletionHandle, scoutInstanceId: notice.scoutInstanceId,
+				CombatManager.RemoveResultNotice(notice.deletionHandle, scoutInstanceId: notice.scoutInstanceId,
 					failure: KrakenUtility.GetDefaultFailureCallback());
 				break;
 			case NoticeType.GATHERING:
-				CombatManager.RemoveResultNotice((long)notice.deletionHandle, gatheringInstanceId: notice.gatheringInstanceId,
+				CombatManager.RemoveResultNotice(notice.deletionHandle, gatheringInstanceId: notice.gatheringInstanceId,
 					failure: KrakenUtility.GetDefaultFailureCallback());
 
 				// Remove the gathering result from the store. The result will be fetched again when needed
@@ -665,7 +665,7 @@ public class CombatDialogItemController : TableViewCell {
 				}
 				break;
 			default:
-				CombatManager.RemoveResultNotice((long)notice.deletionHandle, failure: KrakenUtility.GetDefaultFailureCallback());
+				CombatManager.RemoveResultNotice(notice.deletionHandle, failure: KrakenUtility.GetDefaultFailureCallback());
 				break;
 			}
 		}
