@@ -159,8 +159,8 @@ public class BuildingController : CityStructureController
 			// worldPositionStays false, so the offset ends up applied as a local position.
 			Vector3 myPosition = transform.position;
 
-			levelSign = (Instantiate(levelSignPrefab.prefab, 
-				myPosition + levelSignPrefab.position, Quaternion.identity) as GameObject)
+			levelSign = Instantiate(levelSignPrefab.prefab, 
+				myPosition + levelSignPrefab.position, Quaternion.identity)
 				.GetComponent<LevelSignController>();
 
 			levelSign.name = levelSignPrefab.prefab.name;
