@@ -122,7 +122,7 @@ public class CompetitionDetailOverviewController : TableViewCell
             float fInterval = (float)(index + 1) / (float)(distinctTiers.Count);
             fInterval = borderToSizeRatio + (fInterval * (1 - borderToSizeRatio));
 
-            CompetitionDetailProgressBarCalloutController calloutGameObject = Instantiate(progressBarCalloutPrefab, new Vector3(0, 0, 0), Quaternion.identity) as CompetitionDetailProgressBarCalloutController;
+            CompetitionDetailProgressBarCalloutController calloutGameObject = Instantiate(progressBarCalloutPrefab, new Vector3(0, 0, 0), Quaternion.identity);
             calloutGameObject.GetComponent<RectTransform>().anchorMin = new Vector2(fInterval, 0);
             calloutGameObject.GetComponent<RectTransform>().anchorMax = new Vector2(fInterval, 0);
 
