@@ -20,14 +20,14 @@ public class AllyStore : BaseAllyStore
 
     public AllyStore()
     {
-        this.storeTrx.Add((ITransactional) this.ally);
-        this.storeTrx.Add((ITransactional) this.unlootableResources);
+        this.storeTrx.Add(this.ally);
+        this.storeTrx.Add(this.unlootableResources);
         this.ally.val = new Ally();
         this.statsNeedsUpdate = true;
         this.keepUpdatedAllies = false;
         this.updatedAllies = new Dictionary<int, Ally>();
-        KrakenApplication.Instance.remoteClient.AddResponseHook<AllyStatsInfo>("ally_stats_info", (object) this, new ResponseHookCallback<AllyStatsInfo>(this.OnAllyStatsInfoUpdate), (JsonConverter) null, (ResponseHookCallback<AllyStatsInfo>) null);
-        KrakenApplication.Instance.remoteClient.AddResponseHook<Dictionary<int, long>>("unlootable_resources", (object) this, new ResponseHookCallback<Dictionary<int, long>>(this.OnUnlootableResourcesUpdate), (JsonConverter) null, (ResponseHookCallback<Dictionary<int, long>>) null);
+        KrakenApplication.Instance.remoteClient.AddResponseHook<AllyStatsInfo>("ally_stats_info", this, new ResponseHookCallback<AllyStatsInfo>(this.OnAllyStatsInfoUpdate), null, null);
+        KrakenApplication.Instance.remoteClient.AddResponseHook<Dictionary<int, long>>("unlootable_resources", this, new ResponseHookCallback<Dictionary<int, long>>(this.OnUnlootableResourcesUpdate), null, null);
     }
 
     public static AllyStore Instance
@@ -102,7 +102,7 @@ public class AllyStore : BaseAllyStore
         if (info == null)
             return;
         this.statsNeedsUpdate = false;
-        this.allyStatsInfo.val = (BaseAllyStatsInfo) info;
+        this.allyStatsInfo.val = info;
     }
 
     public void OnAllyStatusPacketUpdate(AllyStatusPacket packet)
