@@ -611,7 +611,7 @@ public class BattleReportDialogController : CombatReportDialogController, ITable
 		var userRewardList = new List<Reward> ();
 		foreach (CombatLoot loot in processedCombatData.userRewards)
 		{
-			userRewardList.Add((Reward)loot);
+			userRewardList.Add(loot);
 		}
 
 		if (userRewardList.Count > 0)
