@@ -26,8 +26,7 @@ public class AssetBundleService
     private static StoryCharacterAsset GetDefaultStoryCharacterAsset(object caller)
     {
         // Loads the asset named "Default" in the Story channel under "Character".
-        StoryCharacterAsset asset = AssetStore.Instance.GetAsset<StoryCharacterAsset>(caller,AssetChannel.Story,"Character","Default");
-        return asset;
+        return AssetStore.Instance.GetAsset<StoryCharacterAsset>(caller,AssetChannel.Story,"Character","Default");
     }
 
     /// <summary>
@@ -107,7 +106,6 @@ public class AssetBundleService
     private static QuestThemeAsset GetDefaultQuestThemeAsset(object caller)
     {
         // Synchronous load of the "Default" theme, used as the fallback when withDefault is set.
-        QuestThemeAsset asset = AssetStore.Instance.GetAsset<QuestThemeAsset>(caller, AssetChannel.QuestTheme, "Default");
-        return asset;
+        return AssetStore.Instance.GetAsset<QuestThemeAsset>(caller, AssetChannel.QuestTheme, "Default");
     }
 }
