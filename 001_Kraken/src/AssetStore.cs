@@ -290,8 +290,7 @@ public class AssetStore : BaseAssetStore
         // not also match "[Item]_Gems".
         assetName += "_";
 
-        Dictionary<string, T> assets = base.GetAssetAllByPrefix<T>(caller, assetName);
-        return assets;
+        return base.GetAssetAllByPrefix<T>(caller, assetName);
     }
 
     public void GetAssetInBackground<T>(object caller, AssetChannel channel, string assetname, System.Action<T> callback) where T : Object
@@ -390,8 +389,7 @@ public class AssetStore : BaseAssetStore
 	//USED WHEN THERE IS EXISTING CACHED CHANNEL/TYPE/PROPERTIES
     public GameObject GetDefaultCityBuildingPrefab(object caller)
     {
-        GameObject prefab = GetAsset<GameObject>(caller, AssetChannel.CityBuilding, "Default");
-        return prefab;
+        return GetAsset<GameObject>(caller, AssetChannel.CityBuilding, "Default");
     }
 
     public Sprite GetDefaultCityBuildingSprite(object caller)
@@ -435,36 +433,31 @@ public class AssetStore : BaseAssetStore
     public QuestAssetContainer GetQuestAssets(object caller)
     {
         string assetName = GetAssetName(AssetChannel.DeprecatedAssetContainer, "QuestAsset");
-        QuestAssetContainer container = base.GetAsset<QuestAssetContainer>(caller, assetName);
-        return container;
+        return base.GetAsset<QuestAssetContainer>(caller, assetName);
     }
 
     public TimerStringContainer GetTimerStrings(object caller)
     {
         string assetName = GetAssetName(AssetChannel.StringContainer, "TimerStrings");
-        TimerStringContainer container = base.GetAsset<TimerStringContainer>(caller, assetName);
-        return container;
+        return base.GetAsset<TimerStringContainer>(caller, assetName);
     }
 
     public AttributeStringContainer GetAttributeStrings(object caller)
     {
         string assetName = GetAssetName(AssetChannel.StringContainer, "AttributeStrings");
-        AttributeStringContainer container = base.GetAsset<AttributeStringContainer>(caller, assetName);
-        return container;
+        return base.GetAsset<AttributeStringContainer>(caller, assetName);
     }
 
     public NotificationStringContainer GetNotificationStrings(object caller)
     {
         string assetName = GetAssetName(AssetChannel.StringContainer, "NotificationStrings");
-        NotificationStringContainer container = base.GetAsset<NotificationStringContainer>(caller, assetName);
-        return container;
+        return base.GetAsset<NotificationStringContainer>(caller, assetName);
     }
 
     public FontMaterialAssetContainer GetFontMaterials(object caller)
     {
         string assetName = GetAssetName(AssetChannel.Font, "FontMaterialAsset");
-        FontMaterialAssetContainer container = base.GetAsset<FontMaterialAssetContainer>(caller, assetName);
-        return container;
+        return base.GetAsset<FontMaterialAssetContainer>(caller, assetName);
     }
 
     public T GetDefaultChestAsset<T>(object caller, string majorState = null) where T : Object
@@ -480,8 +473,7 @@ public class AssetStore : BaseAssetStore
     public RoleStringContainer GetRolePermissionStrings(object caller)
     {
         string assetName = GetAssetName(AssetChannel.StringContainer, "RoleStrings");
-        RoleStringContainer container = base.GetAsset<RoleStringContainer>(caller, assetName);
-        return container;
+        return base.GetAsset<RoleStringContainer>(caller, assetName);
     }
 
     public void GetCityBuildingPrefabAsync(object caller, int buildingId, int level, System.Action<GameObject> callback, bool withDefault = false)
@@ -1018,8 +1010,7 @@ public class AssetStore : BaseAssetStore
     private Sprite GetRewardAsset(object caller, Reward.Type rewardType, int rewardId, RewardAsset.VariantType variantType, SizeVarientSprite.Size sizeVariant)
     {
         string assetName = GetRewardAssetName(rewardType, rewardId, variantType, sizeVariant);
-        Sprite spriteResult = base.GetAsset<Sprite>(caller, assetName);
-        return spriteResult;
+        return base.GetAsset<Sprite>(caller, assetName);
     }
 
     #region Assetbundle Logging
