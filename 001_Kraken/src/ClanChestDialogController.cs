@@ -142,8 +142,7 @@ internal class ClanChestTableViewSource : ITableViewDataSource, IClanChestViewDe
   /// The header sits after the stats row and all clan chests; for 3 clan chests it is row 4.
   /// </summary>
   private int CalculateHeaderRow() {
-    int headerRow = 1 + sortedClanChests.Count;
-    return headerRow;
+    return 1 + sortedClanChests.Count;
   }
 
   void IClanChestViewDelegate.CollectChest(UserClanChest userClanChest) {
