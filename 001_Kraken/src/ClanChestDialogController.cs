@@ -177,28 +177,28 @@ internal class ClanChestTableViewSource : ITableViewDataSource, IClanChestViewDe
   TableViewCell ITableViewDataSource.GetCellForRowInTableView(TableView tableView, int row) {
     TableViewCell cell = null;
     if (row == 0) {
-      ClanChestStatsViewController cscvc;
-      cell = tableView.GetOrCreateCell(statsControllerPrefab, mount, statsControllerPrefab.reuseIdentifier, out cscvc);
+      ClanChestStatsViewController statsCell;
+      cell = tableView.GetOrCreateCell(statsControllerPrefab, mount, statsControllerPrefab.reuseIdentifier, out statsCell);
       if (rewardStats == null) {
         Debug.LogError("ClanChestDialogController.Setup: rewardStats is null");
       }
-      cscvc.Setup(rewardStats);
+      statsCell.Setup(rewardStats);
     } else if (row == headerRow) {
-      ClanChestHeaderController chc;
-      cell = tableView.GetOrCreateCell(monsterSlayerHeaderPrefab, mount, monsterSlayerHeaderPrefab.reuseIdentifier, out chc);
-      chc.Setup(true, sortedMonsterChests.Count, sortedClanChests.Count);
+      ClanChestHeaderController headerCell;
+      cell = tableView.GetOrCreateCell(monsterSlayerHeaderPrefab, mount, monsterSlayerHeaderPrefab.reuseIdentifier, out headerCell);
+      headerCell.Setup(true, sortedMonsterChests.Count, sortedClanChests.Count);
     } else {
-      ClanChestViewController cvc;
-      cell = tableView.GetOrCreateCell(chestPrefab, mount, chestPrefab.reuseIdentifier, out cvc);
+      ClanChestViewController chestCell;
+      cell = tableView.GetOrCreateCell(chestPrefab, mount, chestPrefab.reuseIdentifier, out chestCell);
       if (row < headerRow) {
         int chestIndex = row-1;
-        cvc.Setup(this, sortedClanChests[chestIndex]);
+        chestCell.Setup(this, sortedClanChests[chestIndex]);
       } else {
         // Subtracts the stats row, the clan chests and the header; with 3 clan chests, row 5 maps
         // to monster index 0.
         int chestIndex = row-1-sortedClanChests.Count-1;
         int instanceId = sortedMonsterChests[chestIndex].instanceId;
-        cvc.Setup(this, sortedMonsterChests[chestIndex], true, instanceId == openedClanChestInstanceId, controller.scrollRectParent);
+        chestCell.Setup(this, sortedMonsterChests[chestIndex], true, instanceId == openedClanChestInstanceId, controller.scrollRectParent);
       }
     }
     return cell;
