@@ -209,21 +209,21 @@ public class CombatParticipantCollection
                 return;
         }
         // Troop id maps to a per-level dictionary, created on first use.
-        Dictionary<int, long> kllDict = null;
-        dict.TryGetValue(troopId, out kllDict);
-        if (kllDict == null)
+        Dictionary<int, long> countsByLevel = null;
+        dict.TryGetValue(troopId, out countsByLevel);
+        if (countsByLevel == null)
         {
-            kllDict = new Dictionary<int, long>();
-            dict[troopId] = kllDict;
+            countsByLevel = new Dictionary<int, long>();
+            dict[troopId] = countsByLevel;
         }
         long currentCount = 0;
-        if (kllDict.TryGetValue(level, out currentCount))
+        if (countsByLevel.TryGetValue(level, out currentCount))
         {
-            kllDict[level] = currentCount + amount;
+            countsByLevel[level] = currentCount + amount;
         }
         else
         {
-            kllDict[level] = amount;
+            countsByLevel[level] = amount;
         }
     }
 
