@@ -15,8 +15,8 @@ public class ClanChest {
 	/// </summary>
 	public bool DropsFromWorldPve {
 		get {
-			var worlPveIds = Singleton<TechTreeStore>.Instance.WorldPveDropsForClanChest(id);
-			return worlPveIds != null && worlPveIds.Count > 0;
+			var worldPveIds = Singleton<TechTreeStore>.Instance.WorldPveDropsForClanChest(id);
+			return worldPveIds != null && worldPveIds.Count > 0;
 		}
 	}
 }
