@@ -86,57 +86,57 @@ public class ChestSelectionDialogController : KrakenDialogController, JALMELIO.U
 		// instanceId -1 stands for no selection; placeholder buyable chests also use -1, but they
 		// never reach the unlockable match below.
 		int instanceIdSelected = ((selectedContainer == null) ? (-1) : selectedContainer.instanceId);
-		UserRewardContainer userRewardContainer = null;
-		List<UserRewardContainer> list = new List<UserRewardContainer>(Singleton<ChestStore>.Instance.lockedChests.Values);
+		UserRewardContainer selectedChest = null;
+		List<UserRewardContainer> slotChests = new List<UserRewardContainer>(Singleton<ChestStore>.Instance.lockedChests.Values);
 		// Slots fill oldest first, ties broken by instanceId so the order stays fixed;
 		// OnUnlockableChestSelected must sort the same way for indexes to match.
-		list.Sort(delegate(UserRewardContainer u1, UserRewardContainer u2)
+		slotChests.Sort(delegate(UserRewardContainer u1, UserRewardContainer u2)
 		{
-			int num = u1.receive_date.CompareTo(u2.receive_date);
-			if (num == 0)
+			int comparison = u1.receive_date.CompareTo(u2.receive_date);
+			if (comparison == 0)
 			{
-				num = u1.instanceId.CompareTo(u2.instanceId);
+				comparison = u1.instanceId.CompareTo(u2.instanceId);
 			}
-			return num;
+			return comparison;
 		});
 		for (int i = 0; i < unlockItems.Length; i++)
 		{
 			// Slots past the number of locked chests are shown empty.
-			UserRewardContainer userRewardContainer2 = ((list.Count > i) ? list[i] : null);
-			unlockItems[i].UpdateData(userRewardContainer2);
+			UserRewardContainer slotChest = ((slotChests.Count > i) ? slotChests[i] : null);
+			unlockItems[i].UpdateData(slotChest);
 		}
 		if (!selectionIsUnlockable)
 		{
 			return;
 		}
-		int num2 = -1;
-		for (int j = 0; j < list.Count; j++)
+		int selectionIndex = -1;
+		for (int j = 0; j < slotChests.Count; j++)
 		{
-			UserRewardContainer userRewardContainer3 = list[j];
-			if (userRewardContainer3.instanceId == instanceIdSelected)
+			UserRewardContainer lockedChest = slotChests[j];
+			if (lockedChest.instanceId == instanceIdSelected)
 			{
-				userRewardContainer = userRewardContainer3;
-				num2 = j;
+				selectedChest = lockedChest;
+				selectionIndex = j;
 				break;
 			}
 		}
 		// When the selected chest is gone, a null selection here hides the tray.
-		UpdateUnitSelection(userRewardContainer, num2);
+		UpdateUnitSelection(selectedChest, selectionIndex);
 	}
 
 	public void OnUnlockableChestSelected(int index)
 	{
-		List<UserRewardContainer> list = new List<UserRewardContainer>(Singleton<ChestStore>.Instance.lockedChests.Values);
-		list.Sort(delegate(UserRewardContainer u1, UserRewardContainer u2)
+		List<UserRewardContainer> slotChests = new List<UserRewardContainer>(Singleton<ChestStore>.Instance.lockedChests.Values);
+		slotChests.Sort(delegate(UserRewardContainer u1, UserRewardContainer u2)
 		{
-			int num = u1.receive_date.CompareTo(u2.receive_date);
-			if (num == 0)
+			int comparison = u1.receive_date.CompareTo(u2.receive_date);
+			if (comparison == 0)
 			{
-				num = u1.instanceId.CompareTo(u2.instanceId);
+				comparison = u1.instanceId.CompareTo(u2.instanceId);
 			}
-			return num;
+			return comparison;
 		});
-		UserRewardContainer userRewardContainer = ((list.Count > index && index >= 0) ? list[index] : null);
+		UserRewardContainer userRewardContainer = ((slotChests.Count > index && index >= 0) ? slotChests[index] : null);
 		// Tapping a collectable slot collects it right away and clears the selection instead of
 		// opening the tray.
 		if (userRewardContainer != null && userRewardContainer.state == UserRewardContainer.State.COLLECTABLE)
@@ -202,7 +202,7 @@ public class ChestSelectionDialogController : KrakenDialogController, JALMELIO.U
 		selectionIsUnlockable = selectedContainer.state.HasValue;
 		if (selectionIsUnlockable)
 		{
-			bool flag = Singleton<ChestStore>.Instance.unlockings.ContainsKey(selectedContainer.instanceId);
+			bool unlocking = Singleton<ChestStore>.Instance.unlockings.ContainsKey(selectedContainer.instanceId);
 			if (selectedContainer.state.Value == UserRewardContainer.State.COLLECTABLE)
 			{
 				if (this.selectedContainer != null)
@@ -215,7 +215,7 @@ public class ChestSelectionDialogController : KrakenDialogController, JALMELIO.U
 					});
 				}
 			}
-			else if (this.selectedContainer == null || this.selectedContainer.instanceId != selectedContainer.instanceId || selectionUnlocking != flag)
+			else if (this.selectedContainer == null || this.selectedContainer.instanceId != selectedContainer.instanceId || selectionUnlocking != unlocking)
 			{
 				DialogTrayStateController.EnterDelegate showSelection = delegate
 				{
@@ -242,7 +242,7 @@ public class ChestSelectionDialogController : KrakenDialogController, JALMELIO.U
 				scrollRect.UpdateScrollability();
 			}
 			this.selectedContainer = selectedContainer;
-			selectionUnlocking = flag;
+			selectionUnlocking = unlocking;
 			return;
 		}
 		// Grid entries are compared by rewardContainerId, as placeholders share instanceId -1.
@@ -279,43 +279,43 @@ public class ChestSelectionDialogController : KrakenDialogController, JALMELIO.U
 		displayedContainers.Clear();
 		// One entry per container id; when several owned chests share an id, the last one read
 		// wins.
-		Dictionary<int, UserRewardContainer> dictionary = new Dictionary<int, UserRewardContainer>();
-		foreach (UserRewardContainer value in Singleton<ChestStore>.Instance.chests.Values)
+		Dictionary<int, UserRewardContainer> ownedByContainerId = new Dictionary<int, UserRewardContainer>();
+		foreach (UserRewardContainer ownedContainer in Singleton<ChestStore>.Instance.chests.Values)
 		{
-			dictionary[value.rewardContainerId] = value;
+			ownedByContainerId[ownedContainer.rewardContainerId] = ownedContainer;
 		}
-		foreach (RewardContainer value2 in Singleton<TechTreeStore>.Instance.techTree.rewardContainers.Values)
+		foreach (RewardContainer rewardContainer in Singleton<TechTreeStore>.Instance.techTree.rewardContainers.Values)
 		{
 			// Only containers without an unlock time go in the grid; timed ones appear in the
 			// unlock slots.
-			if (value2.unlockTime <= 0)
+			if (rewardContainer.unlockTime <= 0)
 			{
-				if (dictionary.TryGetValue(value2.id, out UserRewardContainer value3))
+				if (ownedByContainerId.TryGetValue(rewardContainer.id, out UserRewardContainer userRewardContainer))
 				{
-					displayedContainers.Add(value3);
+					displayedContainers.Add(userRewardContainer);
 					continue;
 				}
 				// Unowned containers show only when they can be bought, as a placeholder with
 				// count 0 and no state.
-				if (value2.costPoints > 0)
+				if (rewardContainer.costPoints > 0)
 				{
-					value3 = new UserRewardContainer();
-					value3.instanceId = -1;
-					value3.rewardContainerId = value2.id;
-					value3.state = null;
-					value3.count = 0;
-					displayedContainers.Add(value3);
+					userRewardContainer = new UserRewardContainer();
+					userRewardContainer.instanceId = -1;
+					userRewardContainer.rewardContainerId = rewardContainer.id;
+					userRewardContainer.state = null;
+					userRewardContainer.count = 0;
+					displayedContainers.Add(userRewardContainer);
 				}
 			}
 		}
 		displayedContainers.Sort(delegate(UserRewardContainer u1, UserRewardContainer u2)
 		{
-			int num = u1.RewardContainer.sortingOrder.CompareTo(u2.RewardContainer.sortingOrder);
-			if (num == 0)
+			int comparison = u1.RewardContainer.sortingOrder.CompareTo(u2.RewardContainer.sortingOrder);
+			if (comparison == 0)
 			{
-				num = u1.RewardContainer.id.CompareTo(u2.RewardContainer.id);
+				comparison = u1.RewardContainer.id.CompareTo(u2.RewardContainer.id);
 			}
-			return num;
+			return comparison;
 		});
 		itemGridView.OnDataSetChanged();
 		// Rebuilding the grid puts its items back in place, so the highlighted item is lifted
@@ -338,16 +338,16 @@ public class ChestSelectionDialogController : KrakenDialogController, JALMELIO.U
 
 	public BasePoolableObject GetItemAt(int index)
 	{
-		ChestSelectionItem component = itemGridView.GetItemInstance(index, reuseIdentifier).GetComponent<ChestSelectionItem>();
-		if (component != null)
+		ChestSelectionItem chestItem = itemGridView.GetItemInstance(index, reuseIdentifier).GetComponent<ChestSelectionItem>();
+		if (chestItem != null)
 		{
-			component.Setup(displayedContainers[index]);
+			chestItem.Setup(displayedContainers[index]);
 		}
 		else
 		{
 			JALMELIO.Utility.Logging.LogError("ChestSelectionDialogController: Gridview returned null item for reuseIdentifier {0}", reuseIdentifier);
 		}
-		return component;
+		return chestItem;
 	}
 
 	public void OnItemSelected(int chestIndex)
