@@ -43,69 +43,69 @@ public class CityCombatController : MonoBehaviour
 
 	private void OnPveMarchUpdate()
 	{
-		foreach (KeyValuePair<int, Dictionary<int, ulong>> item in Singleton<TroopStore>.Instance.marchPveTroops)
+		foreach (KeyValuePair<int, Dictionary<int, ulong>> entry in Singleton<TroopStore>.Instance.marchPveTroops)
 		{
-			int key = item.Key;
-			Dictionary<int, ulong> value = item.Value;
-			if (value != null)
+			int landId = entry.Key;
+			Dictionary<int, ulong> troopCounts = entry.Value;
+			if (troopCounts != null)
 			{
-				SpawnPveBattle(key, value);
+				SpawnPveBattle(landId, troopCounts);
 			}
 		}
 	}
 
 	private void SpawnPveBattle(int landId, Dictionary<int, ulong> playerTroopCounts)
 	{
-		if (!Singleton<LandStore>.Instance.lands.TryGetValue(landId, out var value) || value.landPve == null || !SingletonBehaviour<CityLayoutController>.Instance.cityLandControllers.TryGetValue(landId, out var value2))
+		if (!Singleton<LandStore>.Instance.lands.TryGetValue(landId, out var land) || land.landPve == null || !SingletonBehaviour<CityLayoutController>.Instance.cityLandControllers.TryGetValue(landId, out var landController))
 		{
 			return;
 		}
-		Vector3 position = value2.buildingLocation.position;
+		Vector3 position = landController.buildingLocation.position;
 		// A cage on the plot moves the first defender from 0.2 above the building to 0.7 below it.
-		bool hasCage = value.landPve.LandPve.GetDragonUnlockRewardId() > 0;
-		Vector3[] array = new Vector3[3]
+		bool hasCage = land.landPve.LandPve.GetDragonUnlockRewardId() > 0;
+		Vector3[] defenderPositions = new Vector3[3]
 		{
 			position + ((!hasCage) ? new Vector3(0f, 0.2f, 0f) : new Vector3(0f, -0.7f, 0f)),
 			position + new Vector3(-0.6f, -0.3f, 0f),
 			position + new Vector3(0.6f, -0.3f, 0f)
 		};
-		Vector3 vector = new Vector3(0f, -0.7f, 0f);
+		Vector3 attackerOffset = new Vector3(0f, -0.7f, 0f);
 		// Attacker spots are the defender spots moved 0.7 down, plus a jitter of up to ±0.1 on x
 		// and y. Slot 1 with no jitter ends at (-0.6, -1.0) from the building.
-		Vector3[] array2 = new Vector3[3]
+		Vector3[] attackerPositions = new Vector3[3]
 		{
-			array[0] + vector + new Vector3(UnityEngine.Random.Range(-0.1f, 0.1f), UnityEngine.Random.Range(-0.1f, 0.1f), 0f),
-			array[1] + vector + new Vector3(UnityEngine.Random.Range(-0.1f, 0.1f), UnityEngine.Random.Range(-0.1f, 0.1f), 0f),
-			array[2] + vector + new Vector3(UnityEngine.Random.Range(-0.1f, 0.1f), UnityEngine.Random.Range(-0.1f, 0.1f), 0f)
+			defenderPositions[0] + attackerOffset + new Vector3(UnityEngine.Random.Range(-0.1f, 0.1f), UnityEngine.Random.Range(-0.1f, 0.1f), 0f),
+			defenderPositions[1] + attackerOffset + new Vector3(UnityEngine.Random.Range(-0.1f, 0.1f), UnityEngine.Random.Range(-0.1f, 0.1f), 0f),
+			defenderPositions[2] + attackerOffset + new Vector3(UnityEngine.Random.Range(-0.1f, 0.1f), UnityEngine.Random.Range(-0.1f, 0.1f), 0f)
 		};
-		HashSet<CityTroopController> values = npcTroops.GetValues(landId);
-		if (values.Count == 0)
+		HashSet<CityTroopController> defenders = npcTroops.GetValues(landId);
+		if (defenders.Count == 0)
 		{
 			Dictionary<int, ulong> troopCounts = new Dictionary<int, ulong>(1)
 			{
 				{
-					value.landPve.LandPve.displayedTroopId,
+					land.landPve.LandPve.displayedTroopId,
 					1uL
 				}
 			};
-			SpawnTroops(value2, values, troopCounts, array, array2, attacking: true);
+			SpawnTroops(landController, defenders, troopCounts, defenderPositions, attackerPositions, attacking: true);
 		}
 		else
 		{
-			int num = 0;
+			int slot = 0;
 			// Defenders already exist here, so they only turn toward the new attacker spots and
 			// switch to combat. Slot i faces attacker slot i.
-			foreach (CityTroopController item in values)
+			foreach (CityTroopController defender in defenders)
 			{
-				item.transform.LookAt(array2[num], new Vector3(0f, 0f, -1f));
-				item.TriggerCombatAnimation();
-				num++;
+				defender.transform.LookAt(attackerPositions[slot], new Vector3(0f, 0f, -1f));
+				defender.TriggerCombatAnimation();
+				slot++;
 			}
 		}
-		HashSet<CityTroopController> values2 = playerTroops.GetValues(landId);
-		SpawnTroops(value2, values2, playerTroopCounts, array2, array, attacking: true);
-		OnStructureUpdated(landId, value2);
-		PlayGoreParticles(value2);
+		HashSet<CityTroopController> attackers = playerTroops.GetValues(landId);
+		SpawnTroops(landController, attackers, playerTroopCounts, attackerPositions, defenderPositions, attacking: true);
+		OnStructureUpdated(landId, landController);
+		PlayGoreParticles(landController);
 	}
 
 	private void StopObservingPveMarches()
@@ -139,9 +139,9 @@ public class CityCombatController : MonoBehaviour
 				KeyValuePair<int, CityLayoutLandController> current = enumerator.Current;
 				int key = current.Key;
 				LandPve landPveByLandId = Singleton<TechTreeStore>.Instance.GetLandPveByLandId(key);
-				UserLandState valueOrNull = Singleton<LandStore>.Instance.userLandStates.GetValueOrNull(key);
+				UserLandState userLandState = Singleton<LandStore>.Instance.userLandStates.GetValueOrNull(key);
 				// Only plots with no user state, or still LOCKED, get preview defenders.
-				if (valueOrNull != null && valueOrNull.state != LandState.LOCKED)
+				if (userLandState != null && userLandState.state != LandState.LOCKED)
 				{
 					continue;
 				}
@@ -169,14 +169,14 @@ public class CityCombatController : MonoBehaviour
 				if (current.Value != null && !lands.HasKeyObserverPair(key, OnLandUpdate))
 				{
 					Singleton<LandStore>.Instance.lands.ObserveKey(current.Key, OnLandUpdate);
-					if (SingletonBehaviour<CityLayoutController>.Instance.cityLandControllers.TryGetValue(key, out var value) && LandHasPve(current.Value))
+					if (SingletonBehaviour<CityLayoutController>.Instance.cityLandControllers.TryGetValue(key, out var landController) && LandHasPve(current.Value))
 					{
 						bool hasCage = current.Value.landPve.LandPve.GetDragonUnlockRewardId() > 0;
-						SetupDefenders(key, value, current.Value.landPve.LandPve, hasCage);
+						SetupDefenders(key, landController, current.Value.landPve.LandPve, hasCage);
 						if (!observedLands.ContainsKey(key))
 						{
-							value.structureObservable.Observe(OnStructureUpdated);
-							observedLands.Add(key, value);
+							landController.structureObservable.Observe(OnStructureUpdated);
+							observedLands.Add(key, landController);
 						}
 					}
 				}
@@ -186,58 +186,58 @@ public class CityCombatController : MonoBehaviour
 
 	public void OnStructureUpdated(int landId, CityLayoutLandController landController)
 	{
-		HashSet<CityTroopController> values = npcTroops.GetValues(landId);
-		HashSet<CityTroopController> values2 = playerTroops.GetValues(landId);
+		HashSet<CityTroopController> defenders = npcTroops.GetValues(landId);
+		HashSet<CityTroopController> attackers = playerTroops.GetValues(landId);
 		CityCombatStructureController cityCombatStructureController = landController.structureController as CityCombatStructureController;
 		if (cityCombatStructureController == null)
 		{
 			return;
 		}
 		Vector3 up = new Vector3(0f, 0f, -1f);
-		int num = 0;
-		foreach (CityTroopController item in values)
+		int slot = 0;
+		foreach (CityTroopController defender in defenders)
 		{
 			// Troops beyond the structure's location count are hidden but stay in the set, so
 			// later cleanup still destroys them.
-			if (cityCombatStructureController.defenderLocations.Count <= num)
+			if (cityCombatStructureController.defenderLocations.Count <= slot)
 			{
-				item.gameObject.SetActive(value: false);
+				defender.gameObject.SetActive(value: false);
 				continue;
 			}
-			Transform transform = cityCombatStructureController.defenderLocations[num];
+			Transform troopLocation = cityCombatStructureController.defenderLocations[slot];
 			// Targets wrap around the other side's locations. Three defenders and two attacker
 			// locations face attackers 0, 1, 0. The modulo needs at least one location on the
 			// other side.
-			Transform transform2 = cityCombatStructureController.attackerLocations[num % cityCombatStructureController.attackerLocations.Count];
-			Transform transform3 = item.transform;
-			transform3.localPosition = transform.position;
-			transform3.LookAt(transform2.position, up);
-			num++;
+			Transform targetLocation = cityCombatStructureController.attackerLocations[slot % cityCombatStructureController.attackerLocations.Count];
+			Transform troopTransform = defender.transform;
+			troopTransform.localPosition = troopLocation.position;
+			troopTransform.LookAt(targetLocation.position, up);
+			slot++;
 		}
-		num = 0;
-		foreach (CityTroopController item2 in values2)
+		slot = 0;
+		foreach (CityTroopController attacker in attackers)
 		{
-			if (cityCombatStructureController.attackerLocations.Count <= num)
+			if (cityCombatStructureController.attackerLocations.Count <= slot)
 			{
-				item2.gameObject.SetActive(value: false);
+				attacker.gameObject.SetActive(value: false);
 				continue;
 			}
-			Transform transform4 = cityCombatStructureController.attackerLocations[num];
-			Transform transform5 = cityCombatStructureController.defenderLocations[num % cityCombatStructureController.defenderLocations.Count];
-			Transform transform6 = item2.transform;
-			transform6.localPosition = transform4.position;
-			transform6.LookAt(transform5.position, up);
-			num++;
+			Transform troopLocation = cityCombatStructureController.attackerLocations[slot];
+			Transform targetLocation = cityCombatStructureController.defenderLocations[slot % cityCombatStructureController.defenderLocations.Count];
+			Transform troopTransform = attacker.transform;
+			troopTransform.localPosition = troopLocation.position;
+			troopTransform.LookAt(targetLocation.position, up);
+			slot++;
 		}
 	}
 
 	private void SetupDefenders(int landId, CityLayoutLandController cityLayoutLandController, LandPve landPve, bool hasCage)
 	{
-		HashSet<CityTroopController> values = npcTroops.GetValues(landId);
-		if (values.Count == 0)
+		HashSet<CityTroopController> defenders = npcTroops.GetValues(landId);
+		if (defenders.Count == 0)
 		{
 			Vector3 position = cityLayoutLandController.buildingLocation.position;
-			Vector3[] array = new Vector3[3]
+			Vector3[] defenderPositions = new Vector3[3]
 			{
 				position + ((!hasCage) ? new Vector3(0f, 0.2f, 0f) : new Vector3(0f, -0.7f, 0f)),
 				position + new Vector3(-0.6f, -0.3f, 0f),
@@ -260,7 +260,7 @@ public class CityCombatController : MonoBehaviour
 						1uL
 					}
 				};
-				SpawnTroops(cityLayoutLandController, values, troopCounts, array, facingTargets, attacking: false);
+				SpawnTroops(cityLayoutLandController, defenders, troopCounts, defenderPositions, facingTargets, attacking: false);
 			}
 		}
 		OnStructureUpdated(landId, cityLayoutLandController);
@@ -275,16 +275,16 @@ public class CityCombatController : MonoBehaviour
 		// A removed land arrives with only oldLand set, so the id comes from whichever side is
 		// present.
 		int key = ((newLand != null) ? newLand.landId : oldLand.landId);
-		if (SingletonBehaviour<CityLayoutController>.Instance.cityLandControllers.TryGetValue(key, out var value))
+		if (SingletonBehaviour<CityLayoutController>.Instance.cityLandControllers.TryGetValue(key, out var landController))
 		{
 			if (newLand != null && newLand.landPve != null && !observedLands.ContainsKey(key))
 			{
-				value.structureObservable.Observe(OnStructureUpdated);
-				observedLands[key] = value;
+				landController.structureObservable.Observe(OnStructureUpdated);
+				observedLands[key] = landController;
 			}
 			else if ((newLand == null || newLand.userBuilding != null) && observedLands.ContainsKey(key))
 			{
-				value.structureObservable.RemoveObservation(OnStructureUpdated);
+				landController.structureObservable.RemoveObservation(OnStructureUpdated);
 				observedLands.Remove(key);
 			}
 			// A battle ends when landCombat goes from present to absent. The player won if the PvE
@@ -294,11 +294,11 @@ public class CityCombatController : MonoBehaviour
 				StopGoreParticles(oldLand.landId);
 				if (newLand == null || newLand.landPve == null)
 				{
-					EndPveBattle(value, playerWon: true);
+					EndPveBattle(landController, playerWon: true);
 				}
 				else
 				{
-					EndPveBattle(value, playerWon: false);
+					EndPveBattle(landController, playerWon: false);
 				}
 			}
 		}
@@ -306,27 +306,27 @@ public class CityCombatController : MonoBehaviour
 
 	private void EndPveBattle(CityLayoutLandController target, bool playerWon)
 	{
-		HashSet<CityTroopController> values = npcTroops.GetValues(target.landId);
-		HashSet<CityTroopController> values2 = playerTroops.GetValues(target.landId);
+		HashSet<CityTroopController> defenders = npcTroops.GetValues(target.landId);
+		HashSet<CityTroopController> attackers = playerTroops.GetValues(target.landId);
 		if (playerWon)
 		{
-			foreach (CityTroopController item in values2)
+			foreach (CityTroopController attacker in attackers)
 			{
-				item.TriggerVictoryAnimation();
+				attacker.TriggerVictoryAnimation();
 			}
 			// The 4 second delay lets the winners' victory animation play before they are
 			// destroyed.
-			RemoveTroops(values2, 4f);
-			KillTroops(values, deathParticlePrefab, base.transform);
+			RemoveTroops(attackers, 4f);
+			KillTroops(defenders, deathParticlePrefab, base.transform);
 			PlayVictoryFlare(target.buildingLocation.position);
 		}
 		else
 		{
-			foreach (CityTroopController item2 in values)
+			foreach (CityTroopController defender in defenders)
 			{
-				item2.TriggerVictoryAnimation();
+				defender.TriggerVictoryAnimation();
 			}
-			KillTroops(values2, deathParticlePrefab, base.transform);
+			KillTroops(attackers, deathParticlePrefab, base.transform);
 			PlayDefeatFlare(target.buildingLocation.position);
 		}
 	}
@@ -360,30 +360,30 @@ public class CityCombatController : MonoBehaviour
 		{
 			return;
 		}
-		int num = positions.Length;
+		int slotCount = positions.Length;
 		Transform transform = target.transform;
-		List<KeyValuePair<int, ulong>> list = troopCounts.ToList();
+		List<KeyValuePair<int, ulong>> sortedTroopCounts = troopCounts.ToList();
 		Vector3 up = new Vector3(0f, 0f, -1f);
 		// Sort by count, largest first, so the most numerous type takes slot 0 and, through the
 		// wrap-around, every other slot after it.
-		list.Sort(delegate(KeyValuePair<int, ulong> left, KeyValuePair<int, ulong> right)
+		sortedTroopCounts.Sort(delegate(KeyValuePair<int, ulong> left, KeyValuePair<int, ulong> right)
 		{
 			return right.Value.CompareTo(left.Value);
 		});
 		// Troop count always equals positions.Length (three here), whatever the counts say. Troop
 		// types repeat in sorted order, so counts {A:5, B:2} fill the slots A, B, A.
-		for (int i = 0; i < num; i++)
+		for (int i = 0; i < slotCount; i++)
 		{
-			int assetId = list[i % list.Count].Key;
+			int assetId = sortedTroopCounts[i % sortedTroopCounts.Count].Key;
 			Vector3 troopPosition = positions[i];
 			Vector3 facingTarget = facingTargets[i];
 			// Loading is async, so a troop joins the set only once its bundle arrives.
 			// CleanupTroops above can destroy only troops that have already loaded.
 			CityTroopController.ConstuctFromBundleAsync(assetId, delegate(CityTroopController troop)
 			{
-				Transform transform2 = troop.gameObject.transform;
-				transform2.localPosition = troopPosition;
-				transform2.LookAt(facingTarget, up);
+				Transform troopTransform = troop.gameObject.transform;
+				troopTransform.localPosition = troopPosition;
+				troopTransform.LookAt(facingTarget, up);
 				if (attacking)
 				{
 					troop.TriggerCombatAnimation();
@@ -478,10 +478,10 @@ public class CityCombatController : MonoBehaviour
 			// Unity's overloaded null check covers that case.
 			if (this != null && base.gameObject != null)
 			{
-				GameObject gameObject = UnityEngine.Object.Instantiate(prefab);
+				GameObject flare = UnityEngine.Object.Instantiate(prefab);
 				// Shifted -1 on z, the camera-facing axis used for "up" here, so the flare draws
 				// in front of the building.
-				gameObject.transform.position = position + new Vector3(0f, 0f, -1f);
+				flare.transform.position = position + new Vector3(0f, 0f, -1f);
 				AudioController.Instance.PlayInterfaceCityCombatVictory();
 			}
 		});
@@ -493,8 +493,8 @@ public class CityCombatController : MonoBehaviour
 		{
 			if (this != null && base.gameObject != null)
 			{
-				GameObject gameObject = UnityEngine.Object.Instantiate(prefab);
-				gameObject.transform.position = position + new Vector3(0f, 0f, -1f);
+				GameObject flare = UnityEngine.Object.Instantiate(prefab);
+				flare.transform.position = position + new Vector3(0f, 0f, -1f);
 				AudioController.Instance.PlayInterfaceCityCombatDefeat();
 			}
 		});
@@ -541,49 +541,49 @@ public class CityCombatController : MonoBehaviour
 	{
 		// There is one gore effect per land. A repeated battle update reuses it and only replays
 		// it.
-		if (!goreParticles.TryGetValue(cityLayoutLandController.landId, out var value))
+		if (!goreParticles.TryGetValue(cityLayoutLandController.landId, out var gore))
 		{
 			ParticleSystem particleSystem = UnityEngine.Object.Instantiate(goreParticleSystemPrefab);
-			ParticleSystemWrapper second = particleSystem.GetComponent<ParticleSystemWrapper>();
-			value = new JALMELIO.Tuple<ParticleSystem, ParticleSystemWrapper>(particleSystem, second);
+			ParticleSystemWrapper wrapper = particleSystem.GetComponent<ParticleSystemWrapper>();
+			gore = new JALMELIO.Tuple<ParticleSystem, ParticleSystemWrapper>(particleSystem, wrapper);
 		}
 		// The wrapper, when present, plays the child systems too. The bare system is the fallback.
-		if (value.Second != null)
+		if (gore.Second != null)
 		{
-			value.Second.Play(true);
+			gore.Second.Play(true);
 		}
-		else if (value.First != null)
+		else if (gore.First != null)
 		{
-			value.First.Play();
+			gore.First.Play();
 		}
-		if (value.First != null)
+		if (gore.First != null)
 		{
-			value.First.transform.SetParent(cityLayoutLandController.transform, worldPositionStays: false);
+			gore.First.transform.SetParent(cityLayoutLandController.transform, worldPositionStays: false);
 			// An entry is stored only when the instance exists, so StopGoreParticles never meets a
 			// tuple without a system.
-			goreParticles[cityLayoutLandController.landId] = value;
+			goreParticles[cityLayoutLandController.landId] = gore;
 		}
 	}
 
 	private void StopGoreParticles(int landId, bool withRemove = true)
 	{
-		if (!goreParticles.TryGetValue(landId, out var value))
+		if (!goreParticles.TryGetValue(landId, out var gore))
 		{
 			return;
 		}
-		if (value.Second != null)
+		if (gore.Second != null)
 		{
-			value.Second.Stop(true);
+			gore.Second.Stop(true);
 		}
-		else if (value.First != null)
+		else if (gore.First != null)
 		{
-			value.First.Stop();
+			gore.First.Stop();
 		}
-		if (value.First != null)
+		if (gore.First != null)
 		{
 			// Destroying the object right after Stop ends the effect at once, even if particles
 			// are still in flight.
-			UnityEngine.Object.Destroy(value.First.gameObject);
+			UnityEngine.Object.Destroy(gore.First.gameObject);
 		}
 		if (withRemove)
 		{
