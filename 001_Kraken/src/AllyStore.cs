@@ -136,7 +136,7 @@ public class AllyStore : BaseAllyStore
     {
         bool allyTransactionStarted = this.ally.BeginTransaction();
         bool statsTransactionStarted = this.allyStatsInfo.BeginTransaction();
-        bool flag = false;
+        bool costChanged = false;
         if (this.gameLoaded)
         {
             foreach (Notice notice in notices)
@@ -147,7 +147,7 @@ public class AllyStore : BaseAllyStore
                     if (notice.data.ContainsKey("cost"))
                     {
                         this.ally.val.cost = Convert.ToInt64(notice.data["cost"]);
-                        flag = true;
+                        costChanged = true;
                     }
                     if (notice.data.ContainsKey("unlootable"))
                         this.unlootableResources[ResourceType.GOLD] = Convert.ToInt64(notice.data["unlootable"]);
@@ -167,7 +167,7 @@ public class AllyStore : BaseAllyStore
         if (allyTransactionStarted)
         {
             this.ally.CommitTransaction(false);
-            if (flag)
+            if (costChanged)
                 this.ally.NotifyObservers();
         }
         if (!statsTransactionStarted)
