@@ -52,11 +52,11 @@ public class BasicBadgeController : MonoBehaviour
         {
             // Observers are copied into an array first so a callback can add or remove observers
             // during notification.
-            BadgeStateObserver[] array = new BadgeStateObserver[stateObservers.Count];
-            stateObservers.CopyTo(array, 0);
-            for (int i = 0; i < array.Length; i++)
+            BadgeStateObserver[] observers = new BadgeStateObserver[stateObservers.Count];
+            stateObservers.CopyTo(observers, 0);
+            for (int i = 0; i < observers.Length; i++)
             {
-                array[i](Enabled, Locked, BadgeCount != null ? BadgeCount.Value : 0);
+                observers[i](Enabled, Locked, BadgeCount != null ? BadgeCount.Value : 0);
             }
         }
     }
