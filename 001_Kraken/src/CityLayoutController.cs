@@ -101,7 +101,7 @@ public class CityLayoutController : SingletonBehaviour<CityLayoutController> {
 		
 		NavigationController.Instance.cityCameraController.Initialize (vignetteController, cameraConstraints);
 		
-		// PLDEV-2066: At this point there MIGHT be an active TutorialController, but we can't be sure.
+		// At this point there MIGHT be an active TutorialController, but we can't be sure.
 		//	OnEnable is called several times during the load, including ones we don't care to set the observer....
 		started = false;
 	}
@@ -110,7 +110,7 @@ public class CityLayoutController : SingletonBehaviour<CityLayoutController> {
 	/// Also called by Start. Before Start, the tutorial observers are not registered.
 	/// </summary>
 	private void OnEnable () {
-		// PLDEV-2066: Only do this if we're at least Awake'd.
+		// Only do this if we're at least Awake'd.
 		if (started) {
 			// Start the observe process to know when to first show the current landIndex
 			TutorialController.Instance.activeHooksByType.ObserveKey (
@@ -150,7 +150,7 @@ public class CityLayoutController : SingletonBehaviour<CityLayoutController> {
 				KrakenScreenController.Instance.bottomHud.leftHud.activityMenuButtonController.OnActivityMenuItemBadgeUpdate);
 		}
 
-		// PLDEV-2066: At this point we can be confident an instance will exist, if it will at all.
+		// At this point we can be confident an instance will exist, if it will at all.
 		started = true;
 		
 		// This is the first real subscription to the tutorial hooks, now that started is true.
@@ -340,7 +340,7 @@ public class CityLayoutController : SingletonBehaviour<CityLayoutController> {
 	/// that land, and a land whose touch action refuses is not selected.
 	/// </summary>
 	public void OnLandClicked (int landId, bool forced = false) {
-		// PLDEV-6161: This variable is our overall index value for what we are selecting by the end of this function.
+		// This variable is our overall index value for what we are selecting by the end of this function.
 		var tempIndex = landId;
 		
 		// Explicit on the part where if we have a tutorial hook, we want to deny any other selection.
