@@ -63,7 +63,7 @@ public class BackgroundAudioSequenceController : SingletonBehaviour<BackgroundAu
         }
     }
 
-    // [REALM-1829] keep external parameters to be used when current segment is restarted
+    // keep external parameters to be used when current segment is restarted
     Dictionary<string, float> externalParameters = new Dictionary<string, float>();
 
     [Tooltip("Left side of the JSON")]
