@@ -34,7 +34,7 @@ public class BankStore : KrakenBaseStore<BankStore>
 				// The points delta is taken against the value stored before lines 42-43 overwrite
 				// it, so this must run first. For example, 50 stored and 65 received gives a toast
 				// for 15.
-				int jewelsEarned = updatedBankAccount.points - this.bankAccountAmounts[2];
+				int jewelsEarned = updatedBankAccount.points - this.bankAccountAmounts[(int)BankAccountType.POINTS];
 
 				if (jewelsEarned > 0)
 				{
@@ -44,8 +44,8 @@ public class BankStore : KrakenBaseStore<BankStore>
 				}
 			}
 
-			this.bankAccountAmounts[1] = updatedBankAccount.balance;
-			this.bankAccountAmounts[2] = updatedBankAccount.points;
+			this.bankAccountAmounts[(int)BankAccountType.BALANCE] = updatedBankAccount.balance;
+			this.bankAccountAmounts[(int)BankAccountType.POINTS] = updatedBankAccount.points;
 		}
 	}
 
