@@ -31,7 +31,7 @@ public class BankStore : KrakenBaseStore<BankStore>
 			// all existing points as newly earned.
 			if (this.gameLoaded)
 			{
-				// The points delta is taken against the value stored before lines 42-43 overwrite
+				// The points delta is taken against the value stored before the lines below overwrite
 				// it, so this must run first. For example, 50 stored and 65 received gives a toast
 				// for 15.
 				int jewelsEarned = updatedBankAccount.points - this.bankAccountAmounts[(int)BankAccountType.POINTS];
