@@ -98,7 +98,7 @@ public class ChatPlayerOptionsDialogController : KrakenDialogController
 		usernameText.text = user.username;
 		// Only avatarType 1 uses avatarId; any other type asks for item 0, and "Default_Avatar" is
 		// passed as the fallback asset name.
-		int itemId = ((user.avatarType == 1) ? user.avatarId : 0);
+		int itemId = ((user.avatarType == (int)AvatarType.ITEM) ? user.avatarId : 0);
 		AssetStore.Instance.GetItemAssetAsync(this, itemId, delegate(Sprite sprite)
 		{
 			avatar.sprite = sprite;
