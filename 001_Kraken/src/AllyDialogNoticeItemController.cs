@@ -90,7 +90,7 @@ public class AllyDialogNoticeItemController : TableViewCell
 		int itemId = 0;
 		// Only avatar type 1 uses the avatar id as an item; everything else loads item 0 with the
 		// default avatar fallback.
-		if (avatarType != Notice.NULL && avatarType == 1 && avatarId != Notice.NULL)
+		if (avatarType != Notice.NULL && avatarType == (int)AvatarType.ITEM && avatarId != Notice.NULL)
 		{
 			itemId = avatarId;
 		}
