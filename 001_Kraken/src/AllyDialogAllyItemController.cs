@@ -39,8 +39,8 @@ public class AllyDialogAllyItemController : TableViewCell
 
 		// Only avatar type 1 uses avatarId as the item asset; other types fall back to asset 0 and
 		// the "Default_Avatar" placeholder.
-		var biome = this.ally.avatarType == (int)AvatarType.ITEM ? this.ally.avatarId : 0;
-		AssetStore.Instance.GetItemAssetAsync(this, biome, sprite =>
+		var avatarItemId = this.ally.avatarType == (int)AvatarType.ITEM ? this.ally.avatarId : 0;
+		AssetStore.Instance.GetItemAssetAsync(this, avatarItemId, sprite =>
 		{
 		 	this.avatar.sprite = sprite;
 		}, "Default_Avatar");
