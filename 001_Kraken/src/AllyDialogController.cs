@@ -497,7 +497,7 @@ public class AllyDialogController : KrakenDialogController, ITableViewDataSource
 		if (searchTab.isOn)
 		{
 			// Index 1 of displayedResources is read as gold.
-			Resource goldResource = Singleton<ResourceStore>.Instance.displayedResources[1];
+			Resource goldResource = Singleton<ResourceStore>.Instance.displayedResources[(int)GameResourceType.GOLD];
 			long resourceValue = (long)goldResource.amount;
 			maxCostInput.text = KrakenUtility.FormatDecimal(resourceValue);
 			OnCostRangeEndEdit();
