@@ -95,22 +95,22 @@ public class BuildingConstructability {
         // each check skips once canAfford is false. Resource slots map to gold, food, stone and
         // event.
         constructability.canAfford = true;
-        if (constructability.canAfford && constructability.costRes1 > resources.displayedResources[1].amount) {
+        if (constructability.canAfford && constructability.costRes1 > resources.displayedResources[(int)ResourceType.GOLD].amount) {
             constructability.failedResourceType = ResourceType.GOLD;
             constructability.canAfford = false;
         }
 
-        if (constructability.canAfford && constructability.costRes2 > resources.displayedResources[2].amount) {
+        if (constructability.canAfford && constructability.costRes2 > resources.displayedResources[(int)ResourceType.FOOD].amount) {
             constructability.failedResourceType = ResourceType.FOOD;
             constructability.canAfford = false;
         }
 
-        if (constructability.canAfford && constructability.costRes3 > resources.displayedResources[3].amount) {
+        if (constructability.canAfford && constructability.costRes3 > resources.displayedResources[(int)ResourceType.STONE].amount) {
             constructability.failedResourceType = ResourceType.STONE;
             constructability.canAfford = false;
         }
 
-        if (constructability.canAfford && constructability.costRes4 > resources.displayedResources[4].amount) {
+        if (constructability.canAfford && constructability.costRes4 > resources.displayedResources[(int)ResourceType.EVENT].amount) {
             constructability.failedResourceType = ResourceType.EVENT;
             constructability.canAfford = false;
         }
