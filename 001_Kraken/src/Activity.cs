@@ -316,7 +316,7 @@ public class Activity : RealmObject
         get
         {
             // Site type 100 is the only site type for which target ids are checked.
-            return siteObjectType == 100 && targetGroupId.HasValue && targetGroupId.Value == Singleton<GroupStore>.Instance.groupId;
+            return siteObjectType == (int)SiteType.USER_CITY && targetGroupId.HasValue && targetGroupId.Value == Singleton<GroupStore>.Instance.groupId;
         }
     }
     
@@ -324,7 +324,7 @@ public class Activity : RealmObject
     {
         get
         {
-            return siteObjectType == 100 && targetId.HasValue && targetId.Value == UserStore.Instance.gameUser.userId;
+            return siteObjectType == (int)SiteType.USER_CITY && targetId.HasValue && targetId.Value == UserStore.Instance.gameUser.userId;
         }
     }
 
