@@ -214,23 +214,23 @@ public class CitySelectionMenuController : AbstractViewController {
                     switch (building.type) {
                         // Types 1 and 7 and 3 to 5 get an extra action; other types show only
                         // Info. Profile has no callback and so appears dimmed.
-                        case 1:
+                        case (int)Building.BuildingType.TOWNHALL:
                             button = GetNewButton();
                             button.Setup(new LocalizedString("Profile"), SingletonBehaviour<AssetContainerController>.Instance.uiAsset.activity.goal, null);
                             break;
-                        case 7:
+                        case (int)Building.BuildingType.HERO:
                             button = GetNewButton();
                             button.Setup(new LocalizedString("Dragon"), SingletonBehaviour<AssetContainerController>.Instance.uiAsset.activity.dragon, HeroService.HeroDialogLink);
                             break;
-                        case 3:
+                        case (int)Building.BuildingType.RESEARCH:
                             button = GetNewButton();
                             button.Setup(new LocalizedString("Research"), SingletonBehaviour<AssetContainerController>.Instance.uiAsset.activity.research, ResearchService.ResearchLink);
                             break;
-                        case 4:
+                        case (int)Building.BuildingType.TRAIN:
                             button = GetNewButton();
                             button.Setup(new LocalizedString("Train"), SingletonBehaviour<AssetContainerController>.Instance.uiAsset.activity.train, TroopService.TrainingLink);
                             break;
-                        case 5:
+                        case (int)Building.BuildingType.HEAL:
                             button = GetNewButton();
                             button.Setup(new LocalizedString("Heal"), SingletonBehaviour<AssetContainerController>.Instance.uiAsset.activity.heal, TroopService.HealingLink);
                             break;
