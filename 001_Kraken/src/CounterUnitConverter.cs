@@ -19,23 +19,23 @@ public class CounterUnitConverter : JsonConverter {
         int jsonType = jo["type"].Value<int>();
         object target = null;
         switch (jsonType) {
-            case 101:
+            case (int)CounterUnitType.DragonFood:
                 target = new DragonFoodCounterUnit();
                 break;
-            case 102:
-            case 103:
-            case 104:
+            case (int)CounterUnitType.PveEnergy:
+            case (int)CounterUnitType.SpeedupToken:
+            case (int)CounterUnitType.ResourceToken:
                 target = new ResourceTokenCounterUnit();
                 break;
-            case 105:
-            case 106:
-            case 107:
+            case (int)CounterUnitType.PointsToken:
+            case (int)CounterUnitType.Shield:
+            case (int)CounterUnitType.Teleport:
                 target = new InventoryCounterUnit();
                 break;
-            case 3:
+            case (int)CounterUnitType.Relic:
                 target = new RelicCounterUnit();
                 break;
-            case 2:
+            case (int)CounterUnitType.Avatar:
                 target = new AvatarCounterUnit();
                 break;
             // Any unlisted type falls back to the plain CounterUnit, dropping subclass fields.
