@@ -156,7 +156,7 @@ public class CityCreationControlController : AbstractViewController
         AttributeStore attributeStore = AttributeStore.Instance;
         // The stored attribute value is divided by 100 for display. For example, a query result of
         // 250 shows as 2.5.
-        float totalAddition = (float)(attributeStore.Query(attributeStore.ParseAttributeType("RES{0}_PER_TAP", (int)resType)) / 100f);
+        float totalAddition = attributeStore.Query(attributeStore.ParseAttributeType("RES{0}_PER_TAP", (int)resType)) / 100f;
         actionText.text = string.Format("+{0}", ResourceTypeExtension.FormatAmount(resType, KrakenUtility.FormatDouble(totalAddition, true, true)));
     }
 
