@@ -69,11 +69,11 @@ public class ClanMemberListDialogController : KrakenDialogController, ITableView
             cell = tableView.GetOrCreateCell(headerPrefab, viewMount, headerPrefab.reuseIdentifier, out headerCell);
             headerCell.Setup(headerRowIndexMap[row]);
         } else if (emptyRowIndexMap.ContainsKey(row)) {
-            TableViewCell cell2;
-            cell = tableView.GetOrCreateCell(noRankPrefab, viewMount, noRankPrefab.reuseIdentifier, out cell2);
+            TableViewCell emptyCell;
+            cell = tableView.GetOrCreateCell(noRankPrefab, viewMount, noRankPrefab.reuseIdentifier, out emptyCell);
         } else {
-            ClanMemberViewController cell2;
-            cell = tableView.GetOrCreateCell(memberPrefab, viewMount, memberPrefab.reuseIdentifier, out cell2);
+            ClanMemberViewController memberCell;
+            cell = tableView.GetOrCreateCell(memberPrefab, viewMount, memberPrefab.reuseIdentifier, out memberCell);
 
             int indexForMemberInfo;
             // When the lookup fails, indexForMemberInfo stays 0 and the first member is shown.
@@ -83,7 +83,7 @@ public class ClanMemberListDialogController : KrakenDialogController, ITableView
 
             var member = members[indexForMemberInfo];
             var roleInfo = roleStrings.getRoleInfo((int)member.role);
-            cell2.Setup(this, members[indexForMemberInfo], roleInfo);
+            memberCell.Setup(this, members[indexForMemberInfo], roleInfo);
         }
 
         return cell;
