@@ -1417,13 +1417,13 @@ public class CombatActivityController : ActivityController
 				// startPositions is indexed by the current dragon count, so it must hold at least
 				// as many entries as the dragons that can end up in the list.
 				Vector2 position = startPositions == null ? startPosition : startPositions[dragons.Count];
-				RealmDragonController obj = RealmHelper.CreateCharacter(this.gameObject, characterContainer, null, heroToSpawn, side, position) as RealmDragonController;
-				obj.animator.SetSortingOrder(false, RealmCharacterAnimator.ParentType.ACTIVITY);
-				dragons.Add(obj);
+				RealmDragonController newDragon = RealmHelper.CreateCharacter(this.gameObject, characterContainer, null, heroToSpawn, side, position) as RealmDragonController;
+				newDragon.animator.SetSortingOrder(false, RealmCharacterAnimator.ParentType.ACTIVITY);
+				dragons.Add(newDragon);
 
 				// The deploy slot is the new dragon's index in the list, so
 				// OFFENSIVE/DEFENSIVE_DRAGON_POSITIONS must hold at least CHARACTER_COUNT entries.
-				DeployCharacter(obj, side, deployPositions[dragons.Count - 1], immediate);
+				DeployCharacter(newDragon, side, deployPositions[dragons.Count - 1], immediate);
 			}
 		}
 	}
