@@ -49,29 +49,29 @@ public class WorldService : AbstractPointsService
     public static bool CanTeleport(int x, int y)
     {
         Site userCitySite = Singleton<RealmStore>.Instance.UserCitySite;
-        RealmMapIsland? island = Singleton<RealmStore>.Instance.currentWorldMap.GetIsland(x, y);
+        RealmMapIsland? targetIslandOrNull = Singleton<RealmStore>.Instance.currentWorldMap.GetIsland(x, y);
         RealmMapTileData targetTileData = Singleton<RealmStore>.Instance.currentWorldMap.GetTileData(x, y);
-        RealmMapIsland? nullable;
+        RealmMapIsland? cityIslandOrNull;
         if (userCitySite == null)
         {
-            nullable = new RealmMapIsland?();
+            cityIslandOrNull = new RealmMapIsland?();
         }
         else
         {
-            nullable = Singleton<RealmStore>.Instance.currentWorldMap.GetIsland(userCitySite.x, userCitySite.y);
+            cityIslandOrNull = Singleton<RealmStore>.Instance.currentWorldMap.GetIsland(userCitySite.x, userCitySite.y);
         }
-        bool flag = false;
-        if (island.HasValue && nullable.HasValue)
+        bool teleportable = false;
+        if (targetIslandOrNull.HasValue && cityIslandOrNull.HasValue)
         {
-            RealmMapIsland targetIsland = island.Value;
-            RealmMapIsland cityIsland = nullable.Value;
+            RealmMapIsland targetIsland = targetIslandOrNull.Value;
+            RealmMapIsland cityIsland = cityIslandOrNull.Value;
             // The destinations key decides reachability here; the per-destination march type list
             // is ignored for teleports.
             if (targetIsland.id == cityIsland.id || cityIsland.destinations.ContainsKey(targetIsland.id))
-                flag = targetTileData.teleportable;
+                teleportable = targetTileData.teleportable;
         }
         RealmMapTileData tileData = Singleton<RealmStore>.Instance.currentWorldMap.GetTileData(x, y);
-        if (flag)
+        if (teleportable)
             return tileData.tileType.zone.canTeleport;
         return false;
     }
@@ -158,27 +158,27 @@ public class WorldService : AbstractPointsService
     {
         get
         {
-            bool flag = false;
+            bool shielded = false;
             DateTime dateTime = Singleton<TimeSyncStore>.Instance.CurrentServerTime;
             foreach (UserCity userCity in Singleton<RealmStore>.Instance.userCities.Values)
             {
                 if (BaseUtility.TimestampToDateTime((double) userCity.shieldExpiryTime) > dateTime)
                 {
-                    flag = true;
+                    shielded = true;
                 }
                 else
                 {
                     int type = ObjectType.SITE;
                     int objectId = userCity.siteObjectId;
                     RealmKey objectKey = RealmObject.GetObjectKey(type, objectId);
-                    Site valueOrNull = Singleton<RealmStore>.Instance.sites.GetValueOrNull<RealmKey, Site>(objectKey);
-                    if (valueOrNull != null && valueOrNull.isShielded)
-                        flag = true;
+                    Site citySite = Singleton<RealmStore>.Instance.sites.GetValueOrNull<RealmKey, Site>(objectKey);
+                    if (citySite != null && citySite.isShielded)
+                        shielded = true;
                 }
-                if (flag)
+                if (shielded)
                     break;
             }
-            return flag;
+            return shielded;
         }
     }
 
@@ -190,13 +190,13 @@ public class WorldService : AbstractPointsService
     {
         get
         {
-            bool flag = false;
+            bool teleporting = false;
             foreach (March march in Singleton<RealmStore>.Instance.userMarches.Values)
             {
                 if (march.isTeleportingMarch)
-                    flag = true;
+                    teleporting = true;
             }
-            return flag;
+            return teleporting;
         }
     }
 
@@ -206,11 +206,11 @@ public class WorldService : AbstractPointsService
     /// </summary>
     public static bool IsUserReinforced()
     {
-        bool flag = false;
+        bool reinforced = false;
         Site userCitySite = Singleton<RealmStore>.Instance.UserCitySite;
         if (userCitySite != null)
-            flag = (long) userCitySite.GetAccumulatedComponentSize(RealmComponentType.SITE_REINFORCEMENT_SIZE) != 0L;
-        return flag;
+            reinforced = (long) userCitySite.GetAccumulatedComponentSize(RealmComponentType.SITE_REINFORCEMENT_SIZE) != 0L;
+        return reinforced;
     }
 
     /// <summary>
@@ -219,17 +219,17 @@ public class WorldService : AbstractPointsService
     /// </summary>
     public static bool FollowUserMarchConditionally(March march)
     {
-        bool flag = false;
+        bool following = false;
         if ((int) Singleton<AttributeStore>.Instance.Query(AttributeType.MARCH_SLOTS, 0.0f, AttributeContext.NONE, AttributeTarget.GENERAL, AttributeModifier.ALL, (List<int>) null, (IndexedAttributeTarget[]) null, true, true, true) <= 1)
         {
             RealmCameraController realmCameraController = SingletonBehaviour<NavigationController>.Instance.realmCameraController;
             if (realmCameraController != null)
             {
                 realmCameraController.FollowMarch(march, RealmHelper.OBJECT_ONSCREEN_OFFSET);
-                flag = true;
+                following = true;
             }
         }
-        return flag;
+        return following;
     }
 
     public static void SendUserScoutingMarchCall(GameObject requestingController, Site site, bool confirmCost = false)
@@ -337,11 +337,11 @@ public class WorldService : AbstractPointsService
     /// </summary>
     public static void ApplyShieldCall(GameObject requestingController, int counterUnitId, RemoteSuccessCallback<JObject> success, RemoteFailureCallback<JObject> failure = null)
     {
-        bool flag = false;
+        bool canShield = false;
         Site userCitySite = Singleton<RealmStore>.Instance.UserCitySite;
         if (userCitySite != null)
-            flag = Singleton<RealmStore>.Instance.currentWorldMap.GetTileData(userCitySite.x, userCitySite.y).tileType.zone.canShield;
-        if (flag)
+            canShield = Singleton<RealmStore>.Instance.currentWorldMap.GetTileData(userCitySite.x, userCitySite.y).tileType.zone.canShield;
+        if (canShield)
         {
             Action doAction = (Action) (() =>
             {
@@ -454,29 +454,29 @@ public class WorldService : AbstractPointsService
     /// </summary>
     public static HashSet<int> GetRelevantSegmentIds(bool alwaysIncludeUserCity)
     {
-        HashSet<int> intSet = new HashSet<int>();
+        HashSet<int> segmentIds = new HashSet<int>();
         World currentWorld = Singleton<RealmStore>.Instance.CurrentWorld;
-        bool flag = (UnityEngine.Object) SingletonBehaviour<NavigationController>.Instance != (UnityEngine.Object) null && SingletonBehaviour<NavigationController>.Instance.inRealmView;
-        if (flag)
+        bool inRealmView = (UnityEngine.Object) SingletonBehaviour<NavigationController>.Instance != (UnityEngine.Object) null && SingletonBehaviour<NavigationController>.Instance.inRealmView;
+        if (inRealmView)
         {
             RealmRange currentRange = SingletonBehaviour<NavigationController>.Instance.realmCameraController.currentRange;
             if (currentRange.IsValid)
-                intSet.UnionWith((IEnumerable<int>) currentWorld.GetSegmentIds(currentRange.Left, currentRange.Bottom, currentRange.Right, currentRange.Top));
+                segmentIds.UnionWith((IEnumerable<int>) currentWorld.GetSegmentIds(currentRange.Left, currentRange.Bottom, currentRange.Right, currentRange.Top));
         }
-        if (!flag || alwaysIncludeUserCity)
+        if (!inRealmView || alwaysIncludeUserCity)
         {
             Site userCitySite = Singleton<RealmStore>.Instance.UserCitySite;
             if (userCitySite != null)
             {
                 // The half-width is segmentSize / 2 - 1. With a segment size of 16 this gives 7,
                 // so the box spans 15 tiles centred on the city.
-                int num = Singleton<RealmStore>.Instance.CurrentWorld.segmentSize / 2 - 1;
+                int halfWidth = Singleton<RealmStore>.Instance.CurrentWorld.segmentSize / 2 - 1;
                 RealmRange realmRange = new RealmRange();
-                realmRange.Left = userCitySite.x - num;
-                realmRange.Right = userCitySite.x + num;
-                realmRange.Bottom = userCitySite.y - num;
-                realmRange.Top = userCitySite.y + num;
-                intSet.UnionWith((IEnumerable<int>) currentWorld.GetSegmentIds(realmRange.Left, realmRange.Bottom, realmRange.Right, realmRange.Top));
+                realmRange.Left = userCitySite.x - halfWidth;
+                realmRange.Right = userCitySite.x + halfWidth;
+                realmRange.Bottom = userCitySite.y - halfWidth;
+                realmRange.Top = userCitySite.y + halfWidth;
+                segmentIds.UnionWith((IEnumerable<int>) currentWorld.GetSegmentIds(realmRange.Left, realmRange.Bottom, realmRange.Right, realmRange.Top));
             }
         }
         using (Dictionary<RealmKey, Activity>.Enumerator enumerator = Singleton<RealmStore>.Instance.userActivities.GetEnumerator())
@@ -485,9 +485,9 @@ public class WorldService : AbstractPointsService
             {
                 Activity activity = enumerator.Current.Value;
                 int segmentId = currentWorld.GetSegmentId(activity.x, activity.y, true);
-                intSet.Add(segmentId);
+                segmentIds.Add(segmentId);
             }
         }
-        return intSet;
+        return segmentIds;
     }
 }
