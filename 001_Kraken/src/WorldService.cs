@@ -220,7 +220,7 @@ public class WorldService : AbstractPointsService
     public static bool FollowUserMarchConditionally(March march)
     {
         bool following = false;
-        if ((int) Singleton<AttributeStore>.Instance.Query(AttributeType.MARCH_SLOTS, 0.0f, AttributeContext.NONE, AttributeTarget.GENERAL, AttributeModifier.ALL, (List<int>) null, (IndexedAttributeTarget[]) null, true, true, true) <= 1)
+        if ((int) Singleton<AttributeStore>.Instance.Query(AttributeType.MARCH_SLOTS, 0.0f, AttributeContext.NONE, AttributeTarget.GENERAL, AttributeModifier.ALL, null, null, true, true, true) <= 1)
         {
             RealmCameraController realmCameraController = SingletonBehaviour<NavigationController>.Instance.realmCameraController;
             if (realmCameraController != null)
@@ -238,12 +238,12 @@ public class WorldService : AbstractPointsService
         // feature is shown, or when the scout-level or pre-march checks fail.
         if (site == null || UnfoldingService.ShowMissingMarchUnfoldingModal(new MarchType?(MarchType.USER_SCOUTING), new SiteType?(site.siteType), new ActivityType?()) || !(KrakenUtility.CheckScoutLevel() && KrakenUtility.PreMarchCheck()))
             return;
-        Action actionIfOk = (Action) (() => WorldService.SendScoutCall(requestingController, site));
+        Action actionIfOk = () => WorldService.SendScoutCall(requestingController, site);
         // With confirmCost, the cost modal's text itself warns about losing the shield, so no
         // separate shield prompt follows. Without it, a shielded user still gets a shield
         // confirmation.
         if (confirmCost)
-            KrakenScreenController.Instance.ShowCostConfirmationModal((string) new LocalizedString("Scout Enemy?"), (string) (!WorldService.IsUserShielded ? WorldService.SCOUT_CONFIRMATION_NORMAL : WorldService.SCOUT_CONFIRMATION_SHIELD), ExtendedResourceType.GOLD, Singleton<ConfigStore>.Instance.GetScoutCost(site), ActionCostButtonController.Action.SCOUT, actionIfOk, (string) null);
+            KrakenScreenController.Instance.ShowCostConfirmationModal((string) new LocalizedString("Scout Enemy?"), (string) (!WorldService.IsUserShielded ? WorldService.SCOUT_CONFIRMATION_NORMAL : WorldService.SCOUT_CONFIRMATION_SHIELD), ExtendedResourceType.GOLD, Singleton<ConfigStore>.Instance.GetScoutCost(site), ActionCostButtonController.Action.SCOUT, actionIfOk, null);
         else if (WorldService.IsUserShielded)
             KrakenUtility.ConfirmIfShielded((string) new LocalizedString("Scout"), actionIfOk);
         else
@@ -253,7 +253,7 @@ public class WorldService : AbstractPointsService
     private static void SendScoutCall(GameObject requestingController, Site site)
     {
         ActivityIndicatorController.StartActivityIndicator(requestingController, true);
-        WorldManager.SendUserScoutingMarch(site.objectType, site.objectId, site.x, site.y, (RemoteSuccessCallback<UserMarchPacket>) (marchPacket =>
+        WorldManager.SendUserScoutingMarch(site.objectType, site.objectId, site.x, site.y, marchPacket =>
         {
             ActivityIndicatorController.StopActivityIndicator(requestingController);
             KrakenScreenController.Instance.HideAll();
@@ -261,7 +261,7 @@ public class WorldService : AbstractPointsService
             if (requestMarch == null)
                 return;
             WorldService.FollowUserMarchConditionally(requestMarch);
-        }), KrakenUtility.GetDefaultFailureCallback(requestingController, (Action<JObject, string>) null, (string) null, false), false);
+        }, KrakenUtility.GetDefaultFailureCallback(requestingController, null, null, false), false);
     }
 
     /// <summary>
@@ -273,11 +273,11 @@ public class WorldService : AbstractPointsService
     {
         if (march == null)
             return;
-        Action doAction = (Action) (() =>
+        Action doAction = () =>
         {
             ActivityIndicatorController.StartActivityIndicator(requestingController, true);
             WorldManager.RecallUserMarch(march.objectType, march.objectId, success, failure, true);
-        });
+        };
         int recallPointCost = Singleton<ConfigStore>.Instance.GameConfig.val.pricing.recallPointCost;
         // The >= comparison means a march whose arrival time equals the current server time
         // already qualifies for a free recall.
@@ -286,12 +286,12 @@ public class WorldService : AbstractPointsService
         else if (Singleton<BankStore>.Instance.bankAccountAmounts[2] < recallPointCost)
             StoreService.JewelStoreLink(recallPointCost);
         else
-            KrakenScreenController.Instance.ShowCostConfirmationModal((string) new LocalizedString("Recall March?"), (string) WorldService.RECALL_CONFIRMATION_NORMAL, ExtendedResourceType.JEWEL, recallPointCost, ActionCostButtonController.Action.RECALL, doAction, (string) null);
+            KrakenScreenController.Instance.ShowCostConfirmationModal((string) new LocalizedString("Recall March?"), (string) WorldService.RECALL_CONFIRMATION_NORMAL, ExtendedResourceType.JEWEL, recallPointCost, ActionCostButtonController.Action.RECALL, doAction, null);
     }
 
     public static void RecallUserMarchCall(GameObject requestingController, March march)
     {
-        WorldService.RecallUserMarchCall(requestingController, march, KrakenUtility.GetDefaultSuccessCallback(requestingController, (Action<JObject>) null, (ToastType[]) null), KrakenUtility.GetDefaultFailureCallback(requestingController, (Action<JObject, string>) null, (string) null, false));
+        WorldService.RecallUserMarchCall(requestingController, march, KrakenUtility.GetDefaultSuccessCallback(requestingController, null, null), KrakenUtility.GetDefaultFailureCallback(requestingController, null, null, false));
     }
 
     /// <summary>
@@ -305,22 +305,22 @@ public class WorldService : AbstractPointsService
         // When no failure callback is given, the default failure callback is built with no
         // requesting controller.
         if (failure == null)
-            failure = KrakenUtility.GetDefaultFailureCallback((GameObject) null, (Action<JObject, string>) null, (string) null, true);
+            failure = KrakenUtility.GetDefaultFailureCallback(null, null, null, true);
         int marchSpeedSpeedBonus = Singleton<ConfigStore>.Instance.GameConfig.val.pricing.marchSpeedupSpeedBonus;
         int speedupCost = march.speedupCost;
         if (Singleton<BankStore>.Instance.bankAccountAmounts[2] < speedupCost)
             StoreService.JewelStoreLink(speedupCost);
         else
-            KrakenScreenController.Instance.ShowCostConfirmationModal((string) new LocalizedString("Speed Up March?"), string.Format((string) WorldService.SPEEDUP_CONFIRMATION_NORMAL, (object) KrakenUtility.FormatPercentage((float) marchSpeedSpeedBonus / AttributeUtility.DATA_PERCENTAGE_BASE, 2, 2)), ExtendedResourceType.JEWEL, speedupCost, ActionCostButtonController.Action.SPEEDUP, (Action) (() =>
+            KrakenScreenController.Instance.ShowCostConfirmationModal((string) new LocalizedString("Speed Up March?"), string.Format((string) WorldService.SPEEDUP_CONFIRMATION_NORMAL, KrakenUtility.FormatPercentage((float) marchSpeedSpeedBonus / AttributeUtility.DATA_PERCENTAGE_BASE, 2, 2)), ExtendedResourceType.JEWEL, speedupCost, ActionCostButtonController.Action.SPEEDUP, () =>
            {
                ActivityIndicatorController.StartActivityIndicator(requestingController, true);
                PointsManager.BuyMarchSpeedup(march.objectType, march.objectId, success, failure, true);
-           }));
+           });
     }
 
     public static void SpeedupUserMarchCall(GameObject requestingController, March march)
     {
-        WorldService.SpeedupUserMarchCall(requestingController, march, KrakenUtility.GetDefaultSuccessCallback<UserMarchPacket>(requestingController, (Action<UserMarchPacket>) null, (ToastType[]) null), KrakenUtility.GetDefaultFailureCallback(requestingController, (Action<JObject, string>) null, (string) null, false));
+        WorldService.SpeedupUserMarchCall(requestingController, march, KrakenUtility.GetDefaultSuccessCallback<UserMarchPacket>(requestingController, null, null), KrakenUtility.GetDefaultFailureCallback(requestingController, null, null, false));
     }
 
     public static void SendbackOtherUserMarchCall(GameObject requestingController, March march)
@@ -328,7 +328,7 @@ public class WorldService : AbstractPointsService
         if (march == null)
             return;
         ActivityIndicatorController.StartActivityIndicator(requestingController, true);
-        WorldManager.SendbackOtherUserMarch(march.objectType, march.objectId, KrakenUtility.GetDefaultSuccessCallback(requestingController, (Action<JObject>) null, (ToastType[]) null), KrakenUtility.GetDefaultFailureCallback(requestingController, (Action<JObject, string>) null, (string) null, false), true);
+        WorldManager.SendbackOtherUserMarch(march.objectType, march.objectId, KrakenUtility.GetDefaultSuccessCallback(requestingController, null, null), KrakenUtility.GetDefaultFailureCallback(requestingController, null, null, false), true);
     }
 
     /// <summary>
@@ -343,7 +343,7 @@ public class WorldService : AbstractPointsService
             canShield = Singleton<RealmStore>.Instance.currentWorldMap.GetTileData(userCitySite.x, userCitySite.y).tileType.zone.canShield;
         if (canShield)
         {
-            Action doAction = (Action) (() =>
+            Action doAction = () =>
             {
                 ActivityIndicatorController.StartActivityIndicator(requestingController, true);
                 // The current expiry is sent with the request, or 0 when there is no user city.
@@ -352,26 +352,26 @@ public class WorldService : AbstractPointsService
                 if (userCity != null)
                     shieldExpiryTime = userCity.shieldExpiryTime;
                 Dictionary<string, object> data = new Dictionary<string, object>();
-                data["shield_expiry_time"] = (object) shieldExpiryTime;
-                WorldManager.ApplyInstantSpell(counterUnitId, userCitySite.x, userCitySite.y, data, (RemoteSuccessCallback<JObject>) (responseData =>
+                data["shield_expiry_time"] = shieldExpiryTime;
+                WorldManager.ApplyInstantSpell(counterUnitId, userCitySite.x, userCitySite.y, data, responseData =>
                 {
                     // The shield sound plays only after the caller's success callback has run.
                     success(responseData);
                     AudioController.Instance.PlayInterfaceInventoryShieldUsed();
-                }), failure, false);
-            });
+                }, failure, false);
+            };
             if (WorldService.IsUserShielded)
-                KrakenScreenController.Instance.ShowConfirmationModal((string) new LocalizedString("Existing Shield"), (string) WorldService.SHIELD_CONFIRMATION_REPLACE, (Sprite) null, doAction, (Action) null, (string) null, (string) null, new ExtendedResourceType?(), new int?());
+                KrakenScreenController.Instance.ShowConfirmationModal((string) new LocalizedString("Existing Shield"), (string) WorldService.SHIELD_CONFIRMATION_REPLACE, null, doAction, null, null, null, new ExtendedResourceType?(), new int?());
             else
                 doAction();
         }
         else
-            KrakenScreenController.Instance.ShowAlertModal((string) new LocalizedString("Cannot Shield"), (string) new LocalizedString("Shields do not work on this island!"), (Sprite) null, (Action) null, (string) null);
+            KrakenScreenController.Instance.ShowAlertModal((string) new LocalizedString("Cannot Shield"), (string) new LocalizedString("Shields do not work on this island!"), null, null, null);
     }
 
     public static void ApplyShieldCall(GameObject requestingController, int counterUnitId)
     {
-        WorldService.ApplyShieldCall(requestingController, counterUnitId, KrakenUtility.GetDefaultSuccessCallback(requestingController, (Action<JObject>) null, (ToastType[]) null), KrakenUtility.GetDefaultFailureCallback(requestingController, (Action<JObject, string>) null, (string) null, false));
+        WorldService.ApplyShieldCall(requestingController, counterUnitId, KrakenUtility.GetDefaultSuccessCallback(requestingController, null, null), KrakenUtility.GetDefaultFailureCallback(requestingController, null, null, false));
     }
 
     /// <summary>
@@ -381,7 +381,7 @@ public class WorldService : AbstractPointsService
     private static void Teleport(GameObject requestingController, int x, int y)
     {
         ActivityIndicatorController.StartActivityIndicator(requestingController, true);
-        WorldManager.SendUserCastingMarch(x, y, 1901000001, 1, (RemoteSuccessCallback<UserMarchPacket>) (marchPacket =>
+        WorldManager.SendUserCastingMarch(x, y, 1901000001, 1, marchPacket =>
         {
             ActivityIndicatorController.StopActivityIndicator(requestingController);
             KrakenScreenController.Instance.HideAll();
@@ -389,7 +389,7 @@ public class WorldService : AbstractPointsService
             if (requestMarch == null)
                 return;
             WorldService.FollowUserMarchConditionally(requestMarch);
-        }), KrakenUtility.GetDefaultFailureCallback(requestingController, (Action<JObject, string>) ((data, message) => KrakenScreenController.Instance.ShowAlertModal((string) new LocalizedString("Ooops"), string.Format((string) new LocalizedString("Error when initiating teleport. {0}"), (object) message), (Sprite) null, (Action) null, (string) null)), (string) null, true), false);
+        }, KrakenUtility.GetDefaultFailureCallback(requestingController, (data, message) => KrakenScreenController.Instance.ShowAlertModal((string) new LocalizedString("Ooops"), string.Format((string) new LocalizedString("Error when initiating teleport. {0}"), message), null, null, null), null, true), false);
     }
 
     /// <summary>
@@ -401,10 +401,10 @@ public class WorldService : AbstractPointsService
     {
         World currentWorld = Singleton<RealmStore>.Instance.CurrentWorld;
         if (x < 0 || x >= currentWorld.width || (y < 0 || y >= currentWorld.height))
-            KrakenScreenController.Instance.ShowAlertModal((string) new LocalizedString("Invalid Coordinate"), string.Format((string) new LocalizedString("Cannot teleport to {0}"), (object) RealmCoordinate.ToString(x, y)), (Sprite) null, (Action) null, (string) null);
+            KrakenScreenController.Instance.ShowAlertModal((string) new LocalizedString("Invalid Coordinate"), string.Format((string) new LocalizedString("Cannot teleport to {0}"), RealmCoordinate.ToString(x, y)), null, null, null);
         else if (Singleton<RealmStore>.Instance.userMarches.Count > 0)
         {
-            KrakenScreenController.Instance.ShowAlertModal((string) new LocalizedString("Cannot Teleport"), (string) WorldService.TELEPORT_ERROR_ACTIVE_MARCH, (Sprite) null, (Action) null, (string) null);
+            KrakenScreenController.Instance.ShowAlertModal((string) new LocalizedString("Cannot Teleport"), (string) WorldService.TELEPORT_ERROR_ACTIVE_MARCH, null, null, null);
         }
         else
         {
@@ -418,10 +418,10 @@ public class WorldService : AbstractPointsService
             // tile does not.
             bool shieldTargetWarning = !tileType.zone.canShield & currentCanShield;
             bool shieldCurrentWarning = WorldService.IsUserShielded;
-            Action teleport = (Action) (() => WorldService.Teleport(requestingController, x, y));
-            Action actionIfOk = (Action) (() =>
+            Action teleport = () => WorldService.Teleport(requestingController, x, y);
+            Action actionIfOk = () =>
             {
-                string msg = (string) null;
+                string msg = null;
                 if (shieldCurrentWarning && shieldTargetWarning)
                     msg = (string) WorldService.TELEPORT_CONFIRMATION_SHIELD_BOTH;
                 else if (shieldCurrentWarning)
@@ -431,12 +431,12 @@ public class WorldService : AbstractPointsService
                 if (string.IsNullOrEmpty(msg))
                     teleport();
                 else
-                    KrakenScreenController.Instance.ShowConfirmationModal((string) new LocalizedString("Warning"), msg, (Sprite) null, teleport, (Action) null, (string) null, (string) null, new ExtendedResourceType?(), new int?());
-            });
+                    KrakenScreenController.Instance.ShowConfirmationModal((string) new LocalizedString("Warning"), msg, null, teleport, null, null, null, new ExtendedResourceType?(), new int?());
+            };
             // The reinforcement confirmation comes first, then a single shield warning; the
             // combined message replaces the two separate shield messages when both apply.
             if (reinforcementWarning)
-                KrakenScreenController.Instance.ShowConfirmationModal((string) new LocalizedString("Reinforcers..."), (string) new LocalizedString("All your reinforcements currently at your city will be returned. Continue?"), (Sprite) null, actionIfOk, (Action) null, (string) null, (string) null, new ExtendedResourceType?(), new int?());
+                KrakenScreenController.Instance.ShowConfirmationModal((string) new LocalizedString("Reinforcers..."), (string) new LocalizedString("All your reinforcements currently at your city will be returned. Continue?"), null, actionIfOk, null, null, null, new ExtendedResourceType?(), new int?());
             else
                 actionIfOk();
         }
@@ -461,7 +461,7 @@ public class WorldService : AbstractPointsService
         {
             RealmRange currentRange = SingletonBehaviour<NavigationController>.Instance.realmCameraController.currentRange;
             if (currentRange.IsValid)
-                segmentIds.UnionWith((IEnumerable<int>) currentWorld.GetSegmentIds(currentRange.Left, currentRange.Bottom, currentRange.Right, currentRange.Top));
+                segmentIds.UnionWith(currentWorld.GetSegmentIds(currentRange.Left, currentRange.Bottom, currentRange.Right, currentRange.Top));
         }
         if (!inRealmView || alwaysIncludeUserCity)
         {
@@ -476,7 +476,7 @@ public class WorldService : AbstractPointsService
                 realmRange.Right = userCitySite.x + halfWidth;
                 realmRange.Bottom = userCitySite.y - halfWidth;
                 realmRange.Top = userCitySite.y + halfWidth;
-                segmentIds.UnionWith((IEnumerable<int>) currentWorld.GetSegmentIds(realmRange.Left, realmRange.Bottom, realmRange.Right, realmRange.Top));
+                segmentIds.UnionWith(currentWorld.GetSegmentIds(realmRange.Left, realmRange.Bottom, realmRange.Right, realmRange.Top));
             }
         }
         using (Dictionary<RealmKey, Activity>.Enumerator enumerator = Singleton<RealmStore>.Instance.userActivities.GetEnumerator())
