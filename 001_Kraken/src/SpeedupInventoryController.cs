@@ -157,7 +157,7 @@ public class SpeedupInventoryController : AbstractInventoryController
 			abstractTimerTracker.RemoveStateObservation(OnTimerStateUpdate);
 			abstractTimerTracker = null;
 		}
-		bool flag = false;
+		bool accepted = false;
 		// Exactly one argument is expected; any other count leaves every tracker null and only
 		// logs an error.
 		if (args.Length == 1)
@@ -169,32 +169,32 @@ public class SpeedupInventoryController : AbstractInventoryController
 			this.abstractTimerTracker = abstractTimerTracker;
 			// The first TrySetup that returns true wins. Each one also assigns its own field from
 			// a type cast, so the later ones stay null.
-			if (!flag)
+			if (!accepted)
 			{
-				flag = TrySetupConstruction(abstractTimerTracker);
+				accepted = TrySetupConstruction(abstractTimerTracker);
 			}
-			if (!flag)
+			if (!accepted)
 			{
-				flag = TrySetupExploration(abstractTimerTracker);
+				accepted = TrySetupExploration(abstractTimerTracker);
 			}
-			if (!flag)
+			if (!accepted)
 			{
-				flag = TrySetupResearch(abstractTimerTracker);
+				accepted = TrySetupResearch(abstractTimerTracker);
 			}
-			if (!flag)
+			if (!accepted)
 			{
-				flag = TrySetupTroopTraining(abstractTimerTracker);
+				accepted = TrySetupTroopTraining(abstractTimerTracker);
 			}
-			if (!flag)
+			if (!accepted)
 			{
-				flag = TrySetupTroopHealing(abstractTimerTracker);
+				accepted = TrySetupTroopHealing(abstractTimerTracker);
 			}
-			if (!flag)
+			if (!accepted)
 			{
-				flag = TrySetupHeroTier(abstractTimerTracker);
+				accepted = TrySetupHeroTier(abstractTimerTracker);
 			}
 		}
-		if (!flag)
+		if (!accepted)
 		{
 			JALMELIO.Utility.Logging.LogError("could not convert argument to anything that accepts speedups");
 		}
@@ -206,29 +206,29 @@ public class SpeedupInventoryController : AbstractInventoryController
 	/// </summary>
 	private bool TrySetupConstruction(AbstractTimerTracker abstractTimerTracker)
 	{
-		bool flag = false;
+		bool accepted = false;
 		constructionTimerTracker = (abstractTimerTracker as ConstructionTimerTracker);
 		if (constructionTimerTracker != null)
 		{
-			int iD = constructionTimerTracker.ID;
-			Land value;
-			if (!Singleton<LandStore>.Instance.lands.TryGetValue(iD, out value))
+			int landId = constructionTimerTracker.ID;
+			Land land;
+			if (!Singleton<LandStore>.Instance.lands.TryGetValue(landId, out land))
 			{
-				return flag;
+				return accepted;
 			}
-			if (value.construction != null)
+			if (land.construction != null)
 			{
-				int level = value.construction.level;
+				int level = land.construction.level;
 				progressBarTimerDriver.Setup(constructionTimerTracker);
-				Building building = Singleton<TechTreeStore>.Instance.techTree.buildings[value.construction.levelRegenUnitId];
+				Building building = Singleton<TechTreeStore>.Instance.techTree.buildings[land.construction.levelRegenUnitId];
 				// A construction level of 0 or less means the displayed level comes from the
 				// existing building. For example, construction level 0 with building level 3 shows
 				// level 3.
-				int level2 = (level <= 0) ? value.userBuilding.level : value.construction.level;
+				int displayedLevel = (level <= 0) ? land.userBuilding.level : land.construction.level;
 				// This level drives the wording: 0 or less reads "Constructing", above 0 reads
 				// "Upgrading".
-				string format = level2 <= 0 ? ((string)new LocalizedString("Constructing {0} - level {1}")) : ((string)new LocalizedString("Upgrading {0} - level {1}"));
-				titleText.text = string.Format(format, building.name, level2);
+				string format = displayedLevel <= 0 ? ((string)new LocalizedString("Constructing {0} - level {1}")) : ((string)new LocalizedString("Upgrading {0} - level {1}"));
+				titleText.text = string.Format(format, building.name, displayedLevel);
 				// Arguments after the tracker are the help, paid speed-up, free speed-up and
 				// completed actions. Each one sends the same speed-up request and differs only in
 				// its sound.
@@ -249,25 +249,25 @@ public class SpeedupInventoryController : AbstractInventoryController
 					AudioController.Instance.PlayInterfaceCityContextUpgradeButtonCompleted();
 					LandService.ConstructionSpeedup(base.gameObject, constructionTimerTracker);
 				});
-				flag = true;
+				accepted = true;
 			}
 		}
-		return flag;
+		return accepted;
 	}
 
 	private bool TrySetupExploration(AbstractTimerTracker abstractTimerTracker)
 	{
-		bool flag = false;
+		bool accepted = false;
 		explorationTimerTracker = (abstractTimerTracker as ExplorationTimerTracker);
 		if (explorationTimerTracker != null)
 		{
-			int iD = explorationTimerTracker.ID;
-			Land value;
-			if (!Singleton<LandStore>.Instance.lands.TryGetValue(iD, out value))
+			int landId = explorationTimerTracker.ID;
+			Land land;
+			if (!Singleton<LandStore>.Instance.lands.TryGetValue(landId, out land))
 			{
-				return flag;
+				return accepted;
 			}
-			if (value.exploration != null)
+			if (land.exploration != null)
 			{
 				progressBarTimerDriver.Setup(explorationTimerTracker);
 				titleText.text = (string)new LocalizedString("Clearing corpses");
@@ -288,29 +288,29 @@ public class SpeedupInventoryController : AbstractInventoryController
 					AudioController.Instance.PlayInterfaceCityContextUpgradeButtonCompleted();
 					LandService.ExplorationSpeedup(base.gameObject, explorationTimerTracker);
 				});
-				flag = true;
+				accepted = true;
 			}
 		}
-		return flag;
+		return accepted;
 	}
 
 	private bool TrySetupResearch(AbstractTimerTracker timerTracker)
 	{
-		bool flag = false;
+		bool accepted = false;
 		researchTimerTracker = (timerTracker as ResearchTimerTracker);
 		if (researchTimerTracker != null)
 		{
-			if (!Singleton<RequirementStore>.Instance.researches.TryGetValue(researchTimerTracker.ID, out Research value))
+			if (!Singleton<RequirementStore>.Instance.researches.TryGetValue(researchTimerTracker.ID, out Research research))
 			{
-				return flag;
+				return accepted;
 			}
-			if (value != null)
+			if (research != null)
 			{
 				progressBarTimerDriver.Setup(researchTimerTracker);
 				// The localized prefix is formatted with NameFormat, so the result is itself a
 				// format string. The second Format then fills in the research name and level.
-				string arg = string.Format((string)new LocalizedString("Researching {0}"), value.Requirement.NameFormat);
-				titleText.text = string.Format(arg, value.Requirement.name, value.level);
+				string arg = string.Format((string)new LocalizedString("Researching {0}"), research.Requirement.NameFormat);
+				titleText.text = string.Format(arg, research.Requirement.name, research.level);
 				speedupButton.Setup(timerTracker, null, delegate
 				{
 					AudioController.Instance.PlayInterfaceGenericHelpButton();
@@ -328,26 +328,26 @@ public class SpeedupInventoryController : AbstractInventoryController
 					AudioController.Instance.PlayInterfaceCityContextUpgradeButtonCompleted();
 					ResearchService.ResearchSpeedup(base.gameObject, researchTimerTracker);
 				});
-				flag = true;
+				accepted = true;
 			}
 		}
-		return flag;
+		return accepted;
 	}
 
 	private bool TrySetupTroopTraining(AbstractTimerTracker timerTracker)
 	{
-		bool flag = false;
+		bool accepted = false;
 		trainingTimerTracker = (timerTracker as TrainingTimerTracker);
 		if (trainingTimerTracker != null)
 		{
-			if (!Singleton<TroopStore>.Instance.troopTrainings.TryGetValue(trainingTimerTracker.ID, out TroopTraining value))
+			if (!Singleton<TroopStore>.Instance.troopTrainings.TryGetValue(trainingTimerTracker.ID, out TroopTraining training))
 			{
-				return flag;
+				return accepted;
 			}
-			if (value != null)
+			if (training != null)
 			{
 				progressBarTimerDriver.Setup(trainingTimerTracker);
-				titleText.text = string.Format((string)new LocalizedString("Training {0}"), value.ToString());
+				titleText.text = string.Format((string)new LocalizedString("Training {0}"), training.ToString());
 				// Training and healing pass only one action and no help action, so their button
 				// cannot ask for help.
 				speedupButton.Setup(timerTracker, null, null, delegate
@@ -355,55 +355,55 @@ public class SpeedupInventoryController : AbstractInventoryController
 					AudioController.Instance.PlayInterfaceCityContextUpgradeButtonSpeedup();
 					TroopService.TrainingSpeedup(base.gameObject, trainingTimerTracker);
 				});
-				flag = true;
+				accepted = true;
 			}
 		}
-		return flag;
+		return accepted;
 	}
 
 	private bool TrySetupTroopHealing(AbstractTimerTracker timerTracker)
 	{
-		bool flag = false;
+		bool accepted = false;
 		healingTimerTracker = (timerTracker as HealingTimerTracker);
 		if (healingTimerTracker != null)
 		{
-			if (!Singleton<TroopStore>.Instance.troopHealings.TryGetValue(healingTimerTracker.ID, out TroopHealing value))
+			if (!Singleton<TroopStore>.Instance.troopHealings.TryGetValue(healingTimerTracker.ID, out TroopHealing healing))
 			{
-				return flag;
+				return accepted;
 			}
-			if (value != null)
+			if (healing != null)
 			{
 				progressBarTimerDriver.Setup(healingTimerTracker);
-				titleText.text = string.Format((string)new LocalizedString("Healing {0}"), value.ToString());
+				titleText.text = string.Format((string)new LocalizedString("Healing {0}"), healing.ToString());
 				speedupButton.Setup(healingTimerTracker, null, null, delegate
 				{
 					AudioController.Instance.PlayInterfaceCityContextUpgradeButtonSpeedup();
 					TroopService.HealingSpeedup(base.gameObject, healingTimerTracker);
 				});
-				flag = true;
+				accepted = true;
 			}
 		}
-		return flag;
+		return accepted;
 	}
 
 	private bool TrySetupHeroTier(AbstractTimerTracker timerTracker)
 	{
-		bool flag = false;
+		bool accepted = false;
 		heroTierTimerTracker = (timerTracker as HeroTierTimerTracker);
 		if (heroTierTimerTracker != null)
 		{
 			HeroTierTimer model = heroTierTimerTracker.Model;
 			// Hero tier timers are looked up by the hero type held in the timer model rather than
 			// by a tracker ID.
-			if (!Singleton<HeroStore>.Instance.userHeroes.TryGetValue(model.heroType, out UserHero value))
+			if (!Singleton<HeroStore>.Instance.userHeroes.TryGetValue(model.heroType, out UserHero userHero))
 			{
 				return false;
 			}
-			if (value != null)
+			if (userHero != null)
 			{
 				progressBarTimerDriver.Setup(heroTierTimerTracker);
 				// The tier shown is the model's expected value, meaning the tier being evolved to.
-				titleText.text = string.Format((string)new LocalizedString("Evolving {0} to tier {1}"), value.HeroTier.name, model.expectedValue);
+				titleText.text = string.Format((string)new LocalizedString("Evolving {0} to tier {1}"), userHero.HeroTier.name, model.expectedValue);
 				speedupButton.Setup(timerTracker, null, delegate
 				{
 					AudioController.Instance.PlayInterfaceGenericHelpButton();
@@ -421,10 +421,10 @@ public class SpeedupInventoryController : AbstractInventoryController
 					AudioController.Instance.PlayInterfaceCityContextUpgradeButtonCompleted();
 					HeroService.HeroTierSpeedup(base.gameObject, heroTierTimerTracker);
 				});
-				flag = true;
+				accepted = true;
 			}
 		}
-		return flag;
+		return accepted;
 	}
 
 	public override void OnShow()
@@ -465,17 +465,17 @@ public class SpeedupInventoryController : AbstractInventoryController
 	/// </summary>
 	protected void DisableToasts(AbstractTimerTracker timerTracker)
 	{
-		if (timerTracker != null && toastMapping.TryGetValue(timerTracker.GetTimerType(), out var value))
+		if (timerTracker != null && toastMapping.TryGetValue(timerTracker.GetTimerType(), out var toastType))
 		{
-			KrakenScreenController.Instance.toastOverlay.DisableCategory(value);
+			KrakenScreenController.Instance.toastOverlay.DisableCategory(toastType);
 		}
 	}
 
 	protected void EnableToasts(AbstractTimerTracker timerTracker)
 	{
-		if (timerTracker != null && toastMapping.TryGetValue(timerTracker.GetTimerType(), out var value))
+		if (timerTracker != null && toastMapping.TryGetValue(timerTracker.GetTimerType(), out var toastType))
 		{
-			KrakenScreenController.Instance.toastOverlay.EnableCategory(value);
+			KrakenScreenController.Instance.toastOverlay.EnableCategory(toastType);
 		}
 	}
 
@@ -562,10 +562,10 @@ public class SpeedupInventoryController : AbstractInventoryController
 
 	public override Tacticsoft.TableViewCell GetCellForRowInTableView(Tacticsoft.TableView tableView, int row)
 	{
-		Tacticsoft.TableViewCell orCreateCell = tableView.GetOrCreateCell<InventoryItemController>(itemPrefab, itemParent, itemPrefab.reuseIdentifier, out InventoryItemController component);
+		Tacticsoft.TableViewCell cell = tableView.GetOrCreateCell<InventoryItemController>(itemPrefab, itemParent, itemPrefab.reuseIdentifier, out InventoryItemController itemController);
 		// Item values are treated as seconds and shown as an abbreviated time span.
 		InventoryItemController.InventoryValueFormatter inventoryValueFormatter = (float value) => KrakenUtility.FormatAbbreviatedTimeSpan(TimeSpan.FromSeconds(value), true, 0);
-		component.Setup(this, speedupTokens[row], inventoryValueFormatter, inventoryValueFormatter, true, true, true);
-		return orCreateCell;
+		itemController.Setup(this, speedupTokens[row], inventoryValueFormatter, inventoryValueFormatter, true, true, true);
+		return cell;
 	}
 }
