@@ -168,7 +168,7 @@ public class ResearchTreeDialogConnectionMapper
                             continue;
                         }
 
-                        bool flag = false;
+                        bool hitOtherItem = false;
                         workingSegmentList.Clear();
 
                         // Connection-grid index with rows doubled. With 3 columns, row 2 column 3
@@ -211,7 +211,7 @@ public class ResearchTreeDialogConnectionMapper
                                 && requirementLayout[requirementLayoutIndex] != null && prereqRequirement.id != requirementLayout[requirementLayoutIndex].id)
                             {
                                 // hit another node, stop trying to build this connection
-                                flag = true;
+                                hitOtherItem = true;
                                 break;
                             }
                             else
@@ -222,7 +222,7 @@ public class ResearchTreeDialogConnectionMapper
                         }
 
                         // if we did not hit something, make the segment
-                        if (!flag)
+                        if (!hitOtherItem)
                         {
                             ResearchTreeDialogConnectionListenerRobot robot = new ResearchTreeDialogConnectionListenerRobot();
                             robot.AcceptOperationalParameters(this, basic);
