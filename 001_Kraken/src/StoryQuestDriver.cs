@@ -43,12 +43,12 @@ public class StoryQuestDriver : BaseQuestDriver
 			// message.
 			if (newStoryQuest.rewardsPending && currentQuest == null)
 			{
-				string audioAsset2 = ((newStoryQuest.properties.completeMessageAudioAsset == null) ? newStoryQuest.properties.defaultAudioAsset : newStoryQuest.properties.completeMessageAudioAsset);
+				string audioAsset = ((newStoryQuest.properties.completeMessageAudioAsset == null) ? newStoryQuest.properties.defaultAudioAsset : newStoryQuest.properties.completeMessageAudioAsset);
 				for (int i = newStoryQuest.uncollectedLevel.Value; i <= newStoryQuest.completedLevel; i++)
 				{
 					string format = ((i == newStoryQuest.completedLevel && newStoryQuest.properties.completeMessage != null) ? newStoryQuest.properties.completeMessage : ((string)new LocalizedString("{0} Part {1} has completed!")));
-					string message2 = string.Format(format, newStoryQuest.title, i);
-					controller.EnqueueQuestInfo(new QuestInfoData(QuestInfoData.Type.REWARD_PENDING, message2, this, audioAsset2, true, i));
+					string message = string.Format(format, newStoryQuest.title, i);
+					controller.EnqueueQuestInfo(new QuestInfoData(QuestInfoData.Type.REWARD_PENDING, message, this, audioAsset, true, i));
 				}
 			}
 			else
@@ -57,20 +57,20 @@ public class StoryQuestDriver : BaseQuestDriver
 				// notice.
 				if (newStoryQuest.rewardsPending && currentQuest != null && (!currentQuest.rewardsPending || newStoryQuest.completedLevel > currentQuest.completedLevel))
 				{
-					string format2 = ((newStoryQuest.properties.completeMessage != null) ? newStoryQuest.properties.completeMessage : ((string)new LocalizedString("{0} Part {1} has completed!")));
-					string message3 = string.Format(format2, newStoryQuest.title, newStoryQuest.completedLevel);
-					string audioAsset3 = ((newStoryQuest.properties.completeMessageAudioAsset == null) ? newStoryQuest.properties.defaultAudioAsset : newStoryQuest.properties.completeMessageAudioAsset);
+					string format = ((newStoryQuest.properties.completeMessage != null) ? newStoryQuest.properties.completeMessage : ((string)new LocalizedString("{0} Part {1} has completed!")));
+					string message = string.Format(format, newStoryQuest.title, newStoryQuest.completedLevel);
+					string audioAsset = ((newStoryQuest.properties.completeMessageAudioAsset == null) ? newStoryQuest.properties.defaultAudioAsset : newStoryQuest.properties.completeMessageAudioAsset);
 					controller.RemoveQuestInfoFromQueue(this, QuestInfoData.Type.STARTED, newStoryQuest.completedLevel);
-					controller.EnqueueQuestInfo(new QuestInfoData(QuestInfoData.Type.REWARD_PENDING, message3, this, audioAsset3, true, newStoryQuest.completedLevel));
+					controller.EnqueueQuestInfo(new QuestInfoData(QuestInfoData.Type.REWARD_PENDING, message, this, audioAsset, true, newStoryQuest.completedLevel));
 				}
 				else if (currentQuest != null && currentQuest.uncollectedLevel.HasValue && (!newStoryQuest.uncollectedLevel.HasValue || currentQuest.uncollectedLevel.Value < newStoryQuest.uncollectedLevel.Value))
 				{
 					controller.RemoveQuestInfoFromQueue(this, QuestInfoData.Type.REWARD_PENDING, currentQuest.uncollectedLevel.Value);
 					if (!newStoryQuest.uncollectedLevel.HasValue && !newStoryQuest.completed)
 					{
-						string message4 = ((newStoryQuest.properties.availableMessage == null) ? string.Format((string)new LocalizedString("{0} Part {1} has started!"), newStoryQuest.title, newStoryQuest.level) : newStoryQuest.properties.availableMessage);
-						string audioAsset4 = ((newStoryQuest.properties.availableMessageAudioAsset == null) ? newStoryQuest.properties.defaultAudioAsset : newStoryQuest.properties.availableMessageAudioAsset);
-						controller.EnqueueQuestInfo(new QuestInfoData(QuestInfoData.Type.STARTED, message4, this, audioAsset4, false, newStoryQuest.level));
+						string message = ((newStoryQuest.properties.availableMessage == null) ? string.Format((string)new LocalizedString("{0} Part {1} has started!"), newStoryQuest.title, newStoryQuest.level) : newStoryQuest.properties.availableMessage);
+						string audioAsset = ((newStoryQuest.properties.availableMessageAudioAsset == null) ? newStoryQuest.properties.defaultAudioAsset : newStoryQuest.properties.availableMessageAudioAsset);
+						controller.EnqueueQuestInfo(new QuestInfoData(QuestInfoData.Type.STARTED, message, this, audioAsset, false, newStoryQuest.level));
 					}
 				}
 			}
