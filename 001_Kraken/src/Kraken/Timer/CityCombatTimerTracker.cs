@@ -29,7 +29,7 @@ public class CityCombatTimerTracker : AbstractTimerTracker {
 
     public override int GetDuration() {
         // completionDate minus startDate, or 1 with no model to avoid a zero duration.
-        return model != null ? (int)(model.completionDate - model.startDate) : 1;
+        return model != null ? model.completionDate - model.startDate : 1;
     }
 
     public override bool IsStarted() {
