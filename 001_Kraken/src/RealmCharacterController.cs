@@ -285,7 +285,7 @@ public class RealmCharacterController : PoolableObject, IRealmTarget
                     // other site types only the group id, and the PvE flag, decide the colour.
                     if (combatActivityController.combat.defenderType == SiteType.USER_CITY)
                     {
-                        player = (int)combatActivityController.combat.defenderId;
+                        player = combatActivityController.combat.defenderId;
                     }
                     group = combatActivityController.combat.defenderGroupId;
                     isPve = combatActivityController.combat.defenderType == SiteType.WORLD_PVE;
