@@ -41,7 +41,7 @@ public class UserCity {
     
     public TimeSpan timeToShieldPreventionExpiry() {
         // With no prevention expiry, 0 is passed to TimeRemained.
-        return Singleton<TimeSyncStore>.Instance.TimeRemained(shieldPreventionExpiryTime.HasValue ? (int)shieldPreventionExpiryTime.Value : 0);
+        return Singleton<TimeSyncStore>.Instance.TimeRemained(shieldPreventionExpiryTime.HasValue ? shieldPreventionExpiryTime.Value : 0);
     }
     
     public TimeSpan timeToShieldExpiringSoon() {
