@@ -107,15 +107,15 @@ public class TeleportInventoryController : AbstractInventoryController
 		Tacticsoft.TableViewCell result = null;
 		if (row == 0)
 		{
-			result = tableView.GetOrCreateCell<TeleportInventoryHeaderController>(headerPrefab, itemParent, headerPrefab.reuseIdentifier, out TeleportInventoryHeaderController component);
-			component.Setup(coordinate.x, coordinate.y);
+			result = tableView.GetOrCreateCell<TeleportInventoryHeaderController>(headerPrefab, itemParent, headerPrefab.reuseIdentifier, out TeleportInventoryHeaderController headerController);
+			headerController.Setup(coordinate.x, coordinate.y);
 		}
 		else
 		{
-			Tacticsoft.TableViewCell orCreateCell = tableView.GetOrCreateCell<InventoryItemController>(itemPrefab, itemParent, itemPrefab.reuseIdentifier, out InventoryItemController component2);
+			Tacticsoft.TableViewCell itemCell = tableView.GetOrCreateCell<InventoryItemController>(itemPrefab, itemParent, itemPrefab.reuseIdentifier, out InventoryItemController itemController);
 			// The first item row is row 1, so the item index is shifted down by one.
-			component2.Setup(this, TeleportUnits[row - 1], null, null, true, false, true);
-			result = orCreateCell;
+			itemController.Setup(this, TeleportUnits[row - 1], null, null, true, false, true);
+			result = itemCell;
 		}
 		return result;
 	}
