@@ -288,18 +288,18 @@ public class TutorialController : SingletonBehaviour<TutorialController>
 		{
 			// Filtering builds a new set, so callers get only items active in the hierarchy and
 			// cannot modify the registry through the result.
-			var valueOrNull = tutorialUIItemsByName.GetValueOrNull( tutorialItemName );
-			if( valueOrNull != null )
+			var registeredItems = tutorialUIItemsByName.GetValueOrNull( tutorialItemName );
+			if( registeredItems != null )
 			{
-				var tmp = new HashSet<TutorialUIItem>();
-				foreach( var elem in valueOrNull )
+				var activeItems = new HashSet<TutorialUIItem>();
+				foreach( var elem in registeredItems )
 				{
 					if( elem.gameObject.activeInHierarchy )
 					{
-						tmp.Add( elem );
+						activeItems.Add( elem );
 					}
 				}
-				return tmp;
+				return activeItems;
 			}
 			return null;
 		}
