@@ -9,9 +9,9 @@ public class WorldCanvasTestController : MonoBehaviour {
     private List<Subcanvas> subcanvases;
     private SubcanvasComparer comparer = new SubcanvasComparer();
 	void Start () {
-	    int num = targets.Count;
-        subcanvases = new List<Subcanvas>(num);
-        for (int i = 0; i < num; i++) {
+	    int targetCount = targets.Count;
+        subcanvases = new List<Subcanvas>(targetCount);
+        for (int i = 0; i < targetCount; i++) {
             Transform target = targets[i];
             GameObject clone = Instantiate(prefab) as GameObject;
             clone.name = clone.name + i;
@@ -28,8 +28,8 @@ public class WorldCanvasTestController : MonoBehaviour {
 	/// Runs in LateUpdate so camera moves made in Update are already applied.
 	/// </summary>
 	void LateUpdate () {
-	    int num = subcanvases.Count;
-        for (int i = 0; i < num; i++)
+	    int subcanvasCount = subcanvases.Count;
+        for (int i = 0; i < subcanvasCount; i++)
         {
             // Every depth is refreshed before sorting, because the comparer reads the cached
             // value.
@@ -37,11 +37,11 @@ public class WorldCanvasTestController : MonoBehaviour {
         }
         // Farthest first: lower sibling indices draw first, so nearer labels end up on top.
         subcanvases.Sort(comparer);
-        for (int i = 0; i < num; i++)
+        for (int i = 0; i < subcanvasCount; i++)
         {
             subcanvases[i].OrderInHierarchy(i);
         }
-        for (int i = 0; i < num; i++) {
+        for (int i = 0; i < subcanvasCount; i++) {
             subcanvases[i].RepositionCanvas();
         }
 	}
