@@ -39,8 +39,7 @@ public class TaskStringContainer : ScriptableObject
   public TaskStringSet GetTaskStrings(Type taskType)
   {
     // Task types without an entry get the shared defaults.
-    var ret = taskStringsByType.GetValueOrDefault(taskType, defaults);
-    return ret;
+    return taskStringsByType.GetValueOrDefault(taskType, defaults);
   }
 
   public TaskStringSet GetTaskStrings(object taskType)
