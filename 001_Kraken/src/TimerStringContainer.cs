@@ -38,8 +38,7 @@ public class TimerStringContainer : ScriptableObject
   public TimerStringSet GetTimerStrings(TimerType timerType)
   {
     // Timer types without an entry get timerStringDefaults.
-    var ret = timerStringsByType.GetValueOrDefault(timerType, timerStringDefaults);
-    return ret;
+    return timerStringsByType.GetValueOrDefault(timerType, timerStringDefaults);
   }
 }
 
