@@ -408,8 +408,7 @@ public class TroopService : AbstractPointsService
 		float baseAttribute = amount * baseValue;
 		float totalBonusPercent = modAbility + bonus * AttributeUtility.DATA_PERCENTAGE_BASE;
 		// For example, amount 10 and attack 5 give a base of 50 before bonuses.
-		float value = AttributeUtility.ApplyBonus(baseAttribute, 0, totalBonusPercent, amount * modAffixAbility, false);
-		return value;
+		return AttributeUtility.ApplyBonus(baseAttribute, 0, totalBonusPercent, amount * modAffixAbility, false);
 	}
 
 	public static float GetTroopAttributeSingle(Troop troop, AttributeType attribute, float amount = 1, AttributeContext context = AttributeContext.NONE, List<int> heroTypes = null, int? biome = null)
