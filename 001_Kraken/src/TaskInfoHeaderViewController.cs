@@ -62,8 +62,7 @@ public class TaskInfoHeaderViewController : MonoBehaviour {
 			// Clamped so an overrun timer shows zero rather than a negative span.
 			int timeRemaining = Math.Max(0, tracker.GetTimeRemaining());
 			
-			string t = KrakenUtility.FormatAbbreviatedTimeSpan(TimeSpan.FromSeconds(timeRemaining));
-			timerText.text = t;
+			timerText.text = KrakenUtility.FormatAbbreviatedTimeSpan(TimeSpan.FromSeconds(timeRemaining));
 		} else {
 			Logging.LogError("Tick Update Called on TaskInfoHeaderViewController without a timer tracker instance.");
 		}
