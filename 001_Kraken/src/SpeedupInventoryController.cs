@@ -162,8 +162,7 @@ public class SpeedupInventoryController : AbstractInventoryController
 		// logs an error.
 		if (args.Length == 1)
 		{
-			object o = args[0];
-			AbstractTimerTracker abstractTimerTracker = o as AbstractTimerTracker;
+			AbstractTimerTracker abstractTimerTracker = args[0] as AbstractTimerTracker;
 			// The shared tracker is kept even if no TrySetup accepts it, so TargetValue and OnShow
 			// still use it.
 			this.abstractTimerTracker = abstractTimerTracker;
