@@ -58,8 +58,7 @@ namespace Kraken.Utility
 					// duplicate key.
 					customAttributes.Add("Is Logged In", isLoggedIn.Value);
 				}
-				bool? _success = success;
-				Answers.LogLogin(null, _success, customAttributes);
+				Answers.LogLogin(null, success, customAttributes);
 			}
 		}
 
