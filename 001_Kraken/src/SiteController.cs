@@ -111,7 +111,7 @@ public class SiteController : PoolableObject, IClickListener
         // Runs only on the first model update after spawn or Destroy. A city in state 2 whose
         // expiry is within 5 seconds of server time is shown arriving with the appear effect
         // instead of just popping in.
-        if (!isSpawned && site.siteType == SiteType.USER_CITY && site.state != null && site.state == 2 && site.stateExpiryTime != null)
+        if (!isSpawned && site.siteType == SiteType.USER_CITY && site.state != null && site.state == (int)SiteState.TELEPORT && site.stateExpiryTime != null)
         {
             var currentServerTimestamp = BaseUtility.DatetimeToTimestamp(Singleton<TimeSyncStore>.Instance.CurrentServerTime);
             // Both directions count: an expiry 3 seconds ago or 3 seconds ahead both give a delta
@@ -194,7 +194,7 @@ public class SiteController : PoolableObject, IClickListener
             // Taken before any Destroy call, because Destroy clears site.
             Site lastSite = Singleton<RealmStore>.Instance.lastSites.GetValueOrDefault(site.key);
 
-            if (lastSite != null && lastSite.state != null && (int)lastSite.state == 2 && lastSite.stateExpiryTime != null)
+            if (lastSite != null && lastSite.state != null && (int)lastSite.state == (int)SiteState.TELEPORT && lastSite.stateExpiryTime != null)
             {
                 double remainingTeleportTime = Singleton<TimeSyncStore>.Instance.TimeRemained((int)lastSite.stateExpiryTime).TotalSeconds;
 
@@ -237,7 +237,7 @@ public class SiteController : PoolableObject, IClickListener
 
             Site lastSite = Singleton<RealmStore>.Instance.lastSites.GetValueOrDefault(site.key);
 
-            if (lastSite != null && lastSite.state != null && (int)lastSite.state == 2 && lastSite.stateExpiryTime != null)
+            if (lastSite != null && lastSite.state != null && (int)lastSite.state == (int)SiteState.TELEPORT && lastSite.stateExpiryTime != null)
             {
                 double remainingTeleportTime = Singleton<TimeSyncStore>.Instance.TimeRemained((int)lastSite.stateExpiryTime).TotalSeconds;
 
@@ -579,8 +579,8 @@ public class SiteController : PoolableObject, IClickListener
         var activeState = site.ActiveState;
 
         // State 1 shows the shield and state 3 the damage; any other value hides both.
-        shieldState.SetActive(activeState == 1);
-        damageState.SetActive(activeState == 3);
+        shieldState.SetActive(activeState == (int)SiteState.SHIELD);
+        damageState.SetActive(activeState == (int)SiteState.DAMAGED);
 
         // Schedules the next refresh for when the state expires, rounded up to a whole second; any
         // earlier schedule is replaced.
@@ -603,7 +603,7 @@ public class SiteController : PoolableObject, IClickListener
         //We hide the troops when they are taking damage or when the site has a shield
         if (site != null && site.siteType == SiteType.WORLD_PVE && defensiveTroops.Count > 0)
         {
-            if (activeState == 3 || activeState == 1)
+            if (activeState == (int)SiteState.DAMAGED || activeState == (int)SiteState.SHIELD)
             {
                 ClearCharacters();
             }
