@@ -56,7 +56,7 @@ public class Site : RealmObject, IQuadTreeObject
     public bool isShielded {
         get {
             // state 1: shielded
-            return state == 1 && (!stateExpiryTime.HasValue || Singleton<TimeSyncStore>.Instance.CurrentServerTime < BaseUtility.TimestampToDateTime((double)stateExpiryTime.Value));
+            return state == (int)SiteState.SHIELD && (!stateExpiryTime.HasValue || Singleton<TimeSyncStore>.Instance.CurrentServerTime < BaseUtility.TimestampToDateTime((double)stateExpiryTime.Value));
         }
     }
     
