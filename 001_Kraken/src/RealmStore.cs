@@ -427,7 +427,7 @@ public class RealmStore : KrakenBaseStore<RealmStore> {
 
             // add to last site
             if (site.siteType == SiteType.USER_CITY  
-                && site.state == 2 && site.stateExpiryTime != null && site.stateExpiryTime >= Singleton<TimeSyncStore>.Instance.CurrentServerTimestamp) {
+                && site.state == (int)SiteState.TELEPORT && site.stateExpiryTime != null && site.stateExpiryTime >= Singleton<TimeSyncStore>.Instance.CurrentServerTimestamp) {
                 lastSites[key] = site;
                 lastSiteExpiryTimes[key] = site.stateExpiryTime.Value;
             }
