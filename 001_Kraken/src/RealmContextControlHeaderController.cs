@@ -139,7 +139,7 @@ public class RealmContextControlHeaderController : RealmContextControlItemContro
 			GameUser user = UserStore.Instance.gameUser;
 			// The custom avatar id is used only when avatarType is 1. Otherwise id 0 is requested,
 			// with "Default_Avatar" as the fallback.
-			int avatarId = (user.avatarType == 1) ? user.avatarId : 0;
+			int avatarId = (user.avatarType == (int)GameUser.AvatarType.ITEM) ? user.avatarId : 0;
 			AssetStore.Instance.GetItemAssetAsync(this, avatarId, (sprite) => {
 				avatarIcon.overrideSprite = sprite;
 			}, "Default_Avatar");
