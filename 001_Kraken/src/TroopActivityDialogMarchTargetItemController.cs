@@ -37,7 +37,7 @@ public class TroopActivityDialogMarchTargetItemController : TableViewCell {
 		userId = siteId;
 		// Site type 100 is the only combat case handled; other combat targets keep the loading
 		// text.
-		if (activityType == ActivityType.COMBAT && siteType == 100) {
+		if (activityType == ActivityType.COMBAT && siteType == (int)SiteType.USER_CITY) {
 			blueBackground.gameObject.SetActive(false);
 			redBackground.gameObject.SetActive(true);
 			Activity activity = realmObject as Activity;
