@@ -1229,7 +1229,7 @@ public class RealmController : SingletonBehaviour<RealmController>
                     // An own march heading to an object of type 100 whose id equals the user id,
                     // before its arrival time, counts as returning, and is then not also counted
                     // as sending.
-                    if(time <= march.DestinationDateTime && march.destinationSiteObjectType == 100 && march.destinationSiteObjectId == me) 
+                    if(time <= march.DestinationDateTime && march.destinationSiteObjectType == ObjectType.USER_REALM && march.destinationSiteObjectId == me) 
                     {
                         marchReturning = true;
                         continue;
