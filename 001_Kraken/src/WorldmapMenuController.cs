@@ -127,7 +127,7 @@ public class WorldMapMenuController : KrakenMenuController, IRealmDiscoveryIndic
     public void OnUserCitySiteUpdate(Site oldSite, Site newSite)
     {
         Site site = Singleton<RealmStore>.Instance.UserCitySite;
-        RealmDiscoveryIndicatorController obj = null;
+        RealmDiscoveryIndicatorController indicator = null;
 
         // Remove the handler
         if (userCitySite != null)
@@ -153,9 +153,9 @@ public class WorldMapMenuController : KrakenMenuController, IRealmDiscoveryIndic
             {
                 if (indicators.ContainsKey(oldSite.key))
                 {
-                    obj = indicators[oldSite.key];
-                    obj.Reset();
-                    obj.Destroy();
+                    indicator = indicators[oldSite.key];
+                    indicator.Reset();
+                    indicator.Destroy();
                     indicators.Remove(oldSite.key);
                 }
             }
@@ -170,25 +170,25 @@ public class WorldMapMenuController : KrakenMenuController, IRealmDiscoveryIndic
         // Marker positions are in container space, so the map's current pan offset is added;
         // OnRecognize does the same on every pan.
         mapPos += mapImage.transform.localPosition;
-        obj = null;
-        indicators.TryGetValue(userCitySite.key, out obj);
-        if (obj == null)
+        indicator = null;
+        indicators.TryGetValue(userCitySite.key, out indicator);
+        if (indicator == null)
         {
             // Create indicator
-            obj = POIPool.GetObject<RealmDiscoveryIndicatorController>();
-            obj.transform.SetParent(POIContainer.transform, false);
-            obj.parent = this;
-            obj.Setup(mapPos.x, mapPos.y, KrakenScreenController.Instance.realmDiscovery.homeIcon, 
+            indicator = POIPool.GetObject<RealmDiscoveryIndicatorController>();
+            indicator.transform.SetParent(POIContainer.transform, false);
+            indicator.parent = this;
+            indicator.Setup(mapPos.x, mapPos.y, KrakenScreenController.Instance.realmDiscovery.homeIcon, 
                       userCitySite, false, true, true, INDICATOR_OFFSET_Y);
             // The marker takes the close button's tag, so taps on it are grouped with that button.
-            obj.gameObject.tag = closeButton.gameObject.tag;
-            indicators.Add(userCitySite.key, obj);
+            indicator.gameObject.tag = closeButton.gameObject.tag;
+            indicators.Add(userCitySite.key, indicator);
         }
         else
         {
             // Update indicator
-            obj.Reset();
-            obj.Setup(mapPos.x, mapPos.y, KrakenScreenController.Instance.realmDiscovery.homeIcon, 
+            indicator.Reset();
+            indicator.Setup(mapPos.x, mapPos.y, KrakenScreenController.Instance.realmDiscovery.homeIcon, 
                       userCitySite, false, true, true, INDICATOR_OFFSET_Y
                 );
         }
