@@ -100,13 +100,13 @@ public class TaskDetailsDialogController : KrakenDialogController {
 		Logging.Log("{0}: Clean", Logging.GetLogPrefix(this));
 		
 		// Cards and headers alike are destroyed; headers are recreated each time after layout.
-		foreach (Transform final_in_cell in contentView.transform) {
-			GameObject goal_cell = final_in_cell.gameObject;
-			TaskInfoCityBriefViewController obj = goal_cell.GetComponent<TaskInfoCityBriefViewController>();
-			if (obj != null) {
-				obj.Clean();
+		foreach (Transform cellTransform in contentView.transform) {
+			GameObject cellObject = cellTransform.gameObject;
+			TaskInfoCityBriefViewController briefView = cellObject.GetComponent<TaskInfoCityBriefViewController>();
+			if (briefView != null) {
+				briefView.Clean();
 			}
-			GameObject.Destroy(goal_cell);
+			GameObject.Destroy(cellObject);
 		}
 	}
 
@@ -121,11 +121,11 @@ public class TaskDetailsDialogController : KrakenDialogController {
 		for (int i = 0; i < quests.Count; i++) {
 			T quest = quests[i];
 
-			TaskInfoCityBriefViewController obj = Instantiate<TaskInfoCityBriefViewController>(taskInfoCityBriefPrefab, contentView.transform, false);
+			TaskInfoCityBriefViewController briefView = Instantiate<TaskInfoCityBriefViewController>(taskInfoCityBriefPrefab, contentView.transform, false);
 
-			obj.expandable = true;
+			briefView.expandable = true;
 
-			obj.SetupWithQuest<T>(quest);
+			briefView.SetupWithQuest<T>(quest);
 		}
 	}
 
