@@ -234,9 +234,9 @@ public class TaskInfoViewController : MonoBehaviour {
 		// not change the list mid-loop.
 		foreach (Transform rewardCellTransform in rewardsView.transform) {
 			GameObject rewardObject = rewardCellTransform.gameObject;
-			ItemCountController obj = rewardObject.GetComponent<ItemCountController>();
-			if (obj != null) {
-				obj.Clean();
+			ItemCountController rewardController = rewardObject.GetComponent<ItemCountController>();
+			if (rewardController != null) {
+				rewardController.Clean();
 			}
 			GameObject.Destroy(rewardObject);
 		}
@@ -263,11 +263,11 @@ public class TaskInfoViewController : MonoBehaviour {
 		for (int i = 0; i < numRewards; i++) {
 			Reward reward = rewards[i];
 
-			ItemCountController obj = Instantiate<ItemCountController>(taskRewardPrefab, rewardsView.transform, false);
+			ItemCountController rewardController = Instantiate<ItemCountController>(taskRewardPrefab, rewardsView.transform, false);
 			
-			obj.SetupForReward(reward, true);
+			rewardController.SetupForReward(reward, true);
 
-			obj.transform.localScale = Vector3.one;
+			rewardController.transform.localScale = Vector3.one;
 		}
 
 		GameObject trailingPaddingView = CreateRewardPadding();
