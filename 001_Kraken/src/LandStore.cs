@@ -572,11 +572,11 @@ public class LandStore : KrakenBaseStore<LandStore>
 
 		int bestLandNumberYet = -1;
 		Land bestLandYet = null;
-		var munState = userLandStates.GetEnumerator();
-		while (munState.MoveNext())
+		var enumerator = userLandStates.GetEnumerator();
+		while (enumerator.MoveNext())
 		{
-			int landKey = munState.Current.Key;
-			var stateWrapper = munState.Current.Value;
+			int landKey = enumerator.Current.Key;
+			var stateWrapper = enumerator.Current.Value;
 			if (stateWrapper.state == LandState.UNEXPLORED)
 			{
 				if (bestLandNumberYet == -1 || bestLandNumberYet > landKey)
