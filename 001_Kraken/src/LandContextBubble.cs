@@ -110,9 +110,9 @@ public class LandContextBubble : MonoBehaviour
 
         var activeHooksByType = SingletonBehaviour<TutorialController>.Instance.activeHooksByType;
 
-        var ferHooks = activeHooksByType.GetValueOrNull(TutorialHook.HookType.HIGHLIGHT_LAND);
+        var highlightLandHooks = activeHooksByType.GetValueOrNull(TutorialHook.HookType.HIGHLIGHT_LAND);
 
-        OnTutorialUpdate(null, ferHooks);
+        OnTutorialUpdate(null, highlightLandHooks);
     }
 
     public void Clean()
