@@ -35,11 +35,11 @@ public class LandContextBubble : MonoBehaviour
         get{ return _locked; }
         set 
         { 
-            var lastSate = _locked;
+            var wasLocked = _locked;
             _locked = value;
             // Only an unlock re-runs Setup, so the bubble re-reads the current land state instead
             // of showing what it held before it was locked.
-            if (lastSate && !value)
+            if (wasLocked && !value)
             {
                 gameObject.SetActive(true);
                 Setup(landId);
