@@ -476,9 +476,9 @@ public class LandService : AbstractPointsService
 	
 	public static void ExplorationStart(GameObject requestingController, int landId)
 	{
-		long exploreCostRes1, exploreCostRes2, exploreCostRes3, exploreCostRes4, _poursuitCost, _exploreCostTime;
+		long exploreCostRes1, exploreCostRes2, exploreCostRes3, exploreCostRes4, _exploreCostPoints, _exploreCostTime;
 		LandService.GetExploreCosts (landId, out exploreCostRes1, out exploreCostRes2,
-			out exploreCostRes3, out exploreCostRes4, out _poursuitCost, out _exploreCostTime);
+			out exploreCostRes3, out exploreCostRes4, out _exploreCostPoints, out _exploreCostTime);
 		// A missing landDetails entry means no further plots can be cleared. The costs read above
 		// are all 0 in that case and are never used.
 		if (!TechTreeStore.Instance.techTree.landDetails.ContainsKey (landId)) {
