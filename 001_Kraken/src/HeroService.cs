@@ -91,24 +91,24 @@ public class HeroService : AbstractPointsService
 			Logging.LogError("No user heroes available. Cannot launch DragonSpireDialogController.");
 			return;
 		}
-		UserHero drefUserHero = null;
+		UserHero shownUserHero = null;
 		foreach (UserHero userHero in userHeroes)
 		{
 			if (userHero.active)
 			{
-				drefUserHero = userHero;
+				shownUserHero = userHero;
 				break;
 			}
 		}
-		if (drefUserHero == null)
+		if (shownUserHero == null)
 		{
 			foreach (UserHero userHero in userHeroes)
 			{
-				drefUserHero = userHero;
+				shownUserHero = userHero;
 				break;
 			}
 		}
-		KrakenScreenController.Instance.ShowDialog<DragonSpireDialogController>(drefUserHero);
+		KrakenScreenController.Instance.ShowDialog<DragonSpireDialogController>(shownUserHero);
 	}
 
 	/// <summary>
