@@ -26,11 +26,10 @@ public class HeroService : AbstractPointsService
 
 		if (!UnfoldingService.IsUnfolded(unfoldingStep, 1, true))
 		{
-			string narrator = unfoldingStep;
 			string title = new LocalizedString("Dragons Locked!");
 			string message = new LocalizedString("You'll need to rebuild the Dragon Spire to access your dragons");
 			string debugMessage = new LocalizedString("Dragon system is temporarily unavailable. Please visit the forum for updates.");
-			UnfoldingService.ShowMissingUnfoldingModal(narrator, 1, title, message, null, debugMessage);
+			UnfoldingService.ShowMissingUnfoldingModal(unfoldingStep, 1, title, message, null, debugMessage);
 			return true;
 		}
 		return false;
