@@ -506,17 +506,17 @@ public class DragonSpireDialogController : KrakenDialogController
         // A null maximum means there is no next rank, so MAX is shown.
         if (progressMax != null)
         {
-            // Despite the names, the bar shows shards gained within the current step over the
-            // step's size. For example, start 20, end 40 and 30 owned shards show "10/20", which
-            // leaves 10 more to rank up. The gain is clamped at 0.
+            // The bar shows shards gained within the current step over the step's size. For
+            // example, start 20, end 40 and 30 owned shards show "10/20", which leaves 10 more to
+            // rank up. The gain is clamped at 0.
             int shardsEarned = Mathf.Max(0, currentUserHero.shards - progressNum);
-            int? remainingShards = progressMax - progressNum;
+            int? shardsInStep = progressMax - progressNum;
             int shardsNumerator = shardsEarned;
 
             if (currentUserHero.active)
             {
-                rankProgressText.text = string.Format((string)new LocalizedString("{0}/{1}"), shardsEarned, remainingShards);
-                rankProgressBar.Setup(remainingShards.Value);
+                rankProgressText.text = string.Format((string)new LocalizedString("{0}/{1}"), shardsEarned, shardsInStep);
+                rankProgressBar.Setup(shardsInStep.Value);
                 rankProgressBar.SetProgress(shardsEarned);
 
                 // Completing earlier tweens first keeps a fade or pop from fighting a new one on
@@ -531,7 +531,7 @@ public class DragonSpireDialogController : KrakenDialogController
                 string hatchTextString = (string)new LocalizedString("TAP TO SUMMON!");
                 if (!currentUserHero.active && !currentUserHero.CanHatch())
                 {
-                    int? shardsRemainingToHatch = remainingShards - shardsNumerator;
+                    int? shardsRemainingToHatch = shardsInStep - shardsNumerator;
                     if (!currentUserHero.unlocked)
                     {
                         hatchTextString = (string)new LocalizedString("LOCKED!");
@@ -548,7 +548,7 @@ public class DragonSpireDialogController : KrakenDialogController
 
                 hatchText.AnimateTextPop(hatchTextString, 0.15f);
             }
-            int? remainingShardsToRankUp = remainingShards - shardsNumerator;
+            int? remainingShardsToRankUp = shardsInStep - shardsNumerator;
             rankButton.SetUnactionableAction(() =>
             {
                 string message = (string)new LocalizedString("Cannot rank up at the moment. Please try again later.");
