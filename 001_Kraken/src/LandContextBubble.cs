@@ -208,7 +208,7 @@ public class LandContextBubble : MonoBehaviour
         }
         else if (newLand.userBuilding != null)
         {
-            var building = Singleton<TechTreeStore>.Instance.techTree.buildings[(int)newLand.userBuilding.levelRegenUnitId];
+            var building = Singleton<TechTreeStore>.Instance.techTree.buildings[newLand.userBuilding.levelRegenUnitId];
             // Everything is reset and hidden first; ShowBubble turns the bubble back on only if a
             // sprite or text was set for this building type.
             gameObject.SetActive(false);
@@ -321,7 +321,7 @@ public class LandContextBubble : MonoBehaviour
         {
             background.transform.AnimateTap();
 
-            var building = Singleton<TechTreeStore>.Instance.techTree.buildings[(int)land.userBuilding.levelRegenUnitId];
+            var building = Singleton<TechTreeStore>.Instance.techTree.buildings[land.userBuilding.levelRegenUnitId];
             switch (building.type)
             {
                 case (int)Building.BuildingType.TOWNHALL:
