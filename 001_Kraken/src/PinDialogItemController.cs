@@ -43,7 +43,7 @@ public class PinDialogItemController : TableViewCell
     
     // The bookmark type's enum value indexes the icon array directly, so the icon order must
     // follow the enum.
-    this.icon.sprite = KrakenScreenController.Instance.realmDiscovery.otherIcons[(int) bookmark.bookmarkType];
+    this.icon.sprite = KrakenScreenController.Instance.realmDiscovery.otherIcons[bookmark.bookmarkType];
   }
 
   public void OnViewButtonClicked()
