@@ -58,7 +58,7 @@ public class ProfileAvatarChooseModalController : KrakenModalController, ICollec
 	}
 
 	public void OnDoneButtonClick() {
-		if (selectedAvatarId != (int)UserStore.Instance.gameUser.avatarId) {
+		if (selectedAvatarId != UserStore.Instance.gameUser.avatarId) {
 			ActivityIndicatorController.StartActivityIndicator(gameObject, true);
             UserManager.SelectAvatar((int)DataConstants.AvatarClass.NONE, selectedAvatarId,
 				delegate(JObject data) {
