@@ -162,7 +162,7 @@ public static class KrakenUtility
 	/// </summary>
 	public static string FormatItemCount(int count, bool positiveZero = false, bool abbreviation = true, bool full = true)
 	{
-		string number = FormatDecimal((long)Math.Abs((long)count), abbreviation, full);
+		string number = FormatDecimal(Math.Abs((long)count), abbreviation, full);
 		if (count > 0 || (count == 0 && positiveZero))
 		{
 			return "+" + number;
