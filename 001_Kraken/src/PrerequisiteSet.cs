@@ -651,10 +651,10 @@ public class PrerequisiteSet
 						// they are not added to a per-type entry.
 						if (current2.Key > 0)
 						{
-							ulong num2 = (ulong)PrerequisiteSet.troopsInjuredMetValues.GetValueOrDefault(current2.Key, 0) + (ulong)current2.Value.amount;
+							ulong num2 = (ulong)PrerequisiteSet.troopsInjuredMetValues.GetValueOrDefault(current2.Key, 0) + current2.Value.amount;
 							PrerequisiteSet.troopsInjuredMetValues[current2.Key] = ((num2 < 2147483647uL) ? ((int)num2) : 2147483647);
 						}
-						num += (ulong)current2.Value.amount;
+						num += current2.Value.amount;
 					}
 				}
 				PrerequisiteSet.troopsInjuredMetValues[0] = ((num < 2147483647uL) ? ((int)num) : 2147483647);
@@ -673,7 +673,7 @@ public class PrerequisiteSet
 					{
 						// GetValueOrDefault covers a troop type that is only being healed and has
 						// no injured entry.
-						ulong num4 = (ulong)PrerequisiteSet.troopsInjuredMetValues.GetValueOrDefault(current3, 0) + (ulong)troopHealing.amount;
+						ulong num4 = (ulong)PrerequisiteSet.troopsInjuredMetValues.GetValueOrDefault(current3, 0) + troopHealing.amount;
 						PrerequisiteSet.troopsInjuredMetValues[current3] = ((num4 < 2147483647uL) ? ((int)num4) : 2147483647);
 					}
 				}
