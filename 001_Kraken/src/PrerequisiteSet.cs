@@ -575,7 +575,7 @@ public class PrerequisiteSet
 			// loaded and the total is summed as ulong so it cannot wrap.
 			if (this._troopsOwnedKeys.Contains(0))
 			{
-				ulong num = 0uL;
+				ulong totalTroops = 0uL;
 				using (Dictionary<int, ulong>.Enumerator enumerator = Singleton<TroopStore>.Instance.allTroops.GetEnumerator())
 				{
 					while (enumerator.MoveNext())
@@ -584,22 +584,22 @@ public class PrerequisiteSet
 						// Counts are clamped to int.MaxValue because Eval works on ints. For
 						// example, 3000000000 is stored as 2147483647.
 						PrerequisiteSet.troopsOwnedMetValues[current.Key] = ((current.Value < 2147483647uL) ? ((int)current.Value) : 2147483647);
-						num += current.Value;
+						totalTroops += current.Value;
 					}
 				}
-				PrerequisiteSet.troopsOwnedMetValues[0] = ((num < 2147483647uL) ? ((int)num) : 2147483647);
+				PrerequisiteSet.troopsOwnedMetValues[0] = ((totalTroops < 2147483647uL) ? ((int)totalTroops) : 2147483647);
 			}
 			else
 			{
-				ulong num2 = 0uL;
+				ulong troopCount = 0uL;
 				using (HashSet<int>.Enumerator enumerator2 = this._troopsOwnedKeys.GetEnumerator())
 				{
 					while (enumerator2.MoveNext())
 					{
 						int current2 = enumerator2.Current;
-						if (Singleton<TroopStore>.Instance.allTroops.TryGetValue(current2, out num2))
+						if (Singleton<TroopStore>.Instance.allTroops.TryGetValue(current2, out troopCount))
 						{
-							PrerequisiteSet.troopsOwnedMetValues[current2] = ((num2 < 2147483647uL) ? ((int)num2) : 2147483647);
+							PrerequisiteSet.troopsOwnedMetValues[current2] = ((troopCount < 2147483647uL) ? ((int)troopCount) : 2147483647);
 						}
 					}
 				}
@@ -632,14 +632,14 @@ public class PrerequisiteSet
 			// every healing amount.
 			if (this._troopsInjuredKeys.Contains(0))
 			{
-				ulong num = 0uL;
+				ulong totalInjured = 0uL;
 				using (Dictionary<int, ulong>.Enumerator enumerator = Singleton<TroopStore>.Instance.allInjuredTroops.GetEnumerator())
 				{
 					while (enumerator.MoveNext())
 					{
 						KeyValuePair<int, ulong> current = enumerator.Current;
 						PrerequisiteSet.troopsInjuredMetValues[current.Key] = ((current.Value < 2147483647uL) ? ((int)current.Value) : 2147483647);
-						num += current.Value;
+						totalInjured += current.Value;
 					}
 				}
 				using (Dictionary<int, TroopHealing>.Enumerator enumerator2 = Singleton<TroopStore>.Instance.troopHealings.GetEnumerator())
@@ -651,30 +651,30 @@ public class PrerequisiteSet
 						// they are not added to a per-type entry.
 						if (current2.Key > 0)
 						{
-							ulong num2 = (ulong)PrerequisiteSet.troopsInjuredMetValues.GetValueOrDefault(current2.Key, 0) + current2.Value.amount;
-							PrerequisiteSet.troopsInjuredMetValues[current2.Key] = ((num2 < 2147483647uL) ? ((int)num2) : 2147483647);
+							ulong injuredAndHealing = (ulong)PrerequisiteSet.troopsInjuredMetValues.GetValueOrDefault(current2.Key, 0) + current2.Value.amount;
+							PrerequisiteSet.troopsInjuredMetValues[current2.Key] = ((injuredAndHealing < 2147483647uL) ? ((int)injuredAndHealing) : 2147483647);
 						}
-						num += current2.Value.amount;
+						totalInjured += current2.Value.amount;
 					}
 				}
-				PrerequisiteSet.troopsInjuredMetValues[0] = ((num < 2147483647uL) ? ((int)num) : 2147483647);
+				PrerequisiteSet.troopsInjuredMetValues[0] = ((totalInjured < 2147483647uL) ? ((int)totalInjured) : 2147483647);
 			}
 			else
 			{
-				ulong num3 = 0uL;
+				ulong injuredCount = 0uL;
 				TroopHealing troopHealing = null;
 				foreach (int current3 in this._troopsInjuredKeys)
 				{
-					if (Singleton<TroopStore>.Instance.allInjuredTroops.TryGetValue(current3, out num3))
+					if (Singleton<TroopStore>.Instance.allInjuredTroops.TryGetValue(current3, out injuredCount))
 					{
-						PrerequisiteSet.troopsInjuredMetValues[current3] = ((num3 < 2147483647uL) ? ((int)num3) : 2147483647);
+						PrerequisiteSet.troopsInjuredMetValues[current3] = ((injuredCount < 2147483647uL) ? ((int)injuredCount) : 2147483647);
 					}
 					if (Singleton<TroopStore>.Instance.troopHealings.TryGetValue(current3, out troopHealing))
 					{
 						// GetValueOrDefault covers a troop type that is only being healed and has
 						// no injured entry.
-						ulong num4 = (ulong)PrerequisiteSet.troopsInjuredMetValues.GetValueOrDefault(current3, 0) + troopHealing.amount;
-						PrerequisiteSet.troopsInjuredMetValues[current3] = ((num4 < 2147483647uL) ? ((int)num4) : 2147483647);
+						ulong injuredAndHealing = (ulong)PrerequisiteSet.troopsInjuredMetValues.GetValueOrDefault(current3, 0) + troopHealing.amount;
+						PrerequisiteSet.troopsInjuredMetValues[current3] = ((injuredAndHealing < 2147483647uL) ? ((int)injuredAndHealing) : 2147483647);
 					}
 				}
 			}
@@ -742,10 +742,10 @@ public class PrerequisiteSet
 				this.clanRanks.Parse(ref this._clanRanksKeys);
 			}
 			// This is -1 when the player has no group. A PENDING role is evaluated as MEMBER.
-			int num = -1;
+			int rank = -1;
 			if (Singleton<GroupStore>.Instance.groupInfo.val != null)
 			{
-				num = (int)((Singleton<GroupStore>.Instance.groupInfo.val.role != Role.PENDING) ? Singleton<GroupStore>.Instance.groupInfo.val.role : Role.JUNIORY_ASSOCIATE_PEON);
+				rank = (int)((Singleton<GroupStore>.Instance.groupInfo.val.role != Role.PENDING) ? Singleton<GroupStore>.Instance.groupInfo.val.role : Role.JUNIORY_ASSOCIATE_PEON);
 			}
 			PrerequisiteSet.clanRankMetValues.Clear();
 			// Only key 0 carries the real rank. Every other listed key is set to 0.
@@ -753,14 +753,14 @@ public class PrerequisiteSet
 			{
 				PrerequisiteSet.clanRankMetValues[current] = 0;
 			}
-			PrerequisiteSet.clanRankMetValues[0] = num;
+			PrerequisiteSet.clanRankMetValues[0] = rank;
 			if (!this.clanRanks.Eval(PrerequisiteSet.clanRankMetValues, ref key, ref id))
 			{
 				if (showFailure)
 				{
-					// num is the numeric role value, so the message shows a number rather than a
+					// rank is the numeric role value, so the message shows a number rather than a
 					// rank name.
-					this.failureMessage = string.Format(new LocalizedString("player rank is {0} instead of {1}"), num, id);
+					this.failureMessage = string.Format(new LocalizedString("player rank is {0} instead of {1}"), rank, id);
 				}
 				return false;
 			}
