@@ -153,7 +153,7 @@ public class PrerequisiteSet
 				this.requirements.Parse(ref this._requirementKeys);
 			}
 			PrerequisiteSet.requirementMetValues.Clear();
-			UserRequirement value2 = null;
+			UserRequirement userRequirement = null;
 			using (HashSet<int>.Enumerator enumerator = this._requirementKeys.GetEnumerator())
 			{
 				while (enumerator.MoveNext())
@@ -161,9 +161,9 @@ public class PrerequisiteSet
 					int current = enumerator.Current;
 					// A research the user does not have gets no entry in the buffer. How Eval
 					// treats an absent id decides the outcome.
-					if (Singleton<RequirementStore>.Instance.userRequirements.TryGetValue(current, out value2))
+					if (Singleton<RequirementStore>.Instance.userRequirements.TryGetValue(current, out userRequirement))
 					{
-						PrerequisiteSet.requirementMetValues[current] = value2.level;
+						PrerequisiteSet.requirementMetValues[current] = userRequirement.level;
 					}
 				}
 			}
@@ -171,12 +171,12 @@ public class PrerequisiteSet
 			{
 				if (showFailure)
 				{
-					Requirement value3;
-					if (Singleton<TechTreeStore>.Instance.techTree.requirements.TryGetValue(key, out value3))
+					Requirement requirement;
+					if (Singleton<TechTreeStore>.Instance.techTree.requirements.TryGetValue(key, out requirement))
 					{
-						this.failureMessage = string.Format(new LocalizedString("{0} lvl {1}"), value3.name, value);
-						this.failureRequirementType = value3.type;
-						this.failureRequirementId = value3.id;
+						this.failureMessage = string.Format(new LocalizedString("{0} lvl {1}"), requirement.name, value);
+						this.failureRequirementType = requirement.type;
+						this.failureRequirementId = requirement.id;
 						this.failureRequirementValue = value;
 					}
 					else
@@ -498,10 +498,10 @@ public class PrerequisiteSet
 			{
 				if (showFailure)
 				{
-					CounterUnit value2 = Singleton<TechTreeStore>.Instance.techTree.items.GetValueOrNull(key, false);
-					if (value2 != null)
+					CounterUnit item = Singleton<TechTreeStore>.Instance.techTree.items.GetValueOrNull(key, false);
+					if (item != null)
 					{
-						this.failureMessage = string.Format(new LocalizedString("{0} count {1}"), value2.name, id);
+						this.failureMessage = string.Format(new LocalizedString("{0} count {1}"), item.name, id);
 					}
 					else
 					{
