@@ -583,11 +583,11 @@ public class PrerequisiteSet
 						KeyValuePair<int, ulong> current = enumerator.Current;
 						// Counts are clamped to int.MaxValue because Eval works on ints. For
 						// example, 3000000000 is stored as 2147483647.
-						PrerequisiteSet.troopsOwnedMetValues[current.Key] = ((current.Value < 2147483647uL) ? ((int)current.Value) : 2147483647);
+						PrerequisiteSet.troopsOwnedMetValues[current.Key] = ((current.Value < int.MaxValue) ? ((int)current.Value) : int.MaxValue);
 						totalTroops += current.Value;
 					}
 				}
-				PrerequisiteSet.troopsOwnedMetValues[0] = ((totalTroops < 2147483647uL) ? ((int)totalTroops) : 2147483647);
+				PrerequisiteSet.troopsOwnedMetValues[0] = ((totalTroops < int.MaxValue) ? ((int)totalTroops) : int.MaxValue);
 			}
 			else
 			{
@@ -599,7 +599,7 @@ public class PrerequisiteSet
 						int current2 = enumerator2.Current;
 						if (Singleton<TroopStore>.Instance.allTroops.TryGetValue(current2, out troopCount))
 						{
-							PrerequisiteSet.troopsOwnedMetValues[current2] = ((troopCount < 2147483647uL) ? ((int)troopCount) : 2147483647);
+							PrerequisiteSet.troopsOwnedMetValues[current2] = ((troopCount < int.MaxValue) ? ((int)troopCount) : int.MaxValue);
 						}
 					}
 				}
@@ -638,7 +638,7 @@ public class PrerequisiteSet
 					while (enumerator.MoveNext())
 					{
 						KeyValuePair<int, ulong> current = enumerator.Current;
-						PrerequisiteSet.troopsInjuredMetValues[current.Key] = ((current.Value < 2147483647uL) ? ((int)current.Value) : 2147483647);
+						PrerequisiteSet.troopsInjuredMetValues[current.Key] = ((current.Value < int.MaxValue) ? ((int)current.Value) : int.MaxValue);
 						totalInjured += current.Value;
 					}
 				}
@@ -652,12 +652,12 @@ public class PrerequisiteSet
 						if (current2.Key > 0)
 						{
 							ulong injuredAndHealing = (ulong)PrerequisiteSet.troopsInjuredMetValues.GetValueOrDefault(current2.Key, 0) + current2.Value.amount;
-							PrerequisiteSet.troopsInjuredMetValues[current2.Key] = ((injuredAndHealing < 2147483647uL) ? ((int)injuredAndHealing) : 2147483647);
+							PrerequisiteSet.troopsInjuredMetValues[current2.Key] = ((injuredAndHealing < int.MaxValue) ? ((int)injuredAndHealing) : int.MaxValue);
 						}
 						totalInjured += current2.Value.amount;
 					}
 				}
-				PrerequisiteSet.troopsInjuredMetValues[0] = ((totalInjured < 2147483647uL) ? ((int)totalInjured) : 2147483647);
+				PrerequisiteSet.troopsInjuredMetValues[0] = ((totalInjured < int.MaxValue) ? ((int)totalInjured) : int.MaxValue);
 			}
 			else
 			{
@@ -667,14 +667,14 @@ public class PrerequisiteSet
 				{
 					if (Singleton<TroopStore>.Instance.allInjuredTroops.TryGetValue(current3, out injuredCount))
 					{
-						PrerequisiteSet.troopsInjuredMetValues[current3] = ((injuredCount < 2147483647uL) ? ((int)injuredCount) : 2147483647);
+						PrerequisiteSet.troopsInjuredMetValues[current3] = ((injuredCount < int.MaxValue) ? ((int)injuredCount) : int.MaxValue);
 					}
 					if (Singleton<TroopStore>.Instance.troopHealings.TryGetValue(current3, out troopHealing))
 					{
 						// GetValueOrDefault covers a troop type that is only being healed and has
 						// no injured entry.
 						ulong injuredAndHealing = (ulong)PrerequisiteSet.troopsInjuredMetValues.GetValueOrDefault(current3, 0) + troopHealing.amount;
-						PrerequisiteSet.troopsInjuredMetValues[current3] = ((injuredAndHealing < 2147483647uL) ? ((int)injuredAndHealing) : 2147483647);
+						PrerequisiteSet.troopsInjuredMetValues[current3] = ((injuredAndHealing < int.MaxValue) ? ((int)injuredAndHealing) : int.MaxValue);
 					}
 				}
 			}
