@@ -156,7 +156,7 @@ public class MarchLineController: BasePoolableObject {
 		lineTransform.localScale = new Vector3(lineLength, width, 1);
 
 		// Converts radians to degrees so the quad's X axis points from start to end.
-		float angle = Mathf.Atan2(forward.y, forward.x) * 57.29578f;
+		float angle = Mathf.Atan2(forward.y, forward.x) * Mathf.Rad2Deg;
 		lineTransform.localRotation = Quaternion.Euler(0, 0, angle);
 	}
 
