@@ -109,16 +109,16 @@ public static class LayoutGeneratorUtility {
 
 	public static Vector3 ShiftVector3(Vector3 position, float angle, float distance) {
 		return new Vector3 (
-			position.x + distance * Mathf.Sin (0.01745329238f * angle), 
-			position.y + distance * Mathf.Cos (0.01745329238f * angle), 
+			position.x + distance * Mathf.Sin (Mathf.Deg2Rad * angle), 
+			position.y + distance * Mathf.Cos (Mathf.Deg2Rad * angle), 
 			position.z
 		);
 	}
 
 	public static Vector2 ShiftVector2(Vector2 position, float angle, float distance) {
 		return new Vector2 (
-			position.x + distance * Mathf.Sin (0.01745329238f * angle), 
-			position.y + distance * Mathf.Cos (0.01745329238f * angle)
+			position.x + distance * Mathf.Sin (Mathf.Deg2Rad * angle), 
+			position.y + distance * Mathf.Cos (Mathf.Deg2Rad * angle)
 		);
 	}
 }
