@@ -84,9 +84,9 @@ public class NameChangeDialogController : KrakenDialogController
   public void OnUserUpdate()
   {
     GameUser user = UserStore.Instance.gameUser;
-    // Only avatar type 1 carries a usable avatar id; any other type loads asset 0, falling back to
-    // "Default_Avatar".
-    int avatarImageId = user.avatarType == 1 ? user.avatarId : 0;
+    // Only the item avatar type carries a usable avatar id; any other type loads asset 0, falling
+    // back to "Default_Avatar".
+    int avatarImageId = user.avatarType == (int)GameUser.AvatarType.ITEM ? user.avatarId : 0;
     AssetStore.Instance.GetItemAssetAsync(
       this,
       avatarImageId,
