@@ -348,9 +348,9 @@ public class ProfileDialogController : KrakenDialogController
 	
 	void SetupAvatar(GameUser user)
 	{
-		// Only avatar type 1 uses the chosen avatarId. Any other type asks for id 0, and
+		// Only the item avatar type uses the chosen avatarId. Any other type asks for id 0, and
 		// "Default_Avatar" is the fallback name.
-		int avatarId = ((user.avatarType == 1) ? user.avatarId : 0);
+		int avatarId = ((user.avatarType == (int)GameUser.AvatarType.ITEM) ? user.avatarId : 0);
 		assetStore.GetItemAssetAsync(this, avatarId, (Sprite sprite) => { avatar.sprite = sprite; }, "Default_Avatar");
 	}
 
@@ -594,7 +594,7 @@ public class ProfileDialogController : KrakenDialogController
 	
 	void OnUserUpdate()
 	{
-		int avatarId = ((ProfileUser.avatarType == 1) ? ProfileUser.avatarId : 0);
+		int avatarId = ((ProfileUser.avatarType == (int)GameUser.AvatarType.ITEM) ? ProfileUser.avatarId : 0);
 		AssetStore.Instance.GetItemAssetAsync(this, avatarId, (Sprite sprite) => { avatar.sprite = sprite; }, "Default_Avatar");
 		username.text = UserStore.Instance.gameUser.username;
 	}
