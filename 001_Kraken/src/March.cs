@@ -724,7 +724,7 @@ public class March : RealmObject
 
 			foreach (RealmComponent comp in components)
 			{
-				if (comp.componentType == RealmComponentType.SPELL && comp.componentId == 1901000001)
+				if (comp.componentType == RealmComponentType.SPELL && comp.componentId == ItemStore.ITEM_ID_TELEPORT)
 				{
 					return true;
 				}
