@@ -146,7 +146,7 @@ public class NoticeStore : KrakenBaseStore<NoticeStore>
                 if (!notice.isCastingSuccess)
                 {
                     string actionName = (string)new LocalizedString("Casting");
-                    if ((long)notice.data["spell_id"] == 1901000001)
+                    if ((long)notice.data["spell_id"] == ItemStore.ITEM_ID_TELEPORT)
                         actionName = (string)new LocalizedString("Teleport");
                     KrakenScreenController.Instance.ShowAlertModal(string.Format((string)new LocalizedString("Cannot Finish {0}"), actionName),
                                     string.Format((string)new LocalizedString("{0}\nItem will be reimbursed when march returns."), notice.castingMessage), null, null, null);
