@@ -203,9 +203,7 @@ public class ItemStore : KrakenBaseStore<ItemStore>
 	public int GetOwnedCount(int itemId)
 	{
 		UserCounterUnit u = null;
-		int countInBag = userItems.TryGetValue(itemId, out u) ? u.count : 0;
-
-		return countInBag;
+		return userItems.TryGetValue(itemId, out u) ? u.count : 0;
 	}
 
 	/// <summary>
