@@ -560,9 +560,7 @@ public class LandStore : KrakenBaseStore<LandStore>
 		}
 
 		// Land ids of 0 or below are never chosen as the pre-built result.
-		int actualLandId = preBuiltLandId > 0 ? preBuiltLandId : emptyLandId;
-
-		return actualLandId;
+		return preBuiltLandId > 0 ? preBuiltLandId : emptyLandId;
 	}
 
 	//Based off of getExploreLandID
