@@ -504,7 +504,6 @@ public class LoginController : MonoBehaviour {
 
     List<string> GetUserRequiredAssetBundles(GameState gameState) {
         // Always empty, so no extra bundles are added for the user.
-        var requiredAssetBundles = new List<string>();
-        return requiredAssetBundles;
+        return new List<string>();
     }
 }
