@@ -64,11 +64,9 @@ public class EquipmentAttributeDisplay : AttributeDisplay
 			}
 		}
 
-		var attributesStoredOrdered = attributesStored;
-
-		var currentAttributes = Singleton<EquipmentStore>.Instance.GetAttributesOfEquipment(currentUnit, currentLevel, attributesStoredOrdered);
-		var targetAttributes = Singleton<EquipmentStore>.Instance.GetAttributesOfEquipment(targetUnit, targetLevel, attributesStoredOrdered);
+		var currentAttributes = Singleton<EquipmentStore>.Instance.GetAttributesOfEquipment(currentUnit, currentLevel, attributesStored);
+		var targetAttributes = Singleton<EquipmentStore>.Instance.GetAttributesOfEquipment(targetUnit, targetLevel, attributesStored);
 		
-		DisplayAttributes(currentAttributes, targetAttributes, attributesStoredOrdered);
+		DisplayAttributes(currentAttributes, targetAttributes, attributesStored);
 	}
 }
