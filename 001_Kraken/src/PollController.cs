@@ -868,8 +868,7 @@ public class PollController : SingletonBehaviour<PollController> {
 	}
 
 	public void OnCompetitionsUpdate() {
-		foreach (var pair in CompetitionStore.Instance.competitionInstances.Values) {
-			var expectedCompetition = pair;
+		foreach (var expectedCompetition in CompetitionStore.Instance.competitionInstances.Values) {
 			var tracker = TimerTrackingController.Instance.GetTracker(TimerType.COMPETITION_COOLDOWN, expectedCompetition.instanceId);
 			TimerPollListener listener = null;
 			if (pollListeners.TryGetValue(tracker, out listener))
