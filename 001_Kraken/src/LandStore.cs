@@ -179,8 +179,8 @@ public class LandStore : KrakenBaseStore<LandStore>
 					continue;
 				}
 
-				// Building type 1 is treated as the town hall; its level and land id are kept.
-				if (landUpdate.plot != null && landUpdate.plot.userBuilding != null && landUpdate.plot.userBuilding.Building.type == 1)
+				// The town hall's level and land id are kept.
+				if (landUpdate.plot != null && landUpdate.plot.userBuilding != null && landUpdate.plot.userBuilding.Building.type == (int)Building.BuildingType.TOWNHALL)
 				{ // Set the townhall level
 					townHallLevel = landUpdate.plot.userBuilding.level;
 					townHallLandId = id;
