@@ -365,9 +365,9 @@ public class March : RealmObject
 	{
 		get
 		{
-			// A site of object type 100 whose id is the owner's user id is treated as the owner's
-			// home, so heading there counts as returning.
-			return destinationSiteObjectType == 100 && 
+			// A player's city whose id is the owner's user id is treated as the owner's home, so
+			// heading there counts as returning.
+			return destinationSiteObjectType == ObjectType.USER_REALM && 
 					destinationSiteObjectId.HasValue &&
 					destinationSiteObjectId == ownerUserId;
 		}
@@ -645,7 +645,7 @@ public class March : RealmObject
 		get
 		{
 			return marchType == MarchType.USER_DEFENSIVE &&
-					destinationSiteObjectType == 100 &&
+					destinationSiteObjectType == ObjectType.USER_REALM &&
 					destinationSiteObjectId == UserStore.Instance.gameUser.userId &&
 					!returning;
 		}
