@@ -356,7 +356,7 @@ public class March : RealmObject
 	{
 		get
 		{
-			return ActiveState == 1;
+			return ActiveState == (int)MarchState.SPEEDUP;
 		}
 	}
 
