@@ -28,14 +28,14 @@ public class DragonHatchAnimationController : MonoBehaviour {
 
 		// Instances are made so the prefab assets stay untouched; the clone takes the prefab's
 		// name.
-		ParticleSystem explodeParticleSystem = ((Instantiate(this.explodeParticleSystem) as ParticleSystem).GetComponent<ParticleSystem>());
+		ParticleSystem explodeParticleSystem = (Instantiate(this.explodeParticleSystem).GetComponent<ParticleSystem>());
 		explodeParticleSystem.gameObject.name = this.explodeParticleSystem.name;
 		explodeParticleSystem.transform.SetParent(this.explodeParticleParent);
 		// Reset local transform after parenting so the effect sits exactly on its anchor.
 		explodeParticleSystem.transform.SetToIndentity();
 		this.particleHooks.AddParticles(explodeParticleSystem);
 
-		ParticleSystem shakeParticleSystem = ((Instantiate(this.shakeParticleSystem) as ParticleSystem).GetComponent<ParticleSystem>());
+		ParticleSystem shakeParticleSystem = (Instantiate(this.shakeParticleSystem).GetComponent<ParticleSystem>());
 		shakeParticleSystem.gameObject.name = this.shakeParticleSystem.name;
 		shakeParticleSystem.transform.SetParent(this.shakeParticleParent);
 		shakeParticleSystem.transform.SetToIndentity();
