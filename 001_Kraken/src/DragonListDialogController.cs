@@ -143,7 +143,7 @@ public class DragonListDialogController : KrakenDialogController, ITableViewData
 
 		if(cell == null) {
 			// Cloned cell keeps the prefab name.
-			cell = (TableViewCell)Instantiate(prefab);
+			cell = Instantiate(prefab);
 			cell.name = prefab.name;
 		}
 
