@@ -125,7 +125,7 @@ public class NewsDialogController : KrakenDialogController, ITableViewDataSource
 
     if (cell == null)
     {
-      cell = UnityEngine.Object.Instantiate(this.itemController) as NewsDialogItemController;
+      cell = UnityEngine.Object.Instantiate(this.itemController);
       cell.name = "NewsMenuCell";
     }
 
