@@ -76,7 +76,7 @@ public class PinDialogController : KrakenDialogController, ITableViewDataSource
 
     if (cell == null)
     {
-      cell = Object.Instantiate(this.itemController) as PinDialogItemController;
+      cell = Object.Instantiate(this.itemController);
       cell.name = "PinsMenuCell";
     }
 
