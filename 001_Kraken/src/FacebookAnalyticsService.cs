@@ -36,7 +36,7 @@ public class FacebookAnalyticsService : IBaseAnalyticsService
         // code.
         try
         {
-            FB.LogAppEvent(eventName, null, (parameters as Dictionary<string, object>));
+            FB.LogAppEvent(eventName, null, parameters);
         }
         catch (Exception e)
         {
