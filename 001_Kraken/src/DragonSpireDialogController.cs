@@ -1352,9 +1352,9 @@ public class DragonSpireDialogController : KrakenDialogController
         // This is the change from the last amount recorded for this food, not a total, so the
         // running XP can be adjusted in place. For example, going from 2 to 5 with a base of 40 XP
         // adds 3 * 40 = 120, and going back to 2 takes 120 away again.
-        int oldPurchaseAmount = newAmountValue - oldAmountValue;
+        int amountChange = newAmountValue - oldAmountValue;
 
-        totalFoodXp += oldPurchaseAmount * foodXpBaseValue;
+        totalFoodXp += amountChange * foodXpBaseValue;
         UpdateTotalFoodXpUI();
 
         // Stored after the delta is taken, so the next change is measured from this amount.
