@@ -124,6 +124,22 @@ public class ChestSelectionDialogController : KrakenDialogController, JALMELIO.U
 		UpdateUnitSelection(selectedChest, selectionIndex);
 	}
 
+	/// <summary>
+	/// A tray already showing a chest stays highlighted, and the tray ignores a request for the
+	/// state it shows, so the new chest is drawn in it at once.
+	/// </summary>
+	void ShowInTray(DialogTrayStateController.EnterDelegate showSelection)
+	{
+		if (contextTray.gameObject.activeSelf)
+		{
+			showSelection();
+		}
+		else
+		{
+			trayController.BeginTransition(DialogTrayStateController.State.HIGHLIGHT, showSelection);
+		}
+	}
+
 	public void OnUnlockableChestSelected(int index)
 	{
 		List<UserRewardContainer> slotChests = new List<UserRewardContainer>(Singleton<ChestStore>.Instance.lockedChests.Values);
@@ -224,16 +240,7 @@ public class ChestSelectionDialogController : KrakenDialogController, JALMELIO.U
 					UpdateLockedHighlight(index);
 					scrollRect.UpdateScrollability();
 				};
-				// A tray already showing a chest stays highlighted, and the tray ignores a request
-				// for the state it shows, so the new chest is drawn in it at once.
-				if (contextTray.gameObject.activeSelf)
-				{
-					showSelection();
-				}
-				else
-				{
-					trayController.BeginTransition(DialogTrayStateController.State.HIGHLIGHT, showSelection);
-				}
+				ShowInTray(showSelection);
 			}
 			else
 			{
@@ -255,14 +262,7 @@ public class ChestSelectionDialogController : KrakenDialogController, JALMELIO.U
 				UpdateNormalHighlight(index);
 				scrollRect.UpdateScrollability();
 			};
-			if (contextTray.gameObject.activeSelf)
-			{
-				showSelection();
-			}
-			else
-			{
-				trayController.BeginTransition(DialogTrayStateController.State.HIGHLIGHT, showSelection);
-			}
+			ShowInTray(showSelection);
 		}
 		else
 		{
