@@ -255,22 +255,29 @@ public class JobsUiTests : IDisposable
         return bar.GetComponent<ProgressBarStyleController>().internalValueText.text == KrakenUtility.FormatTimeSpan(TimeSpan.FromSeconds(tracker.GetTimeRemaining()));
     }
 
-    [Fact]
-    public void TheTrainingDialogTrainsTheChosenCountOfTheShownTroop()
+    /// <summary>
+    /// The bottom HUD's training button opens the dialog. The archers' page is shown first, ready to train; the player
+    /// pages on to the spearmen, slides to 5 and presses train, and the training is in the store.
+    /// </summary>
+    TroopTrainingDialogController TrainFiveSpearmen()
     {
-        double gold = ServerGold;
-
-        // The bottom HUD's training button opens the dialog.
         KrakenScreenController.Instance.bottomHud.actionMenuController.OnTrainingButtonClick();
         TroopTrainingDialogController dialog = Shown<TroopTrainingDialogController>();
-        // The archers' page is shown first, ready to train; the player pages on to the spearmen, slides to 5 and presses train.
         Assert.True(GameSession.RunUntil(() => dialog.trainingLabelText.text == "Train Archer: " && dialog.trainButton.gameObject.activeSelf, 5), dialog.trainingLabelText.text + session.Trace);
         dialog.scrollView.OnNextPage();
         Assert.True(GameSession.RunUntil(() => dialog.trainingLabelText.text == "Train Spearman: " && dialog.trainButton.gameObject.activeSelf && dialog.trainButton.Actionable, 5), dialog.trainingLabelText.text + session.Trace);
         dialog.sliderMenu.currentValue = 5;
         dialog.OnTrainClicked();
-
         Assert.True(GameSession.RunUntil(() => TroopStore.Instance.troopTrainings.ContainsKey(5001), 10), session.Trace);
+        return dialog;
+    }
+
+    [Fact]
+    public void TheTrainingDialogTrainsTheChosenCountOfTheShownTroop()
+    {
+        double gold = ServerGold;
+
+        TroopTrainingDialogController dialog = TrainFiveSpearmen();
         Assert.Equal(5, TroopStore.Instance.troopTrainings[5001].amount);
         Assert.Equal(gold - 50, ServerGold, 0);
         // The dialog's bar, and the activity menu's training row, count the training's time left down.
@@ -313,14 +320,7 @@ public class JobsUiTests : IDisposable
     {
         // Five spearmen in training give the activity menu's training row a description, which the open menu fades in
         // over the row's title.
-        KrakenScreenController.Instance.bottomHud.actionMenuController.OnTrainingButtonClick();
-        TroopTrainingDialogController training = Shown<TroopTrainingDialogController>();
-        Assert.True(GameSession.RunUntil(() => training.trainingLabelText.text == "Train Archer: " && training.trainButton.gameObject.activeSelf, 5), training.trainingLabelText.text + session.Trace);
-        training.scrollView.OnNextPage();
-        Assert.True(GameSession.RunUntil(() => training.trainingLabelText.text == "Train Spearman: " && training.trainButton.gameObject.activeSelf && training.trainButton.Actionable, 5), training.trainingLabelText.text + session.Trace);
-        training.sliderMenu.currentValue = 5;
-        training.OnTrainClicked();
-        Assert.True(GameSession.RunUntil(() => TroopStore.Instance.troopTrainings.ContainsKey(5001), 10), session.Trace);
+        TrainFiveSpearmen();
         ActivityMenuItem row = ActivityRow("Training");
         Assert.Equal("5 Spearman", row.description.text);
         Assert.True(GameSession.RunUntil(() => row.description.canvasRenderer.GetColor().a == 1f && row.activityName.canvasRenderer.GetColor().a == 0f, 10), session.Trace);
