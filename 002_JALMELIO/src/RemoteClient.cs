@@ -11,8 +11,8 @@ using JALMELIO.Utility;
 public abstract class RemoteClient {
     public RemoteClient(RemoteClientConfiguration hostConfig, bool secure = true, bool async = true, int timeout = 5, bool allowUseExistingConnection = false) {
         this.HostConfig = hostConfig;
-        // The secure flag picks the app port here and also the https scheme in
-        // AssembleCompleteUrl, so the two always agree.
+        // The secure flag picks the app port here and also the https and wss schemes in
+        // AssembleCompleteUrl and AssembleSubscriptionUrl, so they always agree.
         this.AppPort = secure ? hostConfig.appServerSecurePort : hostConfig.appServerInsecurePort;
         this.SubscriptionPort = hostConfig.subscriptionServerPort;
         this.Secure = secure;
@@ -424,7 +424,7 @@ public abstract class RemoteClient {
     }
 
     protected virtual string AssembleSubscriptionUrl() {
-        const string subscriptionProtocol = "ws";
+        string subscriptionProtocol = this.Secure ? "wss" : "ws";
 
         string serverUrl = string.Empty;
         if (string.IsNullOrEmpty(serverUrl)) {
