@@ -33,10 +33,10 @@ public class ChestSelectionContextTray : MonoBehaviour
 
 	public void Setup(UserRewardContainer userRewardContainer)
 	{
-		this.userRewardContainer = userRewardContainer;
 		// Clean also returns every preview row to the pool; without it previews from the last
 		// selection would stack up.
 		Clean();
+		this.userRewardContainer = userRewardContainer;
 		base.gameObject.SetActive(true);
 		// An active unlocking takes priority over the state checks below, so a chest being
 		// unlocked always gets the speed-up controls.
