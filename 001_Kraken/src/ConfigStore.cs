@@ -250,7 +250,7 @@ public class ConfigStore : KrakenBaseStore<ConfigStore>
 
         int pricingIndex = 0;
 		// Finds the first point with more seconds than the input. Inputs past the last point are
-		// clamped to the last point's price.
+		// clamped to the last point's price, and inputs below the first point to the first's.
 		for(pricingIndex = 0; pricingIndex < timePointPrices.Count; ++pricingIndex) {
 			if (timePointPrices[pricingIndex].seconds > seconds) {
 				break;
@@ -259,9 +259,9 @@ public class ConfigStore : KrakenBaseStore<ConfigStore>
 
 		if (pricingIndex >= timePointPrices.Count) {
 			return timePointPrices[timePointPrices.Count - 1].points;
+		} else if (pricingIndex == 0) {
+			return timePointPrices[0].points;
 		} else {
-			// If the input is below the first point's seconds, pricingIndex is 0 and this lookup
-			// goes out of range. The first point needs seconds of 0 or less.
 			GameConfig.TimePricePoint startPoint = timePointPrices[pricingIndex - 1];
 			GameConfig.TimePricePoint endPoint = timePointPrices[pricingIndex];
 
