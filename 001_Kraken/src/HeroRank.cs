@@ -72,13 +72,14 @@ public class HeroRank {
         }
     }
     /// <summary>
-    /// Builds lower-case keys as context + target + modifier string + "_" + index and checks
-    /// whether any ability attribute key matches one.
+    /// Builds lower-case keys as context + target + modifier string, with "_" + index added for
+    /// indexed targets, and checks whether any ability attribute key matches one.
     /// </summary>
     public bool HasMatchingAbility(AttributeType attribute, AttributeContext context = AttributeContext.NONE, AttributeModifier modifiers = AttributeModifier.ALL, AttributeTarget target = AttributeTarget.GENERAL, params IndexedAttributeTarget[] indexedTargets) {
         InitMatchingAbilityDataStructure();
 
         var contexts = context.GetConnectedValues();
+        var targets = target.GetConnectedValues();
 
         // ADDITION, BONUS and AFFIX each add their own string; BOOST is added independently below.
         if (modifiers.HasFlag(AttributeModifier.ADDITION) || modifiers.HasFlag(AttributeModifier.BONUS) || modifiers.HasFlag(AttributeModifier.AFFIX)) {
@@ -103,7 +104,15 @@ public class HeroRank {
                     continue;
                 }
 
-                // Without indexedTargets no keys are built, so the result is always false.
+                // The target and the targets it connects to give keys without an index, as
+                // AttributeStore reads them; indexed targets add their index.
+                for (int ti = 0; ti < targets.Count; ti++) {
+                    string t = targets[ti].GetStringValue();
+                    if (t != null) {
+                        matchingAbilityKeys.Add((c + t + m).ToLower());
+                    }
+                }
+
                 if (indexedTargets != null) {
                     for (int ti = 0; ti < indexedTargets.Length; ti++) {
                         var target2 = indexedTargets[ti];
