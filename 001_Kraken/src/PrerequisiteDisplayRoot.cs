@@ -124,7 +124,7 @@ public class PrerequisiteDisplayRoot : MonoBehaviour
                                             nextNext as SetPrerequisite, 
                                             nameDelegate, valueDelegate,  
                                             hotlinkDelegate,
-                                            nextNext.type == PrerequisiteType.ALL ? new LocalizedString("And") : new LocalizedString("Or"),
+                                            nextSetPrereq.type == PrerequisiteType.ALL ? new LocalizedString("And") : new LocalizedString("Or"),
                                             overallMet);
                                         nextDisplay.transform.SetParent(this.transform, false);
                                         break;

@@ -45,7 +45,7 @@ public class PrerequisiteSetDisplay : MonoBehaviour
                                 nextNextReq as SetPrerequisite, 
                                 nameDelegate, valueDelegate,  
                                 hotlinkDelegate, 
-                                nextNextReq.type == PrerequisiteType.ALL ? new LocalizedString("And") : new LocalizedString("Or"),
+                                nextSetPrereq.type == PrerequisiteType.ALL ? new LocalizedString("And") : new LocalizedString("Or"),
                                 overallMet);
                                 nextSetDisplay.transform.SetParent(this.transform, false);
                                 break;
