@@ -146,7 +146,7 @@ public class ScoutReportDialogController : CombatReportDialogController {
 		// The tag is shown in the defensive colour when the target is in the player's own group,
 		// and in the offensive colour otherwise.
 		tagText.color = (Singleton<GroupStore>.Instance.groupId == scout.targetGroupId) ? colorAsset.outlinedTextDefensive : colorAsset.outlinedTextOffensive;
-		powerText.text = KrakenUtility.FormatDecimal (scout.attack, KrakenUtility.NameOfNumber.NONE, false);
+		powerText.text = KrakenUtility.FormatDecimal (scout.power, KrakenUtility.NameOfNumber.NONE, false);
 		locationText.text = KrakenUtility.FormatCoordinate (scout.x, scout.y);
 	}
 
