@@ -9,7 +9,7 @@ public class StringsTechTree
 {
     public Dictionary<string, string> generic = new Dictionary<string, string>();
 
-    public static void Merge(StringsTechTree origin, StringsTechTree updates)
+    public static void Merge(ref StringsTechTree origin, StringsTechTree updates)
     {
         if (updates == null) return;
         if (origin == null)
@@ -17,14 +17,14 @@ public class StringsTechTree
             origin = updates;
             return;
         }
-        MergeStringDict(origin.generic, updates.generic);
+        MergeStringDict(ref origin.generic, updates.generic);
     }
 
     /// <summary>
     /// Keys present in both dictionaries take the value from updates. Keys only in origin are kept.
     /// A null updates leaves origin untouched.
     /// </summary>
-    public static void MergeStringDict<T>(Dictionary<string, T> origin, Dictionary<string, T> updates)
+    public static void MergeStringDict<T>(ref Dictionary<string, T> origin, Dictionary<string, T> updates)
     {
         if (updates == null) return;
         if (origin == null)

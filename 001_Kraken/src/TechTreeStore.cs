@@ -468,32 +468,32 @@ public class TechTreeStore : KrakenBaseStore<TechTreeStore>
 		}
 
 		// Merge all possible updates
-		MergeDict<Building>(techTreeData.buildings, update.buildings);
-		MergeDict<TechTreeCityQuest>(techTreeData.cityQuests, update.cityQuests);
-		MergeDict<Requirement>(techTreeData.requirements, update.requirements);
-		MergeDict<Troop>(techTreeData.troops, update.troops);
-		MergeDict<WorldPve>(techTreeData.pves, update.pves);
-		MergeDict<LandPve>(techTreeData.landPves, update.landPves);
-		MergeDict<LandDetail>(techTreeData.landDetails, update.landDetails);
-		MergeDict<ResourceNode>(techTreeData.resourceNodes, update.resourceNodes);
-		MergeDict<Wonder>(techTreeData.wonders, update.wonders);
-		MergeDict<CounterUnit>(techTreeData.items, update.items);
-		MergeDoubleDict<HeroTier>(techTreeData.heroTiers, update.heroTiers);
-		MergeDict<HeroLevelCurve>(techTreeData.heroLevelCurves, update.heroLevelCurves);
-		MergeDoubleDict<HeroRank>(techTreeData.heroRanks, update.heroRanks);
-		MergeDict<HeroAbility>(techTreeData.heroAbilities, update.heroAbilities);
-		MergeDict<ExperienceUnit>(techTreeData.equipment, update.equipment);
-		MergeDict<ExperienceUnitLevelCurve>(techTreeData.equipmentCurves, update.equipmentCurves);
-		MergeDict<AttributeCurve>(techTreeData.attributeCurves, update.attributeCurves);
-		MergeDict<RewardContainer>(techTreeData.rewardContainers, update.rewardContainers);
-		MergeDict<ClanChest>(techTreeData.clanChests, update.clanChests);
-		MergeList<ClanChestWorldPveDrop>(techTreeData.clanChestWorldPveDrops, update.clanChestWorldPveDrops);
+		MergeDict<Building>(ref techTreeData.buildings, update.buildings);
+		MergeDict<TechTreeCityQuest>(ref techTreeData.cityQuests, update.cityQuests);
+		MergeDict<Requirement>(ref techTreeData.requirements, update.requirements);
+		MergeDict<Troop>(ref techTreeData.troops, update.troops);
+		MergeDict<WorldPve>(ref techTreeData.pves, update.pves);
+		MergeDict<LandPve>(ref techTreeData.landPves, update.landPves);
+		MergeDict<LandDetail>(ref techTreeData.landDetails, update.landDetails);
+		MergeDict<ResourceNode>(ref techTreeData.resourceNodes, update.resourceNodes);
+		MergeDict<Wonder>(ref techTreeData.wonders, update.wonders);
+		MergeDict<CounterUnit>(ref techTreeData.items, update.items);
+		MergeDoubleDict<HeroTier>(ref techTreeData.heroTiers, update.heroTiers);
+		MergeDict<HeroLevelCurve>(ref techTreeData.heroLevelCurves, update.heroLevelCurves);
+		MergeDoubleDict<HeroRank>(ref techTreeData.heroRanks, update.heroRanks);
+		MergeDict<HeroAbility>(ref techTreeData.heroAbilities, update.heroAbilities);
+		MergeDict<ExperienceUnit>(ref techTreeData.equipment, update.equipment);
+		MergeDict<ExperienceUnitLevelCurve>(ref techTreeData.equipmentCurves, update.equipmentCurves);
+		MergeDict<AttributeCurve>(ref techTreeData.attributeCurves, update.attributeCurves);
+		MergeDict<RewardContainer>(ref techTreeData.rewardContainers, update.rewardContainers);
+		MergeDict<ClanChest>(ref techTreeData.clanChests, update.clanChests);
+		MergeList<ClanChestWorldPveDrop>(ref techTreeData.clanChestWorldPveDrops, update.clanChestWorldPveDrops);
 
-		MergeDoubleDict<TutorialStage>(techTreeData.tutorials, update.tutorials);
+		MergeDoubleDict<TutorialStage>(ref techTreeData.tutorials, update.tutorials);
 
-		MergeList<RequirementCategory>(techTreeData.requirementCategories, update.requirementCategories);
-		MergeList<Unfolding>(techTreeData.unfoldings, update.unfoldings);
-		StringsTechTree.Merge(techTreeData.strings, update.strings);
+		MergeList<RequirementCategory>(ref techTreeData.requirementCategories, update.requirementCategories);
+		MergeList<Unfolding>(ref techTreeData.unfoldings, update.unfoldings);
+		StringsTechTree.Merge(ref techTreeData.strings, update.strings);
 
 		// The accessible tree reads this dictionary itself, so the update's roles go into it.
 		techTreeData.rolesAndPermissions.Clear();
@@ -507,7 +507,7 @@ public class TechTreeStore : KrakenBaseStore<TechTreeStore>
 				|| techTree.techTreeLanguage == update.techTreeLanguage;
 	}
 	
-	public static void MergeDict<T>(Dictionary<int, T> origin, Dictionary<int, T> updates)
+	public static void MergeDict<T>(ref Dictionary<int, T> origin, Dictionary<int, T> updates)
 	{
 		if(updates == null)
 		{
@@ -532,7 +532,7 @@ public class TechTreeStore : KrakenBaseStore<TechTreeStore>
 		}
 	}
 
-	public static void MergeDoubleDict<T>(Dictionary<int, Dictionary<int, T>> origin, Dictionary<int, Dictionary<int, T>> updates)
+	public static void MergeDoubleDict<T>(ref Dictionary<int, Dictionary<int, T>> origin, Dictionary<int, Dictionary<int, T>> updates)
 	{
 		if(updates == null)
 		{
@@ -548,7 +548,9 @@ public class TechTreeStore : KrakenBaseStore<TechTreeStore>
 		{
 			if(origin.ContainsKey(kvp.Key))
 			{
-				MergeDict<T>(origin[kvp.Key], kvp.Value);
+				Dictionary<int, T> inner = origin[kvp.Key];
+				MergeDict<T>(ref inner, kvp.Value);
+				origin[kvp.Key] = inner;
 			}
 			else
 			{
@@ -557,10 +559,15 @@ public class TechTreeStore : KrakenBaseStore<TechTreeStore>
 		}
 	}
 
-	public static void MergeList<T>(List<T> origin, List<T> updates)
+	public static void MergeList<T>(ref List<T> origin, List<T> updates)
 	{
 		if(updates == null)
 		{
+			return;
+		}
+		if(origin == null)
+		{
+			origin = updates;
 			return;
 		}
 
