@@ -63,12 +63,12 @@ public class GestureRecognizer : MonoBehaviour
             distance = Mathf.Abs(start.y - end.y);
             if (Mathf.Sign(end.y - start.y) == 1)
             {
-                // Screen y grows upward, so a move upward is reported as DOWN.
-                direction = SwipeDirection.DOWN;
+                // Screen y grows upward, so a move upward is reported as UP.
+                direction = SwipeDirection.UP;
             }
             else
             {
-                direction = SwipeDirection.UP;
+                direction = SwipeDirection.DOWN;
             }
         }
 
