@@ -44,10 +44,21 @@ public class TopHudController : ResourceTopHudController
 
         // On resume the energy display is restarted, since its refresh timer was based on time
         // before the pause.
-        KrakenApplication.Instance.OnApplicationResumed += () =>
+        KrakenApplication.Instance.OnApplicationResumed += OnApplicationResumed;
+    }
+
+    private void OnApplicationResumed()
+    {
+        OnEnergyUpdated(null, ResourceStore.Instance.userEnergy.GetValueOrNull((int)EnergyType.PVE));
+    }
+
+    protected override void OnDestroy()
+    {
+        base.OnDestroy();
+        if (KrakenApplication.Instance != null)
         {
-            OnEnergyUpdated(null, ResourceStore.Instance.userEnergy.GetValueOrNull((int)EnergyType.PVE));
-        };
+            KrakenApplication.Instance.OnApplicationResumed -= OnApplicationResumed;
+        }
     }
 
     protected override void OnEnable()
