@@ -32,6 +32,17 @@ public class TroopMeterController : MonoBehaviour
         UpdateTroops();
     }
 
+    /// <summary>
+    /// The meter hides itself while there is no cap, so it stays subscribed until it is destroyed.
+    /// </summary>
+    void OnDestroy()
+    {
+        Singleton<TroopStore>.Instance.cityTroops.RemoveObservation(UpdateTroops);
+        Singleton<TroopStore>.Instance.marchTroops.RemoveObservation(UpdateTroops);
+        Singleton<LandStore>.Instance.lands.RemoveObservation(UpdateTroops);
+        Singleton<AttributeStore>.Instance.attributes.RemoveObservationOnKey(AttributeKey.TROOP_CAP_ADDITION, TroopCapUpdate);
+    }
+
     public void TroopCapUpdate(object OldValue, object NewValue)
     {
         UpdateTroops();
