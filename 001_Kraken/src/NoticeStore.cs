@@ -350,9 +350,6 @@ public class NoticeStore : KrakenBaseStore<NoticeStore>
                 lastId = n.id;
         }
 
-        // Every batch advances the viewed id to the highest id seen, which also tells the server.
-        SetLastViewedId(lastId);
-
         // Notices at or below this stored id are no longer treated as transient and go through the
         // normal path.
         int lastTransientId = PlayerPrefs.GetInt("last_shown_transient_notice_id", 0);
