@@ -138,6 +138,14 @@ public class RewardBurstingCollectingAnimationController : AbstractViewControlle
         // animation.
         Reward rewardToDetach = resourceRewardToDetach != null ? resourceRewardToDetach : rewards[0];
 
+        // The layer count goes up before the coroutines start, since the last one can end at
+        // once (a reward with no icons to show) and release the layer while starting.
+        if (blocking)
+        {
+            blockingLayer.SetActive(true);
+            blockingLayerCount++;
+        }
+
         foreach (Reward reward in rewards)
         {
             if (reward == rewardToDetach)
@@ -156,14 +164,6 @@ public class RewardBurstingCollectingAnimationController : AbstractViewControlle
             {
                 start += rewardsOtherThanResourceBurstingInterval;
             }
-        }
-
-        // The layer count goes up after the coroutines start, but they yield before finishing, so
-        // the matching decrease always comes later.
-        if (blocking)
-        {
-            blockingLayer.SetActive(true);
-            blockingLayerCount++;
         }
     }
 
