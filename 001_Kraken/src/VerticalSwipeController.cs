@@ -34,8 +34,8 @@ public class VerticalSwipeController : MonoBehaviour
 
 		// These are world offsets of the bottom, centre and top screen edges relative to the
 		// centre, used to convert between camera position and visible edge.
-		minOffset = ScreenToWorldPoint(new Vector2(Screen.width / 2, 0));
 		offset = ScreenToWorldPoint(new Vector2(Screen.width / 2, Screen.height / 2));
+		minOffset = ScreenToWorldPoint(new Vector2(Screen.width / 2, 0));
 		maxOffset = ScreenToWorldPoint(new Vector2(Screen.width / 2, Screen.height));
 
 		// Moat thresholds are given as visible-edge positions in the inspector and converted here
