@@ -370,7 +370,8 @@ public class LandContextBubble : MonoBehaviour
 
     void ShowBubble()
     {
-        // The root object is activated only when at least one child ends up visible.
+        // The root object is activated only when at least one child ends up visible, and never
+        // while the bubble is locked.
         if (image.sprite != null)
         {
             image.gameObject.SetActive(true);
@@ -381,7 +382,7 @@ public class LandContextBubble : MonoBehaviour
             text.gameObject.SetActive(true);
         }
 
-        if (image.gameObject.activeSelf || text.gameObject.activeSelf)
+        if (!Locked && (image.gameObject.activeSelf || text.gameObject.activeSelf))
         {
             gameObject.SetActive(true);
         }
