@@ -18,7 +18,7 @@ public class NoticeStore : KrakenBaseStore<NoticeStore>
     public readonly ObservableDictionary<int, Notice> transientNotices;
 
     /// <summary>
-    /// Highest notice id seen. ProcessNotices also pushes it as the viewed id.
+    /// Highest notice id seen.
     /// </summary>
     public int lastId;
     public int lastViewedId;
