@@ -223,7 +223,35 @@ public class RemoteClientTests : IDisposable
         client.Disconnect(false);
     }
 
-    private KrakenRemoteClient CreateClient(int serverPort)
+    [Fact]
+    public void Subscription_OfASecureClient_OpensWithATlsHandshake()
+    {
+        TcpListener raw = new TcpListener(IPAddress.Loopback, 0);
+        raw.Start();
+        try
+        {
+            Task<int> firstByte = Task.Run(async () =>
+            {
+                using TcpClient accepted = await raw.AcceptTcpClientAsync();
+                return accepted.GetStream().ReadByte();
+            });
+            KrakenRemoteClient client = CreateClient(((IPEndPoint)raw.LocalEndpoint).Port, secure: true);
+
+            client.Connect(null, null);
+            TickUntil(() => firstByte.IsCompleted);
+
+            // 0x16 opens a TLS handshake record; a plain socket would start with "GET".
+            Assert.True(firstByte.IsCompleted);
+            Assert.Equal(0x16, firstByte.Result);
+            client.Disconnect(false);
+        }
+        finally
+        {
+            raw.Stop();
+        }
+    }
+
+    private KrakenRemoteClient CreateClient(int serverPort, bool secure = false)
     {
         RemoteClientConfiguration configuration = ScriptableObject.CreateInstance<RemoteClientConfiguration>();
         configuration.appServerDomain = "127.0.0.1";
@@ -237,7 +265,7 @@ public class RemoteClientTests : IDisposable
 
         TestApplication application = new GameObject("Application").AddComponent<TestApplication>();
         application.configuration = configuration;
-        return new KrakenRemoteClient(configuration, false);
+        return new KrakenRemoteClient(configuration, secure);
     }
 
     private static void TickUntil(Func<bool> done, int seconds = 10)
