@@ -139,6 +139,19 @@ public class JobsCityTests : IDisposable
     }
 
     [Fact]
+    public void ALockedPlotBubbleSetUpForItsBuildingStaysHidden()
+    {
+        // The Barracks' bubble (its training action), locked as another plot's selection locks it.
+        LandContextBubble bubble = null;
+        Assert.True(GameSession.RunUntil(() => (bubble = CityLayoutController.Instance.GetLandController(3).GetComponentInChildren<LandContextBubble>(true)) != null && bubble.gameObject.activeSelf, 20), session.Trace);
+        bubble.Locked = true;
+
+        bubble.Setup(3);
+
+        Assert.False(bubble.gameObject.activeSelf);
+    }
+
+    [Fact]
     public void TheGoldMinesTapsAddItsGoldWhenTheySync()
     {
         double gold = ServerAmount(1);
