@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using JALMELIO.Prerequisite;
 using TMPro;
 using UnityEngine;
 using UnityEngine.StandIn;
@@ -92,6 +93,12 @@ namespace Tests
     {
         public GameClassesTimerTests()
         {
+            StartApplication();
+        }
+
+        /// <summary>The application object as the Splash scene brings it, on a fresh engine.</summary>
+        internal static void StartApplication()
+        {
             Engine.Reset();
             GameObject app = new GameObject("KrakenApplication");
             app.SetActive(false);
@@ -131,7 +138,115 @@ namespace Tests
         }
     }
 
-    /// <summary>The game started against the server stand-in, with its realm store.</summary>
+    /// <summary>The stores' rules on a started application, with the data they are given.</summary>
+    [Collection("Engine")]
+    public class GameClassesStoreTests : IDisposable
+    {
+        public GameClassesStoreTests()
+        {
+            GameClassesTimerTests.StartApplication();
+        }
+
+        public void Dispose()
+        {
+            Engine.Reset();
+            SingletonUtility.ClearSingletons();
+            BaseApplication.Instance = null;
+        }
+
+        [Fact]
+        public void SpeedupShorterThanTheFirstPricePointCostsThatPointsPrice()
+        {
+            // The points arrive unsorted and start at a minute, not at 0 seconds.
+            ConfigStore store = Singleton<ConfigStore>.Instance;
+            store.UpdateConfig(new GameConfig
+            {
+                pricing = new GameConfig.PricingConfig
+                {
+                    timePointPrices = new List<GameConfig.TimePricePoint>
+                    {
+                        new GameConfig.TimePricePoint { seconds = 3600, points = 20 },
+                        new GameConfig.TimePricePoint { seconds = 60, points = 2 },
+                    },
+                },
+                battleFuryDurations = new Dictionary<string, ulong>(),
+                localPushCountLimits = new Dictionary<string, int>(),
+            });
+
+            Assert.Equal(2, store.ConvertSecondsToPoints(30, false));
+        }
+
+        [Fact]
+        public void TechTreeUpdateFillsTheSectionsTheStoredTreeLacks()
+        {
+            TechTreeStore store = Singleton<TechTreeStore>.Instance;
+            // A tree in another language replaces the bundled one; the next one in that language is merged into it.
+            TechTree stored = new TechTree { techTreeLanguage = "de" };
+            store.UpdateTechTree(stored);
+            // The stored tree lacks a dictionary, one group of a nested dictionary, a list and its strings.
+            stored.heroAbilities = null;
+            stored.heroRanks[1] = null;
+            stored.unfoldings = null;
+            stored.strings = null;
+
+            HeroAbility fury = new HeroAbility { heroAbilityId = 2 };
+            HeroRank rank = new HeroRank { heroType = 1, heroRank = 2 };
+            Unfolding unfolding = new Unfolding { key = "realm" };
+            TechTree update = new TechTree { techTreeLanguage = "de" };
+            update.heroAbilities[2] = fury;
+            update.heroRanks[1] = new Dictionary<int, HeroRank> { { 2, rank } };
+            update.unfoldings.Add(unfolding);
+            update.strings.generic["greeting"] = "Hallo";
+            store.UpdateTechTree(update);
+
+            Assert.Same(fury, stored.heroAbilities?[2]);
+            Assert.Same(rank, store.techTree.heroRanks[1]?[2]);
+            Assert.Same(unfolding, Assert.Single(stored.unfoldings ?? new List<Unfolding>()));
+            Assert.Equal("Hallo", stored.strings?.generic["greeting"]);
+        }
+
+        /// <summary>A pool of the shared UI pools, handing out blank rows carrying the given components.</summary>
+        private static BaseObjectPool NewRowPool(string name, params Type[] components)
+        {
+            GameObject row = Blanks.Child(null, name, components);
+            row.SetActive(false);
+            BaseObjectPool pool = new GameObject(name + "Pool").AddComponent<BaseObjectPool>();
+            pool.poolableObject = row.GetComponent<BasePoolableObject>();
+            return pool;
+        }
+
+        [Fact]
+        public void NestedSetHeaderTakesItsAndOrWordFromTheSetHoldingIt()
+        {
+            GameObject pools = new GameObject("SharedUIPool");
+            pools.SetActive(false);
+            SharedUIPoolSingleton shared = pools.AddComponent<SharedUIPoolSingleton>();
+            shared.prerequisiteTextDisplayPool = NewRowPool("PrerequisiteText", typeof(PoolableObject), typeof(PrerequisiteTextDisplay));
+            shared.prerequisiteBasicDisplayPool = NewRowPool("PrerequisiteBasic", typeof(PoolableObject), typeof(PrerequisiteBasicDisplay));
+            shared.prerequisiteSetDisplayPool = NewRowPool("PrerequisiteSet", typeof(PoolableObject), typeof(PrerequisiteSetDisplay));
+            pools.SetActive(true);
+
+            // All of: research 5, and any one of research 6 or (all of research 7, and any one of
+            // research 8 or (all of research 9)).
+            string json = "{\"requirements\": {\"type\": 100, \"prerequisites\": [{\"type\": 3, \"prerequisite_id\": 5, \"operand\": 1}, " +
+                "{\"type\": 101, \"prerequisites\": [{\"type\": 3, \"prerequisite_id\": 6, \"operand\": 1}, " +
+                "{\"type\": 100, \"prerequisites\": [{\"type\": 3, \"prerequisite_id\": 7, \"operand\": 1}, " +
+                "{\"type\": 101, \"prerequisites\": [{\"type\": 3, \"prerequisite_id\": 8, \"operand\": 1}, " +
+                "{\"type\": 100, \"prerequisites\": [{\"type\": 3, \"prerequisite_id\": 9, \"operand\": 1}]}]}]}]}]}}";
+            PrerequisiteSet prerequisites = Newtonsoft.Json.JsonConvert.DeserializeObject<PrerequisiteSet>(json, JsonSerializationUtility.SerializerSettings);
+            PrerequisiteDisplayRoot root = new GameObject("Requirements").AddComponent<PrerequisiteDisplayRoot>();
+            root.Populate(prerequisites, null);
+
+            var headers = new List<string>();
+            foreach (PrerequisiteTextDisplay row in root.GetComponentsInChildren<PrerequisiteTextDisplay>())
+            {
+                headers.Add(row.textView.text);
+            }
+            Assert.Equal(new[] { "WHAT YOU NEED:", "And any ONE of the following", "Or all of the following", "And any ONE of the following", "Or all of the following" }, headers);
+        }
+    }
+
+    /// <summary>The game started against the server stand-in, with its realm store and the seed's tech tree.</summary>
     [Collection("Engine")]
     public class GameClassesRealmTests : IDisposable
     {
@@ -172,6 +287,16 @@ namespace Tests
             Assert.False(indicator.hasIncomingAttack);
             Assert.False(indicator.indicator.activeSelf);
             Assert.Equal(2, changes);
+        }
+
+        [Fact]
+        public void DragonRankMatchesAnAbilityOnAPlainTargetWithoutIndexedTargets()
+        {
+            // The Emberwing's second rank holds Ember Fury, whose attribute is troop_attack_bonus.
+            HeroRank rank = Singleton<TechTreeStore>.Instance.techTree.heroRanks[1][2];
+
+            Assert.True(rank.HasMatchingAbility(AttributeType.ATTACK, AttributeContext.NONE, AttributeModifier.ALL, AttributeTarget.TROOPS));
+            Assert.False(rank.HasMatchingAbility(AttributeType.DEFENCE, AttributeContext.NONE, AttributeModifier.ALL, AttributeTarget.TROOPS));
         }
 
         [Fact]
