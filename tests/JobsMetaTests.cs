@@ -298,6 +298,8 @@ public class JobsMetaTests
         ChestUnlockItem slot = dialog.unlockItems[0];
         dialog.OnItemSelected(0);
         Assert.True(GameSession.RunUntil(() => dialog.contextTray.headerText.text.StartsWith("Buy "), 5), dialog.contextTray.headerText.text);
+        // The tray holds the chest it shows.
+        Assert.True(dialog.contextTray.IsSetup());
         Assert.Equal(dialog.highlightParent, tile.transform.parent);
 
         // The oldest locked chest's slot, tapped next, turns the tray to its unlock and is lifted in turn; the tile goes

@@ -448,6 +448,9 @@ public class JobsRealmTests
         Assert.Equal(120, seen.troops.Single(t => t.troopId == SPEARMAN).amount);
         Assert.Equal(rival.City["resources"]["1"].Value<long>("amount"), seen.res1);
         Assert.Equal("Rival", report.usernameText.text);
+        // The banner's power is the rival's power, not its troops' summed attack.
+        Assert.NotEqual(seen.attack, seen.power);
+        Assert.Equal(KrakenUtility.FormatDecimal(seen.power, KrakenUtility.NameOfNumber.NONE, false), report.powerText.text);
         Assert.Equal(seen.troops.Count, report.GetComponentsInChildren<ScoutReportDialogTroopItemController>().Length);
         // Each troop's row shows a troop's attack, defence and load.
         ScoutReportDialogTroopItemController spearmen = report.GetComponentsInChildren<ScoutReportDialogTroopItemController>().Single(row => row.nameCountText.text.StartsWith("Spearman"));

@@ -666,6 +666,9 @@ public class JobsSocialTests
         Assert.Equal(owner.Username, received.fromUsername);
         // What arrived: the 500 sent less the sender's sending tax (their Logistics research's 10%).
         Assert.Equal(450, ((JObject)received.data["resources"]).Value<int>("1"));
+        // Arrived, they stay new until the news is opened: none is marked viewed yet.
+        Assert.True(received.id > NoticeStore.Instance.lastViewedId);
+        Assert.True(NoticeStore.Instance.GetNewOtherNoticeCount() > 0);
 
         // Each opens from the report inbox.
         KrakenScreenController.Instance.bottomHud.actionMenuController.OnReportsButtonClick();
